@@ -1,0 +1,33 @@
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Win32;
+using Tool.TestCenter.Resources;
+using CALREFEN.Diagnostic;
+using Tool.TestCenter.Tests.Variables;
+using Tool.TestCenter.Workflow.Tasks.Checklists;
+using System.Windows.Controls.Primitives;
+using Tool.TestCenter.Helpers;
+using Tool.TestCenter.Helpers.ViewModel;
+using Tool.TestCenter.Themes;
+using Tool.TestCenter.AppController;
+using Tool.TestCenter.Core;
+using CALREFEN.Diagnostic.Composable;
+using Tool.TestCenter.Core.PhotometricVerification;
+using CALREFEN.UI;
+using EvraFen.QualityData;
+using static Tool.TestCenter.Tests.ProtocolCheck.Protocol;
+
+namespace Tool.TestCenter.ViewModel.Generic
+{
+    /// <summary>
+    /// Results are named by button position. Button2 and Button3 mean the second and third button
+    /// of the chosen UserMessageType. UnKnown, value 0, means no button result.
+    /// </summary>
+    public enum ButtonResult
+    {
+        UnKnown,
+        ButtonOk,
+        Button2,
+        Button3
+    }
+}

@@ -1,0 +1,46 @@
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Win32;
+using Tool.TestCenter.Resources;
+using CALREFEN.Diagnostic;
+using Tool.TestCenter.Tests.Variables;
+using Tool.TestCenter.Workflow.Tasks.Checklists;
+using System.Windows.Controls.Primitives;
+using Tool.TestCenter.Helpers;
+using Tool.TestCenter.Helpers.ViewModel;
+using Tool.TestCenter.Themes;
+using Tool.TestCenter.AppController;
+using Tool.TestCenter.Core;
+using CALREFEN.Diagnostic.Composable;
+using Tool.TestCenter.Core.PhotometricVerification;
+using CALREFEN.UI;
+
+namespace Tool.TestCenter.ViewModel.Generic
+{
+    public enum ButtonStyle
+    {
+        defaultButton
+    }
+
+    /// <summary>
+    /// Each value chooses which set of buttons a user dialog offers. UnKnown is 0 and is the
+    /// default used by ShowTestSpecTestData.
+    /// </summary>
+    public enum UserMessageType
+    {
+        UnKnown,
+        Ok,
+        OkRetry,
+        YesNo,
+        OkCancel,
+        OkNok,
+        OkNokFixed,
+        RetryCancel,
+        Restart,
+        ContinueGoBackSkip,
+        ContinueNoGoBackSkip,
+        NoContinueGoBackSkip,
+        NoContinueNoGoBackSkip
+
+    }
+}

@@ -1,0 +1,8 @@
+namespace CALREFEN.Common
+{
+	// ReSharper disable once IdentifierTypo
+	public interface IChannelData : IUnique, INamedSource, ITimestamp
+	{
+		
+	}
+}

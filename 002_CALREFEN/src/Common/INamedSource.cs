@@ -1,0 +1,10 @@
+namespace CALREFEN.Common
+{
+	public interface INamedSource : ISource
+	{
+		/// <summary>
+		/// Pairs a readable name with the source Guid from ISource.
+		/// </summary>
+		string SourceName { get; }
+	}
+}

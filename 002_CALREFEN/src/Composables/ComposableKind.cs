@@ -1,0 +1,97 @@
+namespace CALREFEN.Composables
+{
+    /// <summary>
+    /// Values may be stored in configurations; append new kinds and do not renumber the existing
+    /// ones.
+    /// </summary>
+    public enum ComposableKind
+    {
+        Unknown = 0,
+
+        Application = 1,
+
+        ApplicationController = 2,
+
+        Equipment = 3,
+
+        SpectralMeasurementChannel = 4,
+
+        TransmissionMeasurementChannel = 5,
+
+        ReflectionMeasurementChannel = 6,
+
+        DigitalInputChannel = 7,
+
+        DigitalOutputChannel = 8,
+
+        NumericalInputChannel = 9,
+
+        NumericalOutputChannel = 10,
+
+        TextualInputChannel = 11,
+
+        TextualOutputChannel = 12,
+
+        SpectrumSource = 13,
+
+        SpectrometerModule = 14,
+
+        SpectrometerContinuousLamp = 15,
+
+        SpectrometerFlashLamp = 16,
+
+        SpectrometerMultiplexer = 17,
+
+        SpectrometerFrame = 18,
+
+        HardwareInterface = 19,
+
+        PositioningSystem = 20,
+
+        TraversingService = 21,
+
+        Device = 22,
+
+        MeasurementUnit = 23,
+
+        ProcessController = 24,
+
+        IOInterface = 25,
+
+        IOOpcInterface = 26,
+
+        DeviceCollection = 27,
+
+        ResultQueue = 28,
+
+        OPCLink = 29,
+
+        EventHistory = 30,
+
+        DatabaseHistory = 31,
+
+        AuthenticationService = 32,
+
+        SystemStatusChannel = 33,
+
+        ProcessPerformanceMonitor = 34,
+
+        Feature = 35,
+
+        DynamicSignalTowerSignalConfiguration = 36,
+
+        Network = 37,
+
+        TestEquipment = 38,
+
+        Diagnosis = 39,
+
+        IOConfiguration = 40,
+
+        TagMappedIOInterface = 41,
+
+        IOFunction = 42,
+
+        ManagedApplication = 43
+    }
+}

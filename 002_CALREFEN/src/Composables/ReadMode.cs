@@ -1,0 +1,11 @@
+namespace CALREFEN.Composables
+{
+    /// <summary>
+    /// Single reads once; Stream keeps delivering scans until reading is stopped.
+    /// </summary>
+    public enum ReadMode
+    {
+        Single,
+        Stream,
+    }
+}

@@ -1,0 +1,18 @@
+namespace CALREFEN.Driver.Constants
+{
+    /// <summary>
+    ///     Indicates whether it is a first time install of firmware or an update
+    /// </summary>
+    public enum FirmwareUpdateMode
+    {
+        /// <summary>
+        ///     Initial installation of firmware
+        /// </summary>
+        Initial,
+
+        /// <summary>
+        ///     Only update firmware, maybe add new modules
+        /// </summary>
+        Update
+    }
+}

@@ -1,0 +1,31 @@
+namespace CALREFEN.Driver.Data.PositioningSystem
+{
+    using System;
+    using CALREFEN.Common;
+    using CALREFEN.Math;
+
+    [Serializable]
+    public class Point2D : ICloneable<Point2D>
+    {
+        #region Properties
+
+        public Length X { get; set; }
+
+        public Length Y { get; set; }
+
+        #endregion  
+
+        public Point2D Clone()
+        {
+            // Length values are shared with the clone, not deep-copied.
+            Point2D clone = new Point2D {X = X, Y = Y };
+
+            return clone;
+        }
+
+        object ICloneable.Clone()
+        {
+            return this.Clone();
+        }
+    }
+}

@@ -1,0 +1,23 @@
+namespace CALREFEN.Driver
+{
+    /// <summary>
+    /// Values are implicit (0, 1, 2), so reordering members changes their numbers.
+    /// </summary>
+    public enum DeviceClass
+    {
+        Mcs600Based,
+        CentaurusBased,
+        EmbeddedControllerBased
+    }
+
+    public enum DeviceConnectionType
+    {
+        Unknown,
+        Usb,
+        Tcp,
+        Pci,
+        LibUsb,
+        RS232,
+        CzCanRS232
+    }
+}

@@ -1,0 +1,13 @@
+namespace CALREFEN.Driver
+{
+    /// <summary>
+    /// Runtime state of a continuous lamp; Switching marks a lamp that is changing state and not
+    /// yet stable.
+    /// </summary>
+    public enum SpectralContinuousLampRuntimeState
+    {
+        Undefined,
+        Stable,
+        Switching
+    }
+}

@@ -1,0 +1,12 @@
+namespace CALREFEN.Driver.Spectrometer.Compensation
+{
+    /// <summary>
+    /// Sample is 0 and the default. Member order matches MeasurementTypeData.
+    /// </summary>
+    public enum MeasurementType
+    {
+        Sample,
+        Maximum,
+        Minimum,
+    }
+}

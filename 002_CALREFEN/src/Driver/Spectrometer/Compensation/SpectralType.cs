@@ -1,0 +1,12 @@
+namespace CALREFEN.Driver.Spectrometer.Compensation
+{
+    /// <summary>
+    /// Member order matches SpectralTypeData, so casts between them map by value.
+    /// </summary>
+    public enum SpectralType
+    {
+        Reflection,
+        Transmission,
+        Bypass,
+    }
+}

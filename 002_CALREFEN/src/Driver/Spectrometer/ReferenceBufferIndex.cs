@@ -1,0 +1,48 @@
+namespace CALREFEN.Driver.Spectrometer
+{
+    /// <summary>
+    /// Defines the indices for the internal reference buffers.
+    /// </summary>
+    public enum ReferenceBufferIndex
+    {
+        /// <summary>
+        /// Invalid index
+        /// </summary>
+        Unknown = -1,
+
+        /// <summary>
+        /// Index for the dark reference buffer.
+        /// </summary>
+        Dark = 0,
+
+        /// <summary>
+        ///  Index for the maximum reference buffer for external samples.
+        /// </summary>
+        MaxRefExt,
+
+        /// <summary>
+        ///  Index for the dark data of the maximum external reference reference.
+        /// </summary>
+        MaxRefExtDark,
+
+        /// <summary>
+        ///  Index for the minimum reference buffer for external samples.
+        /// </summary>
+        MinRefExt,
+
+        /// <summary>
+        ///  Index for the dark data of the minimum external reference reference.
+        /// </summary>
+        MinRefExtDark,
+
+        /// <summary>
+        ///  Index for the maximum reference buffer for internal samples.
+        /// </summary>
+        MaxRefInt,
+
+        /// <summary>
+        ///  Last index. FOR INTERNAL USE ONLY!
+        /// </summary>
+        LastSupportedIndex = MaxRefInt
+    }
+}

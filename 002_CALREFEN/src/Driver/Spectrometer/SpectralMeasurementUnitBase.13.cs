@@ -1,0 +1,526 @@
+using CALREFEN.Access.Core;
+using CALREFEN.Babel;
+using CALREFEN.Collections;
+using CALREFEN.Common;
+using CALREFEN.Common.Constants;
+using CALREFEN.Common.Data;
+using CALREFEN.Common.Extensions;
+using CALREFEN.Common.Logging;
+using CALREFEN.Common.Standards;
+using CALREFEN.Composables;
+using CALREFEN.Driver.Core;
+using CALREFEN.Driver.Core.LinkHandling.ExclusiveAccess;
+using CALREFEN.Driver.Data;
+using CALREFEN.Driver.Driver;
+using CALREFEN.Driver.Exceptions;
+using CALREFEN.Extensions;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using static CALREFEN.Common.Constants.ModuleCompensationFlags;
+using static CALREFEN.Driver.Driver.LoopHandler;
+using static CALREFEN.StringUtils;
+using static CALREFEN.Driver.Driver.DarkReferenceCompensation;
+
+namespace CALREFEN.Driver.Spectrometer {
+    public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase, ISpectralMeasurementUnit {
+
+        #region internal members
+
+        /// <summary>
+        /// Checks every spectrum source whose internal maximum (and internal reference, if
+        /// available) buffers hold data for temperature drift since that reference was taken. For
+        /// each drifted behavior it sets the delta-temperature flag in unsafeFlags.
+        /// </summary>
+        private bool CheckIfInternalReferenceMeasurementIsRequiredByTemperatureDrift(
+            ref KeyedSpectralStatusFlagCollection unsafeFlags) {
+            // Returns false without touching any flags when delta-temperature verification is
+            // disabled.
+            if (!_compensationInfo.ReferenceVerification.VerifyDeltaTemperature) return false;
+            var allOk = true;
+            // Clears only the delta-temperature flag, so each call sets it again from scratch
+            // while other flags keep their state.
+            unsafeFlags.Clear (~SpectralStatusFlags.ReferenceVerificationRequired_InternalMaximumReference_DeltaTemperature);
+            // InternalMaximum is always checked. InternalReference is added only when this unit
+            // supports that behavior.
+            var behaviors = new List<SpectralOperationBehavior> () { SpectralOperationBehavior.InternalMaximum };
+            if (AvailableOperationBehavior.Contains (SpectralOperationBehavior.InternalReference))
+                behaviors.Add (SpectralOperationBehavior.InternalReference);
+            foreach (var spectrumSourceCompensation in _compensationInfo.SpectrumSourceCompensationList) {
+                var ss = spectrumSourceCompensation.SpectrumSource;
+                var darkDriftOkay = true;
+                foreach (var behavior in behaviors) {
+                    var compensationBuffer = spectrumSourceCompensation.GetCompensationBuffer (behavior);
+                    // Behaviors without a stored reference have no baseline temperature to compare
+                    // against, so they are skipped and cannot raise the flag.
+                    if (compensationBuffer.IsEmpty)
+                        continue;
+                    var drifted = false;
+                    double? lastChipTemperature = null;
+                    // A temperature already stored with the buffer's raw spectrum is preferred.
+                    // Only when it is missing does the module's temperature of the last internal
+                    // reference serve as the baseline.
+                    if (compensationBuffer?.RawSpectrum?.ExtendedInfo != null) { // maybe we can reuse the last read internaltemp
+                        lastChipTemperature = compensationBuffer.RawSpectrum.ExtendedInfo.DeviceTemperature.HasValue
+                            ? (double?) compensationBuffer.RawSpectrum.ExtendedInfo.DeviceTemperature.Value
+                            : null;
+                    }
+                    if (ss.Module is IModuleControlStatus moduleControlStatus) {
+                        drifted = compensationBuffer.CheckTemperature(lastChipTemperature ??
+                            moduleControlStatus.GetTemperatureOfLastInternalRef(),
+                            moduleControlStatus.GetTemperatures());
+                        if (drifted)
+                            Logger.Information("Temperature drift in MU " + Name + " for module " + moduleControlStatus.Name);
+                    }
+
+                    var cl = ss.ContinuousLamps.OfType<ILampControlStatus>().FirstOrDefault();
+                    // The lamp is only checked when the module showed no drift. A lamp with no
+                    // recorded temperature at its last internal reference counts as drifted.
+                    if (cl != null && !drifted) {
+                        var lastChipTemp = cl.GetTemperatureOfLastInternalRef();
+                        drifted = lastChipTemp == null
+                            || compensationBuffer.CheckTemperature(lastChipTemp, cl.GetTemperatures());
+                        if (drifted)
+                            Logger.Information("Temperature drift in MU " + Name + " for lamp " + cl.Name);
+                    }
+
+                    if (drifted) {
+                        unsafeFlags.Add (behavior, SpectralStatusFlags.ReferenceVerificationRequired_InternalMaximumReference_DeltaTemperature);
+                        // A drift in any reference behavior marks the dark reference of the same
+                        // spectrum source as drifted too, and also makes the whole check report
+                        // drift.
+                        darkDriftOkay = allOk = false;
+                    }
+                }
+
+                // The dark buffer is updated once per spectrum source, after all reference
+                // behaviors were checked, so its flag reflects every behavior of that source.
+                var darkCompensationBuffer = spectrumSourceCompensation.GetCompensationBuffer (SpectralOperationBehavior.DarkValue);
+                if (!darkCompensationBuffer.IsEmpty) {
+                    darkCompensationBuffer.UpdateDarkTemperatureFlag (darkDriftOkay);
+                }
+            }
+            // Returns true when at least one behavior of any spectrum source drifted, meaning a
+            // new internal reference measurement is required.
+            return !allOk;
+        }
+
+        public void ResetReferenceMeasurementIsRequired() {
+            EnsureIsInitialized ();
+        }
+
+        public ISpectrumSource GetSpectrumSource(SpectralMeasurementChannelType spectralType, SpectralRange rangeType, bool exactRangeType = false) {
+            foreach (var ss in SpectrumSources) {
+                // Unknown as spectralType matches every source. Sources are tried in order and the
+                // first match wins.
+                if (ss.SpectralType == spectralType || spectralType == SpectralMeasurementChannelType.Unknown) {
+                    // Unknown as rangeType accepts any range unless exactRangeType is set. In that
+                    // case only a module whose range is Unknown matches, and a source without a
+                    // module never does.
+                    if (rangeType == SpectralRange.Unknown && !exactRangeType) {
+                        return ss;
+                    }
+                    if (ss.Module != null && ss.Module.SpectralRange == rangeType) {
+                        return ss;
+                    }
+                }
+            }
+            return null;
+        }
+
+        #endregion internal members
+
+        #region Measurement
+
+        /// <summary>
+        /// Completes or rejects the requested compensation flags before normalization. With more
+        /// than one channel of any kind, ExtrapolateLightSettingOfSampleMeasurement must be
+        /// requested explicitly. With a single source it is added automatically.
+        /// </summary>
+        public void CheckRequestedCompensationsConsistencyForNormalization(ref ModuleCompensationFlags requestedCompensations) {
+            var isMeasuredWithMultipleSources = TransmissionChannels.Count > 1 || ReflectionChannels.Count > 1 || BypassChannels.Count > 1;
+
+            // none normalization -> we want a sample measurement
+            if ((requestedCompensations & (Normalize | ModuleCompensationFlagsExtensions.CompensationsBasedOnNormalize)) == 0) {
+                // Without normalization, extrapolation is only needed when light normalization was
+                // requested. Otherwise the flags are left as they are.
+                if (requestedCompensations.HasFlag (NormalizationUsingLight) && (requestedCompensations.HasFlag (ExtrapolateLightSettingOfSampleMeasurement) == false)) {
+                    if (isMeasuredWithMultipleSources)
+                        throw new ProgrammableChannelException(UniqueID,
+                            string.Format("{0} '{1}' not specified".Localize(), "Compensations".Localize(), ExtrapolateLightSettingOfSampleMeasurement.ToDescription().Localize()),
+                                Name);
+                    else
+                        requestedCompensations |= ExtrapolateLightSettingOfSampleMeasurement;
+                }
+                return;
+            }
+            // normalization -> we want a reference measurement
+            if (requestedCompensations.HasFlag (ExtrapolateLightSettingOfSampleMeasurement) == false) {
+                if (isMeasuredWithMultipleSources)
+                    throw new ProgrammableChannelException(UniqueID,
+                        string.Format("{0} '{1}' not specified".Localize(), "Compensations".Localize(), ExtrapolateLightSettingOfSampleMeasurement.ToDescription().Localize()),
+                            Name);
+                else
+                    requestedCompensations |= ExtrapolateLightSettingOfSampleMeasurement;
+            }
+            // Bypass channels require NormalizationUsingLight whenever a normalizing compensation
+            // is requested.
+            if (requestedCompensations.HasFlag (NormalizationUsingLight) == false
+                    && BypassChannels.Count > 0)
+                throw new ProgrammableChannelException(UniqueID,
+                    string.Format("{0} '{1}' not specified".Localize(), "Compensations".Localize(), NormalizationUsingLight.ToDescription().Localize()),
+                        Name);
+            if (requestedCompensations.HasFlag (Normalize) == false) {
+                throw new ProgrammableChannelException(UniqueID,
+                    string.Format("{0} '{1}' not specified".Localize(), "Compensations".Localize(), Normalize.ToDescription().Localize()),
+                        Name);
+            }
+            // The flipped distance normalization is only valid together with the plain distance
+            // normalization.
+            if (requestedCompensations.HasFlag (InfoNormalizeUsingDistanceMeasurement) == false
+                    && requestedCompensations.HasFlag (InfoFlippedNormalizeUsingDistanceMeasurement)) {
+                throw new ProgrammableChannelException(UniqueID,
+                    string.Format("{0} '{1}' not specified".Localize(), "Compensations".Localize(), InfoNormalizeUsingDistanceMeasurement.ToDescription().Localize()),
+                        Name);
+            }
+        }
+
+        /// <summary>
+        /// Checks the references in fixed order: internal maximum, external minimum, external
+        /// maximum, dark. The first one missing either returns false, when ignoreMissingReferences
+        /// is set, or throws.
+        /// </summary>
+        public bool CheckAvailableReferences4Normalization(ModuleCompensationFlags requestedCompensations, bool ignoreMissingReferences,
+                UnitParameter unitParameter) {
+            if (HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.InternalMaximum,
+                    requestedCompensations, unitParameter) == false) {
+                if (ignoreMissingReferences) return false;
+                else throw new MissingInternalMaximumReferenceException(UniqueID, "Please measure internal maximum reference before.".Localize(), Name);
+            }
+            if (HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.ExternalMinimum,
+                    requestedCompensations, unitParameter) == false) {
+                if (ignoreMissingReferences) return false;
+                else throw new ProgrammableChannelException(UniqueID, "Please measure external minimum reference before.".Localize(), Name);
+            }
+            if (HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.ExternalMaximum,
+                    requestedCompensations, unitParameter) == false) {
+                if (ignoreMissingReferences) return false;
+                else throw new ProgrammableChannelException(UniqueID, "Please measure external maximum reference before.".Localize(), Name);
+            }
+            if (HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.DarkValue,
+                    requestedCompensations, unitParameter) == false) {
+                if (ignoreMissingReferences) return false;
+                else throw new ProgrammableChannelException(UniqueID, "Please measure dark values before.".Localize(), Name);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Reduces the compensation steps to the ones the result mode needs. The steps are either
+        /// the ones requested (expected) or the ones available. In every mode except
+        /// AllInOneChannel, the highest flag value stands for the whole chain.
+        /// </summary>
+        public ModuleCompensationFlags[] GetResultSteps(ModuleResultFlags resultMode,
+                ModuleCompensationFlags compensationFlags, bool forReferences, bool expected,
+                bool getModuleSpecific = true, bool getModuleUnspecific = true, ISpectrumSource ssToCheck = null) {
+            // compensationFlags is passed by ref, so the expected list below is built from the
+            // flags as reduced to what is available.
+            var availableCompensations = GetPossibleCompensationValues(ref compensationFlags,
+                forReferences, IsInitialized, getModuleSpecific, getModuleUnspecific, ssToCheck);
+            var expectedCompensations = new List<ModuleCompensationFlags>();
+            var hasMultipleSources = TransmissionChannels.Count > 1 || ReflectionChannels.Count > 1 || BypassChannels.Count > 1;
+            if (expected) {
+                foreach (ModuleCompensationFlags smuc in Enum.GetValues(typeof(ModuleCompensationFlags))) {
+                    if (smuc == BasicCompensations) continue;
+                    if (smuc == ModuleCompensationFlags.ExtrapolateLightSettingOfSampleMeasurement) {
+                        // Without multiple sources, extrapolation is expected whenever any higher
+                        // flag is requested, matching the automatic addition in
+                        // CheckRequestedCompensationsConsistencyForNormalization.
+                        if (compensationFlags.HasFlag(smuc) || (compensationFlags > ModuleCompensationFlags.ExtrapolateLightSettingOfSampleMeasurement
+                            && !hasMultipleSources))
+                            expectedCompensations.Add (smuc);
+                        continue;
+                    }
+                    if (compensationFlags.HasFlag (smuc))
+                        expectedCompensations.Add (smuc);
+                }
+            }
+            var results = expected ?
+                expectedCompensations :
+                availableCompensations;
+            if (resultMode == ModuleResultFlags.AllInOneChannel) {
+                return results.ToArray();
+            }
+            var maxNormalizationCompensation = ModuleCompensationFlags.None;
+            var maxNormalizationModuleCompensation = ModuleCompensationFlags.None;
+            foreach (var smuc in results) {
+                if (smuc > maxNormalizationCompensation)
+                    maxNormalizationCompensation = smuc;
+                if (smuc.IsModuleSpecific()) {
+                    if (smuc > maxNormalizationModuleCompensation)
+                        maxNormalizationModuleCompensation = smuc;
+                }
+            }
+            // When nothing beyond None remains, one None step is returned if module-specific steps
+            // were asked for, or an empty array otherwise.
+            if (maxNormalizationCompensation == ModuleCompensationFlags.None) {
+                if (maxNormalizationCompensation != ModuleCompensationFlags.None || getModuleSpecific)
+                    return new ModuleCompensationFlags[1];
+                return new ModuleCompensationFlags[0];
+            }
+            if (resultMode == ModuleResultFlags.SingleChannels) {
+                return new ModuleCompensationFlags[] { maxNormalizationCompensation };
+            }
+            if (resultMode == ModuleResultFlags.SameChannelsForRefMeas) {
+                if (compensationFlags.HasFlag (NormalizationUsingLight) == false) {
+                    return new ModuleCompensationFlags[] { maxNormalizationCompensation };
+                }
+                if (maxNormalizationCompensation == ModuleCompensationFlags.NormalizationUsingLight) {
+                    return new ModuleCompensationFlags[] { ModuleCompensationFlags.NormalizationUsingLight };
+                }
+                // Light normalization needs its own reference channel, so it is returned next to
+                // the highest step unless it is itself the highest.
+                return new ModuleCompensationFlags[] { maxNormalizationCompensation,
+                    ModuleCompensationFlags.NormalizationUsingLight };
+            }
+            if (resultMode == ModuleResultFlags.SameChannelsForERVerification) {
+                // If the highest step is module-specific, a single step suffices. Otherwise the
+                // highest module-specific step is added as a second one.
+                if (maxNormalizationCompensation == maxNormalizationModuleCompensation) {
+                    return new ModuleCompensationFlags[] { maxNormalizationCompensation };
+                }
+                return new ModuleCompensationFlags[] { maxNormalizationCompensation,
+                    maxNormalizationModuleCompensation };
+            }
+            throw new ProgrammableChannelException(UniqueID, string.Format("Unknown result mode: {0}.", resultMode), Name);
+        }
+
+        /// <summary>
+        /// Lists the compensations usable under the given flags and removes the unusable ones from
+        /// current by masking it with the ones kept. For example, if current holds Normalize but
+        /// light normalization is neither requested nor implied, Normalize is not listed and is
+        /// cleared from current.
+        /// </summary>
+        public List<ModuleCompensationFlags> GetPossibleCompensationValues (ref ModuleCompensationFlags current, 
+                bool forReferences, bool checkAvailability, bool getModuleSpecific = true, bool getModuleUnspecific = true, 
+                ISpectrumSource ssToCheck = null) {
+            var allowCombinations = current.HasFlag(BestRange);
+            var useNormalize = current.HasFlag(ModuleCompensationFlags.Normalize);
+            var useDistance = current.HasFlag(ModuleCompensationFlags.InfoNormalizeUsingDistanceMeasurement);
+            // With no bypass channels, light normalization is treated as given. With at most one
+            // channel of each kind, extrapolation is treated as given.
+            var useLight = current.HasFlag(ModuleCompensationFlags.NormalizationUsingLight) || BypassChannels.Count == 0;
+            var useExtrapolation = current.HasFlag(ModuleCompensationFlags.ExtrapolateLightSettingOfSampleMeasurement)
+                || ReflectionChannels.Count < 2 && TransmissionChannels.Count < 2 && BypassChannels.Count < 2;
+            var availableCompensations = new List<ModuleCompensationFlags>();
+            var newFlags = ModuleCompensationFlags.None;
+            foreach (ModuleCompensationFlags smuc in Enum.GetValues(typeof(ModuleCompensationFlags))) {
+                if (smuc == ModuleCompensationFlags.BasicCompensations || smuc == ModuleCompensationFlags.TimeStampSynchronization)
+                    continue;
+                // skip module specific values if needed
+                if (smuc.IsModuleSpecific() && !getModuleSpecific)
+                    continue;
+                // skip unspecific values if needed
+                if (!smuc.IsModuleSpecific() && !getModuleUnspecific)
+                    continue;
+                // Steps up to BestRange are always offered. Higher steps need BestRange for
+                // combinations. Normalize and the steps above it also need extrapolation and light
+                // normalization, must not be for references, and Normalize must be requested for
+                // the steps above it.
+                if (smuc <= ModuleCompensationFlags.BestRange
+                        || (smuc < ModuleCompensationFlags.ExtrapolateLightSettingOfSampleMeasurement && allowCombinations)
+                        || smuc == ModuleCompensationFlags.ExtrapolateLightSettingOfSampleMeasurement
+                        || (smuc == ModuleCompensationFlags.ApplyWaveformLoadedFromIntensityCalibrationFile
+                                && current.HasFlag(ModuleCompensationFlags.ExtrapolateLightSettingOfSampleMeasurement) && ApplyWaveTrace)
+                        || (smuc == ModuleCompensationFlags.NormalizationUsingLight
+                                && useExtrapolation && allowCombinations && BypassChannels.Count > 0)
+                        || (smuc == ModuleCompensationFlags.Normalize
+                                && useExtrapolation && allowCombinations && useLight && forReferences == false)
+                        || (smuc > ModuleCompensationFlags.Normalize && useExtrapolation
+                                && allowCombinations && useLight && forReferences == false && useNormalize)
+                        ) {
+                    if (smuc == ModuleCompensationFlags.InfoFlippedNormalizeUsingDistanceMeasurement
+                            && !useDistance) {
+                        continue;
+                    }
+                    // Availability checks run only when checkAvailability is set. Without them
+                    // every step allowed by the flags is offered.
+                    if (checkAvailability) {
+                        if (smuc == ModuleCompensationFlags.InfoNormalizeUsingMinimumReferenceAndDiffuse) {
+                            if (ReflectionMinimumReferenceStandard == null || ReflectionChannels.Count == 0 || (BypassChannels.Count == 0 && AutoDarkReference)) {
+                                continue;
+                            }
+                            if (BypassChannels.Count > 0 && IgnoresMinimumReferenceForNormalization) {
+                                continue;
+                            }
+                        } else if (smuc == ModuleCompensationFlags.InfoNormalizeUsingMaximumReference) {
+                            if (ReflectionMaximumReferenceStandard == null) {
+                                continue;
+                            }
+                            if (ReflectionChannels.Count == 0 && EmissionChannels.Count == 0) {
+                                continue;
+                            }
+                        } else if (smuc == ModuleCompensationFlags.InfoNormalizeUsingDistanceMeasurement
+                                || smuc == ModuleCompensationFlags.InfoFlippedNormalizeUsingDistanceMeasurement) {
+                            if (ReflectionFeedBack == null) {
+                                continue;
+                            }
+                            if (IsInitialized && smuc == ModuleCompensationFlags.InfoFlippedNormalizeUsingDistanceMeasurement
+                                    && InfoDistanceCompensation.IsAvailable == false) {
+                                continue;
+                            }
+                        } else if (smuc == ModuleCompensationFlags.LoadDarkReferenceFromMeasurementFile) {
+                            if (AdditionalCorrectionR == null && AdditionalCorrectionT == null) {
+                                continue;
+                            }
+                        } else if (smuc == ModuleCompensationFlags.RevisionPixelCompensation) {
+                            // With a given source, only that source's data counts. Without one, it
+                            // is enough that any source has the data.
+                            if (ssToCheck != null && ssToCheck.CompensationInfo.HasRevisionPixelInfo == false) {
+                                continue;
+                            }
+                            if (ssToCheck == null && SpectrumSources.Any(ss => ss.CompensationInfo.HasRevisionPixelInfo) == false) {
+                                continue;
+                            }
+                        } else if (smuc == ModuleCompensationFlags.ThreeStepsCompensation) {
+                            if (ssToCheck != null && ssToCheck.CompensationInfo.Has3SCompensationInfo == false) {
+                                continue;
+                            }
+                            if (ssToCheck == null && SpectrumSources.Any(ss => ss.CompensationInfo.Has3SCompensationInfo) == false) {
+                                continue;
+                            }
+                        } else if (smuc == ModuleCompensationFlags.LinearizationPixel) {
+                            if (ssToCheck != null && ssToCheck.CompensationInfo.HasNonLinearityInfo == false) {
+                                continue;
+                            }
+                            if (ssToCheck == null && SpectrumSources.Any(ss => ss.CompensationInfo.HasNonLinearityInfo) == false) {
+                                continue;
+                            }
+                        } else if (smuc == ModuleCompensationFlags.StraylightPixel) {
+                            if (ssToCheck != null && ssToCheck.CompensationInfo.HasStraylightDiffuseInfo == false) {
+                                continue;
+                            }
+                            if (ssToCheck == null && SpectrumSources.Any(ss => ss.CompensationInfo.HasStraylightDiffuseInfo) == false) {
+                                continue;
+                            }
+                        } else if (smuc == ModuleCompensationFlags.MatrixCorrection) {
+                            if (ssToCheck != null && ssToCheck.CompensationInfo.HasMatrixCompensationInfo == false) {
+                                continue;
+                            }
+                            if (ssToCheck == null && SpectrumSources.Any(ss => ss.CompensationInfo.HasMatrixCompensationInfo) == false) {
+                                continue;
+                            }
+                        } else if (smuc == ModuleCompensationFlags.TemperatureCorrection) {
+                            if (ssToCheck != null && ssToCheck.CompensationInfo.HasTemperatureCompensationInfo == false) {
+                                continue;
+                            }
+                            if (ssToCheck == null && SpectrumSources.Any(ss => ss.CompensationInfo.HasTemperatureCompensationInfo) == false) {
+                                continue;
+                            }
+                        } else if (smuc == ModuleCompensationFlags.InfoSpectralSensitivityCorrection) {
+                            if (ssToCheck != null && ssToCheck.CompensationInfo.HasSpectralSensitivityInfo == false) {
+                                continue;
+                            }
+                            if (ssToCheck == null) {
+                                // Without a given source, spectral sensitivity correction needs
+                                // data on every source and the same non-blank label on all of
+                                // them, compared ignoring case.
+                                if (SpectrumSources.Any(ss => ss.CompensationInfo.HasSpectralSensitivityInfo == false))
+                                    continue;
+                                string labelToCheck = SpectrumSources.FirstOrDefault()?.CompensationInfo.InfoSpectralSensitivity.Label;
+                                if (string.IsNullOrWhiteSpace(labelToCheck) || SpectrumSources.Any(ss => string.Compare(labelToCheck,
+                                        ss.CompensationInfo.InfoSpectralSensitivity.Label, true) != 0))
+                                    continue;
+                            }
+                        }
+
+                    }
+                    availableCompensations.Add (smuc);
+                    newFlags |= smuc;
+                }
+            }
+            current &= newFlags;
+            return availableCompensations;
+        }
+
+        public List<SpectralChannelData[]> GetSampleMeasurementHistory() {
+            lock(_sampleMeasurementHistoryLock) { 
+                // Returns a copy, so callers can enumerate it without holding the lock.
+                return _sampleMeasurementHistory?.ToList();
+            }
+        }
+
+        /// <summary>
+        /// Appends the newest measurement and drops the oldest ones beyond
+        /// SampleMeasurementHistorySize. The lock is re-entered inside the trim, which C# lock
+        /// allows on the same thread.
+        /// </summary>
+        private void PushSampleMeasurement(SpectralChannelData[] spectrum) {
+            lock(_sampleMeasurementHistoryLock) { 
+                _sampleMeasurementHistory.AddToBack(spectrum);
+                TrimSampleMeasurementHistory();
+            }
+        }
+
+        private void TrimSampleMeasurementHistory() {
+            lock(_sampleMeasurementHistoryLock) { 
+                while (_sampleMeasurementHistory.Count > SampleMeasurementHistorySize)
+                    _sampleMeasurementHistory.RemoveFromFront();
+            }
+        }
+
+        #endregion Measurement
+
+        #region ProgrammalbeChannel-Settings
+
+        [CALREFEN.Composables.Property("SampleMeasurementHistory", "", "", "",
+            IsVisible = false)]
+        public SampleMeasurementHistoryData SampleMeasurementHistory {
+            get {
+                return new SampleMeasurementHistoryData {
+                    Measurements = (from x in GetSampleMeasurementHistory() select new SampleMeasurementHistoryMeasurementData {
+                        ChannelData = (from y in x select new SampleMeasurementHistorySpectralChannelData {
+                            SourceID = y.SourceID,
+                            SourceName = y.SourceName,
+                            Spectrum = new CALREFEN.Data.SpectrumDataModel (y.Data).ToXml()
+                        }).ToArray()
+                    }).ToArray()
+                };
+            }
+            set {
+                // A null value leaves the history untouched. A value with null Measurements clears
+                // it.
+                if (value == null)
+                    return;
+                lock(_sampleMeasurementHistoryLock) {              
+                    _sampleMeasurementHistory.Clear();
+                    if (value.Measurements == null)
+                        return;
+                    // Pushing appends to the back and trimming drops from the front, so the newest
+                    // entry ends up last. The stored list is walked in reverse so that its first
+                    // entry, taken as the most recent, is pushed last and survives trimming when
+                    // the restored list is longer than SampleMeasurementHistorySize.
+                    foreach (var measurement in value.Measurements.Reverse()) {
+                        PushSampleMeasurement(measurement.ChannelData.Select(x => new SpectralChannelData (x.SourceID, x.SourceName,
+                            CALREFEN.Data.SpectrumDataModel.FromXml (x.Spectrum).ToSpectrum()
+                        )).ToArray());
+                    }
+                }
+            }
+        }
+        #endregion ProgrammalbeChannel-Settings
+
+        public static double MaxAllowedIntegTimeDifference = 0.001;
+        #region class SmuState
+
+        private class SmuState {
+            public ISpectralMeasurementUnit Smu;
+            public SpectralUnitParameter Para;
+            public List<SpectralFrameBase> Frames;
+            public List<ISpectralModule> Modules;
+            public bool WasStreaming;
+            public ReadMode ReadMode;
+        }
+        #endregion class SmuState
+    }
+}

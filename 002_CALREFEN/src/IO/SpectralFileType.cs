@@ -1,0 +1,12 @@
+namespace CALREFEN.IO
+{
+    public enum SpectralFileType
+    {
+        CSV,
+        Aspect,
+        GRAMS,
+        GAML,
+        XML,
+        SerialAspect
+    }
+}

@@ -1,0 +1,14 @@
+using System.Runtime.Serialization;
+
+namespace CALREFEN.IO
+{
+    [DataContract]
+    public enum SpectrometerTypes
+    {
+        [EnumMember]
+        SingleBeam = 1,
+
+        [EnumMember]
+        DoubleBeam
+    }
+}

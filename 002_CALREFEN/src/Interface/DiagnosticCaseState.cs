@@ -1,0 +1,11 @@
+namespace CALREFEN.Interface
+{
+    public enum DiagnosticCaseState
+    {
+        NotRun,
+        Running,
+        Failed,
+        Aborted,
+        Completed
+    }
+}

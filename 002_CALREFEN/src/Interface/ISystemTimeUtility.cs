@@ -1,0 +1,9 @@
+using System;
+
+namespace CALREFEN.Interface
+{
+    public interface ISystemTimeUtility
+    {
+        void SetTime(DateTime time);
+    }
+}

@@ -1,0 +1,7 @@
+namespace CALREFEN.Math.Calculation
+{
+    public interface ICalculationReset
+    {
+        ResultCollection Reset();
+    }
+}

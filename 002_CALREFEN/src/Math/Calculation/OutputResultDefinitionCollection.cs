@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.Xml.Serialization;
+using CALREFEN.Common;
+using CALREFEN.Common.Data;
+
+namespace CALREFEN.Math.Calculation
+{
+    /// <summary>
+    /// Output definitions looked up by the label of their Output description.
+    /// </summary>
+    [CollectionDataContract(Name = "OutputResultDefinitionCollection", ItemName = "Output")]
+    [XmlRoot("OutputResultDefinitionCollection")]
+    public class OutputResultDefinitionCollection : ComponentCollection<OutputResultDefinition>, ICloneable<OutputResultDefinitionCollection>
+    {
+        public OutputResultDefinitionCollection()
+        {            
+        }
+
+        public OutputResultDefinitionCollection(IEnumerable<OutputResultDefinition> components) : base(components)
+        {
+
+        }
+
+        public OutputResultDefinition this[string resultLabel]
+        {
+            // Dereferences Output with no null check, so an entry whose Output is null throws on
+            // any label lookup, including Contains and Remove.
+            get { return this.FirstOrDefault(x => x.Output.ResultLabel == resultLabel); }
+        }
+
+        public bool Contains(string resultLabel)
+        {
+            return this[resultLabel]!=null;
+        }
+
+        public void Remove(string resultLabel)
+        {
+            var t = this[resultLabel];
+            if (t==null) 
+                return;
+            this.Remove(t);
+        }
+
+        /// <summary>
+        /// Deep copy; each item's Clone needs a non-null Output.
+        /// </summary>
+        public OutputResultDefinitionCollection Clone()
+        {
+            var newColl = new OutputResultDefinitionCollection();
+            foreach (var outputResultDefinition in this)
+                newColl.Add(outputResultDefinition.Clone());
+            return newColl;
+        }
+
+
+        object ICloneable.Clone()
+        {
+            return this.Clone();
+        }
+
+    }
+}

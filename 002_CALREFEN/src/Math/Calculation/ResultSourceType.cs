@@ -1,0 +1,22 @@
+using System.Runtime.Serialization;
+using System.Xml.Serialization;
+
+namespace CALREFEN.Math.Calculation
+{
+    [DataContract(Name = "ResultSourceType")]
+    [XmlRoot("ResultSourceType")]
+    public enum ResultSourceType
+    {
+        [XmlEnum("0")]
+        [EnumMember(Value = "0")]
+        ProcessController = 0,
+
+        [XmlEnum("1")]
+        [EnumMember(Value = "1")]
+        Signal = 1,
+
+        [XmlEnum("2")]
+        [EnumMember(Value = "2")]
+        DatabaseImport = 2
+    }
+}

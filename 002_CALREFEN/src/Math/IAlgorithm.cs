@@ -1,0 +1,7 @@
+namespace CALREFEN.Math
+{
+    public interface IAlgorithm
+    {
+        void Calculate();
+    }
+}

@@ -1,0 +1,11 @@
+namespace CALREFEN.Math
+{
+    public interface ICanSuppressExceptions 
+    {
+        bool SuppressExceptions
+        {
+            get;
+            set;
+        }
+    }
+}

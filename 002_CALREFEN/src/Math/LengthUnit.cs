@@ -1,0 +1,30 @@
+using System.ComponentModel;
+
+namespace CALREFEN.Math
+{
+    /// <summary>
+    ///     Specifies the unit used for the <see cref="Length" />.
+    /// </summary>
+    public enum LengthUnit
+    {
+        [Description("m")]
+        Meter = 0,
+
+        [Description("cm")]
+        Centimeter,
+
+        [Description("mm")]
+        Millimeter,
+
+        [Description("µm")]
+        Micrometer,
+
+        [Description("ft")]
+        Feet,
+
+        [Description("inch")]
+        Inch,
+        [Description("°")]
+        Degree = 360,
+    }
+}

@@ -1,0 +1,3 @@
+namespace CALREFEN.Referencing.Certificates.Data.v2
+{
+}

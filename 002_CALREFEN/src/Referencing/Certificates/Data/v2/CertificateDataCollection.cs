@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace CALREFEN.Referencing.Certificates.Data.v2
+{
+    /// <summary>
+    /// Named list type that the data contract serializer writes as the Certificates member.
+    /// </summary>
+    public class CertificateDataCollection : List<CertificateData>
+    {
+    }
+}

@@ -1,0 +1,35 @@
+using System;
+using System.Runtime.Serialization;
+using CALREFEN.Babel;
+
+namespace CALREFEN.Referencing
+{
+    /// <summary>
+    /// Values are bit flags, so a request can combine several measurements. External and All are
+    /// unions of the single bits.
+    /// </summary>
+    [DataContract]
+    [Flags]
+    public enum ReferenceMeasurementType
+    {
+        [EnumMember]
+        [LocalizedDescription("External White")]
+        ExternalMax = 2,
+
+        [EnumMember]
+        [LocalizedDescription("External Black")]
+        ExternalMin = 4,
+
+        [EnumMember]
+        [LocalizedDescription("Internal")]
+        Internal = 16,
+
+        [EnumMember]
+        [LocalizedDescription("External")]
+        External = ExternalMax | ExternalMin,
+
+        [EnumMember]
+        [LocalizedDescription("All")]
+        All = ExternalMax | ExternalMin | Internal
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace CALREFEN.Referencing
+{
+    /// <summary>
+    /// Each option is its own bit, so any set can be combined. None (0) requests no special
+    /// behaviour.
+    /// </summary>
+    [DataContract]
+    [Flags]
+    public enum ReferencingServiceExecutionContextFlags
+    {
+        [EnumMember] None = 0,
+        [EnumMember] Normal = 1 << 0,
+        [EnumMember] Manual = 1 << 1,
+        [EnumMember] SuppressReferenceConditionRequestDialogs = 1 << 2,
+        [EnumMember] IgnoreSafety = 1 << 3,
+        [EnumMember] Triggered = 1 << 4,
+        [EnumMember] SuppressIntegrationTimeDetermintation = 1 << 5,
+        [EnumMember] ShowReferenceResultWarningDialogs = 1 << 6,
+        [EnumMember] SuppressSystemEvents = 1 << 7,
+        [EnumMember] AskForProbe = 1 << 8
+    }
+}

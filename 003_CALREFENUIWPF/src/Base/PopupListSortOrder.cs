@@ -1,0 +1,7 @@
+namespace CALREFEN.UI.WPF.Base;
+
+public enum PopupListSortOrder
+{
+    Natural,
+    LocalizedHeader
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace CALREFEN.UI.WPF.Dialogs;
+
+[Flags]
+public enum DialogBehavior
+{
+    Default = 0,
+    StayOpenedInBackground = 1,
+    DoNotCloseOtherDialogs = 2,
+}

@@ -1,0 +1,10 @@
+namespace CALREFEN.UI.WPF.Dialogs;
+
+public enum DialogPriority
+{
+    Lowest = -2,
+    Low = -1,
+    Default = 0,
+    High = 1,
+    Highest = 2,
+}

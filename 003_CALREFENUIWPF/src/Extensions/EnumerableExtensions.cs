@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace CALREFEN.UI.WPF.Extensions;
+
+/// <summary>
+/// Extensions for <see cref="IEnumerable{T}"/>
+/// </summary>
+internal static class EnumerableExtensions
+{
+    internal static bool IsNullOrEmpty<T>(this IEnumerable<T> enumerable)
+    {
+        // Null counts as empty; Any stops at the first element rather than walking the whole
+        // sequence.
+        return enumerable == null || !enumerable.Any();
+    }
+}

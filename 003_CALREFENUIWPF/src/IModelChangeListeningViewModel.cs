@@ -1,0 +1,7 @@
+namespace CALREFEN.UI.WPF;
+
+public interface IModelChangeListeningViewModel
+{
+    void AttachToModel();
+    void DetachFromModel();
+}

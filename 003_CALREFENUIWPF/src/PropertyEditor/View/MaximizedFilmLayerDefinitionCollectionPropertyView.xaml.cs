@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace CALREFEN.UI.WPF.PropertyEditor.View
+{
+    public partial class MaximizedFilmLayerDefinitionCollectionPropertyView : UserControl
+    {
+        /// <summary>
+        /// Has no code-behind logic; the layout is defined in XAML.
+        /// </summary>
+        public MaximizedFilmLayerDefinitionCollectionPropertyView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using CALREFEN.UI.WPF.Views;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace CALREFEN.UI.WPF.PropertyEditor.View;
+
+/// <summary>
+/// Interaction logic for TrendDurationModeCountDetailsView.xaml
+/// </summary>
+public partial class TrendDurationModeCountDetailsView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; the details view is defined in markup.
+    /// </summary>
+    public TrendDurationModeCountDetailsView()
+    {
+        InitializeComponent();
+    }
+}

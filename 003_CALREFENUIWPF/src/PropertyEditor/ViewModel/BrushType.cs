@@ -1,0 +1,11 @@
+namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel;
+
+public enum BrushType
+{
+    None,
+    Solid,
+    LinearGradient,
+    RadialGradient,
+    Image,
+    Stripes
+}

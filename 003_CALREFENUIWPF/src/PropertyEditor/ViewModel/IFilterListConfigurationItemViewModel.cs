@@ -1,0 +1,7 @@
+namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel;
+
+public interface IFilterListConfigurationItemViewModel
+{
+    void DeleteElement(FilterElementListItemViewModel item);
+    FilterListViewModel List { get; }
+}

@@ -1,0 +1,26 @@
+using System.Windows.Data;
+using System;
+using System.Globalization;
+using CALREFEN.Babel;
+
+namespace CALREFEN.UI.WPF.Views.Pages.ProductSetup {
+	/// <summary>
+	/// One-way converter that adds a localized "Inputs" prefix to a category. For example, "Power"
+	/// becomes "Inputs : Power". A null value stays null.
+	/// </summary>
+	public class PrefixInputCategoryConverter : IValueConverter {
+		public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) {
+			if(value == null) {
+				return null;
+			}
+
+			var stringValue = value.ToString();
+
+			return string.Format("Inputs : {0}".Localize(), stringValue);
+		}
+
+		public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) {
+			return null;
+		}
+	}
+}

@@ -1,0 +1,17 @@
+namespace CALREFEN.Common.CommandLine
+{
+    /// <summary>
+    /// Gets the command mode in use.
+    /// </summary>
+    public enum CommandMode
+    {
+        /// <summary>Command mode that allows short and long commands.</summary>
+        ShortAndLongCommandNames,
+
+        /// <summary>Command mode that allows long commands only.</summary>
+        LongCommandNamesOnly,
+
+        /// <summary>Command mode that allows short commands only.</summary>
+        ShortCommandNamesOnly
+    }
+}

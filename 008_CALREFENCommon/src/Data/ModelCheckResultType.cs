@@ -1,0 +1,21 @@
+namespace CALREFEN.Common.Data
+{
+    /// <summary>
+    /// Model check types
+    /// </summary>
+    public enum ModelCheckResultType
+    {
+        /// <summary>
+        /// The error
+        /// </summary>
+        Error,
+        /// <summary>
+        /// The warning
+        /// </summary>
+        Warning,
+        /// <summary>
+        /// The information
+        /// </summary>
+        Information
+    }
+}

@@ -1,0 +1,40 @@
+using CALREFEN.Babel;
+
+namespace CALREFEN.Common.Data
+{
+    /// <summary>
+    /// Time format
+    /// </summary>
+    public enum TimeFormat
+    {
+        /// <summary>
+        /// General format
+        /// </summary>
+        [LocalizedDescription("TimeFormat.General")]
+        General,
+
+        /// <summary>
+        /// ISO 8601 format UTC
+        /// </summary>
+        [LocalizedDescription("TimeFormat.Iso8601")]
+        Iso8601,
+
+        /// <summary>
+        /// High precision format as Aspect
+        /// </summary>
+        [LocalizedDescription("TimeFormat.HighPrecision")]
+        HighPrecision,
+
+        /// <summary>
+        /// Aspect format
+        /// </summary>
+        [LocalizedDescription("TimeFormat.Aspect")]
+        Aspect,
+
+        /// <summary>
+        /// Aspect format with milliseconds
+        /// </summary>
+        [LocalizedDescription("TimeFormat.AspectWithMs")]
+        AspectWithMs
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+
+namespace CALREFEN.Common
+{
+	/// <summary>
+	/// Enumeration for scope in which the request is available.
+	/// </summary>
+	[Flags]
+	public enum InputRequestScope
+	{
+		/// <summary>
+		/// Allow the input to be request Globally. 
+		/// That means all subscribers may provide a suitable response. 
+		/// </summary>
+		Global = 1 << 0,
+
+		/// <summary>
+		/// Allow the input to be request in a defined group, the first
+		/// subscriber of this group must provide a suitable response. 
+		/// </summary>
+		Group = 1 << 1,
+	}
+}

@@ -1,0 +1,34 @@
+using System;
+using System.Runtime.Serialization;
+using CALREFEN.Common.Reflection;
+
+namespace CALREFEN.Common
+{
+    [DataContract]
+    [ReflectionKnownType]
+    public class SaveFileDialogResponse : InputResponseBase
+    {
+        #region Construction
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="SaveFileDialogResponse"/> class.
+        /// </summary>
+        public SaveFileDialogResponse(Guid requestID, string fileName, bool isCancelled)
+            : base(requestID, isCancelled)
+        {
+            // FileName stays settable after construction, while the request ID and cancel flag do
+            // not; a cancelled response keeps whatever name was passed.
+            this.FileName = fileName;
+        }
+        #endregion //Construction
+
+        #region Properties
+
+        /// <summary>
+        /// Gets or sets the file name.
+        /// </summary>
+        [DataMember]
+        public string FileName { get; set; }
+        #endregion //Properties
+    }
+}

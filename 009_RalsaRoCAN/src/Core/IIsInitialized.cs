@@ -1,0 +1,13 @@
+namespace RalsaRo.CAN.Core
+{
+    /// <summary>
+    /// Interface to query if the element is initialised.
+    /// </summary>
+    public interface IIsInitialized
+    {
+        /// <summary>
+        /// Gets if the element is initialised.
+        /// </summary>
+        bool IsInitialized { get; }
+    }
+}

@@ -1,0 +1,35 @@
+namespace RalsaRo.CAN
+{
+    /// <summary>
+    /// Groups the shutdown states that come from temperature limits.
+    /// </summary>
+    internal static class ShutdownStateExtensions
+    {
+        public static bool IsTemperatureTooHigh(this ShutdownState state)
+        {
+            return state == ShutdownState.DeviceTemperatureTooHigh || state == ShutdownState.ModuleTemperatureTooHigh;
+        }
+
+        public static bool IsTemperatureTooLow(this ShutdownState state)
+        {
+            return state == ShutdownState.DeviceTemperatureTooLow || state == ShutdownState.ModuleTemperatureTooLow;
+        }
+
+        /// <summary>
+        /// True exactly when IsTemperatureTooHigh or IsTemperatureTooLow is true.
+        /// </summary>
+        public static bool IsTemperatureExceeded(this ShutdownState state)
+        {
+            switch (state)
+            {
+                case ShutdownState.DeviceTemperatureTooHigh:
+                case ShutdownState.DeviceTemperatureTooLow:
+                case ShutdownState.ModuleTemperatureTooHigh:
+                case ShutdownState.ModuleTemperatureTooLow:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+    }
+}

@@ -1,0 +1,56 @@
+#pragma warning disable // Generated code.
+
+namespace CALREFEN.Driver.Callalia
+{
+    using System;
+
+    [System.CodeDom.Compiler.GeneratedCode("Nerdbank.GitVersioning.Tasks", "3.6.133.12845")]
+    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
+    internal static class ThisAssembly
+    {
+        /// <summary>
+        /// The commit ID for the source code used to produce this executable.
+        /// </summary>
+        internal const string GitCommitId = "99bd2a83bf0d2352bea17e5ad997034f4b22ca8c";
+
+        /// <summary>
+        /// The commit date for the source code used to produce this executable.
+        /// </summary>
+        internal static readonly DateTime GitCommitDate = new DateTime(638781488760000000L, DateTimeKind.Utc);
+
+        /// <summary>
+        /// Assembly version
+        /// </summary>
+        internal const string AssemblyVersion = "2.12.0.0";
+
+        /// <summary>
+        /// Assembly file version
+        /// </summary>
+        internal const string AssemblyFileVersion = "2.12.0.1";
+
+        /// <summary>
+        /// Assembly informational version
+        /// </summary>
+        internal const string AssemblyInformationalVersion = "2.12.0.1+99bd2a83bf";
+        internal const string AssemblyTitle = "CALREFEN.Driver.Callalia";
+
+        /// <summary>
+        /// The NuGet package version.
+        /// </summary>
+        internal const string NuGetPackageVersion = "2.12.0";
+
+        internal const string AssemblyConfiguration = "Release";
+
+        internal const string RootNamespace = "CALREFEN.Driver.Callalia";
+        internal const string AssemblyName = "CALREFEN.Driver.Callalia";
+        internal const string PublicKey =
+                            "0024000004800000940000000602000000240000525341310004000001000100e95f35153d14b6131" +
+                            "7d9c6bdb72c8ffc2b5bf2e71a3a5061184e44f61901823e38a1f566500a21bd2b12a0add818ea40113c" +
+                            "5e24555e82df156bdcb3342b37116fecf2a2916e9061431882c6a3125e00235f156e8fd3a223a71ea03" +
+                            "d2e476c64b0b365015fa21dff9880b246856be5451b4acacc6d66a0b3ce1b890679bd07e6";
+        internal const string PublicKeyToken = "64d76205e1e1c64c";
+
+        internal const bool IsPrerelease = false;
+        internal const bool IsPublicRelease = true;
+    }
+}

@@ -1,0 +1,28 @@
+using Tool.CenServiceTool.ViewModels;
+
+namespace Tool.CenServiceTool.Views;
+public partial class MotorView
+{
+    private bool _alreadyGotFocus;
+    public MotorView()
+    {
+        InitializeComponent();
+        Loaded += OnLoaded;
+        GotFocus += OnGetFocus;
+    }
+
+    private void OnGetFocus(object sender, System.Windows.RoutedEventArgs e)
+    {
+        _alreadyGotFocus = true;
+    }
+
+    /// <summary>
+    /// Loaded reaches the view model only if this view has already had focus, so the first load
+    /// does nothing.
+    /// </summary>
+    private void OnLoaded(object sender, System.Windows.RoutedEventArgs e)
+    {
+        if (_alreadyGotFocus)
+            (DataContext as ViewModelBase)?.Loaded();
+    }
+}

@@ -1,0 +1,18 @@
+namespace EvraFen.QualityData
+{
+	/// <summary>
+	/// Kind of device a quality record is about.
+	/// </summary>
+	public enum DeviceType
+	{
+		Unknown,
+		Module,
+		Probe,
+		System,
+		Cassette,
+		Detector,
+		Accessory,
+		Component,
+		FilterSensor
+	}
+}

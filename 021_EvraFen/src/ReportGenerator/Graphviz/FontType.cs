@@ -1,0 +1,10 @@
+namespace EvraFen.ReportGenerator.Graphviz
+{
+	/// <summary>
+	/// Graph font.
+	/// </summary>
+	public enum FontType
+	{
+		Arial
+	}
+}

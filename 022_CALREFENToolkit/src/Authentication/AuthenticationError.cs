@@ -1,0 +1,28 @@
+namespace CALREFEN.Toolkit.Authentication
+{
+    using System.ComponentModel;
+
+    /// <summary>
+    /// None is explicitly 0, so a default-initialized value means no error.
+    /// </summary>
+    public enum AuthenticationError
+    {
+        /// <summary>
+        /// The empty description keeps None from producing any message text.
+        /// </summary>
+        [Description("")]
+        None = 0,
+
+        [Description("AlreadyLoggedIn")]
+        AlreadyLoggedIn,
+
+        [Description("UnknownUser")]
+        UnknownUser,
+
+        [Description("WrongCredentials")]
+        WrongCredentials,
+
+        [Description("UserDisabled")]
+        UserDisabled
+    }
+}

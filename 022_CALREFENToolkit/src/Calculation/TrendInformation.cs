@@ -1,0 +1,24 @@
+using System;
+using CALREFEN.Math.Calculation;
+
+namespace CALREFEN.Toolkit.Calculation
+{
+	/// <summary>
+	/// Links a source result ID to the trend it feeds.
+	/// </summary>
+	public class TrendInformation
+	{
+		public TrendInformation(Guid sourceID, Guid trendID, Trend trend)
+		{
+			SourceID = sourceID;
+			TrendID = trendID;
+			Trend = trend;
+		}
+
+		public Guid SourceID { get; private set; }
+
+		public Guid TrendID { get; private set; }
+
+		public Trend Trend { get; private set; }
+	}
+}

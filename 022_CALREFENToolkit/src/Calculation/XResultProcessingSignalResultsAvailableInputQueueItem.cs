@@ -1,0 +1,28 @@
+namespace CALREFEN.Toolkit.Calculation
+{
+    using System;
+    using System.Collections.Generic;
+    using CALREFEN.Math.Calculation;
+
+    internal class XResultProcessingSignalResultsAvailableInputQueueItem : XResultProcessingServiceInputQueueItemBase
+    {
+        private static ulong _cycleId;
+
+        public IList<IResult> Results { get; }
+
+        public override string Name => $"SignalResultsAvailable: For cycle '{CycleIdentifier}', count: {Results?.Count}";
+
+        public override void Run()
+        {
+            foreach (var result in Results)
+            {
+                // Overwrites each result's cycle and controller with this item's values before
+                // they go to output.
+                result.Identifier = CycleIdentifier;
+                result.ProcessControllerName = ProcessControllerName;
+            }
+            // Guid.Empty is passed as the run ID because these results are not tied to any run.
+            Queue.Parent.OutputQueue.OnEvaluatedResultsAvailable(ProcessControllerName, Guid.Empty, Results);
+        }
+    }
+}

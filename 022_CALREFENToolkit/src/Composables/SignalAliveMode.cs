@@ -1,0 +1,17 @@
+namespace CALREFEN.Toolkit.Composables
+{
+    using CALREFEN.Babel;
+    
+    /// <summary>
+    /// Sets how the alive signal output follows its input.
+    /// </summary>
+    public enum SignalAliveMode
+    {
+        [LocalizedDescription("SignalAliveMode_Mirror")]
+        Mirror,
+        [LocalizedDescription("SignalAliveMode_MirrorInverse")]
+        MirrorInverse,
+        [LocalizedDescription("SignalAliveMode_Toggle")]
+        Toggle
+    }
+}

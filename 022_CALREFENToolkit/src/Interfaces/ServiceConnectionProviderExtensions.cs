@@ -1,0 +1,12 @@
+using CALREFEN.Driver.Common;
+
+namespace CALREFEN.Toolkit.Interfaces
+{
+    public static class ServiceConnectionProviderExtensions
+    {
+        public static bool IsCurrentServiceOnRemoteMachine(this IServiceConnectionProvider m)
+        {
+            return m.CurrentService != null && m.CurrentService.ComputerName != System.Net.IPAddress.Loopback.ToString();
+        }
+    }
+}

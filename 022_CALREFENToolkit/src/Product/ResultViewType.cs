@@ -1,0 +1,55 @@
+using System.ComponentModel;
+
+namespace CALREFEN.Toolkit.Product
+{
+    /// <summary>
+    /// Unknown is the default value 0. Unknown and SpectrumArray carry no Description, unlike every
+    /// other member. Several Description keys differ from the member names, for example Value uses
+    /// "ViewItemName_DoubleBox" and MultiTrend uses "ViewItemName_MultiTrendChart".
+    /// </summary>
+    public enum ResultViewType
+    {
+        Unknown,
+        [Description("ViewItemName_DoubleBox")]
+        Value,
+        [Description("ViewItemName_Spectrum")]
+        Spectrum,
+        SpectrumArray,
+        [Description("ViewItemName_StringResult")]
+        Text,
+        [Description("ViewItemName_Mapped")]
+        Mapped,
+        [Description("ViewItemName_TableResult")]
+        Table,
+        [Description("ViewItemName_CrossSection")]
+        CrossSection,
+        [Description("ViewItemName_XY")]
+        XY,
+        [Description("ViewItemName_Polar")]
+        Polar,
+        [Description("ViewItemName_TrendChart")]
+        Trend,
+        [Description("ViewItemName_ClusteredTrend")]
+        ClusteredTrend,
+        [Description("ViewItemName_StatisticsTable")]
+        StatisticsTable,
+        [Description("ViewItemName_PlateList")]
+        PlateList,
+        [Description("ViewItemName_TimeRangeSelector")]
+        TimeRangeSelector,
+        [Description("ViewItemName_ResultSelector")]
+        ResultSelector,
+        [Description("ViewItemName_ProductSelector")]
+        ProductSelector,
+        [Description("ViewItemName_Status")]
+        Status,
+        [Description("ViewItemName_BarCrossSection")]
+        BarCrossSection,
+        [Description("ViewItemName_LoadResultTable")]
+        LoadResultTable,
+        [Description("ViewItemName_MultiTrendChart")]
+        MultiTrend,
+        [Description("ViewItemName_MetaInfo")]
+        MetaInfo,
+    }
+}

@@ -1,0 +1,20 @@
+using System.ComponentModel;
+using CALREFEN.Common;
+
+namespace CALREFEN.Toolkit.Product
+{
+    /// <summary>
+    /// Both members carry Description, ShortName and Help resource keys.
+    /// </summary>
+    public enum RunRangeSyncMode
+    {
+        [Description("RunRangeSyncMode_RunAtOrBeforeCursorTime")]
+        [ShortName("RunRangeSyncMode_RunAtOrBeforeCursorTime_Short")]
+        [Help("RunRangeSyncMode_RunAtOrBeforeCursorTime_Help")]
+        RunAtOrBeforeCursorTime,
+        [Description("RunRangeSyncMode_VisibleTimeRange")]
+        [ShortName("RunRangeSyncMode_VisibleTimeRange_Short")]
+        [Help("RunRangeSyncMode_VisibleTimeRange_Help")]
+        VisibleTimeRange,
+    }
+}

@@ -1,0 +1,19 @@
+using System.ComponentModel;
+
+namespace CALREFEN.Toolkit.Product
+{
+    /// <summary>
+    /// Solid is the default value 0.
+    /// </summary>
+    public enum StrokeStyle
+    {
+        [Description("StrokeStyle_Solid")]
+        Solid,
+        [Description("StrokeStyle_Dotted")]
+        Dotted,
+        [Description("StrokeStyle_Slashed")]
+        Slashed,
+        [Description("StrokeStyle_SlashDotted")]
+        SlashDotted,
+    }
+}

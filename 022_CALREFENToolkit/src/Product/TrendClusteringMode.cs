@@ -1,0 +1,24 @@
+using System.ComponentModel;
+using CALREFEN.Common;
+
+namespace CALREFEN.Toolkit.Product
+{
+    /// <summary>
+    /// Every member carries Description and Help resource keys.
+    /// </summary>
+    public enum TrendClusteringMode
+    {
+        [Description("TrendClusteringMode_Plate")]
+        [Help("TrendClusteringMode_Plate_Help")]
+        Plate,
+        [Description("TrendClusteringMode_Count")]
+        [Help("TrendClusteringMode_Count_Help")]
+        Count,
+        [Description("TrendClusteringMode_Time")]
+        [Help("TrendClusteringMode_Time_Help")]
+        Time,
+        [Description("TrendClusteringMode_Length")]
+        [Help("TrendClusteringMode_Length_Help")]
+        Length,
+    }
+}

@@ -1,0 +1,19 @@
+using System.ComponentModel;
+
+namespace CALREFEN.Toolkit.Product
+{
+    /// <summary>
+    /// Line is the default value 0.
+    /// </summary>
+    public enum TrendGraphStyleKind
+    {
+        [Description("TrendGraphStyleKind_Line")]
+        Line,
+        [Description("TrendGraphStyleKind_Column")]
+        Column,
+        [Description("TrendGraphStyleKind_Stem")]
+        Stem,
+        [Description("TrendGraphStyleKind_Band")]
+        Band,
+    }
+}

@@ -1,0 +1,11 @@
+namespace CALREFEN.Toolkit.Product
+{
+    /// <summary>
+    /// Members carry no Description attributes.
+    /// </summary>
+    public enum TrendSigmaDisplayMode
+    {
+        None,
+        Band
+    }
+}

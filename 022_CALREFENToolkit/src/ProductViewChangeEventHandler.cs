@@ -1,0 +1,7 @@
+namespace CALREFEN.Toolkit
+{
+    /// <summary>
+    /// Handler for product view changes, carrying ProductViewChangedArgs.
+    /// </summary>
+    public delegate void ProductViewChangeEventHandler(object sender, ProductViewChangedArgs args);
+}
