@@ -1,21 +1,5 @@
 namespace CALREFEN.Toolkit
 {
-    /// <summary>
-    /// The data contract lets the event arguments carry the SystemEvent across WCF.
-    /// </summary>
-    [System.Runtime.Serialization.DataContract]
-    [CALREFEN.Common.Reflection.ReflectionKnownType]
-    public class SystemEventArgs : System.EventArgs
-    {
-        public SystemEventArgs(SystemEvent systemEvent)
-        {
-            SystemEvent = systemEvent;
-        }
-
-        [System.Runtime.Serialization.DataMember]
-        public SystemEvent SystemEvent { get; protected set; }
-    }
-
     public static class SystemEventPersistor
     {
         /// <summary>
