@@ -2,11 +2,12 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
-using Process = System.Diagnostics.Process;
 
 
 namespace CALREFEN.Common.Utility
 {
+    using Process = System.Diagnostics.Process;
+
     public static class SecurityUtility
     {
         /// <summary>
