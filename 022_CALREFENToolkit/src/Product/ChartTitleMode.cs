@@ -1,0 +1,12 @@
+namespace CALREFEN.Toolkit.Product
+{
+    /// <summary>
+    /// How the title of a chart is composed: generated, the custom text, or none.
+    /// </summary>
+    public enum ChartTitleMode
+    {
+        Automatic,
+        Custom,
+        None,
+    }
+}
