@@ -2,6 +2,7 @@ using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using CALREFEN.Common;
 using CALREFEN.Toolkit.Product.Theming;
+using static CALREFEN.Toolkit.Product.Theming.ChartStyles;
 
 namespace CALREFEN.Toolkit.Product
 {
