@@ -1,6 +1,7 @@
 using System;
 using CALREFEN.Common.Reflection;
 using CALREFEN.Toolkit.Interfaces;
+using Update.UpdateApi;
 using DataContract = System.Runtime.Serialization.DataContractAttribute;
 using DataMember = System.Runtime.Serialization.DataMemberAttribute;
 using IgnoreDataMember = System.Runtime.Serialization.IgnoreDataMemberAttribute;

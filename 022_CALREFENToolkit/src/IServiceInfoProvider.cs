@@ -1,6 +1,7 @@
 using System.ServiceModel;
 using CALREFEN.Common.Reflection;
 using CALREFEN.Exceptions;
+using Update.UpdateApi;
 
 namespace CALREFEN.Toolkit
 {

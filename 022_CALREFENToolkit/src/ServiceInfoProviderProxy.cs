@@ -1,5 +1,6 @@
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using Update.UpdateApi;
 
 namespace CALREFEN.Toolkit
 {
