@@ -49,7 +49,7 @@ namespace EvraFen.Data
         /// </summary>
         public IIntervalData<TValueType> this [IIntervalData<TValueType> data]
         {
-            get { return this.FirstOrDefault(data.Equals); }
+            get { return this.FirstOrDefault<MonthData<TValueType>>(data.Equals); }
         }
 
         public void CreateIntervals(int intervalsBeforeAndAfterToday)

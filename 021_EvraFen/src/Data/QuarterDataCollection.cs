@@ -51,7 +51,7 @@ namespace EvraFen.Data
         {
             get
             {
-                return this.FirstOrDefault(data.Equals);
+                return this.FirstOrDefault<QuarterData<TValueType>>(data.Equals);
             }
         }
 

@@ -32,7 +32,7 @@ namespace EvraFen.Data {
 
         public IIntervalData <TValueType> this[ IIntervalData <TValueType> data ] {
             // Looks up by start week only, using data's Equals.
-            get { return this.FirstOrDefault( data.Equals ); }
+            get { return this.FirstOrDefault<SpecificWeekData<TValueType>>( data.Equals ); }
         }
 
         public void CreateIntervals( int intervalsBeforeAndAfterToday ) {

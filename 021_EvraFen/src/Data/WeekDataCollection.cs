@@ -59,7 +59,7 @@ namespace EvraFen.Data {
         }
 
         public IIntervalData <TValueType> this[ IIntervalData <TValueType> data ] {
-            get { return this.FirstOrDefault( data.Equals ); }
+            get { return this.FirstOrDefault<WeekData<TValueType>>( data.Equals ); }
         }
 
         public void CreateIntervals( int intervalsBeforeAndAfterToday ) {

@@ -28,7 +28,7 @@ namespace EvraFen.Data {
         }
 
         public IIntervalData <TValueType> this[ IIntervalData <TValueType> data ] {
-            get { return this.FirstOrDefault( data.Equals ); }
+            get { return this.FirstOrDefault<YearData<TValueType>>( data.Equals ); }
         }
 
         public void CreateIntervals( int intervalsBeforeAndAfterToday ) {

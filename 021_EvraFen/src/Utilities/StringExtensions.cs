@@ -68,5 +68,11 @@ namespace EvraFen.Utilities
 
             return input;
         }
+
+        /// <summary>
+        /// See <see cref="FileUtility.RemoveInvalidFileNameCharacters"/>.
+        /// </summary>
+        public static string RemoveInvalidFileNameCharacters(this string input)
+            => FileUtility.RemoveInvalidFileNameCharacters(input);
     }
 }

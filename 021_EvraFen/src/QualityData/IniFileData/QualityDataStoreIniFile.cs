@@ -646,13 +646,13 @@ namespace EvraFen.QualityData.IniFileData
         toReturn.Add(testDataIni);
       }
 
-      List<ITestData> testData = new List<ITestData>();
+      List<ITestData> testDataList = new List<ITestData>();
       foreach (TestDataIni testDataIni in toReturn)
       {
-        testData.Add(testDataIni);
+        testDataList.Add(testDataIni);
       }
 
-      return testData;
+      return testDataList;
     }
 
     /// <summary>
