@@ -1,0 +1,13 @@
+^XA
+^CI27
+^PW1205
+^LL602
+^FO40,40^A0N,50,50^FD{{MaterialNumber}}^FS
+^FO40,100^BY3^BCN,80,N,N,N^FD{{MaterialNumberCode}}^FS
+^FO40,210^A0N,40,40^FB820,2,0,L^FD{{MaterialText}}^FS
+^FO40,320^A0N,40,40^FD{{SerialNumber}}^FS
+^FO40,370^BY3^BCN,80,N,N,N^FD{{SerialNumberCode}}^FS
+^FO40,480^A0N,40,40^FD{{BatchNumber}}^FS
+^FO40,530^BY2^BCN,50,N,N,N^FD{{BatchNumberCode}}^FS
+^FO920,40^BXN,10,200^FD{{DataMatrixCodeData}}^FS
+^XZ

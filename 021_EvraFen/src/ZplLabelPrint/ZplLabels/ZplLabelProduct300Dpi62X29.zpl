@@ -1,0 +1,12 @@
+^XA
+^CI27
+^PW732
+^LL343
+^FO20,20^A0N,36,36^FD{{MaterialNumber}}^FS
+^FO20,62^BY2^BCN,50,N,N,N^FD{{MaterialNumberCode}}^FS
+^FO20,125^A0N,28,28^FB500,2,0,L^FD{{MaterialText}}^FS
+^FO20,190^A0N,28,28^FD{{SerialNumber}}^FS
+^FO20,225^BY2^BCN,50,N,N,N^FD{{SerialNumberCode}}^FS
+^FO20,290^A0N,24,24^FD{{BatchNumber}}^FS
+^FO560,20^BXN,6,200^FD{{DataMatrixCodeData}}^FS
+^XZ
