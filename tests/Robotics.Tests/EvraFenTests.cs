@@ -66,6 +66,23 @@ namespace Robotics.Tests
         }
 
         [Fact]
+        public void ProtocolWithoutConfigurationIsSkippedWhenTheFolderIsRead()
+        {
+            string folder = Path.Combine(_directory, "Moduls", "4711", "SN1");
+            Directory.CreateDirectory(folder);
+            const string header = "[QVID]\nvalue = 4711_A/SN1\n[header_1]\nvalue = 2024-05-17\n[header_2]\nvalue = 13:45:12\n";
+            File.WriteAllText(Path.Combine(folder, "DB_valid.ini"), header + "[header_10]\nvalue = 4711_A\n[component_1]\nvalue = SN1\n");
+            File.WriteAllText(Path.Combine(folder, "DB_broken.ini"), header);
+
+            var stores = new QualityDataFileService(_directory).LoadQualityDataStores(DeviceType.Module, "4711", "SN1");
+
+            var store = Assert.Single(stores);
+            Assert.Equal("4711", store.MaterialNumber);
+            Assert.Equal(new DateTime(2024, 5, 17, 13, 45, 12), store.Date);
+            Assert.Throws<QualityDataException>(() => QualityDataStoreIniFile.Load(Path.Combine(folder, "DB_broken.ini")));
+        }
+
+        [Fact]
         public async Task PackageLabelIsRenderedAndSentToThePrinter()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
