@@ -9,6 +9,7 @@ using EvraFen.QualityData;
 using EvraFen.QualityData.Data;
 using EvraFen.QualityData.IniFileData;
 using EvraFen.QualityData.Services;
+using EvraFen.ReportGenerator;
 using EvraFen.VeltevikFile;
 using EvraFen.ZplLabelPrint;
 using EvraFen.ZplLabelPrint.ZplLabels;
@@ -49,9 +50,15 @@ namespace Robotics.Tests
                 TestDataList = { testData }
             };
             store.MaterialNumber = "4711";
-            var service = new QualityDataFileService(_directory);
+            var service = new QualityDataFileService(_directory) { PdfReportGenerator = CreatePdfReportGenerator() };
 
             service.SaveQualityDataStore(store);
+            // The stand-in converter copies the filled HTML protocol to the PDF file name.
+            string protocol = File.ReadAllText(service.GetPathToProtocolFile(store));
+            Assert.Contains("<td>4711_A</td>", protocol.Replace("<td colspan=\"2\">", "<td>"));
+            Assert.Contains("<td>Board</td>", protocol);
+            Assert.Contains("<div class=\"StatusPassed\">Ok</div>", protocol);
+            Assert.DoesNotContain("{{", protocol);
             var loaded = service.LoadQualityDataStore(DeviceType.Module, "4711", "SN123456", date);
 
             Assert.NotNull(loaded);
@@ -63,6 +70,19 @@ namespace Robotics.Tests
             Assert.Equal(0.0015, result.Value);
             Assert.Equal(ComparisonOperator.LessOrEqual, result.ComparisonOperator);
             Assert.Equal(TestStatus.Passed, result.Status);
+        }
+
+        /// <summary>
+        /// The protocol templates that ship with EvraFen, and a stand-in for the external wkhtmltopdf program.
+        /// </summary>
+        private PdfReportGenerator CreatePdfReportGenerator()
+        {
+            string converterDirectory = Path.Combine(_directory, "wkhtmltopdf");
+            Directory.CreateDirectory(converterDirectory);
+            string converter = Path.Combine(converterDirectory, "wkhtmltopdf.exe");
+            File.WriteAllText(converter, "#!/bin/sh\nfor argument; do html=$pdf; pdf=$argument; done\ncp \"$html\" \"$pdf\"\n");
+            File.SetUnixFileMode(converter, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            return new PdfReportGenerator { WkHtmlToPdfDirectory = converterDirectory, TempDirectory = Path.Combine(_directory, "temp"), GraphvizDirectory = null };
         }
 
         [Fact]
