@@ -1,6 +1,7 @@
 using System.Runtime.Serialization;
 using CALREFEN.Common.Reflection;
 using CALREFEN.Common.UI;
+using Key = System.Windows.Input.Key;
 
 namespace CALREFEN.Common
 {

@@ -124,7 +124,7 @@ namespace CALREFEN.Common.Utility
                 {
                     // Example: with a 1000 ms interval and an action taking 300 ms, the timer
                     // rearms after 700 ms. An action longer than the interval runs again at once.
-                    var interval = (int)Math.Max(_interval.TotalMilliseconds - stopwatch.ElapsedMilliseconds, 0);
+                    var interval = (int)System.Math.Max(_interval.TotalMilliseconds - stopwatch.ElapsedMilliseconds, 0);
                     _timer?.Change(interval, -1);
                 }
             }

@@ -291,6 +291,10 @@ namespace CALREFEN.Common.Data
         [DataMember]
         public EditorType EditorType { get; set; }
 
+        [XmlIgnore]
+        [DataMember]
+        public object EditorHint { get; set; }
+
         /// <summary>
         /// Possible values
         /// </summary>

@@ -1,0 +1,27 @@
+using System.Globalization;
+
+namespace CALREFEN.Common.Extensions
+{
+    /// <summary>
+    /// Extension methods that cut and convert strings.
+    /// </summary>
+    public static class StringConversionExtensions
+    {
+        /// <summary>
+        /// Returns the part of the string that starts at startIndex and leaves out the last
+        /// charactersFromEnd characters; ("\"m\"").SubstringRelative(1, 1) gives "m".
+        /// </summary>
+        public static string SubstringRelative(this string me, int startIndex, int charactersFromEnd)
+        {
+            return me.Substring(startIndex, me.Length - startIndex - charactersFromEnd);
+        }
+
+        /// <summary>
+        /// Parses the string as an integer in invariant culture; throws FormatException if it is none.
+        /// </summary>
+        public static int ToInteger(this string me)
+        {
+            return int.Parse(me.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture);
+        }
+    }
+}
