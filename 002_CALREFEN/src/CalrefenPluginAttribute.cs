@@ -1,4 +1,5 @@
 using System;
+using CALREFEN.Common;
 
 namespace CALREFEN
 {
@@ -10,7 +11,7 @@ namespace CALREFEN
     {
         #region Constructors
 
-        public CalrefenPluginAttribute(Platform platform)
+        public CalrefenPluginAttribute(TargetPlatform platform)
         {
             Platform = platform;
         }
@@ -19,7 +20,7 @@ namespace CALREFEN
 
         #region Properties
 
-        public Platform Platform { get; }
+        public TargetPlatform Platform { get; }
 
         #endregion
     }

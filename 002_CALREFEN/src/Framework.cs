@@ -10,7 +10,6 @@ using System.Runtime.Loader;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using CALREFEN.Common;
-using CALREFEN.Common.Diagnostics;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.IO;
 using CALREFEN.Common.Logging;
@@ -39,7 +38,11 @@ namespace CALREFEN
         /// Indexed by the current platform in LoadBaseAssemblies, so a platform with no entry
         /// throws KeyNotFoundException.
         /// </summary>
-        public static readonly Dictionary<TargetPlatform, string[]> DefaultBaseAssemblies;
+        public static readonly Dictionary<TargetPlatform, string[]> DefaultBaseAssemblies = new Dictionary<TargetPlatform, string[]>
+        {
+            { TargetPlatform.Windows, new[] { "CALREFEN.dll", "CALREFEN.Babel.dll", "CALREFEN.Licensing.dll", "CALREFEN.Platform.Windows.dll" } },
+            { TargetPlatform.Linux, new[] { "CALREFEN.dll", "CALREFEN.Babel.dll", "CALREFEN.Licensing.dll" } },
+        };
 
         public static string[] AssemblyBaseList { get; set; } = null;
         public static string[] AssemblyBlackList { get; set; } = null;
@@ -57,9 +60,10 @@ namespace CALREFEN
 
         public static string BasePath { get; set; }
         /// <summary>
-        /// Set only from the configuration file's privatePath. Each entry is relative to BasePath.
+        /// Set from the configuration file's privatePath; without one, the programs' library folder
+        /// "CALREFEN". Each entry is relative to BasePath.
         /// </summary>
-        public static string[] ProbingPath { get; private set; }
+        public static string[] ProbingPath { get; private set; } = { "CALREFEN" };
 
         public static Assembly AssemblyForLoadContext { get; set; } = null;
 
@@ -89,8 +93,9 @@ namespace CALREFEN
                 // Both loaders read BasePath and ProbingPath, so these must be set first.
                 DetermineBaseAndProbingPath();
 
-                LoadBaseAssemblies(TargetPlatformExtensions.GetCurrent());
+                LoadBaseAssemblies(TargetPlatform = TargetPlatformExtensions.GetCurrent());
                 LoadAdditionalAssembliesFromBasePath();
+                PlatformSpecificImplementationRegistry.Initialize(_targetPlatform);
 
                 // Set only after every load has finished, so CheckIsInitialized passes only on a
                 // fully populated cache.

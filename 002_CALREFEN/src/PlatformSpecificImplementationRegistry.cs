@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CALREFEN.Common;
 using CALREFEN.Common.Logging;
 using CALREFEN.Common.Reflection;
 
@@ -14,7 +15,7 @@ namespace CALREFEN
         /// The platform is set before scanning because the comparison below reads TargetPlatform;
         /// matching types are appended to the list.
         /// </summary>
-        public static void Initialize(Platform targetPlatform)
+        public static void Initialize(TargetPlatform targetPlatform)
         {
             TargetPlatform = targetPlatform;
             var items = ReflectionCache.SearchCustomAttribute<TargetPlatformAttribute>();
@@ -56,7 +57,7 @@ namespace CALREFEN
 
         #region Properties
 
-        public static Platform TargetPlatform { get; private set; }
+        public static TargetPlatform TargetPlatform { get; private set; }
 
         #endregion
 

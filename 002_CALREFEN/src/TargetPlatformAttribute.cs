@@ -1,4 +1,5 @@
 using System;
+using CALREFEN.Common;
 
 namespace CALREFEN
 {
@@ -11,7 +12,7 @@ namespace CALREFEN
     {
         #region Constructors
 
-        public TargetPlatformAttribute(Platform targetPlatform)
+        public TargetPlatformAttribute(TargetPlatform targetPlatform)
         {
             TargetPlatform = targetPlatform;
         }
@@ -20,7 +21,7 @@ namespace CALREFEN
 
         #region Properties
 
-        public Platform TargetPlatform { get; }
+        public TargetPlatform TargetPlatform { get; }
 
         #endregion
     }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using CALREFEN.Common.Data;
 
 namespace CALREFEN.Common
 {

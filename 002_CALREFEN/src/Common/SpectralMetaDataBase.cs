@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using CALREFEN.Common;
+using CALREFEN.Common.Data;
 
 namespace CALREFEN.Common
 {

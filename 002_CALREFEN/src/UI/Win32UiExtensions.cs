@@ -33,6 +33,11 @@ namespace CALREFEN.UI
             return _proxy?.SelectFile(title, filter, startDir, defExt, open, parent) ?? string.Empty;
         }
 
+        public IntPtr GetForegroundWindow()
+        {
+            return _proxy?.GetForegroundWindow() ?? IntPtr.Zero;
+        }
+
         #endregion
 
         #region Private fields

@@ -1,26 +1,28 @@
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 
 namespace CALREFEN.Common.Data
 {
     /// <summary>
-    /// Entity component collection: the list base of the framework's named collections.
+    /// Entity component collection: the base of the framework's named collections.
     /// </summary>
     /// <typeparam name="T">Type of the components.</typeparam>
-    public class ComponentCollection<T> : List<T>
+    public class ComponentCollection<T> : Collection<T>
     {
         /// <summary>
-        /// Creates an empty collection with the default initial capacity.
+        /// Creates an empty collection.
         /// </summary>
         public ComponentCollection()
+            : base(new List<T>())
         {
         }
 
         /// <summary>
-        /// Creates a collection holding the given components.
+        /// Creates a collection holding copies of the given component references.
         /// </summary>
         /// <param name="components">The components copied into the new collection.</param>
         public ComponentCollection(IEnumerable<T> components)
-            : base(components)
+            : base(new List<T>(components))
         {
         }
     }

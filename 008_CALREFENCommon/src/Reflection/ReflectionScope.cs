@@ -15,5 +15,11 @@ namespace CALREFEN.Common.Reflection
         /// here too.
         /// </summary>
         All = Setting + Result + Calculation + Action,
+        /// <summary>
+        /// Known in every scope, whatever assembly or project declares the type.
+        /// </summary>
+        Global = All,
+        AllAssemblies = All,
+        AllProjects = All,
     }
 }

@@ -9,7 +9,6 @@ using CALREFEN.Common.Constants;
 using CALREFEN.Common.Devices;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Driver;
-using StringExtensions = CALREFEN.Common.Extensions.StringExtensions;
 
 namespace CALREFEN.Common.Data
 {

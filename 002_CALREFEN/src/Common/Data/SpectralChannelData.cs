@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CALREFEN.Common.Utility;
 
 namespace CALREFEN.Common.Data
 {
@@ -9,6 +10,11 @@ namespace CALREFEN.Common.Data
     /// </summary>
     public class SpectralChannelData : ChannelDataBase<Spectrum>
     {
+        public SpectralChannelData(Guid sourceId, string sourceName, Spectrum spectrum)
+            : base(sourceId, sourceName, spectrum?.TimeStamp ?? CalrefenDateTime.UtcNow, spectrum)
+        {
+        }
+
         /// <summary>
         /// Returns a <see cref="T:System.String"/> that represents the current <see cref="T:System.Object"/>.
         /// </summary>

@@ -234,6 +234,34 @@ namespace CALREFEN.Common.Reflection
         }
 
         /// <summary>
+        /// Returns all types known.
+        /// </summary>
+        /// <returns>All types known.</returns>
+        /// <remarks>The returned collection represents a snapshot taken while iteration.</remarks>
+        public static IEnumerable<Type> GetTypes()
+        {
+            lock (Cache)
+            {
+                foreach (var typeCacheItem in Cache.Values.Where(x => x != null).SelectMany(x => x))
+                {
+                    yield return typeCacheItem.Type;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Compares by full name, so a second load of the same assembly identity counts as
+        /// contained.
+        /// </summary>
+        internal static bool Contains(Assembly assembly)
+        {
+            lock (Cache)
+            {
+                return Cache.Keys.Any(x => x.FullName.Equals(assembly.FullName));
+            }
+        }
+
+        /// <summary>
         ///     Add an assembly to the cache.
         /// </summary>
         /// <param name="assembly">
