@@ -12,6 +12,8 @@ namespace CALREFEN.Common.CommandLine
         LongCommandNamesOnly,
 
         /// <summary>Command mode that allows short commands only.</summary>
-        ShortCommandNamesOnly
+        ShortCommandNamesOnly,
+        /// <summary>Short and long commands, as <see cref="ShortAndLongCommandNames"/>.</summary>
+        All = ShortAndLongCommandNames
     }
 }
