@@ -58,6 +58,11 @@ namespace CALREFEN.Common.Constants
     Xaml,
     LicenseKeyFileWithIdGen,
     DefaultBehaviourMapping,
+    // Names under which the property editor asks for the editors above.
+    AsRadioButtons = EnumAsRadioButtons,
+    ListBoxSingleSelection = FlaggedEnumAsStdEnum,
+    SelectFile = FileSelector,
+    LicenseKeyFileWithIdGeneratorButton = LicenseKeyFileWithIdGen,
   }
 
   /// <summary>
