@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq; 
 using CALREFEN.Composables;
 using CALREFEN.Composables.Data; 
-using CALREFEN.Common.IO; 
 using CALREFEN.Properties;
 
 namespace CALREFEN.Driver

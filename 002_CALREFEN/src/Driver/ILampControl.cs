@@ -1,6 +1,6 @@
 using CALREFEN.Common;
 using CALREFEN.Composables;
-using CALREFEN.Driver.Core.AutoWaveRangeDetection;
+using static CALREFEN.Driver.Core.AutoWaveRangeDetection;
 
 namespace CALREFEN.Driver
 {

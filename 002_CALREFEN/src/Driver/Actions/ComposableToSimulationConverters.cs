@@ -1,7 +1,7 @@
 using CALREFEN.Common.Extensions;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Core;
-using CALREFEN.Driver.Core.AutoWaveRangeDetection;
+using static CALREFEN.Driver.Core.AutoWaveRangeDetection;
 using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Driver.Spectrometer.Centaurus;
 using CALREFEN.Driver.Spectrometer.Simulation;

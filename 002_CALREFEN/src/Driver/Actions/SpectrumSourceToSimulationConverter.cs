@@ -5,7 +5,6 @@ using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Core;
-using CALREFEN.Driver.Extensions;
 using CALREFEN.Driver.Spectrometer;
 using CALREFEN.IO.Extensions;
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using CALREFEN.Babel;
 using CALREFEN.Composables;
-using CALREFEN.Composables.Helpers;
 
 namespace CALREFEN.Driver.Core
 {

@@ -1,5 +1,4 @@
 using CALREFEN.Composables;
-using CALREFEN.Composables.Helpers;
 
 namespace CALREFEN.Driver.Core
 {

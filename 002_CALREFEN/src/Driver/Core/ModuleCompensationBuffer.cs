@@ -4,7 +4,6 @@ using CALREFEN.Babel;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
-using CALREFEN.Common.Interfaces;
 using CALREFEN.Common.Logging;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Math.Compensation;

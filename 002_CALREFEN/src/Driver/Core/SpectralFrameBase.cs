@@ -1,6 +1,5 @@
 using System;
 using CALREFEN.Common.Constants;
-using CALREFEN.Common.Spectral;
 using CALREFEN.Common.Utility;
 using CALREFEN.Composables;
 

@@ -5,7 +5,6 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using System.Runtime.Serialization;
 using CALREFEN.Common.Constants;
-using CALREFEN.Common.EventArgs;
 using CALREFEN.Driver.Constants;
 
 namespace CALREFEN.Driver.Data

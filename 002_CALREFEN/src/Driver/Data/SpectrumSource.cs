@@ -5,7 +5,6 @@ using System.Xml.Serialization;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Serialization;
-using CALREFEN.Common.Xml;
 using CALREFEN.Driver.Core;
 
 namespace CALREFEN.Driver.Data

@@ -1,4 +1,3 @@
-using Appccelerate.Formatters;
 using CALREFEN.Common;
 using CALREFEN.Composables;
 using CALREFEN.Common.Data;

@@ -6,7 +6,6 @@ using OfficeOpenXml;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
-using CALREFEN.Common.Exceptions;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Logging;
 using CALREFEN.Composables;

@@ -4,10 +4,8 @@ using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Logging;
 using CALREFEN.Composables;
-using CALREFEN.Data.Renderers;
 using CALREFEN.Driver.Data;
 using CALREFEN.Driver.Spectrometer;
-using CALREFEN.Driver.Spectrometer.Data;
 using System;
 using System.Linq;
 

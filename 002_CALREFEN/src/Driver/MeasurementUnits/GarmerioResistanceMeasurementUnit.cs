@@ -14,7 +14,6 @@ using CALREFEN.Composables;
 using CALREFEN.Driver.Constants;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.Data;
-using CALREFEN.Driver.Data.Constants;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Driver.Nagy;
 using CALREFEN.Driver.Spectrometer;

@@ -1,11 +1,9 @@
-using LibUsbDotNet.Main;
 using CALREFEN.Babel;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Logging;
 using CALREFEN.Composables;
-using CALREFEN.Data.Renderers;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Driver.Spectrometer;

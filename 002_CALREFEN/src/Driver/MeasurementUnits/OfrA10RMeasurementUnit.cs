@@ -1,7 +1,6 @@
 using CALREFEN.Composables;
 using CALREFEN.Driver.Data;
 using CALREFEN.Driver.Spectrometer;
-using CALREFEN.Driver.Spectrometer.Data;
 
 namespace CALREFEN.Driver.MeasurementUnits
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using CALREFEN.Babel;
 using CALREFEN.Composables;
 using CALREFEN.Composables.Action;
-using CALREFEN.Composables.Action.Attributes;
 using CALREFEN.Data;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;

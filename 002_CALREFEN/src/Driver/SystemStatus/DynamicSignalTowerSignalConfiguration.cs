@@ -6,9 +6,7 @@ using CALREFEN.Common.Constants;
 using CALREFEN.Common.Logging;
 using CALREFEN.Composables;
 using CALREFEN.Composables.Action;
-using CALREFEN.Composables.Result;
 using CALREFEN.Driver.Constants;
-using CALREFEN.Driver.Tools;
 
 namespace CALREFEN.Driver.SystemStatus {
     /// <summary>

@@ -1,6 +1,5 @@
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
-using CALREFEN.Common.Constants.Spectral;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Utility;

@@ -6,7 +6,6 @@ using System.Linq;
 using CALREFEN.Babel;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
-using CALREFEN.Common.Constants.Spectral;
 using CALREFEN.Common.Utility; 
 using CALREFEN.Composables;
 using CALREFEN.IO.COM;

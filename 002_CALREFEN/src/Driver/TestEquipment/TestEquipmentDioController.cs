@@ -6,8 +6,6 @@ using CALREFEN.Common.Data;
 using CALREFEN.Common.Logging;
 using CALREFEN.Composables;
 using CALREFEN.Composables.Action;
-using CALREFEN.Composables.Result;
-using CALREFEN.Composables.Units;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Driver.Spectrometer;
 

@@ -12,7 +12,6 @@ using CALREFEN.Common.Logging;
 using CALREFEN.Driver.Constants;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Driver;
-using CZCANSRVLib;
 
 namespace CALREFEN.Driver.Nagy
 {

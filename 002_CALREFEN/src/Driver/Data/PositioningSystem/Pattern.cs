@@ -3,7 +3,6 @@ namespace CALREFEN.Driver.Data.PositioningSystem
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
-    using Driver.Data.Labware;
     using CALREFEN.Common;
     using CALREFEN.Common.Serialization;
     using CALREFEN.FrameworkTypes;

@@ -1,6 +1,5 @@
 namespace CALREFEN.Driver.Data.PositioningSystem
 {
-    using Driver.Data.PlugIn;
 
     /// <summary>
     /// Validates patterns

@@ -1,6 +1,4 @@
 using System;
-using CALREFEN.Devices;
-using CALREFEN.Devices.Semiconductors;
 using CALREFEN.Math;
 
 namespace CALREFEN.Driver.Data.PositioningSystem {

@@ -1,4 +1,3 @@
-using CALREFEN.Devices.Semiconductors;
 using CALREFEN.Math;
 
 namespace CALREFEN.Driver.Data.PositioningSystem {

@@ -1,5 +1,4 @@
 using System;
-using CALREFEN.Devices.Semiconductors;
 using CALREFEN.Math;
 
 namespace CALREFEN.Driver.Data.PositioningSystem {

@@ -7,6 +7,8 @@ using CALREFEN.Composables;
 using CALREFEN.Math;
 using CALREFEN.Driver.Data.Positioning;
 using CALREFEN.Driver.Data.PositioningSystem;
+using Move = CALREFEN.Driver.Data.PositioningSystem.Move;
+using MeasurementPosition = CALREFEN.Driver.Data.PositioningSystem.MeasurementPosition;
 
 namespace CALREFEN.Driver.Positioning.Simulation
 {

@@ -25,6 +25,7 @@ using CALREFEN.Driver.PositioningChannel.Plc.BootProject;
 using CALREFEN.Driver.PositioningChannel.Plc.TelegramMembers;
 using CALREFEN.Driver.PositioningChannel.Plc.TelegramTypes;
 using CALREFEN.Driver.Data.PositioningSystem;
+using Move = CALREFEN.Driver.Data.Positioning.Move;
 
 using Logger = CALREFEN.Common.Logging.Logger;
     

@@ -5,7 +5,6 @@ using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Logging;
 using CALREFEN.Common.Reflection;
-using CALREFEN.Common.Resources;
 using System;
 using CALREFEN.Driver.Constants;
 

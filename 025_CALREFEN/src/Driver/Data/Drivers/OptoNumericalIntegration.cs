@@ -1,10 +1,8 @@
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
-using CALREFEN.Common.License;
 using CALREFEN.Common.Logging;
 using CALREFEN.Common.Reflection;
-using CALREFEN.Common.Resources;
 using CALREFEN.Driver.Constants;
 using System;
 
