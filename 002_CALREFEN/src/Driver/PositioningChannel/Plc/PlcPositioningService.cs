@@ -19,9 +19,7 @@ using CALREFEN.Common.Utility;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Constants;
 using CALREFEN.Driver.Data.Positioning;
-using CALREFEN.Driver.Data.Settings;
 using CALREFEN.Driver.Exceptions;
-using CALREFEN.Driver.PositioningChannel.Plc.BootProject;
 using CALREFEN.Driver.PositioningChannel.Plc.TelegramMembers;
 using CALREFEN.Driver.PositioningChannel.Plc.TelegramTypes;
 using CALREFEN.Driver.Data.PositioningSystem;
@@ -551,7 +549,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
     private void SetState(PlcStateRequest cecxStateRequest)
     {
       Logger.Information("CALREFEN.Driver.Positioning", $"Setting state: {cecxStateRequest} ");
-      var commandTelegram = new PLCCommandTelegram(PLCCommandId.SetState, (short)cecxStateRequest);
+      var commandTelegram = new PLCCommandTelegram(PLCCommandId.SetStateRequest, (short)cecxStateRequest);
       PLCCommandTelegram responseTelegram;
       if (PlcType == PlcPositioningDevice.PlcTypeEnum.Cecx)
         responseTelegram = SendAndReceive<PLCCommandTelegram>(_controlSocket, commandTelegram);
@@ -570,7 +568,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
 
     private void InitTraverse()
     {
-      SetState(PlcStateRequest.Init);
+      SetState(PlcStateRequest.GOTO_INITIALIZED);
 
       _statusUpdated.Reset();
 
@@ -855,7 +853,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
             // Leaving the ERROR state is followed by an Init request so the traverse is usable
             // again without a manual restart.
             if (CurrentState == PlcState.ERROR && statusTel.Status.CECXState != PlcState.ERROR)
-              SetState(PlcStateRequest.Init);
+              SetState(PlcStateRequest.GOTO_INITIALIZED);
 
             _isTraverseInitialized = statusTel.Status.IsInitialized;
             CurrentState = statusTel.Status.CECXState;
@@ -1067,9 +1065,9 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           
           // The request to enter programming mode is sent a second time if the first 500 ms wait
           // for the state runs out.
-          var stateRequestSent = SetState(PlcStateRequest.Program, PlcState.POSITIONPROGRAMMING, 500);
+          var stateRequestSent = SetState(PlcStateRequest.GOTO_POSITIONPROGRAMMING, PlcState.POSITIONPROGRAMMING, 500);
           if (!stateRequestSent)
-            stateRequestSent = SetState(PlcStateRequest.Program, PlcState.POSITIONPROGRAMMING, 500);
+            stateRequestSent = SetState(PlcStateRequest.GOTO_POSITIONPROGRAMMING, PlcState.POSITIONPROGRAMMING, 500);
 
           if (!stateRequestSent)
             throw new PositioningException(($"Unable to set path. Timeout waiting for state POSITIONPROGRAMMING. Current state is {_plcState}. Event socket buffer size: {_eventSocket.Available}").Localize());
@@ -1079,7 +1077,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           var noOfPos = GetPositionCount(path);
           var curPosIndex = 0;
 
-          var ct = new PLCCommandTelegram(PLCCommandId.ClearPositionMemory, 0);
+          var ct = new PLCCommandTelegram(PLCCommandId.WritePosition, 0);
           PLCCommandTelegram responseTelegram;
           if (PlcType == PlcPositioningDevice.PlcTypeEnum.Cecx)
             responseTelegram = SendAndReceive<PLCCommandTelegram>(_controlSocket, ct);
@@ -1107,7 +1105,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           else
             SendAndReceive<PLCPositionTelegram>(_controlSocket, tel.SwapByteOrder(), false);
 
-          var repeatcount = new PLCCommandTelegram(PLCCommandId.SetPatternRepeat, path.RepeatCount);
+          var repeatcount = new PLCCommandTelegram(PLCCommandId.SetPatternRepeatCount, path.RepeatCount);
           if (PlcType == PlcPositioningDevice.PlcTypeEnum.Cecx)
             responseTelegram = SendAndReceive<PLCCommandTelegram>(_controlSocket, repeatcount);
           else
@@ -1129,7 +1127,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
 
           // Leaving programming mode through Init is tried twice, 2 s each, before the path write
           // is reported as failed.
-          if (!(SetState(PlcStateRequest.Init, PlcState.INITIALIZED, 2000) || SetState(PlcStateRequest.Init, PlcState.INITIALIZED, 2000)))
+          if (!(SetState(PlcStateRequest.GOTO_INITIALIZED, PlcState.INITIALIZED, 2000) || SetState(PlcStateRequest.GOTO_INITIALIZED, PlcState.INITIALIZED, 2000)))
             throw new PositioningException("Error while setting path. Timeout waiting for state INITIALIZED. Current state: ".Localize() + _plcState);
         }
       }
@@ -1258,7 +1256,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
       {
         var watch = new Stopwatch();
         watch.Start();
-        var tel = new PLCCommandTelegram (PLCCommandId.RequestTimeStamp, 0);
+        var tel = new PLCCommandTelegram (PLCCommandId.SyncTimeStamp, 0);
         // The local reference is taken before the request goes out, so the pairing is off by at
         // most the round trip logged below.
         _refTimeStamp = CalrefenDateTime.UtcNow;
@@ -1285,7 +1283,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
         throw new PositioningException("The service is not initialized. Call Init() before making a call to ReadDigitalIns().".Localize());
       lock (_setPathLock)
       {
-        var cl = new PLCCommandTelegram(PLCCommandId.GetLinespeed, int.MaxValue);
+        var cl = new PLCCommandTelegram(PLCCommandId.GetLineSpeed, int.MaxValue);
         PLCCommandTelegram rl;
         if (PlcType == PlcPositioningDevice.PlcTypeEnum.Cecx)
           rl = SendAndReceive<PLCCommandTelegram>(_controlSocket, cl);
@@ -1308,7 +1306,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
         // Line speed travels as an integer in hundredths: 1.25 is sent as 125, and ReadLinespeed
         // divides by 100 on the way back.
         var bits = (int) (decimalChannelScan * 100);
-        var command = new PLCCommandTelegram(PLCCommandId.SetLinespeed, bits);
+        var command = new PLCCommandTelegram(PLCCommandId.SetLineSpeed, bits);
         if (PlcType == PlcPositioningDevice.PlcTypeEnum.Cecx)
           SendAndReceive<PLCCommandTelegram>(_controlSocket, command);
         else
@@ -1504,7 +1502,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           return;
         }
 
-        SetState(PlcStateRequest.Run);
+        SetState(PlcStateRequest.GOTO_AUTOMATIC_MODE);
 
         // Waits up to 2 s for the RunStarted event telegram; Run retries the whole request up to
         // three times.
@@ -1537,7 +1535,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           }
           else
           {
-            var res = SetState(PlcStateRequest.Stop, PlcState.STOPPED, 2000);
+            var res = SetState(PlcStateRequest.GOTO_STOPPED, PlcState.STOPPED, 2000);
             if (!res)
               throw new PositioningException("Wait for state CECXState.STOPPED timed out.".Localize());
           }
