@@ -725,7 +725,7 @@ namespace CALREFEN.Driver
         /// Returns the Garmerio variant when isGarmerioSS is set and the base type otherwise. Only
         /// SpectralType is set; all linking is left to the caller.
         /// </summary>
-        public static SpectralSpectrumSource CreateSpectrumSource(bool isGarmerioSS, Constants.SpectralMeasurementChannelType type)
+        public static SpectralSpectrumSource CreateSpectrumSource(bool isGarmerioSS, Common.Constants.SpectralMeasurementChannelType type)
         {
             SpectralSpectrumSource spectrumSource = isGarmerioSS ?
                 new GarmerioSpectralSpectrumSource() :
