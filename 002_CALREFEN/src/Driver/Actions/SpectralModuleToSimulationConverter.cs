@@ -42,12 +42,12 @@ namespace CALREFEN.Driver.Actions
             {
                 // Raises the critical integration time to at least 100 but never lowers a larger
                 // configured value.
-                parentMeasurementUnit.CriticalIntegrationTime = Math.Max(100, parentMeasurementUnit.CriticalIntegrationTime);
+                parentMeasurementUnit.CriticalIntegrationTime = System.Math.Max(100, parentMeasurementUnit.CriticalIntegrationTime);
                 if (parentMeasurementUnit.VerifyBlackLevel)
                 {
                     // The black-level floor of 0.2 is applied only when black-level verification
                     // is on, so a disabled check keeps its stored value.
-                    parentMeasurementUnit.CriticalBlackLevelPercent = Math.Max(0.2, parentMeasurementUnit.CriticalBlackLevelPercent);
+                    parentMeasurementUnit.CriticalBlackLevelPercent = System.Math.Max(0.2, parentMeasurementUnit.CriticalBlackLevelPercent);
                 }
             }
 
@@ -140,7 +140,7 @@ namespace CALREFEN.Driver.Actions
             {
                 // Converts the 1-based Centaurus index to a 0-based slot; an index of 0 or below
                 // is clamped to slot 0 rather than going negative.
-                simModule.SlotIndex = Math.Max(cenModule.Index, 1) - 1;
+                simModule.SlotIndex = System.Math.Max(cenModule.Index, 1) - 1;
             }
 
             simModule.ModuleSerial = module.ModuleSerial;
@@ -386,7 +386,7 @@ namespace CALREFEN.Driver.Actions
             {
                 var dTimeMaxInt = sampleReferences.TimeStamp - newInternalMax.TimeStamp;
                 var dTimeMax = sampleReferences.TimeStamp - reference.TimeStamp;
-                useNewMaxInt = Math.Abs(dTimeMaxInt.TotalMilliseconds) < Math.Abs(dTimeMax.TotalMilliseconds);
+                useNewMaxInt = System.Math.Abs(dTimeMaxInt.TotalMilliseconds) < System.Math.Abs(dTimeMax.TotalMilliseconds);
             }
 
             if (useNewMaxInt)

@@ -107,7 +107,7 @@ namespace CALREFEN.Driver.Core
             // order.
             if (foundRange >= 0)
             {
-                minSummary = Math.Sqrt(minSummary);
+                minSummary = System.Math.Sqrt(minSummary);
                 // Rejects a best fit whose combined overshoot exceeds 150 nm; the 250 above
                 // becomes about 15.8 and is kept, whereas a span reaching 200 nm beyond both ends
                 // is discarded.

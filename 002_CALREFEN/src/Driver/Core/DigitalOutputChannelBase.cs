@@ -83,7 +83,7 @@ namespace CALREFEN.Driver.Core
             {
                 // Bounded by both lengths so a short or long mask never indexes past either array;
                 // the caller's mask array is changed in place.
-                for (var i = Math.Min(values.Mask.Length, Length) - 1; i >= 0; i--)
+                for (var i = System.Math.Min(values.Mask.Length, Length) - 1; i >= 0; i--)
                 {
                     if (_bitsToIgnoreForUnregisteredCallers[i])
                     {

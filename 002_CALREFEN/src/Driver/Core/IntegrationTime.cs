@@ -26,7 +26,7 @@ namespace CALREFEN.Driver.Core
         {
             // Rounded to three decimals to drop floating-point noise, e.g. 12.34 with step 0.1
             // gives 12.3.
-            return Math.Round(stepWidth * Math.Round(value / stepWidth), 3);
+            return System.Math.Round(stepWidth * System.Math.Round(value / stepWidth), 3);
         }
 
         public IntegrationTime() : this(0, 0.01, 5000, 0.1)

@@ -72,8 +72,8 @@ namespace CALREFEN.Driver.Core
                 SwitchExternalMinAndMaxRefForTransmission = spectralMeasurementUnitBase.SwitchExternalMinAndMaxRefForTransmission,
 
                 VerifyDistanceRange = spectralMeasurementUnitBase.VerifyDistanceRange,
-                AllowedMinDistanceMm = Math.Min(spectralMeasurementUnitBase.AllowedMinDistanceMm, spectralMeasurementUnitBase.AllowedMaxDistanceMm),
-                AllowedMaxDistanceMm = Math.Max(spectralMeasurementUnitBase.AllowedMinDistanceMm, spectralMeasurementUnitBase.AllowedMaxDistanceMm),
+                AllowedMinDistanceMm = System.Math.Min(spectralMeasurementUnitBase.AllowedMinDistanceMm, spectralMeasurementUnitBase.AllowedMaxDistanceMm),
+                AllowedMaxDistanceMm = System.Math.Max(spectralMeasurementUnitBase.AllowedMinDistanceMm, spectralMeasurementUnitBase.AllowedMaxDistanceMm),
             };
         }
     }

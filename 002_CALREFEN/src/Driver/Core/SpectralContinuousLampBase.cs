@@ -449,7 +449,7 @@ namespace CALREFEN.Driver.Core
             {
                 // Until the first switch has settled, a shutter switch can only push the end time
                 // later, never earlier. This keeps the longer initial lamp delay in force.
-                _switchingEndTimeInTicks = Math.Max(_switchingEndTimeInTicks, now.Ticks + delay * TimeSpan.TicksPerMillisecond);
+                _switchingEndTimeInTicks = System.Math.Max(_switchingEndTimeInTicks, now.Ticks + delay * TimeSpan.TicksPerMillisecond);
             }
 
 

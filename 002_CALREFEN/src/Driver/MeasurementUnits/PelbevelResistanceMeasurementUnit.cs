@@ -583,7 +583,7 @@ namespace CALREFEN.Driver.MeasurementUnits
       {
         case TriggerMode.None:
           result =
-            Convert.ToInt32(Math.Max(0, StreamIntervalMs - _lastReadStopwatch.ElapsedMilliseconds));
+            Convert.ToInt32(System.Math.Max(0, StreamIntervalMs - _lastReadStopwatch.ElapsedMilliseconds));
           break;
 
         case TriggerMode.Hardware:

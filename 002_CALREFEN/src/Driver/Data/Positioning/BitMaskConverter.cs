@@ -60,9 +60,9 @@ namespace CALREFEN.Driver.Data.Positioning
                 for (int i = 0; i < MASKOFFSET; i++)
                 {
                     if (_value[i])
-                        value += (uint)Math.Pow(2, i);
+                        value += (uint)System.Math.Pow(2, i);
                     if (_mask[i])
-                        value += (uint)Math.Pow(2, (i + MASKOFFSET));
+                        value += (uint)System.Math.Pow(2, (i + MASKOFFSET));
                 }
                 return value;
             }

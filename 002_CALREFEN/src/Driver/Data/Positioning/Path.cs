@@ -63,7 +63,7 @@ namespace CALREFEN.Driver.Data.Positioning
             if (PositioningTargets[0].ActionPositions.Length == 2)
             {
                 // start triggers on and off => trigger by track
-                if (PositioningTargets[0].ActionPositions.All(ap => ap.ActionId.HasFlag(Constants.ActionId.WaitForDigitalIn)))
+                if (PositioningTargets[0].ActionPositions.All(ap => ((Constants.ActionId)ap.ActionId).HasFlag(Constants.ActionId.WaitForDigitalIn)))
                 {
                     return true;
                 }
@@ -463,7 +463,7 @@ namespace CALREFEN.Driver.Data.Positioning
         public int GetMeasPointCount()
         {
             return PositioningTargets.Sum(mv => mv.ActionPositions
-                .Where(ac => ac.ActionId.HasFlag(Constants.ActionId.AwaitSpectrum))
+                .Where(ac => ((Constants.ActionId)ac.ActionId).HasFlag(Constants.ActionId.AwaitSpectrum))
                 .Select(ac => ac.MeasPointIndex)
                 .Distinct()
                 .Count()

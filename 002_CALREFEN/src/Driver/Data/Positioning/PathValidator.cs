@@ -128,7 +128,7 @@ namespace CALREFEN.Driver.Data.Positioning
                         if (move.ActionPositions[a].ActionId == TriggerActionId ||
                             move.ActionPositions[a].ActionId == MeasureActionId)
                         {
-                            double delta = Math.Abs(move.ActionPositions[a].PositionValues[dim] - move.ActionPositions[a + 1].PositionValues[dim]);
+                            double delta = System.Math.Abs(move.ActionPositions[a].PositionValues[dim] - move.ActionPositions[a + 1].PositionValues[dim]);
                             double mTime = 0;
 
                             if (move.ActionPositions[a].ActionId == MeasureActionId)
@@ -375,8 +375,8 @@ namespace CALREFEN.Driver.Data.Positioning
                     {
                         // Applies only to the first move, because m == 0. Its actions must
                         // coincide with its axis positions after rounding to NoOfDigits places.
-                        if (Math.Round(actionPosition.PositionValues[i], NoOfDigits) !=
-                            Math.Round(move.AxisPositions[i].PositionValue, NoOfDigits) && m == 0)
+                        if (System.Math.Round(actionPosition.PositionValues[i], NoOfDigits) !=
+                            System.Math.Round(move.AxisPositions[i].PositionValue, NoOfDigits) && m == 0)
                         {
                             PathValidatorResult pV = new PathValidatorResult();
                             pV.ErrorText = String.Format(

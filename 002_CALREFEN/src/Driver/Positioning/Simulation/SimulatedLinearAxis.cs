@@ -153,7 +153,7 @@ namespace CALREFEN.Driver.Positioning.Simulation
       var timedOut = !_positioningTaskFinished.WaitOne(PositioningTimeout);
       // On timeout the finish is reported here with the timed-out flag set, because the polling
       // thread never reported it.
-      SetState(timedOut ? AxisState.Error : AxisState.Ready);
+      SetState(timedOut ? AxisState.Faulted : AxisState.Ready);
       if (timedOut)
       {
         OnPositioningTaskFinished(new PositioningTaskFinishedEventArgs(CurrentPosition, _currentTask.EndPosition, true));

@@ -1146,7 +1146,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
         };
         for (var j = 0; j < noOfAxis; j++)
         {
-          tel.Value[j].PositionValue = (int) Math.Round(actionPos.PositionValues[j]);
+          tel.Value[j].PositionValue = (int) System.Math.Round(actionPos.PositionValues[j]);
           tel.Value[j].Acceleration = 0;
           tel.Value[j].Deceleration = 0;
           tel.Value[j].Velocity = 0;
@@ -1155,8 +1155,8 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           tel.Value[j].AxisPositionIndex = (short) j;
           tel.Value[j].ActionPositionIndex = (short) actionIndex;
           tel.Value[j].DurationMs = (short) actionPos.DurationMs;
-          tel.Value[j].BeginPositionValue = (int) Math.Round(actionPos.BeginPositionValues[j]);
-          tel.Value[j].EndPositionValue = (int) Math.Round(actionPos.EndPositionValues[j]);
+          tel.Value[j].BeginPositionValue = (int) System.Math.Round(actionPos.BeginPositionValues[j]);
+          tel.Value[j].EndPositionValue = (int) System.Math.Round(actionPos.EndPositionValues[j]);
           
           // ActionParameter:
           // Post-Processor styles and colors are converted to double on managed site and marshalled to float by conversion to uint
@@ -1208,7 +1208,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
       };
       for (var j = 0; j < noOfAxis; j++)
       {
-        tel.Value[j].PositionValue = (int) Math.Round(move.AxisPositions[j].PositionValue);
+        tel.Value[j].PositionValue = (int) System.Math.Round(move.AxisPositions[j].PositionValue);
         tel.Value[j].Acceleration = (float) move.AxisPositions[j].AccRamp;
         tel.Value[j].Deceleration = (float) move.AxisPositions[j].DecRamp;
         tel.Value[j].Velocity = (float) move.AxisPositions[j].Velocity;

@@ -13,6 +13,8 @@ using CALREFEN.Driver.Constants;
 using CALREFEN.Driver.Data.Positioning;
 using CALREFEN.Driver.Data.Positioning.Constants;
 using CALREFEN.Driver.Data.PositioningSystem;
+using MeasurementPoint = CALREFEN.Driver.Data.PositioningSystem.MeasurementPoint;
+using MeasurementPosition = CALREFEN.Driver.Data.PositioningSystem.MeasurementPosition;
 using CALREFEN.FrameworkTypes;
 using CALREFEN.Math;
 
