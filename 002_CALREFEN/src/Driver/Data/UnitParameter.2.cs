@@ -1,3 +1,4 @@
+using Appccelerate.Formatters;
 using CALREFEN.Common;
 using CALREFEN.Composables;
 using CALREFEN.Common.Data;
