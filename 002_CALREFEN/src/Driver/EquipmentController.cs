@@ -50,7 +50,7 @@ namespace CALREFEN.Driver
             // is loaded into the store before leaving.
             using (var standardEquipment = this.Repository.Read(this.Path))
             {
-                this.ComposableConfigurationStore = standardEquipment.Load();
+                this.ComposableConfigurationStore = ComposableConfigurationStoreExtensions.Load(standardEquipment);
                 // A null store means the file could not be parsed; the later lookup would
                 // otherwise fail with a NullReferenceException instead of this message.
                 if (this.ComposableConfigurationStore == null)

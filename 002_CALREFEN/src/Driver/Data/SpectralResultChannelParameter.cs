@@ -70,7 +70,7 @@ namespace CALREFEN.Driver.Data
                         if (spectrumSource != null)
                         {
                             // Use null-keys to allow default initialization 
-                            moduleParameter = new SpectrumSourceParameter(Guid.Empty, null, null, null, spectrumSource.SpectralType, spectrumSource.SpectralRange, null);
+                            moduleParameter = new SpectrumSourceParameter(Guid.Empty, null, null, null, spectrumSource.SpectralType, spectrumSource.SpectralRange, null, false, 0, 0);
                         }
                     }
 

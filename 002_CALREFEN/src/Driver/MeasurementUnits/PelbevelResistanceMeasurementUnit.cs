@@ -414,7 +414,7 @@ namespace CALREFEN.Driver.MeasurementUnits
           _readBw.RunWorkerCompleted += OnBackgroundWorkerCompleted;
           _readBw.WorkerSupportsCancellation = true;
           // readMode is passed as the argument. BwThreadProc stops after the first non-empty
-          // result when it is ReadMode.Read.
+          // result when it is ReadMode.Single.
           _readBw.RunWorkerAsync(readMode);
         }
         catch (Exception e)
@@ -549,7 +549,7 @@ namespace CALREFEN.Driver.MeasurementUnits
             ++countedReads;
             waitMs = ProcessChannelScan(resistanceResult, scanCount);
             Thread.Sleep(waitMs > 0 ? waitMs : 0);
-            if (asyncWorker.CancellationPending || readMode == ReadMode.Read) break;
+            if (asyncWorker.CancellationPending || readMode == ReadMode.Single) break;
           }
         }
       }
