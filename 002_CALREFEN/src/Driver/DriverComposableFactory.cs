@@ -300,9 +300,9 @@ namespace CALREFEN.Driver
         {
             // isTransmission chooses only the sample path type. Bypass sources are always created
             // as Bypass, and triple-beam layouts set all three types themselves.
-            Constants.SpectralMeasurementChannelType measurementType = isTransmission
-                ? Constants.SpectralMeasurementChannelType.Transmission
-                : Constants.SpectralMeasurementChannelType.Reflection;
+            Common.Constants.SpectralMeasurementChannelType measurementType = isTransmission
+                ? Common.Constants.SpectralMeasurementChannelType.Transmission
+                : Common.Constants.SpectralMeasurementChannelType.Reflection;
 
             switch (modulesDescriptor.ModulesDescriptorType)
             {
@@ -424,7 +424,7 @@ namespace CALREFEN.Driver
                         // The double-beam second source reads the bypass module as a Bypass type.
                         // When internal maximum reference support is on, that module can be the
                         // same object as the sample module.
-                        source2 = CreateSpectrumSource(isGarmerioSS, Constants.SpectralMeasurementChannelType.Bypass);
+                        source2 = CreateSpectrumSource(isGarmerioSS, Common.Constants.SpectralMeasurementChannelType.Bypass);
                         source2.AddLink(modulesDescriptor.BypassModule);
 
                         foreach (var lamp in lamps)
@@ -492,7 +492,7 @@ namespace CALREFEN.Driver
                         (source2 as SpectralSpectrumSource)
                             .SetDefaultBehaviours(internalMaximumReferenceSupport, false, isLampAlwaysOn);
 
-                        sourceBypassVis = CreateSpectrumSource(isGarmerioSS, Constants.SpectralMeasurementChannelType.Bypass);
+                        sourceBypassVis = CreateSpectrumSource(isGarmerioSS, Common.Constants.SpectralMeasurementChannelType.Bypass);
                         sourceBypassVis.AddLink(modulesDescriptor.BypassModule);
 
                         foreach (var lamp in lamps)
@@ -508,7 +508,7 @@ namespace CALREFEN.Driver
                             .SetDefaultBehaviours(internalMaximumReferenceSupport, false, isLampAlwaysOn);
 
 
-                        sourceBypassNir = CreateSpectrumSource(isGarmerioSS, Constants.SpectralMeasurementChannelType.Bypass);
+                        sourceBypassNir = CreateSpectrumSource(isGarmerioSS, Common.Constants.SpectralMeasurementChannelType.Bypass);
                         sourceBypassNir.AddLink(modulesDescriptor.BypassNirPartModuleOfWideRange);
 
                         foreach (var lamp in lamps)
@@ -552,11 +552,11 @@ namespace CALREFEN.Driver
                     try
                     {
                         // Reflection
-                        sources1.Add(CreateSpectrumSource(isGarmerioSS, Constants.SpectralMeasurementChannelType.Reflection));
+                        sources1.Add(CreateSpectrumSource(isGarmerioSS, Common.Constants.SpectralMeasurementChannelType.Reflection));
                         // Transmission
-                        sources1.Add(CreateSpectrumSource(isGarmerioSS, Constants.SpectralMeasurementChannelType.Transmission));
+                        sources1.Add(CreateSpectrumSource(isGarmerioSS, Common.Constants.SpectralMeasurementChannelType.Transmission));
                         // Bypass
-                        sources1.Add(CreateSpectrumSource(isGarmerioSS, Constants.SpectralMeasurementChannelType.Bypass));
+                        sources1.Add(CreateSpectrumSource(isGarmerioSS, Common.Constants.SpectralMeasurementChannelType.Bypass));
 
                         // Triple-beam sources pass true as the second default-behaviour flag,
                         // while every other layout passes false. Multiplexers are added only for
@@ -579,11 +579,11 @@ namespace CALREFEN.Driver
                         }
 
                         // Reflection
-                        sources2.Add(CreateSpectrumSource(isGarmerioSS, Constants.SpectralMeasurementChannelType.Reflection));
+                        sources2.Add(CreateSpectrumSource(isGarmerioSS, Common.Constants.SpectralMeasurementChannelType.Reflection));
                         // Transmission
-                        sources2.Add(CreateSpectrumSource(isGarmerioSS, Constants.SpectralMeasurementChannelType.Transmission));
+                        sources2.Add(CreateSpectrumSource(isGarmerioSS, Common.Constants.SpectralMeasurementChannelType.Transmission));
                         // Bypass
-                        sources2.Add(CreateSpectrumSource(isGarmerioSS, Constants.SpectralMeasurementChannelType.Bypass));
+                        sources2.Add(CreateSpectrumSource(isGarmerioSS, Common.Constants.SpectralMeasurementChannelType.Bypass));
 
                         // The NIR triple of sources repeats the VIS triple against the NIR module
                         // of the wide range.
@@ -642,7 +642,7 @@ namespace CALREFEN.Driver
                     try
                     {
                         reflectionSpectrumSource = CreateSpectrumSource(isGarmerioSS,
-                            Constants.SpectralMeasurementChannelType.Reflection);
+                            Common.Constants.SpectralMeasurementChannelType.Reflection);
                         reflectionSpectrumSource.AddLink(modulesDescriptor.SampleModule);
 
                         foreach (var lamp in lamps)
@@ -658,7 +658,7 @@ namespace CALREFEN.Driver
                             .SetDefaultBehaviours(internalMaximumReferenceSupport, true, isLampAlwaysOn);
 
                         transmissionSpectrumSource = CreateSpectrumSource(isGarmerioSS,
-                            Constants.SpectralMeasurementChannelType.Transmission);
+                            Common.Constants.SpectralMeasurementChannelType.Transmission);
                         // legacy A9/A10 transmission case, must be slightly done differently in RalsaRo
                         transmissionSpectrumSource.AddLink(hasA10
                             ? modulesDescriptor.SampleModule
@@ -677,7 +677,7 @@ namespace CALREFEN.Driver
                             .SetDefaultBehaviours(internalMaximumReferenceSupport, true, isLampAlwaysOn);
 
                         bypassSpectrumSource = CreateSpectrumSource(isGarmerioSS,
-                            Constants.SpectralMeasurementChannelType.Bypass);
+                            Common.Constants.SpectralMeasurementChannelType.Bypass);
                         // The bypass path also falls back to the sample module for hasA10,
                         // matching the single detector built for that variant.
                         bypassSpectrumSource.AddLink(hasA10
@@ -789,7 +789,7 @@ namespace CALREFEN.Driver
                         isTransmission
                             ? SpectralModuleType.TransmissionVis
                             : SpectralModuleType.ReflectionVis, spectrometerFrame);
-                    modeDescriptor.SampleModule.SpectralRange = Constants.SpectralRange.Vis;
+                    modeDescriptor.SampleModule.SpectralRange = Common.Constants.SpectralRange.Vis;
                     break;
                 case ModulesDescriptorType.VisNirSingleBeam:
                     modeDescriptor.SampleModule =
@@ -797,12 +797,12 @@ namespace CALREFEN.Driver
                             isTransmission
                                 ? SpectralModuleType.TransmissionVis
                                 : SpectralModuleType.ReflectionVis, spectrometerFrame);
-                    modeDescriptor.SampleModule.SpectralRange = Constants.SpectralRange.Vis;
+                    modeDescriptor.SampleModule.SpectralRange = Common.Constants.SpectralRange.Vis;
                     modeDescriptor.SampleNirPartModuleOfWideRange = GetSimModule(
                         isTransmission
                             ? SpectralModuleType.TransmissionNir
                             : SpectralModuleType.ReflectionNir, spectrometerFrame);
-                    modeDescriptor.SampleNirPartModuleOfWideRange.SpectralRange = Constants.SpectralRange.Nir;
+                    modeDescriptor.SampleNirPartModuleOfWideRange.SpectralRange = Common.Constants.SpectralRange.Nir;
                     break;
                 case ModulesDescriptorType.VisDoubleBeam:
                     modeDescriptor.SampleModule =
@@ -810,7 +810,7 @@ namespace CALREFEN.Driver
                             isTransmission
                                 ? SpectralModuleType.TransmissionVis
                                 : SpectralModuleType.ReflectionVis, spectrometerFrame);
-                    modeDescriptor.SampleModule.SpectralRange = Constants.SpectralRange.Vis;
+                    modeDescriptor.SampleModule.SpectralRange = Common.Constants.SpectralRange.Vis;
                     // With internal maximum reference support the bypass is the very same object
                     // as the sample module. Setting SpectralRange on it then writes the same Vis
                     // value onto the sample module again.
@@ -819,7 +819,7 @@ namespace CALREFEN.Driver
                         : GetSimModule(
                             SpectralModuleType.BypassVis,
                             spectrometerFrame);
-                    modeDescriptor.BypassModule.SpectralRange = Constants.SpectralRange.Vis;
+                    modeDescriptor.BypassModule.SpectralRange = Common.Constants.SpectralRange.Vis;
                     break;
                 case ModulesDescriptorType.VisNirDoubleBeam:
                     modeDescriptor.SampleModule =
@@ -827,19 +827,19 @@ namespace CALREFEN.Driver
                             isTransmission
                                 ? SpectralModuleType.TransmissionVis
                                 : SpectralModuleType.ReflectionVis, spectrometerFrame);
-                    modeDescriptor.SampleModule.SpectralRange = Constants.SpectralRange.Vis;
+                    modeDescriptor.SampleModule.SpectralRange = Common.Constants.SpectralRange.Vis;
                     modeDescriptor.SampleNirPartModuleOfWideRange =
                         GetSimModule(
                             isTransmission
                                 ? SpectralModuleType.TransmissionNir
                                 : SpectralModuleType.ReflectionNir, spectrometerFrame);
-                    modeDescriptor.SampleNirPartModuleOfWideRange.SpectralRange = Constants.SpectralRange.Nir;
+                    modeDescriptor.SampleNirPartModuleOfWideRange.SpectralRange = Common.Constants.SpectralRange.Nir;
                     modeDescriptor.BypassModule = internalMaximumReferenceSupport
                         ? modeDescriptor.SampleModule
                         : GetSimModule(
                             SpectralModuleType.BypassVis,
                             spectrometerFrame);
-                    modeDescriptor.BypassModule.SpectralRange = Constants.SpectralRange.Vis;
+                    modeDescriptor.BypassModule.SpectralRange = Common.Constants.SpectralRange.Vis;
                     // The same sharing applies to the NIR part. The bypass NIR module is the
                     // sample NIR module when internal maximum reference support is on.
                     modeDescriptor.BypassNirPartModuleOfWideRange = internalMaximumReferenceSupport
@@ -847,7 +847,7 @@ namespace CALREFEN.Driver
                         : GetSimModule(
                             SpectralModuleType.BypassNir,
                             spectrometerFrame);
-                    modeDescriptor.BypassNirPartModuleOfWideRange.SpectralRange = Constants.SpectralRange.Nir;
+                    modeDescriptor.BypassNirPartModuleOfWideRange.SpectralRange = Common.Constants.SpectralRange.Nir;
                     break;
                 case ModulesDescriptorType.VisNirTripleBeam:
                 case ModulesDescriptorType.VisTripleBeam:
@@ -1086,7 +1086,7 @@ namespace CALREFEN.Driver
                 {
                     CenSpectrometerModule simpleModule = isLcs ? new LcsSpectrometerModule() : new CenSpectrometerModule();
                     simpleModule.Index = 1;
-                    simpleModule.SpectralRange = Constants.SpectralRange.Vis;
+                    simpleModule.SpectralRange = Common.Constants.SpectralRange.Vis;
                     simpleModule.AddLink(frame);
                     modeDescriptor.SampleModule = simpleModule;
                     break;
@@ -1096,18 +1096,18 @@ namespace CALREFEN.Driver
                     // single beam. The NIR module is created first, but the index, not the
                     // creation order, identifies the detector.
                     var secondSimpleModule = new CenSpectrometerModule {Index = 2};
-                    secondSimpleModule.SpectralRange = Constants.SpectralRange.Nir;
+                    secondSimpleModule.SpectralRange = Common.Constants.SpectralRange.Nir;
                     secondSimpleModule.AddLink(frame);
                     modeDescriptor.SampleNirPartModuleOfWideRange = secondSimpleModule;
 
                     var firstSimpleModule = new CenSpectrometerModule {Index = 1};
-                    firstSimpleModule.SpectralRange = Constants.SpectralRange.Vis;
+                    firstSimpleModule.SpectralRange = Common.Constants.SpectralRange.Vis;
                     firstSimpleModule.AddLink(frame);
                     modeDescriptor.SampleModule = firstSimpleModule;
                     break;
                 case ModulesDescriptorType.VisDoubleBeam:
                     var first = new CenSpectrometerModule {Index = 1};
-                    first.SpectralRange = Constants.SpectralRange.Vis;
+                    first.SpectralRange = Common.Constants.SpectralRange.Vis;
                     first.AddLink(frame);
                     modeDescriptor.SampleModule = first;
                     if (internalMaximumReferenceSupport)
@@ -1117,7 +1117,7 @@ namespace CALREFEN.Driver
                     else
                     {
                         var second = new CenSpectrometerModule {Index = 2};
-                        second.SpectralRange = Constants.SpectralRange.Vis;
+                        second.SpectralRange = Common.Constants.SpectralRange.Vis;
                         second.AddLink(frame);
                         modeDescriptor.BypassModule = second;
                     }
@@ -1130,7 +1130,7 @@ namespace CALREFEN.Driver
                     // module is index 3. With hasA10 alone it is index 1, and otherwise it is
                     // index 2.
                     var firstModule = new CenSpectrometerModule {Index = mcs732 ? 3u : hasA10 ? 1u : 2u};
-                    firstModule.SpectralRange = Constants.SpectralRange.Vis;
+                    firstModule.SpectralRange = Common.Constants.SpectralRange.Vis;
                     firstModule.AddLink(frame);
                     modeDescriptor.SampleModule = firstModule;
 
@@ -1138,7 +1138,7 @@ namespace CALREFEN.Driver
                     // gives 2, otherwise 1. For example, with neither flag set, VIS is 2 and NIR
                     // is 1, so the two beams swap slot order compared with the hasA10 layout.
                     var secondModule = new CenSpectrometerModule {Index = mcs732 ? 2u : hasA10 ? 2u : 1u};
-                    secondModule.SpectralRange = Constants.SpectralRange.Nir;
+                    secondModule.SpectralRange = Common.Constants.SpectralRange.Nir;
                     secondModule.AddLink(frame);
                     modeDescriptor.SampleNirPartModuleOfWideRange = secondModule;
 
@@ -1153,7 +1153,7 @@ namespace CALREFEN.Driver
                     else
                     {
                         var thirdModule = new CenSpectrometerModule {Index = 4};
-                        thirdModule.SpectralRange = Constants.SpectralRange.Vis;
+                        thirdModule.SpectralRange = Common.Constants.SpectralRange.Vis;
                         thirdModule.AddLink(frame);
                         modeDescriptor.BypassModule = thirdModule;
 
@@ -1162,7 +1162,7 @@ namespace CALREFEN.Driver
                         // 1. For hasA10 they are 1, 2, 4, 3. For neither flag they are 2, 1, 4, 3.
                         // Each layout uses every index from 1 to 4 exactly once.
                         var forthModule = new CenSpectrometerModule {Index = mcs732 ? 1u : 3u};
-                        forthModule.SpectralRange = Constants.SpectralRange.Nir;
+                        forthModule.SpectralRange = Common.Constants.SpectralRange.Nir;
                         forthModule.AddLink(frame);
                         modeDescriptor.BypassNirPartModuleOfWideRange = forthModule;
                     }
@@ -1172,7 +1172,7 @@ namespace CALREFEN.Driver
                 case ModulesDescriptorType.NirSingleBeam:
                 {
                     var simpleModule = new CenSpectrometerModule {Index = 1};
-                    simpleModule.SpectralRange = Constants.SpectralRange.Nir;
+                    simpleModule.SpectralRange = Common.Constants.SpectralRange.Nir;
                     simpleModule.AddLink(frame);
                     modeDescriptor.SampleModule = simpleModule;
 
@@ -1181,7 +1181,7 @@ namespace CALREFEN.Driver
                 case ModulesDescriptorType.NirDoubleBeam:
                 {
                     var firstModule = new CenSpectrometerModule {Index = 1};
-                    firstModule.SpectralRange = Constants.SpectralRange.Nir;
+                    firstModule.SpectralRange = Common.Constants.SpectralRange.Nir;
                     firstModule.AddLink(frame);
                     modeDescriptor.SampleModule = firstModule;
                     if (internalMaximumReferenceSupport)
@@ -1191,7 +1191,7 @@ namespace CALREFEN.Driver
                     else
                     {
                         var secondModule = new CenSpectrometerModule {Index = 2};
-                        secondModule.SpectralRange = Constants.SpectralRange.Nir;
+                        secondModule.SpectralRange = Common.Constants.SpectralRange.Nir;
                         secondModule.AddLink(frame);
                         modeDescriptor.BypassModule = secondModule;
                     }
@@ -1207,7 +1207,7 @@ namespace CALREFEN.Driver
                     if (hasA10)
                     {
                         var firstModule = new CenSpectrometerModule {Index = 1};
-                        firstModule.SpectralRange = Constants.SpectralRange.Vis;
+                        firstModule.SpectralRange = Common.Constants.SpectralRange.Vis;
                         firstModule.AddLink(frame);
                         modeDescriptor.SampleModule = firstModule;
                     }
@@ -1216,17 +1216,17 @@ namespace CALREFEN.Driver
                         // Without hasA10 each of reflection, transmission and bypass gets its own
                         // detector, at indices 1, 2 and 3.
                         var thirdModule = new CenSpectrometerModule {Index = 1};
-                        thirdModule.SpectralRange = Constants.SpectralRange.Vis;
+                        thirdModule.SpectralRange = Common.Constants.SpectralRange.Vis;
                         thirdModule.AddLink(frame);
                         modeDescriptor.SampleModule = thirdModule;
 
                         var secondModule = new CenSpectrometerModule {Index = 2};
-                        secondModule.SpectralRange = Constants.SpectralRange.Vis;
+                        secondModule.SpectralRange = Common.Constants.SpectralRange.Vis;
                         secondModule.AddLink(frame);
                         modeDescriptor.SampleModuleT = secondModule;
 
                         var fourthModule = new CenSpectrometerModule {Index = 3};
-                        fourthModule.SpectralRange = Constants.SpectralRange.Vis;
+                        fourthModule.SpectralRange = Common.Constants.SpectralRange.Vis;
                         fourthModule.AddLink(frame);
                         modeDescriptor.BypassModule = fourthModule;
                     }
@@ -1245,12 +1245,12 @@ namespace CALREFEN.Driver
                     // transmission and bypass are then separated by the spectrum sources, not by
                     // extra detectors.
                     CenSpectrometerModule module1 = new CenSpectrometerModule {Index = 2};
-                    module1.SpectralRange = Constants.SpectralRange.Nir;
+                    module1.SpectralRange = Common.Constants.SpectralRange.Nir;
                     module1.AddLink(frame);
                     modeDescriptor.SampleNirPartModuleOfWideRange = module1;
 
                     CenSpectrometerModule module2 = new CenSpectrometerModule {Index = 1};
-                    module2.SpectralRange = Constants.SpectralRange.Vis;
+                    module2.SpectralRange = Common.Constants.SpectralRange.Vis;
                     module2.AddLink(frame);
                     modeDescriptor.SampleModule = module2;
 

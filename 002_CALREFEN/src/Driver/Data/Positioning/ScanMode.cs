@@ -40,6 +40,10 @@ namespace CALREFEN.Driver.Data.Positioning
         /// <summary>
         ///     A custom path
         /// </summary>
-        Custom
+        Custom,
+
+        DiagonalScan,
+
+        DiagonalFlipScan
     }
 }
