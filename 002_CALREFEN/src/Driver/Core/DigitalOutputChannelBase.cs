@@ -113,7 +113,7 @@ namespace CALREFEN.Driver.Core
 
         public DigitalChannelParameter GetDigitalChannelParameter()
         {
-            return new DigitalChannelParameter(Name, UniqueID, IsInitialized, CanRead ? DigitalChannelType.DigitalInputTypeOutput : DigitalChannelType.DigitalInputType, Length, _bitsToIgnoreForUnregisteredCallers);
+            return new DigitalChannelParameter(Name, UniqueID, IsInitialized, CanRead ? DigitalChannelType.Input | DigitalChannelType.Output : DigitalChannelType.Output, Length, _bitsToIgnoreForUnregisteredCallers);
         }
 
         protected void AdvertiseAndCheckInternalDio(IComposable composable)

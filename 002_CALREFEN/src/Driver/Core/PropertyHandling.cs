@@ -1,10 +1,12 @@
 namespace CALREFEN.Driver.Core
 {
     /// <summary>
-    /// Localization keys of the lamp property texts, taken by name.
+    /// Localization keys of property texts (lamp type, averaging), taken by name.
     /// </summary>
     public static class PropertyHandling
     {
         public const string LampUnknown = "LampUnknown";
+
+        public const string AverageMeasParameter = "AverageMeasParameter";
     }
 }

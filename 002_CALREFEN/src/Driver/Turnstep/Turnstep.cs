@@ -125,8 +125,8 @@ namespace CALREFEN.Driver.Turnstep
 			_isMeasurementTriggered = data.Value[0];
 			_isBlackReferenceMeasurementTriggered = data.Value[1];
 			_isWhiteReferenceMeasurementTriggered = data.Value[2];
-			// Bit 3 is active-high for the Normal type and active-low for every other type.
-			_isSpeedLevelReached = _type == TurnstepType.Normal ? data.Value[3] : !data.Value[3];
+			// Bit 3 is active-high for the plain Turnstep type and active-low for every other type.
+			_isSpeedLevelReached = _type == TurnstepType.Turnstep ? data.Value[3] : !data.Value[3];
 		}
 
 		/// <summary>
