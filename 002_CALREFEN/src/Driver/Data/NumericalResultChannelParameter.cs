@@ -14,10 +14,10 @@ namespace CALREFEN.Driver.Data
     public class NumericalResultChannelParameter : ResultChannelParameter
     {
         /// <summary>
-        /// The channel type is always Numerical for this class; only the measurement kind varies.
+        /// The channel type is always Numeric for this class; only the measurement kind varies.
         /// </summary>
         public NumericalResultChannelParameter(string name, NumericalMeasurementType numericalMeasurementType)
-            : base(name, ChannelType.Numerical)
+            : base(name, ChannelType.Numeric)
         {
             NumericalMeasurementType = numericalMeasurementType;
         }

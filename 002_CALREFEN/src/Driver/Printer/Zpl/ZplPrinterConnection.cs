@@ -4,7 +4,6 @@ using System.Text;
 using System.Net.Sockets;
 using System.IO;
 using CALREFEN.Driver.Exceptions;
-using TaskExtension = CALREFEN.Common.Extensions.TaskExtension;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Driver.Core;
