@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using CALREFEN.Common;
+using CALREFEN.Babel;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Data.PositioningSystem;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using CALREFEN.Babel;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Composables;
 using CALREFEN.Math;
