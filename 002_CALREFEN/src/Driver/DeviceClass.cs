@@ -18,6 +18,7 @@ namespace CALREFEN.Driver
         Pci,
         LibUsb,
         RS232,
-        CzCanRS232
+        CzCanRS232,
+        SolvoTiaRS232 = CzCanRS232
     }
 }

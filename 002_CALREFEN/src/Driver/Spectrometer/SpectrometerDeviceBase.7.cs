@@ -22,17 +22,13 @@ using CALREFEN.UI;
 
 namespace CALREFEN.Driver.Spectrometer
 {
-    using CALREFEN.Common.Data.OperationBehaviourMapping;
+    using static CALREFEN.Common.Data.OperationBehaviourMapping;
 
-    public abstract class SpectrometerDeviceBase : DeviceBase, ISpectrometerDevice
+    public abstract partial class SpectrometerDeviceBase : DeviceBase, ISpectrometerDevice
     {
         protected SpectrometerDeviceBase()
         {
         }
-
-        public bool IgnoreCertificateErrors { get; set; }
-
-        public virtual bool CheckProfileCompatibility { get; set; }
 
         public class InputRequest
         {
@@ -775,10 +771,5 @@ namespace CALREFEN.Driver.Spectrometer
         protected Dictionary<ISpectralMeasurementUnit, List<PropertyAttribute>> _oldCertificate = new Dictionary<ISpectralMeasurementUnit, List<PropertyAttribute>>();
         protected Dictionary<ISpectralMeasurementUnit, List<PropertyAttribute>> _oldOfr = new Dictionary<ISpectralMeasurementUnit, List<PropertyAttribute>>();
         public static string HardwareUidPatternMcs600 = @"^([a-fA-F\d]{2}-){5}[a-fA-F\d]{2}$";
-        public override string Name { get; set; }
-        public override string Description { get; set; }
-        public string DeviceSerial { get; set; }
-        public override bool IsEnabled { get; set; }
-        public virtual IComposableCollection<IMeasurementUnit> MeasurementUnits { get; set; }
     }
 }

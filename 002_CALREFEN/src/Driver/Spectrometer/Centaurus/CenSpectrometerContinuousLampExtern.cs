@@ -7,7 +7,6 @@ using CALREFEN.Driver.Exceptions;
 using CALREFEN.Driver.HAL;
 using CALREFEN.Driver.HAL.Serial;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.DIO;
-using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.System;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Serializer;
 using CALREFEN.Driver.Spectrometer.Centaurus.Element;
 using CALREFEN.LocalizationService;

@@ -30,5 +30,19 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
         {
             return _proxy?.GetUsbConnection();
         }
+
+        /// <inheritdoc/>
+        public List<string> Rs232Connections()
+        {
+            if (_proxy != null)
+                return _proxy.Rs232Connections();
+            return new List<string>();
+        }
+
+        /// <inheritdoc/>
+        public IDeviceComService GetRs232Connection()
+        {
+            return _proxy?.GetRs232Connection();
+        }
     }
 }

@@ -599,7 +599,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
             while (cmd.MessageInPipe && result)
             {
                 cmd.StartRequest();
-                byte[] msgBuffer = cmd.BuildCZcanSendData();
+                byte[] msgBuffer = cmd.BuildSolvoTiaSendData();
 
                 CenCommandLogger.LogFrame(CenMessageType.Outgoing, cmd, ProcessID, msgBuffer);
 

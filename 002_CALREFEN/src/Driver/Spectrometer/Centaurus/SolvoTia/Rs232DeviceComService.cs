@@ -589,7 +589,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
             while (cmd.MessageInPipe && result)
             {
                 cmd.StartRequest();
-                byte[] czCanSendData = cmd.BuildCZcanSendData();
+                byte[] czCanSendData = cmd.BuildSolvoTiaSendData();
                 CenCommandLogger.LogFrameOutgoingCzCan(cmd, ProcessID, czCanSendData);
                 SendCan29Msg(cmd.DestAddr, cmd.SrcAddr, cmd.CmdClass, cmd.CmdNr, cmd.CmdSubNr, czCanSendData, ProcessID, Timeout);
 

@@ -51,6 +51,16 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands
         byte[] BuildSolvoTiaSendData();
 
         /// <summary>
+        /// Gets a value indicating whether the device id is placed first in the data.
+        /// </summary>
+        bool IsAddDeviceIDToData { get; }
+
+        /// <summary>
+        /// Gets a value indicating whether the status is placed in the data.
+        /// </summary>
+        bool IsAddStatusToData { get; }
+
+        /// <summary>
         /// Get or set the timeout in millisec
         /// </summary>
         int TimeoutMs { get; set; }
