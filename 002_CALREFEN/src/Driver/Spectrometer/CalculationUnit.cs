@@ -1,7 +1,7 @@
 using System;
 using CALREFEN.Math.Compensation;
 using System.Collections.Generic;
-using CALREFEN.Math.Compensation.Merge;
+using static CALREFEN.Math.Compensation.Merge;
 using CALREFEN.Common.Constants;
 using CALREFEN.Driver.Core;
 using CALREFEN.Babel;

@@ -22,7 +22,7 @@ namespace CALREFEN.Driver.Spectrometer
 			3U,
 			4U,
 			5U
-		}, EditorType = Common.Constants.EditorType.Combo)]
+		}, EditorType = CALREFEN.Common.Constants.EditorType.Combo)]
 		public override uint LogicalAddress { get; set; }
 		#endregion
 		#endregion

@@ -5,7 +5,7 @@ namespace CALREFEN.Driver.Spectrometer
     using System.Runtime.Serialization;
     using System.Text;
     using Babel;
-    using Common.Data;
+    using CALREFEN.Common.Data;
     using Composables;
     using Data;
     using Spectrometer.Centaurus;

@@ -13,6 +13,13 @@ namespace CALREFEN.Driver.Spectrometer
 	/// </summary>
 	public class MeasurementUnitCompensationInfo
 	{
+		/// <summary>
+		///   The distance compensation a measurement unit applies (held by SpectralMeasurementUnitBase.CompensationSetting).
+		/// </summary>
+		public enum DistanceCompensationSetting
+		{
+		}
+
 		#region private member
 		private readonly IEnumerable<ISpectrumSource> _spectrumSources;
 		private readonly bool _switchExternalMinAndMaxRefForTransmission;

@@ -23,9 +23,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Serializer { }
 namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Services { }
 namespace CALREFEN.Driver.Spectrometer.Centaurus.Usb { }
 namespace CALREFEN.Driver.Spectrometer.Centaurus.Wavelengths { }
-namespace CALREFEN.Driver.Spectrometer.Constants { }
 namespace CALREFEN.Driver.Spectrometer.CoronaPlus { }
-namespace CALREFEN.Driver.Spectrometer.Data { }
 namespace CALREFEN.Driver.Spectrometer.DataGather { }
 namespace CALREFEN.Driver.Spectrometer.Dynamic { }
 namespace CALREFEN.Driver.Spectrometer.FoodTestLine { }
@@ -35,7 +33,6 @@ namespace CALREFEN.Driver.Spectrometer.Frames { }
 namespace CALREFEN.Driver.Spectrometer.GrassGreenGolfControl { }
 namespace CALREFEN.Driver.Spectrometer.Mcs6xx { }
 namespace CALREFEN.Driver.Spectrometer.Measurement { }
-namespace CALREFEN.Driver.Spectrometer.Modules { }
 namespace CALREFEN.Driver.Spectrometer.Modules.Illumination { }
 namespace CALREFEN.Driver.Spectrometer.Ocean { }
 namespace CALREFEN.Driver.Spectrometer.Oem { }

@@ -7,7 +7,7 @@ using CALREFEN.Common.Data;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Math.Compensation;
-using CALREFEN.Math.Compensation.Merge;
+using static CALREFEN.Math.Compensation.Merge;
 
 
 namespace CALREFEN.Driver.Spectrometer

@@ -11,7 +11,6 @@ using CALREFEN.Driver.Simulation.MeasurementUnits;
 using CALREFEN.Driver.Simulation.Modules.Certification;
 using CALREFEN.Driver.Simulation.Spectrometers;
 using CALREFEN.Driver.Spectrometer.Common;
-using CALREFEN.Driver.Spectrometer.Modules;
 using CALREFEN.Driver.Spectrometer.Modules.Illumination;
 using CALREFEN.Driver.Spectrometer.Simulation;
 using CALREFEN.Driver.Spectrometer.Simulation.Modules;

@@ -22,7 +22,6 @@ using CALREFEN.Driver.Data.Positioning;
 using CALREFEN.Driver.DriverAssemblyVersion;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Driver.Spectrometer.Common;
-using CALREFEN.Driver.Spectrometer.Constants;
 using SpectrometerSettingsBase = CALREFEN.Driver.Spectrometer.Constants.SpectrometerSettingsBase;
 
 namespace CALREFEN.Driver.Spectrometer

@@ -2,7 +2,7 @@ using CALREFEN.Babel;
 using CALREFEN.Babel.Composition;
 using CALREFEN.Common;
 using CALREFEN.Common.Data;
-using CALREFEN.Common.Data.OperationBehaviourMapping;
+using static CALREFEN.Common.Data.OperationBehaviourMapping;
 using CALREFEN.Common.Exceptions;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Logging;

@@ -42,7 +42,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         /// <value>
         /// Index of lamp for dual lamp controller
         /// </value>
-        [Composables.Property("index", "Index", "Hardware Reference", "Index of lamp", 1u, AvailableValues = new object[]{1u,2u}, EditorType = Common.Constants.EditorType.IntegerRangeSelector)]
+        [Composables.Property("index", "Index", "Hardware Reference", "Index of lamp", 1u, AvailableValues = new object[]{1u,2u}, EditorType = CALREFEN.Common.Constants.EditorType.IntegerRangeSelector)]
         public virtual uint Index { get; set; }
         #endregion // Properties
 

@@ -26,7 +26,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         public IComposableCollection<ICenFrame> Frames { get; set; }
 
         [Property("index", nameof(Index), "Hardware Reference", "Index of lamp",
-            1U, AvailableValues = new object [] { 1U, 2U }, EditorType = Common.Constants.EditorType.Combo)]
+            1U, AvailableValues = new object [] { 1U, 2U }, EditorType = CALREFEN.Common.Constants.EditorType.Combo)]
         public virtual uint Index { get; set; }
 
         [Property("MinRefreshTimeInSeconds", nameof(MinRefreshTimeInSeconds), "General",

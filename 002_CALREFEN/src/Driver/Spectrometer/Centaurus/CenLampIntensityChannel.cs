@@ -33,7 +33,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         }
 
         [Property("index", nameof(Index), "Hardware Reference", "Index of lamp",
-            1U, AvailableValues = new object[] { 1U, 2U, 3U, 4U}, EditorType = Common.Constants.EditorType.Combo)]
+            1U, AvailableValues = new object[] { 1U, 2U, 3U, 4U}, EditorType = CALREFEN.Common.Constants.EditorType.Combo)]
         public uint Index { get; set; }
 
         [Property("DefaultLampIntensity", nameof(DefaultIntensityInPercent), "Hardware Reference", "DefaultLampIntensity_Description",

@@ -21,7 +21,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
     using CALREFEN.Common;
     using CALREFEN.Common.UI;
     using CALREFEN.Common.Utility;
-    using CALREFEN.Driver.Core.SpectralContinuousLampBase;
+    using static CALREFEN.Driver.Core.SpectralContinuousLampBase;
     using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
     using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.LampControl;
     using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.MotorOss;

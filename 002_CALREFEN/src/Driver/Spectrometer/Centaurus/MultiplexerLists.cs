@@ -183,16 +183,16 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         }
 
         /// <inheritdoc />
-        public override uint GetDefaultChannel(Common.Constants.SpectralOperationBehavior behavior)
+        public override uint GetDefaultChannel(CALREFEN.Common.Constants.SpectralOperationBehavior behavior)
         {
             // The defaults are built once, on the first call, and only when nothing has set
             // DefaultChannels before; the base class then picks the entry for the behaviour.
             if (DefaultChannels == null)
             {
                 DefaultChannels = new Dictionary<Common.Constants.SpectralOperationBehavior, uint>();
-                DefaultChannels.Add(Common.Constants.SpectralOperationBehavior.Light, 6);
-                DefaultChannels.Add(Common.Constants.SpectralOperationBehavior.Dark, 3);
-                DefaultChannels.Add(Common.Constants.SpectralOperationBehavior.Carrier, 5);
+                DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Light, 6);
+                DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Dark, 3);
+                DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Carrier, 5);
             }
 
             return base.GetDefaultChannel(behavior);
@@ -272,7 +272,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         /// <value>
         /// The index.
         /// </value>
-        [Property("index", "Index", "Hardware Reference", "Index of multiplexer", 1u, AvailableValues = new object[] { 1u, 2u }, EditorType = Common.Constants.EditorType.ComboBox)]
+        [Property("index", "Index", "Hardware Reference", "Index of multiplexer", 1u, AvailableValues = new object[] { 1u, 2u }, EditorType = CALREFEN.Common.Constants.EditorType.ComboBox)]
         public override uint Index { get; set; }
 
         /// <summary>
@@ -791,14 +791,14 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         }
 
         /// <inheritdoc />
-        public override uint GetDefaultChannel(Common.Constants.SpectralOperationBehavior behavior)
+        public override uint GetDefaultChannel(CALREFEN.Common.Constants.SpectralOperationBehavior behavior)
         {
             if (DefaultChannels == null)
             {
                 DefaultChannels = new Dictionary<Common.Constants.SpectralOperationBehavior, uint>();
-                DefaultChannels.Add(Common.Constants.SpectralOperationBehavior.Light, 6);
-                DefaultChannels.Add(Common.Constants.SpectralOperationBehavior.Dark, 3);
-                DefaultChannels.Add(Common.Constants.SpectralOperationBehavior.Carrier, 5);
+                DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Light, 6);
+                DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Dark, 3);
+                DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Carrier, 5);
             }
 
             return base.GetDefaultChannel(behavior);

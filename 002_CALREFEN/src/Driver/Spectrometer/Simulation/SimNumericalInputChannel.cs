@@ -81,7 +81,7 @@ namespace CALREFEN.Driver.Spectrometer.Simulation
 
         private Random _random;
 
-        protected override Common.Data.NumericalChannelData OnReading()
+        protected override CALREFEN.Common.Data.NumericalChannelData OnReading()
         {
             DateTime now = CalrefenDateTime.UtcNow;
 
@@ -97,7 +97,7 @@ namespace CALREFEN.Driver.Spectrometer.Simulation
             }
 
             // The timestamp is local time, while refresh timing uses UTC.
-            return new Common.Data.NumericalChannelData(UniqueID, Name, MeasurementType, CalrefenDateTime.Now, _lastResult);
+            return new CALREFEN.Common.Data.NumericalChannelData(UniqueID, Name, MeasurementType, CalrefenDateTime.Now, _lastResult);
         }
         #endregion
 

@@ -21,7 +21,7 @@ public class SimSpectrometerMultiplexer : SpectralMultiplexerBase, IMultiplexerP
 
   #region Configuration
 
-  [Property("slotindex", "Slot index", "Hardware Reference", "SlotIndex_Description", 3u, EditorType = Common.Constants.EditorType.WhitelistEnumeration)]
+  [Property("slotindex", "Slot index", "Hardware Reference", "SlotIndex_Description", 3u, EditorType = CALREFEN.Common.Constants.EditorType.WhitelistEnumeration)]
   public uint SlotIndex { get; set; }
 
   [Property("MuxSerial", "Mux serial number", "Hardware Reference", "Mux serial number", "")]

@@ -1,10 +1,10 @@
 namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
 {
-    using Common;
-    using Common.Data;
-    using Common.DataSources;
-    using Common.Extensions;
-    using Common.Logging;
+    using CALREFEN.Common;
+    using CALREFEN.Common.Data;
+    using CALREFEN.Common.DataSources;
+    using CALREFEN.Common.Extensions;
+    using CALREFEN.Common.Logging;
     using CALREFEN.Common.Constants;
     using CALREFEN.Composables;
     using CALREFEN.Math;
