@@ -80,6 +80,6 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         private double _lastResult;
         private int _minRefreshTimeInSeconds;
 
-        private readonly CZCan.Commands.LampControl.LampGetActualCmd _voltageCmd = new CZCan.Commands.LampControl.LampGetActualCmd { DeviceId = 0x01 };
+        private readonly SolvoTia.Commands.LampControl.LampGetActualCmd _voltageCmd = new SolvoTia.Commands.LampControl.LampGetActualCmd { DeviceId = 0x01 };
     }
 }

@@ -1,7 +1,6 @@
 using CALREFEN.Common.Data;
 namespace CALREFEN.Driver.Spectrometer.Compensation
 {
-    using SpectralMeasurementUnit.Wrapper;
     using System;
 
     public class CompensationCascadeSpectrum : ICompensationCascadeSpectrum

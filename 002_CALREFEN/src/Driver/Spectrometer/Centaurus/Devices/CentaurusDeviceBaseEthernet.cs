@@ -6,7 +6,6 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
   using System.Linq;
   using System.Threading;
 
-  using DV;
 
   using CALREFEN.Common.Constants;
   using CALREFEN.Common.Data;

@@ -4,7 +4,6 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
   using System;
   using System.Collections.Generic;
   using System.Linq;
-  using DV;
 
   using CALREFEN.Common.Constants;
   using CALREFEN.Driver.Spectrometer.Centaurus.Modules;

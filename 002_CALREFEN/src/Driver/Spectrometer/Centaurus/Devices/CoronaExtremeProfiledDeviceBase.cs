@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using LightChannels;
 using CALREFEN.Babel;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
