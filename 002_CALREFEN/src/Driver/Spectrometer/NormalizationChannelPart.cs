@@ -159,7 +159,7 @@ namespace CALREFEN.Driver.Spectrometer
         /// invalid and unsafe flags into the sample info, so the result reflects both channels. It
         /// is Valid when there is no sample info.
         /// </summary>
-        public Constants.SpectralStatusFlags StatusFlags
+        public CALREFEN.Common.Constants.SpectralStatusFlags StatusFlags
         {
             get
             {

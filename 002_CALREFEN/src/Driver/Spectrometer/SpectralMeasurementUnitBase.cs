@@ -101,8 +101,8 @@ namespace CALREFEN.Driver.Spectrometer
         [Property("IsEnabled", "Enabled", "General", "MU_IsEnabled_Description", true, SortOrder = 4)]
         public override bool IsEnabled { get; set; }
 
-        [Property("DefaultMeasuringBeamState", "Default state of measuring beam", "Advanced Settings", "DefaultMeasuringBeamState_Description", Constants.MeasuringBeamState.Off, SortOrder = 1000)]
-        public Constants.MeasuringBeamState DefaultMeasuringBeamState { get; set; }
+        [Property("DefaultMeasuringBeamState", "Default state of measuring beam", "Advanced Settings", "DefaultMeasuringBeamState_Description", CALREFEN.Common.Constants.MeasuringBeamState.Off, SortOrder = 1000)]
+        public CALREFEN.Common.Constants.MeasuringBeamState DefaultMeasuringBeamState { get; set; }
 
         /// <summary>
         /// The start-point tolerance is 500 ms for synchronized starts, and AllowedStartDiffInMs
@@ -169,7 +169,7 @@ namespace CALREFEN.Driver.Spectrometer
             "SampleMeasurementHistorySize_Description", 20, MinValue = 0, MaxValue = 1000, SortOrder = 1030)]
         public int SampleMeasurementHistorySize { get; set; }
 
-        [Property("DefaultBehaviourMapping", "Default Behaviour Mapping", "Advanced Settings", "Mapping for each default behaviour", null, EditorType = Constants.EditorType.DefaultBehaviourMap, SortOrder = 1200)]
+        [Property("DefaultBehaviourMapping", "Default Behaviour Mapping", "Advanced Settings", "Mapping for each default behaviour", null, EditorType = CALREFEN.Common.Constants.EditorType.DefaultBehaviourMap, SortOrder = 1200)]
         public DefaultBehaviourMapping DefaultBehaviourMapping { get; set; }
 
         /// <summary>
@@ -509,12 +509,12 @@ namespace CALREFEN.Driver.Spectrometer
 
         public virtual NamedByteData MinimumCertificateData { get; set; }
 
-        [Property("MinimumCertificateDataOnDevice", "Minimum certificate on device", "ExternalReferenceCategory", "MinimumCertificate_Description", null, EditorType = Constants.EditorType.Binary, FileExtensions = new[] { "Spectral Files", "dat;csv" }, SortOrder = 395, IsReadonly = true, IsVisible = false)]
+        [Property("MinimumCertificateDataOnDevice", "Minimum certificate on device", "ExternalReferenceCategory", "MinimumCertificate_Description", null, EditorType = CALREFEN.Common.Constants.EditorType.Binary, FileExtensions = new[] { "Spectral Files", "dat;csv" }, SortOrder = 395, IsReadonly = true, IsVisible = false)]
         public virtual NamedByteData MinimumCertificateDataOnDevice { get; set; }
 
         public virtual NamedByteData MaximumCertificateData { get; set; }
 
-        [Property("MaximumCertificateDataOnDevice", "Maximum certificate on device", "ExternalReferenceCategory", "MaximumCertificate_Description", null, EditorType = Constants.EditorType.Binary, FileExtensions = new[] { "Spectral Files", "dat;csv" }, SortOrder = 396, IsReadonly = true, IsVisible = false)]
+        [Property("MaximumCertificateDataOnDevice", "Maximum certificate on device", "ExternalReferenceCategory", "MaximumCertificate_Description", null, EditorType = CALREFEN.Common.Constants.EditorType.Binary, FileExtensions = new[] { "Spectral Files", "dat;csv" }, SortOrder = 396, IsReadonly = true, IsVisible = false)]
         public virtual NamedByteData MaximumCertificateDataOnDevice { get; set; }
 
         [Property("UseReferenceRefreshing", "Use Reference Refreshing", "InternalReferenceCategory", "UseReferenceRefreshingDescription", true, SortOrder = 200)]

@@ -39,7 +39,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         : CenSpectrometerContinuousLampBase,
           ILampControlStatus
     {
-        [Reflection.ReflectionKnownType]
+        [CALREFEN.Common.Reflection.ReflectionKnownType]
         public enum LampFilter
         {
             [LocalizedDescription("no filter")]
@@ -54,7 +54,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         /// Values are sent to the motor as a byte by SwitchMotorInternal, so the numbers must match
         /// the positions of the shutter motor.
         /// </summary>
-        [Reflection.ReflectionKnownType]
+        [CALREFEN.Common.Reflection.ReflectionKnownType]
         public enum MotorPosition
         {
             OpenWithNoFilter = 1,
