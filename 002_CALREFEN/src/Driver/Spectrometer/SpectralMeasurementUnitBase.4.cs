@@ -3,15 +3,11 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using CALREFEN.Babel;
-using CALREFEN.Collections;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Logging;
-using CALREFEN.Common.Matrix;
-using CALREFEN.Common.Measurement;
-using CALREFEN.Common.Util;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.Exceptions;
@@ -20,7 +16,6 @@ using CALREFEN.Driver.Spectrometer.Simulation;
 using CALREFEN.Extensions;
 using CALREFEN.Math.Compensation;
 using ComposableException = CALREFEN.Composables.ComposableException;
-using CALREFEN.MathUtil.Extensions;
 
 
 

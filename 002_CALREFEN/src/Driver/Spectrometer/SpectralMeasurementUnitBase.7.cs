@@ -12,12 +12,10 @@ using CALREFEN.Common.Extensions;
 using CALREFEN.Common;
 using System.ComponentModel;
 using CALREFEN.Driver.Exceptions;
-using CALREFEN.Warehouse;
 using System.IO;
 using System.Threading;
 using System.Diagnostics;
 using CALREFEN.Driver.Core;
-using CALREFEN.Driver.Core.Communication;
 #pragma warning disable 1591 //Disable missing XML comment warning for the whole file
 namespace CALREFEN.Driver.Spectrometer
 {

@@ -6,7 +6,6 @@ using CALREFEN.Common.Data;
 using CALREFEN.Common.Logging;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.Exceptions;
-using CALREFEN.Devices;
 using CALREFEN.Common;
 using CALREFEN.Composables;
 using CALREFEN.Common.Constants;

@@ -1,4 +1,3 @@
-using CALREFEN.Common.Attributes;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Constants;
 using CALREFEN.Driver.Core;

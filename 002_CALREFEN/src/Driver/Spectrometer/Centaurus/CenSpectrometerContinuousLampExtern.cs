@@ -1,16 +1,10 @@
 using CALREFEN.Babel;
 using CALREFEN.Composables;
-using CALREFEN.Composables.Limitations;
 using CALREFEN.Driver.Core;
-using CALREFEN.Driver.CustomSerialization;
 using CALREFEN.Driver.Exceptions;
-using CALREFEN.Driver.HAL;
-using CALREFEN.Driver.HAL.Serial;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.DIO;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Serializer;
 using CALREFEN.Driver.Spectrometer.Centaurus.Element;
-using CALREFEN.LocalizationService;
-using CALREFEN.SystemSettingsManagerService;
 
 namespace CALREFEN.Driver.Spectrometer.Centaurus
 {

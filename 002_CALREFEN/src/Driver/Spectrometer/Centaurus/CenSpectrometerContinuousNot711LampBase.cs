@@ -1,6 +1,5 @@
 using CALREFEN.Composables;
 using CALREFEN.Driver.Core;
-using CALREFEN.Driver.Core.Spectrometer;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Constants;

@@ -1,7 +1,6 @@
 using CALREFEN.Driver.Core;
 using CALREFEN.Common.Data;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.LampControl;
-using CALREFEN.Common.DataServices;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Composables;
 using System.Linq;

@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 
 using CALREFEN.Common.Logging;
-using CALREFEN.Common.Threading.ThreadBase;
 
 namespace CALREFEN.Driver.Spectrometer.HardwareScan
 {

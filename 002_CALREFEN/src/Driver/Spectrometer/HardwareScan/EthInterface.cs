@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Net.NetworkInformation;
 
 using CALREFEN.Common.Logging;
-using CALREFEN.Common.Threading.ThreadBase;
 
 namespace CALREFEN.Driver.Spectrometer.HardwareScan
 {

@@ -2,7 +2,6 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
 {
     using CALREFEN.Common;
     using CALREFEN.Common.Data;
-    using CALREFEN.Common.DataSources;
     using CALREFEN.Common.Extensions;
     using CALREFEN.Common.Logging;
     using CALREFEN.Common.Constants;

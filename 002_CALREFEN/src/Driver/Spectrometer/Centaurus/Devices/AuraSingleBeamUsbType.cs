@@ -1,11 +1,7 @@
 using CALREFEN.Composables;
-using CALREFEN.Composables.SimpleCommands;
 using CALREFEN.Driver.MeasurementUnits;
-using CALREFEN.Driver.Shared;
 using CALREFEN.Extensions;
 using CALREFEN.Math;
-using CALREFEN.Mvb.Centaurus.Driver.Tasks;
-using CALREFEN.Units;
 
 namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
 {

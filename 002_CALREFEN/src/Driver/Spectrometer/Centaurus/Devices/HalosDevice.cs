@@ -1,9 +1,5 @@
 using CALREFEN.Composables;
 using CALREFEN.Driver.Core;
-using CALREFEN.Driver.NumericalInputs;
-using CALREFEN.Driver.Sources;
-using CALREFEN.Driver.StandardChannels;
-using CALREFEN.Signals;
 using System;
 
 namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices

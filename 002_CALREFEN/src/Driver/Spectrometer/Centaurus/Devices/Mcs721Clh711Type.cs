@@ -1,7 +1,6 @@
 using CALREFEN.Composables;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.MeasurementUnits;
-using CALREFEN.DriverSupport;
 using System;
 using System.Linq;
 

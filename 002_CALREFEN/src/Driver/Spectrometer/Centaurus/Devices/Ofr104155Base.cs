@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 
 using CALREFEN.Driver.MeasurementUnits;
-using CALREFEN.Driver.MeasurementUnits.MultiReference;
-using CALREFEN.Driver.Services;
 using CALREFEN.Common.Data;
 using CALREFEN.Babel;
 using CALREFEN.Common.Logging;
-using CALREFEN.Common.IO;
 using CALREFEN.Composables.Action;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;

@@ -1,5 +1,4 @@
 using CALREFEN.Composables;
-using CALREFEN.Driver.Common;
 using CALREFEN.Driver.MeasurementUnits;
 
 namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices

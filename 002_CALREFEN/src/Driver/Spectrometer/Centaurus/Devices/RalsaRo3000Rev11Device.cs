@@ -1,6 +1,5 @@
 using CALREFEN.Composables;
 using CALREFEN.Driver.Core;
-using CALREFEN.DriverSupport;
 using System;
 
 namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using CALREFEN.Common.IO;
 using CALREFEN.Common.Logging;
 using CALREFEN.Common.Utility;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;

@@ -3,7 +3,6 @@ using CALREFEN.Common;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Logging;
-using CALREFEN.Common.Properties;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.DeviceManagement;

@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using CALREFEN.Common.Constants;
-using CALREFEN.Common.IO;
 using CALREFEN.Common.Logging;
 using CALREFEN.Common.Utility;
 using CALREFEN.Common.Data;

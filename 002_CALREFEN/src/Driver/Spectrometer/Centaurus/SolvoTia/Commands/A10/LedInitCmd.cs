@@ -1,4 +1,3 @@
-using CALREFEN.Common.Communication;
 using CALREFEN.Common.Logging;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Converter;
 using CALREFEN.Composables;

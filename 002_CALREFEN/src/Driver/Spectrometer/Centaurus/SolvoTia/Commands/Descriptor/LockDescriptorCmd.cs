@@ -1,6 +1,5 @@
 using System;
 using CALREFEN.Babel;
-using CALREFEN.Common.Communication;
 using CALREFEN.Common.Logging;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Converter;
 using CALREFEN.Composables;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CALREFEN.Babel;
-using CALREFEN.Common.Communication;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Logging;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Converter;

@@ -1,5 +1,4 @@
 using CALREFEN.Babel;
-using CALREFEN.Common.Communication;
 using CALREFEN.Common.Logging;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Converter;
 using CALREFEN.Composables;

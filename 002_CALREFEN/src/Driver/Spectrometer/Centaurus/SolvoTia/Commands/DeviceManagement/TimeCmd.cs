@@ -1,7 +1,6 @@
 using System;
 using System.IO.Ports;
 using CALREFEN.Babel;
-using CALREFEN.Common.Communication;
 using CALREFEN.Composables;
 
 namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.DeviceManagement
