@@ -123,7 +123,3 @@ namespace LibUsbDotNet.Main
 		public UsbDevice Device { get; set; }
 	}
 }
-
-namespace LibUsbDotNet.LibUsb { }
-
-namespace LibUsbDotNet.WinUsb.Internal { }

@@ -1,4 +1,3 @@
-using LibUsbDotNet.WinUsb.Internal;
 using CALREFEN.Babel;
 using CALREFEN.Common;
 using CALREFEN.Common.CommandQueue;
