@@ -19,6 +19,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
     using CALREFEN.Driver.Spectrometer.Centaurus.Element;
     using CALREFEN.LocalizationService;
     using CALREFEN.Common;
+    using CALREFEN.Common.Constants;
     using CALREFEN.Common.UI;
     using CALREFEN.Common.Utility;
     using static CALREFEN.Driver.Core.SpectralContinuousLampBase;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using CALREFEN.Babel;
 using CALREFEN.Common;
+using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Utility;
