@@ -1,5 +1,4 @@
 using CALREFEN.Common;
-using CALREFEN.Common.Setup;
 using CALREFEN.Composables.Action;
 using System;
 using System.Collections.Generic;
@@ -8,11 +7,9 @@ using System.ComponentModel;
 using System.Linq;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
-using CALREFEN.Composables.CodeGenerator;
 using CALREFEN.Composables.Data;
 using CALREFEN.Driver;
 using CALREFEN.Driver.Exceptions;
-using CALREFEN.Driver.HardwareIO;
 using CALREFEN.Driver.Spectrometer;
 
 namespace CALREFEN.Composables

@@ -10,6 +10,10 @@ namespace CALREFEN.Composables
     public sealed class ComposableLinkAttribute : System.Attribute, IComposableLinkDescription
     {
         /// <param name="kind">Kind of the composable component to be created and linked.</param>
+        public ComposableLinkAttribute(ComposableKind kind) : this(kind, 0)
+        { }
+
+        /// <param name="kind">Kind of the composable component to be created and linked.</param>
         /// <param name="sortOrder">Position of the linked component among the same type in the list of other components.
         /// May be used further for conversion, verification and initialization chain distribution.</param>
         public ComposableLinkAttribute(ComposableKind kind, int sortOrder) : this(kind, sortOrder, 0, int.MaxValue)

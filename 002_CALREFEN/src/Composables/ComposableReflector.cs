@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using CALREFEN.Composables.Action;
-using CALREFEN.Composables.Properties;
 
 namespace CALREFEN.Composables
 {
