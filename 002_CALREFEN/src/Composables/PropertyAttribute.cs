@@ -123,6 +123,15 @@ namespace CALREFEN.Composables
         public object[] ConversionMap { get; set; }
 
         /// <summary>
+        /// Initializes a property without a category
+        /// </summary>
+        /// <param name="name">Property name</param>
+        /// <param name="displayName">Property display name</param>
+        public PropertyAttribute(string name, string displayName) : this(name, displayName, string.Empty)
+        {
+        }
+
+        /// <summary>
         /// Initializes a property
         /// </summary>
         /// <param name="name">Property name</param>

@@ -18,7 +18,6 @@ using CALREFEN.Driver;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.Data;
 using CALREFEN.Driver.Exceptions;
-using CALREFEN.Driver.Extensions;
 using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Extensions;
 using CALREFEN.Math.Calculation;

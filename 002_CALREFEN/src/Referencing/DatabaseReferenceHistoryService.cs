@@ -9,7 +9,7 @@ using CALREFEN.Common.Utility;
 using LiteDB;
 using System.IO;
 using CALREFEN.Common.Serialization;
-using static CALREFEN.Common.Constants;
+using CALREFEN.Common.Constants;
 
 namespace CALREFEN.Referencing
 {

@@ -2,7 +2,6 @@ using CALREFEN.Common;
 using CALREFEN.Common.Data;
 using System;
 using System.Collections.Generic;
-using CALREFEN.Common.Monitoring;
 
 namespace CALREFEN.Referencing
 {

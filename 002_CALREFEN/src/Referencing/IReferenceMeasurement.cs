@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using CALREFEN.Babel;
 using CALREFEN.Common;
-using CALREFEN.Common.Crawler.Interfaces;
 using CALREFEN.Driver;
 using CALREFEN.Math.Calculation;
 using CALREFEN.Common.Constants;

@@ -12,7 +12,6 @@ using CALREFEN.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using EnumExtensions = CALREFEN.Common.Extensions.EnumExtensions;
 using StringExtensions = CALREFEN.Babel.StringExtensions;
 
 // ReSharper disable once CheckNamespace

@@ -9,8 +9,6 @@ using CALREFEN.Common.Logging;
 using CALREFEN.Common.Utility;
 using CALREFEN.Driver;
 using CALREFEN.Driver.Exceptions;
-using CALREFEN.Driver.Extension.Drivers.Resistance;
-using CALREFEN.Driver.Extension.TypeExtensions.Resistance;
 using CALREFEN.Math.Calculation;
 
 namespace CALREFEN.Referencing

@@ -14,7 +14,6 @@ using CALREFEN.Driver.Data;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Extensions;
-using CALREFEN.Referencing.Exceptions;
 
 namespace CALREFEN.Referencing
 {

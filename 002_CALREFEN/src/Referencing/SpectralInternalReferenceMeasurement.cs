@@ -4,7 +4,6 @@ using System.Threading;
 using CALREFEN.Driver;
 using CALREFEN.Referencing;
 using CALREFEN.Common.Extensions;
-using CALREFEN.Specification;
 using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Common.Logging;
 

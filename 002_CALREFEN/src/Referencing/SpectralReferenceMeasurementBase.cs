@@ -9,7 +9,6 @@ using CALREFEN.Babel;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
-using CALREFEN.Common.Database.Tables.Extensions;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Logging;
 using CALREFEN.Common.Utility;
@@ -21,7 +20,6 @@ using CALREFEN.Driver.Exceptions;
 using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Extensions;
 using CALREFEN.Math.Calculation;
-using static CALREFEN.GenericExtensions;
 
 namespace CALREFEN.Referencing
 {

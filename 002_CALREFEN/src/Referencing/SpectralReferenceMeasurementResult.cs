@@ -13,7 +13,6 @@ using CALREFEN.Driver;
 using CALREFEN.Driver.Constants;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.Spectrometer;
-using CALREFEN.Driver.Spectrometer.Measurement;
 using CALREFEN.Math.Calculation;
 
 namespace CALREFEN.Referencing

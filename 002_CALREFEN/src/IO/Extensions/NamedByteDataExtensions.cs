@@ -6,7 +6,6 @@ using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Utility;
-using CALREFEN.Common.Rendering;
 using System.Linq;
 using CALREFEN.Common;
 using CALREFEN.Driver.Spectrometer;

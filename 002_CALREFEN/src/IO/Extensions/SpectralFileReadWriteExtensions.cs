@@ -4,8 +4,6 @@ using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.IO;
 using CALREFEN.IO.Aspect;
-using CALREFEN.IO.Garmerio;
-using CALREFEN.IO.Xl;
 
 namespace CALREFEN.IO.Extensions
 {

@@ -7,6 +7,7 @@ namespace CALREFEN.Math.Calculation
   using System.Xml.Serialization;
   using CALREFEN.Common;
   using CALREFEN.Common.Constants;
+  using CALREFEN.Common.Data;
 
   /// <summary>
   /// Represents a <see cref="IDoubleResult" /> implementation that contains statistical evaluated information of a specified <see cref="IDoubleResult" /> instance.
@@ -133,6 +134,39 @@ namespace CALREFEN.Math.Calculation
     /// Gets or sets the evaluation description
     /// </summary>
     public EvaluationDescription EvaluationData { get; set; }
+
+    /// <summary>
+    /// Creates a scalar result that carries this statistic's identifier.
+    /// </summary>
+    public virtual IDoubleResult CreateDoubleResult(ResultDescription description, double value)
+    {
+      return new DoubleResult(value, description) { Identifier = this.Identifier };
+    }
+
+    public virtual IComplexResult CreateComplexResult(ResultDescription description, System.Numerics.Complex value)
+    {
+      return new ComplexResult(value, description) { Identifier = this.Identifier };
+    }
+
+    public virtual ISpectrumResult CreateSpectrumResult(ResultDescription description, Spectrum value)
+    {
+      return new SpectrumResult(value, description) { Identifier = this.Identifier };
+    }
+
+    public virtual IStringResult CreateStringResult(ResultDescription resultDescription, string value)
+    {
+      return new StringResult(value, resultDescription) { Identifier = this.Identifier };
+    }
+
+    public virtual ISpectrumArrayResult CreateSpectrumArrayResult(ResultDescription description, SpectrumCollection value)
+    {
+      return new SpectrumArrayResult(value, description) { Identifier = this.Identifier };
+    }
+
+    public virtual ITrendResult CreateTrendResult(ResultDescription description, Trend value)
+    {
+      return new TrendResult(value, description) { Identifier = this.Identifier };
+    }
 
     #endregion
 

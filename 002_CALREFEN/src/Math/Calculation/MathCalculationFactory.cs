@@ -1,6 +1,5 @@
 using System;
 using CALREFEN.Common.Utility;
-using CALREFEN.Reporting;
 
 namespace CALREFEN.Math.Calculation
 {

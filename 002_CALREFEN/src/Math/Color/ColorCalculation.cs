@@ -7,7 +7,6 @@ using CALREFEN.Composables;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Logging;
-using CALREFEN.Common.Misc;
 using CALREFEN.Common.Reflection;
 using CALREFEN.Math.Calculation;
 using CALREFEN.Math.Color.Constants;

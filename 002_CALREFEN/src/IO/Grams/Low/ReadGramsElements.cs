@@ -1,4 +1,3 @@
-using Dims;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Utility;

@@ -1,5 +1,3 @@
-using Dims;
-using CALREFEN.Common.Converter;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
 using System;
@@ -33,7 +31,7 @@ namespace CALREFEN.IO.Grams.Low
                 Fnsub = groupInfo.Scans
             };
 
-            AspectUnit2GramsCode(new Dims.Dims().DimList, out header.Fxtype, out header.Fytype, out header.Fztype,
+            AspectUnit2GramsCode(new Dims().DimList, out header.Fxtype, out header.Fytype, out header.Fztype,
                                  groupInfo.AspectUnitX, groupInfo.Normalization, groupInfo.AspectUnitZ);
 
             header.Fpost = 0;

@@ -4,7 +4,6 @@ using System.Threading;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Utility;
 using CALREFEN.Composables;
-using CALREFEN.ExtensionMethods;
 
 namespace CALREFEN.Math.Calculation.BasicMath
 {

@@ -1,0 +1,10 @@
+namespace CALREFEN.Math
+{
+    /// <summary>
+    /// An algorithm whose caller can ask it to suppress exceptions.
+    /// </summary>
+    public interface IExceptionControlledAlgorithm : IAlgorithm
+    {
+        bool SuppressExceptions { get; set; }
+    }
+}
