@@ -3,8 +3,7 @@ namespace CALREFEN.Math
     /// <summary>
     /// An algorithm whose caller can ask it to suppress exceptions.
     /// </summary>
-    public interface IExceptionControlledAlgorithm : IAlgorithm
+    public interface IExceptionControlledAlgorithm : IAlgorithm, ICanSuppressExceptions
     {
-        bool SuppressExceptions { get; set; }
     }
 }
