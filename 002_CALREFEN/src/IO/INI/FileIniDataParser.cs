@@ -6,7 +6,8 @@ namespace CALREFEN.IO.INI
 {
     /// <summary>
     /// Reads and writes INI files: "[Section]" lines, "key=value" lines and comment lines starting
-    /// with ';' or '#', which belong to the section or key that follows them.
+    /// with ';' or '#', which belong to the section or key that follows them. A file that does not
+    /// exist yet reads as empty, so the first values written to a new file are kept.
     /// </summary>
     public class FileIniDataParser
     {
@@ -21,6 +22,8 @@ namespace CALREFEN.IO.INI
             var comments = new List<string>();
             SectionData section = null;
             int lineNumber = 0;
+            if (!File.Exists(fileName))
+                return data;
 
             foreach (string rawLine in File.ReadAllLines(fileName, fileEncoding))
             {
