@@ -24,6 +24,7 @@ using CALREFEN.Math.Calculation;
 
 namespace CALREFEN.Referencing
 {
+	using Math = System.Math;
 	public class CalrefenReferencingService : InitializableBase, IReferencingService, IDisposable
 	{
 		public event EventHandler<AutoIntegrationTimeUpdateEventArgs> AutoIntegrationTimeUpdate;

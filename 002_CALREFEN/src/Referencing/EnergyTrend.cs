@@ -1,5 +1,6 @@
 namespace CALREFEN.Referencing
 {
+    using Math = System.Math;
     using CALREFEN.Collections;
     using CALREFEN.Common.Constants;
     using CALREFEN.Common.Data;

@@ -9,6 +9,7 @@ using System.Linq;
 
 namespace CALREFEN.Referencing
 {
+	using Math = System.Math;
 	/// <summary>
 	/// Maps each reference measurement type to its plan of shot behaviours and module assignments
 	/// for one measurement unit. Each type can appear at most once, as the dictionary keys enforce.

@@ -17,6 +17,7 @@ using CALREFEN.Extensions;
 
 namespace CALREFEN.Referencing
 {
+    using Math = System.Math;
     public class SpectralExternalReferenceMeasurement
         : SpectralReferenceMeasurementBase, IExternalReferenceMeasurement
     {

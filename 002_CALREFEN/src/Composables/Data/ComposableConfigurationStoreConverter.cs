@@ -10,6 +10,7 @@ using CALREFEN.Common.Logging;
 
 namespace CALREFEN.Composables.Data
 {
+    using Math = System.Math;
     public static class ComposableConfigurationStoreConverter
     {
         /// <summary>

@@ -5,6 +5,7 @@ using System.ServiceModel;
 
 namespace CALREFEN.IO.COM
 {
+    using Math = System.Math;
     public class QL355TPPowerSupplyControl : COMConnection
     {
         private const int BaudRate = 19200;

@@ -5,6 +5,7 @@ using CALREFEN.IO.Grams.Low;
 
 namespace CALREFEN.IO.Grams
 {
+    using Math = System.Math;
     internal class ReadFormat4B
     {
         private readonly GroupInfoBytes GroupBytes;

@@ -1,5 +1,6 @@
 namespace CALREFEN.Math.Calculation
 {
+  using Math = System.Math;
   using System;
   using System.Collections.Generic;
   using System.Linq;

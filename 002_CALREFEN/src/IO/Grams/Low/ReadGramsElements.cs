@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 
 namespace CALREFEN.IO.Grams.Low
 {
+    using Math = System.Math;
     internal class ReadGramsElements
     {
         private byte[] _readArray;

@@ -7,6 +7,7 @@ using System.Text;
 
 namespace CALREFEN.IO.Grams.Low
 {
+    using Math = System.Math;
     internal class WriteGramsElements
     {
         private List<byte> _byteList;
