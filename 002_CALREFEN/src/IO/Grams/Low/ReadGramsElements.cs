@@ -1,4 +1,3 @@
-using Dims;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Utility;
@@ -10,6 +9,7 @@ using System.Text.RegularExpressions;
 
 namespace CALREFEN.IO.Grams.Low
 {
+    using Math = System.Math;
     internal class ReadGramsElements
     {
         private byte[] _readArray;
