@@ -18,13 +18,13 @@ using CALREFEN.Driver;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.Data;
 using CALREFEN.Driver.Exceptions;
-using CALREFEN.Driver.Extensions;
 using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Extensions;
 using CALREFEN.Math.Calculation;
 
 namespace CALREFEN.Referencing
 {
+	using Math = System.Math;
 	public class CalrefenReferencingService : InitializableBase, IReferencingService, IDisposable
 	{
 		public event EventHandler<AutoIntegrationTimeUpdateEventArgs> AutoIntegrationTimeUpdate;

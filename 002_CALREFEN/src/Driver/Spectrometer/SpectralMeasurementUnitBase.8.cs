@@ -13,16 +13,13 @@ using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Logging;
 using CALREFEN.Common.Utility;
 using CALREFEN.Composables;
-using CALREFEN.Composables.Composites;
 using CALREFEN.Composables.StatusValues;
 using CALREFEN.Driver.Constants;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.Data;
 using CALREFEN.Driver.Data.Positioning;
-using CALREFEN.Driver.DriverAssemblyVersion;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Driver.Spectrometer.Common;
-using CALREFEN.Driver.Spectrometer.Constants;
 using SpectrometerSettingsBase = CALREFEN.Driver.Spectrometer.Constants.SpectrometerSettingsBase;
 
 namespace CALREFEN.Driver.Spectrometer

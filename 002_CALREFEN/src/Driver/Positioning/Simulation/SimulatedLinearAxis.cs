@@ -2,11 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using CALREFEN.Babel;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Composables;
 using CALREFEN.Math;
 using CALREFEN.Driver.Data.Positioning;
 using CALREFEN.Driver.Data.PositioningSystem;
+using Move = CALREFEN.Driver.Data.PositioningSystem.Move;
+using MeasurementPosition = CALREFEN.Driver.Data.PositioningSystem.MeasurementPosition;
 
 namespace CALREFEN.Driver.Positioning.Simulation
 {
@@ -151,7 +154,7 @@ namespace CALREFEN.Driver.Positioning.Simulation
       var timedOut = !_positioningTaskFinished.WaitOne(PositioningTimeout);
       // On timeout the finish is reported here with the timed-out flag set, because the polling
       // thread never reported it.
-      SetState(timedOut ? AxisState.Error : AxisState.Ready);
+      SetState(timedOut ? AxisState.Faulted : AxisState.Ready);
       if (timedOut)
       {
         OnPositioningTaskFinished(new PositioningTaskFinishedEventArgs(CurrentPosition, _currentTask.EndPosition, true));

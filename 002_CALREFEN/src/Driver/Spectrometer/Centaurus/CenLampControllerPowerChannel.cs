@@ -26,7 +26,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         public IComposableCollection<ICenFrame> Frames { get; set; }
 
         [Property("index", nameof(Index), "Hardware Reference", "Index of lamp",
-            1U, AvailableValues = new object [] { 1U, 2U }, EditorType = Common.Constants.EditorType.Combo)]
+            1U, AvailableValues = new object [] { 1U, 2U }, EditorType = CALREFEN.Common.Constants.EditorType.Combo)]
         public virtual uint Index { get; set; }
 
         [Property("MinRefreshTimeInSeconds", nameof(MinRefreshTimeInSeconds), "General",
@@ -80,6 +80,6 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         private double _lastResult;
         private int _minRefreshTimeInSeconds;
 
-        private readonly CZCan.Commands.LampControl.LampGetActualCmd _voltageCmd = new CZCan.Commands.LampControl.LampGetActualCmd { DeviceId = 0x01 };
+        private readonly SolvoTia.Commands.LampControl.LampGetActualCmd _voltageCmd = new SolvoTia.Commands.LampControl.LampGetActualCmd { DeviceId = 0x01 };
     }
 }
