@@ -6,6 +6,8 @@ using CALREFEN.Common.Logging;
 
 namespace CALREFEN.Common.Utility
 {
+    using Process = System.Diagnostics.Process;
+
     public static class ProcessUtility
     {
         /// <summary>
