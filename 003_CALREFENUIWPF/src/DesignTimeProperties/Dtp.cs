@@ -6,6 +6,8 @@ using System.ComponentModel;
 using System.Diagnostics;
 
 namespace CALREFEN.UI.WPF.DesignTimeProperties {
+    using Process = System.Diagnostics.Process;
+
     /// <summary>
     /// Attached Background and Foreground that apply only in the designer, for preview colours that
     /// never reach the running application.
