@@ -27,6 +27,10 @@ namespace RalsaRo.Interface.Remote_v1
 
         [Description("Api")]
         [EnumMember(Value = "4")]
-        Api
+        Api,
+
+        [Description("TestCenter")]
+        [EnumMember(Value = "5")]
+        TestCenter
     }
 }

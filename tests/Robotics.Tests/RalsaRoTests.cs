@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.Serialization.Json;
+using System.Threading.Tasks;
+using RalsaRo.Interface.Remote_v1;
+using Xunit;
+
+namespace Robotics.Tests
+{
+	/// <summary>
+	/// Answers one HTTP request on 127.0.0.1 with a fixed body and keeps the request's path and body.
+	/// </summary>
+	internal sealed class LoopbackHttpServer : IDisposable
+	{
+		private readonly HttpListener _listener = new HttpListener();
+		private readonly Task _serving;
+
+		public LoopbackHttpServer(byte[] responseBody)
+		{
+			var probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			_listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
+			_listener.Start();
+			_serving = Task.Run(() =>
+			{
+				var context = _listener.GetContext();
+				Path = context.Request.Url.AbsolutePath;
+				Method = context.Request.HttpMethod;
+				var body = new MemoryStream();
+				context.Request.InputStream.CopyTo(body);
+				RequestBody = body.ToArray();
+				context.Response.ContentType = "application/json";
+				context.Response.ContentLength64 = responseBody.Length;
+				context.Response.OutputStream.Write(responseBody, 0, responseBody.Length);
+				context.Response.Close();
+			});
+		}
+
+		public int Port { get; }
+		public string Path { get; private set; }
+		public string Method { get; private set; }
+		public byte[] RequestBody { get; private set; }
+
+		public static byte[] Json<T>(T value)
+		{
+			var stream = new MemoryStream();
+			new DataContractJsonSerializer(typeof(T)).WriteObject(stream, value);
+			return stream.ToArray();
+		}
+
+		public static T FromJson<T>(byte[] data)
+		{
+			return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(new MemoryStream(data));
+		}
+
+		public void Dispose()
+		{
+			_serving.Wait(TimeSpan.FromSeconds(5));
+			_listener.Close();
+		}
+	}
+
+	public class RalsaRoTests
+	{
+		[Fact]
+		public void RalsaRoAPIClient_Calculate_PostsRequestAndReadsResponse()
+		{
+			var calibration = Guid.NewGuid();
+			var spectrum = new MeasurementResult(new[] { 1000.0, 1001.0 }, new[] { 0.5, 0.6 });
+			var measured = new Dictionary<SpectralNormalization, MeasurementResult>
+			{
+				[SpectralNormalization.NIST] = spectrum, [SpectralNormalization.Opal] = spectrum, [SpectralNormalization.Grey] = spectrum
+			};
+			var response = new CalculationResponse(new Dictionary<Guid, double> { [calibration] = 31.5 }, measured,
+				new Dictionary<SpectralNormalization, MeasurementResult[]>(), new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc),
+				SpectralProfile.Manure, RalsaRoUseCase.TestCenter, 12.5, 4, 2);
+
+			using var server = new LoopbackHttpServer(LoopbackHttpServer.Json(response));
+			CalculationResponse result;
+			using (var client = new RalsaRoAPIClient("127.0.0.1", server.Port))
+			{
+				IRalsaRoAPI api = client;
+				result = api.Calculate(new CalculationRequest(TimeSpan.FromSeconds(5), SpectralProfile.Manure, RalsaRoUseCase.TestCenter, false, [calibration]));
+			}
+			server.Dispose();
+
+			Assert.Equal("/v1/Calculate", server.Path);
+			var request = LoopbackHttpServer.FromJson<CalculationRequest>(server.RequestBody);
+			Assert.Equal(SpectralProfile.Manure, request.Profile);
+			Assert.Equal(TimeSpan.FromSeconds(5), request.Duration);
+			Assert.Equal(new[] { calibration }, request.Calibrations);
+			Assert.Equal(31.5, result.CalculatedValues[calibration]);
+			Assert.Equal(3, result.MeasuredValues.Count);
+			Assert.Equal(new[] { 0.5, 0.6 }, result.MeasuredValues[SpectralNormalization.Grey].YValues);
+			Assert.Equal(12.5, result.IntegrationTime);
+			Assert.Equal(4, result.HardwareAverage);
+		}
+	}
+}
