@@ -350,6 +350,16 @@ namespace CalraLin.Driver.Profibus.FNL
         }
 
         /// <summary>
+        /// The inverse of BytesToDouble: 12.34 with 2 digits gives 1234, high byte in cHigh.
+        /// </summary>
+        private unsafe void DoubleToBytes(double value, byte* cHigh, byte* cLow, uint noOfDigits)
+        {
+            ushort uVal = (ushort)Math.Round(value * Math.Pow(10.0, noOfDigits));
+            *cHigh = (byte)(uVal >> 8);
+            *cLow = (byte)(uVal & 0xFF);
+        }
+
+        /// <summary>
         /// BitConverter follows host byte order. Placing cLow first makes cHigh the high byte on
         /// little-endian hosts.
         /// </summary>

@@ -18,7 +18,7 @@ namespace Robotics.Tests
 		private readonly HttpListener _listener = new HttpListener();
 		private readonly Task _serving;
 
-		public LoopbackHttpServer(byte[] responseBody)
+		public LoopbackHttpServer(byte[] responseBody, int statusCode = 200)
 		{
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
@@ -30,10 +30,12 @@ namespace Robotics.Tests
 			{
 				var context = _listener.GetContext();
 				Path = context.Request.Url.AbsolutePath;
+				Query = context.Request.QueryString;
 				Method = context.Request.HttpMethod;
 				var body = new MemoryStream();
 				context.Request.InputStream.CopyTo(body);
 				RequestBody = body.ToArray();
+				context.Response.StatusCode = statusCode;
 				context.Response.ContentType = "application/json";
 				context.Response.ContentLength64 = responseBody.Length;
 				context.Response.OutputStream.Write(responseBody, 0, responseBody.Length);
@@ -43,6 +45,7 @@ namespace Robotics.Tests
 
 		public int Port { get; }
 		public string Path { get; private set; }
+		public System.Collections.Specialized.NameValueCollection Query { get; private set; }
 		public string Method { get; private set; }
 		public byte[] RequestBody { get; private set; }
 

@@ -1,0 +1,64 @@
+using System;
+using System.ServiceModel;
+using System.Text;
+using CALREFEN.Licensing;
+using CALREFEN.Licensing.Thales;
+using Update.SystemControlApi;
+using Update.UpdateApi;
+using Xunit;
+
+namespace Robotics.Tests
+{
+	public class UpdateLicensingOpcTests
+	{
+		[Fact]
+		public void UpdateNetworkClient_GetSystemName_ReadsJsonReply()
+		{
+			using var server = new LoopbackHttpServer(LoopbackHttpServer.Json("PC000123"));
+			string name;
+			using (var client = new UpdateNetworkClient(new EndpointAddress($"http://127.0.0.1:{server.Port}/")))
+			{
+				IUpdateService service = client;
+				name = service.GetSystemName();
+			}
+			server.Dispose();
+
+			Assert.Equal("/GetSystemName", server.Path);
+			Assert.Equal("PC000123", name);
+		}
+
+		[Fact]
+		public void SystemControlNetworkClient_PutFile_PostsContentToPath()
+		{
+			using var server = new LoopbackHttpServer(Array.Empty<byte>());
+			using (var client = new SystemControlNetworkClient("127.0.0.1", server.Port))
+			{
+				client.PutFile(@"C:\Reset.bat", Encoding.ASCII.GetBytes("echo reset"));
+			}
+			server.Dispose();
+
+			Assert.Equal("/SystemControl/PutFile", server.Path);
+			Assert.Equal("POST", server.Method);
+			Assert.Equal(@"C:\Reset.bat", server.Query["path"]);
+			Assert.Equal("echo reset", Encoding.ASCII.GetString(server.RequestBody));
+		}
+
+		[Fact]
+		public void SystemControlNetworkClient_GetFile_ErrorStatusBecomesFault()
+		{
+			using var server = new LoopbackHttpServer(Encoding.UTF8.GetBytes("File not found"), 500);
+			using var client = new SystemControlNetworkClient("127.0.0.1", server.Port);
+
+			var fault = Assert.Throws<FaultException>(() => client.GetFile(@"C:\ProgramData\SerialNumber"));
+			Assert.Equal("File not found", fault.Message);
+		}
+
+		[Fact]
+		public void ThalesLicensingService_RefusesFeatureWithoutLicence()
+		{
+			ILicensingService service = ThalesLicensingService.GetInstance();
+
+			Assert.False(service.IsLicensed(new LicenseFeature("MI_OSS_GalmeDor", "1.0")));
+		}
+	}
+}
