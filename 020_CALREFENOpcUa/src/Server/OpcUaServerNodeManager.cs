@@ -198,7 +198,7 @@ namespace CALREFEN.Opc.Ua.Server
 		}
 		/// <summary>
 		/// Returns the value the node holds after the change is applied, or null when the id is not
-		/// a variable node. The stored current value is not updated here.
+		/// a variable node. The stored current value follows the write, so ReadNodeValue returns it.
 		/// </summary>
 		public object WriteNodeValue(OpcContext context, string nodeId, object value)
 		{
@@ -207,6 +207,8 @@ namespace CALREFEN.Opc.Ua.Server
 				return null;
 			node.Value = value;
 			node.ApplyChanges(context);
+			if (_currentNodeValues.ContainsKey(nodeId))
+				_currentNodeValues[nodeId] = node.Value;
 			return node.Value;
 		}
 		/// <summary>
