@@ -11,6 +11,8 @@ using CALREFEN.Common.Utility;
 
 namespace RalsaRo.CAN
 {
+	using RalsaRo.CAN.Core;
+
 	/// <summary>
 	/// Represents the CAN controller used by RalsaRo.
 	/// </summary>

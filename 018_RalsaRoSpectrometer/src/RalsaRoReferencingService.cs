@@ -10,6 +10,8 @@ using CALREFEN.Driver.Spectrometer.Compensation.Wrapper;
 using CALREFEN.Math.Compensation;
 using CALREFEN.Referencing;
 using CALREFEN.Toolkit.Process.Referencing;
+using CALREFEN.Common;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 
@@ -17,6 +19,15 @@ namespace RalsaRo.Spectrometer
 {
     public class RalsaRoReferencingService : ToolkitReferencingService
     {
+        public RalsaRoReferencingService(
+            string name,
+            IEnumerable<IMeasurementUnit> measurementUnits,
+            IReferenceEvents eventManager,
+            IInputRequestManager inputManager)
+            : base(name, measurementUnits, eventManager, inputManager)
+        {
+        }
+
         public double DetectionTreshold { get; set; }
 
         protected override bool OnExternalReferenceMeasurementRequired(string measurementUnitName) => true;
