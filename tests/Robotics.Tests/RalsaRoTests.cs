@@ -5,6 +5,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Serialization.Json;
 using System.Threading.Tasks;
+using RalsaRo.CAN.Data;
+using RalsaRo.CAN.Messages;
+using RalsaRo.CAN.Messages.Constants;
 using RalsaRo.Interface.Remote_v1;
 using Xunit;
 
@@ -70,6 +73,22 @@ namespace Robotics.Tests
 
 	public class RalsaRoTests
 	{
+		[Fact]
+		public void MessageFactory_EncodedStartupMessage_DecodesOnControllerPgn()
+		{
+			var sensorFactory = new MessageFactory(new MessageFactoryConfiguration());
+			var frame = sensorFactory.CreateMessage(sensorFactory.CreateRalsaRoMessage(
+				new MessageType10(0x1234, false, lightsourcestate.on, true, SensorType.RalsaRo1, measuringwindowstatus.Ok)));
+
+			var receiverFactory = new MessageFactory(new MessageFactoryConfiguration { ControllerMessagePGN = new HexByteArray(0xEFB0) });
+			var decoded = receiverFactory.CreateMessage(frame);
+
+			Assert.Equal(CanMessage.DeviceId.Controller, decoded.Source);
+			var message = Assert.IsType<RalsaRoCANMessage>(decoded);
+			Assert.Equal(RalsaRoMessageType.Type10, message.Type);
+			Assert.True(Assert.IsType<MessageType10>(message.Message).SensorStartup);
+		}
+
 		[Fact]
 		public void RalsaRoAPIClient_Calculate_PostsRequestAndReadsResponse()
 		{
