@@ -141,6 +141,8 @@ namespace Tool.TestCenter
                     }
                 }
 
+                // The log4net appenders AppLogger and TestLogger stand in the program's config file.
+                TcLog4NetWrapper.SetConfiguration(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).FilePath);
                 // -1 sets up the application log before any slot is known. A later call with the
                 // real slot reconfigures it.
                 ConfigureAppLogger(-1);

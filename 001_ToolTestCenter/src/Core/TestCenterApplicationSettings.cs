@@ -1,6 +1,8 @@
 using CALREFEN.Common.Utility;
 using CALREFEN.ExecutionManager;
+using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 
 namespace Tool.TestCenter.Core
@@ -17,11 +19,33 @@ namespace Tool.TestCenter.Core
         private const string FileNameReferenceStandardBlack = "FieldService.ReferenceStandardBlack";
         private const string ResetLampCounterGreaterThanHours = "FieldService.ResetLampCounter.ShowDialog.GreaterThanHours";
         private const string PhotoDisableResultVerification = "FieldService.Photometric.DisableResultVerification";
+        private const string ConfigDirGlobal = "ConfigDirGlobal";
+        private const string SpcDataServiceHost = "SpcDataServiceHost";
 
         internal static string GetApplicationMode()
         {
             // A missing setting becomes an empty string, never null.
             return ApplicationSettings.GetAppSetting(TestCenterApplicationSettings.ApplicationMode, false) ?? string.Empty;
+        }
+
+        /// <summary>
+        /// The folder that holds one config folder per TestCenter version; a relative path is taken from the
+        /// program folder. Null when the setting is missing.
+        /// </summary>
+        internal static string GetConfigDirGlobal()
+        {
+            var configDirGlobal = ApplicationSettings.GetAppSetting(ConfigDirGlobal, true);
+            return string.IsNullOrWhiteSpace(configDirGlobal) ? null : Path.Combine(AppContext.BaseDirectory, configDirGlobal);
+        }
+
+        /// <summary>
+        /// The host (scheme and authority) of the SPC data web services that a TestCenter.ini without
+        /// service addresses falls back to. Null when the setting is missing.
+        /// </summary>
+        internal static string GetSpcDataServiceHost()
+        {
+            var host = ApplicationSettings.GetAppSetting(SpcDataServiceHost, true);
+            return string.IsNullOrWhiteSpace(host) ? null : host.TrimEnd('/');
         }
 
         public static string GetFileNameReferenceStandardBlack()

@@ -12,7 +12,6 @@ using Tool.TestCenter.Core.ConfigData;
 using Tool.TestCenter.Core.Excel;
 using Tool.TestCenter.Core.Logging;
 using Tool.TestCenter.Workflow;
-using Tool.TestCenter.Core.Extensions;
 using Tool.TestCenter.Workflow.Tasks;
 using CALREFEN.Exceptions;
 using CALREFEN.Common.Constants;
@@ -805,7 +804,7 @@ namespace Tool.TestCenter.Core
 
         public string GetDefaultConfigDirGlobal()
         {
-            return Path.Combine($@"\\configserver.example\share\Quality Data\Software\TestCenter_Config",
+            return Path.Combine(TestCenterApplicationSettings.GetConfigDirGlobal() ?? $@"\\configserver.example\share\Quality Data\Software\TestCenter_Config",
                 GetApplicationVersionForDirectoryNames());
         }
 
@@ -845,24 +844,29 @@ namespace Tool.TestCenter.Core
             return string.Empty;
         }
 
+        /// <summary>
+        /// The host of the SPC data web services from the application settings, else the quality database host.
+        /// </summary>
+        private static string SpcDataServiceHost => TestCenterApplicationSettings.GetSpcDataServiceHost() ?? "https://quality-db.example";
+
         public string GetPersonnelNumberUri()
         {
             return TcIniData.PersonnelNumberUri ??
-                            "https://quality-db.example/Database/PD_Export_PersonnelNumberByUserName";
+                            $"{SpcDataServiceHost}/Database/PD_Export_PersonnelNumberByUserName";
         }
 
         public string GetProductionOrdersUri()
         {
-            return TcIniData.ProductionOrdersUri ?? "https://quality-db.example/Database/VELTEVIK_SAP_ProductionOrders";
+            return TcIniData.ProductionOrdersUri ?? $"{SpcDataServiceHost}/Database/VELTEVIK_SAP_ProductionOrders";
         }
 
         public string GetEquipmentBaseDataUri()
         {
-            return TcIniData.EquipmentBaseDataUri ?? "https://quality-db.example/Database/VELTEVIK_SAP_EquipmentData";
+            return TcIniData.EquipmentBaseDataUri ?? $"{SpcDataServiceHost}/Database/VELTEVIK_SAP_EquipmentData";
         }
         public string GetMaterialDataUri()
         {
-            return TcIniData.MaterialDataUri ?? "https://quality-db.example/Database/VELTEVIK_SAP_MaterialData";
+            return TcIniData.MaterialDataUri ?? $"{SpcDataServiceHost}/Database/VELTEVIK_SAP_MaterialData";
         }
 
         public List<string> GetAdminUserNames()

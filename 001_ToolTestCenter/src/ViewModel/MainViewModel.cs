@@ -82,6 +82,32 @@ namespace Tool.TestCenter.ViewModel
         private bool _mainViewForceExit;
         private string _mainViewForceExitMessage;
 
+        /// <summary>
+        /// Creates the dialog hosts and popups, hands user input requests of the workflow to the dialog host,
+        /// sets up the slot logger and the inactive look, then prepares the configuration in the background
+        /// and starts the hardware device polling.
+        /// </summary>
+        private MainViewModel()
+        {
+            DialogHost = new MessageDialogHostViewModel();
+            DialogOverDialogHost = new MessageDialogHostViewModel();
+            AboutBox = new AboutBoxViewModel();
+            CultureSelector = new CultureSelectorViewModel();
+            HelpMenu = new HelpMenuViewModel(AboutBox, null, null);
+
+            // The workflow asks the user through the InputManager of the ServiceLocator (UILink, export to zip).
+            var inputManager = new InputManager();
+            ServiceLocator.Add(inputManager);
+            var inputRequestList = new DialogListViewModel(inputManager, DialogOverDialogHost,
+                InputRequestScope.Application | InputRequestScope.GlobalScope | InputRequestScope.External);
+            inputManager.RequestsChanged += (s, e) => ThreadingOperations.ExecuteOrBeginInvokeInAppThread(() => inputRequestList.Update());
+
+            InitializeLogger();
+            PrepareView();
+            TryPrepareConfigData();
+            TryStartHwDeviceStatePolling();
+        }
+
         #region StartUpConditions
 
         private void StartUp()

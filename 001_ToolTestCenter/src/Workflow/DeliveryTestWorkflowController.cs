@@ -63,7 +63,7 @@ namespace Tool.TestCenter.Workflow
                 };
 
             // The test mode prompt is added only when no mode has been chosen yet.
-            if (testMode == TestCenterTestMode.None)
+            if (testMode == TestCenterTestMode.Unknown)
             {
                 taskList.Add(Constants.SelectTestMode);
             }

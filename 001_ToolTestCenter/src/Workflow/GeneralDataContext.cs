@@ -6,7 +6,6 @@ using CALREFEN.Driver.Spectrometer;
 using EvraFen.Sap;
 using Tool.TestCenter.Core;
 using Tool.TestCenter.Core.ConfigData;
-using Tool.TestCenter.Core.DatabaseAccess;
 using Tool.TestCenter.Core.MaterialNumber;
 using Tool.TestCenter.Core.ProductionOrder;
 using Tool.TestCenter.Core.SerialNumber;

@@ -23,7 +23,6 @@ using Tool.TestCenter.Core.ConfigData.Attributes;
 using Tool.TestCenter.Core.MaterialNumber;
 using Tool.TestCenter.Core.ProductionOrder;
 using Tool.TestCenter.Core.Protocol;
-using Tool.TestCenter.Core.Reporting;
 using Tool.TestCenter.Core.SerialNumber;
 using Tool.TestCenter.Core.Logging;
 using Tool.TestCenter.Tests.ProtocolCheck;
@@ -120,10 +119,10 @@ namespace Tool.TestCenter.Workflow
             try
             {
                 // An explicitly chosen test mode wins; the application controller's mode is taken
-                // only while the context is still Undefined.
-                if (DataContext.TestMode == TestCenterTestMode.Undefined)
+                // only while the context is still Unknown.
+                if (DataContext.TestMode == TestCenterTestMode.Unknown)
                 {
-                    DataContext.TestMode = TestCenterTestManager.Instance.TestCenterApplicationController?.TestMode ?? TestCenterTestMode.Undefined;
+                    DataContext.TestMode = TestCenterTestManager.Instance.TestCenterApplicationController?.TestMode ?? TestCenterTestMode.Unknown;
                 }
 
                 InitializeTaskList(DataContext.TestMode);

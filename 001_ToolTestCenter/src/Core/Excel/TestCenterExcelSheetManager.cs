@@ -934,7 +934,7 @@ namespace Tool.TestCenter.Core.Excel
         /// <param name="cells">The cells.</param>
         /// <param name="markerColumn">The marker column.</param>
         /// <returns>cell cache</returns>
-        public static (int HeaderIdx, Dictionary<string, int> HeaderMap) FindHeaderIdxAndCreateHeaderMap(string[,] cells, int markerColumn)
+        public static (int HeaderIdx, Dictionary<string, int> HeaderMap) FindHeaderIdxAndCreateHeaderMap(string[,] cells, int markerColumn = 0)
         {
             // The header row is the first row with text in the marker column; if none exists
             // headerIdx stays -1 and the lookup below throws.

@@ -117,7 +117,7 @@ namespace Tool.TestCenter.Workflow.Navigation
                         throw new Exception("Error while initializing task list");
                     }
 
-                    if (_workflowController.SetFirstTask())
+                    if (_workflowController.SetFirstTask(true))
                     {
                         var task = _workflowController.CurrentTask;
                         var viewModel = _viewModelManager.GetViewModelById(task.DatabaseIdentifier);

@@ -3,11 +3,9 @@ using CALREFEN.Diagnostic.Composable;
 using EvraFen.QualityData;
 using CALREFEN.Common;
 using CALREFEN.Babel;
-using Tool.TestCenter.Tests.Variables;
 using EvraFen;
 using Tool.TestCenter.Tests.ProtocolCheck;
 using Tool.TestCenter.ViewModel.Component;
-using Tool.TestCenter.Core.Hardware.DeviceData;
 using Tool.TestCenter.Core;
 using Tool.TestCenter.AppController.Composable;
 

@@ -12,7 +12,6 @@ using System.Windows;
 using Tool.TestCenter.Core.Logging;
 using Tool.TestCenter.Core.MouseControl;
 using Tool.TestCenter.ViewModel;
-using Tool.TestCenter.ViewModel.Collections;
 using Tool.TestCenter.ViewModel.Component;
 using Tool.TestCenter.ViewModel.Generic;
 
