@@ -1,4 +1,5 @@
 using System.IO;
+using CALREFEN.Common.Repository;
 using CALREFEN.Common.Utility;
 
 namespace CALREFEN.Toolkit.Storage

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using CALREFEN.Common.Logging;
 using CALREFEN.Common.Extensions;
+using CALREFEN.Common.Repository;
 using CALREFEN.Common.Utility;
 using CALREFEN.Toolkit.Security;
 

@@ -4,6 +4,7 @@ using System.IO;
 using CALREFEN.Common.Logging;
 using CALREFEN.Composables.Data;
 using CALREFEN.Common.Extensions;
+using CALREFEN.Common.Repository;
 using CALREFEN.Common.Utility;
 
 namespace CALREFEN.Toolkit.Storage

@@ -6,6 +6,7 @@ using Ionic.Zip;
 
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Logging;
+using CALREFEN.Common.Repository;
 using CALREFEN.Toolkit.Process.Referencing.Certificates.Model;
 using CALREFEN.Toolkit.Storage;
 

@@ -63,7 +63,7 @@ namespace CALREFEN.Toolkit.Process.Referencing.Export
         /// Fills the embedded template with settings, raw reference spectra and module data, then
         /// saves it to the repository under fileName; the template itself is never modified.
         /// </summary>
-        public static void Export(Storage.IDirectoryRepository repository, string fileName,
+        public static void Export(CALREFEN.Common.Repository.IDirectoryRepository repository, string fileName,
             SpectralReferenceMeasurementResult srm)
         {
             var assembly = System.Reflection.Assembly.GetExecutingAssembly();
