@@ -10,6 +10,9 @@ using CALREFEN.Common;
 
 namespace CALREFEN.Toolkit.Security
 {
+    using Application = System.Windows.Application;
+    using Process = System.Diagnostics.Process;
+
     public static class SecurityUtitlity
     {
         public static bool IsVistaOrHigher()
