@@ -4,6 +4,8 @@ using CALREFEN.Common.Repository;
 
 namespace CALREFEN.Toolkit.Application
 {
+    using Process = System.Diagnostics.Process;
+
     internal class ApplicationHandle
     {
         private readonly IDirectoryRepository _appDataRepository;
