@@ -932,13 +932,13 @@ namespace Tool.TestCenter.Workflow
 
         /// <summary>
         /// Comparison ignores case, unlike the two protocol lookups below, which match upper case
-        /// only. L, O, P and S all map to Module; unknown codes map to Undefined.
+        /// only. L, O, P and S all map to Module; unknown codes map to Unknown.
         /// </summary>
         public static DeviceType GetDeviceTypeBySystemType(string systemType)
         {
             return
                 string.Equals(systemType, "M", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.Motherboard :
-                string.Equals(systemType, "C", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.Component_ :
+                string.Equals(systemType, "C", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.Component :
                 string.Equals(systemType, "L", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.Module :
                 string.Equals(systemType, "O", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.Module :
                 string.Equals(systemType, "P", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.Module :
@@ -946,7 +946,7 @@ namespace Tool.TestCenter.Workflow
                 string.Equals(systemType, "D", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.Sensor :
                 string.Equals(systemType, "A", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.Accessory :
                 string.Equals(systemType, "E", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.Stimulus :
-                string.Equals(systemType, "F", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.FilterSensor : DeviceType.Undefined;
+                string.Equals(systemType, "F", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.FilterSensor : DeviceType.Unknown;
         }
 
         /// <summary>

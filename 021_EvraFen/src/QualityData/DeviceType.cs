@@ -13,6 +13,9 @@ namespace EvraFen.QualityData
 		Detector,
 		Accessory,
 		Component,
-		FilterSensor
+		FilterSensor,
+		Motherboard,
+		Sensor,
+		Stimulus
 	}
 }
