@@ -10,29 +10,23 @@ using CALREFEN.Babel;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
-using CALREFEN.Common.IO;
 using CALREFEN.Common.UI;
 using CALREFEN.Common.Utility;
 using CALREFEN.Composables;
 using CALREFEN.Composables.Action;
-using CALREFEN.Composables.Devices;
 using CALREFEN.Extensions;
 using CALREFEN.Interface;
 using CALREFEN.UI;
 
 namespace CALREFEN.Driver.Spectrometer
 {
-    using CALREFEN.Common.Data.OperationBehaviourMapping;
+    using static CALREFEN.Common.Data.OperationBehaviourMapping;
 
-    public abstract class SpectrometerDeviceBase : DeviceBase, ISpectrometerDevice
+    public abstract partial class SpectrometerDeviceBase : DeviceBase, ISpectrometerDevice
     {
         protected SpectrometerDeviceBase()
         {
         }
-
-        public bool IgnoreCertificateErrors { get; set; }
-
-        public virtual bool CheckProfileCompatibility { get; set; }
 
         public class InputRequest
         {
@@ -775,10 +769,5 @@ namespace CALREFEN.Driver.Spectrometer
         protected Dictionary<ISpectralMeasurementUnit, List<PropertyAttribute>> _oldCertificate = new Dictionary<ISpectralMeasurementUnit, List<PropertyAttribute>>();
         protected Dictionary<ISpectralMeasurementUnit, List<PropertyAttribute>> _oldOfr = new Dictionary<ISpectralMeasurementUnit, List<PropertyAttribute>>();
         public static string HardwareUidPatternMcs600 = @"^([a-fA-F\d]{2}-){5}[a-fA-F\d]{2}$";
-        public override string Name { get; set; }
-        public override string Description { get; set; }
-        public string DeviceSerial { get; set; }
-        public override bool IsEnabled { get; set; }
-        public virtual IComposableCollection<IMeasurementUnit> MeasurementUnits { get; set; }
     }
 }
