@@ -31,6 +31,7 @@ using Tool.TestCenter.Core;
 using Tool.TestCenter.Core.HardwareDevice;
 using Tool.TestCenter.Core.Logging;
 using Tool.TestCenter.Core.MouseControl;
+using Tool.TestCenter.Properties;
 using Tool.TestCenter.ViewModel.Component;
 using Tool.TestCenter.ViewModel.StartUp;
 using Tool.TestCenter.Workflow;
@@ -93,7 +94,7 @@ namespace Tool.TestCenter.ViewModel
             DialogOverDialogHost = new MessageDialogHostViewModel();
             AboutBox = new AboutBoxViewModel();
             CultureSelector = new CultureSelectorViewModel();
-            HelpMenu = new HelpMenuViewModel(AboutBox, null, null);
+            HelpMenu = new HelpMenuViewModel(AboutBox, null, Settings.Default.HelpDocFilenameKeys, Settings.Default.PdfReaderExe);
 
             // The workflow asks the user through the InputManager of the ServiceLocator (UILink, export to zip).
             var inputManager = new InputManager();
