@@ -3,7 +3,6 @@ using CALREFEN.Common.Utility;
 using System;
 using System.Linq;
 using System.Windows;
-using CALREFEN.Documentation;
 using Tool.TestCenter.Core;
 
 namespace Tool.TestCenter

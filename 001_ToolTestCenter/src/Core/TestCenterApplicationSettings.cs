@@ -1,5 +1,4 @@
 using CALREFEN.Common.Utility;
-using CALREFEN.ExecutionManager;
 using System;
 using System.Globalization;
 using System.IO;

@@ -15,7 +15,6 @@ using Tool.TestCenter.Workflow;
 using Tool.TestCenter.Workflow.Tasks;
 using CALREFEN.Exceptions;
 using CALREFEN.Common.Constants;
-using CALREFEN.Common.Interfaces;
 using CALREFEN.Common.IO;
 using CALREFEN.Common.Utility;
 using CALREFEN.IO.INI;

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Windows;
-using CALREFEN.Common.Enumerations;
 using CALREFEN.UI.ResultView;
 using CALREFEN.UI.WPF.Controls;
 using CALREFEN.UI.WPF.Theming;

@@ -5,9 +5,6 @@ using CALREFEN.Driver.Core;
 using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Driver.Spectrometer.HardwareScan;
 using CALREFEN.Driver;
-using CALREFEN.Driver.Ethernet;
-using CALREFEN.Driver.Serial;
-using CALREFEN.Logging;
 using System.Runtime.CompilerServices;
 using System.Linq;
 
