@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CALREFEN.Common.Exceptions;
 using Tool.TestCenter.Core.ExcelFile;
 
 namespace Tool.TestCenter.Core.MaterialNumber
