@@ -12,7 +12,6 @@ using CALREFEN.Common.IO;
 using CALREFEN.Common.Utility;
 using CALREFEN.Driver;
 using CALREFEN.UI.Base;
-using CALREFEN.UI.Base.CustomEvents;
 using EvraFen.QualityData;
 using EvraFen.QualityData.Data;
 using EvraFen.QualityData.Services;

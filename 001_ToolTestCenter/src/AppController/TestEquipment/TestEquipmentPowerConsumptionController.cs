@@ -1,6 +1,5 @@
 using CALREFEN.Composables;
 using CALREFEN.Driver;
-using CALREFEN.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;

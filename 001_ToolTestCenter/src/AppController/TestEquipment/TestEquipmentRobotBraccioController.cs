@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CALREFEN.Composables;
-using CALREFEN.Logging;
-using CALREFEN.Model;
 using System.IO.Ports;
 using CALREFEN.Common.IO;
 using CALREFEN.IO;

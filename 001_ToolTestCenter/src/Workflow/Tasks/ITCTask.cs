@@ -1,5 +1,3 @@
-using CALREFEN.Diagnostic;
-using CALREFEN.Diagnostic.Composable;
 using EvraFen.QualityData;
 using CALREFEN.Common;
 using CALREFEN.Babel;
