@@ -65,5 +65,14 @@ namespace CALREFEN.Common
 
         /// <summary>Petabyte.</summary>
         Petabyte = 6,
+
+        // Unit symbols callers use for the units above.
+        h = Hour,
+        mV = MilliVolt,
+        mA = MilliAmpere,
+        C = DegreeCelsius,
+        CEL = DegreeCelsius,
+        DEGREE_CELSIUS = DegreeCelsius,
+        byte_ = Byte,
     }
 }

@@ -63,6 +63,27 @@ namespace CALREFEN.Common.Constants
     ListBoxSingleSelection = FlaggedEnumAsStdEnum,
     SelectFile = FileSelector,
     LicenseKeyFileWithIdGeneratorButton = LicenseKeyFileWithIdGen,
+    // Editors that have no view of their own: the property editor picks one by the property's type.
+    AmsNetId, BehaviorWithDecoration, Binary, ButtonInRowUsingDefaultCommand, CbList, Combo, ComboBox,
+    ComboBoxInteractive, ComboBoxWithCustomEntry, ComboList, Combobox, Composite, DigitalOut,
+    DigitalOutConfiguration, DropDown, Dropdown, DynamicRowType, Enum, Enumeration,
+    EthernetDeviceConfiguration, IntegerRange, IntegerRangeSelector, InvalidIndex, IpConfigurationEditor,
+    ListBox, ListSelect, OpenMacroEditor, Options, Range, ReadOnlyDropDown, SelectSingleFromList, Selection,
+    SharedDirectoryCALREFEN, SlotIndexEnum, SpinBox, Spinner, StartTriggerConfiguration, StatusChannel,
+    String, TextBox, TextWideElli, UISelectComboBox, UInt32Combobox, WhitelistEnumeration, XmlEditor,
+    // Other names callers use for the editors above.
+    BitSelect = BitConfiguration, DigitalMask = BitConfiguration,
+    DefaultBehaviorMapping = DefaultBehaviourMapping, DefaultBehaviourMap = DefaultBehaviourMapping,
+    DirectoryPath = FolderSelector, Folder = FolderSelector, FolderBrowse = FolderSelector,
+    Path = FolderSelector,
+    EthernetDeviceIpAddress = EthernetDeviceIPAddress,
+    File = FileSelector, FileName = FileSelector, FileNameEditor = FileSelector, FileOpen = FileSelector,
+    FileOpenDialog = FileSelector, FilePath = FileSelector, FileSelection = FileSelector,
+    FileNamedByteData = DataFile, LoadableByteData = DataFile,
+    IP = IPAddress, IPAdress = IPAddress, IpAddress = IPAddress,
+    None = Unspecified,
+    OperationBehaviorMapping = OperationBehaviourMapping,
+    SimpleSpectrumWithFile = SpectralFile, SpectralData = SpectralFile,
   }
 
   /// <summary>

@@ -21,5 +21,16 @@ namespace CALREFEN.Common.Reflection
         Global = All,
         AllAssemblies = All,
         AllProjects = All,
+        AllDomains = All,
+        Default = All,
+        Assembly = All,
+        Domain = All,
+        Model = All,
+        Product = All,
+        ToolKit = All,
+        CalrefenToolkit = All,
+        PublicMembers = All,
+        NonPublicMembers = All,
+        Architecture = All,
     }
 }
