@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.Serialization;
 using CALREFEN.Babel;
 using CALREFEN.Common.Constants;
-using CALREFEN.Common.Devices;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Driver;
 
