@@ -258,7 +258,7 @@ namespace CALREFEN.Common
             {
                 for (var i = 0; i < num; i++)
                 {
-                    if (Math.Abs(compSpec.Data[indexLine][i] - Data[indexLine][i]) > tolerance)
+                    if (System.Math.Abs(compSpec.Data[indexLine][i] - Data[indexLine][i]) > tolerance)
                     {
                         return false;
                     }

@@ -142,7 +142,12 @@ namespace CALREFEN.Common.Constants
     /// </summary>
     [LocalizedDescription("Unknown")]
     [XmlEnum("UnknownBehaviour")]
-    UnknownBehaviour
+    UnknownBehaviour,
+    // Names callers use for the members above.
+    SampleMeasurement = SampleMeasurementBehaviour,
+    DarkMeasurement = DarkMeasurementBehaviour,
+    MinimumReferenceMeasurement = MinimumReferenceMeasurementBehaviour,
+    MaximumReferenceMeasurement = MaximumReferenceMeasurementBehaviour,
   }
 
   /// <summary>
@@ -487,6 +492,10 @@ namespace CALREFEN.Common.Constants
     /// </summary>
     [LocalizedDescription("Emission")]
     Emission,
+    // All matches every channel type in a filter; Unknown names Unspecified.
+    All,
+    TransmissionReflectance,
+    Unknown = Unspecified,
   }
 
   /// <summary>
@@ -594,7 +603,14 @@ namespace CALREFEN.Common.Constants
 
     [Description("UV-NIR")] UV_NIR = 11,
 
-    [Description("VIS-NIR")] VIS_NIR = 12
+    [Description("VIS-NIR")] VIS_NIR = 12,
+    // Names callers use for the members above.
+    None = UNKNOWN,
+    Ultraviolet = UV,
+    Visible = VIS,
+    NearInfrared = NIR,
+    NearInfraredWithUltravioletErrors = UV_NIR,
+    VisibleWithUltravioletAndInfraredErrors = VIS_NIR,
   }
 
   /// <summary>
@@ -623,5 +639,9 @@ namespace CALREFEN.Common.Constants
     [Description("Error")]
     [EnumMember]
     Error = 2,
+    // Names callers use for the members above.
+    Ok = OK,
+    InTolerance = OK,
+    NotSet = Undetermined,
   }
 }

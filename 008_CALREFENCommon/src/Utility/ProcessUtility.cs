@@ -34,7 +34,7 @@ namespace CALREFEN.Common.Utility
             {
                 // Run the process without a window, reading the standard output;
                 // start the process, wait for completion, return the output.
-                using (var process = new Process())
+                using (var process = new System.Diagnostics.Process())
                 {
                     // Null keeps the default encoding for the redirected output.
                     if (outputEncoding != null) process.StartInfo.StandardOutputEncoding = outputEncoding;
@@ -71,7 +71,7 @@ namespace CALREFEN.Common.Utility
             {
                 // Run the process without a window, redirecting the standard output;
                 // start the process without waiting for completion.
-                using (var process = new Process())
+                using (var process = new System.Diagnostics.Process())
                 {
                     if (outputEncoding != null) process.StartInfo.StandardOutputEncoding = outputEncoding;
                     process.StartInfo.FileName = command;

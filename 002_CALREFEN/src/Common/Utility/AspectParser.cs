@@ -337,7 +337,7 @@ namespace CALREFEN.Common.Utility
                 valuesX = readX ? AspectReadWavelengthArray(br) : null;
                 // A maxCycles of zero or below means all cycles; otherwise the count is capped at
                 // the number in the file.
-                int iCycles = (maxCycles > 0) ? Math.Min(maxCycles, _nCycleNumb) : _nCycleNumb;
+                int iCycles = (maxCycles > 0) ? System.Math.Min(maxCycles, _nCycleNumb) : _nCycleNumb;
                 if (readY && iCycles > 0)
                 {   // Loop through all measures
                     for (int i = 0; i < iCycles; i++)
@@ -355,7 +355,7 @@ namespace CALREFEN.Common.Utility
                 valuesX = readX ? AspectReadWavelengthArray(br) : null;
                 if (readY && _nCycleNumb > 0)
                 {   // Loop through all measures
-                    int iCycles = (maxCycles > 0) ? Math.Min(maxCycles, _nCycleNumb) : _nCycleNumb;
+                    int iCycles = (maxCycles > 0) ? System.Math.Min(maxCycles, _nCycleNumb) : _nCycleNumb;
                     if (this._dataPosY >= 0 && this._nMeasNumb > 0)
                         CheckValuesAvailable(br, this._dataPosY, (long)iCycles * this._nMeasNumb);
                     valuesY = new double[iCycles][];
