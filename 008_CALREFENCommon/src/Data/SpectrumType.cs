@@ -196,5 +196,17 @@ namespace CALREFEN.Common.Data
         /// </summary>
         [EnumMember(Value = "mW / (sr m² nm)")]
         mwSrMNm = 30,
+      // Names callers use for the members above.
+      None = Unknown,
+      Intensity = Energy,
+      Reflective = R,
+      ReflectivePercent = RPercent,
+      Transmissive = T,
+      TransmissivePercent = TPercent,
+      Remission = Log1R,
+      Fluorescence = Emission,
+      Nmµj = Nmmicroj,
+      µjNm = microjNm,
+      µwNm = microwNm,
     }
 }

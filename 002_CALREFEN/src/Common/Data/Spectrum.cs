@@ -11,6 +11,8 @@ using CALREFEN.Common.Utility;
 
 namespace CALREFEN.Common.Data
 {
+    using Math = System.Math;
+
     [Serializable]
     [System.Runtime.Serialization.DataContract]
     [System.Runtime.Serialization.KnownType(typeof(SpectrumInformation))]
