@@ -559,6 +559,23 @@ namespace CALREFEN.Common.Utility
         }
 
         /// <summary>
+        /// Serial number of the volume whose root is the given drive letter, as the platform's
+        /// implementation reads it.
+        /// </summary>
+        public static string GetVolumeSerial(char root)
+        {
+            return PlatformSpecificImplementationRegistry.Get<IFileSystemUtilityPlatformSpecifics>().GetVolumeSerial(root);
+        }
+
+        /// <summary>
+        /// Folder of the program's entry assembly (of the calling assembly where there is none).
+        /// </summary>
+        public static string GetEntryAssemblyPath()
+        {
+            return Path.GetDirectoryName((System.Reflection.Assembly.GetEntryAssembly() ?? System.Reflection.Assembly.GetCallingAssembly()).Location);
+        }
+
+        /// <summary>
         /// Get the relative path from one path to another
         /// User must ensure that path is not already relative to relativeTo and relative to
         /// is a full qualified path
