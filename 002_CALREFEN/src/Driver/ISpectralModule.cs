@@ -16,7 +16,7 @@ namespace CALREFEN.Driver
     /// </summary>
     public interface ISpectralModule
         : IInitializable,
-              IParameterizable,
+              IParameterizable, IComposable,
               ITimeStampSynchronize,
               ITriggerInfo,
               IRemoveHardwareSpecificData

@@ -8,7 +8,7 @@ namespace CALREFEN.Driver
     /// Controls an optical multiplexer that selects which measuring channel reaches the
     /// spectrometer.
     /// </summary>
-    public interface ISpectralMultiplexerControl : IInitializable, IParameterizable
+    public interface ISpectralMultiplexerControl : IInitializable, IParameterizable, Composables.IComposable
     {
         /// <summary>
         /// Switching means the multiplexer is moving and the selected channel is not yet stable.

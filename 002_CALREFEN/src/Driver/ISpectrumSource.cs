@@ -16,7 +16,7 @@ namespace CALREFEN.Driver
     /// multiplexers and lamps have to be set before it can measure.
     /// </summary>
     public interface ISpectrumSource
-        : IParameterizable,
+        : IParameterizable, IComposable,
               ITimeStampSynchronize
     {
         /// <summary>
