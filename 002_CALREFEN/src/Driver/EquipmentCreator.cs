@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq; 
 using CALREFEN.Composables;
 using CALREFEN.Composables.Data; 
+using CALREFEN.Common.IO; 
 using CALREFEN.Properties;
 
 namespace CALREFEN.Driver

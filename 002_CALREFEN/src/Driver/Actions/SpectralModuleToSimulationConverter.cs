@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
+using CALREFEN.Common.IO;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Driver.Spectrometer.Simulation;

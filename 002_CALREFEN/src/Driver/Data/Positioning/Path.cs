@@ -4,6 +4,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Runtime.Serialization;
 using CALREFEN.Common.Data;
+using CALREFEN.Common.IO;
 using CALREFEN.Common.Logging;
 using CALREFEN.Common.Serialization;
 using CALREFEN.Common.Utility;

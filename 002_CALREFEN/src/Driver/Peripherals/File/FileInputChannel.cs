@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
+using CALREFEN.Common.IO;
 using CALREFEN.Common.Utility;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Core;

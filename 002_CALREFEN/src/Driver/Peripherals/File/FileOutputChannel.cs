@@ -3,6 +3,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
+using CALREFEN.Common.IO;
 using CALREFEN.Common.Logging;
 using CALREFEN.Common.Utility;
 using CALREFEN.Composables;
