@@ -1,26 +1,18 @@
-using CALREFEN.Access.Core;
 using CALREFEN.Babel;
-using CALREFEN.Collections;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Logging;
-using CALREFEN.Common.Standards;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Core;
-using CALREFEN.Driver.Core.LinkHandling.ExclusiveAccess;
 using CALREFEN.Driver.Data;
-using CALREFEN.Driver.Driver;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using static CALREFEN.Common.Constants.ModuleCompensationFlags;
-using static CALREFEN.Driver.Driver.LoopHandler;
-using static CALREFEN.StringUtils;
-using static CALREFEN.Driver.Driver.DarkReferenceCompensation;
 
 namespace CALREFEN.Driver.Spectrometer {
     public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase, ISpectralMeasurementUnit {

@@ -3,7 +3,6 @@ using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Core;
-using CALREFEN.Driver.Core.Spectrometer;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Constants;

@@ -6,7 +6,6 @@ using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.DIO;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Garmerio;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.SpectrometerManagement;
 using CALREFEN.Driver.Spectrometer.Centaurus.Frames;
-using CALREFEN.Common.DataServices;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Composables;
 using CALREFEN.Babel;

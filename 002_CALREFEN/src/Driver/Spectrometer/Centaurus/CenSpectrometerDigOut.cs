@@ -2,7 +2,6 @@ using CALREFEN.Driver.Core;
 using CALREFEN.Common.Data;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.DIO;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.SpectrometerManagement;
-using CALREFEN.Common.DataServices;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Composables;
 using System.Linq;
