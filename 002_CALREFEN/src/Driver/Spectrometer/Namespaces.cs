@@ -18,7 +18,6 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Service { }
 namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Spi { }
 namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.TempCtrl { }
 namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Upload { }
-namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Common { }
 namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Serializer { }
 namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Services { }
 namespace CALREFEN.Driver.Spectrometer.Centaurus.Usb { }

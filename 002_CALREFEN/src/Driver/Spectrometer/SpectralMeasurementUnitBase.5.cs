@@ -11,6 +11,7 @@ using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
+using CALREFEN.Common.IO;
 using CALREFEN.Common.Logging;
 using CALREFEN.Common.UI;
 using CALREFEN.Common.Utility;

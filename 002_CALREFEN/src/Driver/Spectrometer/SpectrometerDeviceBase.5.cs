@@ -9,6 +9,7 @@ using System.Reflection;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
+using CALREFEN.Common.IO;
 using CALREFEN.Common.Utility;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Core;

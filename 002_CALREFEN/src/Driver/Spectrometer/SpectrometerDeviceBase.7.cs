@@ -10,6 +10,7 @@ using CALREFEN.Babel;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
+using CALREFEN.Common.IO;
 using CALREFEN.Common.UI;
 using CALREFEN.Common.Utility;
 using CALREFEN.Composables;

@@ -6,6 +6,7 @@ using CALREFEN.Driver.MeasurementUnits;
 using CALREFEN.Common.Data;
 using CALREFEN.Babel;
 using CALREFEN.Common.Logging;
+using CALREFEN.Common.IO;
 using CALREFEN.Composables.Action;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;

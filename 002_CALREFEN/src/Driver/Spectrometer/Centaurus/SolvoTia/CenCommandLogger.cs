@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using CALREFEN.Common.IO;
 using CALREFEN.Common.Logging;
 using CALREFEN.Common.Utility;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
@@ -567,7 +568,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
             {
                 // Non-CZCan frames show up to 12 header bytes, a colon, then the payload; a frame
                 // shorter than 12 bytes shows all its bytes before the colon.
-                int headerLength = Math.Min(12, entry.Frame.Length);
+                int headerLength = System.Math.Min(12, entry.Frame.Length);
                 for (int b = 0; b < headerLength; b++)
                 {
                     messageBuilder.AppendFormat(" {0:X2}", entry.Frame[b]);

@@ -87,7 +87,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia {
             // For serial types the port number is parsed from the text after the first three
             // characters, so "COM7" gives 7 and "COM12" gives 12. A string of three characters or
             // fewer falls back to the portNumber argument. Other types always use the argument.
-            PortNumber = connectionType is not DeviceConnectionType.SolvoTiaRS232 and not DeviceConnectionType.RS232 or ((ConnectionString?.Length ?? 0) <= 3) ? portNumber : Convert.ToInt32(ConnectionString.Substring(3));
+            PortNumber = connectionType is not DeviceConnectionType.SolvoTiaRS232 and not DeviceConnectionType.RS232 || ((ConnectionString?.Length ?? 0) <= 3) ? portNumber : Convert.ToInt32(ConnectionString.Substring(3));
 
             if (open) {
                 Open();
@@ -337,7 +337,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia {
         public bool Reconnect(int timeoutReconnectMs, bool checkConnectionAfter, bool reconnectInBootloaderMode, int waitTimeBeforeReconnectMs) {
             // wait (if not probe) to give the device time to reboot.
             // note: timeout will be added afterwards
-            Thread.Sleep(Math.Max(reconnectInBootloaderMode ? waitTimeBeforeReconnectMs : waitTimeBeforeReconnectMs + 3000, 0));
+            Thread.Sleep(System.Math.Max(reconnectInBootloaderMode ? waitTimeBeforeReconnectMs : waitTimeBeforeReconnectMs + 3000, 0));
 
             // keep values
             var connectionType = this.ConnectionType;

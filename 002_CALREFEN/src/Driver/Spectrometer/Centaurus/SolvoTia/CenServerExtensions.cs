@@ -235,7 +235,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
                 version = Convert.ToUInt32(readDescriptorCmd.Descriptors[0].Value);
             }
 
-            return Math.Max(version, 1);
+            return System.Math.Max(version, 1);
         }
 
         /// <summary>
@@ -322,7 +322,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
                 hardwareVersion = Convert.ToUInt32(readDescriptorCmd.Descriptors[0].Value);
             }
 
-            return Math.Max(hardwareVersion, 1);
+            return System.Math.Max(hardwareVersion, 1);
         }
 
         /// <summary>

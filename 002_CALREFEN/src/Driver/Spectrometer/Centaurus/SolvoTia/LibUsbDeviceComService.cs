@@ -262,7 +262,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
 
             // The result can be smaller than requestedBytes after a read error. It can be 0 when
             // nothing new arrived.
-            return Math.Min(requestedBytes, receivedBytes - readOffset);
+            return System.Math.Min(requestedBytes, receivedBytes - readOffset);
         }
 
         /// <summary>

@@ -303,7 +303,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
             }
             while (readOffset + requestedBytes > receivedBytes);
 
-            return Math.Min(requestedBytes, receivedBytes - readOffset);
+            return System.Math.Min(requestedBytes, receivedBytes - readOffset);
         }
         /// <summary>
         /// Returns up to requestedBytes bytes; an empty or short array means a timeout. With

@@ -10,6 +10,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using CALREFEN.Common.Constants;
+using CALREFEN.Common.IO;
 using CALREFEN.Common.Logging;
 using CALREFEN.Common.Utility;
 using CALREFEN.Common.Data;

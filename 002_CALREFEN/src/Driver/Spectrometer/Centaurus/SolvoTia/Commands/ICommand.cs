@@ -147,6 +147,22 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands
         /// Address 0xFF is reserved to address every device at once.
         /// </summary>
         public const byte BroadcastAddress = 0xFF;                             // broadcast address
+
+        /// <summary>
+        /// Status a command reports when the device answered without error.
+        /// </summary>
+        protected const ushort ReturnValue_NoError = (ushort)DeviceCmdStatus.NoError;
+
+        /// <summary>
+        /// Status codes the host sets on a command itself.
+        /// </summary>
+        public enum Status_Internal : ushort
+        {
+            /// <summary>
+            /// No answer arrived within the timeout.
+            /// </summary>
+            DeviceStatus_ProtocolTimout = (ushort)DeviceCmdStatus.CmdTimeout,
+        }
         /// <summary>
         /// A null value means the answer is derived from whether CmdClassGet is nonzero.
         /// </summary>

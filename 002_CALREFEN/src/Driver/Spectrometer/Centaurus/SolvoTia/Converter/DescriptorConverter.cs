@@ -186,7 +186,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Converter
 
 					var tmpChars = ((string) entityProperty.Value).ToCharArray();
 
-					input = new byte[Math.Min(tmpChars.Length, StringMax)];
+					input = new byte[System.Math.Min(tmpChars.Length, StringMax)];
 
 					for (var i = 0; i < input.Length; i++)
 						input[i] = (byte) tmpChars[i];

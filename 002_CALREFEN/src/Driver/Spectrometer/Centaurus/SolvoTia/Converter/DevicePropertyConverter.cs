@@ -12,11 +12,11 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Converter
 	/// Converts device property list entries to properties and back. Unlike DescriptorConverter,
 	/// values here are used in BitConverter's native byte order without any swap.
 	/// </summary>
-	public class DevicePropertyConverter
+	public static class DevicePropertyConverter
 	{
 		static System.Text.UTF8Encoding _Encoding = new System.Text.UTF8Encoding();
 
-		public static string GetEntityPropertyName(ushort serviceId, uint number)
+		public static string GetEntityPropertyName(this ushort serviceId, uint number)
 		{
 			return String.Format("[P:{0}:{1}]", serviceId, number);
 		}
@@ -222,7 +222,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Converter
 				// cut.
 				int entryLength = GetDevicePropertyEntryDataSize(DevicePropertyEntryDataType.String);
 				buffer = new byte[entryLength];
-				var n = Math.Min(entryLength - 1, tmpBuffer.Length);
+				var n = System.Math.Min(entryLength - 1, tmpBuffer.Length);
 				Array.Copy(tmpBuffer, buffer, n);
 
 				int i = n;

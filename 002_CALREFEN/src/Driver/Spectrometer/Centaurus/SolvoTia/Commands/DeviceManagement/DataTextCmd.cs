@@ -39,7 +39,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.DeviceManagem
             {
                 // Text must not be null in set mode. Characters beyond 20 are cut off, and any
                 // non-ASCII character is encoded as '?'.
-                byte[] bText = Encoding.ASCII.GetBytes(Text.Substring(0, Math.Min(20, Text.Length)));
+                byte[] bText = Encoding.ASCII.GetBytes(Text.Substring(0, System.Math.Min(20, Text.Length)));
                 // The payload is always 23 bytes: 2 address bytes and 21 text bytes. Shorter text
                 // is zero-padded, so at least one trailing zero is always present.
                 _deviceComProtocol.Data = new byte[23];

@@ -674,7 +674,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Download
                         {          
                             if (hl.FullAddress > (firstAddress + numberOfUsedDataOfCurrentBlock)) // fill the gap
                             {
-                                var amountToFill = Math.Min((hl.FullAddress - firstAddress), blockSize) - numberOfUsedDataOfCurrentBlock;
+                                var amountToFill = System.Math.Min((hl.FullAddress - firstAddress), blockSize) - numberOfUsedDataOfCurrentBlock;
                                 numberOfUsedDataOfCurrentBlock += (int)amountToFill;  // jump ahead the gap, stay in the block if possible
                             }
                         }

@@ -4,7 +4,6 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.SpectrometerM
   using CALREFEN.Common.Extensions;
   using CALREFEN.Common.Logging;
   using CALREFEN.Composables;
-  using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Common;
   using System;
 
   /// <summary>

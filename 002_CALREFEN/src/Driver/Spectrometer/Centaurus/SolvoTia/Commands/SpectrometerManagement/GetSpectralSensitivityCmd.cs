@@ -2,7 +2,6 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.SpectrometerM
 {
   using CALREFEN.Babel;
   using CALREFEN.Composables;
-  using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Common;
   using System;
 
   /// <summary>
