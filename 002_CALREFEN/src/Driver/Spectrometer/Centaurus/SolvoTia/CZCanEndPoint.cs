@@ -1,5 +1,6 @@
 namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
 {
+    using CALREFEN.Babel;
     using CALREFEN.Common.Extensions;
     using System;
     using System.Net;

@@ -20,6 +20,15 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
         private static byte CR = 0x0D;
 
         private const ushort UsbMaximumDataBytes = 127;
+
+        /// <summary>
+        /// Command classes that get no answer telegram (the same values the RS232 transport checks).
+        /// </summary>
+        private enum can29MsgCmdClasses : byte
+        {
+            CMD_CLASS_NO_RESPONSE = 0x00,
+            SET_CLASS = 0x1B,
+        }
         private const int _interfaceId = 0;
         private const int _configuration = 1;
 

@@ -194,7 +194,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Converter
 
 				case DescriptorEntryDataType.SByte:
 					input = new byte[1];
-					input[0] = BitConverter.GetBytes((sbyte)entityProperty.Value)[0];
+					input[0] = BitConverter.GetBytes((short)(sbyte)entityProperty.Value)[0];
 					break;
 
 				case DescriptorEntryDataType.Byte:

@@ -46,7 +46,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.DeviceManagem
                 PropertyCollection props = new PropertyCollection();
                 foreach (DevicePropertyBuffer db in _devicePropertyBuffer)
                 {
-                    Common.Data.Property property = DevicePropertyConverter.GetEntityProperty(db);
+                    CALREFEN.Common.Data.Property property = DevicePropertyConverter.GetEntityProperty(db);
                     if (property != null) props.Add(property);
                 }
                 return props;
@@ -57,7 +57,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.DeviceManagem
                 // later set request throw in ResetRequest.
                 _devicePropertyBuffer.Clear();
                 if (value == null) return;
-                foreach (Common.Data.Property property in value)
+                foreach (CALREFEN.Common.Data.Property property in value)
                 {
                     DevicePropertyBuffer db = DevicePropertyConverter.GetBuffer(property);
                     if (db != null) _devicePropertyBuffer.Add(db);

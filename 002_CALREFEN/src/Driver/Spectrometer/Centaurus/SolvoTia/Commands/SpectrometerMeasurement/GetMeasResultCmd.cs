@@ -364,7 +364,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.SpectrometerM
             catch (ArgumentOutOfRangeException)
             {
                 // default in case wrong date / upper case occurs 
-                spectralResult.CreatedOn = hasLocalTime ? Common.Utility.CalrefenDateTime.Now : Common.Utility.CalrefenDateTime.UtcNow;
+                spectralResult.CreatedOn = hasLocalTime ? CALREFEN.Common.Utility.CalrefenDateTime.Now : CALREFEN.Common.Utility.CalrefenDateTime.UtcNow;
             }
 
 
