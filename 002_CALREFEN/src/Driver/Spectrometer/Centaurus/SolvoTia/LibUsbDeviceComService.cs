@@ -20,6 +20,15 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
         private static byte CR = 0x0D;
 
         private const ushort UsbMaximumDataBytes = 127;
+
+        /// <summary>
+        /// Command classes that get no answer telegram (the same values the RS232 transport checks).
+        /// </summary>
+        private enum can29MsgCmdClasses : byte
+        {
+            CMD_CLASS_NO_RESPONSE = 0x00,
+            SET_CLASS = 0x1B,
+        }
         private const int _interfaceId = 0;
         private const int _configuration = 1;
 
@@ -262,7 +271,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
 
             // The result can be smaller than requestedBytes after a read error. It can be 0 when
             // nothing new arrived.
-            return Math.Min(requestedBytes, receivedBytes - readOffset);
+            return System.Math.Min(requestedBytes, receivedBytes - readOffset);
         }
 
         /// <summary>

@@ -186,7 +186,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Converter
 
 					var tmpChars = ((string) entityProperty.Value).ToCharArray();
 
-					input = new byte[Math.Min(tmpChars.Length, StringMax)];
+					input = new byte[System.Math.Min(tmpChars.Length, StringMax)];
 
 					for (var i = 0; i < input.Length; i++)
 						input[i] = (byte) tmpChars[i];
@@ -194,7 +194,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Converter
 
 				case DescriptorEntryDataType.SByte:
 					input = new byte[1];
-					input[0] = BitConverter.GetBytes((sbyte)entityProperty.Value)[0];
+					input[0] = BitConverter.GetBytes((short)(sbyte)entityProperty.Value)[0];
 					break;
 
 				case DescriptorEntryDataType.Byte:
