@@ -60,7 +60,7 @@ namespace CALREFEN.IO
         /// Gets the SpectralFileType by file name.
         /// </summary>
         /// <param name="path">The path.</param>
-        public static SpectralFileType ToSpectralFileType(string path)
+        public static SpectralFileType ToSpectralFileType(this string path)
         {
             // A null path is treated as having no extension and falls through to
             // NotSupportedException instead of throwing ArgumentNullException.

@@ -262,7 +262,7 @@ namespace CALREFEN.Referencing.Certificates
                 {
                     // Add throws on a repeated key, but GroupBy gives each lamp type only once.
                     bundleObject.CertificateFiles.Add(dataGroups.Key, new NamedByteDataCollection());
-                    ((List<NamedByteData>)bundleObject.CertificateFiles[dataGroups.Key]).AddRange(dataGroups.Select(x => new NamedByteData(x.Name, x.Data,0)));
+                    ((List<NamedByteData>)bundleObject.CertificateFiles[dataGroups.Key]).AddRange(dataGroups.Select(x => new NamedByteData(x.Name, x.Data)));
                 }
             }
             catch (Exception e)

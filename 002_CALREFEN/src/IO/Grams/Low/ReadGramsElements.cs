@@ -1,3 +1,4 @@
+using static CALREFEN.IO.Grams.Low.Dims;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Utility;
