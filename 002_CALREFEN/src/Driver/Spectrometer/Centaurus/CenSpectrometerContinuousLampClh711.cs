@@ -19,9 +19,10 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
     using CALREFEN.Driver.Spectrometer.Centaurus.Element;
     using CALREFEN.LocalizationService;
     using CALREFEN.Common;
+    using CALREFEN.Common.Constants;
     using CALREFEN.Common.UI;
     using CALREFEN.Common.Utility;
-    using CALREFEN.Driver.Core.SpectralContinuousLampBase;
+    using static CALREFEN.Driver.Core.SpectralContinuousLampBase;
     using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
     using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.LampControl;
     using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.MotorOss;
@@ -39,7 +40,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         : CenSpectrometerContinuousLampBase,
           ILampControlStatus
     {
-        [Reflection.ReflectionKnownType]
+        [CALREFEN.Common.Reflection.ReflectionKnownType]
         public enum LampFilter
         {
             [LocalizedDescription("no filter")]
@@ -54,7 +55,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         /// Values are sent to the motor as a byte by SwitchMotorInternal, so the numbers must match
         /// the positions of the shutter motor.
         /// </summary>
-        [Reflection.ReflectionKnownType]
+        [CALREFEN.Common.Reflection.ReflectionKnownType]
         public enum MotorPosition
         {
             OpenWithNoFilter = 1,
