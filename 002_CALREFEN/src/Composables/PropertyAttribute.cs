@@ -247,7 +247,7 @@ namespace CALREFEN.Composables
             if (MinValue != null && MaxValue != null && Convert.ToDouble(MinValue) > Convert.ToDouble(MaxValue))
                 throw new ArgumentException($"MaxValue {MaxValue} must be greater than MinValue {MinValue}");
 
-            EditorType = EditorType.None;
+            EditorType = EditorType.Unspecified;
 
             PropertyInfo = null;
             Target = null;
