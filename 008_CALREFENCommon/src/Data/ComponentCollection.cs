@@ -4,10 +4,11 @@ using System.Collections.ObjectModel;
 namespace CALREFEN.Common.Data
 {
     /// <summary>
-    /// Entity component collection: the base of the framework's named collections.
+    /// Entity component collection: the base of the framework's named collections; it reports
+    /// changes, as the composable collections promise.
     /// </summary>
     /// <typeparam name="T">Type of the components.</typeparam>
-    public class ComponentCollection<T> : Collection<T>
+    public class ComponentCollection<T> : ObservableCollection<T>
     {
         /// <summary>
         /// Creates an empty collection.
