@@ -90,7 +90,7 @@ namespace RalsaRo.CAN
                 // This overwrites the hold set just above, so the hold depends only on the signal
                 // state of this request.
                 _holdStopBroadcast = 
-                    request.SignalState == HoldSignalState.OperatorIntendsToStopAdministrativeControl || 
+                    request.SignalState == HoldSignalState.HoldAllDevices || 
                     request.SignalState == HoldSignalState.DevicesWithModifiedBroadcastState;
 
             }

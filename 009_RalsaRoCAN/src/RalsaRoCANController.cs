@@ -142,7 +142,7 @@ namespace RalsaRo.CAN
 		/// <summary>
 		/// The last state signaled via CAN.
 		/// </summary>
-		private WavelengthAccuracyStatus _wavelengthAccuracyStatus = WavelengthAccuracyStatus.Ok;
+		private WavelengthAccuracyStatus _wavelengthAccuracyStatus = WavelengthAccuracyStatus.Valid;
 
 		/// <summary>
 		/// The last wavelength deviation signaled via CAN.
@@ -569,7 +569,7 @@ namespace RalsaRo.CAN
 		/// <param name="state">The new state.</param>
 		public void SetWindowCleanlinessState(bool state)
 		{
-			var newWindowState = state ? measuringwindowstatus.Dirty : measuringwindowstatus.Ok;
+			var newWindowState = state ? measuringwindowstatus.failure : measuringwindowstatus.Ok;
 			if (newWindowState == this._windowState)
 			{
 				return;
@@ -579,7 +579,7 @@ namespace RalsaRo.CAN
 			this._windowState = newWindowState;
 
 			// Resend last message. In fact the window state is the only parameter that can change within that message.
-			var message = new MessageType10(this._serialNumber, false, this._lampState.ToCanType(), false, SensorType.InteractanceHead, this._windowState);
+			var message = new MessageType10(this._serialNumber, false, this._lampState.ToCanType(), false, SensorType.RalsaRo3000, this._windowState);
 			this.SendRalsaRoMessage(message);
 		}
 
@@ -601,7 +601,7 @@ namespace RalsaRo.CAN
 			this._lampState = state;
 
 			// Send message with current state information immediatly.
-			this.SendRalsaRoMessage(new MessageType10(this._serialNumber, false, this._lampState.ToCanType(), false, SensorType.InteractanceHead, this._windowState));
+			this.SendRalsaRoMessage(new MessageType10(this._serialNumber, false, this._lampState.ToCanType(), false, SensorType.RalsaRo3000, this._windowState));
 		}
 
 		/// <summary>
@@ -610,7 +610,7 @@ namespace RalsaRo.CAN
 		/// <param name="state">The new state.</param>
 		public void SetFailureState(bool state)
 		{
-			var newFailureState = state ? internalprocessfailure.failure : internalprocessfailure.noFailure;
+			var newFailureState = state ? internalprocessfailure.Failure : internalprocessfailure.noFailure;
 			if (newFailureState == this._failureState)
 			{
 				return;
@@ -644,10 +644,10 @@ namespace RalsaRo.CAN
 				value = 0;
 			}
 
-			// With an FCS controller the value is capped at 100; for all controllers it is capped
+			// With an HMS (forage) controller the value is capped at 100; for all controllers it is capped
 			// at 6553.5, which is 65535 in steps of 0.1. For example, 7000 becomes 6553.5, and -3
 			// becomes 0.
-			if (this.Controller == ControllerType.FCS && value > 100)
+			if (this.Controller == ControllerType.HMS && value > 100)
 			{
 				value = 100;
 			}
@@ -824,7 +824,7 @@ namespace RalsaRo.CAN
 		public void ConnectController(ControllerType controller, ICalibrationDescription[] availableCalibrations, ICalibrationDescription[] selectedCalibrations)
 		{
 			// Send first package with handshake information.
-			var hlMessage1 = new MessageType10(this._serialNumber, true, this._lampState.ToCanType(), false, SensorType.InteractanceHead, this._windowState);
+			var hlMessage1 = new MessageType10(this._serialNumber, true, this._lampState.ToCanType(), false, SensorType.RalsaRo3000, this._windowState);
 			this.SendRalsaRoMessage(hlMessage1);
 
 			// Send software number.
@@ -852,7 +852,7 @@ namespace RalsaRo.CAN
 				{
 					return true;
 				}
-				if (x.IsForage && controller == ControllerType.FCS)
+				if (x.IsForage && controller == ControllerType.HMS)
 				{
 					return true;
 				}
@@ -1000,7 +1000,7 @@ namespace RalsaRo.CAN
 		private void OnRequestHandShake()
 		{
 			// Send first package with handshake request information.
-			var hlMessage1 = new MessageType10(this._serialNumber, false, lightsourcestate.on, true, SensorType.InteractanceHead, measuringwindowstatus.Ok);
+			var hlMessage1 = new MessageType10(this._serialNumber, false, lightsourcestate.on, true, SensorType.RalsaRo3000, measuringwindowstatus.Ok);
 			this.SendRalsaRoMessage(hlMessage1);
 		}
 
@@ -1189,7 +1189,7 @@ namespace RalsaRo.CAN
 		private void OnTimerSixtySeconds()
 		{
 			// Send message with current window information.
-			var hlMessage1 = new MessageType10(this._serialNumber, false, this._lampState.ToCanType(), false, SensorType.InteractanceHead, this._windowState);
+			var hlMessage1 = new MessageType10(this._serialNumber, false, this._lampState.ToCanType(), false, SensorType.RalsaRo3000, this._windowState);
 			this.SendRalsaRoMessage(hlMessage1);
 
 			// Send software number.

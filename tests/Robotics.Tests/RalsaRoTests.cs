@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Linq;
 using System.Net.Sockets;
 using System.Runtime.Serialization.Json;
+using System.Threading;
 using System.Threading.Tasks;
+using RalsaRo.CAN;
 using RalsaRo.CAN.Data;
 using RalsaRo.CAN.Messages;
 using RalsaRo.CAN.Messages.Constants;
@@ -71,8 +75,103 @@ namespace Robotics.Tests
 		}
 	}
 
+	/// <summary>
+	/// A CAN bus in memory: frames handed to Receive are read by the controller, frames it sends are kept.
+	/// </summary>
+	internal sealed class InMemoryCanConnection : ICanConnection
+	{
+		private readonly ConcurrentQueue<byte[]> _incoming = new ConcurrentQueue<byte[]>();
+		private readonly List<byte[]> _sent = new List<byte[]>();
+
+		public List<byte[]> Sent
+		{
+			get { lock (_sent) return _sent.ToList(); }
+		}
+
+		public void Receive(byte[] frame) => _incoming.Enqueue(frame);
+
+		public bool WaitForSent(Func<byte[], bool> match, TimeSpan timeout)
+		{
+			return SpinWait.SpinUntil(() => Sent.Any(match), timeout);
+		}
+
+		public bool SendMessage(byte[] message)
+		{
+			lock (_sent) _sent.Add(message);
+			return true;
+		}
+
+		public bool TryReceiveMessage(out byte[] message) => _incoming.TryDequeue(out message);
+
+		public void SetCANBaudrate(int baudRate) { }
+		public void SetCANModeRegister(byte mode) { }
+		public void SetCANErrorWarningLimitRegister(byte errorWarningLimit) { }
+		public void SetCANSleepClearRegister(byte sleepClear) { }
+		public void SetCANWakeUpFlagsRegister(byte wakeUpFlags) { }
+		public void SetCANIdentifier(byte[] identifier) { }
+		public void SetCANAcceptanceFilterMode(byte acceptanceFilterMode) { }
+		public void SetCANAcceptanceFilter(byte[] acceptanceFilter) { }
+		public void InitCAN() { }
+		public void DeInitCAN() { }
+	}
+
+	/// <summary>
+	/// A device board with no real-time clock and a steady 25 °C.
+	/// </summary>
+	internal sealed class BoardStandIn : IHardwareAccess
+	{
+		private ShutdownState _shutdownState;
+
+		public bool IsEnabled { get; set; } = true;
+		public bool IsInitialized { get; private set; }
+		public bool Init() => IsInitialized = true;
+		public bool Deinit() => !(IsInitialized = false);
+		public void SetRTCCenturyBase(short centuryBase) { }
+		public bool GetRTCValidity() => false;
+		public DateTime? GetRTCTime() => null;
+		public void SetRTCTime(DateTime dateTime) { }
+		public void SetTemperatureShutdownLevelLow(short level) { }
+		public void SetTemperatureShutdownLevelHigh(short level) { }
+		public void SetTemperatureWarningLevelLow(short level) { }
+		public void SetTemperatureWarningLevelHigh(short level) { }
+		public void SetTemperatureShutdownDelayTime(int delay) { }
+		public void SetTemperatureShutdownLevelEnableLow(bool enabled) { }
+		public void SetTemperatureShutdownLevelEnableHigh(bool enabled) { }
+		public void SetShutdownState(ShutdownState state, double moduleTemperature) => _shutdownState = state;
+		public ShutdownState GetShutdownState() => _shutdownState;
+		public int GetTemperature() => 25;
+		public uint GetOperatingHours() => 0;
+	}
+
 	public class RalsaRoTests
 	{
+		[Fact]
+		public void RalsaRoCANController_AnswersTlaRequestOverCanConnection()
+		{
+			var connection = new InMemoryCanConnection();
+			var controller = new RalsaRoCANController(new BoardStandIn(), connection, 1, 2, new RalsaRoCANControllerConfiguration(true));
+			Assert.True(controller.Init());
+			try
+			{
+				// The controller claims its address 300 ms after Init; only then does it answer.
+				Assert.True(connection.WaitForSent(frame => frame[1] == 0xEE && frame[2] == 0xFF, TimeSpan.FromSeconds(5)));
+				// The claim flag is set just after the claim is sent, so the request is repeated until answered.
+				var tlaRequest = new byte[] { 0x18, 0xEA, 0xAF, 0x26, 0x00, 0x00, 0x09, 0xFF, 0x00, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
+				Assert.True(SpinWait.SpinUntil(() =>
+				{
+					connection.Receive(tlaRequest);
+					return connection.WaitForSent(frame => frame[1] == 0xFF && frame[2] == 0x09, TimeSpan.FromMilliseconds(300));
+				}, TimeSpan.FromSeconds(5)));
+				var response = connection.Sent.Last(frame => frame[1] == 0xFF && frame[2] == 0x09);
+				Assert.Equal(CanMessage.DeviceId.Controller, response[3]);
+				Assert.Equal(new byte[] { 0x4E, 0x49, 0x52 }, response.Skip(6).Take(3));
+			}
+			finally
+			{
+				controller.Deinit();
+			}
+		}
+
 		[Fact]
 		public void MessageFactory_EncodedStartupMessage_DecodesOnControllerPgn()
 		{
