@@ -37,3 +37,4 @@ using System.Runtime.InteropServices;
 [assembly: AssemblyVersion("2.12.0.0")]
 [assembly: AssemblyFileVersion("0.9.0.0")]
 [assembly: InternalsVisibleTo("CALREFEN.Diagnostics")]
+[assembly: InternalsVisibleTo("Robotics.Tests")]

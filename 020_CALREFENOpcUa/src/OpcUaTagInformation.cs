@@ -56,8 +56,8 @@ namespace CALREFEN.Opc.Ua
 
             var accessLevel = nodeInfo.Attribute(OpcAttribute.AccessLevel)?.Value?.As(OpcAccessLevel.None);
             this.AccessType = accessLevel?.HasFlag(OpcAccessLevel.CurrentWrite) == true && isReadable
-                ? TagAccessType.ReadWrite
-                : TagAccessType.ReadOnly;
+                ? TagAccessType.Full
+                : TagAccessType.Read;
 
             this.NodeType = OpcUaNodeType.Undefined;
         }
@@ -80,8 +80,8 @@ namespace CALREFEN.Opc.Ua
             this.DataType = node.DataType.ToType(node.ValueRank == 1);
             var isReadable = OpcUaExtensions.ToOpcDataType(this.DataType, out _) != OpcDataType.Variant;
             this.AccessType = node.AccessLevel.HasFlag(OpcAccessLevel.CurrentWrite) && isReadable 
-                ? TagAccessType.ReadWrite
-                : TagAccessType.ReadOnly;
+                ? TagAccessType.Full
+                : TagAccessType.Read;
 
             this.NodeType = OpcUaNodeType.Undefined;
         }       

@@ -1,4 +1,4 @@
-// Stand-in for the OPC UA framework (not served): licensing, platform and certificate hooks.
+// Stand-in for the OPC UA framework (not served): licensing and certificate hooks.
 using System;
 using System.Security.Cryptography.X509Certificates;
 
@@ -20,17 +20,6 @@ namespace Opc.UaFx
 		public bool IsExpired => false;
 
 		public bool IsEvaluation => true;
-	}
-
-	public enum TargetPlatform
-	{
-		Windows,
-		Linux
-	}
-
-	public static class Framework
-	{
-		public static TargetPlatform TargetPlatform => OperatingSystem.IsLinux() ? TargetPlatform.Linux : TargetPlatform.Windows;
 	}
 
 	public sealed class OpcCertificateQueryEventArgs : EventArgs

@@ -1,8 +1,10 @@
 using System;
 using System.ServiceModel;
+using CALREFEN.Babel;
 using System.Text;
 using CALREFEN.Licensing;
 using CALREFEN.Licensing.Thales;
+using CALREFEN.Opc.Ua;
 using Update.SystemControlApi;
 using Update.UpdateApi;
 using Xunit;
@@ -59,6 +61,12 @@ namespace Robotics.Tests
 			ILicensingService service = ThalesLicensingService.GetInstance();
 
 			Assert.False(service.IsLicensed(new LicenseFeature("MI_OSS_GalmeDor", "1.0")));
+		}
+
+		[Fact]
+		public void OpcUaFxAdvancedHelper_SetLicense_RefusesWithoutFullLicence()
+		{
+			Assert.Throws<LocalizableException>(() => OpcUaFxAdvancedHelper.SetLicense());
 		}
 	}
 }
