@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Windows.Input;
 
 namespace CALREFEN.UI.Base
 {
@@ -15,6 +16,20 @@ namespace CALREFEN.UI.Base
         private UIObservableCollection<TItem> _subItems;
         private bool _isSelected;
         private bool _isExpanded;
+
+        protected TreeItemViewModelBase()
+        {
+            ExpandCommand = new RelayCommand(() => IsExpanded = !IsExpanded);
+        }
+
+        /// <summary>
+        /// Toggles IsExpanded.
+        /// </summary>
+        public ICommand ExpandCommand { get; }
+
+        public ICommand LeftClickCommand { get; protected set; }
+
+        public ICommand LeftDoubleClickCommand { get; protected set; }
 
         /// <summary>
         /// The tree that holds this item; null while it is in none.
