@@ -14,10 +14,10 @@ using CALREFEN.Driver.Data;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Extensions;
-using CALREFEN.Referencing.Exceptions;
 
 namespace CALREFEN.Referencing
 {
+    using Math = System.Math;
     public class SpectralExternalReferenceMeasurement
         : SpectralReferenceMeasurementBase, IExternalReferenceMeasurement
     {

@@ -19,12 +19,11 @@ using CALREFEN.Common.Utility;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Constants;
 using CALREFEN.Driver.Data.Positioning;
-using CALREFEN.Driver.Data.Settings;
 using CALREFEN.Driver.Exceptions;
-using CALREFEN.Driver.PositioningChannel.Plc.BootProject;
 using CALREFEN.Driver.PositioningChannel.Plc.TelegramMembers;
 using CALREFEN.Driver.PositioningChannel.Plc.TelegramTypes;
 using CALREFEN.Driver.Data.PositioningSystem;
+using Move = CALREFEN.Driver.Data.Positioning.Move;
 
 using Logger = CALREFEN.Common.Logging.Logger;
     
@@ -550,7 +549,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
     private void SetState(PlcStateRequest cecxStateRequest)
     {
       Logger.Information("CALREFEN.Driver.Positioning", $"Setting state: {cecxStateRequest} ");
-      var commandTelegram = new PLCCommandTelegram(PLCCommandId.SetState, (short)cecxStateRequest);
+      var commandTelegram = new PLCCommandTelegram(PLCCommandId.SetStateRequest, (short)cecxStateRequest);
       PLCCommandTelegram responseTelegram;
       if (PlcType == PlcPositioningDevice.PlcTypeEnum.Cecx)
         responseTelegram = SendAndReceive<PLCCommandTelegram>(_controlSocket, commandTelegram);
@@ -569,7 +568,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
 
     private void InitTraverse()
     {
-      SetState(PlcStateRequest.Init);
+      SetState(PlcStateRequest.GOTO_INITIALIZED);
 
       _statusUpdated.Reset();
 
@@ -854,7 +853,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
             // Leaving the ERROR state is followed by an Init request so the traverse is usable
             // again without a manual restart.
             if (CurrentState == PlcState.ERROR && statusTel.Status.CECXState != PlcState.ERROR)
-              SetState(PlcStateRequest.Init);
+              SetState(PlcStateRequest.GOTO_INITIALIZED);
 
             _isTraverseInitialized = statusTel.Status.IsInitialized;
             CurrentState = statusTel.Status.CECXState;
@@ -1066,9 +1065,9 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           
           // The request to enter programming mode is sent a second time if the first 500 ms wait
           // for the state runs out.
-          var stateRequestSent = SetState(PlcStateRequest.Program, PlcState.POSITIONPROGRAMMING, 500);
+          var stateRequestSent = SetState(PlcStateRequest.GOTO_POSITIONPROGRAMMING, PlcState.POSITIONPROGRAMMING, 500);
           if (!stateRequestSent)
-            stateRequestSent = SetState(PlcStateRequest.Program, PlcState.POSITIONPROGRAMMING, 500);
+            stateRequestSent = SetState(PlcStateRequest.GOTO_POSITIONPROGRAMMING, PlcState.POSITIONPROGRAMMING, 500);
 
           if (!stateRequestSent)
             throw new PositioningException(($"Unable to set path. Timeout waiting for state POSITIONPROGRAMMING. Current state is {_plcState}. Event socket buffer size: {_eventSocket.Available}").Localize());
@@ -1078,7 +1077,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           var noOfPos = GetPositionCount(path);
           var curPosIndex = 0;
 
-          var ct = new PLCCommandTelegram(PLCCommandId.ClearPositionMemory, 0);
+          var ct = new PLCCommandTelegram(PLCCommandId.WritePosition, 0);
           PLCCommandTelegram responseTelegram;
           if (PlcType == PlcPositioningDevice.PlcTypeEnum.Cecx)
             responseTelegram = SendAndReceive<PLCCommandTelegram>(_controlSocket, ct);
@@ -1106,7 +1105,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           else
             SendAndReceive<PLCPositionTelegram>(_controlSocket, tel.SwapByteOrder(), false);
 
-          var repeatcount = new PLCCommandTelegram(PLCCommandId.SetPatternRepeat, path.RepeatCount);
+          var repeatcount = new PLCCommandTelegram(PLCCommandId.SetPatternRepeatCount, path.RepeatCount);
           if (PlcType == PlcPositioningDevice.PlcTypeEnum.Cecx)
             responseTelegram = SendAndReceive<PLCCommandTelegram>(_controlSocket, repeatcount);
           else
@@ -1128,7 +1127,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
 
           // Leaving programming mode through Init is tried twice, 2 s each, before the path write
           // is reported as failed.
-          if (!(SetState(PlcStateRequest.Init, PlcState.INITIALIZED, 2000) || SetState(PlcStateRequest.Init, PlcState.INITIALIZED, 2000)))
+          if (!(SetState(PlcStateRequest.GOTO_INITIALIZED, PlcState.INITIALIZED, 2000) || SetState(PlcStateRequest.GOTO_INITIALIZED, PlcState.INITIALIZED, 2000)))
             throw new PositioningException("Error while setting path. Timeout waiting for state INITIALIZED. Current state: ".Localize() + _plcState);
         }
       }
@@ -1147,7 +1146,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
         };
         for (var j = 0; j < noOfAxis; j++)
         {
-          tel.Value[j].PositionValue = (int) Math.Round(actionPos.PositionValues[j]);
+          tel.Value[j].PositionValue = (int) System.Math.Round(actionPos.PositionValues[j]);
           tel.Value[j].Acceleration = 0;
           tel.Value[j].Deceleration = 0;
           tel.Value[j].Velocity = 0;
@@ -1156,8 +1155,8 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           tel.Value[j].AxisPositionIndex = (short) j;
           tel.Value[j].ActionPositionIndex = (short) actionIndex;
           tel.Value[j].DurationMs = (short) actionPos.DurationMs;
-          tel.Value[j].BeginPositionValue = (int) Math.Round(actionPos.BeginPositionValues[j]);
-          tel.Value[j].EndPositionValue = (int) Math.Round(actionPos.EndPositionValues[j]);
+          tel.Value[j].BeginPositionValue = (int) System.Math.Round(actionPos.BeginPositionValues[j]);
+          tel.Value[j].EndPositionValue = (int) System.Math.Round(actionPos.EndPositionValues[j]);
           
           // ActionParameter:
           // Post-Processor styles and colors are converted to double on managed site and marshalled to float by conversion to uint
@@ -1209,7 +1208,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
       };
       for (var j = 0; j < noOfAxis; j++)
       {
-        tel.Value[j].PositionValue = (int) Math.Round(move.AxisPositions[j].PositionValue);
+        tel.Value[j].PositionValue = (int) System.Math.Round(move.AxisPositions[j].PositionValue);
         tel.Value[j].Acceleration = (float) move.AxisPositions[j].AccRamp;
         tel.Value[j].Deceleration = (float) move.AxisPositions[j].DecRamp;
         tel.Value[j].Velocity = (float) move.AxisPositions[j].Velocity;
@@ -1257,7 +1256,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
       {
         var watch = new Stopwatch();
         watch.Start();
-        var tel = new PLCCommandTelegram (PLCCommandId.RequestTimeStamp, 0);
+        var tel = new PLCCommandTelegram (PLCCommandId.SyncTimeStamp, 0);
         // The local reference is taken before the request goes out, so the pairing is off by at
         // most the round trip logged below.
         _refTimeStamp = CalrefenDateTime.UtcNow;
@@ -1284,7 +1283,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
         throw new PositioningException("The service is not initialized. Call Init() before making a call to ReadDigitalIns().".Localize());
       lock (_setPathLock)
       {
-        var cl = new PLCCommandTelegram(PLCCommandId.GetLinespeed, int.MaxValue);
+        var cl = new PLCCommandTelegram(PLCCommandId.GetLineSpeed, int.MaxValue);
         PLCCommandTelegram rl;
         if (PlcType == PlcPositioningDevice.PlcTypeEnum.Cecx)
           rl = SendAndReceive<PLCCommandTelegram>(_controlSocket, cl);
@@ -1307,7 +1306,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
         // Line speed travels as an integer in hundredths: 1.25 is sent as 125, and ReadLinespeed
         // divides by 100 on the way back.
         var bits = (int) (decimalChannelScan * 100);
-        var command = new PLCCommandTelegram(PLCCommandId.SetLinespeed, bits);
+        var command = new PLCCommandTelegram(PLCCommandId.SetLineSpeed, bits);
         if (PlcType == PlcPositioningDevice.PlcTypeEnum.Cecx)
           SendAndReceive<PLCCommandTelegram>(_controlSocket, command);
         else
@@ -1503,7 +1502,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           return;
         }
 
-        SetState(PlcStateRequest.Run);
+        SetState(PlcStateRequest.GOTO_AUTOMATIC_MODE);
 
         // Waits up to 2 s for the RunStarted event telegram; Run retries the whole request up to
         // three times.
@@ -1536,7 +1535,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           }
           else
           {
-            var res = SetState(PlcStateRequest.Stop, PlcState.STOPPED, 2000);
+            var res = SetState(PlcStateRequest.GOTO_STOPPED, PlcState.STOPPED, 2000);
             if (!res)
               throw new PositioningException("Wait for state CECXState.STOPPED timed out.".Localize());
           }
