@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Abt.Controls.SciChart.ChartModifiers;
 using Abt.Controls.SciChart.Model.DataSeries;
+using Abt.Controls.SciChart.Numerics;
 using Abt.Controls.SciChart.Rendering.Common;
 using Abt.Controls.SciChart.Visuals;
 using Abt.Controls.SciChart.Visuals.Axes;
@@ -164,15 +165,6 @@ namespace Abt.Controls.SciChart.Visuals.Axes
 
 namespace Abt.Controls.SciChart.Visuals.RenderableSeries
 {
-    public enum ResamplingMode
-    {
-        None,
-        Auto,
-        Max,
-        Min,
-        MinMax
-    }
-
     public interface IRenderableSeries
     {
         IDataSeries DataSeries { get; set; }
@@ -280,6 +272,28 @@ namespace Abt.Controls.SciChart.Visuals.RenderableSeries
     }
 }
 
+namespace Abt.Controls.SciChart.Numerics
+{
+    public enum ResamplingMode
+    {
+        None,
+        Auto,
+        Max,
+        Min,
+        MinMax
+    }
+}
+
+namespace Abt.Controls.SciChart.Visuals.Annotations
+{
+    public enum HorizontalAnchorPoint
+    {
+        Left,
+        Center,
+        Right
+    }
+}
+
 namespace Abt.Controls.SciChart.Rendering.Common
 {
     public interface IPen2D : IDisposable
@@ -315,6 +329,31 @@ namespace Abt.Controls.SciChart.Rendering.Common
         void DrawLine(IPen2D pen, Point pt1, Point pt2);
         void FillRectangle(IBrush2D brush, Point pt1, Point pt2);
         void DrawQuad(IPen2D pen, Point pt1, Point pt2);
+    }
+}
+
+namespace Abt.Controls.SciChart
+{
+    /// <summary>
+    /// Zooms the axes to the dragged rectangle.
+    /// </summary>
+    public class RubberBandXyZoomModifier : ChartModifierBase
+    {
+        public bool IsXAxisOnly { get; set; }
+
+        protected virtual IRange PerformZoomOnAxis(IAxis axis, Rect zoomRect)
+        {
+            return axis.FlipCoordinates
+                       ? PerformZoomOnAxis(axis, zoomRect.Top, zoomRect.Bottom)
+                       : PerformZoomOnAxis(axis, zoomRect.Left, zoomRect.Right);
+        }
+
+        protected virtual IRange PerformZoomOnAxis(IAxis axis, double fromCoord, double toCoord)
+        {
+            var range = new DoubleRange(Math.Min(fromCoord, toCoord), Math.Max(fromCoord, toCoord));
+            axis.VisibleRange = range;
+            return range;
+        }
     }
 }
 
@@ -374,28 +413,6 @@ namespace Abt.Controls.SciChart.ChartModifiers
         }
 
         public ObservableCollection<ChartModifierBase> ChildModifiers { get; } = new ObservableCollection<ChartModifierBase>();
-    }
-
-    /// <summary>
-    /// Zooms the axes to the dragged rectangle.
-    /// </summary>
-    public class RubberBandXyZoomModifier : ChartModifierBase
-    {
-        public bool IsXAxisOnly { get; set; }
-
-        protected virtual IRange PerformZoomOnAxis(IAxis axis, Rect zoomRect)
-        {
-            return axis.FlipCoordinates
-                       ? PerformZoomOnAxis(axis, zoomRect.Top, zoomRect.Bottom)
-                       : PerformZoomOnAxis(axis, zoomRect.Left, zoomRect.Right);
-        }
-
-        protected virtual IRange PerformZoomOnAxis(IAxis axis, double fromCoord, double toCoord)
-        {
-            var range = new DoubleRange(Math.Min(fromCoord, toCoord), Math.Max(fromCoord, toCoord));
-            axis.VisibleRange = range;
-            return range;
-        }
     }
 
     /// <summary>
