@@ -53,10 +53,6 @@ namespace CALREFEN.UI.ViewModel.ResultView
 {
 }
 
-namespace CALREFEN.UI.WPF.Annotations
-{
-}
-
 namespace CALREFEN.UI.WPF.Appearance.Default
 {
 }
