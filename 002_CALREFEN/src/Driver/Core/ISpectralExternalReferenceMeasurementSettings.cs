@@ -12,7 +12,7 @@ namespace CALREFEN.Driver.Core
 
         bool IgnoresMinimumReferenceForNormalization { get; set; }
 
-        DarkOnExternalReferenceBehavior DarkOnExternalReferenceBehavior { get; set; }
+        Driver.DarkOnExternalReferenceBehavior DarkOnExternalReferenceBehavior { get; set; }
 
         double ReferenceMeasurementMeasuringTimeMs { get; set; }
     }

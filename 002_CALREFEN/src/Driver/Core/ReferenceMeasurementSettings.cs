@@ -18,7 +18,7 @@ namespace CALREFEN.Driver.Core
         [DataMember(Name = nameof(IgnoresMinimumReferenceForNormalization))]
         public bool IgnoresMinimumReferenceForNormalization { get; set; }
         [DataMember(Name = nameof(DarkOnExternalReferenceBehavior))]
-        public DarkOnExternalReferenceBehavior DarkOnExternalReferenceBehavior { get; set; }
+        public Driver.DarkOnExternalReferenceBehavior DarkOnExternalReferenceBehavior { get; set; }
 
         #endregion
 

@@ -18,7 +18,7 @@ namespace CALREFEN.Driver.Core
         [DataMember(Name = "IgnoresMinimumReferenceForNormalization")]
         public bool IgnoresMinimumReferenceForNormalization { get; set; }
         [DataMember(Name = "DarkOnExternalReferenceBehavior")]
-        public DarkOnExternalReferenceBehavior DarkOnExternalReferenceBehavior { get; set; }
+        public Driver.DarkOnExternalReferenceBehavior DarkOnExternalReferenceBehavior { get; set; }
         [DataMember(Name = "MaxRefreshTimeInSecondsForExternalReference")]
         public int MaxRefreshTimeInSecondsForExternalReference { get; set; }
         /// <summary>
