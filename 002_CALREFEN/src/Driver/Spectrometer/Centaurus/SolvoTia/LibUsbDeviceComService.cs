@@ -29,6 +29,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
             CMD_CLASS_NO_RESPONSE = 0x00,
             SET_CLASS = 0x1B,
         }
+
         private const int _interfaceId = 0;
         private const int _configuration = 1;
 
