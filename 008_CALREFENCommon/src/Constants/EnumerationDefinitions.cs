@@ -63,6 +63,27 @@ namespace CALREFEN.Common.Constants
     ListBoxSingleSelection = FlaggedEnumAsStdEnum,
     SelectFile = FileSelector,
     LicenseKeyFileWithIdGeneratorButton = LicenseKeyFileWithIdGen,
+    // Editors that have no view of their own: the property editor picks one by the property's type.
+    AmsNetId, BehaviorWithDecoration, Binary, ButtonInRowUsingDefaultCommand, CbList, Combo, ComboBox,
+    ComboBoxInteractive, ComboBoxWithCustomEntry, ComboList, Combobox, Composite, DigitalOut,
+    DigitalOutConfiguration, DropDown, Dropdown, DynamicRowType, Enum, Enumeration,
+    EthernetDeviceConfiguration, IntegerRange, IntegerRangeSelector, InvalidIndex, IpConfigurationEditor,
+    ListBox, ListSelect, OpenMacroEditor, Options, Range, ReadOnlyDropDown, SelectSingleFromList, Selection,
+    SharedDirectoryCALREFEN, SlotIndexEnum, SpinBox, Spinner, StartTriggerConfiguration, StatusChannel,
+    String, TextBox, TextWideElli, UISelectComboBox, UInt32Combobox, WhitelistEnumeration, XmlEditor,
+    // Other names callers use for the editors above.
+    BitSelect = BitConfiguration, DigitalMask = BitConfiguration,
+    DefaultBehaviorMapping = DefaultBehaviourMapping, DefaultBehaviourMap = DefaultBehaviourMapping,
+    DirectoryPath = FolderSelector, Folder = FolderSelector, FolderBrowse = FolderSelector,
+    Path = FolderSelector,
+    EthernetDeviceIpAddress = EthernetDeviceIPAddress,
+    File = FileSelector, FileName = FileSelector, FileNameEditor = FileSelector, FileOpen = FileSelector,
+    FileOpenDialog = FileSelector, FilePath = FileSelector, FileSelection = FileSelector,
+    FileNamedByteData = DataFile, LoadableByteData = DataFile,
+    IP = IPAddress, IPAdress = IPAddress, IpAddress = IPAddress,
+    None = Unspecified,
+    OperationBehaviorMapping = OperationBehaviourMapping,
+    SimpleSpectrumWithFile = SpectralFile, SpectralData = SpectralFile,
   }
 
   /// <summary>
@@ -121,7 +142,12 @@ namespace CALREFEN.Common.Constants
     /// </summary>
     [LocalizedDescription("Unknown")]
     [XmlEnum("UnknownBehaviour")]
-    UnknownBehaviour
+    UnknownBehaviour,
+    // Names callers use for the members above.
+    SampleMeasurement = SampleMeasurementBehaviour,
+    DarkMeasurement = DarkMeasurementBehaviour,
+    MinimumReferenceMeasurement = MinimumReferenceMeasurementBehaviour,
+    MaximumReferenceMeasurement = MaximumReferenceMeasurementBehaviour,
   }
 
   /// <summary>
@@ -466,6 +492,10 @@ namespace CALREFEN.Common.Constants
     /// </summary>
     [LocalizedDescription("Emission")]
     Emission,
+    // All matches every channel type in a filter; Unknown names Unspecified.
+    All,
+    TransmissionReflectance,
+    Unknown = Unspecified,
   }
 
   /// <summary>
@@ -573,7 +603,14 @@ namespace CALREFEN.Common.Constants
 
     [Description("UV-NIR")] UV_NIR = 11,
 
-    [Description("VIS-NIR")] VIS_NIR = 12
+    [Description("VIS-NIR")] VIS_NIR = 12,
+    // Names callers use for the members above.
+    None = UNKNOWN,
+    Ultraviolet = UV,
+    Visible = VIS,
+    NearInfrared = NIR,
+    NearInfraredWithUltravioletErrors = UV_NIR,
+    VisibleWithUltravioletAndInfraredErrors = VIS_NIR,
   }
 
   /// <summary>
@@ -602,5 +639,9 @@ namespace CALREFEN.Common.Constants
     [Description("Error")]
     [EnumMember]
     Error = 2,
+    // Names callers use for the members above.
+    Ok = OK,
+    InTolerance = OK,
+    NotSet = Undetermined,
   }
 }
