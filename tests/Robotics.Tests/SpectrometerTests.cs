@@ -1,0 +1,78 @@
+using System;
+using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia;
+using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
+using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.SpectrometerManagement;
+using Xunit;
+
+namespace Robotics.Tests
+{
+    public class SpectrometerTests
+    {
+        /// <summary>
+        /// Stands in for a Centaurus spectrometer behind the SolvoTia transport: keeps the request
+        /// frame the service sends and answers it at once with a reply frame addressed back to the
+        /// sender, fed through the service's own receive path.
+        /// </summary>
+        private sealed class DeviceStandIn : DeviceComServiceBase
+        {
+            public byte[] Request;
+            public ushort ReplyStatus;
+            public byte[] ReplyData = new byte[0];
+
+            public override bool IsOpen => true;
+
+            protected override bool OpenInternal(string usbNameIpAddress, int port) => true;
+
+            public override bool Close() => true;
+
+            public override void SendData(byte[] buffer)
+            {
+                Request = buffer;
+                var reply = DeviceComProtocol.CreateFrame(buffer[DeviceComProtocol.OffsetSource], buffer[DeviceComProtocol.OffsetDestination],
+                    DeviceComProtocol.CommandAnswerLookupTable[buffer[DeviceComProtocol.OffsetCommandClass]],
+                    buffer[DeviceComProtocol.OffsetCommandNumber], buffer[DeviceComProtocol.OffsetCommandSubNumber],
+                    buffer[DeviceComProtocol.OffsetProcessID], buffer[DeviceComProtocol.OffsetDeviceID], ReplyStatus, ReplyData);
+                Array.Copy(reply, 0, IncomingBuffer, IncomingBufferIncomingPointer, reply.Length);
+                IncomingBufferIncomingPointer += reply.Length;
+                IncomingDataReceived(reply.Length);
+                IncomingBufferDataPointer = IncomingBufferIncomingPointer = 0;
+            }
+        }
+
+        [Fact]
+        public void CentaurusCommand_IsEncodedAndItsReplyDecoded()
+        {
+            var device = new DeviceStandIn { ReplyData = new byte[] { 0x03, 0x00, 0xFE, 0xFF } };
+            var cmd = new SystemStateCmd { DestAddr = 0x21 };
+
+            Assert.True(device.ExecuteCmd(cmd));
+
+            Assert.Equal(0x21, device.Request[DeviceComProtocol.OffsetDestination]);
+            Assert.Equal(0x18, device.Request[DeviceComProtocol.OffsetCommandClass]);
+            Assert.Equal(0xB0, device.Request[DeviceComProtocol.OffsetCommandNumber]);
+            Assert.Equal(0x80, device.Request[DeviceComProtocol.OffsetCommandSubNumber]);
+            Assert.Equal(3, cmd.SystemState);
+            Assert.Equal(-2, cmd.ResultState);
+            Assert.Equal(DeviceCmdStatus.NoError, cmd.StatusAsEnum);
+        }
+
+        [Fact]
+        public void CentaurusCommand_ReplyTooShortFailsTheCommand()
+        {
+            var device = new DeviceStandIn { ReplyData = new byte[] { 0x03, 0x00 } };
+
+            Assert.False(device.ExecuteCmd(new SystemStateCmd()));
+        }
+
+        [Fact]
+        public void CentaurusCommand_NotImplementedStatusEndsWithoutData()
+        {
+            var device = new DeviceStandIn { ReplyStatus = (ushort)DeviceCmdStatus.CmdNotImplemented };
+            var cmd = new SystemStateCmd();
+
+            Assert.True(device.ExecuteCmd(cmd));
+            Assert.Equal(DeviceCmdStatus.CmdNotImplemented, cmd.StatusAsEnum);
+            Assert.Equal(0, cmd.SystemState);
+        }
+    }
+}
