@@ -92,7 +92,7 @@ namespace CALREFEN.Common
                         {
                             // A failing OnDeinit is only logged and not passed on, and the count
                             // is still reset to zero below.
-                            Logger.Information(ex, printCallerData: false);
+                            Logger.Information(ex);
                         }
                         _initCount = 0;
                     }
