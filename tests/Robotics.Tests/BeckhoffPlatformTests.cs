@@ -1,0 +1,90 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using CALREFEN.Driver.Beckhoff.Ads;
+using Xunit;
+
+namespace Robotics.Tests
+{
+	public class BeckhoffPlatformTests
+	{
+		/// <summary>
+		/// A BK9000 register read: the request frame goes to a loopback listener standing in for the
+		/// coupler, which answers with the register value; the reply frame is parsed back.
+		/// </summary>
+		[Fact]
+		public async Task AdsRegisterRead_FrameReachesCouplerAndReplyIsParsed()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			try
+			{
+				var coupler = Task.Run(() =>
+				{
+					using var client = listener.AcceptTcpClient();
+					var stream = client.GetStream();
+					var request = new byte[AdsProtocolBase.MaxAdsFrameLength];
+					var size = stream.Read(request, 0, request.Length);
+					Assert.Equal(38 + 12, size);
+					Assert.Equal((uint)(size - 6), BitConverter.ToUInt32(request, 2));
+					Assert.Equal((ushort)AdsCommandId.Read, BitConverter.ToUInt16(request, 22));
+					Assert.Equal((uint)((9 << 16) + 3), BitConverter.ToUInt32(request, 42));
+					Assert.Equal(2u, BitConverter.ToUInt32(request, 46));
+
+					// Reply: same header with target and source swapped, response flag, then result
+					// code 0, length 2 and the terminal number 3102 of clamp 3.
+					var reply = new byte[38 + 10];
+					Array.Copy(request, reply, 38);
+					Array.Copy(request, 14, reply, 6, 8);
+					Array.Copy(request, 6, reply, 14, 8);
+					BitConverter.GetBytes((ushort)(StateFlagsEnum.AdsCommand | StateFlagsEnum.Response)).CopyTo(reply, 24);
+					BitConverter.GetBytes(10u).CopyTo(reply, 26);
+					BitConverter.GetBytes(2u).CopyTo(reply, 42);
+					BitConverter.GetBytes((ushort)3102).CopyTo(reply, 46);
+					BitConverter.GetBytes((uint)(reply.Length - 6)).CopyTo(reply, 2);
+					stream.Write(reply, 0, reply.Length);
+				});
+
+				using var socket = new TcpClient();
+				await socket.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+				var stream = socket.GetStream();
+				var read = new AdsReadProtocol
+				{
+					AmsTargetNetId = "127.0.0.1.1.1",
+					AmsTargetPort = AmsPort.Register,
+					AmsSourceNetId = "0.0.0.0.1.1",
+					AmsSourcePort = AmsPort.Host,
+					RequestIndexGroup = AdsIdxGroup.Register,
+					RequestIndexOffset = (9u << 16) + 3,
+					RequestLength = 2
+				};
+				var frame = read.GetFrame();
+				stream.Write(frame, 0, frame.Length);
+
+				var buffer = new byte[AdsProtocolBase.MaxAdsFrameLength];
+				var received = stream.Read(buffer, 0, buffer.Length);
+				await coupler;
+
+				var response = Assert.IsType<AdsReadProtocol>(AdsProtocolBase.CreateFromFrame(buffer, received));
+				Assert.Equal(AmsPort.Host, response.AmsTargetPort);
+				Assert.Equal("127.0.0.1.1.1", response.AmsSourceNetId);
+				Assert.Equal(0u, response.ResponseErrorCode);
+				Assert.Equal((ushort)3102, BitConverter.ToUInt16(response.ResponseData, 0));
+			}
+			finally
+			{
+				listener.Stop();
+			}
+		}
+
+		[Fact]
+		public void AdsFrame_TooShortOrUnknownCommandIsRefused()
+		{
+			Assert.Throws<ArgumentException>(() => AdsProtocolBase.CreateFromFrame(new byte[37]));
+			var frame = new byte[38];
+			BitConverter.GetBytes((ushort)0x7777).CopyTo(frame, 22);
+			Assert.Throws<NotSupportedException>(() => AdsProtocolBase.CreateFromFrame(frame));
+		}
+	}
+}
