@@ -1,3 +1,4 @@
+using System;
 using CALREFEN.Babel;
 using CALREFEN.Composables;
 
@@ -20,6 +21,28 @@ namespace CALREFEN.Driver.Beckhoff
                 // link.
                 return BusChannelType.None;
             }
+        }
+
+        // The bus-status members throw on AMS links, so callers must not use them for this channel
+        // type.
+        public override LocalizableText GetBusErrorMessage(int busStatus)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool ShouldShowErrorMessage(int busStatus)
+        {
+            throw new NotSupportedException();
+        }
+
+        public override bool CheckBusIsAvailable(int busStatus)
+        {
+            throw new NotSupportedException();
+        }
+
+        protected override void ReadBusStatus(object unused)
+        {
+            throw new NotSupportedException();
         }
     }
 }

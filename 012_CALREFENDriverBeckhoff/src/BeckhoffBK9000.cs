@@ -93,6 +93,11 @@ namespace CALREFEN.Driver.Beckhoff
             return null;
         }
 
+        public void RegisterForDataExchange(IComposable comp, uint startOffset, uint length, BusDirection direction)
+        {
+            throw new NotSupportedException();
+        }
+
         public BeckhoffBk9000()
         {
         }
