@@ -23,6 +23,39 @@ namespace CALREFEN.Driver
         Profibus = 3,
 
         [Description("EtherCAT")]
-        EtherCAT = 4
+        EtherCAT = 4,
+
+        /// <summary>
+        /// Raw byte range of a buslink (simulation and AMS links).
+        /// </summary>
+        [Description("ByteArray")]
+        ByteArray = 5,
+
+        [Description("EtherCAT_Master")]
+        EtherCAT_Master = 6,
+
+        [Description("EtherCAT_Terminal")]
+        EtherCAT_Terminal = 7,
+
+        /// <summary>
+        /// Matches a channel of any type.
+        /// </summary>
+        [Description("Any")]
+        OBJECT_TYPE_DONTCARE = 8,
+
+        /// <summary>
+        /// Names the clamp drivers use for the members above.
+        /// </summary>
+        None = Unknown,
+        NotAllocated = Unknown,
+        Undefined = Unknown,
+        Bool = Digital,
+        Coil = Digital,
+        DigitalIO = Digital,
+        Signal = Digital,
+        Short = Analog,
+        AnalogIO = Analog,
+        Continuous = Analog,
+        ProfiBus = Profibus
     }
 }

@@ -25,5 +25,18 @@ namespace CALREFEN.Driver
         /// Used inside BIA
         /// </summary>
         ReadAndWrite = 3,
+
+        /// <summary>
+        /// Names the clamp drivers use for the members above.
+        /// </summary>
+        None = Unknown,
+        Undefined = Unknown,
+        In = Read,
+        Input = Read,
+        AnalogInput = Read,
+        Out = Write,
+        Output = Write,
+        AnalogOutput = Write,
+        InOut = ReadAndWrite,
     }
 }

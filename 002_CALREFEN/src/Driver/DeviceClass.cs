@@ -13,6 +13,7 @@ namespace CALREFEN.Driver
     public enum DeviceConnectionType
     {
         Unknown,
+        Undefined = Unknown,
         Usb,
         Tcp,
         Pci,

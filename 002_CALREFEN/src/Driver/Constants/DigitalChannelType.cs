@@ -22,6 +22,13 @@ namespace CALREFEN.Driver.Constants
         /// <summary>
         ///     A channel for digital outputs should be opened
         /// </summary>
-        Output
+        Output,
+
+        /// <summary>
+        ///     Names used by the tag-mapped channels for the members above
+        /// </summary>
+        INPUT = Input,
+        WriteOnly = Output,
+        ReadWrite = Input | Output
     }
 }

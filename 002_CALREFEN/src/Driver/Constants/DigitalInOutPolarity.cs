@@ -17,6 +17,12 @@ namespace CALREFEN.Driver.Constants
         ///     Low is active
         /// </summary>
         [LocalizedDescription("DigitalInOutPolarity.LowActive")]
-        LowActive
+        LowActive,
+
+        /// <summary>
+        ///     Names used by the clamp drivers for <see cref="HighActive"/>
+        /// </summary>
+        ActiveHigh = HighActive,
+        Normal = HighActive
     }
 }

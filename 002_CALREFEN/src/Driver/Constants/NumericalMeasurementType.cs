@@ -66,6 +66,11 @@ namespace CALREFEN.Driver.Constants
         ///     Numerical value of unspecified origin (undefined unit)
         /// </summary>
         [LocalizedDescription("Numerical_Value")]
-        Unspecified = 0xFF
+        Unspecified = 0xFF,
+
+        /// <summary>
+        ///     Name used by the clamp drivers for <see cref="Unspecified"/>
+        /// </summary>
+        None = Unspecified
     }
 }
