@@ -39,6 +39,11 @@ namespace CALREFEN.Driver.Core
     {
         protected readonly object AccessLock = new object();
 
+        /// <summary>
+        /// First sort order of the bit settings that derived digital channels add to the properties.
+        /// </summary>
+        protected const uint DigitalInPropertySortOrder = 100;
+
         public TType Read()
         {
             if (!IsInitialized)
