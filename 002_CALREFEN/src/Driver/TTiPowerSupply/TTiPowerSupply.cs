@@ -19,7 +19,7 @@ namespace CALREFEN.Driver.TTiPowerSupply
     /// <summary>
     /// TTi Power Supply Channel which is able to control a TTi Power Supply instrument (e.g. PL155-P) via serial port
     /// </summary>
-    [ComposableType(ComposableKind.NumericalInputChannel, uniqueId: "TTiPowerSupplyNiChannel", displayName: "TTi Power Supply")]
+    [ComposableType(ComposableKind.NumericalInputChannel, name: "TTiPowerSupplyNiChannel", displayName: "TTi Power Supply")]
     public class TTiPowerSupplyChannel : NumericalInputChannelBase
     {
         /// <summary>
@@ -27,22 +27,22 @@ namespace CALREFEN.Driver.TTiPowerSupply
         /// </summary>
         [ComposableLink(
             kind: ComposableKind.HardwareInterface,
-            allowedTypeNames: new[] { "TTiPowerSupplyInterface" },
-            displayOrder: 0,
-            minCount: 1,
-            maxCount: 1)]
+            targetComposableTypesFilter: new[] { "TTiPowerSupplyInterface" },
+            sortOrder: 0,
+            minimumItemCount: 1,
+            maximumItemCount: 1)]
         public virtual IComposableCollection<TTiPowerSupplyInterface> Interfaces { get; set; }
 
         /// <summary>
         /// Defines the channel of the TTi power supply.
         /// </summary>
-        [Property("Channel", "Channel", group: "Hardware Settings", description: "Channel", defaultValue: Output.Output1, AvailableValues = new object[] { Output.Output1, Output.Output2 }, EditorType = CALREFEN.Common.Constants.EditorType.ComboList)]
+        [Property("Channel", "Channel", category: "Hardware Settings", description: "Channel", defaultValue: Output.Output1, AvailableValues = new object[] { Output.Output1, Output.Output2 }, EditorType = CALREFEN.Common.Constants.EditorType.ComboList)]
         public CALREFEN.IO.COM.Output Channel { get; set; }
 
         /// <summary>
         /// Defines which values of the TTi power supply will read. The current or the voltage.
         /// </summary>
-        [Property("NumericalMeasurementType", "NumericalMeasurementType", group: "Hardware Settings", description: "NumericalMeasurementType_Description", defaultValue: NumericalMeasurementType.Current, AvailableValues = new object[] { NumericalMeasurementType.Current, NumericalMeasurementType.Voltage }, EditorType = CALREFEN.Common.Constants.EditorType.ComboList)]
+        [Property("NumericalMeasurementType", "NumericalMeasurementType", category: "Hardware Settings", description: "NumericalMeasurementType_Description", defaultValue: NumericalMeasurementType.Current, AvailableValues = new object[] { NumericalMeasurementType.Current, NumericalMeasurementType.Voltage }, EditorType = CALREFEN.Common.Constants.EditorType.ComboList)]
         public NumericalMeasurementType CustomMeasurementType { get; set; }
 
         /// <summary>
@@ -102,7 +102,7 @@ namespace CALREFEN.Driver.TTiPowerSupply
     /// <summary>
     /// TTi Power Supply control
     /// </summary>
-    [ComposableType(ComposableKind.SpectrometerContinuousLamp, uniqueId: "TTiPowerSupplyLamp", displayName: "TTi Power Supply")]
+    [ComposableType(ComposableKind.SpectrometerContinuousLamp, name: "TTiPowerSupplyLamp", displayName: "TTi Power Supply")]
     public class TTiPowerSupplyContinuousLamp : SpectralContinuousLampBase
     {
         /// <summary>
@@ -110,10 +110,10 @@ namespace CALREFEN.Driver.TTiPowerSupply
         /// </summary>
         [ComposableLink(
             kind: ComposableKind.HardwareInterface,
-            allowedTypeNames: new[] { "TTiPowerSupplyInterface" },
-            displayOrder: 0,
-            minCount: 1,
-            maxCount: 1)]
+            targetComposableTypesFilter: new[] { "TTiPowerSupplyInterface" },
+            sortOrder: 0,
+            minimumItemCount: 1,
+            maximumItemCount: 1)]
         public virtual IComposableCollection<TTiPowerSupplyInterface> Interfaces { get; set; }
 
         private TTiPowerSupplyInterface _interface;
@@ -145,25 +145,25 @@ namespace CALREFEN.Driver.TTiPowerSupply
         /// <summary>
         /// Defines the channel of the TTi power supply.
         /// </summary>
-        [Property("Channel", "Channel", group: "Hardware Settings", description: "Channel", defaultValue: Output.Output1, AvailableValues = new object[] { Output.Output1, Output.Output2 }, EditorType = CALREFEN.Common.Constants.EditorType.ComboList, SortOrder = 250)]
+        [Property("Channel", "Channel", category: "Hardware Settings", description: "Channel", defaultValue: Output.Output1, AvailableValues = new object[] { Output.Output1, Output.Output2 }, EditorType = CALREFEN.Common.Constants.EditorType.ComboList, SortOrder = 250)]
         public CALREFEN.IO.COM.Output Channel { get; set; }
 
         /// <summary>
         /// Defines the lamp type.
         /// </summary>
-        [Property("LampHwType", "Lamp Type", group: "Hardware Settings", description: "LampType_Description", defaultValue: AutoWaveRangeDetection.LampType.Unspecified, IsVisible = true, SortOrder = 255)]
+        [Property("LampHwType", "Lamp Type", category: "Hardware Settings", description: "LampType_Description", defaultValue: AutoWaveRangeDetection.LampType.Unspecified, IsVisible = true, SortOrder = 255)]
         public virtual AutoWaveRangeDetection.LampType Type { get; set; }
         
         /// <summary>
         /// Defines the amperage, which is measured in Ampere (A).
         /// </summary>
-        [Property("Current", "Numerical_Current", group: "Hardware Settings", description: "Numerical_CurrentA", defaultValue: 2, minValue: 0, maxValue: 5, SortOrder = 260)]
+        [Property("Current", "Numerical_Current", category: "Hardware Settings", description: "Numerical_CurrentA", defaultValue: 2, minValue: 0, maxValue: 5, SortOrder = 260)]
         public double CurrentA { get; set; }
         
         /// <summary>
         /// Defines the voltage, which is measured in Volt (V).
         /// </summary>
-        [Property("Voltage", "Numerical_Voltage", group: "Hardware Settings", description: "Numerical_VoltageV", defaultValue: 5, minValue: 0, maxValue: 15, SortOrder = 261)]
+        [Property("Voltage", "Numerical_Voltage", category: "Hardware Settings", description: "Numerical_VoltageV", defaultValue: 5, minValue: 0, maxValue: 15, SortOrder = 261)]
         public double VoltageV { get; set; }
 
         /// <inheritdoc />
@@ -216,7 +216,7 @@ namespace CALREFEN.Driver.TTiPowerSupply
     /// TTi Power Supply interface which is able to communicate with a TTi Power Supply instrument via serial port.
     /// It defines the serial port.
     /// </summary>
-    [ComposableType(ComposableKind.HardwareInterface, uniqueId: "TTiPowerSupplyInterface", displayName: "TTi Power Supply")]
+    [ComposableType(ComposableKind.HardwareInterface, name: "TTiPowerSupplyInterface", displayName: "TTi Power Supply")]
     public class TTiPowerSupplyInterface : InitializableComposableBase
     {
         private QL355TPPowerSupplyControl _serialCom;
@@ -224,25 +224,25 @@ namespace CALREFEN.Driver.TTiPowerSupply
         /// <summary>
         /// Defines the serial port name used to control the TTi power supply.
         /// </summary>
-        [Property("COMPort", "COM Port", group: "Hardware Settings", description: "Defines the COM port used for communition with the device.", defaultValue: 1U, minValue: 1U, maxValue: 50U)]
+        [Property("COMPort", "COM Port", category: "Hardware Settings", description: "Defines the COM port used for communition with the device.", defaultValue: 1U, minValue: 1U, maxValue: 50U)]
         public uint SerialPort { get; set; }
 
         /// <summary>
         /// Defines the TTi power supply series (1 or 2).
         /// </summary>
-        [Property("TTiSeries", "TTi series", group: "Hardware Settings", description: "Type of power supply", defaultValue: TTiSeries.PL155)]
+        [Property("TTiSeries", "TTi series", category: "Hardware Settings", description: "Type of power supply", defaultValue: TTiSeries.PL155)]
         public TTiSeries TTiType { get; set; }
 
         /// <summary>
         /// Defines if the simulation mode is active or not.
         /// </summary>
-        [Property("IsSimulated", "Mux_Simulated", group: "General", description: "Mux_Simulated", defaultValue: false, IsVisible = false)]
+        [Property("IsSimulated", "Mux_Simulated", category: "General", description: "Mux_Simulated", defaultValue: false, IsVisible = false)]
         public bool IsSimulated { get; set; }
         
         /// <summary>
         /// Defines the max. time span between sending a command and receiving a response. If there is no response within this time span then an exception is thrown.
         /// </summary>
-        [Property("ResponseTimeout", "Response timeout", group: "Hardware Reference", description: "Response timeout in ms", defaultValue: 1000U, minValue: 0U, maxValue: 60000U, SortOrder = 100)]
+        [Property("ResponseTimeout", "Response timeout", category: "Hardware Reference", description: "Response timeout in ms", defaultValue: 1000U, minValue: 0U, maxValue: 60000U, SortOrder = 100)]
         public virtual uint ResponseTimeoutMs { get; set; }
 
         /// <summary>
