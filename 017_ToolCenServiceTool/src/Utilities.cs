@@ -11,7 +11,7 @@ public static class Utilities
     /// Status 0 means success; any other status is logged as hex with its enum name and returns
     /// false.
     /// </summary>
-    public static bool ValidateCommandStatus(IDeviceCmd command)
+    public static bool ValidateCommandStatus(this IDeviceCmd command)
     {
         if (command.Status == 0)
             return true;

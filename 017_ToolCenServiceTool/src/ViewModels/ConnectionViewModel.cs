@@ -198,7 +198,7 @@ namespace Tool.CenServiceTool.ViewModels
         /// </summary>
         public bool IsUsbConnection
         {
-            get => ConnectionType != DeviceConnectionType.Ethernet;
+            get => ConnectionType != DeviceConnectionType.Tcp;
             // Switching to USB saves the current IP in _latestIpAddress and clears the field, so
             // the USB scan can fill it. Switching back restores that IP. Setting true twice in a
             // row overwrites the saved IP with an empty string.
@@ -208,12 +208,12 @@ namespace Tool.CenServiceTool.ViewModels
                 {
                    _latestIpAddress = Hostname;
                     Hostname = string.Empty;
-                    ConnectionType = DeviceConnectionType.USB;
+                    ConnectionType = DeviceConnectionType.Usb;
                 }
                 else
                 {
                     Hostname = _latestIpAddress;
-                    ConnectionType = DeviceConnectionType.Ethernet;
+                    ConnectionType = DeviceConnectionType.Tcp;
                 }
 
                 OnPropertyChanged("IsHostnameWritable");
@@ -290,8 +290,8 @@ namespace Tool.CenServiceTool.ViewModels
                 // That is a convenience feature because otherwise when switching later to another 
                 // USB device. 
                 // it would be forgotten that this device exists.
-                if (ConnectionType == DeviceConnectionType.USB ||
-                    ConnectionType == DeviceConnectionType.USB_Bootloader)
+                if (ConnectionType == DeviceConnectionType.Usb ||
+                    ConnectionType == DeviceConnectionType.LibUsb)
                 {
                     // A USB device name is cleared on disconnect so the next connect scans again
                     // and does not reuse a device that may be gone.
@@ -318,12 +318,12 @@ namespace Tool.CenServiceTool.ViewModels
                 {
                     // Starts from USB each time. If a bootloader device is present it takes
                     // priority, and a hostname beginning with "COM" overrides both.
-                    ConnectionType = DeviceConnectionType.USB;
+                    ConnectionType = DeviceConnectionType.Usb;
 
                     // If the hostname is already set, the bootloader scan can still switch the
                     // type to USB_Bootloader even though that device was not the one chosen.
-                    var deviceName = CenServer.ScanConnections(DeviceConnectionType.USB_Bootloader);
-                    if (deviceName.Count > 0) ConnectionType = DeviceConnectionType.USB_Bootloader;
+                    var deviceName = CenServer.ScanConnections(DeviceConnectionType.LibUsb);
+                    if (deviceName.Count > 0) ConnectionType = DeviceConnectionType.LibUsb;
 
                     if (string.IsNullOrWhiteSpace(Hostname))
                     {
@@ -334,7 +334,7 @@ namespace Tool.CenServiceTool.ViewModels
                     else
                     {
                         if (Hostname.StartsWith("COM", StringComparison.InvariantCultureIgnoreCase))
-                            ConnectionType = DeviceConnectionType.Device_COMPort;
+                            ConnectionType = DeviceConnectionType.RS232;
                     }
 
                 }
@@ -356,7 +356,7 @@ namespace Tool.CenServiceTool.ViewModels
                 {
                     // Only the COM port path sets the baud rate and opens the server explicitly;
                     // the other types pass true to the constructor instead.
-                    if (ConnectionType == DeviceConnectionType.Device_COMPort)
+                    if (ConnectionType == DeviceConnectionType.RS232)
                     {
                         CentaurusServer = new CenServer(ConnectionType, Hostname, false, 0)
                         {
@@ -375,7 +375,7 @@ namespace Tool.CenServiceTool.ViewModels
                     // A COM port can open without a device behind it. This probe asks for the CAN
                     // addresses, and if it fails the connection is torn down and the hostname
                     // cleared.
-                    if (ConnectionType == DeviceConnectionType.Device_COMPort)
+                    if (ConnectionType == DeviceConnectionType.RS232)
                     {
                         var cmd = new GetCanAddressesCmd { DestAddr = 0xff };
                         if (!CentaurusServer.ExecuteCmd(cmd) || !Utilities.ValidateCommandStatus(cmd))
@@ -491,13 +491,13 @@ namespace Tool.CenServiceTool.ViewModels
 
             if (IsUsbConnection)
             {
-                connection.AddRange(CenServer.ScanConnections(DeviceConnectionType.USB_Bootloader));
+                connection.AddRange(CenServer.ScanConnections(DeviceConnectionType.LibUsb));
 
                 if (connection.Count == 0)
                 {
                     try
                     {
-                        connection.AddRange(CenServer.ScanConnections(DeviceConnectionType.USB));
+                        connection.AddRange(CenServer.ScanConnections(DeviceConnectionType.Usb));
                     }
                     catch (System.Runtime.InteropServices.COMException e)
                     {
@@ -505,12 +505,12 @@ namespace Tool.CenServiceTool.ViewModels
                     }
 
                     if (connection.Count == 0)
-                        connection.AddRange(CenServer.ScanConnections(DeviceConnectionType.Device_COMPort));
+                        connection.AddRange(CenServer.ScanConnections(DeviceConnectionType.RS232));
 
                 }
             }
             else
-                connection.AddRange(CenServer.ScanConnections(DeviceConnectionType.Ethernet));
+                connection.AddRange(CenServer.ScanConnections(DeviceConnectionType.Tcp));
 
             // Takes the first device found, or an empty string when nothing is found.
             Hostname = connection.FirstOrDefault() ?? "";

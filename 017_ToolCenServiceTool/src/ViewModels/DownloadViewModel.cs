@@ -316,7 +316,7 @@ namespace Tool.CenServiceTool.ViewModels
                     // Receives the path of the bundle file that was, or would have been, written.
                     string fwxFilePath;
                     // Create fwx file without overwrite
-                    if (!CenUpdateService.CreateFwxFile(folderPickerDialog.SelectedPath, out fwxFilePath) && CalrefenFile.Exists(fwxFilePath))
+                    if (!CenUpdateService.CreateFwxFile(folderPickerDialog.SelectedPath, out fwxFilePath, false) && CalrefenFile.Exists(fwxFilePath))
                     {
                         // Ask user about overwrite
                         var message = $"'{fwxFilePath}' already exists. Overwrite ?";
