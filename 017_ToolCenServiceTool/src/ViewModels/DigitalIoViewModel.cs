@@ -406,8 +406,8 @@ namespace Tool.CenServiceTool.ViewModels
                 SIOut1Checked = _siOutputChannels[1];
             }
 
-            // IsIoBoardUsed is notified here so a view bound to it updates after each read.
-            OnPropertyChanged(nameof(IsIoBoardUsed));
+            // IsDIOBoard1Enabled is notified here so a view bound to it updates after each read.
+            OnPropertyChanged(nameof(IsDIOBoard1Enabled));
 
             MainWindowViewModel.Current.Messages.AddMessage("Info: Inputs and outputs readed.");
         }

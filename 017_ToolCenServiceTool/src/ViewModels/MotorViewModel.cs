@@ -221,7 +221,7 @@ namespace Tool.CenServiceTool.ViewModels
                 {
                     DestAddr = MainWindowViewModel.Current.Connection.DeviceAddress,
                     DeviceId = MainWindowViewModel.Current.Connection.DeviceId,
-                    Position = (byte)System.Math.Min(NominalPosition, 7),
+                    Position = (byte)System.Math.Min(NominalPosition, (ushort)7),
                     IsSetCmd = true
                 };
             else
