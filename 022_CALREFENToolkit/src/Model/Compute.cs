@@ -6,6 +6,8 @@ using CALREFEN.Toolkit.Extensions;
 
 namespace CALREFEN.Toolkit.Model
 {
+    using Math = System.Math;
+
     public static class Compute
     {
         /// <summary>

@@ -5,6 +5,8 @@ using System.Linq;
 
 namespace CALREFEN.Toolkit.Model
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Process-wide registry that gives units with the same ID, seen within UnitIdMatchTime, one
     /// shared start time.

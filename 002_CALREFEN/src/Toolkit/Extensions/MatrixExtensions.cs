@@ -3,6 +3,8 @@ using CALREFEN.FrameworkTypes;
 
 namespace CALREFEN.Toolkit.Extensions
 {
+    using Math = System.Math;
+
     public static class MatrixExtensions
     {
         /// <summary>
