@@ -8,7 +8,7 @@ using System.Linq;
 using CALREFEN.Common;
 using CALREFEN.Properties;
 
-namespace CALREFEN.Common
+namespace CALREFEN.Common.Data
 {
     /// <summary>
     /// Holds one or more spectral lines as a jagged array. Row 0 is the line used by single-index

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using CALREFEN.Common;
 using CALREFEN.Common.Data;
 
-namespace CALREFEN.Common
+namespace CALREFEN.Common.Data
 {
     /// <summary>
     /// Measurement metadata stored as named properties. Both constructors ensure the fixed set of
