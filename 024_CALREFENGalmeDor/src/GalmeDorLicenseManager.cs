@@ -39,7 +39,7 @@ namespace CALREFEN.GalmeDor
             }
             else if (CalrefenFile.Exists(winXp64cryptFile))
             {
-                AddLicensingService(new CALREFEN.Platform.Windows.Licensing.CryptFile.CryptFileLicensingService(winXp64cryptFile));
+                AddLicensingService(new CALREFEN.Licensing.CryptFile.CryptFileLicensingService(winXp64cryptFile));
             }
             else
             {

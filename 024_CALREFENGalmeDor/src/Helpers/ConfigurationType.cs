@@ -5,7 +5,6 @@ namespace CALREFEN.GalmeDor.Helpers;
 /// <summary>
 /// Files can be opened or saved, stores can be opened or saved, and applications come from configuration files.
 /// </summary>
-[ExcludeFromCodeCoverage]
 public enum ConfigurationType
 {
     /// <summary>

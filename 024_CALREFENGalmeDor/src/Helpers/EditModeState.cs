@@ -5,7 +5,6 @@ namespace CALREFEN.GalmeDor.Helpers;
 /// <summary>
 /// Determines the current state of editing.
 /// </summary>
-[ExcludeFromCodeCoverage]
 public enum EditModeState
 {
     /// <summary>

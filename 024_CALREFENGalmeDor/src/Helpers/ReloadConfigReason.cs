@@ -5,7 +5,6 @@ namespace CALREFEN.GalmeDor.Helpers;
 /// <summary>
 /// Determines the reason that the configuration has been reloaded.
 /// </summary>
-[ExcludeFromCodeCoverage]
 public enum ReloadConfigReason
 {
     /// <summary>

@@ -5,7 +5,6 @@ namespace CALREFEN.GalmeDor.ViewModels;
 /// <summary>
 /// Determines if the result was a created result or where written to a file.
 /// </summary>
-[ExcludeFromCodeCoverage]
 public enum MeasurementResultState
 {
     /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using CALREFEN.GalmeDor.Base;
-using CALREFEN.GalmeDor.Models.MeasurementEditor;
 using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF;
 
