@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Windows;
 using CALREFEN.Common.Data;
 using CALREFEN.GalmeDor.Base;
 using CALREFEN.UI.Base;

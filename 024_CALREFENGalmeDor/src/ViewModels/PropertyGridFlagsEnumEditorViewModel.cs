@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using CALREFEN.GalmeDor.Base;
+using CALREFEN.GalmeDor.Models.MeasurementEditor;
 using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF;
 

@@ -6,6 +6,7 @@ using CALREFEN.Composables;
 using CALREFEN.ComponentModel;
 using CALREFEN.UI.Base;
 using CALREFEN.GalmeDor.Base;
+using CALREFEN.GalmeDor.Presenters;
 using CALREFEN.UI.WPF.Localization;
 
 namespace CALREFEN.GalmeDor.ViewModels
