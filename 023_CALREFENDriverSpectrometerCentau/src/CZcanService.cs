@@ -122,7 +122,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Usb.Legacy
                     (byte)cmdSubNbr, (byte)processID, deviceID, status, frameData);
 
                 // Log frame.
-                CenCommandLogger.LogFrame(CenMessageType.Received, _deviceCmd, frame);
+                CenCommandLogger.LogFrame(CenMessageType.Incoming, _deviceCmd, frame, "");
 
                 // Pipe to command.
                 OnFrameReceived(frame);
@@ -153,9 +153,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Usb.Legacy
             while (cmd.MessageInPipe && ret)
             {
                 cmd.StartRequest();
-                byte[] sendData = cmd.BuildCZcanSendData();
+                byte[] sendData = cmd.BuildSolvoTiaSendData();
                 // Log
-                CenCommandLogger.LogFrame(CenMessageType.Sended, cmd, ProcessID, sendData);
+                CenCommandLogger.LogFrame(CenMessageType.Outgoing, cmd, ProcessID, sendData);
                 // Send data.
                 ret = SendReadCan29Msg(
                     cmd.DestAddr,

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using CALREFEN.Common;
 using CALREFEN.Common.Logging;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
@@ -8,6 +9,7 @@ using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.DeviceManagement;
 
 namespace CALREFEN.Driver.Spectrometer.Centaurus.Usb.Legacy
 {
+    [TargetPlatform(TargetPlatform.Windows)]
     public class CenServerWin32 : ICenServerHelper
     {
         #region public
