@@ -16,7 +16,7 @@ namespace CALREFEN.Driver.MCS600
   /// Continuous lamp in a frame slot. The older compatible names let existing configurations still
   /// load as this type.
   /// </summary>
-  [ComposableType(ComposableKind.SpectralLamp, "GARMERIO Lamp", CompatibleNames = new[] { "GARMERIO Lamp", "PelbeVel Lamp" })]
+  [ComposableType(ComposableKind.SpectrometerContinuousLamp, "GARMERIO Lamp", CompatibleNames = new[] { "GARMERIO Lamp", "PelbeVel Lamp" })]
   public class GarmerioSpectrometerContinuousLamp : SpectralContinuousLampBase
   {
     internal GarmerioSpectrometerFrame Frame
@@ -33,7 +33,7 @@ namespace CALREFEN.Driver.MCS600
     [Property("slotindex", "Slot index", "Hardware Reference", "SlotIndex_Description", 4U, 4U, 4U, IsVisible = false, EditorType = EditorType.IntegerRange, AdjustedNumberOffset = 1)]
     public uint SlotIndex { get; set; }
 
-    [ComposableLink(ComposableKind.Frame, new[] { "GARMERIO Frame" }, 0, 1, 1)]
+    [ComposableLink(ComposableKind.SpectrometerFrame, new[] { "GARMERIO Frame" }, 0, 1, 1)]
     public IComposableCollection<GarmerioSpectrometerFrame> Frames { get; set; }
 
     [Property("LampHwType", "Lamp Type", "Hardware Reference", "LampType_Description", LampTypeContinousGarmerio.LampType_Continous_Off, IsVisible = true)]

@@ -15,7 +15,7 @@ using CALREFEN.Driver.Spectrometer.HardwareScan;
 
 namespace CALREFEN.Driver.MCS600
 {
-    [ComposableType(ComposableKind.Assembly, "GARMERIO Frame",
+    [ComposableType(ComposableKind.SpectrometerFrame, "GARMERIO Frame",
         CompatibleNames = new[] { "GARMERIO Frame", "PelbeVel Frame" })]
     public class GarmerioSpectrometerFrame : SpectralFrameBase, IDeviceAddressHandling, IConnection
     {

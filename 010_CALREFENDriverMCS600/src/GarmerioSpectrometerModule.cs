@@ -22,7 +22,7 @@ namespace CALREFEN.Driver.MCS600
   /// This class serves as the CALREFEN driver for user-defined GARMERIO module. It implements 
   /// commands defined in the command table for the spectrometer library.
   /// </summary>
-  [ComposableType(ComposableKind.GarmerioSpectrometerModule, "GARMERIO Module", CompatibleNames = new[]{"GARMERIO Module","PelbeVel Module"})]
+  [ComposableType(ComposableKind.SpectrometerModule, "GARMERIO Module", CompatibleNames = new[]{"GARMERIO Module","PelbeVel Module"})]
   public class GarmerioSpectrometerModule : SpectralModuleBase, ISlot
   {
     #region ModuleParameters
@@ -47,7 +47,7 @@ namespace CALREFEN.Driver.MCS600
       get { return Frame != null; }
     }
 
-    [ComposableLink(ComposableKind.GarmerioSpectrometerFrame, new[] { "GARMERIO Frame" }, 0, 1, 1)]
+    [ComposableLink(ComposableKind.SpectrometerFrame, new[] { "GARMERIO Frame" }, 0, 1, 1)]
     public IComposableCollection<GarmerioSpectrometerFrame> Frames { get; set; }
 
     [Property("slotindex", "Slot index", "Hardware Reference", "SlotIndex_Description", 0u, EditorType = EditorType.ComboBox)]

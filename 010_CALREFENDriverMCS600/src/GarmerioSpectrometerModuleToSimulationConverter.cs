@@ -4,7 +4,7 @@ using CALREFEN.Driver.Spectrometer.Simulation;
 
 namespace CALREFEN.Driver.MCS600
 {
-  [ComposableToSimulationConverter(ComposableKind.GarmerioSpectrometerModule, new[] { "GARMERIO Module" })]
+  [ComposableToSimulationConverter(ComposableKind.SpectrometerModule, new[] { "GARMERIO Module" })]
   public class GarmerioSpectrometerModuleToSimulationConverter : SpectralModuleToSimulationConverter
   {
     public override IComposable ConvertToSimulation(IComposable composable, ConvertToSimulationContext context)

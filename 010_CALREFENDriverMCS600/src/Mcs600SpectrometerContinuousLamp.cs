@@ -59,7 +59,7 @@ namespace CALREFEN.Driver.MCS600
     /// <summary>
     /// Gets or sets a collection of specified frames.
     /// </summary>
-    [ComposableLink( ComposableKind.Frame, new[] { Mcs600ComposableHelper.SpectrometerMcs600FrameType }, 0, 1, 1)]
+    [ComposableLink( ComposableKind.SpectrometerFrame, new[] { Mcs600ComposableHelper.SpectrometerMcs600FrameType }, 0, 1, 1)]
     public IComposableCollection<Mcs600SpectrometerFrame> Frames { get; set; }
 
     [Property("LampHwType", "Lamp Type", PropertyCategoryType.HardwareReference, "LampType_Description",

@@ -23,7 +23,7 @@ namespace CALREFEN.Driver.MCS600
         /// <summary>
         /// Link: MCS600 frame.
         /// </summary>
-        [ComposableLink(ComposableKind.Frame, new[] { "MCS600|CORONA PLUS Frame" })]
+        [ComposableLink(ComposableKind.SpectrometerFrame, new[] { "MCS600|CORONA PLUS Frame" })]
         public IComposableCollection<Mcs600SpectrometerFrame> Frames { get; set; }
 
         /// <summary>

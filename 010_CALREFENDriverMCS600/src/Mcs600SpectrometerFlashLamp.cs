@@ -17,13 +17,13 @@ namespace CALREFEN.Driver.MCS600
     /// <summary>
     /// MCS600 flash lamp composable.
     /// </summary>
-    [ComposableType(ComposableKind.FlashLamp, "MCS600 Flash Lamp")]
+    [ComposableType(ComposableKind.SpectrometerFlashLamp, "MCS600 Flash Lamp")]
     public class Mcs600SpectrometerFlashLamp : SpectralFlashLampBase
     {
         /// <summary>
         /// Link: MCS600 frame.
         /// </summary>
-        [ComposableLink(ComposableKind.Frame, new[] { "MCS600|CORONA PLUS Frame" })]
+        [ComposableLink(ComposableKind.SpectrometerFrame, new[] { "MCS600|CORONA PLUS Frame" })]
         public IComposableCollection<Mcs600SpectrometerFrame> Frames { get; set; }
 
         /// <summary>

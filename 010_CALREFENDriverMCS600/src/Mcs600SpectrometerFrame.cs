@@ -16,7 +16,7 @@ namespace CALREFEN.Driver.MCS600
 	/// Implementation of the Spectral frame path for MCS600
 	/// Contains the MCS600 specific ethernet interface
 	/// </summary>
-	[ComposableType(ComposableKind.SpectralFrame, "MCS600|CORONA PLUS Frame")]
+	[ComposableType(ComposableKind.SpectrometerFrame, "MCS600|CORONA PLUS Frame")]
 	public class Mcs600SpectrometerFrame : SpectralFrameBase, IDeviceAddressHandling, IConnection
 	{
 		#region Members

@@ -21,7 +21,7 @@ namespace CALREFEN.Driver.MCS600
   /// Spectrometer module in one slot of a frame. Each slot holds up to two modules, told apart by
   /// ModuleIndex.
   /// </summary>
-  [ComposableType(ComposableKind.SpectralModule, "MCS600|CORONA PLUS Module")]
+  [ComposableType(ComposableKind.SpectrometerModule, "MCS600|CORONA PLUS Module")]
   public class Mcs600SpectrometerModule : SpectralModuleBase, ISlot
   {
     // measurement fields
@@ -46,7 +46,7 @@ namespace CALREFEN.Driver.MCS600
     private bool _isStreamMode;
     private uint _streamCount;
 
-    [ComposableLink(ComposableKind.Frame, new[] { "MCS600|CORONA PLUS Frame" }, 0, 1, 1)]
+    [ComposableLink(ComposableKind.SpectrometerFrame, new[] { "MCS600|CORONA PLUS Frame" }, 0, 1, 1)]
     public IComposableCollection<Mcs600SpectrometerFrame> Frames { get; set; }
 
     [Property("slotindex", "Slot index", "Hardware Reference", "SlotIndex_Description", (uint)0, EditorType = EditorType.ListBox)]

@@ -8,7 +8,7 @@ namespace CALREFEN.Driver.MCS600
   /// Copies the slot and module indices onto the simulated module so it keeps the same hardware
   /// position.
   /// </summary>
-  [ComposableToSimulationConverter(ComposableKind.SpectralModule, new[] { "MCS600|CORONA PLUS Module" })]
+  [ComposableToSimulationConverter(ComposableKind.SpectrometerModule, new[] { "MCS600|CORONA PLUS Module" })]
   public class Mcs600SpectrometerModuleToSimulationConverter : SpectralModuleToSimulationConverter
   {
     public override IComposable ConvertToSimulation(IComposable composable, ConvertToSimulationContext context)

@@ -13,13 +13,13 @@ namespace CALREFEN.Driver.MCS600
   /// Two-channel light switch in one frame slot. Slots 1 to 5 can be chosen, and the default is the
   /// fifth slot (value 3 is slot 4 as shown, so value 4 would be the fifth).
   /// </summary>
-  [ComposableType(ComposableKind.SpectralMultiplexer, "MCS600|CORONA PLUS Multiplexer")]
+  [ComposableType(ComposableKind.SpectrometerMultiplexer, "MCS600|CORONA PLUS Multiplexer")]
 
   public class Mcs600SpectrometerMultiplexer : SpectralMultiplexerBase
   {
     private EthspecOem.slot_information_t _info;
 
-    [ComposableLink(ComposableKind.Frame, new[] { "MCS600|CORONA PLUS Frame" }, 0, 1, 1)]
+    [ComposableLink(ComposableKind.SpectrometerFrame, new[] { "MCS600|CORONA PLUS Frame" }, 0, 1, 1)]
     public IComposableCollection<Mcs600SpectrometerFrame> Frames { get; set; }
 
     [Property("channelcount", "Channel count", "Hardware Reference", "Number of channels", 2U, IsVisible = false)]

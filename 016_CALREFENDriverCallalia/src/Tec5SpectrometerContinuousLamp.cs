@@ -11,7 +11,7 @@ namespace CALREFEN.Driver.Callalia
     /// Class to encapsulate an arc lamp (controlled by a callalia
     /// spectrometer)
     /// </summary>
-    [ComposableType(ComposableKind.ContinuousLampDriver,
+    [ComposableType(ComposableKind.SpectrometerContinuousLamp,
         "CALLALIA Lamp", "CALLALIA controlled lamp")]
     public class Tec5SpectrometerContinuousLamp :
 		SpectralContinuousLampBase
@@ -19,7 +19,7 @@ namespace CALREFEN.Driver.Callalia
         /// <summary>
         /// Available frames
         /// </summary>
-        [ComposableLink(ComposableKind.CommunicationChannel,
+        [ComposableLink(ComposableKind.SpectrometerFrame,
             new string[] { "CALLALIA Frame USB", "CALLALIA Frame PCI", "CALLALIA Frame Ethernet",
             "CALLALIA Frame USB Legacy", "CALLALIA Frame PCI Legacy" })]
         public IComposableCollection<ITec5Frame> Frames { get; set; }

@@ -9,14 +9,14 @@ using CALREFEN.Driver.Exceptions;
 namespace CALREFEN.Driver.Callalia
 {
 
-    [ComposableType(ComposableKind.DigitalInput, "CALLALIA Digital In")]
+    [ComposableType(ComposableKind.DigitalInputChannel, "CALLALIA Digital In")]
     public class Tec5SpectrometerDigIn :
         DigitalInputChannelBase
     {
         /// <summary>
         /// Available frames
         /// </summary>
-        [ComposableLink(ComposableKind.CommunicationChannel,
+        [ComposableLink(ComposableKind.SpectrometerFrame,
             new string[] { "CALLALIA Frame USB", "CALLALIA Frame PCI", "CALLALIA Frame Ethernet",
 			"CALLALIA Frame USB Legacy", "CALLALIA Frame PCI Legacy" })]
         public IComposableCollection<ITec5Frame> Frames { get; set; }

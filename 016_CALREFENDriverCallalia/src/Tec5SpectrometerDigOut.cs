@@ -9,14 +9,14 @@ using CALREFEN.Driver.Exceptions;
 namespace CALREFEN.Driver.Callalia
 {
 
-    [ComposableType(ComposableKind.DigitalOutput, "CALLALIA Digital Out")]
+    [ComposableType(ComposableKind.DigitalOutputChannel, "CALLALIA Digital Out")]
     public class Tec5SpectrometerDigOut :
         DigitalOutputChannelBase
     {
         /// <summary>
         /// Available frames
         /// </summary>
-        [ComposableLink(ComposableKind.CommunicationChannel,
+        [ComposableLink(ComposableKind.SpectrometerFrame,
             new string[] { "CALLALIA Frame USB", "CALLALIA Frame PCI", "CALLALIA Frame Ethernet",
 			"CALLALIA Frame USB Legacy", "CALLALIA Frame PCI Legacy" })]
         public IComposableCollection<ITec5Frame> Frames { get; set; }

@@ -10,7 +10,7 @@ namespace CALREFEN.Driver.Callalia
 	/// This module class encapsulates a flash lamp driven by a callalia
 	/// spectrometer.
 	/// </summary>
-    [ComposableType(ComposableKind.FlashLampDriver, "CALLALIA Flash Lamp",
+    [ComposableType(ComposableKind.SpectrometerFlashLamp, "CALLALIA Flash Lamp",
         "CALLALIA controlled flash lamp")]
     public class Tec5SpectrometerFlashLamp :
 		SpectralFlashLampBase
@@ -18,7 +18,7 @@ namespace CALREFEN.Driver.Callalia
         /// <summary>
         /// Available frames
         /// </summary>
-        [ComposableLink(ComposableKind.CommunicationChannel,
+        [ComposableLink(ComposableKind.SpectrometerFrame,
             new string[] { "CALLALIA Frame USB", "CALLALIA Frame PCI", "CALLALIA Frame Ethernet",
 			"CALLALIA Frame USB Legacy", "CALLALIA Frame PCI Legacy" })]
         public IComposableCollection<ITec5Frame> Frames { get; set; }

@@ -497,7 +497,7 @@ namespace CALREFEN.Driver.Callalia
                     // only matters in burst mode.
                     switch (mode)
                     {
-                        case TriggerEdge.Rising:
+                        case TriggerEdge.Raising:
                         {
                             if (useBurstMode)
                             {

@@ -6,7 +6,7 @@ using CALREFEN.Driver.Exceptions;
 
 namespace CALREFEN.Driver.Callalia
 {
-    [ComposableType(ComposableKind.DeviceDriver, "CALLALIA Frame Ethernet")]
+    [ComposableType(ComposableKind.SpectrometerFrame, "CALLALIA Frame Ethernet")]
     public class Tec5SpectrometerFrameEthernet : Tec5SpectrometerFrameBase,
         IConnection
     {

@@ -10,7 +10,7 @@ namespace CALREFEN.Driver.Callalia
 	/// PCI frame on the multi-process library; library init is serialized under the shared Callalia
 	/// lock.
 	/// </summary>
-	[ComposableType(ComposableKind.SpectralMeasurementUnit, "CALLALIA Frame PCI")]
+	[ComposableType(ComposableKind.SpectrometerFrame, "CALLALIA Frame PCI")]
 	public class Tec5SpectrometerFramePci : Tec5SpectrometerFrameBase, IConnection
 	{
 		public string DeviceAddress { get; set; }
@@ -52,7 +52,7 @@ namespace CALREFEN.Driver.Callalia
 	/// <summary>
 	/// Legacy PCI frame; the module rejects legacy frames in 64-bit processes.
 	/// </summary>
-	[ComposableType(ComposableKind.SpectralMeasurementUnit, "CALLALIA Frame PCI Legacy")]
+	[ComposableType(ComposableKind.SpectrometerFrame, "CALLALIA Frame PCI Legacy")]
 	public class LegacyTec5SpectrometerFramePci : LegacyTec5SpectrometerFrameBase, IConnection
 	{
 		public string DeviceAddress { get; set; }

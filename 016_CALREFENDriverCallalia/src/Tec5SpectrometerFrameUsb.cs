@@ -6,7 +6,7 @@ using CALREFEN.Composables;
 
 namespace CALREFEN.Driver.Callalia
 {
-	[ComposableType(ComposableKind.SpectralMeasurementUnit, "CALLALIA Frame USB")]
+	[ComposableType(ComposableKind.SpectrometerFrame, "CALLALIA Frame USB")]
 	public class Tec5SpectrometerFrameUsb : Tec5SpectrometerFrameBase, IConnection
 	{
 
@@ -101,7 +101,7 @@ namespace CALREFEN.Driver.Callalia
 		}
 	}
 
-	[ComposableType(ComposableKind.SpectralMeasurementUnit, "CALLALIA Frame USB Legacy")]
+	[ComposableType(ComposableKind.SpectrometerFrame, "CALLALIA Frame USB Legacy")]
 	public class LegacyTec5SpectrometerFrameUsb : LegacyTec5SpectrometerFrameBase, IConnection
 	{
 		public string DeviceAddress { get; set; }

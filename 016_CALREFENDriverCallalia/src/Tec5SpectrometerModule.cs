@@ -16,7 +16,7 @@ namespace CALREFEN.Driver.Callalia
 	/// <summary>
 	/// Module on top of one frame; only the first linked frame is ever used.
 	/// </summary>
-	[ComposableType(ComposableKind.SpectralDevice, "CALLALIA Module")]
+	[ComposableType(ComposableKind.SpectrometerModule, "CALLALIA Module")]
 	public class Tec5SpectrometerModule : SpectralModuleBase
 	{
 
@@ -45,13 +45,13 @@ namespace CALREFEN.Driver.Callalia
 
 		#region Properties with Attributes
 
-		[ComposableLink(ComposableKind.SpectralMeasurementUnit, new[] { "CALLALIA Frame USB", "CALLALIA Frame PCI", "CALLALIA Frame Ethernet", "CALLALIA Frame USB Legacy", "CALLALIA Frame PCI Legacy" })]
+		[ComposableLink(ComposableKind.SpectrometerFrame, new[] { "CALLALIA Frame USB", "CALLALIA Frame PCI", "CALLALIA Frame Ethernet", "CALLALIA Frame USB Legacy", "CALLALIA Frame PCI Legacy" })]
 		public IComposableCollection<ITec5Frame> Frames { get; set; }
 
 		[Property("InvertValueOrder", "Invert value order", "Hardware Reference", "InvertValueOrder_Desc", false)]
 		public bool InvertValueOrder { get; set; }
 
-		[Property("TriggerEdgeStart", "DigitalInMode.TriggerEdgeStart", "Trigger", "DigitalInMode.TriggerEdgeDescription", Common.Data.TriggerEdge.Rising, SortOrder = 1003, EditorType = EditorType.ComboBox, AvailableValues = new object[] { Common.Data.TriggerEdge.Rising, Common.Data.TriggerEdge.Both })]
+		[Property("TriggerEdgeStart", "DigitalInMode.TriggerEdgeStart", "Trigger", "DigitalInMode.TriggerEdgeDescription", Common.Data.TriggerEdge.Raising, SortOrder = 1003, EditorType = EditorType.ComboBox, AvailableValues = new object[] { Common.Data.TriggerEdge.Rising, Common.Data.TriggerEdge.Both })]
 		public Common.Data.TriggerEdge StartEdge { get; set; }
 
 		[Property("BurstMode", "Burst mode", "Trigger", "BurstMode_Desc", true, MayAffectOtherProperties = true)]

@@ -6,7 +6,7 @@ using CALREFEN.Driver.Spectrometer;
 
 namespace CALREFEN.Driver.MCS600.Devices
 {
-  [ComposableType(ComposableKind.SpectrometerDevice, "Spectrometer.MCS600.ARMOR", "Spectrometer.MCS6xx Reflection.ARMOR")]
+  [ComposableType(ComposableKind.Device, "Spectrometer.MCS600.ARMOR", "Spectrometer.MCS6xx Reflection.ARMOR")]
   public class ArmorDevice : Mcs600DeviceBase
   {
     

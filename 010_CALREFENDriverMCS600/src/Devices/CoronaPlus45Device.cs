@@ -5,7 +5,7 @@ using CALREFEN.Driver.Spectrometer;
 
 namespace CALREFEN.Driver.MCS600.Devices
 {
-  [ComposableType(ComposableKind.SpectrometerDevice, "Spectrometer.CORONA PLUS.45 DB", "Spectrometer.CORONA PLUS Reflection.45 NIR")]
+  [ComposableType(ComposableKind.Device, "Spectrometer.CORONA PLUS.45 DB", "Spectrometer.CORONA PLUS Reflection.45 NIR")]
   public class CoronaPlus45Device : Mcs600DeviceBase
   {
     public override bool IsCoronaPlus { get { return true; } }

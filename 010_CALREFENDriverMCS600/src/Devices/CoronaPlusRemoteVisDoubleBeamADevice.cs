@@ -6,7 +6,7 @@ using CALREFEN.Driver.Spectrometer;
 
 namespace CALREFEN.Driver.MCS600.Devices
 {
-  [ComposableType(ComposableKind.SpectrometerDevice, "Spectrometer.CORONA PLUS.Remote VIS DB A", "Spectrometer.CORONA PLUS Reflection.Remote VIS DB A")]
+  [ComposableType(ComposableKind.Device, "Spectrometer.CORONA PLUS.Remote VIS DB A", "Spectrometer.CORONA PLUS Reflection.Remote VIS DB A")]
   public class CoronaPlusRemoteVisDoubleBeamADevice : Mcs600DeviceBase
   {
     public override bool IsCoronaPlus { get { return true; } }

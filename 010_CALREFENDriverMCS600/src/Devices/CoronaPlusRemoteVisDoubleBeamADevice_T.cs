@@ -6,7 +6,7 @@ using CALREFEN.Driver.Spectrometer;
 
 namespace CALREFEN.Driver.MCS600.Devices
 {
-  [ComposableType(ComposableKind.SpectrometerDevice, "Spectrometer.CORONA PLUS.Remote VIS DB A T","Spectrometer.CORONA PLUS Transmission.Remote VIS DB A")]
+  [ComposableType(ComposableKind.Device, "Spectrometer.CORONA PLUS.Remote VIS DB A T","Spectrometer.CORONA PLUS Transmission.Remote VIS DB A")]
   public class CoronaPlusRemoteVisDoubleBeamADevice_T : Mcs600DeviceBase
   {
     public override bool IsCoronaPlus { get { return true; } }

@@ -6,7 +6,7 @@ using CALREFEN.Driver.Spectrometer;
 
 namespace CALREFEN.Driver.MCS600.Devices
 {
-  [ComposableType(ComposableKind.SpectrometerDevice, "Spectrometer.CORONA PLUS.Remote VIS DB", "Spectrometer.CORONA PLUS Reflection.Remote VIS DB")]
+  [ComposableType(ComposableKind.Device, "Spectrometer.CORONA PLUS.Remote VIS DB", "Spectrometer.CORONA PLUS Reflection.Remote VIS DB")]
   public class CoronaPlusRemoteVisDoubleBeamDevice : Mcs600DeviceBase
   {
     public override bool IsCoronaPlus { get { return true; } }

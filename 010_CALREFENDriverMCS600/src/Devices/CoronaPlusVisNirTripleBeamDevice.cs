@@ -98,10 +98,10 @@ namespace CALREFEN.Driver.MCS600.Devices
 		/// Overridden only to give the digital channel collections their own link settings on this
 		/// device.
 		/// </summary>
-		[ComposableLink(ComposableKind.DigitalInput, 30, 0, 2)]
+		[ComposableLink(ComposableKind.DigitalInputChannel, 30, 0, 2)]
 		public override IComposableCollection<IDigitalInputChannel> DigitalInputChannels { get; set; }
 
-		[ComposableLink(ComposableKind.DigitalOutput, 40, 0, 2)]
+		[ComposableLink(ComposableKind.DigitalOutputChannel, 40, 0, 2)]
 		public override IComposableCollection<IDigitalOutputChannel> DigitalOutputChannels { get; set; }
 
 		public override void CreateChildComponents()

@@ -91,10 +91,10 @@ namespace CALREFEN.Driver.MCS600.Devices
         /// Links up to two digital input channels and up to two digital output channels, one pair
         /// per beam.
         /// </summary>
-        [ComposableLink(ComposableKind.DioInChannel, 30, 0, 2)]
+        [ComposableLink(ComposableKind.DigitalInputChannel, 30, 0, 2)]
         public override IComposableCollection<IDigitalInputChannel> DigitalInputChannels { get; set; }
 
-        [ComposableLink(ComposableKind.DioOutChannel, 40, 0, 2)]
+        [ComposableLink(ComposableKind.DigitalOutputChannel, 40, 0, 2)]
         public override IComposableCollection<IDigitalOutputChannel> DigitalOutputChannels { get; set; }
 
         #region Public methods

@@ -13,7 +13,7 @@ namespace CALREFEN.Driver.MCS600.Devices
     /// <summary>
     /// Represents an MCS600 with a specific channel assignment.
     /// </summary>
-    [ComposableType(ComposableKind.Spectrometer, "Spectrometer.MCS600.VIS-NIR SB", "Spectrometer.MCS6xx Transmission.Single beam with CLH 600 (VIS-NIR)")]
+    [ComposableType(ComposableKind.Device, "Spectrometer.MCS600.VIS-NIR SB", "Spectrometer.MCS6xx Transmission.Single beam with CLH 600 (VIS-NIR)")]
     public class Mcs600WideRangeSingleBeamDevice : Mcs600DeviceBase
     {
         #region Fields

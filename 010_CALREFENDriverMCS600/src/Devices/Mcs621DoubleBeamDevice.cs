@@ -13,7 +13,7 @@ namespace CALREFEN.Driver.MCS600.Devices
     /// <summary>
     /// Represents an MCS600 with a specific channel assignment.
     /// </summary>
-    [ComposableType(ComposableKind.Spectrometer, "Spectrometer.MCS600.MCS600 DB", "Spectrometer.MCS6xx Transmission.Double beam with CLH 600 / CLD 600")]
+    [ComposableType(ComposableKind.Device, "Spectrometer.MCS600.MCS600 DB", "Spectrometer.MCS6xx Transmission.Double beam with CLH 600 / CLD 600")]
     public class Mcs621DoubleBeamDevice : Mcs621SingleBeamDevice
     {
         #region Properties

@@ -9,7 +9,7 @@ namespace CALREFEN.Driver.MCS600.Devices
     /// <summary>
     /// Represents an MCS600 with a specific channel assignment.
     /// </summary>
-    [ComposableType(ComposableKind.Spectrometer, "Spectrometer.MCS600.MCS600 DB wF", "Spectrometer.MCS6xx Transmission.Double beam with flash lamp")]
+    [ComposableType(ComposableKind.Device, "Spectrometer.MCS600.MCS600 DB wF", "Spectrometer.MCS6xx Transmission.Double beam with flash lamp")]
     public class Mcs621DoubleBeamDevice_WithFlash : Mcs621DoubleBeamDevice
     {
         /// <inheritdoc/>

@@ -9,7 +9,7 @@ namespace CALREFEN.Driver.MCS600.Devices
     /// <summary>
     /// Represents an MCS600 with a specific channel assignment.
     /// </summary>
-    [ComposableType(ComposableKind.Spectrometer, "Spectrometer.MCS600.MCS600 DB wF R", "Spectrometer.MCS6xx Reflection.Double beam with flash lamp")]
+    [ComposableType(ComposableKind.Device, "Spectrometer.MCS600.MCS600 DB wF R", "Spectrometer.MCS6xx Reflection.Double beam with flash lamp")]
     public class Mcs621DoubleBeamDevice_WithFlash_R : Mcs621DoubleBeamDevice
     {
         public Mcs621DoubleBeamDevice_WithFlash_R()

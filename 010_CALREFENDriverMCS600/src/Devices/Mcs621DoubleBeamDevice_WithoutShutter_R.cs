@@ -12,7 +12,7 @@ namespace CALREFEN.Driver.MCS600.Devices
     /// <summary>
     /// Represents an MCS600 with a specific channel assignment.
     /// </summary>
-    [ComposableType(ComposableKind.Spectrometer, "Spectrometer.MCS600.MCS600 DB woS R", "Spectrometer.MCS6xx Reflection.Double beam with CLH 606 / SVS 600")]
+    [ComposableType(ComposableKind.Device, "Spectrometer.MCS600.MCS600 DB woS R", "Spectrometer.MCS6xx Reflection.Double beam with CLH 606 / SVS 600")]
     public class Mcs621DoubleBeamDevice_WithoutShutter_R : Mcs621DoubleBeamDevice
     {
         #region Constructors

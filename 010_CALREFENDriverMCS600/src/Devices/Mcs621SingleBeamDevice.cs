@@ -10,7 +10,7 @@ namespace CALREFEN.Driver.MCS600.Devices
     /// <summary>
     /// Represents an MCS600 with a specific channel assignment.
     /// </summary>
-    [ComposableType(ComposableKind.Spectrometer, "Spectrometer.MCS600.MCS621 SB", "Spectrometer.MCS6xx Transmission.Single beam with CLH 600 / CLD 600",
+    [ComposableType(ComposableKind.Device, "Spectrometer.MCS600.MCS621 SB", "Spectrometer.MCS6xx Transmission.Single beam with CLH 600 / CLD 600",
             CompatibleNames = new[] { "Spectrometer.MCS600.MCS611 SB", "Spectrometer.MCS600.MCS651 SB", "Spectrometer.MCS600.MCS601 SB" }
             )]    
     public class Mcs621SingleBeamDevice : Mcs600DeviceBase

@@ -10,7 +10,7 @@ namespace CALREFEN.Driver.MCS600.Devices
     /// <summary>
     /// Represents an MCS600 with a specific channel assignment.
     /// </summary>
-    [ComposableType(ComposableKind.Spectrometer, "Spectrometer.MCS600.MCS621 SB R", "Spectrometer.MCS6xx Reflection.Single beam with CLH 600 / CLD 600")]
+    [ComposableType(ComposableKind.Device, "Spectrometer.MCS600.MCS621 SB R", "Spectrometer.MCS6xx Reflection.Single beam with CLH 600 / CLD 600")]
     public class Mcs621SingleBeamDevice_R : Mcs621SingleBeamDevice
     {
         #region Constructors

@@ -13,7 +13,7 @@ namespace CALREFEN.Driver.MCS600.Devices
     /// <summary>
     /// Represents an MCS600 with a specific channel assignment.
     /// </summary>
-    [ComposableType(ComposableKind.Spectrometer, "Spectrometer.MCS600.MCS621 SB SVS", "Spectrometer.MCS6xx Reflection.Single beam with SVS 600")]
+    [ComposableType(ComposableKind.Device, "Spectrometer.MCS600.MCS621 SB SVS", "Spectrometer.MCS6xx Reflection.Single beam with SVS 600")]
     public class Mcs621SingleBeamDevice_SVS : Mcs621SingleBeamDevice
     {
         #region Constructors

@@ -16,7 +16,7 @@ namespace CALREFEN.Driver.MCS600.Devices
     /// OFR104 remote VIS double beam, addressed over the network with the MCS600 device address
     /// handling.
     /// </summary>
-    [ComposableType(ComposableKind.Spectrometer, "Spectrometer.OFR104.CORONA PLUS.Remote VIS DB", "Spectrometer.OFR 104|155.OFR 104 CORONA PLUS Remote VIS DB")]
+    [ComposableType(ComposableKind.Device, "Spectrometer.OFR104.CORONA PLUS.Remote VIS DB", "Spectrometer.OFR 104|155.OFR 104 CORONA PLUS Remote VIS DB")]
     public class Ofr104CoronaPlusRemoteVisDoubleBeamDevice : Ofr104155Base
     {
         #region Constructors

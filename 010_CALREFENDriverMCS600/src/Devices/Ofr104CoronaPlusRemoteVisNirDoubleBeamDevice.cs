@@ -11,7 +11,7 @@ using System.Linq;
 
 namespace CALREFEN.Driver.MCS600.Devices
 {
-    [ComposableType(ComposableKind.Spectrometer, "Spectrometer.OFR104.CORONA PLUS.Remote VIS-NIR DB", "Spectrometer.OFR 104|155.OFR 104 CORONA PLUS Remote VIS-NIR DB")]
+    [ComposableType(ComposableKind.Device, "Spectrometer.OFR104.CORONA PLUS.Remote VIS-NIR DB", "Spectrometer.OFR 104|155.OFR 104 CORONA PLUS Remote VIS-NIR DB")]
     public class Ofr104CoronaPlusRemoteVisNirDoubleBeamDevice : Ofr104155Base
     {
         #region Constructors
