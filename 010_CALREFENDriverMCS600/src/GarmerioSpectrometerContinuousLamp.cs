@@ -5,7 +5,6 @@ namespace CALREFEN.Driver.MCS600
   using CALREFEN.Common;
   using CALREFEN.Common.Constants;
   using CALREFEN.Common.Data;
-  using CALREFEN.Common.Log;
   using CALREFEN.Composables;
   using CALREFEN.Driver.Actions;
   using CALREFEN.Driver.Core;

@@ -1,6 +1,6 @@
 using System.Linq;
 
-using EthspecOem;
+using static CALREFEN.Driver.MCS600.EthspecOem;
 
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 
-using EthspecOem;
+using static CALREFEN.Driver.MCS600.EthspecOem;
 
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;

@@ -1,4 +1,3 @@
-using CALREFEN.CommonLib.Data.IO.DeviceDrivers.DriverSettings.Constants;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Composables;

@@ -1,6 +1,5 @@
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Extensions;
-using CALREFEN.CommonLib.Data.IO.DeviceDrivers.DriverSettings.Constants;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.Spectrometer;

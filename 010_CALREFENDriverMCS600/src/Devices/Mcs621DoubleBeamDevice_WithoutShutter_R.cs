@@ -1,5 +1,4 @@
 using CALREFEN.Common.Extensions;
-using CALREFEN.CommonLib.Data.IO.DeviceDrivers.DriverSettings.Constants;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.Spectrometer;

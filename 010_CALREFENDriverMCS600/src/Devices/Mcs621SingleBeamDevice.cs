@@ -1,5 +1,4 @@
 using CALREFEN.Common.Constants;
-using CALREFEN.CommonLib.Data.IO.DeviceDrivers.DriverSettings.Constants;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Driver.Spectrometer.Centaurus;

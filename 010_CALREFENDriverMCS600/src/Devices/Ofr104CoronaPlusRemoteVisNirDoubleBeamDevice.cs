@@ -1,4 +1,3 @@
-using CALREFEN.CommonLib.Data.IO.DeviceDrivers.DriverSettings.Constants;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Driver.Core;
