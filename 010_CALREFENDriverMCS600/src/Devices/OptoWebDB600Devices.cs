@@ -18,7 +18,7 @@ namespace CALREFEN.Driver.MCS600.Devices
         /// Allows one to three measurement units, so a layout array passed to CreateCildren should
         /// hold between one and three entries.
         /// </summary>
-        [ComposableLink(kind: ComposableKind.MeasurementUnit, index: 10, minLinks: 1, maxLinks: 3)]
+        [ComposableLink(ComposableKind.MeasurementUnit, 10, 1, 3)]
         public override IComposableCollection<IMeasurementUnit> MeasurementUnits { get; set; }
 
         protected Mcs600SharedDoubleBeamDeviceBase()
@@ -209,7 +209,7 @@ namespace CALREFEN.Driver.MCS600.Devices
     /// </summary>
     public class Mcs600SharedSingleBeamDeviceBase : Mcs600DeviceBase
     {
-        [ComposableLink(kind: ComposableKind.MeasurementUnit, index: 10, minLinks: 1, maxLinks: 4)]
+        [ComposableLink(ComposableKind.MeasurementUnit, 10, 1, 4)]
         public override IComposableCollection<IMeasurementUnit> MeasurementUnits { get; set; }
 
         public Mcs600SharedSingleBeamDeviceBase()
