@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
-using CALREFEN.Common.Interface;
 using CALREFEN.Common.Logging;
 using CALREFEN.Common.Utility;
 using CALREFEN.Composables;
@@ -15,7 +14,7 @@ using CALREFEN.Driver.Spectrometer.HardwareScan;
 
 namespace CALREFEN.Driver.MCS600
 {
-    [ComposableType(ComposableKind.Assembly, "GARMERIO Frame",
+    [ComposableType(ComposableKind.SpectrometerFrame, "GARMERIO Frame",
         CompatibleNames = new[] { "GARMERIO Frame", "PelbeVel Frame" })]
     public class GarmerioSpectrometerFrame : SpectralFrameBase, IDeviceAddressHandling, IConnection
     {
