@@ -1,5 +1,4 @@
 using CALREFEN.Common.Extensions;
-using CALREFEN.CommonLib.Data.IO.DeviceDrivers.DriverSettings.Constants;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.Spectrometer;
@@ -12,7 +11,7 @@ namespace CALREFEN.Driver.MCS600.Devices
     /// <summary>
     /// Represents an MCS600 with a specific channel assignment.
     /// </summary>
-    [ComposableType(ComposableKind.Spectrometer, "Spectrometer.MCS600.MCS600 DB woS R", "Spectrometer.MCS6xx Reflection.Double beam with CLH 606 / SVS 600")]
+    [ComposableType(ComposableKind.Device, "Spectrometer.MCS600.MCS600 DB woS R", "Spectrometer.MCS6xx Reflection.Double beam with CLH 606 / SVS 600")]
     public class Mcs621DoubleBeamDevice_WithoutShutter_R : Mcs621DoubleBeamDevice
     {
         #region Constructors
