@@ -56,8 +56,8 @@ namespace CALREFEN.Driver.Nagy
         [ComposableLink(
           ComposableKind.HardwareInterface,
           new[] { "NAGY Ethernet Interface", "NAGY RS-232 Interface" },
-          sortOrder: 0, minimumItemCount: 1,
-          maximumItemCount: 1)]
+          minChildren: 1,
+          maxChildren: 1)]
         public IComposableCollection<INagySerialHardwareInterface> SerialInterfaces { get; set; }
 
         #endregion

@@ -19,7 +19,7 @@ namespace CALREFEN.Driver.TTiPowerSupply
     /// <summary>
     /// TTi Power Supply Channel which is able to control a TTi Power Supply instrument (e.g. PL155-P) via serial port
     /// </summary>
-    [ComposableType(ComposableKind.NumericalInputChannel, name: "TTiPowerSupplyNiChannel", displayName: "TTi Power Supply")]
+    [ComposableType(ComposableKind.NumericalInputChannel, uniqueId: "TTiPowerSupplyNiChannel", displayName: "TTi Power Supply")]
     public class TTiPowerSupplyChannel : NumericalInputChannelBase
     {
         /// <summary>
@@ -36,13 +36,13 @@ namespace CALREFEN.Driver.TTiPowerSupply
         /// <summary>
         /// Defines the channel of the TTi power supply.
         /// </summary>
-        [Property("Channel", "Channel", category: "Hardware Settings", description: "Channel", defaultValue: Output.Output1, AvailableValues = new object[] { Output.Output1, Output.Output2 }, EditorType = CALREFEN.Common.Constants.EditorType.ComboList)]
+        [Property("Channel", "Channel", group: "Hardware Settings", description: "Channel", defaultValue: Output.Output1, AvailableValues = new object[] { Output.Output1, Output.Output2 }, EditorType = CALREFEN.Common.Constants.EditorType.ComboList)]
         public CALREFEN.IO.COM.Output Channel { get; set; }
 
         /// <summary>
         /// Defines which values of the TTi power supply will read. The current or the voltage.
         /// </summary>
-        [Property("NumericalMeasurementType", "NumericalMeasurementType", category: "Hardware Settings", description: "NumericalMeasurementType_Description", defaultValue: NumericalMeasurementType.Current, AvailableValues = new object[] { NumericalMeasurementType.Current, NumericalMeasurementType.Voltage }, EditorType = CALREFEN.Common.Constants.EditorType.ComboList)]
+        [Property("NumericalMeasurementType", "NumericalMeasurementType", group: "Hardware Settings", description: "NumericalMeasurementType_Description", defaultValue: NumericalMeasurementType.Current, AvailableValues = new object[] { NumericalMeasurementType.Current, NumericalMeasurementType.Voltage }, EditorType = CALREFEN.Common.Constants.EditorType.ComboList)]
         public NumericalMeasurementType CustomMeasurementType { get; set; }
 
         /// <summary>
@@ -102,7 +102,7 @@ namespace CALREFEN.Driver.TTiPowerSupply
     /// <summary>
     /// TTi Power Supply control
     /// </summary>
-    [ComposableType(ComposableKind.SpectrometerContinuousLamp, name: "TTiPowerSupplyLamp", displayName: "TTi Power Supply")]
+    [ComposableType(ComposableKind.SpectrometerContinuousLamp, uniqueId: "TTiPowerSupplyLamp", displayName: "TTi Power Supply")]
     public class TTiPowerSupplyContinuousLamp : SpectralContinuousLampBase
     {
         /// <summary>
@@ -145,13 +145,13 @@ namespace CALREFEN.Driver.TTiPowerSupply
         /// <summary>
         /// Defines the channel of the TTi power supply.
         /// </summary>
-        [Property("Channel", "Channel", category: "Hardware Settings", description: "Channel", defaultValue: Output.Output1, AvailableValues = new object[] { Output.Output1, Output.Output2 }, EditorType = CALREFEN.Common.Constants.EditorType.ComboList, SortOrder = 250)]
+        [Property("Channel", "Channel", group: "Hardware Settings", description: "Channel", defaultValue: Output.Output1, AvailableValues = new object[] { Output.Output1, Output.Output2 }, EditorType = CALREFEN.Common.Constants.EditorType.ComboList, SortOrder = 250)]
         public CALREFEN.IO.COM.Output Channel { get; set; }
 
         /// <summary>
         /// Defines the lamp type.
         /// </summary>
-        [Property("LampHwType", "Lamp Type", category: "Hardware Settings", description: "LampType_Description", defaultValue: AutoWaveRangeDetection.LampType.Unspecified, IsVisible = true, SortOrder = 255)]
+        [Property("LampHwType", "Lamp Type", group: "Hardware Settings", description: "LampType_Description", defaultValue: AutoWaveRangeDetection.LampType.Unspecified, IsVisible = true, SortOrder = 255)]
         public virtual AutoWaveRangeDetection.LampType Type { get; set; }
         
         /// <summary>
@@ -216,7 +216,7 @@ namespace CALREFEN.Driver.TTiPowerSupply
     /// TTi Power Supply interface which is able to communicate with a TTi Power Supply instrument via serial port.
     /// It defines the serial port.
     /// </summary>
-    [ComposableType(ComposableKind.HardwareInterface, name: "TTiPowerSupplyInterface", displayName: "TTi Power Supply")]
+    [ComposableType(ComposableKind.HardwareInterface, uniqueId: "TTiPowerSupplyInterface", displayName: "TTi Power Supply")]
     public class TTiPowerSupplyInterface : InitializableComposableBase
     {
         private QL355TPPowerSupplyControl _serialCom;
@@ -230,13 +230,13 @@ namespace CALREFEN.Driver.TTiPowerSupply
         /// <summary>
         /// Defines the TTi power supply series (1 or 2).
         /// </summary>
-        [Property("TTiSeries", "TTi series", category: "Hardware Settings", description: "Type of power supply", defaultValue: TTiSeries.PL155)]
+        [Property("TTiSeries", "TTi series", group: "Hardware Settings", description: "Type of power supply", defaultValue: TTiSeries.PL155)]
         public TTiSeries TTiType { get; set; }
 
         /// <summary>
         /// Defines if the simulation mode is active or not.
         /// </summary>
-        [Property("IsSimulated", "Mux_Simulated", category: "General", description: "Mux_Simulated", defaultValue: false, IsVisible = false)]
+        [Property("IsSimulated", "Mux_Simulated", group: "General", description: "Mux_Simulated", defaultValue: false, IsVisible = false)]
         public bool IsSimulated { get; set; }
         
         /// <summary>

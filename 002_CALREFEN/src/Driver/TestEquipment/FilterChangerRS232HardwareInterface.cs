@@ -29,13 +29,13 @@ namespace CALREFEN.Driver.TestEquipment
         private readonly object _communicationLockObject = new object();
         private const int LinkTimeoutMs = 2000;
 
-        [Property("MuxComPort", "COM Port", category: "Hardware Reference", description: "Defines the COM port used for communication with the device.", IsVisible = true, AvailableValues = new object[] { }, EditorType = EditorType.ComboList)]
+        [Property("MuxComPort", "COM Port", group: "Hardware Reference", description: "Defines the COM port used for communication with the device.", IsVisible = true, AvailableValues = new object[] { }, EditorType = EditorType.ComboList)]
         public string SerialPort { get; set; }
 
-        [Property("MuxBaudRate", "Baud rate", category: "Hardware Reference", description: "Defines the baud rate used for communication with the device.", defaultValue: 9600, IsVisible = true, IsReadonly = true, AvailableValues = new object[] { 2400, 4800, 9600, 19200, 28800, 57600, 115200 }, EditorType = EditorType.ComboList)]
+        [Property("MuxBaudRate", "Baud rate", group: "Hardware Reference", description: "Defines the baud rate used for communication with the device.", defaultValue: 9600, IsVisible = true, IsReadonly = true, AvailableValues = new object[] { 2400, 4800, 9600, 19200, 28800, 57600, 115200 }, EditorType = EditorType.ComboList)]
         public int MuxBaudRate { get; set; }
 
-        [Property("IsSimulated", "Mux_Simulated", category: "General", description: "", defaultValue: false, IsVisible = false)]
+        [Property("IsSimulated", "Mux_Simulated", group: "General", description: "", defaultValue: false, IsVisible = false)]
         public bool IsSimulated { get; set; }
 
 
