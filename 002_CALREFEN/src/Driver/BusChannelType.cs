@@ -44,18 +44,19 @@ namespace CALREFEN.Driver
         OBJECT_TYPE_DONTCARE = 8,
 
         /// <summary>
-        /// Names the clamp drivers use for the members above.
+        /// Names the clamp drivers use for the members above; each carries its member's description,
+        /// since ToString may give either name of a value.
         /// </summary>
-        None = Unknown,
-        NotAllocated = Unknown,
-        Undefined = Unknown,
-        Bool = Digital,
-        Coil = Digital,
-        DigitalIO = Digital,
-        Signal = Digital,
-        Short = Analog,
-        AnalogIO = Analog,
-        Continuous = Analog,
-        ProfiBus = Profibus
+        [Description("Unknown")] None = Unknown,
+        [Description("Unknown")] NotAllocated = Unknown,
+        [Description("Unknown")] Undefined = Unknown,
+        [Description("Digital")] Bool = Digital,
+        [Description("Digital")] Coil = Digital,
+        [Description("Digital")] DigitalIO = Digital,
+        [Description("Digital")] Signal = Digital,
+        [Description("Analog")] Short = Analog,
+        [Description("Analog")] AnalogIO = Analog,
+        [Description("Analog")] Continuous = Analog,
+        [Description("Profibus")] ProfiBus = Profibus
     }
 }
