@@ -9,7 +9,6 @@ using CALREFEN.Common.Utility;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Actions;
 using CALREFEN.Driver.Core;
-using CALREFEN.Driver.EventParameters;
 using CALREFEN.Driver.Exceptions;
 
 namespace CALREFEN.Driver.MCS600
