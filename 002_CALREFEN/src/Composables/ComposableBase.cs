@@ -329,7 +329,7 @@ namespace CALREFEN.Composables
         /// <summary>
         /// The order is: link, refresh properties, notify this parent, then notify the child.
         /// </summary>
-        void IComposable.AddLink(IComposable target, bool ignoreTypeFilter)
+        public void AddLink(IComposable target, bool ignoreTypeFilter = false)
         {
             ComposableReflector.AddLink(this, target, ignoreTypeFilter);
 			RefreshConfigurationProperties();
@@ -351,9 +351,9 @@ namespace CALREFEN.Composables
         {
         }
 
-        void IComposable.RemoveLink(IComposable target)
+        public void RemoveLink(IComposable target, bool recursive = true)
         {
-	        ComposableReflector.RemoveLink(this, target, true);
+	        ComposableReflector.RemoveLink(this, target, recursive);
 			RefreshConfigurationProperties();
             OnChildRemoved(target);
             (target as ComposableBase)?.OnParentRemoved(this);
@@ -763,6 +763,11 @@ namespace CALREFEN.Composables
 
         public virtual void WriteHardwareInfoToIni(IIniFileWrapper ini, string section)
         {
+        }
+
+        protected static void ChangeConfigurationProperty(PropertyAttribute propertyName, bool isReadOnly)
+        {
+			ChangeConfigurationProperty(propertyName, isReadOnly, propertyName?.IsVisible ?? true);
         }
 
         protected static void ChangeConfigurationProperty(PropertyAttribute propertyName, bool isReadOnly, bool isVisible)

@@ -92,6 +92,83 @@ namespace CALREFEN.Composables
 
         IOFunction = 42,
 
-        ManagedApplication = 43
+        ManagedApplication = 43,
+
+        Axis = 44,
+
+        BusLink = 45,
+
+        Clamp = 46,
+
+        Service = 47,
+
+        Generic = 48,
+
+        AccessComponent = 49,
+
+        ManagedProcessLinker = 50,
+
+        // Other names that callers use for the kinds above; a link takes a child only of its own kind.
+        DigitalInput = DigitalInputChannel,
+
+        DigitalInChannel = DigitalInputChannel,
+
+        DigitalOutput = DigitalOutputChannel,
+
+        DigitalOutChannel = DigitalOutputChannel,
+
+        NumericalInput = NumericalInputChannel,
+
+        NumericalInChannel = NumericalInputChannel,
+
+        Channel = NumericalInputChannel,
+
+        NumericalOutput = NumericalOutputChannel,
+
+        CommunicationDevice = BusLink,
+
+        BusCoupler = BusLink,
+
+        Component = BusLink,
+
+        InitializationDependency = BusLink,
+
+        DigitalInputSource = BusLink,
+
+        DigitalOutputSource = BusLink,
+
+        NumericalInputSource = BusLink,
+
+        Ioc = Clamp,
+
+        TagMappedIOFunction = IOFunction,
+
+        DriverComponent = IOFunction,
+
+        EventHistoryTagMappedIOFunction = IOFunction,
+
+        NumericalInputChannelTagMappedIOFunction = IOFunction,
+
+        CommunicationComponent = TagMappedIOInterface,
+
+        HardwareLink = TagMappedIOInterface,
+
+        CALREFEN_STACK = Service,
+
+        ActUnit = Equipment,
+
+        Interface = Generic,
+
+        Controller = ApplicationController,
+
+        LabelPrinterEquipment = TestEquipment,
+
+        ProcessTool = ProcessPerformanceMonitor,
+
+        Tool = ProcessPerformanceMonitor,
+
+        Monitoring = ProcessPerformanceMonitor,
+
+        General = Unknown
     }
 }

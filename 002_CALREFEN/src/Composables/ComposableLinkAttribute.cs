@@ -31,7 +31,38 @@ namespace CALREFEN.Composables
         /// May be used further for conversion, verification and initialization chain distribution.</param>
         /// <param name="targetMinLinkCount">Minimum count of the composable component to be created and linked.</param>
         /// <param name="targetMaxLinkCount">Maximum count of the composable component to be created and linked.</param>
-        public ComposableLinkAttribute(ComposableKind kind, int sortOrder, int targetMinLinkCount, int targetMaxLinkCount) : this(kind, null, sortOrder, targetMinLinkCount, targetMaxLinkCount)
+        public ComposableLinkAttribute(ComposableKind kind, int sortOrder, int targetMinLinkCount, int targetMaxLinkCount) : this(kind, (string[])null, sortOrder, targetMinLinkCount, targetMaxLinkCount)
+        { }
+
+        /// <param name="kind">Kind of the composable component to be created and linked.</param>
+        /// <param name="targetComposableTypeFilter">Name of the one compatible profile type the component can be linked to.</param>
+        public ComposableLinkAttribute(ComposableKind kind, string targetComposableTypeFilter) : this(kind, new[] { targetComposableTypeFilter })
+        { }
+
+        /// <param name="kind">Kind of the composable component to be created and linked.</param>
+        /// <param name="targetComposableTypeFilter">Name of the one compatible profile type the component can be linked to.</param>
+        /// <param name="sortOrder">Position of the linked component among the same type in the list of other components.</param>
+        /// <param name="minimumItemCount">Minimum count of the composable component to be created and linked.</param>
+        /// <param name="maximumItemCount">Maximum count of the composable component to be created and linked.</param>
+        public ComposableLinkAttribute(ComposableKind kind, string targetComposableTypeFilter, int sortOrder, int minimumItemCount, int maximumItemCount)
+            : this(kind, new[] { targetComposableTypeFilter }, sortOrder, minimumItemCount, maximumItemCount)
+        { }
+
+        /// <param name="kind">Kind of the composable component to be created and linked.</param>
+        /// <param name="targetComposableTypesFilter">Array of names specifying the concrete compatible profile types the component can be linked to.</param>
+        /// <param name="minChildren">Minimum count of the composable component to be created and linked.</param>
+        /// <param name="maxChildren">Maximum count of the composable component to be created and linked.</param>
+        public ComposableLinkAttribute(ComposableKind kind, string[] targetComposableTypesFilter, int minChildren = 0, int maxChildren = int.MaxValue)
+            : this(kind, targetComposableTypesFilter, 0, minChildren, maxChildren)
+        { }
+
+        /// <param name="kind">Kind of the composable component to be created and linked.</param>
+        /// <param name="targetComposableTypesFilter">Array of names specifying the concrete compatible profile types the component can be linked to.</param>
+        /// <param name="linkChanging">Whether the user may change the linked components; nothing here reads it.</param>
+        /// <param name="minimumItemCount">Minimum count of the composable component to be created and linked.</param>
+        /// <param name="maximumItemCount">Maximum count of the composable component to be created and linked.</param>
+        public ComposableLinkAttribute(ComposableKind kind, string[] targetComposableTypesFilter, ComposableLinkChanging linkChanging, int minimumItemCount, int maximumItemCount)
+            : this(kind, targetComposableTypesFilter, 0, minimumItemCount, maximumItemCount)
         { }
 
         /// <summary>
@@ -70,5 +101,6 @@ namespace CALREFEN.Composables
 
         /// <inheritdoc />
         public int SortOrder { get; }
+
     }
 }

@@ -35,6 +35,18 @@ namespace CALREFEN.Composables
         }
 
         /// <summary>
+        /// Constructor for callers that name their arguments; the display name stands in for a missing identifier and the
+        /// identifier for a missing display name.
+        /// </summary>
+        /// <param name="kind">Kind of the composable component to be flagged.</param>
+        /// <param name="uniqueId">Identifier name of the composable component to be flagged.</param>
+        /// <param name="displayName">Readable name of the composable component to be flagged.</param>
+        /// <param name="description">Description of the composable component; nothing here reads it.</param>
+        public ComposableTypeAttribute(ComposableKind kind, string uniqueId = null, string displayName = null, string description = null)
+            : this(kind, uniqueId ?? displayName, displayName ?? uniqueId)
+        { }
+
+        /// <summary>
         /// Component kind
         /// </summary>
         public ComposableKind Kind { get; }

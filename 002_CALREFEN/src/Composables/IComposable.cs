@@ -42,7 +42,10 @@ namespace CALREFEN.Composables
         void AddLink(IComposable target, bool ignoreTypeFilter = false);
         bool CanAddLink(IComposable target);
         bool CanAddExisting(IComposable target);
-        void RemoveLink(IComposable target);
+        /// <summary>
+        /// With recursive set, a child left with no parents also drops its own children.
+        /// </summary>
+        void RemoveLink(IComposable target, bool recursive = true);
         bool CanMoveLinkUp(IComposable target);
         bool CanMoveLinkDown(IComposable target);
         void MoveLinkUp(IComposable target);

@@ -165,6 +165,20 @@ namespace CALREFEN.Composables
         }
 
         /// <summary>
+        /// Initializes a property; the form callers use with named arguments
+        /// </summary>
+        /// <param name="name">Property name</param>
+        /// <param name="displayName">Property display name</param>
+        /// <param name="group">Property category</param>
+        /// <param name="description">Property description (tooltip)</param>
+        /// <param name="defaultValue">Default value</param>
+        /// <param name="displayDescriptor">Property description (tooltip), where no description is given</param>
+        public PropertyAttribute(string name, string displayName, string group, string description = null, object defaultValue = null, string displayDescriptor = null)
+            : this(name, displayName, group, description ?? displayDescriptor, defaultValue)
+        {
+        }
+
+        /// <summary>
         /// Initializes a property
         /// </summary>
         /// <param name="name">Property name</param>

@@ -11,6 +11,10 @@ namespace CALREFEN.Composables.Action
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class ComposableActionAttribute : Attribute, IComposableActionDescription
     {
+        public ComposableActionAttribute(string name, string displayName) : this(name, displayName, null)
+        {
+        }
+
         public ComposableActionAttribute(string name, string displayName, string description)
         {
             if (String.IsNullOrWhiteSpace(name))
