@@ -453,7 +453,22 @@ namespace CALREFEN.Common.Constants
                    | WavelengthShift
                    | Interlink
                    | RelativePower
-                   | AdditionalCorrection
+                   | AdditionalCorrection,
+
+    // Names the compensation buffer uses for its steps (the hex value is in the name); Raw is the uncompensated step.
+    m0_NoCorrections = None,
+    Raw = None,
+    m2_RevisionPixel = RevisionPixelCompensated,
+    m8_3SCompensation = Correction3S,
+    m20_DarkSignalCompensation = NettoSignal,
+    m80_NonlinearityCorrect = Nonlinearity,
+    m200_StraylightDiffuseSuppress = StraylightDiffuse,
+    m400_MatrixCompensation = Matrix,
+    m800_ExternalInfluence = ExternalInfluence,
+    m2000_TemperatureCompensation = InternalDetectorTemperature,
+    m4000_SpectralSensitivityCompensation = SpectralSensitivity,
+    m8000_NettoSignalRate = NettoSignalRate,
+    mFB0_UnsafeMask = 0x00000FB0,
   }
 
   /// <summary>
@@ -496,6 +511,7 @@ namespace CALREFEN.Common.Constants
     All,
     TransmissionReflectance,
     Unknown = Unspecified,
+    NotDefined = Unspecified,
   }
 
   /// <summary>
@@ -545,6 +561,8 @@ namespace CALREFEN.Common.Constants
 
     [LocalizedDescription("Closed")]
     Closed,
+    // The beam of a lamp that is off is closed.
+    Off = Closed,
   }
 
   /// <summary>
@@ -606,6 +624,7 @@ namespace CALREFEN.Common.Constants
     [Description("VIS-NIR")] VIS_NIR = 12,
     // Names callers use for the members above.
     None = UNKNOWN,
+    Unspecified = UNKNOWN,
     Ultraviolet = UV,
     Visible = VIS,
     NearInfrared = NIR,

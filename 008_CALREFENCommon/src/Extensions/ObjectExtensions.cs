@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
+
+namespace CALREFEN.Common.Extensions
+{
+    /// <summary>
+    /// Extension methods for copying objects.
+    /// </summary>
+    public static class ObjectExtensions
+    {
+        /// <summary>
+        /// A copy of the object and everything it references, made by writing and reading it with
+        /// the data contract serializer (fields of [Serializable] types, data members of data contracts).
+        /// </summary>
+        public static T DeepClone<T>(this T source)
+        {
+            if (source == null)
+            {
+                return default(T);
+            }
+            var serializer = new DataContractSerializer(source.GetType());
+            using (var stream = new MemoryStream())
+            {
+                serializer.WriteObject(stream, source);
+                stream.Position = 0;
+                return (T)serializer.ReadObject(stream);
+            }
+        }
+
+        /// <summary>
+        /// A new array holding the same elements.
+        /// </summary>
+        public static T[] ShallowCopy<T>(this T[] source)
+        {
+            return (T[])source.Clone();
+        }
+
+        /// <summary>
+        /// Copies the value of every public readable property of the source to the public writable
+        /// property of the same name and a compatible type of the target. A property that cannot be
+        /// read or written is skipped unless throwOnError is set.
+        /// </summary>
+        public static void CopyPropertiesByReflectionTo(this object source, object target, bool throwOnError)
+        {
+            if (source == null)
+            {
+                throw new ArgumentNullException(nameof(source));
+            }
+            var sourceProperties = source.GetType().GetProperties().Where(p => p.CanRead && p.GetIndexParameters().Length == 0).ToList();
+            foreach (var targetProperty in target.GetType().GetProperties().Where(p => p.CanWrite && p.GetIndexParameters().Length == 0))
+            {
+                var sourceProperty = sourceProperties.FirstOrDefault(p => p.Name == targetProperty.Name && targetProperty.PropertyType.IsAssignableFrom(p.PropertyType));
+                if (sourceProperty == null)
+                {
+                    continue;
+                }
+                try
+                {
+                    targetProperty.SetValue(target, sourceProperty.GetValue(source));
+                }
+                catch (Exception)
+                {
+                    if (throwOnError)
+                    {
+                        throw;
+                    }
+                }
+            }
+        }
+    }
+}
