@@ -31,21 +31,21 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.UpdateService
 
 		#region ctors
 
-		public CenDevice(CenServer cenServer, int timeoutReconnectMs, int waitTimeBeforeReconnect)
+		public CenDevice(CenServer cenServer, int hardwareResetDelay, int waitTimeBeforeReconnect)
 		{
 			_cenServer = cenServer;
 			_connectionType = cenServer.ConnectionType;
 			_connectionString = cenServer.ConnectionString;
-			_timeoutReconnectMs = timeoutReconnectMs;
+			_timeoutReconnectMs = hardwareResetDelay;
 			_waitTimeBeforeReconnect = waitTimeBeforeReconnect;
 			_serverAsInput = true;
 		}
 
-		public CenDevice(DeviceConnectionType connectionType, string connectionString, int timeoutReconnectMs, int waitTimeBeforeReconnect)
+		public CenDevice(DeviceConnectionType connectionType, string connectionString, int hardwareResetDelay, int waitTimeBeforeReconnect)
 		{
 			_connectionType = connectionType;
 			_connectionString = connectionString;
-			_timeoutReconnectMs = timeoutReconnectMs;
+			_timeoutReconnectMs = hardwareResetDelay;
 			_waitTimeBeforeReconnect = waitTimeBeforeReconnect;
 			_serverAsInput = false;
 		}

@@ -11,6 +11,7 @@ using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Constants;
 using CALREFEN.Driver.Spectrometer.Centaurus.Factory;
 using CALREFEN.Driver.Spectrometer.Centaurus.UpdateService;
 using CALREFEN.IO.IntelHex;
+using RecTyp = CALREFEN.IO.IntelHex.IntelHexRecordType;
 
 namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Download
 {
