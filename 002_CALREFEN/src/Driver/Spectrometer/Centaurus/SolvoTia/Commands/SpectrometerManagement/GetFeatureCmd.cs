@@ -205,7 +205,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.SpectrometerM
     /// </summary>
     private void LogBitMask(uint mask)
     {
-      Logger.Trace(Constants.LOG_SOLVOTIA, $"{GetType()} got following features enabled:");
+      Logger.Trace(Constants.TraceSources.DeviceComTrace, $"{GetType()} got following features enabled:");
 
       new Tuple<Feature, string>[] {
         new Tuple<Feature, String>(Feature.IntegStep_1_100                 , "10 µSec Integration Time Step available (1/100 ms)"),
@@ -230,7 +230,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.SpectrometerM
         // only.
         if ((mask & (uint)lf.Item1) != 0)
         {
-          Logger.Trace(Constants.LOG_SOLVOTIA, $"Feature {lf.Item1} enabled: {lf.Item2}");
+          Logger.Trace(Constants.TraceSources.DeviceComTrace, $"Feature {lf.Item1} enabled: {lf.Item2}");
         }
       });
     }
