@@ -1,4 +1,5 @@
 using System;
+using CALREFEN.Common;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
 
