@@ -290,6 +290,132 @@ namespace CALREFEN.Common.Utility
             return null;
         }
 
+        /// <summary>
+        /// Writes the files into a new zip file, each without its directory.
+        /// </summary>
+        public static void CreateZipFileFromFileList(string pathToZipFile, IEnumerable<string> fileNames)
+        {
+            CreateZipFromFileList(fileNames, pathToZipFile, null);
+        }
+
+        /// <summary>
+        /// Writes the files into a new password-protected zip file, each without its directory.
+        /// </summary>
+        public static void CreateEncryptedZipFileFromFileList(string pathToZipFile, string password, IEnumerable<string> fileNames)
+        {
+            using (ZipFile zip = new ZipFile())
+            {
+                zip.Password = password;
+                zip.AddFiles(fileNames, "");
+                zip.Save(pathToZipFile);
+            }
+        }
+
+        /// <summary>
+        /// Writes each stream as an entry of the given name into a new password-protected zip file.
+        /// </summary>
+        public static void CreateEncryptedZipFileFromStreamList(string pathToZipFile, string password, IEnumerable<(string nameWithExtension, Stream fileDataStream)> entries)
+        {
+            using (ZipFile zip = new ZipFile())
+            {
+                zip.Password = password;
+                foreach (var entry in entries)
+                {
+                    if (entry.fileDataStream.CanSeek) entry.fileDataStream.Seek(0, SeekOrigin.Begin);
+                    zip.AddEntry(entry.nameWithExtension, entry.fileDataStream);
+                }
+                zip.Save(pathToZipFile);
+            }
+        }
+
+        /// <summary>
+        /// A zip file, as bytes, holding the data as its one entry.
+        /// </summary>
+        public static byte[] CreateZipFileBytesFromBytes(byte[] data, string entryName)
+        {
+            return ZipData(data, entryName, null);
+        }
+
+        /// <summary>
+        /// The paths of all entries of a zip file given as bytes.
+        /// </summary>
+        public static List<string> GetEntryPaths(byte[] zipBytes)
+        {
+            using (var input = new MemoryStream(zipBytes))
+            using (ZipFile zip = ZipFile.Read(input))
+            {
+                var paths = new List<string>();
+                foreach (var entry in zip.Entries)
+                {
+                    paths.Add(entry.FileName);
+                }
+                return paths;
+            }
+        }
+
+        /// <summary>
+        /// The data of the entry stored under the index, or null if the zip file has no such entry.
+        /// </summary>
+        public static byte[] ExtractEntryAsBytes(byte[] zipBytes, int entryIndex, out string entryName)
+        {
+            using (var input = new MemoryStream(zipBytes))
+            using (MemoryStream unzipped = UnzipData(input, entryIndex, out entryName))
+            {
+                return unzipped?.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// The data of a password-protected entry, or null if the zip file has no entry of that name.
+        /// </summary>
+        public static byte[] ExtractEncryptedEntryAsBytes(byte[] zipBytes, string entryName, string password)
+        {
+            using (var input = new MemoryStream(zipBytes))
+            using (ZipFile zip = ZipFile.Read(input))
+            {
+                if (!zip.ContainsEntry(entryName))
+                {
+                    return null;
+                }
+                using (var output = new MemoryStream())
+                {
+                    zip[entryName].ExtractWithPassword(output, password);
+                    return output.ToArray();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The data of the first entry whose name matches the mask (a regular expression, case ignored),
+        /// or null if none does.
+        /// </summary>
+        public static byte[] ExtractFirstMatchAsBytes(byte[] zipBytes, string fileNameMask)
+        {
+            using (var input = new MemoryStream(zipBytes))
+            {
+                return ExtractFirstMatchAsBytes(input, fileNameMask);
+            }
+        }
+
+        public static byte[] ExtractFirstMatchAsBytes(Stream input, string fileNameMask)
+        {
+            using (ZipFile zip = ZipFile.Read(input))
+            {
+                foreach (var entry in zip.Entries)
+                {
+                    if (!Regex.IsMatch(entry.FileName, fileNameMask, RegexOptions.IgnoreCase))
+                        continue;
+
+                    using (var output = new MemoryStream())
+                    {
+                        entry.Extract(output);
+                        return output.ToArray();
+                    }
+                }
+            }
+            return null;
+        }
+
         public static void DeleteCompleteDirectory(string dir, bool ignoreReadonly)
         {
             if (!ignoreReadonly)
