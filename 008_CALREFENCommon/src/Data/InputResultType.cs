@@ -21,6 +21,9 @@ namespace CALREFEN.Common.Data
         /// </summary>
         [XmlEnum("1")]
         [EnumMember(Value = "1")]
-        Number = 1
+        Number = 1,
+        // Names some callers use for the members above.
+        String = Text,
+        Numerical = Number
     }
 }

@@ -36,5 +36,10 @@ namespace CALREFEN.Common.Data
         /// Low style trigger
         /// </summary>
         Low = (0x4),
+
+        // Names some triggers use for the members above.
+        Rising = Raising,
+        HighLevel = High,
+        LowLevel = Low,
     }
 }
