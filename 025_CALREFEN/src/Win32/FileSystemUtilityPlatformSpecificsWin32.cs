@@ -8,7 +8,7 @@ namespace CALREFEN.Win32
     using CALREFEN.Common.Extensions;
     using CALREFEN.Common.Utility;
 
-    [TargetPlatform(Platform.Win32)]
+    [TargetPlatform(TargetPlatform.Windows)]
     public class FileSystemUtilityPlatformSpecificsWin32 : IFileSystemUtilityPlatformSpecifics
     {
         public void SetFullControlRightsToDirectory(string directory)

@@ -8,7 +8,7 @@ using CALREFEN.Common;
 
 namespace CALREFEN.Common.Network
 {
-	[TargetPlatform(Platform.Win32)]
+	[TargetPlatform(TargetPlatform.Windows)]
 	public class NetWorkUtilitiesWin32 : INetworkUtilitiesPlatformSpecifics
 	{
 		/// <summary>

@@ -9,7 +9,7 @@ namespace CALREFEN.Common.Utility
 	/// describes only the last one enumerated. With no instances, the ProcessorInfo defaults are
 	/// returned.
 	/// </summary>
-	[TargetPlatform(Platform.Win32)]
+	[TargetPlatform(TargetPlatform.Windows)]
 	public class ProcessorInfoWin32 : IProcessorInfoProvider
 	{
 		public ProcessorInfo CreateProcessorInfo()

@@ -10,7 +10,7 @@ namespace CALREFEN.Win32.PlatformSpecifics
     using CALREFEN.Common.Logging;
     using CALREFEN.Common.Network;
 
-    [TargetPlatform(Platform.Win32)]
+    [TargetPlatform(TargetPlatform.Windows)]
     public class NetWorkUtilitiesWin32 : INetworkUtilitiesPlatformSpecifics
     {
         /// <summary>

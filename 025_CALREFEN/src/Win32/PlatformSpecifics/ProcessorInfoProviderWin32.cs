@@ -3,7 +3,7 @@ namespace CALREFEN.Win32.PlatformSpecifics
     using System.Management;
     using CALREFEN.Common.Utility;
 
-    [TargetPlatform(Platform.Win32)]
+    [TargetPlatform(TargetPlatform.Windows)]
     public class ProcessorInfoProviderWin32 : IProcessorInfoProvider
     {
         public ProcessorInfo CreateProcessorInfo()

@@ -6,7 +6,7 @@ using CALREFEN.Driver;
 namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
 {
     #pragma warning disable CS0618 // Type or member is obsolete
-        [TargetPlatform(Platform.Win32)]
+        [TargetPlatform(TargetPlatform.Windows)]
         #pragma warning restore CS0618 // Type or member is obsolete
         public class CenServerWin32 : ICenServerHelper
     {

@@ -7,7 +7,7 @@ using Microsoft.Win32;
 namespace CALREFEN.Driver.Spectrometer.Centaurus.UpdateService
 {
 #pragma warning disable CS0618 // Type or member is obsolete
-    [TargetPlatform(Platform.Win32)]
+    [TargetPlatform(TargetPlatform.Windows)]
 #pragma warning restore CS0618 // Type or member is obsolete
     public class CenUpdateServiceWin32 : IComportHelper
     {
