@@ -20,6 +20,10 @@ namespace CALREFEN.Referencing
         [EnumMember] SuppressIntegrationTimeDetermintation = 1 << 5,
         [EnumMember] ShowReferenceResultWarningDialogs = 1 << 6,
         [EnumMember] SuppressSystemEvents = 1 << 7,
-        [EnumMember] AskForProbe = 1 << 8
+        [EnumMember] AskForProbe = 1 << 8,
+
+        // Other names that callers use for the members above.
+        NoContext = None,
+        IsUserAction = Manual
     }
 }
