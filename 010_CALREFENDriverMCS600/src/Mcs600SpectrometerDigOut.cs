@@ -1,6 +1,6 @@
 using System.Linq;
 
-using EthspecOem;
+using static CALREFEN.Driver.MCS600.EthspecOem;
 
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
@@ -9,7 +9,6 @@ using CALREFEN.Common.Utility;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Actions;
 using CALREFEN.Driver.Core;
-using CALREFEN.Driver.EventParameters;
 using CALREFEN.Driver.Exceptions;
 
 namespace CALREFEN.Driver.MCS600
@@ -23,7 +22,7 @@ namespace CALREFEN.Driver.MCS600
         /// <summary>
         /// Link: MCS600 frame.
         /// </summary>
-        [ComposableLink(ComposableKind.Frame, new[] { "MCS600|CORONA PLUS Frame" })]
+        [ComposableLink(ComposableKind.SpectrometerFrame, new[] { "MCS600|CORONA PLUS Frame" })]
         public IComposableCollection<Mcs600SpectrometerFrame> Frames { get; set; }
 
         /// <summary>
