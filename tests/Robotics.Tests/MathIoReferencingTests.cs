@@ -22,5 +22,18 @@ namespace Robotics.Tests
 			Assert.Equal("a=b+c", reader.GetIniValue("Messung", "Formel", "none"));
 			Assert.Equal("none", reader.GetIniValue("Messung", "Fehlt", "none"));
 		}
+
+		[Fact]
+		public void IniData_KeysSetUnderANewSectionAreSavedAndLoaded()
+		{
+			var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "TestCenter.ini");
+			var data = new IniData();
+			data["Station"]["Name"] = "TC1";
+
+			var parser = new FileIniDataParser();
+			parser.SaveFile(file, data);
+
+			Assert.Equal("TC1", parser.LoadFile(file)["Station"]["Name"]);
+		}
 	}
 }

@@ -11,10 +11,17 @@ namespace CALREFEN.IO.INI
         }
 
         /// <summary>
-        /// The keys of a section, e.g. data["Section"]["Key"]. A missing section yields a fresh
-        /// empty collection that is not stored.
+        /// The keys of a section, e.g. data["Section"]["Key"]. A missing section is added, so keys
+        /// set through it are written.
         /// </summary>
-        public KeyDataCollection this[string sectionName] => Sections[sectionName] ?? new KeyDataCollection();
+        public KeyDataCollection this[string sectionName]
+        {
+            get
+            {
+                Sections.AddSection(sectionName);
+                return Sections[sectionName];
+            }
+        }
 
         public SectionDataCollection Sections { get; set; }
     }
