@@ -20,7 +20,7 @@ namespace CALREFEN.Referencing
     /// <summary>
     /// Helper class for all actions concerning the referencing of measurement units
     /// </summary>
-    public class ReferencingServiceHelper
+    public static class ReferencingServiceHelper
     {
         /// <summary>
         /// Gets the reference status
@@ -365,7 +365,7 @@ namespace CALREFEN.Referencing
         /// <param name="unit">The unit.</param>
         /// <param name="measurementTime">The measurement time.</param>
         /// <param name="expirationTime">The expiration time.</param>
-        public static ReferenceStatusFlags GetResistanceReferenceStatusFlags(IResistanceMeasurementUnit unit, out DateTime? measurementTime, out DateTime? expirationTime)
+        public static ReferenceStatusFlags GetResistanceReferenceStatusFlags(this IResistanceMeasurementUnit unit, out DateTime? measurementTime, out DateTime? expirationTime)
         {
             // Set reference status for checked behaviours 'OK'
             ReferenceStatusFlags resistanceRefStatus = ReferenceStatusFlags.Reference_Ok;
