@@ -137,10 +137,6 @@ namespace CALREFEN.UI.WPF.Transitions
 {
 }
 
-namespace CALREFEN.UI.WPF.TypeConversion.WindowsTypeConversions
-{
-}
-
 namespace CALREFEN.UI.WPF.UIDialogService.Dialogs
 {
 }

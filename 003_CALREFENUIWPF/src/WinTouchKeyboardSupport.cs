@@ -16,6 +16,9 @@ using Forms = System.Windows.Forms;
 
 namespace CALREFEN.UI.WPF
 {
+	using Math = System.Math;
+	using Process = System.Diagnostics.Process;
+
 	/// <summary>
 	/// Opens the touch keyboard when a TextBox or PasswordBox is touched. On version 10 and later
 	/// it also slides the focused field's window clear of the keyboard. All state is static, so

@@ -4,6 +4,8 @@ using CALREFEN.UI.WPF.Win32Interop;
 
 namespace CALREFEN.UI.WPF.Extensions
 {
+    using Process = System.Diagnostics.Process;
+
     /// <summary>
     /// Extensions for `Process`.
     /// </summary>

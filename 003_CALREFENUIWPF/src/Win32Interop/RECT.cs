@@ -12,5 +12,9 @@ namespace CALREFEN.UI.WPF.Win32Interop
         public int top;
         public int right;
         public int bottom;
+
+        public int Width => right - left;
+
+        public int Height => bottom - top;
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -34,6 +35,26 @@ namespace CALREFEN.UI.Base
             foreach (var command in commands.OfType<CommandBase>())
             {
                 command.Update();
+            }
+        }
+
+        /// <summary>
+        /// The view models this one holds directly (e.g. a frame's page stack); none by default.
+        /// </summary>
+        protected virtual IEnumerable<ViewModelBase> EnumerateReferencedViewModelsNonRecursive()
+        {
+            return Enumerable.Empty<ViewModelBase>();
+        }
+
+        /// <summary>
+        /// Every view model reachable from this one, each before the ones it holds.
+        /// </summary>
+        protected IEnumerable<ViewModelBase> EnumerateReferencedViewModelsDepthFirst()
+        {
+            foreach (var viewModel in EnumerateReferencedViewModelsNonRecursive().Where(x => x != null))
+            {
+                yield return viewModel;
+                foreach (var child in viewModel.EnumerateReferencedViewModelsDepthFirst()) yield return child;
             }
         }
     }
