@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows;
 using CALREFEN.UI.WPF.Behaviors;
 
@@ -12,6 +13,37 @@ namespace CALREFEN.UI.WPF.Controls
         public CustomWindow()
         {
             CustomWindowBehavior.SetIsEnabled(this, true);
+            SourceInitialized += (_, _) => RestoreWindowState();
+            Loaded += (_, _) => EnableWin8TouchKeyboardSupport();
+        }
+
+        /// <summary>
+        /// Places the window before it is shown; a window with a saved placement overrides this.
+        /// </summary>
+        protected virtual void RestoreWindowState()
+        {
+        }
+
+        /// <summary>
+        /// Stores the window's placement when it closes; nothing is stored by default.
+        /// </summary>
+        protected virtual void SaveWindowState()
+        {
+        }
+
+        /// <summary>
+        /// Opens the touch keyboard when a text field is touched; a program without touch input
+        /// overrides this with nothing.
+        /// </summary>
+        protected virtual void EnableWin8TouchKeyboardSupport()
+        {
+            WinTouchKeyboardSupport.Enable();
+        }
+
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            base.OnClosing(e);
+            if (!e.Cancel) SaveWindowState();
         }
     }
 }
