@@ -27,10 +27,10 @@ namespace CALREFEN.Driver.TTiPowerSupply
         /// </summary>
         [ComposableLink(
             kind: ComposableKind.HardwareInterface,
-            allowedTypeNames: new[] { "TTiPowerSupplyInterface" },
-            displayOrder: 0,
-            minCount: 1,
-            maxCount: 1)]
+            targetComposableTypesFilter: new[] { "TTiPowerSupplyInterface" },
+            sortOrder: 0,
+            minimumItemCount: 1,
+            maximumItemCount: 1)]
         public virtual IComposableCollection<TTiPowerSupplyInterface> Interfaces { get; set; }
 
         /// <summary>
@@ -110,10 +110,10 @@ namespace CALREFEN.Driver.TTiPowerSupply
         /// </summary>
         [ComposableLink(
             kind: ComposableKind.HardwareInterface,
-            allowedTypeNames: new[] { "TTiPowerSupplyInterface" },
-            displayOrder: 0,
-            minCount: 1,
-            maxCount: 1)]
+            targetComposableTypesFilter: new[] { "TTiPowerSupplyInterface" },
+            sortOrder: 0,
+            minimumItemCount: 1,
+            maximumItemCount: 1)]
         public virtual IComposableCollection<TTiPowerSupplyInterface> Interfaces { get; set; }
 
         private TTiPowerSupplyInterface _interface;
@@ -157,13 +157,13 @@ namespace CALREFEN.Driver.TTiPowerSupply
         /// <summary>
         /// Defines the amperage, which is measured in Ampere (A).
         /// </summary>
-        [Property("Current", "Numerical_Current", group: "Hardware Settings", description: "Numerical_CurrentA", defaultValue: 2, minValue: 0, maxValue: 5, SortOrder = 260)]
+        [Property("Current", "Numerical_Current", category: "Hardware Settings", description: "Numerical_CurrentA", defaultValue: 2, minValue: 0, maxValue: 5, SortOrder = 260)]
         public double CurrentA { get; set; }
         
         /// <summary>
         /// Defines the voltage, which is measured in Volt (V).
         /// </summary>
-        [Property("Voltage", "Numerical_Voltage", group: "Hardware Settings", description: "Numerical_VoltageV", defaultValue: 5, minValue: 0, maxValue: 15, SortOrder = 261)]
+        [Property("Voltage", "Numerical_Voltage", category: "Hardware Settings", description: "Numerical_VoltageV", defaultValue: 5, minValue: 0, maxValue: 15, SortOrder = 261)]
         public double VoltageV { get; set; }
 
         /// <inheritdoc />
@@ -224,7 +224,7 @@ namespace CALREFEN.Driver.TTiPowerSupply
         /// <summary>
         /// Defines the serial port name used to control the TTi power supply.
         /// </summary>
-        [Property("COMPort", "COM Port", group: "Hardware Settings", description: "Defines the COM port used for communition with the device.", defaultValue: 1U, minValue: 1U, maxValue: 50U)]
+        [Property("COMPort", "COM Port", category: "Hardware Settings", description: "Defines the COM port used for communition with the device.", defaultValue: 1U, minValue: 1U, maxValue: 50U)]
         public uint SerialPort { get; set; }
 
         /// <summary>
@@ -242,7 +242,7 @@ namespace CALREFEN.Driver.TTiPowerSupply
         /// <summary>
         /// Defines the max. time span between sending a command and receiving a response. If there is no response within this time span then an exception is thrown.
         /// </summary>
-        [Property("ResponseTimeout", "Response timeout", group: "Hardware Reference", description: "Response timeout in ms", defaultValue: 1000U, minValue: 0U, maxValue: 60000U, SortOrder = 100)]
+        [Property("ResponseTimeout", "Response timeout", category: "Hardware Reference", description: "Response timeout in ms", defaultValue: 1000U, minValue: 0U, maxValue: 60000U, SortOrder = 100)]
         public virtual uint ResponseTimeoutMs { get; set; }
 
         /// <summary>
