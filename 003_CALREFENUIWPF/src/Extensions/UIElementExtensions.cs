@@ -8,6 +8,8 @@ using CALREFEN.Common.IO;
 
 namespace CALREFEN.UI.WPF.Extensions
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Extensions for <see cref="UIElement"/>.
     /// </summary>
