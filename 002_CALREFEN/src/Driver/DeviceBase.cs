@@ -209,6 +209,13 @@ namespace CALREFEN.Driver
             CopyCompensations(device, true);
         }
 
+        /// <summary>
+        /// Copies the compensation data of src into this device; a device without compensations has nothing to copy.
+        /// </summary>
+        public virtual void CopyCompensations(IDevice src, bool ignoreComposableType)
+        {
+        }
+
         #region Public Virtual Methods
 
         public virtual void Reset()

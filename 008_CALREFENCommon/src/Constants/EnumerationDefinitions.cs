@@ -32,7 +32,10 @@ namespace CALREFEN.Common.Constants
   public enum ExtendedChannelType
   {
     None,
-    Result
+    Result,
+    Det1,
+    Undefined,
+    TextFormat
   }
 
   /// <summary>
@@ -469,6 +472,11 @@ namespace CALREFEN.Common.Constants
     m4000_SpectralSensitivityCompensation = SpectralSensitivity,
     m8000_NettoSignalRate = NettoSignalRate,
     mFB0_UnsafeMask = 0x00000FB0,
+    // Step groups CalculationSource asks for together; each takes a bit no compensation flag uses.
+    Final = 0x00000001,
+    CompensatingGeneral = 0x00000004,
+    CompensatingResponsiveness = 0x00000040,
+    CompensatingStraylightDiffuse = 0x00001000,
   }
 
   /// <summary>
@@ -510,6 +518,7 @@ namespace CALREFEN.Common.Constants
     // All matches every channel type in a filter; Unknown names Unspecified.
     All,
     TransmissionReflectance,
+    Sample,
     Unknown = Unspecified,
     NotDefined = Unspecified,
   }

@@ -20,7 +20,6 @@ using CALREFEN.Driver.Data;
 using CALREFEN.Driver.Data.Positioning;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Driver.Spectrometer.Common;
-using SpectrometerSettingsBase = CALREFEN.Driver.Spectrometer.Constants.SpectrometerSettingsBase;
 
 namespace CALREFEN.Driver.Spectrometer
 {

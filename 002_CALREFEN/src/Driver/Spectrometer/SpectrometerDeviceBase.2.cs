@@ -29,7 +29,6 @@ using CALREFEN.Hardware.Centaurus.Utility;
 using CALREFEN.IO.Extensions;
 using CALREFEN.Math;
 using CALREFEN.Math.Compensation;
-using ModuleInformation = CALREFEN.Hardware.Centaurus.Utility.ModuleInformation;
 
 #endregion
 

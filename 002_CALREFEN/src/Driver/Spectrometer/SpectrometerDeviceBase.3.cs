@@ -16,7 +16,7 @@ namespace CALREFEN.Driver.Spectrometer
 	using global::CALREFEN.Driver.Exceptions;
 	using global::CALREFEN.Extensions;
 	using global::CALREFEN.Interface;
-	using IReflectionMeasurementUnit = global::CALREFEN.Driver.Core.IReflectionMeasurementUnit;
+	using IReflectionMeasurementUnit = global::CALREFEN.Driver.IReflectionMeasurementUnit;
 
 	/// <summary>
 	/// base class that can be used to implement a spectrometer device.

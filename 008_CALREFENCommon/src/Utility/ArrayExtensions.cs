@@ -1,0 +1,9 @@
+namespace CALREFEN.Common.Utility
+{
+    /// <summary>
+    /// Helpers on arrays that callers use as static methods.
+    /// </summary>
+    public static class ArrayExtensions
+    {
+    }
+}
