@@ -19,5 +19,10 @@ namespace CALREFEN.Common
 		/// subscriber of this group must provide a suitable response. 
 		/// </summary>
 		Group = 1 << 1,
+
+		/// <summary>
+		/// Allow the input to be requested only from the service instance that raised it.
+		/// </summary>
+		SpecificServiceInstance = 1 << 2,
 	}
 }

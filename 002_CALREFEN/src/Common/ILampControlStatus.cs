@@ -45,7 +45,7 @@ namespace CALREFEN.Common
     /// </summary>
     public enum LampElectricCurrentState { [Description("LampElectricCurrentState_LampCurrentIsOK")] LampCurrentIsOK, [Description("LampElectricCurrentState_LampCurrentIsToLow")] LampCurrentIsTooLow, [Description("LampElectricCurrentState_LampCurrentIsToHigh")] LampCurrentIsTooHigh, [Description("LampElectricCurrentState_LampCurrentLampNotActivated")]LampCurrentLampNotActivated }
 
-    public enum LampLifetimeState { [Description("LampLifetimeState_LampLifeTimeIsOK")] LampLifeTimeIsOK, [Description("LampLifetimeState_LampHasToChange")] LampHasToChange, [Description("LampLifetimeState_LampLifeTimeIsExpired")] LampLifeTimeIsExpired }
+    public enum LampLifetimeState { [Description("LampLifetimeState_LampLifeTimeIsOK")] LampLifeTimeIsOK, [Description("LampLifetimeState_LampHasToChange")] LampHasToChange, [Description("LampLifetimeState_LampLifeTimeIsExpired")] LampLifeTimeIsExpired, LampOk = LampLifeTimeIsOK }
 
     public enum LampOutputVoltageState { [Description("LampOutputVoltageState_LampOutputVoltageIsOK")] LampOutputVoltageIsOK, [Description("LampOutputVoltageState_LampOutputVoltageIsToLow")] LampOutputVoltageIsToLow, [Description("LampOutputVoltageState_LampOutputVoltageIsToHigh")] LampOutputVoltageIsToHigh, [Description("LampOutputVoltageState_LampOutputVoltageLampNotActivated")] LampOutputVoltageLampNotActivated }
 

@@ -60,6 +60,9 @@ namespace CALREFEN.Driver
     {
         Undefined,
         Stable,
-        Switching
+        Switching,
+        // Names callers use for the members above.
+        Uninitialized = Undefined,
+        Unknown = Undefined
     }
 }

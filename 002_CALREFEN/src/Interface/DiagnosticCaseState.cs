@@ -6,6 +6,9 @@ namespace CALREFEN.Interface
         Running,
         Failed,
         Aborted,
-        Completed
+        Completed,
+        // Names callers use for a case that completed without failure.
+        Passed = Completed,
+        Succeeded = Completed
     }
 }

@@ -12,6 +12,10 @@ namespace CALREFEN.Referencing
     [Flags]
     public enum ReferenceMeasurementType
     {
+        // No reference measurement.
+        None = 0,
+        Undefined = None,
+
         [EnumMember]
         [LocalizedDescription("External White")]
         ExternalMax = 2,

@@ -24,5 +24,8 @@ namespace CALREFEN.Common.Constants
         /// Textual Channel
         /// </summary>
         Textual,
+
+        // A channel of real (not complex) spectral values.
+        Real = Spectral,
     }
 }

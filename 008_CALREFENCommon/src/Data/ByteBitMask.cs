@@ -60,6 +60,9 @@ namespace CALREFEN.Common.Data
     [EnumMember(Value = "128")]
     [XmlEnum("128")]
     [Description("Bit 7")]
-    Bit7 = 0x80
+    Bit7 = 0x80,
+    // Names callers use for the mask of all eight bits.
+    AllBitsSet = 0xFF,
+    Mask0_7 = AllBitsSet
   }
 }

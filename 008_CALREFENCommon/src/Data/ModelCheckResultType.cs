@@ -16,6 +16,9 @@ namespace CALREFEN.Common.Data
         /// <summary>
         /// The information
         /// </summary>
-        Information
+        Information,
+        // Names callers use for the members above.
+        AttentionRequired = Warning,
+        Inconsistent = Error
     }
 }

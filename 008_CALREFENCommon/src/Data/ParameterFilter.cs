@@ -32,6 +32,16 @@ namespace CALREFEN.Common.Data
         /// <summary>
         /// All parameters
         /// </summary>
-        All = Measurement | Calibration | Configuration | Diagnostic
+        All = Measurement | Calibration | Configuration | Diagnostic,
+
+        /// <summary>
+        /// parameters of the subcomponents
+        /// </summary>
+        SubcomponentParameter = 1 << 4,
+
+        // Names callers use for the members above.
+        DeviceParameter = Measurement,
+        ConfigProperty = Configuration,
+        ChangeAllowed = All
     }
 }

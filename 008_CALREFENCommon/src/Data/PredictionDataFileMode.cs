@@ -41,6 +41,9 @@ namespace CALREFEN.Common.Data
         /// Check device serial number and expiration date from encrypted file.
         /// </summary>
         [LocalizedDescription("Check device serial number and expiration date from encrypted file")]
-        CheckDeviceSerialNumberAndExpirationDate
+        CheckDeviceSerialNumberAndExpirationDate,
+
+        // A plain (not encrypted) file carries nothing to check.
+        Plain = NoCheck
     }
 }

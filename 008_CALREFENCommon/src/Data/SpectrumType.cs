@@ -208,5 +208,143 @@ namespace CALREFEN.Common.Data
       Nmµj = Nmmicroj,
       µjNm = microjNm,
       µwNm = microwNm,
+      Raw = Energy,
+      RawMeasurement = Energy,
+      Undefined = Unknown,
+      Reflection = R,
+      Reflectrion = R,
+      ReflectionPercent = RPercent,
+      Transmission = T,
+      ReferenceTransmission = T,
+      TransmissionPercent = TPercent,
+      Abs = Absorbance,
+      Absorption = Absorptance,
+      AbsorptionPercent = AbsorptancePercent,
+      AbsorbanceNapierian = Log1R,
+      SrPerkJ = SrKj,
+      SrPerMJ = SrMj,
+      M2nmPernJ = NmNj,
+      M2nmPerµJ = Nmmicroj,
+      kJPerM3sr = KjSr,
+      MJperM3sr = MjSr,
+      nJperM2nm = NjNm,
+      µJperM2nm = microjNm,
+      MWperM3sr = MwSr,
+      GWperM3sr = GwSr,
+      µWperM2nm = microwNm,
+      mWperM2nm = mwNm,
+      WperM2nm = wNm,
+      FFT = Fft,
+      CountsPerMillisecond = CtsMs,
+      sr_m2_nm = wSrMNm,
+      sr_cm2_nm = wSrCmNm,
+      sr_m2_nm_mW = mwSrMNm,
+
+      // Types of their own, numbered on from the last member above.
+      /// <summary>
+      /// Emission [%]
+      /// </summary>
+      [EnumMember]
+      EmissionPercent = 31,
+
+      /// <summary>
+      /// Percent of an unnamed quantity
+      /// </summary>
+      [EnumMember]
+      Pct = 32,
+
+      /// <summary>
+      /// A type without a unit label
+      /// </summary>
+      [EnumMember]
+      Other = 33,
+
+      /// <summary>
+      /// Normalized
+      /// </summary>
+      [EnumMember]
+      Normalized = 34,
+
+      /// <summary>
+      /// Diffuse normalized
+      /// </summary>
+      [EnumMember]
+      DiffuseNormalized = 35,
+
+      /// <summary>
+      /// Relative power
+      /// </summary>
+      [EnumMember]
+      RelativePower = 36,
+
+      /// <summary>
+      /// Irradiance
+      /// </summary>
+      [EnumMember]
+      Irradiance = 37,
+
+      /// <summary>
+      /// Absolute irradiance
+      /// </summary>
+      [EnumMember]
+      AbsoluteIrradiance = 38,
+
+      /// <summary>
+      /// Transmission irradiance
+      /// </summary>
+      [EnumMember]
+      TransmissionIrradiance = 39,
+
+      /// <summary>
+      /// Absolute transmission irradiance
+      /// </summary>
+      [EnumMember]
+      AbsoluteTransmissionIrradiance = 40,
+
+      /// <summary>
+      /// Color values L, Y and B, and their rates (per time unit) together with R
+      /// </summary>
+      [EnumMember]
+      L = 41,
+      [EnumMember]
+      Y = 42,
+      [EnumMember]
+      B = 43,
+      [EnumMember]
+      LRate = 44,
+      [EnumMember]
+      YRate = 45,
+      [EnumMember]
+      BRate = 46,
+      [EnumMember]
+      RRate = 47,
+
+      /// <summary>
+      /// Linear response compensation values; LR2 types are inverted to LR4 before use
+      /// </summary>
+      [EnumMember]
+      LinearResponse = 48,
+      [EnumMember]
+      RadiancePower_LR2 = 49,
+      [EnumMember]
+      IrradiancePower_LR2 = 50,
+      [EnumMember]
+      Transmission_LR2 = 51,
+      [EnumMember]
+      SpectralSensitivity_LR4 = 52,
+      [EnumMember]
+      RadiancePower_LR4 = 53,
+      [EnumMember]
+      IrradiancePower_LR4 = 54,
+      [EnumMember]
+      Transmission_LR4 = 55,
+
+      /// <summary>
+      /// Absorption coefficient, and in percent
+      /// </summary>
+      [EnumMember]
+      AbsorptionCoefficient = 56,
+      [EnumMember]
+      AbsorptionCoefficientPercent = 57,
     }
 }

@@ -35,6 +35,24 @@ namespace CALREFEN.Common.Data
         /// Aspect format with milliseconds
         /// </summary>
         [LocalizedDescription("TimeFormat.AspectWithMs")]
-        AspectWithMs
+        AspectWithMs,
+
+        /// <summary>
+        /// Extended format: date and time with milliseconds
+        /// </summary>
+        [LocalizedDescription("TimeFormat.Extended")]
+        Extended,
+
+        /// <summary>
+        /// Time with three digits of the second's fraction
+        /// </summary>
+        [LocalizedDescription("TimeFormat.F3")]
+        F3,
+
+        /// <summary>
+        /// ISO 8601 format UTC that can stand in a file name (no colons)
+        /// </summary>
+        [LocalizedDescription("TimeFormat.IsoUtcFilename")]
+        IsoUtcFilename
     }
 }

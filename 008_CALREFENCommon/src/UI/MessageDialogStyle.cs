@@ -19,6 +19,26 @@ namespace CALREFEN.Common.UI
         [EnumMember]
         Input,
         [EnumMember]
-        Custom
+        Custom,
+
+        // Button sets, from 0x10 on so that one can be combined with a kind above (Ok | Error).
+        [EnumMember]
+        Ok = 0x10,
+        [EnumMember]
+        OkCancel = 0x20,
+        [EnumMember]
+        YesNo = 0x30,
+        [EnumMember]
+        YesNoCancel = 0x40,
+        [EnumMember]
+        Affirmative = 0x50,
+        [EnumMember]
+        AffirmativeAndNegative = 0x60,
+        [EnumMember]
+        Negative = 0x70,
+        [EnumMember]
+        AbortAndNegativeAndAffirmative = 0x80,
+        [EnumMember]
+        NoAbort = 0x90
     }
 }

@@ -13,6 +13,8 @@ namespace CALREFEN.Common.Utility
         Standard = 4,
         StandardAj = 5,
         AppendedDataY = 10,
+        // Spectra of one type stored in the smaller type of their values.
+        Downcast = 20,
     }
 
     /// <summary>

@@ -67,6 +67,24 @@ namespace CALREFEN.Driver.Constants
         Reference_InvalidExternalMin = 0x00020000,
 
         [Description("Invalid external maximum reference")]
-        Reference_InvalidExternalMax = 0x00040000
+        Reference_InvalidExternalMax = 0x00040000,
+
+        /// <summary>
+        /// Current status of the references after a drift check, one bit per check level.
+        /// </summary>
+        [Description("Current status T21")]
+        Reference_CurrentStatus_T21 = 0x00100000,
+
+        [Description("Current status T33")]
+        Reference_CurrentStatus_T33 = 0x00200000,
+
+        [Description("Current status T99")]
+        Reference_CurrentStatus_T99 = 0x00400000,
+
+        /// <summary>
+        /// Marks the whole reference as unsafe, like ReferenceInvalid does for invalid.
+        /// </summary>
+        [Description("Reference unsafe")]
+        ReferenceUnsafe = 0x4000_0000
     }
 }

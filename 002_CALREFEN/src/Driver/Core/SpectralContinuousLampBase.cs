@@ -137,7 +137,11 @@ namespace CALREFEN.Driver.Core
             OFR104LED = 8,
 
             [LocalizedDescription("OFR A10c")]
-            OFRA10c = 15
+            OFRA10c = 15,
+            // Names callers use for the members above; the A10 lamps sit in the multiplexer.
+            CombinedMuxLampA10 = OFRA10,
+            CombinedMuxLampA10c = OFRA10c,
+            A10c = OFRA10c
         }
 
         [ReflectionKnownType]

@@ -12,5 +12,7 @@ namespace CALREFEN.Driver.Spectrometer
 
         [LocalizedDescription("MeasurementUnitOrientation_Downwards")]
         Downwards,
+        // Names callers use for the members above.
+        Top = Upwards,
     }
 }

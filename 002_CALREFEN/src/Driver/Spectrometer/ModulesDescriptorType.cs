@@ -17,5 +17,7 @@ namespace CALREFEN.Driver.Spectrometer
         VisNirTripleBeam            = 9,
         OldVisSingleBeam            = 10,
         OldVisDoubleBeam            = 11,
+        MultiChannel                = 12,
+        Unspecified                 = 13,
     }
 }

@@ -43,6 +43,13 @@ namespace CALREFEN.Driver.Spectrometer
         /// <summary>
         ///  Last index. FOR INTERNAL USE ONLY!
         /// </summary>
-        LastSupportedIndex = MaxRefInt
+        LastSupportedIndex = MaxRefInt,
+
+        // Names callers use for the indices above: the buffers by number, and the reflectance
+        // reference slots from the white standard to the dark of the black glass.
+        Zero = Dark,
+        One = MaxRefExt,
+        ReflectanceWhite = MaxRefExt,
+        DarkBlackGlass = MinRefExtDark
     }
 }
