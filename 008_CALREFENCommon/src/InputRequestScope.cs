@@ -24,5 +24,10 @@ namespace CALREFEN.Common
 		/// Allow the input to be requested only from the service instance that raised it.
 		/// </summary>
 		SpecificServiceInstance = 1 << 2,
+
+		/// <summary>
+		/// Show the request as a popup of its own.
+		/// </summary>
+		Popup = 1 << 3,
 	}
 }

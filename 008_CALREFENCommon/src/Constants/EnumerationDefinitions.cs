@@ -125,6 +125,9 @@ namespace CALREFEN.Common.Constants
     SingleChannels = 0x00000200,
     SameChannelsForRefMeas = 0x00000400,
     SameChannelsForERVerification = 0x00000800,
+    Irradiance = 0x00001000,
+    Processed = 0x00002000,
+    Module = 0x00004000,
     // Names callers use for the members above.
     None = Default,
     Spectrum = Default,
@@ -182,7 +185,6 @@ namespace CALREFEN.Common.Constants
     DarkTimeLast = DarkMeasurementBehaviour,
     DarkValue = DarkMeasurementBehaviour,
     MEASURE_DARK = DarkMeasurementBehaviour,
-    Black = DarkMeasurementBehaviour,
     MinimumReference = MinimumReferenceMeasurementBehaviour,
     MinRef = MinimumReferenceMeasurementBehaviour,
     ExtMinRef = MinimumReferenceMeasurementBehaviour,
@@ -192,6 +194,7 @@ namespace CALREFEN.Common.Constants
     Min = MinimumReferenceMeasurementBehaviour,
     LowerReference = MinimumReferenceMeasurementBehaviour,
     BlackReference = MinimumReferenceMeasurementBehaviour,
+    Black = MinimumReferenceMeasurementBehaviour,
     MaximumReference = MaximumReferenceMeasurementBehaviour,
     ExtMaxRef = MaximumReferenceMeasurementBehaviour,
     ExternalMaximum = MaximumReferenceMeasurementBehaviour,
@@ -210,10 +213,12 @@ namespace CALREFEN.Common.Constants
     LastInternalReference = MaximumReferenceMeasurementBehaviourIntern,
     ExternalIncludingReference = MaximumReferenceMeasurementBehaviourIntern,
     InternalExcludingReference = MaximumReferenceMeasurementBehaviourIntern,
+    Intern = MaximumReferenceMeasurementBehaviourIntern,
     Unknown = UnknownBehaviour,
     None = UnknownBehaviour,
     NONE = UnknownBehaviour,
     Nothing = UnknownBehaviour,
+    Empty = UnknownBehaviour,
     // Behaviours of their own: explicit numbers from 10 on, so that none meets a member above.
     Reference = 10,
     SingleShot = 11,
@@ -279,10 +284,17 @@ namespace CALREFEN.Common.Constants
     NonDestructive = 71,
     ReflectionMeasurementUnit = 72,
     OpticalDensityMeasurementUnit = 73,
+    Absorption = 74,
+    TransmissionDark = 75,
+    TransmissionWhite = 76,
+    AlwaysMovesToMeasurementBeam = 77,
+    AlwaysMovesToReferenceBeam = 78,
+    Update = 79,
     // Other spellings callers use for the members above.
     Reflective = Reflection,
     Trasmissive = Transmission,
     BYPASS = MaximumReferenceMeasurementBehaviourIntern,
+    BypassMeasurement = BypassReference,
   }
 
   /// <summary>
@@ -579,8 +591,16 @@ namespace CALREFEN.Common.Constants
     InvalidFromFile = Invalid_General,
     InvalidateInputValuesRawSpectrumOfSpectrum = Invalid_General,
     Compensation_Interpolation_Invalid = Invalid_General,
+    InterpolationNettoSignalLow = Unsafe_NettoTooLowInInterpolationRange,
+    InvalidDistanceOutOfRange = Invalid_DistanceOutOfRange,
+    InvalidReferenceWavelengthExtrapolation = Invalid_WaveTrace,
+    UnsafeReferenceWavelengthExtrapolation = Unsafe_WaveTrace,
+    RfbWithoutMaximumCertificate = Unsafe_MissingWhiteCertificateForRfb,
+    InternalMaximumReferenceWithoutUpperReferenceStandard = Unsafe_MissingWhiteCertificate,
+    UnsafeNotUsedRangesNotZero = Unsafe_General,
     // Every flag, e.g. to clear all flags of each behaviour.
     ForEachBehaviour = 0xFFFFFFFF,
+    All = ForEachBehaviour,
   }
 
   /// <summary>
@@ -805,6 +825,16 @@ namespace CALREFEN.Common.Constants
     SpareLampDistanceCompensationV2 = Distance,
     StepAdditionalCorrectionValid = AdditionalCorrection,
     ReferenceCorrection1 = AdditionalCorrection,
+    Dark = NettoSignal,
+    CertificateMinimum = Black,
+    CertificateMaximum = White,
+    DistanceCompensation = Distance,
+    Merge = Interlink,
+    SpectraMerged = Interlink,
+    AllMerge = Interlink,
+    AllMinusRelativePowerAndNormalizeAndMerge = AllAvailable & ~(RelativePower | Normalized | Interlink),
+    // Flags below this one are handled by the modules (see IsModuleSpecific).
+    ModuleSpecificMask = Interlink,
     BeforeCompensation = None,
     NothingModuleCompensation = None,
     ReferenceMeasurement = BasicCompensations,
@@ -869,6 +899,7 @@ namespace CALREFEN.Common.Constants
     Raw = 22,
     Relative = 23,
     ChannelMain = 24,
+    BidirectionalDbImprovement = 30,
     CCD_LINEAR = 25,
     NIR = 26,
     Flat = 27,
@@ -896,6 +927,8 @@ namespace CALREFEN.Common.Constants
     SampleWithReference = Bypass,
     EMISSION = Emission,
     SAMPLE = Sample,
+    Measurement = Sample,
+    ReflectanceSample = Reflection,
     Measuring = Sample,
     Any = All,
     Both = TransmissionReflectance,
@@ -964,6 +997,8 @@ namespace CALREFEN.Common.Constants
     On = Open,
     OpenWithSwitching = Open,
     InHighVisionMode = Open,
+    Opened = Open,
+    KeepOpen = Open,
     DARK = Closed,
   }
 
@@ -1101,5 +1136,11 @@ namespace CALREFEN.Common.Constants
     Inaccurate = Warning,
     AbsorbanceWarning = Warning,
     AbsorbanceError = Error,
+    Valid = OK,
+    Unknown = Undetermined,
+    NotEnoughData = Undetermined,
+    Unsafe = Warning,
+    NotSafe = Warning,
+    Incorrect = Error,
   }
 }

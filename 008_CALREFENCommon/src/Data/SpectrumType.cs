@@ -239,6 +239,17 @@ namespace CALREFEN.Common.Data
       sr_m2_nm = wSrMNm,
       sr_cm2_nm = wSrCmNm,
       sr_m2_nm_mW = mwSrMNm,
+      Reflectance = R,
+      RFraction = R,
+      Reflectance100Percent = RPercent,
+      Transmittance = T,
+      TFraction = T,
+      Transmittance100Percent = TPercent,
+      AbsorbanceFraction = Absorbance,
+      APercent = AbsorptancePercent,
+      ReflectanceLogt = Log1R,
+      AbsMultiple = Energy,
+      E = Emission,
 
       // Types of their own, numbered on from the last member above.
       /// <summary>
@@ -346,5 +357,27 @@ namespace CALREFEN.Common.Data
       AbsorptionCoefficient = 56,
       [EnumMember]
       AbsorptionCoefficientPercent = 57,
+
+      /// <summary>
+      /// Film thickness
+      /// </summary>
+      [EnumMember]
+      FilmThickness = 58,
+
+      /// <summary>
+      /// Reflectance and transmittance measured against a substrate base
+      /// </summary>
+      [EnumMember]
+      ReflectanceWithSubBase = 59,
+      [EnumMember]
+      TransmittanceWithSubBase = 60,
+
+      /// <summary>
+      /// Smoothed derivative
+      /// </summary>
+      [EnumMember]
+      SmoothDerivative = 61,
+      Arbitrary = Other,
+      Relativepower = RelativePower,
     }
 }
