@@ -9,6 +9,9 @@ namespace CALREFEN.Composables
         SpectralData,
         DigitalData,
         NumericalData,
-        TextualData
+        TextualData,
+        // A recipe triggered a measurement.
+        RecipeTriggered,
+        TriggerMeasurement = RecipeTriggered
     }
 }

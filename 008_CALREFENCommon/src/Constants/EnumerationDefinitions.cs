@@ -290,6 +290,7 @@ namespace CALREFEN.Common.Constants
     AlwaysMovesToMeasurementBeam = 77,
     AlwaysMovesToReferenceBeam = 78,
     Update = 79,
+    WavelengthCalibration = 80,
     // Other spellings callers use for the members above.
     Reflective = Reflection,
     Trasmissive = Transmission,
@@ -900,6 +901,7 @@ namespace CALREFEN.Common.Constants
     Relative = 23,
     ChannelMain = 24,
     BidirectionalDbImprovement = 30,
+    BlackChannel = 31,
     CCD_LINEAR = 25,
     NIR = 26,
     Flat = 27,
@@ -999,6 +1001,7 @@ namespace CALREFEN.Common.Constants
     InHighVisionMode = Open,
     Opened = Open,
     KeepOpen = Open,
+    ReferenceBeam = Closed,
     DARK = Closed,
   }
 

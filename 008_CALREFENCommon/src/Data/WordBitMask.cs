@@ -89,5 +89,8 @@ namespace CALREFEN.Common.Data
         [EnumMember(Value = "32768")]
         [XmlEnum("32768")]
         BitF = 0x8000,
+        // Names callers use for the bits of numbered channels (channel 1 is Bit0).
+        Channel2 = Bit1,
+        Channel3 = Bit2,
     }
 }

@@ -39,6 +39,9 @@ namespace CALREFEN.Common.UI
         [EnumMember]
         AbortAndNegativeAndAffirmative = 0x80,
         [EnumMember]
-        NoAbort = 0x90
+        NoAbort = 0x90,
+
+        // The style of a plain message.
+        Default = Info
     }
 }
