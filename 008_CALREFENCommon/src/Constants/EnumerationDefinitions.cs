@@ -973,6 +973,17 @@ namespace CALREFEN.Common.Constants
 
     [Description("ResistanceStatusFlags_UncertainMissingAlignmentCalibration")]
     UncertainMissingAlignmentCalibration = IsUncertain | 0x100,
+
+    [Description("ResistanceStatusFlags_DistanceWarningLowerLimit")]
+    DistanceWarningLowerLimit = IsUncertain | 0x200,
+    [Description("ResistanceStatusFlags_DistanceCriticalUpperLimit")]
+    DistanceCriticalUpperLimit = IsUncertain | 0x400,
+    // Names callers use for the flags above.
+    SimulatedReference = IsSimulated,
+    DistanceWarning = IsUncertain,
+    MinimumExternalWarning = IsUncertain,
+    ResistanceWarning = UncertainMissingReference,
+    WarningFlag = UncertainReferenceTooOld,
   }
 
   /// <summary>
@@ -1020,6 +1031,9 @@ namespace CALREFEN.Common.Constants
     ResistanceMeasurement = SampleMeasurementBehaviour,
     Accumulated = SampleMeasurementBehaviour,
     Relative = MinimumReferenceMeasurementBehaviour,
+    Finite = SampleMeasurementBehaviour,
+    SampleMeasurementBehavior = SampleMeasurementBehaviour,
+    MinimumReferencing = MinimumReferenceMeasurementBehaviour,
   }
 
   /// <summary>
@@ -1040,7 +1054,17 @@ namespace CALREFEN.Common.Constants
     [LocalizedDescription("S")]
     Siemens,
     [LocalizedDescription("mS")]
-    MilliSiemens
+    MilliSiemens,
+
+    [LocalizedDescription("Ω/□")]
+    OhmPerSquare,
+    [LocalizedDescription("GΩ")]
+    GigaOhm,
+    [LocalizedDescription("GΩ/□")]
+    GigaOhmPerSquare,
+    // Names callers use for the units above.
+    MilliOhms = MilliOhm,
+    OhmsPerSquare = OhmPerSquare,
   }
 
   /// <summary>

@@ -92,5 +92,14 @@ namespace CALREFEN.Common.Data
         // Names callers use for the bits of numbered channels (channel 1 is Bit0).
         Channel2 = Bit1,
         Channel3 = Bit2,
+        // Lines of the test equipment's digital input and output.
+        Trigger0 = Bit0,
+        Trigger1 = Bit1,
+        Trigger2 = Bit2,
+        StartSpec = Bit3,
+        DutClock = Bit0,
+        ReferClock = Bit1,
+        LedDarkChip = Bit2,
+        LedDarkMcu = Bit3,
     }
 }
