@@ -29,5 +29,16 @@ namespace CALREFEN.Common
 		/// Show the request as a popup of its own.
 		/// </summary>
 		Popup = 1 << 3,
+
+		/// <summary>
+		/// Requests of the application itself, of external sources, and requests shown after
+		/// pending changes.
+		/// </summary>
+		Application = 1 << 4,
+		External = 1 << 5,
+		AfterChanges = 1 << 6,
+
+		// Name the programs use for Global.
+		GlobalScope = Global,
 	}
 }

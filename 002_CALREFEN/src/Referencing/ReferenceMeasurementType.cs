@@ -34,6 +34,30 @@ namespace CALREFEN.Referencing
 
         [EnumMember]
         [LocalizedDescription("All")]
-        All = ExternalMax | ExternalMin | Internal
+        All = ExternalMax | ExternalMin | Internal,
+
+        [EnumMember]
+        [LocalizedDescription("Calibration range")]
+        CalibrationRange = 32,
+
+        [EnumMember]
+        [LocalizedDescription("Wavelength pixel range")]
+        WavelengthPixelRange = 64,
+
+        [EnumMember]
+        [LocalizedDescription("Drift")]
+        _Drift = 128,
+
+        // Names the programs use for the members above.
+        Reference = ExternalMax,
+        SpectralReferenceMeasurementWhiteReference = ExternalMax,
+        Reflection = External,
+        TransmissionAndReflection = External,
+        Dark = Internal,
+        InternalDark = Internal,
+        InternalReference = Internal,
+        ReferenceBasic = All,
+        Spectral = All,
+        CalibrationReference = All
     }
 }

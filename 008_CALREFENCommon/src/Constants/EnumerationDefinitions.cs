@@ -128,6 +128,11 @@ namespace CALREFEN.Common.Constants
     Irradiance = 0x00001000,
     Processed = 0x00002000,
     Module = 0x00004000,
+    AbsoluteSensitivity = 0x00008000,
+    NetSignal = 0x00010000,
+    NoResult = 0x00020000,
+    Counts = Raw,
+    ShowNettoValues = NetSignal,
     // Names callers use for the members above.
     None = Default,
     Spectrum = Default,
@@ -291,11 +296,31 @@ namespace CALREFEN.Common.Constants
     AlwaysMovesToReferenceBeam = 78,
     Update = 79,
     WavelengthCalibration = 80,
+    COMPENSATED = 81,
+    USE_SAMPLE_MAX_AS_REF = 82,
+    Calibrate = 83,
+    FastDark = 84,
+    NoReferenceCheck = 85,
+    VirtualMeasurement = 86,
     // Other spellings callers use for the members above.
     Reflective = Reflection,
     Trasmissive = Transmission,
     BYPASS = MaximumReferenceMeasurementBehaviourIntern,
     BypassMeasurement = BypassReference,
+    // Names the test programs use for the members above.
+    Average = SampleMeasurementBehaviour,
+    Regular = SampleMeasurementBehaviour,
+    FullMeasurement = SampleMeasurementBehaviour,
+    ExecuteMeasurement = SampleMeasurementBehaviour,
+    ExecuteMeasurementBypass = BypassReference,
+    ExecuteReferenceAndMeasurement = MeasurementAndReference,
+    ExecuteReferenceOnly = ReferenceOnly,
+    Compensate = COMPENSATED,
+    NoiseDark = DarkMeasurementBehaviour,
+    MinValue = MinimumReferenceMeasurementBehaviour,
+    MaxValue = MaximumReferenceMeasurementBehaviour,
+    InternMax = MaximumReferenceMeasurementBehaviourIntern,
+    InternalReflectionReference = MaximumReferenceMeasurementBehaviourIntern,
   }
 
   /// <summary>
@@ -840,6 +865,37 @@ namespace CALREFEN.Common.Constants
     NothingModuleCompensation = None,
     ReferenceMeasurement = BasicCompensations,
     RequestedForReferenceInCalculation = BasicCompensations,
+    // Names the test programs use for the flags above.
+    RevisionPixel = RevisionPixelCompensated,
+    ThreeSensitivity = Correction3S,
+    ADCOffset = NettoSignal,
+    DarkCurrent = NettoSignal,
+    FastSequentialDarkCompensation = NettoSignal,
+    NonLinearity = Nonlinearity,
+    NonLinearityCorrection = Nonlinearity,
+    UseLinearization = Nonlinearity,
+    TemperatureTableNL = Nonlinearity,
+    StrayLight = StraylightDiffuse,
+    DirectedStraylightCompensation = Matrix,
+    SlitFunction = Matrix,
+    UseSpectralResolution = Matrix,
+    AmbientLight = ExternalInfluence,
+    EnvironmentalTemperature = ExternalInfluence,
+    ModuleTemperatureDependency = InternalDetectorTemperature,
+    TemperatureCompensation = InternalDetectorTemperature,
+    TemperatureTable = InternalDetectorTemperature,
+    Temperature_Sensor_Based = InternalDetectorTemperature,
+    HeatUpCompensation = InternalDetectorTemperature,
+    SelfHeating = InternalDetectorTemperature,
+    PreampTemp = InternalDetectorTemperature,
+    SpectralResponse = SpectralSensitivity,
+    UseNormalizePixelSensitivity = SpectralSensitivity,
+    Wavetrace = WavelengthShift,
+    LampPosition = Distance,
+    GeneralCompensation = CompensatingGeneral,
+    NormalSetting = BasicCompensations,
+    AllWithNLS = AllAvailable,
+    ExtendedAll = AllAvailable,
   }
 
   /// <summary>
@@ -902,6 +958,10 @@ namespace CALREFEN.Common.Constants
     ChannelMain = 24,
     BidirectionalDbImprovement = 30,
     BlackChannel = 31,
+    Backscatter = 32,
+    Barrier = 33,
+    Luminance = 34,
+    Molecular = 35,
     CCD_LINEAR = 25,
     NIR = 26,
     Flat = 27,
@@ -941,6 +1001,14 @@ namespace CALREFEN.Common.Constants
     NotSpecified = Unspecified,
     None = Unspecified,
     Default = Unspecified,
+    // Names the test programs use for the members above.
+    _Transmittance = Transmission,
+    _Sample = Sample,
+    SampleMeasurement = Sample,
+    HDSampleMeasurement = Sample,
+    _Reference = Bypass,
+    ReferenceMeasurement = Bypass,
+    SingleSpectralChannel = SingleBeam,
   }
 
   /// <summary>
@@ -1013,6 +1081,8 @@ namespace CALREFEN.Common.Constants
     Opened = Open,
     KeepOpen = Open,
     ReferenceBeam = Closed,
+    LampOn = Open,
+    LampOff = Closed,
     DARK = Closed,
   }
 
@@ -1107,6 +1177,9 @@ namespace CALREFEN.Common.Constants
     Nir = NIR,
     UVVIS = UV_VIS,
     VNIR = VIS_NIR,
+    VisNir = VIS_NIR,
+    VisNIR = VIS_NIR,
+    VisibleNearInfrared = VIS_NIR,
     // Ranges of their own: explicit numbers from 20 on, clear of the ranges above.
     All = 20,
     VIS_NIR_600 = 21,
@@ -1118,6 +1191,7 @@ namespace CALREFEN.Common.Constants
     NirPo = 27,
     Any = All,
     FullRange = All,
+    Full2 = All,
   }
 
   /// <summary>

@@ -377,6 +377,18 @@ namespace CALREFEN.Common.Data
       /// </summary>
       [EnumMember]
       SmoothDerivative = 61,
+
+      /// <summary>
+      /// Absolute and relative values, net values and deviations
+      /// </summary>
+      [EnumMember]
+      Absolute = 62,
+      [EnumMember]
+      Relative = 63,
+      [EnumMember]
+      Netto = 64,
+      [EnumMember]
+      Deviation = 65,
       Arbitrary = Other,
       Relativepower = RelativePower,
     }

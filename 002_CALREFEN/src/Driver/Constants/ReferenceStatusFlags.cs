@@ -13,6 +13,9 @@ namespace CALREFEN.Driver.Constants
         [Description("Reference ok")]
         Reference_Ok = 0x00000000,
 
+        // No flag raised, as the programs name it.
+        None = Reference_Ok,
+
         /// <summary>
         /// The top bit marks the whole reference as invalid, apart from the per-reference detail
         /// bits below.

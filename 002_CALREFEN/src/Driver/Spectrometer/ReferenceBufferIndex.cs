@@ -50,6 +50,13 @@ namespace CALREFEN.Driver.Spectrometer
         Zero = Dark,
         One = MaxRefExt,
         ReflectanceWhite = MaxRefExt,
-        DarkBlackGlass = MinRefExtDark
+        DarkBlackGlass = MinRefExtDark,
+        External = MaxRefExt,
+        ReferenceExternal = MaxRefExt,
+        ExternalMinimum = MinRefExt,
+        InternalMinimum = MinRefExt,
+        Internal = Dark,
+        ReferenceDark = Dark,
+        ReferenceWhite14 = MaxRefInt
     }
 }
