@@ -547,8 +547,9 @@ namespace CALREFEN.Common.Constants
     EnergyMaximumOk = None,
     AtPort = None,
     Simulated = IsSimulated,
-    IsUnsafe = Unsafe_General,
-    IsInvalid = Invalid_General,
+    // The wave trace check reports its result under these two names.
+    IsUnsafe = Unsafe_WaveTrace,
+    IsInvalid = Invalid_WaveTrace,
     Clipping = Unsafe_SignalLevel,
     Aliasing = Invalid_SignalLevel,
     AliasingMax = EnergyOverflow,

@@ -55,7 +55,13 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             [Description("Sample R")]
             SampleR = 3,
             [Description("Sample T and max ref T")]
-            SampleT_MaxRefR = 4
+            SampleT_MaxRefR = 4,
+            // Names the A8 uses: zero order (maximum), reflection, the minimum between them, and
+            // transmission.
+            Zero = MaxRefR_MaxInternT,
+            R = SampleR,
+            S = DarkBoth,
+            T = SampleT_MaxRefR
         };
 
         #endregion member variables
