@@ -169,6 +169,19 @@ namespace CALREFEN.Composables
 
         Monitoring = ProcessPerformanceMonitor,
 
-        General = Unknown
+        General = Unknown,
+
+        // Kinds the configuration program creates from its menus, and its names for kinds above.
+        Configuration = 51,
+
+        Action = 52,
+
+        Object = 53,
+
+        None = Unknown,
+
+        Driver = Device,
+
+        SpectrometerGroup = Equipment
     }
 }

@@ -7,5 +7,8 @@ namespace CALREFEN.Composables
     {
         Single,
         Stream,
+        // Names the programs use for the modes above.
+        Read = Single,
+        ReadStream = Stream,
     }
 }

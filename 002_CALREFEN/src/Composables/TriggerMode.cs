@@ -31,6 +31,18 @@ namespace CALREFEN.Composables
 
         [EnumMember(Value = "4")]
         [LocalizedDescription("CALREFEN.Common.TriggerMode.PlaterecognitionWithHardwareTrigger")]
-        PlaterecognitionWithHardwareTrigger = 4
+        PlaterecognitionWithHardwareTrigger = 4,
+
+        [EnumMember(Value = "5")]
+        [LocalizedDescription("CALREFEN.Common.TriggerMode.Timer")]
+        Timer = 5,
+
+        [EnumMember(Value = "6")]
+        [LocalizedDescription("CALREFEN.Common.TriggerMode.StartTimeTimer")]
+        StartTimeTimer = 6,
+
+        [EnumMember(Value = "7")]
+        [LocalizedDescription("CALREFEN.Common.TriggerMode.GlassDetection")]
+        GlassDetection = 7
     }
 }

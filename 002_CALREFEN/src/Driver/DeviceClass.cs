@@ -20,6 +20,8 @@ namespace CALREFEN.Driver
         LibUsb,
         RS232,
         CzCanRS232,
-        SolvoTiaRS232 = CzCanRS232
+        SolvoTiaRS232 = CzCanRS232,
+        Simulated = 7,
+        Ethernet = Tcp
     }
 }

@@ -8,6 +8,8 @@ namespace CALREFEN.Driver
     {
         Undefined,
         Stable,
-        Switching
+        Switching,
+        // The lamp burns at its nominal power.
+        AtNominalPowerLevel = Stable
     }
 }

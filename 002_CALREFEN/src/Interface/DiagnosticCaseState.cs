@@ -9,6 +9,7 @@ namespace CALREFEN.Interface
         Completed,
         // Names callers use for a case that completed without failure.
         Passed = Completed,
-        Succeeded = Completed
+        Succeeded = Completed,
+        Pending = NotRun
     }
 }

@@ -21,9 +21,20 @@ namespace CALREFEN.Referencing
         [EnumMember] ShowReferenceResultWarningDialogs = 1 << 6,
         [EnumMember] SuppressSystemEvents = 1 << 7,
         [EnumMember] AskForProbe = 1 << 8,
+        [EnumMember] ExternalReferenceExecution = 1 << 9,
+        [EnumMember] LightSourceControllerAndSpectrometerStorageEnabled = 1 << 10,
+        [EnumMember] StoreInReferenceDatabase = 1 << 11,
+        [EnumMember] ThrowOnExecute = 1 << 12,
+        [EnumMember] ByPassCancelException = 1 << 13,
+        [EnumMember] InternalReferencingPreparation = 1 << 14,
+        [EnumMember] InternalReferencingBasisPreparation = 1 << 15,
+        [EnumMember] ExternalReferencingPreparation = 1 << 16,
+        [EnumMember] ExternalReferencingBasisPreparation = 1 << 17,
+        [EnumMember] Deprecated = 1 << 18,
 
         // Other names that callers use for the members above.
         NoContext = None,
-        IsUserAction = Manual
+        IsUserAction = Manual,
+        Default = Normal
     }
 }

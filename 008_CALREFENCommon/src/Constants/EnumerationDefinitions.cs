@@ -1053,6 +1053,8 @@ namespace CALREFEN.Common.Constants
     MinimumExternalWarning = IsUncertain,
     ResistanceWarning = UncertainMissingReference,
     WarningFlag = UncertainReferenceTooOld,
+    Invalid = IsInvalid,
+    Unsafe = IsUncertain,
   }
 
   /// <summary>

@@ -19,6 +19,10 @@ namespace CALREFEN.Common.Data
         Information,
         // Names callers use for the members above.
         AttentionRequired = Warning,
-        Inconsistent = Error
+        Inconsistent = Error,
+        Info = Information,
+        Logging = Information,
+        Unsafe = Warning,
+        Invalid = Error
     }
 }

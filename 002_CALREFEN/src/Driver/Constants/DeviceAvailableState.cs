@@ -18,6 +18,20 @@ namespace CALREFEN.Driver.Constants
         /// <summary>
         /// The device is currently not available
         /// </summary>
-        NotAvailable = 2
+        NotAvailable = 2,
+
+        /// <summary>
+        /// The device is connected but reports errors
+        /// </summary>
+        ConnectedWithErrors = 3,
+
+        /// <summary>
+        /// The device is being initialized
+        /// </summary>
+        Initializing = 4,
+
+        // Names the programs use for the states above.
+        Connected = Available,
+        Inaccessible = NotAvailable
     }
 }

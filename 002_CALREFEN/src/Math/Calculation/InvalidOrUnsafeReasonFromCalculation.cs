@@ -89,5 +89,11 @@ namespace CALREFEN.Math.Calculation
 
         // BaseValue for all ScoutData Reasons
         ResistanceStatusFlags_Base = 1000000,
+
+        // BaseValue for all network error reasons
+        FirstNetworkError = 3000,
+
+        // No reason given.
+        None = Unknown,
     }
 }

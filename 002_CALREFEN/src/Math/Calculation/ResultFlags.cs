@@ -58,6 +58,21 @@ namespace CALREFEN.Math.Calculation
         /// </summary>
         [EnumMember(Value = "ResultFlags_InputInvalid")]
         [XmlEnum(Name = "ResultFlags_InputInvalid")]
-        InputInvalid = 0x400
+        InputInvalid = 0x400,
+
+        /// <summary>
+        /// The result was changed by hand.
+        /// </summary>
+        [EnumMember(Value = "ResultFlags_Manipulated")]
+        [XmlEnum(Name = "ResultFlags_Manipulated")]
+        Manipulated = 0x8,
+
+        // Names the views use for the flags above.
+        IsSimulated = Simulated,
+        SimulatedValue = Simulated,
+        IsUnsafe = Unsafe,
+        IsInvalid = Invalid,
+        HasUnsafeInputs = InputUnsafe,
+        HasInvalidInputs = InputInvalid
     }
 }

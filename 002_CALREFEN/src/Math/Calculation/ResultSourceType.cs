@@ -17,6 +17,13 @@ namespace CALREFEN.Math.Calculation
 
         [XmlEnum("2")]
         [EnumMember(Value = "2")]
-        DatabaseImport = 2
+        DatabaseImport = 2,
+
+        // Names the views use: calculations and their outputs come from the process controller,
+        // inputs are signals.
+        Calculation = ProcessController,
+        Output = ProcessController,
+        Input = Signal,
+        Database = DatabaseImport
     }
 }

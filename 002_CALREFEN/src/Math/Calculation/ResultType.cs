@@ -40,5 +40,21 @@ namespace CALREFEN.Math.Calculation
 
         [XmlEnum( "6" ), EnumMember( Value = "6" )]
         Complex = 6,
+
+        [XmlEnum( "7" ), EnumMember( Value = "7" )]
+        Coordinates = 7,
+
+        [XmlEnum( "8" ), EnumMember( Value = "8" )]
+        Diagnostic = 8,
+
+        // Names the views use for the types above.
+        Scalar = Double,
+        SingleConstant = Double,
+        Spectral = Spectrum,
+        SpectrumValue = Spectrum,
+        ComplexSpectrum = Complex,
+        Trend = DoubleTrend,
+        DoubleTrendElement = DoubleTrend,
+        Temporal = DoubleTrend,
     }
 }

@@ -36,5 +36,13 @@ namespace CALREFEN.Math.Calculation
 
         [XmlEnum( "OnOutput" ), EnumMember( Value = "OnOutput" )]
         OnOutput = 512,
+
+        [XmlEnum( "Series" ), EnumMember( Value = "Series" )]
+        Series = 8,
+
+        // Names the views use for the flags above: the x axis shows wavelengths, the y axis values.
+        XAxis = Wavelength,
+        YAxis = Value,
+        Intensity = Value,
     }
 }
