@@ -360,5 +360,17 @@ namespace CALREFEN.Referencing
         /// </summary>
         [EnumMember(Value = "All")]
         All = ExternalBlankOrBlack | ExternalWhite | Internal,
+
+        // Names the programs and views use for the members above.
+        ExternalMinimum = ExternalBlankOrBlack,
+        Minimum = ExternalBlankOrBlack,
+        MinimumCondition = ExternalBlankOrBlack,
+        ReflectionBlack = ExternalBlankOrBlack,
+        ExternalMaximum = ExternalWhite,
+        Maximum = ExternalWhite,
+        MaximumCondition = ExternalWhite,
+        ReflectionWhite = ExternalWhite,
+        DarkInSpectrometer = Internal,
+        Both = ExternalAll,
     }
 }

@@ -50,6 +50,10 @@ namespace CALREFEN.Referencing
 
         // Names the programs use for the members above.
         Reference = ExternalMax,
+        Maximum = ExternalMax,
+        MaximumCondition = ExternalMax,
+        Minimum = ExternalMin,
+        MinimumCondition = ExternalMin,
         SpectralReferenceMeasurementWhiteReference = ExternalMax,
         Reflection = External,
         TransmissionAndReflection = External,

@@ -618,6 +618,7 @@ namespace CALREFEN.Common.Constants
     InvalidFromFile = Invalid_General,
     InvalidateInputValuesRawSpectrumOfSpectrum = Invalid_General,
     Compensation_Interpolation_Invalid = Invalid_General,
+    AllSatured = EnergyOverflow,
     InterpolationNettoSignalLow = Unsafe_NettoTooLowInInterpolationRange,
     InvalidDistanceOutOfRange = Invalid_DistanceOutOfRange,
     InvalidReferenceWavelengthExtrapolation = Invalid_WaveTrace,
@@ -897,6 +898,14 @@ namespace CALREFEN.Common.Constants
     NormalSetting = BasicCompensations,
     AllWithNLS = AllAvailable,
     ExtendedAll = AllAvailable,
+    // Measurement settings the programs pass along with compensations; they request none.
+    Average = None,
+    Sample = None,
+    Scan = None,
+    Module = None,
+    Regular = None,
+    DataSnapshotProd = None,
+    UseKinetics = None,
   }
 
   /// <summary>
@@ -1246,5 +1255,15 @@ namespace CALREFEN.Common.Constants
     Unsafe = Warning,
     NotSafe = Warning,
     Incorrect = Error,
+    // Names the views use for the levels above.
+    Normal = OK,
+    Success = OK,
+    NominalValues = OK,
+    NoLimits = OK,
+    Low = Warning,
+    High = Error,
+    NotOk = Error,
+    MaxValue = Error,
+    OutsideDataDomainError = Invalid,
   }
 }

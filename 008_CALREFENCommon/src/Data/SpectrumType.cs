@@ -289,12 +289,6 @@ namespace CALREFEN.Common.Data
       RelativePower = 36,
 
       /// <summary>
-      /// Irradiance
-      /// </summary>
-      [EnumMember]
-      Irradiance = 37,
-
-      /// <summary>
       /// Absolute irradiance
       /// </summary>
       [EnumMember]
@@ -391,5 +385,24 @@ namespace CALREFEN.Common.Data
       Deviation = 65,
       Arbitrary = Other,
       Relativepower = RelativePower,
+      // Names the chart view uses for the types above, matched by their unit labels.
+      RawCountsSignal = Energy,
+      LogInverseReflectance = Log1R,
+      ReflectancePercent = RPercent,
+      Irradiance = KjSr,
+      IrradianceMega = MjSr,
+      OpticalRadiation = NjNm,
+      OpticalRadiation2 = microjNm,
+      PowerMega = MwSr,
+      PowerGiga = GwSr,
+      Power = microwNm,
+      PowerMilli = mwNm,
+      IrradiancePerWavelength = wNm,
+      RadianceSpectralPerArea = wSrMNm,
+      RadianceSpectralPerAreaPerSteradian = wSrCmNm,
+      SpectralIrradiancePerSteradian = mwSrMNm,
+      // Film thickness spectra (FFT over the optical depth) and their derivative.
+      OpticalDepth = Fft,
+      OpticalDepthDerivative = Derivative,
     }
 }

@@ -53,6 +53,18 @@ namespace CALREFEN.Common.Data
         /// ISO 8601 format UTC that can stand in a file name (no colons)
         /// </summary>
         [LocalizedDescription("TimeFormat.IsoUtcFilename")]
-        IsoUtcFilename
+        IsoUtcFilename,
+
+        /// <summary>
+        /// Calendar day with time
+        /// </summary>
+        [LocalizedDescription("TimeFormat.CalendarDayTime2")]
+        CalendarDayTime2,
+
+        /// <summary>
+        /// Sortable date and time
+        /// </summary>
+        [LocalizedDescription("TimeFormat.SortableDateTime")]
+        SortableDateTime
     }
 }
