@@ -13,5 +13,8 @@ namespace CALREFEN.Data
 
         [LocalizedDescription("AlignmentCalibrationState_Ok")]
         Ok = 1,
+
+        [LocalizedDescription("AlignmentCalibrationState_Update")]
+        Update = 2,
     }
 }

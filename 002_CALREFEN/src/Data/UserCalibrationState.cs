@@ -13,5 +13,8 @@ namespace CALREFEN.Data
 
         [LocalizedDescription("UserCalibrationState_Ok")]
         Ok = 1,
+
+        [LocalizedDescription("UserCalibrationState_Update")]
+        Update = 2,
     }
 }

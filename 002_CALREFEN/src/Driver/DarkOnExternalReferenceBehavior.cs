@@ -29,5 +29,8 @@ namespace CALREFEN.Driver
         /// </summary>
         [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement")]
         OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement = OnExternalMinimumMeasurement | OnExternalMaximumMeasurement,
+
+        // Name the test program uses for refreshing the dark on every external reference.
+        AlwaysAndUpdateStoredExternalReferences = OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement,
     }
 }

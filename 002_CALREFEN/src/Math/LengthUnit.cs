@@ -26,5 +26,8 @@ namespace CALREFEN.Math
         Inch,
         [Description("°")]
         Degree = 360,
+        // Names the views use for the units above.
+        MilliMeter = Millimeter,
+        Foot = Feet,
     }
 }

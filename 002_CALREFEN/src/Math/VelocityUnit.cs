@@ -16,6 +16,20 @@ namespace CALREFEN.Math
         FeetPerSecond,
         FeetPerMinute,
         InchPerSecond,
-        InchPerMinute
+        InchPerMinute,
+        KilometerPerHour = 12,
+        // Short names the views use for the units above.
+        mPerSec = MeterPerSecond,
+        mPerMin = MeterPerMinute,
+        cmPerSec = CentimeterPerSecond,
+        cmPerMin = CentimeterPerMinute,
+        mmPerSec = MillimeterPerSecond,
+        mmPerMin = MillimeterPerMinute,
+        umPerSec = MicrometerPerSecond,
+        umPerMin = MicrometerPerMinute,
+        ftPerSec = FeetPerSecond,
+        ftPerMin = FeetPerMinute,
+        inPerSec = InchPerSecond,
+        inPerMin = InchPerMinute
     }
 }

@@ -10,6 +10,7 @@ namespace CALREFEN.Referencing
     public enum TrendCurveType
     {
         [EnumMember] Max = 0,
-        [EnumMember] Mean = 1
+        [EnumMember] Mean = 1,
+        [EnumMember] Absolut = 2
     }
 }

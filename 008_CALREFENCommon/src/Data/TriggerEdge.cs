@@ -41,5 +41,7 @@ namespace CALREFEN.Common.Data
         Rising = Raising,
         HighLevel = High,
         LowLevel = Low,
+        // No edge selected.
+        None = 5,
     }
 }

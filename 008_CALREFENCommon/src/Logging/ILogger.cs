@@ -30,5 +30,9 @@ namespace CALREFEN.Common.Logging
         Warning = 1,
         [EnumMember]
         Error = 2,
+        // No level, and other names callers use for the levels above.
+        None = -2,
+        Verbose = Debug,
+        Info = Information,
     }
 }

@@ -15,6 +15,7 @@ namespace CALREFEN.Common.Utility
         AppendedDataY = 10,
         // Spectra of one type stored in the smaller type of their values.
         Downcast = 20,
+        RemissionReference = 21,
     }
 
     /// <summary>

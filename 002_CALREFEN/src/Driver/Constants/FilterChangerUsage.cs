@@ -79,6 +79,7 @@ namespace CALREFEN.Driver.Constants
         /// Unspecified
         /// </summary>
         [LocalizedDescription("FilterChanger_unspecified")]
-        Unspecified = 0xFF
+        Unspecified = 0xFF,
+        Unknown = Unspecified
     }
 }

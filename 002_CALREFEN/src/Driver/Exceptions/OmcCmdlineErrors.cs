@@ -22,5 +22,13 @@ namespace CALREFEN.Driver.Exceptions
         UpdateFirmware = 14,
         AlreadyInstalled = 15,
         NoModuleSerial = 16,
+        // Names the configuration program uses for the errors above.
+        Generic = Unspecified,
+        InvalidArgs = BadArgument,
+        NoUsableDevice = NoDevices,
+        OscxFileContainsTooManyDevices = TooManyDevices,
+        ErrorInExtendingDevice = Init,
+        CannotCreateConfigurationStore = PrepareStorage,
+        CannotSaveConfigurationToOscxFile = Storage,
     }
 }

@@ -336,8 +336,15 @@ namespace CALREFEN.Math.Calculation
         Energy = 104,
 
         [EnumMember]
+        [Description("Prediction")]
+        Prediction = 105,
+
+        [EnumMember]
         [Description("UNKNOWN")]
-        Unknown = byte.MaxValue
+        Unknown = byte.MaxValue,
+
+        // No calculation type chosen.
+        None = Unknown
         #endregion
     }
 }

@@ -56,5 +56,8 @@ namespace CALREFEN.Math.Calculation
         [XmlEnum( "16" ), EnumMember( Value = "16" )]
         [LocalizedDescription("ResultTolerance_LowerWarning")]
         LowerWarning = 16,
+
+        // Name the views use for a value at its nominal value.
+        NominalValue = OK,
     }
 }
