@@ -547,7 +547,7 @@ namespace CALREFEN.Driver.Spectrometer
                     {
                         Swivel.ControlOut controlOut = new Swivel.ControlOut(
                             DigitalOutputChannels[WhiteReferenceBitConfiguration.DigitalOutputChannelId],
-                            WhiteReferenceBitConfiguration.Values, WhiteReferenceBitConfiguration.Invert,
+                            (ByteBitMask)WhiteReferenceBitConfiguration.Values, WhiteReferenceBitConfiguration.Invert,
                             WhiteReferenceDelayMs, ByteBitMask.AllBitsSet);
 
                         Swivel.ControlIn controlSwivelIn = null;
@@ -573,7 +573,7 @@ namespace CALREFEN.Driver.Spectrometer
                             if (WhiteReferenceFeedbackBitConfiguration.Values > 0 && dinDevice != null)
                             {
                                 controlSwivelIn = new Swivel.ControlIn(dinDevice,
-                                    WhiteReferenceFeedbackBitConfiguration.Values, WhiteReferenceFeedbackBitConfiguration.Invert);
+                                    (ByteBitMask)WhiteReferenceFeedbackBitConfiguration.Values, WhiteReferenceFeedbackBitConfiguration.Invert);
                             }
                         }
 
@@ -602,7 +602,7 @@ namespace CALREFEN.Driver.Spectrometer
 
                     Swivel.ControlOut controlOut = new Swivel.ControlOut(
                         DigitalOutputChannels[BlackReferenceBitConfiguration.DigitalOutputChannelId],
-                        BlackReferenceBitConfiguration.Values, BlackReferenceBitConfiguration.Invert,
+                        (ByteBitMask)BlackReferenceBitConfiguration.Values, BlackReferenceBitConfiguration.Invert,
                         BlackReferenceDelayMs, ByteBitMask.AllBitsSet);
 
                     Swivel.ControlIn controlSwivelIn = null;
@@ -625,7 +625,7 @@ namespace CALREFEN.Driver.Spectrometer
                         if (BlackReferenceFeedbackBitConfiguration.Values > 0 && dinDevice != null)
                         {
                             controlSwivelIn = new Swivel.ControlIn(dinDevice,
-                                BlackReferenceFeedbackBitConfiguration.Values, BlackReferenceFeedbackBitConfiguration.Invert);
+                                (ByteBitMask)BlackReferenceFeedbackBitConfiguration.Values, BlackReferenceFeedbackBitConfiguration.Invert);
                         }
                     }
 

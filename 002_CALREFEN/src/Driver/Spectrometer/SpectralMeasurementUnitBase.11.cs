@@ -318,7 +318,7 @@ namespace CALREFEN.Driver.Spectrometer
                                 // When interpolated wavelengths are used and external ranges are
                                 // ignored, the peak search is limited to the source pixels that
                                 // cover the destination wavelength span.
-                                if (mergeSpectrumSources?.GetPixelRange(i, out PixelRange pixelRange) == true)
+                                if (mergeSpectrumSources?.GetPixelRange(i, out CALREFEN.Math.Compensation.Merge.PixelRange pixelRange) == true)
                                 {
                                     if (pixelRange.DestWaves == null || pixelRange.DestEndIndex < 0)
                                         beginIndex = endIndex = -1;
@@ -327,13 +327,13 @@ namespace CALREFEN.Driver.Spectrometer
                                         double[] srcWaves = pixelRange.SrcWaves;
                                         // The begin index is the last source pixel at or below the
                                         // first destination wavelength.
-                                        int c = srcWaves.Where(wave => wave <= pixelRange.DestWaves[0]).Length;
+                                        int c = srcWaves.Where(wave => wave <= pixelRange.DestWaves[0]).Count();
                                         if (c > 0)
                                             beginIndex = c - 1;
                                         // The end index is the first source pixel at or above the
                                         // last destination wavelength. For example, with 10 source
                                         // waves where 3 are at or above it, the end index is 7.
-                                        c = srcWaves.Where(wave => wave >= pixelRange.DestWaves[pixelRange.DestEndIndex]).Length;
+                                        c = srcWaves.Where(wave => wave >= pixelRange.DestWaves[pixelRange.DestEndIndex]).Count();
                                         if (c > 0)
                                             endIndex = srcWaves.Length - c;
                                     }
@@ -408,7 +408,7 @@ namespace CALREFEN.Driver.Spectrometer
                 // isModified becomes true if any source's time moved by more than 0.0001 ms. This
                 // is reported even on timeout or failure.
                 if (!isModified)
-                    isModified = Math.Abs(integrationTimes[i] - ss.IntegrationTimeMs) > 0.0001;
+                    isModified = System.Math.Abs(integrationTimes[i] - ss.IntegrationTimeMs) > 0.0001;
             }
 
             if (isTimeout)
@@ -491,17 +491,17 @@ namespace CALREFEN.Driver.Spectrometer
         {
             // Both composable type names count as reflection-only units. Any other type counts as
             // neither.
-            bool result = ComposableType == "Reflection";
+            bool result = ((IComposable)this).ComposableType == "Reflection";
                 if (!result)
-                result = ComposableType == "Garmerio R";
+                result = ((IComposable)this).ComposableType == "Garmerio R";
             return result;
         }
 
         protected bool IsTransmissionOnlyUnit()
         {
-            bool result = ComposableType == "Transmission";
+            bool result = ((IComposable)this).ComposableType == "Transmission";
             if (!result)
-                result = ComposableType == "Garmerio T";
+                result = ((IComposable)this).ComposableType == "Garmerio T";
             return result;
         }
 
@@ -582,7 +582,7 @@ namespace CALREFEN.Driver.Spectrometer
         public override bool RefreshConfigurationProperties()
         {
             base.RefreshConfigurationProperties();
-            List<PropertyAttribute> properties = ComposableProperties;
+            List<PropertyAttribute> properties = ((IComposable)this).ComposableProperties;
 
             DefaultBehaviourMapping.Refresh(this);
 

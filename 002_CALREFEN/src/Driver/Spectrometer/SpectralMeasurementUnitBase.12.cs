@@ -38,8 +38,8 @@ namespace CALREFEN.Driver.Spectrometer
 
             // Start, end and step width are entered by hand only when interpolation is active and
             // auto-detection is off.
-            ShowConfigurationProperty(properties, nameof(InterpolatedWaveStart), UseInterpolatedResultWavelengths && !InterpolatedWaveAutoDetect);
-            ShowConfigurationProperty(properties, nameof(InterpolatedWaveEnd), UseInterpolatedResultWavelengths && !InterpolatedWaveAutoDetect);
+            ShowConfigurationProperty(properties, "InterpolatedWaveStart", UseInterpolatedResultWavelengths && !InterpolatedWaveAutoDetect);
+            ShowConfigurationProperty(properties, "InterpolatedWaveEnd", UseInterpolatedResultWavelengths && !InterpolatedWaveAutoDetect);
             ShowConfigurationProperty(properties, nameof(InterpolatedStepWidth), UseInterpolatedResultWavelengths && !InterpolatedWaveAutoDetect);
 
             ShowConfigurationProperty(properties, nameof(IgnoreExternalRanges), UseInterpolatedResultWavelengths);
@@ -78,7 +78,7 @@ namespace CALREFEN.Driver.Spectrometer
             // follow whatever earlier logic decided for that switch.
             var showFixedDistanceProperty = IsConfigurationPropertyVisible(properties, "UseFixedDistanceMm");
 
-            ShowConfigurationProperty(properties, nameof(FixedDistanceMm), UseFixedDistance && showFixedDistanceProperty);
+            ShowConfigurationProperty(properties, "FixedDistanceMm", UseFixedDistance && showFixedDistanceProperty);
             ShowConfigurationProperty(properties, nameof(AllowedMinDistanceMm), !UseFixedDistance && showFixedDistanceProperty);
             ShowConfigurationProperty(properties, nameof(AllowedMaxDistanceMm), !UseFixedDistance && showFixedDistanceProperty);
 

@@ -153,7 +153,7 @@ namespace CALREFEN.Driver.Spectrometer
             get { return _criticalDarkLevelPercent; }
             // Percent thresholds are clamped to 0..100; out-of-range input is stored as the
             // nearest bound, not rejected.
-            set { _criticalDarkLevelPercent = Math.Max(0, Math.Min(100, value)); }
+            set { _criticalDarkLevelPercent = System.Math.Max(0, System.Math.Min(100, value)); }
         }
 
         [Property("VerifySignalLevel", "VerifySignalLevel", "VerificationReferenceCategory",
@@ -167,7 +167,7 @@ namespace CALREFEN.Driver.Spectrometer
             get { return _errorMaxSignalLevelPercent; }
             // Clamping does not keep error and warning limits ordered against each other; each is
             // bounded on its own.
-            set { _errorMaxSignalLevelPercent = Math.Max(0, Math.Min(100, value)); }
+            set { _errorMaxSignalLevelPercent = System.Math.Max(0, System.Math.Min(100, value)); }
         }
 
         [Property("WarningMaxSignalLevelPercent", "WarningMaxSignalLevelPercent", "VerificationReferenceCategory",
@@ -175,7 +175,7 @@ namespace CALREFEN.Driver.Spectrometer
         public double WarningMaxSignalLevelPercent
         {
             get { return _warningMaxSignalLevelPercent; }
-            set { _warningMaxSignalLevelPercent = Math.Max(0, Math.Min(100, value)); }
+            set { _warningMaxSignalLevelPercent = System.Math.Max(0, System.Math.Min(100, value)); }
         }
 
         [Property("WarningMinSignalLevelPercent", "WarningMinSignalLevelPercent", "VerificationReferenceCategory",
@@ -183,7 +183,7 @@ namespace CALREFEN.Driver.Spectrometer
         public double WarningMinSignalLevelPercent 
         {
             get { return _warningMinSignalLevelPercent; }
-            set { _warningMinSignalLevelPercent = Math.Max(0, Math.Min(100, value)); }
+            set { _warningMinSignalLevelPercent = System.Math.Max(0, System.Math.Min(100, value)); }
         }
 
         [Property("ErrorMinSignalLevelPercent", "ErrorMinSignalLevelPercent", "VerificationReferenceCategory",
@@ -191,7 +191,7 @@ namespace CALREFEN.Driver.Spectrometer
         public double ErrorMinSignalLevelPercent
         {
             get { return _errorMinSignalLevelPercent; }
-            set { _errorMinSignalLevelPercent = Math.Max(0, Math.Min(100, value)); }
+            set { _errorMinSignalLevelPercent = System.Math.Max(0, System.Math.Min(100, value)); }
         }
 
         [Property("VerifyNettoSignalLevel", "VerifyNettoSignalLevel", "VerificationReferenceCategory",
@@ -203,7 +203,7 @@ namespace CALREFEN.Driver.Spectrometer
         public double CriticalNettoSignalAtMaxLevelPercent
         {
             get { return _criticalNettoSignalAtMaxLevelPercent; }
-            set { _criticalNettoSignalAtMaxLevelPercent = Math.Max(0, Math.Min(100, value)); }
+            set { _criticalNettoSignalAtMaxLevelPercent = System.Math.Max(0, System.Math.Min(100, value)); }
         }
 
         [Property("CriticalNettoSignalInInterpolRangeLevelPercent", "CriticalNettoSignalInInterpolRangeLevelPercent", "VerificationReferenceCategory",
@@ -211,7 +211,7 @@ namespace CALREFEN.Driver.Spectrometer
         public double CriticalNettoSignalInInterpolRangeLevelPercent
         {
             get { return _criticalNettoSignalInInterpolRangeLevelPercent; }
-            set { _criticalNettoSignalInInterpolRangeLevelPercent = Math.Max(0, Math.Min(100, value)); }
+            set { _criticalNettoSignalInInterpolRangeLevelPercent = System.Math.Max(0, System.Math.Min(100, value)); }
         }
 
         [Property("VerifyBlackLevel", "VerifyBlackLevel", "VerificationReferenceCategory",

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using CALREFEN.Babel;
+using CALREFEN.Collections;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
@@ -52,7 +53,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
         // assign serial to e.g. modules
         if (!string.IsNullOrWhiteSpace(DeviceSerial))
         {
-            var modules = FindChildComponentsOfTypeRecursive<SimSpectrometerModule>().Distinct().ToList();
+            var modules = this.FindChildComponentsOfTypeRecursive<SimSpectrometerModule>().Distinct().ToList();
 
             foreach (var simSpectrometer in modules)
             { 
@@ -212,12 +213,12 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
         {
             foreach (var ms in _currentModuleTemperatures)
             {
-                ms.RefreshTemperatures();
+                ms.RefreshTemperatures(null);
             }
 
             foreach (var ms in _currentLampTemperatures)
             {
-                ms.RefreshTemperatures();
+                ms.RefreshTemperatures(null);
             }
         }
     }

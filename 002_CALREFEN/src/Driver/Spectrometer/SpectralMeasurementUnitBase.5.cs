@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using CALREFEN.Babel;
+using CALREFEN.Collections;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
@@ -207,8 +208,8 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
     private void PrepareStreamParameter()
     {
         // The cycle settings are shown only when the hardware accelerates stream mode.
-        MeasurementParameter[nameof(CycleCount)].IsVisible = IsStreamModeAcceleratedByHardware;
-        MeasurementParameter[nameof(CycleIntervallMs)].IsVisible = IsStreamModeAcceleratedByHardware;
+        MeasurementParameter["CycleCount"].IsVisible = IsStreamModeAcceleratedByHardware;
+        MeasurementParameter["CycleIntervallMs"].IsVisible = IsStreamModeAcceleratedByHardware;
         // The delay setting needs every module to support measurement delay commands. A source
         // with no module counts as not supporting them.
         var acceleratedMeasurementDelay = SpectrumSources.All(x => x.Module?.SupportsMeasDelayCommands ?? false);

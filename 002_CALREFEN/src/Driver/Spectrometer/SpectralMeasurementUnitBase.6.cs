@@ -622,7 +622,7 @@ namespace CALREFEN.Driver.Spectrometer
                     // least 0.5.
                     var integFlashWrong =
                         integFlash == 0d ||
-                        Math.Abs(integFlash - intTime) > MaxAllowedIntegTimeDifference;
+                        System.Math.Abs(integFlash - intTime) > MaxAllowedIntegTimeDifference;
                     
                     if (opBeh == SpectralOperationBehavior.USE_CURRENT_INTENSITY)
                     {
@@ -677,7 +677,7 @@ namespace CALREFEN.Driver.Spectrometer
                                 // Stored references without their own dark fail only if they were
                                 // recorded with a different integration time or flash number,
                                 // allowing a tolerance of 0.001.
-                                if (minRefBuffer.Dark == null && Math.Abs(integfTimeLast - integFlash) > 0.001)
+                                if (minRefBuffer.Dark == null && System.Math.Abs(integfTimeLast - integFlash) > 0.001)
                                     done = true;
                             }
 
@@ -689,7 +689,7 @@ namespace CALREFEN.Driver.Spectrometer
                                         SpectralOperationBehavior.USE_CURRENT_WHITE_REFERENCE);
                                 var integfTimeLast =
                                     spectralSpectrumSource.GetIntegFlash(maxRefBuffer.LastIntegrationTimeMs);
-                                if (maxRefBuffer.Dark == null && Math.Abs(integfTimeLast - integFlash) > 0.001)
+                                if (maxRefBuffer.Dark == null && System.Math.Abs(integfTimeLast - integFlash) > 0.001)
                                     done = true;
                             }
                         }

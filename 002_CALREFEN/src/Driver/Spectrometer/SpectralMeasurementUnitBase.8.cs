@@ -76,7 +76,7 @@ namespace CALREFEN.Driver.Spectrometer
     {
       foreach (var s in allRequestedResults.OfType<NumericalChannelData>().Where(num => num.NumericalMeasurementType == NumericalMeasurementType.Distance))
       {
-        return (int)Math.Ceiling(s.Data);
+        return (int)System.Math.Ceiling(s.Data);
       }
 
       return null;
@@ -271,7 +271,7 @@ namespace CALREFEN.Driver.Spectrometer
                 SubscriptionMessageList.Remove(message);
             }
 
-            if (message != null && message.Type == SubscriptionMessageType.Data)
+            if (message != null && message.Type == MessageType.PositionData)
             {
               if (message.Data is PositionalChannelData positionalData)
               {
@@ -352,7 +352,7 @@ namespace CALREFEN.Driver.Spectrometer
           // ms against 500 ms, so the best spectrum is used. On a tie the current one is kept.
           TimeSpan dtBestTstSamRaw = sampleV2Chk.StampOfRaw - bestEmi.TimeStamp;
           TimeSpan dtAktTstSamRaw = sampleV2Chk.StampOfRaw - bypassV2Chk.StampOfRaw;
-          isBestAkt = Math.Abs(dtBestTstSamRaw.TotalMilliseconds) < Math.Abs(dtAktTstSamRaw.TotalMilliseconds);
+          isBestAkt = System.Math.Abs(dtBestTstSamRaw.TotalMilliseconds) < System.Math.Abs(dtAktTstSamRaw.TotalMilliseconds);
         }
         else
         {
@@ -456,7 +456,7 @@ namespace CALREFEN.Driver.Spectrometer
             }
             else
             {
-              if (Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
+              if (System.Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
               {
                 time = true;
               }
@@ -473,7 +473,7 @@ namespace CALREFEN.Driver.Spectrometer
           {
             if (isBypass2Check)
             {
-              if (Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
+              if (System.Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
               {
                 // Reference equality, so the same dark object handed in again is not stored twice.
                 magnitude = cpb.Dark != newDark;
@@ -481,7 +481,7 @@ namespace CALREFEN.Driver.Spectrometer
             }
             else
             {
-              if (Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
+              if (System.Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
               {
                 time = true;
               }
@@ -497,7 +497,7 @@ namespace CALREFEN.Driver.Spectrometer
       {
         if (bestValid)
         {
-          if (Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
+          if (System.Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
           {
             magnitude = true;
           }
@@ -528,8 +528,8 @@ namespace CALREFEN.Driver.Spectrometer
         TimeSpan dtBestStampOfRawToDarkStampOfRaw = cpb.StampOfRaw - newDark.TimeStamp;
         TimeSpan dtBestStampOfRawToOldStampOfRaw = cpb.StampOfRaw - cpb.Dark.TimeStamp;
 
-        magnitude = Math.Abs(dtBestStampOfRawToDarkStampOfRaw.TotalMilliseconds) <
-                    Math.Abs(dtBestStampOfRawToOldStampOfRaw.TotalMilliseconds);
+        magnitude = System.Math.Abs(dtBestStampOfRawToDarkStampOfRaw.TotalMilliseconds) <
+                    System.Math.Abs(dtBestStampOfRawToOldStampOfRaw.TotalMilliseconds);
       }
 
       if (magnitude)

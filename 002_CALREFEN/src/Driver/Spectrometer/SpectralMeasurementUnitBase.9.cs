@@ -99,7 +99,7 @@ namespace CALREFEN.Driver.Spectrometer
                     {
                         lastCheck = "Please measure internal maximum reference before.".Localize();
                     }
-                    else if( Math.Abs(buffer.LastIntegrationTimeMs - soComponent.IntegrationTimeMs) > MaxAllowedIntegTimeDifference)
+                    else if( System.Math.Abs(buffer.LastIntegrationTimeMs - soComponent.IntegrationTimeMs) > MaxAllowedIntegTimeDifference)
                     {
                         lastCheck = string.Format("Please refresh internal maximum reference (integration time has changed from {0} to {1} ms).".Localize(),
                                                   buffer.LastIntegrationTimeMs, soComponent.IntegrationTimeMs);

@@ -73,7 +73,7 @@ namespace CALREFEN.Driver.Spectrometer
                 MeasurementParameter.Remove("CompensationsToBeDone");
             }
             // May change the value by reference to one that fits the allowed values for results.
-            List<ModuleCompensationFlags> values = GetPossibleCompensationValues(ref compensations, false); // use dialog own defaults
+            List<ModuleCompensationFlags> values = GetPossibleCompensationValues(ref compensations, false, IsInitialized); // use dialog own defaults
 
             prop = new Property("CompensationsToBeDone", typeof(ModuleCompensationFlags), compensations)
             {
@@ -98,7 +98,7 @@ namespace CALREFEN.Driver.Spectrometer
                 compensations = (ModuleCompensationFlags)MeasurementParameter["CompensationsToBeDoneForReferences"].Value;
                 MeasurementParameter.Remove("CompensationsToBeDoneForReferences");
             }
-            values = GetPossibleCompensationValues(ref compensations, true); // use dialog own defaults
+            values = GetPossibleCompensationValues(ref compensations, true, IsInitialized); // use dialog own defaults
 
             prop = new Property("CompensationsToBeDoneForReferences", typeof(ModuleCompensationFlags), compensations)
             {
@@ -430,7 +430,7 @@ namespace CALREFEN.Driver.Spectrometer
                 if (_transmissionResultChannelStatusValueDescription == null)
                 {
                     _transmissionResultChannelStatusValueDescription = new StatusValueDescription(Name, typeof(Spectrum), "Transmission",
-                        "Transmission", StatusValueClass.Data, StatusValueScope.Device);
+                        "Transmission", StatusValueClass.Data, StatusValueScope.Device, CALREFEN.Common.EngineeringUnitCode.None);
                     RegisterStatusValueProperty(_transmissionResultChannelStatusValueDescription);
                 }
                 count++;
@@ -441,7 +441,7 @@ namespace CALREFEN.Driver.Spectrometer
                 if (_reflectionResultChannelStatusValueDescription == null)
                 {
                     _reflectionResultChannelStatusValueDescription = new StatusValueDescription(Name, typeof(Spectrum), "Reflection",
-                        "Reflection", StatusValueClass.Data, StatusValueScope.Device);
+                        "Reflection", StatusValueClass.Data, StatusValueScope.Device, CALREFEN.Common.EngineeringUnitCode.None);
                     RegisterStatusValueProperty(_reflectionResultChannelStatusValueDescription);
                 }
                 count++;
@@ -452,7 +452,7 @@ namespace CALREFEN.Driver.Spectrometer
                 if (_emissionResultChannelStatusValueDescription == null)
                 {
                     _emissionResultChannelStatusValueDescription = new StatusValueDescription(Name, typeof(Spectrum), "Emission",
-                        "Emission", StatusValueClass.Data, StatusValueScope.Device);
+                        "Emission", StatusValueClass.Data, StatusValueScope.Device, CALREFEN.Common.EngineeringUnitCode.None);
                     RegisterStatusValueProperty(_emissionResultChannelStatusValueDescription);
                 }
                 count++;
@@ -567,8 +567,8 @@ namespace CALREFEN.Driver.Spectrometer
                         {
                             // The first usable lamp replaces the module range. Each lamp after it
                             // widens the range to the union of all lamp ranges.
-                            InterpolatedStartWave = first ? maxMin : Math.Min(maxMin, InterpolatedStartWave);
-                            InterpolatedEndWave = first ? minMax : Math.Max(minMax, InterpolatedEndWave);
+                            InterpolatedStartWave = first ? maxMin : System.Math.Min(maxMin, InterpolatedStartWave);
+                            InterpolatedEndWave = first ? minMax : System.Math.Max(minMax, InterpolatedEndWave);
                             first = false;
                         }
                     }
@@ -578,9 +578,9 @@ namespace CALREFEN.Driver.Spectrometer
             {
                 // With no known range, the overlap is shrunk to whole tens inward; e.g. 503.4 to
                 // 1097.8 gives 510 to 1090, so the result stays inside every source's range.
-                var minMaxInt = (int)Math.Floor(minMax);
+                var minMaxInt = (int)System.Math.Floor(minMax);
                 InterpolatedEndWave = (minMaxInt / 10) * 10;
-                minMaxInt = (int)Math.Ceiling(maxMin);
+                minMaxInt = (int)System.Math.Ceiling(maxMin);
                 InterpolatedStartWave = ((minMaxInt + 9) / 10) * 10;
             }
             // The step is 2 unless a matching configured range supplies its own.
@@ -664,8 +664,8 @@ namespace CALREFEN.Driver.Spectrometer
 
                 // Start and end may be configured in either order, so the range check works on the
                 // ordered pair.
-                var minI = Math.Min(InterpolatedStartWave, InterpolatedEndWave);
-                var maxI = Math.Max(InterpolatedStartWave, InterpolatedEndWave);
+                var minI = System.Math.Min(InterpolatedStartWave, InterpolatedEndWave);
+                var maxI = System.Math.Max(InterpolatedStartWave, InterpolatedEndWave);
 
                 //
                 // Check that defined interpolation WaveRange is within wave range of all spectrums
