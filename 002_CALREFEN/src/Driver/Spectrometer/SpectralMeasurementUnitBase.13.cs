@@ -222,7 +222,7 @@ namespace CALREFEN.Driver.Spectrometer {
             var expectedCompensations = new List<ModuleCompensationFlags>();
             var hasMultipleSources = TransmissionChannels.Count > 1 || ReflectionChannels.Count > 1 || BypassChannels.Count > 1;
             if (expected) {
-                foreach (ModuleCompensationFlags smuc in Enum.GetValues(typeof(ModuleCompensationFlags))) {
+                foreach (ModuleCompensationFlags smuc in Enum.GetValues(typeof(ModuleCompensationFlags)).Cast<ModuleCompensationFlags>().Distinct().Where(f => ((uint)f & ((uint)f - 1)) == 0)) {
                     if (smuc == BasicCompensations) continue;
                     if (smuc == ModuleCompensationFlags.ExtrapolateLightSettingOfSampleMeasurement) {
                         // Without multiple sources, extrapolation is expected whenever any higher
@@ -306,7 +306,7 @@ namespace CALREFEN.Driver.Spectrometer {
                 || ReflectionChannels.Count < 2 && TransmissionChannels.Count < 2 && BypassChannels.Count < 2;
             var availableCompensations = new List<ModuleCompensationFlags>();
             var newFlags = ModuleCompensationFlags.None;
-            foreach (ModuleCompensationFlags smuc in Enum.GetValues(typeof(ModuleCompensationFlags))) {
+            foreach (ModuleCompensationFlags smuc in Enum.GetValues(typeof(ModuleCompensationFlags)).Cast<ModuleCompensationFlags>().Distinct().Where(f => ((uint)f & ((uint)f - 1)) == 0)) {
                 if (smuc == ModuleCompensationFlags.BasicCompensations || smuc == ModuleCompensationFlags.TimeStampSynchronization)
                     continue;
                 // skip module specific values if needed

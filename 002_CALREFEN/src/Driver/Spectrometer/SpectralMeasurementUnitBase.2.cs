@@ -567,7 +567,7 @@ namespace CALREFEN.Driver.Spectrometer
                 missing.Clear();
                 // Every behaviour is checked, and those that the sample measurement does not need
                 // are expected to pass as not needed.
-                foreach (SpectralOperationBehavior chb in Enum.GetValues(typeof(SpectralOperationBehavior)))
+                foreach (SpectralOperationBehavior chb in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
                     // did perform sample measurement?
                     if (!HasValuesForOrDoNotNeedAny4SampleMeasurement(chb, requestedCompensations, unitParameter))

@@ -72,7 +72,7 @@ namespace CALREFEN.Driver.Spectrometer
                 // enumerate the different types of measurement settings we have to check for integrity
                 // for some operating behaviors there might not be a compensation buffer so we ignore
                 // issues that arise due to missing buffers
-                foreach (SpectralOperationBehavior behave in Enum.GetValues(typeof(SpectralOperationBehavior)))
+                foreach (SpectralOperationBehavior behave in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
                     // only reference behaviours are checked
                     if (behave != SpectralOperationBehavior.BackgroundReference
@@ -179,7 +179,7 @@ namespace CALREFEN.Driver.Spectrometer
                 }
 
                 // now check based on digital input configurations if the operation behaviors are safe to use
-                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)))
+                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
                     // only reference behaviours are checked
                     if (behaviour != SpectralOperationBehavior.BackgroundReference

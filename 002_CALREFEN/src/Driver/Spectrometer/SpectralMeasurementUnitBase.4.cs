@@ -438,7 +438,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
 
         var hasExtRef = destMu.AvailableOperationBehavior.Contains(SpectralOperationBehavior.ExtRef);
 
-        foreach (SpectralMeasurementChannelType ch in Enum.GetValues(typeof(SpectralMeasurementChannelType)))
+        foreach (SpectralMeasurementChannelType ch in Enum.GetValues(typeof(SpectralMeasurementChannelType)).Cast<SpectralMeasurementChannelType>().Distinct())
         {
             if (ch == SpectralMeasurementChannelType.None)
             {
@@ -451,7 +451,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
                 continue;
             }
 
-            foreach (SpectralRange range in Enum.GetValues(typeof(SpectralRange)))
+            foreach (SpectralRange range in Enum.GetValues(typeof(SpectralRange)).Cast<SpectralRange>().Distinct())
             {
                 if (range == SpectralRange.Unknown)
                 {
@@ -520,14 +520,14 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
     private static void CopyReferencesWithoutCheck(SpectralMeasurementUnitBase destMu,
         SpectralMeasurementUnitBase srcMu)
     {
-        foreach (SpectralMeasurementChannelType ch in Enum.GetValues(typeof(SpectralMeasurementChannelType)))
+        foreach (SpectralMeasurementChannelType ch in Enum.GetValues(typeof(SpectralMeasurementChannelType)).Cast<SpectralMeasurementChannelType>().Distinct())
         {
             if (ch == SpectralMeasurementChannelType.None)
             {
                 continue;
             }
 
-            foreach (SpectralRange range in Enum.GetValues(typeof(SpectralRange)))
+            foreach (SpectralRange range in Enum.GetValues(typeof(SpectralRange)).Cast<SpectralRange>().Distinct())
             {
                 if (range == SpectralRange.Unknown)
                 {

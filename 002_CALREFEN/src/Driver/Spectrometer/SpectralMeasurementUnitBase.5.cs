@@ -479,7 +479,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
 
         var msrData = msrList[0];
 
-        foreach (SpectralMeasurementChannelType cha in Enum.GetValues(typeof(SpectralMeasurementChannelType)))
+        foreach (SpectralMeasurementChannelType cha in Enum.GetValues(typeof(SpectralMeasurementChannelType)).Cast<SpectralMeasurementChannelType>().Distinct())
         {
             if (cha == SpectralMeasurementChannelType.Unknown)
             {
@@ -500,7 +500,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
                 throw new ComposableException(UniqueID, $"Not enough references for module(s) of type {cha}", Name);
             }
 
-            foreach (SpectralRange rng in Enum.GetValues(typeof(SpectralRange)))
+            foreach (SpectralRange rng in Enum.GetValues(typeof(SpectralRange)).Cast<SpectralRange>().Distinct())
             {
                 if (rng == SpectralRange.Unknown)
                 {
@@ -869,7 +869,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
                 var ignoreBypassChannel = !ss.OperationBehaviourMapping.SpectrumSourceSettings.DontMeasure(SpectralOperationBehavior.RevisionPixel);
 
                 var ignoreComplianceForBypass = false;
-                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)))
+                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
                     if (behaviour != SpectralOperationBehavior.ReferenceMeasurement && behaviour != SpectralOperationBehavior.ReferenceVerification
                                                                                     && behaviour != SpectralOperationBehavior.SampleMeasurement)

@@ -345,7 +345,7 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     // Every flag value gets one result for each compensation step the buffer has a
                     // spectrum for; the value None gives the uncompensated step.
-                    foreach (ModuleCompensationFlags aktStep in Enum.GetValues(typeof(ModuleCompensationFlags)))
+                    foreach (ModuleCompensationFlags aktStep in Enum.GetValues(typeof(ModuleCompensationFlags)).Cast<ModuleCompensationFlags>().Distinct().Where(f => ((uint)f & ((uint)f - 1)) == 0))
                     {
                         if (aktStep == ModuleCompensationFlags.ReservedForFutore0)
                         {
