@@ -99,7 +99,7 @@ namespace CALREFEN.Driver.Spectrometer
                     {
                         lastCheck = "Please measure internal maximum reference before.".Localize();
                     }
-                    else if( Math.Abs(buffer.LastIntegrationTimeMs - soComponent.IntegrationTimeMs) > MaxAllowedIntegTimeDifference)
+                    else if( System.Math.Abs(buffer.LastIntegrationTimeMs - soComponent.IntegrationTimeMs) > MaxAllowedIntegTimeDifference)
                     {
                         lastCheck = string.Format("Please refresh internal maximum reference (integration time has changed from {0} to {1} ms).".Localize(),
                                                   buffer.LastIntegrationTimeMs, soComponent.IntegrationTimeMs);
@@ -345,7 +345,7 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     // Every flag value gets one result for each compensation step the buffer has a
                     // spectrum for; the value None gives the uncompensated step.
-                    foreach (ModuleCompensationFlags aktStep in Enum.GetValues(typeof(ModuleCompensationFlags)))
+                    foreach (ModuleCompensationFlags aktStep in Enum.GetValues(typeof(ModuleCompensationFlags)).Cast<ModuleCompensationFlags>().Distinct().Where(f => ((uint)f & ((uint)f - 1)) == 0))
                     {
                         if (aktStep == ModuleCompensationFlags.ReservedForFutore0)
                         {
