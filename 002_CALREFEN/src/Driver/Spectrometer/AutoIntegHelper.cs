@@ -68,8 +68,8 @@ namespace CALREFEN.Driver.Spectrometer
 
             // Tolerance prevents floating error from bumping an exact multiple up a step, e.g. min
             // 10.0005 with step 5 gives 10, not 15.
-            _fMinAutoIntegTime = Math.Ceiling((fIntegMin - Tolerance) / _fVielfaches) * _fVielfaches;
-            _fMaxAutoIntegTime = Math.Floor((fIntegMax + Tolerance) / _fVielfaches) * _fVielfaches;
+            _fMinAutoIntegTime = System.Math.Ceiling((fIntegMin - Tolerance) / _fVielfaches) * _fVielfaches;
+            _fMaxAutoIntegTime = System.Math.Floor((fIntegMax + Tolerance) / _fVielfaches) * _fVielfaches;
 
             if (fOptimalePercent == -1.0)
             {
@@ -109,8 +109,8 @@ namespace CALREFEN.Driver.Spectrometer
             _fMaxLowerEnergy = _fEnergyMin;
 
             // The start time is rounded up to a step and clamped, e.g. 12 with step 5 becomes 15.
-            fInteg = Math.Ceiling((fInteg - Tolerance) / _fVielfaches) * _fVielfaches;
-            fInteg = Math.Min(_fMaxAutoIntegTime, Math.Max(fInteg, _fMinAutoIntegTime));
+            fInteg = System.Math.Ceiling((fInteg - Tolerance) / _fVielfaches) * _fVielfaches;
+            fInteg = System.Math.Min(_fMaxAutoIntegTime, System.Math.Max(fInteg, _fMinAutoIntegTime));
 
             return true;
         }
@@ -130,7 +130,7 @@ namespace CALREFEN.Driver.Spectrometer
             //if they are different, set integration time for auto-integraion (from the auto-integration's view) first                
             if (IntegrationTimeMsForAutoInteg > Tolerance)
             {
-                if (Math.Abs(fInteg - IntegrationTimeMsForAutoInteg) > Tolerance)
+                if (System.Math.Abs(fInteg - IntegrationTimeMsForAutoInteg) > Tolerance)
                 {
                     fInteg = IntegrationTimeMsForAutoInteg;
                     return 0;
@@ -308,7 +308,7 @@ namespace CALREFEN.Driver.Spectrometer
             {
                 // Interpolates against the bracket energy; bisection is used when the energies
                 // differ by under 1 to avoid dividing by almost zero.
-                if (Math.Abs(_fMinUpperEnergy - fEnergy) < 1)
+                if (System.Math.Abs(_fMinUpperEnergy - fEnergy) < 1)
                 {
                     fNext = (_fMinUpperInteg + fInteg) / 2;
                 }
@@ -319,7 +319,7 @@ namespace CALREFEN.Driver.Spectrometer
             }
             else
             {
-                if (Math.Abs(_fMaxLowerEnergy - fEnergy) < 1)
+                if (System.Math.Abs(_fMaxLowerEnergy - fEnergy) < 1)
                 {
                     fNext = (_fMaxLowerInteg + fInteg) / 2;
                 }
@@ -330,12 +330,12 @@ namespace CALREFEN.Driver.Spectrometer
             }
             // The current time becomes the new bracket edge, then the next time is snapped and
             // kept at least one step inside both edges.
-            fNext = Math.Round(fNext / _fVielfaches) * _fVielfaches;
+            fNext = System.Math.Round(fNext / _fVielfaches) * _fVielfaches;
             if (bLower)
                 _fMinUpperInteg = fInteg;
             else
                 _fMaxLowerInteg = fInteg;
-            fNext = Math.Max(_fMaxLowerInteg + _fVielfaches, Math.Min(_fMinUpperInteg - _fVielfaches, fNext));
+            fNext = System.Math.Max(_fMaxLowerInteg + _fVielfaches, System.Math.Min(_fMinUpperInteg - _fVielfaches, fNext));
             fInteg = fNext;
             return 0;
         }

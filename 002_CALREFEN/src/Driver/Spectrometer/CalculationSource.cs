@@ -613,7 +613,7 @@ namespace CALREFEN.Driver.Spectrometer
             }
 
             // An integration time of zero or below never matches, even if both values are zero.
-            return Math.Abs(buff.LastIntegrationTimeMs - integrationTimeMs) <= MaxAllowedIntegTimeDifference &&
+            return System.Math.Abs(buff.LastIntegrationTimeMs - integrationTimeMs) <= MaxAllowedIntegTimeDifference &&
                    buff.LastIntegrationTimeMs > 0;
         }
 
@@ -784,7 +784,7 @@ namespace CALREFEN.Driver.Spectrometer
                 };
                 foreach (var buffer in allWithoutDark)
                 {
-                    if (!buffer.IsEmpty && buffer.Dark == null && Math.Abs(_darkRef.LastIntegrationTimeMs - buffer.LastIntegrationTimeMs) <= 0.001)
+                    if (!buffer.IsEmpty && buffer.Dark == null && System.Math.Abs(_darkRef.LastIntegrationTimeMs - buffer.LastIntegrationTimeMs) <= 0.001)
                     {
                         // dark is for sure
                         buffer.Dark = this._darkRef.RawSpectrum;
@@ -1014,7 +1014,7 @@ namespace CALREFEN.Driver.Spectrometer
                         // A per-reference dark is saved only if its integration time matches the
                         // reference it belongs to. When the reference buffer is empty, the dark is
                         // saved without this check.
-                        if (!this._extMaxRef.IsEmpty && Math.Abs(integTime - this._extMaxRef.LastIntegrationTimeMs) >= SpectralMeasurementUnitBase.MaxAllowedIntegTimeDifference)
+                        if (!this._extMaxRef.IsEmpty && System.Math.Abs(integTime - this._extMaxRef.LastIntegrationTimeMs) >= SpectralMeasurementUnitBase.MaxAllowedIntegTimeDifference)
                         {
                             unchecked3 = notAvailable;
                         }
@@ -1039,7 +1039,7 @@ namespace CALREFEN.Driver.Spectrometer
                     else
                     {
                         var integTime = this._extMinRef.Dark.ExtendedInfo.ListMetaInfoModule.First().IntegTimeMs;
-                        if (!this._extMinRef.IsEmpty && Math.Abs(integTime - this._extMinRef.LastIntegrationTimeMs) >= SpectralMeasurementUnitBase.MaxAllowedIntegTimeDifference)
+                        if (!this._extMinRef.IsEmpty && System.Math.Abs(integTime - this._extMinRef.LastIntegrationTimeMs) >= SpectralMeasurementUnitBase.MaxAllowedIntegTimeDifference)
                         {
                             unchecked3 = notAvailable;
                         }
@@ -1407,7 +1407,7 @@ namespace CALREFEN.Driver.Spectrometer
                             doReset = true; // active itself measured, set dark, evaluate after display ready
                             updateDark = true;
                         }
-                        else if (Math.Abs(timeToCompareMs - bufferToEvaluate.LastIntegrationTimeMs) <=
+                        else if (System.Math.Abs(timeToCompareMs - bufferToEvaluate.LastIntegrationTimeMs) <=
                                  MaxAllowedIntegTimeDifference)
                         {
                             backupAtBypass = true;
@@ -1425,14 +1425,14 @@ namespace CALREFEN.Driver.Spectrometer
                         // this is much better than black values, as it was in pre 2.7 times
                         if (isActiveBuffer)
                         {
-                            if (Math.Abs(timeToCompareMs - bufferToEvaluate.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
+                            if (System.Math.Abs(timeToCompareMs - bufferToEvaluate.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
                             {
                                 // Reference inequality avoids reassigning the same dark instance,
                                 // so a matching dark counts as updated only once.
                                 updateDark = bufferToEvaluate.Dark != refDark;
                             }
                         }
-                        else if (Math.Abs(timeToCompareMs - bufferToEvaluate.LastIntegrationTimeMs) <=
+                        else if (System.Math.Abs(timeToCompareMs - bufferToEvaluate.LastIntegrationTimeMs) <=
                                  MaxAllowedIntegTimeDifference)
                         {
                             // current not measured, copy dark only if live algorhytm for sample
@@ -1450,7 +1450,7 @@ namespace CALREFEN.Driver.Spectrometer
             {
                 if (hasRawSpectrum)
                 {
-                    if (Math.Abs(timeToCompareMs - bufferToEvaluate.LastIntegrationTimeMs) <=
+                    if (System.Math.Abs(timeToCompareMs - bufferToEvaluate.LastIntegrationTimeMs) <=
                         MaxAllowedIntegTimeDifference)
                     {
                         // correct integration timee
@@ -1481,7 +1481,7 @@ namespace CALREFEN.Driver.Spectrometer
                 TimeSpan withoutTime = bufferToEvaluate.StampOfRaw - bufferToEvaluate.Dark.TimeStamp;
 
                 // backup only, if time distance is less to the new dark spectrum
-                updateDark = Math.Abs(backupTime.TotalMilliseconds) < Math.Abs(withoutTime.TotalMilliseconds);
+                updateDark = System.Math.Abs(backupTime.TotalMilliseconds) < System.Math.Abs(withoutTime.TotalMilliseconds);
             }
 
             if (updateDark)
@@ -1533,7 +1533,7 @@ namespace CALREFEN.Driver.Spectrometer
                     TimeSpan backupTimeB = bufferSample.StampOfRaw - bufferToCheck.StampOfRaw;
 
                     // backup only, if time distance is less to the new dark spectrum
-                    useIntMax = Math.Abs(backupTimeA.TotalMilliseconds) < Math.Abs(backupTimeB.TotalMilliseconds);
+                    useIntMax = System.Math.Abs(backupTimeA.TotalMilliseconds) < System.Math.Abs(backupTimeB.TotalMilliseconds);
                 }
                 else
                 {

@@ -37,7 +37,7 @@ namespace CALREFEN.Driver.Spectrometer
             }
             catch (Exception e)
             {
-                Common.Logging.Logger.Warning(e);
+                CALREFEN.Common.Logging.Logger.Warning(e);
             }
             return result;
         }

@@ -508,9 +508,9 @@ namespace CALREFEN.Driver.Spectrometer
                 var flashDelay = LampsFlashCommands.Max(x => x.Value.Lamp.Time4FlashsInMs(1));
                 // Uses FlashLamps (all linked lamps), while the flash delay above uses only
                 // enabled lamp commands.
-                var minFlashCount = Math.Max(FlashLamps.Max(x => x.MinFlashNumb), integ / flashDelay + 0.01);
+                var minFlashCount = System.Math.Max(FlashLamps.Max(x => x.MinFlashNumb), integ / flashDelay + 0.01);
 
-                return Math.Floor(minFlashCount);
+                return System.Math.Floor(minFlashCount);
             }
 
             return integ;
@@ -548,7 +548,7 @@ namespace CALREFEN.Driver.Spectrometer
                     foreach (var keyValuePair in LampsFlashCommands)
                     {
                         keyValuePair.Value.FlashNumb = flashNumb;
-                        timeForLongestFlash = Math.Max(timeForLongestFlash,
+                        timeForLongestFlash = System.Math.Max(timeForLongestFlash,
                             keyValuePair.Value.Lamp.Time4FlashsInMs(flashNumb));
                     }
                     ModuleCommand.IntegrationTimeMsWithRange.Value = timeForLongestFlash;
@@ -594,13 +594,13 @@ namespace CALREFEN.Driver.Spectrometer
                 var maxIntegTime = GetIntegFlash(ModuleCommand.IntegrationTimeMsWithRange.Max);
                 // The minimum never drops below 0.01, the same fallback step width used by the
                 // reference and sample setters before initialization.
-                var minIntegTime = Math.Max(0.01, GetIntegFlash(ModuleCommand.IntegrationTimeMsWithRange.Min));
+                var minIntegTime = System.Math.Max(0.01, GetIntegFlash(ModuleCommand.IntegrationTimeMsWithRange.Min));
                 var stepWidth = ModuleCommand.IntegrationTimeMsWithRange.StepWidth;
                 var flashLamp = FlashLamps.FirstOrDefault();
                 if (flashLamp != null)
                 {
-                    maxIntegTime = Math.Min(maxIntegTime, flashLamp.MaxFlashNumb);
-                    minIntegTime = Math.Max(minIntegTime, flashLamp.MinFlashNumb);
+                    maxIntegTime = System.Math.Min(maxIntegTime, flashLamp.MaxFlashNumb);
+                    minIntegTime = System.Math.Max(minIntegTime, flashLamp.MinFlashNumb);
                     stepWidth = 1;
                 }
                 return new IntegrationTime(IntegrationTimeMs, minIntegTime, maxIntegTime, stepWidth);
@@ -1126,10 +1126,10 @@ namespace CALREFEN.Driver.Spectrometer
             }
             if (((IIsInitialized)Module)?.IsInitialized ?? false)
             {
-                ReferenceMeasurementAverage = (uint)Math.Max(Module.AverageWithRange.Min,
-                    Math.Min(ReferenceMeasurementAverage.Value, Module.AverageWithRange.Max));
-                SampleMeasurementAverage = (uint)Math.Max(Module.AverageWithRange.Min,
-                    Math.Min(SampleMeasurementAverage.Value, Module.AverageWithRange.Max));
+                ReferenceMeasurementAverage = (uint)System.Math.Max(Module.AverageWithRange.Min,
+                    System.Math.Min(ReferenceMeasurementAverage.Value, Module.AverageWithRange.Max));
+                SampleMeasurementAverage = (uint)System.Math.Max(Module.AverageWithRange.Min,
+                    System.Math.Min(SampleMeasurementAverage.Value, Module.AverageWithRange.Max));
 
                 var timeWithRange = IntegrationTimeMsWithRange;
                 if (!ReferenceMeasurementModuleIntegrationTimeMs.HasValue)
@@ -1140,10 +1140,10 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     SampleMeasurementModuleIntegrationTimeMs = timeWithRange.Min;
                 }
-                ReferenceMeasurementModuleIntegrationTimeMs = Math.Max(timeWithRange.Min,
-                    Math.Min(ReferenceMeasurementModuleIntegrationTimeMs.Value, timeWithRange.Max));
-                SampleMeasurementModuleIntegrationTimeMs = Math.Max(timeWithRange.Min,
-                    Math.Min(SampleMeasurementModuleIntegrationTimeMs.Value, timeWithRange.Max));
+                ReferenceMeasurementModuleIntegrationTimeMs = System.Math.Max(timeWithRange.Min,
+                    System.Math.Min(ReferenceMeasurementModuleIntegrationTimeMs.Value, timeWithRange.Max));
+                SampleMeasurementModuleIntegrationTimeMs = System.Math.Max(timeWithRange.Min,
+                    System.Math.Min(SampleMeasurementModuleIntegrationTimeMs.Value, timeWithRange.Max));
             }
         }
 

@@ -667,13 +667,13 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     filename = Path.Combine(rootDir, prefixDevice + descSuffix + "Descriptors_" + dateTimeAsString + ".xml");
 
-                    var descStore = new DescriptorStore
+                    var descriptorStore = new DescriptorStore
                     {
                         Properties = allPropertiesOfModule,
                         Name = Path.GetFileNameWithoutExtension(filename),
                     };
 
-                    DescriptorStore.Save(descStore, filename);
+                    DescriptorStore.Save(descriptorStore, filename);
                     resultingFiles.Add(filename);
                 }
 
@@ -683,7 +683,7 @@ namespace CALREFEN.Driver.Spectrometer
                     continue;
                 }
                 PropertyCollection propertiesOfLed;
-                if (sCenServer.ReadDeviceProperties(destAdd, Constants.DevicePropertyDefinitions.ServiceIds.Led, out propertiesOfLed) != ErrCode.Ok)
+                if (sCenServer.ReadDeviceProperties(destAdd, Centaurus.SolvoTia.Constants.DevicePropertyDefinitions.ServiceIds.Led, out propertiesOfLed) != Centaurus.SolvoTia.Constants.DataRwHandshake.DataRwReadWriteSuccess)
                 {
                     continue;
                 }

@@ -442,7 +442,7 @@ namespace CALREFEN.Driver.Spectrometer
 		/// sources in order. Example: with 2 lamps in source 0 and 1 lamp in source 1, index 2 is
 		/// the lamp in source 1. The loop ends with null once it runs past the last source.
 		/// </summary>
-		protected ISpectralContinuousLampControl GetContinousLamp(int itemIndex, int indexUnit = 0)
+		protected ISpectralContinuousLampControl GetContinousLamp(int itemIndex = 0, int indexUnit = 0)
 		{
 			ISpectralContinuousLampControl lamp = null;
 			var i = 0;
@@ -510,7 +510,7 @@ namespace CALREFEN.Driver.Spectrometer
 			return lamp;
 		}
 
-		protected ISpectralFlashLampControl GetFlashLamp(int itemIndex, int indexUnit = 0)
+		protected ISpectralFlashLampControl GetFlashLamp(int itemIndex = 0, int indexUnit = 0)
 		{
 			ISpectralFlashLampControl lamp = null;
 			var i = 0;
@@ -563,7 +563,7 @@ namespace CALREFEN.Driver.Spectrometer
 			return DigitalOutputChannels[index];
 		}
 
-		protected ISpectralMultiplexerControl GetMultiplexer(int itemIndex, int indexUnit = 0)
+		protected ISpectralMultiplexerControl GetMultiplexer(int itemIndex = 0, int indexUnit = 0)
 		{
 			ISpectralMultiplexerControl lamp = null;
 			var i = 0;
@@ -601,6 +601,14 @@ namespace CALREFEN.Driver.Spectrometer
 		public ISpectralModule GetModule(SpectralMeasurementChannelType spectralType, SpectralRange rangeType, bool exactRangeType = false, int indexUnit = 0)
 		{
 			return GetSpectrumSource(spectralType, rangeType, exactRangeType, indexUnit)?.Module;
+		}
+
+		/// <summary>
+		/// The module of the first spectrum source of the given type in the first unit, whatever its spectral range.
+		/// </summary>
+		public ISpectralModule GetModule(SpectralMeasurementChannelType spectralType)
+		{
+			return GetModule(spectralType, SpectralRange.Unknown);
 		}
 
 		/// <summary>

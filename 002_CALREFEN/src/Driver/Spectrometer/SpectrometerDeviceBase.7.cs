@@ -133,7 +133,7 @@ namespace CALREFEN.Driver.Spectrometer
 
 
         static string _lastSelectedFolder = null;
-        public static string FolderBrowse(string title, string initialDir)
+        public static string FolderBrowse(string title, string initialDir = null)
         {
             var inputRequestManager = ServiceLocator.Get<IInputRequestManager>();
             var cancellationTokenSource = new CancellationTokenSource();

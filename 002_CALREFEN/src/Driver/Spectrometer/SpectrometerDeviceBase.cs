@@ -451,7 +451,7 @@ namespace CALREFEN.Driver.Spectrometer
     }
 
     protected bool AppendMcsSlotProperties(List<PropertyAttribute> properties, List<IComposable> containedInAllUnits,
-      string[] slotPropertyNames)
+      params string[] slotPropertyNames)
     {
       // Slot entries are added only when a derived device turns this flag on.
       if (!_showSlotProperties)

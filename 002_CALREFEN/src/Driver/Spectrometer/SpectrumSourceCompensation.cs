@@ -184,7 +184,7 @@ namespace CALREFEN.Driver.Spectrometer
                     // with a different wavelength calibration, so the file is rejected.
                     for (int i = 0; i < ssWavelengths.Length; i++)
                     {
-                        if (Math.Abs(ssWavelengths[i] - wavelengths[i]) > 0.01)
+                        if (System.Math.Abs(ssWavelengths[i] - wavelengths[i]) > 0.01)
                         {
                             Logger.Warning("Reference wavelengths of module with serial number " + ssCompensation._moduleSerial + " does not match");
                             refFileContainsScans = false;
@@ -786,7 +786,7 @@ namespace CALREFEN.Driver.Spectrometer
                     else
                     {
                         var minfo = BufferMaxRef.Dark.ExtendedInfo.ListMetaInfoModule.First();
-                        if (!BufferMaxRef.IsEmpty && Math.Abs(minfo.IntegTimeMs - BufferMaxRef.LastIntegrationTimeMs) >= SpectralMeasurementUnitBase.MaxAllowedIntegTimeDifference)
+                        if (!BufferMaxRef.IsEmpty && System.Math.Abs(minfo.IntegTimeMs - BufferMaxRef.LastIntegrationTimeMs) >= SpectralMeasurementUnitBase.MaxAllowedIntegTimeDifference)
                         {
                             b = notAvailable;
                         }
@@ -811,7 +811,7 @@ namespace CALREFEN.Driver.Spectrometer
                     else
                     {
                         var minfo = BufferMinRef.Dark.ExtendedInfo.ListMetaInfoModule.First();
-                        if (!BufferMinRef.IsEmpty && Math.Abs(minfo.IntegTimeMs - BufferMinRef.LastIntegrationTimeMs) >= SpectralMeasurementUnitBase.MaxAllowedIntegTimeDifference)
+                        if (!BufferMinRef.IsEmpty && System.Math.Abs(minfo.IntegTimeMs - BufferMinRef.LastIntegrationTimeMs) >= SpectralMeasurementUnitBase.MaxAllowedIntegTimeDifference)
                         {
                             b = notAvailable;
                         }
@@ -1038,7 +1038,7 @@ namespace CALREFEN.Driver.Spectrometer
                 foreach (var buffer in buffers)
                 {
                     var b = ssCompensation.GetCompensationBuffer(buffer);
-                    if (b.IsEmpty || b.Dark != null || Math.Abs(darkBuffer.LastIntegrationTimeMs - b.LastIntegrationTimeMs) > 0.001)
+                    if (b.IsEmpty || b.Dark != null || System.Math.Abs(darkBuffer.LastIntegrationTimeMs - b.LastIntegrationTimeMs) > 0.001)
                     {
                         continue;
                     }

@@ -58,7 +58,7 @@ namespace CALREFEN.Driver.Spectrometer
         {
             // Each spectrum is cloned individually so edits in the compensation dialog never reach
             // spectra already in the data chain; null slots stay null.
-            return new SpectrumSourceCompensationData(ModuleSerial, ToList().Select(spc => spc?.Clone()).ToList());
+            return new SpectrumSourceCompensationData(ModuleSerial, this.ToList().Select(spc => spc?.Clone()).ToList());
         }
     }
 }

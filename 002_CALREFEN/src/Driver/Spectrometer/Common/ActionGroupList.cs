@@ -62,7 +62,7 @@ namespace CALREFEN.Driver.Spectrometer.Common
                 var iSpectrumSourceActionCommand = d as ISpectrumSourceActionCommand;
                 // Every grouped source must also be an action command; anything else fails the
                 // whole build.
-                if (iSpectrumSourceActionCommand == null) throw new DataServiceException(Localize("internal error building action groups"));
+                if (iSpectrumSourceActionCommand == null) throw new DataServiceException("internal error building action groups".Localize());
                 _spectrumSources2Check.Add(iSpectrumSourceActionCommand);
             }
 

@@ -197,7 +197,7 @@ namespace CALREFEN.Driver.Spectrometer.Common
                 Module.ReadMode = moduleCommand.ReadMode;
 
                 //integration time different => reject if modul only supports equal values
-                if (Math.Abs(this.IntegrationTimeMsWithRange.Value - moduleCommand.IntegrationTimeMsWithRange.Value) > 0.00001)
+                if (System.Math.Abs(this.IntegrationTimeMsWithRange.Value - moduleCommand.IntegrationTimeMsWithRange.Value) > 0.00001)
                 {
                     // A module that needs identical settings throws here instead of letting Build
                     // put the sources in separate groups.
