@@ -544,7 +544,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 foreach (var item in listData)
                 {
                     // Waves:
-                    var spectrum = new Common.Data.Spectrum(item.Values, waves);
+                    var spectrum = new CALREFEN.Common.Data.Spectrum(item.Values, waves);
 
                     metaDataSpectrumCollection.Add(new MetaDataSpectrum(spectrum, metaData, item.Increment));
                 }

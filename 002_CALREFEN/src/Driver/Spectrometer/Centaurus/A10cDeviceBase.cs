@@ -191,7 +191,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                     maxSignal = section.Max();
                 }
                 // Position 2 takes the bypass onset found with the final integration time.
-                incrementsR[2] = (int)Math.Round(onset);
+                incrementsR[2] = (int)System.Math.Round(onset);
                 string file = WriteScanAsAspectFile(scanbytesR, dwavelength, deviceSerial, "FullScan Bypass", average, integtimeinms, dateTime, IsA8, IsA10c);
                 results.Add(file);
                 file = CentaurusDeviceBaseEthernet.WriteSectionAsAspectFile(pixels, section, average, integtimeinms, deviceSerial, moduleSerial, "Bypass", "", part, dateTime, IsA8, IsA10c);
@@ -205,8 +205,8 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 threshold = 3500.0;
                 // The reflection peak is searched from increment 400 up to half the range. For
                 // example, incMax 4000 scans 400 to 2000.
-                begin1 = Math.Max(incfirst, 400);
-                end1 = Math.Min(incMax, incMax / 2);
+                begin1 = System.Math.Max(incfirst, 400);
+                end1 = System.Math.Min(incMax, incMax / 2);
                 const int averagesectionscan2 = 3;
                 List<SpectrometerDeviceBase.PosResult> scanbytesF = null;
                 // The reflection scan repeats while it fails and the user picks the first button
@@ -223,7 +223,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                         msg = string.Empty;
                         ScanAndBuildSection(dmc, indexModule, 0, begin1, end1, out partR, out pixelsR, out sectionR, out scanbytesF, averagesectionscan2);
                         EvaluatePeakPositionA10(pixelsR, sectionR, percent, out onset, out peak, out int maxIndexR);
-                        incrementsR[3] = (int)Math.Round(onset);
+                        incrementsR[3] = (int)System.Math.Round(onset);
                         double valueR = sectionR[maxIndexR];
                         // The reflection peak must exceed a fixed 3500 counts, independent of the
                         // ADC range.
@@ -248,7 +248,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 // of 1200 gives 1350 and 700. An onset of 400 gives 550 and 5, because position 4
                 // is never below 5.
                 incrementsR[1] = incrementsR[3] + 150;
-                incrementsR[4] = Math.Max(5, incrementsR[3] - 500);
+                incrementsR[4] = System.Math.Max(5, incrementsR[3] - 500);
                 string message = BuildResultTxtR(integtimeinms, partR, increments, incrementsR, msg);
                 message += "SN A" + (IsA8 ? "8" : "10") + (IsA10c ? "c" : "") + ": " + deviceSerial;
                 message += Environment.NewLine;
@@ -267,7 +267,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                         // Position 0 is set only here, just before writing, as 16 increments
                         // before the reflection onset and never below 0. For example, an onset of
                         // 1200 gives 1184, and an onset of 10 gives 0.
-                        incrementsR[0] = Math.Max(0, incrementsR[3] - 16);
+                        incrementsR[0] = System.Math.Max(0, incrementsR[3] - 16);
 
                         uint index = 3;
                         // If position 3 reads back as 0 through the true-flagged read, all five
@@ -484,7 +484,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                         // into its own min–max range.
                         if (ledInfo.Wave != 0)
                         {
-                            ledInfo.CurrentDefault = Math.Min(ledInfo.CurrentMax, Math.Max(ledInfo.CurrentMin, ledInfo.CurrentDefault));
+                            ledInfo.CurrentDefault = System.Math.Min(ledInfo.CurrentMax, System.Math.Max(ledInfo.CurrentMin, ledInfo.CurrentDefault));
                             ledInfos.Add(ledInfo);
                         }
                     }
@@ -576,8 +576,8 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                             for (int j = 1; j < ledList.Count; j++)
                             {
                                 index = ledList[j];
-                                minCurrent = Math.Max(minCurrent, ledInfos[index].CurrentMin);
-                                maxCurrent = Math.Min(maxCurrent, ledInfos[index].CurrentMax);
+                                minCurrent = System.Math.Max(minCurrent, ledInfos[index].CurrentMin);
+                                maxCurrent = System.Math.Min(maxCurrent, ledInfos[index].CurrentMax);
                             }
                             for (int j = 0; j < ledList.Count; j++)
                             {
@@ -782,7 +782,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
 
             // The start current is clamped into the range every LED in the group allows. For
             // example, ranges 10–200 and 20–150 with a start of 180 give 150.
-            ushort curtmp = Math.Max(minCurrentP, Math.Min(maxCurrentP, startCurrent));
+            ushort curtmp = System.Math.Max(minCurrentP, System.Math.Min(maxCurrentP, startCurrent));
 
             var res = CentaurusDeviceBaseEthernet.AutoCurrent(dcb, indexModule, lamp, ledDevids, 0, -1, checkMaxAsExtremum, minCurrentP, maxCurrentP, minPercent, maxPercent, waitInMsAfterCurrentChange, ref curtmp, out lastExtremum, maxFullrangePercent, true);
             // Every LED in a group gets the same current. The caller's report relies on this when

@@ -56,7 +56,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         /// </summary>
         /// <param name="frame">frame, that is connected to the hardware frame</param>
         /// <param name="deviceId">ID of the addressed CAN device</param>
-        public void Init(ICenFrame frame, byte deviceId)
+        public void Init(ICenFrame frame, byte deviceId = 0)
         {
             _frame = frame;
             _readDescriptorCmd.DeviceId = deviceId;

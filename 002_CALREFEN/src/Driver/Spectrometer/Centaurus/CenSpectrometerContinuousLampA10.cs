@@ -32,6 +32,17 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
 
         #endregion
 
+        /// <summary>
+        /// Temperature sensors of the combined lamp board, used as the Index of a
+        /// CenLampControllerTemperatureChannel: sensor 1 is the halogen lamp board, sensor 3 the LED
+        /// board (see LedTemperatureInC in WriteHardwareInfoToIni).
+        /// </summary>
+        public enum InfoCodes : uint
+        {
+            StatusCode_LampTempHalog = 1,
+            StatusCode_LampTempLed = 3
+        }
+
         #region Properties and Parameters
 
         [CALREFEN.Composables.Property("UseLED", "Use LED", "Hardware Reference", "Access LED lamps", true,

@@ -334,7 +334,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                     choice = 2;
 
                 var question = string.Format("AskLampVoltage_Extended{0}{1}".Localize(), settingVoltageMv / 1000.0, outputVoltageMv / 1000.0);
-                var answer = MsgBox("AskLampVoltage".Localize(), question, CALREFEN.Common.UI.MessageDialogStyle.YesNoCancel, choice, "Button_5V".Localize(), "Button_10V".Localize(), "Button_Cancel".Localize());
+                var answer = SpectrometerDeviceBase.MsgBox("AskLampVoltage".Localize(), question, CALREFEN.Common.UI.MessageDialogStyle.YesNoCancel, choice, "Button_5V".Localize(), "Button_10V".Localize(), "Button_Cancel".Localize());
                 uint selectedVoltageMv;
                 // Cancel, or any answer besides 5 V and 10 V, keeps the current setting, so
                 // nothing is saved.
@@ -357,7 +357,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 // parameter.Value is false and the voltage is being lowered, e.g. 10000 to 5000
                 // mV. Raising the voltage or a true parameter always asks.
                 var doSave = settingVoltageMv != selectedVoltageMv &&
-                    (!save && selectedVoltageMv <= settingVoltageMv || MsgBox("AskSaveVoltage".Localize(),
+                    (!save && selectedVoltageMv <= settingVoltageMv || SpectrometerDeviceBase.MsgBox("AskSaveVoltage".Localize(),
                         message, CALREFEN.Common.UI.MessageDialogStyle.YesNo, 1, "Button_Yes".Localize(), "Button_No".Localize()) == 0);
                 if (doSave)
                 {

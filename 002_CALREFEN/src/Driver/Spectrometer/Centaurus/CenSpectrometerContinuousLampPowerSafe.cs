@@ -150,7 +150,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 {
                     // If the lamp has already been on, that time counts toward the warm-up, e.g. a
                     // 5000 ms delay after 3000 ms on leaves 2000 ms.
-                    delay = Math.Max(0, delay - lampOnTimeMs);
+                    delay = System.Math.Max(0, delay - lampOnTimeMs);
                     return;
                 }
             }
@@ -163,7 +163,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 // Idle time counts toward the off delay only once it has reached the power-save
                 // timeout, e.g. timeout 900000 ms and idle 901000 ms gives 1000 ms credit.
                 var powerSafedMs = inactivityTimeMs < powerSafeTimeMs ? 0 : powerSafeTimeMs;
-                delay = Math.Max(0, delay - (inactivityTimeMs - powerSafedMs));
+                delay = System.Math.Max(0, delay - (inactivityTimeMs - powerSafedMs));
             }
         }
         #endregion Methods

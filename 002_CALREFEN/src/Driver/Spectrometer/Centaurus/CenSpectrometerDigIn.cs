@@ -264,13 +264,13 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             if (_deviceId == 1)
             {
                 //Filigran
-                if (channel < 0 || channel > Math.Min(BitArrayLength - 1, 1))
+                if (channel < 0 || channel > System.Math.Min(BitArrayLength - 1, 1))
                     throw new ArgumentOutOfRangeException("channel");
             }
             else if (_deviceId == 2)
             {
                 //Superlink
-                if (channel < 0 || channel > Math.Min(BitArrayLength - 1, 7))
+                if (channel < 0 || channel > System.Math.Min(BitArrayLength - 1, 7))
                     throw new ArgumentOutOfRangeException("channel");
             }
             else

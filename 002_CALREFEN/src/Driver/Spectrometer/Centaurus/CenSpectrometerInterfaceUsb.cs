@@ -144,13 +144,13 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         {
             // The libusb scan runs outside the try block, so its exceptions are not caught by the
             // filter below.
-            var devList = CZCan.CenServer.ScanConnections(DeviceConnectionType.LibUsb);
+            var devList = SolvoTia.CenServer.ScanConnections(DeviceConnectionType.LibUsb);
             countLibUsb = devList.Count;
             try
             {
                 // The USB scan can fail when CZCanSrv is absent or the DLL does not match the
                 // platform. This is tolerated while libusb devices exist.
-                devList.AddRange(CZCan.CenServer.ScanConnections(DeviceConnectionType.Usb));
+                devList.AddRange(SolvoTia.CenServer.ScanConnections(DeviceConnectionType.Usb));
             }
             catch (Exception ex) when (ex is System.InvalidCastException
                                     || ex is COMException

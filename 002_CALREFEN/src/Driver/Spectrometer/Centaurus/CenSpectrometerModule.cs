@@ -383,9 +383,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                     var moduleToHandle = listModulesC.Find(x => x != this);
 
                     moduleToHandle.DetectWaveTrace = DetectWaveTrace;
-                    moduleToHandle.MaxAllowedWavelengthShift = Math.Abs(MaxAllowedWavelengthShift);
-                    moduleToHandle.MaxAllowedWavelengthExtrapolation = Math.Abs(MaxAllowedWavelengthExtrapolation);
-                    moduleToHandle.CheckWavelengthToleranceOrig = CheckWavelengthToleranceOrig.HasValue ? Math.Abs(CheckWavelengthToleranceOrig.Value) : CheckWavelengthToleranceOrig;
+                    moduleToHandle.MaxAllowedWavelengthShift = System.Math.Abs(MaxAllowedWavelengthShift);
+                    moduleToHandle.MaxAllowedWavelengthExtrapolation = System.Math.Abs(MaxAllowedWavelengthExtrapolation);
+                    moduleToHandle.CheckWavelengthToleranceOrig = CheckWavelengthToleranceOrig.HasValue ? System.Math.Abs(CheckWavelengthToleranceOrig.Value) : CheckWavelengthToleranceOrig;
                 }
             }
         }
@@ -1725,7 +1725,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
 
                         if (_digInCfg != null)
                         {
-                            for (int i = 0; i < Math.Min(DigInCounter.Length, _digInCfg.Length); i++)
+                            for (int i = 0; i < System.Math.Min(DigInCounter.Length, _digInCfg.Length); i++)
                             {
                                 if (_digInCfg[i] == BitFunction.ImpulseCounting)
                                     DigInCounter[i] = spec.DigInCounter[i];

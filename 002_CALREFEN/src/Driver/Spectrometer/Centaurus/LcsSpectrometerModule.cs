@@ -114,7 +114,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 PropertyCollection rawData;
                 // Any reply other than Success aborts loading, and the raw data keeps its previous
                 // state.
-                if (_descriptorAndDevicePropertyHandling.ReadDeviceProperties(CZCan.Constants.DevicePropertyDefinitions.ServiceIds.CalibrationData, out rawData) != CZCan.GenericFunctionReply.Success)
+                if (_descriptorAndDevicePropertyHandling.ReadDeviceProperties(SolvoTia.Constants.DevicePropertyDefinitions.ServiceIds.CalibrationData, out rawData) != DataRwHandshake.DataRwReadWriteSuccess)
                     throw new Exceptions.DataServiceException(this.UniqueID,"Error loading calibration data (device properties)",this.Name);
 
                 _calibrationRawData = rawData;
@@ -148,7 +148,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
 
             // Matching is by exact, case-sensitive name, and a parameter that is absent leaves its
             // raw entry unchanged.
-            foreach (Common.IProperty item in this.CalibrationParameter)
+            foreach (CALREFEN.Common.IProperty item in this.CalibrationParameter)
             {
                 if (item.Name.Equals("Calib_Lcs_ManufactoringDateModule"))
                     _calibrationRawData[CalibrationDataDefinitions.EntityPropertyName.ManufactoringDateModule].Value = item.Value;
@@ -174,7 +174,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 // The variable names are crossed relative to the parameter names they read; the
                 // rule above is given in terms of the parameter names.
                 string moduleSerial = null;
-                foreach (Common.IProperty item in this.CalibrationParameter)
+                foreach (CALREFEN.Common.IProperty item in this.CalibrationParameter)
                 {
                     if (item.Name.Equals("Calib_ModuleSerial"))
                         moduleIdonSensorBoard = item.Value.ToString();
@@ -205,7 +205,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
 
             // A ModuleNumber entry sets both the module serial and the electronic board number to
             // the same string, which keeps the two aligned for BUS modules.
-            foreach (Common.IProperty item in _calibrationRawData)
+            foreach (CALREFEN.Common.IProperty item in _calibrationRawData)
             {
                 if (item.Name.Equals(CalibrationDataDefinitions.EntityPropertyName.ModuleNumber))
                 {

@@ -189,7 +189,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             // DefaultChannels before; the base class then picks the entry for the behaviour.
             if (DefaultChannels == null)
             {
-                DefaultChannels = new Dictionary<Common.Constants.SpectralOperationBehavior, uint>();
+                DefaultChannels = new Dictionary<CALREFEN.Common.Constants.SpectralOperationBehavior, uint>();
                 DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Light, 6);
                 DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Dark, 3);
                 DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Carrier, 5);
@@ -795,7 +795,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         {
             if (DefaultChannels == null)
             {
-                DefaultChannels = new Dictionary<Common.Constants.SpectralOperationBehavior, uint>();
+                DefaultChannels = new Dictionary<CALREFEN.Common.Constants.SpectralOperationBehavior, uint>();
                 DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Light, 6);
                 DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Dark, 3);
                 DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Carrier, 5);

@@ -47,5 +47,26 @@ namespace CALREFEN.Driver.Spectrometer.Simulation
 
             return spectrum;
         }
+
+        /// <summary>
+        /// Returns a simulated spectrum in percent (e.g. a transmission): the same bell-shaped
+        /// profile over the pixels, peaking at <paramref name="levelPercent"/>, no value outside 0 to 100.
+        /// </summary>
+        /// <param name="pixelCount">Number of pixels.</param>
+        /// <param name="levelPercent">Peak value in percent.</param>
+        public static double[] GetSimulatedBetween0And100Spectrum(uint pixelCount, uint levelPercent)
+        {
+            var spectrum = new double[pixelCount];
+            double center = (pixelCount - 1) / 2.0;
+            double sigma = System.Math.Max(1.0, pixelCount / 4.0);
+
+            for (int pixel = 0; pixel < pixelCount; pixel++)
+            {
+                double distance = (pixel - center) / sigma;
+                spectrum[pixel] = System.Math.Min(100.0, levelPercent * System.Math.Exp(-0.5 * distance * distance));
+            }
+
+            return spectrum;
+        }
     }
 }

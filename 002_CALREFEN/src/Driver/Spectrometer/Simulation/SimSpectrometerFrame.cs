@@ -213,7 +213,7 @@ namespace CALREFEN.Driver.Spectrometer.Simulation
 
                     // Whole counts are wrapped below 2^32 - 1 and then added to the base value,
                     // and the sum can wrap again as a uint.
-                    rdy[ch] = (uint)(Math.Floor(df % 4.294967295E9) + info.Item1);
+                    rdy[ch] = (uint)(System.Math.Floor(df % 4.294967295E9) + info.Item1);
                 }
             }
 

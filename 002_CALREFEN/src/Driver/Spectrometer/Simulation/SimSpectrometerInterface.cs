@@ -51,8 +51,8 @@ namespace CALREFEN.Driver.Spectrometer.Simulation
         public SimSpectrometerInterface()
         {
             // The address comes from the ID hash, so it stays fixed while the ID stays the same;
-            // Math.Abs throws for int.MinValue.
-            DeviceAddress = Math.Abs(UniqueID.GetHashCode()).ToString();
+            // System.Math.Abs throws for int.MinValue.
+            DeviceAddress = System.Math.Abs(UniqueID.GetHashCode()).ToString();
         }
 
         #region Initialization

@@ -267,12 +267,12 @@ public class SimSpectrometerModule :SpectralModuleBase, IModuleControlStatus, IS
       _runtimeState = SpectralModuleRuntimeState.Undefined;
       // Min and max are taken across both configured values, so a swapped ADC configuration still
       // gives ADCMax >= ADCMin.
-      MeasurementParameter["ADCMax"].Value = Math.Max((long)EepAdcMax,(long)EepAdcMin);
-      MeasurementParameter["ADCMin"].Value = Math.Min((long)EepAdcMax,(long)EepAdcMin);
+      MeasurementParameter["ADCMax"].Value = System.Math.Max((long)EepAdcMax,(long)EepAdcMin);
+      MeasurementParameter["ADCMin"].Value = System.Math.Min((long)EepAdcMax,(long)EepAdcMin);
       // The integration limits are ordered the same way. The current value starts at the lower
       // bound.
-      double min = Math.Min(EepIntegMax, EepIntegMin);
-      double max = Math.Max(EepIntegMax, EepIntegMin);
+      double min = System.Math.Min(EepIntegMax, EepIntegMin);
+      double max = System.Math.Max(EepIntegMax, EepIntegMin);
       IntegrationTimeMsWithRange = new IntegrationTime(min, min, max, IntegStepWidth);
       AverageWithRange = new Average(1u, 1u, 333u);
       CalculateWavelengths(out var wavelengthArray);
@@ -569,7 +569,7 @@ public class SimSpectrometerModule :SpectralModuleBase, IModuleControlStatus, IS
         return;
       }
       // round the integration time to the configured step width
-      double integTimePixelcount = Math.Round(IntegrationTimeMsWithRange.Value / IntegrationTimeMsWithRange.StepWidth);
+      double integTimePixelcount = System.Math.Round(IntegrationTimeMsWithRange.Value / IntegrationTimeMsWithRange.StepWidth);
 
       integTimePixelcount *= IntegrationTimeMsWithRange.StepWidth;
       

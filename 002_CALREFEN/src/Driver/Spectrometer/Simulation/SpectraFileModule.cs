@@ -137,13 +137,13 @@ namespace CALREFEN.Driver.Spectrometer.Simulation
 
             // Max and Min guard against a configuration where the ADC limits were entered the
             // wrong way round.
-            MeasurementParameter["ADCMax"].Value = Math.Max(EepAdcMax, EepAdcMin);
-            MeasurementParameter["ADCMin"].Value = Math.Min(EepAdcMax, EepAdcMin);
+            MeasurementParameter["ADCMax"].Value = System.Math.Max(EepAdcMax, EepAdcMin);
+            MeasurementParameter["ADCMin"].Value = System.Math.Min(EepAdcMax, EepAdcMin);
 
             // The integration limits are ordered the same way, so a swapped configuration still
             // yields a valid range.
-            var integMin = Math.Min(EepIntegMax, EepIntegMin);
-            var integMax = Math.Max(EepIntegMax, EepIntegMin);
+            var integMin = System.Math.Min(EepIntegMax, EepIntegMin);
+            var integMax = System.Math.Max(EepIntegMax, EepIntegMin);
             IntegrationTimeMsWithRange = new IntegrationTime(IntegMsForSimulatedValues, integMin, integMax, 0.01);
 
             AverageWithRange = new Average(1, 1, 1000);
@@ -277,7 +277,7 @@ namespace CALREFEN.Driver.Spectrometer.Simulation
                         // Negative normalized sample values would drop below AdcMin after
                         // conversion to energy, so the dark is raised to leave room. Example:
                         // range 0..65535 and min -0.05 gives dark 3277.
-                        defaultDark = Math.Ceiling((AdcMin - AdcMax) * minValue);
+                        defaultDark = System.Math.Ceiling((AdcMin - AdcMax) * minValue);
                         defaultMin = IsBypass ? defaultMax : defaultDark;
                     }
                 }
@@ -292,7 +292,7 @@ namespace CALREFEN.Driver.Spectrometer.Simulation
             if (!IsInitialized) { return; }
 
             // Clamps the default integration time to at least the configured minimum.
-            IntegrationTimeMsWithRange.Value = Math.Max(IntegrationTimeMsWithRange.Min, IntegMsForSimulatedValues);
+            IntegrationTimeMsWithRange.Value = System.Math.Max(IntegrationTimeMsWithRange.Min, IntegMsForSimulatedValues);
             AverageWithRange.Value = AverageWithRange.Min;
         }
 

@@ -175,7 +175,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                         // With an OSS motor the revolver uses address 1, otherwise 3. The name
                         // appendix follows the same D0/D6 choice.
                         multiplexerStandard = DriverComposableFactory.CreateRevolverMultiplexer(connection, flags.HasOssMotor, flags.HasOssMotor ? 1u : 3);
-                        multiplexerStandard.GenericNameAppendix = flags.HasOssMotor ? " Reference D0" : " Reference D6";
+                        ((IComposable)multiplexerStandard).GenericNameAppendix = flags.HasOssMotor ? " Reference D0" : " Reference D6";
                         multiplexerStandard.DefaultChannels = new Dictionary<CALREFEN.Common.Constants.SpectralOperationBehavior, uint>();
                         multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MeasuringBeam, 2);
                         multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.ExternalReference, 2);
@@ -185,7 +185,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
 
                         multiplexerSpare = DriverComposableFactory.CreateRevolverMultiplexer(connection, flags.HasOssMotor, flags.HasOssMotor ? 1u : 2);
 
-                        multiplexerSpare.GenericNameAppendix = flags.HasOssMotor ? " Tilt mirror D0" : " Tilt mirror D5";
+                        ((IComposable)multiplexerSpare).GenericNameAppendix = flags.HasOssMotor ? " Tilt mirror D0" : " Tilt mirror D5";
                         multiplexerSpare.DefaultChannels = new Dictionary<CALREFEN.Common.Constants.SpectralOperationBehavior, uint>();
                         multiplexerSpare.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MeasuringBeam, 2);
                         multiplexerSpare.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.ExternalReference, 1);
@@ -201,7 +201,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                             multiplexerSpare.Index = 2;
                             // With an OSS motor the spare revolver is re-linked onto the standard
                             // mux frame and becomes the second standard multiplexer (Index 2).
-                            multiplexerSpare.ReplaceLink(muxSpareFrame, muxFrame);
+                            ((IComposable)multiplexerSpare).ReplaceLink(muxSpareFrame, muxFrame);
                         }
 
                         multiplexerList.Add(multiplexerSpare);
@@ -438,7 +438,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                     if ((inverted && mod.ReversedOrder) ||
                         (!inverted && !mod.ReversedOrder))
                     {
-                        CALREFEN.Common.Extensions.ArrayExtensions.Reverse(yArrays);
+                        CALREFEN.Common.Utility.ArrayExtensions.Reverse(yArrays);
                     }
 
                     // y -> 0, 1, 2, ...
@@ -600,9 +600,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
 
                     if (CALREFEN.Common.Data.NamedByteData.HasData(factoryBypass?.ReferenceData))
                     {
-                        var fileName = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "SN" + factoryBypass.DeviceSerial + "_" + factoryBypass.ModuleSerial + " HwRef.dat");
-                        factoryBypass.ReferenceData.Save(fileName);
-                        files.Add(fileName);
+                        var hwRefFileName = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "SN" + factoryBypass.DeviceSerial + "_" + factoryBypass.ModuleSerial + " HwRef.dat");
+                        factoryBypass.ReferenceData.Save(hwRefFileName);
+                        files.Add(hwRefFileName);
                         lastFactoryDark = factoryBypass.ReferenceData.ExtractReference(ReferenceBufferIndex.Dark, factoryBypass.SpectralType);
                         lastFactoryRef = factoryBypass.ReferenceData.ExtractReference(ReferenceBufferIndex.MaxRefInt, factoryBypass.SpectralType);
                     }

@@ -39,13 +39,13 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             var checkProfileCompatibility = true;
 
             ISpectrometerDevice standard = CreateStandardProfile(ProfileFlangeS, "RFB Sapphire 5mm.dat",
-                Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), checkProfileCompatibility);
+                CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), checkProfileCompatibility);
             AddLink(standard, false);
 
             // The variable name says turnstep, but this one is the sample bowl profile. It is
             // reused for the real turnstep profile below.
             var turnstep = CreateAdditionalProfile(SampleBowlProfileName, ProfileSampleBowl, standard, "RFB Petri dish.dat",
-                Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), checkProfileCompatibility);
+                CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), checkProfileCompatibility);
             AddLink(turnstep, false);
 
             // The GEA profile gets no reflection certificate: with an empty name and null data,
@@ -54,7 +54,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             AddLink(gea, false);
 
             turnstep = CreateAdditionalProfile(TurnstepProfileName, ProfileTurnstep, standard, "RFB Petri dish.dat",
-                Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), checkProfileCompatibility);
+                CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), checkProfileCompatibility);
             AddLink(turnstep, false);
 
         }
@@ -143,13 +143,13 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                 // additional profile with an empty name, so it is adapted from the existing
                 // sub-device and gets no numerical channels.
                 return CreateAdditionalProfile(string.Empty, ProfileFlangeS, existingProfileSubDevice,
-                    "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), checkProfileCompatibility);
+                    "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), checkProfileCompatibility);
             }
 
             if (String.Compare(profileName, ProfileSampleBowl, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(SampleBowlProfileName, ProfileSampleBowl, existingProfileSubDevice,
-                    "RFB Petri dish.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"),
+                    "RFB Petri dish.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"),
                     checkProfileCompatibility);
             }
 
@@ -162,7 +162,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             if (String.Compare(profileName, ProfileTurnstep, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(TurnstepProfileName, ProfileTurnstep, existingProfileSubDevice,
-                    "RFB Petri dish.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), checkProfileCompatibility);
+                    "RFB Petri dish.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), checkProfileCompatibility);
             }
 
             return null;

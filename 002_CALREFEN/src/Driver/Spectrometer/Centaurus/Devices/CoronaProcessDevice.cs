@@ -142,7 +142,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             SpectrometerDeviceBase.AdaptSpectrumSources(src1, src2);
             SpectrometerDeviceBase.AdaptDios(profileDev, profileDev2);
             
-            SpectrometerDeviceBase.AdaptNumericalInputs(src1, src2, typeof(CenLampControllerVoltageChannel));
+            SpectrometerDeviceBase.AdaptNumericalInputs(src1, src2, new[] { typeof(CenLampControllerVoltageChannel) });
             AdaptVoltageFrame(src1, src2);
         }
 
@@ -228,7 +228,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
 
             foreach (var sdev in this.Devices.OfType<SpectrometerDeviceBase>().Where(sdev => sdev.SpectralUnit != null))
             {
-                sdev.SpectralUnit.ComposableProperties.ShowConfigurationProperty("UseFixedDistanceMm", true);
+                ComposableBase.ShowConfigurationProperty(sdev.SpectralUnit.ComposableProperties, "UseFixedDistanceMm", true);
             }
             return true;
         }
@@ -372,7 +372,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             SpectrometerDeviceBase.AdaptSpectrumSources(src1, src2);
 
             SpectrometerDeviceBase.AdaptDios(existingProfileDevice, profileDev);
-            SpectrometerDeviceBase.AdaptNumericalInputs(src1, src2, typeof(CenLampControllerVoltageChannel));
+            SpectrometerDeviceBase.AdaptNumericalInputs(src1, src2, new[] { typeof(CenLampControllerVoltageChannel) });
             AdaptVoltageFrame(src1, src2);
             return profileDev;
         }
@@ -1807,7 +1807,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                 extendedNote.Append(BuildCoefficientsLine("N_NIR", res.nNir));
 
             return SpectrometerDeviceBase.WriteAspectFile(Path.Combine(Path.GetTempPath(), string.Format("SN{0}_Rfb {1}_{2:yyyyMMdd-HHmmss}.dat", deviceSerial, res.profile, date)),
-                waves, values, 0, 0, deviceSerial, "", "", extendedNote.ToString(), date);
+                waves, values, 0, 0, deviceSerial, "", "", extendedNote.ToString(), date, System.Text.Encoding.UTF8);
         }
 
         /// <summary>

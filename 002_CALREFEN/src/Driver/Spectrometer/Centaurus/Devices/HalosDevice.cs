@@ -30,19 +30,19 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             // The default profile is built first because the turnstep and manure overlays take it
             // as their base.
             var defaultProfile = CreateStandardProfile(DefaultProfileName, "RFB Sapphire 5mm.dat",
-                Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
+                CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
             AddLink(defaultProfile);
 
             // The turnstep overlay uses the petri dish reference file, while default and manure
             // both use the sapphire 5 mm file.
             var turnStepProfile = CreateAdditionalProfile(TurnstepProfileName, TurnstepProfileName,
-                defaultProfile, "RFB Petri dish.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), false);
+                defaultProfile, "RFB Petri dish.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), false);
             AddLink(turnStepProfile);
 
             // The variable is reused here, so this call builds the manure overlay, not a second
             // turnstep profile.
             turnStepProfile = CreateAdditionalProfile(ManureProfileName, ManureProfileName,
-                defaultProfile, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
+                defaultProfile, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
             AddLink(turnStepProfile);
         }
 
@@ -57,19 +57,19 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                 // The default profile is rebuilt with an empty overlay name, unlike the other
                 // profiles, which pass their own name twice.
                 return CreateAdditionalProfile(string.Empty, DefaultProfileName,
-                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
+                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
             }
 
             if (string.Compare(profileName, TurnstepProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(TurnstepProfileName, TurnstepProfileName,
-                    existingProfileSubDevice, "RFB Petri dish.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), false);
+                    existingProfileSubDevice, "RFB Petri dish.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), false);
             }
 
             if (string.Compare(profileName, ManureProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(ManureProfileName, ManureProfileName,
-                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
+                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
             }
 
             return null;
@@ -109,17 +109,17 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
         public override void CreateChildComponents()
         {
             var defaultProfile = CreateStandardProfile(DefaultProfileName, "RFB Sapphire 5mm.dat",
-                Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
+                CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
             AddLink(defaultProfile);
 
             var turnStepProfile = CreateAdditionalProfile(TurnstepProfileName, TurnstepProfileName,
-                defaultProfile, "RFB Petri dish.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), false);
+                defaultProfile, "RFB Petri dish.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), false);
             AddLink(turnStepProfile);
 
             // The variable is reused here, so this call builds the manure overlay, not a second
             // turnstep profile.
             turnStepProfile = CreateAdditionalProfile(ManureProfileName, ManureProfileName,
-                defaultProfile, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
+                defaultProfile, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
             AddLink(turnStepProfile);
 
             // The address is set after the profiles are linked and serves as the default TCP
@@ -136,19 +136,19 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             if (string.Compare(profileName, DefaultProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(string.Empty, DefaultProfileName,
-                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
+                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
             }
 
             if (string.Compare(profileName, TurnstepProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(TurnstepProfileName, TurnstepProfileName,
-                    existingProfileSubDevice, "RFB Petri dish.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), false);
+                    existingProfileSubDevice, "RFB Petri dish.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), false);
             }
 
             if (string.Compare(profileName, ManureProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(ManureProfileName, ManureProfileName,
-                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
+                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
             }
 
             return null;

@@ -43,7 +43,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             var srcUnit2 = profile2.MeasurementUnits?.OfType<ISpectralMeasurementUnit>().FirstOrDefault();
             // The second profile's references, DIOs, numerical inputs and lamp frames are matched
             // to the first, so both profiles drive the same hardware.
-            AdaptSpectrumSources(srcUnit1, srcUnit2, refOnly: true, seriesOnly: false);
+            AdaptSpectrumSources(srcUnit1, srcUnit2, true, false);
             AdaptDios(profile1, profile2);
             AdaptNumericalInputs(srcUnit1, srcUnit2);
             AdaptCenLamps(srcUnit1, srcUnit2);
@@ -80,8 +80,8 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             profile2.LampShutterSwitchingTimeMs = 0;
             profile1.LampShutterSwitchingOffTimeMs = 0;
             profile2.LampShutterSwitchingOffTimeMs = 0;
-            profile1.DefaultMeasuringBeamState = Common.Constants.MeasuringBeamState.KeepOpen;
-            profile2.DefaultMeasuringBeamState = Common.Constants.MeasuringBeamState.KeepOpen;
+            profile1.DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.KeepOpen;
+            profile2.DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.KeepOpen;
         }
 
         /// <summary>

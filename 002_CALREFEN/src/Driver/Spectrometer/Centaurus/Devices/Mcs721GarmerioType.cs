@@ -62,7 +62,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             measurementUnit.MaxRefreshTimeInSecondsForInternalReference = 24*3600;
             // A temperature drift of more than 2 degrees is the trigger threshold.
             measurementUnit.DeltaTemperatureInGrad = 2.0;
-            DefaultMeasuringBeamState = Common.Constants.MeasuringBeamState.Opened;
+            DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.Opened;
             // The first continuous lamp found. If there is none, the next line would throw.
             var lamp = measurementUnit.FindChildComponentsOfTypeRecursive<SpectralContinuousLampBase>()
                 .FirstOrDefault();

@@ -53,7 +53,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             // one day.
             measUnit.MaxRefreshTimeInSecondsForInternalReference = 60 * 60 * 24;
             measUnit.DarkOnExternalReferenceBehavior =
-                Common.Constants.DarkOnExternalReferenceBehavior.OnExternalMaximumMeasurement;
+                DarkOnExternalReferenceBehavior.OnExternalMaximumMeasurement;
             // 60 * 60 * 5 = 18000 seconds, a five hour refresh limit for the external reference.
             measUnit.MaxRefreshTimeInSecondsForExternalReference = 60 * 60 * 5;
             measUnit.CriticalDarkLevelPercent = 5;
@@ -62,7 +62,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             LampShutterSwitchingTimeMs = 1000;
             LampShutterSwitchingOffTimeMs = 1000;
             StreamIsAcceleratedByHw = true;
-            DefaultMeasuringBeamState = Common.Constants.MeasuringBeamState.Open;
+            DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.Open;
             // FirstOrDefault is dereferenced directly, so population must have created at least
             // one continuous lamp or this throws.
             measUnit.FindChildComponentsOfTypeRecursive<SpectralContinuousLampBase>().FirstOrDefault()

@@ -49,7 +49,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             measUnit.CriticalNettoSignalInInterpolRangeLevelPercent = 0.5;
             // Dark on external reference follows the minimum measurement here, whereas the
             // transmission models use the maximum.
-            measUnit.DarkOnExternalReferenceBehavior = Common.Constants.DarkOnExternalReferenceBehavior
+            measUnit.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior
                 .OnExternalMinimumMeasurement;
           
             // Switching on waits 2500 ms while switching off waits 1000 ms; the two delays are set
@@ -57,7 +57,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             LampShutterSwitchingTimeMs = 2500;
             LampShutterSwitchingOffTimeMs = 1000;
             StreamIsAcceleratedByHw = true;
-            DefaultMeasuringBeamState = Common.Constants.MeasuringBeamState.Open;
+            DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.Open;
             // Throws if population produced no continuous lamp, since FirstOrDefault is
             // dereferenced without a check.
             measUnit.FindChildComponentsOfTypeRecursive<SpectralContinuousLampBase>().FirstOrDefault()

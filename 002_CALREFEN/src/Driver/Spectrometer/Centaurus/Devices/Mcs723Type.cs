@@ -49,13 +49,13 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             measUnit.CriticalIntegrationTime = 60;
             measUnit.CriticalNettoSignalInInterpolRangeLevelPercent = 0.5;
             measUnit.CriticalDarkLevelPercent = 5.0;
-            measUnit.DarkOnExternalReferenceBehavior = Common.Constants.DarkOnExternalReferenceBehavior
+            measUnit.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior
                 .OnExternalMinimumMeasurement;
             
             LampShutterSwitchingTimeMs = 2500;
             LampShutterSwitchingOffTimeMs = 1000;
             StreamIsAcceleratedByHw = true;
-            DefaultMeasuringBeamState = Common.Constants.MeasuringBeamState.Open;
+            DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.Open;
             // Requires a continuous lamp created by population; a null result throws here.
             measUnit.FindChildComponentsOfTypeRecursive<SpectralContinuousLampBase>().FirstOrDefault()
                     .InitOpensMeasuringbeam = true;

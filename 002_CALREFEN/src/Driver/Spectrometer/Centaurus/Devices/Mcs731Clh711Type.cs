@@ -90,9 +90,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             visNirUnit.IsStreamModeAcceleratedByHardware = true;
             visNirUnit2.IsStreamModeAcceleratedByHardware = true;
 
-            visNirUnit.DarkOnExternalReferenceBehavior = Common.Constants.DarkOnExternalReferenceBehavior
+            visNirUnit.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior
                 .OnExternalMaximumMeasurement;
-            visNirUnit2.DarkOnExternalReferenceBehavior = Common.Constants.DarkOnExternalReferenceBehavior
+            visNirUnit2.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior
                 .OnExternalMaximumMeasurement;
 
             // Zero switching delays apply to both profiles, unlike the Ethernet models, which wait
@@ -101,8 +101,8 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             secondProfile.LampShutterSwitchingTimeMs = 0;
             firstProfile.LampShutterSwitchingOffTimeMs = 0;
             secondProfile.LampShutterSwitchingOffTimeMs = 0;
-            firstProfile.DefaultMeasuringBeamState = Common.Constants.MeasuringBeamState.Open;
-            secondProfile.DefaultMeasuringBeamState = Common.Constants.MeasuringBeamState.Open;
+            firstProfile.DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.Open;
+            secondProfile.DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.Open;
         }
      
         /// <summary>

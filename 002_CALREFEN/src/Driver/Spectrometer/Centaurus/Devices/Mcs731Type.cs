@@ -51,12 +51,12 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             measUnit.CriticalIntegrationTime = 120;
             // 86400 seconds, i.e. one day for the internal reference.
             measUnit.MaxRefreshTimeInSecondsForInternalReference = 60 * 60 * 24;
-            measUnit.DarkOnExternalReferenceBehavior = Common.Constants.DarkOnExternalReferenceBehavior
+            measUnit.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior
                 .OnExternalMaximumMeasurement;
             // 18000 seconds, i.e. five hours for the external reference.
             measUnit.MaxRefreshTimeInSecondsForExternalReference = 60 * 60 * 5;
             measUnit.CriticalNettoSignalInInterpolRangeLevelPercent = 0.5;
-            DefaultMeasuringBeamState = Common.Constants.MeasuringBeamState.Open;
+            DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.Open;
             // Throws when population created no continuous lamp.
             measUnit.FindChildComponentsOfTypeRecursive<SpectralContinuousLampBase>().FirstOrDefault()
                     .InitOpensMeasuringbeam = true;

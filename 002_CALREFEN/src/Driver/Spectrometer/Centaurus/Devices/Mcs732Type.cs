@@ -49,12 +49,12 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             measUnit.CriticalNettoSignalInInterpolRangeLevelPercent = 0.5;
             // Dark follows the minimum external measurement, consistent with the other reflection
             // models.
-            measUnit.DarkOnExternalReferenceBehavior = Common.Constants.DarkOnExternalReferenceBehavior
+            measUnit.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior
                 .OnExternalMinimumMeasurement;
             LampShutterSwitchingTimeMs = 2500;
             LampShutterSwitchingOffTimeMs = 2500;
             StreamIsAcceleratedByHw = true;
-            DefaultMeasuringBeamState = Common.Constants.MeasuringBeamState.Open;
+            DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.Open;
             // The null-unchecked FirstOrDefault requires population to have produced a continuous
             // lamp.
             measUnit.FindChildComponentsOfTypeRecursive<SpectralContinuousLampBase>().FirstOrDefault()

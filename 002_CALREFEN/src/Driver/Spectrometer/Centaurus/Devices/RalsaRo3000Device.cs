@@ -41,19 +41,19 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             //
             // Create standard profile:
             var defaultProfile = CreateStandardProfile(DefaultProfileName, "RFB Sapphire 5mm.dat",
-                Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPhotoDiode);
+                CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPhotoDiode);
             AddLink(defaultProfile);
 
             //
             // Create 'Turnstep' profile overlay:
             var turnStepProfile = CreateAdditionalProfile(TurnstepProfileName, TurnstepProfileName,
-                defaultProfile, "RFB Petri dish.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), isPhotoDiode);
+                defaultProfile, "RFB Petri dish.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), isPhotoDiode);
             AddLink(turnStepProfile);
 
             //
             // Create 'Manure' profile overlay:
             turnStepProfile = CreateAdditionalProfile(ManureProfileName, ManureProfileName,
-                defaultProfile, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPhotoDiode);
+                defaultProfile, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPhotoDiode);
             AddLink(turnStepProfile);
 
             // Default Ethernet address for this device.
@@ -72,21 +72,21 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             {
                 // The default profile is rebuilt with an empty overlay name.
                 return CreateAdditionalProfile(string.Empty, DefaultProfileName,
-                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"),
+                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"),
                     isPdMeasurementUnit);
             }
 
             if (string.Compare(profileName, TurnstepProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(TurnstepProfileName, TurnstepProfileName,
-                    existingProfileSubDevice, "RFB Petri dish.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"),
+                    existingProfileSubDevice, "RFB Petri dish.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"),
                     isPdMeasurementUnit);
             }
 
             if (string.Compare(profileName, ManureProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(ManureProfileName, ManureProfileName,
-                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"),
+                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"),
                     isPdMeasurementUnit);
             }
 

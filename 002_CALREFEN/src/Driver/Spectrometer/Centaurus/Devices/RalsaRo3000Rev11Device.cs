@@ -36,19 +36,19 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             //
             // Create standard profile:
             var defaultProfile = CreateStandardProfile(DefaultProfileName, "RFB Sapphire 5mm.dat",
-                Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPdMeasurementUnit);
+                CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPdMeasurementUnit);
             AddLink(defaultProfile);
 
             //
             // Create 'Turnstep' profile overlay:
             var turnStepProfile = CreateAdditionalProfile(TurnstepProfileName, TurnstepProfileName,
-                defaultProfile, "RFB Petri dish.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), isPdMeasurementUnit);
+                defaultProfile, "RFB Petri dish.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), isPdMeasurementUnit);
             AddLink(turnStepProfile);
 
             //
             // Create 'Manure' profile overlay:
             turnStepProfile = CreateAdditionalProfile(ManureProfileName, ManureProfileName,
-                defaultProfile, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPdMeasurementUnit);
+                defaultProfile, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPdMeasurementUnit);
             AddLink(turnStepProfile);
 
             // Default Ethernet address for this device.
@@ -66,21 +66,21 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             if (string.Compare(profileName, DefaultProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(string.Empty, DefaultProfileName,
-                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"),
+                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"),
                     isPdMeasurementUnit);
             }
 
             if (string.Compare(profileName, TurnstepProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(TurnstepProfileName, TurnstepProfileName,
-                    existingProfileSubDevice, "RFB Petri dish.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"),
+                    existingProfileSubDevice, "RFB Petri dish.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"),
                     isPdMeasurementUnit);
             }
 
             if (string.Compare(profileName, ManureProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(ManureProfileName, ManureProfileName,
-                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"),
+                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"),
                     isPdMeasurementUnit);
             }
 

@@ -30,16 +30,16 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             // Profiles are created with the photodiode flag set to true.
             const Boolean isPdMeasurementUnit = true;
             var defaultProfile = CreateStandardProfile(DefaultProfileName, "RFB Sapphire 5mm.dat",
-                Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPdMeasurementUnit);
+                CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPdMeasurementUnit);
             AddLink(defaultProfile);
 
             var turnStepProfile = CreateAdditionalProfile(TurnstepProfileName, TurnstepProfileName,
-                defaultProfile, "RFB Petri dish.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), isPdMeasurementUnit);
+                defaultProfile, "RFB Petri dish.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), isPdMeasurementUnit);
             AddLink(turnStepProfile);
 
             // The variable is reused here for the manure overlay.
             turnStepProfile = CreateAdditionalProfile(ManureProfileName, ManureProfileName,
-                defaultProfile, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPdMeasurementUnit);
+                defaultProfile, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPdMeasurementUnit);
             AddLink(turnStepProfile);
         }
 
@@ -50,19 +50,19 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             if (string.Compare(profileName, DefaultProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(string.Empty, DefaultProfileName,
-                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
+                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
             }
 
             if (string.Compare(profileName, TurnstepProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(TurnstepProfileName, TurnstepProfileName,
-                    existingProfileSubDevice, "RFB Petri dish.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), false);
+                    existingProfileSubDevice, "RFB Petri dish.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), false);
             }
 
             if (string.Compare(profileName, ManureProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(ManureProfileName, ManureProfileName,
-                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
+                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
             }
 
             return null;
@@ -103,19 +103,19 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             //
             // Create standard profile:
             var defaultProfile = CreateStandardProfile(DefaultProfileName, "RFB Sapphire 5mm.dat",
-                Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPdMeasurementUnit);
+                CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPdMeasurementUnit);
             AddLink(defaultProfile);
 
             //
             // Create 'Turnstep' profile overlay:
             var turnStepProfile = CreateAdditionalProfile(TurnstepProfileName, TurnstepProfileName,
-                defaultProfile, "RFB Petri dish.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), isPdMeasurementUnit);
+                defaultProfile, "RFB Petri dish.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), isPdMeasurementUnit);
             AddLink(turnStepProfile);
 
             //
             // Create 'Manure' profile overlay:
             turnStepProfile = CreateAdditionalProfile(ManureProfileName, ManureProfileName,
-                defaultProfile, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPdMeasurementUnit);
+                defaultProfile, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), isPdMeasurementUnit);
             AddLink(turnStepProfile);
 
             // The address is set after the profiles are linked and serves as the default TCP
@@ -132,19 +132,19 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             if (string.Compare(profileName, DefaultProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(string.Empty, DefaultProfileName,
-                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
+                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
             }
 
             if (string.Compare(profileName, TurnstepProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(TurnstepProfileName, TurnstepProfileName,
-                    existingProfileSubDevice, "RFB Petri dish.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), false);
+                    existingProfileSubDevice, "RFB Petri dish.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Petri dish.dat"), false);
             }
 
             if (string.Compare(profileName, ManureProfileName, StringComparison.InvariantCultureIgnoreCase) == 0)
             {
                 return CreateAdditionalProfile(ManureProfileName, ManureProfileName,
-                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
+                    existingProfileSubDevice, "RFB Sapphire 5mm.dat", CALREFEN.Common.Utility.ResourceHelper.ExtractFile("RFB Sapphire 5mm.dat"), false);
             }
 
             return null;

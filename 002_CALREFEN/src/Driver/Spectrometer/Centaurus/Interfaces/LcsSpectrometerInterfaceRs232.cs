@@ -73,7 +73,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Interfaces
 			{
 				try
 				{
-					CenServer = new CZCan.CenServer(
+					CenServer = new SolvoTia.CenServer(
 						this.ConnectionType, 
 						ConnectionString, 
 						false, 
@@ -146,7 +146,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Interfaces
 		{
 			try
 			{
-				return CZCan.CenServer.ScanConnections(ConnectionType);
+				return SolvoTia.CenServer.ScanConnections(ConnectionType);
 			}
 			catch (COMException e)
 			{

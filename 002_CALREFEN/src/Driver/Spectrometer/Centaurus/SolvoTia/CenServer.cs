@@ -782,7 +782,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia {
         }
 
         private static List<string> ScanEthernetConnections() {
-            return HardwareAutoScan.ScanInterfaces(SpectrometerDeviceBase.HardwareUidPatternMcs600).Select(dev => dev.DeviceIPAddress).ToList();
+            return HardwareAutoScan.ScanInterfaces(SpectrometerDeviceBase.HardwareUidPatternMcs600, false).Select(dev => dev.DeviceIPAddress).ToList();
         }
 
         public static string GetShortName(string name) {

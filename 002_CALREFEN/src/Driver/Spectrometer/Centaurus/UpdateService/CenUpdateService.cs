@@ -601,7 +601,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.UpdateService
             {
                 if (Path.HasExtension(firmwarePath) && (Path.GetExtension(firmwarePath).ToLower() == ".fwxm"))
                 {
-                    fwxFilename = ZipUtility.ExtractFirstMatch(firmwarePath, Path.GetTempPath(), fwxNameOrFwxmMask);
+                    fwxFilename = ZipUtility.ExtractFirstMatchInZipFile(firmwarePath, Path.GetTempPath(), fwxNameOrFwxmMask);
                 }
                 else
                 {
@@ -636,7 +636,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.UpdateService
                 Directory.CreateDirectory(tempDir);
                 try
                 {
-                    ZipUtility.ExtractAll(firmwarePath, tempDir);
+                    ZipUtility.ExtractZipFile(firmwarePath, tempDir);
                     var filenames = Directory.GetFiles(tempDir, "*.fwx");
                     if (!filenames.IsNullOrEmpty())
                     {
@@ -855,7 +855,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.UpdateService
                 }
                 tempPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
                 Directory.CreateDirectory(tempPath);
-                ZipUtility.ExtractAll(fwxFile, tempPath);
+                ZipUtility.ExtractZipFile(fwxFile, tempPath);
                 var files = Directory.GetFiles(tempPath, "*.cfg");
                 if (files.Length == 0)
                 {

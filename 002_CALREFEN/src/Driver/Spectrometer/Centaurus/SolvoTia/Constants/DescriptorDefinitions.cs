@@ -11,6 +11,27 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Constants
     public class DescriptorDefinitions
     {
         /// <summary>
+        /// Values of the lock byte sent with LockDescriptorCmd: the descriptors are writable only while
+        /// locked by this client.
+        /// </summary>
+        public class Lock
+        {
+            public const byte NotLocked = 0;
+            public const byte Locked = 1;
+        }
+
+        /// <summary>
+        /// First letter of a property address "[X:id:entry]": N for not changeable, P for a changeable
+        /// device property, D for a descriptor entry (see DescriptorConverter and DevicePropertyConverter).
+        /// </summary>
+        public class Prefix
+        {
+            public const char NotChangeable = 'N';
+            public const char DeviceProperty = 'P';
+            public const char Descriptor = 'D';
+        }
+
+        /// <summary>
         /// Display names for descriptor types. These strings are the values of
         /// DescriptorTypeLookup, and the same name can belong to more than one type ID.
         /// </summary>

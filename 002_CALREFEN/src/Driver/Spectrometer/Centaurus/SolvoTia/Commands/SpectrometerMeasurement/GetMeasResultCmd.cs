@@ -246,7 +246,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.SpectrometerM
                 _dataReceivingFinished.Set();
 
                 // WarningFrameReceived means that a previous pending result was fetched from device.
-                if ((Status & 0xFF) == (int)Centaurus.CZCan.StatusCodeType.WarningFrameReceived)
+                if ((Status & 0xFF) == (int)Centaurus.SolvoTia.StatusCodeType.WarningFrameReceived)
                 {
                     // The low byte carries the status code. WarningFrameReceived is reported to
                     // callers as Ok.

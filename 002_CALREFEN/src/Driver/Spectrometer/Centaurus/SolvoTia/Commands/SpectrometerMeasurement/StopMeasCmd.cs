@@ -52,7 +52,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.SpectrometerM
             StopMode = BitConverter.ToUInt16(dcp.Data, 0);
 
             // ErrorMeasurementAlreadyRunning in the low status byte is reported to callers as Ok.
-            if ((Status & 0xFF) == (int)Centaurus.CZCan.StatusCodeType.ErrorMeasurementAlreadyRunning)
+            if ((Status & 0xFF) == (int)Centaurus.SolvoTia.StatusCodeType.ErrorMeasurementAlreadyRunning)
             {
                 Status = (int)StatusCodeType.Ok; // To keep compatibility with OLE-DLL.
             }
