@@ -48,7 +48,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             }
         }
 
-        public override Constants.NumericalMeasurementType MeasurementType => Constants.NumericalMeasurementType.Power;
+        public override CALREFEN.Driver.Constants.NumericalMeasurementType MeasurementType => CALREFEN.Driver.Constants.NumericalMeasurementType.Power;
 
         protected override NumericalChannelData OnReading()
         {

@@ -124,7 +124,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             _lampIntensityCmd.IsSetCmd = true;
             // The value is clamped to the range -100 to 100, e.g. 150 is sent as 100 and -120 as
             // -100.
-            _lampIntensityCmd.IntensityInPercent = (float) Math.Max(-100, Math.Min(intensityInPercent, 100));
+            _lampIntensityCmd.IntensityInPercent = (float) System.Math.Max(-100, System.Math.Min(intensityInPercent, 100));
             if (!Frame.ExecuteCmd(_lampIntensityCmd))
             {
                 // The message depends on the sign of the requested value, not the clamped one;
@@ -133,9 +133,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             }
         }
 
-        public override Constants.NumericalMeasurementType MeasurementType
+        public override CALREFEN.Driver.Constants.NumericalMeasurementType MeasurementType
         {
-            get => Constants.NumericalMeasurementType.Unspecified;
+            get => CALREFEN.Driver.Constants.NumericalMeasurementType.Unspecified;
             set {}
         }
 

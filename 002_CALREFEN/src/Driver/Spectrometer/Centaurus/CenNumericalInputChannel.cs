@@ -110,7 +110,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             return new NumericalChannelData(UniqueID, Name, MeasurementType, CalrefenDateTime.Now, data);
         }
 
-        public override Constants.NumericalMeasurementType MeasurementType => Constants.NumericalMeasurementType.Unspecified;
+        public override CALREFEN.Driver.Constants.NumericalMeasurementType MeasurementType => CALREFEN.Driver.Constants.NumericalMeasurementType.Unspecified;
 
         protected readonly DataFloatCmd _dataFloatCmd = new DataFloatCmd();
         protected readonly DataU8Cmd _dataU8Cmd = new DataU8Cmd();

@@ -133,7 +133,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 case Transfer.ModeU8: _dataU8Cmd.NumericalValue = (byte)(data == 0 ? 0 : 1); cmd = _dataU8Cmd; break;
                 // U32 writes drop the sign and round, e.g. -2.6 is sent as 3; values beyond the
                 // UInt32 range make Convert throw an OverflowException.
-                case Transfer.ModeU32: _dataU32Cmd.NumericalValue = Convert.ToUInt32(Math.Round(Math.Abs(data))); cmd = _dataU32Cmd; break;
+                case Transfer.ModeU32: _dataU32Cmd.NumericalValue = Convert.ToUInt32(System.Math.Round(System.Math.Abs(data))); cmd = _dataU32Cmd; break;
                 // Float writes narrow the double to single precision, so some precision is lost.
                 default: _dataFloatCmd.NumericalValue = Convert.ToSingle(data); cmd = _dataFloatCmd; break;
             }
@@ -160,9 +160,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             }
         }
 
-        public override Constants.NumericalMeasurementType MeasurementType
+        public override CALREFEN.Driver.Constants.NumericalMeasurementType MeasurementType
         {
-            get => Constants.NumericalMeasurementType.Unspecified;
+            get => CALREFEN.Driver.Constants.NumericalMeasurementType.Unspecified;
             set { }
         }
 

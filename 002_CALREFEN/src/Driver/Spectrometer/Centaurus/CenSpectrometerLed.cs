@@ -66,7 +66,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
 		{
 			// Bytes come from BitConverter, which are little-endian on usual platforms; e.g.
 			// 0x0203 gives mode 2 and colour 3.
-			_value = (int)Math.Round(data);
+			_value = (int)System.Math.Round(data);
 
 			byte[] val = BitConverter.GetBytes(_value);
 

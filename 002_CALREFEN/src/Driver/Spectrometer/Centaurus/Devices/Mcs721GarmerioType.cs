@@ -1,4 +1,5 @@
 using CALREFEN.Composables;
+using CALREFEN.Common.Extensions;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.MeasurementUnits;
 using System.Linq;

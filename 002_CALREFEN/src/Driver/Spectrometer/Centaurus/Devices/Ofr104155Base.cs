@@ -332,12 +332,12 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                     // each neighbour, but never further than minimumDistance. For example, with
                     // neighbours at 400 and 520 and this LED at 470, the lower edge is max(435,
                     // 440) = 440 and the upper edge is min(495, 500) = 495.
-                    double midWavelengthLowerWave = Math.Max((ledInfos[led-1].Wave + ledInfos[led  ].Wave) / 2, ledInfos[led].Wave - minimumDistance);
-                    double midWavelengthUpperWave = Math.Min((ledInfos[led  ].Wave + ledInfos[led+1].Wave) / 2, ledInfos[led].Wave + minimumDistance);
+                    double midWavelengthLowerWave = System.Math.Max((ledInfos[led-1].Wave + ledInfos[led  ].Wave) / 2, ledInfos[led].Wave - minimumDistance);
+                    double midWavelengthUpperWave = System.Math.Min((ledInfos[led  ].Wave + ledInfos[led+1].Wave) / 2, ledInfos[led].Wave + minimumDistance);
 
                     // The lower edge is raised to at least maxWave (365 nm), so the window never
                     // starts below that wavelength.
-                    midWavelengthLowerWave = Math.Max(midWavelengthLowerWave, (double)maxWave);
+                    midWavelengthLowerWave = System.Math.Max(midWavelengthLowerWave, (double)maxWave);
 
                     GetMinimumCoveringRange(waves, midWavelengthLowerWave, midWavelengthUpperWave, out int minIndexOfInterest, out int maxIndexOfInterest);
                     // This pass only drives the LED towards 30-50 % of full range so its peak
@@ -355,12 +355,12 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                     GetMaximum(values, 0, (values?.Length ?? 0) - 1, minIndexOfInterest, maxIndexOfInterest, out int maxValue, out int maxPos);
                     // The actual wavelength is the pixel with the highest signal inside the search
                     // window.
-                    ledInfos[led].WaveActual = (ushort)Math.Round(waves[maxPos]); 
+                    ledInfos[led].WaveActual = (ushort)System.Math.Round(waves[maxPos]); 
 
                     // Wavelength mismatches are reported only for LEDs below 500 nm that are more
                     // than 10 nm off. Any such mismatch aborts the adjustment after saving the
                     // results, and no current is written.
-                    if ((ledInfos[led].Wave < 500) && (Math.Abs(ledInfos[led].Wave - ledInfos[led].WaveActual) > 10))
+                    if ((ledInfos[led].Wave < 500) && (System.Math.Abs(ledInfos[led].Wave - ledInfos[led].WaveActual) > 10))
                     {
                         resultErr += string.Format("Please check wavelength assignment for LED{0} (Target: {1}, Actual: {2})".Localize(),
                                                     ledInfos[led].DeviceId, ledInfos[led].Wave, ledInfos[led].WaveActual);
@@ -450,7 +450,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
 
                         for (int led = 1; led <= 4; led++)
                         {
-                            if (Math.Abs(oldIncrements[led] - increments[led]) > maxIncrementDifference)
+                            if (System.Math.Abs(oldIncrements[led] - increments[led]) > maxIncrementDifference)
                             {
                                 repeatOrAdapt = true;
                             }
@@ -739,7 +739,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             }
             else
             {
-                midWavelengthLowerWave = Math.Max(midWavelengthLowerWave, (double)startWave);
+                midWavelengthLowerWave = System.Math.Max(midWavelengthLowerWave, (double)startWave);
 
                 GetMinimumCoveringRange(waves, midWavelengthLowerWave, midWavelengthUpperWave, out int minIndexOfInterest, out int maxIndexOfInterest);
 
@@ -805,7 +805,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                 }
                 // -----------------------------------------------------------------------------------
 
-                newCurrents[led] = (ushort)Math.Min(maxCurrent, minCurrent);
+                newCurrents[led] = (ushort)System.Math.Min(maxCurrent, minCurrent);
             }
 
             // The chosen current is applied before the final spectrum, which reflects the LED
@@ -922,7 +922,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                 ledInfos[led] = lampLed.GetLedInfoFromDescriptorsOfr104155(led, led == 1 ? true : false );
                 // Clamps the stored default current into [CurrentMin, CurrentMax]; for example min
                 // 20, max 400, default 500 gives 400.
-                ledInfos[led].CurrentDefault = Math.Min(ledInfos[led].CurrentMax, Math.Max(ledInfos[led].CurrentMin, ledInfos[led].CurrentDefault));
+                ledInfos[led].CurrentDefault = System.Math.Min(ledInfos[led].CurrentMax, System.Math.Max(ledInfos[led].CurrentMin, ledInfos[led].CurrentDefault));
             }
 
             // Sorting by Wave reorders the array so that indexes 1..4 run by ascending nominal

@@ -57,7 +57,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             // use the external maximum.
             unit.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurement;
 
-            DefaultMeasuringBeamState = Constants.MeasuringBeamState.ReferenceBeam;
+            DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.ReferenceBeam;
             SetDefaultLampStateToOn();
             ActivateModuleTemperatureAsNumericalChannel();
 
@@ -68,10 +68,10 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             MoveDioChannelsToMeasurementUnit(unit);
             // Black uses channel 2 and white channel 3 for both masks; the OFR 155 types use
             // channel 2 for white and have no black.
-            PrepareSwivelingBlack(unit, Data.WordBitMask.Channel2, Data.WordBitMask.Channel2);
-            PrepareSwivelingWhite(unit, Data.WordBitMask.Channel3, Data.WordBitMask.Channel3);
+            PrepareSwivelingBlack(unit, CALREFEN.Common.Data.WordBitMask.Channel2, CALREFEN.Common.Data.WordBitMask.Channel2);
+            PrepareSwivelingWhite(unit, CALREFEN.Common.Data.WordBitMask.Channel3, CALREFEN.Common.Data.WordBitMask.Channel3);
             PrepareOthers(unit);
-            this.LampTypeContinousCen = Core.SpectralContinuousLampBase.LampTypeContinousCen.Unspecified;
+            this.LampTypeContinousCen = CALREFEN.Driver.Core.SpectralContinuousLampBase.LampTypeContinousCen.Unspecified;
         }
     }
 
@@ -113,20 +113,20 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             unit.CriticalDarkLevelPercent = 5;
             unit.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurement;
 
-            DefaultMeasuringBeamState = Constants.MeasuringBeamState.ReferenceBeam;
+            DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.ReferenceBeam;
             SetDefaultLampStateToOn();
             ActivateModuleTemperatureAsNumericalChannel();
 
             // The internal reference behaviour skips the black channel, since this model has no
             // swiveling black.
-            unit.BehaviourMappingSetDontMeasure(Constants.SpectralOperationBehavior.InternalReference, Constants.SpectralMeasurementChannelType.BlackChannel, true);
+            unit.BehaviourMappingSetDontMeasure(CALREFEN.Common.Constants.SpectralOperationBehavior.InternalReference, CALREFEN.Common.Constants.SpectralMeasurementChannelType.BlackChannel, true);
 
             unit.HasBlueLed = true;
             unit.Type = OfrType.Ofr104;
             MoveDioChannelsToMeasurementUnit(unit);
-            PrepareSwivelingWhite(unit, Data.WordBitMask.Channel3, Data.WordBitMask.Channel3);
+            PrepareSwivelingWhite(unit, CALREFEN.Common.Data.WordBitMask.Channel3, CALREFEN.Common.Data.WordBitMask.Channel3);
             PrepareOthers(unit);
-            this.LampTypeContinousCen = Core.SpectralContinuousLampBase.LampTypeContinousCen.Unspecified;
+            this.LampTypeContinousCen = CALREFEN.Driver.Core.SpectralContinuousLampBase.LampTypeContinousCen.Unspecified;
         }
     }
 
@@ -172,7 +172,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             unit.CriticalDarkLevelPercent = 5;
             unit.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior.OnExternalMaximumMeasurement;
 
-            DefaultMeasuringBeamState = Constants.MeasuringBeamState.ReferenceBeam;
+            DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.ReferenceBeam;
             // Lamps are switched on for every behaviour before the default lamp state and index
             // are set.
             SetLampsOnForAllBehaviours(unit);
@@ -183,12 +183,12 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             unit.HasBlueLed = true;
             unit.Type = OfrType.Ofr155;
             MoveDioChannelsToMeasurementUnit(unit);
-            PrepareSwivelingWhite(unit, Data.WordBitMask.Channel2, Data.WordBitMask.Channel2);
+            PrepareSwivelingWhite(unit, CALREFEN.Common.Data.WordBitMask.Channel2, CALREFEN.Common.Data.WordBitMask.Channel2);
             PrepareOthers(unit);
-            this.LampTypeContinousCen = Core.SpectralContinuousLampBase.LampTypeContinousCen.Unspecified;
+            this.LampTypeContinousCen = CALREFEN.Driver.Core.SpectralContinuousLampBase.LampTypeContinousCen.Unspecified;
             // The certificate is loaded from an embedded resource of that name; the name and the
             // extracted file must match.
-            unit.MaximumCertificateData = new Data.NamedByteData
+            unit.MaximumCertificateData = new CALREFEN.Common.Data.NamedByteData
             {
                 Name = "Ideal white standard (for absolute reflection probes).dat",
                 Data = Utility.ResourceHelper.ExtractFile("Ideal white standard (for absolute reflection probes).dat")
@@ -237,7 +237,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             unit.CriticalIntegrationTime = 160.0;
             unit.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior.OnExternalMaximumMeasurement;
 
-            DefaultMeasuringBeamState = Constants.MeasuringBeamState.ReferenceBeam;
+            DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.ReferenceBeam;
             SetLampsOnForAllBehaviours(unit);
             SetDefaultLampStateToOn();
             SetDefaultLampIndex(2);
@@ -246,14 +246,14 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             unit.HasBlueLed = true;
             unit.Type = OfrType.Ofr155;
             MoveDioChannelsToMeasurementUnit(unit);
-            PrepareSwivelingWhite(unit, Data.WordBitMask.Channel2, Data.WordBitMask.Channel2);
+            PrepareSwivelingWhite(unit, CALREFEN.Common.Data.WordBitMask.Channel2, CALREFEN.Common.Data.WordBitMask.Channel2);
             PrepareOthers(unit);
-            this.LampTypeContinousCen = Core.SpectralContinuousLampBase.LampTypeContinousCen.Unspecified;
+            this.LampTypeContinousCen = CALREFEN.Driver.Core.SpectralContinuousLampBase.LampTypeContinousCen.Unspecified;
             // These values overwrite the 1000 ms timings set above, so the effective on and off
             // times are both 2500 ms.
             LampShutterSwitchingTimeMs = 2500;
             LampShutterSwitchingOffTimeMs = 2500;
-            unit.MaximumCertificateData = new Data.NamedByteData
+            unit.MaximumCertificateData = new CALREFEN.Common.Data.NamedByteData
             {
                 Name = "Ideal white standard (for absolute reflection probes).dat",
                 Data = Utility.ResourceHelper.ExtractFile("Ideal white standard (for absolute reflection probes).dat")

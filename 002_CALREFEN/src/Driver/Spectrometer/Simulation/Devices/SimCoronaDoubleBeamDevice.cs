@@ -295,8 +295,8 @@ namespace CALREFEN.Driver.Spectrometer.Simulation.Devices
                 spectrumsSource.SetDefaultBehaviours(false, true, false);
 
             //disable measurements in wavelength-calibration mode
-            tripleBeamUnit.BehaviourMappingSetDontMeasure(Constants.SpectralOperationBehavior.WavelengthCalibration,
-                Constants.SpectralMeasurementChannelType.Unknown, true);
+            tripleBeamUnit.BehaviourMappingSetDontMeasure(CALREFEN.Common.Constants.SpectralOperationBehavior.WavelengthCalibration,
+                CALREFEN.Common.Constants.SpectralMeasurementChannelType.Unknown, true);
         }
 
         /// <summary>
@@ -367,8 +367,8 @@ namespace CALREFEN.Driver.Spectrometer.Simulation.Devices
             AddSpectrumSourcesAndDioChannelsFromSingleBeamToTripeBeamDevice(singleBeamDevice, this);
 
             //disable measurements in wavelength-calibration mode
-            tripleBeamUnit.BehaviourMappingSetDontMeasure(Constants.SpectralOperationBehavior.WavelengthCalibration,
-                Constants.SpectralMeasurementChannelType.Unknown, true);
+            tripleBeamUnit.BehaviourMappingSetDontMeasure(CALREFEN.Common.Constants.SpectralOperationBehavior.WavelengthCalibration,
+                CALREFEN.Common.Constants.SpectralMeasurementChannelType.Unknown, true);
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CALREFEN.Babel;
 using CALREFEN.Common;
+using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Composables;
 using CALREFEN.Composables.Action;
@@ -61,12 +62,12 @@ namespace CALREFEN.Driver.Spectrometer.Simulation.Devices
 
                 if (tiltMirror)
                 {
-                    lamp.GenericNameAppendix = " Standard";
+                    ((IComposable)lamp).GenericNameAppendix = " Standard";
 
                     // The tilt mirror setup has a second lamp in slot 2 used as the replacement.
                     var lampReplacement = DriverComposableFactory.CreateContinuousLamp(frame) as SimSpectrometerContinuousLamp;
                     lampReplacement.SlotIndex = 2;
-                    lampReplacement.GenericNameAppendix = " Replacement";
+                    ((IComposable)lampReplacement).GenericNameAppendix = " Replacement";
                     lamps.Add(lampReplacement);
                 }
 
@@ -75,7 +76,7 @@ namespace CALREFEN.Driver.Spectrometer.Simulation.Devices
                     if (tiltMirror)
                     {
                         mux = DriverComposableFactory.CreateMultiplexer(frame) as SimSpectrometerMultiplexer;
-                        mux.GenericNameAppendix = " Reference D6";
+                        ((IComposable)mux).GenericNameAppendix = " Reference D6";
                         mux.SlotIndex = 4;
                         // The reference multiplexer sends sample and dark to channel 2 and native
                         // sample to channel 1. The tilt mirror multiplexer below sends dark to
@@ -87,7 +88,7 @@ namespace CALREFEN.Driver.Spectrometer.Simulation.Devices
                         muxs.Add(mux);
 
                         SimSpectrometerMultiplexer tiltMuxm = DriverComposableFactory.CreateMultiplexer(frame) as SimSpectrometerMultiplexer;
-                        tiltMuxm.GenericNameAppendix = " Tilt mirror D5";
+                        ((IComposable)tiltMuxm).GenericNameAppendix = " Tilt mirror D5";
                         tiltMuxm.SlotIndex = 3;
                         tiltMuxm.DefaultChannels = new Dictionary<SpectralOperationBehavior, uint>();
                         tiltMuxm.DefaultChannels.Add(SpectralOperationBehavior.Sample, 2);
