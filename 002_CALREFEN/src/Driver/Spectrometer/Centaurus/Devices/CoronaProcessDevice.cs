@@ -1885,9 +1885,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                         return new ComposableActionResult(false, actionTitle, abortMsg.Localize());
                     }
                     // External maximum (white) comes first, then external minimum (black), then
-                    // internal reference. Each must finish with NoIssue or the calibration stops.
+                    // internal reference. Each must finish with Reference_Ok or the calibration stops.
                     var res = resService.ExternalMaximumReference().First() as SpectralReferenceMeasurementResult;
-                    if (res == null || res.StatusFlags != SpectralStatusFlags.NoIssue)
+                    if (res == null || res.StatusFlags != CALREFEN.Driver.Constants.ReferenceStatusFlags.Reference_Ok)
                     {
                         return new ComposableActionResult(false, actionTitle, res.DetailedError.Localize());
                     }
@@ -1900,12 +1900,12 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                     }
                     var res2 = resService.ExternalMinimumReference().First() as SpectralReferenceMeasurementResult;
                     
-                    if (res2 == null || res2.StatusFlags != SpectralStatusFlags.NoIssue)
+                    if (res2 == null || res2.StatusFlags != CALREFEN.Driver.Constants.ReferenceStatusFlags.Reference_Ok)
                     {
                         return new ComposableActionResult(false, actionTitle, res2.DetailedError.Localize());
                     }
                     var res3 = resService.InternalReference().First() as SpectralReferenceMeasurementResult;
-                    if (res3 == null || res3.StatusFlags != SpectralStatusFlags.NoIssue)
+                    if (res3 == null || res3.StatusFlags != CALREFEN.Driver.Constants.ReferenceStatusFlags.Reference_Ok)
                     {
                         return new ComposableActionResult(false, actionTitle, res3.DetailedError.Localize());
                     }
