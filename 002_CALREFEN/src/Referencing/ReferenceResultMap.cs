@@ -583,14 +583,14 @@ namespace CALREFEN.Referencing
 		{
 			// True for the maximum-only and the combined setting. Any other
 			// DarkOnExternalReferenceBehavior value means no dark on the external maximum.
-			return spectralMeasurementUnit.DarkOnExternalReferenceBehavior == DarkOnExternalReferenceBehavior.OnExternalMaximumMeasurement || spectralMeasurementUnit.DarkOnExternalReferenceBehavior == DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement;
+			return spectralMeasurementUnit.DarkOnExternalReferenceBehavior == Driver.DarkOnExternalReferenceBehavior.OnExternalMaximumMeasurement || spectralMeasurementUnit.DarkOnExternalReferenceBehavior == Driver.DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement;
 		}
 
 		private static bool MeasureDarkOnExternalMin(ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			// True for the minimum-only and the combined setting. Any other
 			// DarkOnExternalReferenceBehavior value means no dark on the external minimum.
-			return spectralMeasurementUnit.DarkOnExternalReferenceBehavior == DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurement || spectralMeasurementUnit.DarkOnExternalReferenceBehavior == DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement;
+			return spectralMeasurementUnit.DarkOnExternalReferenceBehavior == Driver.DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurement || spectralMeasurementUnit.DarkOnExternalReferenceBehavior == Driver.DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement;
 		}
 
 		private static List<ModuleIdentifier> BuildModuleIdentifiers(IEnumerable<ISpectrumSource> spectrumSources, SpectralMeasurementChannelType spectralMeasurementChannelType, SpectralOperationBehavior spectralOperationBehavior)

@@ -156,9 +156,9 @@ namespace CALREFEN.Referencing
                         (!ReferenceMeasurementType.HasFlag(ReferenceMeasurementType.ExternalMin) ||
                          !ExternalMinimumReferenceStep)
                         || SpectralMeasurementUnit.DarkOnExternalReferenceBehavior ==
-                        DarkOnExternalReferenceBehavior.OnExternalMaximumMeasurement ||
+                        Driver.DarkOnExternalReferenceBehavior.OnExternalMaximumMeasurement ||
                         SpectralMeasurementUnit.DarkOnExternalReferenceBehavior ==
-                        DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement)
+                        Driver.DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement)
                     {
                         PerformDarkMeasurementForSampleMeasurementParameters(ReferenceMeasurementType.ExternalMax, contextFlags, cancellationToken);
                     }
@@ -319,8 +319,8 @@ namespace CALREFEN.Referencing
                     // Unlike the maximum step, a missing dark here is always measured, because no
                     // later step would supply it.
                     if (missingReferencesBehaviors.Contains(SpectralOperationBehavior.Dark)
-                        || SpectralMeasurementUnit.DarkOnExternalReferenceBehavior == DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurement
-                        || SpectralMeasurementUnit.DarkOnExternalReferenceBehavior == DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement)
+                        || SpectralMeasurementUnit.DarkOnExternalReferenceBehavior == Driver.DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurement
+                        || SpectralMeasurementUnit.DarkOnExternalReferenceBehavior == Driver.DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement)
                     {
                         PerformDarkMeasurementForSampleMeasurementParameters(ReferenceMeasurementType.ExternalMin, contextFlags, cancellationToken);
                     }

@@ -75,7 +75,7 @@ namespace CALREFEN.Referencing
 		protected SpectralReferenceMeasurementBase(ISpectralMeasurementUnit spectralMeasurementUnit,
 			IReferenceConditionProvider referenceConditionProvider, string processControllerName,
 			bool createInterlinkedReferenceSpectra, bool createLocalizedResultNames,
-			ReferenceResultMap referenceResultMap)
+			ReferenceResultMap referenceResultMap = null)
 		{
 			MeasurementUnit = spectralMeasurementUnit;
 			ReferenceConditionProvider =

@@ -13,7 +13,7 @@ namespace CALREFEN.IO.Extensions
   /// </summary>
   public static class SpectralFileReadWriteExtensions
   {
-    public static MetaDataSpectrumCollection ReadFileAsMetaData(string path)
+    public static MetaDataSpectrumCollection ReadFileAsMetaData(this string path)
     {
       using (var p = path.ToSpectralFileType().GetFilePersistence())
       {
@@ -29,7 +29,7 @@ namespace CALREFEN.IO.Extensions
     /// Aspect data is read straight from memory; every other format is written to a temporary file
     /// first because those readers only work from a file name.
     /// </summary>
-    public static MetaDataSpectrumCollection ReadNbdAsMetaData(NamedByteData nbd)
+    public static MetaDataSpectrumCollection ReadNbdAsMetaData(this NamedByteData nbd)
     {
       using (var p = nbd.Name.ToSpectralFileType().GetFilePersistence())
       {
@@ -61,7 +61,7 @@ namespace CALREFEN.IO.Extensions
     }
 
 
-    public static IEnumerable<Spectrum> LoadSpectraFromFile(string filePath)
+    public static IEnumerable<Spectrum> LoadSpectraFromFile(this string filePath)
     {
       using (var p = filePath.ToSpectralFileType().GetFilePersistence())
       {
@@ -72,7 +72,7 @@ namespace CALREFEN.IO.Extensions
       }
     }
 
-    public static Spectrum LoadFirstSpectrumFromFile(string filePath)
+    public static Spectrum LoadFirstSpectrumFromFile(this string filePath)
     {
       using (var p = filePath.ToSpectralFileType().GetFilePersistence())
       {
@@ -83,12 +83,12 @@ namespace CALREFEN.IO.Extensions
       }
     }
 
-    public static void WriteSpectrumFile(string path, MetaDataSpectrum spectrum)
+    public static void WriteSpectrumFile(this string path, MetaDataSpectrum spectrum)
     {
       WriteSpectrumFile(path, new MetaDataSpectrumCollection{spectrum});
     }
 
-    public static void WriteSpectrumFile(string path, MetaDataSpectrumCollection spectra)
+    public static void WriteSpectrumFile(this string path, MetaDataSpectrumCollection spectra)
     {
       using (var p = path.ToSpectralFileType().GetFilePersistence())
       {

@@ -614,7 +614,7 @@ namespace CALREFEN.Math.Calculation
             // its optionality and types.
             if (Inputs.All(x => x.ResultLabel != resultInfo))
             {
-                Inputs.Add(new InputResultDefinition(resultInfo, category, isOptional, possibleInputTypes));
+                Inputs.Add(new InputResultDefinition(resultInfo, category, isOptional, possibleInputTypes, null));
             }
         }
 

@@ -228,7 +228,7 @@ namespace CALREFEN.Math.Compensation
                 peakX = peakX + destX[peakIndex];
                 // The position is kept to 1/1000 nm, matching the rounding of drifts elsewhere in
                 // this class.
-                peakX = Merge.RoundValue(peakX.Value, 1000);
+                peakX = CalculationSource.RoundValue(peakX.Value, 1000);
                 return true;
             }
             catch(Exception)
@@ -252,7 +252,7 @@ namespace CALREFEN.Math.Compensation
             peakX = null;
             deriv2nd = null;
             average = null;
-            if (!(src?.ReferenceData).HasData())
+            if (!NamedByteData.HasData(src?.ReferenceData))
             {
                 return false;
             }
@@ -555,7 +555,7 @@ namespace CALREFEN.Math.Compensation
             // becomes 999.5–1699.5. For destination 1000–1700, max(-0.5, 0.5) = 0.5 nm. A negative
             // result means the destination lies fully inside the source range.
             requiredExtrapolation = System.Math.Max(wSrcExtrapMin - wDestExtrapMin, wDestExtrapMax - wSrcExtrapMax);
-            requiredExtrapolation = Merge.RoundValue(requiredExtrapolation, 1000);
+            requiredExtrapolation = CalculationSource.RoundValue(requiredExtrapolation, 1000);
             var success = requiredExtrapolation <= maxAllowedWavelengthExtrapolation;
             if (!success)
             {
@@ -584,7 +584,7 @@ namespace CALREFEN.Math.Compensation
             }
             if (IsOriginalCheckWavelengthOk(orig, checkWavelengthToleranceOrig))
             {
-                var drift = Merge.RoundValue(current.Value - orig.Value, 1000);
+                var drift = CalculationSource.RoundValue(current.Value - orig.Value, 1000);
                 if (System.Math.Abs(drift) <= maxAllowedWavelengthShift)
                 {
                     if (IsExtrapolationPossible(actPixel, drift, maxAllowedWavelengthExtrapolation, out _))
@@ -668,7 +668,7 @@ namespace CALREFEN.Math.Compensation
                     var delta = (_random.NextDouble() * 4) - 2;
                     peakX = CheckWavelengthNominal + delta;
                 }
-                peakX = Merge.RoundValue(peakX.Value, 1000);
+                peakX = CalculationSource.RoundValue(peakX.Value, 1000);
                 deriv2nd = 100;
                 average = buf.LastAverage;
                 return true;
@@ -739,7 +739,7 @@ namespace CALREFEN.Math.Compensation
                                     // The drift is measured against the factory value when one
                                     // exists, otherwise against the nominal 1382.3 nm.
                                     var checkwavelengthnominal = curr ?? CheckWavelengthNominal;
-                                    drift = Merge.RoundValue(peakX.Value - checkwavelengthnominal, 1000);
+                                    drift = CalculationSource.RoundValue(peakX.Value - checkwavelengthnominal, 1000);
                                     if (System.Math.Abs(drift.Value) <= mod.MaxAllowedWavelengthShift)
                                     {
                                         if(!IsExtrapolationPossible(pixelRange, drift.Value, mod.MaxAllowedWavelengthExtrapolation, out double requiredExtrapolation))
