@@ -1,5 +1,6 @@
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
+using CALREFEN.Common.Utility;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -218,7 +219,7 @@ namespace CALREFEN.IO.Grams.Low
             value = 0;
             if (GetGroupLog(groupInfo, search, out string val))
             {
-                value = val.ToDouble();
+                value = val.ToDouble(0);
                 return true;
             }
             return false;
