@@ -161,7 +161,7 @@ namespace CALREFEN.Composables
 
 		public Dictionary<Guid, IComposable> ParentComponents { get; }
 
-		List<PropertyAttribute> IComposable.ComposableProperties => _suppressPropertyUpdate ? _properties : UpdateComposableProperties(_properties);
+		public List<PropertyAttribute> ComposableProperties => _suppressPropertyUpdate ? _properties : UpdateComposableProperties(_properties);
 
         protected virtual List<PropertyAttribute> UpdateComposableProperties(List<PropertyAttribute> properties)
         {
@@ -177,7 +177,7 @@ namespace CALREFEN.Composables
 
 		ComposableKind IComposable.ComposableKind => _type.Kind;
 
-		string IComposable.ComposableType => _type.Name;
+		public string ComposableType => _type.Name;
 
 		string IComposable.ComposableDisplayName => _type.DisplayName;
 
@@ -558,6 +558,15 @@ namespace CALREFEN.Composables
 			}
         }
 
+		/// <summary>
+		/// Collects the parents of type Type2Find; the walk stops at each match.
+		/// </summary>
+		public static void GetConnectedParentObjectsOfType<Type2Find>(object toCheck, List<Type2Find> listObj)
+			where Type2Find : class
+		{
+			GetConnectedParentObjectsOfType<Type2Find, Type2Find>(toCheck, listObj);
+		}
+
         public static void RemoveNonActiveProfiles(List<ISpectrometerDevice> devices)
         {
             foreach (var spectrometerDevice in devices.ToList())
@@ -601,6 +610,15 @@ namespace CALREFEN.Composables
                 }
             }
         }
+
+		/// <summary>
+		/// Collects the children of type Type2Find; the walk stops at each match.
+		/// </summary>
+		public static void GetConnectedChildObjectsOfType<Type2Find>(object toCheck, List<Type2Find> listObj)
+			where Type2Find : class
+		{
+			GetConnectedChildObjectsOfType<Type2Find, Type2Find>(toCheck, listObj);
+		}
 
 		public static bool HasSharedChildObjectsOfType<Type2Find>(IComposable arg1, IComposable arg2) where Type2Find : class 
         {
@@ -715,7 +733,23 @@ namespace CALREFEN.Composables
 			return parent[0].IsEnabled;
 		}
 
-		void IComposable.CheckPropertiesAndLinks()
+		/// <summary>
+		/// Finds this composable and all its parents, recursively, that are of type T.
+		/// </summary>
+		public IEnumerable<T> FindParentComponentsOfTypeRecursive<T>() where T : class
+		{
+			return ComposableExtensions.FindParentComponentsOfTypeRecursive<T>(this);
+		}
+
+		/// <summary>
+		/// Finds this composable and all its children, recursively (depth first), that are of type T.
+		/// </summary>
+		public IEnumerable<T> FindChildComponentsOfTypeRecursive<T>() where T : class
+		{
+			return ComposableExtensions.FindChildComponentsOfTypeRecursive<T>(this);
+		}
+
+		public void CheckPropertiesAndLinks()
         {
             ComposableReflector.CheckComposableProperties(this);
             ComposableReflector.CheckComposableLinks(this);

@@ -487,7 +487,7 @@ namespace CALREFEN.Driver
             // Links are not recursive. Measurement units are left out here and are reached through
             // the device itself, for example by MeasurementUnitFullCollection, while the other
             // child components are linked to the equipment directly.
-            equipment.AddLink(device, recursive: false);
+            equipment.AddLink(device);
             foreach (IComposable component in device.GetChildComponents())
             {
                 if (component is IMeasurementUnit)
@@ -495,7 +495,7 @@ namespace CALREFEN.Driver
                     continue;
                 }
 
-                equipment.AddLink(component, recursive: false);
+                equipment.AddLink(component);
             }
         }
 

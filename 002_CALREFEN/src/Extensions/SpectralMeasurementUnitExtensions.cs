@@ -456,7 +456,7 @@ namespace CALREFEN.Extensions
 		/// <param name="profileName">optional the name of a profile to return</param>
 		/// <param name="supportsProfiles">Indicates whether the hardware object supports profiles (ProfiledDevice)</param>
 		/// <returns>Collection of <see cref="ISpectrometerDevice"/></returns>
-		public static ISpectrometerDevice GetDeviceFromDeviceProfile(NamedByteData profile, string profileName, out bool supportsProfiles)
+		public static ISpectrometerDevice GetDeviceFromDeviceProfile(this NamedByteData profile, string profileName, out bool supportsProfiles)
 		{
 			supportsProfiles = false;
 			// Without profile data supportsProfiles stays false and null is returned.

@@ -170,12 +170,12 @@ namespace CALREFEN.Driver.Core
                     }
                     // Example: wavelengths 400,410,420,430 and start 415 give two values at or
                     // below, so the start index is 1 (410 nm), the last pixel not above the start.
-                    var shift = origWavelengths.Where(x => x <= iis.InterpolatedStartWave).Length;
+                    var shift = origWavelengths.Where(x => x <= iis.InterpolatedStartWave).Count();
                     if (shift > 0)
                         _startVerifyIndex = shift - 1;
                     // Example: with end 415 the values 420 and 430 are at or above, so the end
                     // index becomes 4 - 2 = 2 (420 nm), the first pixel not below the end.
-                    shift = origWavelengths.Where(x => x >= iis.InterpolatedEndWave).Length;
+                    shift = origWavelengths.Where(x => x >= iis.InterpolatedEndWave).Count();
                     if (shift > 0)
                     {
                         _endVerifyIndex = origWavelengths.Length - shift;
