@@ -88,7 +88,7 @@ namespace CALREFEN.Driver
         /// <param name="moduleSerial">The serial of module (or null in case of spectrometer data)</param>
         /// <exception cref="CALREFEN.Driver.Exceptions.ConnectionException">Not successfully connected</exception>
         /// <exception cref="CALREFEN.Driver.Exceptions.SpectrometerException">Could not read or parse data!</exception>
-        void LoadDataFromDevice(string entry, string file, string moduleSerial);
+        void LoadDataFromDevice(string entry, string file, string moduleSerial = null);
 
         /// <summary>
         /// Gets the device information into the given file

@@ -17,7 +17,7 @@ namespace CALREFEN.Driver
     /// </summary>
     public interface ISpectrumSource
         : IParameterizable, IComposable,
-              ITimeStampSynchronize
+              ITimeStampSynchronize, IIsInitialized
     {
         /// <summary>
         /// Gets the result of a measurement

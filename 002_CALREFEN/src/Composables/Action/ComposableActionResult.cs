@@ -20,6 +20,17 @@ namespace CALREFEN.Composables.Action
             File = file;
         }
 
+        /// <summary>
+        /// A result that hands data on as its file, for example a configuration read from the
+        /// hardware. message and detail become caption and message. With suppressFurtherMessages
+        /// set no caption is given, so no message box follows and the data is offered for saving.
+        /// </summary>
+        public ComposableActionResult(bool isSuccessful, string message, string detail,
+            NamedByteData data, bool suppressFurtherMessages)
+            : this(isSuccessful, suppressFurtherMessages ? null : message, detail, false, data)
+        {
+        }
+
         public bool IsSuccessful { get; }
         public bool IsConfigurationModified { get; }
 

@@ -50,9 +50,9 @@ namespace CALREFEN.Composables.StatusValues
         /// <param name="displayName">Human readable, localizable display name of the status value</param>
         /// <param name="valueClass">Classification of the status value</param>
         /// <param name="valueScope">Scope on which the value was gathered or is displayed</param>
-        /// <param name="unit">SI unit of the value</param>
+        /// <param name="unit">SI unit of the value; None for values without a unit</param>
         public StatusValueDescription(string source, Type type, string name, string displayName,
-            StatusValueClass valueClass, StatusValueScope valueScope, EngineeringUnitCode unit)
+            StatusValueClass valueClass, StatusValueScope valueScope, EngineeringUnitCode unit = EngineeringUnitCode.None)
         {
             // Descriptions are used as dictionary keys without overriding equality, so only the
             // same instance matches, not an equal one.

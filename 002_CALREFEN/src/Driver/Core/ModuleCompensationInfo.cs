@@ -152,7 +152,7 @@ namespace CALREFEN.Driver.Core
             InfoTemperatureCompensation = new TemperatureCompensationInfo(ModuleSerial, OrigWavelengths, aspectMeta.InfoLong, correctIfPossible);
         }
 
-        public void CheckSpectralSensitivityCompensation(NamedByteData compensationData, bool fromHw)
+        public void CheckSpectralSensitivityCompensation(NamedByteData compensationData, bool fromHw = false)
         {
             // A placeholder with a null weight, so HasSpectralSensitivityInfo is false until a
             // matching item is loaded.
@@ -246,7 +246,7 @@ namespace CALREFEN.Driver.Core
             return true;
         }
 
-        public void CheckMatrixCompensation (NamedByteData compensationData, bool fromHw)
+        public void CheckMatrixCompensation (NamedByteData compensationData, bool fromHw = false)
         {
             // Cleared first so a rejected item leaves no matrix from an earlier load.
             Matrix = null;
