@@ -29,7 +29,7 @@ namespace CALREFEN.Driver.MeasurementUnits
                 // exist before channels are written into them.
                 mapping.Refresh(ss);
 
-                foreach (SpectralOperationBehavior behaviour in System.Enum.GetValues(typeof(SpectralOperationBehavior)))
+                foreach (var behaviour in System.Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
                     if (behaviour == SpectralOperationBehavior.Empty)
                     {
