@@ -444,7 +444,7 @@ namespace CALREFEN.Composables
             RenameChildren(this, name, GetChildComponents());
         }
 
-        void IComposable.ReplaceLink(IComposable oldComposable, IComposable newComposable)
+        public void ReplaceLink(IComposable oldComposable, IComposable newComposable)
         {
             ComposableReflector.ReplaceLink(this, oldComposable, newComposable);
 			RefreshConfigurationProperties();
