@@ -615,7 +615,7 @@ namespace CALREFEN.Driver.MeasurementUnits
                     break;
                 }
 
-                if (message.Type != SubscriptionMessageType.TriggerMeasurement)
+                if (message.Type != MessageType.TriggerMeasurement)
                 {
                     continue; // skip all messages that are not trigger messages
                 }
