@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace CALREFEN.Common.Extensions
 {
@@ -14,6 +16,23 @@ namespace CALREFEN.Common.Extensions
         {
             foreach (var item in items)
                 collection.Add(item);
+        }
+
+        /// <summary>
+        /// Runs action on every item, in order.
+        /// </summary>
+        public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+                action(item);
+        }
+
+        /// <summary>
+        /// True when the sequence is null or holds no item.
+        /// </summary>
+        public static bool IsNullOrEmpty<T>(this IEnumerable<T> items)
+        {
+            return items == null || !items.Any();
         }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace CALREFEN.Common.Extensions
 {
@@ -13,6 +15,40 @@ namespace CALREFEN.Common.Extensions
         public static string ToDescription(this Enum value)
         {
             return EnumDescriptionReflector.GetDescription(value);
+        }
+
+        /// <summary>
+        /// The member's Description, or else its name.
+        /// </summary>
+        public static string GetDescription(this Enum value)
+        {
+            return EnumDescriptionReflector.GetDescription(value);
+        }
+
+        /// <summary>
+        /// The member's Description; the non-localized text of a LocalizedDescription when <paramref name="unlocalized"/> is set.
+        /// </summary>
+        public static string GetDescription(this Enum value, bool unlocalized)
+        {
+            return EnumDescriptionReflector.GetDescription(value, unlocalized);
+        }
+
+        /// <summary>
+        /// Every defined member of the value's enum type whose bits are all set in the value.
+        /// A zero member (e.g. None) is always part of the result.
+        /// </summary>
+        public static IEnumerable<Enum> GetFlags(this Enum value)
+        {
+            return Enum.GetValues(value.GetType()).Cast<Enum>().Where(value.HasFlag);
+        }
+
+        /// <summary>
+        /// The value with the bits of <paramref name="flags"/> cleared.
+        /// </summary>
+        public static T RemoveFlags<T>(this T value, T flags) where T : struct, Enum
+        {
+            ulong bits = Convert.ToUInt64(value) & ~Convert.ToUInt64(flags);
+            return (T)Enum.ToObject(typeof(T), bits);
         }
     }
 }

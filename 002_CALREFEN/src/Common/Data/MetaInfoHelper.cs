@@ -370,7 +370,7 @@ namespace CALREFEN.Common.Data
                 return false;
             }
 
-            for (int i = 0; i < Math.Min(toCheck.ListMetaInfoModule.Count, from.ListMetaInfoModule.Count); i++)
+            for (int i = 0; i < System.Math.Min(toCheck.ListMetaInfoModule.Count, from.ListMetaInfoModule.Count); i++)
             {
                 if (ReferenceEquals(toCheck.ListMetaInfoModule[i], from.ListMetaInfoModule[i]))
                 {
@@ -378,7 +378,7 @@ namespace CALREFEN.Common.Data
                 }
             }
 
-            for (int i = 0; i < Math.Min(toCheck.ListMetaInfoLamp.Count, from.ListMetaInfoLamp.Count); i++)
+            for (int i = 0; i < System.Math.Min(toCheck.ListMetaInfoLamp.Count, from.ListMetaInfoLamp.Count); i++)
             {
                 if (ReferenceEquals(toCheck.ListMetaInfoLamp[i], from.ListMetaInfoLamp[i]))
                 {
@@ -786,7 +786,7 @@ namespace CALREFEN.Common.Data
         /// <summary>
         /// Proxy for the deep cloning
         /// </summary>
-        public static List<T> Clone<T>(this List<T> listToClone)
+        public static List<T> Clone<T>(List<T> listToClone)
             where T : ICloneable
         {
             return listToClone.Select(item => (T)item.Clone()).ToList();

@@ -11,6 +11,7 @@ using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Utility;
+using CALREFEN.Composables;
 using CALREFEN.Data;
 using CALREFEN.Driver;
 using CALREFEN.Driver.Core;
@@ -25,7 +26,7 @@ namespace CALREFEN.Common.Data
 
         public const uint BinaryFileVersion = 6;
 
-        public static void AddSpectrumMetaInfosAndSortModuleInfos(ChannelScan results, ISpectralMeasurementUnit smuToAdd)
+        public static void AddSpectrumMetaInfosAndSortModuleInfos(this ChannelScan results, ISpectralMeasurementUnit smuToAdd)
         {
             IComposable comp = smuToAdd;
             while(true)
@@ -89,7 +90,7 @@ namespace CALREFEN.Common.Data
             }
         }
 
-        public static void AddModuleMetaInfos(SpectrumInformation info, SpectrumInformation infoToAdd)
+        public static void AddModuleMetaInfos(this SpectrumInformation info, SpectrumInformation infoToAdd)
         {
             List<ModuleInformation> list = info.ListMetaInfoModule;
             foreach(ModuleInformation infoModule in infoToAdd.ListMetaInfoModule)
@@ -101,7 +102,7 @@ namespace CALREFEN.Common.Data
             }
         }
 
-        public static void AddLampMetaInfos(SpectrumInformation info, SpectrumInformation infoToAdd)
+        public static void AddLampMetaInfos(this SpectrumInformation info, SpectrumInformation infoToAdd)
         {
             List<LampInformation> list = info.ListMetaInfoLamp;
             foreach(LampInformation infoLamp in infoToAdd.ListMetaInfoLamp)
@@ -113,7 +114,7 @@ namespace CALREFEN.Common.Data
             }
         }
 
-        public static void AddHeadMetaInfos(SpectrumInformation info, SpectrumInformation infoToAdd)
+        public static void AddHeadMetaInfos(this SpectrumInformation info, SpectrumInformation infoToAdd)
         {
             List<HeadInformation> list = info.ListMetaInfoHead;
             foreach(HeadInformation infoHead in infoToAdd.ListMetaInfoHead)
@@ -136,7 +137,7 @@ namespace CALREFEN.Common.Data
             return model.ToJson();
         }
 
-        public static SpectrumInformation FromJson(string json)
+        public static SpectrumInformation FromJson(this string json)
         {
             if(string.IsNullOrEmpty(json))
             {
@@ -484,7 +485,7 @@ namespace CALREFEN.Common.Data
             }
         }
 
-        public static string LastExecutionStepAsString(ModuleCompensationFlags flags)
+        public static string LastExecutionStepAsString(this ModuleCompensationFlags flags)
         {
             flags = LastExecutionStep(flags);
             if(flags.HasFlag(ModuleCompensationFlags.AdditionalCorrection))
@@ -585,7 +586,7 @@ namespace CALREFEN.Common.Data
             return "CALREFEN.Common.Results.RawSignal";
         }
 
-        public static ModuleCompensationFlags LastExecutionStep(ModuleCompensationFlags flags)
+        public static ModuleCompensationFlags LastExecutionStep(this ModuleCompensationFlags flags)
         {
             uint flag = (uint)flags;
 
@@ -603,7 +604,7 @@ namespace CALREFEN.Common.Data
             return (ModuleCompensationFlags)res;
         }
 
-        public static string ChannelType(SpectralMeasurementChannelType type)
+        public static string ChannelType(this SpectralMeasurementChannelType type)
         {
             return type == SpectralMeasurementChannelType.Bypass
                 ? "BypassMeasurementChannel"

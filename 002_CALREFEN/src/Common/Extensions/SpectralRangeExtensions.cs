@@ -40,7 +40,7 @@ namespace CALREFEN.Common.Extensions
         /// <summary>
         /// Get's the appropriate range according to the array
         /// </summary>
-        public static SpectralRange FromSpectrum(SpectralArgument lambdaArray)
+        public static SpectralRange FromSpectrum(this SpectralArgument lambdaArray)
         {
             // Only the first line of the argument is used as the wavelength axis; an empty line
             // makes Min throw.

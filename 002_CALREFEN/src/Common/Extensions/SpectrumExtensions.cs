@@ -408,14 +408,14 @@ namespace CALREFEN.Common.Extensions
             return new NamedByteData(name, spectrum.SaveAsAspectStream());
         }
 
-        public static Spectrum LoadFromAspectStream(Stream stream, out AspectMetaData spectralMetaDataBase)
+        public static Spectrum LoadFromAspectStream(this Stream stream, out AspectMetaData spectralMetaDataBase)
         {
             // Create new meta data
             spectralMetaDataBase = new AspectMetaData();
 
             // The caller's new meta data object is passed in as the file type and filled during
             // parsing, which is how the out parameter gets its values.
-            var parser = new AspectParser(stream, currentFileType: spectralMetaDataBase, null);
+            var parser = new AspectParser(stream, spectralMetaDataBase, null);
 
             return LoadFromAspectParser(parser);
         }
@@ -425,7 +425,7 @@ namespace CALREFEN.Common.Extensions
             // Create new meta data
             spectralMetaDataBase = new AspectMetaData();
 
-            AspectParser parser = new AspectParser(filepath, currentFileType: spectralMetaDataBase, null);
+            AspectParser parser = new AspectParser(filepath, spectralMetaDataBase, null);
 
             return LoadFromAspectParser(parser);
         }

@@ -1,6 +1,7 @@
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.IO;
+using CALREFEN.IO.Grams.Low;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
@@ -415,7 +416,7 @@ namespace CALREFEN.Common.Utility
                     if (_spectralMetaDataBase.Normalization == SpectrumType.None)
                         this.WriteLine(bw, $"{entryYUnits}=" + _spectralMetaDataBase.YType, false);
                     else
-                        this.WriteLine(bw, $"{entryYUnits}=" + _spectralMetaDataBase.Normalization.GetUnitLabel(), false);
+                        this.WriteLine(bw, $"{entryYUnits}=" + SpectrumExtensions.GetUnitLabel(_spectralMetaDataBase.Normalization), false);
 
                     this.WriteLine(bw, $"{entryZUnits}=" + _spectralMetaDataBase.ZType, false);
                     this.WriteLine(bw, $"{entryFirstX}=" + valuesX[0].ToString(System.Globalization.CultureInfo.InvariantCulture), false);
