@@ -1,6 +1,9 @@
 using System;
 using System.Globalization;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Text;
 
 namespace CALREFEN.Common.Extensions
 {
@@ -45,6 +48,34 @@ namespace CALREFEN.Common.Extensions
             }
             return text.Split(new[] { ' ', '\t', '\r', '\n', ';', ',' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(value => double.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture)).ToArray();
+        }
+
+        /// <summary>
+        /// The text as UTF-8, gzip compressed; Decompress gives it back.
+        /// </summary>
+        public static byte[] Compress(this string text)
+        {
+            var bytes = Encoding.UTF8.GetBytes(text);
+            using (var output = new MemoryStream())
+            {
+                using (var gzip = new GZipStream(output, CompressionLevel.Optimal, true))
+                {
+                    gzip.Write(bytes, 0, bytes.Length);
+                }
+                return output.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// The text of gzip compressed UTF-8 bytes made by Compress.
+        /// </summary>
+        public static string Decompress(this byte[] compressed)
+        {
+            using (var gzip = new GZipStream(new MemoryStream(compressed), CompressionMode.Decompress))
+            using (var reader = new StreamReader(gzip, Encoding.UTF8))
+            {
+                return reader.ReadToEnd();
+            }
         }
     }
 }

@@ -218,12 +218,12 @@ namespace CALREFEN.Common.Data
             if (spectrum == null) { return; }
             info.TimeStamp = spectrum.TimeStamp;
 
-            IExtendedSpectrumInfo exInfo = spectrum.ExtendedInfo;
+            SpectrumInformation exInfo = spectrum.ExtendedInfo;
             if (exInfo != null)
             {
                 info.IsInvalid = exInfo.IsInvalid;
                 info.IsUnsafe = exInfo.IsUnsafe;
-                info.DeviceTemperature = exInfo.Temperature;
+                info.DeviceTemperature = exInfo.DeviceTemperature;
                 info.DistanceInMm = exInfo.DistanceInMm;
                 info.ExecutionStep = exInfo.ExecutionStep;
             }
@@ -266,7 +266,7 @@ namespace CALREFEN.Common.Data
             }
             else
             {
-                metaInfoModule.TemperatureInC = ss.Result?.Data?.ExtendedInfo?.Temperature;
+                metaInfoModule.TemperatureInC = ss.Result?.Data?.ExtendedInfo?.DeviceTemperature;
             }
         }
 

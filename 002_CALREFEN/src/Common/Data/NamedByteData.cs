@@ -68,6 +68,41 @@ namespace CALREFEN.Common.Data
             return nbd.Data != null && nbd.Data.Length > 0;
         }
 
+        /// <summary>
+        /// Name and data as one Base64 text; FromBase64String reads it back.
+        /// </summary>
+        public string ToBase64String()
+        {
+            using (var ms = new MemoryStream())
+            {
+                using (var writer = new BinaryWriter(ms, Encoding.UTF8, true))
+                {
+                    writer.Write(this.Name ?? string.Empty);
+                    writer.Write(this.Data?.Length ?? 0);
+                    writer.Write(this.Data ?? new byte[] { });
+                }
+                return Convert.ToBase64String(ms.ToArray());
+            }
+        }
+
+        /// <summary>
+        /// The NamedByteData written by ToBase64String; null for an empty text.
+        /// </summary>
+        public static NamedByteData FromBase64String(string base64)
+        {
+            if (string.IsNullOrEmpty(base64))
+            {
+                return null;
+            }
+
+            using (var reader = new BinaryReader(new MemoryStream(Convert.FromBase64String(base64)), Encoding.UTF8))
+            {
+                string name = reader.ReadString();
+                int length = reader.ReadInt32();
+                return new NamedByteData(name, reader.ReadBytes(length));
+            }
+        }
+
         public NamedByteData()
         {
             this.Name = string.Empty;

@@ -100,7 +100,7 @@ namespace CALREFEN.Common.Data
 
         public static SpectrumCertificateModel LoadModel(string filename)
         {
-            IO.ISpectralFilePersistence readFile = null;
+            CALREFEN.IO.ISpectralFilePersistence readFile = null;
             switch (filename)
             {
                 default:
@@ -109,7 +109,7 @@ namespace CALREFEN.Common.Data
                         // matches. Names with any other extension leave readFile null.
                         if (filename.ToLower().EndsWith(".dat", StringComparison.CurrentCulture))
                         {
-                            readFile = new IO.Aspect.AspectFilePersistence { Filename = filename };
+                            readFile = new CALREFEN.IO.Aspect.AspectFilePersistence { Filename = filename };
                         }
                         if (filename.ToLower().EndsWith(".sdat", StringComparison.CurrentCulture))
                         {
@@ -130,14 +130,14 @@ namespace CALREFEN.Common.Data
 
         public static CALREFEN.IO.MetaDataSpectrum LoadMetaDataSpectrum(string filename)
         {
-            IO.ISpectralFilePersistence readFile = null;
+            CALREFEN.IO.ISpectralFilePersistence readFile = null;
             switch (filename)
             {
                 default:
                     {
                         if (filename.ToLower().EndsWith(".dat", StringComparison.CurrentCulture))
                         {
-                            readFile = new IO.Aspect.AspectFilePersistence { Filename = filename };
+                            readFile = new CALREFEN.IO.Aspect.AspectFilePersistence { Filename = filename };
                         }
                         if (filename.ToLower().EndsWith(".sdat", StringComparison.CurrentCulture))
                         {
@@ -195,14 +195,14 @@ namespace CALREFEN.Common.Data
             if (metaDataSpectra?.Count == 0)
                 return false;
 
-            IO.ISpectralFilePersistence saveFile = null;
+            CALREFEN.IO.ISpectralFilePersistence saveFile = null;
             switch (filename)
             {
                 default:
                     {
                         if (filename.ToLower().EndsWith(".dat", StringComparison.CurrentCulture))
                         {
-                            saveFile = new IO.Aspect.AspectFilePersistence { Filename = filename };
+                            saveFile = new CALREFEN.IO.Aspect.AspectFilePersistence { Filename = filename };
                         }
                         if (filename.ToLower().EndsWith(".sdat", StringComparison.CurrentCulture))
                         {

@@ -248,12 +248,12 @@ namespace CALREFEN.Common.Extensions
                         return; // we skip the wait phase.
                     // A refresh with an invalid requested state counts as a failed trial and is
                     // retried after 50 ms.
-                    if (lamp.ElectricCurrentState != CurrentStates.Valid && lampStatusRefreshMode.HasFlag(LampStatusRefreshMode.ElectricCurrentState))
+                    if (lamp.ElectricCurrentState != LampElectricCurrentState.LampCurrentIsOK && lampStatusRefreshMode.HasFlag(LampStatusRefreshMode.ElectricCurrentState))
                     {   //We wait a few milliseconds to give the flash the chance to finish
                         Thread.Sleep(50);
 
                     }
-                    else if (lamp.OutputVoltageState != CurrentStates.Valid && lampStatusRefreshMode.HasFlag(LampStatusRefreshMode.OutputVoltageState))
+                    else if (lamp.OutputVoltageState != LampOutputVoltageState.LampOutputVoltageIsOK && lampStatusRefreshMode.HasFlag(LampStatusRefreshMode.OutputVoltageState))
                     {   //We wait a few milliseconds to give the flash the chance to finish
                         Thread.Sleep(50);
                     }

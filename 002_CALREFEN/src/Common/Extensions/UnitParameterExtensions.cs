@@ -104,7 +104,7 @@ namespace CALREFEN.Common.Extensions
             // effect through SetIntegrationTimeAndAverage.
             var its = spectralUnitParameter.GetIntegrationTimes();
             AdjustIntegrationTimesOfDependentModules(spectralUnitParameter, its, ignoreChannelTypes);
-            spectralUnitParameter.SetIntegrationTimeAndAverage(its);
+            spectralUnitParameter.SetIntegrationTimeAndAverage(its, null);
             return spectralUnitParameter;
         }
 
@@ -148,7 +148,7 @@ namespace CALREFEN.Common.Extensions
 
                     // Both modules get the smaller time, for example 20 ms and 35 ms both become
                     // 20 ms, so the linked modules never run longer than either one.
-                    var minIntegrationTime = Math.Min(integrationTimes[i], integrationTimes[index]);
+                    var minIntegrationTime = System.Math.Min(integrationTimes[i], integrationTimes[index]);
                     integrationTimes[i] =
                         integrationTimes[index] =
                             minIntegrationTime;

@@ -416,7 +416,7 @@ namespace CALREFEN.Common.Utility
                     if (_spectralMetaDataBase.Normalization == SpectrumType.None)
                         this.WriteLine(bw, $"{entryYUnits}=" + _spectralMetaDataBase.YType, false);
                     else
-                        this.WriteLine(bw, $"{entryYUnits}=" + SpectrumExtensions.GetUnitLabel(_spectralMetaDataBase.Normalization), false);
+                        this.WriteLine(bw, $"{entryYUnits}=" + _spectralMetaDataBase.Normalization.GetUnitLabel(), false);
 
                     this.WriteLine(bw, $"{entryZUnits}=" + _spectralMetaDataBase.ZType, false);
                     this.WriteLine(bw, $"{entryFirstX}=" + valuesX[0].ToString(System.Globalization.CultureInfo.InvariantCulture), false);
