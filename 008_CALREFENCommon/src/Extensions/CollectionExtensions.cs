@@ -34,5 +34,13 @@ namespace CALREFEN.Common.Extensions
         {
             return items == null || !items.Any();
         }
+
+        /// <summary>
+        /// The items in ascending order of their default comparer.
+        /// </summary>
+        public static IEnumerable<T> Sort<T>(this IEnumerable<T> items)
+        {
+            return items.OrderBy(item => item);
+        }
     }
 }

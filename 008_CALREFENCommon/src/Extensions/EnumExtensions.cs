@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using CALREFEN.Babel;
 
 namespace CALREFEN.Common.Extensions
 {
@@ -31,6 +32,14 @@ namespace CALREFEN.Common.Extensions
         public static string GetDescription(this Enum value, bool unlocalized)
         {
             return EnumDescriptionReflector.GetDescription(value, unlocalized);
+        }
+
+        /// <summary>
+        /// The member's unlocalized description (its resource key, or else its name) as a text localized when shown.
+        /// </summary>
+        public static LocalizableText ToLocalizableText(this Enum value)
+        {
+            return EnumDescriptionReflector.GetDescription(value, true).ToLocalizableText();
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
@@ -35,6 +36,14 @@ namespace CALREFEN.Common.Extensions
         public static T[] ShallowCopy<T>(this T[] source)
         {
             return (T[])source.Clone();
+        }
+
+        /// <summary>
+        /// A new array holding the same elements as the list.
+        /// </summary>
+        public static T[] ShallowCopy<T>(this IReadOnlyList<T> source)
+        {
+            return source.ToArray();
         }
 
         /// <summary>

@@ -115,6 +115,14 @@ namespace CALREFEN.Common.Data
             this.Data = data ?? new byte[] { };
         }
 
+        /// <summary>
+        /// Holds the bytes of data from index offset on.
+        /// </summary>
+        public NamedByteData(string name, byte[] data, int offset)
+            : this(name, data == null ? null : data.Skip(offset).ToArray())
+        {
+        }
+
         public NamedByteData(string name, Stream stream, bool compress = false)
         {
             if (string.IsNullOrWhiteSpace(name))

@@ -316,7 +316,7 @@ namespace CALREFEN.Common.Utility
                 }
             }
         }
-        public void AspectWrite(double[] valuesX, double[][] valuesY, double[] valuesZ, System.Text.Encoding enc)
+        public void AspectWrite(double[] valuesX, double[][] valuesY, double[] valuesZ = null, System.Text.Encoding enc = null)
         {
             if (this.IniStream != Stream.Null)
                 AspectWrite(this.IniStream, valuesX, valuesY, valuesZ, enc);

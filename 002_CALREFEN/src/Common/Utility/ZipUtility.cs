@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
+using CALREFEN.Common.Data;
 using Ionic.Zip;
 
 namespace CALREFEN.Common.Utility
@@ -288,6 +289,20 @@ namespace CALREFEN.Common.Utility
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// Zips the files, each without its directory, and returns the zip bytes named zipName.
+        /// </summary>
+        public static NamedByteData GetZipFileAsNamedByteData(string zipName, IEnumerable<string> fileNames)
+        {
+            using (ZipFile zip = new ZipFile())
+            using (var ms = new MemoryStream())
+            {
+                zip.AddFiles(fileNames, "");
+                zip.Save(ms);
+                return new NamedByteData(zipName, ms.ToArray());
+            }
         }
 
         /// <summary>
