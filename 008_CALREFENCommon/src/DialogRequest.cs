@@ -16,6 +16,17 @@ namespace CALREFEN.Common
         #region Construction
 
         /// <summary>
+        /// Initializes a new info <see cref="DialogRequest"/> for all clients, without extra button labels.
+        /// </summary>
+        /// <param name="group">The group.</param>
+        /// <param name="title">Title of the message.</param>
+        /// <param name="message">The message.</param>
+        public DialogRequest(string group, string title, string message)
+            : this(group, title, message, MessageDialogStyle.Info, InputRequestScope.Global)
+        {
+        }
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="DialogRequest"/> class.
         /// </summary>
         /// <param name="group">The group.</param>

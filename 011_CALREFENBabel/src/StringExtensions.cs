@@ -24,6 +24,28 @@ namespace CALREFEN.Babel
         }
 
         /// <summary>
+        /// Localizes the format and fills in the arguments.
+        /// </summary>
+        /// <param name="me">The format to localize.</param>
+        /// <param name="args">The values for the format's placeholders.</param>
+        /// <returns>System.String.</returns>
+        public static string Localize(this string me, params object[] args)
+        {
+            return string.Format(me.Localize(), args);
+        }
+
+        /// <summary>
+        /// Fills the arguments into the format in invariant culture.
+        /// </summary>
+        /// <param name="format">The format.</param>
+        /// <param name="args">The values for the format's placeholders.</param>
+        /// <returns>System.String.</returns>
+        public static string Fi(this string format, params object[] args)
+        {
+            return string.Format(CultureInfo.InvariantCulture, format, args);
+        }
+
+        /// <summary>
         /// Localizes the invariant.
         /// </summary>
         /// <param name="me">The me.</param>

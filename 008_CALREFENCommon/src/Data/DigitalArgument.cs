@@ -10,6 +10,14 @@ namespace CALREFEN.Common.Data
     public class DigitalArgument
     {
         /// <summary>
+        /// No bits.
+        /// </summary>
+        public DigitalArgument()
+            : this(0)
+        {
+        }
+
+        /// <summary>
         /// All bits off and unmasked.
         /// </summary>
         public DigitalArgument(int length)

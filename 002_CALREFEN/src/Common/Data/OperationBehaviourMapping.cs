@@ -302,7 +302,7 @@ namespace CALREFEN.Common.Data
             public void CreateDefaultBehaviours()
             {
                 Behaviour = new List<SpectrumSourceSetting>();
-                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)))
+                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
                     if (behaviour != SpectralOperationBehavior.Unknown)
                         Behaviour.Add(new SpectrumSourceSetting(behaviour, false));
@@ -324,7 +324,7 @@ namespace CALREFEN.Common.Data
                     }
 
                     // add missing
-                    foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)))
+                    foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                     {
                         if (behaviour != SpectralOperationBehavior.Unknown)
                         {
@@ -353,7 +353,7 @@ namespace CALREFEN.Common.Data
             {
                 AddMissingBehaviours();
 
-                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)))
+                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
                     if (behaviour == SpectralOperationBehavior.Unknown)
                         continue;
@@ -492,7 +492,7 @@ namespace CALREFEN.Common.Data
                 }
 
                 // add missing
-                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)))
+                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
                     if (behaviour != SpectralOperationBehavior.Unknown)
                     {
@@ -596,7 +596,7 @@ namespace CALREFEN.Common.Data
                 }
 
                 // add missing
-                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)))
+                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
                     if (behaviour != SpectralOperationBehavior.Unknown)
                     {
