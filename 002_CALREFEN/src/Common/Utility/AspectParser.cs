@@ -1,6 +1,7 @@
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.IO;
+using CALREFEN.IO.Grams.Low;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
@@ -315,7 +316,7 @@ namespace CALREFEN.Common.Utility
                 }
             }
         }
-        public void AspectWrite(double[] valuesX, double[][] valuesY, double[] valuesZ, System.Text.Encoding enc)
+        public void AspectWrite(double[] valuesX, double[][] valuesY, double[] valuesZ = null, System.Text.Encoding enc = null)
         {
             if (this.IniStream != Stream.Null)
                 AspectWrite(this.IniStream, valuesX, valuesY, valuesZ, enc);
