@@ -1262,6 +1262,7 @@ namespace CALREFEN.Common.Constants
     Unsafe = Warning,
     NotSafe = Warning,
     Incorrect = Error,
+    Critical = Error,
     // Names the views use for the levels above.
     Normal = OK,
     Success = OK,

@@ -95,5 +95,11 @@ namespace CALREFEN.Math.Calculation
 
         // No reason given.
         None = Unknown,
+
+        // Names the film thickness calculation uses for its reasons above; without a peak value
+        // the signal-to-noise ratio is NaN.
+        FftPeakNotFound = Invalid_FilmLayerThickness_NoPeakFound,
+        FftPeakSignalNoiseRatioIsNaN = Invalid_FilmLayerThickness_NoPeakFound,
+        FftPeakSignalNoiseRatioBelowThreshold = Invalid_FilmLayerThickness_NoPeakAboveSnrRange,
     }
 }
