@@ -13,6 +13,8 @@ namespace CALREFEN.Referencing
     public enum ReferenceMeasurementType
     {
         // No reference measurement.
+        [EnumMember]
+        [LocalizedDescription("None")]
         None = 0,
         Undefined = None,
 

@@ -31,6 +31,7 @@ namespace CALREFEN.Common.Logging
         [EnumMember]
         Error = 2,
         // No level, and other names callers use for the levels above.
+        [EnumMember]
         None = -2,
         Verbose = Debug,
         Info = Information,
