@@ -14,6 +14,8 @@ namespace CALREFEN.Common.CommandLine
         /// <summary>Command mode that allows short commands only.</summary>
         ShortCommandNamesOnly,
         /// <summary>Short and long commands, as <see cref="ShortAndLongCommandNames"/>.</summary>
-        All = ShortAndLongCommandNames
+        All = ShortAndLongCommandNames,
+        /// <summary>The commands of an application, short and long names.</summary>
+        Application = ShortAndLongCommandNames
     }
 }

@@ -32,5 +32,8 @@ namespace CALREFEN.Common.Data
         [XmlEnum("2")]
         [EnumMember(Value = "2")]
         None = 2,
+        // Names the exports of the programs use for a full replication.
+        ComputedByMathPackage = Full,
+        PersistOuterValues = Full,
     }
 }
