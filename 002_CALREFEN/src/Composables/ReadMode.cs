@@ -10,5 +10,6 @@ namespace CALREFEN.Composables
         // Names the programs use for the modes above.
         Read = Single,
         ReadStream = Stream,
+        Snapshot = Single,
     }
 }
