@@ -31,6 +31,7 @@ namespace CALREFEN.Driver
         OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement = OnExternalMinimumMeasurement | OnExternalMaximumMeasurement,
 
         // Name the test program uses for refreshing the dark on every external reference.
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement")]
         AlwaysAndUpdateStoredExternalReferences = OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement,
     }
 }

@@ -27,7 +27,9 @@ namespace CALREFEN.Math
         [Description("°")]
         Degree = 360,
         // Names the views use for the units above.
+        [Description("mm")]
         MilliMeter = Millimeter,
+        [Description("ft")]
         Foot = Feet,
     }
 }

@@ -16,6 +16,7 @@ namespace CALREFEN.Referencing
         [EnumMember]
         [LocalizedDescription("None")]
         None = 0,
+        [LocalizedDescription("None")]
         Undefined = None,
 
         [EnumMember]
@@ -51,19 +52,33 @@ namespace CALREFEN.Referencing
         _Drift = 128,
 
         // Names the programs use for the members above.
+        [LocalizedDescription("External White")]
         Reference = ExternalMax,
+        [LocalizedDescription("External White")]
         Maximum = ExternalMax,
+        [LocalizedDescription("External White")]
         MaximumCondition = ExternalMax,
+        [LocalizedDescription("External Black")]
         Minimum = ExternalMin,
+        [LocalizedDescription("External Black")]
         MinimumCondition = ExternalMin,
+        [LocalizedDescription("External White")]
         SpectralReferenceMeasurementWhiteReference = ExternalMax,
+        [LocalizedDescription("External")]
         Reflection = External,
+        [LocalizedDescription("External")]
         TransmissionAndReflection = External,
+        [LocalizedDescription("Internal")]
         Dark = Internal,
+        [LocalizedDescription("Internal")]
         InternalDark = Internal,
+        [LocalizedDescription("Internal")]
         InternalReference = Internal,
+        [LocalizedDescription("All")]
         ReferenceBasic = All,
+        [LocalizedDescription("All")]
         Spectral = All,
+        [LocalizedDescription("All")]
         CalibrationReference = All
     }
 }

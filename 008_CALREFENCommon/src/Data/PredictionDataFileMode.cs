@@ -44,6 +44,7 @@ namespace CALREFEN.Common.Data
         CheckDeviceSerialNumberAndExpirationDate,
 
         // A plain (not encrypted) file carries nothing to check.
+        [LocalizedDescription("No check")]
         Plain = NoCheck
     }
 }

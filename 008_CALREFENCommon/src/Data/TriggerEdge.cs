@@ -38,6 +38,7 @@ namespace CALREFEN.Common.Data
         Low = (0x4),
 
         // Names some triggers use for the members above.
+        [LocalizedDescription("TriggerEdge.Raising")]
         Rising = Raising,
         HighLevel = High,
         LowLevel = Low,

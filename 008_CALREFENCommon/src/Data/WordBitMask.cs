@@ -90,16 +90,26 @@ namespace CALREFEN.Common.Data
         [XmlEnum("32768")]
         BitF = 0x8000,
         // Names callers use for the bits of numbered channels (channel 1 is Bit0).
+        [Description("Bit 1")]
         Channel2 = Bit1,
+        [Description("Bit 2")]
         Channel3 = Bit2,
         // Lines of the test equipment's digital input and output.
+        [Description("Bit 0")]
         Trigger0 = Bit0,
+        [Description("Bit 1")]
         Trigger1 = Bit1,
+        [Description("Bit 2")]
         Trigger2 = Bit2,
+        [Description("Bit 3")]
         StartSpec = Bit3,
+        [Description("Bit 0")]
         DutClock = Bit0,
+        [Description("Bit 1")]
         ReferClock = Bit1,
+        [Description("Bit 2")]
         LedDarkChip = Bit2,
+        [Description("Bit 3")]
         LedDarkMcu = Bit3,
     }
 }

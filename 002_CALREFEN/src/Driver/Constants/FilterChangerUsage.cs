@@ -80,6 +80,7 @@ namespace CALREFEN.Driver.Constants
         /// </summary>
         [LocalizedDescription("FilterChanger_unspecified")]
         Unspecified = 0xFF,
+        [LocalizedDescription("FilterChanger_unspecified")]
         Unknown = Unspecified
     }
 }

@@ -14,6 +14,7 @@ namespace CALREFEN.Driver.Constants
         Reference_Ok = 0x00000000,
 
         // No flag raised, as the programs name it.
+        [Description("Reference ok")]
         None = Reference_Ok,
 
         /// <summary>

@@ -139,8 +139,11 @@ namespace CALREFEN.Driver.Core
             [LocalizedDescription("OFR A10c")]
             OFRA10c = 15,
             // Names callers use for the members above; the A10 lamps sit in the multiplexer.
+            [LocalizedDescription("OFR-A8A10")]
             CombinedMuxLampA10 = OFRA10,
+            [LocalizedDescription("OFR A10c")]
             CombinedMuxLampA10c = OFRA10c,
+            [LocalizedDescription("OFR A10c")]
             A10c = OFRA10c
         }
 

@@ -344,6 +344,7 @@ namespace CALREFEN.Math.Calculation
         Unknown = byte.MaxValue,
 
         // No calculation type chosen.
+        [Description("UNKNOWN")]
         None = Unknown
         #endregion
     }

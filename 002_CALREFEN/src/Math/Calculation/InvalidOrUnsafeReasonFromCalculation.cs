@@ -98,8 +98,11 @@ namespace CALREFEN.Math.Calculation
 
         // Names the film thickness calculation uses for its reasons above; without a peak value
         // the signal-to-noise ratio is NaN.
+        [Description("InvalidOrUnsafeReasonFromCalculation_2001_Invalid_FilmLayerThickness_NoPeakFound")]
         FftPeakNotFound = Invalid_FilmLayerThickness_NoPeakFound,
+        [Description("InvalidOrUnsafeReasonFromCalculation_2001_Invalid_FilmLayerThickness_NoPeakFound")]
         FftPeakSignalNoiseRatioIsNaN = Invalid_FilmLayerThickness_NoPeakFound,
+        [Description("InvalidOrUnsafeReasonFromCalculation_2002_Invalid_FilmLayerThickness_NoPeakAboveSnrRange")]
         FftPeakSignalNoiseRatioBelowThreshold = Invalid_FilmLayerThickness_NoPeakAboveSnrRange,
     }
 }

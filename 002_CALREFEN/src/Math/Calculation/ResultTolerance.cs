@@ -58,6 +58,7 @@ namespace CALREFEN.Math.Calculation
         LowerWarning = 16,
 
         // Name the views use for a value at its nominal value.
+        [LocalizedDescription("ResultTolerance_OK")]
         NominalValue = OK,
     }
 }

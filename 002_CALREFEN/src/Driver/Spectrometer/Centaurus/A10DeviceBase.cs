@@ -58,9 +58,13 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             SampleT_MaxRefR = 4,
             // Names the A8 uses: zero order (maximum), reflection, the minimum between them, and
             // transmission.
+            [Description("Max ref R and internal max ref T")]
             Zero = MaxRefR_MaxInternT,
+            [Description("Sample R")]
             R = SampleR,
+            [Description("Dark")]
             S = DarkBoth,
+            [Description("Sample T and max ref T")]
             T = SampleT_MaxRefR
         };
 
