@@ -117,9 +117,9 @@ namespace CALREFEN.Driver.Spectrometer
         {
             CalculationSources = calculationSources;
             DoInterpol = doInterpol;
-            _waveStart = Math.Min(waveStart, waveEnd);
-            _waveEnd = Math.Max(waveStart, waveEnd);
-            _waveStep = Math.Abs(waveStep);
+            _waveStart = System.Math.Min(waveStart, waveEnd);
+            _waveEnd = System.Math.Max(waveStart, waveEnd);
+            _waveStep = System.Math.Abs(waveStep);
             WaveCut = waveCut;
             _mergeReflexion = new SpectralTypeMerger(SpectralMeasurementChannelType.Reflectance, maxAllowedWavelengthShift,
                 maxAllowedWavelengthExtrapolation, checkWavelengthToleranceOrig);
@@ -397,7 +397,7 @@ namespace CALREFEN.Driver.Spectrometer
                     _waveStart += _waveStep;
                 // Point count; the 1.001 keeps a float truncation from losing the last point, e.g.
                 // span 400 and step 2 give 201 points.
-                int n = (int)((Math.Truncate((Math.Min(maxWave, _waveEnd) - _waveStart) / _waveStep)) + 1.001);
+                int n = (int)((System.Math.Truncate((System.Math.Min(maxWave, _waveEnd) - _waveStart) / _waveStep)) + 1.001);
                 _destWavelengths = new double[n];
                 _waveEnd = _waveStart;
                 for (int i = 0; i < n; i++)
