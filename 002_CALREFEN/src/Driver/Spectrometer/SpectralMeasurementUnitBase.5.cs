@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using CALREFEN.Babel;
+using CALREFEN.Collections;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
@@ -207,8 +208,8 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
     private void PrepareStreamParameter()
     {
         // The cycle settings are shown only when the hardware accelerates stream mode.
-        MeasurementParameter[nameof(CycleCount)].IsVisible = IsStreamModeAcceleratedByHardware;
-        MeasurementParameter[nameof(CycleIntervallMs)].IsVisible = IsStreamModeAcceleratedByHardware;
+        MeasurementParameter["CycleCount"].IsVisible = IsStreamModeAcceleratedByHardware;
+        MeasurementParameter["CycleIntervallMs"].IsVisible = IsStreamModeAcceleratedByHardware;
         // The delay setting needs every module to support measurement delay commands. A source
         // with no module counts as not supporting them.
         var acceleratedMeasurementDelay = SpectrumSources.All(x => x.Module?.SupportsMeasDelayCommands ?? false);
@@ -478,7 +479,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
 
         var msrData = msrList[0];
 
-        foreach (SpectralMeasurementChannelType cha in Enum.GetValues(typeof(SpectralMeasurementChannelType)))
+        foreach (SpectralMeasurementChannelType cha in Enum.GetValues(typeof(SpectralMeasurementChannelType)).Cast<SpectralMeasurementChannelType>().Distinct())
         {
             if (cha == SpectralMeasurementChannelType.Unknown)
             {
@@ -499,7 +500,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
                 throw new ComposableException(UniqueID, $"Not enough references for module(s) of type {cha}", Name);
             }
 
-            foreach (SpectralRange rng in Enum.GetValues(typeof(SpectralRange)))
+            foreach (SpectralRange rng in Enum.GetValues(typeof(SpectralRange)).Cast<SpectralRange>().Distinct())
             {
                 if (rng == SpectralRange.Unknown)
                 {
@@ -868,7 +869,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
                 var ignoreBypassChannel = !ss.OperationBehaviourMapping.SpectrumSourceSettings.DontMeasure(SpectralOperationBehavior.RevisionPixel);
 
                 var ignoreComplianceForBypass = false;
-                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)))
+                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
                     if (behaviour != SpectralOperationBehavior.ReferenceMeasurement && behaviour != SpectralOperationBehavior.ReferenceVerification
                                                                                     && behaviour != SpectralOperationBehavior.SampleMeasurement)
