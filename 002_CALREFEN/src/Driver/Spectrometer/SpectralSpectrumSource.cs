@@ -1267,8 +1267,8 @@ namespace CALREFEN.Driver.Spectrometer
         /// recorded only for the known revolver types and for simulated ones with a serial.
         /// </summary>
         public static void InitBasicInfoMembers(SpectrumInformation info, DateTime timeStamp, string name, int? orderIndex, SpectralMeasurementChannelType spectralType,
-            ISpectralModule module, IEnumerable<ISpectralContinuousLampControl> continuousLamps, IEnumerable<ISpectralFlashLampControl> flashLamps,
-            IEnumerable<ISpectralMultiplexerControl> multiplexers)
+            ISpectralModule module, IEnumerable<ISpectralContinuousLampControl> continuousLamps, IEnumerable<ISpectralFlashLampControl> flashLamps = null,
+            IEnumerable<ISpectralMultiplexerControl> multiplexers = null)
         {
             if (continuousLamps != null)
             {

@@ -377,7 +377,7 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     continue;
                 }
-                foreach (SpectralMeasurementChannelType chType in Enum.GetValues(typeof(SpectralMeasurementChannelType)))
+                foreach (SpectralMeasurementChannelType chType in Enum.GetValues(typeof(SpectralMeasurementChannelType)).Cast<SpectralMeasurementChannelType>().Distinct())
                 {
                     // Monochromator channels carry no module compensations and are never copied.
                     if (chType == SpectralMeasurementChannelType.Monochromator)

@@ -94,6 +94,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case SpectralOperationBehavior.MinRef:
                     return BufferMinRef;
                 case SpectralOperationBehavior.MaxRef:
+                case SpectralOperationBehavior.MaximumReference:
                     return BufferMaxRef;
                 case SpectralOperationBehavior.None:
                 case SpectralOperationBehavior.Sample:
