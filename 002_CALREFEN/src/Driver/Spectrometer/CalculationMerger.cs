@@ -184,13 +184,13 @@ namespace CALREFEN.Driver.Spectrometer
                 // unsafe.
                 if (wavelengthExtrapolation)
                 {
-                    if (spectrumInformationOverall.OperationBehaviour == ReferenceVerificationOperationBehaviour.Pass)
+                    if (spectrumInformationOverall.OperationBehaviour == SpectralOperationBehavior.ReferenceVerification)
                         spectrumInformationOverall.SetInvalidFlag(spectrumInformationOverall.OperationBehaviour, SpectralStatusFlags.InvalidReferenceWavelengthExtrapolation);
                     else
                         spectrumInformationOverall.SetUnsafeFlag(spectrumInformationOverall.OperationBehaviour, SpectralStatusFlags.UnsafeReferenceWavelengthExtrapolation);
                 }
             }
-            else if (spectrumInformationOverall.OperationBehaviour == ReferenceVerificationOperationBehaviour.Pass)
+            else if (spectrumInformationOverall.OperationBehaviour == SpectralOperationBehavior.ReferenceVerification)
             {
                 // Without shift no extrapolation can be caused here, so leftover extrapolation
                 // flags from the sources are cleared in Pass mode.

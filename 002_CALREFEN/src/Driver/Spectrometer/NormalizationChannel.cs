@@ -101,7 +101,7 @@ namespace CALREFEN.Driver.Spectrometer
 			// dropped and treated as not applicable.
 			if (wavelengths != null)
 			{
-				if (upperReferenceStandard != null && !NonlinearityInfo.DoesContainAllWavelengths(upperReferenceStandard, wavelengths))
+				if (upperReferenceStandard != null && !NonlinearityInfo.DoesContainAllWavelengths(upperReferenceStandard, wavelengths, false))
 				{
 					if (!ignoreCertificateErrors)
 					{
@@ -112,7 +112,7 @@ namespace CALREFEN.Driver.Spectrometer
 					upperReferenceStandard = null;
 				}
 
-				if (lowerReferenceStandard != null && !NonlinearityInfo.DoesContainAllWavelengths(lowerReferenceStandard, wavelengths))
+				if (lowerReferenceStandard != null && !NonlinearityInfo.DoesContainAllWavelengths(lowerReferenceStandard, wavelengths, false))
 				{
 					if (!ignoreCertificateErrors)
 					{
@@ -122,7 +122,7 @@ namespace CALREFEN.Driver.Spectrometer
 					lowerReferenceStandard = null;
 				}
 
-				if (additionalCorrection != null && !NonlinearityInfo.DoesContainAllWavelengths(additionalCorrection, wavelengths))
+				if (additionalCorrection != null && !NonlinearityInfo.DoesContainAllWavelengths(additionalCorrection, wavelengths, false))
 				{
 					if (!ignoreCertificateErrors)
 					{
@@ -133,7 +133,7 @@ namespace CALREFEN.Driver.Spectrometer
 					additionalCorrection = null;
 				}
 
-				if (rfbValues != null && !NonlinearityInfo.DoesContainAllWavelengths(rfbValues, wavelengths))
+				if (rfbValues != null && !NonlinearityInfo.DoesContainAllWavelengths(rfbValues, wavelengths, false))
 				{
 					if (!ignoreCertificateErrors)
 					{
