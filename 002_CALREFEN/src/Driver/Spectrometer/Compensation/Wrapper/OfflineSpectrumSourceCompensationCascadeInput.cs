@@ -47,7 +47,9 @@ namespace CALREFEN.Driver.Spectrometer.Compensation.Wrapper
             var moduleInfo = new ModuleCompensationInfo(string.Empty,
                                                         wavelengths,
                                                         65536,
-                                                        false);
+                                                        false,
+                                                        null,
+                                                        null);
 
             moduleInfo.CheckGeneralCompensation(allCompensationData, false, true);
             _moduleInfo = moduleInfo;
