@@ -802,7 +802,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 var info = new SpectrumInformation(date);
                 var module = dcb.GetModule(indexModule);
                 SpectralSpectrumSource.InitBasicInfoMembers(info, date, module.Name, null, SpectralMeasurementChannelType.Dark, module,
-                    new ISpectralContinuousLampControl[] { lamp });
+                    new ISpectralContinuousLampControl[] { lamp }, null, null);
                 string filename = WriteAspectFileToTempPath(waves, bytes[0], average, integTimeMs, deviceSerial, moduleSerial, lamps, lamps + " (" + currents + " mA)", "", date, false, true, info);
                 resultFiles.Add(filename);
             }

@@ -393,7 +393,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                 bool isReferenceChannel = ss.SpectralType == SpectralMeasurementChannelType.Reference;
                 var opBehaviourMap = ss.OperationBehaviourMapping;
                 opBehaviourMap.Refresh(ss);
-                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)))
+                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
                     for (int i = 0; i < ss.Multiplexers.Count; i++)
                     {
