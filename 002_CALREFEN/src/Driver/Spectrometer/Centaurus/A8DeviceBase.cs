@@ -87,7 +87,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 }
                 else
                 {
-                    FindZeroIncrement(dc); // zero is an official must before we drive to positions
+                    FindZeroIncrement(dc, 0); // zero is an official must before we drive to positions
                 }
 
                 var indexModule = CentaurusDeviceBaseEthernet.GetVisModule(dc);
@@ -135,17 +135,17 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 // Every position gets its own list up front so ScanPositions can append without
                 // checking for missing keys.
                 var resultList = new Dictionary<MirrorPos, List<SpectrometerDeviceBase.PosResult>>();
-                foreach (MirrorPos elem in Enum.GetValues(typeof(MirrorPos)))
+                foreach (MirrorPos elem in Enum.GetValues(typeof(MirrorPos)).Cast<MirrorPos>().Distinct())
                     resultList.Add(elem, new List<SpectrometerDeviceBase.PosResult>());
                 ScanPositions(dc, indexModule, defaultIndexMuxMirror, posIncrements, cycleNumb,
                     resultList);
                 // One result file per mirror position, each holding all cycles for that position.
-                foreach (MirrorPos elem in Enum.GetValues(typeof(MirrorPos)))
+                foreach (MirrorPos elem in Enum.GetValues(typeof(MirrorPos)).Cast<MirrorPos>().Distinct())
                 {
                     var desc = elem.ToDescription() ?? "";
                     var resultFile = WriteScanAsAspectFile(resultList[elem],
                         wavelengthArray, sn, desc, numbAverage, integTimeMs,
-                        measTime);
+                        measTime, IsA8, IsA10c);
                     resultFiles.Add(resultFile);
                 }
 
@@ -155,7 +155,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 infoResult0 += Environment.NewLine;
                 infoResult0 += "SN spectrometer: " + spec.DeviceSerial;
                 infoResult0 += Environment.NewLine;
-                foreach (MirrorPos elem in Enum.GetValues(typeof(MirrorPos)))
+                foreach (MirrorPos elem in Enum.GetValues(typeof(MirrorPos)).Cast<MirrorPos>().Distinct())
                 {
                     infoResult0 += $"{Environment.NewLine}{elem.ToDescription()}: {posIncrements[(uint)elem]}";
                 }
@@ -193,7 +193,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         {
             for (var cycle = 0; cycle < cycleNumb; cycle++)
             {
-                foreach (MirrorPos elem in Enum.GetValues(typeof(MirrorPos)))
+                foreach (MirrorPos elem in Enum.GetValues(typeof(MirrorPos)).Cast<MirrorPos>().Distinct())
                 {
                     dc.DriveToIncrement(indexMuxMirror, posIncrements[(uint)elem]);
                     var rawSpec = CentaurusDeviceBaseEthernet.MeasureModule(dc, indexModule);
@@ -271,7 +271,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 }
                 else
                 {
-                    FindZeroIncrement(dc); // zero is an official must before we drive to positions
+                    FindZeroIncrement(dc, 0); // zero is an official must before we drive to positions
                 }
 
                 var sap = dc.GetSapNoA8A10(0);
@@ -326,9 +326,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                     // not enough signal...don't try to evaluate
                     var resultFile2 = WriteScanAsAspectFile(fullScanResult,
                         wavelengthArray, sn, "FullScan R", averageCount, integTimeMs,
-                        measTime);
+                        measTime, IsA8, IsA10c);
                     resultFiles.Add(resultFile2);
-                    var resultFile = CentaurusDeviceBaseEthernet.WriteSectionAsAspectFile(sectX, sectY, averageCount, integTimeMs, sn, moduleSn, "R", "", pixel4Scan, measTime);
+                    var resultFile = CentaurusDeviceBaseEthernet.WriteSectionAsAspectFile(sectX, sectY, averageCount, integTimeMs, sn, moduleSn, "R", "", pixel4Scan, measTime, IsA8, IsA10c);
                     resultFiles.Add(resultFile);
                     var msg2 = string.Format(StringExtensions.Localize("Raw signal too low (maximum {0:F1} < {1:F1} for integration time {2:F1} ms)."), maxRawSignal, minLevel4Signal, integTimeMs);
                     var resultFolder2 = SaveResult(sn, msg2, $"{dataResultName}", measTime, resultFiles, true,
@@ -379,7 +379,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 // retry; on the last failed pass ok stays false and nothing is saved.
                 do
                 {
-                    FindZeroIncrement(dc);
+                    FindZeroIncrement(dc, 0);
                     msg = "";
                     // Start and end of -1 request the full travel; the step is about a 500th of
                     // it, finer than the coarse scan.
@@ -443,9 +443,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
 
                 var resultFile3 = WriteScanAsAspectFile(fullScanResult,
                     wavelengthArray, sn, "FullScan R", averageCount, integTimeMs,
-                    measTime);
+                    measTime, IsA8, IsA10c);
                 resultFiles.Add(resultFile3);
-                var resultFile4 = CentaurusDeviceBaseEthernet.WriteSectionAsAspectFile(sectX, sectY, averageCount, integTimeMs, sn, moduleSn, "R", "", pixel4Scan, measTime);
+                var resultFile4 = CentaurusDeviceBaseEthernet.WriteSectionAsAspectFile(sectX, sectY, averageCount, integTimeMs, sn, moduleSn, "R", "", pixel4Scan, measTime, IsA8, IsA10c);
                 resultFiles.Add(resultFile4);
                 var msg1 = BuildResultTxtA8(integTimeMs, pixel4Scan, posIncrements, newIncrements,
                     utilized, msg);
@@ -468,7 +468,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                         // relies on index 3 also being a MirrorPos slot in newIncrements.
                         const uint indexIfrPosFw = 3u;
                         var ifpFwIndicesAvailable = (dc.GetIncrementsForPosition(defaultIndexMuxMirror, indexIfrPosFw, true) != 0);
-                        foreach (uint elem in Enum.GetValues(typeof(MirrorPos)))
+                        foreach (uint elem in Enum.GetValues(typeof(MirrorPos)).Cast<MirrorPos>().Distinct())
                         {
                             // When no value exists yet for index 3, each position is first written
                             // with the alternative flags before the normal save.
@@ -479,11 +479,11 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                                     false, true);
                             }
 
-                            dc.SaveIncrementsForPosition(defaultIndexMuxMirror, elem, newIncrements[(uint)elem]);
+                            dc.SaveIncrementsForPosition(defaultIndexMuxMirror, elem, newIncrements[(uint)elem], false, false);
                         }
 
                         dc.SaveIncrementsForPosition(defaultIndexMuxMirror, indexIfrPosFw, newIncrements[(uint)indexIfrPosFw],
-                            true); // save ZS finally, so all params are okay if power fails during this action
+                            true, false); // save ZS finally, so all params are okay if power fails during this action
                     }
                     catch (Exception e)
                     {
@@ -525,7 +525,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             msg1 += string.Format(StringExtensions.Localize("Pixel (R) = {0}"), pixel4Scan);
             msg1 += Environment.NewLine;
 
-            foreach (var elem in Enum.GetValues(typeof(MirrorPos)).OfType<MirrorPos>())
+            foreach (var elem in Enum.GetValues(typeof(MirrorPos)).OfType<MirrorPos>().Distinct())
             {
                 var ii = (uint) elem;
                 msg1 += Environment.NewLine;
