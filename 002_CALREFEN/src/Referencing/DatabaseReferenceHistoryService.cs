@@ -10,6 +10,7 @@ using LiteDB;
 using System.IO;
 using CALREFEN.Common.Serialization;
 using CALREFEN.Common.Constants;
+using ReferenceHistory = CALREFEN.Referencing.DatabaseReferenceHistoryService;
 
 namespace CALREFEN.Referencing
 {
@@ -185,7 +186,7 @@ namespace CALREFEN.Referencing
             {
                 // The lock only keeps this service from writing while the file is read; the whole
                 // database file is copied.
-                return NamedByteData.Load(DbPath, renameOriginalToBackup: false);
+                return NamedByteData.Load(DbPath);
             }
         }
 

@@ -803,7 +803,7 @@ namespace CALREFEN.Referencing
                 }
                 // The name is relative to the References folder. The "+1" drops the path
                 // separator, so the name starts with the hashed base folder.
-                yield return new NamedByteData(fileName.Substring(ReferencesDirectory.Length + 1), buffer, 0);
+                yield return new NamedByteData(fileName.Substring(ReferencesDirectory.Length + 1), buffer);
             }
         }
     }

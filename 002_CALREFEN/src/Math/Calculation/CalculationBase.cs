@@ -625,14 +625,14 @@ namespace CALREFEN.Math.Calculation
         /// <param name="resultName">Name of the result.</param>
         /// <param name="resultType">Type of the result.</param>
         /// <param name="category">The category.</param>
-        /// <param name="calculate">"<c>true</c>" calculates the output instead of returning invalid value.</param>
+        /// <param name="enabled">"<c>true</c>" calculates the output instead of returning invalid value.</param>
         /// <param name="unitLabel">Unit label.</param>
         /// <returns>A resul description with an unique id.</returns>
-        protected OutputResultDefinition AddOutput(string resultName, ResultType resultType, string category, bool calculate, string unitLabel = null)
+        protected OutputResultDefinition AddOutput(string resultName, ResultType resultType, string category = null, bool enabled = true, string unitLabel = null)
         {
             // Each call creates a new ResultID, so IDs are not stable across refreshes unless
             // SetDescription copies them back.
-            return AddOutput(new ResultDescription(Guid.NewGuid(), resultName, category, Name) { UnitLabel = unitLabel }, resultType, calculate);
+            return AddOutput(new ResultDescription(Guid.NewGuid(), resultName, category, Name) { UnitLabel = unitLabel }, resultType, enabled);
         }
 
         /// <summary>
@@ -645,7 +645,7 @@ namespace CALREFEN.Math.Calculation
         /// <param name="calculate">"<c>true</c>" calculates the output instead of returning invalid value.</param>
         /// <param name="sourceType">Source type of the result description.</param>
         /// <returns>A resul description with an unique id.</returns>
-        protected OutputResultDefinition AddOutput(string resultName, ResultType resultType, string category, ResultTypeExtendedInfoBase extendedInfo, bool calculate, ResultSourceType sourceType = ResultSourceType.ProcessController)
+        protected OutputResultDefinition AddOutput(string resultName, ResultType resultType, string category, ResultTypeExtendedInfoBase extendedInfo, bool calculate = true, ResultSourceType sourceType = ResultSourceType.ProcessController)
         {
             return AddOutput(new ResultDescription(Guid.NewGuid(), resultName, category, Name) { ResultTypeExtendedInfo = extendedInfo, ResultSourceType = sourceType }, resultType, calculate);
         }

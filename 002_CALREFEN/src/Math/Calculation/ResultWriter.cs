@@ -14,6 +14,7 @@ using CALREFEN.IO.Csv;
 using CALREFEN.IO.Grams;
 using CALREFEN.Math.Interpolation;
 using ToleranceLevel = CALREFEN.Common.Constants.ToleranceLevel;
+using FilePersistence = CALREFEN.IO.ISpectralFilePersistence;
 namespace CALREFEN.Math.Calculation
 {
 	/// <summary>

@@ -102,7 +102,7 @@ namespace CALREFEN.Math.Calculation.Film
                         {
                             $"{i + 1}"
                         },
-                        Source = EncodeModelCheckResultPropertySource(Name, PropLayers),
+                        Source = CalculationDescription.EncodeModelCheckResultPropertySource(Name, PropLayers),
                     });
                     // An empty placeholder keeps later layers at the right index when a layer has
                     // no material file.

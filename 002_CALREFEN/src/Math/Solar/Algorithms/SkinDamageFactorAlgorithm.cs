@@ -14,7 +14,7 @@ namespace CALREFEN.Math.Solar.Algorithms
   public static class SkinDamageFactorAlgorithm
   {
     /// <summary>Coefficients of the strength function for the source function</summary>
-    private static readonly double[] Factors = StringExtensions.ToDoubleArray(SpectralResources.SkinDamage_ISO9050);
+    private static readonly double[] Factors = StringConversionExtensions.ToDoubleArray(SpectralResources.SkinDamage_ISO9050);
 
     /// <summary>
     /// Calculates the skin damage factor (integral value). Handling of spectrum during interpolation: Calculate in W/(m²nm).
