@@ -306,7 +306,7 @@ namespace CALREFEN.Referencing
             bool foundReasons = !first;
             // Walks the enum in declaration order so messages come out in a fixed order, whatever
             // the order of the caller's list.
-            foreach (SpectralOperationBehavior behavior in Enum.GetValues(typeof(SpectralOperationBehavior)).OfType<SpectralOperationBehavior>())
+            foreach (SpectralOperationBehavior behavior in Enum.GetValues(typeof(SpectralOperationBehavior)).OfType<SpectralOperationBehavior>().Distinct())
             {
                 if (operationBehaviorList.Contains(behavior))
                 {
@@ -333,7 +333,7 @@ namespace CALREFEN.Referencing
             // more serious cause is not buried.
             if (!foundReasons)
             {
-                foreach (SpectralOperationBehavior behavior in Enum.GetValues(typeof(SpectralOperationBehavior)).OfType<SpectralOperationBehavior>())
+                foreach (SpectralOperationBehavior behavior in Enum.GetValues(typeof(SpectralOperationBehavior)).OfType<SpectralOperationBehavior>().Distinct())
                 {
                     if (operationBehaviorList.Contains(behavior))
                     {
