@@ -19,5 +19,26 @@ namespace CALREFEN.Common
 		/// subscriber of this group must provide a suitable response. 
 		/// </summary>
 		Group = 1 << 1,
+
+		/// <summary>
+		/// Allow the input to be requested only from the service instance that raised it.
+		/// </summary>
+		SpecificServiceInstance = 1 << 2,
+
+		/// <summary>
+		/// Show the request as a popup of its own.
+		/// </summary>
+		Popup = 1 << 3,
+
+		/// <summary>
+		/// Requests of the application itself, of external sources, and requests shown after
+		/// pending changes.
+		/// </summary>
+		Application = 1 << 4,
+		External = 1 << 5,
+		AfterChanges = 1 << 6,
+
+		// Name the programs use for Global.
+		GlobalScope = Global,
 	}
 }
