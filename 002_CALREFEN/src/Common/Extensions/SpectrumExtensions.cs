@@ -420,7 +420,7 @@ namespace CALREFEN.Common.Extensions
             return LoadFromAspectParser(parser);
         }
 
-        public static Spectrum LoadFromAspectFile(string filepath, out AspectMetaData spectralMetaDataBase)
+        public static Spectrum LoadFromAspectFile(this string filepath, ref AspectMetaData spectralMetaDataBase)
         {
             // Create new meta data
             spectralMetaDataBase = new AspectMetaData();
