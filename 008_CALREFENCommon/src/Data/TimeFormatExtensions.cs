@@ -31,6 +31,12 @@ namespace CALREFEN.Common.Data
                 case TimeFormat.IsoUtcFilename:
                     // No ':' so the text can be part of a file name.
                     return "yyyyMMdd'T'HHmmss.fff'Z'";
+                case TimeFormat.CalendarDayTime2:
+                    // Used in file names, so no ':'.
+                    return "yyyy-MM-dd HH-mm-ss";
+                case TimeFormat.SortableDateTime:
+                    // Used in file names, so no ':'.
+                    return "yyyyMMdd'T'HHmmss";
                 default:
                     return "yyyy-MM-dd HH:mm:ss";
             }
@@ -47,6 +53,14 @@ namespace CALREFEN.Common.Data
             }
 
             return time.ToString(format.ToFormatString(), CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The time as text in the format; same as <see cref="ToFormatString(DateTime, TimeFormat)"/>.
+        /// </summary>
+        public static string Format(this TimeFormat format, DateTime time)
+        {
+            return time.ToFormatString(format);
         }
     }
 }

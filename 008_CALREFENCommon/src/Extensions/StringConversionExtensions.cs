@@ -77,5 +77,13 @@ namespace CALREFEN.Common.Extensions
                 return reader.ReadToEnd();
             }
         }
+
+        /// <summary>
+        /// The format with the arguments filled in (current culture).
+        /// </summary>
+        public static string Format(this string format, params object[] args)
+        {
+            return string.Format(format, args);
+        }
     }
 }
