@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using CALREFEN.Babel;
+using CALREFEN.Collections;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
@@ -52,7 +53,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
         // assign serial to e.g. modules
         if (!string.IsNullOrWhiteSpace(DeviceSerial))
         {
-            var modules = FindChildComponentsOfTypeRecursive<SimSpectrometerModule>().Distinct().ToList();
+            var modules = this.FindChildComponentsOfTypeRecursive<SimSpectrometerModule>().Distinct().ToList();
 
             foreach (var simSpectrometer in modules)
             { 
@@ -212,12 +213,12 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
         {
             foreach (var ms in _currentModuleTemperatures)
             {
-                ms.RefreshTemperatures();
+                ms.RefreshTemperatures(null);
             }
 
             foreach (var ms in _currentLampTemperatures)
             {
-                ms.RefreshTemperatures();
+                ms.RefreshTemperatures(null);
             }
         }
     }
@@ -437,7 +438,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
 
         var hasExtRef = destMu.AvailableOperationBehavior.Contains(SpectralOperationBehavior.ExtRef);
 
-        foreach (SpectralMeasurementChannelType ch in Enum.GetValues(typeof(SpectralMeasurementChannelType)))
+        foreach (SpectralMeasurementChannelType ch in Enum.GetValues(typeof(SpectralMeasurementChannelType)).Cast<SpectralMeasurementChannelType>().Distinct())
         {
             if (ch == SpectralMeasurementChannelType.None)
             {
@@ -450,7 +451,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
                 continue;
             }
 
-            foreach (SpectralRange range in Enum.GetValues(typeof(SpectralRange)))
+            foreach (SpectralRange range in Enum.GetValues(typeof(SpectralRange)).Cast<SpectralRange>().Distinct())
             {
                 if (range == SpectralRange.Unknown)
                 {
@@ -519,14 +520,14 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
     private static void CopyReferencesWithoutCheck(SpectralMeasurementUnitBase destMu,
         SpectralMeasurementUnitBase srcMu)
     {
-        foreach (SpectralMeasurementChannelType ch in Enum.GetValues(typeof(SpectralMeasurementChannelType)))
+        foreach (SpectralMeasurementChannelType ch in Enum.GetValues(typeof(SpectralMeasurementChannelType)).Cast<SpectralMeasurementChannelType>().Distinct())
         {
             if (ch == SpectralMeasurementChannelType.None)
             {
                 continue;
             }
 
-            foreach (SpectralRange range in Enum.GetValues(typeof(SpectralRange)))
+            foreach (SpectralRange range in Enum.GetValues(typeof(SpectralRange)).Cast<SpectralRange>().Distinct())
             {
                 if (range == SpectralRange.Unknown)
                 {

@@ -1,4 +1,5 @@
 using CALREFEN.Composables;
+using CALREFEN.Common.Extensions;
 using CALREFEN.Driver.Core;
 using CALREFEN.Driver.MeasurementUnits;
 using System.Linq;
@@ -62,7 +63,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             measurementUnit.MaxRefreshTimeInSecondsForInternalReference = 24*3600;
             // A temperature drift of more than 2 degrees is the trigger threshold.
             measurementUnit.DeltaTemperatureInGrad = 2.0;
-            DefaultMeasuringBeamState = Common.Constants.MeasuringBeamState.Opened;
+            DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.Opened;
             // The first continuous lamp found. If there is none, the next line would throw.
             var lamp = measurementUnit.FindChildComponentsOfTypeRecursive<SpectralContinuousLampBase>()
                 .FirstOrDefault();
