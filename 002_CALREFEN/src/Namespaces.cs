@@ -7,6 +7,7 @@ namespace CALREFEN.Common.Drawing { }
 namespace CALREFEN.Common.Exceptions { }
 namespace CALREFEN.Common.ImageProcessing { }
 namespace CALREFEN.Common.Interfaces { }
+namespace CALREFEN.Common.Monitoring { }
 namespace CALREFEN.Common.PluginManagement { }
 namespace CALREFEN.Common.Resources { }
 namespace CALREFEN.Composables.Design { }

@@ -100,7 +100,7 @@ namespace CALREFEN.Acquisition
             // This waits at least 10 s, or three times the longest device's summed measurement
             // duration if that is longer. For example, units taking 2000 ms and 2500 ms on one
             // device give max(10000, 13500) = 13500 ms.
-            var maxWaitTime = Math.Max(
+            var maxWaitTime = System.Math.Max(
                 10000.0,
                 units.Max(x => x.Units.Sum(y => y.MeasurementDurationMs)) * 3.0);
 
@@ -328,7 +328,7 @@ namespace CALREFEN.Acquisition
                     // This gives the workers a short head start before polling: 100 ms, or half
                     // the interval if that is shorter. For example, a 60 ms interval sleeps 30 ms,
                     // then spin-waits for the rest.
-                    Thread.Sleep(Math.Min(100, (int)_nextWaitTime.TotalMilliseconds / 2));
+                    Thread.Sleep(System.Math.Min(100, (int)_nextWaitTime.TotalMilliseconds / 2));
 
                     // The wait ends when every triggered worker is done or when the interval is
                     // used up, whichever comes first. Workers that are still triggered after that
@@ -398,7 +398,7 @@ namespace CALREFEN.Acquisition
                             }
 
                             measurementUnitAcquisitor.OverdueCount++;
-                            measurementUnitAcquisitor.MaxOverdueCyclesCount = Math.Max(measurementUnitAcquisitor.MaxOverdueCyclesCount, measurementUnitAcquisitor.OverdueCyclesCount);
+                            measurementUnitAcquisitor.MaxOverdueCyclesCount = System.Math.Max(measurementUnitAcquisitor.MaxOverdueCyclesCount, measurementUnitAcquisitor.OverdueCyclesCount);
                             measurementUnitAcquisitor.OverdueCyclesCount = 0;
                             measurementUnitAcquisitor.IsOverdue = false;
                         }

@@ -212,7 +212,7 @@ public class PassiveIndependentAcquisition : IAdvancedParallelAquisition
             // Add throws if the unit is already tracked.
             _oldUnitParameter.Add(unit, unit.GetUnitParameter());
             var parameter = unit.GetUnitParameter();
-            var interval = (uint)Math.Round(_interval.TotalMilliseconds);
+            var interval = (uint)System.Math.Round(_interval.TotalMilliseconds);
             // Leaves 10 ms of headroom per interval; intervals of 10 ms or less give 0, so the
             // loop below never raises averaging above 1.
             var maxMeasurementDuration = interval > 10 ? interval - 10 : 0;
