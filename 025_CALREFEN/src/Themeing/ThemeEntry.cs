@@ -236,6 +236,11 @@ namespace CALREFEN.Themeing
     public string DisplayName { get; set; }
 
     // ================================================================================
+    // EditorHint
+
+    public object EditorHint { get; set; }
+
+    // ================================================================================
     // IsLocalized
 
     public bool IsLocalized { get; set; }

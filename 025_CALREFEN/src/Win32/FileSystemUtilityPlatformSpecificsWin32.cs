@@ -5,6 +5,7 @@ namespace CALREFEN.Win32
     using System.Management;
     using System.Security.AccessControl;
     using System.Security.Principal;
+    using CALREFEN.Common;
     using CALREFEN.Common.Extensions;
     using CALREFEN.Common.Utility;
 

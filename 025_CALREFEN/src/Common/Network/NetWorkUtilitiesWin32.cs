@@ -15,7 +15,7 @@ namespace CALREFEN.Common.Network
 		/// Only IP-enabled adapters whose WMI Caption exactly equals ifName are changed, and every
 		/// such match is changed.
 		/// </summary>
-		public void EnableDHCPForNetworkInterface(string ifName)
+		public void EnableDhcpForNetworkInterface(string ifName)
 		{
 			ManagementClass mgmtClass = new ManagementClass("Win32_NetworkAdapterConfiguration");
 			ManagementObjectCollection instances = mgmtClass.GetInstances();

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Management;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
+using CALREFEN.Common;
 
 namespace CALREFEN.Driver.Spectrometer.Centaurus.UpdateService
 {
