@@ -48,7 +48,7 @@ namespace CALREFEN.Common.Extensions
         /// </summary>
         public static IEnumerable<Enum> GetFlags(this Enum value)
         {
-            return Enum.GetValues(value.GetType()).Cast<Enum>().Where(value.HasFlag);
+            return Enum.GetValues(value.GetType()).Cast<Enum>().Distinct().Where(value.HasFlag);
         }
 
         /// <summary>
