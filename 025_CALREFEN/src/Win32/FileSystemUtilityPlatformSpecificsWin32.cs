@@ -16,7 +16,7 @@ namespace CALREFEN.Win32
         {
             if (!Directory.Exists(directory)) throw new DirectoryNotFoundException(directory);
 
-            var directorySecurity = Directory.GetAccessControl(directory);
+            var directorySecurity = new DirectoryInfo(directory).GetAccessControl();
             // The world SID is used rather than the name "Everyone" because the account name
             // differs between Windows languages.
             var worldSID = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
@@ -28,10 +28,10 @@ namespace CALREFEN.Win32
                     PropagationFlags.None,
                     AccessControlType.Allow));
             // Adds to the existing ACL; rules already on the folder are kept.
-            Directory.SetAccessControl(directory, directorySecurity);
+            new DirectoryInfo(directory).SetAccessControl(directorySecurity);
 
             // Read back and verify the security
-            var readDirectorySecurity = Directory.GetAccessControl(directory);
+            var readDirectorySecurity = new DirectoryInfo(directory).GetAccessControl();
             var accessRuleExists = false; // false per default
             // Inherited and explicit rules are both read, translated to account names so they can
             // be compared with the translated world SID.
