@@ -57,6 +57,8 @@ namespace CALREFEN.Driver.Spectrometer
         InternalMinimum = MinRefExt,
         Internal = Dark,
         ReferenceDark = Dark,
-        ReferenceWhite14 = MaxRefInt
+        ReferenceWhite14 = MaxRefInt,
+        WhiteFlex = MaxRefExt,
+        OffsetTarget = MinRefExt
     }
 }

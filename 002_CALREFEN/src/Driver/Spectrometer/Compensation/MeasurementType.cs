@@ -8,5 +8,8 @@ namespace CALREFEN.Driver.Spectrometer.Compensation
         Sample,
         Maximum,
         Minimum,
+        // Names for the external references taken without and with light.
+        Dark = Minimum,
+        Light = Maximum,
     }
 }

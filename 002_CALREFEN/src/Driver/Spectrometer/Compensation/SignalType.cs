@@ -7,5 +7,7 @@ namespace CALREFEN.Driver.Spectrometer.Compensation
     {
         Bright,
         Dark,
+        // The measured signal, as opposed to its dark.
+        Signal = Bright,
     }
 }

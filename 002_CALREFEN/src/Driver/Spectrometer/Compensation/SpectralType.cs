@@ -8,5 +8,7 @@ namespace CALREFEN.Driver.Spectrometer.Compensation
         Reflection,
         Transmission,
         Bypass,
+        // The bypass carries the reference signal.
+        Reference = Bypass,
     }
 }
