@@ -398,7 +398,7 @@ namespace CALREFEN.Driver.Spectrometer
                     VerifyDeltaTemperature = cells[row, columns[TableHeader.InternalReferenceVerifyDeltaTemperature]].GetValueOrDefault<bool>(),
                     DeltaTemperatureInGrad = cells[row, columns[TableHeader.InternalReferenceDeltaTemperature]].GetValueOrDefault<double>(),
                     MaxRefreshTimeInSecondsForInternalReference = cells[row, columns[TableHeader.InternalReferenceMaxRefreshTime]].GetValueOrDefault<int>(),
-                    KarenzTimeInSecondsForInternalReference = cells[row, columns[TableHeader.InternalReferenceKarenzTime]].GetValueOrDefault<int>()
+                    DefermentPeriodForInternalReference = cells[row, columns[TableHeader.InternalReferenceKarenzTime]].GetValueOrDefault<int>()
                 },
                 SpectralExternalReferenceMeasurementSettings = new SpectralExternalReferenceSettings
                 {
@@ -407,7 +407,7 @@ namespace CALREFEN.Driver.Spectrometer
                     IgnoresMinimumReferenceForNormalization = cells[row, columns[TableHeader.ExternalReferenceIgnoreMinimumReferenceForNormalization]].GetValueOrDefault<bool>(),
                     DarkOnExternalReferenceBehavior = GetDarkOnExternalReferenceBehavior(cells[row, columns[TableHeader.ExternalReferenceDarkBehavior]].GetValueOrDefault<string>()),
                     MaxRefreshTimeInSecondsForExternalReference = cells[row, columns[TableHeader.ExternalReferenceMaxRefreshTime]].GetValueOrDefault<int>(),
-                    KarenzTimeInSecondsForExternalReference = cells[row, columns[TableHeader.ExternalReferenceKarenzTime]].GetValueOrDefault<int>()
+                    DefermentPeriodForExternalReference = cells[row, columns[TableHeader.ExternalReferenceKarenzTime]].GetValueOrDefault<int>()
                 },
                 ReferenceMeasurementVerificationSettings = new ReferenceMeasurementVerificationSettings
                 {
