@@ -36,7 +36,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Download
         /// Both timeouts are passed unchanged to every CenServer.Reconnect call in this class,
         /// including the one inside EnsureDownloadMode.
         /// </summary>
-        public DownloadService(CenServer cenServer, int timeoutReconnectMs, int waitTimeBeforeReconnectMs)
+        public DownloadService(CenServer cenServer, int timeoutReconnectMs = 20000, int waitTimeBeforeReconnectMs = 7000)
         {
             CurrentCenServer = cenServer;
             _timeoutReconnectMs = timeoutReconnectMs;
