@@ -341,7 +341,7 @@ namespace CALREFEN.Referencing
             // trailing padding trimmed and characters invalid in file paths replaced by "_", so
             // the same unit, device and profile always map to the same key and it can also serve
             // as a directory name.
-            unitKey = FileSystemUtility.RemoveInvalidFilePathCharacters(Convert.ToBase64String($"{ unit.UniqueID } { deviceSerial } { profileName }".ToGuidHash().ToByteArray()), "_").TrimEnd('=');
+            unitKey = FileSystemUtility.RemoveInvalidFilePathCharacters(Convert.ToBase64String($"{ unit.UniqueID } { deviceSerial } { profileName }".GenerateFromString().ToByteArray()), "_").TrimEnd('=');
 
             return true;
 

@@ -316,7 +316,7 @@ namespace CALREFEN.Referencing
             // GUID bytes give 24 Base64 characters and a 22-character name. Changing any of the
             // three inputs points the repository at a different, empty folder.
             return Path.Combine(referencesDirectory, $"{FileSystemUtility.RemoveInvalidFilePathCharacters(Convert.ToBase64String(
-                $"{measurementUnit.UniqueID} {ds} {profileName}".ToGuidHash().ToByteArray()), "_").TrimEnd('=')}");
+                $"{measurementUnit.UniqueID} {ds} {profileName}".GenerateFromString().ToByteArray()), "_").TrimEnd('=')}");
         }
 
         private static void PrepareDirectory(string directory, Queue<ReferenceInfo> directoryQueue)
