@@ -17,7 +17,7 @@ namespace CALREFEN.Referencing
     /// <summary>
     /// Note: Since this class may be used in a concurrent way, each public method needs to be thread-safe. Lock on <see cref="_db"/> before doing anything.
     /// </summary>
-    internal sealed class DatabaseReferenceHistoryService : IReferenceHistoryServiceV2, IDisposable
+    public sealed class DatabaseReferenceHistoryService : IReferenceHistoryServiceV2, IDisposable
     {
         private readonly string _basePath;
         private readonly IEnumerable<(string ProcessControllerName, IMeasurementUnit MeasurementUnit)> _measurementUnits;
