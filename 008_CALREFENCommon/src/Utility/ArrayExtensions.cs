@@ -1,3 +1,6 @@
+using System;
+using System.Linq;
+
 namespace CALREFEN.Common.Utility
 {
     /// <summary>
@@ -22,6 +25,28 @@ namespace CALREFEN.Common.Utility
                     System.Array.Reverse(array);
                 }
             }
+        }
+
+        /// <summary>
+        /// A jagged array of rows arrays, each holding columns default elements.
+        /// </summary>
+        public static T[][] CreateArray<T>(int rows, int columns)
+        {
+            var result = new T[rows][];
+            for (int i = 0; i < rows; i++)
+            {
+                result[i] = new T[columns];
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// A new array of the elements that match the predicate, in their order.
+        /// </summary>
+        public static T[] Where<T>(T[] array, Func<T, bool> predicate)
+        {
+            return array.Where(predicate).ToArray();
         }
     }
 }
