@@ -42,5 +42,13 @@ namespace CALREFEN.Common.Extensions
         {
             return items.OrderBy(item => item);
         }
+
+        /// <summary>
+        /// Sets every element of the array, of any rank, back to its default value (null, 0).
+        /// </summary>
+        public static void InitArray(this Array array)
+        {
+            Array.Clear(array, 0, array.Length);
+        }
     }
 }
