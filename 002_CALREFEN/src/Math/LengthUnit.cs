@@ -26,5 +26,10 @@ namespace CALREFEN.Math
         Inch,
         [Description("°")]
         Degree = 360,
+        // Names the views use for the units above.
+        [Description("mm")]
+        MilliMeter = Millimeter,
+        [Description("ft")]
+        Foot = Feet,
     }
 }
