@@ -47,35 +47,48 @@ namespace CALREFEN.Common.Extensions
         }
 
         /// <summary>
-        /// Copies the value of every public readable property of the source to the public writable
-        /// property of the same name and a compatible type of the target. A property that cannot be
-        /// read or written is skipped unless throwOnError is set.
+        /// Copies the value of every public readable property of the source to the property of the
+        /// same name and a compatible type of the target. With skipReadOnly a target property
+        /// without a public setter is skipped; without it its non-public setter is used too.
         /// </summary>
-        public static void CopyPropertiesByReflectionTo(this object source, object target, bool throwOnError)
+        public static void CopyPropertiesByReflectionTo(this object source, object target, bool skipReadOnly = true)
         {
             if (source == null)
             {
                 throw new ArgumentNullException(nameof(source));
             }
-            var sourceProperties = source.GetType().GetProperties().Where(p => p.CanRead && p.GetIndexParameters().Length == 0).ToList();
-            foreach (var targetProperty in target.GetType().GetProperties().Where(p => p.CanWrite && p.GetIndexParameters().Length == 0))
+            CopyProperties(source, source.GetType(), target, skipReadOnly);
+        }
+
+        /// <summary>
+        /// As <see cref="CopyPropertiesByReflectionTo(object, object, bool)"/>, but copies only the
+        /// properties of type T (and its bases), not those a derived type of the source adds.
+        /// </summary>
+        public static void CopyPropertiesByReflectionTo<T>(this object source, object target, bool skipReadOnly = true)
+        {
+            if (source == null)
             {
+                throw new ArgumentNullException(nameof(source));
+            }
+            CopyProperties(source, typeof(T), target, skipReadOnly);
+        }
+
+        private static void CopyProperties(object source, Type sourceType, object target, bool skipReadOnly)
+        {
+            var sourceProperties = sourceType.GetProperties().Where(p => p.CanRead && p.GetIndexParameters().Length == 0).ToList();
+            foreach (var targetProperty in target.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0))
+            {
+                var setter = targetProperty.GetSetMethod(!skipReadOnly);
+                if (setter == null)
+                {
+                    continue;
+                }
                 var sourceProperty = sourceProperties.FirstOrDefault(p => p.Name == targetProperty.Name && targetProperty.PropertyType.IsAssignableFrom(p.PropertyType));
                 if (sourceProperty == null)
                 {
                     continue;
                 }
-                try
-                {
-                    targetProperty.SetValue(target, sourceProperty.GetValue(source));
-                }
-                catch (Exception)
-                {
-                    if (throwOnError)
-                    {
-                        throw;
-                    }
-                }
+                setter.Invoke(target, new[] { sourceProperty.GetValue(source) });
             }
         }
     }
