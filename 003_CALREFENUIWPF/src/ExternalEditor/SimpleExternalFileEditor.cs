@@ -4,6 +4,8 @@ using CALREFEN.Common.IO;
 
 namespace CALREFEN.UI.WPF.ExternalEditor
 {
+    using Process = System.Diagnostics.Process;
+
     /// <summary>
     /// Implementation of <see cref="IExternalFileEditor"/> which can be used for a simple external editor application (e.g. Notepad).
     /// </summary>

@@ -1,5 +1,6 @@
 using CALREFEN.Babel;
 using CALREFEN.UI.Base;
+using CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup;
 using System.Windows;
 using System.Windows.Controls;
 

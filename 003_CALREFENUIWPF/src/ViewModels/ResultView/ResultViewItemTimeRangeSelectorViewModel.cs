@@ -12,7 +12,7 @@ using CALREFEN.Platform.Windows.Toolkit.Product;
 using CALREFEN.Toolkit.Product;
 using CALREFEN.Toolkit.Product.Theming;
 using CALREFEN.Toolkit.ResultView;
-using CALREFEN.Toolkit.UserInterface;
+using UserInterface = CALREFEN.Toolkit.UserInterface;
 using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF.Base;
 using CALREFEN.UI.WPF.Dialogs;

@@ -4,7 +4,7 @@ using CALREFEN.Babel;
 using CALREFEN.Math.Calculation;
 using CALREFEN.Toolkit.Model;
 using CALREFEN.Toolkit.Product;
-using CALREFEN.Toolkit.UserInterface;
+using UserInterface = CALREFEN.Toolkit.UserInterface;
 
 namespace CALREFEN.UI.WPF.ViewModels.ResultView;
 

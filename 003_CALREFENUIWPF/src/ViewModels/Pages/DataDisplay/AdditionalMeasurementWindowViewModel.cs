@@ -5,7 +5,7 @@ using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup;
 using CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductPageViewStep;
 using CALREFEN.UI.WPF.ViewModels.ResultView;
-using ObjectDisplay = CALREFEN.UI.WPF.ViewModels.ResultView.ObjectDisplay;
+using JetBrains.Annotations;
 
 namespace CALREFEN.UI.WPF.ViewModels.Pages.DataDisplay;
 

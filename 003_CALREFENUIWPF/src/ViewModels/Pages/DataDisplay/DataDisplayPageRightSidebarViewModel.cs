@@ -1,5 +1,5 @@
 using CALREFEN.UI.WPF.Base;
-using ObjectDisplay = CALREFEN.UI.WPF.ViewModels.ResultView.ObjectDisplay;
+using JetBrains.Annotations;
 
 namespace CALREFEN.UI.WPF.ViewModels.Pages.DataDisplay;
 

@@ -5,6 +5,7 @@ using CALREFEN.Babel;
 using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF.Base;
 using CALREFEN.UI.WPF.Dialogs;
+using CALREFEN.UI.WPF.ViewModels.Filter;
 
 #nullable enable
 

@@ -6,7 +6,7 @@ using CALREFEN.Toolkit;
 using CALREFEN.Toolkit.Configuration;
 using CALREFEN.Toolkit.Control;
 using CALREFEN.Toolkit.Product;
-using CALREFEN.Toolkit.UserInterface;
+using UserInterface = CALREFEN.Toolkit.UserInterface;
 using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF.Base;
 using CALREFEN.UI.WPF.UAC;
