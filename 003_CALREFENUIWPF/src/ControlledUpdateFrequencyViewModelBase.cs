@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 
 namespace CALREFEN.UI.WPF
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Queues PropertyChanged notifications and raises them from one shared background loop, each
     /// no more often than its requested rate.

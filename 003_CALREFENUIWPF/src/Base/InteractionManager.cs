@@ -14,6 +14,8 @@ using CALREFEN.UI.WPF.Extensions;
 
 namespace CALREFEN.UI.WPF.Base
 {
+  using Math = System.Math;
+
   public class InteractionManager : IInteractionManager, IDisposable
   {
     private readonly FrameworkElement _root;

@@ -14,6 +14,8 @@ using System.Linq;
 
 namespace CALREFEN.UI.WPF.Base
 {
+    using Math = System.Math;
+
     public class ManipulateSpectralEvaluationViewModel : StepsItemViewModel
     {
         private bool _syncUpperAndLowerLimits = true;

@@ -20,6 +20,8 @@ using System.Runtime.Serialization.Json;
 
 namespace CALREFEN.UI.WPF.Base
 {
+    using Process = System.Diagnostics.Process;
+
     public abstract class SupportRequestManagerBase
     {
         public static readonly BinaryInfo ThisBinary = new((LazyLocalizationString)"SupportRequestManager_ThisBinary_Name".ToLocalizableText(), new BinaryVersion(0, 0, 0, ""), true);

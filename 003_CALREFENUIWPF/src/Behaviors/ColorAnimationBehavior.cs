@@ -6,6 +6,8 @@ using System.Windows.Media.Animation;
 
 namespace CALREFEN.UI.WPF.Behaviors;
 
+using Math = System.Math;
+
 /// <summary>
 /// Attached behavior that sets the brush of a chosen dependency property from a true/false state.
 /// Snap updates write TrueColor or FalseColor directly, and animated updates drive the private

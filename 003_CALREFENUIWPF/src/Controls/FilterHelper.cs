@@ -6,6 +6,8 @@ using CALREFEN.Toolkit.Product.Filter;
 
 namespace CALREFEN.UI.WPF.Controls
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Computes data extents. NaN and infinite values are skipped by Min and Max, so they never
     /// widen a bound.

@@ -11,6 +11,8 @@ using CALREFEN.Common.Data;
 
 namespace CALREFEN.UI.WPF.Controls
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Holds a single line geometry, its data bounds, and the filter overlay for binding.
     /// </summary>

@@ -3,6 +3,8 @@ using System.Windows;
 
 namespace CALREFEN.UI.WPF.Extensions;
 
+using Math = System.Math;
+
 /// <summary>
 /// Provides helper methods for two-dimensional points
 /// </summary>

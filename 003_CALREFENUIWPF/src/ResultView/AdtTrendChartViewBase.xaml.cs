@@ -9,6 +9,8 @@ using CALREFEN.UI.WPF.Theming;
 
 namespace CALREFEN.UI.WPF.ResultView
 {
+  using Math = System.Math;
+
   public partial class AdtTrendChartViewBase : System.Windows.Controls.UserControl
   {
     #region Dependency properties

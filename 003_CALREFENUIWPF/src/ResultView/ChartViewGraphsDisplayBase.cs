@@ -10,6 +10,8 @@ using CALREFEN.UI.WPF.ViewModels.Result;
 
 namespace CALREFEN.UI.WPF.ResultView
 {
+    using Math = System.Math;
+
     public abstract partial class ChartViewGraphsDisplayBase : Control
     {
         /// <summary>

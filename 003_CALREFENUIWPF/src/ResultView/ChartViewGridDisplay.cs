@@ -6,6 +6,8 @@ using System.Windows.Media;
 
 namespace CALREFEN.UI.WPF.ResultView
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Draws evenly spaced one-pixel grid lines across the whole control, independent of any data
     /// window.

@@ -11,6 +11,8 @@ using Abt.Controls.SciChart.Model.DataSeries;
 
 namespace CALREFEN.UI.WPF.ResultView
 {
+  using Math = System.Math;
+
   /// <summary>
   /// Defines a series which appears as a fast columns chart, drawing falling columns with separate colors.
   /// </summary>

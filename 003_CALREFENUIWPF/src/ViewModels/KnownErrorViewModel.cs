@@ -6,6 +6,8 @@ using CALREFEN.UI.Base;
 
 namespace CALREFEN.UI.WPF.ViewModels;
 
+using Process = System.Diagnostics.Process;
+
 /// <summary>
 /// Describes a recognised error with a help link and up to three suggested actions, each a command,
 /// parameter and text.

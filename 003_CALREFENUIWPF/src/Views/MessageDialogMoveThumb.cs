@@ -8,6 +8,8 @@ using CALREFEN.UI.WPF.Extensions;
 
 namespace CALREFEN.UI.WPF.Views
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Thumb that drags its enclosing MessageDialogView up and down inside the enclosing
     /// MessageDialogHostView; horizontal motion is ignored.

@@ -8,6 +8,8 @@ using CALREFEN.UI.WPF.PropertyEditor.ViewModel;
 
 namespace CALREFEN.UI.WPF.PropertyEditor.View
 {
+    using Math = System.Math;
+
     public partial class GradientStopListView : UserControl
     {
         public GradientStopListView()

@@ -8,6 +8,8 @@ using CALREFEN.UI.WPF.PropertyEditor.ViewModel;
 
 namespace CALREFEN.UI.WPF.PropertyEditor.View
 {
+    using Math = System.Math;
+
     /// <summary>
     /// A draggable gradient stop whose DataContext is expected to be a
     /// GradientStopListItemViewModel; with any other context both drag handlers do nothing.

@@ -12,6 +12,8 @@ using static CALREFEN.UI.WPF.TypeConversion.WindowsTypeConversions;
 
 namespace CALREFEN.UI.WPF.PropertyEditor.View;
 
+using Math = System.Math;
+
 /// <summary>
 /// Interaction logic for PropertyEditorWithDetailsPopupView.xaml
 /// </summary>

@@ -10,6 +10,8 @@ using System.Windows.Threading;
 
 namespace CALREFEN.UI.WPF.PropertyEditor.View;
 
+using Math = System.Math;
+
 /// <summary>
 /// Interaction logic for ScriptPartCollectionEditDialogView.xaml
 /// </summary>

@@ -7,6 +7,8 @@ using CALREFEN.UI.WPF.Base;
 
 namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel;
 
+using Math = System.Math;
+
 /// <summary>
 /// View model for the <see cref="IPropertyListItemViewModel"/> class.
 /// </summary>

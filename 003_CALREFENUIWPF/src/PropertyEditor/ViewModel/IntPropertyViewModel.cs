@@ -3,6 +3,8 @@ using CALREFEN.Common;
 
 namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel;
 
+using Math = System.Math;
+
 /// <summary>
 /// View model for the <see cref="IIntProperty"/> class.
 /// </summary>

@@ -4,6 +4,8 @@ using CALREFEN.Toolkit.Product;
 
 namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
 {
+    using Math = System.Math;
+
     public class MaxableCountPropertyViewModel : PropertyListItemViewModel
     {
         private bool _isMax;

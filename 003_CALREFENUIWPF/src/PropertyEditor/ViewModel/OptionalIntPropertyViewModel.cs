@@ -3,6 +3,8 @@ using CALREFEN.Common;
 
 namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
 {
+    using Math = System.Math;
+
     public class OptionalIntPropertyViewModel : PropertyListItemViewModel
     {
         #region Properties

@@ -7,6 +7,8 @@ using System.Windows.Shapes;
 
 namespace CALREFEN.UI.WPF.Resources.Icons
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Draws a glyph icon as a rectangle whose Fill is a brush recolored to ForeColor. Icons below
     /// CrossFilled come from the black icon set, icons from CALREFEN_Error_16 on come from custom

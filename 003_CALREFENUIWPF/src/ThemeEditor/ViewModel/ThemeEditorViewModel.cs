@@ -16,6 +16,8 @@ using CALREFEN.Platform.Windows.Application;
 
 namespace CALREFEN.UI.WPF.ThemeEditor.ViewModel
 {
+    using Math = System.Math;
+
     /// <summary>
     /// View model for the theme editor window; the editor is a single owned window, and its filter
     /// mode captures clicks on the main window to narrow the resource list.

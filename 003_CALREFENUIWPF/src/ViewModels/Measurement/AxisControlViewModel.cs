@@ -6,6 +6,8 @@ using System.Windows.Input;
 
 namespace CALREFEN.UI.WPF.ViewModels.Measurement
 {
+    using Math = System.Math;
+
     public class AxisControlViewModel : ViewModelBase, IDisposable
     {
 

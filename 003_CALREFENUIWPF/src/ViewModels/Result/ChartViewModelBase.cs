@@ -9,6 +9,8 @@ using CALREFEN.UI.Base;
 
 namespace CALREFEN.UI.WPF.ViewModels.Result
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Base view model for charts: holds colours, font sizes, localized titles, axis settings and
     /// the graph collection that the chart view binds to. Derived classes supply the

@@ -11,6 +11,8 @@ using Size = System.Windows.Size;
 
 namespace CALREFEN.UI.WPF.ViewModels.Result;
 
+using Math = System.Math;
+
 /// <summary>
 /// A single line of text, laid out once at construction; its rectangles are then used to drop
 /// labels that would overlap others.

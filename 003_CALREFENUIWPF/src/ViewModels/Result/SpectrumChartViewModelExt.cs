@@ -13,6 +13,8 @@ using CALREFEN.Toolkit.Product;
 
 namespace CALREFEN.UI.WPF.ViewModels.Result;
 
+using Math = System.Math;
+
 /// <summary>
 /// Extends the spectrum chart with computed home bounds, rounded axis limits and label steps. Most
 /// scale settings rerun OnGraphsChanged, so all derived values stay in step with the settings.

@@ -5,6 +5,8 @@ using CALREFEN.UI.WPF.Localization;
 
 namespace CALREFEN.UI.WPF.ViewModels.Result;
 
+using Math = System.Math;
+
 /// <summary>
 /// Trend chart that rounds its visible X/Y range outward to a precision based on the data span, and
 /// shows the X range as start/end time labels.

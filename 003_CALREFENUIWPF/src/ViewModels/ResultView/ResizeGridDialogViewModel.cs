@@ -4,6 +4,8 @@ using CALREFEN.Common.UI;
 
 namespace CALREFEN.UI.WPF.ViewModels.ResultView;
 
+using Math = System.Math;
+
 public class ResizeGridDialogViewModel : MessageDialogViewModel
 {
     private int _columns;

@@ -3,6 +3,8 @@ using System.Windows;
 
 namespace CALREFEN.UI.WPF.Views.Popup
 {
+	using Math = System.Math;
+
 	public abstract class Util
 	{
 		public static Point ComputePopupPosition(Size popupSize, FrameworkElement? container, Thickness containerPadding,

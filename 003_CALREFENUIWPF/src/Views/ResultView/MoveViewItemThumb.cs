@@ -7,6 +7,8 @@ using CALREFEN.UI.WPF.ViewModels.ResultView;
 
 namespace CALREFEN.UI.WPF.Views.ResultView
 {
+   using Math = System.Math;
+
    /// <summary>
    /// Dragging a result tile: it follows the mouse and, on release, moves, swaps, cuts or deletes
    /// the tile, or drops it through the editor.

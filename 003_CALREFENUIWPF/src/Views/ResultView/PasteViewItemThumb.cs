@@ -13,6 +13,8 @@ using Size = System.Drawing.Size;
 
 namespace CALREFEN.UI.WPF.Views.ResultView;
 
+using Math = System.Math;
+
 /// <summary>
 /// Clipboard item that can be dragged onto the result grid, either onto an item or onto the largest
 /// empty area around the pointer.

@@ -10,6 +10,8 @@ using Point = System.Windows.Point;
 
 namespace CALREFEN.UI.WPF.Views.ResultView;
 
+using Math = System.Math;
+
 /// <summary>
 /// Resize handle; its Grid row and column pick the edge or corner, and the item grows only into
 /// free cells.

@@ -8,6 +8,8 @@ using System.Windows.Media.Imaging;
 
 namespace CALREFEN.UI.WPF.Views.ResultView;
 
+using Math = System.Math;
+
 /// <summary>
 /// Renders the strip for one result as a bitmap that is Resolution pixels wide and 14 rows high,
 /// with one column per detail sample, stretched to fill the control.

@@ -12,6 +12,8 @@ using System.Windows.Threading;
 
 namespace CALREFEN.UI.WPF.Views.ResultView;
 
+using Math = System.Math;
+
 public partial class ResultViewView : UserControl
 {
     public static readonly DependencyProperty DraggedItemViewProperty =

@@ -1,5 +1,7 @@
 namespace CALREFEN.UI.ResultView
 {
+    using Math = System.Math;
+
     using CALREFEN.Common;
     using System;
     using System.Windows;

@@ -4,6 +4,8 @@ using CALREFEN.Common.Utility;
 
 namespace CALREFEN.UI.WPF.ViewModels.Pages.ServiceArea;
 
+using Math = System.Math;
+
 public class ApplicationInfoDiagnosticCaseListItemViewModel(ApplicationInfoDiagnosticCase model) : DiagnosticCaseListItemViewModel(model)
 {
     private string _applicationVersion;
