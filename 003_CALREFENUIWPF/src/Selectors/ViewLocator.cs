@@ -64,7 +64,7 @@ namespace CALREFEN.UI.WPF.Selectors
         /// Returns the first element, in depth-first order, whose DataContext is this exact view
         /// model instance; with no start, every open window is searched.
         /// </summary>
-        public static FrameworkElement FindView(ViewModelBase viewModel, DependencyObject start = null, Predicate<FrameworkElement> filter = null)
+        public static FrameworkElement FindView(ViewModelBase viewModel, DependencyObject start = null, Predicate<FrameworkElement> predicate = null)
         {
             if (viewModel == null)
             {
@@ -74,7 +74,7 @@ namespace CALREFEN.UI.WPF.Selectors
             return ((start != null) ? new [] { start } : Application.Current.Windows.OfType<DependencyObject>())
                         .SelectMany(x => x.EnumerateDescendantsDepthFirst())
                         .OfType<FrameworkElement>()
-                        .FirstOrDefault(y => y.DataContext == viewModel && (filter == null || filter(y)));
+                        .FirstOrDefault(y => y.DataContext == viewModel && (predicate == null || predicate(y)));
         }
     }
 }

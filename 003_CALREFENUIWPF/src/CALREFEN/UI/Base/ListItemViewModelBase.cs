@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Input;
 
 namespace CALREFEN.UI.Base
 {
@@ -17,6 +18,11 @@ namespace CALREFEN.UI.Base
         /// The list that holds this item; null while it is in none.
         /// </summary>
         public TList List { get; internal set; }
+
+        /// <summary>
+        /// Run when the item is double-clicked; null when the item does nothing on a double click.
+        /// </summary>
+        public ICommand LeftDoubleClickCommand { get; protected set; }
 
         public bool IsSelected
         {

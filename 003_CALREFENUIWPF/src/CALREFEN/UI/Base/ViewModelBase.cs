@@ -22,7 +22,7 @@ namespace CALREFEN.UI.Base
         /// Re-queries CanExecute of the given commands; with none given, of every command property of
         /// this view model.
         /// </summary>
-        protected void UpdateCommands(params ICommand[] commands)
+        public void UpdateCommands(params ICommand[] commands)
         {
             if (commands == null || commands.Length == 0)
             {
