@@ -7,5 +7,9 @@ namespace CALREFEN.Composables
     {
         Single,
         Stream,
+        // Names the programs use for the modes above.
+        Read = Single,
+        ReadStream = Stream,
+        Snapshot = Single,
     }
 }

@@ -12,6 +12,13 @@ namespace CALREFEN.Referencing
     [Flags]
     public enum ReferenceMeasurementType
     {
+        // No reference measurement.
+        [EnumMember]
+        [LocalizedDescription("None")]
+        None = 0,
+        [LocalizedDescription("None")]
+        Undefined = None,
+
         [EnumMember]
         [LocalizedDescription("External White")]
         ExternalMax = 2,
@@ -30,6 +37,48 @@ namespace CALREFEN.Referencing
 
         [EnumMember]
         [LocalizedDescription("All")]
-        All = ExternalMax | ExternalMin | Internal
+        All = ExternalMax | ExternalMin | Internal,
+
+        [EnumMember]
+        [LocalizedDescription("Calibration range")]
+        CalibrationRange = 32,
+
+        [EnumMember]
+        [LocalizedDescription("Wavelength pixel range")]
+        WavelengthPixelRange = 64,
+
+        [EnumMember]
+        [LocalizedDescription("Drift")]
+        _Drift = 128,
+
+        // Names the programs use for the members above.
+        [LocalizedDescription("External White")]
+        Reference = ExternalMax,
+        [LocalizedDescription("External White")]
+        Maximum = ExternalMax,
+        [LocalizedDescription("External White")]
+        MaximumCondition = ExternalMax,
+        [LocalizedDescription("External Black")]
+        Minimum = ExternalMin,
+        [LocalizedDescription("External Black")]
+        MinimumCondition = ExternalMin,
+        [LocalizedDescription("External White")]
+        SpectralReferenceMeasurementWhiteReference = ExternalMax,
+        [LocalizedDescription("External")]
+        Reflection = External,
+        [LocalizedDescription("External")]
+        TransmissionAndReflection = External,
+        [LocalizedDescription("Internal")]
+        Dark = Internal,
+        [LocalizedDescription("Internal")]
+        InternalDark = Internal,
+        [LocalizedDescription("Internal")]
+        InternalReference = Internal,
+        [LocalizedDescription("All")]
+        ReferenceBasic = All,
+        [LocalizedDescription("All")]
+        Spectral = All,
+        [LocalizedDescription("All")]
+        CalibrationReference = All
     }
 }

@@ -23,7 +23,14 @@ namespace CALREFEN.Common.Constants
 
     [LocalizedDescription("Unknown")]
     [XmlEnum("UnknownBehaviour")]
-    UnknownBehaviour
+    UnknownBehaviour,
+    // Names callers use for the members above.
+    [LocalizedDescription("ParkPosition")]
+    Park = ParkPositionBehaviour,
+    [LocalizedDescription("Unknown")]
+    None = UnknownBehaviour,
+    [LocalizedDescription("Unknown")]
+    Undefined = UnknownBehaviour,
   }
 
   /// <summary>
@@ -32,7 +39,10 @@ namespace CALREFEN.Common.Constants
   public enum ExtendedChannelType
   {
     None,
-    Result
+    Result,
+    Det1,
+    Undefined,
+    TextFormat
   }
 
   /// <summary>
@@ -107,6 +117,35 @@ namespace CALREFEN.Common.Constants
     //Default behaviour incl. relative power compensation 
     [LocalizedDescription("CALREFEN.Common.ModuleResultMode_DefaultInclRelativePower")]
     DefaultPlusRelativePower = 0x00000004,
+
+    // Result modes the measurement units ask for; each takes a bit of its own.
+    Raw = 0x00000008,
+    Plain = 0x00000010,
+    CompensationSteps = 0x00000020,
+    CompensationStepResults = 0x00000040,
+    IntermediateResults = 0x00000080,
+    AllInOneChannel = 0x00000100,
+    SingleChannels = 0x00000200,
+    SameChannelsForRefMeas = 0x00000400,
+    SameChannelsForERVerification = 0x00000800,
+    Irradiance = 0x00001000,
+    Processed = 0x00002000,
+    Module = 0x00004000,
+    AbsoluteSensitivity = 0x00008000,
+    NetSignal = 0x00010000,
+    NoResult = 0x00020000,
+    Counts = Raw,
+    ShowNettoValues = NetSignal,
+    // Names callers use for the members above.
+    [LocalizedDescription("CALREFEN.Common.ModuleResultMode_Default")]
+    None = Default,
+    [LocalizedDescription("CALREFEN.Common.ModuleResultMode_Default")]
+    Spectrum = Default,
+    [LocalizedDescription("CALREFEN.Common.ModuleResultMode_Default")]
+    Pb = Default,
+    [LocalizedDescription("CALREFEN.Common.ModuleResultMode_DefaultInclRelativePower")]
+    RelativePower = DefaultPlusRelativePower,
+    ReferenceMeasurement = SameChannelsForRefMeas,
   }
 
   /// <summary>
@@ -144,10 +183,220 @@ namespace CALREFEN.Common.Constants
     [XmlEnum("UnknownBehaviour")]
     UnknownBehaviour,
     // Names callers use for the members above.
+    [LocalizedDescription("Sample")]
     SampleMeasurement = SampleMeasurementBehaviour,
+    [LocalizedDescription("Dark or internal minimum reference")]
     DarkMeasurement = DarkMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
     MinimumReferenceMeasurement = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
     MaximumReferenceMeasurement = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("Sample")]
+    Sample = SampleMeasurementBehaviour,
+    [LocalizedDescription("Sample")]
+    Measurement = SampleMeasurementBehaviour,
+    [LocalizedDescription("Sample")]
+    MeasurementOnly = SampleMeasurementBehaviour,
+    [LocalizedDescription("Sample")]
+    Default = SampleMeasurementBehaviour,
+    [LocalizedDescription("Sample")]
+    MEASURE_DEFAULT = SampleMeasurementBehaviour,
+    [LocalizedDescription("Dark or internal minimum reference")]
+    Dark = DarkMeasurementBehaviour,
+    [LocalizedDescription("Dark or internal minimum reference")]
+    DarkSpectrum = DarkMeasurementBehaviour,
+    [LocalizedDescription("Dark or internal minimum reference")]
+    DarkTimeLast = DarkMeasurementBehaviour,
+    [LocalizedDescription("Dark or internal minimum reference")]
+    DarkValue = DarkMeasurementBehaviour,
+    [LocalizedDescription("Dark or internal minimum reference")]
+    IntegTimeDefault = DarkMeasurementBehaviour,
+    [LocalizedDescription("Dark or internal minimum reference")]
+    MEASURE_DARK = DarkMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    MinimumReference = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    MinRef = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    ExtMinRef = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    ExternalMinimum = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    ExternalMinimumReference = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    ExternalIncludingReference = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    USE_CURRENT_DARK_REFERENCE = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    FieldVerification = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    Min = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    LowerReference = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    BlackReference = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    Black = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    MaximumReference = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    ExtMaxRef = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    ExternalMaximum = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    ExternalMaximumReference = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    ExternalReference = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    ExtRef = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    ExternalExcludingReference = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    USE_CURRENT_WHITE_REFERENCE = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    WavelengthVerification = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    Max = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    UpperReference = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    WhiteReference = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    White = MaximumReferenceMeasurementBehaviour,
+    // The internal maximum reference is the one measured over the bypass.
+    [LocalizedDescription("Internal maximum reference")]
+    MaxRef = MaximumReferenceMeasurementBehaviourIntern,
+    [LocalizedDescription("Internal maximum reference")]
+    InternalMaximum = MaximumReferenceMeasurementBehaviourIntern,
+    [LocalizedDescription("Internal maximum reference")]
+    InternalReferenceMax = MaximumReferenceMeasurementBehaviourIntern,
+    [LocalizedDescription("Internal maximum reference")]
+    InternalReference = MaximumReferenceMeasurementBehaviourIntern,
+    [LocalizedDescription("Internal maximum reference")]
+    LastInternalReference = MaximumReferenceMeasurementBehaviourIntern,
+    [LocalizedDescription("Internal maximum reference")]
+    USE_CURRENT_INTENSITY = MaximumReferenceMeasurementBehaviourIntern,
+    [LocalizedDescription("Internal maximum reference")]
+    IntegTimeMaximum = MaximumReferenceMeasurementBehaviourIntern,
+    [LocalizedDescription("Internal maximum reference")]
+    InternalExcludingReference = MaximumReferenceMeasurementBehaviourIntern,
+    [LocalizedDescription("Internal maximum reference")]
+    Intern = MaximumReferenceMeasurementBehaviourIntern,
+    [LocalizedDescription("Unknown")]
+    Unknown = UnknownBehaviour,
+    [LocalizedDescription("Unknown")]
+    None = UnknownBehaviour,
+    [LocalizedDescription("Unknown")]
+    NONE = UnknownBehaviour,
+    [LocalizedDescription("Unknown")]
+    Nothing = UnknownBehaviour,
+    [LocalizedDescription("Unknown")]
+    Empty = UnknownBehaviour,
+    // Behaviours of their own: explicit numbers from 10 on, so that none meets a member above.
+    Reference = 10,
+    SingleShot = 11,
+    SingleShotInline = 12,
+    SingleShotChopper = 13,
+    SingleShotMinimum = 14,
+    SingleBeam = 15,
+    SequentialDoubleBeam = 16,
+    DoubleBeamTransmission = 17,
+    DoubleBeamReflection = 18,
+    BackgroundMeasurement = 19,
+    BackgroundReference = 20,
+    AmbientLight = 21,
+    BypassReference = 22,
+    InternalReferenceDynamic = 23,
+    MeasuringBeam = 24,
+    NativeSample = 25,
+    Transmission = 26,
+    Reflection = 27,
+    Absorbance = 28,
+    Fluorescence = 29,
+    Transflective = 30,
+    Relative = 31,
+    Absolute = 32,
+    AutoMux = 33,
+    Light = 34,
+    Carrier = 35,
+    Data = 36,
+    Manual = 37,
+    MinMaxContinuous = 38,
+    MinMaxSequential = 39,
+    InterpolatedResult = 40,
+    MergeSpectrumSources = 41,
+    MeasureMaximumSignal = 42,
+    NormalizeToDark = 43,
+    NormalizeToDesiredInt = 44,
+    ReferenceMeasurement = 45,
+    ReferenceVerification = 46,
+    ReferenceRfb = 49,
+    Rfb = 50,
+    RevisionPixel = 51,
+    UseLocalReference = 57,
+    DarkReferenceOnly = 58,
+    ReferenceOnly = 59,
+    MeasurementAndReference = 60,
+    MeasurementAndDarkReference = 61,
+    ResidualLight = 62,
+    CalibrationSpectrum = 63,
+    CalibrationOnGlass = 64,
+    CalibrationOnBlackReference = 65,
+    WhiteReferenceCalibration = 66,
+    WhiteMeasurement = 67,
+    RefAdjustMeasurement = 68,
+    MeasureReflectionReference = 69,
+    Bright = 70,
+    NonDestructive = 71,
+    ReflectionMeasurementUnit = 72,
+    OpticalDensityMeasurementUnit = 73,
+    Absorption = 74,
+    TransmissionDark = 75,
+    TransmissionWhite = 76,
+    AlwaysMovesToMeasurementBeam = 77,
+    AlwaysMovesToReferenceBeam = 78,
+    Update = 79,
+    WavelengthCalibration = 80,
+    COMPENSATED = 81,
+    USE_SAMPLE_MAX_AS_REF = 82,
+    Calibrate = 83,
+    FastDark = 84,
+    NoReferenceCheck = 85,
+    VirtualMeasurement = 86,
+    HighSpeed = 87,
+    IndependentScan = 88,
+    MainStream = 89,
+    source_bypass_alternating = 90,
+    source_sample_simultaneous = 91,
+    // Other spellings callers use for the members above.
+    Reflective = Reflection,
+    Trasmissive = Transmission,
+    [LocalizedDescription("Internal maximum reference")]
+    BYPASS = MaximumReferenceMeasurementBehaviourIntern,
+    BypassMeasurement = BypassReference,
+    // Names the test programs use for the members above.
+    [LocalizedDescription("Sample")]
+    Average = SampleMeasurementBehaviour,
+    [LocalizedDescription("Sample")]
+    Regular = SampleMeasurementBehaviour,
+    [LocalizedDescription("Sample")]
+    FullMeasurement = SampleMeasurementBehaviour,
+    [LocalizedDescription("Sample")]
+    ExecuteMeasurement = SampleMeasurementBehaviour,
+    ExecuteMeasurementBypass = BypassReference,
+    ExecuteReferenceAndMeasurement = MeasurementAndReference,
+    ExecuteReferenceOnly = ReferenceOnly,
+    Compensate = COMPENSATED,
+    [LocalizedDescription("Dark or internal minimum reference")]
+    NoiseDark = DarkMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    MinValue = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    MaxValue = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("Internal maximum reference")]
+    InternMax = MaximumReferenceMeasurementBehaviourIntern,
+    [LocalizedDescription("Internal maximum reference")]
+    InternalReflectionReference = MaximumReferenceMeasurementBehaviourIntern,
   }
 
   /// <summary>
@@ -347,6 +596,200 @@ namespace CALREFEN.Common.Constants
     Invalid_General = 0x10000000,
 
     #endregion
+
+    /// <summary>
+    /// indicates a raw signal above the warning level (the upper half of Unsafe_SignalLevel)
+    /// </summary>
+    [Description(@"Unsafe_raw signal above warning level{0}")]
+    ClippingMax = 0x20000000,
+
+    /// <summary>
+    /// indicates a raw signal below the warning level (the lower half of Unsafe_SignalLevel)
+    /// </summary>
+    [Description(@"Unsafe_raw signal below warning level{0}")]
+    ClippingMin = 0x40000000,
+
+    /// <summary>
+    /// indicates a reflection feedback calculated without (or with an empty) maximum reference
+    /// </summary>
+    [Description(@"Unsafe_reflection feedback without maximum reference")]
+    RfbWoMaxRef = 0x80000000,
+
+    // Names callers use for the flags above.
+    [Description("None")]
+    Undefined = None,
+    [Description("None")]
+    Valid = None,
+    [Description("None")]
+    NoIssue = None,
+    [Description("None")]
+    OperationSuccess = None,
+    [Description("None")]
+    EnergyMaximumOk = None,
+    [Description("None")]
+    AtPort = None,
+    [Description("IsSimulated")]
+    Simulated = IsSimulated,
+    // The wave trace check reports its result under these two names.
+    [Description("Unsafe_wave trace")]
+    IsUnsafe = Unsafe_WaveTrace,
+    [Description("Invalid_wave trace")]
+    IsInvalid = Invalid_WaveTrace,
+    [Description(@"Unsafe_raw signal in warning range{0}{1}")]
+    Clipping = Unsafe_SignalLevel,
+    [Description(@"Invalid_raw signal in error range{0}{1}")]
+    Aliasing = Invalid_SignalLevel,
+    [Description(@"Invalid_signal overflow")]
+    AliasingMax = EnergyOverflow,
+    [Description(@"Invalid_signal underflow")]
+    AliasingMin = InsufficientEnergy,
+    [Description(@"Invalid_signal overflow")]
+    InvalidTooMuchSignalLevel = EnergyOverflow,
+    [Description(@"Invalid_signal underflow")]
+    InvalidTooWeakSignalLevel = InsufficientEnergy,
+    [Description(@"Invalid_signal underflow")]
+    BelowErrorMinSignalLevel = InsufficientEnergy,
+    [Description(@"Invalid_signal overflow")]
+    OperationModeClear = EnergyOverflow,
+    [Description(@"Invalid_signal underflow")]
+    OperationModeDark = InsufficientEnergy,
+    [Description(@"Invalid_signal overflow")]
+    ReferenceMeasurementSaturated = EnergyOverflow,
+    [Description(@"Unsafe_raw signal above warning level{0}")]
+    UnsafeTooMuchSignalLevel = ClippingMax,
+    [Description(@"Unsafe_raw signal below warning level{0}")]
+    UnsafeTooWeakSignalLevel = ClippingMin,
+    [Description(@"Unsafe_raw signal below warning level{0}")]
+    BelowWarningMinSignalLevel = ClippingMin,
+    [Description(@"Edge detected")]
+    Detected = EdgeDetected,
+    [Description(@"Gap detected")]
+    NoPlate = GapDetected,
+    [Description(@"Gap detected")]
+    WarningPlateNotPresent = GapDetected,
+    [Description(@"Unsafe_general")]
+    WarningPlateMovedInBetween = Unsafe_General,
+    [Description(@"Unsafe_within stabilization time{0}")]
+    LampSwitch = Unsafe_ExtendedSwitchTime,
+    [Description(@"Unsafe_within stabilization time{0}")]
+    UnsafeLampSwitchTime = Unsafe_ExtendedSwitchTime,
+    [Description(@"Unsafe_bypass too old{0}{1}")]
+    Timeout = Unsafe_BypassTooOld,
+    [Description(@"Unsafe_bypass too old{0}{1}")]
+    UnsafeMaxRefreshTimeInternal = Unsafe_BypassTooOld,
+    [Description(@"Unsafe_bypass too old{0}{1}")]
+    UnsafeMaxRefreshTimeInternalRef = Unsafe_BypassTooOld,
+    [Description(@"Unsafe_black level too high{0}")]
+    BigChange = Unsafe_BlackLevel,
+    [Description(@"Unsafe_black level too high{0}")]
+    ReferenceBlackUnsafe = Unsafe_BlackLevel,
+    [Description(@"Unsafe_black level too high{0}")]
+    Unsafe_BlackValue_NegativeToHigh = Unsafe_BlackLevel,
+    [Description(@"Unsafe_net signal too low at maximum{0}")]
+    ChangeTooBig = Unsafe_NettoTooLowAtMaximum,
+    [Description(@"Unsafe_net signal too low at maximum{0}")]
+    UnsafeCriticalNettoSignalLevelMax = Unsafe_NettoTooLowAtMaximum,
+    [Description(@"Unsafe_integration time too high{0}")]
+    IntegTimeToBig = Unsafe_IntegrationTimeTooHigh,
+    [Description(@"Unsafe_integration time too high{0}")]
+    UnsafeIntegrationTime = Unsafe_IntegrationTimeTooHigh,
+    [Description(@"Unsafe_dark signal too high{0}")]
+    Dark = Unsafe_DarkTooHigh,
+    [Description(@"Unsafe_dark signal too high{0}")]
+    UnsafeCriticalDarkLevel = Unsafe_DarkTooHigh,
+    [Description(@"Unsafe_temperature changed{0}")]
+    DeltaTemp = Unsafe_TemperatureDrift,
+    [Description(@"Unsafe_temperature changed{0}")]
+    InvalidExceedsTempDeviation = Unsafe_TemperatureDrift,
+    [Description(@"Unsafe_temperature changed{0}")]
+    ReferenceVerificationRequired_InternalMaximumReference_DeltaTemperature = Unsafe_TemperatureDrift,
+    [Description(@"Unsafe_external reference too old{0}{1}")]
+    TimeoutExternal = Unsafe_ExternalReferenceTooOld,
+    [Description(@"Unsafe_external reference too old{0}{1}")]
+    UnsafeMaxRefreshTimeExternal = Unsafe_ExternalReferenceTooOld,
+    [Description(@"Unsafe_external reference too old{0}{1}")]
+    Unsafe_Timestamp_TooOld = Unsafe_ExternalReferenceTooOld,
+    [Description(@"Unsafe_external reference too old{0}{1}")]
+    Unsafe_Apertura_TooOld = Unsafe_ExternalReferenceTooOld,
+    [Description(@"Unsafe_dark measurement mistimed{0}{1}")]
+    DarkTimeout = Unsafe_DarkMeasurementTooOld,
+    [Description(@"Unsafe_dark measurement mistimed{0}{1}")]
+    UnsafeMaxRefreshTimeInternalDark = Unsafe_DarkMeasurementTooOld,
+    [Description(@"Unsafe_dark measurement mistimed{0}{1}")]
+    Unsafe_BlackApertura_TooOld = Unsafe_DarkMeasurementTooOld,
+    [Description("Invalid_out of distance range{0}{1}")]
+    CheckDistanceOutOfTolerance = Invalid_DistanceOutOfRange,
+    [Description("Invalid_out of distance range{0}{1}")]
+    MeasurementDistanceInvalid = Invalid_DistanceOutOfRange,
+    [Description("Invalid_out of distance range{0}{1}")]
+    ReflectedLightOutOfRange = Invalid_DistanceOutOfRange,
+    [Description(@"Unsafe_net signal too low in interpolation range{0}")]
+    CriticalNettoSignalInInterpolRange = Unsafe_NettoTooLowInInterpolationRange,
+    [Description(@"Unsafe_net signal too low in interpolation range{0}")]
+    Unsafe_InterpolRef_NotSafe = Unsafe_NettoTooLowInInterpolationRange,
+    [Description(@"Unsafe_net signal too low in interpolation range{0}")]
+    Compensation_Interpolation_Unsafe_NegativeNetto = Unsafe_NettoTooLowInInterpolationRange,
+    [Description(@"Unsafe_reflection feedback without maximum reference")]
+    RfbFoundEmptyMaxRef = RfbWoMaxRef,
+    [Description(@"Unsafe_upper warning limit violated{0}")]
+    CustomPreProcessingUpperWarningLimitExceeded = Unsafe_UpperWarnLimitViolation,
+    [Description(@"Unsafe_upper warning limit violated{0}")]
+    CalibrationDataMostlySaturated = Unsafe_UpperWarnLimitViolation,
+    [Description(@"Unsafe_lower warning limit violated{0}")]
+    CustomPreProcessingLowerBlackLimitExceeded = Unsafe_LowerWarnLimitViolation,
+    [Description(@"Unsafe_lower warning limit violated{0}")]
+    CalibrationDataMinimalSaturation = Unsafe_LowerWarnLimitViolation,
+    [Description(@"Unsafe_lower warning limit violated{0}")]
+    Unsafe_TransmiValue_NegativeToHigh = Unsafe_LowerWarnLimitViolation,
+    [Description(@"Invalid_upper error limit violated{0}")]
+    CalibrationDataSaturated = Invalid_UpperErrLimitViolation,
+    [Description(@"Invalid_upper error limit violated{0}")]
+    MaximumCalibrationDataSaturated = Invalid_UpperErrLimitViolation,
+    [Description("Invalid_system time")]
+    FutureTimeStamp = Invalid_SystemTime,
+    [Description("Invalid_system time")]
+    Invalid_Timestamp_TooNew = Invalid_SystemTime,
+    [Description("Unsafe_wave trace")]
+    UnsafeWavelengthNotTraceable = Unsafe_WaveTrace,
+    [Description("Unsafe_wave trace")]
+    WavelengthCorrectionFailed = Unsafe_WaveTrace,
+    [Description("Unsafe_wave trace")]
+    WavelengthMissingCompensation = Unsafe_WaveTrace,
+    [Description("Unsafe_wave trace")]
+    Compensation_Interpolation_Unsafe_WavelengthDrift = Unsafe_WaveTrace,
+    [Description("Invalid_wave trace")]
+    InvalidWavelengthNotTraceable = Invalid_WaveTrace,
+    [Description(@"Unsafe_general")]
+    SpectralCalibrationDataOutdated = Unsafe_General,
+    [Description(@"Unsafe_general")]
+    UnsafeFromFile = Unsafe_General,
+    [Description(@"Unsafe_general")]
+    UnsafeInputValuesRawSpectrumOfSpectrum = Unsafe_General,
+    [Description(@"Invalid_general")]
+    InvalidFromFile = Invalid_General,
+    [Description(@"Invalid_general")]
+    InvalidateInputValuesRawSpectrumOfSpectrum = Invalid_General,
+    [Description(@"Invalid_general")]
+    Compensation_Interpolation_Invalid = Invalid_General,
+    [Description(@"Invalid_signal overflow")]
+    AllSatured = EnergyOverflow,
+    [Description(@"Unsafe_net signal too low in interpolation range{0}")]
+    InterpolationNettoSignalLow = Unsafe_NettoTooLowInInterpolationRange,
+    [Description("Invalid_out of distance range{0}{1}")]
+    InvalidDistanceOutOfRange = Invalid_DistanceOutOfRange,
+    [Description("Invalid_wave trace")]
+    InvalidReferenceWavelengthExtrapolation = Invalid_WaveTrace,
+    [Description("Unsafe_wave trace")]
+    UnsafeReferenceWavelengthExtrapolation = Unsafe_WaveTrace,
+    [Description(@"Unsafe_missing white certificate for Rfb")]
+    RfbWithoutMaximumCertificate = Unsafe_MissingWhiteCertificateForRfb,
+    [Description(@"Unsafe_missing white certificate")]
+    InternalMaximumReferenceWithoutUpperReferenceStandard = Unsafe_MissingWhiteCertificate,
+    [Description(@"Unsafe_general")]
+    UnsafeNotUsedRangesNotZero = Unsafe_General,
+    // Every flag, e.g. to clear all flags of each behaviour.
+    ForEachBehaviour = 0xFFFFFFFF,
+    All = ForEachBehaviour,
   }
 
   /// <summary>
@@ -357,7 +800,13 @@ namespace CALREFEN.Common.Constants
   {
     ReadOnly = 1,
     Writable = 2,
-    All = ReadOnly | Writable
+    All = ReadOnly | Writable,
+    // Names callers use for the members above.
+    Read = ReadOnly,
+    Readable = ReadOnly,
+    Write = Writable,
+    Writeable = Writable,
+    ReadWrite = All,
   }
 
   /// <summary>
@@ -456,19 +905,296 @@ namespace CALREFEN.Common.Constants
                    | AdditionalCorrection,
 
     // Names the compensation buffer uses for its steps (the hex value is in the name); Raw is the uncompensated step.
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
     m0_NoCorrections = None,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
     Raw = None,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RevisionPixelCompensated")]
     m2_RevisionPixel = RevisionPixelCompensated,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.3SCompensated")]
     m8_3SCompensation = Correction3S,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
     m20_DarkSignalCompensation = NettoSignal,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
     m80_NonlinearityCorrect = Nonlinearity,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DiffuseStraylight")]
     m200_StraylightDiffuseSuppress = StraylightDiffuse,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
     m400_MatrixCompensation = Matrix,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.ExternalInfluence")]
     m800_ExternalInfluence = ExternalInfluence,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
     m2000_TemperatureCompensation = InternalDetectorTemperature,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.SpectralSensitivity")]
     m4000_SpectralSensitivityCompensation = SpectralSensitivity,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalRate")]
     m8000_NettoSignalRate = NettoSignalRate,
     mFB0_UnsafeMask = 0x00000FB0,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
+    m1000000_ScriptSpecific = Normalized,
+    // Step groups CalculationSource asks for together; each takes a bit no compensation flag uses.
+    Final = 0x00000001,
+    CompensatingGeneral = 0x00000004,
+    CompensatingResponsiveness = 0x00000040,
+    CompensatingStraylightDiffuse = 0x00001000,
+
+    // Steps a spectral measurement unit offers in this order (GetResultSteps compares them by
+    // value): the module steps up to BestRange, then extrapolation of the sample's light setting,
+    // the wave trace, light normalization, Normalize and the normalizations based on it.
+    TimeStampSynchronization = 0x00000010,
+    ExtendedInformation = 0x00000100,
+    BestRange = 0x00010000,
+    ExtrapolateLightSettingOfSampleMeasurement = 0x00020000,
+    InterpolateFlatAreas = 0x00040000,
+    MeasuringBeamStateEnvelope = 0x00080000,
+    ReservedForFutore0 = 0x00800000,
+    CompensationsWereApplied = 0x02000000,
+    MeasurementVerification = 0x80000000,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.WavelengthShift")]
+    ApplyWaveformLoadedFromIntensityCalibrationFile = WavelengthShift,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RelativePower")]
+    NormalizationUsingLight = RelativePower,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
+    Normalize = Normalized,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Black")]
+    InfoNormalizeUsingMinimumReferenceAndDiffuse = Black,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.White")]
+    InfoNormalizeUsingMaximumReference = White,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Rfb")]
+    InfoNormalizeUsingDistanceMeasurement = RfbCorrected,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Distance")]
+    InfoFlippedNormalizeUsingDistanceMeasurement = Distance,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.AdditionalCorrection")]
+    LoadDarkReferenceFromMeasurementFile = AdditionalCorrection,
+    BasicCompensations = RevisionPixelCompensated | Correction3S | NettoSignal | Nonlinearity,
+    NormalizeAll = Normalized | Black | White,
+    All_Without_Nonlinearity = AllAvailable & ~Nonlinearity,
+    All_Without_Wavelength_Correction = AllAvailable & ~WavelengthShift,
+    // Names callers use for the flags above.
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RevisionPixelCompensated")]
+    RevisionPixelCompensation = RevisionPixelCompensated,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RevisionPixelCompensated")]
+    DeadPixelLinearization = RevisionPixelCompensated,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.3SCompensated")]
+    ThreeStepsCompensation = Correction3S,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.3SCompensated")]
+    ThreeSCompensated = Correction3S,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
+    NettoSignalCompensated = NettoSignal,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
+    AlwaysDarkCorrection = NettoSignal,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
+    DarkCompensation = NettoSignal,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
+    ApplyDarkCompensation = NettoSignal,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
+    DarkMeasurement = NettoSignal,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
+    CompDarkReference = NettoSignal,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
+    SampleNettingRequired = NettoSignal,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
+    NullIntegrationTime = NettoSignal,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
+    LinearizationPixel = Nonlinearity,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
+    NonlinearityCompensated = Nonlinearity,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
+    SignalLinearization = Nonlinearity,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
+    PhotometricGainLinearity = Nonlinearity,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
+    ReferenceLinearization = Nonlinearity,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DiffuseStraylight")]
+    StraylightPixel = StraylightDiffuse,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DiffuseStraylight")]
+    DiffuseStraylight = StraylightDiffuse,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DiffuseStraylight")]
+    StraylightCompensation = StraylightDiffuse,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DiffuseStraylight")]
+    SpectralStrayLightCompensation = StraylightDiffuse,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DiffuseStraylight")]
+    StoerlichtAutomatic = StraylightDiffuse,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
+    MatrixCorrection = Matrix,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
+    DirectStraylight = Matrix,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
+    StraylightWithRef = Matrix,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
+    StraylightWithMaximum = Matrix,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
+    StoerlichtUseCalib = Matrix,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
+    ExtendedAdvancedStraylight = Matrix,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.ExternalInfluence")]
+    ExternalInfluences = ExternalInfluence,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
+    TemperatureCorrection = InternalDetectorTemperature,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.SpectralSensitivity")]
+    InfoSpectralSensitivityCorrection = SpectralSensitivity,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalRate")]
+    SampleConvertToStandardRate = NettoSignalRate,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalRate")]
+    CompDefaultDataWithMeasIntTime = NettoSignalRate,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
+    SpectralProcessor = Interlink,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
+    RequireInterlinkedMeasurement = Interlink,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.WavelengthShift")]
+    WaveTrace = WavelengthShift,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.WavelengthShift")]
+    WavelengthInterpolation = WavelengthShift,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.WavelengthShift")]
+    InterpolatedWavelengthTraceCompensation = WavelengthShift,
+    Interpolated = InterpolateFlatAreas,
+    ReferenceInterpolation = InterpolateFlatAreas,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RelativePower")]
+    RelativePowerValid = RelativePower,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RelativePower")]
+    DividedError = RelativePower,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
+    StandardCurveValid = Normalized,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
+    SampleNormalizationByReferenceCertificate = Normalized,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
+    ApplyProbeStateNormalization = Normalized,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
+    CompRAbsorbanceAndNormalizeReflection = Normalized,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
+    FromReference = Normalized,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
+    Renormalisation2to4Factor = Normalized,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Black")]
+    StandardCurveMinValid = Black,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Black")]
+    MinimumReferenceCertificate = Black,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Black")]
+    ApplyBlackSampleCopy = Black,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.White")]
+    StandardCurveMaxValid = White,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.White")]
+    ReferenceMaxValid = White,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.White")]
+    MaximumReferenceCertificate = White,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.White")]
+    ApplyWhiteCompensation = White,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Rfb")]
+    Rfb = RfbCorrected,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Rfb")]
+    RfbValid = RfbCorrected,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Rfb")]
+    ReflectionFeedBack = RfbCorrected,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Rfb")]
+    SpareLampDistanceCompensationV1 = RfbCorrected,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Distance")]
+    DistanceCorrection = Distance,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Distance")]
+    RfbDistanceCompensationValid = Distance,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Distance")]
+    SpareLampDistanceCompensationV2 = Distance,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.AdditionalCorrection")]
+    StepAdditionalCorrectionValid = AdditionalCorrection,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.AdditionalCorrection")]
+    ReferenceCorrection1 = AdditionalCorrection,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
+    Dark = NettoSignal,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Black")]
+    CertificateMinimum = Black,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.White")]
+    CertificateMaximum = White,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Distance")]
+    DistanceCompensation = Distance,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
+    Merge = Interlink,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
+    SpectraMerged = Interlink,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
+    AllMerge = Interlink,
+    AllMinusRelativePowerAndNormalizeAndMerge = AllAvailable & ~(RelativePower | Normalized | Interlink),
+    // Flags below this one are handled by the modules (see IsModuleSpecific).
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
+    ModuleSpecificMask = Interlink,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
+    BeforeCompensation = None,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
+    NothingModuleCompensation = None,
+    ReferenceMeasurement = BasicCompensations,
+    RequestedForReferenceInCalculation = BasicCompensations,
+    // Names the test programs use for the flags above.
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RevisionPixelCompensated")]
+    RevisionPixel = RevisionPixelCompensated,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.3SCompensated")]
+    ThreeSensitivity = Correction3S,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
+    ADCOffset = NettoSignal,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
+    DarkCurrent = NettoSignal,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
+    FastSequentialDarkCompensation = NettoSignal,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
+    NonLinearity = Nonlinearity,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
+    NonLinearityCorrection = Nonlinearity,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
+    UseLinearization = Nonlinearity,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
+    TemperatureTableNL = Nonlinearity,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DiffuseStraylight")]
+    StrayLight = StraylightDiffuse,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
+    DirectedStraylightCompensation = Matrix,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
+    SlitFunction = Matrix,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
+    UseSpectralResolution = Matrix,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.ExternalInfluence")]
+    AmbientLight = ExternalInfluence,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.ExternalInfluence")]
+    EnvironmentalTemperature = ExternalInfluence,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
+    ModuleTemperatureDependency = InternalDetectorTemperature,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
+    TemperatureCompensation = InternalDetectorTemperature,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
+    TemperatureTable = InternalDetectorTemperature,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
+    Temperature_Sensor_Based = InternalDetectorTemperature,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
+    HeatUpCompensation = InternalDetectorTemperature,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
+    SelfHeating = InternalDetectorTemperature,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
+    PreampTemp = InternalDetectorTemperature,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.SpectralSensitivity")]
+    SpectralResponse = SpectralSensitivity,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.SpectralSensitivity")]
+    UseNormalizePixelSensitivity = SpectralSensitivity,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.WavelengthShift")]
+    Wavetrace = WavelengthShift,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Distance")]
+    LampPosition = Distance,
+    GeneralCompensation = CompensatingGeneral,
+    NormalSetting = BasicCompensations,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.AllAvailable")]
+    AllWithNLS = AllAvailable,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.AllAvailable")]
+    ExtendedAll = AllAvailable,
+    // Measurement settings the programs pass along with compensations; they request none.
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
+    Average = None,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
+    Sample = None,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
+    Scan = None,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
+    Module = None,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
+    Regular = None,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
+    DataSnapshotProd = None,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
+    UseKinetics = None,
   }
 
   /// <summary>
@@ -510,8 +1236,109 @@ namespace CALREFEN.Common.Constants
     // All matches every channel type in a filter; Unknown names Unspecified.
     All,
     TransmissionReflectance,
+    Sample,
+    [LocalizedDescription("Unspecified")]
     Unknown = Unspecified,
+    [LocalizedDescription("Unspecified")]
     NotDefined = Unspecified,
+    // Channel types of their own: explicit numbers from 10 on, so that none meets a member above.
+    SingleBeam = 10,
+    Result = 11,
+    Absorption = 12,
+    Excitation = 13,
+    Decay = 14,
+    Dark = 15,
+    Background = 16,
+    Weather = 17,
+    Irradiance = 18,
+    Monochromator = 19,
+    Dio = 20,
+    Recipient = 21,
+    Raw = 22,
+    Relative = 23,
+    ChannelMain = 24,
+    BidirectionalDbImprovement = 30,
+    BlackChannel = 31,
+    Backscatter = 32,
+    Barrier = 33,
+    Luminance = 34,
+    Molecular = 35,
+    CCD_LINEAR = 25,
+    NIR = 26,
+    Flat = 27,
+    TransmissionCabelChecking = 28,
+    BypassOrReflectionOrTransmission = 29,
+    // Names callers use for the members above. The bypass is the reference (internal) channel.
+    [LocalizedDescription("Transmission")]
+    TRANSMISSION = Transmission,
+    [LocalizedDescription("Transmission")]
+    TransmissionSample = Transmission,
+    [LocalizedDescription("Transmission")]
+    EmitterTransmission = Transmission,
+    [LocalizedDescription("Transmission")]
+    AbsorptionStandard = Transmission,
+    [LocalizedDescription("Reflection")]
+    REFLECTION = Reflection,
+    [LocalizedDescription("Reflection")]
+    Reflectance = Reflection,
+    [LocalizedDescription("Reflection")]
+    ReflectionSample = Reflection,
+    [LocalizedDescription("Reflection")]
+    EmitterReflection = Reflection,
+    [LocalizedDescription("Reflection")]
+    EmissionStandard = Reflection,
+    [LocalizedDescription("Bypass")]
+    BYPASS = Bypass,
+    [LocalizedDescription("Bypass")]
+    Reference = Bypass,
+    [LocalizedDescription("Bypass")]
+    REFERENCE = Bypass,
+    [LocalizedDescription("Bypass")]
+    Internal = Bypass,
+    [LocalizedDescription("Bypass")]
+    InternalReference = Bypass,
+    [LocalizedDescription("Bypass")]
+    TransmissionReference = Bypass,
+    [LocalizedDescription("Bypass")]
+    BypassedReference = Bypass,
+    [LocalizedDescription("Bypass")]
+    CloneForBypass = Bypass,
+    [LocalizedDescription("Bypass")]
+    MultipleReference = Bypass,
+    [LocalizedDescription("Bypass")]
+    SampleWithReference = Bypass,
+    [LocalizedDescription("Emission")]
+    EMISSION = Emission,
+    SAMPLE = Sample,
+    Measurement = Sample,
+    [LocalizedDescription("Reflection")]
+    ReflectanceSample = Reflection,
+    Measuring = Sample,
+    Any = All,
+    Both = TransmissionReflectance,
+    Transflectance = TransmissionReflectance,
+    ReflectionTransmission = TransmissionReflectance,
+    [LocalizedDescription("Unspecified")]
+    Undef = Unspecified,
+    [LocalizedDescription("Unspecified")]
+    Undefined = Unspecified,
+    [LocalizedDescription("Unspecified")]
+    NotSpecified = Unspecified,
+    [LocalizedDescription("Unspecified")]
+    None = Unspecified,
+    [LocalizedDescription("Unspecified")]
+    Default = Unspecified,
+    // Names the test programs use for the members above.
+    [LocalizedDescription("Transmission")]
+    _Transmittance = Transmission,
+    _Sample = Sample,
+    SampleMeasurement = Sample,
+    HDSampleMeasurement = Sample,
+    [LocalizedDescription("Bypass")]
+    _Reference = Bypass,
+    [LocalizedDescription("Bypass")]
+    ReferenceMeasurement = Bypass,
+    SingleSpectralChannel = SingleBeam,
   }
 
   /// <summary>
@@ -544,6 +1371,26 @@ namespace CALREFEN.Common.Constants
 
     [Description("ResistanceStatusFlags_UncertainMissingAlignmentCalibration")]
     UncertainMissingAlignmentCalibration = IsUncertain | 0x100,
+
+    [Description("ResistanceStatusFlags_DistanceWarningLowerLimit")]
+    DistanceWarningLowerLimit = IsUncertain | 0x200,
+    [Description("ResistanceStatusFlags_DistanceCriticalUpperLimit")]
+    DistanceCriticalUpperLimit = IsUncertain | 0x400,
+    // Names callers use for the flags above.
+    [Description("ResistanceStatusFlags_IsSimulated")]
+    SimulatedReference = IsSimulated,
+    [Description("ResistanceStatusFlags_IsUncertain")]
+    DistanceWarning = IsUncertain,
+    [Description("ResistanceStatusFlags_IsUncertain")]
+    MinimumExternalWarning = IsUncertain,
+    [Description("ResistanceStatusFlags_UncertainMissingReference")]
+    ResistanceWarning = UncertainMissingReference,
+    [Description("ResistanceStatusFlags_UncertainReferenceTooOld")]
+    WarningFlag = UncertainReferenceTooOld,
+    [Description("ResistanceStatusFlags_IsInvalid")]
+    Invalid = IsInvalid,
+    [Description("ResistanceStatusFlags_IsUncertain")]
+    Unsafe = IsUncertain,
   }
 
   /// <summary>
@@ -562,7 +1409,33 @@ namespace CALREFEN.Common.Constants
     [LocalizedDescription("Closed")]
     Closed,
     // The beam of a lamp that is off is closed.
+    [LocalizedDescription("Closed")]
     Off = Closed,
+    // Names callers use for the members above.
+    [LocalizedDescription("Undefined")]
+    Undefined = Unchanged,
+    [LocalizedDescription("Undefined")]
+    Unknown = Unchanged,
+    [LocalizedDescription("Undefined")]
+    Inactive = Unchanged,
+    [LocalizedDescription("Opened")]
+    On = Open,
+    [LocalizedDescription("Opened")]
+    OpenWithSwitching = Open,
+    [LocalizedDescription("Opened")]
+    InHighVisionMode = Open,
+    [LocalizedDescription("Opened")]
+    Opened = Open,
+    [LocalizedDescription("Opened")]
+    KeepOpen = Open,
+    [LocalizedDescription("Closed")]
+    ReferenceBeam = Closed,
+    [LocalizedDescription("Opened")]
+    LampOn = Open,
+    [LocalizedDescription("Closed")]
+    LampOff = Closed,
+    [LocalizedDescription("Closed")]
+    DARK = Closed,
   }
 
   /// <summary>
@@ -576,6 +1449,19 @@ namespace CALREFEN.Common.Constants
 
     [LocalizedDescription("External minimum reference")]
     MinimumReferenceMeasurementBehaviour,
+    // Names callers use for the members above.
+    [LocalizedDescription("Sample")]
+    ResistanceMeasurement = SampleMeasurementBehaviour,
+    [LocalizedDescription("Sample")]
+    Accumulated = SampleMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    Relative = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("Sample")]
+    Finite = SampleMeasurementBehaviour,
+    [LocalizedDescription("Sample")]
+    SampleMeasurementBehavior = SampleMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    MinimumReferencing = MinimumReferenceMeasurementBehaviour,
   }
 
   /// <summary>
@@ -596,7 +1482,19 @@ namespace CALREFEN.Common.Constants
     [LocalizedDescription("S")]
     Siemens,
     [LocalizedDescription("mS")]
-    MilliSiemens
+    MilliSiemens,
+
+    [LocalizedDescription("Ω/□")]
+    OhmPerSquare,
+    [LocalizedDescription("GΩ")]
+    GigaOhm,
+    [LocalizedDescription("GΩ/□")]
+    GigaOhmPerSquare,
+    // Names callers use for the units above.
+    [LocalizedDescription("mΩ")]
+    MilliOhms = MilliOhm,
+    [LocalizedDescription("Ω/□")]
+    OhmsPerSquare = OhmPerSquare,
   }
 
   /// <summary>
@@ -623,13 +1521,58 @@ namespace CALREFEN.Common.Constants
 
     [Description("VIS-NIR")] VIS_NIR = 12,
     // Names callers use for the members above.
+    [Description("Unknown")]
     None = UNKNOWN,
+    [Description("Unknown")]
     Unspecified = UNKNOWN,
+    [Description("UV")]
     Ultraviolet = UV,
+    [Description("VIS")]
     Visible = VIS,
+    [Description("NIR")]
     NearInfrared = NIR,
+    [Description("UV-NIR")]
     NearInfraredWithUltravioletErrors = UV_NIR,
+    [Description("VIS-NIR")]
     VisibleWithUltravioletAndInfraredErrors = VIS_NIR,
+    [Description("Unknown")]
+    Unknown = UNKNOWN,
+    [Description("Unknown")]
+    Undefined = UNKNOWN,
+    [Description("Unknown")]
+    unspecified = UNKNOWN,
+    [Description("Unknown")]
+    NotSpecified = UNKNOWN,
+    [Description("Unknown")]
+    AutoDetect = UNKNOWN,
+    [Description("VIS")]
+    Vis = VIS,
+    [Description("NIR")]
+    Nir = NIR,
+    [Description("UV-VIS")]
+    UVVIS = UV_VIS,
+    [Description("VIS-NIR")]
+    VNIR = VIS_NIR,
+    [Description("VIS-NIR")]
+    VisNir = VIS_NIR,
+    [Description("VIS-NIR")]
+    VisNIR = VIS_NIR,
+    [Description("VIS-NIR")]
+    VisibleNearInfrared = VIS_NIR,
+    // Ranges of their own: explicit numbers from 20 on, clear of the ranges above.
+    All = 20,
+    VIS_NIR_600 = 21,
+    Nirs1 = 22,
+    Nirs2 = 23,
+    Nirs3 = 24,
+    Nirs12 = 25,
+    Nirs32 = 26,
+    NirPo = 27,
+    Range1 = 28,
+    Range2 = 29,
+    Any = All,
+    FullRange = All,
+    Full2 = All,
   }
 
   /// <summary>
@@ -659,8 +1602,70 @@ namespace CALREFEN.Common.Constants
     [EnumMember]
     Error = 2,
     // Names callers use for the members above.
+    [Description("OK")]
     Ok = OK,
+    [Description("OK")]
     InTolerance = OK,
+    [Description("Undetermined")]
     NotSet = Undetermined,
+    [Description("OK")]
+    Pass = OK,
+    [Description("OK")]
+    MeasuringAreaToleranceOk = OK,
+    [Description("Undetermined")]
+    None = Undetermined,
+    [Description("Undetermined")]
+    Undefined = Undetermined,
+    [Description("Undetermined")]
+    NotChecked = Undetermined,
+    [Description("Undetermined")]
+    Unchecked = Undetermined,
+    [Description("Undetermined")]
+    NotEvaluated = Undetermined,
+    [Description("Undetermined")]
+    NotEvaluatedDisabled = Undetermined,
+    [Description("Undetermined")]
+    ToGetError = Undetermined,
+    [Description("Undetermined")]
+    ErrorUndetermined = Undetermined,
+    [Description("Warning")]
+    Inaccurate = Warning,
+    [Description("Warning")]
+    AbsorbanceWarning = Warning,
+    [Description("Error")]
+    AbsorbanceError = Error,
+    [Description("OK")]
+    Valid = OK,
+    [Description("Undetermined")]
+    Unknown = Undetermined,
+    [Description("Undetermined")]
+    NotEnoughData = Undetermined,
+    [Description("Warning")]
+    Unsafe = Warning,
+    [Description("Warning")]
+    NotSafe = Warning,
+    [Description("Error")]
+    Incorrect = Error,
+    [Description("Error")]
+    Critical = Error,
+    // Names the views use for the levels above.
+    [Description("OK")]
+    Normal = OK,
+    [Description("OK")]
+    Success = OK,
+    [Description("OK")]
+    NominalValues = OK,
+    [Description("OK")]
+    NoLimits = OK,
+    [Description("Warning")]
+    Low = Warning,
+    [Description("Error")]
+    High = Error,
+    [Description("Error")]
+    NotOk = Error,
+    [Description("Error")]
+    MaxValue = Error,
+    [Description("Invalid")]
+    OutsideDataDomainError = Invalid,
   }
 }

@@ -41,6 +41,10 @@ namespace CALREFEN.Common.Data
         /// Check device serial number and expiration date from encrypted file.
         /// </summary>
         [LocalizedDescription("Check device serial number and expiration date from encrypted file")]
-        CheckDeviceSerialNumberAndExpirationDate
+        CheckDeviceSerialNumberAndExpirationDate,
+
+        // A plain (not encrypted) file carries nothing to check.
+        [LocalizedDescription("No check")]
+        Plain = NoCheck
     }
 }

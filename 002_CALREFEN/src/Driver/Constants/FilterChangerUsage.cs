@@ -79,6 +79,8 @@ namespace CALREFEN.Driver.Constants
         /// Unspecified
         /// </summary>
         [LocalizedDescription("FilterChanger_unspecified")]
-        Unspecified = 0xFF
+        Unspecified = 0xFF,
+        [LocalizedDescription("FilterChanger_unspecified")]
+        Unknown = Unspecified
     }
 }

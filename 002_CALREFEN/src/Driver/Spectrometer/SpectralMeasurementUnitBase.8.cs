@@ -20,7 +20,6 @@ using CALREFEN.Driver.Data;
 using CALREFEN.Driver.Data.Positioning;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Driver.Spectrometer.Common;
-using SpectrometerSettingsBase = CALREFEN.Driver.Spectrometer.Constants.SpectrometerSettingsBase;
 
 namespace CALREFEN.Driver.Spectrometer
 {
@@ -77,7 +76,7 @@ namespace CALREFEN.Driver.Spectrometer
     {
       foreach (var s in allRequestedResults.OfType<NumericalChannelData>().Where(num => num.NumericalMeasurementType == NumericalMeasurementType.Distance))
       {
-        return (int)Math.Ceiling(s.Data);
+        return (int)System.Math.Ceiling(s.Data);
       }
 
       return null;
@@ -272,7 +271,7 @@ namespace CALREFEN.Driver.Spectrometer
                 SubscriptionMessageList.Remove(message);
             }
 
-            if (message != null && message.Type == SubscriptionMessageType.Data)
+            if (message != null && message.Type == MessageType.PositionData)
             {
               if (message.Data is PositionalChannelData positionalData)
               {
@@ -353,7 +352,7 @@ namespace CALREFEN.Driver.Spectrometer
           // ms against 500 ms, so the best spectrum is used. On a tie the current one is kept.
           TimeSpan dtBestTstSamRaw = sampleV2Chk.StampOfRaw - bestEmi.TimeStamp;
           TimeSpan dtAktTstSamRaw = sampleV2Chk.StampOfRaw - bypassV2Chk.StampOfRaw;
-          isBestAkt = Math.Abs(dtBestTstSamRaw.TotalMilliseconds) < Math.Abs(dtAktTstSamRaw.TotalMilliseconds);
+          isBestAkt = System.Math.Abs(dtBestTstSamRaw.TotalMilliseconds) < System.Math.Abs(dtAktTstSamRaw.TotalMilliseconds);
         }
         else
         {
@@ -457,7 +456,7 @@ namespace CALREFEN.Driver.Spectrometer
             }
             else
             {
-              if (Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
+              if (System.Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
               {
                 time = true;
               }
@@ -474,7 +473,7 @@ namespace CALREFEN.Driver.Spectrometer
           {
             if (isBypass2Check)
             {
-              if (Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
+              if (System.Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
               {
                 // Reference equality, so the same dark object handed in again is not stored twice.
                 magnitude = cpb.Dark != newDark;
@@ -482,7 +481,7 @@ namespace CALREFEN.Driver.Spectrometer
             }
             else
             {
-              if (Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
+              if (System.Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
               {
                 time = true;
               }
@@ -498,7 +497,7 @@ namespace CALREFEN.Driver.Spectrometer
       {
         if (bestValid)
         {
-          if (Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
+          if (System.Math.Abs(darkIntegTime - cpb.LastIntegrationTimeMs) <= MaxAllowedIntegTimeDifference)
           {
             magnitude = true;
           }
@@ -529,8 +528,8 @@ namespace CALREFEN.Driver.Spectrometer
         TimeSpan dtBestStampOfRawToDarkStampOfRaw = cpb.StampOfRaw - newDark.TimeStamp;
         TimeSpan dtBestStampOfRawToOldStampOfRaw = cpb.StampOfRaw - cpb.Dark.TimeStamp;
 
-        magnitude = Math.Abs(dtBestStampOfRawToDarkStampOfRaw.TotalMilliseconds) <
-                    Math.Abs(dtBestStampOfRawToOldStampOfRaw.TotalMilliseconds);
+        magnitude = System.Math.Abs(dtBestStampOfRawToDarkStampOfRaw.TotalMilliseconds) <
+                    System.Math.Abs(dtBestStampOfRawToOldStampOfRaw.TotalMilliseconds);
       }
 
       if (magnitude)

@@ -55,7 +55,17 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             [Description("Sample R")]
             SampleR = 3,
             [Description("Sample T and max ref T")]
-            SampleT_MaxRefR = 4
+            SampleT_MaxRefR = 4,
+            // Names the A8 uses: zero order (maximum), reflection, the minimum between them, and
+            // transmission.
+            [Description("Max ref R and internal max ref T")]
+            Zero = MaxRefR_MaxInternT,
+            [Description("Sample R")]
+            R = SampleR,
+            [Description("Dark")]
+            S = DarkBoth,
+            [Description("Sample T and max ref T")]
+            T = SampleT_MaxRefR
         };
 
         #endregion member variables
@@ -544,7 +554,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 foreach (var item in listData)
                 {
                     // Waves:
-                    var spectrum = new Common.Data.Spectrum(item.Values, waves);
+                    var spectrum = new CALREFEN.Common.Data.Spectrum(item.Values, waves);
 
                     metaDataSpectrumCollection.Add(new MetaDataSpectrum(spectrum, metaData, item.Increment));
                 }

@@ -142,7 +142,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             SpectrometerDeviceBase.AdaptSpectrumSources(src1, src2);
             SpectrometerDeviceBase.AdaptDios(profileDev, profileDev2);
             
-            SpectrometerDeviceBase.AdaptNumericalInputs(src1, src2, typeof(CenLampControllerVoltageChannel));
+            SpectrometerDeviceBase.AdaptNumericalInputs(src1, src2, new[] { typeof(CenLampControllerVoltageChannel) });
             AdaptVoltageFrame(src1, src2);
         }
 
@@ -228,7 +228,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
 
             foreach (var sdev in this.Devices.OfType<SpectrometerDeviceBase>().Where(sdev => sdev.SpectralUnit != null))
             {
-                sdev.SpectralUnit.ComposableProperties.ShowConfigurationProperty("UseFixedDistanceMm", true);
+                ComposableBase.ShowConfigurationProperty(sdev.SpectralUnit.ComposableProperties, "UseFixedDistanceMm", true);
             }
             return true;
         }
@@ -372,7 +372,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             SpectrometerDeviceBase.AdaptSpectrumSources(src1, src2);
 
             SpectrometerDeviceBase.AdaptDios(existingProfileDevice, profileDev);
-            SpectrometerDeviceBase.AdaptNumericalInputs(src1, src2, typeof(CenLampControllerVoltageChannel));
+            SpectrometerDeviceBase.AdaptNumericalInputs(src1, src2, new[] { typeof(CenLampControllerVoltageChannel) });
             AdaptVoltageFrame(src1, src2);
             return profileDev;
         }
@@ -393,7 +393,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                 bool isReferenceChannel = ss.SpectralType == SpectralMeasurementChannelType.Reference;
                 var opBehaviourMap = ss.OperationBehaviourMapping;
                 opBehaviourMap.Refresh(ss);
-                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)))
+                foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
                     for (int i = 0; i < ss.Multiplexers.Count; i++)
                     {
@@ -1807,7 +1807,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                 extendedNote.Append(BuildCoefficientsLine("N_NIR", res.nNir));
 
             return SpectrometerDeviceBase.WriteAspectFile(Path.Combine(Path.GetTempPath(), string.Format("SN{0}_Rfb {1}_{2:yyyyMMdd-HHmmss}.dat", deviceSerial, res.profile, date)),
-                waves, values, 0, 0, deviceSerial, "", "", extendedNote.ToString(), date);
+                waves, values, 0, 0, deviceSerial, "", "", extendedNote.ToString(), date, System.Text.Encoding.UTF8);
         }
 
         /// <summary>
@@ -1885,9 +1885,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                         return new ComposableActionResult(false, actionTitle, abortMsg.Localize());
                     }
                     // External maximum (white) comes first, then external minimum (black), then
-                    // internal reference. Each must finish with NoIssue or the calibration stops.
+                    // internal reference. Each must finish with Reference_Ok or the calibration stops.
                     var res = resService.ExternalMaximumReference().First() as SpectralReferenceMeasurementResult;
-                    if (res == null || res.StatusFlags != SpectralStatusFlags.NoIssue)
+                    if (res == null || res.StatusFlags != CALREFEN.Driver.Constants.ReferenceStatusFlags.Reference_Ok)
                     {
                         return new ComposableActionResult(false, actionTitle, res.DetailedError.Localize());
                     }
@@ -1900,12 +1900,12 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                     }
                     var res2 = resService.ExternalMinimumReference().First() as SpectralReferenceMeasurementResult;
                     
-                    if (res2 == null || res2.StatusFlags != SpectralStatusFlags.NoIssue)
+                    if (res2 == null || res2.StatusFlags != CALREFEN.Driver.Constants.ReferenceStatusFlags.Reference_Ok)
                     {
                         return new ComposableActionResult(false, actionTitle, res2.DetailedError.Localize());
                     }
                     var res3 = resService.InternalReference().First() as SpectralReferenceMeasurementResult;
-                    if (res3 == null || res3.StatusFlags != SpectralStatusFlags.NoIssue)
+                    if (res3 == null || res3.StatusFlags != CALREFEN.Driver.Constants.ReferenceStatusFlags.Reference_Ok)
                     {
                         return new ComposableActionResult(false, actionTitle, res3.DetailedError.Localize());
                     }
