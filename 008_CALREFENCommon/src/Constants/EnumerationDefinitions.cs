@@ -1654,6 +1654,8 @@ namespace CALREFEN.Common.Constants
     [Description("OK")]
     Success = OK,
     [Description("OK")]
+    Okay = OK,
+    [Description("OK")]
     NominalValues = OK,
     [Description("OK")]
     NoLimits = OK,

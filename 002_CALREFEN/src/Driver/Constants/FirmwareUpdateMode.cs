@@ -13,6 +13,16 @@ namespace CALREFEN.Driver.Constants
         /// <summary>
         ///     Only update firmware, maybe add new modules
         /// </summary>
-        Update
+        Update,
+
+        /// <summary>
+        ///     Full installation of all components, as the easy mode of the configuration program starts it
+        /// </summary>
+        EasyModeFull,
+
+        /// <summary>
+        ///     Installation in production, a first time install
+        /// </summary>
+        Production = Initial
     }
 }
