@@ -11,5 +11,8 @@ namespace CALREFEN.Composables
         Read = Single,
         ReadStream = Stream,
         Snapshot = Single,
+        Sequence = Stream,
+        // Measurements repeated on a timer.
+        Timed = 2,
     }
 }

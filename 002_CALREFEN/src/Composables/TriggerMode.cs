@@ -43,6 +43,30 @@ namespace CALREFEN.Composables
 
         [EnumMember(Value = "7")]
         [LocalizedDescription("CALREFEN.Common.TriggerMode.GlassDetection")]
-        GlassDetection = 7
+        GlassDetection = 7,
+
+        [EnumMember(Value = "8")]
+        [LocalizedDescription("CALREFEN.Common.TriggerMode.Trigger")]
+        Trigger = 8,
+
+        [EnumMember(Value = "9")]
+        [LocalizedDescription("CALREFEN.Common.TriggerMode.ExternalBothEdge")]
+        ExternalBothEdge = 9,
+
+        [EnumMember(Value = "10")]
+        [LocalizedDescription("CALREFEN.Common.TriggerMode.FrameDependentExternalBothEdge")]
+        FrameDependentExternalBothEdge = 10,
+
+        [EnumMember(Value = "11")]
+        [LocalizedDescription("CALREFEN.Common.TriggerMode.Manual")]
+        Manual = 11,
+
+        // Names drivers use for the modes above.
+        [LocalizedDescription("CALREFEN.Common.TriggerMode.Software")]
+        Internal = Software,
+        [LocalizedDescription("CALREFEN.Common.TriggerMode.Hardware")]
+        External = Hardware,
+        [LocalizedDescription("CALREFEN.Common.TriggerMode.Hardware")]
+        ExternalRisingEdge = Hardware
     }
 }

@@ -19,7 +19,10 @@ namespace CALREFEN.Driver
     {
         Ok = 0,
         NotRunning = (1 << 0),
-        NoNewData = (1 << 15)
+        NoNewData = (1 << 15),
+        // Slaves missing or failed, and the EtherCAT link not connected.
+        Error = (1 << 1),
+        NoConnection = (1 << 2)
     }
 
     /// <summary>
@@ -74,5 +77,26 @@ namespace CALREFEN.Driver
 
         // 33-127 reserved
         // 133-255 reserved
+
+        // States of the Profibus link itself, above the box codes (0x100 and up).
+        BusOff                                           = 256, // 0x100
+        ReviveTimeOut                                    = 257, // 0x101
+        MaxTelRepExceeded                                = 258, // 0x102
+        BaudrateOutOfRange                               = 259, // 0x103
+        BaudrateAutomaticErr                             = 260, // 0x104
+        NoImageOfThePLCCreatedYet                        = 261, // 0x105
+        NoPLCPresent                                     = 262, // 0x106
+        PLCInBankedMode                                  = 263, // 0x107
+        InitErrorInTheTCISOFTWAREDLL                     = 264, // 0x108
+        MaxNumberOfBoardsExceeded                        = 265, // 0x109
+        IRQAddressInvalid                                = 266, // 0x10A
+        IOAddressInvalid                                 = 267, // 0x10B
+        AddressUsed                                      = 268, // 0x10C
+        DPMMemoryChecksumError                           = 269, // 0x10D
+        OwnBuildCradle                                   = 270, // 0x10E
+        NDISLError                                       = 271, // 0x10F
+
+        // The link runs: no box or link error.
+        Running                                          = Ok,
     }
 }

@@ -33,5 +33,37 @@ namespace CALREFEN.Driver
         // Name the test program uses for refreshing the dark on every external reference.
         [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement")]
         AlwaysAndUpdateStoredExternalReferences = OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement,
+
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.RefUpdateCycle")]
+        RefUpdateCycle = 0x04,
+
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.SampleExchange")]
+        SampleExchange = 0x08,
+
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.RefreshOnlyIfAPropertyChanged")]
+        RefreshOnlyIfAPropertyChanged = 0x10,
+
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.SetDarkOnZero")]
+        SetDarkOnZero = 0x20,
+
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.SetReferenceOnZero")]
+        SetReferenceOnZero = 0x40,
+
+        // Names the MCS600 devices use: the dark is measured with every external reference (for
+        // accuracy), or never (for speed).
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement")]
+        AlwaysMeasure = OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement,
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement")]
+        AlwaysRefresh = OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement,
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement")]
+        MeasureDarkAfterEveryExternalReference = OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement,
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement")]
+        MeasureDarkAfterMeasuringExternalReferences = OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement,
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement")]
+        Accuracy = OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement,
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.Never")]
+        Speed = Never,
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.Never")]
+        None = Never,
     }
 }

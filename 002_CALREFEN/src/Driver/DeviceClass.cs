@@ -22,6 +22,10 @@ namespace CALREFEN.Driver
         CzCanRS232,
         SolvoTiaRS232 = CzCanRS232,
         Simulated = 7,
-        Ethernet = Tcp
+        Mpi4 = 8,
+        Ethernet = Tcp,
+        ETHERNET = Tcp,
+        Ip = Tcp,
+        PciDirect = Pci
     }
 }

@@ -64,6 +64,15 @@ namespace CALREFEN.Driver
         Undefined,
         Idle,
         Measuring,
-        Finished
+        Finished,
+        // The lamp flashes without waiting for a hardware trigger.
+        IgnoringHardwareTrigger,
+        // Names drivers use for the states above.
+        Unknown = Undefined,
+        Uninitialized = Undefined,
+        Ready = Idle,
+        StopTriggerWait = Idle,
+        StartTriggerWait = Measuring,
+        MeasurementComplete = Finished
     }
 }

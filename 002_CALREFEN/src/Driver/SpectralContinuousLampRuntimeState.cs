@@ -10,6 +10,10 @@ namespace CALREFEN.Driver
         Stable,
         Switching,
         // The lamp burns at its nominal power.
-        AtNominalPowerLevel = Stable
+        AtNominalPowerLevel = Stable,
+        Ready = Stable,
+        // The lamp is switched off, or kept on standby.
+        Off = 3,
+        Standby = 4
     }
 }

@@ -31,6 +31,7 @@ namespace CALREFEN.Referencing
         [EnumMember] ExternalReferencingPreparation = 1 << 16,
         [EnumMember] ExternalReferencingBasisPreparation = 1 << 17,
         [EnumMember] Deprecated = 1 << 18,
+        [EnumMember] AssumeReferenceConditionAsFulfilled = 1 << 19,
 
         // Other names that callers use for the members above.
         NoContext = None,

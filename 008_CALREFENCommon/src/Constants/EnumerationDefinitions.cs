@@ -368,6 +368,8 @@ namespace CALREFEN.Common.Constants
     MainStream = 89,
     source_bypass_alternating = 90,
     source_sample_simultaneous = 91,
+    All = 92,
+    Continuous = 93,
     // Other spellings callers use for the members above.
     Reflective = Reflection,
     Trasmissive = Transmission,
@@ -397,6 +399,17 @@ namespace CALREFEN.Common.Constants
     InternMax = MaximumReferenceMeasurementBehaviourIntern,
     [LocalizedDescription("Internal maximum reference")]
     InternalReflectionReference = MaximumReferenceMeasurementBehaviourIntern,
+    // Names the MCS600 and Tec5 drivers use for the members above.
+    [LocalizedDescription("Sample")]
+    Measure = SampleMeasurementBehaviour,
+    [LocalizedDescription("Sample")]
+    SpectralMeasurement = SampleMeasurementBehaviour,
+    [LocalizedDescription("Internal maximum reference")]
+    StandardReference = MaximumReferenceMeasurementBehaviourIntern,
+    [LocalizedDescription("Dark or internal minimum reference")]
+    DarkReference = DarkMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    LightReference = MaximumReferenceMeasurementBehaviour,
   }
 
   /// <summary>
@@ -1263,6 +1276,7 @@ namespace CALREFEN.Common.Constants
     Barrier = 33,
     Luminance = 34,
     Molecular = 35,
+    Db = 36,
     CCD_LINEAR = 25,
     NIR = 26,
     Flat = 27,
@@ -1339,6 +1353,20 @@ namespace CALREFEN.Common.Constants
     [LocalizedDescription("Bypass")]
     ReferenceMeasurement = Bypass,
     SingleSpectralChannel = SingleBeam,
+    // Names the MCS600 devices use for the members above.
+    [LocalizedDescription("Transmission")]
+    T = Transmission,
+    [LocalizedDescription("Reflection")]
+    R = Reflection,
+    SampleA = Sample,
+    Measure = Sample,
+    [LocalizedDescription("Bypass")]
+    Reference1 = Bypass,
+    [LocalizedDescription("Bypass")]
+    B1 = Bypass,
+    [LocalizedDescription("Bypass")]
+    SampleBypass = Bypass,
+    Sb = SingleBeam,
   }
 
   /// <summary>
@@ -1434,6 +1462,14 @@ namespace CALREFEN.Common.Constants
     LampOn = Open,
     [LocalizedDescription("Closed")]
     LampOff = Closed,
+    [LocalizedDescription("Opened")]
+    LightIsMeasuring = Open,
+    [LocalizedDescription("Opened")]
+    Sample = Open,
+    [LocalizedDescription("Opened")]
+    Db = OpenWithSwitching,
+    [LocalizedDescription("Closed")]
+    DarkOnStandby = Closed,
     [LocalizedDescription("Closed")]
     DARK = Closed,
   }
@@ -1559,6 +1595,14 @@ namespace CALREFEN.Common.Constants
     VisNIR = VIS_NIR,
     [Description("VIS-NIR")]
     VisibleNearInfrared = VIS_NIR,
+    [Description("VIS")]
+    SR0_Vis = VIS,
+    [Description("VIS")]
+    SR2_Vis = VIS,
+    [Description("NIR")]
+    SR3_Nir = NIR,
+    [Description("NIR")]
+    IR = NIR,
     // Ranges of their own: explicit numbers from 20 on, clear of the ranges above.
     All = 20,
     VIS_NIR_600 = 21,

@@ -44,5 +44,7 @@ namespace CALREFEN.Common.Data
         LowLevel = Low,
         // No edge selected.
         None = 5,
+        [LocalizedDescription("TriggerEdge.Both")]
+        Any = Both,
     }
 }

@@ -111,5 +111,7 @@ namespace CALREFEN.Common.Data
         LedDarkChip = Bit2,
         [Description("Bit 3")]
         LedDarkMcu = Bit3,
+        [Description("Bit 4")]
+        InputBit04 = Bit4,
     }
 }

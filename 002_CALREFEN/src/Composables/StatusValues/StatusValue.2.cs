@@ -44,7 +44,10 @@ namespace CALREFEN.Composables.StatusValues
         /// <summary>
         /// Value does not change
         /// </summary>
-        Static
+        Static,
+
+        // A plain measured value, generated during run time.
+        Value = Data
     }
 
     /// <summary>

@@ -126,6 +126,41 @@ namespace CALREFEN.Driver.Constants
         /// Remote Corona Plus with unknown type
         /// </summary>
         [Description("Unknown Corona type")]
-        CORONA_UNKNOWN = 23
+        CORONA_UNKNOWN = 23,
+
+        // Corona Plus types of the MCS600 devices and modules.
+        Spot_Reflection26_Remote_VIS_SB_ID = 24,
+        ReflectionRemoteVisNirSingleBeamBasexx = 25,
+        ReflectionRemoteVisNirDoubleBeamBasexx = 26,
+        ReflectionRemoteNir2_2SBId = 27,
+        ReflectionRemoteNir2_2DBId = 28,
+        ReflectionRemoteVisNir2_2SBId = 29,
+        ReflectionRemoteVisNir2_2DBId = 30,
+        PelbeVelVisNirTriple = 31,
+        Reflection45Nir1_9 = 32,
+        ReflectionRemoteNir2_2SB = 33,
+        Spot_Reflection26_Remote_NIR2_2_SB_ID = 34,
+        Spot_Reflection26_Remote_NIR2_2_SB_ID_45R = 35,
+        ReflectionRemoteVisSingleBeam = 36,
+        ReflectionRemoteVisDoubleBeam = 37,
+        ReflectionRemoteVisSingleBeamBasexx = 38,
+        ReflectionRemoteVisDoubleBeamBasexx = 39,
+        Spot_Reflection26_Remote_VIS_SB_ID_45R = 40,
+        Schmidt = 41,
+        CORONA_PLUS_DW_UV_VIS_STD = 42,
+        CORONA_PLUS_DW_VIS_STD = 43,
+        CORONA_PLUS_DW_VIS_NIR_STD = 44,
+        CORONA_PLUS_DW_NIR = 45,
+        CORONA_PLUS_UV_VIS_1 = 46,
+        CORONA_PLUS_UV_VIS_2 = 47,
+        CORONA_PLUS_RAD_VIS = 48,
+        CORONA_PLUS_LUM_VIS = 49,
+        CORONA_PLUS_QE_ATOP = 50,
+
+        // Names the MCS600 devices use for the types above.
+        [Description("Unknown Corona type")]
+        teCoronaPlus_Unknown = CORONA_UNKNOWN,
+        [Description("Not a Corona Plus")]
+        NotAvailable = NOT_CORONA
     }
 }

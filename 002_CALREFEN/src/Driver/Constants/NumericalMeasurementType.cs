@@ -71,6 +71,11 @@ namespace CALREFEN.Driver.Constants
         /// <summary>
         ///     Name used by the clamp drivers for <see cref="Unspecified"/>
         /// </summary>
-        None = Unspecified
+        [LocalizedDescription("Numerical_Value")]
+        None = Unspecified,
+
+        // Another name for Unspecified.
+        [LocalizedDescription("Numerical_Value")]
+        Unknown = Unspecified
     }
 }

@@ -62,6 +62,12 @@ namespace CALREFEN.Driver.Core
 
             [Babel.LocalizedDescriptionAttribute("OFR A10c")]
             OFRA10cLED,
+
+            // Names other drivers use for the lamps above (aliases keep LampTypeNumber).
+            [Babel.LocalizedDescriptionAttribute("CLD 600")]
+            Arc = CLD600,
+            [Babel.LocalizedDescriptionAttribute("BLX")]
+            FlashLamp = BLX,
         };
 
         /// <summary>

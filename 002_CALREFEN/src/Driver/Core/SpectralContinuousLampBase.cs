@@ -65,7 +65,32 @@ namespace CALREFEN.Driver.Core
             OFR104 = 7,
 
             [LocalizedDescription("OFR 104|155 LED")]
-            OFR104LED = 8
+            OFR104LED = 8,
+
+            [LocalizedDescription("Armor lamp")]
+            ArmorLamp = 20,
+
+            [LocalizedDescription("InAl doped")]
+            InAlDoped = 21,
+
+            [LocalizedDescription("PelbeVel additional")]
+            PelbeVelAdditional = 22,
+
+            [LocalizedDescription("Dual beam")]
+            DualBeam = 23,
+
+            [LocalizedDescription("Type 5 with shutter")]
+            Type5_WithShutter = 24,
+
+            [LocalizedDescription("Type 1 without shutter")]
+            Type1_WithoutShutter = 25,
+
+            [LocalizedDescription("Halogen 10 W, 10000 h, 95 % nominal")]
+            Halogen10W_10000h_95pct_nom = 26,
+
+            // No BLX lamp fitted.
+            [LocalizedDescription("LampUnknown")]
+            NoBlx = Unspecified
         }
 
         [ReflectionKnownType]
@@ -157,7 +182,11 @@ namespace CALREFEN.Driver.Core
             CLH600 = 2,
 
             [LocalizedDescription("CLH 606 PelbeVel")]
-            CLH606 = 4
+            CLH606 = 4,
+
+            // The lamp is switched off, no type set.
+            [LocalizedDescription("LampUnknown")]
+            LampType_Continous_Off = Unspecified
         }
 
         #endregion private classes

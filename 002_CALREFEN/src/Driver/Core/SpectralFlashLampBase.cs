@@ -89,7 +89,11 @@ namespace CALREFEN.Driver.Core
             BLXF = 10,
 
             [LocalizedDescription("BLX CZ6")]
-            BLXCZ6 = 12
+            BLXCZ6 = 12,
+
+            // No type set.
+            [LocalizedDescription("Unspecified")]
+            Undefined = Unspecified
         }
 
         #endregion

@@ -20,5 +20,8 @@ namespace CALREFEN.Driver.MeasurementUnits
         /// </summary>
         [LocalizedDescription("OFR 155")]
         Ofr155 = 155,
+
+        [LocalizedDescription("OFR 104")]
+        OfrType104 = Ofr104,
     }
 }
