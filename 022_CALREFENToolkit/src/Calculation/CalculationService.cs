@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Threading;
 using CALREFEN.Babel;
 using CALREFEN.Common;
-using CALREFEN.Common.Conventions;
 using CALREFEN.Common.Logging;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Math.Calculation;

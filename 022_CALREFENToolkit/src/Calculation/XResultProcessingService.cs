@@ -8,7 +8,6 @@ using CALREFEN.Babel;
 using CALREFEN.Common;
 using CALREFEN.Common.Logging;
 using CALREFEN.Composables;
-using CALREFEN.Wrappers.MathWrappers.Calculation;
 using CALREFEN.Toolkit.Model;
 using CALREFEN.Toolkit.Process;
 using CALREFEN.Toolkit.Product;

@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using CALREFEN.Math;
 using CALREFEN.Babel;
 using CALREFEN.Common;
-using CALREFEN.Security;
-using CALREFEN.Wrappers.MathWrappers.Calculation;
 using CALREFEN.Toolkit.Model;
 using CALREFEN.Toolkit.SystemComponent;
 using CALREFEN.Toolkit.TaskManagement;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CALREFEN.Applications.Interfaces.ResultProcessing;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Logging;
 using CALREFEN.Math.Calculation;

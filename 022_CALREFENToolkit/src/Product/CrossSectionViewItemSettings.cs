@@ -3,7 +3,6 @@ using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using CALREFEN.Babel;
 using CALREFEN.Common;
-using CALREFEN.Common.Components;
 using CALREFEN.Math;
 using CALREFEN.Toolkit.Product.Theming;
 

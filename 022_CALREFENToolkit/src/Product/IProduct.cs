@@ -1,6 +1,5 @@
 using CALREFEN.Common;
 using CALREFEN.Math.Calculation;
-using CALREFEN.Signals;
 
 namespace CALREFEN.Toolkit.Product
 {

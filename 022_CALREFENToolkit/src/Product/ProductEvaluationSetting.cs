@@ -1,6 +1,5 @@
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Reflection;
-using CALREFEN.Common.Reflection.Data.Serialization;
 using CALREFEN.Math;
 using CALREFEN.Math.Calculation;
 using System;

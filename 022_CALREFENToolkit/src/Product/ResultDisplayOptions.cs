@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using CALREFEN.Common;
-using CALREFEN.Common.Xml;
 
 namespace CALREFEN.Toolkit.Product
 {

@@ -2,7 +2,6 @@ using System;
 using System.Xml.Serialization;
 using System.Runtime.Serialization;
 using CALREFEN.Common;
-using CALREFEN.SharedSettings;
 using CALREFEN.Toolkit.Product.Theming;
 
 namespace CALREFEN.Toolkit.Product

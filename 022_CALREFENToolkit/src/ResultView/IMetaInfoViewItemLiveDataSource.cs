@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using CALREFEN.Common;
 using CALREFEN.Common.Reflection;
-using CALREFEN.DataObjects;
 using CALREFEN.Exceptions;
 using CALREFEN.Math.Calculation;
 using CALREFEN.Toolkit.Product;

@@ -1,6 +1,5 @@
 using System;
 using CALREFEN.Math;
-using CALREFEN.Signals;
 using CALREFEN.Toolkit.Calculation;
 using CALREFEN.Toolkit.Product;
 

@@ -2,7 +2,6 @@ using System;
 using System.ServiceModel;
 using CALREFEN.Common;
 using CALREFEN.Common.Reflection;
-using CALREFEN.DataObjects;
 using CALREFEN.Exceptions;
 
 namespace CALREFEN.Toolkit.ResultView

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CALREFEN.Math;
-using CALREFEN.Signals;
 using CALREFEN.Toolkit.Product;
 
 namespace CALREFEN.Toolkit.ResultView

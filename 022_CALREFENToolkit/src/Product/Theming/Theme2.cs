@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
-using CALREFEN.Common.Persistence;
 
 namespace CALREFEN.Toolkit.Product.Theming
 {
