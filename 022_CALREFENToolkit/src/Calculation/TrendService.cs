@@ -93,6 +93,25 @@ namespace CALREFEN.Toolkit.Calculation
 			return result.CreateTrendResult( result.Info.Clone(), trend.Trend );
 		}
 
+		/// <summary>
+		/// Adds each result; the collection holds the trend results of those that feed a trend.
+		/// </summary>
+		public ResultCollection AddResults( ResultCollection results )
+		{
+			var trendResults = new ResultCollection();
+			foreach ( var trendResult in results.Select( AddResult ).Where( trendResult => trendResult != null ) )
+			{
+				trendResults.Add( trendResult );
+			}
+
+			return trendResults;
+		}
+
+		public IResult GetTrend( string resultName )
+		{
+			throw new NotImplementedException();
+		}
+
 		#endregion
 	}
 }
