@@ -17,7 +17,7 @@ namespace CALREFEN.Referencing
     /// <summary>
     /// Note: Since this class may be used in a concurrent way, each public method needs to be thread-safe. Lock on <see cref="_db"/> before doing anything.
     /// </summary>
-    internal sealed class DatabaseReferenceHistoryService : IReferenceHistoryServiceV2, IDisposable
+    public sealed class DatabaseReferenceHistoryService : IReferenceHistoryServiceV2, IDisposable
     {
         private readonly string _basePath;
         private readonly IEnumerable<(string ProcessControllerName, IMeasurementUnit MeasurementUnit)> _measurementUnits;
@@ -341,7 +341,7 @@ namespace CALREFEN.Referencing
             // trailing padding trimmed and characters invalid in file paths replaced by "_", so
             // the same unit, device and profile always map to the same key and it can also serve
             // as a directory name.
-            unitKey = FileSystemUtility.RemoveInvalidFilePathCharacters(Convert.ToBase64String($"{ unit.UniqueID } { deviceSerial } { profileName }".ToGuidHash().ToByteArray()), "_").TrimEnd('=');
+            unitKey = FileSystemUtility.RemoveInvalidFilePathCharacters(Convert.ToBase64String($"{ unit.UniqueID } { deviceSerial } { profileName }".GenerateFromString().ToByteArray()), "_").TrimEnd('=');
 
             return true;
 
