@@ -496,7 +496,7 @@ namespace CALREFEN.Driver.MCS600
                 // Waits until at least 500 ms have passed since the last stop on this slot. For
                 // example, a stop 120 ms ago gives a sleep of 380 ms, and a stop 600 ms ago gives
                 // no wait.
-                int nInMiliSeconds = (int)Math.Max(500 - tdiff.TotalMilliseconds, 0);
+                int nInMiliSeconds = (int)System.Math.Max(500 - tdiff.TotalMilliseconds, 0);
                 if (nInMiliSeconds > 0)
                 {
                     Thread.Sleep(nInMiliSeconds);

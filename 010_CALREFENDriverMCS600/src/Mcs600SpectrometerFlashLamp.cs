@@ -69,13 +69,15 @@ namespace CALREFEN.Driver.MCS600
             protected set => _runtimeState = value;
         }
 
+        public override int LampState { get; protected set; }
+
         private bool IsSingleMeasurement
         {
             get;
             set;
         }
 
-        public override AutoWaveRangeDetection.LampType LampType => Type;
+        public override AutoWaveRangeDetection.LampType LampType => (AutoWaveRangeDetection.LampType)Type;
 
         /// <inheritdoc />
         public override void PreSubcomponentsInit()
@@ -117,7 +119,7 @@ namespace CALREFEN.Driver.MCS600
             Frame.GetSlotInfo(SlotIndex, ref _info);
 
             // adapter for the error-bug in flash lamp adapter firmware version 2.5
-            fixed (byte* ptrByte = &_info.mcon_info.fw_version.FixedElementField)
+            fixed (byte* ptrByte = _info.mcon_info.fw_version)
             {
                 // The first two firmware version bytes 2 and 5 select the burst count correction
                 // in TransmitPara.

@@ -414,10 +414,10 @@ public class FrameScan
         {
             // Flash is detected by "BLX" in the first 30 characters of either the firmware build
             // string or the second string, case-insensitively.
-            bool bIsFlash = (EthspecOem.GetDescription(&pMcon.fw_build_string.FixedElementField, 30)).ToUpper().Contains("BLX");
+            bool bIsFlash = (EthspecOem.GetDescription(pMcon.fw_build_string, 30)).ToUpper().Contains("BLX");
 
             if (!bIsFlash)
-                bIsFlash = (EthspecOem.GetDescription(&pMcon.ues_string.FixedElementField, 30)).ToUpper().Contains("BLX");
+                bIsFlash = (EthspecOem.GetDescription(pMcon.ues_string, 30)).ToUpper().Contains("BLX");
 
             return bIsFlash;
         }

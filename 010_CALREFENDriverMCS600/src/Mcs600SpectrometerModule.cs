@@ -224,7 +224,7 @@ namespace CALREFEN.Driver.MCS600
         // CORONA header with persistent autoreference channel information
         if (DoHasAutoRef(ref eep))
         {
-          fixed (double* pc = &eep.coeffs.FixedElementField)
+          fixed (double* pc = eep.coeffs)
           {
             for (int ne = 0; ne < 3; ne++)
             {
@@ -246,7 +246,7 @@ namespace CALREFEN.Driver.MCS600
       else if ((eep.flags & 2) != 0)
       {
         // spectrometer header with custom coefficients
-        fixed (double* pc = &eep.c.FixedElementField)
+        fixed (double* pc = eep.c)
         {
           for (int ne = 0; ne < 5; ne++)
           {
@@ -257,7 +257,7 @@ namespace CALREFEN.Driver.MCS600
       else
       {
         // spectrometer header with default coefficients
-        fixed (double* pc = &eep.coeffs.FixedElementField)
+        fixed (double* pc = eep.coeffs)
         {
           for (int ne = 0; ne < 3; ne++)
           {

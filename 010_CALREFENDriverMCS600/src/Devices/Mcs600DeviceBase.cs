@@ -373,7 +373,7 @@ namespace CALREFEN.Driver.MCS600.Devices
 
                 unit.VerifyDeltaTemperature = false; //No thermometers available.
 
-                DriverComposableFactory.CreateSpectralMeasurementChannel(unit, modules, lamps, multiplexers, internalMaximumReferenceSupport, isTransmission, isGarmerioSS, isLampAlwaysOn);
+                DriverComposableFactory.CreateSpectralMeasurementChannel(unit, modules, lamps, multiplexers, internalMaximumReferenceSupport, isTransmission, isGarmerioSS, isLampAlwaysOn, false);
             }
             catch (Exception)
             {
@@ -430,7 +430,7 @@ namespace CALREFEN.Driver.MCS600.Devices
                     lamps.Add(mcsLamp);
                 }
 
-                DriverComposableFactory.CreateSpectralMeasurementChannel(unit, modules, lamps, multiplexers, false, isTransmission, false, isLampAlwaysOn);
+                DriverComposableFactory.CreateSpectralMeasurementChannel(unit, modules, lamps, multiplexers, false, isTransmission, false, isLampAlwaysOn, false);
             }
             catch (Exception)
             {
@@ -444,8 +444,8 @@ namespace CALREFEN.Driver.MCS600.Devices
             // Adjusts configuration properties on this device after the channel is built.
             var propertiesToHide = ((IComposable)this).ComposableProperties;
 
-            ComposableBase.ShowConfigurationProperty(propertiesToHide, "DeviceSwitchingTimeMs");//No multiplexer
-            ComposableBase.ShowConfigurationProperty(propertiesToHide, "DefaultMeasuringBeamState");
+            ComposableBase.ShowConfigurationProperty(propertiesToHide, "DeviceSwitchingTimeMs", false);//No multiplexer
+            ComposableBase.ShowConfigurationProperty(propertiesToHide, "DefaultMeasuringBeamState", false);
 
             if (createDio)
             {

@@ -46,7 +46,7 @@ namespace CALREFEN.Driver.MCS600.Devices
         {
             // Lists the IP addresses of every interface that matches the MCS600 hardware UID
             // pattern; the array is empty when none is found.
-            return HardwareAutoScan.ScanInterfaces(HardwareUidPatternMcs600, allowMultipleInterfaces: true).Select(n => n.DeviceIPAddress).ToArray();
+            return HardwareAutoScan.ScanInterfaces(HardwareUidPatternMcs600, true).Select(n => n.DeviceIPAddress).ToArray();
         }
 
         /// <inheritdoc/>

@@ -38,7 +38,7 @@ namespace CALREFEN.Driver.MCS600.Devices
         /// <inheritdoc />
         public override string[] GetAvailableDeviceAdresses()
         {
-            return HardwareAutoScan.ScanInterfaces(HardwareUidPatternMcs600, allowMultipleInterfaces: true).Select(n => n.DeviceIPAddress).ToArray();
+            return HardwareAutoScan.ScanInterfaces(HardwareUidPatternMcs600, true).Select(n => n.DeviceIPAddress).ToArray();
         }
 
         /// <inheritdoc/>

@@ -38,7 +38,7 @@ namespace CALREFEN.Driver.MCS600.Devices
       channel.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior.AlwaysRefresh;
       channel.HasBlueLed = true; // Commercialized device with blue led
 
-      channel.Type = MeasurementUnits.OfrType.Ofr104;
+      channel.Type = CALREFEN.Driver.MeasurementUnits.OfrType.Ofr104;
       // The digital channels must be moved before the swiveling white is prepared on input bit 4.
       this.MoveDioChannelsToMeasurementUnit(channel);
       this.PrepareSwivelingWhite(channel, WordBitMask.InputBit04, WordBitMask.InputBit04);

@@ -39,7 +39,7 @@ namespace CALREFEN.Driver.MCS600.Devices
       DeviceAddress = "192.168.0.100"; // used for all devices which where not saved
       channel.HasBlueLed = true; // Commercialized device with blue led
 
-      channel.Type = MeasurementUnits.OfrType.Ofr104;
+      channel.Type = CALREFEN.Driver.MeasurementUnits.OfrType.Ofr104;
       // The digital channels move to the channel before the swiveling white is prepared, which
       // reads bit 4 for both of its inputs.
       this.MoveDioChannelsToMeasurementUnit(channel);

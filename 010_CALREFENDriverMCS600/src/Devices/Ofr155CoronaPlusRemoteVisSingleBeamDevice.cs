@@ -43,11 +43,11 @@ namespace CALREFEN.Driver.MCS600.Devices
       this.SetDefaultLampIndex(2); // halogen needed for OFR104
       channel.HasBlueLed = true; // Commercialized device with blue led
 
-      channel.Type = MeasurementUnits.OfrType.Ofr155;
+      channel.Type = CALREFEN.Driver.MeasurementUnits.OfrType.Ofr155;
 
       this.MoveDioChannelsToMeasurementUnit(channel);
       // No input bits are passed here, unlike in the combined beam devices.
-      this.PrepareSwivelingWhite(channel);
+      this.PrepareSwivelingWhite(channel, WordBitMask.None, WordBitMask.None);
       this.PrepareOthers(channel);
       this.LampTypeContinous600 = SpectralContinuousLampBase.LampTypeContinous600.Halogen10W_10000h_95pct_nom; // OFR 104 lamp
       this.LampShutterSwitchingTimeMs =  500; // vis: on OFR104 short on time needed, so other brighter OFRs are also fast if not too bright --> 500
