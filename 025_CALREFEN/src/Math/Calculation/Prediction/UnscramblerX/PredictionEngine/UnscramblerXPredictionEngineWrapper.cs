@@ -130,12 +130,12 @@ namespace CALREFEN.Math.Calculation.Prediction.UnscramblerX.PredictionEngine
         }
 
         /// <summary>
-        /// Any code other than Success becomes an exception that carries the code, so callers can
+        /// Any code other than OLP_OK becomes an exception that carries the code, so callers can
         /// react to a specific error such as a password error.
         /// </summary>
         private static void ThrowIfFailed(UnscramblerXPredictionEngineErrorCode error)
         {
-            if (error != UnscramblerXPredictionEngineErrorCode.Success)
+            if (error != UnscramblerXPredictionEngineErrorCode.OLP_OK)
             {
                 throw new UnscramblerXPredictionEngineException(error, error.GetErrorString());
             }
