@@ -54,5 +54,22 @@ namespace CALREFEN.Math.Calculation.Prediction.UnscramblerX.Core
                     throw new Exception("Unknown OLUP Result Level.");
             }
         }
+
+        /// <summary>
+        /// The lowest level, from Level0 up, whose available result types hold all the given
+        /// types. Types no level offers give Level5.
+        /// </summary>
+        public static UnscramblerXResultLevel GetLowestResultLevelForTypes(this UnscramblerXResultType[] resultTypes)
+        {
+            for (var level = UnscramblerXResultLevel.Level0; level < UnscramblerXResultLevel.Level5; level++)
+            {
+                if (Array.TrueForAll(resultTypes, x => Array.IndexOf(level.GetAvailableResultTypes(), x) >= 0))
+                {
+                    return level;
+                }
+            }
+
+            return UnscramblerXResultLevel.Level5;
+        }
     }
 }
