@@ -9,7 +9,7 @@ namespace CALREFEN.Composables.StatusValues
     /// Describes a status value property as attribute of a class
     /// </summary>
     [AttributeUsage(AttributeTargets.Property)]
-    internal sealed class StatusValuePropertyAttribute : Attribute
+    public sealed class StatusValuePropertyAttribute : Attribute
     {
         /// <summary>
         /// Status value ID
@@ -41,8 +41,8 @@ namespace CALREFEN.Composables.StatusValues
         /// </summary>
         /// <param name="name">Status value ID</param>
         /// <param name="valueClass">Status value classification</param>
-        /// <param name="valueScope">Status value scope</param>
-        public StatusValuePropertyAttribute(string name, StatusValueClass valueClass, StatusValueScope valueScope)
+        /// <param name="valueScope">Status value scope; by default the whole application</param>
+        public StatusValuePropertyAttribute(string name, StatusValueClass valueClass, StatusValueScope valueScope = StatusValueScope.Application)
         {
             // DisplayName defaults to the ID until the named property is set.
             Name = name;
