@@ -67,23 +67,23 @@ namespace CALREFEN.Driver.Beckhoff
         #region Subcomponents
 
         [ComposableLink(ComposableKind.DigitalInputChannel, new string[] {
-                         "BeckhoffKl1408DigIn" }, targetMinOccurences: 1)]
+                         "BeckhoffKl1408DigIn" }, minChildren: 1)]
         public IComposableCollection<IDigitalInputChannel> DigitalInputChannels
         { get; set; }
         [ComposableLink(ComposableKind.DigitalOutputChannel, new string[] {
-                        "BeckhoffKl2408DigOut" }, targetMinOccurences: 2)]
+                        "BeckhoffKl2408DigOut" }, minChildren: 2)]
         public IComposableCollection<IDigitalOutputChannel> DigitalOutputChannels
         { get; set; }
 
         [ComposableLink(ComposableKind.NumericalInputChannel, new string[] {
                         "BeckhoffKl3xxxAnalogInPort",
                         "BeckhoffKl3681VoltageInPort",
-                        "BeckhoffKl3681CurrentInPort" }, targetMinOccurences: 3)]
+                        "BeckhoffKl3681CurrentInPort" }, minChildren: 3)]
         public IComposableCollection<INumericalInputChannel> NumericalInputChannels
         { get; set; }
 
         [ComposableLink(ComposableKind.NumericalOutputChannel, new string[] {
-                        "BeckhoffKl4022AnalogOutPort" }, targetMinOccurences: 4)]
+                        "BeckhoffKl4022AnalogOutPort" }, minChildren: 4)]
         public IComposableCollection<INumericalOutputChannel> NumericalOutputChannels
         { get; set; }
         #endregion
@@ -123,7 +123,7 @@ namespace CALREFEN.Driver.Beckhoff
                 foreach (IComposable composable in composables)
                 {
                     numberOfChannelsCreated++;
-                    this.AddLink(composable, createBackLink: false);
+                    this.AddLink(composable, false);
                 }
             }
             // The terminal names are joined with " | ", for example "KL1408 | KL2408"; the result
@@ -211,12 +211,12 @@ namespace CALREFEN.Driver.Beckhoff
                             BeckhoffKl3681VoltageInputChannel input = new BeckhoffKl3681VoltageInputChannel();
                             input.Name = $"{clamp.GenericRootName} (Clamp {clampPosition} - Voltage)";
                             input.Port = 1;
-                            input.AddLink(clamp, createBackLink: false);
+                            input.AddLink(clamp, false);
                             composables.Add(input);
                             BeckhoffKl3681CurrentInputChannel input2 = new BeckhoffKl3681CurrentInputChannel();
                             input2.Name = $"{clamp.GenericRootName} (Clamp {clampPosition} - Current)";
                             input2.Port = 1;
-                            input2.AddLink(clamp, createBackLink: false);
+                            input2.AddLink(clamp, false);
                             composables.Add(input2);
                         }
                         else
@@ -226,7 +226,7 @@ namespace CALREFEN.Driver.Beckhoff
                             // for example "(Clamp 3 - Port 2)".
                             input.Name = $"{clamp.GenericRootName} (Clamp {clampPosition} - Port {u})";
                             input.Port = u;
-                            input.AddLink(clamp, createBackLink: false);
+                            input.AddLink(clamp, false);
                             composables.Add(input);
                         }
                     }
@@ -257,7 +257,7 @@ namespace CALREFEN.Driver.Beckhoff
                             BeckhoffKl4xxxNumericalOutputChannel output = new BeckhoffKl4xxxNumericalOutputChannel();
                             output.Name = $"{clamp.GenericRootName} (Clamp {clampPosition} - Port {u})";
                             output.Port = u;
-                            output.AddLink(clamp, createBackLink: false);
+                            output.AddLink(clamp, false);
                             composables.Add(output);
                         }
                     }
@@ -275,7 +275,7 @@ namespace CALREFEN.Driver.Beckhoff
             // channels created above link to a clamp that is still being completed.
             clamp.Name = $"{clamp.GenericRootName} (Clamp {clampPosition})";
             clamp.Clamp = clampPosition;
-            clamp.AddLink(bk9000, createBackLink: false);
+            clamp.AddLink(bk9000, false);
             return composables.ToArray();
         }
         /// <summary>

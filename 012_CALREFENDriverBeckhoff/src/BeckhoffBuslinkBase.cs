@@ -1,4 +1,5 @@
 using CALREFEN.Babel;
+using CALREFEN.Composables;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Logging;
 using CALREFEN.Driver.Constants;

@@ -34,7 +34,7 @@ namespace CALREFEN.Driver.Beckhoff
         public uint NumberOfDataBytesInPort { get; private set; }
 
         public BeckhoffClampConfig(BusChannelType clampType, uint clamp, uint numberOfPorts, 
-            uint dataByteOffsetInPort, uint numberOfDataBytesInPort, BusDirection direction)
+            uint dataByteOffsetInPort, uint numberOfDataBytesInPort, BusDirection direction = BusDirection.None)
         {
             ClampType = clampType;
             // ClampDirection stays None here whatever direction is passed; direction only chooses
@@ -173,7 +173,7 @@ namespace CALREFEN.Driver.Beckhoff
                     break;
                 case BusChannelType.DigitalIO:
                     // For digital clamps each bit is one channel.
-                    NumberOfChannels = Math.Max(NumberOfInBits, NumberOfOutBits);
+                    NumberOfChannels = System.Math.Max(NumberOfInBits, NumberOfOutBits);
                     break;
                 default:
                     NumberOfChannels = 0;

@@ -187,8 +187,8 @@ namespace CALREFEN.Driver.Beckhoff
                 fileName = Path.Combine(xmlDir, fileName);
             }
             // Waits with no timeout until the user answers the save dialog.
-            var response = (SaveFileDialogResponse)inputRequestManager.RequestAndWaitForResponse(new SaveFileDialogRequest(scope:InputRequestScope.Global, title:"Save".ToLocalizableText(), filter:@"XML Files|*.xml|All Files|*.*".ToLocalizableText(),
-                    initialFileName:fileName)
+            var response = (SaveFileDialogResponse)inputRequestManager.RequestAndWaitForResponse(new SaveFileDialogRequest(group:null, scope:InputRequestScope.Global, title:"Save".ToLocalizableText(), filter:@"XML Files|*.xml|All Files|*.*".ToLocalizableText(),
+                    fileName:fileName)
                     , TimeSpan.MaxValue, cancelSource.Token);
 
             if(response?.IsCancelled == false)
@@ -402,8 +402,8 @@ namespace CALREFEN.Driver.Beckhoff
 
                 // IPAddress.Parse throws on a malformed property value; the general catch below
                 // swallows that.
-                IPAddress reqIp = IPAddress.Parse(EtherCAT_IpAddress);
-                IPAddress reqMask = IPAddress.Parse(EtherCAT_SubnetMask);
+                IPAddress reqIp = System.Net.IPAddress.Parse(EtherCAT_IpAddress);
+                IPAddress reqMask = System.Net.IPAddress.Parse(EtherCAT_SubnetMask);
 
                 if (!reqIp.Equals(currentIpAddress) || !reqMask.Equals(currentMask))
                 {

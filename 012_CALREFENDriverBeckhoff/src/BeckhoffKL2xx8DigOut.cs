@@ -80,7 +80,7 @@ namespace CALREFEN.Driver.Beckhoff
       "BeckhoffEtherCATInterface",
       "BeckhoffAmsLink",
       "BeckhoffBk9000Type"
-    }, 0, 1, minComposableCount: 1)]
+    }, 0, 1, 1)]
     public IComposableCollection<IBuslink> BusCouplers { get; set; }
 
 

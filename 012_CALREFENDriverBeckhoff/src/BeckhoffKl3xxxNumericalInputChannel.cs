@@ -41,7 +41,7 @@ namespace CALREFEN.Driver.Beckhoff
       new[]
       {
               "BeckhoffKl3xx1AnalogIn", "BeckhoffKl3xx2AnalogIn", "BeckhoffKl3xx4AnalogIn"
-      }, minComposableCount: 1)]
+      }, minChildren: 1)]
     public virtual IComposableCollection<BeckhoffKl3xxxClamp> Clamps { get; set; }
 
     /// <summary>

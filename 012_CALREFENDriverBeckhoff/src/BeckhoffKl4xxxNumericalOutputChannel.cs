@@ -43,7 +43,7 @@ namespace CALREFEN.Driver.Beckhoff
       new[]
       {
               "BeckhoffKl4xx1AnalogOut", "BeckhoffKl4022AnalogOut", "BeckhoffKl4xx4AnalogOut"
-      }, minComposableCount: 1)]
+      }, minChildren: 1)]
     public IComposableCollection<BeckhoffKl4xxxClamp> Clamps { get; set; }
 
 
