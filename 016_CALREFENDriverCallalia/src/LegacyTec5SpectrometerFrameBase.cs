@@ -474,8 +474,8 @@ namespace CALREFEN.Driver.Callalia
                 {
                     hwInfo.Pixels = hw.scSensor[0].sSensorLength;
                     // For example, sSensorBinAreas = 0 gives BinningRows = 1.
-                    hwInfo.BinningRows = (short) Math.Max(hw.scSensor[0].sSensorBinAreas, 1);
-                    hwInfo.PhysRows = (short) Math.Max(hw.scSensor[0].sSensorPhysRows, 1);
+                    hwInfo.BinningRows = (short) System.Math.Max(hw.scSensor[0].sSensorBinAreas, 1);
+                    hwInfo.PhysRows = (short) System.Math.Max(hw.scSensor[0].sSensorPhysRows, 1);
 
                     var sp = new LegacyCSDACQ32MP.SENSORPARAMS_X();
                     sp.lSize = Marshal.SizeOf(sp);
@@ -702,7 +702,7 @@ namespace CALREFEN.Driver.Callalia
                 fIntegTimeMs /= _flashNumb;
                 // Integration time is written only if it moved by more than 0.001 ms and the
                 // average write, if any, succeeded.
-                if (0 == retVal && Math.Abs(_lastIntegTimeMs - fIntegTimeMs) > 0.001)
+                if (0 == retVal && System.Math.Abs(_lastIntegTimeMs - fIntegTimeMs) > 0.001)
                 {
                     retVal = LibToUse.ParaSetIntegrationTime(ref fIntegTimeMs, DeviceIndex);
                     _lastIntegTimeMs = fIntegTimeMs;

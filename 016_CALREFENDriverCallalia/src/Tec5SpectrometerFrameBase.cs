@@ -684,8 +684,8 @@ namespace CALREFEN.Driver.Callalia
                         hwInfo.Pixels = hwSettings.scSensor[0].sSensorLength;
                         // Row and binning counts are clamped to at least 1, so a zero or negative
                         // value in the config still gives one row.
-                        hwInfo.BinningRows = Math.Max(hwSettings.scSensor[0].sSensorBinAreas, (short)1);
-                        hwInfo.PhysRows = Math.Max(hwSettings.scSensor[0].sSensorPhysRows, (short)1);
+                        hwInfo.BinningRows = System.Math.Max(hwSettings.scSensor[0].sSensorBinAreas, (short)1);
+                        hwInfo.PhysRows = System.Math.Max(hwSettings.scSensor[0].sSensorPhysRows, (short)1);
                         CSDACQ32MP.SENSORPARAMS_X sensorParams = new CSDACQ32MP.SENSORPARAMS_X();
                         sensorParams.lSize = Marshal.SizeOf(typeof(CSDACQ32MP.SENSORPARAMS_X));
                         // Leaves res from this call, so a positive result from the hardware config
@@ -989,7 +989,7 @@ namespace CALREFEN.Driver.Callalia
                     fIntegTimeMs /= _flashNumb;
                     // Integration time is only sent when it differs from the last value by more
                     // than 0.001 ms, and only if the count call succeeded.
-                    if (0 == result && Math.Abs(_lastIntegTimeMs - fIntegTimeMs) > 0.001)
+                    if (0 == result && System.Math.Abs(_lastIntegTimeMs - fIntegTimeMs) > 0.001)
                     {
                         result = LibToUse.ParaSetIntegrationTime(ref fIntegTimeMs, _deviceIndex);
                         _lastIntegTimeMs = fIntegTimeMs;

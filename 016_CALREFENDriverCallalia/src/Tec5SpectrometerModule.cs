@@ -139,7 +139,7 @@ namespace CALREFEN.Driver.Callalia
 			// Calc wavelength array:
 			double[] wl = new double[_pixels];
 			// Also sets _invertedWavelengthOrder, which later decides whether data are reversed.
-			EvalWavelengthFromPolynomialFit(_hwInfo.CalibCoeff, wl, true, true, ref _invertedWavelengthOrder);
+			EvalWavelengthFromPolynomialFit(_hwInfo.CalibCoeff, wl, true, true, out _invertedWavelengthOrder);
 			MeasurementParameter["WavelengthArray"].Value = wl;
 			MeasurementParameter["ReversedOrder"].Value = _invertedWavelengthOrder;
 
