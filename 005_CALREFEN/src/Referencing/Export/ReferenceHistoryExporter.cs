@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using OfficeOpenXml;
+using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Repository;
 using CALREFEN.Common.Utility;
 using CALREFEN.Driver.Spectrometer;
@@ -51,9 +52,9 @@ namespace CALREFEN.Referencing.Export
             ws.Write(map.GetCellRightOf("Temperatur überwachen"), srm.InternalReferenceSettings.VerifyDeltaTemperature);
             ws.Write(map.GetCellRightOf("Kritische Temperaturdifferenz"), srm.InternalReferenceSettings.DeltaTemperatureInGrad);
             ws.Write(map.GetCellRightOf("Max. Zeit zw. Messungen (intern)"), srm.InternalReferenceSettings.MaxRefreshTimeInSecondsForInternalReference);
-            ws.Write(map.GetCellRightOf("Karenzzeit (intern)"), srm.InternalReferenceSettings.KarenzTimeInSecondsForInternalReference);
+            ws.Write(map.GetCellRightOf("Karenzzeit (intern)"), srm.InternalReferenceSettings.DefermentPeriodForInternalReference);
             ws.Write(map.GetCellRightOf("Max. Zeit zw. Messungen (extern)"), srm.ExternalReferenceSettings.MaxRefreshTimeInSecondsForExternalReference);
-            ws.Write(map.GetCellRightOf("Karenzzeit (extern)"), srm.ExternalReferenceSettings.KarenzTimeInSecondsForExternalReference);
+            ws.Write(map.GetCellRightOf("Karenzzeit (extern)"), srm.ExternalReferenceSettings.DefermentPeriodForExternalReference);
             ws.Write(map.GetCellRightOf("Minimumreferenz ignorieren"), srm.ExternalReferenceSettings.IgnoresMinimumReferenceForNormalization);
             ws.Write(map.GetCellRightOf("Integrationszeitschwelle"), srm.ReferenceMeasurementSettings.CriticalIntegrationTime);
             // Offset 3 writes the matching verify flag on the same row as the threshold value.
@@ -150,9 +151,9 @@ namespace CALREFEN.Referencing.Export
                         var spectrum = compensationData[i - 1];
 
                         worksheet.Write(map.GetCellRightOf("IntegrationTimes", i),
-                            spectrum.ExtendedInfo.MetaData.ListMetaInfoModule.First().IntegTimeMsOrFlashNumber);
+                            spectrum.ExtendedInfo.ListMetaInfoModule.First().IntegTimeMs);
                         worksheet.Write(map.GetCellRightOf("Timestamps", i), spectrum.TimeStamp);
-                        worksheet.Write(map.GetCellRightOf("TemperatureInGrad", i), spectrum.ExtendedInfo.Temperature);
+                        worksheet.Write(map.GetCellRightOf("TemperatureInGrad", i), spectrum.ExtendedInfo.DeviceTemperature);
 
                         worksheet.Write(topLeftAddress.AdvanceRight(i), spectrum.GetLine(0));
                     }
