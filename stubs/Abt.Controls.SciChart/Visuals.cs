@@ -11,6 +11,7 @@ using Abt.Controls.SciChart.Model.DataSeries;
 using Abt.Controls.SciChart.Numerics;
 using Abt.Controls.SciChart.Rendering.Common;
 using Abt.Controls.SciChart.Visuals;
+using Abt.Controls.SciChart.Visuals.Annotations;
 using Abt.Controls.SciChart.Visuals.Axes;
 using Abt.Controls.SciChart.Visuals.RenderableSeries;
 
@@ -74,6 +75,7 @@ namespace Abt.Controls.SciChart.Visuals
 
         public AxisCollection YAxes { get; } = new AxisCollection();
         public ObservableCollection<IRenderableSeries> RenderableSeries { get; } = new ObservableCollection<IRenderableSeries>();
+        public AnnotationCollection Annotations { get; } = new AnnotationCollection();
         public bool IsSuspended => _suspendCount > 0;
 
         public IUpdateSuspender SuspendUpdates()

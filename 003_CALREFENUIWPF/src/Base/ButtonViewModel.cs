@@ -67,7 +67,7 @@ namespace CALREFEN.UI.WPF.Base
         }
 
         public ButtonViewModel([NotNull] string name, [CanBeNull] LazyLocalizationString header, 
-            [CanBeNull] System.Windows.Input.ICommand command)
+            [CanBeNull] System.Windows.Input.ICommand command = null)
         {
             Name = name;
             Header = header;

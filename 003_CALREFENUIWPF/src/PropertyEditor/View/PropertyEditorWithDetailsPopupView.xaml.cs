@@ -97,7 +97,7 @@ public partial class PropertyEditorWithDetailsPopupView : UserControl
 
         // The container's centre is compared with the window's centre; a container in the left
         // half opens the popup to the right.
-        if (CreateCalrefenRect(browsePopupControlCenterControl!.TransformToAncestor(window).TransformBounds(new Rect(0, 0, browsePopupControlCenterControl.ActualWidth, browsePopupControlCenterControl.ActualHeight))).Center().X
+        if (TypeConversion.WindowsTypeConversions.CreateCalrefenRect(browsePopupControlCenterControl!.TransformToAncestor(window).TransformBounds(new Rect(0, 0, browsePopupControlCenterControl.ActualWidth, browsePopupControlCenterControl.ActualHeight))).Center().X
             < window.ActualWidth / 2)
         {
             // Let popup spread to the right.

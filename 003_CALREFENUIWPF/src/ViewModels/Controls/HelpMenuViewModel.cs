@@ -121,6 +121,20 @@ public partial class HelpMenuViewModel : ContextCommandsPopupViewModel
         OpenHelpDoc(filename, _pdfReaderExe);
     }
 
+    /// <summary>
+    /// Opens the document in the given PDF reader; without a reader, in the program the system
+    /// associates with the file. An empty file name opens nothing.
+    /// </summary>
+    private static void OpenHelpDoc(string filename, string pdfReaderExe)
+    {
+        if (string.IsNullOrEmpty(filename))
+            return;
+
+        System.Diagnostics.Process.Start(string.IsNullOrEmpty(pdfReaderExe)
+            ? new System.Diagnostics.ProcessStartInfo(filename) { UseShellExecute = true }
+            : new System.Diagnostics.ProcessStartInfo(pdfReaderExe, $"\"{filename}\""));
+    }
+
     public void OpenHelpDocByKey(string helpDocKey)
     {
         // Finds the entry by its id, which is the help document key, and runs its command; nothing

@@ -2,6 +2,7 @@ using CALREFEN.Driver;
 using CALREFEN.UI.Base;
 using System;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Windows.Input;
 
 namespace CALREFEN.UI.WPF.ViewModels.Measurement

@@ -17,7 +17,7 @@ public class ContextCommandModel
     public bool HideIfDisabled { get; }
     public string Id { get; }
 
-    public ContextCommandModel(LazyLocalizationString header, bool isChecked = false, string iconKey = null)
+    public ContextCommandModel(LazyLocalizationString header = null, bool isChecked = false, string iconKey = null)
     {
         Header = header;
         IsChecked = isChecked;

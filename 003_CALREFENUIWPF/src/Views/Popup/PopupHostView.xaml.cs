@@ -253,6 +253,20 @@ public partial class PopupHostView
 
     private void OnPopupSizeChanged(object sender, SizeChangedEventArgs e) => PlacePopup((PopupView)sender);
 
+    /// <summary>
+    /// Puts the popup on the canvas where its horizontal and vertical positions and its anchor
+    /// say; a popup that names no position is centred.
+    /// </summary>
+    internal void PlacePopup(PopupView popup)
+    {
+        var position = Util.ComputePopupPosition(popup.RenderSize, Canvas, new Thickness(), popup.Anchor,
+            PopupView.GetAnchorMargin(popup) ?? new Thickness(), popup.OpenPos,
+            PopupView.GetHorizontalPosition(popup) ?? PopupPosition.Center,
+            PopupView.GetVerticalPosition(popup) ?? PopupPosition.Center);
+        System.Windows.Controls.Canvas.SetLeft(popup, position.X);
+        System.Windows.Controls.Canvas.SetTop(popup, position.Y);
+    }
+
     private void OnPopupViewModelPropertyChanged(object sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName != nameof(PopupViewModel.Anchor)) return;
