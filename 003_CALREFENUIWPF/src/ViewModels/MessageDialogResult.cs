@@ -10,7 +10,7 @@ namespace CALREFEN.UI.WPF.ViewModels
         public bool Canceled { get; }
         public int ButtonIndex { get; }
 
-        public MessageDialogResult(MessageDialogViewModel dialog, bool canceled, int buttonIndex)
+        public MessageDialogResult(MessageDialogViewModel dialog, bool canceled = false, int buttonIndex = 0)
         {
             Dialog = dialog;
             Canceled = canceled;

@@ -93,8 +93,8 @@ namespace CALREFEN.UI.Base
                                               "Apply".Localize(), "Do you want to apply your changes?".Localize(),
                                               DialogPriority.High,
                                               DialogBehavior.StayOpenedInBackground,
-                                              new MessageDialogButtonViewModel("Apply".Localize(), applyAction, autoCloseOnExecuteCommand: true),
-                                              new MessageDialogButtonViewModel("Don't Apply".Localize(), dontApplyAction, autoCloseOnExecuteCommand: true),
+                                              new MessageDialogButtonViewModel("Apply".Localize(), applyAction, closeDialogBeforeActionIsExecuted: true),
+                                              new MessageDialogButtonViewModel("Don't Apply".Localize(), dontApplyAction, closeDialogBeforeActionIsExecuted: true),
                                               new MessageDialogButtonViewModel("Cancel".Localize(), () =>
                                                                                                     {
                                                                                                         // Navigation is cancelled before cancelAction runs,
