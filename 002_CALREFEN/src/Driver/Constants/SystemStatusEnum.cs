@@ -59,6 +59,10 @@ namespace CALREFEN.Driver.Constants
         RemoteControlConnectionEstablished = 1 << 10,
 
         [Description("SystemStatusEnum.RemoteControlConnectionNotEstablished")]
-        RemoteControlConnectionNotEstablished = 1 << 11
+        RemoteControlConnectionNotEstablished = 1 << 11,
+
+        // Name the configuration program uses for the error state.
+        [Description("SystemStatusEnum.ErrorLimit")]
+        Error = ErrorLimit
     }
 }
