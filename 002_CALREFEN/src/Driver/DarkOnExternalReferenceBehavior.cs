@@ -65,5 +65,12 @@ namespace CALREFEN.Driver
         Speed = Never,
         [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.Never")]
         None = Never,
+        // Names the properties table uses for the members above.
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.OnExternalMinimumMeasurement")]
+        AfterBlackMeasurement = OnExternalMinimumMeasurement,
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.OnExternalMaximumMeasurement")]
+        AfterWhiteMeasurement = OnExternalMaximumMeasurement,
+        [LocalizedDescription("RefreshDarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement")]
+        AfterWhiteBlackMeasurement = OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement,
     }
 }

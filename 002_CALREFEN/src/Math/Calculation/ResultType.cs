@@ -49,6 +49,7 @@ namespace CALREFEN.Math.Calculation
 
         // Names the views use for the types above.
         Scalar = Double,
+        NumericalResult = Double,
         SingleConstant = Double,
         Spectral = Spectrum,
         SpectrumValue = Spectrum,
