@@ -24,6 +24,9 @@ namespace CALREFEN.Math
 
         [Description("inch")]
         Inch,
+
+        [Description("mil")]
+        Mil,
         [Description("°")]
         Degree = 360,
         // Names the views use for the units above.

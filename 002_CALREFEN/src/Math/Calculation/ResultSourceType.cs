@@ -19,11 +19,21 @@ namespace CALREFEN.Math.Calculation
         [EnumMember(Value = "2")]
         DatabaseImport = 2,
 
+        [XmlEnum("3")]
+        [EnumMember(Value = "3")]
+        ComputedResult = 3,
+
+        [XmlEnum("4")]
+        [EnumMember(Value = "4")]
+        Annotation = 4,
+
         // Names the views use: calculations and their outputs come from the process controller,
         // inputs are signals.
         Calculation = ProcessController,
         Output = ProcessController,
         Input = Signal,
-        Database = DatabaseImport
+        Database = DatabaseImport,
+        Result = ProcessController,
+        Imported = DatabaseImport
     }
 }

@@ -47,7 +47,21 @@ namespace CALREFEN.Math.Calculation
         [XmlEnum( "8" ), EnumMember( Value = "8" )]
         Diagnostic = 8,
 
+        [XmlEnum( "9" ), EnumMember( Value = "9" )]
+        SetOfVectors = 9,
+
+        [XmlEnum( "10" ), EnumMember( Value = "10" )]
+        Histogram = 10,
+
+        [XmlEnum( "11" ), EnumMember( Value = "11" )]
+        LoadLabel = 11,
+
         // Names the views use for the types above.
+        None = Unknown,
+        Numeric = Double,
+        String = Text,
+        Spectrum1D = Spectrum,
+        Spectrum2D = SpectrumArray,
         Scalar = Double,
         NumericalResult = Double,
         SingleConstant = Double,

@@ -40,6 +40,12 @@ namespace CALREFEN.Math.Calculation
         [XmlEnum( "Series" ), EnumMember( Value = "Series" )]
         Series = 8,
 
+        [XmlEnum( "PeakModelMarkerList" ), EnumMember( Value = "PeakModelMarkerList" )]
+        PeakModelMarkerList = 16,
+
+        [XmlEnum( "AnnotationToPeakModelIsLimitedTo" ), EnumMember( Value = "AnnotationToPeakModelIsLimitedTo" )]
+        AnnotationToPeakModelIsLimitedTo = 32,
+
         // Names the views use for the flags above: the x axis shows wavelengths, the y axis values.
         XAxis = Wavelength,
         YAxis = Value,
