@@ -101,7 +101,7 @@ namespace CALREFEN.Toolkit.Model
 
         public int Compare(double x, double y)
         {
-            return x == y || Math.Abs(x - y) < _epsilon ? 0 : x < y ? -1 : 1;
+            return x == y || System.Math.Abs(x - y) < _epsilon ? 0 : x < y ? -1 : 1;
         }
     }
 }

@@ -316,7 +316,7 @@ namespace CALREFEN.Toolkit.Model
             // the given culture.
             return !encodedCategory.IsEncodedLocalizableText() ? encodedCategory : encodedCategory.LocalizeSpecific(culture);
         }
-        public ResultGraphNode(ResultGraph graph, ResultDescription result, int index, bool isEnabled,
+        public ResultGraphNode(ResultGraph graph, ResultDescription result, int index, bool isEnabled = true,
             string calculationType = null, int calculationIndex = -1, EvaluationDescription evaluationDescription = null)
         {
             Graph = graph;

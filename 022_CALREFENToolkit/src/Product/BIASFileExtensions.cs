@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using CALREFEN.Common;
 using CALREFEN.Common.Extensions;
+using CALREFEN.Common.Utility;
 using CALREFEN.IO.INI;
 using CALREFEN.Math.Calculation;
 

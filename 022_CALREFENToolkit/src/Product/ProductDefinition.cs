@@ -704,7 +704,7 @@ namespace CALREFEN.Toolkit.Product
 									// The pieces therefore join into one valid base64 text.
 									for (var i = 0; i < file.Length; i += 24 * 1024)
 									{
-										var len = Convert.ToBase64CharArray(file, i, Math.Min(24 * 1024, file.Length - i), outBuffer, 0);
+										var len = Convert.ToBase64CharArray(file, i, System.Math.Min(24 * 1024, file.Length - i), outBuffer, 0);
 										writer.Write(outBuffer, 0, len);
 									}
 									writer.Write("</Data>");
@@ -789,7 +789,7 @@ namespace CALREFEN.Toolkit.Product
 				{
 					// Min and max are swapped if stored inverted. A missing bound counts as 0.
 					trend.Trend_YAxisScale = trend.Trend_MinY != null || trend.Trend_MaxY != null
-						? new AxisScale(AxisScaleMode.UserDefined, Math.Min(trend.Trend_MinY.GetValueOrDefault(), trend.Trend_MaxY.GetValueOrDefault()), Math.Max(trend.Trend_MinY.GetValueOrDefault(), trend.Trend_MaxY.GetValueOrDefault()))
+						? new AxisScale(AxisScaleMode.UserDefined, System.Math.Min(trend.Trend_MinY.GetValueOrDefault(), trend.Trend_MaxY.GetValueOrDefault()), System.Math.Max(trend.Trend_MinY.GetValueOrDefault(), trend.Trend_MaxY.GetValueOrDefault()))
 						: new AxisScale();
 					trend.Trend_MinY = null;
 					trend.Trend_MaxY = null;
@@ -798,12 +798,12 @@ namespace CALREFEN.Toolkit.Product
 
 				if (trend.Version < 4)
 				{
-					var themeValueBox = new Theme2(ThemeType.Individual, nameof(DoubleViewItemSettings) + "." + nameof(DoubleViewItemSettings.Value));
+					var themeValueBox = new Theme2(ThemeType.Individual, nameof(DoubleViewItemSettings) + "." + "Value");
 					MigrateToTheme(trend, nameof(DoubleViewItemSettings.Value_TitleFontSize), themeValueBox, "ValueBoxTitleFontSize");
 					trend.ValueThemeOverrides = themeValueBox.GetSerializedDictionaryWithLocalValues(true);
-					var themeTrendChart = new Theme2(ThemeType.Individual, nameof(DoubleViewItemSettings) + "." + nameof(DoubleViewItemSettings.Trend));
-					MigrateToTheme(trend, nameof(DoubleViewItemSettings.Trend_TitleFontSize), themeTrendChart, nameof(TrendChart) + "." + nameof(TrendChart.TitleFontSize));
-					MigrateToTheme(trend, nameof(DoubleViewItemSettings.Trend_LabelFontSize), themeTrendChart, nameof(TrendChart) + "." + nameof(TrendChart.LabelFontSize));
+					var themeTrendChart = new Theme2(ThemeType.Individual, nameof(DoubleViewItemSettings) + "." + "Trend");
+					MigrateToTheme(trend, nameof(DoubleViewItemSettings.Trend_TitleFontSize), themeTrendChart, "TrendChart.TitleFontSize");
+					MigrateToTheme(trend, nameof(DoubleViewItemSettings.Trend_LabelFontSize), themeTrendChart, "TrendChart.LabelFontSize");
 					trend.TrendThemeOverrides = themeTrendChart.GetSerializedDictionaryWithLocalValues(true);
 					trend.Version = 4;
 				}
@@ -832,10 +832,10 @@ namespace CALREFEN.Toolkit.Product
 				if (spectrumViewItemSettings.Version < 3)
 				{
 					spectrumViewItemSettings.XAxisScale = spectrumViewItemSettings.Value_MinX != null || spectrumViewItemSettings.Value_MaxX != null
-						? new AxisScale(AxisScaleMode.UserDefined, Math.Min(spectrumViewItemSettings.Value_MinX.GetValueOrDefault(), spectrumViewItemSettings.Value_MaxX.GetValueOrDefault()), Math.Max(spectrumViewItemSettings.Value_MinX.GetValueOrDefault(), spectrumViewItemSettings.Value_MaxX.GetValueOrDefault()))
+						? new AxisScale(AxisScaleMode.UserDefined, System.Math.Min(spectrumViewItemSettings.Value_MinX.GetValueOrDefault(), spectrumViewItemSettings.Value_MaxX.GetValueOrDefault()), System.Math.Max(spectrumViewItemSettings.Value_MinX.GetValueOrDefault(), spectrumViewItemSettings.Value_MaxX.GetValueOrDefault()))
 						: new AxisScale();
 					spectrumViewItemSettings.YAxisScale = spectrumViewItemSettings.Value_MinY != null || spectrumViewItemSettings.Value_MaxY != null
-						? new AxisScale(AxisScaleMode.UserDefined, Math.Min(spectrumViewItemSettings.Value_MinY.GetValueOrDefault(), spectrumViewItemSettings.Value_MaxY.GetValueOrDefault()), Math.Max(spectrumViewItemSettings.Value_MinY.GetValueOrDefault(), spectrumViewItemSettings.Value_MaxY.GetValueOrDefault()))
+						? new AxisScale(AxisScaleMode.UserDefined, System.Math.Min(spectrumViewItemSettings.Value_MinY.GetValueOrDefault(), spectrumViewItemSettings.Value_MaxY.GetValueOrDefault()), System.Math.Max(spectrumViewItemSettings.Value_MinY.GetValueOrDefault(), spectrumViewItemSettings.Value_MaxY.GetValueOrDefault()))
 						: new AxisScale();
 					spectrumViewItemSettings.Value_MinX = null;
 					spectrumViewItemSettings.Value_MaxX = null;
@@ -846,9 +846,9 @@ namespace CALREFEN.Toolkit.Product
 				if (spectrumViewItemSettings.Version < 4)
 				{
 					var theme = new Theme2(ThemeType.Individual, nameof(SpectrumViewItemSettings));
-					MigrateToTheme(spectrumViewItemSettings, nameof(ViewItemSetting.TitleFontSize), theme, nameof(SpectrumChart) + "." + nameof(SpectrumChart.TitleFontSize));
-					MigrateToTheme(spectrumViewItemSettings, nameof(ViewItemSetting.LabelFontSize), theme, nameof(SpectrumChart) + "." + nameof(SpectrumChart.LabelFontSize), nameof(SpectrumChart) + "." + nameof(SpectrumChart.LegendFontSize));
-					MigrateToTheme(spectrumViewItemSettings, nameof(SpectrumViewItemSettings.InformationLabelFontSize), theme, nameof(SpectrumChart) + "." + nameof(SpectrumChart.InformationLabelFontSize));
+					MigrateToTheme(spectrumViewItemSettings, "TitleFontSize", theme, "SpectrumChart.TitleFontSize");
+					MigrateToTheme(spectrumViewItemSettings, "LabelFontSize", theme, "SpectrumChart.LabelFontSize", "SpectrumChart.LegendFontSize");
+					MigrateToTheme(spectrumViewItemSettings, nameof(SpectrumViewItemSettings.InformationLabelFontSize), theme, "SpectrumChart.InformationLabelFontSize");
 					spectrumViewItemSettings.ThemeOverrides = theme.GetSerializedDictionaryWithLocalValues(true);
 					spectrumViewItemSettings.Version = 4;
 				}
