@@ -1,4 +1,7 @@
 using System;
+using System.Linq;
+using CALREFEN.Driver;
+using CALREFEN.Driver.Spectrometer.Simulation.Devices;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.SpectrometerManagement;
@@ -73,6 +76,23 @@ namespace Robotics.Tests
             Assert.True(device.ExecuteCmd(cmd));
             Assert.Equal(DeviceCmdStatus.CmdNotImplemented, cmd.StatusAsEnum);
             Assert.Equal(0, cmd.SystemState);
+        }
+
+        [Fact]
+        public void SimulatedSpectrometer_InitApplyAndReadGivesSpectra()
+        {
+            var device = SimCoronaVisNirSingleBeamDevice.CreateInstance();
+            device.Init();
+            var unit = device.MeasurementUnits.OfType<ISpectralMeasurementUnit>().First();
+
+            unit.ApplyParameter();
+            unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.DarkTimeLast;
+            unit.Read();
+            unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.Sample;
+            var channels = unit.Read().GetSpectralChannelDataArray();
+
+            Assert.NotEmpty(channels);
+            Assert.All(channels, c => Assert.NotEmpty(c.Data.Data));
         }
     }
 }

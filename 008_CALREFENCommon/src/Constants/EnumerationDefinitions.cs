@@ -120,9 +120,11 @@ namespace CALREFEN.Common.Constants
 
     // Result modes the measurement units ask for; each takes a bit of its own.
     Raw = 0x00000008,
-    Plain = 0x00000010,
-    CompensationSteps = 0x00000020,
-    CompensationStepResults = 0x00000040,
+    // The three output forms of the compensation are the modes above: only the raw data, every
+    // available step, or the result of the performed compensations.
+    Plain = Raw,
+    CompensationSteps = AllAvailable,
+    CompensationStepResults = Default,
     IntermediateResults = 0x00000080,
     AllInOneChannel = 0x00000100,
     SingleChannels = 0x00000200,
