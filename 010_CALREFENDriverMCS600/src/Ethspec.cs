@@ -22,6 +22,14 @@ namespace CALREFEN.Driver.MCS600
 		}
 		
 		public static IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
+		/// <summary>
+		/// Result codes of the ethspec calls; TRCERR_OK (0) is success.
+		/// </summary>
+		public enum TRC : uint
+		{
+			TRCERR_OK = 0,
+		}
+
 		public const Int32 DEV_MAX 			= 4; 
 		public const Int32 ERR_MSG_MAX 		= 256; 
 

@@ -149,6 +149,35 @@ namespace CALREFEN.Driver.MCS600
 
         /* spectrometer special flags end */
 
+        // Codes the scanner compares with the native results. The ethspec_oem header is not at
+        // hand, so the numbers are chosen: success is 0, an already initialized unit is
+        // ERROR_ALREADY_INITIALIZED, the MCON board is TYPE_MCON, the DIO board TYPE_IOMODULE and
+        // the dual module MOD_TYPE_DUAL_MMS; the others take unused numbers.
+        public enum resultCode_t : uint
+        {
+            resultCode_success = 0,
+            resultCode_van_programmMsg = 1,
+            resultCode_eoInitializedPleaseQuit = ERROR_ALREADY_INITIALIZED,
+        }
+
+        public enum slot_device_type_t : uint
+        {
+            devType_ml4dio = TYPE_IOMODULE,
+            devType_mconfw = TYPE_MCON,
+            devType_mcon2_0p6 = 11,
+        }
+
+        public enum module_type_t : uint
+        {
+            mcsType_mcsmltmous = MOD_TYPE_DUAL_MMS,
+            mcsType_mcsdrkmux = 12,
+        }
+
+        public enum coronaType_t : uint
+        {
+            coronaType_amor = 2,
+        }
+
         /* Return code ERROR items */
 
         public const uint ERROR_WRITE_FAULT = 29;
@@ -1105,6 +1134,26 @@ namespace CALREFEN.Driver.MCS600
         }
 
         // Helper functions:
+        /// <summary>
+        /// Sets the start parameters of a measurement to one single timed scan at the minimum
+        /// integration time, the same defaults as Ethspec.ResetPara4Start.
+        /// </summary>
+        public static void ResetPara4Start(ref dev_param_t para4eoStartMeasurement, ref userpara_t userPara4eoStartMeasurement)
+        {
+            para4eoStartMeasurement = new dev_param_t
+            {
+                integrationTime = (uint)INTEGRATION_TIME_MIN,
+                count = SINGLE,
+                mode = (uint)Ethspec.SET_TIME,
+            };
+            userPara4eoStartMeasurement = new userpara_t
+            {
+                nCommonType = (short)(SINGLEBEAM_OPERATION | SAMPLE_CHANNEL),
+                nRequestID = 1,
+                nAverage = 1,
+            };
+        }
+
         public static unsafe string GetDescription(result_t result)
         {
             // The description is read up to the first NUL or ERR_MSG_MAX bytes, whichever comes
