@@ -20,7 +20,7 @@ namespace CALREFEN.Driver.MCS600.Devices
             ((IComposable)this).AddLink(device);
             // The flash lamp setup replaces CreateChildren, so there is no continuous lamp lookup,
             // beam state or lamp switching time in this variant.
-            CreateChildrenWithFlashLamp(device, ModulesDescriptorType.Mcs6xxDoubleBeam, _isTransmission, useStandardNoise: true, hasCoronaPhotonics: true, hasWhiteRef: false);
+            CreateChildrenWithFlashLamp(device, ModulesDescriptorType.Mcs6xxDoubleBeam, _isTransmission, true, true, false);
             // Flash-specific limits: critical dark at 5 %, and a warning when signal falls below
             // 75 %.
             device.CriticalDarkLevelPercent = 5;

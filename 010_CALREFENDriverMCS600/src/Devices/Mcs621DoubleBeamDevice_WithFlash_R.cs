@@ -25,7 +25,7 @@ namespace CALREFEN.Driver.MCS600.Devices
             // Centaurus MCS 6xx double beam
             ((IComposable)this).AddLink(device);
             // Same flash lamp setup as the transmission variant, on the R channel.
-            CreateChildrenWithFlashLamp(device, ModulesDescriptorType.Mcs6xxDoubleBeam, _isTransmission, useStandardNoise: true, hasCoronaPhotonics: true, hasWhiteRef: false);
+            CreateChildrenWithFlashLamp(device, ModulesDescriptorType.Mcs6xxDoubleBeam, _isTransmission, true, true, false);
             device.CriticalDarkLevelPercent = 5;
             device.VerifyIntegrationTime = false;
             device.VerifyDeltaTemperature = false;

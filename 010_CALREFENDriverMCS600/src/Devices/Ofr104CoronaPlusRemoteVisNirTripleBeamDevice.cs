@@ -35,7 +35,7 @@ namespace CALREFEN.Driver.MCS600.Devices
       channel.CriticalIntegrationTime = 240;
       channel.CriticalNettoSignalInInterpolRangeLevelPercent = 1; // For the NIR halogen lamp the resulting netto signal in the interpol range for non accumulation is about 3% 0f the full scale.
       channel.WarningMinSignalLevelPercent = 75;
-      channel.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior.AlwaysRefresh;
+      channel.DarkOnExternalReferenceBehavior = CALREFEN.Driver.DarkOnExternalReferenceBehavior.AlwaysRefresh;
       channel.HasBlueLed = true; // Commercialized device with blue led
 
       channel.Type = CALREFEN.Driver.MeasurementUnits.OfrType.Ofr104;

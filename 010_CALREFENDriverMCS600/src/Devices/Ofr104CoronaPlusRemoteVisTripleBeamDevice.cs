@@ -31,7 +31,7 @@ namespace CALREFEN.Driver.MCS600.Devices
     channel.CriticalNettoSignalInInterpolRangeLevelPercent = 1; // For the NIR halogen lamp the resulting netto signal in the interpol range for non accumulation is about 3% 0f the full scale.
       channel.WarningMinSignalLevelPercent = 75;
       channel.CriticalIntegrationTime = 100; // critical limit is 100ms
-      channel.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior.AlwaysRefresh;
+      channel.DarkOnExternalReferenceBehavior = CALREFEN.Driver.DarkOnExternalReferenceBehavior.AlwaysRefresh;
       // These two setters write into the Db and Sb frames. When a frame is not there yet they do
       // nothing, so this line and the next only take effect once the setup above has created the
       // frames.

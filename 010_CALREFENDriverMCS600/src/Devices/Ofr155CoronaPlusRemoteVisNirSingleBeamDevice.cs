@@ -33,7 +33,7 @@ namespace CALREFEN.Driver.MCS600.Devices
       channel.DeltaTemperatureInGrad = 2; // heating needed for stable signal
       channel.CriticalIntegrationTime = 200; // critical limit is 200ms
       channel.CriticalDarkLevelPercent = 5;
-      channel.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior.RefreshOnlyIfAPropertyChanged;
+      channel.DarkOnExternalReferenceBehavior = CALREFEN.Driver.DarkOnExternalReferenceBehavior.RefreshOnlyIfAPropertyChanged;
 
       this.DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.On;
       this.SetDefaultLampStateToOn(); // OFR104 must have LampState=On at connection

@@ -35,7 +35,7 @@ namespace CALREFEN.Driver.MCS600.Devices
       channel.CriticalIntegrationTime = 200; // critical limit is 200ms
       channel.CriticalDarkLevelPercent = 5;
       // Unlike the triple beam devices, dark is measured again only when a property changes.
-      channel.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior.RefreshOnlyIfAPropertyChanged;
+      channel.DarkOnExternalReferenceBehavior = CALREFEN.Driver.DarkOnExternalReferenceBehavior.RefreshOnlyIfAPropertyChanged;
 
       this.DefaultMeasuringBeamState = CALREFEN.Common.Constants.MeasuringBeamState.On;
       this.SetDefaultLampStateToOn(); // OFR104 must have LampState=On at connection
