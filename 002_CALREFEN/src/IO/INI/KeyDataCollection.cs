@@ -47,6 +47,18 @@ namespace CALREFEN.IO.INI
         }
 
         /// <summary>
+        /// Adds the key with the given value; returns false and leaves the value as it is if the
+        /// key is already there.
+        /// </summary>
+        public bool AddKey(string keyName, string keyValue)
+        {
+            if (!AddKey(keyName))
+                return false;
+            GetKeyData(keyName).Value = keyValue;
+            return true;
+        }
+
+        /// <summary>
         /// Adds the key, or replaces the key of the same name.
         /// </summary>
         public void SetKeyData(KeyData data)
