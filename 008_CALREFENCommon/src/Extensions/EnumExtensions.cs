@@ -43,12 +43,12 @@ namespace CALREFEN.Common.Extensions
         }
 
         /// <summary>
-        /// Every defined member of the value's enum type whose bits are all set in the value.
-        /// A zero member (e.g. None) is always part of the result.
+        /// Every defined member of the value's enum type whose bits are all set in the value, each
+        /// value once; a zero member (e.g. None) is left out, so a value without bits gives none.
         /// </summary>
         public static IEnumerable<Enum> GetFlags(this Enum value)
         {
-            return Enum.GetValues(value.GetType()).Cast<Enum>().Distinct().Where(value.HasFlag);
+            return Enum.GetValues(value.GetType()).Cast<Enum>().Distinct().Where(flag => Convert.ToDecimal(flag) != 0 && value.HasFlag(flag));
         }
 
         /// <summary>
