@@ -19,6 +19,15 @@ namespace CALREFEN.Common.Extensions
         }
 
         /// <summary>
+        /// Removes every item of items from the collection.
+        /// </summary>
+        public static void RemoveRange<T>(this ICollection<T> collection, IEnumerable<T> items)
+        {
+            foreach (var item in items)
+                collection.Remove(item);
+        }
+
+        /// <summary>
         /// Runs action on every item, in order.
         /// </summary>
         public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)

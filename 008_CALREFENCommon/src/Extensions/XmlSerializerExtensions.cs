@@ -18,5 +18,13 @@ namespace CALREFEN.Common.Extensions
             stream.Position = 0;
             return stream;
         }
+
+        /// <summary>
+        /// Reads an object of type T from the stream.
+        /// </summary>
+        public static T Deserialize<T>(this XmlSerializer serializer, Stream stream)
+        {
+            return (T)serializer.Deserialize(stream);
+        }
     }
 }

@@ -480,6 +480,17 @@ namespace CALREFEN.Common.Data
         #region private methods
         private object CheckMinMaxConstraints(object value)
         {
+            return CheckMinMaxConstraints(value, MinValue, MaxValue);
+        }
+        #endregion
+
+        #region public static methods
+        /// <summary>
+        /// A numeric value below minValue gives minValue, above maxValue gives maxValue; any other
+        /// value (dates, times, non-numeric values) is returned as it is.
+        /// </summary>
+        public static object CheckMinMaxConstraints(object value, double? minValue, double? maxValue)
+        {
             if (value is ValueType)
             {
                 if (value is DateTime || value is TimeSpan)
@@ -495,14 +506,14 @@ namespace CALREFEN.Common.Data
                     return value;
                 }
 
-                if (MinValue != null && (doubleValueOfVariant < MinValue))
+                if (minValue != null && (doubleValueOfVariant < minValue))
                 {
-                    return MinValue;
+                    return minValue;
                 }
 
-                if (MaxValue != null && (doubleValueOfVariant > MaxValue))
+                if (maxValue != null && (doubleValueOfVariant > maxValue))
                 {
-                    return MaxValue;
+                    return maxValue;
                 }
             }
 
