@@ -15,7 +15,7 @@ using CALREFEN.Toolkit.Product;
 using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF.ViewModels;
 using CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings;
-using IModelCheckableViewModel = CALREFEN.UI.WPF.ViewModels.IModelCheckableViewModel;
+using IModelCheckableViewModel = CALREFEN.UI.WPF.IModelCheckableViewModel;
 using Spectrum = CALREFEN.Common.Data.Spectrum;
 
 namespace CALREFEN.UI.WPF.Base

@@ -1,6 +1,7 @@
 using System.Windows;
 using Abt.Controls.SciChart.Visuals;
 using CALREFEN.UI.WPF.Extensions;
+using CALREFEN.UI.WPF.ResultView;
 
 namespace CALREFEN.UI.WPF.Extensions;
 

@@ -122,7 +122,7 @@ public partial class PropertyEditorWithDetailsPopupView : UserControl
         // vertical position.
         if (PropertyList.ItemContainerGenerator.ContainerFromItem(propertyDetailsPopupVM.Property) is ListViewItem selectedPropertyItem)
         {
-            var selectedPropertyItemBounds = CreateCalrefenRect(selectedPropertyItem.TransformToAncestor(this).TransformBounds(new Rect(0, 0, selectedPropertyItem.ActualWidth, selectedPropertyItem.ActualHeight)));
+            var selectedPropertyItemBounds = TypeConversion.WindowsTypeConversions.CreateCalrefenRect(selectedPropertyItem.TransformToAncestor(this).TransformBounds(new Rect(0, 0, selectedPropertyItem.ActualWidth, selectedPropertyItem.ActualHeight)));
 
             if (selectedPropertyItemBounds.Center().Y < ActualHeight / 2)
             {
