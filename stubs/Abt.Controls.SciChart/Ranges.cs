@@ -141,3 +141,19 @@ namespace Abt.Controls.SciChart
         bool IsSuspended { get; }
     }
 }
+
+namespace Abt.Controls.SciChart.Common.Extensions
+{
+    public static class RangeExtensions
+    {
+        /// <summary>
+        /// The smallest range that holds both ranges, in double values.
+        /// </summary>
+        public static DoubleRange Union(this IRange range, IRange other)
+        {
+            var a = range.AsDoubleRange();
+            var b = other.AsDoubleRange();
+            return new DoubleRange(System.Math.Min(a.Min, b.Min), System.Math.Max(a.Max, b.Max));
+        }
+    }
+}

@@ -46,7 +46,11 @@ namespace Abt.Controls.SciChart.Visuals
     /// Chart surface: holds axes, series and modifiers. Updates may be suspended (nested); it
     /// draws nothing.
     /// </summary>
-    public class SciChartSurface : Control, ISciChartSurface
+    public abstract class SciChartSurfaceBase : Control
+    {
+    }
+
+    public class SciChartSurface : SciChartSurfaceBase, ISciChartSurface
     {
         public static readonly DependencyProperty XAxisProperty = DependencyProperty.Register(nameof(XAxis), typeof(IAxis), typeof(SciChartSurface));
         public static readonly DependencyProperty YAxisProperty = DependencyProperty.Register(nameof(YAxis), typeof(IAxis), typeof(SciChartSurface));
@@ -121,6 +125,7 @@ namespace Abt.Controls.SciChart.Visuals.Axes
         bool IsCategoryAxis { get; }
         AutoRange AutoRange { get; set; }
         void AnimateVisibleRangeTo(IRange range, TimeSpan duration);
+        bool IsValidRange(IRange range);
     }
 
     public abstract class AxisBase : Control, IAxis
@@ -140,6 +145,11 @@ namespace Abt.Controls.SciChart.Visuals.Axes
         public virtual bool IsCategoryAxis => false;
         public AutoRange AutoRange { get; set; }
         public string TextFormatting { get; set; }
+
+        /// <summary>
+        /// A range is valid when it is set and its Min is not above its Max.
+        /// </summary>
+        public bool IsValidRange(IRange range) => range != null && range.IsDefined;
 
         /// <summary>
         /// Sets VisibleRange at once; there is no animation.
