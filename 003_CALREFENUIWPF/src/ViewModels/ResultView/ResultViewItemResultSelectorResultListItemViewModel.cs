@@ -11,7 +11,6 @@ using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF.Converters;
 using CALREFEN.UI.WPF.Theming;
 using CALREFEN.UI.WPF.ViewItems.Controls;
-using ViewportChangeType = CALREFEN.UI.WPF.ViewModels.Result.ResultViewportChangeType;
 
 namespace CALREFEN.UI.WPF.ViewModels.ResultView;
 

@@ -2,7 +2,6 @@ using CALREFEN.Math.Calculation;
 using CALREFEN.Toolkit.Model;
 using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF.ViewItems.Controls;
-using ViewportChangeType = CALREFEN.UI.WPF.ViewModels.Result.ResultViewportChangeType;
 
 namespace CALREFEN.UI.WPF.ViewModels.ResultView
 {
