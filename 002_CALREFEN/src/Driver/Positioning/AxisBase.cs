@@ -200,9 +200,10 @@ namespace CALREFEN.Driver.Positioning
         /// <inheritdoc/>
         public override bool PostSubcomponentsInit()
         {
-            // SetState throws if the current state has no link to Initialized.
-            this.InitInternal();
+            // SetState throws if the current state has no link to Initialized. The state is set
+            // first: worker threads that InitInternal starts run only while it is not NotInitialized.
             this.SetState(AxisState.Initialized);
+            this.InitInternal();
 
             return true;
         }

@@ -1,0 +1,59 @@
+using System;
+using CALREFEN.Composables;
+using CALREFEN.Driver.Constants;
+using CALREFEN.Driver.Positioning.Simulation;
+using CALREFEN.Driver.TestEquipment;
+using Xunit;
+
+namespace Robotics.Tests
+{
+    public class DriverTests
+    {
+        [Fact]
+        public void SimulatedAxis_ReferencedAndMovedReachesThePosition()
+        {
+            var axis = new SimulatedLinearAxis();
+            Assert.True(axis.Init());
+            try
+            {
+                axis.Reference();
+                Assert.True(axis.IsReferenced);
+
+                axis.MoveToPosition(120);
+
+                Assert.InRange(axis.CurrentPosition, 120 - axis.PositionReachedWindow, 120 + axis.PositionReachedWindow);
+            }
+            finally
+            {
+                axis.DeInit();
+            }
+        }
+
+        private static TestEquipmentFilterChangerController CreateFilterChanger(FilterChangerUsage pos1, FilterChangerUsage pos2)
+        {
+            var controller = new TestEquipmentFilterChangerController { UsagePos1 = pos1, UsagePos2 = pos2 };
+            ((IComposable)controller).AddLink(new FilterChangerRS232HardwareInterface { IsSimulated = true, SerialPort = "COM1" }, false);
+            return controller;
+        }
+
+        [Fact]
+        public void FilterChanger_OnSimulatedInterface_MovesToTheUsagePosition()
+        {
+            var controller = CreateFilterChanger(FilterChangerUsage.Open, FilterChangerUsage.Closed);
+            Assert.True(controller.Init());
+
+            Assert.True(controller.MoveToPosition(FilterChangerUsage.Closed));
+            Assert.Equal(1, controller.LastPosition);
+            Assert.True(controller.MoveToPosition(FilterChangerUsage.Open));
+            Assert.Equal(0, controller.LastPosition);
+        }
+
+        [Fact]
+        public void FilterChanger_WithoutOpenPositionRefusesInit()
+        {
+            var controller = CreateFilterChanger(FilterChangerUsage.Closed, FilterChangerUsage.Unspecified);
+
+            Assert.ThrowsAny<Exception>(() => controller.Init());
+        }
+    }
+}
