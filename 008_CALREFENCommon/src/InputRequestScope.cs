@@ -38,7 +38,14 @@ namespace CALREFEN.Common
 		External = 1 << 5,
 		AfterChanges = 1 << 6,
 
-		// Name the programs use for Global.
+		/// <summary>
+		/// Requests that need access rights, and requests for the local user interface only.
+		/// </summary>
+		Access = 1 << 7,
+		Local = 1 << 8,
+
+		// Names the programs use for Global.
 		GlobalScope = Global,
+		SystemWide = Global,
 	}
 }

@@ -182,6 +182,12 @@ namespace CALREFEN.Composables
 
         Driver = Device,
 
-        SpectrometerGroup = Equipment
+        SpectrometerGroup = Equipment,
+
+        Linked = OPCLink,
+
+        OldSpectrometer = Device,
+
+        Undefined = Unknown
     }
 }

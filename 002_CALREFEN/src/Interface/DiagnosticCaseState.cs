@@ -10,6 +10,8 @@ namespace CALREFEN.Interface
         // Names callers use for a case that completed without failure.
         Passed = Completed,
         Succeeded = Completed,
-        Pending = NotRun
+        Pending = NotRun,
+        Ok = Completed,
+        Info = Completed
     }
 }

@@ -68,6 +68,8 @@ namespace CALREFEN.Referencing
         Reflection = External,
         [LocalizedDescription("External")]
         TransmissionAndReflection = External,
+        [LocalizedDescription("External")]
+        ExternalRequest = External,
         [LocalizedDescription("Internal")]
         Dark = Internal,
         [LocalizedDescription("Internal")]

@@ -36,6 +36,9 @@ namespace CALREFEN.Referencing
         // Other names that callers use for the members above.
         NoContext = None,
         IsUserAction = Manual,
-        Default = Normal
+        Default = Normal,
+        IgnoreUserRequest = SuppressReferenceConditionRequestDialogs,
+        ExternalReference = ExternalReferenceExecution,
+        ReferencingProbeSensors = AskForProbe
     }
 }

@@ -410,6 +410,17 @@ namespace CALREFEN.Common.Constants
     DarkReference = DarkMeasurementBehaviour,
     [LocalizedDescription("External maximum reference")]
     LightReference = MaximumReferenceMeasurementBehaviour,
+    // Names the referencing control uses for the reference passes.
+    [LocalizedDescription("External minimum reference")]
+    PerformBlackReference = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    PerformBlankReference = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External maximum reference")]
+    PerformExternalReference = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("Internal maximum reference")]
+    PerformInternalReference = MaximumReferenceMeasurementBehaviourIntern,
+    [LocalizedDescription("Sample")]
+    Raw = SampleMeasurementBehaviour,
   }
 
   /// <summary>
@@ -786,6 +797,8 @@ namespace CALREFEN.Common.Constants
     Compensation_Interpolation_Invalid = Invalid_General,
     [Description(@"Invalid_signal overflow")]
     AllSatured = EnergyOverflow,
+    [Description(@"Invalid_signal overflow")]
+    Saturated = EnergyOverflow,
     [Description(@"Unsafe_net signal too low in interpolation range{0}")]
     InterpolationNettoSignalLow = Unsafe_NettoTooLowInInterpolationRange,
     [Description("Invalid_out of distance range{0}{1}")]
@@ -1131,6 +1144,8 @@ namespace CALREFEN.Common.Constants
     [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
     BeforeCompensation = None,
     [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
+    Default = None,
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
     NothingModuleCompensation = None,
     ReferenceMeasurement = BasicCompensations,
     RequestedForReferenceInCalculation = BasicCompensations,
@@ -1277,6 +1292,7 @@ namespace CALREFEN.Common.Constants
     Luminance = 34,
     Molecular = 35,
     Db = 36,
+    TestSpectrum = 37,
     CCD_LINEAR = 25,
     NIR = 26,
     Flat = 27,
@@ -1419,6 +1435,8 @@ namespace CALREFEN.Common.Constants
     Invalid = IsInvalid,
     [Description("ResistanceStatusFlags_IsUncertain")]
     Unsafe = IsUncertain,
+    [Description("ResistanceStatusFlags_IsInvalid")]
+    Saturated = IsInvalid,
   }
 
   /// <summary>
@@ -1692,6 +1710,10 @@ namespace CALREFEN.Common.Constants
     Incorrect = Error,
     [Description("Error")]
     Critical = Error,
+    [Description("Error")]
+    OutOfTolerance = Error,
+    [Description("OK")]
+    FullTolerance = OK,
     // Names the views use for the levels above.
     [Description("OK")]
     Normal = OK,

@@ -22,6 +22,12 @@ namespace CALREFEN.Common.Data
     [EnumMember(Value = "1")]
     [XmlEnum("1")]
     [Description("BitOperator_OR")]
-    OR
+    OR,
+
+    // Names callers use for the operators above.
+    [Description("BitOperator_AND")]
+    And = AND,
+    [Description("BitOperator_OR")]
+    Or = OR
   }
 }

@@ -35,5 +35,6 @@ namespace CALREFEN.Common.Data
         // Names the exports of the programs use for a full replication.
         ComputedByMathPackage = Full,
         PersistOuterValues = Full,
+        SaveResultAsReceived = Full,
     }
 }

@@ -46,5 +46,7 @@ namespace CALREFEN.Common.Data
         None = 5,
         [LocalizedDescription("TriggerEdge.Both")]
         Any = Both,
+        // Triggers on a high level and on the falling edge.
+        HighAndFalling = 6,
     }
 }

@@ -113,5 +113,22 @@ namespace CALREFEN.Common.Data
         LedDarkMcu = Bit3,
         [Description("Bit 4")]
         InputBit04 = Bit4,
+        // Names the digital input trigger uses for the bits.
+        [Description("Bit 0")]
+        Set0 = Bit0,
+        [Description("Bit 1")]
+        Set1 = Bit1,
+        [Description("Bit 2")]
+        Set2 = Bit2,
+        [Description("Bit 3")]
+        Set3 = Bit3,
+        [Description("Bit 4")]
+        Set4 = Bit4,
+        [Description("Bit 5")]
+        Set5 = Bit5,
+        [Description("Bit 6")]
+        Set6 = Bit6,
+        [Description("Bit 7")]
+        Set7 = Bit7,
     }
 }

@@ -76,6 +76,12 @@ namespace CALREFEN.Driver.Constants
 
         // Another name for Unspecified.
         [LocalizedDescription("Numerical_Value")]
-        Unknown = Unspecified
+        Unknown = Unspecified,
+
+        // Names the tag-mapped IO functions use: any kind of value, and a plain real value.
+        [LocalizedDescription("Numerical_Value")]
+        All = Unspecified,
+        [LocalizedDescription("NumericalMeasurementType_RealValue")]
+        Scalar = RealValue
     }
 }

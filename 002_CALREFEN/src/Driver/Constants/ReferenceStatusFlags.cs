@@ -89,6 +89,12 @@ namespace CALREFEN.Driver.Constants
         /// Marks the whole reference as unsafe, like ReferenceInvalid does for invalid.
         /// </summary>
         [Description("Reference unsafe")]
-        ReferenceUnsafe = 0x4000_0000
+        ReferenceUnsafe = 0x4000_0000,
+
+        /// <summary>
+        /// The reference lies outside its tolerance.
+        /// </summary>
+        [Description("Reference out of tolerance")]
+        ReferenceOutOfTolerance = 0x2000_0000
     }
 }

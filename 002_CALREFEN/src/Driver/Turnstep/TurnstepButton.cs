@@ -25,6 +25,14 @@ namespace CALREFEN.Driver.Turnstep
         [Description( "TurnstepButton_ExternalBlackReference" )]
         [EnumMember( Value = "2" )]
         [XmlEnum( "2" )]
-        ExternalBlackReference = 2
+        ExternalBlackReference = 2,
+
+        // Names the trigger uses for the buttons above.
+        [Description( "TurnstepButton_SampleMeasurement" )]
+        StartMeasurement = SampleMeasurement,
+        [Description( "TurnstepButton_ExternalWhiteReference" )]
+        StartWhiteReferenceMeasurement = ExternalWhiteReference,
+        [Description( "TurnstepButton_ExternalBlackReference" )]
+        StartBlackReferenceMeasurement = ExternalBlackReference
     }
 }

@@ -4,6 +4,8 @@ namespace CALREFEN.IO.Database
     {
         Rows = 0,
         Log = 1,
-        Unknown = 2
+        Unknown = 2,
+        // The data rows of a database.
+        Data = Rows
     }
 }

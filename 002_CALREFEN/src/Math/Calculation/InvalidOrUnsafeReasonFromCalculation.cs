@@ -104,5 +104,11 @@ namespace CALREFEN.Math.Calculation
         FftPeakSignalNoiseRatioIsNaN = Invalid_FilmLayerThickness_NoPeakFound,
         [Description("InvalidOrUnsafeReasonFromCalculation_2002_Invalid_FilmLayerThickness_NoPeakAboveSnrRange")]
         FftPeakSignalNoiseRatioBelowThreshold = Invalid_FilmLayerThickness_NoPeakAboveSnrRange,
+
+        // Names the evaluation service uses for the evaluation range reasons.
+        [Description("InvalidOrUnsafeReasonFromCalculation_2900_Invalid_Above_EvaluationRange")]
+        ValueExceedsEvaluationMaxLimit = Invalid_Above_EvaluationRange,
+        [Description("InvalidOrUnsafeReasonFromCalculation_2901_Invalid_Below_EvaluationRange")]
+        ValueUnderrunsEvaluationMinLimit = Invalid_Below_EvaluationRange,
     }
 }

@@ -67,6 +67,17 @@ namespace CALREFEN.Math.Calculation
         [XmlEnum(Name = "ResultFlags_Manipulated")]
         Manipulated = 0x8,
 
+        /// <summary>
+        /// The value is saturated, or not a number.
+        /// </summary>
+        [EnumMember(Value = "ResultFlags_Saturated")]
+        [XmlEnum(Name = "ResultFlags_Saturated")]
+        Saturated = 0x10,
+
+        [EnumMember(Value = "ResultFlags_NaN")]
+        [XmlEnum(Name = "ResultFlags_NaN")]
+        NaN = 0x20,
+
         // Names the views use for the flags above.
         IsSimulated = Simulated,
         SimulatedValue = Simulated,

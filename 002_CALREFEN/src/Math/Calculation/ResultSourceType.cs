@@ -27,6 +27,10 @@ namespace CALREFEN.Math.Calculation
         [EnumMember(Value = "4")]
         Annotation = 4,
 
+        [XmlEnum("5")]
+        [EnumMember(Value = "5")]
+        EstimatedTableImport = 5,
+
         // Names the views use: calculations and their outputs come from the process controller,
         // inputs are signals.
         Calculation = ProcessController,

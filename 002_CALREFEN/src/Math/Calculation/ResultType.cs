@@ -56,6 +56,9 @@ namespace CALREFEN.Math.Calculation
         [XmlEnum( "11" ), EnumMember( Value = "11" )]
         LoadLabel = 11,
 
+        [XmlEnum( "12" ), EnumMember( Value = "12" )]
+        Angle = 12,
+
         // Names the views use for the types above.
         None = Unknown,
         Numeric = Double,
