@@ -295,7 +295,10 @@ namespace CALREFEN.Common.Constants
     [LocalizedDescription("Unknown")]
     Empty = UnknownBehaviour,
     // Behaviours of their own: explicit numbers from 10 on, so that none meets a member above.
-    Reference = 10,
+    // The five behaviours a spectrum source offers (SpectralSpectrumSource) are the five above:
+    // ambient light is the external minimum, the measuring beam the external maximum and the
+    // reference the internal maximum reference.
+    Reference = MaximumReferenceMeasurementBehaviourIntern,
     SingleShot = 11,
     SingleShotInline = 12,
     SingleShotChopper = 13,
@@ -306,10 +309,10 @@ namespace CALREFEN.Common.Constants
     DoubleBeamReflection = 18,
     BackgroundMeasurement = 19,
     BackgroundReference = 20,
-    AmbientLight = 21,
+    AmbientLight = MinimumReferenceMeasurementBehaviour,
     BypassReference = 22,
     InternalReferenceDynamic = 23,
-    MeasuringBeam = 24,
+    MeasuringBeam = MaximumReferenceMeasurementBehaviour,
     NativeSample = 25,
     Transmission = 26,
     Reflection = 27,
