@@ -22,7 +22,7 @@ namespace CALREFEN.UI.Base
         /// <summary>
         /// Run when the item is double-clicked; null when the item does nothing on a double click.
         /// </summary>
-        public ICommand LeftDoubleClickCommand { get; protected set; }
+        public ICommand LeftDoubleClickCommand { get; set; }
 
         public bool IsSelected
         {
