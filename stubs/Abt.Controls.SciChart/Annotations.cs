@@ -119,4 +119,8 @@ namespace Abt.Controls.SciChart.Visuals.Axes
     public class NumericTickLabel : DefaultTickLabel
     {
     }
+
+    public class AxisTitle : ContentControl
+    {
+    }
 }
