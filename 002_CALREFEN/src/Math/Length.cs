@@ -19,8 +19,8 @@ namespace CALREFEN.Math
 
         static Length()
         {
-            //Meter, Centimeter, Millimeter, Micrometer, Feet, Inch
-            double[] unitsPerMeter = {1, 100, 1000, 1000000, 3.2808399, 39.3700787};
+            //Meter, Centimeter, Millimeter, Micrometer, Feet, Inch, Mil
+            double[] unitsPerMeter = {1, 100, 1000, 1000000, 3.2808399, 39.3700787, 39370.0787};
             ConversionFactors = new double[unitsPerMeter.Length, unitsPerMeter.Length];
             for (var from = 0; from < unitsPerMeter.Length; ++from)
             {
@@ -44,7 +44,7 @@ namespace CALREFEN.Math
 
         public Length ConvertTo(LengthUnit newUnit)
         {
-            // A unit with integer value 6 or more has no entry here and throws
+            // A unit with integer value 7 or more has no entry here and throws
             // IndexOutOfRangeException.
             return new Length(Value*ConversionFactors[(int) Unit, (int) newUnit], newUnit);
         }
@@ -110,6 +110,8 @@ namespace CALREFEN.Math
                     return $"{Value:F2} in";
                 case LengthUnit.Feet:
                     return $"{Value:F2} ft";
+                case LengthUnit.Mil:
+                    return $"{Value:F1} mil";
                 case LengthUnit.Degree:
                     return $"{Value:F2} °";
                 default:
