@@ -442,7 +442,15 @@ namespace CALREFEN.Driver.Beckhoff
                 // Wraps to line 0 after the last line; an empty file makes Count - 1 equal -1, so
                 // the index keeps rising and reads then fail with a missing key.
                 _currentLine = _input == null || _currentLine == _input.Count - 1 ? 0 : _currentLine + 1;
-                Thread.Sleep((int)InputSpeed);
+                try
+                {
+                    Thread.Sleep((int)InputSpeed);
+                }
+                catch (ThreadInterruptedException)
+                {
+                    // Deinit wakes the thread to end it.
+                    return;
+                }
             }
         }
         #endregion

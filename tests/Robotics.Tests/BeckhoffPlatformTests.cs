@@ -1,7 +1,11 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using CALREFEN.Common.Data;
+using CALREFEN.Driver.Beckhoff;
 using CALREFEN.Driver.Beckhoff.Ads;
 using Xunit;
 
@@ -85,6 +89,51 @@ namespace Robotics.Tests
 			var frame = new byte[38];
 			BitConverter.GetBytes((ushort)0x7777).CopyTo(frame, 22);
 			Assert.Throws<NotSupportedException>(() => AdsProtocolBase.CreateFromFrame(frame));
+		}
+
+		/// <summary>
+		/// The simulated bus link: a digital output channel switches bits 0 and 2, which land in the
+		/// link's output image file at the channel's byte offset; a digital input channel on the same
+		/// link reads its byte from the input file and reports the bits set there.
+		/// </summary>
+		[Fact]
+		public void SimBuslink_DigitalOutputIsWrittenAndDigitalInputIsRead()
+		{
+			var folder = Path.Combine(Path.GetTempPath(), "SimBuslink_" + Guid.NewGuid().ToString("N"));
+			var bus = new SimBuslink
+			{
+				OutputFolder = folder,
+				// Header line, then one data line whose byte 1 is 0x12 (bits 1 and 4).
+				InputFile = new NamedByteData("input.txt", "header\n00 12 00 00"),
+				InputSpeed = 60 * 1000
+			};
+			var output = new BeckhoffBuslinkDigOutChannel { ByteOffset = 3 };
+			var input = new BeckhoffBuslinkDigInChannel { ByteOffset = 1 };
+			output.AddLink(bus);
+			input.AddLink(bus);
+			try
+			{
+				Assert.True(input.Init());
+				Assert.True(output.Init());
+
+				var value = new bool[8];
+				value[0] = true;
+				value[2] = true;
+				output.Write(new DigitalArgument(value));
+
+				var lastLine = File.ReadAllLines(Directory.GetFiles(folder).Single()).Last();
+				Assert.Equal("05", lastLine.Split(' ')[3]);
+				Assert.Equal(value, output.Read().Data.Value);
+
+				var read = input.Read().Data.Value;
+				Assert.Equal(new[] { false, true, false, false, true, false, false, false }, read);
+			}
+			finally
+			{
+				output.DeInit();
+				input.DeInit();
+				Directory.Delete(folder, true);
+			}
 		}
 	}
 }
