@@ -23,4 +23,5 @@ using CALREFEN.Common;
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("CALREFEN.Test.Performance")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("CALREFEN.Test.Repositories")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("CALREFEN.Test.References")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("GalmeDor")]
 [assembly: System.Runtime.InteropServices.ComVisible(false)]

@@ -1,7 +1,31 @@
 // Namespaces that files of the first commit import but that hold none of the types they use (an
 // empty namespace of a referenced assembly is not visible here); declared so those imports resolve.
 
+namespace CALREFEN.Common.Configurations
+{
+}
+
+namespace CALREFEN.Common.Presentation
+{
+}
+
+namespace CALREFEN.Common.UI.Constants
+{
+}
+
 namespace CALREFEN.ComponentModel
+{
+}
+
+namespace CALREFEN.Composables.UI
+{
+}
+
+namespace CALREFEN.Config
+{
+}
+
+namespace CALREFEN.Driver.ValueTypes
 {
 }
 
@@ -13,7 +37,23 @@ namespace CALREFEN.GalmeDor.Presenters
 {
 }
 
+namespace CALREFEN.Math.InformedMath
+{
+}
+
+namespace CALREFEN.Toolkit.SystemConfigurations
+{
+}
+
+namespace CALREFEN.UI.Base.MVVM
+{
+}
+
 namespace CALREFEN.UI.Model
+{
+}
+
+namespace CALREFEN.UI.ResultView.Interfaces
 {
 }
 
@@ -37,6 +77,22 @@ namespace CALREFEN.UI.WPF.ViewModels.Settings
 {
 }
 
+namespace CALREFEN.Units
+{
+}
+
 namespace CALREFEN.Windows
+{
+}
+
+namespace CALREFEN.Windows.Dialogs
+{
+}
+
+namespace Telerik.Windows.Controls.PropertyGrid
+{
+}
+
+namespace of
 {
 }
