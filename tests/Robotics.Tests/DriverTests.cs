@@ -1,46 +1,97 @@
+using System;
 using CALREFEN.Common.Data;
+using CALREFEN.Composables;
+using CALREFEN.Driver.Constants;
+using CALREFEN.Driver.Positioning.Simulation;
 using CALREFEN.Driver.Spectrometer.Simulation;
 using CALREFEN.Driver.TestEquipment;
 using Xunit;
 
 namespace Robotics.Tests
 {
-	public class DriverTests
-	{
-		/// <summary>
-		/// The DIO test equipment over the simulated spectrometer frame: its output configuration
-		/// drives bits 1 and 3 of the simulated digital output, and its input configuration reads
-		/// them back through the simulated digital input that reuses the output's values.
-		/// </summary>
-		[Fact]
-		public void DioTestEquipment_SetsSimulatedOutputAndReadsItBack()
-		{
-			var frame = new SimSpectrometerFrame();
-			var output = new SimSpectrometerDigitalOutput { BitArrayLength = 8 };
-			var input = new SimSpectrometerDigitalInput { BitArrayLength = 8, UseValuesOfDigitalOut = true };
-			output.AddLink(frame);
-			input.AddLink(frame);
-			var dio = new TestEquipmentDioController();
-			dio.AddLink(input);
-			dio.AddLink(output);
-			try
-			{
-				Assert.True(dio.Init());
-				dio.DigitalOutCfg.Values = WordBitMask.Bit1 | WordBitMask.Bit3;
-				dio.DigitalInCfg.Values = WordBitMask.Bit1 | WordBitMask.Bit3;
+    public class DriverTests
+    {
+        [Fact]
+        public void SimulatedAxis_ReferencedAndMovedReachesThePosition()
+        {
+            var axis = new SimulatedLinearAxis();
+            Assert.True(axis.Init());
+            try
+            {
+                axis.Reference();
+                Assert.True(axis.IsReferenced);
 
-				Assert.False(dio.DigitalInCfg.GetDigitalInput(input));
-				dio.DigitalOutCfg.SetDigitalOut(true);
-				Assert.Equal(new[] { false, true, false, true, false, false, false, false }, output.Read().Data.Value);
-				Assert.True(dio.DigitalInCfg.GetDigitalInput(input));
+                axis.MoveToPosition(120);
 
-				dio.DigitalOutCfg.SetDigitalOut(false);
-				Assert.False(dio.DigitalInCfg.GetDigitalInput(input));
-			}
-			finally
-			{
-				dio.DeInit();
-			}
-		}
-	}
+                Assert.InRange(axis.CurrentPosition, 120 - axis.PositionReachedWindow, 120 + axis.PositionReachedWindow);
+            }
+            finally
+            {
+                axis.DeInit();
+            }
+        }
+
+        private static TestEquipmentFilterChangerController CreateFilterChanger(FilterChangerUsage pos1, FilterChangerUsage pos2)
+        {
+            var controller = new TestEquipmentFilterChangerController { UsagePos1 = pos1, UsagePos2 = pos2 };
+            ((IComposable)controller).AddLink(new FilterChangerRS232HardwareInterface { IsSimulated = true, SerialPort = "COM1" }, false);
+            return controller;
+        }
+
+        [Fact]
+        public void FilterChanger_OnSimulatedInterface_MovesToTheUsagePosition()
+        {
+            var controller = CreateFilterChanger(FilterChangerUsage.Open, FilterChangerUsage.Closed);
+            Assert.True(controller.Init());
+
+            Assert.True(controller.MoveToPosition(FilterChangerUsage.Closed));
+            Assert.Equal(1, controller.LastPosition);
+            Assert.True(controller.MoveToPosition(FilterChangerUsage.Open));
+            Assert.Equal(0, controller.LastPosition);
+        }
+
+        [Fact]
+        public void FilterChanger_WithoutOpenPositionRefusesInit()
+        {
+            var controller = CreateFilterChanger(FilterChangerUsage.Closed, FilterChangerUsage.Unspecified);
+
+            Assert.ThrowsAny<Exception>(() => controller.Init());
+        }
+
+        /// <summary>
+        /// The DIO test equipment over the simulated spectrometer frame: its output configuration
+        /// drives bits 1 and 3 of the simulated digital output, and its input configuration reads
+        /// them back through the simulated digital input that reuses the output's values.
+        /// </summary>
+        [Fact]
+        public void DioTestEquipment_SetsSimulatedOutputAndReadsItBack()
+        {
+            var frame = new SimSpectrometerFrame();
+            var output = new SimSpectrometerDigitalOutput { BitArrayLength = 8 };
+            var input = new SimSpectrometerDigitalInput { BitArrayLength = 8, UseValuesOfDigitalOut = true };
+            output.AddLink(frame);
+            input.AddLink(frame);
+            var dio = new TestEquipmentDioController();
+            dio.AddLink(input);
+            dio.AddLink(output);
+            try
+            {
+                Assert.True(dio.Init());
+                dio.DigitalOutCfg.Values = WordBitMask.Bit1 | WordBitMask.Bit3;
+                dio.DigitalInCfg.Values = WordBitMask.Bit1 | WordBitMask.Bit3;
+
+                Assert.False(dio.DigitalInCfg.GetDigitalInput(input));
+                dio.DigitalOutCfg.SetDigitalOut(true);
+                Assert.Equal(new[] { false, true, false, true, false, false, false, false }, output.Read().Data.Value);
+                Assert.True(dio.DigitalInCfg.GetDigitalInput(input));
+
+                dio.DigitalOutCfg.SetDigitalOut(false);
+                Assert.False(dio.DigitalInCfg.GetDigitalInput(input));
+            }
+            finally
+            {
+                dio.DeInit();
+            }
+        }
+    }
 }
