@@ -33,11 +33,9 @@ public class TcToCalrefenLoggingWrapper : LoggerBase
 
         switch(logLevel)
         {
-            // Debug and Verbose fall through to the info path, so they are logged only when
+            // Debug (also named Verbose) falls through to the info path, so it is logged only when
             // SkipInfo is false.
             case LogLevel.Debug:
-                break;
-            case LogLevel.Verbose:
                 break;
             case LogLevel.Warning:
                 TcLog4NetWrapper.LogWarn(message, category);
