@@ -120,9 +120,11 @@ namespace CALREFEN.Common.Constants
 
     // Result modes the measurement units ask for; each takes a bit of its own.
     Raw = 0x00000008,
-    Plain = 0x00000010,
-    CompensationSteps = 0x00000020,
-    CompensationStepResults = 0x00000040,
+    // The three output forms of the compensation are the modes above: only the raw data, every
+    // available step, or the result of the performed compensations.
+    Plain = Raw,
+    CompensationSteps = AllAvailable,
+    CompensationStepResults = Default,
     IntermediateResults = 0x00000080,
     AllInOneChannel = 0x00000100,
     SingleChannels = 0x00000200,
@@ -246,8 +248,6 @@ namespace CALREFEN.Common.Constants
     [LocalizedDescription("External maximum reference")]
     ExternalMaximumReference = MaximumReferenceMeasurementBehaviour,
     [LocalizedDescription("External maximum reference")]
-    ExternalReference = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
     ExtRef = MaximumReferenceMeasurementBehaviour,
     [LocalizedDescription("External maximum reference")]
     ExternalExcludingReference = MaximumReferenceMeasurementBehaviour,
@@ -292,8 +292,15 @@ namespace CALREFEN.Common.Constants
     Nothing = UnknownBehaviour,
     [LocalizedDescription("Unknown")]
     Empty = UnknownBehaviour,
+    // The Centaurus multiplexers give the measuring beam (the external maximum) and the external
+    // reference port channels of their own, so the external reference is the external minimum.
+    [LocalizedDescription("External minimum reference")]
+    ExternalReference = MinimumReferenceMeasurementBehaviour,
     // Behaviours of their own: explicit numbers from 10 on, so that none meets a member above.
-    Reference = 10,
+    // The five behaviours a spectrum source offers (SpectralSpectrumSource) are the five above:
+    // ambient light is the external minimum, the measuring beam the external maximum and the
+    // reference the internal maximum reference.
+    Reference = MaximumReferenceMeasurementBehaviourIntern,
     SingleShot = 11,
     SingleShotInline = 12,
     SingleShotChopper = 13,
@@ -304,10 +311,10 @@ namespace CALREFEN.Common.Constants
     DoubleBeamReflection = 18,
     BackgroundMeasurement = 19,
     BackgroundReference = 20,
-    AmbientLight = 21,
+    AmbientLight = MinimumReferenceMeasurementBehaviour,
     BypassReference = 22,
     InternalReferenceDynamic = 23,
-    MeasuringBeam = 24,
+    MeasuringBeam = MaximumReferenceMeasurementBehaviour,
     NativeSample = 25,
     Transmission = 26,
     Reflection = 27,
