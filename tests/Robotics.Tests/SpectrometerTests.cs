@@ -94,5 +94,36 @@ namespace Robotics.Tests
             Assert.NotEmpty(channels);
             Assert.All(channels, c => Assert.NotEmpty(c.Data.Data));
         }
+
+        /// <summary>
+        /// The programs create a device from its stored type name and add it to an equipment, which
+        /// creates its children; the external maximum reference is one of the behaviours its unit offers.
+        /// </summary>
+        [Fact]
+        public void SimulatedSpectrometer_CreatedFromItsTypeNameInAnEquipment_MeasuresReferenceAndSample()
+        {
+            CALREFEN.Framework.Initialize();
+            var type = new CALREFEN.Composables.ComposableTypeProvider().GetType(CALREFEN.Composables.ComposableKind.Device, DriverComposableFactory.SimCoronaVisNirSingleBeamType);
+            var device = (IDevice)type.Create();
+            var equipment = new Equipment();
+            Equipment.AddDevice(equipment, device, true);
+            device.Init();
+            var unit = device.GetChildComponents().OfType<ISpectralMeasurementUnit>().First();
+
+            unit.ApplyParameter();
+            unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.Dark;
+            var dark = unit.Read().GetSpectralChannelDataArray();
+            unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.MaximumReference;
+            var reference = unit.Read().GetSpectralChannelDataArray();
+            unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.Sample;
+            var sample = unit.Read().GetSpectralChannelDataArray();
+
+            Assert.IsType<SimCoronaVisNirSingleBeamDevice>(device);
+            Assert.Contains(device, equipment.Devices);
+            Assert.Equal(dark.Length, sample.Length);
+            // The simulated module answers the external maximum reference with its full level, so
+            // the dark compensated reference lies above the dark compensated sample.
+            Assert.True(reference[0].Data.Data[0].Average() > sample[0].Data.Data[0].Average());
+        }
     }
 }
