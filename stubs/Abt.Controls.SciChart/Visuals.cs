@@ -344,7 +344,7 @@ namespace Abt.Controls.SciChart.Rendering.Common
     }
 }
 
-namespace Abt.Controls.SciChart
+namespace Abt.Controls.SciChart.ChartModifiers
 {
     /// <summary>
     /// Zooms the axes to the dragged rectangle.
