@@ -40,3 +40,63 @@ namespace CALREFEN.UI.WPF.ViewModels.Settings
 namespace CALREFEN.Windows
 {
 }
+
+namespace CALREFEN.Common.Configurations
+{
+}
+
+namespace CALREFEN.Common.Presentation
+{
+}
+
+namespace CALREFEN.Common.UI.Constants
+{
+}
+
+namespace CALREFEN.Composables.UI
+{
+}
+
+namespace CALREFEN.Config
+{
+}
+
+namespace CALREFEN.Driver.ValueTypes
+{
+}
+
+namespace CALREFEN.Extension
+{
+}
+
+namespace CALREFEN.GalmeDor.Models
+{
+}
+
+namespace CALREFEN.Math.InformedMath
+{
+}
+
+namespace CALREFEN.Toolkit.SystemConfigurations
+{
+}
+
+namespace CALREFEN.UI.Base.MVVM
+{
+}
+
+namespace CALREFEN.UI.ResultView.Interfaces
+{
+}
+
+namespace CALREFEN.Units
+{
+}
+
+namespace CALREFEN.Windows.Dialogs
+{
+}
+
+namespace Telerik.Windows.Controls.PropertyGrid
+{
+}
