@@ -252,8 +252,8 @@ public partial class MeasurementPaneViewModel : MainPaneViewModel
                     // register a second one.
                     ServiceLocator.Add(new DatabaseReferenceHistoryService(pathName,
                                                                             munits.Select(x => (string.Empty, x as IMeasurementUnit))
-                                                                                  .ToList(),
-                                                                            true));
+                                                                                  .ToList()),
+                                                                            true);
                     _referencingService =
                         new ToolkitReferencingService("ReferencingService", munits, null,
                             inputRequestManager);
