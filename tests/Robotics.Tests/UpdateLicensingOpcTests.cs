@@ -5,6 +5,7 @@ using System.Text;
 using CALREFEN.Licensing;
 using CALREFEN.Licensing.Thales;
 using CALREFEN.Opc.Ua;
+using CALREFEN.Opc.Ua.Server;
 using Update.SystemControlApi;
 using Update.UpdateApi;
 using Xunit;
@@ -67,6 +68,14 @@ namespace Robotics.Tests
 		public void OpcUaFxAdvancedHelper_SetLicense_RefusesWithoutFullLicence()
 		{
 			Assert.Throws<LocalizableException>(() => OpcUaFxAdvancedHelper.SetLicense());
+		}
+
+		[Fact]
+		public void OpcUaServer_RefusesToBeCreatedWithoutFrameworkLicence()
+		{
+			// The tag-mapped OPC UA service creates its server this way; the framework licence check stays in force.
+			Assert.Throws<LocalizableException>(() => new OpcUaServer("Test", new Uri("opc.tcp://127.0.0.1:48401"),
+				System.IO.Path.GetTempPath(), "urn:robotics:test", "Robotics"));
 		}
 	}
 }
