@@ -1,31 +1,7 @@
 // Namespaces that files of the first commit import but that hold none of the types they use (an
 // empty namespace of a referenced assembly is not visible here); declared so those imports resolve.
 
-namespace CALREFEN.Common.Configurations
-{
-}
-
-namespace CALREFEN.Common.Presentation
-{
-}
-
-namespace CALREFEN.Common.UI.Constants
-{
-}
-
 namespace CALREFEN.ComponentModel
-{
-}
-
-namespace CALREFEN.Composables.UI
-{
-}
-
-namespace CALREFEN.Config
-{
-}
-
-namespace CALREFEN.Driver.ValueTypes
 {
 }
 
@@ -37,23 +13,7 @@ namespace CALREFEN.GalmeDor.Presenters
 {
 }
 
-namespace CALREFEN.Math.InformedMath
-{
-}
-
-namespace CALREFEN.Toolkit.SystemConfigurations
-{
-}
-
-namespace CALREFEN.UI.Base.MVVM
-{
-}
-
 namespace CALREFEN.UI.Model
-{
-}
-
-namespace CALREFEN.UI.ResultView.Interfaces
 {
 }
 
@@ -77,11 +37,59 @@ namespace CALREFEN.UI.WPF.ViewModels.Settings
 {
 }
 
-namespace CALREFEN.Units
+namespace CALREFEN.Windows
 {
 }
 
-namespace CALREFEN.Windows
+namespace CALREFEN.Common.Configurations
+{
+}
+
+namespace CALREFEN.Common.Presentation
+{
+}
+
+namespace CALREFEN.Common.UI.Constants
+{
+}
+
+namespace CALREFEN.Composables.UI
+{
+}
+
+namespace CALREFEN.Config
+{
+}
+
+namespace CALREFEN.Driver.ValueTypes
+{
+}
+
+namespace CALREFEN.Extension
+{
+}
+
+namespace CALREFEN.GalmeDor.Models
+{
+}
+
+namespace CALREFEN.Math.InformedMath
+{
+}
+
+namespace CALREFEN.Toolkit.SystemConfigurations
+{
+}
+
+namespace CALREFEN.UI.Base.MVVM
+{
+}
+
+namespace CALREFEN.UI.ResultView.Interfaces
+{
+}
+
+namespace CALREFEN.Units
 {
 }
 
@@ -90,9 +98,5 @@ namespace CALREFEN.Windows.Dialogs
 }
 
 namespace Telerik.Windows.Controls.PropertyGrid
-{
-}
-
-namespace of
 {
 }

@@ -248,8 +248,6 @@ namespace CALREFEN.Common.Constants
     [LocalizedDescription("External maximum reference")]
     ExternalMaximumReference = MaximumReferenceMeasurementBehaviour,
     [LocalizedDescription("External maximum reference")]
-    ExternalReference = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
     ExtRef = MaximumReferenceMeasurementBehaviour,
     [LocalizedDescription("External maximum reference")]
     ExternalExcludingReference = MaximumReferenceMeasurementBehaviour,
@@ -294,6 +292,10 @@ namespace CALREFEN.Common.Constants
     Nothing = UnknownBehaviour,
     [LocalizedDescription("Unknown")]
     Empty = UnknownBehaviour,
+    // The Centaurus multiplexers give the measuring beam (the external maximum) and the external
+    // reference port channels of their own, so the external reference is the external minimum.
+    [LocalizedDescription("External minimum reference")]
+    ExternalReference = MinimumReferenceMeasurementBehaviour,
     // Behaviours of their own: explicit numbers from 10 on, so that none meets a member above.
     // The five behaviours a spectrum source offers (SpectralSpectrumSource) are the five above:
     // ambient light is the external minimum, the measuring beam the external maximum and the
