@@ -764,7 +764,7 @@ namespace CALREFEN.GalmeDor
                 var time = DateTime.Now;
                 foreach (ISpectrometerDevice device in devices)
                 {
-                    device.GetDeviceDump(tempDirectory, time, files, ref driverSoftwareVersion);
+                    device.GetDeviceDump(tempDirectory, time, files, out driverSoftwareVersion);
                 }
 
                 ZipUtility.CreateZipFileFromFileList(dumpFile, files);
