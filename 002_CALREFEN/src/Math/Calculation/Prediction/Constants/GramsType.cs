@@ -17,6 +17,9 @@ namespace CALREFEN.Math.Calculation.Prediction.Constants
         
         Transmission      = 128,
         
-        Reflectance       = 129
+        Reflectance       = 129,
+
+        // No Grams type given; number chosen here.
+        _Unknown          = 0
     };
 }

@@ -21,6 +21,10 @@ namespace CALREFEN.Math.Calculation.Prediction.UnscramblerX.Core
         CALMETHOD_SVMR =		7,	/* Support Vector Machine Regression */
 
         /* Batch calibration methods. */
-        CALMETHOD_BATCH =		8	/* Batch Prediction / Classification. */
+        CALMETHOD_BATCH =		8,	/* Batch Prediction / Classification. */
+
+        /* Qualitative methods the model checks name; numbers chosen here. */
+        CALMETHOD_CLASSIS =		9,
+        CALMETHOD_KNN =			10
     }
 }

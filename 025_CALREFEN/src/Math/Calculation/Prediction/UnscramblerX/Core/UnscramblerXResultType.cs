@@ -191,7 +191,12 @@ namespace CALREFEN.Math.Calculation.Prediction.UnscramblerX.Core
         /// 33 is the largest value defined here.
         /// </summary>
         [Description("Leverage Limits")]
-        LeverageLimits = 33
+        LeverageLimits = 33,
+
+        // Component-dependent results the extensions name; numbers chosen here.
+        XPerVar = 34,
+        XVariance = 35,
+        YPredictedPerVar = 36
 
     }
 }
