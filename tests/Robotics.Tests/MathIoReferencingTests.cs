@@ -1,5 +1,7 @@
 using System.IO;
+using CALREFEN.Common.Data;
 using CALREFEN.IO.INI;
+using CALREFEN.Math.Compensation;
 using Xunit;
 
 namespace Robotics.Tests
@@ -34,6 +36,22 @@ namespace Robotics.Tests
 			parser.SaveFile(file, data);
 
 			Assert.Equal("TC1", parser.LoadFile(file)["Station"]["Name"]);
+		}
+
+		[Fact]
+		public void Transmittance_IsTurnedIntoDecadicAbsorbanceOnTheTargetGrid()
+		{
+			// As TestCenter's spectral tests do: the sample is put on the target wavelengths, then
+			// turned into absorbance in place.
+			var adapted = AdaptSpectrumToTargetLambdas.CalculateLinear(new[] { 1.0, 0.1, 0.01 }, new[] { 400.0, 500.0, 600.0 }, new[] { 400.0, 450.0, 600.0 });
+			var sample = new Spectrum(adapted, new[] { 400.0, 450.0, 600.0 });
+
+			DecadicAbsorbance.Calculate(sample, true);
+
+			// 0.55 is halfway between 1 and 0.1; -log10(0.55) = 0.2596.
+			Assert.Equal(0.0, sample.Data[0][0], 6);
+			Assert.Equal(0.259637, sample.Data[0][1], 6);
+			Assert.Equal(2.0, sample.Data[0][2], 6);
 		}
 	}
 }
