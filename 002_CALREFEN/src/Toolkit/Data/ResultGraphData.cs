@@ -74,5 +74,8 @@ namespace CALREFEN.Toolkit.Data
 
         [DataMember(Name = "CalculationType")]
         public string CalculationType { get; set; }
+
+        [DataMember(Name = "EvaluationDescription")]
+        public EvaluationDescription EvaluationDescription { get; set; }
     }
 }
