@@ -3,7 +3,6 @@ using CALREFEN.Driver;
 using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Extensions;
 using CALREFEN.Referencing;
-using CALREFEN.Storage.Spectrometer;
 using System;
 using System.Collections.Generic;
 using System.Threading;

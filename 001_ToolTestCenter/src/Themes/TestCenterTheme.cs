@@ -1,7 +1,4 @@
 using System.Windows;
-using Tool.TestCenter.Resources;
-using Tool.TestCenter.Helpers.ViewModel;
-using Tool.TestCenter.Helpers;
 using CALREFEN.Common;
 using CALREFEN.UI;
 

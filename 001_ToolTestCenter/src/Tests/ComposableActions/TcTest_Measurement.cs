@@ -7,7 +7,6 @@ using CALREFEN.Driver;
 using CALREFEN.Composables;
 using CALREFEN.Common.Constants;
 using CALREFEN.Referencing;
-using CALREFEN.Excel.Config;
 using CALREFEN.UI.Component.Generic;
 using CALREFEN.UI.ResultView;
 using CALREFEN.UI.ViewModel.Generic;
@@ -17,9 +16,6 @@ using Tool.TestCenter.Core;
 using Tool.TestCenter.Core.HardwareDevice;
 using Tool.TestCenter.Core.Logging;
 using Tool.TestCenter.Core.Protocol;
-using Tool.TestCenter.Core.ToolSettings;
-using Tool.TestCenter.ViewModel.ResultView;
-using Tool.TestCenter.ViewModel.Shell;
 using Tool.TestCenter.Workflow;
 using Tool.TestCenter.Workflow.Tasks;
 

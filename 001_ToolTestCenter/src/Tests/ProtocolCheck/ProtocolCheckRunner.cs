@@ -1,6 +1,5 @@
 using Microsoft.IdentityModel.Tokens;
 using CALREFEN.Babel;
-using CALREFEN.Common.Logging.Log4Net;
 using CALREFEN.IO.INI;
 using EvraFen.QualityData;
 using EvraFen.QualityData.Data;

@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using CALREFEN.Driver.Constants;
-using Tool.TestCenter.View.Base;
 using Tool.TestCenter.View.Controls;
 
 namespace Tool.TestCenter.View.CheckProtocolProgress

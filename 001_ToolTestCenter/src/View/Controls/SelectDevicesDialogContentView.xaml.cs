@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using CALREFEN.Driver.Constants;
-using Tool.TestCenter.View.Base;
 namespace Tool.TestCenter.View.Controls
 {
     /// <summary>

@@ -1,10 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Tool.TestCenter.Common.Services;
-using Tool.TestCenter.TestLogic.FieldService;
-using Tool.TestCenter.TestRunner;
-using Tool.TestCenter.View.Base;
 
 namespace Tool.TestCenter.View.FieldService
 {

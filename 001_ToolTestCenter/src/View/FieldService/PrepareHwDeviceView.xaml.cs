@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using Tool.TestCenter.Common;
-using Tool.TestCenter.TestLogic.FieldService;
 
 namespace Tool.TestCenter.View.FieldService
 {

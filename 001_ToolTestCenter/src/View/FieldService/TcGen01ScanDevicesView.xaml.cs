@@ -1,8 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Tool.TestCenter.Common;
-using Tool.TestCenter.View.Base;
-using Tool.TestCenter.TestLogic.FieldService;
 
 namespace Tool.TestCenter.View.FieldService
 {

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using Tool.TestCenter.TestLogic.FieldService;
 
 namespace Tool.TestCenter.View.FieldService
 {

@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using Microsoft.Win32;
-using Tool.TestCenter.TestLogic.Generic;
 
 namespace Tool.TestCenter.View.Generic
 {

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Tool.TestCenter.TestLogic.Generic;
 
 namespace Tool.TestCenter.View.Generic
 {

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using Tool.TestCenter.TestLogic.Generic;
 
 namespace Tool.TestCenter.View.Generic
 {

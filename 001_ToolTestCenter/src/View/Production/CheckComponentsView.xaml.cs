@@ -1,14 +1,8 @@
 using Microsoft.Win32;
-using CALREFEN.UI.Commands;
 using System.Windows;
 using System.Windows.Controls;
-using Tool.TestCenter.Base;
-using Tool.TestCenter.Common;
 using Tool.TestCenter.Core;
-using Tool.TestCenter.TestLogic.Production;
-using Tool.TestCenter.View.Base;
 using Tool.TestCenter.View.Controls;
-using Tool.TestCenter.View.Converter;
 
 namespace Tool.TestCenter.View.Production
 {

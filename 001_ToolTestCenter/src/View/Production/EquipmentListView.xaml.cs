@@ -1,10 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using CALREFEN.UI.Commands;
-using Tool.TestCenter.Common;
 using Tool.TestCenter.Core;
-using Tool.TestCenter.TestLogic.Production;
-using Tool.TestCenter.View.Base;
 using Tool.TestCenter.View.Controls;
 
 namespace Tool.TestCenter.View.Production

@@ -1,8 +1,4 @@
 using System.Windows.Controls;
-using CALREFEN.UI.Commands;
-using Tool.TestCenter.Common;
-using Tool.TestCenter.TestLogic.StartUp;
-using Tool.TestCenter.View.Base;
 
 namespace Tool.TestCenter.View.StartUp
 {

@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Tool.TestCenter.AppBase;
 
 namespace Tool.TestCenter.ViewModel.Controls
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Tool.TestCenter.Core.ConfigData;
 using Tool.TestCenter.ViewModel.Component;
-using Tool.TestCenter.ViewModel.Configuration.DeviceConfiguration;
 using Tool.TestCenter.ViewModel.FieldService.Lists;
 using Tool.TestCenter.ViewModel.Generic;
 using Tool.TestCenter.Workflow;

@@ -1,6 +1,5 @@
 using CALREFEN.Babel;
 using CALREFEN.Driver;
-using Tool.TestCenter.Services;
 using Tool.TestCenter.ViewModel.Component;
 using Tool.TestCenter.Workflow.Tasks;
 using CALREFEN.UI.WPF;

@@ -1,10 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Tool.TestCenter.Components;
 using Tool.TestCenter.Core;
-using Tool.TestCenter.Core.FieldService.PhotometricVerificationData;
-using Tool.TestCenter.LabDeviceManager;
 using Tool.TestCenter.TestCases;
 using Tool.TestCenter.ViewModel.Component;
 using Tool.TestCenter.ViewModel.Generic;
@@ -12,10 +9,8 @@ using Tool.TestCenter.ViewModel.TestCaseList;
 using Tool.TestCenter.Workflow;
 using Tool.TestCenter.Workflow.FieldService;
 using Tool.TestCenter.Workflow.Tasks;
-using Tool.TestCenter.Workflow.Tasks.Delivery;
 using CALREFEN.Babel;
 using CALREFEN.Common.UI;
-using CALREFEN.Driver.OCPService;
 using CALREFEN.Driver.TestEquipment;
 using CALREFEN.UI.WPF;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows.Media;
 using Tool.TestCenter.ViewModel.Generic.Common;
-using Tool.TestCenter.ViewModel.Resources.Language;
 using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF.Resources.Icons;
 

@@ -1,17 +1,10 @@
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using Tool.TestCenter.Resources;
-using CALREFEN.Diagnostic;
-using Tool.TestCenter.Tests.Variables;
-using Tool.TestCenter.Workflow.Tasks.Checklists;
 using System.Windows.Controls.Primitives;
-using Tool.TestCenter.Helpers;
-using Tool.TestCenter.Helpers.ViewModel;
 using Tool.TestCenter.Themes;
 using Tool.TestCenter.AppController;
 using Tool.TestCenter.Core;
-using CALREFEN.Diagnostic.Composable;
 using Tool.TestCenter.Core.PhotometricVerification;
 using CALREFEN.UI;
 

@@ -1,5 +1,4 @@
 using System.Windows.Media;
-using Tool.TestCenter.Model;
 using CALREFEN.Babel;
 using CALREFEN.UI.WPF.Resources.Icons;
 

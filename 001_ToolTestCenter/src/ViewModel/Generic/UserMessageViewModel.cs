@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Input;
-using Tool.TestCenter.Model;
 using Tool.TestCenter.ViewModel.Component;
 using CALREFEN.Babel;
 using CALREFEN.UI.Base;

@@ -1,10 +1,9 @@
 using Tool.TestCenter.ViewModel.Generic;
+using Tool.TestCenter.ViewModel.Component;
 using Tool.TestCenter.Workflow.Tasks;
 using Tool.TestCenter.ViewModel.TestCaseList;
 using Tool.TestCenter.Workflow;
 using Tool.TestCenter.Tests.ProtocolCheck;
-using Tool.TestCenter.ViewModel.Resources.Language;
-using CALREFEN.Common.TraceLog;
 using System;
 using System.Collections.Generic;
 using System.Threading;

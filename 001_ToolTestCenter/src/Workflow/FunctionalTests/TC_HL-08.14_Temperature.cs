@@ -8,16 +8,11 @@ using System.Linq;
 using Tool.TestCenter.Core;
 using Tool.TestCenter.Core.ConfigData.Attributes;
 using Tool.TestCenter.Core.HardwareDevice;
-using Tool.TestCenter.Core.Instruments.Dispenser;
 using Tool.TestCenter.Core.Parameter;
 using Tool.TestCenter.Core.Protocol;
-using Tool.TestCenter.Core.Protocol.Specification.ByGroup;
-using Tool.TestCenter.Core.SerialCommunication.Measurement;
-using Tool.TestCenter.Dispenser.FunctionalTests;
 using Tool.TestCenter.Tests.ProtocolCheck;
 using Tool.TestCenter.ViewModel.Generic;
 using Tool.TestCenter.Workflow.Tasks;
-using Tool.TestCenter.Workflow.WorkflowUserMessages;
 
 #pragma warning disable IDE1006 // Naming Styles
 

@@ -7,7 +7,6 @@ using EvraFen.QualityData;
 using EvraFen.QualityData.Data;
 using Tool.TestCenter.AppController.Composable.Ateq;
 using Tool.TestCenter.Core.ConfigData.Attributes;
-using Tool.TestCenter.Core.LpDataStructure;
 using Tool.TestCenter.Workflow.Tasks;
 
 namespace Tool.TestCenter.Workflow.FunctionalTests;

@@ -1,6 +1,5 @@
 using CALREFEN.Composables;
 using Tool.TestCenter.Core.ConfigData.Attributes;
-using Tool.TestCenter.Core.Extensions;
 using Tool.TestCenter.Core.Protocol;
 using Tool.TestCenter.Tests.ProtocolCheck;
 using Tool.TestCenter.Workflow.Tasks;

@@ -3,7 +3,6 @@ using System.Threading;
 using CALREFEN.Common.Extensions;
 using Tool.TestCenter.AppController.TestEquipment;
 using Tool.TestCenter.Core.ConfigData.Attributes;
-using Tool.TestCenter.Core.Extensions;
 using Tool.TestCenter.Core.Parameter;
 using Tool.TestCenter.Core.Protocol;
 using Tool.TestCenter.Tests.ProtocolCheck;

@@ -3,7 +3,6 @@ using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Driver;
 using CALREFEN.Driver.Data;
-using CALREFEN.Driver.Modules;
 using CALREFEN.Driver.Spectrometer.Centaurus.Devices;
 using Tool.TestCenter.Core.ConfigData.Attributes;
 using Tool.TestCenter.Core.HardwareDevice;

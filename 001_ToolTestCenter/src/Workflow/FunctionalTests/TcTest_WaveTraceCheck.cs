@@ -7,16 +7,13 @@ using CALREFEN.Math.Compensation;
 using EvraFen.QualityData;
 using EvraFen.QualityData.Data;
 using Tool.TestCenter.Core;
-using Tool.TestCenter.Core.Configuration;
 using Tool.TestCenter.Core.ConfigData.Attributes;
 using Tool.TestCenter.Core.HardwareDevice;
 using Tool.TestCenter.Core.Protocol;
 using Tool.TestCenter.Core.SerialNumber;
 using Tool.TestCenter.Tests.ProtocolCheck;
-using Tool.TestCenter.Utils;
 using Tool.TestCenter.ViewModel.Generic;
 using Tool.TestCenter.Workflow.Tasks;
-using Tool.TestCenter.Workflow.Tests;
 using UserControl = System.Windows.Controls.UserControl;
 
 namespace Tool.TestCenter.Workflow.FunctionalTests

@@ -4,7 +4,6 @@ using Tool.TestCenter.Workflow.FieldService;
 using Tool.TestCenter.Workflow.Tasks;
 using System;
 using System.Linq;
-using Tool.TestCenter.Common.Helper;
 
 namespace Tool.TestCenter.Workflow.Sandbox
 {

@@ -3,9 +3,7 @@ using System.Linq;
 using Tool.TestCenter.AppController;
 using Tool.TestCenter.Core.Robot.Braccio;
 using Tool.TestCenter.Workflow.FieldService;
-using Tool.TestCenter.Workflow.Structure;
 using Tool.TestCenter.Workflow.Tasks;
-using Tool.TestCenter.Workflow.Tasks.EnableTasks;
 
 namespace Tool.TestCenter.Workflow.Sandbox
 {

@@ -9,14 +9,11 @@ using CALREFEN.Driver;
 using CALREFEN.Driver.Data;
 using CALREFEN.IO;
 using CALREFEN.IO.Extensions;
-using CALREFEN.IO.SpectralIO;
 
 using CALREFEN.Driver.Spectrometer.Centaurus.Devices;
 
 using EvraFen.QualityData;
-using EvraFen.QualityData.Attributes;
 using EvraFen.QualityData.Data;
-using EvraFen.QualityData.Interpreter;
 
 using Tool.TestCenter.Core.ConfigData.Attributes;
 using Tool.TestCenter.Core.Protocol;

@@ -20,20 +20,15 @@ namespace Tool.TestCenter.Workflow.SpectralTests
     using CALREFEN.Driver.Data;
     using CALREFEN.Driver.Spectrometer.Centaurus.Devices;
     using CALREFEN.Referencing;
-    using CALREFEN.TestApp.Limits;
-    using CALREFEN.ToolBox;
 
     using Tool.TestCenter.Core.ConfigData;
     using Tool.TestCenter.Core.ConfigData.Attributes;
-    using Tool.TestCenter.Core.Exceptions;
     using Tool.TestCenter.Core.HardwareDevice;
     using Tool.TestCenter.Core.Protocol;
     using Tool.TestCenter.Core.SerialNumber; // SerialNumberModel
     using Tool.TestCenter.Tests.ProtocolCheck;
-    using Tool.TestCenter.ValueConverters; // BooleanToVisibilityExtension
     using Tool.TestCenter.ViewModel.Component;
     using Tool.TestCenter.ViewModel.Generic;
-    using Tool.TestCenter.ViewModel.Misc;
     using Tool.TestCenter.Workflow.Tasks;
 
     using static EvraFen.ToolBox.String.StringModel;

@@ -1,12 +1,10 @@
 using EvraFen.QualityData;
 using EvraFen.QualityData.Data;
 using Tool.TestCenter.Core;
-using Tool.TestCenter.Core.Attributes;
 using Tool.TestCenter.Core.Certificate;
 using Tool.TestCenter.Core.ConfigData.Attributes;
 using Tool.TestCenter.Core.MaterialNumber;
 using Tool.TestCenter.Tests.ProtocolCheck;
-using Tool.TestCenter.UserControls.MissingData;
 using Tool.TestCenter.ViewModel.Production;
 
 namespace Tool.TestCenter.Workflow.Tasks

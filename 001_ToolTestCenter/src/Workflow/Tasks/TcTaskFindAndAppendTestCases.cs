@@ -1,5 +1,4 @@
 using Tool.TestCenter.Core;
-using Tool.TestCenter.Core.Attributes;
 using Tool.TestCenter.Core.CheckList;
 using Tool.TestCenter.Core.MaterialNumber;
 

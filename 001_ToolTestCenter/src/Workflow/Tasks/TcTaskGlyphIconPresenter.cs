@@ -1,4 +1,3 @@
-using Tool.TestCenter.Core.Attributes;
 
 namespace Tool.TestCenter.Workflow.Tasks
 {

@@ -6,9 +6,7 @@ using CALREFEN.Babel;
 using Tool.TestCenter.Core;
 using Tool.TestCenter.Core.CheckList;
 using Tool.TestCenter.Core.ConfigData.Attributes;
-using Tool.TestCenter.Core.TestSpec;
 using Tool.TestCenter.Tests.ProtocolCheck;
-using Tool.TestCenter.Utils;
 using Tool.TestCenter.ViewModel.Generic;
 
 namespace Tool.TestCenter.Workflow.Tasks

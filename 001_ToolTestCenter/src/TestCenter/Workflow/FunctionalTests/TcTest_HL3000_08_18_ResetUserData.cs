@@ -1,4 +1,3 @@
-using Microsoft.VisualStudio.TestTools.UnitTesting;
 using CALREFEN;
 using CALREFEN.Common;
 using CALREFEN.Driver;

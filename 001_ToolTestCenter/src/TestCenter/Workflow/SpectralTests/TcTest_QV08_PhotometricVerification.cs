@@ -10,25 +10,21 @@ using CALREFEN.Common.Extensions;
 using CALREFEN.Driver;
 using CALREFEN.Driver.Data;
 using CALREFEN.Driver.Spectrometer.Centaurus.Devices;
-using CALREFEN.Driver.Types.Spectrometer;
 using CALREFEN.IO;
 using CALREFEN.IO.Aspect;
 using CALREFEN.Math.Compensation;
 using CALREFEN.Referencing;
 using EvraFen.QualityData;
 using EvraFen.QualityData.Data;
-using Tool.TestCenter.App;
 using Tool.TestCenter.Core;
 using Tool.TestCenter.Core.ConfigData.Attributes;
 using Tool.TestCenter.Core.HardwareDevice;
 using Tool.TestCenter.Core.Protocol;
 using Tool.TestCenter.Core.SerialNumber;
-using Tool.TestCenter.Persistence.SystemControl;
 using Tool.TestCenter.Tests.ProtocolCheck;
 using Tool.TestCenter.ViewModel.Component;
 using Tool.TestCenter.ViewModel.Generic;
 using Tool.TestCenter.Workflow.Tasks;
-using Tool.TestCenter.Workflow.Tasks.SelfTests;
 using Window = System.Windows.Window;
 
 namespace TestCenter.Workflow.SpectralTests

@@ -12,7 +12,6 @@ using CALREFEN.Driver.Core;
 using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Driver.Spectrometer.Centaurus;
 using EvraFen.QualityData;
-using Tool.TestCenter.App;
 using Tool.TestCenter.Core;
 using Tool.TestCenter.Core.ConfigData;
 using Tool.TestCenter.Core.HardwareDevice;

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Tool.TestCenter.Core;
 using Tool.TestCenter.Core.MaterialNumber;
-using Tool.TestCenter.TestLogic.DeliveryTest.Manual;
 using Tool.TestCenter.View.Controls;
 
 namespace Tool.TestCenter.View.DeliveryTest.Manual

@@ -4,9 +4,7 @@ using System.Windows.Controls;
 using Tool.TestCenter.Core;
 using Tool.TestCenter.Core.MaterialNumber;
 using Tool.TestCenter.Core.ProductionOrder;
-using Tool.TestCenter.TestLogic.DeliveryTest.Manual;
 using Tool.TestCenter.View.Controls;
-using Tool.TestCenter.View.Extensions;
 
 namespace Tool.TestCenter.View.DeliveryTest.Manual
 {

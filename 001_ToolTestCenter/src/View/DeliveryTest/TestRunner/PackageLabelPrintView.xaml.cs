@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Tool.TestCenter.Core;
-using Tool.TestCenter.TestLogic.DeliveryTest.TestRunner;
 using Tool.TestCenter.View.DeliveryTest.Manual;
 
 namespace Tool.TestCenter.View.DeliveryTest.TestRunner

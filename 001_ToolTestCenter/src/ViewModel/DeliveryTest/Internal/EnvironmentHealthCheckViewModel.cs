@@ -1,7 +1,6 @@
 using CALREFEN.Babel;
 using CALREFEN.UI.Base;
 using System.Windows;
-using Tool.TestCenter.AppBase;
 using Tool.TestCenter.ViewModel.Component;
 using Tool.TestCenter.ViewModel.TestCaseList;
 using Tool.TestCenter.Workflow;

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Tool.TestCenter.AppBase;
 using Tool.TestCenter.Core.MatrixCode;
 using Tool.TestCenter.Core.SerialNumber;
 using Tool.TestCenter.Core.MaterialNumber;

@@ -5,7 +5,6 @@ namespace Tool.TestCenter.ViewModel.DeliveryTest.TestRunner
     using CALREFEN.Babel;
     using CALREFEN.UI.Base;
     using CALREFEN.UI.WPF.Resources.Icons;
-    using Tool.TestCenter.Components;
     using Tool.TestCenter.Core.MaterialNumber;
     using Tool.TestCenter.Core.PackageLabel;
     using Tool.TestCenter.Core.SerialNumber;
@@ -13,12 +12,7 @@ namespace Tool.TestCenter.ViewModel.DeliveryTest.TestRunner
     using Tool.TestCenter.Tests.ProtocolCheck;
     using Tool.TestCenter.ViewModel.Component;
     using Tool.TestCenter.ViewModel.Generic;
-    using Tool.TestCenter.ViewModel.TestRunner;
     using Tool.TestCenter.Workflow.Tasks;
-    using Tool.TestCenter.Workflow.Tasks.Delivery;
-    using CALREFEN.Driver.DeviceInfoWmi;
-    using CALREFEN.Driver.OCPService;
-    using Tool.TestCenter.Configuration;
     using CALREFEN.Driver.TestEquipment;
     using System.Printing;
     using CALREFEN.UI.WPF;

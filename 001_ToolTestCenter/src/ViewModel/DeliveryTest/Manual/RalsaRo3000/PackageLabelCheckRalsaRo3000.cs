@@ -1,7 +1,6 @@
 using CALREFEN.Babel;
 using CALREFEN.UI.Base;
 using System;
-using Tool.TestCenter.AppBase;
 using Tool.TestCenter.Core.SerialNumber;
 
 using Tool.TestCenter.Tests.PackLabelCheck;
