@@ -59,6 +59,14 @@ namespace Abt.Controls.SciChart.Visuals
 
         private int _suspendCount;
 
+        /// <summary>The runtime licence text the application hands in; the stand-in keeps it and checks nothing.</summary>
+        public static string RuntimeLicenseKey { get; private set; }
+
+        public static void SetRuntimeLicenseKey(string licenseKey)
+        {
+            RuntimeLicenseKey = licenseKey;
+        }
+
         public IAxis XAxis
         {
             get => (IAxis)GetValue(XAxisProperty);
