@@ -1,6 +1,12 @@
 // Namespaces that files of the first commit import but that hold none of its classes; declared
 // here so those imports resolve.
 
+// 005's only class of this namespace (ViewItemSettingReflector) is not built yet; 003's files import it
+// without using that class.
+namespace CALREFEN.Platform.Windows.Toolkit.Product
+{
+}
+
 namespace CALREFEN.UI.Base.CustomEvents
 {
 }
