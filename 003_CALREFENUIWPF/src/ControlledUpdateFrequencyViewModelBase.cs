@@ -33,7 +33,7 @@ namespace CALREFEN.UI.WPF
         /// Frequency must not be zero, because it is a divisor in the delivery loop. The default
         /// uint.MaxValue means delivery on the next frame.
         /// </summary>
-        protected virtual void OnPropertyChangedFrequencyLimited(string propertyName, uint frequency = uint.MaxValue)
+        protected virtual void OnPropertyChangedFrequencyLimited([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null, uint frequency = uint.MaxValue)
         {
             lock (UndeliveredPropertyChangedNotifications)
             {
