@@ -100,14 +100,6 @@ namespace Abt.Controls.SciChart.Visuals
         {
         }
 
-        /// <summary>
-        /// Takes the library's runtime licence key; this stand-in draws nothing, so it checks no key
-        /// and unlocks nothing.
-        /// </summary>
-        public static void SetRuntimeLicenseKey(string licenseKey)
-        {
-        }
-
         private sealed class UpdateSuspender : IUpdateSuspender
         {
             private SciChartSurface _surface;
