@@ -59,6 +59,14 @@ namespace Abt.Controls.SciChart.Visuals
 
         private int _suspendCount;
 
+        /// <summary>The runtime licence text the application hands in; the stand-in keeps it and checks nothing.</summary>
+        public static string RuntimeLicenseKey { get; private set; }
+
+        public static void SetRuntimeLicenseKey(string licenseKey)
+        {
+            RuntimeLicenseKey = licenseKey;
+        }
+
         public IAxis XAxis
         {
             get => (IAxis)GetValue(XAxisProperty);
@@ -89,6 +97,14 @@ namespace Abt.Controls.SciChart.Visuals
         }
 
         public void ZoomExtents()
+        {
+        }
+
+        /// <summary>
+        /// Takes the library's runtime licence key; this stand-in draws nothing, so it checks no key
+        /// and unlocks nothing.
+        /// </summary>
+        public static void SetRuntimeLicenseKey(string licenseKey)
         {
         }
 
