@@ -37,3 +37,4 @@ namespace CALREFEN.Panels { }
 namespace CALREFEN.Protocols { }
 namespace CALREFEN.Services { }
 namespace CALREFEN.Services.Tools.Extensions { }
+namespace CALREFEN.Referencing.Interface { }

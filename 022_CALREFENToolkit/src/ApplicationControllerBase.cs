@@ -170,7 +170,7 @@ namespace CALREFEN.Toolkit
             : this()
         {
             EventManager = eventManager;
-            ServiceLocator.Add(eventManager, replace: true);
+            ServiceLocator.Add(eventManager, replaceIfExists: true);
         }
 
         protected override bool InitSubComponents => false;
@@ -248,7 +248,7 @@ namespace CALREFEN.Toolkit
                     {
                         // A failing group raises an error event that needs acknowledging and does
                         // not stop the others.
-                        InvokeSystemEvent(new SystemEvent((string)new LocalizableText("ERR_INIT_PROCESS_CONTROLLER {0} {1}", processController.Name, ex.GetLocalizableMessage()), LogLevel.Error, sourceId: Name, ex: ex) { NeedsAcknowledge = true });
+                        InvokeSystemEvent(new SystemEvent((string)new LocalizableText("ERR_INIT_PROCESS_CONTROLLER {0} {1}", processController.Name, ex.GetLocalizableMessage()), LogLevel.Error, category: Name, exception: ex) { NeedsAcknowledge = true });
                     }
                 }
             }
@@ -262,7 +262,7 @@ namespace CALREFEN.Toolkit
                     }
                     catch (Exception ex)
                     {
-                        InvokeSystemEvent(new SystemEvent((string)new LocalizableText("ERR_INIT_PROCESS_CONTROLLER {0} {1}", processController.Name, ex.GetLocalizableMessage()), LogLevel.Error, sourceId: Name, ex: ex) { NeedsAcknowledge = true });
+                        InvokeSystemEvent(new SystemEvent((string)new LocalizableText("ERR_INIT_PROCESS_CONTROLLER {0} {1}", processController.Name, ex.GetLocalizableMessage()), LogLevel.Error, category: Name, exception: ex) { NeedsAcknowledge = true });
                     }
                 });
             }
@@ -277,7 +277,7 @@ namespace CALREFEN.Toolkit
                 }
                 catch (Exception ex)
                 {
-                    InvokeSystemEvent(new SystemEvent((string)new LocalizableText("ERR_INIT_PERFORMANCEMONITOR {0} {1}", processPerformanceMonitor.Name, ex.GetLocalizableMessage()), LogLevel.Error, sourceId: Name, ex: ex) { NeedsAcknowledge = true });
+                    InvokeSystemEvent(new SystemEvent((string)new LocalizableText("ERR_INIT_PERFORMANCEMONITOR {0} {1}", processPerformanceMonitor.Name, ex.GetLocalizableMessage()), LogLevel.Error, category: Name, exception: ex) { NeedsAcknowledge = true });
                 }
             }
 
@@ -337,7 +337,7 @@ namespace CALREFEN.Toolkit
             }
 
             // Replaces any reference history service already registered.
-            ServiceLocator.Add(new DatabaseReferenceHistoryService(path, processControllerAndMeasurementUnits), replace: true);
+            ServiceLocator.Add(new DatabaseReferenceHistoryService(path, processControllerAndMeasurementUnits), replaceIfExists: true);
         }
 
         protected void StopAllProcessControllers()
@@ -509,6 +509,18 @@ namespace CALREFEN.Toolkit
 
         private partial class ApplicationInfoDiagnosticCaseProvider : SingleInformationDiagnosticCaseProviderBase
         {
+            public ApplicationInfoDiagnosticCaseProvider(ApplicationControllerBase applicationController)
+                : base(new ApplicationInfoDiagnosticCase
+                {
+                    Header = "Application Information".ToLocalizableText(),
+                    Id = Guid.NewGuid(),
+                    TimeStamp = CalrefenDateTime.UtcNow,
+                    ApplicationVersion = applicationController.GetType().Assembly.GetName().Version?.ToString(),
+                    StartTimeUtc = applicationController.StartTimeUtc
+                })
+            {
+            }
+
             protected override NamedByteDataCollection GetPersistentDataInternal()
             {
                 var applicationInfoDiagnosticCase = (ApplicationInfoDiagnosticCase)DiagnosticCase;
@@ -534,6 +546,11 @@ namespace CALREFEN.Toolkit
 
         private class ApplicationTestDiagnosticCaseProvider : SingleTestDiagnosticCaseProviderBase
         {
+            public ApplicationTestDiagnosticCaseProvider()
+                : base(new ApplicationTestDiagnosticCase { Header = "Application Test".ToLocalizableText(), Id = Guid.NewGuid(), TimeStamp = CalrefenDateTime.UtcNow })
+            {
+            }
+
             /// <summary>
             /// No persistent data is offered for this test.
             /// </summary>
@@ -567,6 +584,12 @@ namespace CALREFEN.Toolkit
         private partial class UsedConfigurationInfoDiagnosticCaseProvider : SingleInformationDiagnosticCaseProviderBase
         {
             private readonly ApplicationControllerBase _applicationController;
+
+            public UsedConfigurationInfoDiagnosticCaseProvider(ApplicationControllerBase applicationController)
+                : base(new UsedConfigurationInfoDiagnosticCase { Header = "Used Configuration".ToLocalizableText(), Id = Guid.NewGuid(), TimeStamp = CalrefenDateTime.UtcNow })
+            {
+                _applicationController = applicationController;
+            }
 
             protected override void RunInternal(CancellationToken cancellationToken)
             {

@@ -3,7 +3,7 @@ using CALREFEN.Common;
 
 namespace CALREFEN.Toolkit
 {
-    public interface IIOInterface : IComposable, IUnique
+    public interface IIOInterface : IComposable, IUnique, IInitializable
     {
         /// <summary>
         /// Gets whether the interface is ready for start.

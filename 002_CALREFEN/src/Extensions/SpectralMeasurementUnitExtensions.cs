@@ -497,7 +497,7 @@ namespace CALREFEN.Extensions
 		/// <param name="rootComposable">Root <see cref="IComposable"/></param>
 		/// <param name="createNewGuids">If true new guids are created while loading the configuration</param>
 		/// <returns>Devices found in configuration</returns>
-		public static IList<IDevice> GetDevicesFromOscx(string path, out IComposable rootComposable, bool createNewGuids = true)
+		public static IList<IDevice> GetDevicesFromOscx(this string path, out IComposable rootComposable, bool createNewGuids = true)
 		{
 			// A missing file raises an exception rather than returning an empty list.
 			if (!CalrefenFile.Exists(path))

@@ -12,6 +12,7 @@ namespace CALREFEN.Toolkit.Process
 	using CALREFEN.Common.Data;
 	using CALREFEN.Common.Extensions;
 	using CALREFEN.Common.Logging;
+	using CALREFEN.Common.Utility;
 	using CALREFEN.Composables;
 	using CALREFEN.Driver;
 	using CALREFEN.Driver.Data;
@@ -229,6 +230,66 @@ namespace CALREFEN.Toolkit.Process
 				outputChannels = new ComposableCollection<ITextualOutputChannel>();
 			}
 			return outputChannels;
+		}
+
+		public CALREFEN.Driver.IDigitalInputChannel GetDigitalInputChannel(string name)
+		{
+			return GetDigitalInputChannels().FirstOrDefault(x => x.Name == name);
+		}
+
+		public CALREFEN.Driver.IDigitalInputChannel GetDigitalInputChannel(Guid id)
+		{
+			return GetDigitalInputChannels().FirstOrDefault(x => x.UniqueID == id);
+		}
+
+		public CALREFEN.Driver.IDigitalOutputChannel GetDigitalOutputChannel(string name)
+		{
+			return GetDigitalOutputChannels().FirstOrDefault(x => x.Name == name);
+		}
+
+		public CALREFEN.Driver.IDigitalOutputChannel GetDigitalOutputChannel(Guid id)
+		{
+			return GetDigitalOutputChannels().FirstOrDefault(x => x.UniqueID == id);
+		}
+
+		public CALREFEN.Driver.INumericalInputChannel GetNumericalInputChannel(string name)
+		{
+			return GetNumericalInputChannels().FirstOrDefault(x => x.Name == name);
+		}
+
+		public CALREFEN.Driver.INumericalInputChannel GetNumericalInputChannel(Guid id)
+		{
+			return GetNumericalInputChannels().FirstOrDefault(x => x.UniqueID == id);
+		}
+
+		public CALREFEN.Driver.INumericalOutputChannel GetNumericalOutputChannel(string name)
+		{
+			return GetNumericalOutputChannels().FirstOrDefault(x => x.Name == name);
+		}
+
+		public CALREFEN.Driver.INumericalOutputChannel GetNumericalOutputChannel(Guid id)
+		{
+			return GetNumericalOutputChannels().FirstOrDefault(x => x.UniqueID == id);
+		}
+
+		public CALREFEN.Driver.ITextualInputChannel GetTextualInputChannel(string name)
+		{
+			return GetTextualInputChannels().FirstOrDefault(x => x.Name == name);
+		}
+
+		public CALREFEN.Driver.ITextualInputChannel GetTextualInputChannel(Guid id)
+		{
+			return GetTextualInputChannels().FirstOrDefault(x => x.UniqueID == id);
+		}
+
+		public CALREFEN.Driver.ITextualOutputChannel GetTextualOutputChannel(string name)
+		{
+			return GetTextualOutputChannels().FirstOrDefault(x => x.Name == name);
+		}
+
+		public CALREFEN.Driver.ITextualOutputChannel GetTextualOutputChannel(Guid id)
+		{
+			return GetTextualOutputChannels().FirstOrDefault(x => x.UniqueID == id);
 		}
 
 		protected IEnumerable<CALREFEN.Driver.ITextualInputChannel> GetAllTextualChannels()

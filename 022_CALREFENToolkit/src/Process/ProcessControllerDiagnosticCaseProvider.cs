@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using CALREFEN.Common.Utility;
 using CALREFEN.Common.Data;
@@ -16,6 +17,12 @@ namespace CALREFEN.Toolkit.Process
     internal class ProcessControllerDiagnosticCaseProvider : SingleInformationDiagnosticCaseProviderBase
     {
         private readonly IProcessController _processController;
+
+        public ProcessControllerDiagnosticCaseProvider(IProcessController processController)
+            : base(new MeasurementSystemInfoDiagnosticCase { Header = processController.Name, Id = Guid.NewGuid(), TimeStamp = CalrefenDateTime.UtcNow })
+        {
+            _processController = processController;
+        }
 
         /// <summary>
         /// Builds a single text file from the values last filled in by UpdateOnGet, so the file

@@ -10,6 +10,8 @@ using CALREFEN.Referencing.Interface;
 
 namespace CALREFEN.Toolkit.Process.Referencing
 {
+    using ReferenceConditionType = CALREFEN.Referencing.ReferenceConditionType;
+
     /// <summary>
     ///     This condition provider implementation represents reference conditions using dialog response requests. Before the
     ///     reference will be executed the ReferencingService will request dialog response for getting an user input confirming

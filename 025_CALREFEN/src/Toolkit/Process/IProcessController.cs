@@ -8,6 +8,8 @@ using CALREFEN.Driver.Constants;
 using CALREFEN.Driver.Data;
 using CALREFEN.Math.Calculation;
 using CALREFEN.Toolkit.Configuration;
+using CALREFEN.Interface;
+using CALREFEN.Referencing;
 using CALREFEN.Toolkit.Process.Referencing;
 using CALREFEN.Toolkit.Product;
 
@@ -126,7 +128,7 @@ namespace CALREFEN.Toolkit.Process
         /// Updates the spectral settings of the supplied <see cref="UnitParameter"/>.
         /// </summary>
         /// <returns>The updated unit parameter.</returns>
-        UnitParameter UpdateSpectralUnitParameter(UnitParameter unitParameter, Double integrationTimeFactorReflection, Double integrationTimeFactorTransmission, UInt32 averageReflection, UInt32 averageTransmission);
+        UnitParameter UpdateSpectralUnitParameter(UnitParameter unitParameter, UInt32[] sampleAveragesOverride);
 
         /// <summary>
         /// Refreshes the state of the hardware.
@@ -141,12 +143,12 @@ namespace CALREFEN.Toolkit.Process
         /// <summary>
         /// Switches the named device to the named profile.
         /// </summary>
-        void ChangeDeviceProfile(String deviceName, String profileName);
+        Boolean ChangeDeviceProfile(String deviceName, String profileName);
 
         /// <summary>
         /// Initializes the named device.
         /// </summary>
-        void InitializeDevice(String deviceName);
+        void InitializeDevice(String deviceName, Boolean throwException = false);
 
         /// <summary>
         /// When turnOffLamp is true, the lamp is switched off as part of deinitializing the device.
