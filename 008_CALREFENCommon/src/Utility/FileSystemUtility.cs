@@ -568,6 +568,14 @@ namespace CALREFEN.Common.Utility
         }
 
         /// <summary>
+        /// Gives everyone full control of the directory, as the platform's implementation does it.
+        /// </summary>
+        public static void SetFullControlRightsToDirectory(string directory)
+        {
+            PlatformSpecificImplementationRegistry.Get<IFileSystemUtilityPlatformSpecifics>().SetFullControlRightsToDirectory(directory);
+        }
+
+        /// <summary>
         /// Folder of the program's entry assembly (of the calling assembly where there is none).
         /// </summary>
         public static string GetEntryAssemblyPath()

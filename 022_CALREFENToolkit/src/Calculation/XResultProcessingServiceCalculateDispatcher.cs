@@ -472,7 +472,7 @@ namespace CALREFEN.Toolkit.Calculation
         /// A calculation can be dispatched once it is waiting and either every required input has
         /// arrived or it runs with reset, which needs no inputs.
         /// </summary>
-        public bool IsReadyForDispatch => State == XResultProcessingServiceCalculationState.Waiting && (CalculateWithReset || Inputs.Count == RequiredInputs.Count);
+        public bool IsReadyForDispatch => State == XResultProcessingServiceCalculationState.WaitingForInputsOrReset && (CalculateWithReset || Inputs.Count == RequiredInputs.Count);
 
         public bool CalculateWithReset { get; set; }
 

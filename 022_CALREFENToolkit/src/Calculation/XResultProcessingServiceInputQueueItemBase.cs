@@ -8,6 +8,11 @@ namespace CALREFEN.Toolkit.Calculation
     /// </summary>
     internal abstract class XResultProcessingServiceInputQueueItemBase : IXResultProcessingServiceQueueItem
     {
+        protected XResultProcessingServiceInputQueueItemBase(XResultProcessingServiceInputQueue queue, string processControllerName)
+            : this(queue, processControllerName, 0)
+        {
+        }
+
         protected XResultProcessingServiceInputQueueItemBase(XResultProcessingServiceInputQueue queue, string processControllerName, ulong cycleIdentifier)
         {
             Queue = queue;

@@ -2,11 +2,18 @@ namespace CALREFEN.Toolkit.Calculation
 {
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using CALREFEN.Math.Calculation;
 
     internal class XResultProcessingSignalResultsAvailableInputQueueItem : XResultProcessingServiceInputQueueItemBase
     {
         private static ulong _cycleId;
+
+        public XResultProcessingSignalResultsAvailableInputQueueItem(XResultProcessingServiceInputQueue queue, IList<IResult> results)
+            : base(queue, results?.FirstOrDefault()?.ProcessControllerName, System.Threading.Interlocked.Increment(ref _cycleId))
+        {
+            Results = results;
+        }
 
         public IList<IResult> Results { get; }
 

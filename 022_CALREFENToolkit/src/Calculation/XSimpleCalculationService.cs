@@ -259,7 +259,7 @@ namespace CALREFEN.Toolkit.Calculation
                 {
                     exception = ex;
                     var message = new LocalizableText("WRN_CALCULATIONSERVICE_CALCULATEFAILED {0}{1}{2}{3}", GetName(), clientData.Name, calculation.Name, ex.GetLocalizableMessage());
-                    SystemEvent.Fire(this, message, LogLevel.Warning, exception: ex, threadSafeWithBlocking: $"WRN_CALCULATIONSERVICE_CALCULATEFAILED {GetName()} {calculation.Name}");
+                    SystemEvent.Fire(this, message, LogLevel.Warning, exception: ex, suppressableId: $"WRN_CALCULATIONSERVICE_CALCULATEFAILED {GetName()} {calculation.Name}");
                 }
                 if (!token.IsCancellationRequested)
                 {

@@ -134,7 +134,7 @@ namespace CALREFEN.Toolkit
             object sender,
             string message,
             LogLevel level,
-            bool needsAcknowledge,
+            bool needsAcknowledge = false,
             Exception exception = null,
             string suppressableId = null,
             string title = null,

@@ -61,7 +61,7 @@ namespace CALREFEN.Toolkit.Storage
         {
             if (backupRepositoryCleanUpTask.Exception != null)
             {
-                Logger.Error("The backup repository clean up task was canceled with an exception:\r\n {0}".FormatWith(backupRepositoryCleanUpTask.Exception.GetAllMessagesLocalizedWithTypeName(CultureInfo.InvariantCulture)));
+                Logger.Error("The backup repository clean up task was canceled with an exception:\r\n {0}".Format(backupRepositoryCleanUpTask.Exception.GetWellFormatedExceptionTree()));
             }
             else
             {
@@ -78,10 +78,10 @@ namespace CALREFEN.Toolkit.Storage
             do
             {
                 DateTime now = DateTime.Now;
-                backupDirectoryName = "{0:0}-{1:00}-{2:00}_{3:00}-{4:00}-{5:00}".FormatWith(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
+                backupDirectoryName = "{0:0}-{1:00}-{2:00}_{3:00}-{4:00}-{5:00}".Format(now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second);
                 if (i != 0)
                 {
-                    backupDirectoryName += "_{0}".FormatWith(i);
+                    backupDirectoryName += "_{0}".Format(i);
                 }
                 i++;
             } while (BackupRepository.ExistsDirectory(backupDirectoryName));

@@ -305,7 +305,7 @@ namespace CALREFEN.Toolkit.Storage
             catch (Exception ex)
             {
                 Logger.Error("Unable to load application specific configuration, will try to recover last working configuration!" +
-                             " {0}".FormatWith(ex));
+                             " {0}".Format(ex));
             }
 
             // Reached only when loading or checking failed; the last working copy is tried next.
@@ -383,7 +383,7 @@ namespace CALREFEN.Toolkit.Storage
             }
             catch (Exception ex)
             {
-                Logger.Error("Unable to recover last working application specific configuration: {0}".FormatWith(ex));
+                Logger.Error("Unable to recover last working application specific configuration: {0}".Format(ex));
             }
 
             return null;
