@@ -15,5 +15,14 @@ namespace CALREFEN.Toolkit.Product
         Slashed,
         [Description("StrokeStyle_SlashDotted")]
         SlashDotted,
+        MediumDash,
+        [Description("StrokeStyle_Dotted")]
+        Dot = Dotted,
+        [Description("StrokeStyle_Slashed")]
+        Dash = Slashed,
+        [Description("StrokeStyle_Slashed")]
+        Dashed = Slashed,
+        [Description("StrokeStyle_SlashDotted")]
+        DashDot = SlashDotted,
     }
 }
