@@ -139,6 +139,7 @@ namespace Abt.Controls.SciChart
     public interface ISuspendable
     {
         bool IsSuspended { get; }
+        Visuals.IUpdateSuspender SuspendUpdates();
     }
 }
 

@@ -35,7 +35,6 @@ namespace Abt.Controls.SciChart.Visuals
         AxisCollection YAxes { get; }
         ObservableCollection<IRenderableSeries> RenderableSeries { get; }
         IChartModifier ChartModifier { get; set; }
-        IUpdateSuspender SuspendUpdates();
     }
 
     public class AxisCollection : ObservableCollection<IAxis>
@@ -97,14 +96,6 @@ namespace Abt.Controls.SciChart.Visuals
         }
 
         public void ZoomExtents()
-        {
-        }
-
-        /// <summary>
-        /// Takes the library's runtime licence key; this stand-in draws nothing, so it checks no key
-        /// and unlocks nothing.
-        /// </summary>
-        public static void SetRuntimeLicenseKey(string licenseKey)
         {
         }
 
@@ -196,7 +187,7 @@ namespace Abt.Controls.SciChart.Visuals.RenderableSeries
     public interface IRenderableSeries
     {
         IDataSeries DataSeries { get; set; }
-        bool IsVisible { get; }
+        bool IsVisible { get; set; }
         Color SeriesColor { get; set; }
         string YAxisId { get; set; }
     }
@@ -218,6 +209,13 @@ namespace Abt.Controls.SciChart.Visuals.RenderableSeries
         {
             get => (IDataSeries)GetValue(DataSeriesProperty);
             set => SetValue(DataSeriesProperty, value);
+        }
+
+        /// <summary>Shows or hides the series (through the control's Visibility).</summary>
+        public new bool IsVisible
+        {
+            get => Visibility == Visibility.Visible;
+            set => Visibility = value ? Visibility.Visible : Visibility.Collapsed;
         }
 
         public Color SeriesColor

@@ -37,7 +37,8 @@ internal class AdtTrendData
     {
         Ok,
         Unsafe,
-        Invalid
+        Invalid,
+        Undefined = Ok
     }
 
     #endregion Public Enums
