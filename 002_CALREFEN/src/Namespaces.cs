@@ -38,3 +38,4 @@ namespace CALREFEN.Protocols { }
 namespace CALREFEN.Services { }
 namespace CALREFEN.Services.Tools.Extensions { }
 namespace CALREFEN.Referencing.Interface { }
+namespace CALREFEN.Common.Eventing { }
