@@ -21,19 +21,22 @@ namespace Robotics.Tests
 		}
 
 		[Fact]
-		public void EventBroker_DeliversAFiredTopicOnlyToItsSubscribersUntilUnregistered()
+		public void EventManager_DeliversAFiredTopicToRegisteredItemsAndToItsOwnEvents()
 		{
-			var broker = new EventBroker();
+			var manager = new CALREFEN.Toolkit.EventManager();
 			var subscriber = new Subscriber();
-			broker.Register(subscriber);
+			var saved = 0;
+			manager.SaveSystemConfiguration += (sender, args) => saved++;
+			manager.Register(subscriber);
 
-			broker.Fire("topic://ApplicationController/GuiStartTrigger", this, new ProcessControllerEventArgs("PC1"));
-			broker.Fire("topic://ApplicationController/GuiStartTrigger", this, EventArgs.Empty);
-			broker.Fire("topic://ApplicationController/Unknown", this, EventArgs.Empty);
-			broker.Unregister(subscriber);
-			broker.Fire("topic://ApplicationController/SaveSystemConfiguration", this, EventArgs.Empty);
+			manager.Fire("topic://ApplicationController/GuiStartTrigger", this, new ProcessControllerEventArgs("PC1"));
+			manager.Fire("topic://ApplicationController/GuiStartTrigger", this, EventArgs.Empty);
+			manager.Fire("topic://ApplicationController/Unknown", this, EventArgs.Empty);
+			manager.Unregister(subscriber);
+			manager.Fire("topic://ApplicationController/SaveSystemConfiguration", this, EventArgs.Empty);
 
 			Assert.Equal(new[] { "start PC1" }, subscriber.Received);
+			Assert.Equal(1, saved);
 		}
 	}
 }
