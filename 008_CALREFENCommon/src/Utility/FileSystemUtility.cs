@@ -15,7 +15,7 @@ namespace CALREFEN.Common.Utility
     /// <summary>
     /// All state is static, so the temp settings apply to every caller in the process.
     /// </summary>
-    public class FileSystemUtility
+    public static class FileSystemUtility
     {
         private static readonly Dictionary<char, string> InvalidePathCharacterMap;
 
@@ -77,7 +77,7 @@ namespace CALREFEN.Common.Utility
         /// <param name="replaceChar">Character to replace removed character to make file system compatible</param>
         /// <returns>Processed string</returns>
         [NotNull]
-        public static string RemoveInvalidFilePathCharacters(string filename, string replaceChar = "")
+        public static string RemoveInvalidFilePathCharacters(this string filename, string replaceChar = "")
         {
             string invalidChars = new string(System.IO.Path.GetInvalidFileNameChars()) +
                                   new string(System.IO.Path.GetInvalidPathChars());

@@ -280,7 +280,7 @@ namespace CALREFEN.Toolkit.Composables
                 WriteTag(LampMaxLifeTimeHoursTagName, (double)_lampStatus.MaximumLifeTimeHours);
                 // Remaining hours are clamped at zero, e.g. maximum 2000 and current 2150 gives 0,
                 // not -150.
-                WriteTag(LampRemainingHoursTagName, Math.Max(0d, (double)_lampStatus.MaximumLifeTimeHours - (double)_lampStatus.CurrentLifeTimeHours));
+                WriteTag(LampRemainingHoursTagName, System.Math.Max(0d, (double)_lampStatus.MaximumLifeTimeHours - (double)_lampStatus.CurrentLifeTimeHours));
                 break;
             }
         }
@@ -317,7 +317,7 @@ namespace CALREFEN.Toolkit.Composables
                 WriteTag(LampVoltageTagName, (double)_lampStatus.VoltageMv);
                 WriteTag(LampCurrentTagName, (double)_lampStatus.CurrentMa);
                 WriteTag(LampMaxLifeTimeHoursTagName, (double)_lampStatus.MaximumLifeTimeHours);
-                WriteTag(LampRemainingHoursTagName, Math.Max(0d, (double)_lampStatus.MaximumLifeTimeHours - (double)_lampStatus.CurrentLifeTimeHours));
+                WriteTag(LampRemainingHoursTagName, System.Math.Max(0d, (double)_lampStatus.MaximumLifeTimeHours - (double)_lampStatus.CurrentLifeTimeHours));
             }
         }
 

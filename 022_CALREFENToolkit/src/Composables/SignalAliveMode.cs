@@ -9,6 +9,7 @@ namespace CALREFEN.Toolkit.Composables
     {
         [LocalizedDescription("SignalAliveMode_Mirror")]
         Mirror,
+        MirrorSame = Mirror,
         [LocalizedDescription("SignalAliveMode_MirrorInverse")]
         MirrorInverse,
         [LocalizedDescription("SignalAliveMode_Toggle")]

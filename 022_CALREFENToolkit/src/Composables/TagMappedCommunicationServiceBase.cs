@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using CALREFEN.Babel;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Toolkit.Interfaces;
+using ExceptionExtensions = CALREFEN.Common.Extensions.ExceptionExtensions;
 
 namespace CALREFEN.Toolkit.Composables
 {

@@ -4,6 +4,7 @@ using CALREFEN.Common.Data;
 using CALREFEN.Common.Utility;
 using CALREFEN.Driver;
 using CALREFEN.Driver.Data;
+using CALREFEN.Toolkit.Functions.TextualInputChannel;
 using CALREFEN.Toolkit.Interfaces;
 
 namespace CALREFEN.Toolkit.Composables

@@ -142,7 +142,7 @@ namespace CALREFEN.Toolkit.Composables
                     {
                         // Rounding up ensures the delay never ends before the deadline, so a check
                         // made just before it does not fire early.
-                        await Task.Delay((int)Math.Ceiling(TimeSpan.FromTicks(delayTicks).TotalMilliseconds));
+                        await Task.Delay((int)System.Math.Ceiling(TimeSpan.FromTicks(delayTicks).TotalMilliseconds));
                     }
                     else
                     {

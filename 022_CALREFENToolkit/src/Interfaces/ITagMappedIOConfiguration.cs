@@ -10,6 +10,11 @@ namespace CALREFEN.Toolkit.Interfaces
         ITagMappedIOInterface IOInterface { get; }
 
         /// <summary>
+        /// The functions mapped to the tags of the interface.
+        /// </summary>
+        IComposableCollection<ITagMappedIOFunction> Functions { get; }
+
+        /// <summary>
         /// The leading parts of the tag names of inputs and outputs.
         /// </summary>
         string[] GetBasePath(bool isInput, bool isOutput);

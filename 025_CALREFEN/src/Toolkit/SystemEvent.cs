@@ -138,7 +138,7 @@ namespace CALREFEN.Toolkit
             Exception exception = null,
             string suppressableId = null,
             string title = null,
-            bool showMessageDialog = false)
+            bool displayDialog = false)
         {
             var evnt = new SystemEvent(message, level)
                        {
@@ -146,7 +146,7 @@ namespace CALREFEN.Toolkit
                            SuppressableId = suppressableId,
                            Exception = (exception == null) ? null : new ApplicationControllerException(exception),
                            Title = title,
-                           ShowMessageBox = showMessageDialog
+                           ShowMessageBox = displayDialog
                        };
 
             var eventManager = ServiceLocator.TryGet<IEventManager>();

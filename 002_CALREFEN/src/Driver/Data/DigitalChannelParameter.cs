@@ -38,7 +38,7 @@ namespace CALREFEN.Driver.Data
         /// <param name="channelType">Type of the channel ( <see cref="DigitalChannelType"/> ).</param>
         /// <param name="length">Length of the channel (depends on the <see cref="DigitalChannelType"/>).</param>
         /// <param name="reservedOutputs">The reserved outputs.</param>
-        public DigitalChannelParameter(string name, Guid uniqueID, bool isInitialized, DigitalChannelType channelType, int length, bool[] reservedOutputs)
+        public DigitalChannelParameter(string name, Guid uniqueID, bool isInitialized, DigitalChannelType channelType, int length, bool[] reservedOutputs = null)
         {
             // The values are stored as given, without checks; the reserved outputs array is kept
             // by reference.

@@ -26,7 +26,7 @@ namespace CALREFEN.Driver.Data
         public TextualChannelParameter(string name,
                                        bool isInitialized,
                                        bool isReadonly,
-                                       bool isWriteonly,
+                                       bool isWriteonly = false,
                                        ExtendedChannelType extendedChannelType = ExtendedChannelType.Undefined)
         {
             // Every property has a private setter, so a channel's flags are fixed once it is built

@@ -274,7 +274,7 @@ namespace CALREFEN.Math.Calculation
 			}
 		}
 
-		public static MetaDataSpectrum PrepareMetaDataSpectrum(ISpectrumResult result, ResultValidityPersistenceMode validityPersistence, Boolean useLocalTime)
+		public static MetaDataSpectrum PrepareMetaDataSpectrum(ISpectrumResult result, ResultValidityPersistenceMode validityPersistence, Boolean useLocalTime = false)
 		{
             MetaDataSpectrum metaDataSpectrum = new MetaDataSpectrum { Spectrum = result.Value };
 			SpectralMetaDataBase metaData = metaDataSpectrum.MetaDataBase;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CALREFEN.Composables;
 using CALREFEN.Driver;
+using CALREFEN.Toolkit.Composables;
 
 namespace CALREFEN.Toolkit.Functions.TextualInputChannel
 {
