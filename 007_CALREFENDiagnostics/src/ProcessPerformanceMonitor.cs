@@ -194,7 +194,7 @@ namespace CALREFEN.Diagnostics
                     CreateDb();
                 }
 
-                var process = Process.GetCurrentProcess();
+                var process = System.Diagnostics.Process.GetCurrentProcess();
                 // Resume writing after the most recent row. An empty log returns -1, which gives
                 // slot 0. The modulo keeps the result in range when the latest row is the last
                 // slot.
@@ -532,7 +532,7 @@ namespace CALREFEN.Diagnostics
         
         private void OnCheck()
         {
-            var process = Process.GetCurrentProcess();
+            var process = System.Diagnostics.Process.GetCurrentProcess();
 
             var time = CalrefenDateTime.UtcNow;
             var dTime = time - _lastTime;
@@ -636,7 +636,7 @@ namespace CALREFEN.Diagnostics
                             // Results and the log row are still written afterwards.
                             try
                             {
-                                Process.Start(AutomaticCommandOnCriticalMemoryUsageNotification);
+                                System.Diagnostics.Process.Start(AutomaticCommandOnCriticalMemoryUsageNotification);
                             }
                             catch (Exception e)
                             {

@@ -19,5 +19,13 @@ namespace CALREFEN.Common.Extensions
                 return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(text ?? string.Empty)));
             }
         }
+
+        /// <summary>
+        /// The same Guid as <see cref="GenerateFromString"/>: the text's hash as a Guid.
+        /// </summary>
+        public static Guid ToGuidHash(this string text)
+        {
+            return text.GenerateFromString();
+        }
     }
 }

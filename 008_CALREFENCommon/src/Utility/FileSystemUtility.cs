@@ -109,7 +109,7 @@ namespace CALREFEN.Common.Utility
         /// <param name="filename"></param>
         /// <returns></returns>
         [NotNull]
-        public static string EncodeFilename(string filename)
+        public static string EncodeFilename(this string filename)
         {
             var encodedFilename = filename;
             // '%' is doubled before any codes are added, so a literal '%' cannot be mistaken for a

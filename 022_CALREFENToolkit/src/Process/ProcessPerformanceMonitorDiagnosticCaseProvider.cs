@@ -14,6 +14,16 @@ namespace CALREFEN.Toolkit.Process
     {
         private readonly IProcessPerformanceMonitor _monitor;
 
+        /// <summary>
+        /// The header is taken from monitor.Name when the provider is built, so renaming the
+        /// monitor later does not change it.
+        /// </summary>
+        public ProcessPerformanceMonitorDiagnosticCaseProvider(IProcessPerformanceMonitor monitor)
+            : base(new SimpleDiagnosticCase { Header = monitor.Name, Id = Guid.NewGuid(), TimeStamp = CalrefenDateTime.UtcNow, State = DiagnosticCaseState.Completed })
+        {
+            _monitor = monitor;
+        }
+
         protected override void RunInternal(CancellationToken cancellationToken)
         {
         }

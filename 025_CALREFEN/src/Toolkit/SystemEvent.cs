@@ -157,6 +157,15 @@ namespace CALREFEN.Toolkit
         }
 
         /// <summary>
+        /// A warning shown as a banner: the header becomes the event's title and the banner its
+        /// message box.
+        /// </summary>
+        public static void Fire(object sender, string message, LogLevel level, bool DisplayBannerDialog, string Header)
+        {
+            Fire(sender, message, level, title: Header, displayDialog: DisplayBannerDialog);
+        }
+
+        /// <summary>
         /// Returns false if the timeout runs out first; an event acknowledged before the wait began
         /// returns true at once, because the handle is manual reset.
         /// </summary>

@@ -205,7 +205,7 @@ namespace CALREFEN.Math.Calculation
         /// Error limits are checked before warning limits, so a reading past both reports Error. A
         /// NaN reading fails every comparison and falls through to the nominal check.
         /// </summary>
-        public virtual CALREFEN.Common.Constants.ToleranceLevel Evaluate(double value, CALREFEN.Common.Constants.ToleranceLevel defaulToleranceLevel)
+        public virtual CALREFEN.Common.Constants.ToleranceLevel Evaluate(double value, CALREFEN.Common.Constants.ToleranceLevel defaulToleranceLevel = CALREFEN.Common.Constants.ToleranceLevel.Pass)
         {
             if (!this.MaxErrorValue.Equals(double.NaN) && value > this.MaxErrorValue)
             {
