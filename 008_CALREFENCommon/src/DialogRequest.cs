@@ -1,4 +1,6 @@
+using System.Linq;
 using System.Runtime.Serialization;
+using CALREFEN.Babel;
 using CALREFEN.Common.Reflection;
 using CALREFEN.Common.UI;
 
@@ -36,6 +38,18 @@ namespace CALREFEN.Common
         /// <param name="buttonLabels">All button labels. The first button is the default Ok button, the second one the Cancel button, and all following buttons may be defined by Caption only.</param>
         public DialogRequest(string group, string title, string message, InputRequestScope scope, params string[] buttonLabels)
             : this(group, title, message, MessageDialogStyle.Info, scope, buttonLabels)
+        {
+        }
+
+        /// <summary>
+        /// Initializes a new info <see cref="DialogRequest"/> without a group, with localizable texts.
+        /// </summary>
+        /// <param name="title">Title of the message.</param>
+        /// <param name="message">The message.</param>
+        /// <param name="scope">The scope.</param>
+        /// <param name="buttons">All button labels, as in the other constructors.</param>
+        public DialogRequest(LocalizableText title, LocalizableText message, InputRequestScope scope, params LocalizableText[] buttons)
+            : this(null, title, message, scope, buttons.Select(x => (string)x).ToArray())
         {
         }
 

@@ -1,5 +1,3 @@
-using CALREFEN.Driver.Common;
-
 namespace CALREFEN.Toolkit.Interfaces
 {
     public static class ServiceConnectionProviderExtensions

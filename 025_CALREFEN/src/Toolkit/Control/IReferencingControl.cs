@@ -1,5 +1,6 @@
 using CALREFEN.Common.Reflection;
-using CALREFEN.Toolkit.Process.Referencing;
+using CALREFEN.Driver.Data;
+using CALREFEN.Referencing;
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
@@ -33,46 +34,57 @@ namespace CALREFEN.Toolkit.Control
 
         [OperationContract]
         [FaultContract(typeof(ApplicationControllerException))]
-        ReferenceMeasurementQuickInfo[] GetHistory(string processControllerName, string measurementUnitName);
+        ReferenceMeasurementQuickInfo[] GetHistory(string unitKey);
+
+        [OperationContract]
+        [FaultContract(typeof(ApplicationControllerException))]
+        ReferenceMeasurementsInfo[] GetHistoryOverview();
+
+        [OperationContract]
+        [FaultContract(typeof(ApplicationControllerException))]
+        string GetUnitKeyForInitializedMeasurementUnit(string processControllerName, string measurementUnitName);
+
+        [OperationContract]
+        [FaultContract(typeof(ApplicationControllerException))]
+        void DeleteReferenceMeasurementFromHistory(string id);
 
         /// <summary>
-        /// The history entry is looked up by unit, reference type and timestamp. The timestamp
-        /// should come from an entry returned by GetHistory.
+        /// The history entry is looked up by the id of an entry returned by GetHistory.
         /// </summary>
         [OperationContract]
         [FaultContract(typeof(ApplicationControllerException))]
-        ReferenceMeasurementResultBase GetReferenceMeasurementFromHistory(string processControllerName, string measurementUnitName, ReferenceMeasurementType referenceMeasurementType, DateTime timestamp);
+        ReferenceMeasurementResultBase GetReferenceMeasurementFromHistory(string id);
 
         /// <summary>
         /// This takes no controller name, so the snapshot is not scoped to one process controller.
         /// </summary>
         [OperationContract]
         [FaultContract(typeof(ApplicationControllerException))]
-        Common.Data.NamedByteData[] GetHistorySnapshot();
+        Common.Data.NamedByteData GetHistorySnapshot();
 
         [OperationContract]
         [FaultContract(typeof(ApplicationControllerException))]
-        ReferenceMeasurementState GetCurrentReferenceMeasurementState(string processControllerName, string measurementUnitName, ReferenceMeasurementType referenceMeasurementType);
+        ReferenceMeasurementState GetCurrentReferenceMeasurementState(string processControllerName, string measurementUnitName, ReferenceMeasurementType referenceMeasurementType, UnitParameter unitParameter);
 
         /// <summary>
-        /// The flags default to None here but to Normal in DetermineIntegrationTime, so a caller
-        /// that omits them gets different behaviour from the two calls.
+        /// The flags default to NoContext here but to IsUserAction in DetermineIntegrationTime, so
+        /// a caller that omits them gets different behaviour from the two calls.
         /// </summary>
         [OperationContract]
         [FaultContract(typeof(ApplicationControllerException))]
-        void ExternalReference(string processControllerName, string measurementUnitName, ReferencingServiceExecutionContextFlags contextFlags = ReferencingServiceExecutionContextFlags.None);
+        void ExternalReference(string processControllerName, string measurementUnitName, ReferencingServiceExecutionContextFlags contextFlags = ReferencingServiceExecutionContextFlags.NoContext);
 
         /// <summary>
-        /// The Multiple variants take no context flags, so callers cannot pass suppression or
-        /// safety flags for a batch.
+        /// Of the Multiple variants, only the external, internal and condition ones take context
+        /// flags.
         /// </summary>
         [OperationContract]
         [FaultContract(typeof(ApplicationControllerException))]
-        void ExternalReferenceMultiple(string processControllerName, IEnumerable<string> measurementUnits);
+        void ExternalReferenceMultiple(string processControllerName, IEnumerable<string> measurementUnits, ReferencingServiceExecutionContextFlags contextFlags = ReferencingServiceExecutionContextFlags.IsUserAction);
 
         [OperationContract]
         [FaultContract(typeof(ApplicationControllerException))]
-        void ExternalMaximumReference(string processControllerName, string measurementUnitName, ReferencingServiceExecutionContextFlags contextFlags = ReferencingServiceExecutionContextFlags.None);
+        void ExternalMaximumReference(string processControllerName, string measurementUnitName, ReferencingServiceExecutionContextFlags contextFlags = ReferencingServiceExecutionContextFlags.NoContext);
 
         [OperationContract]
         [FaultContract(typeof(ApplicationControllerException))]
@@ -80,7 +92,7 @@ namespace CALREFEN.Toolkit.Control
 
         [OperationContract]
         [FaultContract(typeof(ApplicationControllerException))]
-        void ExternalMinimumReference(string processControllerName, string measurementUnitName, ReferencingServiceExecutionContextFlags contextFlags = ReferencingServiceExecutionContextFlags.None);
+        void ExternalMinimumReference(string processControllerName, string measurementUnitName, ReferencingServiceExecutionContextFlags contextFlags = ReferencingServiceExecutionContextFlags.NoContext);
 
         [OperationContract]
         [FaultContract(typeof(ApplicationControllerException))]
@@ -96,7 +108,15 @@ namespace CALREFEN.Toolkit.Control
 
         [OperationContract]
         [FaultContract(typeof(ApplicationControllerException))]
-        void InternalReferenceMultiple(string processControllerName, IEnumerable<string> measurementUnits);
+        void InternalReferenceMultiple(string processControllerName, IEnumerable<string> measurementUnits, ReferencingServiceExecutionContextFlags contextFlags = ReferencingServiceExecutionContextFlags.IsUserAction);
+
+        [OperationContract]
+        [FaultContract(typeof(ApplicationControllerException))]
+        void ReferenceForCondition(ReferenceConditionType referenceConditionType, string processControllerName, string measurementUnitName, ReferencingServiceExecutionContextFlags contextFlags = ReferencingServiceExecutionContextFlags.NoContext);
+
+        [OperationContract]
+        [FaultContract(typeof(ApplicationControllerException))]
+        void ReferenceForConditionMultiple(ReferenceConditionType referenceConditionType, string processControllerName, IEnumerable<string> measurementUnits, ReferencingServiceExecutionContextFlags contextFlags);
 
         [OperationContract]
         [FaultContract(typeof(ApplicationControllerException))]
@@ -112,7 +132,7 @@ namespace CALREFEN.Toolkit.Control
 
         [OperationContract]
         [FaultContract(typeof(ApplicationControllerException))]
-        void DetermineIntegrationTime(string processControllerName, string measurementUnit, ReferencingServiceExecutionContextFlags contextFlags = ReferencingServiceExecutionContextFlags.Normal);
+        void DetermineIntegrationTime(string processControllerName, string measurementUnit, ReferencingServiceExecutionContextFlags contextFlags = ReferencingServiceExecutionContextFlags.IsUserAction);
 
         /// <summary>
         /// Returns object[] rather than a typed array, so callers must cast each entry to the event
