@@ -63,6 +63,10 @@ namespace CALREFEN.Referencing
         [LocalizedDescription("External Black")]
         MinimumCondition = ExternalMin,
         [LocalizedDescription("External White")]
+        ExternalDay = ExternalMax,
+        [LocalizedDescription("External Black")]
+        ExternalNight = ExternalMin,
+        [LocalizedDescription("External White")]
         SpectralReferenceMeasurementWhiteReference = ExternalMax,
         [LocalizedDescription("External")]
         Reflection = External,

@@ -120,6 +120,17 @@ namespace CALREFEN.Driver.Spectrometer {
             return null;
         }
 
+        /// <summary>
+        /// As above; with trowErrorIfNotFound set, a missing source throws instead of giving null.
+        /// </summary>
+        public ISpectrumSource GetSpectrumSource(SpectralMeasurementChannelType spectralType, SpectralRange rangeType, bool trowErrorIfNotFound, bool exactRangeType = false) {
+            var spectrumSource = GetSpectrumSource(spectralType, rangeType, exactRangeType);
+            if (spectrumSource == null && trowErrorIfNotFound) {
+                throw new InvalidOperationException($"No {spectralType} spectrum source of range {rangeType} in {Name}.");
+            }
+            return spectrumSource;
+        }
+
         #endregion internal members
 
         #region Measurement
