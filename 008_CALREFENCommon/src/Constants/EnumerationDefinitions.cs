@@ -127,7 +127,8 @@ namespace CALREFEN.Common.Constants
     CompensationStepResults = Default,
     IntermediateResults = 0x00000080,
     AllInOneChannel = 0x00000100,
-    SingleChannels = 0x00000200,
+    // The default result: the highest performed step stands for the chain.
+    SingleChannels = Default,
     SameChannelsForRefMeas = 0x00000400,
     SameChannelsForERVerification = 0x00000800,
     Irradiance = 0x00001000,
@@ -302,7 +303,8 @@ namespace CALREFEN.Common.Constants
     // reference the internal maximum reference.
     Reference = MaximumReferenceMeasurementBehaviourIntern,
     SingleShot = 11,
-    SingleShotInline = 12,
+    // The inline shot is the pseudo reference the internal referencing repeats on the sample channel.
+    SingleShotInline = MaximumReferenceMeasurementBehaviourIntern,
     SingleShotChopper = 13,
     SingleShotMinimum = 14,
     SingleBeam = 15,
