@@ -15,6 +15,14 @@ namespace CALREFEN.UI.WPF
 		private readonly PropertyChangedReactor<object> _sourceReactor;
 		private readonly PropertyChangedReactor<object> _targetReactor;
 
+		/// <summary>
+		/// A two-way binding between the two paths.
+		/// </summary>
+		public PropertyBinding(object source, string sourcePath, object target, string targetPath)
+			: this(source, sourcePath, target, targetPath, BindingMode.TwoWay)
+		{
+		}
+
 		public PropertyBinding(object source, string sourcePath, object target, string targetPath, BindingMode mode, IValueConverter converter = null, object converterParameter = null, CultureInfo converterCulture = null)
 			: this(source, sourcePath, ThreadedExecutionMode.ExecuteInCurrentThread, target, targetPath, ThreadedExecutionMode.ExecuteInCurrentThread, mode, converter, converterParameter, converterCulture)
 		{ }

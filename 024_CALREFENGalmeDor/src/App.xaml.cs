@@ -803,7 +803,7 @@ namespace CALREFEN.GalmeDor
                 bool verifyServiceMode = !ServiceMode;
                 updateService.UpdateComponents(
                     conType, connectionString, cenProdSetPath, serialNumberFilter,
-                    1, 60000, 7000, Constants.FirmwareUpdateMode.EasyModeFull, verifyServiceMode);
+                    1, 60000, 7000, Driver.Constants.FirmwareUpdateMode.EasyModeFull, verifyServiceMode);
             }
             catch (OmcCmdlineException)
             {

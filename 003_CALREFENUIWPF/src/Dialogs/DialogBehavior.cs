@@ -8,4 +8,5 @@ public enum DialogBehavior
     Default = 0,
     StayOpenedInBackground = 1,
     DoNotCloseOtherDialogs = 2,
+    ModalCancel = 4,
 }

@@ -5,6 +5,7 @@ public enum DialogPriority
     Lowest = -2,
     Low = -1,
     Default = 0,
+    Normal = Default,
     High = 1,
     Highest = 2,
 }

@@ -16,7 +16,8 @@ public class AboutBoxViewModel : PopupViewModelBase
     public enum VersionFormat
     {
         FullWithBuildNumber,
-        FullWithoutBuildNumber
+        FullWithoutBuildNumber,
+        MultiLine
     }
 
     #endregion

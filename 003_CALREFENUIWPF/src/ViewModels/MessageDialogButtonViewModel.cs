@@ -29,6 +29,11 @@ public class MessageDialogButtonViewModel : ViewModelBase
     {
     }
 
+    /// <summary>
+    /// A new "OK" button that is both default and cancel and only closes the dialog.
+    /// </summary>
+    public static MessageDialogButtonViewModel Ok => new MessageDialogButtonViewModel(CALREFEN.Babel.StringExtensions.Localize("OK"));
+
     #region IsVisible
 
     private bool _isVisible = true;

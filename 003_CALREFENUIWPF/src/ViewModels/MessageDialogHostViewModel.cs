@@ -51,10 +51,10 @@ namespace CALREFEN.UI.WPF.ViewModels
 
         #region Modal dialogs
 
-        public void ShowDialog(MessageDialogStyle style, string caption, string message, 
+        public void ShowDialog(MessageDialogStyle messageDialogStyle, string title, string message, 
             params MessageDialogButtonViewModel[] buttons)
         {
-            ShowDialog(style, null, caption, message, buttons);
+            ShowDialog(messageDialogStyle, null, title, message, buttons);
         }
 
         public void ShowDialog(MessageDialogStyle style, MessageDialogCommonSymbol? symbol,
@@ -80,7 +80,7 @@ namespace CALREFEN.UI.WPF.ViewModels
         /// Adds the dialog to the list and raises ActiveDialog only when the visible dialog
         /// actually changed. A lower-priority dialog can be queued silently behind a higher one.
         /// </summary>
-        public void ShowDialog(MessageDialogViewModel dialog, DialogPriority priority = DialogPriority.Default,
+        public void ShowDialog(MessageDialogViewModel messageDialog, DialogPriority priority = DialogPriority.Default,
             DialogBehavior behavior = DialogBehavior.Default)
         {
             lock (_dialogsLock)
@@ -95,7 +95,7 @@ namespace CALREFEN.UI.WPF.ViewModels
                         _dialogs.Remove(older);
 
                 // The new dialog is added after the removal, so it never removes itself.
-                _dialogs.Add(new DialogInformation(dialog, priority, behavior));
+                _dialogs.Add(new DialogInformation(messageDialog, priority, behavior));
                 
                 var currentDialog = ActiveDialog;
                 // If the new dialog did not become the visible one, no notification is raised.
@@ -363,12 +363,12 @@ namespace CALREFEN.UI.WPF.ViewModels
         /// ShowDelayMs defers the visual so quick actions finish without a flicker. The action runs
         /// on the task pool, and finishedAction runs there too, not on the UI thread.
         /// </summary>
-        public void ShowBusyDialog(string caption, string message, Action asyncAction, 
+        public void ShowBusyDialog(string title, string message, Action threadAction, 
             Action finishedAction = null, int showDelayMs = 500, 
             DialogPriority priority = DialogPriority.Default, DialogBehavior behavior = DialogBehavior.Default)
         {
             var dialog = new MessageDialogViewModel(MessageDialogStyle.None, MessageDialogCommonSymbol.BusyAnimation, 
-                caption, message, null)
+                title, message, null)
             {
                 ShowDelayMs = showDelayMs
             };
@@ -377,9 +377,9 @@ namespace CALREFEN.UI.WPF.ViewModels
             // The continuations run whether or not the action threw, so the dialog is always
             // closed. An exception thrown by the action is never observed by this code.
             if (finishedAction != null)
-                Task.Factory.StartNew(asyncAction).ContinueWith(t => finishedAction()).ContinueWith(t => CloseDialog(dialog));
+                Task.Factory.StartNew(threadAction).ContinueWith(t => finishedAction()).ContinueWith(t => CloseDialog(dialog));
             else
-                Task.Factory.StartNew(asyncAction).ContinueWith(t => CloseDialog(dialog));
+                Task.Factory.StartNew(threadAction).ContinueWith(t => CloseDialog(dialog));
         }
 
         public void ShowBusyDialog(string caption, string message, Action<MessageDialogViewModel> asyncAction,

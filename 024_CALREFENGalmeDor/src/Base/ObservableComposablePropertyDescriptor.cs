@@ -29,7 +29,7 @@ namespace CALREFEN.GalmeDor.Base
             AvailableValues = ComposableProperty.AvailableValues;
             Update(property, attrs);
         }
-        public ObservableComposablePropertyDescriptor(ObservableComposablePropertyProvider provider, Property property, string name, Attribute[] attrs) : base(name, attrs)
+        public ObservableComposablePropertyDescriptor(ObservableComposablePropertyProvider provider, Property property, string name, Attribute[] attrs = null) : base(name, attrs)
         {
             Provider = provider;
             _entityProperty = property;

@@ -39,7 +39,7 @@ namespace CALREFEN.GalmeDor.Base
 		{
 			// Snapshot taken so the passes below see one consistent list even if the equipment
 			// list changes meanwhile.
-			var items = Equipment.MeasurementUnitFullCollection.ToList();
+			var items = Equipment.MeasurementUnitFullCollection.ToList<Composables.IComposable>();
 			foreach (var c in MeasurementUnitFullCollection
 				.Where(c => !items.Contains(c.Composable))
 				.ToArray())
@@ -70,7 +70,7 @@ namespace CALREFEN.GalmeDor.Base
 			}
 
 			{
-				var items2 = Equipment.DigitalInputChannelFullCollection.ToList();
+				var items2 = Equipment.DigitalInputChannelFullCollection.ToList<Composables.IComposable>();
 				foreach (var c in DigitalInputChannelFullCollection
 					.Where(c => !items2.Contains(c.Composable))
 					.ToArray())
@@ -95,7 +95,7 @@ namespace CALREFEN.GalmeDor.Base
 				}
 			}
 			{
-				var items2 = Equipment.DigitalOutputChannelFullCollection.ToList();
+				var items2 = Equipment.DigitalOutputChannelFullCollection.ToList<Composables.IComposable>();
 				foreach (var c in DigitalOutputChannelFullCollection
 					.Where(c => !items2.Contains(c.Composable))
 					.ToArray())
@@ -142,7 +142,7 @@ namespace CALREFEN.GalmeDor.Base
 				}
 			}
 			{
-				var items2 = Equipment.NumericalInputChannelFullCollection.ToList();
+				var items2 = Equipment.NumericalInputChannelFullCollection.ToList<Composables.IComposable>();
 				foreach (var c in NumericalInputChannelFullCollection
 					.Where(c => !items2.Contains(c.Composable))
 					.ToArray())
@@ -167,7 +167,7 @@ namespace CALREFEN.GalmeDor.Base
 				}
 			}
 			{
-				var items2 = Equipment.NumericalOutputChannelFullCollection.ToList();
+				var items2 = Equipment.NumericalOutputChannelFullCollection.ToList<Composables.IComposable>();
 				foreach (var c in NumericalOutputChannelFullCollection
 					.Where(c => !items2.Contains(c.Composable))
 					.ToArray())
@@ -213,7 +213,7 @@ namespace CALREFEN.GalmeDor.Base
 				}
 			}
 			{
-				var items2 = Equipment.SystemStatusChannelFullCollection.ToList();
+				var items2 = Equipment.SystemStatusChannelFullCollection.ToList<Composables.IComposable>();
 				foreach (var c in SystemStatusChannelFullCollection
 					.Where(c => !items2.Contains(c.Composable))
 					.ToArray())

@@ -101,9 +101,9 @@ namespace CALREFEN.GalmeDor.ViewModels
                                                          Main.ScanForDevicesCommand.Execute(p);
                                                      }, Main.ScanForDevicesCommand.CanExecute);
             // Weak listeners so the main commands do not keep this popup alive.
-            CanExecuteChangedEventManager.AddListener(Main.AddDeviceCommand, this);
-            CanExecuteChangedEventManager.AddListener(Main.ImportDeviceCommand, this);
-            CanExecuteChangedEventManager.AddListener(Main.ScanForDevicesCommand, this);
+            CanExecuteChangedEventManager.AddHandler(Main.AddDeviceCommand, (s, e) => ReceiveWeakEvent(typeof(CanExecuteChangedEventManager), s, e));
+            CanExecuteChangedEventManager.AddHandler(Main.ImportDeviceCommand, (s, e) => ReceiveWeakEvent(typeof(CanExecuteChangedEventManager), s, e));
+            CanExecuteChangedEventManager.AddHandler(Main.ScanForDevicesCommand, (s, e) => ReceiveWeakEvent(typeof(CanExecuteChangedEventManager), s, e));
         }
         
         void CategoriesSelectedItemChanged(object sender, EventArgs e)

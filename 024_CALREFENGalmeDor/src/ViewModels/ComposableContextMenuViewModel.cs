@@ -695,7 +695,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
     var supportedDevices = link.Kind.GetTypes(_utilities.Builder, MainViewModel.Instance.OmcSmcBrandingInfo.ComposableTypeIncludeFilter?.ToArray(),
       MainViewModel.Instance.OmcSmcBrandingInfo.ComposableTypeExcludeFilter?.ToArray());
     if (!App.ServiceMode)
-      supportedDevices = supportedDevices.Where<IComposableType>((Predicate<IComposableType>) (x => !x.ServiceModeOnly)).ToArray<IComposableType>();
+      supportedDevices = supportedDevices.Where<IComposableType>((Func<IComposableType, bool>) (x => !x.ServiceModeOnly)).ToArray<IComposableType>();
 
     return link.CompatibleNames == null || link.CompatibleNames.Length == 0 ? supportedDevices.Select<IComposableType, string>((Func<IComposableType, string>) (x => x.Name)).ToList<string>() : supportedDevices.Select<IComposableType, string>((Func<IComposableType, string>) (x => x.Name)).Where<string>((Func<string, bool>) (type => link.CompatibleNames.Contains<string>(type))).ToList<string>();
   }
@@ -724,24 +724,24 @@ public class ComposableContextMenuViewModel : ViewModelBase
   public ComposableContextMenuViewModel()
   {
     this.Items = new ObservableCollection<ComposableContextMenuItemViewModel>();
-    this.AddNewCommand = (ICommand) new RelayCommand(new Action<object>(this.AddNewCommandExecuted), new Predicate<object>(this.AddNewCommandCanExecute));
-    this.AddExistingCommand = (ICommand) new RelayCommand(new Action<object>(this.AddExistingCommandExecuted), new Predicate<object>(this.AddExistingCommandCanExecute));
-    this.ChangeTypeCommand = (ICommand) new RelayCommand(new Action<object>(this.ChangeTypeCommandExecuted), new Predicate<object>(this.ChangeTypeCommandCanExecute));
-    this.RecursiveRenameCommand = (ICommand) new RelayCommand(new Action<object>(this.RecursiveRenameCommandExecuted), new Predicate<object>(this.RecursiveRenameCommandCanExecute));
-    this.RemoveCommand = (ICommand) new RelayCommand(new Action<object>(this.RemoveCommandExecuted), new Predicate<object>(this.RemoveCommandCanExecute));
-    this.MoveUpCommand = (ICommand) new RelayCommand(new Action<object>(this.MoveUpCommandExecuted), new Predicate<object>(this.MoveUpCommandCanExecute));
-    this.MoveDownCommand = (ICommand) new RelayCommand(new Action<object>(this.MoveDownCommandExecuted), new Predicate<object>(this.MoveDownCommandCanExecute));
+    this.AddNewCommand = (ICommand) new RelayCommand(new Action<object>(this.AddNewCommandExecuted), new Func<object, bool>(this.AddNewCommandCanExecute));
+    this.AddExistingCommand = (ICommand) new RelayCommand(new Action<object>(this.AddExistingCommandExecuted), new Func<object, bool>(this.AddExistingCommandCanExecute));
+    this.ChangeTypeCommand = (ICommand) new RelayCommand(new Action<object>(this.ChangeTypeCommandExecuted), new Func<object, bool>(this.ChangeTypeCommandCanExecute));
+    this.RecursiveRenameCommand = (ICommand) new RelayCommand(new Action<object>(this.RecursiveRenameCommandExecuted), new Func<object, bool>(this.RecursiveRenameCommandCanExecute));
+    this.RemoveCommand = (ICommand) new RelayCommand(new Action<object>(this.RemoveCommandExecuted), new Func<object, bool>(this.RemoveCommandCanExecute));
+    this.MoveUpCommand = (ICommand) new RelayCommand(new Action<object>(this.MoveUpCommandExecuted), new Func<object, bool>(this.MoveUpCommandCanExecute));
+    this.MoveDownCommand = (ICommand) new RelayCommand(new Action<object>(this.MoveDownCommandExecuted), new Func<object, bool>(this.MoveDownCommandCanExecute));
     // These commands forward to the main view model's commands, which are looked up at every call.
-    this.ImportDeviceCommand = (ICommand) new RelayCommand((Action<object>) (p => MainViewModel.Instance.ImportDeviceCommand.Execute(p)), (Predicate<object>) (p => MainViewModel.Instance.ImportDeviceCommand.CanExecute(p)));
-    this.ExtendDeviceFromFileCommand = (ICommand) new RelayCommand((Action<object>) (p => MainViewModel.Instance.ExtendDeviceFromFileCommand.Execute(p)), (Predicate<object>) (p => MainViewModel.Instance.ExtendDeviceFromFileCommand.CanExecute(p)));
-    this.ExtendDeviceFromSpectrometerCommand = (ICommand) new RelayCommand((Action<object>) (p => MainViewModel.Instance.ExtendDeviceFromSpectrometerCommand.Execute(p)), (Predicate<object>) (p => MainViewModel.Instance.ExtendDeviceFromSpectrometerCommand.CanExecute(p)));
-    this.DisplayDeviceInfoCommand = (ICommand) new RelayCommand((Action<object>) (p => MainViewModel.Instance.DisplayDeviceInfoCommand.Execute(p)), (Predicate<object>) (p => MainViewModel.Instance.DisplayDeviceInfoCommand.CanExecute(p)));
+    this.ImportDeviceCommand = (ICommand) new RelayCommand((Action<object>) (p => MainViewModel.Instance.ImportDeviceCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.ImportDeviceCommand.CanExecute(p)));
+    this.ExtendDeviceFromFileCommand = (ICommand) new RelayCommand((Action<object>) (p => MainViewModel.Instance.ExtendDeviceFromFileCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.ExtendDeviceFromFileCommand.CanExecute(p)));
+    this.ExtendDeviceFromSpectrometerCommand = (ICommand) new RelayCommand((Action<object>) (p => MainViewModel.Instance.ExtendDeviceFromSpectrometerCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.ExtendDeviceFromSpectrometerCommand.CanExecute(p)));
+    this.DisplayDeviceInfoCommand = (ICommand) new RelayCommand((Action<object>) (p => MainViewModel.Instance.DisplayDeviceInfoCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.DisplayDeviceInfoCommand.CanExecute(p)));
 
     this.ChangeDeviceIPAddressCommand = (ICommand)new RelayCommand((Action<object>) (p => MainViewModel.Instance.ChangeDeviceIPAddressCommand.Execute(p)),
-         (Predicate<object>)(p => MainViewModel.Instance.ChangeDeviceIPAddressCommand.CanExecute(p)));
+         (Func<object, bool>)(p => MainViewModel.Instance.ChangeDeviceIPAddressCommand.CanExecute(p)));
 
     this.ScanForDevicesCommand = (ICommand)new RelayCommand((Action<object>) (p => MainViewModel.Instance.ScanForDevicesCommand.Execute(p)),
-         (Predicate<object>) (p => MainViewModel.Instance.ScanForDevicesCommand.CanExecute(p)));
+         (Func<object, bool>) (p => MainViewModel.Instance.ScanForDevicesCommand.CanExecute(p)));
     
     
     // No can-execute check; the parameter must be an IComposableAction, as set by

@@ -120,7 +120,7 @@ namespace CALREFEN.GalmeDor.ViewModels
             {
                 new PropertyBinding(ComposableTree, $"{nameof(ComposableTreeViewModel.SelectedComposable)}.{nameof(Base.ObservableComposable.ConfigurationPropertiesProvider)}", PropertyGrid, nameof(PropertyGridViewModel.Provider), BindingMode.OneWay),
                 new PropertyBinding(ComposableTree, nameof(ComposableTreeViewModel.SelectedItem), this, nameof(SelectedTreeItemTypeInfo), BindingMode.OneWay, new SelectedTreeItemTypeInfoConverter {ConfigurationPane = this}),
-                new PropertyBinding(Main, $"{nameof(MainViewModel.Equipment)}.{nameof(IDeviceController.IsInitialized)}", this, nameof(IsEditable), BindingMode.OneWay, InvertBooleanConverter.Instance),
+                new PropertyBinding(Main, $"{nameof(MainViewModel.Equipment)}.{nameof(Composables.IInitializableComposable.IsInitialized)}", this, nameof(IsEditable), BindingMode.OneWay, InvertBooleanConverter.Instance),
                 new PropertyBinding(this, nameof(IsEditable), ComposableTree, nameof(ComposableTreeViewModel.IsEditable), BindingMode.OneWay),
                 new PropertyBinding(this, nameof(IsEditable), PropertyGrid, nameof(PropertyGridViewModel.IsEditable), BindingMode.OneWay),
             };

@@ -29,6 +29,11 @@ namespace CALREFEN.GalmeDor.ViewModels
         public LazyLocalizationString ProductRevisionInfo { get; private set; }
         public bool ShowProductRevisionInfo { get; private set; }
 
+        /// <summary>
+        /// The info dialog that was shown before this one.
+        /// </summary>
+        public DeviceInfoDialogViewModel PreviousPanelViewModel { get; set; }
+
         public DeviceInfoDialogViewModel(MainViewModel main, List<DeviceHardwareInfo> deviceInfos,
                                          DeviceHardwareInfo infoToDisplay)
         {

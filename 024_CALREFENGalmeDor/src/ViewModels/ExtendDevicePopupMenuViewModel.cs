@@ -30,7 +30,7 @@ namespace CALREFEN.GalmeDor.ViewModels
 
             // Only the file command's availability is watched; any change refreshes all popup
             // commands.
-            CanExecuteChangedEventManager.AddListener(Main.ExtendDeviceFromFileCommand, this);
+            CanExecuteChangedEventManager.AddHandler(Main.ExtendDeviceFromFileCommand, (s, e) => ReceiveWeakEvent(typeof(CanExecuteChangedEventManager), s, e));
         }
 
         public bool ReceiveWeakEvent(Type managerType, object sender, EventArgs e)

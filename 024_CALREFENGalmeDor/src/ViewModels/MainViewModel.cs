@@ -1250,7 +1250,7 @@ namespace CALREFEN.GalmeDor.ViewModels
 
         #region Update Firmware
 
-        public void UpdateFirmwareFromFile(DeviceInfoDialogViewModel current, List<CALREFEN.Common.Data.DeviceHardwareInfo> updateFromInfos, FirmwareUpdateMode mode)
+        public void UpdateFirmwareFromFile(DeviceInfoDialogViewModel current, List<CALREFEN.Common.Data.DeviceHardwareInfo> updateFromInfos, FirmwareUpdateMode mode = FirmwareUpdateMode.Initial)
         {
             ISpectrometerDevice device = (ISpectrometerDevice)GetSelectedDevice();
 
@@ -1296,7 +1296,7 @@ namespace CALREFEN.GalmeDor.ViewModels
             DeviceInfoDialogViewModel infoDialogViewModel = new DeviceInfoDialogViewModel(this, bestMatches, bestMatches[0]);
             infoDialogViewModel.PreviousPanelViewModel = current;
 
-            _ = MessageDialogHost.ShowDialog(
+            MessageDialogHost.ShowDialog(
                 messageDialog:
                     new DeviceUpdateConfirmationDialogViewModel(
                         current,
@@ -1567,7 +1567,7 @@ namespace CALREFEN.GalmeDor.ViewModels
                 }
                 else
                 {
-                    IComposable equipment = ApplicationManager.LoadAppSpecificEquipment(applicationInfo, smcMode: true);
+                    IComposable equipment = ApplicationManager.LoadAppSpecificEquipment(applicationInfo);
                     composable = equipment;
                 }
 
@@ -1679,12 +1679,12 @@ namespace CALREFEN.GalmeDor.ViewModels
             {
                 if (IsSmc)
                 {
-                    var equipment = ApplicationManager.LoadEquipment(fileName, smcMode: true);
+                    var equipment = ApplicationManager.LoadEquipment(fileName);
                     Root = ObservableComposable.GetOrCreate(equipment);
                 }
                 else 
                 {
-                    var composable = ApplicationManager.LoadSystemConfigurationFromFile(fileName, upgrade: false, ignoreUnkownComposableTypes: this.IsInServiceMode);
+                    var composable = ApplicationManager.LoadSystemConfigurationFromFile(fileName, false, this.IsInServiceMode);
                     Root = ObservableComposable.GetOrCreate(composable);
                 }
 
@@ -2079,7 +2079,7 @@ namespace CALREFEN.GalmeDor.ViewModels
                 return;
             }
             int index = Panes.IndexOf(SelectedPane);
-            int targetIndex = IsNextPaneForward ? Math.Min(index+1, Panes.Count - 1) : Math.Max(0, index -1);
+            int targetIndex = IsNextPaneForward ? System.Math.Min(index+1, Panes.Count - 1) : System.Math.Max(0, index -1);
             SelectedPane = Panes[targetIndex];
         }
 
@@ -2330,7 +2330,7 @@ namespace CALREFEN.GalmeDor.ViewModels
             }
             else
             {
-                workerMin = Math.Max(workerMin, Math.Min(workerMax, 32));
+                workerMin = System.Math.Max(workerMin, System.Math.Min(workerMax, 32));
                 ThreadPool.SetMinThreads(workerMin, workerMin);
                 ThreadPool.GetMinThreads(out workerMin, out ioMin);
             }

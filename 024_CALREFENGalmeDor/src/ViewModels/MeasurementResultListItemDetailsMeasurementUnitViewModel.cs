@@ -88,7 +88,7 @@ namespace CALREFEN.GalmeDor.ViewModels
             // since the oldest stamp with a 900 ms duration gives 100 ms, which is over the 50 ms
             // limit and so suspicious.
             TimeStampDelta = lastDataSetTime - oldestTimestamp - measurementDuration;
-            IsTimeStampDeltaSuspicious = Math.Abs(TimeStampDelta.TotalMilliseconds) > 50;
+            IsTimeStampDeltaSuspicious = System.Math.Abs(TimeStampDelta.TotalMilliseconds) > 50;
 
             if (notifyUpdate)
             {

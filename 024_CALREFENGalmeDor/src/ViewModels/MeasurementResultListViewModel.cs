@@ -18,8 +18,6 @@ using CALREFEN.UI.Base;
 using CALREFEN.UI.UIRequirements;
 using CALREFEN.UI.WPF.ViewModels.Result;
 using Float32 = System.Single;
-using TaskCommand = CALREFEN.UI.WPF.AsyncCommand<CALREFEN.UI.Base.TaskModifier>;
-using TaskCommandSimple = CALREFEN.UI.WPF.AsyncCommand;
 using TypeConverter = System.ComponentModel.TypeConverter;
 
 namespace CALREFEN.GalmeDor.ViewModels;

@@ -46,7 +46,7 @@ namespace CALREFEN.GalmeDor.ViewModels
 
       // A weak listener keeps the main view model from holding this popup alive while the wrapped
       // command's enablement is relayed.
-      CanExecuteChangedEventManager.AddListener(Main.NewConfigurationCommand, this);
+      CanExecuteChangedEventManager.AddHandler(Main.NewConfigurationCommand, (s, e) => ReceiveWeakEvent(typeof(CanExecuteChangedEventManager), s, e));
     }
 
     /// <summary>

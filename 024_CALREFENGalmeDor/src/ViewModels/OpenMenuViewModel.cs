@@ -40,6 +40,19 @@ namespace CALREFEN.GalmeDor.ViewModels
       private set;
     }
 
+    public OpenMenuViewModel(MainViewModel main)
+    {
+      Main = main;
+      // Each wrapper runs the main command and closes the popup; CanExecute is delegated unchanged.
+      OpenCommonConfigurationCommand = new RelayCommand(ExecuteOpenCommonConfiguration, p => Main.OpenCommonConfigurationCommand.CanExecute(p));
+      OpenConfigurationCommand = new RelayCommand(ExecuteOpenConfiguration, p => Main.OpenConfigurationCommand.CanExecute(p));
+      ReloadConfigurationCommand = new RelayCommand(ExecuteReloadConfiguration, p => Main.ReloadConfigurationCommand.CanExecute(p));
+
+      CanExecuteChangedEventManager.AddHandler(Main.OpenCommonConfigurationCommand, (s, e) => ReceiveWeakEvent(typeof(CanExecuteChangedEventManager), s, e));
+      CanExecuteChangedEventManager.AddHandler(Main.OpenConfigurationCommand, (s, e) => ReceiveWeakEvent(typeof(CanExecuteChangedEventManager), s, e));
+      CanExecuteChangedEventManager.AddHandler(Main.ReloadConfigurationCommand, (s, e) => ReceiveWeakEvent(typeof(CanExecuteChangedEventManager), s, e));
+    }
+
     protected override bool OnOpen()
     {
       // Only applications that already have a configuration assigned are offered, sorted by

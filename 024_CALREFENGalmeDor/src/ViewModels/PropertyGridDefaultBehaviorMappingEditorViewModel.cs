@@ -73,6 +73,20 @@ namespace CALREFEN.GalmeDor.ViewModels
             private readonly PropertyInfo _property;
             private object _value;
 
+            /// <summary>
+            /// One row for the given property of a mapping entry; each row gets a unique name and
+            /// starts with the entry's current value.
+            /// </summary>
+            public BehaviorPropertyDescriptor(string category, string displayName, object source, PropertyInfo property)
+                : base("Behavior" + _foo++, null)
+            {
+                _category = category;
+                _displayName = displayName;
+                _property = property;
+                Source = source;
+                UpdateFromSource();
+            }
+
             public override bool CanResetValue(object component)
             {
                 return false;

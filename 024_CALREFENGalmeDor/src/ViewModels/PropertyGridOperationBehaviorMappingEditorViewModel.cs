@@ -7,6 +7,7 @@ using System.Windows.Input;
 using CALREFEN.Babel;
 using CALREFEN.Common;
 using CALREFEN.Common.Data;
+using CALREFEN.Common.Extensions;
 using CALREFEN.Driver;
 using CALREFEN.GalmeDor.Base;
 using CALREFEN.UI.Base;
@@ -92,6 +93,20 @@ public partial class PropertyGridOperationBehaviorMappingEditorViewModel : Prope
         private readonly string _displayName;
         private readonly PropertyInfo _property;
         private object _value;
+
+        /// <summary>
+        /// One row for the given property of a mapping entry, starting with the entry's current
+        /// value.
+        /// </summary>
+        public BehaviorPropertyDescriptor(string category, string displayName, object source, PropertyInfo property)
+            : base(category + "." + displayName, null)
+        {
+            _category = category;
+            _displayName = displayName;
+            _property = property;
+            Source = source;
+            UpdateFromSource();
+        }
     }
 
     /// <summary>

@@ -451,7 +451,7 @@ namespace CALREFEN.GalmeDor.ViewModels
             {
                 // At most 16 bits are written, to match the 16-bit word mask. With no Bits the
                 // loop covers all 16 and clears every mask bit, which makes them all don't-care.
-                for (int index = 0; index < Math.Min(16, Bits == null ? 16 : Bits.Length); index++)
+                for (int index = 0; index < System.Math.Min(16, Bits == null ? 16 : Bits.Length); index++)
                 {
                     int mask = 1 << index;
                     if (Bits == null || Bits[index].Value == null)
@@ -479,7 +479,7 @@ namespace CALREFEN.GalmeDor.ViewModels
                 var values = 0;
                 if (Bits != null)
                 {
-                    for (int index = 0; index < Math.Min(16, Bits.Length); index++)
+                    for (int index = 0; index < System.Math.Min(16, Bits.Length); index++)
                     {
                         // Convert.ToInt32 turns a null bit into 0, so a null bit is stored as
                         // clear.

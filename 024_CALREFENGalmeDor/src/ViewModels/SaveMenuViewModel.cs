@@ -22,6 +22,13 @@ namespace CALREFEN.GalmeDor.ViewModels
         public MainViewModel Main { get; }
         public ICommand SaveAsConfigurationCommand { get; }
 
+        public SaveMenuViewModel(MainViewModel main)
+        {
+            Main = main;
+            SaveAsConfigurationCommand = new RelayCommand(SaveAsConfiguration, p => Main.SaveAsConfigurationCommand.CanExecute(p));
+            CanExecuteChangedEventManager.AddHandler(Main.SaveAsConfigurationCommand, (s, e) => ReceiveWeakEvent(typeof(CanExecuteChangedEventManager), s, e));
+        }
+
         protected override bool OnOpen()
         {
             // Sorted by display name; every filtered branch below sorts again, because Where and a

@@ -18,14 +18,14 @@ namespace CALREFEN.GalmeDor.ViewModels
     /// </summary>
     public static class SelectDevicesDialogViewModel
     {
-        public static void Show(IDevice[] devices, Action<IDevice> okAction, MessageDialogHostViewModel host, string caption, bool isProfilesList)
+        public static void Show(IDevice[] devices, Action<IDevice> okAction, MessageDialogHostViewModel host, string caption, bool multiSelect)
         {
-            Show(devices, okAction, null, host, caption, isProfilesList);
+            Show(devices, okAction, null, host, caption, multiSelect);
         }
 
-        public static void Show(IDevice[] devices, Action<IDevice> okAction, Action cancelAction, MessageDialogHostViewModel host, string caption, bool isProfilesList)
+        public static void Show(IDevice[] devices, Action<IDevice> okAction, Action cancelAction, MessageDialogHostViewModel host, string caption, bool multiSelect)
         {
-            SelectDevicesDialogContentViewModel content = new SelectDevicesDialogContentViewModel(devices, okAction) { IsProfilesList = isProfilesList };
+            SelectDevicesDialogContentViewModel content = new SelectDevicesDialogContentViewModel(devices, okAction) { IsProfilesList = multiSelect };
             MessageDialogViewModel              dialog  = new MessageDialogViewModel(MessageDialogStyle.Primary
                                                                                    , null
                                                                                    , caption

@@ -312,6 +312,31 @@ namespace CALREFEN.Toolkit.Storage
             return RecoverAppSpecificSystemConfiguration(applicationInfo);
         }
 
+        /// <summary>
+        /// Copies the application's configuration file, if there is one, to a backup beside it whose
+        /// name carries the time, e.g. "MyApp 1.0.backup_20240102_030405_006.oscx".
+        /// </summary>
+        public void BackupAppSpecificSystemConfigurationFile(ApplicationInfo applicationInfo)
+        {
+            var fileName = GetAppSpecificSystemConfigurationFileName(applicationInfo);
+            if (File.Exists(fileName))
+            {
+                File.Copy(fileName, Path.ChangeExtension(fileName, $".backup_{CalrefenDateTime.Now:yyyyMMdd_HHmmss_fff}{Path.GetExtension(fileName)}"), true);
+            }
+        }
+
+        /// <summary>
+        /// The full paths of the backups that BackupAppSpecificSystemConfigurationFile made.
+        /// </summary>
+        public string[] GetAppSpecificConfigurationFileBackups(ApplicationInfo applicationInfo)
+        {
+            var fileName = GetAppSpecificSystemConfigurationFileName(applicationInfo);
+            var directory = Path.GetDirectoryName(fileName);
+            return Directory.Exists(directory)
+                ? Directory.GetFiles(directory, Path.GetFileNameWithoutExtension(fileName) + ".backup_*" + Path.GetExtension(fileName))
+                : new string[0];
+        }
+
         private void BackupCurrentAppSpecificConfiguration(ApplicationInfo applicationInfo)
         {
             // The settings are backed up so that the old settings can be restored if the application crashes.

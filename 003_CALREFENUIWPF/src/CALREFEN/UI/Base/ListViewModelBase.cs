@@ -55,6 +55,11 @@ namespace CALREFEN.UI.Base
             }
         }
 
+        /// <summary>
+        /// True when the list holds at least one item.
+        /// </summary>
+        public bool HasItems => _items != null && _items.Count > 0;
+
         public ListSelectionMode SelectionMode
         {
             get => _selectionMode;

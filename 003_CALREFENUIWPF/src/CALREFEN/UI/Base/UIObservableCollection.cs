@@ -37,6 +37,18 @@ namespace CALREFEN.UI.Base
             }
         }
 
+        /// <summary>
+        /// Copies the items to an array while holding the collection's SyncRoot, so callers can
+        /// iterate a snapshot.
+        /// </summary>
+        public T[] ToArrayLocked()
+        {
+            lock (((System.Collections.ICollection)this).SyncRoot)
+            {
+                return this.ToArray();
+            }
+        }
+
         public void SortWithoutReset<TKey>(Func<T, TKey> keySelector)
         {
             SortWithoutReset(this.OrderBy(keySelector).ToList());
