@@ -183,7 +183,7 @@ namespace CALREFEN.UI.WPF
     /// </summary>
     public class ElementTransformerAutoBinding
     {
-        public ElementTransformerAutoBinding(string sourcePath, string targetPath, BindingMode mode)
+        public ElementTransformerAutoBinding(string sourcePath, string targetPath, BindingMode mode = BindingMode.OneWay)
         {
             SourcePath = sourcePath;
             TargetPath = targetPath;

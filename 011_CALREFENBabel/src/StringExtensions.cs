@@ -119,6 +119,17 @@ namespace CALREFEN.Babel
         }
 
         /// <summary>
+        /// To the localizable text with format parameters.
+        /// </summary>
+        /// <param name="me">The me.</param>
+        /// <param name="parameters">The format parameters.</param>
+        /// <returns>LocalizableText.</returns>
+        public static LocalizableText ToLocalizableText(this string me, params object[] parameters)
+        {
+            return new LocalizableText(me, parameters);
+        }
+
+        /// <summary>
         /// Joins to localizable text.
         /// </summary>
         /// <param name="me">The me.</param>

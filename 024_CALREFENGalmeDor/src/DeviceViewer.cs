@@ -138,6 +138,22 @@ namespace CALREFEN.GalmeDor
             }
         }
 
+        /// <summary>
+        /// Creates the main window; a non-WPF owner window, when given, owns it and follows its
+        /// minimize and restore. Closing the window releases the waiting Show call.
+        /// </summary>
+        private static void CreateMainWindow(DriverApplicationManager applicationManager, ConfigurationInfo configurationInfo, IntPtr ownerNonWpfWindowHandle)
+        {
+            _main = new MainWindow(applicationManager, configurationInfo);
+            if (ownerNonWpfWindowHandle != IntPtr.Zero)
+            {
+                new System.Windows.Interop.WindowInteropHelper(_main).Owner = ownerNonWpfWindowHandle;
+                _main.SourceInitialized += OnSourceInitialized;
+            }
+
+            _main.Closed += MainWindowClosed;
+        }
+
         private static void MainWindowClosed(object sender, EventArgs e)
         {
             DialogSync.Set();

@@ -182,6 +182,8 @@ namespace CALREFEN.Composables
 
         Driver = Device,
 
+        DigitalChannel = DigitalInputChannel,
+
         SpectrometerGroup = Equipment,
 
         Linked = OPCLink,

@@ -656,6 +656,11 @@ public partial class MeasurementPaneViewModel : MainPaneViewModel
         _referencingService.Cancel();
     }
 
+    private void ReferenceInternal()
+    {
+        StartReferencing(_referencingService.InternalReference);
+    }
+
     private bool CanReferenceInternal()
     {
         var equipment = Main.Equipment;
@@ -667,6 +672,11 @@ public partial class MeasurementPaneViewModel : MainPaneViewModel
     #region ReferenceExternalCommand
 
     public ICommand ReferenceExternalCommand { get; }
+
+    private void ReferenceExternal()
+    {
+        StartReferencing(_referencingService.ExternalReference);
+    }
 
     private bool CanReferenceExternal()
     {
@@ -916,7 +926,7 @@ public partial class MeasurementPaneViewModel : MainPaneViewModel
         {
             composable.SyncConfigurationProperties();
 
-            foreach (var config in composable.ConfigurationPropertiesProvider.Properties)
+            foreach (ObservableComposablePropertyDescriptor config in composable.ConfigurationPropertiesProvider.Properties)
             {
                 if (config.Value is DigitalIOConfigurationBase cfg)
                 {

@@ -373,7 +373,7 @@ namespace CALREFEN.GalmeDor.ViewModels
 			var templateName = deviceInfo.DisplayName.Localize();
 			var existingNames = Utilities.Store.GetAllChildComponents().Where(x => x.ComposableKind == ComposableKind.Driver).Select(x => x.Name);
 
-			Main.MessageDialogHost.ShowAddNewNameInputDialog(closed: closedAction, title: "Add Template".Localize(), message: "Enter base name for the composables in the template".Localize(), initialName: templateName, excludedNames: existingNames, makeDarkTitle: false, isUnique: false, action: null, priority: DialogPriority.Normal, dialogBehavior: DialogBehavior.ModalCancel);
+			Main.MessageDialogHost.ShowAddNewNameInputDialog(null, "Add Template".Localize(), "Enter base name for the composables in the template".Localize(), closedAction, templateName, existingNames, priority: DialogPriority.Normal, behavior: DialogBehavior.ModalCancel);
 		}
 
 		/// <summary>

@@ -78,7 +78,7 @@ public class SpectraAdapter : IWeakEventListener
 		CollectionChangedEventManager.AddListener(_measurementPane.MeasurementConfigurationTree.Items, this);
 		// Graph updates follow the pane's IsSelected, so updates arriving while it is not selected
 		// are only flagged and applied when it becomes selected again.
-		_isGraphUpdateEnabledBinding = new(measurementPane, nameof(MeasurementResultListViewModel.IsSelected), this, nameof(IsGraphUpdateEnabled), System.Windows.Data.BindingMode.OneWay, null);
+		_isGraphUpdateEnabledBinding = new(measurementPane, nameof(MeasurementPaneViewModel.IsSelected), this, nameof(IsGraphUpdateEnabled), System.Windows.Data.BindingMode.OneWay, null);
 		_selectedSpectrumChangedReactor = new(measurementPane.MeasurementResultList,
 			nameof(measurementPane.MeasurementResultList.SelectedSpectrum),
 			(_, _, _) => 

@@ -19,6 +19,7 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.Data.PropertyGrid;
+using PropertyDefinition = Telerik.Windows.Controls.Data.PropertyGrid.PropertyDefinition;
 
 namespace CALREFEN.GalmeDor.Views
 {

@@ -30,7 +30,7 @@ namespace CALREFEN.Math.Calculation
 		/// <param name="result">Das zu speichernde Spektrum.</param>
 		/// <param name="fileName">Der gewünschte Dateiname (clientseitig muss dieser ermittelt werden).</param>
 		/// <param name="format">Die Exportformat-Liste.</param>
-		public static void ExportSpectrum (ISpectrumResult result, String fileName, SpectralFileType format, ResultValidityPersistenceMode validityPersistence, Boolean useLocalTime = false)
+		public static void ExportSpectrum (ISpectrumResult result, String fileName, SpectralFileType format, ResultValidityPersistenceMode validityPersistence = ResultValidityPersistenceMode.SaveResultAsReceived, Boolean useLocalTime = false)
 		{
 			// Every format goes through PrepareMetaDataSpectrum, so the file contents differ only
 			// in the persistence class that writes them.
