@@ -230,18 +230,18 @@ public partial class TcHardwareDeviceManager
         }
     }
 
-    public static void InitHardware(ISpectrometerDevice dev, IUILink uiLink, string deviceSerialForSim, string profile)
+    public static void InitHardware(ISpectrometerDevice dev, IUILink uiLink = null, string sollSerial = null, string profileName = null)
     {
         // For a device inside a profiled parent, the parent is used for profile, address and
         // connection checks.
         var realDev = dev.ParentComponents.Values.FirstOrDefault() as ISpectrometerDevice ?? dev;
-        bool setProfile = realDev is ProfiledDevice && !string.IsNullOrEmpty(profile);
+        bool setProfile = realDev is ProfiledDevice && !string.IsNullOrEmpty(profileName);
 
         // An initialized device with the requested profile, or without a profile to set, is left
         // as it is; a different profile forces de-init first.
         if (IsInitialized(dev))
         {
-            if (!setProfile || realDev.ActiveProfile.Equals(profile, StringComparison.InvariantCultureIgnoreCase))
+            if (!setProfile || realDev.ActiveProfile.Equals(profileName, StringComparison.InvariantCultureIgnoreCase))
                 return;
             else
                 realDev.DeInit();
@@ -250,10 +250,10 @@ public partial class TcHardwareDeviceManager
         if (setProfile)
         {
             // An unsupported profile is only logged; init goes on with the current active profile.
-            if (!realDev.ActiveProfileList.Contains(profile))
-                LogError($"Device '{realDev.ComposableType}' does not support profile '{profile}'");
+            if (!realDev.ActiveProfileList.Contains(profileName))
+                LogError($"Device '{realDev.ComposableType}' does not support profile '{profileName}'");
             else
-                realDev.ActiveProfile = profile;
+                realDev.ActiveProfile = profileName;
         }
 
         // Writes the configuration before init, whether or not init will succeed later.
@@ -336,7 +336,7 @@ public partial class TcHardwareDeviceManager
                 ConvertToSimulationContext.ConvertToSimulation(dev);
                 // The given serial wins over the configured simulated serial; without any serial
                 // the simulated device keeps its own.
-                var serial = deviceSerialForSim ?? tcTestManager.HwDeviceSerialNumberSimulated;
+                var serial = sollSerial ?? tcTestManager.HwDeviceSerialNumberSimulated;
                 if (!string.IsNullOrEmpty(serial))
                 {
                     SetDeviceSerial(dev, serial);
@@ -1326,7 +1326,7 @@ public partial class TcHardwareDeviceManager
     /// <param name="uiLink"></param>
     /// <param name="forced"></param>
     /// <returns>Defined delay time in seconds</returns>
-    public static int EnsureRequiredLampStabilizationTime(ISpectralMeasurementUnit smu, IUILink uiLink, bool forced)
+    public static int EnsureRequiredLampStabilizationTime(ISpectralMeasurementUnit smu, IUILink uiLink, bool forced = false)
     {
         // Converts the longest lamp delay from ms to whole seconds by integer division, e.g. 4500
         // ms gives 4 s.
