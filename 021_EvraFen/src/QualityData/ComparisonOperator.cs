@@ -21,6 +21,37 @@ namespace EvraFen.QualityData
 		MultipleString,
 		Cert,
 		Info,
-		Tracking
+		Tracking,
+
+		// Other names callers use for the members above.
+		None = NotSpecified,
+		Undefined = NotSpecified,
+		Unknown = NotSpecified,
+		EqualTo = Equal,
+		IsEqualTo = Equal,
+		EqualToNominal = Equal,
+		LessThan = Less,
+		LessEqual = LessOrEqual,
+		LessThanOrEqual = LessOrEqual,
+		LessThanOrEqualTo = LessOrEqual,
+		SmallerThanOrEqualTo = LessOrEqual,
+		Maximum = LessOrEqual,
+		AbsLessEqual = LessOrEqualAbs,
+		AbsLessOrEqual = LessOrEqualAbs,
+		AbsoluteMaximum = LessOrEqualAbs,
+		AbsoluteMinimum = GreaterOrEqualAbs,
+		GreaterThan = Greater,
+		GreaterEqual = GreaterOrEqual,
+		GreaterOreEqual = GreaterOrEqual,
+		GreaterThanOrEqualTo = GreaterOrEqual,
+		GreaterThanOrEqualToNominal = GreaterOrEqual,
+		InRange = Range,
+		DoubleSide = Range,
+		NominalError = Range,
+		TextResults = String,
+		StringEquals = String,
+		StringEqualNominal = String,
+		OfflineResult = String,
+		RetrievalOperation = String
 	}
 }

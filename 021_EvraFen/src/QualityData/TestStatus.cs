@@ -13,6 +13,34 @@ namespace EvraFen.QualityData
 		Failed,
 		Incomplete,
 		Info,
-		Tracking
+		Tracking,
+
+		/// <summary>The record could not be evaluated (bad format or refused by policy).</summary>
+		Invalid,
+
+		// Other names callers use for the members above.
+		Undefined = Unknown,
+		Pass = Passed,
+		PASSED = Passed,
+		Result_Passed = Passed,
+		Success = Passed,
+		OK = Passed,
+		Ok = Passed,
+		OKButOutOfTolerance = Warning,
+		Inaccurate = Warning,
+		Fail = Failed,
+		FAILED = Failed,
+		Failure = Failed,
+		Result_Failed = Failed,
+		Error = Failed,
+		FatalError = Failed,
+		Mangel = Failed,
+		NotRun = Incomplete,
+		NotPerformed = Incomplete,
+		Canceled = Incomplete,
+		Aborted = Incomplete,
+		SystemAborted = Incomplete,
+		InvalidByFormat = Invalid,
+		InvalidByPolicy = Invalid
 	}
 }

@@ -17,6 +17,7 @@ using Tool.TestCenter.Core.HardwareDevice;
 using CALREFEN.Toolkit;
 using CALREFEN.Toolkit.Configuration;
 using CALREFEN.Toolkit.Process;
+using ApplicationControllerException = CALREFEN.Toolkit.ApplicationControllerException;
 
 namespace Tool.TestCenter.AppController.Composable
 {

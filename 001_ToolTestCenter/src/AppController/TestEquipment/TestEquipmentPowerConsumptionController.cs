@@ -9,7 +9,7 @@ namespace Tool.TestCenter.AppController.TestEquipment
     /// <summary>
     /// Controller for power consumption measurement
     /// </summary>
-    [ComposableType(type: ComposableKind.TestEquipment, name: "Power Consumption Equipment", description: "Power Consumption Equipment")]
+    [ComposableType(ComposableKind.TestEquipment, "Power Consumption Equipment", description: "Power Consumption Equipment")]
     public class TestEquipmentPowerConsumptionController : InitializableComposableBase, ITestEquipmentPowerConsumptionController
     {
         /// <summary>

@@ -8,7 +8,6 @@ using Tool.TestCenter.Core;
 using Tool.TestCenter.Core.PhotometricVerification;
 using CALREFEN.UI;
 using EvraFen.QualityData;
-using static Tool.TestCenter.Tests.ProtocolCheck.Protocol;
 
 namespace Tool.TestCenter.ViewModel.Generic
 {

@@ -14,8 +14,6 @@ using Tool.TestCenter.Core.Protocol;
 using Tool.TestCenter.Tests.ProtocolCheck;
 using Tool.TestCenter.ViewModel.Generic;
 using Tool.TestCenter.Workflow.Tasks;
-using static CALREFEN.Common.Logging.ILog;
-using static Tool.TestCenter.Dispenser.Primitives.DispenserMoveParams;
 using System;
 using Tool.TestCenter.ViewModel.Component;
 using CALREFEN.Common.Exceptions;

@@ -10,7 +10,6 @@ using Tool.TestCenter.Core.SerialNumber;
 using Tool.TestCenter.Tests.ProtocolCheck;
 using Tool.TestCenter.ViewModel.Generic;
 using Tool.TestCenter.Workflow.Tasks;
-using static CALREFEN.Common.Logging.ILog;
 
 #pragma warning disable IDE1006 // Naming Styles
 

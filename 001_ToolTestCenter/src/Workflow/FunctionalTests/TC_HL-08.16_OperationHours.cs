@@ -7,7 +7,6 @@ using Tool.TestCenter.Core.Protocol;
 using Tool.TestCenter.Tests.ProtocolCheck;
 using Tool.TestCenter.ViewModel.Generic;
 using Tool.TestCenter.Workflow.Tasks;
-using static CALREFEN.Common.Logging.ILog;
 
 #pragma warning disable IDE1006 // Naming Styles
 namespace Tool.TestCenter.Workflow.FunctionalTests

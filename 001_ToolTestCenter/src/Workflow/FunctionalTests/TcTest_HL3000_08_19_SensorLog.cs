@@ -33,7 +33,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
             TcQualityDataStore qdStore = base.TcQualityDataStore;
             if (qdStore != null)
             {
-                base.UILink.ShowStatusMessage("ActionSaving", withTranslation: true);
+                base.UILink.ShowStatusMessage("ActionSaving");
                 EvraFen.QualityData.ITestData testData = qdStore.GetTestDataByIdentifier(base.DatabaseIdentifier);
                 // The result is written only if the stored entry is a string result. Any other
                 // type leaves the record unchanged, but it is still saved below.

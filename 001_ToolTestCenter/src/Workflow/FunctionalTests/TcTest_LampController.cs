@@ -61,7 +61,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
             {
                 if (!isInitialized)
                 {
-                    UILink.ShowStatusMessage("ActionInit", withTranslation: true);
+                    UILink.ShowStatusMessage("ActionInit");
                     InitHardware(spectrometerDevice);
                 }
                 // No lamp-control child means no lamp controller is configured. That case only
@@ -70,7 +70,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
                 if (lampControlStatus != null)
                 {
                     // prüfung ob LampenController
-                    UILink.ShowStatusMessage("LampTestMessage", withTranslation: true);
+                    UILink.ShowStatusMessage("LampTestMessage");
                     // Refresh before reading, so CurrentMa and VoltageMv hold fresh driver values
                     // instead of cached ones.
                     lampControlStatus.Refresh(CALREFEN.Common.LampStatusRefreshMode.LifeTime | CALREFEN.Common.LampStatusRefreshMode.DriverValues);
@@ -85,7 +85,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
                     TcQualityDataStore qdStore = TcQualityDataStore;
                     if (qdStore != null)
                     {
-                        UILink.ShowStatusMessage("ActionSaving", withTranslation: true);
+                        UILink.ShowStatusMessage("ActionSaving");
                         ITestData testData = qdStore.GetTestDataByIdentifier(DatabaseIdentifier);
                         // Each reading is written to both its min and its max entry. Each entry
                         // compares the same value against one bound, so both must pass for the
@@ -119,7 +119,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
                 else
                 {
                     const string lampConfigError = "NoLampConfigured";
-                    UILink.ShowStatusMessage(lampConfigError, withTranslation: false);
+                    UILink.ShowStatusMessage(lampConfigError);
                     LogWarn(lampConfigError);
                     // Keeps the warning on screen for two seconds before the workflow moves on.
                     Thread.Sleep(2000);

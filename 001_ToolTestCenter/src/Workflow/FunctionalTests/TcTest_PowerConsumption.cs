@@ -45,7 +45,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
             // This step never aborts the workflow.
             try
             {
-                UILink.ShowStatusMessage("PowerTestMessage", withTranslation: true);
+                UILink.ShowStatusMessage("PowerTestMessage");
                 // Only the first configured power-consumption controller is used. The
                 // null-conditional means a missing application controller is handled like no
                 // controllers configured.
@@ -70,7 +70,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
                     TcQualityDataStore qdStore = TcQualityDataStore;
                     if (qdStore != null)
                     {
-                        UILink.ShowStatusMessage("ActionSaving", withTranslation: true);
+                        UILink.ShowStatusMessage("ActionSaving");
                         ITestData testData = qdStore.GetTestDataByIdentifier(DatabaseIdentifier);
                         // The same reading goes into both the min and the max entry. Each compares
                         // it against one bound, and both must pass.

@@ -14,9 +14,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using EvraFen.QualityData;
-using TestResult = EvraFen.QualityData.Data.TestResult;
 using CALREFEN.Common.Data;
-using ObservableObject = CALREFEN.Babel.ObservableObject;
 
 namespace Tool.TestCenter.Workflow.FunctionalTests
 {
@@ -163,7 +161,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
 
                             var message = "WarmupInfo{0}{1}";
                             LogError(String.Format(message.Localize(), val));
-                            UILink.ShowUserMessage("WarmupSwitchOff", String.Empty, message, UserMessageType.Ok, args: val);
+                            UILink.ShowUserMessage("WarmupSwitchOff", String.Empty, message, UserMessageType.Ok, infoSmallerHeightParams: val);
                             // On overheat the maximum is stored so the saved record fails the max
                             // limit.
                             _temperatureModule = tmax;
@@ -202,7 +200,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
                     const string status = "WarmupStatus{0}{1}{2}{3}";
                     // The progress dialog returns false when the user cancels, which ends the
                     // loop.
-                    userAbort = !UILink.ShowProgressMessage(status, progress, restartProgress, progressTitle, progressUpdateTimeMilliseconds: 25, true, vParamsStatus, add: temps);
+                    userAbort = !UILink.ShowProgressMessage(status, progress, restartProgress, progressTitle, titleFontSize: 25, true, vParamsStatus, titleParameters: temps);
 
                     Thread.Sleep(5000);
                     // Only the first progress update restarts the progress display.

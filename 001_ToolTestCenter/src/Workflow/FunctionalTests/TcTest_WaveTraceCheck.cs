@@ -334,7 +334,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
                                 $"{_waveTraceDrift:F3}",
                                 $"{MaxDriftError:F3}"
                             };
-                            UILink.ShowUserMessage(errResult, string.Empty, userMessageParams: userParams);
+                            UILink.ShowUserMessage(errResult, string.Empty, messageParams: userParams);
                             LogError(string.Format(CultureInfo.InvariantCulture, errResult, _waveTraceDrift, MaxDriftError));
                             _resultStatus = false;
                         }
@@ -347,7 +347,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
                                 $"{_waveTraceDrift:F3}",
                                 $"{MaxDriftWarn:F3}"
                             };
-                            UILink.ShowUserMessage(warnResult, string.Empty, userMessageParams: userParams);
+                            UILink.ShowUserMessage(warnResult, string.Empty, messageParams: userParams);
                             LogWarn(string.Format(CultureInfo.InvariantCulture, warnResult, _waveTraceDrift, MaxDriftWarn));
                         }
                     }

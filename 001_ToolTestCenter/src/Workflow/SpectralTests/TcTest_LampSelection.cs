@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using System.ComponentModel;
 
 using CALREFEN.Common;
@@ -24,7 +26,6 @@ using Tool.TestCenter.ViewModel.Generic;
 using Tool.TestCenter.Workflow;
 using Tool.TestCenter.Workflow.Tasks;
 
-using static CALREFEN.Common.Constants.SpectralModuleConstants;
 
 namespace Tool.TestCenter.Workflow.SpectralTests;
 
@@ -128,7 +129,7 @@ internal class TcTest_LampSelection : TcTaskRegistrar
 				var results = new ResultsForPos[System.Enum.GetValues(typeof(LampPos)).Length];
 
 				// Bitte Weißstandard zur Messung positionieren
-				UILink.ShowUserMessage("FixateWhiteStandard", "ReferenceMeasurement", UserMessageType.Ok, parameters: new string[] { LampPos.Lage1.ToDescription() });
+				UILink.ShowUserMessage("FixateWhiteStandard", "ReferenceMeasurement", UserMessageType.Ok, messageParams: new string[] { LampPos.Lage1.ToDescription() });
 				// Zero is treated as not configured and is replaced by 20 seconds.
 				WaitingTimeSeconds = WaitingTimeSeconds == 0 ? 20.0 : WaitingTimeSeconds;
 				if (WaitForStabilization())
@@ -196,7 +197,7 @@ internal class TcTest_LampSelection : TcTaskRegistrar
 					// Positions 2 to 5 are never filled and stay null in results.
 					foreach (var item in new[] { LampPos.Lage6, LampPos.Lage1 }) // Lage 1 wird zum Schluss erneut gemessen.
 					{
-						UILink.ShowUserMessage("LampPosPosition", "MeasureSamples", UserMessageType.Ok, parameters: new[] { item.ToDescription() });
+						UILink.ShowUserMessage("LampPosPosition", "MeasureSamples", UserMessageType.Ok, messageParams: new[] { item.ToDescription() });
 						// If the operator cancels the wait, the remaining positions stay null. The
 						// deviation, spectra and save steps still run on whatever was filled.
 						if (!WaitForStabilization()) break;

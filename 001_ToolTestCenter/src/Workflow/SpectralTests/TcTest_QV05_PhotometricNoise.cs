@@ -1,3 +1,4 @@
+using CALREFEN.Babel;
 using System;
 using System.Collections.Generic;
 using System.Data;

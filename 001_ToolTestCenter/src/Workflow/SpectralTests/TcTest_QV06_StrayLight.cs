@@ -31,7 +31,6 @@ namespace Tool.TestCenter.Workflow.SpectralTests
     using Tool.TestCenter.ViewModel.Generic;
     using Tool.TestCenter.Workflow.Tasks;
 
-    using static EvraFen.ToolBox.String.StringModel;
 
     [TaskName("TC-QV.06")]
     public class TcTest_QV06_StrayLight : TcTaskRegistrar

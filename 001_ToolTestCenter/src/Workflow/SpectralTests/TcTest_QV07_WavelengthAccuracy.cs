@@ -367,7 +367,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
                     {
                         // Ask user, if WaveTrace compensation should be activated for current measurements.
                         // It is not permitted to modify the task definition in the profile!
-                        if (UILink.ShowUserMessage("WavelengthAccuracyCheckMsg", "", UserMessageType.YesNo, details: null, 1) == ButtonResult.ButtonOk)
+                        if (UILink.ShowUserMessage("WavelengthAccuracyCheckMsg", "", UserMessageType.YesNo, imageFullPath: null, 1) == ButtonResult.ButtonOk)
                         {
                             // Only the runtime parameters are switched, because the task
                             // definition in the profile must stay unchanged.

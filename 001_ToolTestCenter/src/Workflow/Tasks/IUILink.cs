@@ -25,7 +25,7 @@ namespace Tool.TestCenter.Workflow.Tasks
         /// defaultButtonIndex is unsigned, so a negative index cannot be passed. It defaults to the
         /// first button.
         /// </summary>
-        ButtonResult ShowUserMessage(string message, string info, UserMessageType userMessageType,
+        ButtonResult ShowUserMessage(string message, string info = "", UserMessageType userMessageType = UserMessageType.Ok,
             string imageFullPath = null, uint defaultButtonIndex = 0, string[] messageParams = null,
             string[] infoParams = null);
 
@@ -45,7 +45,7 @@ namespace Tool.TestCenter.Workflow.Tasks
         /// With no explicit type, UserMessageType.UnKnown is passed. A given errorLocString is
         /// shown as an Error unless another display type is set.
         /// </summary>
-        ButtonResult ShowTestSpecTestData(ITestData iTestData, string message,
+        ButtonResult ShowTestSpecTestData(ITestData iTestData, string message = null,
             UserMessageType userMessageType = UserMessageType.UnKnown, LazyLocalizationString errorLocString = null,
             ErrorDisplayType errorDisplayType = ErrorDisplayType.Error, params string[] parameters);
 

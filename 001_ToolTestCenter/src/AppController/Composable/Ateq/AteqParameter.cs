@@ -81,5 +81,28 @@ public enum AteqParameter : UInt16
     DumpVolumeValue = 179,
     RegulatorCheckDuringLearning2 = 203,
     QuickZero = 233,
-    AtrTransientValue = 340
+    AtrTransientValue = 340,
+
+    // Other names (English and the device's French menu names) callers use for the members above.
+    TypeDeMesure = TestType,
+    Safety = TestType,
+    TemporisationDeCouplage = CouplingTime1,
+    CouplingTime = CouplingTime1,
+    TempsDeRemplissage = FillTime,
+    TempsDeStabilisation = StabilizationTime,
+    StabilisationTime = StabilizationTime,
+    TempsDeTest = TestTime,
+    TempsDeDegorgement = DumpTime,
+    UniterMesurePression = PressureUnit,
+    UnitPressureTest = PressureUnit,
+    UniteDeLaFuite = RejectUnit,
+    UnitRangeTest = RejectUnit,
+    PressionMaxDePesee = MaxPressure,
+    PressureTestMaximum = MaxPressure,
+    PresionMinDePesee = MinPressure,
+    PressureTestMinimum = MinPressure,
+    PressionDePesee = FillInstructionValue,
+    PressureTest = FillInstructionValue,
+    SeuilDeRejetTest = NaturalRejectLevelTest,
+    RejectLevelTest = NaturalRejectLevelTest
 }

@@ -20,7 +20,7 @@ namespace TestCenter.Tests.ProtocolCheck;
 /// Checks a device's stored test records, one INI file per test block, for age, serial number,
 /// order number, run order, status and swapped parts.
 /// </summary>
-public class ProtocolCheckRunnerBase : TestRunnerBase
+public abstract class ProtocolCheckRunnerBase : TestRunnerBase
 {
     private const int MaxComponentBlocks = 20;
     private const string ComponentHeaderPrefix = "component_";
