@@ -72,6 +72,7 @@ namespace CALREFEN.Toolkit.Storage
             MinorVersion = GetMinorVersionFromAssembly(assembly);
             PatchVersion = GetPatchVersionFromAssembly(assembly);
             BuildVersion = GetBuildVersionFromAssembly(assembly);
+            _informationalVersion = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
 
             // IsConfigurationAssigned is not set and keeps its default of false.
             IsVisible = true;
@@ -150,6 +151,21 @@ namespace CALREFEN.Toolkit.Storage
         /// </summary>
         [IgnoreDataMember]
         public string MajorMinorPatchBuildVersion => $"{MajorVersion}.{MinorVersion}.{PatchVersion}.{BuildVersion}";
+
+        /// <summary>
+        /// Gets the informational version of the assembly this <see cref="ApplicationInfo"/> was read from (e.g. "1.2.3.4+commit"),
+        /// else the major, minor, patch and build version.
+        /// </summary>
+        [IgnoreDataMember]
+        public string FullVersion => _informationalVersion ?? MajorMinorPatchBuildVersion;
+
+        /// <summary>
+        /// Indicates whether <see cref="FullVersion"/> is a prerelease version, i.e. carries a label after a '-' (e.g. "1.2.3-beta").
+        /// </summary>
+        [IgnoreDataMember]
+        public bool IsPrerelease => FullVersion.Split('+')[0].Contains('-');
+
+        private readonly string _informationalVersion;
 
         /// <summary>
         /// Get the application name with the combined major and minor version (i.e. the display name).
