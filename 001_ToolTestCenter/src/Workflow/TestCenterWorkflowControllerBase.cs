@@ -1274,7 +1274,7 @@ namespace Tool.TestCenter.Workflow
         }
 
         // see C# Object Reference Delivery Test sheet Config
-        public TimeSpan GetDeliveryTestNotOlderInDays(bool isError)
+        public TimeSpan GetDeliveryTestNotOlderInDays(bool isError = false)
         {
             var notOlderInDays =
                 (isError

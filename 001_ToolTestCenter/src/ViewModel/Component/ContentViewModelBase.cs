@@ -167,7 +167,7 @@ namespace Tool.TestCenter.ViewModel.Component
         /// </summary>
         /// <param name="message">The message to show.</param>
         /// <param name="IsError">Whether the assigned message is an error (otherwise a warning).</param>
-        protected void AssignErrorMessage(LazyLocalizationString message, bool IsError)
+        protected void AssignErrorMessage(LazyLocalizationString message, bool IsError = true)
         {
             _errorDisplayViewModel.AssignMessage(message, IsError ? ErrorDisplayType.Error : ErrorDisplayType.Warning);
         }
@@ -378,7 +378,7 @@ namespace Tool.TestCenter.ViewModel.Component
 
         protected void AddForwardNavigationButton() => _wizardNavigationViewModel.AddForwardNavigationButton(OnNext, null, () => IsErrorOrWarning);
         
-        protected void AddForwardNavigationButton(Func<bool> isVisibleFunc, Func<bool> isEnabledFunc) => _wizardNavigationViewModel.AddForwardNavigationButton(OnNext, isVisibleFunc, isEnabledFunc);
+        protected void AddForwardNavigationButton(Func<bool> isVisibleFunc = null, Func<bool> isEnabledFunc = null) => _wizardNavigationViewModel.AddForwardNavigationButton(OnNext, isVisibleFunc, isEnabledFunc);
         
         protected void AddResetNavigationButton() => _wizardNavigationViewModel.AddResetNavigationButton(OnStartOver, null, () => IsErrorOrWarning);
         
@@ -406,7 +406,7 @@ namespace Tool.TestCenter.ViewModel.Component
 
         public bool IsErrorOrWarning => _errorDisplayViewModel.IsErrorOrWarning;
 
-        protected void UpdateWizardNavigation(object sender, EventArgs e)
+        protected void UpdateWizardNavigation(object sender = null, EventArgs e = null)
             => _wizardNavigationViewModel?.UpdateButtons();
 
         /// <summary>

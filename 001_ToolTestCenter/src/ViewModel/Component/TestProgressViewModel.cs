@@ -6,6 +6,7 @@ namespace Tool.TestCenter.ViewModel.Component
 {
     using global::Tool.TestCenter.Core.Logging;
     using EvraFen.QualityData;
+    using CALREFEN.Common.Extensions;
     using Microsoft.IdentityModel.Tokens;
     using System.Linq;
 

@@ -64,7 +64,7 @@ namespace Tool.TestCenter.ViewModel.Component
             this.AddButton(newBtn);
         }
 
-        public void AddRepeatNavigationButton(Action onRepeat, Func<bool> isVisibleFunc, Func<bool> isEnabledFunc)
+        public void AddRepeatNavigationButton(Action onRepeat, Func<bool> isVisibleFunc = null, Func<bool> isEnabledFunc = null)
         {
             GenericButtonViewModel newBtn = new GenericButtonViewModel();
 
@@ -118,7 +118,7 @@ namespace Tool.TestCenter.ViewModel.Component
             this.AddButton(newBtn);
         }
 
-        public void AddCancelNavigationButton(Action navigationCommand, Func<bool> isVisibleFunc, Func<bool> isEnabledFunc)
+        public void AddCancelNavigationButton(Action navigationCommand, Func<bool> isVisibleFunc = null, Func<bool> isEnabledFunc = null)
         {
             GenericButtonViewModel newBtn = new GenericButtonViewModel();
 

@@ -1,7 +1,6 @@
 using JetBrains.Annotations;
 using CALREFEN.Babel;
 using CALREFEN.UI.Base;
-using CALREFEN.UI.WPF.Models;
 using EvraFen.QualityData;
 using System;
 using System.Diagnostics;

@@ -4,7 +4,6 @@ using CALREFEN.Common.Data;
 using CALREFEN.Common.UI;
 using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF;
-using CALREFEN.UI.WPF.Models;
 using CALREFEN.UI.WPF.ViewModels;
 using System;
 using System.IO;

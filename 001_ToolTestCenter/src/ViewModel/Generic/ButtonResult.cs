@@ -8,7 +8,6 @@ using Tool.TestCenter.Core;
 using Tool.TestCenter.Core.PhotometricVerification;
 using CALREFEN.UI;
 using EvraFen.QualityData;
-using static Tool.TestCenter.Tests.ProtocolCheck.Protocol;
 
 namespace Tool.TestCenter.ViewModel.Generic
 {
@@ -21,6 +20,10 @@ namespace Tool.TestCenter.ViewModel.Generic
         UnKnown,
         ButtonOk,
         Button2,
-        Button3
+        Button3,
+        /// <summary>The dialog was closed without pressing one of its buttons.</summary>
+        ButtonClose,
+        /// <summary>Other name of ButtonOk: the first button.</summary>
+        Button1 = ButtonOk
     }
 }

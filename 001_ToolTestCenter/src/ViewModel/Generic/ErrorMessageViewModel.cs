@@ -2,6 +2,7 @@ using System;
 using Tool.TestCenter.ViewModel.Component;
 using CALREFEN.Babel;
 using CALREFEN.UI.Base;
+using CALREFEN.Common.Extensions;
 using Microsoft.IdentityModel.Tokens;
 
 namespace Tool.TestCenter.ViewModel.Generic

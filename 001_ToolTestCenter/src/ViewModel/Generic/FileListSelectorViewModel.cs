@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Media;
+using Tool.TestCenter.ViewModel.Component;
 using Tool.TestCenter.ViewModel.Generic.Common;
 using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF.Resources.Icons;

@@ -11,8 +11,8 @@ using Tool.TestCenter.Core.MaterialNumber;
 using Tool.TestCenter.Core.ProductionDatabase.Data.Production;
 using Tool.TestCenter.ViewModel.Component;
 using Tool.TestCenter.ViewModel.Generic;
+using Tool.TestCenter.Workflow;
 using Tool.TestCenter.Workflow.Tasks;
-using TaskName = Tool.TestCenter.Workflow.Tasks.TaskNameAttribute;
 
 namespace Tool.TestCenter.ViewModel.Production
 {

@@ -9,7 +9,6 @@ using Tool.TestCenter.ViewModel.Component;
 using Tool.TestCenter.ViewModel.Generic;
 using Tool.TestCenter.Workflow;
 using Tool.TestCenter.Workflow.Tasks;
-using TaskName = Tool.TestCenter.Workflow.Tasks.TaskNameAttribute;
 
 namespace Tool.TestCenter.ViewModel.TestMode
 {

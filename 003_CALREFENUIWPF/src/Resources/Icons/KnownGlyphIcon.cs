@@ -1682,5 +1682,31 @@ public enum KnownGlyphIcon
     /// This value sits directly after SampleManagement in the same reserved block. Further reserved
     /// members should continue from 0x0FF0_0003 so that they stay clear of the font ranges.
     /// </summary>
-    CalibrationGenerator = 0x0FF0_0002
+    CalibrationGenerator = 0x0FF0_0002,
+
+    /// <summary>
+    /// Plain names the TestCenter program uses. Each takes the value of a SegSym_ font glyph, which is
+    /// drawn by its value alone, so the name these aliases give back from ToString does not matter.
+    /// </summary>
+    Ok = SegSym_Yes,
+    Yes = SegSym_Yes,
+    Check = SegSym_Yes,
+    No = SegSym_No,
+    Cancel = SegSym_No,
+    ArrowRight = SegSym_Next,
+    OutlineArrowRight = SegSym_Next,
+    Forward = SegSym_Next,
+    NextPage = SegSym_Next,
+    OutlineArrowLeft = SegSym_Previous,
+    Decrease = SegSym_Previous,
+    FastForward = SegSym_SkipAhead,
+    BulletedList = SegSym_Bullets,
+    Document = SegSym_Document,
+    OpenFile = SegSym_OpenFile,
+    Print = SegSym_Page,
+    Reload = SegSym_Refresh,
+    Restart = SegSym_Refresh,
+    Retry = SegSym_Refresh,
+    Reply = SegSym_Reply,
+    Service = SegSym_Repair
 }

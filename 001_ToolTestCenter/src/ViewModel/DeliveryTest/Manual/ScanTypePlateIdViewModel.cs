@@ -258,7 +258,7 @@ namespace Tool.TestCenter.ViewModel.DeliveryTest.Manual
             ITestSpecDataProvider dataProvider = TestCenterTestManager.Instance.GetTestSpecDataProvider();
             string testBlockId = GetWorkflowController().GetCurrentTestBlock()?.TestBlockIdFull;
 
-            Dictionary<string, List<string>> columns = dataProvider.GetSetupSpecColumns("Configuration", "ConfigXML");
+            Dictionary<string, List<string>> columns = dataProvider.GetSetupSpecColumns(new[] { "Configuration", "ConfigXML" });
             int index = columns["Configuration"].IndexOf(testBlockId);
             return !String.IsNullOrEmpty(columns["ConfigXML"][index]);
         }

@@ -12,6 +12,7 @@ namespace Tool.TestCenter.ViewModel.DeliveryTest.TestRunner
     using Tool.TestCenter.Tests.ProtocolCheck;
     using Tool.TestCenter.ViewModel.Component;
     using Tool.TestCenter.ViewModel.Generic;
+    using Tool.TestCenter.Workflow;
     using Tool.TestCenter.Workflow.Tasks;
     using CALREFEN.Driver.TestEquipment;
     using System.Printing;
