@@ -79,6 +79,8 @@ public class TcTaskFactory
                 // without a match is logged and can never be created.
                 viewModelType = viewModelTypes.Where(type => type.GetCustomAttributes(true).Where(a => a.GetType() == typeof(TaskNameAttribute)).Select(a => a as TaskNameAttribute).FirstOrDefault()
                     .Name == dbIdentifier).FirstOrDefault();
+                // A task derived from another task, with no page of its own, shows its base task's page.
+                viewModelType ??= viewModelTypes.Where(type => type.GetCustomAttributes(true).OfType<TaskNameAttribute>().FirstOrDefault()?.Name == taskType.BaseType?.GetCustomAttributes(true).OfType<TaskNameAttribute>().FirstOrDefault()?.Name).FirstOrDefault();
             }
 
             // On a duplicate id the first type found wins and the id is recorded in
