@@ -30,12 +30,23 @@ namespace Abt.Controls.SciChart.Model.DataSeries
     {
         IList<TX> XValues { get; }
         IList<TY> YValues { get; }
+        void Append(TX x, TY y);
+        void Append(IEnumerable<TX> x, IEnumerable<TY> y);
     }
 
     public interface IXyDataSeries<TX, TY> : IDataSeries<TX, TY> where TX : IComparable where TY : IComparable
     {
-        void Append(TX x, TY y);
-        void Append(IEnumerable<TX> x, IEnumerable<TY> y);
+    }
+
+    /// <summary>
+    /// How FindIndex matches an X value that is not in the series.
+    /// </summary>
+    public enum SearchMode
+    {
+        Exact,
+        Nearest,
+        RoundDown,
+        RoundUp
     }
 
     /// <summary>
@@ -53,6 +64,71 @@ namespace Abt.Controls.SciChart.Model.DataSeries
         public int Count => _xColumn.Count;
         public IList<TX> XValues => _xColumn;
         public IList<TY> YValues => _yColumn;
+        public bool HasValues => Count > 0;
+        public TX XMin => _xColumn.Count == 0 ? default : _xColumn.Min();
+        public TX XMax => _xColumn.Count == 0 ? default : _xColumn.Max();
+
+        /// <summary>Range of the X values; with no values Min lies above Max, so it is not defined.</summary>
+        public IRange XRange => ToRange(_xColumn);
+
+        /// <summary>Range of the Y values; with no values Min lies above Max, so it is not defined.</summary>
+        public IRange YRange => ToRange(_yColumn);
+
+        public void Append(TX x, TY y)
+        {
+            _xColumn.Add(x);
+            _yColumn.Add(y);
+        }
+
+        public void Append(IEnumerable<TX> x, IEnumerable<TY> y)
+        {
+            _xColumn.AddRange(x);
+            _yColumn.AddRange(y);
+        }
+
+        /// <summary>Removes count points from index on, in every column.</summary>
+        public virtual void RemoveRange(int index, int count)
+        {
+            _xColumn.RemoveRange(index, count);
+            _yColumn.RemoveRange(index, count);
+        }
+
+        /// <summary>
+        /// Index of x in the ascending X values: Exact gives -1 where x is not there, Nearest the
+        /// closest value, RoundDown the last value not above x and RoundUp the first value not
+        /// below x (-1 where there is none).
+        /// </summary>
+        public int FindIndex(IComparable x, SearchMode searchMode = SearchMode.Exact)
+        {
+            var down = -1;
+            while (down + 1 < _xColumn.Count && _xColumn[down + 1].CompareTo(x) <= 0)
+                down++;
+            if (down >= 0 && _xColumn[down].CompareTo(x) == 0)
+                return down;
+            var up = down + 1 < _xColumn.Count ? down + 1 : -1;
+            switch (searchMode)
+            {
+                case SearchMode.RoundDown:
+                    return down;
+                case SearchMode.RoundUp:
+                    return up;
+                case SearchMode.Nearest:
+                    if (down < 0 || up < 0)
+                        return down < 0 ? up : down;
+                    var value = Convert.ToDouble(x);
+                    return value - Convert.ToDouble(_xColumn[down]) <= Convert.ToDouble(_xColumn[up]) - value ? down : up;
+                default:
+                    return -1;
+            }
+        }
+
+        private static IRange ToRange<T>(IList<T> values) where T : IComparable
+        {
+            if (typeof(T) == typeof(DateTime))
+                return values.Count == 0 ? new DateRange(DateTime.MaxValue, DateTime.MinValue) : new DateRange((DateTime)(object)values.Min(), (DateTime)(object)values.Max());
+            var doubles = values.Select(v => Convert.ToDouble(v)).Where(v => !double.IsNaN(v)).ToList();
+            return doubles.Count == 0 ? new DoubleRange(double.PositiveInfinity, double.NegativeInfinity) : new DoubleRange(doubles.Min(), doubles.Max());
+        }
 
         public void Clear()
         {
@@ -81,17 +157,6 @@ namespace Abt.Controls.SciChart.Model.DataSeries
 
     public class XyDataSeries<TX, TY> : DataSeries<TX, TY>, IXyDataSeries<TX, TY> where TX : IComparable where TY : IComparable
     {
-        public void Append(TX x, TY y)
-        {
-            _xColumn.Add(x);
-            _yColumn.Add(y);
-        }
-
-        public void Append(IEnumerable<TX> x, IEnumerable<TY> y)
-        {
-            _xColumn.AddRange(x);
-            _yColumn.AddRange(y);
-        }
     }
 
     public class XyyDataSeries<TX, TY> : DataSeries<TX, TY> where TX : IComparable where TY : IComparable
@@ -111,6 +176,12 @@ namespace Abt.Controls.SciChart.Model.DataSeries
         {
             base.ClearColumns();
             _y1Column.Clear();
+        }
+
+        public override void RemoveRange(int index, int count)
+        {
+            base.RemoveRange(index, count);
+            _y1Column.RemoveRange(index, count);
         }
     }
 

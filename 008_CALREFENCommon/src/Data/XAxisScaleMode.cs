@@ -8,6 +8,11 @@ namespace CALREFEN.Common.Data
     {
         ScaleToLimits = 0,
         ScaleToData = 1,
-        ScaleManual = 2
+        ScaleManual = 2,
+
+        // The spectrum chart names the modes by these names.
+        Fixed = ScaleManual,
+        FixedRange = ScaleToData,
+        Unlimited = ScaleToLimits
     }
 }

@@ -9,6 +9,12 @@ namespace CALREFEN.Common.Data
         ScaleToLimits = 0,
         ScaleToData = 1,
         ScaleToMaximum = 2,
-        ScaleManual = 3
+        ScaleManual = 3,
+
+        // The spectrum chart names the modes by these names.
+        Fixed = ScaleManual,
+        FixedRange = ScaleToData,
+        FixedSingle = ScaleToMaximum,
+        Unlimited = ScaleToLimits
     }
 }

@@ -42,9 +42,9 @@ namespace CALREFEN.Toolkit.Product
 
 		/// <summary>
 		/// Returns the fixed value count or the fixed plate count for the count-based modes; every
-		/// other mode returns the caller's defaultCount.
+		/// other mode returns defaultCount (50, the initial FixedValueCount, when the caller gives none).
 		/// </summary>
-		public int ToCount(int defaultCount)
+		public int ToCount(int defaultCount = 50)
 		{
 			switch (TrendDurationMode)
 			{

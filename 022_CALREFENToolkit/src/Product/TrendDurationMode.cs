@@ -20,5 +20,14 @@ namespace CALREFEN.Toolkit.Product
         [Description("TrendDurationMode_PlateCount")]
         [Help("TrendDurationMode_PlateCount_Help")]
         PlateCount,
+        /// <summary>From the first element to the newest: no fixed span.</summary>
+        AutomaticLength,
+
+        // The trend charts name the count modes by these names.
+        LoadCount = Count,
+        FixedLength = Count,
+        Fixed = Count,
+        LoadCountPerGraph = PlateCount,
+        FixedPlates = PlateCount,
     }
 }

@@ -15,5 +15,6 @@ namespace CALREFEN.Toolkit.Product
         Stem,
         [Description("TrendGraphStyleKind_Band")]
         Band,
+        Impulse = Stem,
     }
 }

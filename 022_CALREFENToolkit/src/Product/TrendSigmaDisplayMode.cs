@@ -6,6 +6,7 @@ namespace CALREFEN.Toolkit.Product
     public enum TrendSigmaDisplayMode
     {
         None,
-        Band
+        Band,
+        SigmaBand = Band
     }
 }

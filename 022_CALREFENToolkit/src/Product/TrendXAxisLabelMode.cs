@@ -15,5 +15,13 @@ namespace CALREFEN.Toolkit.Product
         LoadId,
         [Description("TrendXAxisLabelMode_Position")]
         Position,
+        /// <summary>Time stamps in local time.</summary>
+        LocalDateTime,
+
+        // The trend charts name the modes by these names.
+        UtcDateTime = Time,
+        LoadNumber = LoadId,
+        Sample = LoadId,
+        PositionNumber = Position,
     }
 }

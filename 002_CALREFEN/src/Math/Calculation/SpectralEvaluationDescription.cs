@@ -399,7 +399,7 @@ namespace CALREFEN.Math.Calculation
         /// Unlike Evaluate, this method reports the upper and lower sides separately as flags. On
         /// each side an error hides a warning, so a result can be UpperError with LowerWarning.
         /// </summary>
-        public virtual ResultTolerance EvaluateExact(Spectrum value, ResultTolerance defaultTolerance)
+        public virtual ResultTolerance EvaluateExact(Spectrum value, ResultTolerance defaultTolerance = ResultTolerance.None)
         {
             if (!IsEnabled)
             {

@@ -490,7 +490,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Result
                         new ChartLegendEntryListItemViewModel(Legend, LimitsId)
                         {
                             ColorThemeEntryKey = "LimitErrorColor",
-                            Label = nameof(Resources.Strings.ChartLegendLabel_Limits).ToLocalizableText(),
+                            Label = "ChartLegendLabel_Limits".ToLocalizableText(),
                             IsSelected = true,
                         },
                     }));

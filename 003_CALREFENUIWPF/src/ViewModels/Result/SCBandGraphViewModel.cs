@@ -1,5 +1,6 @@
 using System.Windows.Media;
 using CALREFEN.Toolkit;
+using Product = CALREFEN.Toolkit.Product;
 
 namespace CALREFEN.UI.WPF.ViewModels.Result;
 

@@ -1,6 +1,5 @@
 using System;
 using CALREFEN.Toolkit.ResultView;
-using CALREFEN.Toolkit.TelemetryContainer;
 
 namespace CALREFEN.UI.WPF.ViewModels.Result
 {

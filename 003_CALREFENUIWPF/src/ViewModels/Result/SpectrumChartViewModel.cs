@@ -796,16 +796,16 @@ public class SpectrumChartViewModel : ChartViewModelBase
             // arrays and the information check.
             var resultsArray = results as IResult[] ?? results.ToArray();
             {
-                var spectra = resultsArray.OfType<ISpectrumResult>().ToList();
-                if (spectra.Count > 0)
+                var spectrumResults = resultsArray.OfType<ISpectrumResult>().ToList();
+                if (spectrumResults.Count > 0)
                 {
                     sourceInfo = new SourceInfo
                     {
-                        Name = spectra.Count == 1 ? spectra.First().ProcessControllerName : null,
+                        Name = spectrumResults.Count == 1 ? spectrumResults.First().ProcessControllerName : null,
                         Type = SpectralMeasurementChannelType.Unknown,
-                        TypeNew = spectra.All(x => x.Value.Type == spectra[0].Value.Type) ? spectra[0].Value.Type : SpectrumType.None
+                        TypeNew = spectrumResults.All(x => x.Value.Type == spectrumResults[0].Value.Type) ? spectrumResults[0].Value.Type : SpectrumType.None
                     };
-                    foreach (var group in spectra.GroupBy(ResultExtensions.GetResultOrEmptyId))
+                    foreach (var group in spectrumResults.GroupBy(ResultExtensions.GetResultOrEmptyId))
                     {
                         lastResult = group.First();
                         lastResultsCount++;
@@ -1155,9 +1155,9 @@ public class SpectrumChartViewModel : ChartViewModelBase
 
     private bool _showSpectrumType = true;
 
-    private PopupHostViewModel? _popupHost;
+    private Popup.PopupHostViewModel? _popupHost;
 
-    public PopupHostViewModel? PopupHost
+    public Popup.PopupHostViewModel? PopupHost
     {
         get => _popupHost;
         set

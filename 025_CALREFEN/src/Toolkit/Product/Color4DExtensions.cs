@@ -4,6 +4,8 @@ using System.Collections.Generic;
 
 namespace CALREFEN.Toolkit.Product
 {
+    using Math = System.Math;
+
     /// <summary>
     /// Converts stored Color4D values into WPF colours.
     /// </summary>
