@@ -7,6 +7,60 @@ namespace CALREFEN.Platform.Windows.Toolkit.Product
 {
 }
 
+// Namespaces of other parts that hold no class in the sources (or none this part's files use); 003's
+// files import them.
+namespace CALREFEN.Common.Exceptions
+{
+}
+
+namespace CALREFEN.Common.Interfaces
+{
+}
+
+namespace CALREFEN.Drawing
+{
+}
+
+namespace CALREFEN.Licensing.Condition
+{
+}
+
+namespace CALREFEN.Math.Calculation.Operation
+{
+}
+
+namespace CALREFEN.Math.Calculation.Operation.Lowpass
+{
+}
+
+namespace CALREFEN.Modules.LVDT
+{
+}
+
+namespace CALREFEN.Platform.Windows.Application
+{
+}
+
+namespace CALREFEN.Platform.Windows.Controllers
+{
+}
+
+namespace CALREFEN.Platform.Windows.Dialog
+{
+}
+
+namespace CALREFEN.Platform.Windows.Licensing
+{
+}
+
+namespace CALREFEN.Toolkit.Device
+{
+}
+
+namespace CALREFEN.Toolkit.Setup
+{
+}
+
 namespace CALREFEN.UI.Base.CustomEvents
 {
 }

@@ -8,7 +8,7 @@ using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF.Base;
 using CALREFEN.UI.WPF.Themes;
 
-using static CALREFEN.Extensions.ObjectExtensions;
+using static CALREFEN.Common.Extensions.ObjectExtensions;
 
 namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
 {

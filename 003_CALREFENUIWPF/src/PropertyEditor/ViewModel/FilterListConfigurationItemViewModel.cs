@@ -1,6 +1,7 @@
 using System.Windows.Input;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Toolkit.Product.Filter;
+using Filter = CALREFEN.Toolkit.Product.Filter;
 using CALREFEN.UI.Base;
 
 namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel;

@@ -18,6 +18,7 @@ using CALREFEN.UI.WPF.Dialogs;
 using CALREFEN.UI.WPF.UAC;
 using CALREFEN.UI.WPF.Utilities;
 using CALREFEN.UI.WPF.ViewModels.Pages.SystemSettings;
+using ReferenceConditionType = CALREFEN.Referencing.ReferenceConditionType;
 
 namespace CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings
 {

@@ -5,6 +5,7 @@ using CALREFEN.Toolkit;
 using CALREFEN.Toolkit.Interfaces;
 using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF.Base;
+using Update.UpdateApi;
 
 namespace CALREFEN.UI.WPF.ViewModels.Pages.ServiceSelection
 {

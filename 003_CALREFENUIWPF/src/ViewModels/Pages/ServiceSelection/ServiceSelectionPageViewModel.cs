@@ -11,6 +11,7 @@ using CALREFEN.Toolkit.Interfaces;
 using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF.Base;
 using CALREFEN.UI.WPF.Dialogs;
+using Update.UpdateApi;
 
 namespace CALREFEN.UI.WPF.ViewModels.Pages.ServiceSelection;
 
