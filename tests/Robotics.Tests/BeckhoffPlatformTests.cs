@@ -1,12 +1,18 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using CALREFEN.Common.Data;
+using CALREFEN.Common.Repository;
+using CALREFEN.Referencing;
+using CALREFEN.Referencing.Export;
 using CALREFEN.Driver.Beckhoff;
 using CALREFEN.Driver.Beckhoff.Ads;
+using CALREFEN.Driver.Spectrometer;
+using OfficeOpenXml;
 using Xunit;
 
 namespace Robotics.Tests
@@ -132,6 +138,42 @@ namespace Robotics.Tests
 			{
 				output.DeInit();
 				input.DeInit();
+				Directory.Delete(folder, true);
+			}
+		}
+
+		/// <summary>
+		/// The reference history export: the embedded template's settings sheet is filled from a
+		/// reference measurement and saved to the repository, where the workbook is read back.
+		/// </summary>
+		[Fact]
+		public void ReferenceHistoryExporter_WritesTheSettingsSheetOfTheTemplate()
+		{
+			var folder = Path.Combine(Path.GetTempPath(), "ReferenceExport_" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			try
+			{
+				var measurement = new SpectralReferenceMeasurementResult
+				{
+					DeviceCategory = "Corona Plus",
+					Timestamp = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc),
+					UseFixedDistance = true,
+					FixedDistanceInMm = 12,
+					RawData = new List<SpectrumSourceCompensationData>(),
+					ModuleData = new SpectralReferenceMeasurementResultModuleData[0],
+				};
+
+				ReferenceHistoryExporter.Export(new FileSystemDirectoryRepository(folder), "history.xlsx", measurement);
+
+				using var package = new ExcelPackage(new FileInfo(Path.Combine(folder, "history.xlsx")));
+				var sheet = package.Workbook.Worksheets["MU Einstellungen"];
+				var map = new ExcelHeaderAddressMap(sheet);
+				Assert.Equal("Corona Plus", sheet.Cells[map.GetCellRightOf("Gerätekategorie").Address].Value);
+				Assert.Equal(12d, Convert.ToDouble(sheet.Cells[map.GetCellRightOf("Eingestellter Abstand").Address].Value));
+				Assert.Equal(true, sheet.Cells[map.GetCellRightOf("Fester Probenabst").Address].Value);
+			}
+			finally
+			{
 				Directory.Delete(folder, true);
 			}
 		}

@@ -71,11 +71,11 @@ namespace Robotics.Tests
 		}
 
 		[Fact]
-		public void OpcUaServer_RefusesToBeCreatedWithoutFrameworkLicence()
+		public void OpcUaServerTagMappedIOInterface_RefusesToOpenWithoutFrameworkLicence()
 		{
-			// The tag-mapped OPC UA service creates its server this way; the framework licence check stays in force.
-			Assert.Throws<LocalizableException>(() => new OpcUaServer("Test", new Uri("opc.tcp://127.0.0.1:48401"),
-				System.IO.Path.GetTempPath(), "urn:robotics:test", "Robotics"));
+			// The interface creates its OPC UA server service on init; the framework licence check stays in force.
+			var ioInterface = new OpcUaServerTagMappedIOInterface { IpAddress = "127.0.0.1", Port = 48401, ServerName = "Test" };
+			Assert.Throws<LocalizableException>(() => ioInterface.Init());
 		}
 	}
 }
