@@ -17,5 +17,11 @@ namespace CALREFEN.Toolkit.Product
         Band3X,
         [Description("SimplifiedSigmaDisplayMode_Band6X")]
         Band6X,
+
+        // Names the settings reflector uses for the members above.
+        OneSigma = Band1X,
+        TwoSigma = Band2X,
+        ThreeSigma = Band3X,
+        SixSigma = Band6X,
     }
 }

@@ -7,6 +7,7 @@ namespace CALREFEN.Toolkit.Product
     {
         None,
         Band,
-        SigmaBand = Band
+        SigmaBand = Band,
+        Lines = Band
     }
 }

@@ -8,5 +8,6 @@ namespace CALREFEN.Toolkit.Product
         Display,
         GetData,
         GetAndUpdateDetails,
+        None,
     }
 }

@@ -117,7 +117,7 @@ public static class ViewItemSettingReflector
                 // Sync mode types with no explicit category are grouped under "View Linking", and
                 // everything else under "General".
                 var category = attribute.Category ??
-                               (propertyInfo.PropertyType.Name.EndsWith(nameof(SyncMode)) ? "View Linking" : "General");
+                               (propertyInfo.PropertyType.Name.EndsWith("SyncMode") ? "View Linking" : "General");
                 
                 // A TrendSigmaDisplay is shown as a simplified enum of fixed sigma lines instead
                 // of the full object. SetOption turns it back.
