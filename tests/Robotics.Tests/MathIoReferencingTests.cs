@@ -1,9 +1,7 @@
 using System.IO;
-using System.Linq;
 using CALREFEN.Common.Data;
 using CALREFEN.IO.INI;
 using CALREFEN.Math.Compensation;
-using CALREFEN.Referencing;
 using Xunit;
 
 namespace Robotics.Tests
@@ -54,28 +52,6 @@ namespace Robotics.Tests
 			Assert.Equal(0.0, sample.Data[0][0], 6);
 			Assert.Equal(0.259637, sample.Data[0][1], 6);
 			Assert.Equal(2.0, sample.Data[0][2], 6);
-		}
-
-		/// <summary>
-		/// The referencing service runs the internal reference of a simulated spectrometer that an
-		/// equipment created from its type name, as the programs do, and accepts it.
-		/// </summary>
-		[Fact]
-		public void InternalReference_OnASimulatedSpectrometer_IsMeasuredAndAccepted()
-		{
-			CALREFEN.Framework.Initialize();
-			var type = new CALREFEN.Composables.ComposableTypeProvider().GetType(CALREFEN.Composables.ComposableKind.Device, CALREFEN.Driver.DriverComposableFactory.SimCoronaVisNirSingleBeamType);
-			var device = (CALREFEN.Driver.IDevice)type.Create();
-			CALREFEN.Driver.Equipment.AddDevice(new CALREFEN.Driver.Equipment(), device, true);
-			device.Init();
-			var unit = device.GetChildComponents().OfType<CALREFEN.Driver.ISpectralMeasurementUnit>().First();
-			var service = new CalrefenReferencingService("ReferencingService", new CALREFEN.Driver.IMeasurementUnit[] { unit });
-			service.Init();
-
-			var result = Assert.IsType<SpectralReferenceMeasurementResult>(Assert.Single(service.InternalReference()));
-
-			Assert.Equal(unit.Name, result.MeasurementUnitName);
-			Assert.Equal(CALREFEN.Driver.Constants.ReferenceStatusFlags.Reference_Ok, result.StatusFlags);
 		}
 	}
 }

@@ -364,7 +364,8 @@ namespace CALREFEN.Driver
         ISpectrumSource GetSpectrumSource(
                SpectralMeasurementChannelType spectralType,
                SpectralRange rangeType,
-               bool exactRangeType = false);
+               bool exactRangeType = false,
+               bool trowErrorIfNotFound = false);
 
         /// <summary>
         /// Tells whether the given continuous lamp is one that this unit switches.

@@ -62,6 +62,11 @@ namespace CALREFEN.Referencing
         Minimum = ExternalMin,
         [LocalizedDescription("External Black")]
         MinimumCondition = ExternalMin,
+        // The outdoor references: the day reference is taken in light, the night one in the dark.
+        [LocalizedDescription("External White")]
+        ExternalDay = ExternalMax,
+        [LocalizedDescription("External Black")]
+        ExternalNight = ExternalMin,
         [LocalizedDescription("External White")]
         SpectralReferenceMeasurementWhiteReference = ExternalMax,
         [LocalizedDescription("External")]

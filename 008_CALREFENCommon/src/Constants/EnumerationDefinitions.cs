@@ -302,11 +302,13 @@ namespace CALREFEN.Common.Constants
     // ambient light is the external minimum, the measuring beam the external maximum and the
     // reference the internal maximum reference.
     Reference = MaximumReferenceMeasurementBehaviourIntern,
-    SingleShot = 11,
-    // The inline shot is the pseudo reference the internal referencing repeats on the sample channel.
-    SingleShotInline = MaximumReferenceMeasurementBehaviourIntern,
-    SingleShotChopper = 13,
-    SingleShotMinimum = 14,
+    // The single shots the reference maps take: the integration time shot on the external maximum,
+    // the one on the external minimum, the chopped (dark) shot, and the inline shot: a sample
+    // measurement taken as the pseudo reference, which the internal referencing repeats.
+    SingleShot = MaximumReferenceMeasurementBehaviour,
+    SingleShotInline = SampleMeasurementBehaviour,
+    SingleShotChopper = DarkMeasurementBehaviour,
+    SingleShotMinimum = MinimumReferenceMeasurementBehaviour,
     SingleBeam = 15,
     SequentialDoubleBeam = 16,
     DoubleBeamTransmission = 17,
