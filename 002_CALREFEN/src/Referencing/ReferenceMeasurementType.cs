@@ -68,6 +68,10 @@ namespace CALREFEN.Referencing
         [LocalizedDescription("External Black")]
         ExternalNight = ExternalMin,
         [LocalizedDescription("External White")]
+        ExternalDay = ExternalMax,
+        [LocalizedDescription("External Black")]
+        ExternalNight = ExternalMin,
+        [LocalizedDescription("External White")]
         SpectralReferenceMeasurementWhiteReference = ExternalMax,
         [LocalizedDescription("External")]
         Reflection = External,
