@@ -11,6 +11,7 @@ using Abt.Controls.SciChart;
 using Abt.Controls.SciChart.Model.DataSeries;
 using Abt.Controls.SciChart.Visuals.Annotations;
 using Abt.Controls.SciChart.Visuals.Axes;
+using Abt.Controls.SciChart.Common.Extensions;
 using CALREFEN.Babel;
 using CALREFEN.Common.Utility;
 using CALREFEN.GalmeDor.Base;
