@@ -73,6 +73,11 @@ namespace CALREFEN.Common
 
         CurrentMa = 128,
 
-        TemperatureInC = 256
+        TemperatureInC = 256,
+
+        // Groups callers refresh at once.
+        LifeTime = LifeTimeState | MaximumLifeTimeHours | CurrentLifeTimeHours,
+        DriverValues = VoltageMv | CurrentMa | TemperatureInC,
+        CurretVoltAndGsl = CurrentMa | VoltageMv | CurrentLifeTimeHours
     }
 }

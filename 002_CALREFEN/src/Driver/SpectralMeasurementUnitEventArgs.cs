@@ -66,7 +66,7 @@ namespace CALREFEN.Driver
 		/// Ctor
 		/// </summary>
 		/// <param name="value">True if the idle is active</param>
-		public ServiceModeActionParameter(bool value) : base(value)
+		public ServiceModeActionParameter(bool value = true) : base(value)
 		{
 		}
 	}

@@ -1610,6 +1610,8 @@ namespace CALREFEN.Common.Constants
     Vis = VIS,
     [Description("NIR")]
     Nir = NIR,
+    [Description("NIR")]
+    log = NIR,
     [Description("UV-VIS")]
     UVVIS = UV_VIS,
     [Description("VIS-NIR")]

@@ -18,6 +18,9 @@ namespace EvraFen.QualityData
 		/// <summary>The record could not be evaluated (bad format or refused by policy).</summary>
 		Invalid,
 
+		/// <summary>The test was left out on purpose; it counts as no error.</summary>
+		Skipped,
+
 		// Other names callers use for the members above.
 		Undefined = Unknown,
 		Pass = Passed,

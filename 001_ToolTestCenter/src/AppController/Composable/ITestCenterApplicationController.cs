@@ -14,7 +14,7 @@ namespace Tool.TestCenter.AppController.Composable;
 /// <summary>
 /// Gives access to the test equipment lists and station settings for the whole application.
 /// </summary>
-public interface ITestCenterApplicationController : IApplicationController, IDiagnosticCaseProvider, IConfigurable
+public interface ITestCenterApplicationController : IApplicationController, IDiagnosticCaseProvider, IConfigurable, IInitializable
 {
     IList<ITestEquipmentPowerConsumptionController> PowerConsumptionControllers { get; }
 

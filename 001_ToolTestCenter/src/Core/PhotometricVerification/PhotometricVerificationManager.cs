@@ -24,7 +24,7 @@ namespace Tool.TestCenter.Core.PhotometricVerification
                     continue;
                 }
                 string text = "Read Reference standards  fileNamesReferenceStandard=" + fileNamesReferenceStandard;
-                if (Log != null) Log(text, (object[])null);
+                if (Log != null) Log(text);
                 // Only the first spectrum in each file is used.
                 spectrumList.Add(fileNamesReferenceStandard.LoadFirstSpectrumFromFile());
             }

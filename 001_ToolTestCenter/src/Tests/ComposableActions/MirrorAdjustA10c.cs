@@ -1,3 +1,4 @@
+using System.Linq;
 using CALREFEN.Driver.Spectrometer.Centaurus;
 using CALREFEN.Driver.Spectrometer.Centaurus.Devices;
 using CALREFEN.Driver.Spectrometer;

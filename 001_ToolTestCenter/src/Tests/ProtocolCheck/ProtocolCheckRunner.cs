@@ -1,3 +1,4 @@
+using CALREFEN.Common.Extensions;
 using Microsoft.IdentityModel.Tokens;
 using CALREFEN.Babel;
 using CALREFEN.IO.INI;

@@ -20,6 +20,10 @@ namespace Tool.TestCenter.ViewModel.Generic
         UnKnown,
         ButtonOk,
         Button2,
-        Button3
+        Button3,
+        /// <summary>The dialog was closed without pressing one of its buttons.</summary>
+        ButtonClose,
+        /// <summary>Other name of ButtonOk: the first button.</summary>
+        Button1 = ButtonOk
     }
 }

@@ -1,3 +1,4 @@
+using CALREFEN.Driver;
 using EvraFen.QualityData;
 using EvraFen.QualityData.Data;
 using System;

@@ -60,7 +60,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
                     // address instead.
                     using (var updateClient = new UpdateNetworkClient(DataContext.SpectrometerDevice?.DeviceAddress ?? "192.168.0.100"))
                     {
-                        var bundle = updateClient.GetCurrentBundle();
+                        var bundle = ((IUpdateService)updateClient).GetCurrentBundle();
                         // Success means only that the bundle query returned without throwing; a
                         // null bundle still continues, leaving the actual version null.
                         success = true;

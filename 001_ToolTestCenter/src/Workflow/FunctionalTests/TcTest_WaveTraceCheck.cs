@@ -97,7 +97,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
             if (DataContext.SpectrometerDevice == null)
             {
                 // no device instance, connect GUI
-                if (!UpdateDataContextWithSpectrometerDevice(searchForExisting: true))
+                if (!UpdateDataContextWithSpectrometerDevice(initHw: true))
                 {
                     // Without a device nothing can be measured, so the run goes straight to the
                     // summary page.

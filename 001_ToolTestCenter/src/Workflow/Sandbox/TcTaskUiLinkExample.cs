@@ -236,7 +236,7 @@ namespace Tool.TestCenter.Workflow.Sandbox
                 UserMessageType.OkNokFixed);
 
             result = UILink.ShowTestSpecTestData(initialTestBlockResult, "Test against certified RM 3:",
-                UserMessageType.OkRetry, "Ein Warninglein, ist das nicht fein"
+                UserMessageType.OkRetry, new LazyLocalizationString("Ein Warninglein, ist das nicht fein")
                 , ErrorDisplayType.Warning);
 
             // Only the result of the third display, the OkRetry one with a warning, reaches this

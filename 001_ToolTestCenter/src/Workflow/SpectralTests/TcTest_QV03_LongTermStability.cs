@@ -1,3 +1,4 @@
+using CALREFEN.Referencing;
 using CALREFEN.Babel;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
@@ -952,7 +953,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
         {
             ISpectralMeasurementUnit smu = (dev?.MeasurementUnits.FirstOrDefault()) as ISpectralMeasurementUnit;
             // This throws if the device has no spectral measurement unit.
-            _deviceSerial = smu.DeviceSerial.GetValueMinLength6();
+            _deviceSerial = SerialNumberModel.GetValueMinLength6(smu.DeviceSerial);
             _dataFolder = GetHwDeviceDependentResultDir(UsedAsDeveloperTask ? _deviceSerial : null);
             return smu;
         }

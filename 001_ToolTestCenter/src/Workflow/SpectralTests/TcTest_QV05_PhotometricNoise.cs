@@ -662,7 +662,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
         {
             ISpectralMeasurementUnit smu = dev?.MeasurementUnits.FirstOrDefault() as ISpectralMeasurementUnit;
 
-            _deviceSerial = smu.DeviceSerial.GetValueMinLength6();
+            _deviceSerial = SerialNumberModel.GetValueMinLength6(smu.DeviceSerial);
             _dataFolder = GetHwDeviceDependentResultDir(UsedAsDeveloperTask ? _deviceSerial : null);
             _dictSpectraFiles.Clear();
             _dictNumericResults.Clear();

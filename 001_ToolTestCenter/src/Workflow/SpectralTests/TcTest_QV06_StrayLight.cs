@@ -469,7 +469,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
             ISpectralMeasurementUnit retval = dev?.MeasurementUnits.FirstOrDefault() as ISpectralMeasurementUnit;
             // This assumes the device has a spectral measurement unit. Without one it throws a
             // NullReferenceException, which the caller's catch turns into an abort.
-            _deviceSerial = retval!.DeviceSerial.GetValueMinLength6();
+            _deviceSerial = SerialNumberModel.GetValueMinLength6(retval!.DeviceSerial);
             // Developer runs get a result folder per device serial.
             _dataFolder = GetHwDeviceDependentResultDir(UsedAsDeveloperTask ? _deviceSerial : null);
             _results.Clear();

@@ -878,7 +878,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
             // Only the first measurement unit is used. A device without units makes smu null and
             // the next line throws.
             var smu = dev?.MeasurementUnits.FirstOrDefault() as ISpectralMeasurementUnit;
-            _deviceSerial = smu.DeviceSerial.GetValueMinLength6();
+            _deviceSerial = SerialNumberModel.GetValueMinLength6(smu.DeviceSerial);
             _dataFolder = GetHwDeviceDependentResultDir(UsedAsDeveloperTask ? _deviceSerial : null);
             _results.Clear();
 
@@ -998,7 +998,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
                     // The parabola refinement starts one sample before the found extremum, so it
                     // uses the extremum and its neighbours. peakWave and peakValue are overwritten
                     // for every nominal wavelength.
-                    CalrefenFft.CorrectPeakWithParabel(ref peakWave, ref peakValue, wavelengths, data, imax - 1, false);
+                    CalrefenFft.CorrectPeakWithParabel(out peakWave, out peakValue, wavelengths, data, imax - 1, false);
                     // The deviation is signed (measured minus nominal). The protocol compares its
                     // absolute value against the tolerance.
                     spRslt._resultDeviation[i] = peakWave - nominalWave;

@@ -53,7 +53,11 @@ namespace Tool.TestCenter.Workflow.Tasks
         AbortAndNewDevice,
         AbortAndSummaryPage,
         AbortAndBackToProfileSelection,
-        UnhandledException
+        UnhandledException,
+
+        // Other names callers use for the members above.
+        Success = Continue,
+        Abort = Failed
     }
 
     /// <summary>

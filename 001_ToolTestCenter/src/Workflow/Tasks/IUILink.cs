@@ -34,7 +34,7 @@ namespace Tool.TestCenter.Workflow.Tasks
         /// array.
         /// </summary>
         ButtonResult ShowUserMessage(string message, string info, string infoSmallerHeight,
-            UserMessageType userMessageType, string imageFullPath = null, uint defaultButtonIndex = 0,
+            UserMessageType userMessageType = UserMessageType.Ok, string imageFullPath = null, uint defaultButtonIndex = 0,
             string[] messageParams = null, string[] infoParams = null, string[] infoSmallerHeightParams = null);
 
         void ShowStatusMessage(string text, bool showSpinner = false, params string[] parameters);

@@ -1,3 +1,4 @@
+using System.Linq;
 using EvraFen.QualityData;
 using EvraFen.QualityData.Data;
 using Tool.TestCenter.Core;

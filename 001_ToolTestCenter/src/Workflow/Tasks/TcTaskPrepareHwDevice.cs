@@ -42,7 +42,7 @@ namespace Tool.TestCenter.Workflow.Tasks
             // Only the previously held device is shut down, and only when a different one replaces
             // it and it is still initialized; re-initializing with the same device leaves it
             // running.
-            if (_spectrometerDevice != null && spectrometerDevice != _spectrometerDevice && _spectrometerDevice.IsInitialized())
+            if (_spectrometerDevice != null && spectrometerDevice != _spectrometerDevice && _spectrometerDevice.IsInitialized)
             {
                 _spectrometerDevice.DeInit();
             }

@@ -577,7 +577,7 @@ namespace Tool.TestCenter.Workflow.Tasks
             return ret == 1;
         }
 
-        protected Spectrum GetNormalizedSpectrum(ChannelScan ch, bool inAbsorbance)
+        protected Spectrum GetNormalizedSpectrum(ChannelScan ch, bool inAbsorbance = false)
         {
             // Only the first channel of the scan is used.
             return GetNormalizedSpectrum(ch?.GetSpectralChannelDataArray()?.Select(x => x.Data).ToArray()?.FirstOrDefault(), inAbsorbance);
@@ -587,7 +587,7 @@ namespace Tool.TestCenter.Workflow.Tasks
         /// absorbance, percent types are first divided by 100; otherwise fractional types are
         /// multiplied by 100, for example transmittance 0.5 becomes reflectance 50.
         /// </summary>
-        protected Spectrum GetNormalizedSpectrum(Spectrum sample, bool inAbsorbance)
+        protected Spectrum GetNormalizedSpectrum(Spectrum sample, bool inAbsorbance = false)
         {
             if (sample == default) return default;
             if (inAbsorbance)

@@ -73,7 +73,7 @@ namespace CALREFEN.Driver.Core
             return DoesSerialMatch(aspectMeta.InfoShort, moduleSerial);
         }
 
-        public void CheckGeneralCompensation(NamedByteData compensationData, bool fromHw, bool correctIfPossible = true)
+        public void CheckGeneralCompensation(NamedByteData compensationData, bool fromHw = false, bool correctIfPossible = true)
         {
             // Reset first so an early return or a throw leaves no results from an earlier call.
             // Lines3S, RevisionPixelLines and Matrix are not reset here.

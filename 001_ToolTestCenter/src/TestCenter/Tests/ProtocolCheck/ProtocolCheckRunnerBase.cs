@@ -235,7 +235,7 @@ public abstract class ProtocolCheckRunnerBase : TestRunnerBase
     /// Passes when the record is no older than the limit; with a 30 day limit, a 31 day old record
     /// fails.
     /// </summary>
-    protected bool CheckMinAgeIsOk(IniData iniData, bool isError)
+    protected bool CheckMinAgeIsOk(IniData iniData, bool isError = false)
     {
         bool dateTimeOk = GetDateTimeOfTestBlock(iniData, out DateTime dateTime);
 

@@ -1,3 +1,4 @@
+using Microsoft.VisualStudio.TestTools.UnitTesting;
 using CALREFEN;
 using CALREFEN.Common;
 using CALREFEN.Driver;

@@ -1,3 +1,4 @@
+using CALREFEN.IO.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
