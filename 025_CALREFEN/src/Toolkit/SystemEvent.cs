@@ -138,7 +138,7 @@ namespace CALREFEN.Toolkit
             Exception exception = null,
             string suppressableId = null,
             string title = null,
-            bool showMessageDialog = false)
+            bool displayDialog = false)
         {
             var evnt = new SystemEvent(message, level)
                        {
@@ -146,7 +146,7 @@ namespace CALREFEN.Toolkit
                            SuppressableId = suppressableId,
                            Exception = (exception == null) ? null : new ApplicationControllerException(exception),
                            Title = title,
-                           ShowMessageBox = showMessageDialog
+                           ShowMessageBox = displayDialog
                        };
 
             var eventManager = ServiceLocator.TryGet<IEventManager>();
@@ -154,6 +154,15 @@ namespace CALREFEN.Toolkit
             {
                 eventManager.Fire("topic://ApplicationController/SystemEvent", sender, new SystemEventArgs(evnt));
             }
+        }
+
+        /// <summary>
+        /// A warning shown as a banner: the header becomes the event's title and the banner its
+        /// message box.
+        /// </summary>
+        public static void Fire(object sender, string message, LogLevel level, bool DisplayBannerDialog, string Header)
+        {
+            Fire(sender, message, level, title: Header, displayDialog: DisplayBannerDialog);
         }
 
         /// <summary>
