@@ -461,7 +461,7 @@ namespace Tool.TestCenter.Core
         /// Load tester configuration and start up initialization
         /// </summary>
         /// <returns>true if success</returns>
-        private bool LoadTestCenterIni(bool useMutex, bool forceReload, bool updateWithIniAll)
+        internal bool LoadTestCenterIni(bool useMutex, bool forceReload, bool updateWithIniAll)
         {
             Mutex globalMutex = useMutex ? MultiInstanceHelper.GetMutex() : null;
             try
@@ -933,6 +933,8 @@ namespace Tool.TestCenter.Core
 
             try
             {
+                // The silent import runs before any start step has read TestCenter.ini.
+                LoadTestCenterIni(true, false, false);
                 var pathTestConfig = GetConfigDirLocal();
                 var fileInfoSource = new FileInfo(srcTestSpecPathFull);
                 string fileNameWithoutPath = fileInfoSource.Name;

@@ -27,6 +27,7 @@ using CALREFEN.UI.WPF.ViewModels.Controls;
 using CALREFEN.UI.WPF.ViewModels.Measurement;
 using CALREFEN.UI.WPF.ViewModels.Pages.EventHistory;
 using CALREFEN.UI.WPF.Selectors;
+using InputManager = CALREFEN.Toolkit.InputManager;
 using Tool.TestCenter.Core;
 using Tool.TestCenter.Core.HardwareDevice;
 using Tool.TestCenter.Core.Logging;

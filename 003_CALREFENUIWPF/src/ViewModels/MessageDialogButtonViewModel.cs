@@ -14,11 +14,17 @@ public class MessageDialogButtonViewModel : ViewModelBase
     /// Delegates to the command constructor with a null command, then replaces it with one that
     /// runs Execute.
     /// </summary>
-    public MessageDialogButtonViewModel(string label, Action? action, bool isDefault = false, bool isCancel = false, bool closeDialogBeforeActionIsExecuted = true)
+    public MessageDialogButtonViewModel(string label, Action? action, bool isDefault = false, bool isCancel = false, bool closeDialogBeforeActionIsExecuted = true, bool isAffirmative = false)
         : this(label, (ICommand)null!, isDefault, isCancel)
     {
         this.Command = new RelayCommand(() => this.Execute(action, closeDialogBeforeActionIsExecuted));
+        IsAffirmative = isAffirmative;
     }
+
+    /// <summary>
+    /// Whether the button confirms the question of the dialog.
+    /// </summary>
+    public bool IsAffirmative { get; }
 
     /// <summary>
     /// Without an action, the button by default acts as both default and cancel and only closes the

@@ -31,6 +31,31 @@ namespace CALREFEN.Common.Extensions
         }
 
         /// <summary>
+        /// The object written with the data contract serializer (fields of [Serializable] types), as bytes.
+        /// </summary>
+        public static byte[] ObjectToByteArray(this object source)
+        {
+            var serializer = new DataContractSerializer(source.GetType());
+            using (var stream = new MemoryStream())
+            {
+                serializer.WriteObject(stream, source);
+                return stream.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// The object of type T that ObjectToByteArray wrote into the bytes.
+        /// </summary>
+        public static T ByteArrayToObject<T>(this byte[] data)
+        {
+            var serializer = new DataContractSerializer(typeof(T));
+            using (var stream = new MemoryStream(data))
+            {
+                return (T)serializer.ReadObject(stream);
+            }
+        }
+
+        /// <summary>
         /// A new array holding the same elements.
         /// </summary>
         public static T[] ShallowCopy<T>(this T[] source)

@@ -85,5 +85,13 @@ namespace CALREFEN.Common.Extensions
         {
             return string.Format(format, args);
         }
+
+        /// <summary>
+        /// The text without the given prefix when it starts with it, else the text unchanged.
+        /// </summary>
+        public static string TrimStart(this string me, string prefix)
+        {
+            return me != null && me.StartsWith(prefix, StringComparison.Ordinal) ? me.Substring(prefix.Length) : me;
+        }
     }
 }

@@ -2,8 +2,10 @@ using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Net.NetworkInformation;
+using System.Threading;
 using System.Windows;
 using CALREFEN;
+using CALREFEN.Babel;
 using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
@@ -23,6 +25,7 @@ using CALREFEN.Driver.Spectrometer.Centaurus.Devices;
 using CALREFEN.Driver.Spectrometer.Simulation;
 using CALREFEN.Driver.TestEquipment;
 using CALREFEN.Extensions;
+using CALREFEN.IO;
 using CALREFEN.IO.INI;
 using CALREFEN.IO.Extensions;
 using CALREFEN.Math.Compensation;
@@ -34,6 +37,7 @@ using Tool.TestCenter.Core.Logging;
 using Tool.TestCenter.Tests.ProtocolCheck;
 using Tool.TestCenter.Workflow.Tasks;
 using Update.SystemControlApi;
+using EventManager = CALREFEN.Toolkit.EventManager;
 
 namespace Tool.TestCenter.Core.HardwareDevice;
 
@@ -284,7 +288,7 @@ public partial class TcHardwareDeviceManager
                     {
                         var progressMessageKey = "TryInitializingDevice";
                         var progressMessagePart2 = new[] { init.ToString(), numberOfInitTries.ToString() };
-                        if (uiLink?.ShowProgressMessage(progressMessageKey, (init * 100.0) / numberOfInitTries, init == 1, progressMessagePart2: progressMessagePart2) == false)
+                        if (uiLink?.ShowProgressMessage(progressMessageKey, (init * 100.0) / numberOfInitTries, init == 1, messageParameters: progressMessagePart2) == false)
                             throw new NotInitializedException("Aborted by user");
 
                         try
@@ -1362,7 +1366,7 @@ public partial class TcHardwareDeviceManager
         {
             var progressMessageKey = "LampStabilizationTimeSec";
             var progressMessagePart2 = new[] { delaySecond.ToString(), delayTimeTotal.ToString() };
-            isCanceled = uiLink?.ShowProgressMessage(progressMessageKey, delaySecond * 100.0 / delayTimeTotal, delaySecond == 1, progressMessagePart2: progressMessagePart2) == false;
+            isCanceled = uiLink?.ShowProgressMessage(progressMessageKey, delaySecond * 100.0 / delayTimeTotal, delaySecond == 1, messageParameters: progressMessagePart2) == false;
             if (!isCanceled) Thread.Sleep(1000);
         }
 
@@ -1639,7 +1643,7 @@ public partial class TcHardwareDeviceManager
             {
                 if (dev is SpectrometerDeviceBase b)
                 {
-                    var nbd = b.StoreDeviceConfigurationToNamedByteData();
+                    var nbd = b.StoreDeviceConfigurationToNamedByteData(null);
                     var pathOut = Path.Combine(path, "Config", "TestCenter.oscx");
                     if (File.Exists(pathOut))
                         File.Delete(pathOut);

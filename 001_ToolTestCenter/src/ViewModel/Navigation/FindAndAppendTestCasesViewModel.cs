@@ -4,6 +4,8 @@ using Tool.TestCenter.Workflow.Tasks;
 using Tool.TestCenter.ViewModel.TestCaseList;
 using Tool.TestCenter.Workflow;
 using Tool.TestCenter.Tests.ProtocolCheck;
+using Tool.TestCenter.TestCases;
+using Tool.TestCenter.Core;
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -30,8 +32,8 @@ namespace Tool.TestCenter.ViewModel.Navigation
         {
             // Forward is enabled only after the task evaluation reports success.
             AddForwardNavigationButton(
-                validate: null,
-                isEnabled: () => IsSuccess);
+                isVisibleFunc: null,
+                isEnabledFunc: () => IsSuccess);
         }
 
         protected override void OnResetData()
