@@ -31,6 +31,14 @@ namespace CALREFEN.Common
         }
 
         /// <summary>
+        /// The description of a value of the enum type T, as <see cref="GetDescription(Enum)"/> gives it.
+        /// </summary>
+        public static string GetDescription<T>(T value) where T : struct, IConvertible
+        {
+            return GetDescription((Enum)(object)value);
+        }
+
+        /// <summary>
         ///  This method returns the (localized or non-localized) description attribute if specified upon any enum value.
         /// </summary>
         /// <param name="value">An enum value</param>

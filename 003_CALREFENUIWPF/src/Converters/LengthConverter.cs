@@ -78,7 +78,7 @@ namespace CALREFEN.UI.WPF.Converters
             }
             valueSpan = valueSpan.Trim();
             // Text that does not parse as a number, including an empty string, returns null.
-            if (valueSpan.ToDoubleAdvanced(numberStyle: NumberStyles.Any) is double num)
+            if (valueSpan.ToDoubleAdvanced(parseNumberStyles: NumberStyles.Any) is double num)
             {
                 return new Length(num, unit);
             }

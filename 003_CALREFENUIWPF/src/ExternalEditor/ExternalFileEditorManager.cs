@@ -91,9 +91,8 @@ namespace CALREFEN.UI.WPF.ExternalEditor
                     },
                 $"New{role}Dialog_SuggestedName".Localize(),
                 Enumerable.Empty<string>(),
-                shouldAllowEmptyName: false,
-                shouldDefaultSelectionBeInvalid: false,
-                () => FinishNewOrEdit(null));
+                allowEmptyName: false,
+                cancelAction: () => FinishNewOrEdit(null));
             return _taskCompletionSource.Task;
         }
 
@@ -172,7 +171,7 @@ namespace CALREFEN.UI.WPF.ExternalEditor
                                 MessageDialogStyle.Affirmative,
                                 "ExternalFileEditorManager_ErrorDialog_Caption".ToLocalizableText(),
                                 new LocalizableText("ExternalFileEditorManager_ErrorDialog_Message {0:Exception}", ex.Message),
-                                new[]{new MessageDialogButtonViewModel("OK".Localize(), isCancelButton: true, isAffirmativeButton: true)});
+                                new[]{new MessageDialogButtonViewModel("OK".Localize(), isDefault: true, isCancel: true)});
                         }
                         return cancelled;
                     },

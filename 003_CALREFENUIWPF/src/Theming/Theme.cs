@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
+using CALREFEN.Common.Extensions;
 using CALREFEN.Platform.Windows.Application;
 
 namespace CALREFEN.UI.WPF.Theming

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
+using CALREFEN.Common.Extensions;
 using CALREFEN.Platform.Windows.Application;
 
 namespace CALREFEN.UI.WPF.Theming

@@ -23,6 +23,12 @@ namespace CALREFEN.Toolkit.Authentication
         WrongCredentials,
 
         [Description("UserDisabled")]
-        UserDisabled
+        UserDisabled,
+
+        /// <summary>
+        /// The name the login page compares a response with; the same value and text as None.
+        /// </summary>
+        [Description("")]
+        NoError = None
     }
 }

@@ -7,7 +7,7 @@ namespace CALREFEN.Toolkit.Authentication
     {
         private static readonly MD5CryptoServiceProvider CryptService = new MD5CryptoServiceProvider();
 
-        public static string ConvertToHash(string password)
+        public static string ConvertToHash(this string password)
         {
             var passBytes = password != null ? Encoding.Default.GetBytes(password) : new byte[0];
             var hashBytes = CryptService.ComputeHash(passBytes);

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Reflection;
 using CALREFEN.UI.Base;

@@ -11,6 +11,9 @@ using Clipboard = System.Windows.Forms.Clipboard;
 
 namespace CALREFEN.UI.WPF.ViewModels.Pages.EventHistory;
 
+using EventHistory = CALREFEN.Toolkit.EventHistory;
+using Math = System.Math;
+
 public class EventListItemViewModel : ViewModelBase
 {
 	private string? _title;

@@ -14,6 +14,8 @@ using Path = System.IO.Path;
 
 namespace CALREFEN.UI.WPF.ViewModels.Pages.EventHistory;
 
+using EventHistory = CALREFEN.Toolkit.EventHistory;
+
 public class EventListViewModel : ViewModelBase, ILocalizableViewModel
 {
 	public static readonly TimeSpan AutoUpdateInterval = TimeSpan.FromSeconds(10);

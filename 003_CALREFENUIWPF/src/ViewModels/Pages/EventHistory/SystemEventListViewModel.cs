@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Windows.Input;
+using CALREFEN.Babel;
 using CALREFEN.Common.UI;
 using CALREFEN.Common.Utility;
 using CALREFEN.Toolkit;

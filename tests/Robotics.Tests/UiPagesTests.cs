@@ -1,0 +1,50 @@
+using System;
+using System.Linq;
+using CALREFEN.UI.WPF.Base;
+using Xunit;
+
+namespace Robotics.Tests
+{
+    public class UiPagesTests
+    {
+        [Flags]
+        public enum Conditions { None = 0, Dark = 1, White = 2, Sample = 4 }
+
+        public enum Mode { Off, Single, Continuous }
+
+        [Fact]
+        public void FlagsEnumListLeavesOutNoneAndMapsValueToSelectedMembersBothWays()
+        {
+            // The property editor's enum choices (BrushPropertyViewModel, FlagsEnumProperty...) are such lists.
+            var list = new EnumViewModel<Conditions>();
+            var changes = 0;
+            list.SelectedValueChanged += (s, e) => changes++;
+
+            list.SelectedValue = Conditions.Dark | Conditions.Sample;
+
+            Assert.Equal(new[] { Conditions.Dark, Conditions.White, Conditions.Sample }, list.Items.Select(x => x.Value));
+            Assert.Equal(new[] { true, false, true }, list.Items.Select(x => x.IsSelected));
+
+            list.Items[1].ToggleSelection();
+            list.Items[0].ToggleSelection();
+
+            Assert.Equal(Conditions.White | Conditions.Sample, list.SelectedValue);
+            Assert.Equal(3, changes);
+        }
+
+        [Fact]
+        public void PlainEnumListSelectsTheMemberOfTheValue()
+        {
+            var list = new EnumViewModel<Mode>();
+
+            list.SelectedValue = Mode.Continuous;
+            Assert.Same(list.Items[2], list.SelectedItem);
+
+            list.Items[1].Select();
+            Assert.Equal(Mode.Single, list.SelectedValue);
+
+            list.SelectedValue = null;
+            Assert.Null(list.SelectedItem);
+        }
+    }
+}
