@@ -167,9 +167,10 @@ public class TcTaskFactory
         }
 
         viewModel = (ContentViewModelBase)Activator.CreateInstance(viewModelType);
+        // The page drives the task it was created for, also where it is its base task's page.
+        viewModel.DBIdentifier = dbIdentifier;
         if (task is TcTaskRegistrar)
         {
-            viewModel.DBIdentifier = dbIdentifier;
             (task as TcTaskRegistrar)?.InitializeUiElements(new UILink(viewModel as IGenericTestCenterViewModel));
         }
 
