@@ -11,7 +11,7 @@ using System.Windows.Markup;
 
 namespace Abt.Controls.SciChart
 {
-    public interface IRange
+    public interface IRange : ICloneable
     {
         IComparable Min { get; set; }
         IComparable Max { get; set; }
@@ -63,6 +63,9 @@ namespace Abt.Controls.SciChart
         public bool IsZero => Min != null && Min.CompareTo(Max) == 0;
         public abstract DoubleRange AsDoubleRange();
         public abstract IRange SetMinMax(double min, double max);
+
+        /// <summary>A range of the same type with the same Min and Max.</summary>
+        public object Clone() => MemberwiseClone();
 
         public override string ToString() => $"{Min}, {Max}";
     }

@@ -87,6 +87,9 @@ namespace Abt.Controls.SciChart.Visuals
         public AxisCollection YAxes { get; } = new AxisCollection();
         public ObservableCollection<IRenderableSeries> RenderableSeries { get; } = new ObservableCollection<IRenderableSeries>();
         public AnnotationCollection Annotations { get; } = new AnnotationCollection();
+
+        /// <summary>The layer that holds annotation elements above the chart; nothing lays it out here.</summary>
+        public Canvas AnnotationOverlaySurface { get; } = new Canvas();
         public bool IsSuspended => _suspendCount > 0;
 
         public IUpdateSuspender SuspendUpdates()
@@ -131,6 +134,8 @@ namespace Abt.Controls.SciChart.Visuals.Axes
         bool FlipCoordinates { get; set; }
         bool IsCategoryAxis { get; }
         AutoRange AutoRange { get; set; }
+        double ActualWidth { get; }
+        double ActualHeight { get; }
         void AnimateVisibleRangeTo(IRange range, TimeSpan duration);
         bool IsValidRange(IRange range);
     }

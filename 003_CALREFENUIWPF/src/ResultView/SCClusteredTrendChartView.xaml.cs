@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using Abt.Controls.SciChart;
+using Abt.Controls.SciChart.ChartModifiers;
 using Abt.Controls.SciChart.Visuals;
 using Abt.Controls.SciChart.Visuals.Axes;
 using CALREFEN.UI.WPF.Theming;
@@ -117,7 +118,7 @@ public partial class SCClusteredTrendChartView
     // finally releases the suspension even on the early returns.
     IUpdateSuspender suspender = this._chartView.SuspendUpdates();
 
-    CALREFEN.ThreadingOperations.ExecuteOrBeginInvokeInAppThread(() => {
+    ThreadingOperations.ExecuteOrBeginInvokeInAppThread(() => {
       try {
         // The model may have been replaced or cleared by the time this runs on the app thread.
         if( this._model is null ) {

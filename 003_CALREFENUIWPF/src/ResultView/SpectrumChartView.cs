@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Abt.Controls.SciChart;
+using Abt.Controls.SciChart.ChartModifiers;
 using Abt.Controls.SciChart.Visuals;
 using Abt.Controls.SciChart.Visuals.Annotations;
 using Abt.Controls.SciChart.Visuals.Axes;

@@ -24,5 +24,7 @@ namespace CALREFEN.Toolkit.Product
         Dashed = Slashed,
         [Description("StrokeStyle_SlashDotted")]
         DashDot = SlashDotted,
+        [Description("StrokeStyle_Solid")]
+        ContinuousLine = Solid,
     }
 }
