@@ -364,8 +364,7 @@ namespace CALREFEN.Driver
         ISpectrumSource GetSpectrumSource(
                SpectralMeasurementChannelType spectralType,
                SpectralRange rangeType,
-               bool exactRangeType = false,
-               bool trowErrorIfNotFound = false);
+               bool exactRangeType = false);
 
         /// <summary>
         /// Tells whether the given continuous lamp is one that this unit switches.

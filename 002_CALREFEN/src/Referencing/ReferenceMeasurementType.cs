@@ -68,10 +68,6 @@ namespace CALREFEN.Referencing
         [LocalizedDescription("External Black")]
         ExternalNight = ExternalMin,
         [LocalizedDescription("External White")]
-        ExternalDay = ExternalMax,
-        [LocalizedDescription("External Black")]
-        ExternalNight = ExternalMin,
-        [LocalizedDescription("External White")]
         SpectralReferenceMeasurementWhiteReference = ExternalMax,
         [LocalizedDescription("External")]
         Reflection = External,

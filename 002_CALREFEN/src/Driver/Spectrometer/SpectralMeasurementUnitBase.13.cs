@@ -101,7 +101,7 @@ namespace CALREFEN.Driver.Spectrometer {
             EnsureIsInitialized ();
         }
 
-        public ISpectrumSource GetSpectrumSource(SpectralMeasurementChannelType spectralType, SpectralRange rangeType, bool exactRangeType = false, bool trowErrorIfNotFound = false) {
+        public ISpectrumSource GetSpectrumSource(SpectralMeasurementChannelType spectralType, SpectralRange rangeType, bool exactRangeType = false) {
             foreach (var ss in SpectrumSources) {
                 // Unknown as spectralType matches every source. Sources are tried in order and the
                 // first match wins.
@@ -116,9 +116,6 @@ namespace CALREFEN.Driver.Spectrometer {
                         return ss;
                     }
                 }
-            }
-            if (trowErrorIfNotFound) {
-                throw new InvalidOperationException($"No {spectralType} spectrum source for range {rangeType}.");
             }
             return null;
         }
