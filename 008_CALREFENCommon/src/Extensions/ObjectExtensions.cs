@@ -116,5 +116,13 @@ namespace CALREFEN.Common.Extensions
                 setter.Invoke(target, new[] { sourceProperty.GetValue(source) });
             }
         }
+
+        /// <summary>
+        /// The default value of the type: the zero value of a value type, null for a reference type.
+        /// </summary>
+        public static object GetDefault(this Type type)
+        {
+            return type.IsValueType ? Activator.CreateInstance(type) : null;
+        }
     }
 }

@@ -52,6 +52,8 @@ namespace EvraFen.QualityData
 		StringEquals = String,
 		StringEqualNominal = String,
 		OfflineResult = String,
-		RetrievalOperation = String
+		RetrievalOperation = String,
+		SboMessageOkAndFailed = String,
+		SboMessageAlwaysPass = Info
 	}
 }

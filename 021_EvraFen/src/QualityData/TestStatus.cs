@@ -23,6 +23,7 @@ namespace EvraFen.QualityData
 
 		// Other names callers use for the members above.
 		Undefined = Unknown,
+		NotSet = Unknown,
 		Pass = Passed,
 		PASSED = Passed,
 		Result_Passed = Passed,

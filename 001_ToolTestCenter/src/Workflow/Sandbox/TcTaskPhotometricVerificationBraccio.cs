@@ -18,6 +18,13 @@ namespace Tool.TestCenter.Workflow.Sandbox
     {
     }
 
+    /// <summary>
+    /// The task factory creates tasks without arguments.
+    /// </summary>
+    public TcTaskPhotometricVerificationBraccio()
+    {
+    }
+
     #endregion construction
 
     #region Measurements

@@ -1,3 +1,5 @@
+using CALREFEN.Common.Utility;
+using SpectralMeasurementReference = CALREFEN.Driver.Spectrometer.ReferenceBufferIndex;
 using Newtonsoft.Json.Linq;
 using CALREFEN.Babel;
 using CALREFEN.Common;
@@ -229,7 +231,7 @@ internal class TcTest_QV02_SpectralSensitivity : TcTaskRegistrar
         {
             if (!initializedBefore)
             {
-                UILink.ShowStatusMessage(nameof(Resource.ActionInitializingHwDevice));
+                UILink.ShowStatusMessage("ActionInitializingHwDevice");
                 InitHardware(dev);
             }
 
@@ -324,7 +326,7 @@ internal class TcTest_QV02_SpectralSensitivity : TcTaskRegistrar
                 }
                 else
                 {
-                    errorLocString = dataMeasurement?.DetailedError ?? nameof(Resource.ActionUserAbort).Localize();
+                    errorLocString = dataMeasurement?.DetailedError ?? "ActionUserAbort".Localize();
                     LogError($"Reference not available for SN{this._deviceSerial} ({errorLocString})");
                 }
 
@@ -617,8 +619,8 @@ internal class TcTest_QV02_SpectralSensitivity : TcTaskRegistrar
     private void SaveCyclesInFile(double[][] valuesY, double[] valuesX, DateTime timeStamp, string filenamePart, string infoShort, string infoLong, string YtypeCyles = null)
     {
         var resultFnPrefix = GetResultFilenameNamePrefix(timeStamp.ToLocalTime());
-        TcHardwareDeviceManager.SaveCyclesInFile($"{_dataFolder}\\{resultFnPrefix}_Signal_{filenamePart}.dat", valuesY, valuesX, timeStamp, null, null, null, YtypeCyles: YtypeCyles,
-                                                infoShort: infoShort, infoLong: infoLong);
+        TcHardwareDeviceManager.SaveCyclesInFile($"{_dataFolder}\\{resultFnPrefix}_Signal_{filenamePart}.dat", valuesY, valuesX, timeStamp, null, null, null, null,
+                                                infoShort, infoLong, YtypeCyles);
     }
 
     private double[] ShrinkY(Spectrum src, int index)
@@ -839,7 +841,7 @@ internal class TcTest_QV02_SpectralSensitivity : TcTaskRegistrar
         var testData = qds?.GetTestDataByIdentifier(DatabaseIdentifier);
 
         var qdsReady = FillResults(qds, testData);
-        return ShowAndSaveResult(qds, testData, !qdsReady, UILink, allowRetry: allowRetry, errorDetailLocString: errorLocString, errorDisplayType: errorDisplayType);
+        return ShowAndSaveResult(qds, testData, !qdsReady, UILink, false, allowRetry, errorLocString, errorDisplayType);
     }
 
     private bool FillResults(TcQualityDataStore qds, ITestData testData)

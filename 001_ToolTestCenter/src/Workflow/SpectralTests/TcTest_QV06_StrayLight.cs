@@ -513,7 +513,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
             // The filter changer position text is stored with the spectrum so each file names its
             // standard.
             Qv6_std[index].FilterChangerPosToUsages(out string posText);
-            TcHardwareDeviceManager.SaveCyclesInFile(filename, spectrum, filterChangerPos: posText!, spectrometerSn: _deviceSerial);
+            TcHardwareDeviceManager.SaveCyclesInFile(filename, spectrum, null, null, null, _deviceSerial, posText!, null, null);
         }
 
         private double[] ShrinkFilterY(Spectrum src, int testIndex, int filterIndex)

@@ -244,8 +244,9 @@ namespace Tool.TestCenter.Workflow.SpectralTests
                         productConfig,
                         out SpectralReferenceMeasurementResult rslt,
                         showFilterChangerMessages ? DataContext.GetCurrentTestBlock() : null,
-                        referenceCheckAllowed: true,
-                        storeCreatedReference: out var referenceStored))
+                        null,
+                        true,
+                        out var referenceStored))
                     {
                         AddWaveTraceComment(smu);
                         // The unit decides the peak direction. Only "mAU" selects absorbance
@@ -257,7 +258,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
 
                             var usedFcPosition = false;
 
-                            var filterChangerPositionUsages = FilterChangerPosToUsages(Qv7_std[i], out var filterChangerPos);
+                            var filterChangerPositionUsages = Qv7_std[i].FilterChangerPosToUsages(out var filterChangerPos);
                             var chName = GetStandardBezeichner(i);
 
                             string resultId = GetTestId(i);
@@ -569,7 +570,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
                     ComparisonOperator = ComparisonOperator.TextResults
                 };
                 data.TestResultsList.Add(identifierResult);
-                var usages = FilterChangerPosToUsages(Qv7_std[i], out var tmp);
+                var usages = Qv7_std[i].FilterChangerPosToUsages(out var tmp);
                 var limit = _testLimits[i];
                 for (int k = 0; k < limit._nominalX.Length; k++)
                 {
@@ -732,7 +733,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
             // is used.
             if (result == null)
             {
-                FilterChangerPosToUsages(Qv7_std[testIndex], out result);
+                Qv7_std[testIndex].FilterChangerPosToUsages(out result);
             }
 
             return result;
@@ -919,7 +920,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
             // The index in the file name is 1-based to match standard numbering, and the appendix
             // holds the module serial numbers.
             var filename = $"{_dataFolder}\\{prefix}_WLacc_T{index + 1}_{appendix}.dat";
-            TcHardwareDeviceManager.SaveCyclesInFile(filename, spectrum, deviceSerialNo: _deviceSerial, productName: GetStandardBezeichner(index));
+            TcHardwareDeviceManager.SaveCyclesInFile(filename, spectrum, null, null, null, _deviceSerial, GetStandardBezeichner(index), null, null);
         }
 
         /// <summary>

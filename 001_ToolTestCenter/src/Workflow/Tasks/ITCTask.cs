@@ -57,7 +57,8 @@ namespace Tool.TestCenter.Workflow.Tasks
 
         // Other names callers use for the members above.
         Success = Continue,
-        Abort = Failed
+        Abort = Failed,
+        AbortAndErrorResult = Failed
     }
 
     /// <summary>

@@ -67,7 +67,7 @@ namespace Tool.TestCenter.Workflow.Tasks
 
         string ShowIpAddrInputField(string message, string defaultText, params string[] parameters);
 
-        ButtonResult ShowErrorMessage(UserMessageType userMessageType, string message, string info,
+        ButtonResult ShowErrorMessage(UserMessageType userMessageType, string message, string info = "",
             string[] messageParams = null, string[] infoParams = null);
 
         ButtonResult ShowWarningMessage(UserMessageType userMessageType, string message, string info,

@@ -293,6 +293,14 @@ namespace Tool.TestCenter.Workflow.Tasks
             return TestCenterTestManager.Instance?.GetWorkflowController();
         }
 
+        /// <summary>
+        /// Result folder of the current device, as the workflow controller names it.
+        /// </summary>
+        protected static string GetHwDeviceDependentResultDir()
+        {
+            return GetWorkflowController()?.GetHwDeviceDependentResultDir();
+        }
+
         public static double[] ShrinkY(double[] srcX, double startX, double endX, double[] srcY)
         {
             double[] ret = null;

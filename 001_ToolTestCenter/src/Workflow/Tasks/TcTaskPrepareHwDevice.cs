@@ -108,13 +108,13 @@ namespace Tool.TestCenter.Workflow.Tasks
         {
             // Skips the profile switch when the profile is already active, so an unchanged profile
             // is never reloaded.
-            if (_spectrometerDevice.IsRequiredProfileActive(_profileName))
+            if (TcHardwareDeviceManager.IsRequiredProfileActive(_spectrometerDevice, _profileName))
             {
                 this.LogInfo("Required profile is active. No change required.");
                 return true;
             }
             
-            return _spectrometerDevice.ChangeActiveProfile(_profileName);
+            return TcHardwareDeviceManager.ChangeActiveProfile(_spectrometerDevice, _profileName);
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace Tool.TestCenter.Workflow.Tasks
         {
             try
             {
-                return _spectrometerDevice.DeleteReferencesInProfileAndSetWhiteCertificate(_profileName, FileNameWhiteCertificate);
+                return TcHardwareDeviceManager.DeleteReferencesInProfileAndSetWhiteCertificate(_spectrometerDevice, _profileName, FileNameWhiteCertificate, true);
             }
             catch (Exception ex)
             {

@@ -34,7 +34,7 @@ namespace CALREFEN.Common.Extensions
         /// Elements for wavelengths outside the input spectrum are set to zero.
         /// </param>
         /// <returns>Interpolated spectrum</returns>
-        public static Spectrum InterpolateTo(this Spectrum spectrum, double[] wavelengths, bool extrapolation)
+        public static Spectrum InterpolateTo(this Spectrum spectrum, double[] wavelengths, bool extrapolation = false)
         {
             // With extrapolation false the last argument is true, so points outside the input
             // range are zeroed rather than extrapolated. The wavelengths are cloned so later

@@ -59,6 +59,9 @@ namespace CALREFEN.Driver.Spectrometer
         ReferenceDark = Dark,
         ReferenceWhite14 = MaxRefInt,
         WhiteFlex = MaxRefExt,
-        OffsetTarget = MinRefExt
+        OffsetTarget = MinRefExt,
+        Min = Dark,
+        Max = MaxRefExt,
+        ExtendedMin = MinRefExt
     }
 }

@@ -642,7 +642,7 @@ namespace TestCenter.Workflow.SpectralTests
             var metaData = new SpectralMetaDataBase()
             {
                 SerialNumber = _deviceSerial,
-                Origin = "TestCenter V" + ApplicationInfo.FullVersion,
+                Origin = "TestCenter V" + App.ApplicationInfo.FullVersion,
                 XType = "nm",
                 YType = yType,
                 ZType = "",

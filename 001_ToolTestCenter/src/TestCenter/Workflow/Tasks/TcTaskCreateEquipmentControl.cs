@@ -175,7 +175,7 @@ internal class TcTaskCreateEquipmentControl : TcTaskRegistrar
 	{
 		// Editing the IP address is allowed outside multi-slot operation (negative slot index) or
 		// in developer mode.
-		return MultiInstance.ActiveSlotIndex < 0 || TcViewModelManager.Instance.TestCenterCentralViewModel.IsDeveloperMode;
+		return App.MultiInstance.ActiveSlotIndex < 0 || TcViewModelManager.Instance.TestCenterCentralViewModel.IsDeveloperMode;
 	}
 
 	/// <summary>
