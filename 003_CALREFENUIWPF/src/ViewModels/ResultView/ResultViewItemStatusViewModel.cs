@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using CALREFEN.Babel;
+using CALREFEN.Common;
 using CALREFEN.Math.Calculation;
 using CALREFEN.Messaging;
 using CALREFEN.Messaging.ApplicationEvents;
