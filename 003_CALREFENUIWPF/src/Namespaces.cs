@@ -9,6 +9,30 @@ namespace CALREFEN.Platform.Windows.Toolkit.Product
 
 // Namespaces of other parts that hold no class in the sources (or none this part's files use); 003's
 // files import them.
+namespace CALREFEN.Common.Entity
+{
+}
+
+namespace CALREFEN.Math.Calculation.CalibrationAlgorithm
+{
+}
+
+namespace CALREFEN.Math.Calculation.Source
+{
+}
+
+namespace CALREFEN.Math.Calculation.ValueObject
+{
+}
+
+namespace CALREFEN.Platform.Windows.UserInterface
+{
+}
+
+namespace CALREFEN.Toolkit.EvaluationModel
+{
+}
+
 namespace CALREFEN.Common.Exceptions
 {
 }
