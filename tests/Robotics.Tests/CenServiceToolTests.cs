@@ -90,6 +90,20 @@ namespace Robotics.Tests
 		}
 
 		[Fact]
+		public void MessagesLog_ShowsTheNewestFirst_AndClearEmptiesIt()
+		{
+			var log = new MessagesViewModel();
+
+			log.AddMessage("Connected to 'device'");
+			log.AddMessage(new DateTime(2024, 5, 6), "Err: Get CAN addresses", true);
+
+			Assert.Equal(new[] { "Err: Get CAN addresses", "Connected to 'device'" }, log.Messages.Select(m => m.Content));
+			Assert.True(log.Messages[0].IsCode);
+			log.ClearMsgCommand.Execute(null);
+			Assert.Empty(log.Messages);
+		}
+
+		[Fact]
 		public void ConfigurationTab_NetworkTextConvertsToDescriptorNumbersAndBack()
 		{
 			Assert.Equal(0x0A010203u, Utilities.ConvertIpStringToIpNumber("10.1.2.3"));
