@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using CALREFEN.Toolkit.Process.Referencing;
+using CALREFEN.Referencing;
 
 namespace CALREFEN.Toolkit.Control
 {
