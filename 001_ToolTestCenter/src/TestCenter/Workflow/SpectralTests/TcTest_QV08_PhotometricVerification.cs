@@ -1,3 +1,4 @@
+using Tool.TestCenter;
 using CALREFEN.IO.Extensions;
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+using Tool.TestCenter;
 using System;
 using System.Collections.Generic;
 using System.IO;
