@@ -13,7 +13,7 @@ namespace CALREFEN.Common
         /// <summary>
         /// Initializes a new instance of the <see cref="FolderBrowserResponse"/> class.
         /// </summary>
-        public FolderBrowserResponse(Guid requestID, string selectedPath, bool isCancelled)
+        public FolderBrowserResponse(Guid requestID, string selectedPath, bool isCancelled = false)
             : base(requestID, isCancelled)
         {
             // SelectedPath stays settable after construction, while the request ID and cancel flag

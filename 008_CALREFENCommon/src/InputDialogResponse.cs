@@ -15,7 +15,7 @@ namespace CALREFEN.Common
         /// Initializes a new instance of the <see cref="InputDialogResponse"/> class.
         /// </summary>
         /// <param name="inputs">A map giving the source description as a key together with the given distribution sample value.</param>
-        public InputDialogResponse(Dictionary<string, object> inputs, Guid requestID, bool isCancelled)
+        public InputDialogResponse(Dictionary<string, object> inputs, Guid requestID, bool isCancelled = false)
             : base(requestID, isCancelled)
         {
             // The dictionary is kept by reference, so later changes by its owner show in Inputs.

@@ -13,7 +13,7 @@ namespace CALREFEN.Common
         /// <summary>
         /// Initializes a new instance of the <see cref="SaveFileDialogResponse"/> class.
         /// </summary>
-        public SaveFileDialogResponse(Guid requestID, string fileName, bool isCancelled)
+        public SaveFileDialogResponse(Guid requestID, string fileName, bool isCancelled = false)
             : base(requestID, isCancelled)
         {
             // FileName stays settable after construction, while the request ID and cancel flag do

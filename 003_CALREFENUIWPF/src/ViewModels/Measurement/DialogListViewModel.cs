@@ -47,7 +47,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Measurement
             OnShow();
         }
 
-        protected void Close(MessageDialogViewModel dialog)
+        protected void Close(MessageDialogViewModel dialog = null)
         {
             List?.CloseDialog(dialog);
         }

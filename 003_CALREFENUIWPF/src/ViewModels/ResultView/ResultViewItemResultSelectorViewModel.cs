@@ -18,7 +18,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using TextBlock = System.Windows.Controls.TextBlock;
-using ThemeQualifier = CALREFEN.Toolkit.Product.Theming.Theme3Qualifier;
 
 namespace CALREFEN.UI.WPF.ViewModels.ResultView
 {

@@ -4,6 +4,7 @@ using CALREFEN.Common.Data;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Logging;
 using CALREFEN.UI.Base;
+using CALREFEN.UI.WPF.ResultView;
 using CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductMeasurementPage;
 using System;
 using System.Collections.Generic;

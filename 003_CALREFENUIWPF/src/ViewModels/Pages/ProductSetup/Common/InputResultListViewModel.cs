@@ -13,7 +13,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.Common
     {
         private readonly ICommand _itemLeftDoubleClickCommand;
 
-        public InputResultListViewModel(ICommand itemLeftDoubleClickCommand)
+        public InputResultListViewModel(ICommand itemLeftDoubleClickCommand = null)
         {
             Items = new UIObservableCollection<InputResultListItemViewModel>();
             _itemLeftDoubleClickCommand = itemLeftDoubleClickCommand;
