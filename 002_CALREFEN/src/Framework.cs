@@ -257,7 +257,7 @@ namespace CALREFEN
             }
         }
 
-        internal static T Singleton<T>() where T : class
+        public static T Singleton<T>() where T : class
         {
             lock (SyncRoot)
             {

@@ -16,5 +16,9 @@ namespace CALREFEN.Toolkit.Product
         [Description("TrendGraphStyleKind_Band")]
         Band,
         Impulse = Stem,
+        [Description("TrendGraphStyleKind_ColumnGroup")]
+        ColumnGroup = 4,
+        [Description("TrendGraphStyleKind_ColumnStacked")]
+        ColumnStacked = 5,
     }
 }

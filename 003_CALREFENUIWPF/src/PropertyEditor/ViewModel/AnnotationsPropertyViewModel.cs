@@ -12,6 +12,8 @@ using CALREFEN.UI.WPF.ViewModels.ResultView;
 
 namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
 {
+    using Annotations = CALREFEN.Toolkit.Product.Annotations;
+
     /// <summary>
     /// Property editor row that lets the user pick any number of annotating results, stored as an
     /// Annotations value of definitions.

@@ -326,6 +326,14 @@ public class GlassDetectionSettingsPropertyViewModel : PropertyListItemViewModel
         Update(model, false);
     }
 
+    /// <summary>
+    /// For the basic (non-spectral) settings, which have no wavelength array.
+    /// </summary>
+    /// <param name="model">The property model.</param>
+    public GlassDetectionSettingsPropertyViewModel(IProperty model) : this(model, null)
+    {
+    }
+
     /// <inheritdoc />
     protected override void OnValueChanged()
     {

@@ -41,8 +41,8 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
 
         #region Constructors
 
-        protected MultiModePropertyViewModel(IProperty model, bool callUpdate = true)
-            : base(model, callUpdate)
+        protected MultiModePropertyViewModel(IProperty model, bool callUpdate = true, bool shouldReacSubModelChanges = false)
+            : base(model, callUpdate, shouldReacSubModelChanges)
         {
         }
 

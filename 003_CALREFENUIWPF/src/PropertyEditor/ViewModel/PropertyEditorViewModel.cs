@@ -32,6 +32,8 @@ using CALREFEN.Toolkit.Product.Filter;
 
 namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
 {
+    using Annotations = CALREFEN.Toolkit.Product.Annotations;
+
     /// <summary>
     /// This view model represents an editor for properties.
     ///

@@ -30,6 +30,7 @@ public class PropertyListItemViewModel : ListItemViewModelBase<PropertyListViewM
 	private string _name;
 	private string _description;
 	private ModelCheckResultViewModel _modelCheckResult;
+	private readonly bool _shouldReactSubModelChanges;
 
 	public IProperty Model
 	{
@@ -317,8 +318,9 @@ public class PropertyListItemViewModel : ListItemViewModelBase<PropertyListViewM
 	/// Defaults are visible and default. With callUpdate false, a subclass must call Update itself
 	/// before the item is used.
 	/// </summary>
-	public PropertyListItemViewModel(IProperty model, bool callUpdate = true)
+	public PropertyListItemViewModel(IProperty model, bool callUpdate = true, bool shouldReacSubModelChanges = false)
 	{
+		_shouldReactSubModelChanges = shouldReacSubModelChanges;
 		_isVisible = true;
 		_isDefault = true;
 		ToggleSelectionCommand = new RelayCommand(base.ToggleSelection);
@@ -365,6 +367,11 @@ public class PropertyListItemViewModel : ListItemViewModelBase<PropertyListViewM
 		// ValueAsShortText is raised after OnUpdate so subclasses can refresh first.
 		if (!object.Equals(Model.Value, _value))
 		{
+			// A value that reports its own changes refreshes the item too (ReceiveWeakEvent).
+			if (_shouldReactSubModelChanges && _value is INotifyPropertyChanged oldSubModel)
+				PropertyChangedEventManager.RemoveListener(oldSubModel, this, string.Empty);
+			if (_shouldReactSubModelChanges && model.Value is INotifyPropertyChanged newSubModel)
+				PropertyChangedEventManager.AddListener(newSubModel, this, string.Empty);
 			_value = model.Value;
 			OnPropertyChanged("Value");
 			OnValueChanged();

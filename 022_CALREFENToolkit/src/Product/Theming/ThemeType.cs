@@ -9,5 +9,10 @@ namespace CALREFEN.Toolkit.Product.Theming
         User,
         Override,
         Individual,
+
+        /// <summary>
+        /// The themes shipped in the program's assembly, as the theme manager names them.
+        /// </summary>
+        Global = BuiltIn,
     }
 }
