@@ -1,3 +1,4 @@
+using Tool.TestCenter;
 using CALREFEN.IO.Extensions;
 using System;
 using System.Collections.Generic;
@@ -642,7 +643,7 @@ namespace TestCenter.Workflow.SpectralTests
             var metaData = new SpectralMetaDataBase()
             {
                 SerialNumber = _deviceSerial,
-                Origin = "TestCenter V" + ApplicationInfo.FullVersion,
+                Origin = "TestCenter V" + App.ApplicationInfo.FullVersion,
                 XType = "nm",
                 YType = yType,
                 ZType = "",
