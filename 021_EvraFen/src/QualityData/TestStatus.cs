@@ -18,8 +18,12 @@ namespace EvraFen.QualityData
 		/// <summary>The record could not be evaluated (bad format or refused by policy).</summary>
 		Invalid,
 
+		/// <summary>The test was left out on purpose; it counts as no error.</summary>
+		Skipped,
+
 		// Other names callers use for the members above.
 		Undefined = Unknown,
+		NotSet = Unknown,
 		Pass = Passed,
 		PASSED = Passed,
 		Result_Passed = Passed,
