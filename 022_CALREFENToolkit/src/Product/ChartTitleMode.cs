@@ -8,5 +8,9 @@ namespace CALREFEN.Toolkit.Product
         Automatic,
         Custom,
         None,
+
+        // The result view items name these modes so.
+        Auto = Automatic,
+        Hidden = None,
     }
 }

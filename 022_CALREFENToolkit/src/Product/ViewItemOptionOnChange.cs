@@ -9,5 +9,11 @@ namespace CALREFEN.Toolkit.Product
         GetData,
         GetAndUpdateDetails,
         None,
+        /// <summary>The shown results change: the item registers again and fetches anew.</summary>
+        RequiresResultRefresh,
+
+        // The result view items name these modes so.
+        UpdateDisplay = Display,
+        GetAndUpdateData = GetData,
     }
 }
