@@ -51,5 +51,15 @@ namespace CALREFEN.Toolkit.Product
         MultiTrend,
         [Description("ViewItemName_MetaInfo")]
         MetaInfo,
+
+        // The result view item factory names these types so.
+        [Description("ViewItemName_DoubleBox")]
+        Double = Value,
+        [Description("ViewItemName_TrendChart")]
+        DoubleTrend = Trend,
+        [Description("ViewItemName_StringResult")]
+        String = Text,
+        [Description("ViewItemName_MultiTrendChart")]
+        MultiResultTrend = MultiTrend,
     }
 }
