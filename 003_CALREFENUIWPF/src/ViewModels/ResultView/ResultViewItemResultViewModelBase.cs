@@ -640,7 +640,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
         }
 
         public virtual ViewItemOptionOnChange SetOption(string propertyName, IProperty option,
-                                                        IEnumerable<IProperty> allOptions)
+                                                        IEnumerable<IProperty> allOptions = null)
         {
             ViewItemSettingBase settings = Model?.Settings;
             if (settings == null)
