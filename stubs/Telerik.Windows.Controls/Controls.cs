@@ -216,6 +216,24 @@ namespace Telerik.Windows.Controls
             return null;
         }
     }
+
+    /// <summary>
+    /// The theme a control is drawn with: an attached value the stand-in only stores.
+    /// </summary>
+    public static class StyleManager
+    {
+        public static readonly DependencyProperty ThemeProperty =
+            DependencyProperty.RegisterAttached("Theme", typeof(object), typeof(StyleManager), new PropertyMetadata(null));
+
+        /// <summary>
+        /// The theme applied where a control sets none.
+        /// </summary>
+        public static object ApplicationTheme { get; set; }
+
+        public static object GetTheme(DependencyObject element) => element.GetValue(ThemeProperty);
+
+        public static void SetTheme(DependencyObject element, object value) => element.SetValue(ThemeProperty, value);
+    }
 }
 
 namespace Telerik.Windows.Controls.Data.PropertyGrid

@@ -22,7 +22,8 @@ namespace CALREFEN.UI.WPF.ViewModels
         Edit,
         New,
         Save,
-        BusyAnimation
+        BusyAnimation,
+        Warning
     }
     #endregion
 }
