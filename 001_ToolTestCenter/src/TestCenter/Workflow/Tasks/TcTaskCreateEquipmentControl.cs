@@ -1,3 +1,4 @@
+using Tool.TestCenter;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -175,7 +176,7 @@ internal class TcTaskCreateEquipmentControl : TcTaskRegistrar
 	{
 		// Editing the IP address is allowed outside multi-slot operation (negative slot index) or
 		// in developer mode.
-		return MultiInstance.ActiveSlotIndex < 0 || TcViewModelManager.Instance.TestCenterCentralViewModel.IsDeveloperMode;
+		return App.MultiInstance.ActiveSlotIndex < 0 || TcViewModelManager.Instance.TestCenterCentralViewModel.IsDeveloperMode;
 	}
 
 	/// <summary>
