@@ -15,6 +15,10 @@ namespace CALREFEN.Toolkit.Product
         Stem,
         [Description("TrendGraphStyleKind_Band")]
         Band,
+        [Description("TrendGraphStyleKind_ColumnGroup")]
+        ColumnGroup,
+        [Description("TrendGraphStyleKind_ColumnStacked")]
+        ColumnStacked,
         Impulse = Stem,
     }
 }

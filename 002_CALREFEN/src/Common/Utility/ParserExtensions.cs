@@ -3,7 +3,7 @@ using System.IO;
 
 namespace CALREFEN.Common.Utility
 {
-    internal static class ParserExtensions
+    public static class ParserExtensions
     {
         private static readonly NumberFormatInfo NumberDotSeparatorInfo = new NumberFormatInfo() { NumberDecimalSeparator = ".", NumberGroupSeparator = "" };
         private static readonly NumberFormatInfo NumberCommaSeparatorInfo = new NumberFormatInfo() { NumberDecimalSeparator = ",", NumberGroupSeparator = "" };

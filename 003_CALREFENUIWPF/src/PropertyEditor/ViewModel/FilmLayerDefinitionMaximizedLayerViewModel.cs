@@ -6,6 +6,7 @@ using CALREFEN.Math.Calculation;
 using CALREFEN.Math.Calculation.Film;
 using CALREFEN.Math.Film.FFT;
 using CALREFEN.Toolkit;
+using CALREFEN.Toolkit.Product.Theming;
 using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF.Base;
 using CALREFEN.UI.WPF.Dialogs;
@@ -635,13 +636,13 @@ public class FilmLayerDefinitionMaximizedLayerViewModel : ViewModelBase
 
         InputSpectrumChart = new SpectrumChartViewModelExt
         {
-            Theme = ThemeManager2.CreateIndividualTheme(nameof(FilmLayerDefinitionInputSpectrumViewModel)),
+            Theme = ThemeManager2.CreateIndividualTheme("FilmLayerDefinitionInputSpectrumViewModel"),
             CurrentSpectraSource = parent.Layers.Model.First().ExampleSpectrum
         };
 
         OutputSpectrumChart = new SpectrumChartViewModelExt
         {
-            Theme = ThemeManager2.CreateIndividualTheme(nameof(FilmLayerDefinitionOutputSpectrumViewModel)),
+            Theme = ThemeManager2.CreateIndividualTheme("FilmLayerDefinitionOutputSpectrumViewModel"),
             AutoTitleEnabled = false,
             AutoAxisLabelsEnabled = false,
             XLabel = "Optical Thickness [µm]".ToLocalizableText(),
@@ -900,7 +901,7 @@ public class FilmLayerDefinitionMaximizedLayerViewModel : ViewModelBase
                         {
                             // Error is Undefined here, so the result is shown as invalid. Only the
                             // SN-gap reason gets a message that includes the measured ratio.
-                            ResultText = resultDouble.InvalidOrUnsafeReason == CalculationInvalidOrUnsafeReason.Fft_SnGap_Danger ? new LocalizableText("Fft Calculated thickness is invalid. Signal noise ratio is: {0}.", flc.LastCalculatedSignalNoiseRatio[Index]) : resultDouble.InvalidOrUnsafeReason.ToLocalizableText();
+                            ResultText = resultDouble.InvalidOrUnsafeReason == InvalidOrUnsafeReasonFromCalculation.FftPeakSignalNoiseRatioBelowThreshold ? new LocalizableText("Fft Calculated thickness is invalid. Signal noise ratio is: {0}.", flc.LastCalculatedSignalNoiseRatio[Index]) : resultDouble.InvalidOrUnsafeReason.ToLocalizableText();
                             ResultTolerance = ToleranceLevel.Error;
                         }
 

@@ -303,7 +303,7 @@ public class FilmLayerDefinitionSelectMaterialDialogViewModel : MessageDialogVie
 
         string refractiveIndexDatabaseIndexString;
 
-        using (var reader = new StreamReader(new MemoryStream(dbBytes!.ExtractFirstMatchAsBytes(@"library.yml")!)))
+        using (var reader = new StreamReader(new MemoryStream(ZipUtility.ExtractFirstMatchAsBytes(dbBytes!, @"library.yml")!)))
         {
             refractiveIndexDatabaseIndexString = reader.ReadToEnd();
         }
@@ -313,7 +313,7 @@ public class FilmLayerDefinitionSelectMaterialDialogViewModel : MessageDialogVie
 
     public static NamedByteData? GetRefractiveIndexFile(string location, byte[] dbBytes)
     {
-        byte[]? matchBytes = dbBytes.ExtractFirstMatchAsBytes(location);
+        byte[]? matchBytes = ZipUtility.ExtractFirstMatchAsBytes(dbBytes, location);
 
         if (matchBytes == null)
             return null;

@@ -1,4 +1,5 @@
 using CALREFEN.Common.Extensions;
+using CALREFEN.Common.Utility;
 using CALREFEN.Toolkit.Product.Filter;
 
 namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel;

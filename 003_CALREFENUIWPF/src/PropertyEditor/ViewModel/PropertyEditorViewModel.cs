@@ -695,7 +695,7 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
                 return new AveragesSettingsPropertyViewModel(property, context.UnitParameter);
             }
 
-            if (property.Type == typeof(Annotations))
+            if (property.Type == typeof(CALREFEN.Toolkit.Product.Annotations))
             {
                 return new AnnotationsPropertyViewModel(property, context.ResultViewItem);
             }

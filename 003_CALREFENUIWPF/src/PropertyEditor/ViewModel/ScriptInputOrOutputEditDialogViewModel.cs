@@ -38,6 +38,19 @@ public class ScriptInputOrOutputEditDialogViewModel : MessageDialogViewModel
 
 	public EnumViewModel<ResultType> Types { get; private set; }
 
+	/// <summary>
+	/// Edits <paramref name="model"/> in place; OK runs <paramref name="callback"/>, Cancel only closes.
+	/// </summary>
+	public ScriptInputOrOutputEditDialogViewModel(ScriptInputOrOutput model, MessageDialogHostViewModel dialogHost, Action callback)
+	{
+		Model = model;
+		DialogHost = dialogHost;
+		Types = new EnumViewModel<ResultType> { SelectedValue = model.Type };
+		Types.SelectedValueChanged += OnTypesSelectedValueChanged;
+		Buttons.Add(new MessageDialogButtonViewModel("OK".Localize(), callback, isDefault: true) { Dialog = this });
+		Buttons.Add(new MessageDialogButtonViewModel("Cancel".Localize(), isDefault: false, isCancel: true) { Dialog = this });
+	}
+
 	private void OnTypesSelectedValueChanged(object sender, EventArgs e)
 	{
 		// A cleared selection falls back to the enum's default value.

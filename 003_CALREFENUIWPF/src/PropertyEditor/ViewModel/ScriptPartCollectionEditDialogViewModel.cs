@@ -46,25 +46,25 @@ public class ScriptPartCollectionEditDialogViewModel : MessageDialogViewModel
 		Parent = parent;
 		Parts = (Parent.CollectionValue ?? new ScriptPartCollection()).Clone();
 		Caption = "ScriptPartCollectionEditDialogCaption".ToLocalizableText();
-		Buttons.Add(new MessageDialogButtonViewModel("OK".Localize(), Ok, isCancelButton: false, isDefault: true, isValidating: true)
+		Buttons.Add(new MessageDialogButtonViewModel("OK".Localize(), Ok, isDefault: true, isCancel: false)
 		{
 			Dialog = this
 		});
 		// Apply and Cancel appear only when editable, leaving read-only use with OK and Copy.
 		if (parent.IsEditable)
 		{
-			Buttons.Add(new MessageDialogButtonViewModel("Apply".Localize(), Apply, isCancelButton: false, isDefault: false, isValidating: false)
+			Buttons.Add(new MessageDialogButtonViewModel("Apply".Localize(), Apply, isDefault: false, isCancel: false)
 			{
 				Dialog = this
 			});
 		}
-		Buttons.Add(new MessageDialogButtonViewModel("Copy to Clipboard".Localize(), CopyToClipboard, isCancelButton: false, isDefault: false, isValidating: false)
+		Buttons.Add(new MessageDialogButtonViewModel("Copy to Clipboard".Localize(), CopyToClipboard, isDefault: false, isCancel: false)
 		{
 			Dialog = this
 		});
 		if (parent.IsEditable)
 		{
-			Buttons.Add(new MessageDialogButtonViewModel("Cancel".Localize(), isCancelButton: true)
+			Buttons.Add(new MessageDialogButtonViewModel("Cancel".Localize(), isCancel: true)
 			{
 				Dialog = this
 			});

@@ -19,9 +19,9 @@ public class SelectorTimeRangePropertyViewModel : MultiModePropertyViewModel<Sel
 	}
 	
 	private void UpdateSelectorTimeRange() {
-		// When no mode is selected, this falls back to Always. The custom start and end are
+		// When no mode is selected, this falls back to All. The custom start and end are
 		// written even when the mode is not Custom, so they survive switching modes.
-		SelectorTimeRange = new SelectorTimeRange(Mode.SelectedValue ?? SelectorTimeRangeMode.Always, _customStart, _customEnd);
+		SelectorTimeRange = new SelectorTimeRange(Mode.SelectedValue ?? SelectorTimeRangeMode.All, _customStart, _customEnd);
 	}
 	
 	public DateTime? CustomStart {

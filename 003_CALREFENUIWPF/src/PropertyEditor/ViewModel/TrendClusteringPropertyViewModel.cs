@@ -139,8 +139,8 @@ public class TrendClusteringPropertyViewModel : MultiModePropertyViewModel<Trend
 	public TrendClusteringPropertyViewModel(IProperty model) : base(model, true) {
 		InitMode(TrendClustering.TrendClusteringMode);
 		this.SetModeDetails(TrendClusteringMode.Count, new TrendClusteringModeCountDetailsViewModel());
-		this.SetModeDetails(TrendClusteringMode.DurationAverage, new TrendClusteringModeTimeDetailsViewModel());
-		this.SetModeDetails(TrendClusteringMode.LengthAverage, new TrendClusteringModeLengthDetailsViewModel());
+		this.SetModeDetails(TrendClusteringMode.Time, new TrendClusteringModeTimeDetailsViewModel());
+		this.SetModeDetails(TrendClusteringMode.Length, new TrendClusteringModeLengthDetailsViewModel());
 	}
 
 	protected override void OnModeSelectedValueChanged(object? sender, EventArgs e) {
@@ -178,8 +178,8 @@ public class TrendClusteringPropertyViewModel : MultiModePropertyViewModel<Trend
 		// Mode is assigned last, after the mode-specific fields are current.
 		Mode.SelectedValue = TrendClustering.TrendClusteringMode;
 		IsCountMode = TrendClustering.TrendClusteringMode == TrendClusteringMode.Count;
-		IsTimeMode = TrendClustering.TrendClusteringMode == TrendClusteringMode.DurationAverage;
-		IsLengthMode = TrendClustering.TrendClusteringMode == TrendClusteringMode.LengthAverage;
+		IsTimeMode = TrendClustering.TrendClusteringMode == TrendClusteringMode.Time;
+		IsLengthMode = TrendClustering.TrendClusteringMode == TrendClusteringMode.Length;
 	}
 	
 	protected override void OnValueChanged() {

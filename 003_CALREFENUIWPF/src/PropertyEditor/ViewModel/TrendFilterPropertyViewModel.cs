@@ -56,8 +56,8 @@ public class TrendFilterPropertyViewModel : MultiModePropertyViewModel<TrendFilt
 	
 	public TrendFilterPropertyViewModel(IProperty model) : base(model, true) {
 		InitMode(TrendFilter.TrendFilterMode);
-		this.SetModeDetails(TrendFilterMode.PointIndices, new TrendFilterModePointIndexDetailsViewModel());
-		this.SetModeDetails(TrendFilterMode.TagMatch, new TrendFilterModePointTagDetailsViewModel());
+		this.SetModeDetails(TrendFilterMode.PointIndex, new TrendFilterModePointIndexDetailsViewModel());
+		this.SetModeDetails(TrendFilterMode.PointTag, new TrendFilterModePointTagDetailsViewModel());
 	}
 
 	protected override void OnModeSelectedValueChanged(object? sender, EventArgs e) {
