@@ -20,5 +20,9 @@ namespace CALREFEN.Toolkit.Product
         [Description("TrendGraphStyleKind_ColumnStacked")]
         ColumnStacked,
         Impulse = Stem,
+        [Description("TrendGraphStyleKind_ColumnGroup")]
+        ColumnGroup = 4,
+        [Description("TrendGraphStyleKind_ColumnStacked")]
+        ColumnStacked = 5,
     }
 }
