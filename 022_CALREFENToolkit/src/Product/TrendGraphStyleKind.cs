@@ -15,10 +15,6 @@ namespace CALREFEN.Toolkit.Product
         Stem,
         [Description("TrendGraphStyleKind_Band")]
         Band,
-        [Description("TrendGraphStyleKind_ColumnGroup")]
-        ColumnGroup,
-        [Description("TrendGraphStyleKind_ColumnStacked")]
-        ColumnStacked,
         Impulse = Stem,
         [Description("TrendGraphStyleKind_ColumnGroup")]
         ColumnGroup = 4,

@@ -112,7 +112,7 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
         /// </summary>
         private void OnAnnotationsSelectedItemsChanged(object sender, EventArgs e)
         {
-            Value = new CALREFEN.Toolkit.Product.Annotations
+            Value = new Annotations
             {
                 Definitions = Annotations.SelectedItems.Select(x => (AnnotationDefinition) x.Value).ToList()                
             };
@@ -132,7 +132,7 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
 
             // Stored definitions that no longer match a listed item are dropped silently from the
             // shown selection.
-            var selectedAnnotationDefinitions = (Value as CALREFEN.Toolkit.Product.Annotations)?.Definitions;
+            var selectedAnnotationDefinitions = (Value as Annotations)?.Definitions;
             if (selectedAnnotationDefinitions is not null)
             {
                 // Detached so restoring the stored selection does not rewrite Value item by item.

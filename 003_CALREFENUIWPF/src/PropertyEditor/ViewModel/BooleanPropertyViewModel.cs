@@ -29,7 +29,7 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
 		#endregion //InvertValue command
 
 		public BooleanPropertyViewModel(IProperty model)
-			: base(model, callUpdate: true)
+			: base(model, shouldReacSubModelChanges: true)
 		{
 			// Enabled state follows IsEditable, so a read-only property cannot be toggled.
 			this.InvertValueCommand = new RelayCommand(InvertValue, CanInvertValue);

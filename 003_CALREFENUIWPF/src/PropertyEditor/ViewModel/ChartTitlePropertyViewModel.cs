@@ -49,7 +49,7 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
 		}
 
 		public ChartTitlePropertyViewModel(IProperty model)
-			: base(model, callUpdate: true)
+			: base(model, shouldReacSubModelChanges: true)
 		{
 			// Reads the mode from the current value, so the model must already hold a ChartTitle
 			// when constructed.

@@ -320,7 +320,7 @@ public class GlassDetectionSettingsPropertyViewModel : PropertyListItemViewModel
     /// </summary>
     /// <param name="model">The property model.</param>
     /// <param name="wavelengthArray">The spectral wavelength array.</param>
-    public GlassDetectionSettingsPropertyViewModel(IProperty model, ISpectralArgument wavelengthArray = null) : base(model, false)
+    public GlassDetectionSettingsPropertyViewModel(IProperty model, ISpectralArgument wavelengthArray) : base(model, false)
     {
         WavelengthArray = wavelengthArray;
         Update(model, false);

@@ -697,7 +697,7 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
                 return new AveragesSettingsPropertyViewModel(property, context.UnitParameter);
             }
 
-            if (property.Type == typeof(CALREFEN.Toolkit.Product.Annotations))
+            if (property.Type == typeof(Annotations))
             {
                 return new AnnotationsPropertyViewModel(property, context.ResultViewItem);
             }
