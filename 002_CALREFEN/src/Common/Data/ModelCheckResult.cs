@@ -70,10 +70,11 @@ namespace CALREFEN.Common.Data
             return message;
         }
 
-        public static ModelCheckResult Create(string message, string[] parameter = null, bool isLocalized = false, ModelCheckResultType type = ModelCheckResultType.Error)
+        public static ModelCheckResult Create(string message, string[] parameter = null, bool isLocalized = false, ModelCheckResultType type = ModelCheckResultType.Error, string source = null)
         {
             return new ModelCheckResult
                        {
+                           Source = source,
                            Type = type,
                            MessageParameters = parameter,
                            IsLocalized = isLocalized,
