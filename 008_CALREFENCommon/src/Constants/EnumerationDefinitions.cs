@@ -1304,6 +1304,7 @@ namespace CALREFEN.Common.Constants
     Molecular = 35,
     Db = 36,
     TestSpectrum = 37,
+    Uint32 = 38,
     CCD_LINEAR = 25,
     NIR = 26,
     Flat = 27,

@@ -61,5 +61,8 @@ namespace CALREFEN.Toolkit.Product
         String = Text,
         [Description("ViewItemName_MultiTrendChart")]
         MultiResultTrend = MultiTrend,
+        // The view type editor names the X-over-Y chart, one result in each of its two slots, so.
+        [Description("ViewItemName_XY")]
+        OutputLineChart = XY,
     }
 }

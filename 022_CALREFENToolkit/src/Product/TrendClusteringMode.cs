@@ -20,5 +20,9 @@ namespace CALREFEN.Toolkit.Product
         [Description("TrendClusteringMode_Length")]
         [Help("TrendClusteringMode_Length_Help")]
         Length,
+        // The preview names clustering by an explicit cluster count so.
+        [Description("TrendClusteringMode_Count")]
+        [Help("TrendClusteringMode_Count_Help")]
+        Explicit = Count,
     }
 }

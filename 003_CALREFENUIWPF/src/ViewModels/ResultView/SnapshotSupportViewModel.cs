@@ -74,7 +74,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                     TrimSnapshots();
                     SetSnapshot(snapshot, itemContent);
                 },
-                initialValue: suggestedName);
+                suggestedName, Array.Empty<string>());
         }
 
         public void CreateAndSetSnapshot(string suggestedName, IResult result, ResultViewItemResultViewModelBase itemContent)

@@ -766,7 +766,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
 
         public TrendViewItemData GetTrendViewItemData(Guid requestId, Guid resultId, DateTime time, TrendDuration duration, TrendFilter filter, List<string> productNames = null, int maxResultsCount = 100000)
         {
-            return new TrendViewItemData(null, CreateTrendResult(resultId, duration, filter, 1));
+            return new TrendViewItemData(null, CreateTrendResult(resultId, duration, filter, 1), true);
         }
 
         private TrendResult CreateTrendResult(Guid resultId, TrendDuration duration, TrendFilter filter, double scale)
@@ -919,7 +919,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                 trendResults.Add(CreateTrendResult(resultId, duration, filter, factor));
                 factor -= 0.05;
             }
-            return new MultiTrendViewItemData(trendResults);
+            return new MultiTrendViewItemData(trendResults, true);
         }
 
         public MultiTrendViewItemData GetMultiTrendViewItemData(Guid requestId, List<Guid> resultIds, DateTimeRange timeRange, TrendFilter filter, List<string> productNames = null, int maxResultsCount = 100000)

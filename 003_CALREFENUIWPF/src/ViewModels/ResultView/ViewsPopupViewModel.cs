@@ -77,9 +77,9 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             foreach (WindowSetting wind in windows.Where(x=> Views.GetViewItems(x).Any()))
             {
                 if(Views.WindowManager.CanOpen(wind))
-                    AddItem(new ContextCommandModel(new LazyLocalizationString(wind.Name), new RelayCommand(() => OpenWindow(wind)), icon: "WindowIcon"));
+                    AddItem(new ContextCommandModel(new LazyLocalizationString(wind.Name), new RelayCommand(() => OpenWindow(wind)), iconKey: "WindowIcon"));
                 else
-                    AddItem(new ContextCommandModel(new LazyLocalizationString(wind.Name), false, icon: "WindowIcon"));
+                    AddItem(new ContextCommandModel(new LazyLocalizationString(wind.Name), false, iconKey: "WindowIcon"));
 
                 AddItemsForWindow(wind);
             }
@@ -89,7 +89,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
         private void AddItemsForWindow(WindowSetting windowSetting)
         {
             foreach (ViewTreeViewItemViewModel viewItem in Views.GetViewItems(windowSetting))
-                AddItem(new ContextCommandModel(viewItem.Header, new RelayCommand(()=>SwitchToView(viewItem)),icon: viewItem.Icon,isChecked:viewItem.IsSelected));
+                AddItem(new ContextCommandModel(viewItem.Header, new RelayCommand(()=>SwitchToView(viewItem)),iconKey: viewItem.Icon,isChecked:viewItem.IsSelected));
         }
 
         private void OpenWindow(WindowSetting window)

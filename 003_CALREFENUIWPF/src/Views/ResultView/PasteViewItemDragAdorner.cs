@@ -38,7 +38,7 @@ namespace CALREFEN.UI.WPF.Views.ResultView
          SetValue(RenderOptions.BitmapScalingModeProperty, BitmapScalingMode.HighQuality);
          // The background comes from the theme, so it follows theme changes. The LightGray default
          // applies only until the lookup resolves.
-         SetBinding(BackgroundBrushProperty, new Theming.ThemeLookupExtension("ViewItemDndDraggingBrush"));
+         SetBinding(BackgroundBrushProperty, new WPF.Theming.ThemeLookupExtension("ViewItemDndDraggingBrush"));
       }
 
       protected override void OnRender(DrawingContext drawingContext)

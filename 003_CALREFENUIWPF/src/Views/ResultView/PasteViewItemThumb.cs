@@ -54,7 +54,7 @@ public class PasteViewItemThumb : SuperThumb
             return;
 
         foreach (var itemViewModel in viewModel.View.Items)
-            itemViewModel.DndState = newIsDragging ? ResultViewItemDndState.Active : ResultViewItemDndState.NotApplicable;
+            itemViewModel.DndState = newIsDragging ? ResultViewItemDndState.ValidTarget : ResultViewItemDndState.None;
     }
 
     public bool IsActuallyDragging

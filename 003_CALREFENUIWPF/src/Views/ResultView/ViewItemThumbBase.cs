@@ -83,10 +83,10 @@ public abstract class ViewItemThumbBase : Thumb
         (
           e.ChangedButton == MouseButton.Left
           && _resultViewEditor != null
-          && this._resultViewEditor.EditResultCommand.CanExecute()
+          && this._resultViewEditor.EditResultCommand.CanExecute(null)
         )
         {
-            this._resultViewEditor.EditResultCommand.Execute();
+            this._resultViewEditor.EditResultCommand.Execute(null);
         }
     }
 }

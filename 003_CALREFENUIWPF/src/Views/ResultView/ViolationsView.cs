@@ -5,9 +5,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-using ViewModels.Base;
-using ViewModels.FilterBase;
-
 using CALREFEN.Extensions;
 using Toolkit.ResultView;
 
