@@ -14,15 +14,15 @@ namespace CALREFEN.Toolkit.Product
         [Description("TrendClusteringMode_Count")]
         [Help("TrendClusteringMode_Count_Help")]
         Count,
+        // The preview names clustering by an explicit cluster count so.
+        [Description("TrendClusteringMode_Count")]
+        [Help("TrendClusteringMode_Count_Help")]
+        Explicit = Count,
         [Description("TrendClusteringMode_Time")]
         [Help("TrendClusteringMode_Time_Help")]
         Time,
         [Description("TrendClusteringMode_Length")]
         [Help("TrendClusteringMode_Length_Help")]
         Length,
-        // The preview names clustering by an explicit cluster count so.
-        [Description("TrendClusteringMode_Count")]
-        [Help("TrendClusteringMode_Count_Help")]
-        Explicit = Count,
     }
 }
