@@ -130,6 +130,16 @@ namespace CALREFEN.Babel
         }
 
         /// <summary>
+        /// Joins path segments to localizable text, separated by " / ".
+        /// </summary>
+        /// <param name="me">The path segments.</param>
+        /// <returns>LocalizableText.</returns>
+        public static LocalizableText JoinToLocalizableText(this IEnumerable<string> me)
+        {
+            return me.JoinToLocalizableText(" / ");
+        }
+
+        /// <summary>
         /// Joins to localizable text.
         /// </summary>
         /// <param name="me">The me.</param>

@@ -14,4 +14,12 @@ internal static class EnumerableExtensions
         // sequence.
         return enumerable == null || !enumerable.Any();
     }
+
+    /// <summary>
+    /// The sequence followed by one more item, e.g. a change path extended by one segment.
+    /// </summary>
+    internal static IEnumerable<T> Concat<T>(this IEnumerable<T> enumerable, T item)
+    {
+        return enumerable.Append(item);
+    }
 }

@@ -24,6 +24,24 @@ namespace CALREFEN.UI.Base
         /// </summary>
         public ICommand LeftDoubleClickCommand { get; set; }
 
+        private bool _showSeparator;
+
+        /// <summary>
+        /// Whether a separator is drawn below the item, e.g. after the last item of a group.
+        /// </summary>
+        public bool ShowSeparator
+        {
+            get => _showSeparator;
+            set
+            {
+                if (value == _showSeparator)
+                    return;
+
+                _showSeparator = value;
+                OnPropertyChanged(nameof(ShowSeparator));
+            }
+        }
+
         public bool IsSelected
         {
             get => _isSelected;

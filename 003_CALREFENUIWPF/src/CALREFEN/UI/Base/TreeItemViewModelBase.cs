@@ -92,6 +92,19 @@ namespace CALREFEN.UI.Base
         }
 
         /// <summary>
+        /// The other items of the collection that holds this item: the parent's sub-items, or the
+        /// tree's top-level items. Empty while the item is in no tree.
+        /// </summary>
+        public IEnumerable<TItem> Siblings
+        {
+            get
+            {
+                var items = ParentItem != null ? ParentItem.SubItems : Tree?.Items;
+                return items?.Where(x => !ReferenceEquals(x, this)) ?? Enumerable.Empty<TItem>();
+            }
+        }
+
+        /// <summary>
         /// This item, then its sub-items depth first.
         /// </summary>
         public IEnumerable<TItem> EnumerateDepthFirst()

@@ -46,7 +46,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup
         /// An assigned OverrideResultGraph always wins; only without it is the cached graph built,
         /// and it is kept until UpdateAllAndAvailableOutputs clears it.
         /// </summary>
-        public ResultGraph ResultGraph => OverrideResultGraph ?? _resultGraph ??= CreateResultGraph();
+        public ResultGraph ResultGraph => OverrideResultGraph ?? (_resultGraph ??= CreateResultGraph());
 
         public ResultGraph HistoricalResultGraph => _historicalResultGraph ??= CreateHistoricalResultGraph();
 

@@ -9,6 +9,7 @@ using CALREFEN.Common;
 using CALREFEN.Common.Extensions;
 using CALREFEN.Toolkit.Product;
 using CALREFEN.UI.Base;
+using CALREFEN.UI.WPF.Extensions;
 using CALREFEN.UI.WPF.Localization;
 using CALREFEN.UI.WPF.Resources;
 using CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductPageViewStep;

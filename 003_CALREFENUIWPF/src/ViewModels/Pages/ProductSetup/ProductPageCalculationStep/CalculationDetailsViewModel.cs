@@ -11,6 +11,7 @@ using CALREFEN.Common.Extensions;
 using CALREFEN.Common.Utility;
 using CALREFEN.Math.Calculation;
 using CALREFEN.Math.Calculation.Film;
+using CALREFEN.Math.Calculation.Prediction.Constants;
 using CALREFEN.Toolkit.Calculation;
 using CALREFEN.Toolkit.Configuration;
 using CALREFEN.Toolkit.Product;
@@ -299,8 +300,8 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductPageCalculationSt
                         Name = name;
                         Parent.Step.ProductDefinition.LogRenameItem(new[] { Parent.Step.HeaderKey.ToLocalizableText(), oldName }, name);
                     },
-                initialValue: Name,
-                usedNames: usedNames);
+                currentName: Name,
+                existingNames: usedNames);
         }
 
         /// <summary>
@@ -493,8 +494,8 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductPageCalculationSt
             {
                 switch (item.Model.Category)
                 {
-                    case nameof(CalculationOptionPropertyCategory.CalibrationFile):
-                    case nameof(CalculationOptionPropertyCategory.Normalization):
+                    case nameof(PredictionPropertyCategories.CalibrationFile):
+                    case nameof(PredictionPropertyCategories.Normalization):
                         // The calibration file and normalization categories are shared with
                         // prediction calculations, so they use the prediction label keys whatever
                         // the calculation type. GetLocalizationKey applies the same rule to names
@@ -507,15 +508,15 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductPageCalculationSt
                 }
             }
 
-            item.Name = GetLocalizationKey(item.Model, nameof(CalculationPropertyDescription.Label)).Localize();
-            item.Description = GetLocalizationKey(item.Model, nameof(CalculationPropertyDescription.Description)).Localize();
+            item.Name = GetLocalizationKey(item.Model, "Label").Localize();
+            item.Description = GetLocalizationKey(item.Model, "Description").Localize();
 
             return true;
         }
 
         private string GetLocalizationKey(IProperty property, string subKey)
         {
-            var calculationType = property.Category == nameof(CalculationOptionPropertyCategory.Normalization) || property.Category == nameof(CalculationOptionPropertyCategory.CalibrationFile) ? nameof(CalculationType.Prediction) : Model[0].CalculationType;
+            var calculationType = property.Category == nameof(PredictionPropertyCategories.Normalization) || property.Category == nameof(PredictionPropertyCategories.CalibrationFile) ? nameof(CalculationType.Prediction) : Model[0].CalculationType;
             return "Product_Calculation_" + calculationType + "Properties_" + property.Name + "InputField" + subKey;
         }
 
@@ -534,7 +535,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductPageCalculationSt
             if (item is FilmLayerDefinitionCollectionPropertyViewModel collectionItem)
             {
                 // Layer numbers are logged starting from 1. LastChangedLayer is zero-based.
-                var prefix = new[] { Parent.Step.HeaderKey.ToLocalizableText(), Name, "Options".ToLocalizableText(), GetLocalizationKey(property, nameof(CalculationPropertyDescription.Label)).ToLocalizableText(), new LocalizableText("Layer {0}", collectionItem.LastChangedLayer + 1) };
+                var prefix = new[] { Parent.Step.HeaderKey.ToLocalizableText(), Name, "Options".ToLocalizableText(), GetLocalizationKey(property, "Label").ToLocalizableText(), new LocalizableText("Layer {0}", collectionItem.LastChangedLayer + 1) };
                 if (collectionItem.LastChangeCommand == collectionItem.AddCommand)
                 {
                     var materialName = ((FilmLayerDefinitionCollection)collectionItem.Value)[collectionItem.LastChangedLayer].InputMaterialFile?.Name ?? "";
@@ -557,7 +558,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductPageCalculationSt
             }
             else
             {
-                Parent.Step.ProductDefinition.LogSimplePropertyChange(new[] { Parent.Step.HeaderKey.ToLocalizableText(), Name, "Options".ToLocalizableText(), GetLocalizationKey(property, nameof(CalculationPropertyDescription.Label)).ToLocalizableText() }, value);
+                Parent.Step.ProductDefinition.LogSimplePropertyChange(new[] { Parent.Step.HeaderKey.ToLocalizableText(), Name, "Options".ToLocalizableText(), GetLocalizationKey(property, "Label").ToLocalizableText() }, value);
             }
 
             Step.SetIsModified();

@@ -79,7 +79,7 @@ public class OutputForInputDetailsViewModel :
             Parent.Parent.Step.Update();
         }
 
-        Parent.Parent.Step.DialogHost.ShowDialog(new MessageDialogViewModel(Common.UI.MessageDialogStyle.WithNoneAndUserContent,
+        Parent.Parent.Step.DialogHost.ShowDialog(new MessageDialogViewModel(CALREFEN.Common.UI.MessageDialogStyle.WithNoneAndUserContent,
                                                                             "CalculationEditOutputDialogIcon",
                                                                             "Edit Output".Localize(),
                                                                             "Please enter the desired custom label or unit label here:".Localize(),

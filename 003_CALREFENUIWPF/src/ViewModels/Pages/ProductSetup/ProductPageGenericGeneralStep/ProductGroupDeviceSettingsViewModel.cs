@@ -105,7 +105,7 @@ public class ProductGroupDeviceSettingsViewModel : ViewModelBase
     {
         var devicesIntendedForProfileSelectionInfo = _product.GetDevicesIntendedForProfileSelectionInfo(group);
         // Items becomes null when the product gives no device info. HasItems is then false.
-        Items = devicesIntendedForProfileSelectionInfo?.Select(x => new ProductDeviceSettingsViewModel(this, x.DeviceName, x.AvailableProfiles, x.ReferencedProfiles, x.SelectedProfile, _prefixedDeviceHeaders)).ToList();
+        Items = devicesIntendedForProfileSelectionInfo?.Select(x => new ProductDeviceSettingsViewModel(this, x.deviceName, x.availableDeviceProfiles, x.availableDeviceProfilesSpecifiedForValidSiteLocations, x.selectedDeviceProfile, _prefixedDeviceHeaders)).ToList();
     }
 
     /// <summary>

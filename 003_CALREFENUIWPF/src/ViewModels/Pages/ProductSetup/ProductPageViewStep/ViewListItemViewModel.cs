@@ -26,9 +26,9 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductPageViewStep {
 						_editor = new ResultViewEditorViewModel(
 								List.Step.UndoManagerProvider,
 								Toolkit.UserInterface.SupportedLiveViewTypes,
-								isForAdvancedResultViews: false,
+								isHistory: false,
 								outputsCache: List.Step.OutputsCache!,
-								osbClipboard: null,
+								titleGenerator: null,
 								dialogHost: List.Step.DialogHost!,
 								viewTemplateSelector: List.Step._viewTemplateSelectorInstance) {
 							IsInEditMode = true,

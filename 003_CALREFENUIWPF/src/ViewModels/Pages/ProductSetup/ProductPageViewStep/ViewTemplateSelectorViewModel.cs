@@ -174,7 +174,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductPageViewStep
 					deleteAction,
 					isDefault: false,
 					isCancel: false,
-					isDeleteOperation: true),
+					isAffirmative: true),
 				new MessageDialogButtonViewModel(
 					"Cancel".Localize(),
 					true, true));

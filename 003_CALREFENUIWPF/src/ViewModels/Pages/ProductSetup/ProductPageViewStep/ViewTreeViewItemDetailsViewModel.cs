@@ -186,7 +186,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductPageViewStep
 			// Store move information
 			view.Window = window.Name; // Move the view to the window
 			// The name is made unique among views already in the target window.
-			view.Name = view.Name.EnsureUniqueName(tree.Views.Where(x => x.Window == window.Name).Select(x => x.Name)); // Ensure no ambiguous view names
+			view.Name = NamingUtility.EnsureUniqueName(view.Name, tree.Views.Where(x => x.Window == window.Name).Select(x => x.Name)); // Ensure no ambiguous view names
 
 			// Add to other window
 			newViews.Add(view);

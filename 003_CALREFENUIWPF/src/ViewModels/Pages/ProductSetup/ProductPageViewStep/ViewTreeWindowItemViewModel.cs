@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using CALREFEN.Babel;
 using CALREFEN.Toolkit.Product;
 using CALREFEN.UI.Base;
@@ -8,7 +9,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductPageViewStep
 	/// Tree entry of one measurement window; its sub-items are the window's views and add-view
 	/// placeholders.
 	/// </summary>
-	public class ViewTreeWindowItemViewModel : ViewTreeItemViewModelBase
+	public class ViewTreeWindowItemViewModel : ViewTreeItemViewModelBase, IModelChangeListeningViewModel
 	{
 		// Properties
 		public WindowSetting Window { get; private set; }
@@ -20,6 +21,26 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductPageViewStep
 			Header = new LazyLocalizationString(window.Name);
 			Icon = "WindowIcon";
 			SubItems = new UIObservableCollection<ViewTreeItemViewModelBase>();
+			Details = new ViewTreeWindowItemDetailsViewModel(this);
+
+			// The handler must be removed with DetachFromModel, or the window keeps this item alive.
+			AttachToModel();
+		}
+
+		public void AttachToModel()
+		{
+			Window.PropertyChanged += OnWindowPropertyChanged;
+		}
+
+		public void DetachFromModel()
+		{
+			Window.PropertyChanged -= OnWindowPropertyChanged;
+		}
+
+		void OnWindowPropertyChanged(object sender, PropertyChangedEventArgs e)
+		{
+			if (e.PropertyName == nameof(WindowSetting.Name))
+				Header = new LazyLocalizationString(Window.Name);
 		}
 
 		/// <summary>
