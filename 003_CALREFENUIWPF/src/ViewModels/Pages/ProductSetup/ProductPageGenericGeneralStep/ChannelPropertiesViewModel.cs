@@ -15,7 +15,6 @@ public class ChannelPropertiesViewModel : ViewModelBase
 {
     public MeasurementChannelConfiguration Model { get; private set; }
     public UnitParameter Unit { get; private set; }
-    public string Name => Unit.SourceName;
     public PropertyEditorViewModel UnitProperties { get; private set; }
     public PropertyEditorViewModel[] ChannelProperties { get; private set; }
 
@@ -23,6 +22,10 @@ public class ChannelPropertiesViewModel : ViewModelBase
     {
         Model = model;
         Unit = unit;
+        // A unit without a channel configuration in the product gets no editors.
+        if (Model == null)
+            return;
+
         UnitProperties = CreateEditor(Model.UnitProperties, onModified);
         ChannelProperties = Model.ChannelProperties.Select(x => CreateEditor(x.Properties, onModified)).ToArray();
     }

@@ -5,8 +5,7 @@ using CALREFEN.UI.Base;
 namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductPageGenericGeneralStep;
 
 /// <summary>
-/// Details pane of the general settings entry: edits the product description's name and
-/// description text in place.
+/// Details pane of the general settings entry: edits the product name in place.
 /// </summary>
 public class GeneralDetailsViewModel : ViewModelBase
 {
@@ -23,20 +22,6 @@ public class GeneralDetailsViewModel : ViewModelBase
             Model.Name = value;
             OnPropertyChanged(nameof(Name));
             NameChanged?.Invoke(this, EventArgs.Empty);
-            Modified?.Invoke(this, EventArgs.Empty);
-        }
-    }
-
-    public string Description
-    {
-        get => Model.Description;
-        set
-        {
-            if (value == Model.Description)
-                return;
-
-            Model.Description = value;
-            OnPropertyChanged(nameof(Description));
             Modified?.Invoke(this, EventArgs.Empty);
         }
     }
