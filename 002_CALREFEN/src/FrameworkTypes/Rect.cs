@@ -47,6 +47,15 @@ namespace CALREFEN.FrameworkTypes
         public double Bottom => IsEmpty ? double.NegativeInfinity : Y + Height;
 
         /// <summary>
+        /// Moves the rectangle by the given amounts; its size stays.
+        /// </summary>
+        public void Offset(double offsetX, double offsetY)
+        {
+            X += offsetX;
+            Y += offsetY;
+        }
+
+        /// <summary>
         /// The smallest rect holding both rects; an empty rect adds nothing.
         /// </summary>
         public static Rect Union(Rect rect1, Rect rect2)

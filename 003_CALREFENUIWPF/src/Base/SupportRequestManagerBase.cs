@@ -157,7 +157,7 @@ namespace CALREFEN.UI.WPF.Base
                     var tempFolder = FileSystemUtility.CreateTempDirectory("");
                     try
                     {
-                        ZipUtility.ExtractAll(path, tempFolder);
+                        ZipUtility.ExtractZipFile(path, tempFolder);
                         var comment = ZipUtility.GetZipFileComment(path);
                         var applicationInfoPath = Path.Combine(tempFolder, "ApplicationInfo.txt");
                         var applicationInfo = CalrefenFile.Exists(applicationInfoPath) ? CalrefenFile.ReadAllText(applicationInfoPath) : "Unknown";
@@ -198,7 +198,7 @@ namespace CALREFEN.UI.WPF.Base
                         path = tempFile;
                     }
 
-                    ZipUtility.ExtractFirstMatch(path, extractedFolderPath, InfoFilePath);
+                    ZipUtility.ExtractFirstMatchInZipFile(path, extractedFolderPath, InfoFilePath);
                     var infoData = ReadInfo(extractedFolderPath);
                     if (string.IsNullOrEmpty(infoData.RequestName))
                     {
@@ -217,7 +217,7 @@ namespace CALREFEN.UI.WPF.Base
                     var initialFolder = Path.Combine(InitialRequestFolder, infoData.Id.ToString());
                     if (!Directory.Exists(initialFolder))
                     {
-                        ZipUtility.ExtractAll(path, initialFolder);
+                        ZipUtility.ExtractZipFile(path, initialFolder);
                         WriteInfo(infoData, initialFolder);
                         if (CalrefenFile.Exists(Path.Combine(initialFolder, "Authentication.xml")))
                         {
@@ -636,7 +636,7 @@ namespace CALREFEN.UI.WPF.Base
             }
 
             var folderName = binary.Version.ToString();
-            ZipUtility.ExtractAll(Path.Combine(BinaryArchiveFolder, folderName + ".zip"), Path.Combine(BinaryCacheFolder, folderName));
+            ZipUtility.ExtractZipFile(Path.Combine(BinaryArchiveFolder, folderName + ".zip"), Path.Combine(BinaryCacheFolder, folderName));
             return new(binary.Name, binary.Version, true);
         }
     }

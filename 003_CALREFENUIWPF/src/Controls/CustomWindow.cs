@@ -18,6 +18,11 @@ namespace CALREFEN.UI.WPF.Controls
         }
 
         /// <summary>
+        /// Tool tip of the close button in the title bar.
+        /// </summary>
+        public CALREFEN.Babel.LazyLocalizationString CloseButtonToolTipText { get; set; }
+
+        /// <summary>
         /// Places the window before it is shown; a window with a saved placement overrides this.
         /// </summary>
         protected virtual void RestoreWindowState()

@@ -14,12 +14,18 @@ public class MessageDialogButtonViewModel : ViewModelBase
     /// Delegates to the command constructor with a null command, then replaces it with one that
     /// runs Execute.
     /// </summary>
-    public MessageDialogButtonViewModel(string label, Action? action, bool isDefault = false, bool isCancel = false, bool closeDialogBeforeActionIsExecuted = true, bool isAffirmative = false)
+    public MessageDialogButtonViewModel(string label, Action? action, bool isDefault = false, bool isCancel = false, bool closeDialogBeforeActionIsExecuted = true, bool isAffirmative = false, bool isDangerous = false)
         : this(label, (ICommand)null!, isDefault, isCancel)
     {
         this.Command = new RelayCommand(() => this.Execute(action, closeDialogBeforeActionIsExecuted));
         IsAffirmative = isAffirmative;
+        IsDangerous = isDangerous;
     }
+
+    /// <summary>
+    /// Whether the button starts an action that cannot be undone, such as a delete.
+    /// </summary>
+    public bool IsDangerous { get; }
 
     /// <summary>
     /// Whether the button confirms the question of the dialog.

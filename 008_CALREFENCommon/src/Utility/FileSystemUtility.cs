@@ -471,7 +471,7 @@ namespace CALREFEN.Common.Utility
             return tempPath;
         }
 
-        public static void CopyDirectory(string sourceDirName, string destDirName, bool copySubDirs,
+        public static void CopyDirectory(string sourceDirName, string destDirName, bool copySubDirs = true,
             bool throwIfSourceDirDoesNotExits = true)
         {
             var dir = new DirectoryInfo(sourceDirName);

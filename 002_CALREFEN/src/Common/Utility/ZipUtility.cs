@@ -306,6 +306,18 @@ namespace CALREFEN.Common.Utility
         }
 
         /// <summary>
+        /// Zips the contents of a directory into pathToZipFile, replacing any file already there
+        /// (such as a fresh temp file).
+        /// </summary>
+        public static void CreateZipFileFromDirectory(string pathToZipFile, string pathToDirectory, bool includeBaseDirectory, System.IO.Compression.CompressionLevel compressionLevel)
+        {
+            if (File.Exists(pathToZipFile))
+                File.Delete(pathToZipFile);
+
+            System.IO.Compression.ZipFile.CreateFromDirectory(pathToDirectory, pathToZipFile, compressionLevel, includeBaseDirectory);
+        }
+
+        /// <summary>
         /// Writes the files into a new zip file, each without its directory.
         /// </summary>
         public static void CreateZipFileFromFileList(string pathToZipFile, IEnumerable<string> fileNames)

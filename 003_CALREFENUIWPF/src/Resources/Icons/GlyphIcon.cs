@@ -11,7 +11,7 @@ namespace CALREFEN.UI.WPF.Resources.Icons
 
     /// <summary>
     /// Draws a glyph icon as a rectangle whose Fill is a brush recolored to ForeColor. Icons below
-    /// CrossFilled come from the black icon set, icons from CALREFEN_Error_16 on come from custom
+    /// the first SegSym_ glyph come from the black icon set, icons from SampleManagement on come from custom
     /// drawings, and the rest are font glyphs.
     /// </summary>
     public class GlyphIcon : Shape
@@ -168,7 +168,7 @@ namespace CALREFEN.UI.WPF.Resources.Icons
             if (this.KnownGlyphIcon == KnownGlyphIcon.None || !ForeColor.HasValue || ForeColor.Value.A == 0)
                 return null;
 
-            if (KnownGlyphIcon < KnownGlyphIcon.CrossFilled)
+            if (KnownGlyphIcon < KnownGlyphIcon.SegSym_SkipBack)
             {
                 string resourceKey = GetDorteLinIconResourceKey();
                 var brush = DorteLinIconsResourceDictionary[resourceKey];
@@ -209,7 +209,7 @@ namespace CALREFEN.UI.WPF.Resources.Icons
 
                 return brush as System.Windows.Media.DrawingBrush;
             }
-            if (KnownGlyphIcon >= KnownGlyphIcon.CALREFEN_Error_16)
+            if (KnownGlyphIcon >= KnownGlyphIcon.SampleManagement)
             {
                 // Recolorable "_Icon" entries take priority; "_ColoredIcon" entries keep their own
                 // colors.

@@ -116,7 +116,7 @@ namespace CALREFEN.Toolkit.Control
 
         [OperationContract]
         [FaultContract(typeof(ApplicationControllerException))]
-        void ReferenceForConditionMultiple(ReferenceConditionType referenceConditionType, string processControllerName, IEnumerable<string> measurementUnits, ReferencingServiceExecutionContextFlags contextFlags);
+        void ReferenceForConditionMultiple(ReferenceConditionType referenceConditionType, string processControllerName, IEnumerable<string> measurementUnits, ReferencingServiceExecutionContextFlags contextFlags = ReferencingServiceExecutionContextFlags.IsUserAction);
 
         [OperationContract]
         [FaultContract(typeof(ApplicationControllerException))]

@@ -9,7 +9,7 @@ namespace CALREFEN.UI.Data
         /// <summary>
         /// Starts as an empty list, so a fresh state has no selected binaries rather than null.
         /// </summary>
-        public List<ValueTuple<Guid, string>> SelectedBinaries { get; set; } = new List<ValueTuple<Guid, string>>();
+        public List<(Guid Id, string Version)> SelectedBinaries { get; set; } = new List<ValueTuple<Guid, string>>();
 
         public string ImportPath { get; set; }
         public string ExportPath { get; set; }

@@ -429,14 +429,14 @@ public abstract class DataDisplayPageViewModelBase : HeaderedPageViewModelBase, 
 
     public override void OnBeforeActivate(FrameNavigationArgs args)
     {
-        if (args.NavigationMethod == FrameNavigationMethod.New)
+        if (args.NavigationMethod == FrameNavigationMethod.Navigate)
             _oldProductViewState = ProductViewState.Clone();
 
         // The history picker button is shown only when there is more than one history to choose
         // from.
         if(DataHistorySelector.List.Items.Count > 1)
         {
-            DataHistorySelectorButton = new PopupListButtonViewModel(DataHistorySelector, nameof(DataHistorySelectorPopup));
+            DataHistorySelectorButton = new PopupListButtonViewModel(DataHistorySelector, "DataHistorySelectorPopup");
             ButtonStrip.Buttons = new UIObservableCollection<ButtonViewModel>
             {
                 DataHistorySelectorButton

@@ -23,7 +23,7 @@ public class AutoCalculateIntegrationTimesDialogContentViewModel : ViewModelBase
     private readonly ReferencingServiceExecutionContextFlags _contextFlags;
     private readonly bool _isSequentialDoubleBeam;
 
-    public AutoCalculateIntegrationTimesDialogContentViewModel(DevicePropertiesViewModel deviceProperties, Action applyIntegrationTimes, Action cleanupAction, bool showSynchronizedResult, bool isSequentialDoubleBeam, ReferencingServiceExecutionContextFlags contextFlags)
+    public AutoCalculateIntegrationTimesDialogContentViewModel(DevicePropertiesViewModel deviceProperties, Action applyIntegrationTimes, Action cleanupAction, bool showSynchronizedResult, bool isSequentialDoubleBeam, ReferencingServiceExecutionContextFlags contextFlags = ReferencingServiceExecutionContextFlags.Normal)
     {
         _deviceProperties = deviceProperties;
         _cleanupAction = cleanupAction;

@@ -147,7 +147,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings
             // The supported reference types are only queried when the group is initialised and
             // referencing exists. Otherwise every support flag stays false.
             var referenceMeasurementTypes = _groupIsInitialized && (referencingControl != null)
-                    ? referencingControl.GetSupportedMeasurementTypes(MeasurementSystemName, model.SourceName).ToList()
+                    ? referencingControl.GetSupportedMeasurementTypes(MeasurementSystemName, new[] { model.SourceName }).ToList()
                     : null;
 
             if (referenceMeasurementTypes != null)
@@ -414,7 +414,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings
                 MessageDialogStyle.Information,
                 MessageDialogCommonSymbol.BusyAnimation,
                 "ReInitAfterSaveDialogCaption".Localize(),
-                new LocalizableText("ReInitAfterSaveDialogMessage {0:Name}", Model.SourceName)
+                new LocalizableText("ReInitAfterSaveDialogMessage {0:Name}", Model.SourceName), null
             );
 
             DialogHost.ShowDialog(busyDialog);
@@ -1360,7 +1360,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings
                     "Automatic Integration Times Determination".Localize(), null, SampleAutoCalculationDialogContent,
                     new MessageDialogButtonViewModel("Another Probe".Localize(), SampleAutoCalculationDialogContent.AnotherProbeCommand),
                     new MessageDialogButtonViewModel("Apply".Localize(), SampleAutoCalculationDialogContent.ApplyCommand),
-                    new MessageDialogButtonViewModel("Cancel".Localize(), OnCancelAutoCalculateSampleIntegrationTimes, cancel: true)
+                    new MessageDialogButtonViewModel("Cancel".Localize(), OnCancelAutoCalculateSampleIntegrationTimes, isCancel: true)
                 );
 
                 // Show the dialog
@@ -1787,7 +1787,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings
             ExternalAutoCalculationDialog = new MessageDialogViewModel(MessageDialogStyle.Information, "AutoCalculateIntegrationTimesProgressDialogIcon",
                 "Automatic Integration Times Determination".Localize(), null, ExternalAutoCalculationDialogContent,
                 new MessageDialogButtonViewModel("Apply".Localize(), ExternalAutoCalculationDialogContent.ApplyCommand),
-                new MessageDialogButtonViewModel("Cancel".Localize(), OnCancelAutoCalculateExternalIntegrationTimes, cancel: true)
+                new MessageDialogButtonViewModel("Cancel".Localize(), OnCancelAutoCalculateExternalIntegrationTimes, isCancel: true)
             );
 
             // Show the dialog

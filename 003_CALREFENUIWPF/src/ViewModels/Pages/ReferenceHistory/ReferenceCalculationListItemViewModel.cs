@@ -69,7 +69,7 @@ public class ReferenceCalculationListItemViewModel : ReferenceSpectrumListItemVi
 
 				var results = new Math.Calculation.ResultCollection(description.Inputs.Select(x => this.List.Items.First(y => y.VariableName == x.ResultLabel).Spectrum));
 
-				if (c.Calculate(results).FirstOrDefault() is Math.Calculation.IResult result)
+				if (c.Calculate(results, System.Threading.CancellationToken.None).FirstOrDefault() is Math.Calculation.IResult result)
 				{
 					if (result is Math.Calculation.ISpectrumResult spectrumResult)
 						this.Spectrum = spectrumResult;
@@ -90,7 +90,7 @@ public class ReferenceCalculationListItemViewModel : ReferenceSpectrumListItemVi
 		}
 		catch (Exception ex)
 		{
-			this.List.Parent.DialogHost.ShowDialog(MessageDialogStyle.Message, "ReferenceHistoryPage_CalculateErrorDialog_Caption".ToLocalizableText(), new LocalizableText("ReferenceHistoryPage_CalculateErrorDialog_Message {0}", ex.GetLocalizableMessage()), new MessageDialogButtonViewModel("OK".Localize(), isDefaultButton: true, isCancelButton: true));
+			this.List.Parent.DialogHost.ShowDialog(MessageDialogStyle.Message, "ReferenceHistoryPage_CalculateErrorDialog_Caption".ToLocalizableText(), new LocalizableText("ReferenceHistoryPage_CalculateErrorDialog_Message {0}", ex.GetLocalizableMessage()), new MessageDialogButtonViewModel("OK".Localize(), isDefault: true, isCancel: true));
 		}
 		// Always redraws the chart, even after an error, so it reflects the current Spectrum.
 		this.List.Parent.ReferenceSpectra_SelectedItemsChanged(null, null);

@@ -167,6 +167,20 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ReferenceHistory {
 
     private bool CanDeleteAll() => ReferenceMeasurements.Items?.Count > 0;
 
+    private void DeleteAllConfirmed() {
+      lock(ReferenceMeasurements) {
+        var items = ReferenceMeasurements.Items?.ToList();
+        if(items == null) {
+          return;
+        }
+
+        foreach(var item in items) {
+          ReferencingControl.DeleteReferenceMeasurementFromHistory(item.Model.Id);
+        }
+        Update();
+      }
+    }
+
     #endregion
 
     #region UnitSelector Popup
@@ -176,7 +190,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ReferenceHistory {
     internal void SelectUnit(ReferenceMeasurementsInfo info) {
       lock(ReferenceMeasurements) {
         if(info.IsInitialized) {
-          var supportedMeasurementTypes = ReferencingControl.GetSupportedMeasurementTypes(info.ProcessControllerName, info.MeasurementUnitName).ToList();
+          var supportedMeasurementTypes = ReferencingControl.GetSupportedMeasurementTypes(info.ProcessControllerName, new[] { info.MeasurementUnitName }).ToList();
           _maximumReferenceName = supportedMeasurementTypes.FirstOrDefault(x => x.ReferenceConditionType == ReferenceConditionType.MaximumCondition)?.ReferenceMeasurementName.ToLocalizableText() ?? "GenericMaximumReferenceName".ToLocalizableText();
           _minimumReferenceName = supportedMeasurementTypes.FirstOrDefault(x => x.ReferenceConditionType == ReferenceConditionType.MinimumCondition)?.ReferenceMeasurementName.ToLocalizableText() ?? "GenericMinimumReferenceName".ToLocalizableText();
         }

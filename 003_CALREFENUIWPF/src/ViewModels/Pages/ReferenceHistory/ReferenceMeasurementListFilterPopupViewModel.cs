@@ -69,9 +69,9 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ReferenceHistory
 
             // The editor is seeded from the static values, so a newly built popup shows the
             // earlier selection.
-            PropertyEditor.Update(new SimpleProperty("ReferenceHistoryTypeFilter",       _typeFilter),
+            PropertyEditor.Update(new CALREFEN.Common.IProperty[] { new SimpleProperty("ReferenceHistoryTypeFilter",       _typeFilter),
                                   new SimpleProperty("ReferenceHistoryValidityFilter",   _validityFilter),
-                                  new SimpleProperty("ReferenceHistoryAcceptanceFilter", _acceptanceFilter));
+                                  new SimpleProperty("ReferenceHistoryAcceptanceFilter", _acceptanceFilter) });
 
             PropertyEditor.PropertyModified += OnPropertyEditorPropertyModified;
 

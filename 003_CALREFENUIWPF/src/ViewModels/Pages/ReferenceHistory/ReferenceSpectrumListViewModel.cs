@@ -42,9 +42,9 @@ public class CategorizedSpectraListItemViewModel : ListItemViewModelBase<Categor
 			ShowSpectrumType = false,
 			ShowSpectrumInformation = true,
 			PopupHost = popupHost,
-			Theme = Theming.ThemeManager2.CreateIndividualTheme(
-				$"{nameof(ResultViewItemSpectrumViewModel)}",
-				Platform.Windows.Toolkit.Product.ViewItemSettingReflector
+			Theme = global::CALREFEN.UI.WPF.Theming.ThemeManager2.CreateIndividualTheme(
+				$"{nameof(ResultView.ResultViewItemSpectrumViewModel)}",
+				global::CALREFEN.Platform.Windows.Toolkit.Product.ViewItemSettingReflector
 				  .GetThemeEntries(typeof(Toolkit.Product.SpectrumViewItemSettings))
 				  .Take(Toolkit.UserInterface.IsInProcess ? 3 : int.MaxValue))
 		};

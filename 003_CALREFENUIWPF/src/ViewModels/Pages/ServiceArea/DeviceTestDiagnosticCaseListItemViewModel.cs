@@ -60,6 +60,7 @@ public class DeviceTestDiagnosticCaseListItemViewModel : DiagnosticCaseListItemV
                         "MeasurementSystemIcon",
                         "StopMeasurementOfProductsToTestDeviceDialogCaption".Localize(),
                         string.Format("StopMeasurementOfProductsToTestDeviceDialogMessage".Localize(), runningAffectedMeasurementSystemsNames, Header),
+                        content: null,
                         buttons:
                         [
                             new MessageDialogButtonViewModel
@@ -67,7 +68,7 @@ public class DeviceTestDiagnosticCaseListItemViewModel : DiagnosticCaseListItemV
                                 "OK".Localize(),
                                 () => StopMeasurementSystemsAndRun(runningAffectedMeasurementSystems, all), 
                                 isDefault:false,
-                                isPositive:true
+                                isAffirmative:true
                             ),
                             new MessageDialogButtonViewModel
                             (
@@ -88,6 +89,7 @@ public class DeviceTestDiagnosticCaseListItemViewModel : DiagnosticCaseListItemV
                         "MeasurementSystemIcon",
                         "StopMeasurementOfProductsToTestDeviceDialogCaption".Localize(),
                         string.Format("StopMeasurementOfProductsToTestDeviceDialogMessage".Localize(), runningAffectedMeasurementSystemsNames, Header),
+                        content: null,
                         buttons:
                         [
                             new MessageDialogButtonViewModel
@@ -95,14 +97,14 @@ public class DeviceTestDiagnosticCaseListItemViewModel : DiagnosticCaseListItemV
                                 "OK".Localize(),
                                 () => StopMeasurementSystemsAndRun(runningAffectedMeasurementSystems, all),
                                 isDefault:false,
-                                isPositive:true
+                                isAffirmative:true
                             ),
                             new MessageDialogButtonViewModel
                             (
                                 "Skip".Localize(),
                                 () => RunNext(all),
                                 isDefault:false,
-                                isPositive:true
+                                isAffirmative:true
                             ),
                             new MessageDialogButtonViewModel
                             (

@@ -110,7 +110,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ServiceArea
                             string directoryName = $"{new LazyLocalizationString(diagnosticCaseRecord.Header).ToString().EncodeFilename()} {diagnosticCaseRecord.TimeStamp:yyyy-MM-dd HH-mm-ss}";
                             // Cases with identical header and time stamp would otherwise write
                             // into the same folder.
-                            directoryName = directoryName.EnsureUniqueName(directoryNameList);
+                            directoryName = NamingUtility.EnsureUniqueName(directoryName, directoryNameList);
                             Directory.CreateDirectory(Path.Combine(tempFolder, directoryName));
                             // The name is added only after its folder exists, so later uniqueness
                             // checks see only names in use.

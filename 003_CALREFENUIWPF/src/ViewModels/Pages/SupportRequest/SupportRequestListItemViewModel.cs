@@ -313,7 +313,7 @@ public class SupportRequestListItemViewModel : ListItemViewModelBase<SupportRequ
                             new LocalizableText("SupportRequestManager_ConvertToSimulationFailed_Message {0:Exception}", error),
                             [
                                 new MessageDialogButtonViewModel("OK".Localize(), true, true),
-                                new MessageDialogButtonViewModel("SupportRequestManager_EditConfig".Localize(), EditConfigCommand, asNormal: false, isCancel: false)
+                                new MessageDialogButtonViewModel("SupportRequestManager_EditConfig".Localize(), EditConfigCommand, isDefault: false, isCancel: false)
                             ]);
                     }
                 }

@@ -152,8 +152,8 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.SupportRequest
             _manager.State.SelectedBinaries = _requestsInfos
                 .Select(x => (
                     x.Id,
-                    Items.FirstOrDefault(y => y.Model.Id == x.Id)?
-                        .Binaries.SelectedItem.Value?.Version.ToString() ??
+                    (Items.FirstOrDefault(y => y.Model.Id == x.Id)?
+                        .Binaries.SelectedItem.Value as BinaryInfo)?.Version.ToString() ??
                     _manager.State.SelectedBinaries.FirstOrDefault(y => y.Item1 == x.Id).Item2))
                 .ToList();
         }
