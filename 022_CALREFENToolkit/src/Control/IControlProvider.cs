@@ -34,5 +34,19 @@ namespace CALREFEN.Toolkit.Control
         /// </summary>
         [OperationContract(Name="GetIsRunning")]
         bool GetIsRunning();
+
+        /// <summary>
+        /// User calibration state of a measurement unit; null when it has none.
+        /// </summary>
+        [OperationContract]
+        [FaultContract(typeof(ApplicationControllerException))]
+        CALREFEN.Data.UserCalibrationInfo GetUserCalibrationInfo(string processControllerName, string measurementUnitName);
+
+        /// <summary>
+        /// Runs the user calibration of a measurement unit.
+        /// </summary>
+        [OperationContract]
+        [FaultContract(typeof(ApplicationControllerException))]
+        void ExecuteUserCalibration(string processControllerName, string measurementUnitName);
     }
 }

@@ -5,5 +5,14 @@ namespace CALREFEN.Toolkit.ResultView
     /// </summary>
     public interface IViewItemLiveDataSource
     {
+        /// <summary>
+        /// Whether data arrived for the view item since the last ResetHasNewLiveData.
+        /// </summary>
+        bool HasNewLiveData(System.Guid viewItemInstanceId);
+
+        /// <summary>
+        /// Marks the data of every view item as seen.
+        /// </summary>
+        void ResetHasNewLiveData();
     }
 }

@@ -123,6 +123,26 @@ namespace CALREFEN.Toolkit.Control
             return _controlProvider.ExecuteSampleMeasurement(processControllerName, measurementUnitName);
         }
 
+        public CALREFEN.Data.AlignmentCalibrationInfo GetAlignmentCalibrationInfo(string processControllerName, string measurementUnitName)
+        {
+            return _controlProvider.GetAlignmentCalibrationInfo(processControllerName, measurementUnitName);
+        }
+
+        public void ExecuteAlignmentCalibration(string processControllerName)
+        {
+            _controlProvider.ExecuteAlignmentCalibration(processControllerName);
+        }
+
+        public CALREFEN.Data.UserCalibrationInfo GetUserCalibrationInfo(string processControllerName, string measurementUnitName)
+        {
+            return _controlProvider.GetUserCalibrationInfo(processControllerName, measurementUnitName);
+        }
+
+        public void ExecuteUserCalibration(string processControllerName, string measurementUnitName)
+        {
+            _controlProvider.ExecuteUserCalibration(processControllerName, measurementUnitName);
+        }
+
         public event ProcessControllerStartStopEventHandler IsRunningChanged
         {
             add

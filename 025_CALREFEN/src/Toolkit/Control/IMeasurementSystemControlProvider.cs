@@ -125,6 +125,20 @@ namespace CALREFEN.Toolkit.Control
 		[OperationContract]
 		[FaultContract(typeof(ApplicationControllerException))]
 		List<IResult> ExecuteSampleMeasurement(string processControllerName, string measurementUnitName);
+
+		/// <summary>
+		/// Alignment calibration state of a process controller; null when it has none.
+		/// </summary>
+		[OperationContract]
+		[FaultContract(typeof(ApplicationControllerException))]
+		CALREFEN.Data.AlignmentCalibrationInfo GetAlignmentCalibrationInfo(string processControllerName, string measurementUnitName);
+
+		/// <summary>
+		/// Runs the alignment calibration of a process controller.
+		/// </summary>
+		[OperationContract]
+		[FaultContract(typeof(ApplicationControllerException))]
+		void ExecuteAlignmentCalibration(string processControllerName);
 		#endregion
 
 		#region Events

@@ -19,7 +19,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ReferenceHistory
     public class ReferenceMeasurementDetailsViewModel : ViewModelBase
     {
         public ReferenceMeasurementDetailsViewModel(ReferenceHistoryPageViewModel parent, SpectralReferenceMeasurementResult model,
-            MessageDialogHostViewModel dialogHost, PopupHostViewModel popupHost)
+            MessageDialogHostViewModel dialogHost, Popup.PopupHostViewModel popupHost)
         {
             Parent = parent;
             Model  = model;

@@ -27,7 +27,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ReferenceHistory;
 /// </summary>
 public class CategorizedSpectraListItemViewModel : ListItemViewModelBase<CategorizedSpectraListViewModel, CategorizedSpectraListItemViewModel>
 {
-	public CategorizedSpectraListItemViewModel(LazyLocalizationString header, ReferenceSpectrumListViewModel spectra, MessageDialogHostViewModel dialogHost, PopupHostViewModel popupHost)
+	public CategorizedSpectraListItemViewModel(LazyLocalizationString header, ReferenceSpectrumListViewModel spectra, MessageDialogHostViewModel dialogHost, Popup.PopupHostViewModel popupHost)
 	{
 		this.Header = header;
 		this.Spectra = spectra;
