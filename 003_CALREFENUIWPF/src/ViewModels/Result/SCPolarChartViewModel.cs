@@ -2,6 +2,7 @@ using Abt.Controls.SciChart;
 using Abt.Controls.SciChart.Model.DataSeries;
 using Abt.Controls.SciChart.Visuals.Annotations;
 using CALREFEN.Babel;
+using CALREFEN.Common.Constants;
 using CALREFEN.Math.Calculation;
 using CALREFEN.Toolkit.Product;
 using CALREFEN.Toolkit.Product.Theming;
@@ -320,19 +321,19 @@ namespace CALREFEN.UI.WPF.ViewModels.Result
             // not listed here plots nothing.
             switch (result.Error)
             {
-                case EvaluationError.Error:
+                case ToleranceLevel.Error:
                     _dataSeries.ErrorPoints.Append(result.Value.Real, result.Value.Imaginary);
                     break;
-                case EvaluationError.Warning:
+                case ToleranceLevel.Warning:
                     _dataSeries.WarningPoints.Append(result.Value.Real, result.Value.Imaginary);
                     break;
-                case EvaluationError.None:
+                case ToleranceLevel.OK:
                     _dataSeries.NominalPoints.Append(result.Value.Real, result.Value.Imaginary);
                     break;
-                case EvaluationError.OutOfSystemRange:
+                case ToleranceLevel.Invalid:
                     _dataSeries.InvalidPoints.Append(result.Value.Real, result.Value.Imaginary);
                     break;
-                case EvaluationError.Calculation:
+                case ToleranceLevel.Undetermined:
                     _dataSeries.UnknownPoints.Append(result.Value.Real, result.Value.Imaginary);
                     break;
             }
