@@ -14,4 +14,9 @@ internal static class EnumerableExtensions
         // sequence.
         return enumerable == null || !enumerable.Any();
     }
+
+    internal static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> enumerable) where T : class
+    {
+        return enumerable.Where(x => x != null);
+    }
 }

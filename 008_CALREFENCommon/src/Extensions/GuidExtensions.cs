@@ -27,5 +27,13 @@ namespace CALREFEN.Common.Extensions
         {
             return text.GenerateFromString();
         }
+
+        /// <summary>
+        /// Whether the Guid is <see cref="Guid.Empty"/>.
+        /// </summary>
+        public static bool IsEmpty(this Guid guid)
+        {
+            return guid == Guid.Empty;
+        }
     }
 }

@@ -12,5 +12,14 @@ namespace CALREFEN.Toolkit.Product
         // The result view items name these modes so.
         Auto = Automatic,
         Hidden = None,
+        Default = Automatic,
+        BuiltIn = Automatic,
+        ShowAutomaticTitle = Automatic,
+        CustomTitle = Custom,
+        CustomTitleText = Custom,
+        ShowCustomTitle = Custom,
+        Hide = None,
+        NoTitle = None,
+        CalrefenPortal = 3,
     }
 }

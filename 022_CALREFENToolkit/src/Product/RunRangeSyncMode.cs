@@ -16,5 +16,8 @@ namespace CALREFEN.Toolkit.Product
         [ShortName("RunRangeSyncMode_VisibleTimeRange_Short")]
         [Help("RunRangeSyncMode_VisibleTimeRange_Help")]
         VisibleTimeRange,
+        // The result view items name these modes so.
+        Cursor = RunAtOrBeforeCursorTime,
+        View = VisibleTimeRange,
     }
 }

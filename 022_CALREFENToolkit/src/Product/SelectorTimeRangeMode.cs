@@ -24,5 +24,19 @@ namespace CALREFEN.Toolkit.Product
         All,
         [Description("SelectorTimeRangeMode_Custom")]
         Custom,
+        [Description("SelectorTimeRangeMode_Today")]
+        Today,
+        [Description("SelectorTimeRangeMode_Last48Hours")]
+        Last48Hours,
+        [Description("SelectorTimeRangeMode_Last14Days")]
+        Last14Days,
+        [Description("SelectorTimeRangeMode_Last8Weeks")]
+        Last8Weeks,
+        [Description("SelectorTimeRangeMode_Last12Months")]
+        Last12Months,
+        [Description("SelectorTimeRangeMode_Last10Years")]
+        Last10Years,
+        [Description("SelectorTimeRangeMode_Last50Items")]
+        Last50Items,
     }
 }

@@ -15,5 +15,7 @@ namespace CALREFEN.Toolkit.Product
         Snapshot,
         [Description("SpectrumDeltaDisplay_Previous")]
         Previous,
+        [Description("SpectrumDeltaDisplay_Delta")]
+        Delta,
     }
 }

@@ -16,5 +16,12 @@ namespace CALREFEN.Toolkit.Product
         [ShortName("TimeAxisSyncMode_VisibleTimeRange_Short")]
         [Help("TimeAxisSyncMode_VisibleTimeRange_Help")]
         VisibleTimeRange,
+        // The result view items name these modes so.
+        None = BackwardFromCursorTime,
+        ScrollBar = BackwardFromCursorTime,
+        FixedDuration = BackwardFromCursorTime,
+        ToVisibleRange = VisibleTimeRange,
+        HostGrid = VisibleTimeRange,
+        SynchronizedToDiagram = VisibleTimeRange,
     }
 }

@@ -20,5 +20,9 @@ namespace CALREFEN.Toolkit.Product
         [Description("TrendClusteringMode_Length")]
         [Help("TrendClusteringMode_Length_Help")]
         Length,
+        [Description("TrendClusteringMode_CaptureTime")]
+        CaptureTime,
+        [Description("TrendClusteringMode_CounterpartResultValue")]
+        CounterpartResultValue,
     }
 }

@@ -20,5 +20,10 @@ namespace CALREFEN.Toolkit.Product
         ColumnGroup = 4,
         [Description("TrendGraphStyleKind_ColumnStacked")]
         ColumnStacked = 5,
+        // The result view items name these kinds so.
+        ValuesLines = Line,
+        Columns = Column,
+        Impulses = Stem,
+        MinMaxBand = Band,
     }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace CALREFEN.Toolkit.ResultView
 {
     /// <summary>
@@ -5,5 +7,9 @@ namespace CALREFEN.Toolkit.ResultView
     /// </summary>
     public interface IViewItemLiveDataSource
     {
+        /// <summary>
+        /// Stops delivering data to the view item with this instance id.
+        /// </summary>
+        void DetachViewItem(Guid viewItemInstanceId);
     }
 }

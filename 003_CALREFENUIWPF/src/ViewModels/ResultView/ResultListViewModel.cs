@@ -133,7 +133,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                                 {
                                     // This indexer result is used without a null check, unlike the
                                     // grouping above.
-                                    var inputs = (resultGraph[resultListResultItemViewModel.Model.ResultID].GetRootInputs());
+                                    var inputs = (resultGraph[resultListResultItemViewModel.Model.ResultID].GetRootInputs(false));
                                     resultListResultItemViewModel.Category = 
                                         inputs.Any() ? 
                                             new LocalizableText(false, "{0} / {1}", gr.Key, inputs.Select(r => r.Result.GetResultName()).JoinToLocalizableText(", ")) :

@@ -34,7 +34,7 @@ public class ResultViewItemPolarViewModel : ResultViewItemDataSourcedChartViewMo
 		Chart = new SCPolarChartViewModel
 		{
 			Theme = ThemeManager2.CreateIndividualTheme(nameof(ResultViewItemPolarViewModel),
-				ViewItemSettingReflector.GetThemeEntries(typeof(PolarViewItemSettings), themeOverrides: nameof(PolarViewItemSettings.ThemeOverrides))
+				ViewItemSettingReflector.GetThemeEntries(typeof(PolarViewItemSettings), themeOverridesPropertyName: nameof(PolarViewItemSettings.ThemeOverrides))
 					.Take(UserInterface.IsInProcess ? 2 : int.MaxValue)),
 			ContextPopup = ContextCommands
 		};

@@ -119,7 +119,7 @@ public class ResultViewItemProductSelectorViewModel : ResultViewItemDataSourcedR
 	public ResultViewItemProductSelectorViewModel(ResultViewItemViewModel item) : base(item)
 	{
 		_theme = ThemeManager2.CreateIndividualTheme(nameof(ResultViewItemProductSelectorViewModel),
-			ViewItemSettingReflector.GetThemeEntries(typeof(ProductSelectorViewItemSettings), themeOverrides: nameof(ProductSelectorViewItemSettings.ThemeOverrides))
+			ViewItemSettingReflector.GetThemeEntries(typeof(ProductSelectorViewItemSettings), themeOverridesPropertyName: nameof(ProductSelectorViewItemSettings.ThemeOverrides))
 				.Take(UserInterface.IsInProcess ? 2 : int.MaxValue));
 
 		// Product data depends only on the visible time range.

@@ -63,7 +63,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                 ViewItemSettingReflector
                     .GetThemeEntries(
                         typeof(ResultSelectorViewItemSettings),
-                        themeOverridesPropertyPath:
+                        themeOverridesPropertyName:
                         nameof(ResultSelectorViewItemSettings.ThemeOverrides)
                     )
                     .Take(UserInterface.IsInProcess ? 2 : int.MaxValue));

@@ -2,6 +2,7 @@ using CALREFEN.Math;
 using CALREFEN.Math.Calculation;
 using CALREFEN.Toolkit;
 using CALREFEN.Toolkit.Extensions;
+using CALREFEN.UI.WPF.Extensions;
 using CALREFEN.Toolkit.Model;
 using CALREFEN.Toolkit.Product;
 using CALREFEN.Toolkit.ResultView;

@@ -20,6 +20,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
         CurrentMeasurementPointChanged,
         SelectedMeasurementPointsChanged,
         SelectedRunChanged,
-        ResultGraphChanged
+        ResultGraphChanged,
+        CurrentAndSelectedMeasurementPointsChanged
     }
 }

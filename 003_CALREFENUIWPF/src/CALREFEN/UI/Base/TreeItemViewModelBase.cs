@@ -63,6 +63,11 @@ namespace CALREFEN.UI.Base
             }
         }
 
+        /// <summary>
+        /// Whether any item stands under this one.
+        /// </summary>
+        public bool HasItems => _subItems != null && _subItems.Count > 0;
+
         public bool IsSelected
         {
             get => _isSelected;

@@ -95,7 +95,7 @@ public static class ViewItemSettingReflector
     /// in-process, Garmerio, live-only and history-only filters. Properties with no matching
     /// attribute are skipped.
     /// </summary>
-    public static IEnumerable<IProperty> GetOptions(ViewItemSettingBase settings,
+    public static IEnumerable<IProperty> GetOptions(this ViewItemSettingBase settings,
         bool withLiveOnly, bool withHistoryOnly,
         string keyBabelPrefix = "ViewItemOptionLabel_",
         string categoryBabelPrefix = "ViewItemOptionCategory_",
@@ -163,7 +163,7 @@ public static class ViewItemSettingReflector
     /// one with no option attribute for this process, returns None and leaves the settings
     /// unchanged.
     /// </summary>
-    public static ViewItemOptionOnChange SetOption(ViewItemSettingBase settings, string propertyName, object? value)
+    public static ViewItemOptionOnChange SetOption(this ViewItemSettingBase settings, string propertyName, object? value)
     {
         var propertyInfo = settings.GetType().GetProperty(propertyName);
         if (propertyInfo == null)
