@@ -23,6 +23,8 @@ namespace CALREFEN.Toolkit.Product
 		YPosition,
 		[Description("MetaInfoViewItemContent_Custom")]
 		[ShortName("MetaInfoViewItemContent_Custom_Short")]
-		Custom
+		Custom,
+		// The meta info view item names it so.
+		CustomTemplate = Custom
 	}
 }

@@ -207,7 +207,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                     option.IsVisible = s.ShowAverageLine;
                     break;
                 case "ThemeEntryCategory_SigmaBand":
-                    option.IsVisible = s.SigmaDisplay.DisplayMode != SigmaDisplayMode.None;
+                    option.IsVisible = s.SigmaDisplay.DisplayMode != TrendSigmaDisplayMode.None;
                     break;
                 case "ThemeEntryCategory_TrendLine":
                     option.IsVisible = s.MainDataPointKind != ClusteredTrendDataPointKind.None && s.MainDataPointGraphStyle.TrendGraphStyleKind == TrendGraphStyleKind.Line;

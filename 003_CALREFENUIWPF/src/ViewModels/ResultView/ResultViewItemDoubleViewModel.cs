@@ -381,7 +381,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             {
                 Theme = CALREFEN.UI.WPF.Theming.ThemeManager2.CreateIndividualTheme(
                     "ResultViewItemDoubleViewModel.Value",
-                    Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(typeof(DoubleViewItemSettings), "DoubleBox", nameof(DoubleViewItemSettings.ValueThemeOverrides), ".", "ThemeEntryLabel_", "ThemeEntryCategory_")
+                    global::CALREFEN.Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(typeof(DoubleViewItemSettings), "DoubleBox", nameof(DoubleViewItemSettings.ValueThemeOverrides), ".", "ThemeEntryLabel_", "ThemeEntryCategory_")
                       .Take(UserInterface.IsInProcess ? 2 : int.MaxValue)),
             };
             this._trendValue = new AdtTrendChartViewModel(false)
@@ -389,7 +389,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                 ShowPoints = true,
                 Theme = CALREFEN.UI.WPF.Theming.ThemeManager2.CreateIndividualTheme(
                     "ResultViewItemDoubleViewModel.Trend",
-                    Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(typeof(DoubleViewItemSettings), "TrendChart", nameof(DoubleViewItemSettings.TrendThemeOverrides), ".", "ThemeEntryLabel_", "ThemeEntryCategory_")
+                    global::CALREFEN.Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(typeof(DoubleViewItemSettings), "TrendChart", nameof(DoubleViewItemSettings.TrendThemeOverrides), ".", "ThemeEntryLabel_", "ThemeEntryCategory_")
                       .Take(UserInterface.IsInProcess ? 2 : int.MaxValue)),
             };
         }

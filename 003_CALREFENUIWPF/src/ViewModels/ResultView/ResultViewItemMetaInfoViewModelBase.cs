@@ -36,7 +36,7 @@ string? _documentTemplate;
 protected ResultViewItemMetaInfoViewModelBase(ResultViewItemViewModel item) : base(item)
    {
    Theme = Theming.ThemeManager2.CreateIndividualTheme(nameof(ResultViewItemMetaInfoViewModel),
-                                                       Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(typeof(Toolkit.Product.MetaInfoViewItemSettings)));
+                                                       global::CALREFEN.Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(typeof(Toolkit.Product.MetaInfoViewItemSettings)));
    // Historical mode waits for both the selected results and a current measurement point; live
    // mode only needs the result selection.
    OptionalHistoricalSelection = null;
@@ -97,7 +97,7 @@ protected override void DoUpdateDisplay()
       return;
       }
 
-   VerticalAlignment = _verticalContentAlignment;
+   VerticalAlignment = (VerticalAlignment)_verticalContentAlignment;
 
    // Only CustomTemplate uses the user's template; every other content kind renders its own
    // default tag text through the same tag substitution.

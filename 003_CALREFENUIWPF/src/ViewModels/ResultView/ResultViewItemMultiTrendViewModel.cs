@@ -22,7 +22,7 @@ public ResultViewItemMultiTrendViewModel(ResultViewItemViewModel item) : base(it
    {
    // In-process hosts expose only the first two theme entries of the chart; other hosts get all of
    // them.
-   Chart = new AdtTrendChartViewModel(true) { IndividualResultStyles = true, Theme = Theming.ThemeManager2.CreateIndividualTheme(nameof(ResultViewItemMultiTrendViewModel), Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(typeof(Toolkit.Product.MultiTrendViewItemSettings), "MultiTrendChart")
+   Chart = new AdtTrendChartViewModel(true) { IndividualResultStyles = true, Theme = Theming.ThemeManager2.CreateIndividualTheme(nameof(ResultViewItemMultiTrendViewModel), global::CALREFEN.Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(typeof(Toolkit.Product.MultiTrendViewItemSettings), "MultiTrendChart")
                                                                                                                                    .Take(Toolkit.UserInterface.IsInProcess ? 2 : Int32.MaxValue)) };
    }
 
@@ -234,7 +234,7 @@ protected override bool UpdateOrFilterThemeEntry(Toolkit.Product.Theming.ThemeEn
       {
       var label = entry.Type == typeof(Double) ? "ThemeEntryLabel_SnapshotLineThickness" : "ThemeEntryLabel_SnapshotColor";
       entry.DisplayName = label;
-      entry.Category = snap.GetLocalizableResultNameWithPelbeVelCategory(true).LocalizedValue;
+      entry.Category = snap.GetLocalizableResultNameWithPelbeVelCategory(true).LocalizedValue?.ToString();
       }
 
    return true;

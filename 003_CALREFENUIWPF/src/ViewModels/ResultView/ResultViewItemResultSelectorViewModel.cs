@@ -186,7 +186,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             switch (_titleModel.ChartTitleMode)
             {
                 case ChartTitleMode.Default:
-                    Title = nameof(LocalizableString.ViewItem_ResultSelector_DefaultTitle).ToLocalizableText();
+                    Title = "ViewItem_ResultSelector_DefaultTitle".ToLocalizableText();
                     break;
                 case ChartTitleMode.Custom:
                     Title = new LazyLocalizationString(_titleModel.CustomTitle);

@@ -650,7 +650,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             if (source != null)
             {
                 entry.DisplayName = entry.Type == typeof(double) ? "ThemeEntryLabel_SnapshotLineThickness" : "ThemeEntryLabel_SnapshotColor";
-                entry.Category = source.GetLocalizableResultNameWithPelbeVelCategory().LocalizedValue;
+                entry.Category = source.GetLocalizableResultNameWithPelbeVelCategory().LocalizedValue?.ToString();
             }
             return true;
         }
@@ -676,7 +676,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             Spectrum.DefaultLimits = EffectiveResultDescriptions.Select(x => resultGraph?[x.ResultID]?.EvaluationDescription as SpectralEvaluationDescription).Where(x => x != null).ToDictionary(x => x.Result.ResultID);
             Spectrum.Title = ComputeTitle(spectrumSettings.Title);
             Spectrum.Legend.IsVisible = spectrumSettings.ShowLegend;
-            Spectrum.Theme.LoadLocalValuesFromSerializedDictionary(spectrumSettings.ThemeOverrides);
+            Spectrum.Theme.LoadLocalValuesFromSerializedDictionary(spectrumSettings.ThemeOverrides, true);
             
             UpdateAssociatedResults();
             // The snapshot is restored after the settings apply, so the legend reflects the new

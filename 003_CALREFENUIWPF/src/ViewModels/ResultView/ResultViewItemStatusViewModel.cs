@@ -92,7 +92,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             // The individual theme is built from the entries declared on StatusViewItemSettings;
             // when the interface runs in process only the first entry is taken.
             Theme = UI.WPF.Theming.ThemeManager2.CreateIndividualTheme(nameof(ResultViewItemStatusViewModel),
-                Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(
+                global::CALREFEN.Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(
                         typeof(StatusViewItemSettings),
                         null,
                         nameof(StatusViewItemSettings.ThemeOverrides))

@@ -100,7 +100,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             // The theme is built from the entries under StringResult on StringViewItemSettings; in
             // process only the first entry is used.
             Theme = ThemeManager2.CreateIndividualTheme(nameof(ResultViewItemStringViewModel),
-                Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(
+                global::CALREFEN.Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(
                         typeof(StringViewItemSettings),
                         nameof(StringViewItemSettings.StringResult),
                         nameof(StringViewItemSettings.ThemeOverrides))

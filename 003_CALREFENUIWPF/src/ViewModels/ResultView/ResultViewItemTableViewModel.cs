@@ -275,7 +275,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             Table = new TableViewModel
             {
                 Theme = UI.WPF.Theming.ThemeManager2.CreateIndividualTheme(nameof(ResultViewItemTableViewModel), 
-                    Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(
+                    global::CALREFEN.Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(
                         typeof(TableViewItemSettings),
                         nameof(TableViewItemSettings.TableResult),
                         nameof(TableViewItemSettings.ThemeOverrides)))

@@ -97,7 +97,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             DateTime dateTime)
         {
             dateTime = dateTime.ToUniversalTime();
-            var minTimeDiff = Math.Abs(TimeSpan.MaxValue.Ticks);
+            var minTimeDiff = System.Math.Abs(TimeSpan.MaxValue.Ticks);
             TimeRangeSelectorViewItemUnitData bestUnit = null;
             // Walks units in list order and stops at the first one farther away than the previous
             // one, so the list must be sorted by EndTime. With a sorted list the distance falls
@@ -105,7 +105,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             // loop throws before the null-conditional below is reached.
             foreach (var unit in _pdUnits)
             {
-                var timeDiff = Math.Abs((unit.EndTime - dateTime).Ticks);
+                var timeDiff = System.Math.Abs((unit.EndTime - dateTime).Ticks);
                 // Ties do not stop the walk, so of two units equally near the later one in list
                 // order wins.
                 if (timeDiff > minTimeDiff)
@@ -460,11 +460,11 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                         }
                     },
                     false,
-                    defaultBehavior: DialogBehavior.Default);
+                    behavior: DialogBehavior.Default);
             }
             else
             {
-                OverrideTimeRange = new SelectorTimeRange(mode);
+                OverrideTimeRange = new SelectorTimeRange(mode, null, null);
             }
         }
 
