@@ -185,7 +185,7 @@ public class ResultViewItemPolarViewModel : ResultViewItemDataSourcedChartViewMo
 		var polarViewItemSettings = (PolarViewItemSettings)settings;
 
 		// The title font size option is hidden when there is no title or the title mode is None.
-		if (option.Name == "Polar." + nameof(PolarViewItemSettings.TitleFontSize))
+		if (option.Name == "Polar." + "TitleFontSize")
 			option.IsVisible = polarViewItemSettings.Title != null && polarViewItemSettings.Title.ChartTitleMode != ChartTitleMode.None;
 	}
 

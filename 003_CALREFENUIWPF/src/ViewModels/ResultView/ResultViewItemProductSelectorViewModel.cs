@@ -62,6 +62,11 @@ public class ResultViewItemProductSelectorProductListViewModel : ListViewModelBa
 				.Select(x => new ResultViewItemProductSelectorProductListItemViewModel(x)));
 	}
 
+	/// <summary>
+	/// Deselects every product; the context menu's "Clear Selection" runs it.
+	/// </summary>
+	public System.Windows.Input.ICommand ClearSelectionCommand => new RelayCommand(ClearSelection);
+
 
 	private ListCollectionView _categorizedProducts;
 
@@ -232,7 +237,7 @@ public class ResultViewItemProductSelectorViewModel : ResultViewItemDataSourcedR
 		var productList = ProductList;
 		// "Clear Selection" is added only while something is selected.
 		if (productList != null && productList.SelectedItems.Any())
-			ContextCommands.AddItem(new ContextCommandModel("Clear Selection".ToLocalizableText(), productList.ClearSelectionCommand, imageResourceKey: "ProductSelector.ClearSelectionIcon"));
+			ContextCommands.AddItem(new ContextCommandModel("Clear Selection".ToLocalizableText(), productList.ClearSelectionCommand, iconKey: "ProductSelector.ClearSelectionIcon"));
 	}
 
 	#region Overrides of ResultViewItemViewModelBase

@@ -102,7 +102,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             Theme = ThemeManager2.CreateIndividualTheme(nameof(ResultViewItemStringViewModel),
                 global::CALREFEN.Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(
                         typeof(StringViewItemSettings),
-                        nameof(StringViewItemSettings.StringResult),
+                        "StringResult",
                         nameof(StringViewItemSettings.ThemeOverrides))
                     .Take(UserInterface.IsInProcess ? 1 : int.MaxValue));
         }

@@ -277,7 +277,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                 Theme = UI.WPF.Theming.ThemeManager2.CreateIndividualTheme(nameof(ResultViewItemTableViewModel), 
                     global::CALREFEN.Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(
                         typeof(TableViewItemSettings),
-                        nameof(TableViewItemSettings.TableResult),
+                        "TableResult",
                         nameof(TableViewItemSettings.ThemeOverrides)))
             };
         }

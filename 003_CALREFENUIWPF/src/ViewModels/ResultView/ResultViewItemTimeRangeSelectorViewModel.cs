@@ -860,23 +860,23 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                 new SCLineGraphViewModel()
                 {
                     Data = dsRunsEven,
-                    StrokeColorThemeEntryKey = nameof(TimeRangeSelectorViewItemSettings.EvenRunsColor),
-                    StrokeThicknessThemeEntryKey = nameof(TimeRangeSelectorViewItemSettings.RunsLineThickness),
+                    StrokeColorThemeEntryKey = "EvenRunsColor",
+                    StrokeThicknessThemeEntryKey = "RunsLineThickness",
                     ResamplingMode = ResamplingMode.Auto,
                     Antialiasing = false,
                 },
                 new SCLineGraphViewModel()
                 {
                     Data = dsRunsUneven,
-                    StrokeColorThemeEntryKey = nameof(TimeRangeSelectorViewItemSettings.UnevenRunsColor),
-                    StrokeThicknessThemeEntryKey = nameof(TimeRangeSelectorViewItemSettings.RunsLineThickness),
+                    StrokeColorThemeEntryKey = "UnevenRunsColor",
+                    StrokeThicknessThemeEntryKey = "RunsLineThickness",
                     ResamplingMode = ResamplingMode.Auto,
                     Antialiasing = false,
                 },
                 new SCStemGraphViewModel()
                 {
                     Data = dsLoadEndsEven,
-                    StrokeColorThemeEntryKey = nameof(TimeRangeSelectorViewItemSettings.EvenRunsColor),
+                    StrokeColorThemeEntryKey = "EvenRunsColor",
                     StrokeThickness = 1,
                     ResamplingMode = ResamplingMode.Auto,
                     Antialiasing = false,
@@ -884,7 +884,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                 new SCStemGraphViewModel()
                 {
                     Data = dsLoadEndsUneven,
-                    StrokeColorThemeEntryKey = nameof(TimeRangeSelectorViewItemSettings.UnevenRunsColor),
+                    StrokeColorThemeEntryKey = "UnevenRunsColor",
                     StrokeThickness = 1,
                     ResamplingMode = ResamplingMode.Auto,
                     Antialiasing = false,
@@ -892,7 +892,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                 new SCStemGraphViewModel()
                 {
                     Data = dsInvalids,
-                    StrokeColorThemeEntryKey = nameof(TimeRangeSelectorViewItemSettings.InvalidColor),
+                    StrokeColorThemeEntryKey = "InvalidColor",
                     StrokeThickness = 1,
                     ResamplingMode = ResamplingMode.Auto,
                     Antialiasing = false,
@@ -900,7 +900,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                 new SCStemGraphViewModel()
                 {
                     Data = dsWarnings,
-                    StrokeColorThemeEntryKey = nameof(TimeRangeSelectorViewItemSettings.WarningColor),
+                    StrokeColorThemeEntryKey = "WarningColor",
                     StrokeThickness = 1,
                     ResamplingMode = ResamplingMode.Auto,
                     Antialiasing = false,
@@ -908,7 +908,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                 new SCStemGraphViewModel()
                 {
                     Data = dsErrors,
-                    StrokeColorThemeEntryKey = nameof(TimeRangeSelectorViewItemSettings.ErrorColor),
+                    StrokeColorThemeEntryKey = "ErrorColor",
                     StrokeThickness = 1,
                     ResamplingMode = ResamplingMode.Auto,
                     Antialiasing = false,
