@@ -35,7 +35,7 @@ string? _documentTemplate;
 
 protected ResultViewItemMetaInfoViewModelBase(ResultViewItemViewModel item) : base(item)
    {
-   Theme = Theming.ThemeManager2.CreateIndividualTheme(nameof(ResultViewItemMetaInfoViewModel),
+   Theme = Theming.ThemeManager2.CreateIndividualTheme("ResultViewItemMetaInfoViewModel",
                                                        global::CALREFEN.Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(typeof(Toolkit.Product.MetaInfoViewItemSettings)));
    // Historical mode waits for both the selected results and a current measurement point; live
    // mode only needs the result selection.
@@ -104,7 +104,7 @@ protected override void DoUpdateDisplay()
    if(_content == Toolkit.Product.MetaInfoViewItemContent.CustomTemplate)
       Document = CreateDocument(_documentTemplate);
    else
-      Document = CreateDocument(_content.ToDefaultFormattedTag());
+      Document = CreateDocument(Toolkit.Product.MetaInfoViewItemContentExtensions.ToDefaultFormattedTag(_content));
    }
 
 string? CreateDocument(string? template)
