@@ -22,4 +22,9 @@ internal static class EnumerableExtensions
     {
         return enumerable.Append(item);
     }
+
+    internal static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T> enumerable) where T : class
+    {
+        return enumerable.Where(x => x != null);
+    }
 }

@@ -1,8 +1,12 @@
+using System;
+using System.ServiceModel;
+
 namespace CALREFEN.Toolkit.ResultView
 {
     /// <summary>
     /// A data source that delivers the newest data of a view item while measuring.
     /// </summary>
+    [ServiceContract]
     public interface IViewItemLiveDataSource
     {
         /// <summary>
@@ -14,5 +18,11 @@ namespace CALREFEN.Toolkit.ResultView
         /// Marks the data of every view item as seen.
         /// </summary>
         void ResetHasNewLiveData();
+
+        /// <summary>
+        /// Stops delivering data to the view item with this instance id.
+        /// </summary>
+        [OperationContract]
+        void DetachViewItem(Guid viewItemInstanceId);
     }
 }

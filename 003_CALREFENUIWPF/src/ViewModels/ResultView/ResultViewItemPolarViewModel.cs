@@ -34,7 +34,7 @@ public class ResultViewItemPolarViewModel : ResultViewItemDataSourcedChartViewMo
 		Chart = new SCPolarChartViewModel
 		{
 			Theme = ThemeManager2.CreateIndividualTheme(nameof(ResultViewItemPolarViewModel),
-				ViewItemSettingReflector.GetThemeEntries(typeof(PolarViewItemSettings), themeOverrides: nameof(PolarViewItemSettings.ThemeOverrides))
+				ViewItemSettingReflector.GetThemeEntries(typeof(PolarViewItemSettings), themeOverridesPropertyName: nameof(PolarViewItemSettings.ThemeOverrides))
 					.Take(UserInterface.IsInProcess ? 2 : int.MaxValue)),
 			ContextPopup = ContextCommands
 		};
@@ -185,7 +185,7 @@ public class ResultViewItemPolarViewModel : ResultViewItemDataSourcedChartViewMo
 		var polarViewItemSettings = (PolarViewItemSettings)settings;
 
 		// The title font size option is hidden when there is no title or the title mode is None.
-		if (option.Name == "Polar." + nameof(PolarViewItemSettings.TitleFontSize))
+		if (option.Name == "Polar." + "TitleFontSize")
 			option.IsVisible = polarViewItemSettings.Title != null && polarViewItemSettings.Title.ChartTitleMode != ChartTitleMode.None;
 	}
 
