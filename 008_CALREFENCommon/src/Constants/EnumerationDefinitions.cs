@@ -441,7 +441,7 @@ namespace CALREFEN.Common.Constants
   /// <see cref="OphCorrectionChainStatusFlags"/>, <see cref="OphMeasurementDataStatusFlags"/>
   /// </summary>
   [Flags]
-  public enum SpectralStatusFlags : uint
+  public enum SpectralStatusFlags : ulong
   {
     /// <summary>
     /// indicates that none of the flags was raised
@@ -649,6 +649,12 @@ namespace CALREFEN.Common.Constants
     /// </summary>
     [Description(@"Unsafe_reflection feedback without maximum reference")]
     RfbWoMaxRef = 0x80000000,
+
+    /// <summary>
+    /// indicates that the spectrum was changed after its measurement
+    /// </summary>
+    [Description(@"Manipulated")]
+    Manipulated = 0x100000000,
 
     // Names callers use for the flags above.
     [Description("None")]

@@ -64,5 +64,10 @@ namespace CALREFEN.Toolkit.Product
         // The view type editor names the X-over-Y chart, one result in each of its two slots, so.
         [Description("ViewItemName_XY")]
         OutputLineChart = XY,
+        // The view editor names that chart, whose results come from two result lists, so.
+        [Description("ViewItemName_XY")]
+        ResultList = XY,
+        // The view editor's "no type chosen yet".
+        None = Unknown,
     }
 }

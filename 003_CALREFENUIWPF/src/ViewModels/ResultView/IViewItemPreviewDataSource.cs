@@ -7,7 +7,8 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
     /// results (the product editor's preview); the result view asks it for data also outside history.
     /// </summary>
     public interface IViewItemPreviewDataSource : IClusteredTrendViewItemDataSource, IDoubleViewItemDataSource, IMultiTrendViewItemDataSource,
-        IPolarViewItemDataSource, IProductSelectorViewItemDataSource, IResultSelectorViewItemDataSource, ISpectrumViewItemDataSource
+        IPolarViewItemDataSource, IProductSelectorViewItemDataSource, IResultSelectorViewItemDataSource, ISpectrumViewItemDataSource,
+        IStatusViewItemDataSource, IStringViewItemDataSource, ITimeRangeSelectorViewItemDataSource, ITrendViewItemDataSource
     {
     }
 }

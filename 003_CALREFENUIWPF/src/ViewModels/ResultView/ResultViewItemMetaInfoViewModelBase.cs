@@ -35,7 +35,7 @@ string? _documentTemplate;
 
 protected ResultViewItemMetaInfoViewModelBase(ResultViewItemViewModel item) : base(item)
    {
-   Theme = Theming.ThemeManager2.CreateIndividualTheme("ResultViewItemMetaInfoViewModel",
+   Theme = global::CALREFEN.UI.WPF.Theming.ThemeManager2.CreateIndividualTheme("ResultViewItemMetaInfoViewModel",
                                                        global::CALREFEN.Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(typeof(Toolkit.Product.MetaInfoViewItemSettings)));
    // Historical mode waits for both the selected results and a current measurement point; live
    // mode only needs the result selection.

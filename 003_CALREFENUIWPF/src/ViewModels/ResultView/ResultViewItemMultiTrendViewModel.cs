@@ -22,7 +22,7 @@ public ResultViewItemMultiTrendViewModel(ResultViewItemViewModel item) : base(it
    {
    // In-process hosts expose only the first two theme entries of the chart; other hosts get all of
    // them.
-   Chart = new AdtTrendChartViewModel(true) { IndividualResultStyles = true, Theme = Theming.ThemeManager2.CreateIndividualTheme(nameof(ResultViewItemMultiTrendViewModel), global::CALREFEN.Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(typeof(Toolkit.Product.MultiTrendViewItemSettings), "MultiTrendChart")
+   Chart = new AdtTrendChartViewModel(true) { IndividualResultStyles = true, Theme = global::CALREFEN.UI.WPF.Theming.ThemeManager2.CreateIndividualTheme(nameof(ResultViewItemMultiTrendViewModel), global::CALREFEN.Platform.Windows.Toolkit.Product.ViewItemSettingReflector.GetThemeEntries(typeof(Toolkit.Product.MultiTrendViewItemSettings), "MultiTrendChart")
                                                                                                                                    .Take(Toolkit.UserInterface.IsInProcess ? 2 : Int32.MaxValue)) };
    }
 

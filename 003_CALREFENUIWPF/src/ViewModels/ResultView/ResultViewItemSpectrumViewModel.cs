@@ -563,29 +563,29 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                     // map, matching the fetch rule above.
                     option.IsVisible = EffectiveResultDescriptions.Count == 1 && EffectiveResultDescription.ResultType == ResultType.Scalar && !isResultMapped;
                     break;
-                case nameof(SpectrumViewItemSettings.Spectrum) + "." + nameof(ISpectrumSettings.TitleFontSize):
-                case nameof(SpectrumViewItemSettings.Spectrum) + "." + nameof(ISpectrumSettings.TitleColor):
-                case nameof(SpectrumViewItemSettings.Spectrum) + "." + nameof(ISpectrumSettings.TitleBackgroundColor):
+                case "TitleFontSize":
+                case "TitleColor":
+                case "TitleBackgroundColor":
                     option.IsVisible = (spectrumViewSettings.Title != null && spectrumViewSettings.Title.ChartTitleMode != ChartTitleMode.Hidden) || (spectrumViewSettings.DeltaDisplay != SpectrumDeltaDisplay.None  && spectrumViewSettings.DeltaTitle != null && spectrumViewSettings.DeltaTitle.ChartTitleMode != ChartTitleMode.Hidden);
                     break;
-                case nameof(SpectrumViewItemSettings.Spectrum) + "." + nameof(ISpectrumSettings.LegendFontSize):
+                case "LegendFontSize":
                     option.IsVisible = spectrumViewSettings.ShowLegend;
                     break;
-                case nameof(SpectrumViewItemSettings.Spectrum) + "." + nameof(ISpectrumSettings.PreviousOpacity):
+                case "PreviousOpacity":
                     option.IsVisible = spectrumViewSettings.ShowPrevious;
                     break;
-                case nameof(SpectrumViewItemSettings.Spectrum) + "." + nameof(ISpectrumSettings.XAxisAnnotationLabelFontSize):
-                case nameof(SpectrumViewItemSettings.Spectrum) + "." + nameof(ISpectrumSettings.XAxisAnnotationLineThickness):
-                case nameof(SpectrumViewItemSettings.Spectrum) + "." + nameof(ISpectrumSettings.XAxisAnnotationLineColor):
-                case nameof(SpectrumViewItemSettings.Spectrum) + "." + nameof(ISpectrumSettings.XAxisAnnotationLabelBackgroundColor):
-                case nameof(SpectrumViewItemSettings.Spectrum) + "." + nameof(ISpectrumSettings.XAxisAnnotationLabelColor):
+                case "XAxisAnnotationLabelFontSize":
+                case "XAxisAnnotationLineThickness":
+                case "XAxisAnnotationLineColor":
+                case "XAxisAnnotationLabelBackgroundColor":
+                case "XAxisAnnotationLabelColor":
                     option.IsVisible = _associatedResultDescriptions != null && _associatedResultDescriptions.Any(x => x.ResultTypeExtendedInfo is ResultTypeScalarExtendedInfo resultTypeScalarExtendedInfo && resultTypeScalarExtendedInfo.SpectrumAnnotation.HasFlag(SpectrumAnnotationFlags.XAxis));
                     break;
-                case nameof(SpectrumViewItemSettings.Spectrum) + "." + nameof(ISpectrumSettings.YAxisAnnotationLabelFontSize):
-                case nameof(SpectrumViewItemSettings.Spectrum) + "." + nameof(ISpectrumSettings.YAxisAnnotationLineThickness):
-                case nameof(SpectrumViewItemSettings.Spectrum) + "." + nameof(ISpectrumSettings.YAxisAnnotationLineColor):
-                case nameof(SpectrumViewItemSettings.Spectrum) + "." + nameof(ISpectrumSettings.YAxisAnnotationLabelBackgroundColor):
-                case nameof(SpectrumViewItemSettings.Spectrum) + "." + nameof(ISpectrumSettings.YAxisAnnotationLabelColor):
+                case "YAxisAnnotationLabelFontSize":
+                case "YAxisAnnotationLineThickness":
+                case "YAxisAnnotationLineColor":
+                case "YAxisAnnotationLabelBackgroundColor":
+                case "YAxisAnnotationLabelColor":
                     option.IsVisible = _associatedResultDescriptions != null && _associatedResultDescriptions.Any(x => x.ResultTypeExtendedInfo is ResultTypeScalarExtendedInfo resultTypeScalarExtendedInfo && resultTypeScalarExtendedInfo.SpectrumAnnotation.HasFlag(SpectrumAnnotationFlags.YAxis));
                     break;
             }

@@ -15,6 +15,7 @@ namespace CALREFEN.UI.Base
     {
         private UIObservableCollection<TItem> _items = new UIObservableCollection<TItem>();
         private TItem _selectedItem;
+        private TItem _currentItem;
         private ListSelectionMode _selectionMode = ListSelectionMode.Single;
         private bool _isUpdatingSelection;
 
@@ -106,6 +107,22 @@ namespace CALREFEN.UI.Base
                 }
 
                 UpdateSelection();
+            }
+        }
+
+        /// <summary>
+        /// The item that has the focus, selected or not.
+        /// </summary>
+        public TItem CurrentItem
+        {
+            get => _currentItem;
+            set
+            {
+                if (ReferenceEquals(value, _currentItem))
+                    return;
+
+                _currentItem = value;
+                OnPropertyChanged(nameof(CurrentItem));
             }
         }
 

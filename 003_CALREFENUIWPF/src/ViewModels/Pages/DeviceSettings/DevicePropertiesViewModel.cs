@@ -122,7 +122,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings
         /// <param name="popupHost">The current popup host view model.</param>
         public DevicePropertiesViewModel(IDevicePropertiesPage page, UnitParameter model, string measurementSystemName, bool groupIsInitialized,
             Action<DevicePropertiesViewModel> onInitDeinitOrChangeProfile, IEquipmentParameterProvider equipmentParameterProvider, IControlProvider controlProvider, IReferencingControl referencingControl,
-            string resetLampHoursAction, string changeDeviceCalibrationAction, MessageDialogHostViewModel dialogHost, PopupHostViewModel popupHost)
+            string resetLampHoursAction, string changeDeviceCalibrationAction, MessageDialogHostViewModel dialogHost, Popup.PopupHostViewModel popupHost)
         {
             Page = page;
             ResetLampHoursAction = resetLampHoursAction;
@@ -397,7 +397,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings
         /// <summary>
         /// The popup host.
         /// </summary>
-        public PopupHostViewModel PopupHost { get; }
+        public Popup.PopupHostViewModel PopupHost { get; }
 
         /// <summary>
         /// Gets/sets if a re-inititalazion is required after save

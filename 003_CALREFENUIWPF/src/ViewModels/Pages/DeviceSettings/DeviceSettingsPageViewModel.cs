@@ -42,7 +42,7 @@ public class DeviceSettingsPageViewModel : HeaderedPageViewModelBase, IDevicePro
 
     public MessageDialogHostViewModel DialogHost { get; }
 
-    public PopupHostViewModel PopupHost { get; }
+    public Popup.PopupHostViewModel PopupHost { get; }
 
     public DeviceTreeViewModel Devices { get; }
 
@@ -206,7 +206,7 @@ public class DeviceSettingsPageViewModel : HeaderedPageViewModelBase, IDevicePro
                                        string resetLampHoursAction,
                                        string changeDeviceCalibrationAction,
                                        MessageDialogHostViewModel dialogHost,
-                                       PopupHostViewModel popupHost)
+                                       Popup.PopupHostViewModel popupHost)
     {
         ResetLampHoursAction = resetLampHoursAction;
         ChangeDeviceCalibrationAction = changeDeviceCalibrationAction;

@@ -620,7 +620,7 @@ public class SupportRequestListItemViewModel : ListItemViewModelBase<SupportRequ
                 {
                     ErrorLogViewModel.Instance.AddError("SetUserComment failed", ex);
                 }
-            }, Model.UserComment, acceptsReturn: true);
+            }, Model.UserComment);
     }
 
     public ICommand EditConfigCommand { get; }

@@ -61,8 +61,8 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView.EditViewItem
         #endregion
 
         /// <summary>
-        /// Applies the changed option named in e; returns true unless the result reports
-        /// Unsatisfied, and false when the content is not a result view.
+        /// Applies the changed option named in e; returns true, and false when the content is not a
+        /// result view.
         /// </summary>
         public bool SaveTo(ResultViewItemViewModel model,PropertyChangedEventArgs e)
         {
@@ -74,7 +74,8 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView.EditViewItem
                 using (Options.SuspendApplyFilterAndSort())
                 {
                     // The full option list is passed along with the changed property.
-                    hasChanges|=result.SetOption(e.PropertyName, property: _properties.FirstOrDefault(x => x.Name == e.PropertyName),options: _properties) != ResultViewItemModelBase.SetResult.Unsatisfied;
+                    result.SetOption(e.PropertyName, _properties.FirstOrDefault(x => x.Name == e.PropertyName), _properties);
+                    hasChanges = true;
                 }
             }
 

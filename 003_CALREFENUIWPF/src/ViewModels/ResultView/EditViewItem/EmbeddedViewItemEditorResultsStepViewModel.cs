@@ -18,11 +18,11 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView.EditViewItem
 
     public EmbeddedViewItemEditorResultsStepViewModel() : base("ViewItemEditorStepLabel_Results")
     {
-      Results = new ResultListViewModel(null);
+      Results = new ResultListViewModel((ResultGraph)null);
 
       // The flag lives in the property editor as a boolean defaulting to false, so edits there and
       // through the property stay in step.
-      Properties.Properties.Update(new SimpleProperty("IsDynamicResultSelectionEnabled", typeof(bool), false) { Description = "IsDynamicResultSelectionEnabled_Description" });
+      Properties.Properties.Update(new[] { new SimpleProperty("IsDynamicResultSelectionEnabled", typeof(bool), false) { Description = "IsDynamicResultSelectionEnabled_Description" } });
       Properties.Properties.PropertyModified += OnPropertyModified;
     }
 

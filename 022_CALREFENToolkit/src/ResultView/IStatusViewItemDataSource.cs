@@ -1,0 +1,9 @@
+using CALREFEN.Toolkit.Product;
+
+namespace CALREFEN.Toolkit.ResultView
+{
+    public interface IStatusViewItemDataSource
+    {
+        StatusViewItemData GetStatusViewItemData(StatusChannel channel);
+    }
+}
