@@ -1,7 +1,14 @@
+using System;
 using System.IO;
+using System.Linq;
+using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
+using CALREFEN.Driver;
+using CALREFEN.Driver.Spectrometer.Simulation.Devices;
 using CALREFEN.IO.INI;
+using CALREFEN.Math.Calculation;
 using CALREFEN.Math.Compensation;
+using CALREFEN.Referencing;
 using Xunit;
 
 namespace Robotics.Tests
@@ -52,6 +59,41 @@ namespace Robotics.Tests
 			Assert.Equal(0.0, sample.Data[0][0], 6);
 			Assert.Equal(0.259637, sample.Data[0][1], 6);
 			Assert.Equal(2.0, sample.Data[0][2], 6);
+		}
+
+		/// <summary>
+		/// The referencing service runs the internal reference (the dark, i.e. the internal minimum
+		/// reference) of the simulated single beam unit, merges its two sources and takes it on.
+		/// </summary>
+		[Fact]
+		public void InternalReference_OnTheSimulatedSingleBeamUnit_IsUsedAndHoldsTheMeasuredSpectrum()
+		{
+			var device = SimCoronaVisNirSingleBeamDevice.CreateInstance();
+			device.Init();
+			var unit = device.MeasurementUnits.OfType<ISpectralMeasurementUnit>().First();
+			var service = new CalrefenReferencingService("Referencing", new IMeasurementUnit[] { unit });
+			service.Init();
+
+			var result = Assert.IsType<SpectralReferenceMeasurementResult>(service.InternalReference(unit.Name, ReferencingServiceExecutionContextFlags.Normal));
+
+			Assert.True(result.Used, result.ExceptionMessage);
+			Assert.Equal(ReferenceMeasurementType.Internal, result.ReferenceMeasurementType);
+			var spectrum = Assert.IsAssignableFrom<ISpectrumResult>(Assert.Single(result.Results)).Value;
+			Assert.Equal(SpectralOperationBehavior.Dark, spectrum.ExtendedInfo.OperationBehaviour);
+			Assert.NotEmpty(spectrum.Data[0]);
+			Assert.Same(result, Assert.Single(service.GetReferences(unit.Name)));
+		}
+
+		[Fact]
+		public void InternalReference_BeforeTheServiceIsInitialized_IsRefused()
+		{
+			var device = SimCoronaVisNirSingleBeamDevice.CreateInstance();
+			device.Init();
+			var unit = device.MeasurementUnits.OfType<ISpectralMeasurementUnit>().First();
+			var service = new CalrefenReferencingService("Referencing", new IMeasurementUnit[] { unit });
+
+			Assert.Throws<InvalidOperationException>(() => service.InternalReference(unit.Name, ReferencingServiceExecutionContextFlags.Normal));
+			Assert.False(service.IsBusy);
 		}
 	}
 }

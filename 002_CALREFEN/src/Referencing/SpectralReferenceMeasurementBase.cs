@@ -196,7 +196,6 @@ namespace CALREFEN.Referencing
 			}
 			catch (Exception ex)
 			{
-System.Console.WriteLine("PROBE1 " + ex);
 				Logger.Error(GetLoggingCatecory(),
 					$"Exception on {nameof(PerformAllReferenceMeasurementSteps)}(): {ex.GetWellFormatedExceptionTree()}");
 				LastException = new ReferenceMeasurementException(

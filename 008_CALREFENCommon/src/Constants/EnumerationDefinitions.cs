@@ -148,7 +148,9 @@ namespace CALREFEN.Common.Constants
     Pb = Default,
     [LocalizedDescription("CALREFEN.Common.ModuleResultMode_DefaultInclRelativePower")]
     RelativePower = DefaultPlusRelativePower,
-    ReferenceMeasurement = SameChannelsForRefMeas,
+    // A reference measurement takes every compensation step: with the flat-area interpolation that
+    // it asks for, only this form hands the merged (interlinked) spectra on.
+    ReferenceMeasurement = CompensationSteps,
   }
 
   /// <summary>
@@ -303,11 +305,13 @@ namespace CALREFEN.Common.Constants
     // reference the internal maximum reference.
     Reference = MaximumReferenceMeasurementBehaviourIntern,
     // The single shots the reference maps take: the integration time shot on the external maximum,
-    // the one on the external minimum, the chopped (dark) shot, and the inline shot: a sample
-    // measurement taken as the pseudo reference, which the internal referencing repeats.
+    // the one on the external minimum, the chopped shot over the reference beam (the internal
+    // maximum reference, whose integration time the sequential double beam adapts), and the inline
+    // shot: the dark, i.e. the internal minimum reference, which the internal referencing repeats
+    // and which the maps mark optional unless the dark is to be measured on the external reference.
     SingleShot = MaximumReferenceMeasurementBehaviour,
-    SingleShotInline = SampleMeasurementBehaviour,
-    SingleShotChopper = DarkMeasurementBehaviour,
+    SingleShotInline = DarkMeasurementBehaviour,
+    SingleShotChopper = MaximumReferenceMeasurementBehaviourIntern,
     SingleShotMinimum = MinimumReferenceMeasurementBehaviour,
     SingleBeam = 15,
     SequentialDoubleBeam = 16,
@@ -982,16 +986,22 @@ namespace CALREFEN.Common.Constants
     CompensatingStraylightDiffuse = 0x00001000,
 
     // Steps a spectral measurement unit offers in this order (GetResultSteps compares them by
-    // value): the module steps up to BestRange, then extrapolation of the sample's light setting,
-    // the wave trace, light normalization, Normalize and the normalizations based on it.
+    // value): the module steps, the extrapolation of the sample's light setting and the flat-area
+    // interpolation up to BestRange, then the wave trace, light normalization, Normalize and the
+    // normalizations based on it.
     TimeStampSynchronization = 0x00000010,
     ExtendedInformation = 0x00000100,
-    BestRange = 0x00010000,
+    // The best range of the modules is what the interlinking of their spectra takes: the last of
+    // the module steps.
+    BestRange = Interlink,
     ExtrapolateLightSettingOfSampleMeasurement = 0x00020000,
     InterpolateFlatAreas = 0x00040000,
     MeasuringBeamStateEnvelope = 0x00080000,
     ReservedForFutore0 = 0x00800000,
-    CompensationsWereApplied = 0x02000000,
+    // The interlinking the reference measurement asks for (RequireInterlinkedMeasurement): the
+    // merging of the spectrum sources marks the spectra it made with it.
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
+    CompensationsWereApplied = Interlink,
     MeasurementVerification = 0x80000000,
     [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.WavelengthShift")]
     ApplyWaveformLoadedFromIntensityCalibrationFile = WavelengthShift,
@@ -1164,7 +1174,9 @@ namespace CALREFEN.Common.Constants
     Default = None,
     [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
     NothingModuleCompensation = None,
-    ReferenceMeasurement = BasicCompensations,
+    // A reference measurement takes the module compensations as rates (which the flat-area
+    // interpolation carries), so that the sources can be merged (interlinked) as the referencing asks.
+    ReferenceMeasurement = BasicCompensations | NettoSignalRate | InterpolateFlatAreas,
     RequestedForReferenceInCalculation = BasicCompensations,
     // Names the test programs use for the flags above.
     [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RevisionPixelCompensated")]
@@ -1286,8 +1298,11 @@ namespace CALREFEN.Common.Constants
     Unknown = Unspecified,
     [LocalizedDescription("Unspecified")]
     NotDefined = Unspecified,
+    // The single beam is the transmission sample beam: the reference result maps take the
+    // transmission sources of a single, double and triple beam unit under this name.
+    [LocalizedDescription("Transmission")]
+    SingleBeam = Transmission,
     // Channel types of their own: explicit numbers from 10 on, so that none meets a member above.
-    SingleBeam = 10,
     Result = 11,
     Absorption = 12,
     Excitation = 13,
