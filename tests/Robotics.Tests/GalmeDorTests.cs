@@ -1,8 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
+using CALREFEN.Driver;
+using CALREFEN.Driver.MCS600.Devices;
 using CALREFEN.GalmeDor;
+using CALREFEN.GalmeDor.Base;
 using CALREFEN.GalmeDor.Validation;
+using CALREFEN.GalmeDor.ViewModels;
+using CALREFEN.UI.WPF.ViewModels;
 using Xunit;
 
 namespace Robotics.Tests
@@ -48,6 +55,79 @@ namespace Robotics.Tests
 			finally
 			{
 				File.Delete(licenseFile);
+			}
+		}
+
+		/// <summary>
+		/// The device info command asks for one entry when a device has several: a click only selects, the other entry
+		/// is deselected, and OK is enabled only once an entry is chosen. (OK itself closes the dialog through the
+		/// host's CloseDialog, which names WPF's Application and cannot be compiled here.)
+		/// </summary>
+		[Fact]
+		public void SelectEntryDialog_SingleSelection_KeepsOneEntryAndEnablesOk()
+		{
+			var host = new MessageDialogHostViewModel();
+			var entries = new List<SelectEntry> { new() { Name = "Module 1" }, new() { Name = "Module 2" } };
+			SelectEntryDialogViewModel.Show(entries, (SelectEntry e) => { }, host, "Please select one entry");
+			var content = (SelectEntryDialogContentViewModel)host.ActiveDialog.Content;
+
+			Assert.False(content.OkCommand.CanExecute(null));
+			content.Devices[0].SelectCommand.Execute(null);
+			content.Devices[1].SelectCommand.Execute(null);
+			content.Devices[1].SelectCommand.Execute(null);
+
+			Assert.False(content.Devices[0].IsSelected);
+			Assert.True(content.Devices[1].IsSelected);
+			Assert.True(content.OkCommand.CanExecute(null));
+		}
+
+		/// <summary>
+		/// Importing devices offers every device of the chosen configuration; a click toggles a device, so several
+		/// can be chosen and one taken back.
+		/// </summary>
+		[Fact]
+		public void SelectDevicesDialog_Import_TogglesEachDevice()
+		{
+			var host = new MessageDialogHostViewModel();
+			var devices = new IDevice[] { new Mcs621SingleBeamDevice { Name = "A" }, new Mcs621SingleBeamDevice { Name = "B" } };
+			SelectDevicesDialogViewModel.Show(devices, d => { }, host, "Please select the devices to import");
+			var content = (SelectDevicesDialogContentViewModel)host.ActiveDialog.Content;
+
+			foreach (var device in content.Devices)
+				device.SelectCommand.Execute(null);
+			content.Devices[0].SelectCommand.Execute(null);
+
+			Assert.Equal(new[] { "B" }, content.Devices.Where(x => x.IsSelected).Select(x => x.Name));
+			Assert.True(content.OkCommand.CanExecute(null));
+		}
+
+		/// <summary>
+		/// The branding file beside the program maps licence features to the template folders the new menu offers
+		/// ("features:folder;..."); a mapping without a folder makes the whole file fall back to the defaults, the
+		/// mappings read before it included.
+		/// </summary>
+		[Fact]
+		public void BrandingFile_MapsFeaturesToTemplateFolders_MalformedFileFallsBack()
+		{
+			var brandingFile = typeof(OmcSmcBrandingInfo).Assembly.Location.Replace(".dll", ".exe") + ".branding";
+			try
+			{
+				File.WriteAllText(brandingFile, "[OMCBranding]\r\nNewActionFilterMode=all\r\nNewActionFeaturesToTemplatesSubdirectoryMappings=MI_A|1.0, MI_B|1.0:Pro;MI_C|2.0:Basic\r\n");
+				var branding = new OmcSmcBrandingInfo(false);
+
+				Assert.Equal(OmcSmcBrandingInfo.FilterMode.All, branding.NewActionFilterMode);
+				Assert.Equal(new[] { "MI_A|1.0", "MI_B|1.0" }, branding.NewActionFeaturesToTemplatesSubdirectoryMappings[0].Item1);
+				Assert.Equal("Basic", branding.NewActionFeaturesToTemplatesSubdirectoryMappings[1].Item2);
+
+				File.WriteAllText(brandingFile, "[OMCBranding]\r\nDisplayNewConfiguration=false\r\nNewActionFeaturesToTemplatesSubdirectoryMappings=MI_A|1.0:Pro;MI_B|1.0\r\n");
+				branding = new OmcSmcBrandingInfo(false);
+
+				Assert.True(branding.DisplayNewConfiguration);
+				Assert.Null(branding.NewActionFeaturesToTemplatesSubdirectoryMappings);
+			}
+			finally
+			{
+				File.Delete(brandingFile);
 			}
 		}
 	}

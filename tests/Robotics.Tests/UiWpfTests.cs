@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using CALREFEN.UI.Base;
+using CALREFEN.UI.WPF.Dialogs;
+using CALREFEN.UI.WPF.ViewModels;
 using Xunit;
 
 namespace Robotics.Tests
@@ -60,6 +62,30 @@ namespace Robotics.Tests
             Assert.Same(category, leaf.ParentItem);
             Assert.True(category.IsExpanded);
             Assert.Equal(new[] { category, leaf }, tree.EnumerateItemsDepthFirst());
+        }
+
+        [Fact]
+        public void DialogHostShowsTheHighestPriorityDialogAndQueuesLowerOnesSilently()
+        {
+            // Every program shows its dialogs through one host (e.g. GalmeDor's MainViewModel.MessageDialogHost).
+            var host = new MessageDialogHostViewModel();
+            var error = new MessageDialogViewModel();
+            var question = new MessageDialogViewModel();
+            var fatal = new MessageDialogViewModel();
+            var changes = 0;
+            host.PropertyChanged += (s, e) => changes++;
+
+            host.ShowDialog(error, DialogPriority.High);
+            host.ShowDialog(question);
+
+            Assert.Same(error, host.ActiveDialog);
+            Assert.Same(host, error.Host);
+            Assert.Null(question.Host);
+            Assert.Equal(1, changes);
+
+            host.ShowDialog(fatal, DialogPriority.Highest);
+            Assert.Same(fatal, host.ActiveDialog);
+            Assert.Equal(2, changes);
         }
     }
 }

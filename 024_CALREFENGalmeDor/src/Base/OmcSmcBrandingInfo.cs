@@ -103,6 +103,7 @@ public class OmcSmcBrandingInfo
             // where the property keeps its default of false.
             DisplayNewConfiguration = true;
             NewActionFilterMode = FilterMode.Filter;
+            NewActionFeaturesToTemplatesSubdirectoryMappings = null;
             OpenActionFilterMode = FilterMode.Filter;
             SaveAsActionFilterMode = FilterMode.Filter;
             ComposableTypeIncludeFilter = null;
