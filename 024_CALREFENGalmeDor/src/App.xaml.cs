@@ -391,7 +391,7 @@ namespace CALREFEN.GalmeDor
         
         private static bool IsServiceModeSwitch(string arg)
         {
-            return String.Compare(arg.Trim(), "-sm", true) == 0 || String.Compare(arg.Trim(), "-serviceMode", true) == 0;
+            return String.Compare(arg.Trim(), "-sm", true) == 0 || String.Compare(arg.Trim(), "-x", true) == 0 || String.Compare(arg.Trim(), "-serviceMode", true) == 0;
         }
 
         private static bool IsOscxXmlFile(string arg)
