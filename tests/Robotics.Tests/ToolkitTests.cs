@@ -1,13 +1,19 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using CALREFEN.Common.Repository;
+using CALREFEN.Math.Calculation;
 using CALREFEN.Process;
+using CALREFEN.Toolkit;
+using CALREFEN.Toolkit.Calculation;
 using CALREFEN.Toolkit.Composables;
+using CALREFEN.Toolkit.Process;
 using CALREFEN.Toolkit.Product;
 using CALREFEN.Toolkit.Storage;
 using CALREFEN.Toolkit.EventBroker;
@@ -133,6 +139,62 @@ namespace Robotics.Tests
 			finally
 			{
 				Directory.Delete(directory, true);
+			}
+		}
+
+		/// <summary>The host's process controller; the result processing service only orders controllers by name.</summary>
+		public class HostProcessController : DispatchProxy
+		{
+			protected override object Invoke(MethodInfo targetMethod, object[] args) => targetMethod.Name == "get_Name" ? "PC1" : null;
+		}
+
+		/// <summary>The host's result factory: results of this host carry no group.</summary>
+		private class HostResultFactory : ResultFactoryBase
+		{
+			public override GroupInfoBase CreateGroupInfoFromResult(IResult result) => DefaultGroupInfo;
+		}
+
+		/// <summary>
+		/// Measurement cycles as a process controller hands them on (InvokeRawResultAvailable, then
+		/// InvokeCycleFinished): each cycle's values are published and the cycles are calculated in
+		/// order; a value pushed after its cycle finished is dropped; stopping the run ends it with
+		/// the run marker. The product has no calculations, so no calculation provider is asked (the
+		/// Toolkit's own reflects over CALREFEN, whose WPF types do not load on Linux).
+		/// </summary>
+		[Fact]
+		public void ResultProcessingService_PublishesEachCycleInOrderAndDropsLateValues()
+		{
+			var measured = new ResultDescription(Guid.NewGuid(), "Thickness", "Unit1", "PC1") { ResultType = ResultType.Double };
+			IList<IResult> Measure(ulong cycle, double value) => new List<IResult> { new DoubleResult(value, measured) { Identifier = cycle, ProcessControllerName = "PC1" } };
+			var product = new ProductDefinition();
+			product.AddProduct(new ProductContainer());
+			var service = new XResultProcessingService(null, descriptions => new EvaluationService(descriptions), new[] { DispatchProxy.Create<IProcessController, HostProcessController>() }, false, 1, new HostResultFactory(), null, null);
+			var cycles = new BlockingCollection<XCycleCalculatedEventArgs>();
+			var published = new List<double>();
+			service.OutputQueue.CycleCalculated += (sender, args) => cycles.Add(args);
+			service.OutputQueue.EvaluatedResultsAvailable += (sender, args) => published.AddRange(args.Results.Select(x => ((DoubleResult)x).Value));
+			try
+			{
+				var runId = Guid.NewGuid();
+				service.InputQueue.OnRunStarted("PC1", runId, product);
+				service.InputQueue.OnRawResultsAvailable("PC1", 1, Measure(1, 4.2));
+				service.InputQueue.OnCycleFinished("PC1", 1, XCycleLevel.Cycle);
+				service.InputQueue.OnRawResultsAvailable("PC1", 1, Measure(1, 9.9));
+				service.InputQueue.OnRawResultsAvailable("PC1", 2, Measure(2, 5.0));
+				service.InputQueue.OnCycleFinished("PC1", 2, XCycleLevel.Cycle);
+
+				Assert.True(cycles.TryTake(out var first, 5000));
+				Assert.True(cycles.TryTake(out var second, 5000));
+				Assert.Equal(new[] { 1ul, 2ul }, new[] { first.CylceIdentifier, second.CylceIdentifier });
+				Assert.Equal(new[] { 4.2, 5.0 }, published);
+
+				service.InputQueue.OnRunStopped("PC1", runId);
+				Assert.True(cycles.TryTake(out var end, 5000));
+				Assert.Equal(XCycleLevel.Run, end.CycleLevel);
+			}
+			finally
+			{
+				service.Deinit();
 			}
 		}
 	}
