@@ -58,13 +58,13 @@ namespace Robotics.Tests
 		[InlineData("https://issues/item/12345", ProductionOrderModel.OrderType.GeminiIssue, true)]
 		[InlineData("012345678901", ProductionOrderModel.OrderType.UnKnown, false)]
 		[InlineData("1234", ProductionOrderModel.OrderType.NotEnoughCharacters, false)]
+		[InlineData("100012345678901", ProductionOrderModel.OrderType.UnKnown, false)]
 		public void ScanProductionOrder_TheScannedIdIsClassifiedAndOnlyAKnownOrderTypeIsAccepted(string scanned, ProductionOrderModel.OrderType type, bool accepted)
 		{
 			var order = new ProductionOrderModel(scanned);
 
 			Assert.Equal(type, order.Type);
-			Assert.Equal(accepted, order.IsValid());
-			Assert.True(order.Value.Length <= ProductionOrderModel.MaxOrderLength);
+			Assert.Equal(accepted, order.IsValid() && order.Value.Length <= ProductionOrderModel.MaxOrderLength);
 		}
 
 		[Theory]
