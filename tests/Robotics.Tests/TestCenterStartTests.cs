@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using CALREFEN.IO.INI;
+using OfficeOpenXml;
 using Tool.TestCenter.Core;
 using Tool.TestCenter.Core.Excel;
 using Xunit;
@@ -78,6 +79,38 @@ namespace Robotics.Tests
 			Assert.Equal("DeliveryTest", ini.GetApplicationModeByMachineName(Environment.MachineName, "FieldService"));
 			Assert.Equal("FieldService", ini.GetApplicationModeByMachineName("THIRD-STATION", "FieldService"));
 			Assert.Equal("DeliveryTest", new FileIniDataParser().LoadFile(_manager.GetLocalIniPathFull())["ApplicationMode"][Environment.MachineName]);
+		}
+
+		[Fact]
+		public void LoadTestSpec_OpensTheSpecNamedInTestCenterIniWithTheProgramsPasswordAndListsTheMaterialsOfEachMode()
+		{
+			var workbook = Path.Combine(_folder, "spec.xlsx");
+			using (var package = new ExcelPackage(new FileInfo(workbook)))
+			{
+				var setup = package.Workbook.Worksheets.Add("setup");
+				var rows = new[]
+				{
+					new[] { "MatNo", "TestMode", "TestConfig", "ClearName" },
+					new[] { "111", "DEL", "1", "Spectrometer" },
+					new[] { "222", "SAT, SRV", "1", "Probe" },
+					new[] { "333", "ASS", "1", "Module" },
+					new[] { "444", "FAT", "0", "Switched off" }
+				};
+				for (var r = 0; r < rows.Length; r++)
+					for (var c = 0; c < rows[r].Length; c++)
+						setup.Cells[r + 1, c + 1].Value = rows[r][c];
+				package.Save();
+			}
+			_manager.CryptTestspec(new TestCenterExcelSheetManager().PasswordZip, workbook, Path.Combine(_configDir, "station.tcsf"));
+			File.WriteAllText(_manager.GetLocalIniPathFull(), "[General]\nTestSpecFileName=station.tcsf\n");
+			Assert.True(_manager.LoadTestCenterIni(false, true, false));
+			_manager.TestSpecDataProviderPathFull = null;
+
+			var spec = _manager.GetTestSpecDataProvider();
+
+			Assert.Equal(new[] { "111" }, spec.GetMaterialNumberListByApplicationMode(TestCenterApplicationMode.DeliveryTest));
+			Assert.Equal(new[] { "222" }, spec.GetMaterialNumberListByApplicationMode(TestCenterApplicationMode.FieldService));
+			Assert.Equal(new[] { "111", "333" }, spec.GetMaterialNumberListByApplicationMode(TestCenterApplicationMode.Production));
 		}
 	}
 }

@@ -85,7 +85,7 @@ namespace Tool.TestCenter.ViewModel
         private string _mainViewForceExitMessage;
 
         /// <summary>
-        /// Creates the dialog hosts and popups, hands user input requests of the workflow to the dialog host,
+        /// Creates the dialog hosts, popups and window commands, hands user input requests of the workflow to the dialog host,
         /// sets up the slot logger and the inactive look, then prepares the configuration in the background
         /// and starts the hardware device polling.
         /// </summary>
@@ -96,6 +96,9 @@ namespace Tool.TestCenter.ViewModel
             AboutBox = new AboutBoxViewModel();
             CultureSelector = new CultureSelectorViewModel();
             HelpMenu = new HelpMenuViewModel(AboutBox, null, Settings.Default.HelpDocFilenameKeys, Settings.Default.PdfReaderExe);
+            ToggleDeveloperSupportCommand = new RelayCommand(OnToggleDeveloperSupport);
+            ToggleDeveloperModeCommand = new RelayCommand(OnToggleDeveloperMode);
+            ExportToZipCommand = new RelayCommand(OnExportToZipRequest);
 
             // The workflow asks the user through the InputManager of the ServiceLocator (UILink, export to zip).
             var inputManager = new InputManager();
