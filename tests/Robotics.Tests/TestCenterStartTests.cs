@@ -1,16 +1,23 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using CALREFEN.IO.INI;
 using OfficeOpenXml;
 using Tool.TestCenter.Core;
 using Tool.TestCenter.Core.Excel;
+using Tool.TestCenter.Core.ProductionDatabase;
 using Xunit;
 
 namespace Robotics.Tests
 {
 	/// <summary>
 	/// The TestCenter start steps that run without a window: the silent test spec import (-i) and
-	/// encryption (-c), and TestCenter.ini merged with TestCenter_all.ini.
+	/// encryption (-c), TestCenter.ini merged with TestCenter_all.ini, the station's test spec and
+	/// the production data services that PrepareConfiguration loads.
 	/// </summary>
 	public class TestCenterStartTests : IDisposable
 	{
@@ -112,5 +119,46 @@ namespace Robotics.Tests
 			Assert.Equal(new[] { "222" }, spec.GetMaterialNumberListByApplicationMode(TestCenterApplicationMode.FieldService));
 			Assert.Equal(new[] { "111", "333" }, spec.GetMaterialNumberListByApplicationMode(TestCenterApplicationMode.Production));
 		}
-	}
+	
+		[Fact]
+		public void ProductionTaskService_Init_LoadsOrdersEquipmentAndPersonnelFromTheServicesTestCenterIniNames()
+		{
+			var probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			var prefix = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+			probe.Stop();
+			using var services = new HttpListener();
+			services.Prefixes.Add(prefix);
+			services.Start();
+			var answers = new Dictionary<string, string>
+			{
+				["equipment"] = "[{\"Equipment\":\"E1\",\"Equipmentbezeichnung\":\"Lamp\"}]",
+				["orders"] = "[{\"Auftrag\":\"4711\",\"Material\":\"111\",\"Status\":\"Open\"},{\"Auftrag\":\"4712\",\"Status\":\"Closed\"}]",
+				["material"] = "[{\"Material\":\"111\",\"Materialkurztext\":\"Spectrometer\"}]",
+				["personnel"] = "[{\"UserName\":\"DOM\\\\jdoe\",\"PersonnelNumber\":\"00123\"},{\"UserName\":\"nobody\",\"PersonnelNumber\":\"n/a\"}]"
+			};
+			var served = Task.Run(() =>
+			{
+				for (var n = 0; n < answers.Count; n++)
+				{
+					var context = services.GetContext();
+					var body = Encoding.UTF8.GetBytes(answers[context.Request.Url.Segments[1].TrimEnd('/')]);
+					context.Response.OutputStream.Write(body, 0, body.Length);
+					context.Response.Close();
+				}
+			});
+			File.WriteAllText(_manager.GetLocalIniPathFull(), "[SpcDataService]\n" +
+				$"EquipmentBaseDataUri={prefix}equipment\nProductionOrdersUri={prefix}orders\nMaterialDataUri={prefix}material\nPersonnelNumberUri={prefix}personnel\n");
+			Assert.True(_manager.LoadTestCenterIni(false, true, false));
+			var service = new ProductionTaskService();
+
+			service.Init(_folder, false, false);
+
+			Assert.True(served.Wait(TimeSpan.FromSeconds(10)));
+			Assert.Equal("4711", Assert.Single(service.LoadOpenProductionTasks()).Auftrag);
+			Assert.Equal("Lamp", Assert.Single(service.LoadEquipmentById("E1")).Equipmentbezeichnung);
+			Assert.Equal("Spectrometer", Assert.Single(service.LoadMaterialDataById("111")).Materialkurztext);
+			Assert.Equal(new Dictionary<string, string> { ["123"] = "jdoe" }, service.LoadPersonnelData());
+		}
+}
 }

@@ -231,7 +231,7 @@ namespace Tool.TestCenter.Core.ProductionDatabase
                 }
                 return;
             }
-            TestCenterExcelSheetManager xlsxManager = new TestCenterExcelSheetManager();
+            TestCenterExcelSheetManager xlsxManager = new TestCenterExcelSheetManager { PasswordZip = _zipPassword };
             string[] workSheetNames = new string[]
             {
                 _workSheetNameEquipmentData,
@@ -629,7 +629,7 @@ namespace Tool.TestCenter.Core.ProductionDatabase
                 }
                 return;
             }
-            TestCenterExcelSheetManager xlsxManager = new TestCenterExcelSheetManager();
+            TestCenterExcelSheetManager xlsxManager = new TestCenterExcelSheetManager { PasswordZip = _zipPassword };
             string[] workSheetNames = new string[]
             {
                 _workSheetNamePersonnelNumber,
