@@ -27,6 +27,12 @@ namespace Tool.TestCenter.Core
         [LocalizedDescription("TestMode_PAR")]
         PAR,
         [LocalizedDescription("TestMode_TEST")]
-        TEST
+        TEST,
+
+        // The workflow controllers name "no mode chosen yet" so.
+        [LocalizedDescription("Unknown")]
+        None = Unknown,
+        [LocalizedDescription("Unknown")]
+        Undefined = Unknown
     }
 }

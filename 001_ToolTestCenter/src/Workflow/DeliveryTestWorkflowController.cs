@@ -63,7 +63,7 @@ namespace Tool.TestCenter.Workflow
                 };
 
             // The test mode prompt is added only when no mode has been chosen yet.
-            if (testMode == TestCenterTestMode.Unknown)
+            if (testMode == TestCenterTestMode.None)
             {
                 taskList.Add(Constants.SelectTestMode);
             }

@@ -118,10 +118,10 @@ namespace Tool.TestCenter.Workflow
             try
             {
                 // An explicitly chosen test mode wins; the application controller's mode is taken
-                // only while the context is still Unknown.
-                if (DataContext.TestMode == TestCenterTestMode.Unknown)
+                // only while the context is still Undefined.
+                if (DataContext.TestMode == TestCenterTestMode.Undefined)
                 {
-                    DataContext.TestMode = TestCenterTestManager.Instance.TestCenterApplicationController?.TestMode ?? TestCenterTestMode.Unknown;
+                    DataContext.TestMode = TestCenterTestManager.Instance.TestCenterApplicationController?.TestMode ?? TestCenterTestMode.Undefined;
                 }
 
                 InitializeTaskList(DataContext.TestMode);
@@ -931,7 +931,7 @@ namespace Tool.TestCenter.Workflow
 
         /// <summary>
         /// Comparison ignores case, unlike the two protocol lookups below, which match upper case
-        /// only. L, O, P and S all map to Module; unknown codes map to Unknown.
+        /// only. L, O, P and S all map to Module; unknown codes map to Undefined.
         /// </summary>
         public static DeviceType GetDeviceTypeBySystemType(string systemType)
         {
@@ -945,7 +945,7 @@ namespace Tool.TestCenter.Workflow
                 string.Equals(systemType, "D", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.Sensor :
                 string.Equals(systemType, "A", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.Accessory :
                 string.Equals(systemType, "E", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.Stimulus :
-                string.Equals(systemType, "F", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.FilterSensor : DeviceType.Unknown;
+                string.Equals(systemType, "F", StringComparison.InvariantCultureIgnoreCase) ? DeviceType.FilterSensor : DeviceType.Undefined;
         }
 
         /// <summary>

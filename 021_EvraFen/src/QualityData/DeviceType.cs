@@ -16,6 +16,9 @@ namespace EvraFen.QualityData
 		FilterSensor,
 		Motherboard,
 		Sensor,
-		Stimulus
+		Stimulus,
+
+		// TestCenter names an unknown system type so.
+		Undefined = Unknown
 	}
 }
