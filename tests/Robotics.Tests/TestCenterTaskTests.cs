@@ -229,6 +229,16 @@ namespace Robotics.Tests
 			Assert.Contains("ShowStatusMessage:WaitForEndWithTimeout", ((OperatorRecorder)(object)operatorSide).Shown);
 		}
 
+		[Fact]
+		public void PressureLoss_WithoutLeakTesterTheOperatorIsToldAndTheWorkflowGoesOn()
+		{
+			var operatorSide = DispatchProxy.Create<IUILink, OperatorRecorder>();
+			var task = new TcTest_PressureLoss { TestCenterApplicationController = new TestCenterApplicationController(), UILink = operatorSide };
+
+			Assert.Equal(TcTaskResult.Continue, task.ExecuteOperations());
+			Assert.Equal(new[] { "ShowUserMessage:AteqModbusConnectionNotConfigured" }, ((OperatorRecorder)(object)operatorSide).Shown);
+		}
+
 		[Theory]
 		[InlineData("0000012345", true, "")]
 		[InlineData("0000054321", false, "PackLabel3000_DeviceTypePlateInvalid")]
