@@ -4,10 +4,13 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using CALREFEN.Driver.Spectrometer.Simulation.Devices;
+using Tool.TestCenter.Core.HardwareDevice;
 using Tool.TestCenter.Core.MaterialNumber;
 using Tool.TestCenter.Core.PackageLabel;
 using Tool.TestCenter.Core.SerialNumber;
 using Tool.TestCenter.Tests.ProtocolCheck;
+using Tool.TestCenter.Workflow.Tasks;
 using Xunit;
 
 namespace Robotics.Tests
@@ -83,6 +86,20 @@ namespace Robotics.Tests
 			printer.Stop();
 			Assert.StartsWith("^XA", received.Result.TrimStart());
 			Assert.Contains("SN00012345X", received.Result);
+		}
+
+		[Fact]
+		public void ScanDevices_TheSelectedSimulatedSpectrometerIsReadWithItsSerial()
+		{
+			var device = SimCoronaVisNirSingleBeamDevice.CreateInstance();
+			TcHardwareDeviceManager.SetDeviceSerial(device, "004711");
+			var task = new TcTaskScanDevices();
+
+			task.ConfigureSelectedDevice(device);
+
+			Assert.Same(device, task.SpectrometerDevice);
+			Assert.Equal("004711", task.DeviceInfo.DeviceSerial);
+			Assert.Equal(TcTaskErrorNumber.SpectrometerDeviceNotAvailable, Assert.Throws<TcTaskOperationException>(() => task.ConfigureSelectedDevice(null)).ErrorNumber);
 		}
 	}
 }
