@@ -32,7 +32,7 @@ namespace CALREFEN.Toolkit.Storage
         {
             // Access rights are widened only when running as administrator, so the data folder
             // stays writable for later non-elevated runs.
-            if (SecurityUtitlity.IsAdmin())
+            if (SecurityUtility.IsAdmin())
             {
                 FileSystemUtility.SetFullControlRightsToDirectory(base.GetPath());
             }
