@@ -3,7 +3,10 @@ using System.IO;
 using System.Linq;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
+using CALREFEN.Common.Extensions;
 using CALREFEN.Driver;
+using CALREFEN.Driver.Constants;
+using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Driver.Spectrometer.Simulation.Devices;
 using CALREFEN.IO.INI;
 using CALREFEN.Math.Calculation;
@@ -82,6 +85,62 @@ namespace Robotics.Tests
 			Assert.Equal(SpectralOperationBehavior.Dark, spectrum.ExtendedInfo.OperationBehaviour);
 			Assert.NotEmpty(spectrum.Data[0]);
 			Assert.Same(result, Assert.Single(service.GetReferences(unit.Name)));
+		}
+
+		/// <summary>
+		/// TestCenter's field-service job TC-GEN.03 (001 TcTaskReferenceMeasurement.ExecuteOperations,
+		/// lines 80-125) configures each unit, then runs the external reference through the service
+		/// TcHardwareDeviceManager hands out. The task needs its WPF-bound workflow controller, so its
+		/// lines are repeated here. The job enables the exposure search, whose readings are dark
+		/// compensated (SpectralMeasurementUnitBase.DetermineIntegrationTime), and the maximum is shot
+		/// before the dark: the unit must hold a dark, as a device's stored references give it; here
+		/// the internal reference (the dark) measures it.
+		/// </summary>
+		[Fact]
+		public void ExternalReference_AsTheTestCenterReferenceJobRunsIt_IsUsedWithTheMaximumAndTheDark()
+		{
+			var device = SimCoronaVisNirSingleBeamDevice.CreateInstance();
+			device.Init();
+			var unit = (SpectralMeasurementUnitBase)device.MeasurementUnits.First();
+			Assert.True(unit.Init());
+			unit.AutomaticExternalReferenceMeasurement = false;
+			unit.DetermineIntegrationTimeOnExternalReference = true;
+			unit.SpectrumSources.ForEach(ss => ss.ReferenceMeasurementAverage = 10);
+			unit.IgnoresMinimumReferenceForNormalization = false;
+			unit.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior.AlwaysAndUpdateStoredExternalReferences;
+			unit.MaxRefreshTimeInSecondsForExternalReference = 0;
+			unit.DefermentPeriodForExternalReference = 120;
+			var service = Tool.TestCenter.Core.HardwareDevice.TcHardwareDeviceManager.GetReferencingService(null, device.MeasurementUnits, out _);
+			Assert.True(service.Init());
+			service.InternalReference(unit.Name, ReferencingServiceExecutionContextFlags.Normal);
+
+			var flags = ReferencingServiceExecutionContextFlags.LightSourceControllerAndSpectrometerStorageEnabled | ReferencingServiceExecutionContextFlags.ExternalReferenceExecution;
+			var result = service.ExternalReference(new[] { unit.Name }, flags).OfType<SpectralReferenceMeasurementResult>().Single();
+
+			Assert.True(result.Used, result.ExceptionMessage);
+			Assert.Equal(ReferenceStatusFlags.None, result.StatusFlags);
+			// The job's dark setting makes the dark a step of the external maximum reference.
+			Assert.Equal(new[] { SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, SpectralOperationBehavior.DarkMeasurementBehaviour },
+				result.Results.OfType<ISpectrumResult>().Select(r => r.Value.ExtendedInfo.OperationBehaviour));
+		}
+
+		/// <summary>
+		/// On a unit that holds no dark yet, the external reference is not taken: its maximum
+		/// reference asks for dark subtraction before the dark step of the plan has run.
+		/// </summary>
+		[Fact]
+		public void ExternalReference_OnAUnitWithoutADark_IsNotUsed()
+		{
+			var device = SimCoronaVisNirSingleBeamDevice.CreateInstance();
+			device.Init();
+			var unit = device.MeasurementUnits.OfType<ISpectralMeasurementUnit>().First();
+			var service = new CalrefenReferencingService("Referencing", new IMeasurementUnit[] { unit });
+			service.Init();
+
+			var result = service.ExternalReference(unit.Name, ReferencingServiceExecutionContextFlags.Normal);
+
+			Assert.False(result.Used);
+			Assert.Contains("dark", result.ExceptionMessage);
 		}
 
 		[Fact]
