@@ -3,12 +3,18 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using CALREFEN;
+using CALREFEN.Composables;
+using CALREFEN.Composables.Data;
 using CALREFEN.Driver;
 using CALREFEN.Driver.MCS600.Devices;
+using CALREFEN.Driver.Spectrometer.Simulation.Devices;
 using CALREFEN.GalmeDor;
 using CALREFEN.GalmeDor.Base;
 using CALREFEN.GalmeDor.Validation;
 using CALREFEN.GalmeDor.ViewModels;
+using CALREFEN.Toolkit;
+using CALREFEN.Toolkit.Storage;
 using CALREFEN.UI.WPF.ViewModels;
 using Xunit;
 
@@ -128,6 +134,44 @@ namespace Robotics.Tests
 			finally
 			{
 				File.Delete(brandingFile);
+			}
+		}
+		/// <summary>
+		/// New from a template, then Save As, through the manager the OMC menus call: the registered application's
+		/// template (an equipment with a simulated spectrometer) is listed without branding, built, saved under the
+		/// file name the save dialog gives once the lock is taken, and opened again with its device.
+		/// </summary>
+		[Fact]
+		public void NewConfigurationFromTemplate_SaveAs_OpensAgainWithItsDevice()
+		{
+			Framework.Initialize();
+			var root = Path.Combine(Path.GetTempPath(), "GalmeDorTests" + Guid.NewGuid().ToString("N"));
+			var manager = new DriverApplicationManager(null, root);
+			try
+			{
+				var application = manager.RegisterSpecificApplication(new ApplicationInfo("GalmeDorTests", "Tests", 1, 0, 0));
+				var equipment = new Equipment { Name = "Line" };
+				Equipment.AddDevice(equipment, (IDevice)manager.TypeProvider.GetType(ComposableKind.Device, DriverComposableFactory.SimCoronaVisNirSingleBeamType).Create(), true);
+				manager.CalrefenConfigRepo.SaveTemplateSystemConfiguration(equipment.CreateStore(), application, new SystemConfigurationTemplateInfo { RelativeFile = "Simulated line.oscx" });
+
+				var info = manager.GetRegisteredApplications().ActiveApplicationInfos.Single();
+				var template = manager.GetSystemConfigurationTemplates(info, null).Single();
+				var configuration = manager.LoadTemplateSystemConfiguration(info, template);
+				manager.UnlockLockedSystemConfiguration();
+				var fileName = Path.Combine(root, template.DisplayName + ".oscx");
+				Assert.True(manager.TryLockSystemConfiguration(fileName));
+				manager.SaveSystemConfigurationToFile(fileName, configuration);
+
+				Assert.True(manager.TryLockSystemConfiguration(fileName));
+				var opened = (IEquipment)manager.LoadSystemConfigurationFromFile(fileName, false);
+				Assert.Equal("Simulated line", template.DisplayName);
+				Assert.Equal("Line", opened.Name);
+				Assert.IsType<SimCoronaVisNirSingleBeamDevice>(Assert.Single(opened.Devices));
+			}
+			finally
+			{
+				manager.UnlockLockedSystemConfiguration();
+				Directory.Delete(root, true);
 			}
 		}
 	}

@@ -11,6 +11,7 @@ namespace CALREFEN.Composables.Data
     [XmlInclude(typeof(uint[]))]
     [XmlInclude(typeof(double[]))]
     [XmlInclude(typeof(string[]))]
+    [XmlInclude(typeof(ComposableConfigurationReferences))]
     public class ComposableConfigurationProperty : ICloneable<ComposableConfigurationProperty>
     {
         private object _value;

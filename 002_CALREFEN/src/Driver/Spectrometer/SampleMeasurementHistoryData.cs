@@ -1,4 +1,5 @@
 using System;
+using CALREFEN.Common.Reflection;
 
 namespace CALREFEN.Driver.Spectrometer
 {
@@ -7,6 +8,7 @@ namespace CALREFEN.Driver.Spectrometer
     /// (<see cref="SpectralMeasurementUnitBase.SampleMeasurementHistory"/>): the newest measurement first.
     /// </summary>
     [Serializable]
+    [ReflectionKnownType(ReflectionScope.Global)]
     public class SampleMeasurementHistoryData
     {
         public SampleMeasurementHistoryMeasurementData[] Measurements { get; set; }
