@@ -174,5 +174,33 @@ namespace Robotics.Tests
 				Directory.Delete(root, true);
 			}
 		}
+		/// <summary>
+		/// In SMC mode the new menu builds an equipment from the template: a template that holds only a device gives
+		/// nothing to load, one that holds neither an equipment nor a device is refused.
+		/// </summary>
+		[Fact]
+		public void NewEquipmentFromTemplate_Smc_RefusesTemplateWithoutEquipment()
+		{
+			Framework.Initialize();
+			var root = Path.Combine(Path.GetTempPath(), "GalmeDorTests" + Guid.NewGuid().ToString("N"));
+			var manager = new DriverApplicationManager(null, root);
+			try
+			{
+				var application = manager.RegisterSpecificApplication(new ApplicationInfo("GalmeDorTests", "Tests", 1, 0, 0));
+				var device = (IDevice)manager.TypeProvider.GetType(ComposableKind.Device, DriverComposableFactory.SimCoronaVisNirSingleBeamType).Create();
+				var template = new SystemConfigurationTemplateInfo { RelativeFile = "Device.oscx" };
+				manager.CalrefenConfigRepo.SaveTemplateSystemConfiguration(device.CreateStore(), application, template);
+				Assert.Null(manager.LoadTemplateEquipment(application, template));
+
+				Equipment.AddDevice(new Equipment(), device, true);
+				manager.CalrefenConfigRepo.SaveTemplateSystemConfiguration(device.GetChildComponents().First().CreateStore(), application, template);
+				var error = Assert.Throws<ComposableBuilderException>(() => manager.LoadTemplateEquipment(application, template));
+				Assert.Contains("No Equipment configured", error.Message);
+			}
+			finally
+			{
+				Directory.Delete(root, true);
+			}
+		}
 	}
 }
