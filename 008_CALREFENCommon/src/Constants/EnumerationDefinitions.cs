@@ -343,7 +343,9 @@ namespace CALREFEN.Common.Constants
     MeasureMaximumSignal = 42,
     NormalizeToDark = 43,
     NormalizeToDesiredInt = 44,
-    ReferenceMeasurement = 45,
+    // The external maximum reference step measures under this name: the reference averages apply
+    // and the merged reference file takes it as the external maximum set.
+    ReferenceMeasurement = MaximumReferenceMeasurementBehaviour,
     ReferenceVerification = 46,
     ReferenceRfb = 49,
     Rfb = 50,
