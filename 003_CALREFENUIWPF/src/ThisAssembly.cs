@@ -9,6 +9,7 @@ using System.Reflection;
 [assembly: AssemblyFileVersion("2.12.0.1")]
 [assembly: AssemblyInformationalVersion("2.12.0.1+99bd2a83bf")]
 [assembly: AssemblyVersion("2.12.0.0")]
+[assembly: System.Windows.ThemeInfo(System.Windows.ResourceDictionaryLocation.None, System.Windows.ResourceDictionaryLocation.SourceAssembly)]
 
 namespace CALREFEN.UI.WPF
 {
