@@ -168,16 +168,18 @@ namespace CALREFEN.UI.WPF.ResultView
                         {
                             if (line.ExtendsToNegativeInfinity)
                             {
-                                // Prepends a point at the window's left edge at the first point's
-                                // height so the line appears to continue from negative infinity.
+                                // Draws from the window's left edge at the first point's height to
+                                // the first point, so the line appears to continue from negative
+                                // infinity.
                                 thisPolyPoints.Insert(0, new Point(windowXMin, firstPoint.Value.Y));
+                                thisPolyPoints.Add(firstPoint.Value);
                                 DrawPath(drawingContext, thisPolyPoints, transform, line, windowBounds);
                             }
                             if (line.ExtendsToPositiveInfinity)
                             {
-                                // Appends a point at the window's right edge at the last point's
-                                // height. The list still holds any left-edge point inserted above,
-                                // so both extensions apply together.
+                                // Draws from the last point to the window's right edge at the last
+                                // point's height.
+                                thisPolyPoints.Add(lastPoint);
                                 thisPolyPoints.Add(new Point(windowXMax, lastPoint.Y));
                                 DrawPath(drawingContext, thisPolyPoints, transform, line, windowBounds);
                             }

@@ -106,7 +106,7 @@ namespace EvraFen.Services
             var c = (a - 17) / 25;
             var i = a - a / 4 - (a - c) / 3 + 19 * b + 15;
             i -= 30 * (i / 30);
-            i -= (i / 28) * (1 - (i / 28)) * (29 / (i + 1)) * ((21 - b) / 11);
+            i -= (i / 28) * (1 - (i / 28) * (29 / (i + 1)) * ((21 - b) / 11));
             var j = year + year / 4 + i + 2 - a + a / 4;
             j -= 7 * (j / 7);
             var k = i - j;

@@ -379,8 +379,8 @@ namespace EvraFen.Utilities
         /// </returns>
         public static bool IsToday(this DateTime date)
         {
-            // Compares the full value, so only dates with the time 00:00:00 count as today.
-            return DateTime.Today.Equals(date);
+            // Compares the date part only, so any time of today counts.
+            return DateTime.Today.Equals(date.Date);
         }
 
         /// <summary>

@@ -275,10 +275,9 @@ namespace EvraFen.Utilities
             string[] suffix = { "B", "kB", "MB", "GB", "TB", "PB", "EB" };
             int i = 0;
             decimal dValue = value;
-            // Uses 1024 steps. A value of exactly 1024 stays in bytes ("1024,00 B") because the
-            // test is '>' and not '>='. long.MaxValue is about 8 EB, so the index never passes the
-            // last suffix.
-            while (dValue > 1024)
+            // Uses 1024 steps, so exactly 1024 bytes gives "1,00 kB". long.MaxValue is about 8 EB,
+            // so the index never passes the last suffix.
+            while (dValue >= 1024)
             {
                 dValue /= 1024;
                 i++;

@@ -41,11 +41,9 @@ namespace CALREFEN.GalmeDor.Base
 				}
 
 				_lastData = value;
-				// The time stamp is set back by the measurement duration, so it marks the start of
-				// the measurement. Example: a 200 ms measurement finishing at 10:00:00.200 gives
-				// 10:00:00.000. The unit must implement ITimeStampSynchronize or the cast throws.
-				LastDataSetTime = (((ITimeStampSynchronize)MeasurementUnit).UseLocalTime ? CalrefenDateTime.Now : CalrefenDateTime.UtcNow)
-					.AddMilliseconds(-MeasurementUnit.MeasurementDurationMs);
+				// The time stamp marks when the data arrived. The unit must implement
+				// ITimeStampSynchronize or the cast throws.
+				LastDataSetTime = (((ITimeStampSynchronize)MeasurementUnit).UseLocalTime ? CalrefenDateTime.Now : CalrefenDateTime.UtcNow);
 				NotifyPropertyChanged(nameof(LastData));
 			}
 		}

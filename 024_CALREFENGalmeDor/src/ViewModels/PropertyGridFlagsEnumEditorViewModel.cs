@@ -130,10 +130,9 @@ public class PropertyGridFlagsEnumEditorViewModel : PropertyGridEditorViewModel,
         : base(descriptor)
     {
         UpdateItems();
-        // Listens weakly so the descriptor does not keep this editor alive. Only AvailableValues
-        // is subscribed here; Value changes reach the handler only if another registration sends
-        // them.
+        // Listens weakly so the descriptor does not keep this editor alive.
         PropertyChangedEventManager.AddListener((INotifyPropertyChanged)descriptor, this, "AvailableValues");
+        PropertyChangedEventManager.AddListener((INotifyPropertyChanged)descriptor, this, "Value");
     }
 
     public bool ReceiveWeakEvent(Type managerType, object sender, EventArgs e)

@@ -55,12 +55,12 @@ public class SpectraAdapter : IWeakEventListener
 			}
 
 			_isGraphUpdateEnabled = value;
-			// Catches up only on online, enabled channel items; their UpdateForItem refreshes
+			// Catches up only on online, enabled unit items; their UpdateForItem refreshes
 			// points or rebuilds when the spectrum count changed.
 			if (_isGraphUpdateEnabled && _wasGraphUpdateDelayed)
 			{
 				foreach (MeasurementConfigurationTreeItemViewModel item in _measurementPane.MeasurementConfigurationTree.Items
-					.Where(i => i.IsOnline && i.IsEnabled && i.Composable.Composable is IMeasurementChannel).ToArray())
+					.Where(i => i.IsOnline && i.IsEnabled && i.Composable.Composable is IMeasurementUnit).ToArray())
 				{
 					UpdateForItem(item);
 				}

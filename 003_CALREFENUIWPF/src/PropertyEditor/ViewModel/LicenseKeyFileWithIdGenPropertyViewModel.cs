@@ -46,9 +46,9 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
             _propertyOwner = propertyOwner;
 
             string[] editorHint = property.EditorHint as string[];
-            // With an odd hint length the entry at index 2 is taken, with an even length the
-            // first; e.g. 3 entries give index 2, 4 entries give index 0.
-            string methodName = editorHint?.Skip(editorHint.Length % 2 * 2).FirstOrDefault();
+            // The entry after the name/extension pairs; e.g. 3 entries give index 2, 5 give
+            // index 4.
+            string methodName = editorHint?.Skip(editorHint.Length / 2 * 2).FirstOrDefault();
             // Resolved once; a missing owner, hint or public method leaves it null, which disables
             // GenerateIdCommand through CanGenerateId.
             _generateIdMethod = methodName == null ? null : propertyOwner?.GetType().GetMethod(methodName);

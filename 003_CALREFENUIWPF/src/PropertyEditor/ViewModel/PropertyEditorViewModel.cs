@@ -71,7 +71,7 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
         /// The default compare comparism using <see cref="PropertyListItemViewModel.Name"/> case insensitive and culture sensitive comparism.
         /// </summary>
         public static readonly Comparison<PropertyListItemViewModel> AlphabeticalSortComparison =
-            (x, y) => string.Compare(x.Name, y.Name, Babel.Babel.CurrentCulture, CompareOptions.None);
+            (x, y) => string.Compare(x.Name, y.Name, Babel.Babel.CurrentCulture, CompareOptions.IgnoreCase);
 
         /// <summary>
         /// Gets a comparing function using <see cref="PropertyListItemViewModel.SortOrder"/> and <see cref="AlphabeticalSortComparison"/> if <see cref="PropertyListItemViewModel.SortOrder"/> is equal.

@@ -122,7 +122,7 @@ public class TrendClusteringPropertyViewModel : MultiModePropertyViewModel<Trend
 			if (value == _length) return;
 			// The value is clamped to 0.001 to 100000 on its SiValue, then converted back to the
 			// unit the user entered.
-			var v = new Length(System.Math.Max(0.001, System.Math.Min(100000, value.SiValue)), LengthUnit.MilliMeter).ConvertTo(value.Unit);
+			var v = new Length(System.Math.Max(0.001, System.Math.Min(100000, value.SiValue)), LengthUnit.Meter).ConvertTo(value.Unit);
 			if (v == _length) return;
 			_length = v;
 			OnPropertyChanged(nameof(Length));

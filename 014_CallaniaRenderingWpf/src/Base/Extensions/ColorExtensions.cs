@@ -12,8 +12,8 @@ public static class ColorExtensions
     {
         return x switch
         {
-            <= 0.0f => l,
-            >= 1.0f => r,
+            <= 0.0f => r,
+            >= 1.0f => l,
             _ => (l * x) + (r * (1.0f - x))
         };
     }
