@@ -86,8 +86,8 @@ namespace Tool.TestCenter.ViewModel
 
         /// <summary>
         /// Creates the dialog hosts, popups and window commands, hands user input requests of the workflow to the dialog host,
-        /// sets up the slot logger and the inactive look, then prepares the configuration in the background
-        /// and starts the hardware device polling.
+        /// sets up the slot logger and the inactive look, then prepares the configuration in the background;
+        /// the hardware device polling starts once it is prepared (StartUp), as it reads the application mode.
         /// </summary>
         private MainViewModel()
         {
@@ -110,7 +110,6 @@ namespace Tool.TestCenter.ViewModel
             InitializeLogger();
             PrepareView();
             TryPrepareConfigData();
-            TryStartHwDeviceStatePolling();
         }
 
         #region StartUpConditions
@@ -134,6 +133,7 @@ namespace Tool.TestCenter.ViewModel
             // This is reached only with a non-null controller, which the page commands and export
             // depend on.
             AssignCentralViewModel();
+            TryStartHwDeviceStatePolling();
             LogInfo("TestCenter started.");
         }
 
