@@ -93,9 +93,7 @@ namespace Tool.TestCenter
             // Raises the minimum worker threads to 32, but never above the pool maximum or below
             // the current minimum. For example, with min 8 and max 32767 it becomes 32.
             minWorker = Math.Max(minWorker, Math.Min(maxWorker, 32));
-            // The IO completion minimum is set to the worker value, not to the minIOC value read
-            // above.
-            ThreadPool.SetMinThreads(minWorker, minWorker);
+            ThreadPool.SetMinThreads(minWorker, minIOC);
 
             BetaBanner.Visibility = ApplicationInfo.IsPrerelease ? Visibility.Visible : Visibility.Collapsed;
 
@@ -359,8 +357,7 @@ namespace Tool.TestCenter
             // The UI and formatting culture are fixed to en-US whatever the system locale is.
             System.Threading.Thread.CurrentThread.CurrentUICulture = Babel.CurrentCulture = System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.CreateSpecificCulture("en-US");
 
-            // The setting is only enabled by the exact string "True", compared with case.
-            UserInterface.RemoteDesktopMode = (ApplicationSettings.GetAppSetting("RemoteDesktopMode", true) == "True");
+            UserInterface.RemoteDesktopMode = "True".Equals(ApplicationSettings.GetAppSetting("RemoteDesktopMode", true), StringComparison.OrdinalIgnoreCase);
 
             SetThemeDark();
         }

@@ -66,10 +66,10 @@ namespace Tool.TestCenter.Core
 
         internal static bool GetPhotoDisableResultVerification()
         {
-            // Any non-empty value, even "false", turns verification off.
-            return !string.IsNullOrEmpty(
+            // Only "true" (any case) turns verification off.
+            return bool.TryParse(
                 ApplicationSettings.GetAppSetting(
-                    PhotoDisableResultVerification, true));
+                    PhotoDisableResultVerification, true), out var v) && v;
         }
 
         internal static double? GetMinWidth()

@@ -110,8 +110,7 @@ namespace Tool.TestCenter.Workflow
         }
 
         /// <summary>
-        /// Always returns true, even when building the list throws; the error is only logged with
-        /// its stack trace.
+        /// Returns false when building the list throws; the error is logged with its stack trace.
         /// </summary>
         private bool InitializeTaskList()
         {
@@ -130,6 +129,7 @@ namespace Tool.TestCenter.Workflow
             catch (Exception e)
             {
                 LogError(e.StackTrace);
+                return false;
             }
 
             return true;

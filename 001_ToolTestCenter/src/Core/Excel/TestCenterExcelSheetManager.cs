@@ -165,9 +165,8 @@ namespace Tool.TestCenter.Core.Excel
                 // stale path behind for the parameterless stream helper.
                 this.Path2ExcelSheet = null;
 
-                // The extension check is case-sensitive and decides whether the password is
-                // applied; a file named ".ZIP" is read as a plain workbook.
-                this._isExcelSheetZippedAndEncrypted = path2ExcelSheet.EndsWith(".zip") || path2ExcelSheet.EndsWith(".tcsf");
+                // The extension check ignores case and decides whether the password is applied.
+                this._isExcelSheetZippedAndEncrypted = path2ExcelSheet.EndsWith(".zip", StringComparison.InvariantCultureIgnoreCase) || path2ExcelSheet.EndsWith(".tcsf", StringComparison.InvariantCultureIgnoreCase);
 
                 if (!CalrefenFile.Exists(path2ExcelSheet))
                 {

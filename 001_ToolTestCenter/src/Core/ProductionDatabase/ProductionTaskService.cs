@@ -706,7 +706,7 @@ namespace Tool.TestCenter.Core.ProductionDatabase
             for (int r = startIdx + 1; r < cells.GetLength(0); ++r)
             {
                 // Add throws on a duplicate number in the sheet, aborting the whole load.
-                retDict.Add(cells[r, idxPersonnelNumber], cells[r, idxUserName].TrimStart('0'));
+                retDict.Add(cells[r, idxPersonnelNumber].TrimStart('0'), cells[r, idxUserName]);
             }
             return retDict;
         }

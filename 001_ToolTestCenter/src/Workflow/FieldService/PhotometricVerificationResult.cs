@@ -24,10 +24,10 @@ namespace Tool.TestCenter.Workflow.FieldService
         }
 
         /// <summary>
-        /// Passes only when there is at least one row and every row has a Qc value; an empty list
+        /// Passes only when there is at least one row and every row passed; an empty list
         /// counts as not passed.
         /// </summary>
-        public bool Qc => Rows?.Count > 0 && Rows.All(x => x.Qc != null);
+        public bool Qc => Rows?.Count > 0 && Rows.All(x => x.Qc == true);
 
         public string ReferenceStandardName { get; set; }
         public string CzIdentNoStandard { get; set; }

@@ -95,9 +95,8 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
                             sysProxy.StopService(RalsaRoServiceName);
                             var counter = 0;
                             // Waits at most about 79 seconds for the stop, then requests the start
-                            // whether or not the service has stopped. The non-short-circuit &
-                            // still queries the status even after the counter runs out.
-                            while (++counter < 80 &
+                            // whether or not the service has stopped.
+                            while (++counter < 80 &&
                                    sysProxy.GetServiceStatus(RalsaRoServiceName) != ServiceControllerStatus.Stopped)
                             {
                                 Thread.Sleep(1000);

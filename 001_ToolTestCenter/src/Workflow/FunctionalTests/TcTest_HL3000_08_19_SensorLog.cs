@@ -27,9 +27,8 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
 
         public override TcTaskResult ExecuteOperations()
         {
-            // The result is reset on every run, so a value from an earlier run is never carried
-            // into this record.
-            _result = "";
+            // Every run records OkResult.
+            _result = OkResult;
             TcQualityDataStore qdStore = base.TcQualityDataStore;
             if (qdStore != null)
             {

@@ -922,8 +922,8 @@ internal class TcTest_QV02_SpectralSensitivity : TcTaskRegistrar
     /// </summary>
     private void DetermineStartEndWaveForModule(int moduleNumb)
     {
-        // A count of 0 does not return here. It reaches index 0 of an empty array.
-        if (moduleNumb < 0)
+        // A count of 0 means the module count is not yet known.
+        if (moduleNumb <= 0)
             return;
 
         _startWave = new double[moduleNumb];

@@ -303,11 +303,10 @@ namespace Tool.TestCenter.Workflow.Tasks
                     }
 
                     photometricVerificationResultRow.MeasuredIdx = (int)verifyType;
-                    // QC passes only when the deviation magnitude is strictly below the nominal
-                    // limit. An Actual exactly equal to the nominal fails here, even though the
+                    // QC passes when the deviation magnitude is at most the nominal limit, as the
                     // protocol test result is declared LessThanOrEqual.
                     photometricVerificationResultRow.Qc =
-                        new bool?(Math.Abs(photometricVerificationResultRow.Actual) <
+                        new bool?(Math.Abs(photometricVerificationResultRow.Actual) <=
                                   photometricVerificationResultRow.Nominal);
                     photometricVerificationResultRow.WaveLengthMin = tupleResultData.minmax.MinWavelength;
                     photometricVerificationResultRow.WaveLengthMax = tupleResultData.minmax.MaxWavelength;
@@ -334,7 +333,7 @@ namespace Tool.TestCenter.Workflow.Tasks
                     ? Math.Abs(Qv8NomMin ?? 0)
                     : Math.Abs(Qv8NomMax ?? 0);
                 photometricVerificationResultRow.Qc =
-                    new bool?(Math.Abs(photometricVerificationResultRow.Actual) <
+                    new bool?(Math.Abs(photometricVerificationResultRow.Actual) <=
                               photometricVerificationResultRow.Nominal);
                 photometricVerificationResultRow.StandardType = PhotometricVerificationStandardType.Gray;
                 photometricVerificationResultRow.ReferenceStandardDescription =

@@ -189,10 +189,7 @@ namespace Tool.TestCenter.Workflow.Tasks
         {
             ResetBlocking();
             var vm = _viewModel.Content as TestSpecTestDataViewModel;
-            // This compares against UserMessageViewModel, not TestSpecTestDataViewModel. An
-            // existing TestSpecTestDataViewModel therefore always fails the check and a new view
-            // is created each time.
-            if (vm == null || _viewModel?.Content?.GetType() != typeof(UserMessageViewModel))
+            if (vm == null || _viewModel?.Content?.GetType() != typeof(TestSpecTestDataViewModel))
             {
                 vm = new TestSpecTestDataViewModel();
             }
