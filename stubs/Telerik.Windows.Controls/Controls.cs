@@ -104,6 +104,11 @@ namespace Telerik.Windows.Controls
             element.SetValue(ContextMenuProperty, value);
         }
 
+        protected override DependencyObject GetContainerForItemOverride()
+        {
+            return new RadMenuItem();
+        }
+
         protected override void OnOpened(RoutedEventArgs e)
         {
             var args = new RadRoutedEventArgs(OpeningEvent, this);
@@ -115,6 +120,37 @@ namespace Telerik.Windows.Controls
             }
 
             base.OnOpened(e);
+        }
+    }
+
+    /// <summary>
+    /// Item of a RadContextMenu; IsSeparator draws it as a separator line.
+    /// </summary>
+    public class RadMenuItem : MenuItem
+    {
+        public static readonly DependencyProperty IsSeparatorProperty =
+            DependencyProperty.Register(nameof(IsSeparator), typeof(bool), typeof(RadMenuItem), new PropertyMetadata(false, IsSeparatorChanged));
+
+        private static readonly ControlTemplate SeparatorTemplate =
+            new ControlTemplate(typeof(RadMenuItem)) { VisualTree = new FrameworkElementFactory(typeof(Separator)) };
+
+        public bool IsSeparator
+        {
+            get => (bool)GetValue(IsSeparatorProperty);
+            set => SetValue(IsSeparatorProperty, value);
+        }
+
+        private static void IsSeparatorChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            if ((bool)e.NewValue)
+                d.SetValue(TemplateProperty, SeparatorTemplate);
+            else
+                d.ClearValue(TemplateProperty);
+        }
+
+        protected override DependencyObject GetContainerForItemOverride()
+        {
+            return new RadMenuItem();
         }
     }
 
