@@ -25,6 +25,7 @@ public partial class App
     [STAThread]
     public static void Main()
     {
+        CALREFEN.Framework.AssemblyBaseList = new[] { "CALREFEN.Driver.Spectrometer.Centaurus.Usb.Legacy.dll" };
         // The DLL search directory has to be set before CALREFEN.Framework.Initialize so that native
         // libraries under the CALREFEN folder resolve.
         DllDirectoryUtility.SetDllDirectory(Assembly, LibraryDirectoryName);

@@ -57,6 +57,7 @@ namespace CALREFEN.GalmeDor
         [STAThread]
         public static int Main(string[] args)
         {
+            Framework.AssemblyBaseList = new[] { "CALREFEN.Driver.Spectrometer.Centaurus.Usb.Legacy.dll" };
             App app = new App();
 
             Logger.Information($"OMC started {CalrefenDateTime.Now}");
