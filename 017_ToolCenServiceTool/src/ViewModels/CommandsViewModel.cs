@@ -135,11 +135,14 @@ namespace Tool.CenServiceTool.ViewModels
         }
 
         /// <summary>
-        /// Runs only while Items is still null, so the commands are discovered once, on the first
-        /// tab change.
+        /// Get/Set enablement is raised on every notification (connect refreshes the tabs,
+        /// disconnect selects a tab). The rest runs only while Items is still null, so the commands
+        /// are discovered once, on the first tab change.
         /// </summary>
         public void OnTabChanged(PropertyChangedEventArgs e)
         {
+            OnPropertyChanged(nameof(CanRunGet));
+            OnPropertyChanged(nameof(CanRunSet));
             if (Items != null)
                 return;
 

@@ -267,6 +267,8 @@ namespace Tool.CenServiceTool.ViewModels
             {
                 return;
             }
+
+            MainWindowViewModel.SaveSpecificProperties(new[] { new CALREFEN.Common.Data.Property(DescriptorDefinitions.DescriptorPropertyNames.LampDefaultLampState, IsLampOnByDefault ? (byte)1 : (byte)0) });
         }
 
         /// <summary>
