@@ -152,6 +152,7 @@ namespace CalraLin.Driver.Profibus.FNL
                         throw new ApplicationException("PROFIBUS slave with address " + slaveAddress + " does not respond! Possible misconfiguration? Device powered?");
                     }
                 }
+                this._isInitialized = true;
                 // Compensation is written to the device during initialization, so the slave must
                 // already answer here.
                 SetDistanceCompensationEnabled(distanceCompensationEnabled);

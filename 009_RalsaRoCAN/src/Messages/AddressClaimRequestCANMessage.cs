@@ -20,12 +20,9 @@ namespace RalsaRo.CAN.Messages
             : base(priority, pgn, source, data)
         {
             _validAddressClaimRequestData = referenceData;
+            OnParse();
         }
 
-        /// <summary>
-        /// Runs from the base constructor before _validAddressClaimRequestData is assigned, so a
-        /// parsed request always sees null here and IsValid comes out true.
-        /// </summary>
         protected override void OnParse()
         {
             bool valid = true;

@@ -11,6 +11,7 @@ namespace RalsaRo.CAN.Messages
             : base(priority, pgn, source, data)
         {
             _validTLARequestData = referenceData;
+            OnParse();
         }
 
         // Properties

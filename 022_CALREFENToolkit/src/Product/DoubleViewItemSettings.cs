@@ -347,8 +347,7 @@ namespace CALREFEN.Toolkit.Product
 		/// <summary>
 		/// Builds a copy of these settings. Option objects are copied through their own Clone; a
 		/// null option stays null rather than throwing. Strings, numbers, enums and nullable values
-		/// are copied by value. Value_ShowInvalidOrUnsafeMarkers is not listed here, so the copy
-		/// keeps the initializer value of true. Version is not listed either, so the copy keeps the
+		/// are copied by value. Version is not listed, so the copy keeps the
 		/// value set by the constructor. Any property added to the class must also be added here,
 		/// or the copy silently falls back to its default.
 		/// </summary>
@@ -362,6 +361,7 @@ namespace CALREFEN.Toolkit.Product
 				Value_Decimals = Value_Decimals,
 				Value_Filter = Value_Filter?.Clone(),
 				Value_ShowLimits = Value_ShowLimits,
+				Value_ShowInvalidOrUnsafeMarkers = Value_ShowInvalidOrUnsafeMarkers,
 				ValueThemeOverrides = ValueThemeOverrides,
 				Trend_Title = Trend_Title?.Clone(),
 				Trend_Duration2 = Trend_Duration2?.Clone(),

@@ -23,15 +23,14 @@ namespace CALREFEN.Toolkit.Product
         public DateTime? CustomEnd { get; set; }
 
         /// <summary>
-        /// Custom without a start falls through to true even though EffectiveStart then uses the
-        /// caller's default; only All reports no start.
+        /// Custom defines a start only with CustomStart set; All reports no start.
         /// </summary>
         public bool IsStartTimeDefined
         {
             get
             {
-                if (SelectorTimeRangeMode == SelectorTimeRangeMode.Custom && CustomStart.HasValue)
-                    return true;
+                if (SelectorTimeRangeMode == SelectorTimeRangeMode.Custom)
+                    return CustomStart.HasValue;
                 if (SelectorTimeRangeMode == SelectorTimeRangeMode.All)
                     return false;
                 return true;

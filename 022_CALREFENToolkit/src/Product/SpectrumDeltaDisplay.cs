@@ -15,7 +15,7 @@ namespace CALREFEN.Toolkit.Product
         Snapshot,
         [Description("SpectrumDeltaDisplay_Previous")]
         Previous,
-        [Description("SpectrumDeltaDisplay_Delta")]
-        Delta,
+        // The result view items name Previous so.
+        Delta = Previous,
     }
 }

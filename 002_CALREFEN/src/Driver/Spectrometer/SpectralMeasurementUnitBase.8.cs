@@ -311,14 +311,14 @@ namespace CALREFEN.Driver.Spectrometer
     }
 
     /// <summary>
-    /// Used only for emission sources in wavelength or field verification. If the bypass maximum
+    /// Used only for bypass sources in wavelength or field verification. If the bypass maximum
     /// spectrum lies closer in time to the sample's raw spectrum than the current bypass check
     /// spectrum does, it is copied into the check buffer. Returns true when that copy is made.
     /// </summary>
     public static bool EvaluateBestInternalMax(SpectralOperationBehavior refToCheck,
       SpectrumSourceCompensation ssBypassCompensation, SpectrumSourceCompensation ssSampleCompensation)
     {
-      if (ssBypassCompensation.SpectrumSource.SpectralType != SpectralMeasurementChannelType.Emission)
+      if (ssBypassCompensation.SpectrumSource.SpectralType != SpectralMeasurementChannelType.Bypass)
         return false;
       if (ssSampleCompensation == null)
         return false;

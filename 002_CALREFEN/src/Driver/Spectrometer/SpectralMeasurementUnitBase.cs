@@ -155,11 +155,7 @@ namespace CALREFEN.Driver.Spectrometer
         [Property("UseNewestReferences", "Use newest reference", "Advanced Settings", "UseNewestReferences_Description", true, SortOrder = 1020, IsVisible = true)]
         public virtual bool UseNewestReferences { get; set; }
 
-        /// <summary>
-        /// The expression body creates a new object on every access, so locking on this property
-        /// never blocks another thread.
-        /// </summary>
-        private object _referenceCheckLock => new object();
+        private readonly object _referenceCheckLock = new object();
 
 
         /// <summary>
@@ -172,11 +168,7 @@ namespace CALREFEN.Driver.Spectrometer
         [Property("DefaultBehaviourMapping", "Default Behaviour Mapping", "Advanced Settings", "Mapping for each default behaviour", null, EditorType = CALREFEN.Common.Constants.EditorType.DefaultBehaviourMap, SortOrder = 1200)]
         public DefaultBehaviourMapping DefaultBehaviourMapping { get; set; }
 
-        /// <summary>
-        /// Also expression-bodied, so each access yields a distinct object and a lock on it gives
-        /// no mutual exclusion.
-        /// </summary>
-        private object _opBehMapLock => new object();
+        private readonly object _opBehMapLock = new object();
 
 
         [Property("SaveRawDataWithReferences", "SaveRawDataWithReferences", "Advanced Settings", "SaveRawDataWithReferences_Description", false, SortOrder = 1250, IsVisible = false)]

@@ -237,10 +237,9 @@ namespace CALREFEN.Math.Solar.Algorithms
         double[] tempYValues = new double[tempXValues.Length];
 
         // Index shift between the grids in 0.5 nm steps. For example, data from 380 nm and a
-        // minimum of 300 gives round(80)*2 = 160 slots to fill at the front; data from 290 nm
-        // gives -20, so 20 leading samples are skipped. The rounding is done before the doubling,
-        // so a start off the whole-nm grid shifts by a whole nm.
-        int offset = (int)System.Math.Round(xValuesDot5Nm.First() - minWavelength) * 2; // Additional space to start of minWavelength
+        // minimum of 300 gives round(80*2) = 160 slots to fill at the front; data from 290 nm
+        // gives -20, so 20 leading samples are skipped.
+        int offset = (int)System.Math.Round((xValuesDot5Nm.First() - minWavelength) * 2); // Additional space to start of minWavelength
         // A negative offset means the data starts before minWavelength, so the source copy starts
         // later.
         int leftOffset = System.Math.Max(0, -offset);

@@ -369,8 +369,7 @@ namespace CALREFEN.Math.Solar.Algorithms
       }
       else
       {
-        // The upper bound is Length - 1, so the very last sample is not overwritten by the line.
-        for (int i = endOfOrigIdx + 1; i < xValues.Length - 1; i++)
+        for (int i = endOfOrigIdx + 1; i < xValues.Length; i++)
         {
           yValues[i] = (linearParameters[1] * xValues[i]) + linearParameters[0];
         }

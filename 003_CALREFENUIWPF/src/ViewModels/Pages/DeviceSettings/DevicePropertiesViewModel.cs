@@ -242,13 +242,13 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings
                 HasEditableExternalIntegrationTimesForBypass = HasEditableExternalIntegrationTimesSection && !IsSequentialBypass;
 
                 HasInternalReferenceSection = HasAutomaticInternalReferenceSection || HasExtendedAutomaticInternalReferenceSection;
-                HasExternalReferenceSection = HasAutomaticExternalReferenceSection || HasExtendedAutomaticExternalReferenceSection || HasEditableReferenceAverageSectionInExternalReferencingSection;
 
                 // External reference averages are edited in the external section when external
                 // referencing is allowed. Otherwise, if an internal section exists, they are
                 // edited there.
                 HasEditableReferenceAverageSectionInExternalReferencingSection = isInitialized && spectralModel.AllowExternalReferencing;
                 HasEditableReferenceAverageSectionInInternalReferencingSection = isInitialized && HasInternalReferenceSection && !HasEditableReferenceAverageSectionInExternalReferencingSection;
+                HasExternalReferenceSection = HasAutomaticExternalReferenceSection || HasExtendedAutomaticExternalReferenceSection || HasEditableReferenceAverageSectionInExternalReferencingSection;
 
                 // A device with unsupported range layouts still opens the page. The error is
                 // shown, and the constructor stops here, so glass detection and the commands below
@@ -3462,7 +3462,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings
                                 ?? trends.FirstOrDefault(t => t.ChannelType == results.First().Value.ExtendedInfo.SourceType && t.TrendType == TrendCurveType.Absolut && t.SpectralRange == SpectralRange.Range2);
 
                             var trend2 = trends.FirstOrDefault(t => t.ChannelType == results[1].Value.ExtendedInfo.SourceType && t.TrendType == TrendCurveType.Absolut && t.SpectralRange == SpectralRange.Range1)
-                                ?? trends.FirstOrDefault(t => t.ChannelType == results.First().Value.ExtendedInfo.SourceType && t.TrendType == TrendCurveType.Absolut && t.SpectralRange == SpectralRange.Range2);
+                                ?? trends.FirstOrDefault(t => t.ChannelType == results[1].Value.ExtendedInfo.SourceType && t.TrendType == TrendCurveType.Absolut && t.SpectralRange == SpectralRange.Range2);
 
                             if (trend1 != null && trend2 != null)
                             {
