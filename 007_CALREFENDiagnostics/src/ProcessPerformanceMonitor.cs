@@ -595,6 +595,29 @@ namespace CALREFEN.Diagnostics
                     {
                         SystemEvent.Fire(this, message, LogLevel.Warning, DisplayBannerDialog: DisplayBannerDialog, Header: "Memory usage critical".ToLocalizableText());
                     }
+                    // send command to local process
+                    if (!string.IsNullOrEmpty(AutomaticCommandOnCriticalMemoryUsageNotification))
+                    {
+                        // This exact literal triggers an in-process garbage collection. Any other
+                        // text is handed to Process.Start.
+                        if (AutomaticCommandOnCriticalMemoryUsageNotification == "GC.Collect()")
+                        {
+                            GC.Collect();
+                        }
+                        else
+                        {
+                            // A failing start is logged as a warning and does not stop the check.
+                            // Results and the log row are still written afterwards.
+                            try
+                            {
+                                System.Diagnostics.Process.Start(AutomaticCommandOnCriticalMemoryUsageNotification);
+                            }
+                            catch (Exception e)
+                            {
+                                Logger.Warning($"Execution of automatic command on critical memory notification failed: {e}.");
+                            }
+                        }
+                    }
                 }
             }
             if (cpuTotal >= CriticalCpuUsagePercent)
@@ -620,29 +643,6 @@ namespace CALREFEN.Diagnostics
                     if (NotificationsEnabled)
                     {
                         SystemEvent.Fire(this, message, LogLevel.Warning, DisplayBannerDialog: DisplayBannerDialog, Header: "Cpu usage critical".ToLocalizableText());
-                    }
-                    // send command to local process
-                    if (!string.IsNullOrEmpty(AutomaticCommandOnCriticalMemoryUsageNotification))
-                    {
-                        // This exact literal triggers an in-process garbage collection. Any other
-                        // text is handed to Process.Start.
-                        if (AutomaticCommandOnCriticalMemoryUsageNotification == "GC.Collect()")
-                        {
-                            GC.Collect();
-                        }
-                        else
-                        {
-                            // A failing start is logged as a warning and does not stop the check.
-                            // Results and the log row are still written afterwards.
-                            try
-                            {
-                                System.Diagnostics.Process.Start(AutomaticCommandOnCriticalMemoryUsageNotification);
-                            }
-                            catch (Exception e)
-                            {
-                                Logger.Warning($"Execution of automatic command on critical memory notification failed: {e}.");
-                            }
-                        }
                     }
                 }
             }

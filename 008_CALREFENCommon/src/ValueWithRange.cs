@@ -31,10 +31,8 @@ namespace CALREFEN.Common
         {
             Minimum = minimum;
             Maximum = maxium;
-            // DoAutoCoerce is still false here, so the constructor's value is stored uncoerced
-            // even when doCoerce is true.
-            Value = value;
             DoAutoCoerce = doCoerce;
+            Value = value;
         }
 
         internal void SetValue(T value, bool doCoerce)

@@ -382,7 +382,7 @@ public class FrameScan
                 EthspecOem.eepromIDMcs600 eep1 = new();
                 // On dual boards a second read is made; its result code decides ok, and its data
                 // replaces eep only for module 1.
-                EthspecOem.eoGetUserData(_hDev, slotIndex + 1, 0, 8u, ref eep1, usr_datacount, 0, ref _result);
+                EthspecOem.eoGetUserData(_hDev, slotIndex + 1, 1, 8u, ref eep1, usr_datacount, 0, ref _result);
                 ok = (0 == _result.code);
 
                 if ((ok) && (1 == moduleIndex))

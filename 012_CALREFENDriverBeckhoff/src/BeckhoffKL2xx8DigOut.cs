@@ -111,8 +111,7 @@ namespace CALREFEN.Driver.Beckhoff
       _bitState = new bool[BitArrayLength];
       var results = base.PostSubcomponentsInit();
 
-      // Overwrites the base result, so a failed base init does not stop initialization on its own.
-      results = Buslink.GetClampType((ushort)Clamp, out var busChannelType, out var direction);
+      results &= Buslink.GetClampType((ushort)Clamp, out var busChannelType, out var direction);
 
       if (results)
       {

@@ -109,9 +109,9 @@ namespace CALREFEN.Driver.Beckhoff
 
       if (IsCalibrated)
       {
-        // Scales by ratio only, with no offset for X1. Example: X1=0, X2=32767, Y1=4, Y2=20, raw
-        // 16383 gives about 12.0; a nonzero X1 would shift this result.
-        _value = value / _clampDiffValue * _clampDiffCurrent + _clampMinimumCurrent;
+        // Linear map from raw to engineering. Example: X1=0, X2=32767, Y1=4, Y2=20, raw 16383
+        // gives about 12.0.
+        _value = (value - _clampMinimumValue) / _clampDiffValue * _clampDiffCurrent + _clampMinimumCurrent;
       }
       else
       {

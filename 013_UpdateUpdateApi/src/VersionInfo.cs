@@ -113,8 +113,7 @@ namespace Update.UpdateApi
         }
 
         /// <summary>
-        /// Returns true even when Parse returns null for a malformed input, so callers must check
-        /// result as well as the return value.
+        /// Returns false when Parse throws or returns null for a malformed input.
         /// </summary>
         public static bool TryParse(string s, out VersionInfo result)
         {
@@ -122,7 +121,7 @@ namespace Update.UpdateApi
             try
             {
                 result = Parse(s);
-                return true;
+                return result != null;
             }
                 // ReSharper disable once EmptyGeneralCatchClause
             catch

@@ -27,7 +27,7 @@ public class FlexNetLicensingService : ILicensingService
             // A fresh key each time means the expected answer cannot be fixed ahead of time.
             var key = Guid.NewGuid().ToString();
             var output = CommonLicensingLayer32API.Initialize(key);
-            if (output.Equals(
+            if (!output.Equals(
                     LocalHash(key).ToString(CultureInfo.InvariantCulture),
                     StringComparison.Ordinal))
             {

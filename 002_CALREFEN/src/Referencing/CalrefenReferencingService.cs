@@ -1257,9 +1257,7 @@ namespace CALREFEN.Referencing
                 }
                 else
                 {
-                    // The aggregate wraps only the collected exceptions list, not exceptionsList,
-                    // so per-unit exceptions are dropped when there is more than one.
-                    throw new AggregateException("One ore more exceptions occurred during reference measurement", exceptions);
+                    throw new AggregateException("One ore more exceptions occurred during reference measurement", exceptionsList);
                 }
             }
 
@@ -3035,9 +3033,8 @@ namespace CALREFEN.Referencing
         {
             lock (this)
             {
-                // Setting this interval cancels the lamp-check token, not a reference-check one.
                 // No reference-check task is started here.
-                if (CyclicReferenceCheckTask != null) CyclicLampCheckTaskCancellationTokenSource.Cancel();
+                if (CyclicReferenceCheckTask != null) CyclicReferenceCheckTaskCancellationTokenSource.Cancel();
 
                 _cyclicReferenceCheckIntervalMs = value;
                 if (_cyclicReferenceCheckIntervalMs == -1)

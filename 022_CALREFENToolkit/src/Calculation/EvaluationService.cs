@@ -90,12 +90,11 @@ namespace CALREFEN.Toolkit.Calculation
                             ? InvalidOrUnsafeReasonFromCalculation.ValueExceedsEvaluationMaxLimit
                             : InvalidOrUnsafeReasonFromCalculation.ValueUnderrunsEvaluationMinLimit;
                     }
-
-                    // Runs even after the range check above. It is then evaluated with NaN, and
-                    // its level overwrites the Invalid set above, while the NaN flag and the
-                    // reason are kept.
-                    dr.Error = Evaluate(dr.Value, nd, out var newVal);
-                    dr.Value = newVal;
+                    else
+                    {
+                        dr.Error = Evaluate(dr.Value, nd, out var newVal);
+                        dr.Value = newVal;
+                    }
                 }
                 else
                 {

@@ -56,9 +56,7 @@ namespace CALREFEN.Toolkit.Calculation
                     continue;
                 }
                 processControllerData.LatestEvaluatedResultAvailableCycleIdentifierPerResult[resultId] = cycleId;
-                // When the ID is new, TryGetValue leaves previousCycleIdentifier at 0, so the
-                // maximum is the cycle identifier itself.
-                maxCycleId = System.Math.Max(previousCycleIdentifier, cycleId);
+                maxCycleId = System.Math.Max(maxCycleId ?? 0, cycleId);
             }
 
             // If every result was skipped, maxCycleId stays null and the batch is still published.

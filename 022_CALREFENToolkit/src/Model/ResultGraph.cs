@@ -367,9 +367,9 @@ namespace CALREFEN.Toolkit.Model
                 if (node.Data != null) unvisitedNodes.Remove(node);
             }
 
-            // The controller with the lowest order value is used as the fallback; First throws
+            // The controller with the highest order value is used as the fallback; First throws
             // when the ordering dictionary is empty, so callers must pass at least one controller.
-            var latest = orderedProcessControllers.OrderBy(x => x.Value).First().Key;
+            var latest = orderedProcessControllers.OrderByDescending(x => x.Value).First().Key;
             // Lastly, the graph is fully enclosed and not already tagged from the root. For the remaining nodes, tag root outputs with the latest controller that
             // uses these refs. Tag the rest with the data of the latest root output that has data
             foreach (var node in unvisitedNodes.ToList())

@@ -1679,8 +1679,7 @@ namespace CALREFEN.Toolkit.Process
 		}
 
 		/// <summary>
-		/// True if at least one parkable, initialized unit is parked, not only when all of them
-		/// are. False when there are none.
+		/// True if all parkable, initialized units are parked. False when there are none.
 		/// </summary>
 		public bool AreSpectrometersParked
 		{
@@ -1693,7 +1692,7 @@ namespace CALREFEN.Toolkit.Process
 					.ToList();
 				if (parkableUnits.Count > 0)
 				{
-					return parkableUnits.Any(mu => mu.IsParked);
+					return parkableUnits.All(mu => mu.IsParked);
 				}
 				return false;
 			}

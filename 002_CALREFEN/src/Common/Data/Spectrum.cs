@@ -735,10 +735,7 @@ namespace CALREFEN.Common.Data
             // Check if wavelengths are in ascending order, if enough are present.
             for (int index = 0; index < wavelengths.Length; index++)
             {
-                // Every row is checked against the last index of row 0, so rows of other lengths
-                // are compared at the wrong position. The length check uses the row count, not the
-                // length of the row being checked.
-                if ((wavelengths.Length >= 2) && (wavelengths[index][0] > wavelengths[index][wavelengths[0].Length - 1]))
+                if ((wavelengths[index].Length >= 2) && (wavelengths[index][0] > wavelengths[index][wavelengths[index].Length - 1]))
                     return false;
             }
 

@@ -61,9 +61,7 @@ namespace CALREFEN.Common.Extensions
                     // For "*ET24*" the inner text "ET24" is searched; a mask of just "*" also ends
                     // with "*" and hits Substring(1, -1).
                     var keyToSearch = mask.Substring(1, mask.Length - 2);
-                    // This containment check is case-sensitive, unlike the other three forms,
-                    // which ignore case.
-                    return key.Contains(keyToSearch);
+                    return key.Contains(keyToSearch, System.StringComparison.InvariantCultureIgnoreCase);
                 }
 
                 // *ET24

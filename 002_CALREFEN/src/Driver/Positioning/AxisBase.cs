@@ -107,8 +107,8 @@ namespace CALREFEN.Driver.Positioning
             get
             {
                 // Relies on the numeric order of AxisState; every state valued at or above
-                // Initialized counts as referenced.
-                return (int)State >= (int)AxisState.Initialized;
+                // Ready counts as referenced.
+                return (int)State >= (int)AxisState.Ready;
             }
         }
 
@@ -237,7 +237,7 @@ namespace CALREFEN.Driver.Positioning
                     return;
                 }
 
-                this.MoveToPositionInternal(new PositioningTask(position, acceleration, deceleration, velocity));
+                this.MoveToPositionInternal(new PositioningTask(position, velocity, acceleration, deceleration));
             }
         }
 

@@ -786,7 +786,7 @@ namespace CALREFEN.Driver.Spectrometer
             var applySquareRootOfTransmission = !isReflection && _calcSquareRootOfTransmission;
             // The minimum reference is used only for reflection, and only when it is not ignored.
             // Transmission and emission get a plain ratio to the maximum.
-            var compSpectra = TransmissionOrReflection.Calculate(sample, maxRef, hasMinRef ? minRef : null, applySquareRootOfTransmission);
+            var compSpectra = TransmissionOrReflection.Calculate(sample, maxRef, hasMinRef ? minRef : null, false);
 
             // The square root is applied here to the normalized spectrum after Calculate returns.
             if (applySquareRootOfTransmission)
@@ -880,10 +880,9 @@ namespace CALREFEN.Driver.Spectrometer
             var metaInfo = minMaxReflection.ExtendedInfo.Clone();
             SpectralArgument rfb;
 
-            // The distance branch is chosen by the distance in the metadata, not by the
-            // calcDistanceCompensation argument. That argument is passed as
-            // requiresMinimumReference.
-            if (minMaxReflection.ExtendedInfo.DistanceInMm is int distance && distance > 0)
+            // The distance branch needs both the doDistanceCompensation flag and a distance in
+            // the metadata.
+            if (doDistanceCompensation && minMaxReflection.ExtendedInfo.DistanceInMm is int distance && distance > 0)
             {
                 _infoDistanceCompensation.CalcRfbAndF(metaInfo.DistanceInMm.GetValueOrDefault());
                 rfb = RfbCorrection.Calculate4ReflectionDistanceCompensated(minMaxReflection, _certificateRfb, _certificateMaximumReference, requiresMinimumReference ? _certificateMinimumReference : null, false, _infoDistanceCompensation.RfbZ, _infoDistanceCompensation.F);

@@ -5,7 +5,7 @@ namespace CALREFEN.Driver.Spectrometer
 {
     /// <summary>
     /// Persisted form of a measurement unit's sample measurement history
-    /// (<see cref="SpectralMeasurementUnitBase.SampleMeasurementHistory"/>): the newest measurement first.
+    /// (<see cref="SpectralMeasurementUnitBase.SampleMeasurementHistory"/>): the oldest measurement first.
     /// </summary>
     [Serializable]
     [ReflectionKnownType(ReflectionScope.Global)]

@@ -500,10 +500,10 @@ namespace CALREFEN.Driver.Spectrometer {
                     if (value.Measurements == null)
                         return;
                     // Pushing appends to the back and trimming drops from the front, so the newest
-                    // entry ends up last. The stored list is walked in reverse so that its first
-                    // entry, taken as the most recent, is pushed last and survives trimming when
+                    // entry ends up last. The stored list is walked in order, oldest first, so its
+                    // last entry, the most recent, is pushed last and survives trimming when
                     // the restored list is longer than SampleMeasurementHistorySize.
-                    foreach (var measurement in value.Measurements.Reverse()) {
+                    foreach (var measurement in value.Measurements) {
                         PushSampleMeasurement(measurement.ChannelData.Select(x => new SpectralChannelData (x.SourceID, x.SourceName,
                             CALREFEN.Data.SpectrumDataModel.FromXml (x.Spectrum).ToSpectrum()
                         )).ToArray());

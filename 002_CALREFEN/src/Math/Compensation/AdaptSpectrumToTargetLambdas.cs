@@ -271,9 +271,7 @@ namespace CALREFEN.Math.Compensation
                         else if (Math.Abs(pSrcX[i] - val2) < 0.0001)
                         {
                             pIntegralSamplePoints.Add(pSrcX[i]);
-                            // A sample lying exactly on the upper boundary takes the y of the
-                            // previous sample, not its own.
-                            pIntegralSamplePointsYs.Add(pSrcY[i - 1]);
+                            pIntegralSamplePointsYs.Add(pSrcY[i]);
                         }
                         else
                         {

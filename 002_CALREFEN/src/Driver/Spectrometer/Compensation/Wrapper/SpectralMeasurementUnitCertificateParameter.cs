@@ -40,9 +40,8 @@ namespace CALREFEN.Driver.Spectrometer.Compensation.Wrapper
         {
             var certificate = _measurementUnit.ReadCertificateFile(_measurementUnit.MinimumCertificateData);
             if (certificate == null) return null;
-            // Checks the minimum, not the maximum, so the scaling depends only on the lowest
-            // certificate value.
-            if (certificate.Min > 1.5) certificate /= 100d;
+            // A maximum above 1.5 is taken as percent and scaled to a fraction.
+            if (certificate.Max > 1.5) certificate /= 100d;
             return new SpectrumCompensationCascadeSpectrum(System.Guid.Empty, certificate);
         }
 
