@@ -153,7 +153,7 @@ namespace Robotics.Tests
 			channel.AddLink(clamp);
 			try
 			{
-				_ = Task.Run(() => ServeBk9000(listener, new byte[] { 0, 0, 0x10, 0x27 }));
+				_ = Task.Factory.StartNew(() => ServeBk9000(listener, new byte[] { 0, 0, 0x10, 0x27 }), TaskCreationOptions.LongRunning);
 
 				Assert.True(channel.Init());
 

@@ -10,6 +10,9 @@ using Xunit;
 
 namespace Robotics.Tests
 {
+	/// <summary>The settings test rewrites the test host's config file, which every part reads: no other test runs meanwhile.</summary>
+	[CollectionDefinition(nameof(TestCenterFaultTests), DisableParallelization = true)]
+	[Collection(nameof(TestCenterFaultTests))]
 	public class TestCenterFaultTests
 	{
 		/// <summary>
