@@ -643,11 +643,9 @@ namespace CALREFEN.Composables
 				var muxs2 = new List<Type2Find>();
 				GetConnectedChildObjectsOfType<Type2Find, Type2Find>(comp, muxs2);
 
-				// Only the first candidate in arg that has any matches decides the result. Later
-				// candidates are not checked.
-				if (muxs.Count > 0 && muxs2.Count > 0)
+				if (muxs.Count > 0 && muxs2.Count > 0 && muxs.Any(mux => muxs2.Contains(mux)))
 				{
-					return muxs.Any(mux => muxs2.Contains(mux));
+					return true;
 				}
 			}
 

@@ -227,7 +227,7 @@ namespace CALREFEN.Composables
                     DeInitSubcomponents();
                 }
 
-                return _isInitialized;
+                return !_isInitialized;
             }
         }
 

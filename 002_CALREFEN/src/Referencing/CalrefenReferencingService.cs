@@ -904,14 +904,15 @@ namespace CALREFEN.Referencing
                 action();
                 if (referenceMeasurement.LastException != null)
                 {
-                    exceptions.Add(referenceMeasurement.LastException);
+                    lock (exceptions)
+                    {
+                        exceptions.Add(referenceMeasurement.LastException);
+                    }
                 }
             }
             catch (Exception ex)
             {
-                // The lock guards the shared list against concurrent Parallel.ForEach bodies. The
-                // Add in the try block above is not locked, so a concurrent LastException add can
-                // race with it.
+                // The lock guards the shared list against concurrent Parallel.ForEach bodies.
                 lock (exceptions)
                 {
                     exceptions.Add(ex);

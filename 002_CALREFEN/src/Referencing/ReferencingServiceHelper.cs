@@ -80,10 +80,7 @@ namespace CALREFEN.Referencing
                 }
             }
 
-            // The external and missing-behaviour checks use a fresh CalrefenDateTime.UtcNow, not
-            // currentTimeAsUtc; a time passed in by the caller only reaches the internal check
-            // below.
-            CheckUnsafeInvalidFlags(smu, operationBehaviorsList, missingBehaviors, CalrefenDateTime.UtcNow, out detailedReferenceFlags, ignoreKarenzTimeForDetailedReferenceFlags);
+            CheckUnsafeInvalidFlags(smu, operationBehaviorsList, missingBehaviors, (DateTime)currentTimeAsUtc, out detailedReferenceFlags, ignoreKarenzTimeForDetailedReferenceFlags);
             totalUnsafeOrInvalidFlags = detailedReferenceFlags.ReferenceFlags.GetValueOrDefault();
 
             detailedErrorMessage = GetLocalizableSpectralReferenceDetailMessages(smu, referenceMeasurementType, operationBehaviorsList, totalUnsafeOrInvalidFlags, detailedReferenceFlags.UnsafeFlags, detailedReferenceFlags.InvalidFlags);

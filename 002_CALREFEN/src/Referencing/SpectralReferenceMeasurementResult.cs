@@ -454,10 +454,9 @@ namespace CALREFEN.Referencing
         /// <returns>ReferenceMeasurementResultBase.</returns>
         public override ReferenceMeasurementResultBase Clone()
         {
-            // RawData is dereferenced without a null check, so Clone throws when the result was
-            // built with null rawData. Null items inside the list are kept as null.
+            // Null items inside the list are kept as null.
             var cloneSampleFlags = RawData
-                .Select(spectrumSourceCompensationData => spectrumSourceCompensationData?.Clone() as SpectrumSourceCompensationData).ToList();
+                ?.Select(spectrumSourceCompensationData => spectrumSourceCompensationData?.Clone() as SpectrumSourceCompensationData).ToList();
 
             // Energy trends are cloned item by item; a null list stays null here and the
             // constructor then replaces it with an empty list.

@@ -219,7 +219,7 @@ namespace CALREFEN.IO.Database
     }
 
     /// <summary>
-    /// Turns text such as "12.5 MB" into bytes, e.g. 12 * 1048576 = 12582912.
+    /// Turns text such as "12.5 MB" into bytes, e.g. 12.5 * 1048576 = 13107200.
     /// </summary>
     public static long GetSizeFromString(string sizeString)
     {
@@ -249,8 +249,7 @@ namespace CALREFEN.IO.Database
           throw new ArgumentException("Size String not parseable", sizeString);
       }
 
-      // The fraction is dropped before scaling, so "12.5 MB" counts as 12 MB.
-      return (long)sizeValue * factor;
+      return (long)(sizeValue * factor);
     }
 
     // Get the maximal possible DB data size from server details

@@ -76,8 +76,8 @@ public class ProductLogEntryListViewModel :
         _entries = _entries.Where(entry => !entry.IsSelected || !entries.Contains(entry)).ToList();
         entries  = entries.Where(entry => !entry.IsSelected).ToList();
 
-        // The product's log is rewritten from the remaining entries, reversed order included.
-        ParentPage.ParentPage.Product.Current.ChangeLog.Entries = _entries.Select(entry => entry.Model).ToList();
+        // The product's log is rewritten from the remaining entries, back in stored (oldest-first) order.
+        ParentPage.ParentPage.Product.Current.ChangeLog.Entries = _entries.Select(entry => entry.Model).Reverse().ToList();
 
         // Select the entry that moved into the first deleted slot, or the last remaining one if
         // deletion reached the end.
