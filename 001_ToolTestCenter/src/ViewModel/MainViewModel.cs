@@ -183,10 +183,9 @@ namespace Tool.TestCenter.ViewModel
                 }
                 catch (Exception ex)
                 {
-                    // Exceptions are reported as a progress error on the config page. Only the
-                    // stack trace is logged, not the message.
+                    // Exceptions are reported as a progress error on the config page.
                     actionPrepare("Config Ini Preparation error !", 0, true);
-                    LogError(ex.StackTrace);
+                    LogError(ex);
                 }
             });
         }

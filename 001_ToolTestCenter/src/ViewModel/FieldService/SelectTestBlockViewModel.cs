@@ -31,9 +31,9 @@ namespace Tool.TestCenter.ViewModel.FieldService
             {
                 if (value == _selectedProfile) return;
                 _selectedProfile = value;
-                    // Only the wizard navigation is refreshed here, so the Next button
-                    // re-evaluates its enabled state. No property change is raised for
-                    // SelectedProfile itself.
+                OnPropertyChanged();
+                    // The wizard navigation is refreshed, so the Next button re-evaluates its
+                    // enabled state.
                     UpdateWizardNavigation(null,null);
             }
         }

@@ -190,7 +190,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
             var testData = qds?.GetTestDataByIdentifier(DatabaseIdentifier);
             var result = FillResults(qds, testData);
 
-            return ShowAndSaveResult(qds, testData, !result, UILink, false, calledFromMeasurement,
+            return ShowAndSaveResult(qds, testData, result, UILink, false, calledFromMeasurement,
                                      errorLocString, errorDisplayType);
         }
 
@@ -202,9 +202,8 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
                 stringTestResultNominal.Value = _handShake ? "OK" : "Failed";
             }
 
-            // The returned value is negated before being passed on, so a status other than PASSED
-            // or FAILED counts as a failure.
-            return testData.Status is TestStatus.PASSED or TestStatus.FAILED;
+            // Whether the test passed.
+            return testData.Status is TestStatus.PASSED;
         }
 
         public override ITestData TryGetProtocolInitialTestData(TestBlockInfo testBlock)

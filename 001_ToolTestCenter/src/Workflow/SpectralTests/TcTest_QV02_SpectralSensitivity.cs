@@ -841,7 +841,7 @@ internal class TcTest_QV02_SpectralSensitivity : TcTaskRegistrar
         var testData = qds?.GetTestDataByIdentifier(DatabaseIdentifier);
 
         var qdsReady = FillResults(qds, testData);
-        return ShowAndSaveResult(qds, testData, !qdsReady, UILink, false, allowRetry, errorLocString, errorDisplayType);
+        return ShowAndSaveResult(qds, testData, qdsReady, UILink, false, allowRetry, errorLocString, errorDisplayType);
     }
 
     private bool FillResults(TcQualityDataStore qds, ITestData testData)

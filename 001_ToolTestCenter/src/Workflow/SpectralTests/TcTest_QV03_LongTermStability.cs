@@ -871,7 +871,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
             ITestData testData = qds?.GetTestDataByIdentifier(DatabaseIdentifier);
             bool isPassed = FillResults(qds, testData);
 
-            return ShowAndSaveResult(qds, testData, !isPassed, UILink, false, allowRetry, errorLocString, errorDisplayType);
+            return ShowAndSaveResult(qds, testData, isPassed, UILink, false, allowRetry, errorLocString, errorDisplayType);
         }
 
         /// <summary>

@@ -424,7 +424,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
             var testData = _testData.FirstOrDefault();
             TcQualityDataStore qds = TcQualityDataStore;
             bool ok = FillResults(qds, testData);
-            return ShowAndSaveResult(qds!, testData!, !ok, UILink!, false, allowRetry, errorLocString, errorDisplayType);
+            return ShowAndSaveResult(qds!, testData!, ok, UILink!, false, allowRetry, errorLocString, errorDisplayType);
         }
 
         private bool FillResults(TcQualityDataStore qds, EvraFen.QualityData.ITestData testData)

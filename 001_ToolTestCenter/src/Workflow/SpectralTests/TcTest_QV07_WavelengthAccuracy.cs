@@ -547,7 +547,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
             var testData = _testData.FirstOrDefault();
             var qds = TcQualityDataStore;
             var result = FillResults(qds, testData);
-            var taskResult = ShowAndSaveResult(qds, testData, (!result), UILink, false, true, errorLocString, errorDisplayType);
+            var taskResult = ShowAndSaveResult(qds, testData, result, UILink, false, true, errorLocString, errorDisplayType);
             return taskResult;
         }
 
