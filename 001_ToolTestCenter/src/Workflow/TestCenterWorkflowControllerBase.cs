@@ -1357,18 +1357,18 @@ namespace Tool.TestCenter.Workflow
         public virtual bool HasTestBlockSuccessfullyFinished(out TestStatus testStatus)
         {
             var testBlockInfo = GetCurrentTestBlock();
-            testStatus = TestStatus.Undefined;
+            testStatus = TestStatus.Unknown;
             if (TcQualityDataStore == null)
                 return false;
 
             if (testBlockInfo?.IsDisabled_SaveToQualityDataStore == true)
             {
-                testStatus = TestStatus.Success;
+                testStatus = TestStatus.Passed;
                 return true;
             }
 
             testStatus = TcQualityDataStore.Status;
-            return TcQualityDataStore.Status == TestStatus.Success;
+            return TcQualityDataStore.Status == TestStatus.Passed;
         }
 
         public void SetLeadMatNo(MaterialNumberModel leadMatNo)

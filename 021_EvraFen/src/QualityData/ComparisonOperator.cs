@@ -25,7 +25,7 @@ namespace EvraFen.QualityData
 
 		// Other names callers use for the members above.
 		None = NotSpecified,
-		Undefined = NotSpecified,
+		Undefined = Equal,
 		Unknown = NotSpecified,
 		EqualTo = Equal,
 		IsEqualTo = Equal,
@@ -53,7 +53,7 @@ namespace EvraFen.QualityData
 		StringEqualNominal = String,
 		OfflineResult = String,
 		RetrievalOperation = String,
-		SboMessageOkAndFailed = String,
+		SboMessageOkAndFailed = MultipleString,
 		SboMessageAlwaysPass = Info
 	}
 }

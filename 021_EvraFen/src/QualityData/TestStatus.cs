@@ -20,31 +20,5 @@ namespace EvraFen.QualityData
 
 		/// <summary>The test was left out on purpose; it counts as no error.</summary>
 		Skipped,
-
-		// Other names callers use for the members above.
-		Undefined = Unknown,
-		NotSet = Unknown,
-		Pass = Passed,
-		PASSED = Passed,
-		Result_Passed = Passed,
-		Success = Passed,
-		OK = Passed,
-		Ok = Passed,
-		OKButOutOfTolerance = Warning,
-		Inaccurate = Warning,
-		Fail = Failed,
-		FAILED = Failed,
-		Failure = Failed,
-		Result_Failed = Failed,
-		Error = Failed,
-		FatalError = Failed,
-		Mangel = Failed,
-		NotRun = Incomplete,
-		NotPerformed = Incomplete,
-		Canceled = Incomplete,
-		Aborted = Incomplete,
-		SystemAborted = Incomplete,
-		InvalidByFormat = Invalid,
-		InvalidByPolicy = Invalid
 	}
 }

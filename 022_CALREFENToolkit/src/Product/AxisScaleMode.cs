@@ -8,7 +8,7 @@ namespace CALREFEN.Toolkit.Product
         ScaleToMaximum,
         ScaleToLimits,
         ScaleManual,
-        UserDefined,
+        UserDefined = ScaleManual,
         /// <summary>Scales to the shown data only; limits count only where there is no data.</summary>
         ScaleToData,
 

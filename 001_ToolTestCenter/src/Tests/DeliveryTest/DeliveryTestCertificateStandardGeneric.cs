@@ -104,7 +104,7 @@ namespace Tool.TestCenter.Tests.DeliveryTest {
 
             // The abort decision comes from the stored test status, which is evaluated against the
             // nominal OK, not from Result directly.
-            return testData.Status == TestStatus.Failure || testData.Status == TestStatus.FatalError;
+            return testData.Status == TestStatus.Failed;
         }
 
         public override ITestData TryGetProtocolInitialTestData(TestBlockInfo testBlock) {

@@ -73,7 +73,7 @@ namespace Tool.TestCenter.Tests.DeliveryTest {
             }
             SaveQualityDataStore(qds);
             // Only a Failure status aborts. Any other status continues.
-            if (testData.Status == TestStatus.Failure) {
+            if (testData.Status == TestStatus.Failed) {
                 UILink.ShowUserMessage("Error_CertificateNotExists", fileName, UserMessageType.Ok);
                 return TcTaskResult.AbortAndSummaryPage;
             }

@@ -72,7 +72,7 @@ namespace Tool.TestCenter.Tests.DeliveryTest {
             SaveQualityDataStore(qds);
             // On a mismatch the results are shown, but the workflow still continues instead of
             // aborting.
-            if (testData.Status == TestStatus.Failure) {
+            if (testData.Status == TestStatus.Failed) {
                 UILink.ShowTestSpecTestData(testData, "Ergebnisse", UserMessageType.Ok);
             }
 

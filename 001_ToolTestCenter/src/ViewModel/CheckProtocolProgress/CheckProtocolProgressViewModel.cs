@@ -335,7 +335,7 @@ namespace Tool.TestCenter.ViewModel.CheckProtocolProgress
                     TestBlock = item.TestBlockIdShort,
                     TestOrder = item.TestOrder,
                     IsTestBlockAnalized = false,
-                    TestBlockState = TestStatus.NotRun
+                    TestBlockState = TestStatus.Incomplete
                 };
                 checkProtocolProgressListItems.Add(listItem);
             }

@@ -43,9 +43,9 @@ namespace Tool.TestCenter.ViewModel.Generic
                     ComparisonOperator = htmlEncodedComparisonOperator,
                     FormattedNominal = itemResult.FormattedNominalValueWithUnit,
                     FormattedActual = itemResult.FormattedValueWithUnit,
-                    ShowErrorIcon = status is not (TestStatus.Success or TestStatus.Skipped or TestStatus.Warning),
+                    ShowErrorIcon = status is not (TestStatus.Passed or TestStatus.Skipped or TestStatus.Warning),
                     ShowWarningIcon = status is TestStatus.Warning,
-                    ShowSuccessIcon = status is TestStatus.Success
+                    ShowSuccessIcon = status is TestStatus.Passed
                 };
 
                 testItems.Add(testItem);

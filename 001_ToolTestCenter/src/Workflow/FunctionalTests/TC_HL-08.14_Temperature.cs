@@ -160,7 +160,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
             {
                 Identifier = DatabaseIdentifier + "_dev_max",
                 Name = "Device",
-                ComparisonOperator = ComparisonOperator.GreaterThanOrEqualTo,
+                ComparisonOperator = ComparisonOperator.LessOrEqual,
                 DecimalPlaces = 1,
                 Nominal = DeviceTemperature.Max,
                 Parameter = "max",
@@ -186,7 +186,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
             {
                 Identifier = DatabaseIdentifier + "_mod_max",
                 Name = "Module",
-                ComparisonOperator = ComparisonOperator.GreaterThanOrEqualTo,
+                ComparisonOperator = ComparisonOperator.LessOrEqual,
                 DecimalPlaces = 1,
                 Nominal = ModuleTemperature.Max,
                 Parameter = "max",

@@ -89,7 +89,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
 
                     // The status is read after saving, so the store must have evaluated value
                     // against nominal by then.
-                    if (testData.Status == TestStatus.Error)
+                    if (testData.Status == TestStatus.Failed)
                     {
                         UILink.ShowTestSpecTestData(testData, "Ergebnisse", UserMessageType.Ok);
                     }

@@ -91,7 +91,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
 
                     SaveQualityDataStore(tcDataStore);
 
-                    if (testData.Status == TestStatus.Error)
+                    if (testData.Status == TestStatus.Failed)
                     {
                         UILink.ShowTestSpecTestData(testData, "Ergebnisse", UserMessageType.Ok);
                     }

@@ -107,7 +107,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
 
                         SaveQualityDataStore(tcDataStore);
 
-                        if (testData.Status == TestStatus.Error)
+                        if (testData.Status == TestStatus.Failed)
                         {
                             UILink.ShowTestSpecTestData(testData, "Ergebnisse", UserMessageType.Ok);
                         }

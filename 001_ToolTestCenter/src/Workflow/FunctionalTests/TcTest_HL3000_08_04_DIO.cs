@@ -169,7 +169,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
 
                     SaveQualityDataStore(qds);
 
-                    if (testData.Status == EvraFen.QualityData.TestStatus.FAILED)
+                    if (testData.Status == EvraFen.QualityData.TestStatus.Failed)
                     {
                         UILink.ShowTestSpecTestData(testData,
                                                     "Ergebnisse");

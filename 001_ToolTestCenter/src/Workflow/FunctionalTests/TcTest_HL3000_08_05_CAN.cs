@@ -204,7 +204,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
 
             // The returned value is negated before being passed on, so a status other than PASSED
             // or FAILED counts as a failure.
-            return testData.Status is TestStatus.PASSED or TestStatus.FAILED;
+            return testData.Status is TestStatus.Passed or TestStatus.Failed;
         }
 
         public override ITestData TryGetProtocolInitialTestData(TestBlockInfo testBlock)

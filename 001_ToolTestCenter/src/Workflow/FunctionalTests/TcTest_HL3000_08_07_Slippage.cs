@@ -87,7 +87,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
 
                         SaveQualityDataStore(qds);
 
-                        if (testData.Status == EvraFen.QualityData.TestStatus.FAILED)
+                        if (testData.Status == EvraFen.QualityData.TestStatus.Failed)
                         {
                             UILink.ShowTestSpecTestData(testData,
                                                         "Ergebnisse");

@@ -224,9 +224,9 @@ internal class TcTest_HL3000_08_08_Measurement : TcTaskRegistrar
                 result.Value = _forageIntegrationTime.Value > 0 ? _manureIntegrationTime / _forageIntegrationTime : 0;
         }
 
-        // Returns true when the test data is in Error or Mangel status after filling, which the
+        // Returns true when the test data is in Failed status after filling, which the
         // caller treats as a failed step.
-        return (testData.Status == TestStatus.Error || testData.Status == TestStatus.Mangel);
+        return (testData.Status == TestStatus.Failed);
     }
 
     private TcTaskResult SaveResult()

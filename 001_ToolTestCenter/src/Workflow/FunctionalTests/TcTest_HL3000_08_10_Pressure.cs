@@ -197,7 +197,7 @@ internal class TcTest_HL3000_08_10_Pressure : TcTaskRegistrar
                     resTest_.Value = p;
 
                 SaveQualityDataStore(qds);
-                if (testData.Status == TestStatus.Error || testData.Status == TestStatus.Mangel)
+                if (testData.Status == TestStatus.Failed)
                 {
                     UILink.ShowTestSpecTestData(testData, "Ergebnisse");
                 }

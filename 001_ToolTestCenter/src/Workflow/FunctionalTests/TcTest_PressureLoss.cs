@@ -289,7 +289,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
                         SaveQualityDataStore(qds);
                         // The result table is shown to the operator only when the stored test
                         // failed or was canceled.
-                        if (tdb.Status == EvraFen.QualityData.TestStatus.Failed || tdb.Status == EvraFen.QualityData.TestStatus.Canceled)
+                        if (tdb.Status == EvraFen.QualityData.TestStatus.Failed || tdb.Status == EvraFen.QualityData.TestStatus.Incomplete)
                         {
                             // Show Test
                             UILink.ShowTestSpecTestData(tdb, "Ergebnisse", UserMessageType.Ok);

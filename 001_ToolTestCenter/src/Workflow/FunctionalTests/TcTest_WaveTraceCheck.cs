@@ -478,7 +478,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
 
             var st = testData.Status;
             // A warning still counts as success, so the run goes on to the summary page.
-            return st == TestStatus.OK || st == TestStatus.Warning;
+            return st == TestStatus.Passed || st == TestStatus.Warning;
         }
 
         /// <summary>

@@ -579,7 +579,7 @@ internal class TcTest_LampSelection : TcTaskRegistrar
 
 		// Only format or policy invalidity counts as failure here. Limit violations are judged by
 		// the quality store.
-		return testData.Status is TestStatus.InvalidByFormat or TestStatus.InvalidByPolicy;
+		return testData.Status is TestStatus.Invalid;
 	}
 
 	private void SaveSpectra(string dataFolder, DateTime date, MetaDataSpectrumCollection nettoSignalRateSampleCollection, MetaDataSpectrumCollection nettoSignalRateBypassCollection,

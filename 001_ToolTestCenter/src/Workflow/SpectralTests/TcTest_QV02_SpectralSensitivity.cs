@@ -890,7 +890,7 @@ internal class TcTest_QV02_SpectralSensitivity : TcTaskRegistrar
         }
 
         // Any status other than Pass or Fail counts as not ready.
-        return testData.Status == TestStatus.Pass || testData.Status == TestStatus.Fail;
+        return testData.Status == TestStatus.Passed || testData.Status == TestStatus.Failed;
     }
 
     private ISpectralMeasurementUnit PrepareExecutionAttributes(ISpectrometerDevice dev)

@@ -647,7 +647,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
                 }
             }
 
-            return testData.Status == TestStatus.Aborted || testData.Status == TestStatus.SystemAborted;
+            return testData.Status == TestStatus.Incomplete;
         }
         #endregion
 

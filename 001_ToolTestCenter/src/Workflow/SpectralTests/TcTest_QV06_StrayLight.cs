@@ -461,7 +461,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
 
             // Status is read after the values are written. Ok and Warning both count as passed.
             // Without a store or test data the step counts as passed.
-            return testData.Status == EvraFen.QualityData.TestStatus.Ok || testData.Status == EvraFen.QualityData.TestStatus.Warning;
+            return testData.Status == EvraFen.QualityData.TestStatus.Passed || testData.Status == EvraFen.QualityData.TestStatus.Warning;
         }
 
         private ISpectralMeasurementUnit PrepareExecutionAttributes(ISpectrometerDevice dev)
@@ -595,7 +595,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
                     {
                         Identifier = ri,
                         Name = fname ?? "",
-                        ComparisonOperator = inAbsorbance ? EvraFen.QualityData.ComparisonOperator.AbsoluteMaximum : EvraFen.QualityData.ComparisonOperator.AbsoluteMinimum,
+                        ComparisonOperator = inAbsorbance ? EvraFen.QualityData.ComparisonOperator.AbsoluteMinimum : EvraFen.QualityData.ComparisonOperator.AbsoluteMaximum,
                         DecimalPlaces = tl._precision[k],
                         Nominal = tl._nominalMax[k],
                         // Limit1 not used because no 'nominal + tolerance' present...

@@ -716,7 +716,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
             }
 
             // A result within the OK range, even if out of tolerance, counts as success.
-            return testData.Status == TestStatus.Passed || testData.Status == TestStatus.OKButOutOfTolerance;
+            return testData.Status == TestStatus.Passed || testData.Status == TestStatus.Warning;
         }
 
         private static string GetTestId(int testIndex)

@@ -258,7 +258,7 @@ namespace Tool.TestCenter.Workflow.Tasks
                 if (IdSummaryRow.Equals(item.Identifier))
                     continue;
 
-                if (item.Status != EvraFen.QualityData.TestStatus.NotSet)
+                if (item.Status != EvraFen.QualityData.TestStatus.Unknown)
                     nok += 1;
             }
             var sumResult = qualityDataStore.GetTestResultByIdentifier(IdSummaryRow, testData) as StringTestResult;

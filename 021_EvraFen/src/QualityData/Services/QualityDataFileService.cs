@@ -238,6 +238,15 @@ namespace EvraFen.QualityData.Services
                 case DeviceType.FilterSensor:
                     deviceTypeDirectory = "FilterSensors";
                     break;
+                case DeviceType.Motherboard:
+                    deviceTypeDirectory = "Motherboards";
+                    break;
+                case DeviceType.Sensor:
+                    deviceTypeDirectory = "Sensors";
+                    break;
+                case DeviceType.Stimulus:
+                    deviceTypeDirectory = "Stimuli";
+                    break;
 
                 // Unknown and any other unlisted type throw, so every new DeviceType value needs a
                 // folder here before it can be saved.

@@ -81,7 +81,7 @@ namespace TestCenter.Tests.ProtocolCheck
 
                 if (!existInIniFiles && testBlock.TestOrder < _currentTestBlockInfo.TestOrder)
                 {
-                    TestBlockInfoList.Add(new KeyValuePair<TestBlockInfo, TestStatus>(testBlock, TestStatus.NotPerformed));
+                    TestBlockInfoList.Add(new KeyValuePair<TestBlockInfo, TestStatus>(testBlock, TestStatus.Incomplete));
                     isError = true;
                     continue;
                 }
@@ -178,7 +178,7 @@ namespace TestCenter.Tests.ProtocolCheck
                 for (int i = startIndex; i < TestBlockInfoList.Count; i++)
                 {
                     var tb = TestBlockInfoList[i];
-                    TestBlockInfoList[i] = new KeyValuePair<TestBlockInfo, TestStatus>(tb.Key, TestStatus.NotPerformed);
+                    TestBlockInfoList[i] = new KeyValuePair<TestBlockInfo, TestStatus>(tb.Key, TestStatus.Incomplete);
                 }
 
                 return false;

@@ -200,7 +200,7 @@ public abstract class ProtocolCheckRunnerBase : TestRunnerBase
             return false;
         }
 
-        var iniDataOk = testStatus == TestStatus.Success;
+        var iniDataOk = testStatus == TestStatus.Passed;
         if (!iniDataOk)
         {
             this.LogError("ProtocolCheckRunnerBase_IniDataSuccess", new[] { iniDataOk.ToString(), testBlockName, testStatus.ToString() });

@@ -393,7 +393,7 @@ namespace TestCenter.Workflow.FunctionalTests
             }
             // The return value reports whether the test data reached a final passed or failed
             // state, and that decides whether it is shown.
-            return testData.Status == TestStatus.Result_Passed || testData.Status == TestStatus.Result_Failed;
+            return testData.Status == TestStatus.Passed || testData.Status == TestStatus.Failed;
         }
     }
 }

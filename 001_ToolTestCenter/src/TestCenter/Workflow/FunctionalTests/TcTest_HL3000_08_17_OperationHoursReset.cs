@@ -103,7 +103,7 @@ namespace TestCenter.Workflow.FunctionalTests
 
                 SaveQualityDataStore(qgs);
 
-                if (testData.Status == TestStatus.Result_Passed)
+                if (testData.Status == TestStatus.Passed)
                 {
                     UILink.ShowTestSpecTestData(testData);
                 }

@@ -552,8 +552,8 @@ namespace TestCenter.Workflow.SpectralTests
 
             // The status is read after the values are written, so it reflects the comparison
             // against the nominal limits.
-            return testData.Status == EvraFen.QualityData.TestStatus.Failure ||
-                   testData.Status == EvraFen.QualityData.TestStatus.Inaccurate;
+            return testData.Status == EvraFen.QualityData.TestStatus.Failed ||
+                   testData.Status == EvraFen.QualityData.TestStatus.Warning;
         }
 
         #endregion protocol
