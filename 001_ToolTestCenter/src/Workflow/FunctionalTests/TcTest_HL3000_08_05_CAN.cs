@@ -203,7 +203,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
             }
 
             // Whether the test passed.
-            return testData.Status is TestStatus.PASSED;
+            return testData.Status is TestStatus.Passed;
         }
 
         public override ITestData TryGetProtocolInitialTestData(TestBlockInfo testBlock)
