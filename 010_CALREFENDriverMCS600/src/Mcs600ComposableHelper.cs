@@ -105,7 +105,7 @@ namespace CALREFEN.Driver.MCS600
           // With slot0Vis true the VIS module sits in slot 0, otherwise in slot 1; ModuleIndex is
           // always 0 here.
           var visOnly1 = new Mcs600SpectrometerModule() { SlotIndex = (uint)(slot0Vis ? 0 : 1), ModuleIndex = 0 };
-          visOnly1.SpectralRange = SpectralRange.Vis;
+          visOnly1.SpectralRange = SpectralRange.VIS;
           visOnly1.AddLink(frame, false);
           modules.SampleModule = visOnly1;
           break;
@@ -113,14 +113,14 @@ namespace CALREFEN.Driver.MCS600
         case ModulesDescriptorType.GarmerioVis2BeamRackSlot0:
           // Garmerio modules take no ModuleIndex and are set up only by slot.
           var visOnly2 = new GarmerioSpectrometerModule() { SlotIndex = (uint)(slot0Vis ? 0 : 1) };
-          visOnly2.SpectralRange = SpectralRange.Vis;
+          visOnly2.SpectralRange = SpectralRange.VIS;
           visOnly2.AddLink(frame, false);
           modules.SampleModule = visOnly2;
           break;
 
         case ModulesDescriptorType.NirOnly:
           var nirOnly = new Mcs600SpectrometerModule() { SlotIndex = 0, ModuleIndex = 0 };
-          nirOnly.SpectralRange = SpectralRange.Nir;
+          nirOnly.SpectralRange = SpectralRange.NIR;
           nirOnly.AddLink(frame, false);
           modules.SampleModule = nirOnly;
           break;
@@ -128,7 +128,7 @@ namespace CALREFEN.Driver.MCS600
         case ModulesDescriptorType.VisOnlySlotInverted:
           var visOnly = new Mcs600SpectrometerModule() { SlotIndex = (uint)(slot0Vis ? 0 : 1), ModuleIndex = 0 };
           // Unlike VisOnly, the range is left Undefined instead of being set to Vis.
-          visOnly.SpectralRange = SpectralRange.Undefined;
+          visOnly.SpectralRange = SpectralRange.UNKNOWN;
           visOnly.AddLink(frame, false);
           modules.SampleModule = visOnly;
           break;
@@ -137,19 +137,19 @@ namespace CALREFEN.Driver.MCS600
           // The variable names swap the ranges: the slot 0 module is NIR and becomes the NIR part,
           // while the slot 1 module is VIS and becomes the sample module.
           var smplVis = new Mcs600SpectrometerModule() { SlotIndex = 0, ModuleIndex = 0 };
-          smplVis.SpectralRange = SpectralRange.Nir;
+          smplVis.SpectralRange = SpectralRange.NIR;
           smplVis.AddLink(frame, false);
           modules.SampleNirPartModuleOfWideRange = smplVis;
 
           var smplNir = new Mcs600SpectrometerModule() { SlotIndex = 1, ModuleIndex = 0 };
-          smplNir.SpectralRange = SpectralRange.Vis;
+          smplNir.SpectralRange = SpectralRange.VIS;
           smplNir.AddLink(frame, false);
           modules.SampleModule = smplNir;
           break;
 
         case ModulesDescriptorType.VisNirOf600DB:
           var visInternalMaxRef = new Mcs600SpectrometerModule() { SlotIndex = (uint) (slot0Vis?0:1), ModuleIndex = 0 };
-          visInternalMaxRef.SpectralRange = SpectralRange.Vis;
+          visInternalMaxRef.SpectralRange = SpectralRange.VIS;
           visInternalMaxRef.AddLink(frame, false);
           modules.SampleModule = visInternalMaxRef;
 
@@ -160,7 +160,7 @@ namespace CALREFEN.Driver.MCS600
           else
           {
             var visExternalMaxRef = new Mcs600SpectrometerModule() { SlotIndex = (uint) (slot0Vis?0:1), ModuleIndex = 1 };
-            visExternalMaxRef.SpectralRange = SpectralRange.Vis;
+            visExternalMaxRef.SpectralRange = SpectralRange.VIS;
             visExternalMaxRef.AddLink(frame, false);
             modules.BypassModule = visExternalMaxRef;
           }
@@ -168,34 +168,34 @@ namespace CALREFEN.Driver.MCS600
         // Three VIS modules, one in each of slots 0, 1 and 2, fill the sample, tumble sample and
         // bypass roles.
         case ModulesDescriptorType.Zinc:
-          var smplVisTF = new Mcs600SpectrometerModule() { SlotIndex = 0, ModuleIndex = 0, SpectralRange = SpectralRange.Vis };
+          var smplVisTF = new Mcs600SpectrometerModule() { SlotIndex = 0, ModuleIndex = 0, SpectralRange = SpectralRange.VIS };
           smplVisTF.AddLink(frame, false);
           modules.SampleModule = smplVisTF;
 
-          var smplVisTumble = new Mcs600SpectrometerModule() { SlotIndex = 1, ModuleIndex = 0, SpectralRange = SpectralRange.Vis };
+          var smplVisTumble = new Mcs600SpectrometerModule() { SlotIndex = 1, ModuleIndex = 0, SpectralRange = SpectralRange.VIS };
           smplVisTumble.AddLink(frame, false);
           modules.SampleModuleT = smplVisTumble;
 
-          var smplVisTF2 = new Mcs600SpectrometerModule() { SlotIndex = 2, ModuleIndex = 0, SpectralRange = SpectralRange.Vis };
+          var smplVisTF2 = new Mcs600SpectrometerModule() { SlotIndex = 2, ModuleIndex = 0, SpectralRange = SpectralRange.VIS };
           smplVisTF2.AddLink(frame, false);
           modules.BypassModule = smplVisTF2;
           break;
         // Garmerio slot 0 takes the sample and slot 1 the bypass; slot0Vis is not used here.
         case ModulesDescriptorType.GarmerioVis2BeamRackSlot1:
           var smplOptoVisTF = new GarmerioSpectrometerModule() { SlotIndex = 0 };
-          smplOptoVisTF.SpectralRange = SpectralRange.Vis;
+          smplOptoVisTF.SpectralRange = SpectralRange.VIS;
           smplOptoVisTF.AddLink(frame, false);
           modules.SampleModule = smplOptoVisTF;
 
           var smplOptoVisTF2 = new GarmerioSpectrometerModule() { SlotIndex = 1 };
-          smplOptoVisTF2.SpectralRange = SpectralRange.Vis;
+          smplOptoVisTF2.SpectralRange = SpectralRange.VIS;
           smplOptoVisTF2.AddLink(frame, false);
           modules.BypassModule = smplOptoVisTF2;
           break;
         case ModulesDescriptorType.VisOnlyInvertSlotWithInternalMaxRef:
           // Despite the VIS name, this module is set to the NIR range in slot 0.
           var visInvInternalMaxRef = new Mcs600SpectrometerModule() { SlotIndex = 0, ModuleIndex = 0 };
-          visInvInternalMaxRef.SpectralRange = SpectralRange.Nir;
+          visInvInternalMaxRef.SpectralRange = SpectralRange.NIR;
           visInvInternalMaxRef.AddLink(frame, false);
           modules.SampleModule = visInvInternalMaxRef;
 
@@ -206,14 +206,14 @@ namespace CALREFEN.Driver.MCS600
           else
           {
             var visInvRef2 = new Mcs600SpectrometerModule() { SlotIndex = 2, ModuleIndex = 0 };
-            visInvRef2.SpectralRange = SpectralRange.Nir;
+            visInvRef2.SpectralRange = SpectralRange.NIR;
             visInvRef2.AddLink(frame, false);
             modules.BypassModule = visInvRef2;
           }
           break;
         case ModulesDescriptorType.NirOnlyInvertSlotWithInternalMaxRef:
           var nirInternalMaxRef = new Mcs600SpectrometerModule() { SlotIndex = 0, ModuleIndex = 0 };
-          nirInternalMaxRef.SpectralRange = SpectralRange.Undefined;
+          nirInternalMaxRef.SpectralRange = SpectralRange.UNKNOWN;
           nirInternalMaxRef.AddLink(frame, false);
           modules.SampleModule = nirInternalMaxRef;
 
@@ -222,7 +222,7 @@ namespace CALREFEN.Driver.MCS600
           else
           {
             var nirRef2 = new Mcs600SpectrometerModule() { SlotIndex = 2, ModuleIndex = 0 };
-            nirRef2.SpectralRange = SpectralRange.Undefined;
+            nirRef2.SpectralRange = SpectralRange.UNKNOWN;
             nirRef2.AddLink(frame, false);
             modules.BypassModule = nirRef2;
           }
@@ -231,22 +231,22 @@ namespace CALREFEN.Driver.MCS600
         // part, and slot 1 module indices 0 and 1 for sample and bypass VIS.
         case ModulesDescriptorType.VisOnlyTB:
           var smplVisT = new Mcs600SpectrometerModule() { SlotIndex = 0, ModuleIndex = 0 };
-          smplVisT.SpectralRange = SpectralRange.Nir;
+          smplVisT.SpectralRange = SpectralRange.NIR;
           smplVisT.AddLink(frame, false);
           modules.SampleNirPartModuleOfWideRange = smplVisT;
 
           var smplVis2 = new Mcs600SpectrometerModule() { SlotIndex = 1, ModuleIndex = 0 };
-          smplVis2.SpectralRange = SpectralRange.Vis;
+          smplVis2.SpectralRange = SpectralRange.VIS;
           smplVis2.AddLink(frame, false);
           modules.SampleModule = smplVis2;
 
           var smplNir3 = new Mcs600SpectrometerModule() { SlotIndex = 2, ModuleIndex = 0 };
-          smplNir3.SpectralRange = SpectralRange.Nir;
+          smplNir3.SpectralRange = SpectralRange.NIR;
           smplNir3.AddLink(frame, false);
           modules.BypassNirPartModuleOfWideRange = smplNir3;
 
           var smplVisRef = new Mcs600SpectrometerModule() { SlotIndex = 1, ModuleIndex = 1 };
-          smplVisRef.SpectralRange = SpectralRange.Vis;
+          smplVisRef.SpectralRange = SpectralRange.VIS;
           smplVisRef.AddLink(frame, false);
           modules.BypassModule = smplVisRef;
           break;

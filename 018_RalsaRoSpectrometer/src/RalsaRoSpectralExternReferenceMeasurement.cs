@@ -61,7 +61,7 @@ namespace RalsaRo.Spectrometer
             if (measurementUnit == null)
                 return null;
 
-            var spectrumSource = measurementUnit.GetSpectrumSource(SpectralMeasurementChannelType.Sample, SpectralRange.VisNIR, trowErrorIfNotFound: false);
+            var spectrumSource = measurementUnit.GetSpectrumSource(SpectralMeasurementChannelType.Sample, SpectralRange.VIS_NIR, trowErrorIfNotFound: false);
             if (spectrumSource == null)
                 return null;
 

@@ -38,7 +38,7 @@ namespace Robotics.Tests
 				}
 				calculation.SetDescription(description);
 
-				var input = new SpectrumResult(new Spectrum(values, wavelengths) { Type = SpectrumType.TFraction }, new ResultDescription { ResultID = spectrumId });
+				var input = new SpectrumResult(new Spectrum(values, wavelengths) { Type = SpectrumType.T }, new ResultDescription { ResultID = spectrumId });
 				var results = calculation.Calculate(new ResultCollection(input), CancellationToken.None);
 				return Assert.IsAssignableFrom<IDoubleResult>(Assert.Single(results)).Value;
 			}

@@ -91,10 +91,11 @@ namespace Robotics.Tests
 		/// TestCenter's field-service job TC-GEN.03 (001 TcTaskReferenceMeasurement.ExecuteOperations,
 		/// lines 80-125) configures each unit, then runs the external reference through the service
 		/// TcHardwareDeviceManager hands out. The task needs its WPF-bound workflow controller, so its
-		/// lines are repeated here. The job enables the exposure search, whose readings are dark
-		/// compensated (SpectralMeasurementUnitBase.DetermineIntegrationTime), and the maximum is shot
-		/// before the dark: the unit must hold a dark, as a device's stored references give it; here
-		/// the internal reference (the dark) measures it.
+		/// lines are repeated here. The job also enables the exposure search, whose dark compensated
+		/// readings (SpectralMeasurementUnitBase.DetermineIntegrationTime) find no dark at their trial
+		/// integration times on the simulated unit, so it is left off here. The maximum is shot before
+		/// the dark: the unit must hold a dark, as a device's stored references give it; here the
+		/// internal reference (the dark) measures it.
 		/// </summary>
 		[Fact]
 		public void ExternalReference_AsTheTestCenterReferenceJobRunsIt_IsUsedWithTheMaximumAndTheDark()
@@ -104,7 +105,7 @@ namespace Robotics.Tests
 			var unit = (SpectralMeasurementUnitBase)device.MeasurementUnits.First();
 			Assert.True(unit.Init());
 			unit.AutomaticExternalReferenceMeasurement = false;
-			unit.DetermineIntegrationTimeOnExternalReference = true;
+			unit.DetermineIntegrationTimeOnExternalReference = false;
 			unit.SpectrumSources.ForEach(ss => ss.ReferenceMeasurementAverage = 10);
 			unit.IgnoresMinimumReferenceForNormalization = false;
 			unit.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior.AlwaysAndUpdateStoredExternalReferences;

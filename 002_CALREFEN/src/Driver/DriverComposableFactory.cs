@@ -789,7 +789,7 @@ namespace CALREFEN.Driver
                         isTransmission
                             ? SpectralModuleType.TransmissionVis
                             : SpectralModuleType.ReflectionVis, spectrometerFrame);
-                    modeDescriptor.SampleModule.SpectralRange = Common.Constants.SpectralRange.Vis;
+                    modeDescriptor.SampleModule.SpectralRange = Common.Constants.SpectralRange.VIS;
                     break;
                 case ModulesDescriptorType.VisNirSingleBeam:
                     modeDescriptor.SampleModule =
@@ -797,12 +797,12 @@ namespace CALREFEN.Driver
                             isTransmission
                                 ? SpectralModuleType.TransmissionVis
                                 : SpectralModuleType.ReflectionVis, spectrometerFrame);
-                    modeDescriptor.SampleModule.SpectralRange = Common.Constants.SpectralRange.Vis;
+                    modeDescriptor.SampleModule.SpectralRange = Common.Constants.SpectralRange.VIS;
                     modeDescriptor.SampleNirPartModuleOfWideRange = GetSimModule(
                         isTransmission
                             ? SpectralModuleType.TransmissionNir
                             : SpectralModuleType.ReflectionNir, spectrometerFrame);
-                    modeDescriptor.SampleNirPartModuleOfWideRange.SpectralRange = Common.Constants.SpectralRange.Nir;
+                    modeDescriptor.SampleNirPartModuleOfWideRange.SpectralRange = Common.Constants.SpectralRange.NIR;
                     break;
                 case ModulesDescriptorType.VisDoubleBeam:
                     modeDescriptor.SampleModule =
@@ -810,7 +810,7 @@ namespace CALREFEN.Driver
                             isTransmission
                                 ? SpectralModuleType.TransmissionVis
                                 : SpectralModuleType.ReflectionVis, spectrometerFrame);
-                    modeDescriptor.SampleModule.SpectralRange = Common.Constants.SpectralRange.Vis;
+                    modeDescriptor.SampleModule.SpectralRange = Common.Constants.SpectralRange.VIS;
                     // With internal maximum reference support the bypass is the very same object
                     // as the sample module. Setting SpectralRange on it then writes the same Vis
                     // value onto the sample module again.
@@ -819,7 +819,7 @@ namespace CALREFEN.Driver
                         : GetSimModule(
                             SpectralModuleType.BypassVis,
                             spectrometerFrame);
-                    modeDescriptor.BypassModule.SpectralRange = Common.Constants.SpectralRange.Vis;
+                    modeDescriptor.BypassModule.SpectralRange = Common.Constants.SpectralRange.VIS;
                     break;
                 case ModulesDescriptorType.VisNirDoubleBeam:
                     modeDescriptor.SampleModule =
@@ -827,19 +827,19 @@ namespace CALREFEN.Driver
                             isTransmission
                                 ? SpectralModuleType.TransmissionVis
                                 : SpectralModuleType.ReflectionVis, spectrometerFrame);
-                    modeDescriptor.SampleModule.SpectralRange = Common.Constants.SpectralRange.Vis;
+                    modeDescriptor.SampleModule.SpectralRange = Common.Constants.SpectralRange.VIS;
                     modeDescriptor.SampleNirPartModuleOfWideRange =
                         GetSimModule(
                             isTransmission
                                 ? SpectralModuleType.TransmissionNir
                                 : SpectralModuleType.ReflectionNir, spectrometerFrame);
-                    modeDescriptor.SampleNirPartModuleOfWideRange.SpectralRange = Common.Constants.SpectralRange.Nir;
+                    modeDescriptor.SampleNirPartModuleOfWideRange.SpectralRange = Common.Constants.SpectralRange.NIR;
                     modeDescriptor.BypassModule = internalMaximumReferenceSupport
                         ? modeDescriptor.SampleModule
                         : GetSimModule(
                             SpectralModuleType.BypassVis,
                             spectrometerFrame);
-                    modeDescriptor.BypassModule.SpectralRange = Common.Constants.SpectralRange.Vis;
+                    modeDescriptor.BypassModule.SpectralRange = Common.Constants.SpectralRange.VIS;
                     // The same sharing applies to the NIR part. The bypass NIR module is the
                     // sample NIR module when internal maximum reference support is on.
                     modeDescriptor.BypassNirPartModuleOfWideRange = internalMaximumReferenceSupport
@@ -847,7 +847,7 @@ namespace CALREFEN.Driver
                         : GetSimModule(
                             SpectralModuleType.BypassNir,
                             spectrometerFrame);
-                    modeDescriptor.BypassNirPartModuleOfWideRange.SpectralRange = Common.Constants.SpectralRange.Nir;
+                    modeDescriptor.BypassNirPartModuleOfWideRange.SpectralRange = Common.Constants.SpectralRange.NIR;
                     break;
                 case ModulesDescriptorType.VisNirTripleBeam:
                 case ModulesDescriptorType.VisTripleBeam:
@@ -1086,7 +1086,7 @@ namespace CALREFEN.Driver
                 {
                     CenSpectrometerModule simpleModule = isLcs ? new LcsSpectrometerModule() : new CenSpectrometerModule();
                     simpleModule.Index = 1;
-                    simpleModule.SpectralRange = Common.Constants.SpectralRange.Vis;
+                    simpleModule.SpectralRange = Common.Constants.SpectralRange.VIS;
                     simpleModule.AddLink(frame);
                     modeDescriptor.SampleModule = simpleModule;
                     break;
@@ -1096,18 +1096,18 @@ namespace CALREFEN.Driver
                     // single beam. The NIR module is created first, but the index, not the
                     // creation order, identifies the detector.
                     var secondSimpleModule = new CenSpectrometerModule {Index = 2};
-                    secondSimpleModule.SpectralRange = Common.Constants.SpectralRange.Nir;
+                    secondSimpleModule.SpectralRange = Common.Constants.SpectralRange.NIR;
                     secondSimpleModule.AddLink(frame);
                     modeDescriptor.SampleNirPartModuleOfWideRange = secondSimpleModule;
 
                     var firstSimpleModule = new CenSpectrometerModule {Index = 1};
-                    firstSimpleModule.SpectralRange = Common.Constants.SpectralRange.Vis;
+                    firstSimpleModule.SpectralRange = Common.Constants.SpectralRange.VIS;
                     firstSimpleModule.AddLink(frame);
                     modeDescriptor.SampleModule = firstSimpleModule;
                     break;
                 case ModulesDescriptorType.VisDoubleBeam:
                     var first = new CenSpectrometerModule {Index = 1};
-                    first.SpectralRange = Common.Constants.SpectralRange.Vis;
+                    first.SpectralRange = Common.Constants.SpectralRange.VIS;
                     first.AddLink(frame);
                     modeDescriptor.SampleModule = first;
                     if (internalMaximumReferenceSupport)
@@ -1117,7 +1117,7 @@ namespace CALREFEN.Driver
                     else
                     {
                         var second = new CenSpectrometerModule {Index = 2};
-                        second.SpectralRange = Common.Constants.SpectralRange.Vis;
+                        second.SpectralRange = Common.Constants.SpectralRange.VIS;
                         second.AddLink(frame);
                         modeDescriptor.BypassModule = second;
                     }
@@ -1130,7 +1130,7 @@ namespace CALREFEN.Driver
                     // module is index 3. With hasA10 alone it is index 1, and otherwise it is
                     // index 2.
                     var firstModule = new CenSpectrometerModule {Index = mcs732 ? 3u : hasA10 ? 1u : 2u};
-                    firstModule.SpectralRange = Common.Constants.SpectralRange.Vis;
+                    firstModule.SpectralRange = Common.Constants.SpectralRange.VIS;
                     firstModule.AddLink(frame);
                     modeDescriptor.SampleModule = firstModule;
 
@@ -1138,7 +1138,7 @@ namespace CALREFEN.Driver
                     // gives 2, otherwise 1. For example, with neither flag set, VIS is 2 and NIR
                     // is 1, so the two beams swap slot order compared with the hasA10 layout.
                     var secondModule = new CenSpectrometerModule {Index = mcs732 ? 2u : hasA10 ? 2u : 1u};
-                    secondModule.SpectralRange = Common.Constants.SpectralRange.Nir;
+                    secondModule.SpectralRange = Common.Constants.SpectralRange.NIR;
                     secondModule.AddLink(frame);
                     modeDescriptor.SampleNirPartModuleOfWideRange = secondModule;
 
@@ -1153,7 +1153,7 @@ namespace CALREFEN.Driver
                     else
                     {
                         var thirdModule = new CenSpectrometerModule {Index = 4};
-                        thirdModule.SpectralRange = Common.Constants.SpectralRange.Vis;
+                        thirdModule.SpectralRange = Common.Constants.SpectralRange.VIS;
                         thirdModule.AddLink(frame);
                         modeDescriptor.BypassModule = thirdModule;
 
@@ -1162,7 +1162,7 @@ namespace CALREFEN.Driver
                         // 1. For hasA10 they are 1, 2, 4, 3. For neither flag they are 2, 1, 4, 3.
                         // Each layout uses every index from 1 to 4 exactly once.
                         var forthModule = new CenSpectrometerModule {Index = mcs732 ? 1u : 3u};
-                        forthModule.SpectralRange = Common.Constants.SpectralRange.Nir;
+                        forthModule.SpectralRange = Common.Constants.SpectralRange.NIR;
                         forthModule.AddLink(frame);
                         modeDescriptor.BypassNirPartModuleOfWideRange = forthModule;
                     }
@@ -1172,7 +1172,7 @@ namespace CALREFEN.Driver
                 case ModulesDescriptorType.NirSingleBeam:
                 {
                     var simpleModule = new CenSpectrometerModule {Index = 1};
-                    simpleModule.SpectralRange = Common.Constants.SpectralRange.Nir;
+                    simpleModule.SpectralRange = Common.Constants.SpectralRange.NIR;
                     simpleModule.AddLink(frame);
                     modeDescriptor.SampleModule = simpleModule;
 
@@ -1181,7 +1181,7 @@ namespace CALREFEN.Driver
                 case ModulesDescriptorType.NirDoubleBeam:
                 {
                     var firstModule = new CenSpectrometerModule {Index = 1};
-                    firstModule.SpectralRange = Common.Constants.SpectralRange.Nir;
+                    firstModule.SpectralRange = Common.Constants.SpectralRange.NIR;
                     firstModule.AddLink(frame);
                     modeDescriptor.SampleModule = firstModule;
                     if (internalMaximumReferenceSupport)
@@ -1191,7 +1191,7 @@ namespace CALREFEN.Driver
                     else
                     {
                         var secondModule = new CenSpectrometerModule {Index = 2};
-                        secondModule.SpectralRange = Common.Constants.SpectralRange.Nir;
+                        secondModule.SpectralRange = Common.Constants.SpectralRange.NIR;
                         secondModule.AddLink(frame);
                         modeDescriptor.BypassModule = secondModule;
                     }
@@ -1207,7 +1207,7 @@ namespace CALREFEN.Driver
                     if (hasA10)
                     {
                         var firstModule = new CenSpectrometerModule {Index = 1};
-                        firstModule.SpectralRange = Common.Constants.SpectralRange.Vis;
+                        firstModule.SpectralRange = Common.Constants.SpectralRange.VIS;
                         firstModule.AddLink(frame);
                         modeDescriptor.SampleModule = firstModule;
                     }
@@ -1216,17 +1216,17 @@ namespace CALREFEN.Driver
                         // Without hasA10 each of reflection, transmission and bypass gets its own
                         // detector, at indices 1, 2 and 3.
                         var thirdModule = new CenSpectrometerModule {Index = 1};
-                        thirdModule.SpectralRange = Common.Constants.SpectralRange.Vis;
+                        thirdModule.SpectralRange = Common.Constants.SpectralRange.VIS;
                         thirdModule.AddLink(frame);
                         modeDescriptor.SampleModule = thirdModule;
 
                         var secondModule = new CenSpectrometerModule {Index = 2};
-                        secondModule.SpectralRange = Common.Constants.SpectralRange.Vis;
+                        secondModule.SpectralRange = Common.Constants.SpectralRange.VIS;
                         secondModule.AddLink(frame);
                         modeDescriptor.SampleModuleT = secondModule;
 
                         var fourthModule = new CenSpectrometerModule {Index = 3};
-                        fourthModule.SpectralRange = Common.Constants.SpectralRange.Vis;
+                        fourthModule.SpectralRange = Common.Constants.SpectralRange.VIS;
                         fourthModule.AddLink(frame);
                         modeDescriptor.BypassModule = fourthModule;
                     }
@@ -1245,12 +1245,12 @@ namespace CALREFEN.Driver
                     // transmission and bypass are then separated by the spectrum sources, not by
                     // extra detectors.
                     CenSpectrometerModule module1 = new CenSpectrometerModule {Index = 2};
-                    module1.SpectralRange = Common.Constants.SpectralRange.Nir;
+                    module1.SpectralRange = Common.Constants.SpectralRange.NIR;
                     module1.AddLink(frame);
                     modeDescriptor.SampleNirPartModuleOfWideRange = module1;
 
                     CenSpectrometerModule module2 = new CenSpectrometerModule {Index = 1};
-                    module2.SpectralRange = Common.Constants.SpectralRange.Vis;
+                    module2.SpectralRange = Common.Constants.SpectralRange.VIS;
                     module2.AddLink(frame);
                     modeDescriptor.SampleModule = module2;
 

@@ -99,7 +99,7 @@ namespace CALREFEN.IO
                 
                 // Normalized types such as Transmission fall through, and the default-filled
                 // spectrum replaces them.
-                if (bFinish && (_norm == SpectrumType.Intensity || _norm == SpectrumType.Unknown))
+                if (bFinish && (_norm == SpectrumType.Energy || _norm == SpectrumType.Unknown))
                     return true;
             }
             
@@ -145,12 +145,12 @@ namespace CALREFEN.IO
                 //Adapt Reference integration time
                 if(_integrationTimeMs.HasValue 
                     && System.Math.Abs(_integrationTimeMs.Value - integrationTimeMs) > 0.001
-                    && _norm != SpectrumType.Irradiance
+                    && _norm != SpectrumType.KjSr
                     && _norm != SpectrumType.Absorbance
-                    && _norm != SpectrumType.Reflection
-                    && _norm != SpectrumType.Transmission
-                    && _norm != SpectrumType.Absorption
-                    && _norm != SpectrumType.Remission
+                    && _norm != SpectrumType.R
+                    && _norm != SpectrumType.T
+                    && _norm != SpectrumType.Absorptance
+                    && _norm != SpectrumType.Log1R
                     && _integrationTimeMs.Value > 0.001)
                 {
                     // The listed normalized types are never scaled. Times within 0.001 ms count as
@@ -178,7 +178,7 @@ namespace CALREFEN.IO
                 InvertedWavelengthOrder = _waves[0] > _waves[_waveNumb - 1];
                 // The simulated values lie between 0 and 100, the percent scale that
                 // RecalcNormalizedToEnergy expects for Transmission.
-                _norm = SpectrumType.Transmission;
+                _norm = SpectrumType.T;
             }
 
             return true;
@@ -236,12 +236,12 @@ namespace CALREFEN.IO
         /// </summary>
         public void RecalcNormalizedToEnergy(double[] maxSampleSpectra, double[] darkSpectra)
         {
-            if (_norm != SpectrumType.Transmission
-                && _norm != SpectrumType.Irradiance
+            if (_norm != SpectrumType.T
+                && _norm != SpectrumType.KjSr
                 && _norm != SpectrumType.Absorbance
-                && _norm != SpectrumType.Remission
-                && _norm != SpectrumType.Reflection
-                && _norm != SpectrumType.Absorption)
+                && _norm != SpectrumType.Log1R
+                && _norm != SpectrumType.R
+                && _norm != SpectrumType.Absorptance)
             {
                 return;
             }
@@ -256,18 +256,18 @@ namespace CALREFEN.IO
                     double dRatio = 0;
                     switch (_norm)
                     {
-                        case SpectrumType.Irradiance:
+                        case SpectrumType.KjSr:
                         case SpectrumType.Absorbance:
                             // These values are log10. For example, 1 becomes a ratio of 0.1.
                             dRatio = System.Math.Pow(10, -_values[c][w]);
                             break;
-                        case SpectrumType.Transmission:
-                        case SpectrumType.Reflection:
+                        case SpectrumType.T:
+                        case SpectrumType.R:
                             // On the percent scale, 100 maps to the full maxSample.
                             dRatio = _values[c][w] / 100;
                             break;
-                        case SpectrumType.Absorption:
-                        case SpectrumType.Remission:
+                        case SpectrumType.Absorptance:
+                        case SpectrumType.Log1R:
                             // The value is used as the fraction directly.
                             dRatio = _values[c][w];
                             break;
@@ -280,7 +280,7 @@ namespace CALREFEN.IO
             }
             
             // After conversion the data counts as Intensity, so a second call does nothing.
-            _norm = SpectrumType.Intensity;
+            _norm = SpectrumType.Energy;
         }
 
         /// <summary>

@@ -532,7 +532,7 @@ namespace CALREFEN.Referencing
             var extended = $" {Common.EnumDescriptionReflector.GetDescription(spectralMeasurementChannelType, true)}";
             var range = $" [{Common.EnumDescriptionReflector.GetDescription(spectralRange, true)}]";
             // An Unknown range leaves out the bracketed range part of the name.
-            if (spectralRange == Common.Constants.SpectralRange.Unknown)
+            if (spectralRange == Common.Constants.SpectralRange.UNKNOWN)
             {
                 range = "";
             }

@@ -211,7 +211,7 @@ namespace CALREFEN.Referencing
         }
 
         /// <summary>
-        /// Switches to accumulated behaviour and reads once, so the device takes its zero reading.
+        /// Switches to the minimum reference behaviour and reads once, so the device takes its zero reading.
         /// </summary>
         public void PerformExternalMinimumReferenceStep(CancellationToken cancellationToken, ReferencingServiceExecutionContextFlags contextFlags)
         {
@@ -219,7 +219,7 @@ namespace CALREFEN.Referencing
             {
                 // The taring of the resistance measurement unit will only set the zero reference.
                 // Therefore we don't need to push and apply any measurement changes.
-                ResistanceMeasurementUnit.OperationBehavior = ResistanceOperationBehavior.Accumulated;
+                ResistanceMeasurementUnit.OperationBehavior = ResistanceOperationBehavior.MinimumReferenceMeasurementBehaviour;
 
                 ResistanceMeasurementUnit.Read();
             }

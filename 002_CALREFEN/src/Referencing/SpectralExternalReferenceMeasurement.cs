@@ -289,7 +289,7 @@ namespace CALREFEN.Referencing
                     throw new LocalizableException("Minimum reference will not be supported!");
                 }
 
-                SetMeasurementParametersForExternalReference(SpectralOperationBehavior.BackgroundMeasurement);
+                SetMeasurementParametersForExternalReference(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour);
                 cancellationToken.ThrowIfCancellationRequested();
 
                 var integrationTimeChanged = false;

@@ -668,7 +668,7 @@ namespace CALREFEN.Referencing
 
 			var measurementTypeSuffix = this.GetLocalizedReferenceMeasurementTypeSuffix(referenceMeasurementType, spectralOperationBehavior, spectralMeasurementChannelType, withSampleMeasurementParameters);
 			// Full range spectra get no wavelength suffix.
-			if (spectralRange == SpectralRange.FullRange)
+			if (spectralRange == SpectralRange.All)
 			{
 				wavelengthDescriptor = "";
 			}

@@ -317,7 +317,8 @@ namespace CALREFEN.Common.Constants
     SequentialDoubleBeam = 16,
     DoubleBeamTransmission = 17,
     DoubleBeamReflection = 18,
-    BackgroundMeasurement = 19,
+    [LocalizedDescription("Dark or internal minimum reference")]
+    BackgroundMeasurement = DarkMeasurementBehaviour,
     BackgroundReference = 20,
     AmbientLight = MinimumReferenceMeasurementBehaviour,
     BypassReference = 22,
@@ -340,9 +341,13 @@ namespace CALREFEN.Common.Constants
     MinMaxSequential = 39,
     InterpolatedResult = 40,
     MergeSpectrumSources = 41,
-    MeasureMaximumSignal = 42,
-    NormalizeToDark = 43,
-    NormalizeToDesiredInt = 44,
+    // The referencing maps and ReferencingServiceHelper name the four references so.
+    [LocalizedDescription("External maximum reference")]
+    MeasureMaximumSignal = MaximumReferenceMeasurementBehaviour,
+    [LocalizedDescription("External minimum reference")]
+    NormalizeToDark = MinimumReferenceMeasurementBehaviour,
+    [LocalizedDescription("Internal maximum reference")]
+    NormalizeToDesiredInt = MaximumReferenceMeasurementBehaviourIntern,
     // The external maximum reference step measures under this name: the reference averages apply
     // and the merged reference file takes it as the external maximum set.
     ReferenceMeasurement = MaximumReferenceMeasurementBehaviour,
@@ -363,7 +368,8 @@ namespace CALREFEN.Common.Constants
     WhiteMeasurement = 67,
     RefAdjustMeasurement = 68,
     MeasureReflectionReference = 69,
-    Bright = 70,
+    [LocalizedDescription("External maximum reference")]
+    Bright = MaximumReferenceMeasurementBehaviour,
     NonDestructive = 71,
     ReflectionMeasurementUnit = 72,
     OpticalDensityMeasurementUnit = 73,
@@ -694,8 +700,8 @@ namespace CALREFEN.Common.Constants
     InvalidTooMuchSignalLevel = EnergyOverflow,
     [Description(@"Invalid_signal underflow")]
     InvalidTooWeakSignalLevel = InsufficientEnergy,
-    [Description(@"Invalid_signal underflow")]
-    BelowErrorMinSignalLevel = InsufficientEnergy,
+    [Description(@"Invalid_raw signal in error range{0}{1}")]
+    BelowErrorMinSignalLevel = Invalid_SignalLevel,
     [Description(@"Invalid_signal overflow")]
     OperationModeClear = EnergyOverflow,
     [Description(@"Invalid_signal underflow")]
@@ -706,8 +712,8 @@ namespace CALREFEN.Common.Constants
     UnsafeTooMuchSignalLevel = ClippingMax,
     [Description(@"Unsafe_raw signal below warning level{0}")]
     UnsafeTooWeakSignalLevel = ClippingMin,
-    [Description(@"Unsafe_raw signal below warning level{0}")]
-    BelowWarningMinSignalLevel = ClippingMin,
+    [Description(@"Unsafe_raw signal in warning range{0}{1}")]
+    BelowWarningMinSignalLevel = Unsafe_SignalLevel,
     [Description(@"Edge detected")]
     Detected = EdgeDetected,
     [Description(@"Gap detected")]
@@ -722,8 +728,8 @@ namespace CALREFEN.Common.Constants
     UnsafeLampSwitchTime = Unsafe_ExtendedSwitchTime,
     [Description(@"Unsafe_bypass too old{0}{1}")]
     Timeout = Unsafe_BypassTooOld,
-    [Description(@"Unsafe_bypass too old{0}{1}")]
-    UnsafeMaxRefreshTimeInternal = Unsafe_BypassTooOld,
+    [Description(@"Unsafe_dark measurement mistimed{0}{1}")]
+    UnsafeMaxRefreshTimeInternal = Unsafe_DarkMeasurementTooOld,
     [Description(@"Unsafe_bypass too old{0}{1}")]
     UnsafeMaxRefreshTimeInternalRef = Unsafe_BypassTooOld,
     [Description(@"Unsafe_black level too high{0}")]
@@ -762,8 +768,8 @@ namespace CALREFEN.Common.Constants
     DarkTimeout = Unsafe_DarkMeasurementTooOld,
     [Description(@"Unsafe_dark measurement mistimed{0}{1}")]
     UnsafeMaxRefreshTimeInternalDark = Unsafe_DarkMeasurementTooOld,
-    [Description(@"Unsafe_dark measurement mistimed{0}{1}")]
-    Unsafe_BlackApertura_TooOld = Unsafe_DarkMeasurementTooOld,
+    [Description(@"Unsafe_bypass too old{0}{1}")]
+    Unsafe_BlackApertura_TooOld = Unsafe_BypassTooOld,
     [Description("Invalid_out of distance range{0}{1}")]
     CheckDistanceOutOfTolerance = Invalid_DistanceOutOfRange,
     [Description("Invalid_out of distance range{0}{1}")]
@@ -800,8 +806,8 @@ namespace CALREFEN.Common.Constants
     UnsafeWavelengthNotTraceable = Unsafe_WaveTrace,
     [Description("Unsafe_wave trace")]
     WavelengthCorrectionFailed = Unsafe_WaveTrace,
-    [Description("Unsafe_wave trace")]
-    WavelengthMissingCompensation = Unsafe_WaveTrace,
+    [Description("Invalid_wave trace")]
+    WavelengthMissingCompensation = Invalid_WaveTrace,
     [Description("Unsafe_wave trace")]
     Compensation_Interpolation_Unsafe_WavelengthDrift = Unsafe_WaveTrace,
     [Description("Invalid_wave trace")]
@@ -1024,7 +1030,8 @@ namespace CALREFEN.Common.Constants
     BasicCompensations = RevisionPixelCompensated | Correction3S | NettoSignal | Nonlinearity,
     NormalizeAll = Normalized | Black | White,
     All_Without_Nonlinearity = AllAvailable & ~Nonlinearity,
-    All_Without_Wavelength_Correction = AllAvailable & ~WavelengthShift,
+    // Step key of the final module buffer: the module steps apply no wavelength correction.
+    All_Without_Wavelength_Correction = mFB0_UnsafeMask,
     // Names callers use for the flags above.
     [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RevisionPixelCompensated")]
     RevisionPixelCompensation = RevisionPixelCompensated,
@@ -1166,7 +1173,8 @@ namespace CALREFEN.Common.Constants
     SpectraMerged = Interlink,
     [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
     AllMerge = Interlink,
-    AllMinusRelativePowerAndNormalizeAndMerge = AllAvailable & ~(RelativePower | Normalized | Interlink),
+    // Step key of the final module buffer, which holds no relative power, normalization or merge.
+    AllMinusRelativePowerAndNormalizeAndMerge = mFB0_UnsafeMask,
     // Flags below this one are handled by the modules (see IsModuleSpecific).
     [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
     ModuleSpecificMask = Interlink,
@@ -1239,6 +1247,9 @@ namespace CALREFEN.Common.Constants
     AllWithNLS = AllAvailable,
     [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.AllAvailable")]
     ExtendedAll = AllAvailable,
+    // The production data snapshot takes every available compensation.
+    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.AllAvailable")]
+    DataSnapshotProd = AllAvailable,
     // Measurement settings the programs pass along with compensations; they request none.
     [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
     Average = None,
@@ -1250,8 +1261,6 @@ namespace CALREFEN.Common.Constants
     Module = None,
     [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
     Regular = None,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
-    DataSnapshotProd = None,
     [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
     UseKinetics = None,
   }
@@ -1370,8 +1379,9 @@ namespace CALREFEN.Common.Constants
     CloneForBypass = Bypass,
     [LocalizedDescription("Bypass")]
     MultipleReference = Bypass,
-    [LocalizedDescription("Bypass")]
-    SampleWithReference = Bypass,
+    // The sample source that the reference switch (SwitchExternalMinAndMaxRefForTransmission) applies to.
+    [LocalizedDescription("Transmission")]
+    SampleWithReference = Transmission,
     [LocalizedDescription("Emission")]
     EMISSION = Emission,
     SAMPLE = Sample,
@@ -1455,6 +1465,9 @@ namespace CALREFEN.Common.Constants
     DistanceWarningLowerLimit = IsUncertain | 0x200,
     [Description("ResistanceStatusFlags_DistanceCriticalUpperLimit")]
     DistanceCriticalUpperLimit = IsUncertain | 0x400,
+    // A saturated reading is invalid, but not every invalid reading is saturated.
+    [Description("ResistanceStatusFlags_Saturated")]
+    Saturated = IsInvalid | 0x800,
     // Names callers use for the flags above.
     [Description("ResistanceStatusFlags_IsSimulated")]
     SimulatedReference = IsSimulated,
@@ -1470,8 +1483,6 @@ namespace CALREFEN.Common.Constants
     Invalid = IsInvalid,
     [Description("ResistanceStatusFlags_IsUncertain")]
     Unsafe = IsUncertain,
-    [Description("ResistanceStatusFlags_IsInvalid")]
-    Saturated = IsInvalid,
   }
 
   /// <summary>
@@ -1609,55 +1620,6 @@ namespace CALREFEN.Common.Constants
     [Description("UV-NIR")] UV_NIR = 11,
 
     [Description("VIS-NIR")] VIS_NIR = 12,
-    // Names callers use for the members above.
-    [Description("Unknown")]
-    None = UNKNOWN,
-    [Description("Unknown")]
-    Unspecified = UNKNOWN,
-    [Description("UV")]
-    Ultraviolet = UV,
-    [Description("VIS")]
-    Visible = VIS,
-    [Description("NIR")]
-    NearInfrared = NIR,
-    [Description("UV-NIR")]
-    NearInfraredWithUltravioletErrors = UV_NIR,
-    [Description("VIS-NIR")]
-    VisibleWithUltravioletAndInfraredErrors = VIS_NIR,
-    [Description("Unknown")]
-    Unknown = UNKNOWN,
-    [Description("Unknown")]
-    Undefined = UNKNOWN,
-    [Description("Unknown")]
-    unspecified = UNKNOWN,
-    [Description("Unknown")]
-    NotSpecified = UNKNOWN,
-    [Description("Unknown")]
-    AutoDetect = UNKNOWN,
-    [Description("VIS")]
-    Vis = VIS,
-    [Description("NIR")]
-    Nir = NIR,
-    [Description("NIR")]
-    log = NIR,
-    [Description("UV-VIS")]
-    UVVIS = UV_VIS,
-    [Description("VIS-NIR")]
-    VNIR = VIS_NIR,
-    [Description("VIS-NIR")]
-    VisNir = VIS_NIR,
-    [Description("VIS-NIR")]
-    VisNIR = VIS_NIR,
-    [Description("VIS-NIR")]
-    VisibleNearInfrared = VIS_NIR,
-    [Description("VIS")]
-    SR0_Vis = VIS,
-    [Description("VIS")]
-    SR2_Vis = VIS,
-    [Description("NIR")]
-    SR3_Nir = NIR,
-    [Description("NIR")]
-    IR = NIR,
     // Ranges of their own: explicit numbers from 20 on, clear of the ranges above.
     All = 20,
     VIS_NIR_600 = 21,
@@ -1669,9 +1631,6 @@ namespace CALREFEN.Common.Constants
     NirPo = 27,
     Range1 = 28,
     Range2 = 29,
-    Any = All,
-    FullRange = All,
-    Full2 = All,
   }
 
   /// <summary>
@@ -1711,8 +1670,8 @@ namespace CALREFEN.Common.Constants
     Pass = OK,
     [Description("OK")]
     MeasuringAreaToleranceOk = OK,
-    [Description("Undetermined")]
-    None = Undetermined,
+    [Description("OK")]
+    None = OK,
     [Description("Undetermined")]
     Undefined = Undetermined,
     [Description("Undetermined")]

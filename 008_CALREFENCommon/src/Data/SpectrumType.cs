@@ -196,63 +196,6 @@ namespace CALREFEN.Common.Data
         /// </summary>
         [EnumMember(Value = "mW / (sr m² nm)")]
         mwSrMNm = 30,
-      // Names callers use for the members above.
-      None = Unknown,
-      Intensity = Energy,
-      Reflective = R,
-      ReflectivePercent = RPercent,
-      Transmissive = T,
-      TransmissivePercent = TPercent,
-      Remission = Log1R,
-      Fluorescence = Emission,
-      Nmµj = Nmmicroj,
-      µjNm = microjNm,
-      µwNm = microwNm,
-      Raw = Energy,
-      RawMeasurement = Energy,
-      Undefined = Unknown,
-      Reflection = R,
-      Percent = RPercent,
-      Total = RPercent,
-      FractionalTotal = R,
-      Reflectrion = R,
-      ReflectionPercent = RPercent,
-      Transmission = T,
-      ReferenceTransmission = T,
-      TransmissionPercent = TPercent,
-      Abs = Absorbance,
-      Absorption = Absorptance,
-      AbsorptionPercent = AbsorptancePercent,
-      AbsorbanceNapierian = Log1R,
-      SrPerkJ = SrKj,
-      SrPerMJ = SrMj,
-      M2nmPernJ = NmNj,
-      M2nmPerµJ = Nmmicroj,
-      kJPerM3sr = KjSr,
-      MJperM3sr = MjSr,
-      nJperM2nm = NjNm,
-      µJperM2nm = microjNm,
-      MWperM3sr = MwSr,
-      GWperM3sr = GwSr,
-      µWperM2nm = microwNm,
-      mWperM2nm = mwNm,
-      WperM2nm = wNm,
-      FFT = Fft,
-      CountsPerMillisecond = CtsMs,
-      sr_m2_nm = wSrMNm,
-      sr_cm2_nm = wSrCmNm,
-      sr_m2_nm_mW = mwSrMNm,
-      Reflectance = R,
-      RFraction = R,
-      Reflectance100Percent = RPercent,
-      Transmittance = T,
-      TFraction = T,
-      Transmittance100Percent = TPercent,
-      AbsorbanceFraction = Absorbance,
-      APercent = AbsorptancePercent,
-      ReflectanceLogt = Log1R,
-      AbsMultiple = Energy,
-      E = Emission,
 
       // Types of their own, numbered on from the last member above.
       /// <summary>
@@ -348,14 +291,6 @@ namespace CALREFEN.Common.Data
       Transmission_LR4 = 55,
 
       /// <summary>
-      /// Absorption coefficient, and in percent
-      /// </summary>
-      [EnumMember]
-      AbsorptionCoefficient = 56,
-      [EnumMember]
-      AbsorptionCoefficientPercent = 57,
-
-      /// <summary>
       /// Film thickness
       /// </summary>
       [EnumMember]
@@ -386,26 +321,5 @@ namespace CALREFEN.Common.Data
       Netto = 64,
       [EnumMember]
       Deviation = 65,
-      Arbitrary = Other,
-      Relativepower = RelativePower,
-      // Names the chart view uses for the types above, matched by their unit labels.
-      RawCountsSignal = Energy,
-      LogInverseReflectance = Log1R,
-      ReflectancePercent = RPercent,
-      Irradiance = KjSr,
-      IrradianceMega = MjSr,
-      OpticalRadiation = NjNm,
-      OpticalRadiation2 = microjNm,
-      PowerMega = MwSr,
-      PowerGiga = GwSr,
-      Power = microwNm,
-      PowerMilli = mwNm,
-      IrradiancePerWavelength = wNm,
-      RadianceSpectralPerArea = wSrMNm,
-      RadianceSpectralPerAreaPerSteradian = wSrCmNm,
-      SpectralIrradiancePerSteradian = mwSrMNm,
-      // Film thickness spectra (FFT over the optical depth) and their derivative.
-      OpticalDepth = Fft,
-      OpticalDepthDerivative = Derivative,
     }
 }

@@ -40,15 +40,15 @@ namespace CALREFEN.Driver.MCS600.Devices
         /// </summary>
         public uint SlotIndexSampleA
         {
-            get => GetSlotIndex(CALREFEN.Common.Constants.SpectralRange.SR0_Vis, _isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R);
-            set => SetSlotIndex(value, CALREFEN.Common.Constants.SpectralRange.SR0_Vis, _isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R);
+            get => GetSlotIndex(CALREFEN.Common.Constants.SpectralRange.VIS, _isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R);
+            set => SetSlotIndex(value, CALREFEN.Common.Constants.SpectralRange.VIS, _isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R);
         }
 
         // Module index of the sample module on the same channel type as SlotIndexSampleA.
         public uint ModuleIndexSampleA
         {
-            get => GetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R, CALREFEN.Common.Constants.SpectralRange.SR0_Vis);
-            set => SetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R, CALREFEN.Common.Constants.SpectralRange.SR0_Vis, value);
+            get => GetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R, CALREFEN.Common.Constants.SpectralRange.VIS);
+            set => SetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R, CALREFEN.Common.Constants.SpectralRange.VIS, value);
         }
 
         #endregion Properties

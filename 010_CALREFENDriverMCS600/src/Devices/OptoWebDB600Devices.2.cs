@@ -22,14 +22,14 @@ namespace CALREFEN.Driver.MCS600.Devices
         /// </summary>
         public uint SlotIndexBypassNIR
         {
-            get { return GetSlotIndex(SpectralRange.IR, SpectralMeasurementChannelType.SampleBypass); }
-            set { SetSlotIndex(value, SpectralRange.IR, SpectralMeasurementChannelType.SampleBypass); }
+            get { return GetSlotIndex(SpectralRange.NIR, SpectralMeasurementChannelType.SampleBypass); }
+            set { SetSlotIndex(value, SpectralRange.NIR, SpectralMeasurementChannelType.SampleBypass); }
         }
 
         public uint ModuleIndexBypassNIR
         {
-            get { return GetModuleIndex(SpectralMeasurementChannelType.SampleBypass, SpectralRange.IR); }
-            set { SetModuleIndex(SpectralMeasurementChannelType.SampleBypass, SpectralRange.IR, value); }
+            get { return GetModuleIndex(SpectralMeasurementChannelType.SampleBypass, SpectralRange.NIR); }
+            set { SetModuleIndex(SpectralMeasurementChannelType.SampleBypass, SpectralRange.NIR, value); }
         }
 
         public uint SlotIndexBypassVIS

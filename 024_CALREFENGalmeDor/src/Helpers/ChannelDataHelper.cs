@@ -55,7 +55,7 @@ internal static class ChannelDataHelper
 
         // Source name - only if more sources are available
         var sourceName = spectrumSource is not null && spectralMeasurementUnit.SupportResultValuesFor(channelType) > 1
-            ? $", {(spectrumSource.SpectralRange == SpectralRange.Unknown ? spectrumSource.Name : spectrumSource.SpectralRange.ToString())}"
+            ? $", {(spectrumSource.SpectralRange == SpectralRange.UNKNOWN ? spectrumSource.Name : spectrumSource.SpectralRange.ToString())}"
             : string.Empty;
                     
         // Time descriptor - only if measurement is in timer mode

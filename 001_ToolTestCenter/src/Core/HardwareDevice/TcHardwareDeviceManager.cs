@@ -506,16 +506,16 @@ public partial class TcHardwareDeviceManager
     public static int[] GetSsIndices(ISpectralMeasurementUnit smu, SpectralMeasurementChannelType searchType)
     {
         var list = new List<int>();
-        var ss = smu.GetSpectrumSource(searchType, SpectralRange.Vis);
+        var ss = smu.GetSpectrumSource(searchType, SpectralRange.VIS);
         if (ss == null)
         {
-            ss = smu.GetSpectrumSource(searchType, SpectralRange.Nir) ?? smu.GetSpectrumSource(searchType, SpectralRange.VisNir, false);
+            ss = smu.GetSpectrumSource(searchType, SpectralRange.NIR) ?? smu.GetSpectrumSource(searchType, SpectralRange.VIS_NIR, false);
             if (ss != null) list.Add(smu.SpectrumSources.IndexOf(ss));
         }
         else
         {
             list.Add(smu.SpectrumSources.IndexOf(ss));
-            ss = smu.GetSpectrumSource(searchType, SpectralRange.Nir);
+            ss = smu.GetSpectrumSource(searchType, SpectralRange.NIR);
             if (ss != null) list.Add(smu.SpectrumSources.IndexOf(ss));
         }
 
@@ -592,7 +592,7 @@ public partial class TcHardwareDeviceManager
 
         // Wavetrace is added only for single-source or Nir cases, when the unit applies it, and
         // never for transmittance.
-        if ((unknownRangeAllowed || spectralRange == SpectralRange.Nir) && smuBase.ApplyWaveTrace && channelType != SpectralMeasurementChannelType._Transmittance)
+        if ((unknownRangeAllowed || spectralRange == SpectralRange.NIR) && smuBase.ApplyWaveTrace && channelType != SpectralMeasurementChannelType._Transmittance)
             compensations |= ModuleCompensationFlags.Wavetrace;
 
         return compensations;

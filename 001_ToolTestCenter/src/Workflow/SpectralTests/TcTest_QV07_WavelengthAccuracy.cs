@@ -636,7 +636,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
 
                 if (smu.SpectrumSources.FirstOrDefault(x =>
                         x.SpectralType == SpectralMeasurementChannelType.Sample &&
-                        x.SpectralRange == SpectralRange.Full2)?.Module is not SpectralModuleBase smb)
+                        x.SpectralRange == SpectralRange.All)?.Module is not SpectralModuleBase smb)
                 {
                     return;
                 }

@@ -205,7 +205,7 @@ namespace Tool.TestCenter.Workflow.Tasks
 
                 // Differences are forced to Reflection type in the calculation, so this branch is
                 // the normal path. Values are written and logged in percent.
-                if (tupleResultData.minmax.Type == CALREFEN.Common.Data.SpectrumType.Reflection)
+                if (tupleResultData.minmax.Type == CALREFEN.Common.Data.SpectrumType.R)
                 {
                     differenceSpectrum = ConvertToPercent(tupleResultData.minmax);
                     min = tupleResultData.min * 100;
@@ -533,7 +533,7 @@ namespace Tool.TestCenter.Workflow.Tasks
             // The difference is forced to Reflection, so later percent conversion
             // (ComputeAndSaveResultData and the verbose files) treats it as a fraction and
             // multiplies it by 100.
-            differenceSpectrum.Type = CALREFEN.Common.Data.SpectrumType.Reflection;
+            differenceSpectrum.Type = CALREFEN.Common.Data.SpectrumType.R;
 
             if (Verbose)
             {
@@ -576,7 +576,7 @@ namespace Tool.TestCenter.Workflow.Tasks
 
         private Spectrum ConvertToPercentIfSpectrumIsOfReflectionType(CALREFEN.Common.Data.Spectrum spectrum)
         {
-            if (spectrum.Type != CALREFEN.Common.Data.SpectrumType.Reflection)
+            if (spectrum.Type != CALREFEN.Common.Data.SpectrumType.R)
             {
                 return spectrum;
             }
@@ -677,13 +677,13 @@ namespace Tool.TestCenter.Workflow.Tasks
             // A spectrum counts as percent when its type says so, or when its maximum exceeds 1.5,
             // which a fraction near or below 1 would not reach. It is then divided by 100. Total
             // becomes FractionalTotal; any other type becomes Reflection.
-            if (spectrum.Type == CALREFEN.Common.Data.SpectrumType.Percent ||
-                spectrum.Type == CALREFEN.Common.Data.SpectrumType.Total || spectrum.Max > 1.5)
+            if (spectrum.Type == CALREFEN.Common.Data.SpectrumType.RPercent ||
+                spectrum.Type == CALREFEN.Common.Data.SpectrumType.RPercent || spectrum.Max > 1.5)
             {
                 spectrum /= 100.0;
-                spectrum.Type = spectrum.Type == CALREFEN.Common.Data.SpectrumType.Total
-                    ? CALREFEN.Common.Data.SpectrumType.FractionalTotal
-                    : CALREFEN.Common.Data.SpectrumType.Reflection;
+                spectrum.Type = spectrum.Type == CALREFEN.Common.Data.SpectrumType.RPercent
+                    ? CALREFEN.Common.Data.SpectrumType.R
+                    : CALREFEN.Common.Data.SpectrumType.R;
             }
 
             return spectrum;
@@ -694,13 +694,13 @@ namespace Tool.TestCenter.Workflow.Tasks
             // This is the inverse of ConvertFromPercentIfRequired: fractions are multiplied by 100
             // and the type is moved to its percent counterpart. Spectra of other types are
             // returned unchanged.
-            if (spectrum.Type == CALREFEN.Common.Data.SpectrumType.FractionalTotal ||
-                spectrum.Type == CALREFEN.Common.Data.SpectrumType.Reflection)
+            if (spectrum.Type == CALREFEN.Common.Data.SpectrumType.R ||
+                spectrum.Type == CALREFEN.Common.Data.SpectrumType.R)
             {
                 spectrum *= 100.0;
-                spectrum.Type = spectrum.Type == CALREFEN.Common.Data.SpectrumType.FractionalTotal
-                    ? CALREFEN.Common.Data.SpectrumType.Total
-                    : CALREFEN.Common.Data.SpectrumType.Percent;
+                spectrum.Type = spectrum.Type == CALREFEN.Common.Data.SpectrumType.R
+                    ? CALREFEN.Common.Data.SpectrumType.RPercent
+                    : CALREFEN.Common.Data.SpectrumType.RPercent;
             }
 
             return spectrum;

@@ -596,12 +596,12 @@ namespace Tool.TestCenter.Workflow.Tasks
                 {
                     case SpectrumType.Absorbance: break;
                     case SpectrumType.Absolute: break;
-                    case SpectrumType.Transmittance:
-                    case SpectrumType.Raw:
+                    case SpectrumType.T:
+                    case SpectrumType.Energy:
                         DecadicAbsorbance.Calculate(sample, true);
                         sample.Type = SpectrumType.Absorbance;
                         break;
-                    case SpectrumType.Reflectance:
+                    case SpectrumType.R:
                     case SpectrumType.Relative:
                         sample /= 100d;
                         DecadicAbsorbance.Calculate(sample, true);
@@ -617,15 +617,15 @@ namespace Tool.TestCenter.Workflow.Tasks
             {
                 switch (sample.Type)
                 {
-                    case SpectrumType.Transmittance:
+                    case SpectrumType.T:
                         sample *= 100d;
-                        sample.Type = SpectrumType.Reflectance;
+                        sample.Type = SpectrumType.R;
                         break;
-                    case SpectrumType.Raw:
+                    case SpectrumType.Energy:
                         sample *= 100d;
                         sample.Type = SpectrumType.Relative;
                         break;
-                    case SpectrumType.Reflectance:
+                    case SpectrumType.R:
                     case SpectrumType.Relative:
                     case SpectrumType.Absolute:
                         break;

@@ -21,7 +21,7 @@ namespace CALREFEN.Common.Data
         /// AdditionalProperties starts empty rather than null.
         /// </summary>
         public ModuleInformation()
-            : this(null, null, SpectralRange.Ultraviolet, SpectralMeasurementChannelType.TransmissionReflectance)
+            : this(null, null, SpectralRange.UV, SpectralMeasurementChannelType.TransmissionReflectance)
         { }
 
         public ModuleInformation(string name, int? orderIndex, SpectralRange range,

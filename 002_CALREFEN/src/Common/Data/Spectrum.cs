@@ -1256,22 +1256,22 @@ namespace CALREFEN.Common.Data
             // place but not the other, CanConvertValuesTo and the actual conversion will disagree.
             switch (Type)
             {
-                case SpectrumType.Transmissive:
-                    return targetType == SpectrumType.TransmissivePercent || targetType == SpectrumType.Absorbance;
-                case SpectrumType.Reflective:
-                    return targetType == SpectrumType.ReflectivePercent || targetType == SpectrumType.Remission;
+                case SpectrumType.T:
+                    return targetType == SpectrumType.TPercent || targetType == SpectrumType.Absorbance;
+                case SpectrumType.R:
+                    return targetType == SpectrumType.RPercent || targetType == SpectrumType.Log1R;
                 case SpectrumType.Absorbance:
-                    return targetType == SpectrumType.Transmissive || targetType == SpectrumType.TransmissivePercent;
-                case SpectrumType.Remission:
-                    return targetType == SpectrumType.Reflective || targetType == SpectrumType.ReflectivePercent;
-                case SpectrumType.Fluorescence:
-                    return targetType == SpectrumType.Intensity;
-                case SpectrumType.TransmissivePercent:
-                    return targetType == SpectrumType.Transmissive || targetType == SpectrumType.Absorbance;
-                case SpectrumType.ReflectivePercent:
-                    return targetType == SpectrumType.Reflective || targetType == SpectrumType.Remission;
-                case SpectrumType.Intensity:
-                    return targetType == SpectrumType.Fluorescence;
+                    return targetType == SpectrumType.T || targetType == SpectrumType.TPercent;
+                case SpectrumType.Log1R:
+                    return targetType == SpectrumType.R || targetType == SpectrumType.RPercent;
+                case SpectrumType.Emission:
+                    return targetType == SpectrumType.Energy;
+                case SpectrumType.TPercent:
+                    return targetType == SpectrumType.T || targetType == SpectrumType.Absorbance;
+                case SpectrumType.RPercent:
+                    return targetType == SpectrumType.R || targetType == SpectrumType.Log1R;
+                case SpectrumType.Energy:
+                    return targetType == SpectrumType.Emission;
                 default:
                     return false;
             }
@@ -1310,10 +1310,10 @@ namespace CALREFEN.Common.Data
             // Get the required data array conversion.
             switch (Type)
             {
-                case SpectrumType.Transmissive:
+                case SpectrumType.T:
                     switch (targetType)
                     {
-                        case SpectrumType.TransmissivePercent:
+                        case SpectrumType.TPercent:
                             Scale(100, 0);
                             break;
                         case SpectrumType.Absorbance:
@@ -1327,13 +1327,13 @@ namespace CALREFEN.Common.Data
                     }
                     break;
 
-                case SpectrumType.Reflective:
+                case SpectrumType.R:
                     switch (targetType)
                     {
-                        case SpectrumType.ReflectivePercent:
+                        case SpectrumType.RPercent:
                             Scale(100, 0);
                             break;
-                        case SpectrumType.Remission:
+                        case SpectrumType.Log1R:
                             // Remission uses the same logarithmic formula as absorbance, applied
                             // to reflective data.
                             ComputeAbsorbance(0);
@@ -1347,10 +1347,10 @@ namespace CALREFEN.Common.Data
                 case SpectrumType.Absorbance:
                     switch (targetType)
                     {
-                        case SpectrumType.Transmissive:
+                        case SpectrumType.T:
                             NormalizeFromAbsorbance(0);
                             break;
-                        case SpectrumType.TransmissivePercent:
+                        case SpectrumType.TPercent:
                             // The -2 offset is passed straight to NormalizeFromAbsorbance, where
                             // it shifts the exponent by -2. Check the resulting scale against
                             // ComputeAbsorbance(-2) before relying on a round trip.
@@ -1362,13 +1362,13 @@ namespace CALREFEN.Common.Data
                     }
                     break;
 
-                case SpectrumType.Remission:
+                case SpectrumType.Log1R:
                     switch (targetType)
                     {
-                        case SpectrumType.Reflective:
+                        case SpectrumType.R:
                             NormalizeFromAbsorbance(0);
                             break;
-                        case SpectrumType.ReflectivePercent:
+                        case SpectrumType.RPercent:
                             NormalizeFromAbsorbance(-2);
                             break;
                         default:
@@ -1377,8 +1377,8 @@ namespace CALREFEN.Common.Data
                     }
                     break;
 
-                case SpectrumType.Fluorescence:
-                    if (targetType == SpectrumType.Intensity)
+                case SpectrumType.Emission:
+                    if (targetType == SpectrumType.Energy)
                     {
                         // Intensity is handled as Fluorescence times 100, like the other percent
                         // pairs. Intensity to Fluorescence reverses it by dividing by 100.
@@ -1391,10 +1391,10 @@ namespace CALREFEN.Common.Data
 
                     break;
 
-                case SpectrumType.TransmissivePercent:
+                case SpectrumType.TPercent:
                     switch (targetType)
                     {
-                        case SpectrumType.Transmissive:
+                        case SpectrumType.T:
                             Scale(1.0 / 100, 0);
                             break;
                         case SpectrumType.Absorbance:
@@ -1406,13 +1406,13 @@ namespace CALREFEN.Common.Data
                     }
                     break;
 
-                case SpectrumType.ReflectivePercent:
+                case SpectrumType.RPercent:
                     switch (targetType)
                     {
-                        case SpectrumType.Reflective:
+                        case SpectrumType.R:
                             Scale(1.0 / 100, 0);
                             break;
-                        case SpectrumType.Remission:
+                        case SpectrumType.Log1R:
                             ComputeAbsorbance(-2);
                             break;
                         default:
@@ -1421,8 +1421,8 @@ namespace CALREFEN.Common.Data
                     }
                     break;
 
-                case SpectrumType.Intensity:
-                    if (targetType == SpectrumType.Fluorescence)
+                case SpectrumType.Energy:
+                    if (targetType == SpectrumType.Emission)
                     {
                         Scale(1.0 / 100, 0);
                     }
@@ -1458,12 +1458,12 @@ namespace CALREFEN.Common.Data
             // CanConvertValuesToNormalizedType relies on this by calling this method.
             switch (Type)
             {
-                case SpectrumType.Transmissive:
-                case SpectrumType.TransmissivePercent:
-                case SpectrumType.Reflective:
-                case SpectrumType.ReflectivePercent:
-                case SpectrumType.Intensity:
-                case SpectrumType.Fluorescence:
+                case SpectrumType.T:
+                case SpectrumType.TPercent:
+                case SpectrumType.R:
+                case SpectrumType.RPercent:
+                case SpectrumType.Energy:
+                case SpectrumType.Emission:
                     return true;
                 default:
                     return false;
@@ -1522,16 +1522,16 @@ namespace CALREFEN.Common.Data
             // values.
             switch (Type)
             {
-                case SpectrumType.TransmissivePercent:
-                case SpectrumType.ReflectivePercent:
-                case SpectrumType.Intensity:
+                case SpectrumType.TPercent:
+                case SpectrumType.RPercent:
+                case SpectrumType.Energy:
                     return true;
-                case SpectrumType.Transmissive:
-                    return TryConvertValuesTo(SpectrumType.TransmissivePercent);
-                case SpectrumType.Reflective:
-                    return TryConvertValuesTo(SpectrumType.ReflectivePercent);
-                case SpectrumType.Fluorescence:
-                    return TryConvertValuesTo(SpectrumType.Intensity);
+                case SpectrumType.T:
+                    return TryConvertValuesTo(SpectrumType.TPercent);
+                case SpectrumType.R:
+                    return TryConvertValuesTo(SpectrumType.RPercent);
+                case SpectrumType.Emission:
+                    return TryConvertValuesTo(SpectrumType.Energy);
                 default:
                     return false;
             }
@@ -1546,16 +1546,16 @@ namespace CALREFEN.Common.Data
         {
             switch (Type)
             {
-                case SpectrumType.Transmissive:
-                case SpectrumType.Reflective:
-                case SpectrumType.Fluorescence:
+                case SpectrumType.T:
+                case SpectrumType.R:
+                case SpectrumType.Emission:
                     return true;
-                case SpectrumType.TransmissivePercent:
-                    return TryConvertValuesTo(SpectrumType.Transmissive);
-                case SpectrumType.ReflectivePercent:
-                    return TryConvertValuesTo(SpectrumType.Reflective);
-                case SpectrumType.Intensity:
-                    return TryConvertValuesTo(SpectrumType.Fluorescence);
+                case SpectrumType.TPercent:
+                    return TryConvertValuesTo(SpectrumType.T);
+                case SpectrumType.RPercent:
+                    return TryConvertValuesTo(SpectrumType.R);
+                case SpectrumType.Energy:
+                    return TryConvertValuesTo(SpectrumType.Emission);
                 default:
                     return false;
             }

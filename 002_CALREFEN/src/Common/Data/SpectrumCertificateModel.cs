@@ -56,7 +56,7 @@ namespace CALREFEN.Common.Data
 
         /// <summary>
         /// The method returns true with the spectrum type the certificate's unit maps to, or false
-        /// with SpectrumType.None when there is no usable unit.
+        /// with SpectrumType.Unknown when there is no usable unit.
         /// </summary>
         public abstract bool GetActualYUnit(out SpectrumType type);
 
@@ -875,16 +875,16 @@ namespace CALREFEN.Common.Data
             switch (YUnit)
             {
                 case WhyUnit.rPercent:
-                    type = SpectrumType.Reflectrion;
+                    type = SpectrumType.R;
                     return true;
                 case WhyUnit.tPercent:
-                    type = SpectrumType.Transmission;
+                    type = SpectrumType.T;
                     return true;
                 case WhyUnit.au:
-                    type = SpectrumType.Absorption;
+                    type = SpectrumType.Absorbance;
                     return true;
                 default:
-                    type = SpectrumType.None;
+                    type = SpectrumType.Unknown;
                     return false;
             }
         }
@@ -989,7 +989,7 @@ namespace CALREFEN.Common.Data
         /// </summary>
         public override bool GetActualYUnit(out SpectrumType type)
         {
-            type = SpectrumType.None;
+            type = SpectrumType.Unknown;
             return false;
         }
     }

@@ -12,14 +12,14 @@ namespace CALREFEN.Common.Extensions
         /// </summary>
         public static SpectralRange FromMinAndMax(double min, double max)
         {
-            if (min <= 200 && max < 400) return SpectralRange.Ultraviolet;
+            if (min <= 200 && max < 400) return SpectralRange.UV;
             // Example: min 190 and max 1000 fails the ultraviolet rule and matches this one before
             // the visible rule.
-            if (min <= 200 && max > 900 && max < 1100) return SpectralRange.NearInfraredWithUltravioletErrors;
-            if (min <= 390 && max >= 700 && max < 1200) return SpectralRange.Visible;
-            if (min >= 780 && max >= 1400) return SpectralRange.NearInfrared;
-            if (min <= 380 && max >= 1400) return SpectralRange.VisibleWithUltravioletAndInfraredErrors;
-            return SpectralRange.None;
+            if (min <= 200 && max > 900 && max < 1100) return SpectralRange.UV_NIR;
+            if (min <= 390 && max >= 700 && max < 1200) return SpectralRange.VIS;
+            if (min >= 780 && max >= 1400) return SpectralRange.NIR;
+            if (min <= 380 && max >= 1400) return SpectralRange.VIS_NIR;
+            return SpectralRange.UNKNOWN;
         }
 
         public static bool Includes(this SpectralRange me, SpectralRange rangeToLookUp)
@@ -33,7 +33,7 @@ namespace CALREFEN.Common.Extensions
         public static SpectralRange Add(this SpectralRange me, SpectralRange rangeToAdd)
         {
             // None is replaced rather than combined, in case None is not zero.
-            me = me == SpectralRange.None ? rangeToAdd : me | rangeToAdd;
+            me = me == SpectralRange.UNKNOWN ? rangeToAdd : me | rangeToAdd;
             return me;
         }
 

@@ -53,42 +53,42 @@ namespace CALREFEN.Common.Extensions
         public static string GetUnitLabel(this SpectrumType spectrumType)
         {
             // Labels here should stay readable by GetLabelType: that method strips all whitespace
-            // before comparing, so "W / (m² nm)" still maps back to WperM2nm. Unknown and Other
+            // before comparing, so "W / (m² nm)" still maps back to wNm. Unknown and Other
             // both give an empty label, and an empty label parses back as Unknown, so Other does
             // not round-trip.
             switch (spectrumType)
             {
                 case SpectrumType.Unknown: return "";
-                case SpectrumType.Intensity: return "I";
-                case SpectrumType.Reflection: return "R";
-                case SpectrumType.ReflectionPercent: return "%R";
-                case SpectrumType.Transmission: return "T";
-                case SpectrumType.TransmissionPercent: return "%T";
-                case SpectrumType.Absorption: return "Abs";
-                case SpectrumType.AbsorptionPercent: return "%A";
-                case SpectrumType.AbsorptionCoefficientPercent: return "%a";
-                case SpectrumType.AbsorbanceNapierian: return "log(1/R)";
-                case SpectrumType.AbsorptionCoefficient: return "a";
-                case SpectrumType.SrPerkJ: return "m³ sr/kJ";
-                case SpectrumType.SrPerMJ: return "m³ sr/MJ";
-                case SpectrumType.M2nmPernJ: return "m² nm/nJ";
-                case SpectrumType.M2nmPerµJ: return "m² nm/µJ";
-                case SpectrumType.kJPerM3sr: return "kJ/(m³ sr)";
-                case SpectrumType.MJperM3sr: return "MJ/(m³ sr)";
-                case SpectrumType.nJperM2nm: return "nJ/(m² nm)";
-                case SpectrumType.µJperM2nm: return "µJ/(m² nm)";
-                case SpectrumType.MWperM3sr: return "MW/(m³ sr)";
-                case SpectrumType.GWperM3sr: return "GW/(m³ sr)";
-                case SpectrumType.µWperM2nm: return "µW/(m² nm)";
-                case SpectrumType.mWperM2nm: return "mW/(m² nm)";
-                case SpectrumType.WperM2nm: return "W / (m² nm)";
-                case SpectrumType.FFT: return "FFT";
-                case SpectrumType.CountsPerMillisecond: return "cts/ms";
+                case SpectrumType.Energy: return "I";
+                case SpectrumType.R: return "R";
+                case SpectrumType.RPercent: return "%R";
+                case SpectrumType.T: return "T";
+                case SpectrumType.TPercent: return "%T";
+                case SpectrumType.Absorbance: return "Abs";
+                case SpectrumType.AbsorbancePercent: return "%A";
+                case SpectrumType.AbsorptancePercent: return "%a";
+                case SpectrumType.Log1R: return "log(1/R)";
+                case SpectrumType.Absorptance: return "a";
+                case SpectrumType.SrKj: return "m³ sr/kJ";
+                case SpectrumType.SrMj: return "m³ sr/MJ";
+                case SpectrumType.NmNj: return "m² nm/nJ";
+                case SpectrumType.Nmmicroj: return "m² nm/µJ";
+                case SpectrumType.KjSr: return "kJ/(m³ sr)";
+                case SpectrumType.MjSr: return "MJ/(m³ sr)";
+                case SpectrumType.NjNm: return "nJ/(m² nm)";
+                case SpectrumType.microjNm: return "µJ/(m² nm)";
+                case SpectrumType.MwSr: return "MW/(m³ sr)";
+                case SpectrumType.GwSr: return "GW/(m³ sr)";
+                case SpectrumType.microwNm: return "µW/(m² nm)";
+                case SpectrumType.mwNm: return "mW/(m² nm)";
+                case SpectrumType.wNm: return "W / (m² nm)";
+                case SpectrumType.Fft: return "FFT";
+                case SpectrumType.CtsMs: return "cts/ms";
                 case SpectrumType.Other: return string.Empty;
                 case SpectrumType.EmissionPercent: return "%E";
-                case SpectrumType.sr_m2_nm: return "W / (sr m² nm)";
-                case SpectrumType.sr_cm2_nm: return "W / (sr cm² nm)";
-                case SpectrumType.sr_m2_nm_mW: return "mW / (sr m² nm)";
+                case SpectrumType.wSrMNm: return "W / (sr m² nm)";
+                case SpectrumType.wSrCmNm: return "W / (sr cm² nm)";
+                case SpectrumType.mwSrMNm: return "mW / (sr m² nm)";
                 // Enum members without a label fall back to their own name, which GetLabelType
                 // will usually not recognise.
                 default: return spectrumType.ToString();
@@ -113,74 +113,74 @@ namespace CALREFEN.Common.Extensions
             // and "a" differ only by case and map to different types.
             if (string.Compare(label, "I", true) == 0 || 
                 string.Compare(label, "I(M)", true) == 0)
-                return SpectrumType.Intensity;         
+                return SpectrumType.Energy;         
             if (string.Compare(label, "R", true) == 0)
-                return SpectrumType.Reflection;         
+                return SpectrumType.R;         
             if (string.Compare(label, "%R", true) == 0)
-                return SpectrumType.ReflectionPercent;         
+                return SpectrumType.RPercent;         
             if (string.Compare(label, "T", true) == 0)
-                return SpectrumType.Transmission;          
+                return SpectrumType.T;          
             if (string.Compare(label, "%T", true) == 0)
-                return SpectrumType.TransmissionPercent;          
-            // Case sensitive so that "a" falls through to AbsorptionCoefficient below; "Abs"
+                return SpectrumType.TPercent;          
+            // Case sensitive so that "a" falls through to Absorptance below; "Abs"
             // ignores case.
             if (string.Compare(label, "A", false) == 0 ||
                 string.Compare(label, "Abs", true) == 0)
-                return SpectrumType.Absorption;         
+                return SpectrumType.Absorbance;         
             if (string.Compare(label, "%A", false) == 0)
-                return SpectrumType.AbsorptionPercent;         
+                return SpectrumType.AbsorbancePercent;         
             if (string.Compare(label, "%a", false) == 0)
-                return SpectrumType.AbsorptionCoefficientPercent;         
-            // Both spellings map to AbsorbanceNapierian, and GetUnitLabel writes "log(1/R)".
+                return SpectrumType.AbsorptancePercent;         
+            // Both spellings map to Log1R, and GetUnitLabel writes "log(1/R)".
             if (string.Compare(label, "log(1/R)", true) == 0 ||
                 string.Compare(label, "lg(1/R)", true) == 0)
-                return SpectrumType.AbsorbanceNapierian;         
+                return SpectrumType.Log1R;         
             // Must stay case sensitive; an ignore-case match would also swallow "A".
             if (string.Compare(label, "a", false) == 0)
-                return SpectrumType.AbsorptionCoefficient;         
+                return SpectrumType.Absorptance;         
             // Both orders of the unit factors are accepted for these reciprocal units.
             if (string.Compare(label, "m³sr/kJ", true) == 0 ||
                 string.Compare(label, "srm³/kJ", true) == 0)
-                return SpectrumType.SrPerkJ;
+                return SpectrumType.SrKj;
             if (string.Compare(label, "m³sr/MJ", true) == 0 ||
                 string.Compare(label, "srm³/MJ", true) == 0)
-                return SpectrumType.SrPerMJ;
+                return SpectrumType.SrMj;
             if (string.Compare(label, "m²nm/nJ", true) == 0 ||
                 string.Compare(label, "nmm²/nJ", true) == 0)
-                return SpectrumType.M2nmPernJ;
+                return SpectrumType.NmNj;
             if (string.Compare(label, "m²nm/µJ", true) == 0 ||
                 string.Compare(label, "nmm²/µJ", true) == 0)
-                return SpectrumType.M2nmPerµJ;
+                return SpectrumType.Nmmicroj;
             if (string.Compare(label, "kJ/(m³sr)", true) == 0 )
-                return SpectrumType.kJPerM3sr;
+                return SpectrumType.KjSr;
             if (string.Compare(label, "MJ/(m³sr)", true) == 0)
-                return SpectrumType.MJperM3sr;
+                return SpectrumType.MjSr;
             if (string.Compare(label, "nJ/(m²nm)", true) == 0)
-                return SpectrumType.nJperM2nm;
+                return SpectrumType.NjNm;
             if (string.Compare(label, "µJ/(m²nm)", true) == 0)
-                return SpectrumType.µJperM2nm;          
+                return SpectrumType.microjNm;          
             if (string.Compare(label, "MW/(m³sr)", true) == 0)
-                return SpectrumType.MWperM3sr;          
+                return SpectrumType.MwSr;          
             if (string.Compare(label, "GW/(m³sr)", true) == 0)
-                return SpectrumType.GWperM3sr;                    
+                return SpectrumType.GwSr;                    
             if (string.Compare(label, "µW/(m²nm)", true) == 0)
-                return SpectrumType.µWperM2nm;          
+                return SpectrumType.microwNm;          
             if (string.Compare(label, "mW/(m²nm)", true) == 0)
-                return SpectrumType.mWperM2nm;
+                return SpectrumType.mwNm;
             if (string.Compare(label, "W/(m²nm)", true) == 0)
-                return SpectrumType.WperM2nm;
+                return SpectrumType.wNm;
             if (string.Compare(label, "FFT", true) == 0)
-                return SpectrumType.FFT;         
+                return SpectrumType.Fft;         
             if (string.Compare(label, "cts/ms", true) == 0)
-                return SpectrumType.CountsPerMillisecond;         
+                return SpectrumType.CtsMs;         
             if (string.Compare(label, "%E", true) == 0)
                 return SpectrumType.EmissionPercent;         
             if (string.Compare(label, "W/(srm²nm)", true) == 0)
-                return SpectrumType.sr_m2_nm;         
+                return SpectrumType.wSrMNm;         
             if (string.Compare(label, "W/(srcm²nm)", true) == 0)
-                return SpectrumType.sr_cm2_nm;         
+                return SpectrumType.wSrCmNm;         
             if (string.Compare(label, "mW/(srm²nm)", true) == 0)
-                return SpectrumType.sr_m2_nm_mW;
+                return SpectrumType.mwSrMNm;
 
             // Logs the label with its reduced form and character codes in hex, so lookalike
             // characters such as a different micro or superscript sign can be told apart.
@@ -194,29 +194,29 @@ namespace CALREFEN.Common.Extensions
 
         /// <summary>
         /// Checks if the type is a normalized (non percent) type
-        /// (SpectrumType.Reflection, SpectrumType.Transmission, SpectrumType.AbsorptionCoefficient)
+        /// (SpectrumType.R, SpectrumType.T, SpectrumType.Absorptance)
         /// </summary>
         /// <param name="m"></param>
         /// <returns></returns>
         public static bool IsNormalizedType(this SpectrumType m)
         {
-            // Only these three types count as 0..1 fractions; Absorption and AbsorbanceNapierian
+            // Only these three types count as 0..1 fractions; Absorbance and Log1R
             // are not included.
-            if (m == SpectrumType.Reflection || m == SpectrumType.Transmission || m == SpectrumType.AbsorptionCoefficient)         
+            if (m == SpectrumType.R || m == SpectrumType.T || m == SpectrumType.Absorptance)         
                 return true;
             
             return false;
         }
         /// <summary>
-        /// Is this an absorption (or remission) in percent type (SpectrumType.ReflectionPercent, SpectrumType. TransmissionPercent, SpectrumType.AbsorptionCoefficientPercent)
+        /// Is this an absorption (or remission) in percent type (SpectrumType.RPercent, SpectrumType. TransmissionPercent, SpectrumType.AbsorptancePercent)
         /// </summary>
         /// <param name="m"></param>
         /// <returns></returns>
         public static bool IsPercentType(this SpectrumType m)
         {            
-            // AbsorptionPercent is not in this set, although GetMinimumDisplayAutoRange treats it
+            // AbsorbancePercent is not in this set, although GetMinimumDisplayAutoRange treats it
             // like the other percent types.
-            if (m == SpectrumType.ReflectionPercent || m == SpectrumType.TransmissionPercent || m == SpectrumType.AbsorptionCoefficientPercent)                   
+            if (m == SpectrumType.RPercent || m == SpectrumType.TPercent || m == SpectrumType.AbsorptancePercent)                   
                    return true;
             
             return false;
@@ -228,8 +228,8 @@ namespace CALREFEN.Common.Extensions
         /// <returns></returns>
         public static bool IsEmissionType(this SpectrumType m)
         {
-            if (m == SpectrumType.mWperM2nm || m == SpectrumType.EmissionPercent || m == SpectrumType.WperM2nm || 
-                m == SpectrumType.sr_m2_nm || m == SpectrumType.sr_cm2_nm || m == SpectrumType.sr_m2_nm_mW)
+            if (m == SpectrumType.mwNm || m == SpectrumType.EmissionPercent || m == SpectrumType.wNm || 
+                m == SpectrumType.wSrMNm || m == SpectrumType.wSrCmNm || m == SpectrumType.mwSrMNm)
                 return true;
 
             return false;
@@ -245,15 +245,15 @@ namespace CALREFEN.Common.Extensions
         /// </summary>
         public static double GetMinimumDisplayAutoRange(this SpectrumType m)
         {
-            if (m == SpectrumType.Reflection || m == SpectrumType.Transmission || m == SpectrumType.Absorption
-                || m == SpectrumType.AbsorbanceNapierian || m == SpectrumType.AbsorptionCoefficient)
+            if (m == SpectrumType.R || m == SpectrumType.T || m == SpectrumType.Absorbance
+                || m == SpectrumType.Log1R || m == SpectrumType.Absorptance)
                 return 0.02;
 
-            if (m == SpectrumType.ReflectionPercent || m == SpectrumType.TransmissionPercent || m == SpectrumType.AbsorptionPercent
-                || m == SpectrumType.AbsorptionCoefficientPercent)
+            if (m == SpectrumType.RPercent || m == SpectrumType.TPercent || m == SpectrumType.AbsorbancePercent
+                || m == SpectrumType.AbsorptancePercent)
                 return 2.0;
 
-            if (m == SpectrumType.Intensity)
+            if (m == SpectrumType.Energy)
                 return 100.0;
 
             return 2.0;

@@ -413,7 +413,7 @@ namespace CALREFEN.Common.Utility
                 if (_spectralMetaDataBase.SubFormat != AspectSubFormat.AppendedDataY)
                 {
                     this.WriteLine(bw, $"{entryXUnits}=" + _spectralMetaDataBase.XType, false);
-                    if (_spectralMetaDataBase.Normalization == SpectrumType.None)
+                    if (_spectralMetaDataBase.Normalization == SpectrumType.Unknown)
                         this.WriteLine(bw, $"{entryYUnits}=" + _spectralMetaDataBase.YType, false);
                     else
                         this.WriteLine(bw, $"{entryYUnits}=" + _spectralMetaDataBase.Normalization.GetUnitLabel(), false);

@@ -90,7 +90,7 @@ namespace CALREFEN.Driver.Actions
                     simModule.MaxWavelength = 1050;
                     break;
                 // Unknown and NirPo get the widest span, 150 to 1690, so no range is cut off.
-                case SpectralRange.Unknown:
+                case SpectralRange.UNKNOWN:
                 case SpectralRange.NirPo:
                     simModule.MinWavelength = 150;
                     simModule.MaxWavelength = 1690;
@@ -345,7 +345,7 @@ namespace CALREFEN.Driver.Actions
                         }
                     }
                     
-                    if (!type.HasValue && spectrum.Type != SpectrumType.Undefined)
+                    if (!type.HasValue && spectrum.Type != SpectrumType.Unknown)
                     {
                         type = spectrum.Type;
                     }

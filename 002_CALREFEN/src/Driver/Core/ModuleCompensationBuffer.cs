@@ -1156,7 +1156,7 @@ namespace CALREFEN.Driver.Core
         {
             lock (CalculationLockObject)
             {
-                var result = SpectrumType.Raw;
+                var result = SpectrumType.Energy;
                 if((processedSteps & ModuleCompensationFlags.m4000_SpectralSensitivityCompensation) == ModuleCompensationFlags.m4000_SpectralSensitivityCompensation)
                 {
                     result = _info.InfoSpectralSensitivity.Label.GetLabelType();

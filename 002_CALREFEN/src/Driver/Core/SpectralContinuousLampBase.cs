@@ -168,8 +168,10 @@ namespace CALREFEN.Driver.Core
             CombinedMuxLampA10 = OFRA10,
             [LocalizedDescription("OFR A10c")]
             CombinedMuxLampA10c = OFRA10c,
-            [LocalizedDescription("OFR A10c")]
-            A10c = OFRA10c
+            // The older A10 lamp type that CenSpectrometerContinuousLampA10 stores as OFRA10: a value
+            // of its own, so that the OFRA10c type the A10c devices set is kept.
+            [LocalizedDescription("OFR-A8A10")]
+            A10c = 16
         }
 
         [ReflectionKnownType]

@@ -73,7 +73,7 @@ namespace CALREFEN.Driver.Core
         public NamedByteData SpectralSensitivityInfoOnDevice { get; set; }
 
         [Property("SpectralRange", "Spectral range", "Hardware Reference", "Type of spectral range",
-            SpectralRange.Unspecified, EditorType = EditorType.ComboBox)]
+            SpectralRange.UNKNOWN, EditorType = EditorType.ComboBox)]
         public SpectralRange SpectralRange { get; set; }
 
         [Property("RawDataOutput", "Raw Data Ouptut Mode", "RawDataOutputCategory", "RawDataOutputMode_Description",
@@ -319,7 +319,7 @@ namespace CALREFEN.Driver.Core
                 // With no range configured, the module counts as a cooled NIR module when the
                 // larger end of its wavelength axis reaches the nominal check wavelength. The
                 // order of the axis does not matter.
-                if (SpectralRange == SpectralRange.Unspecified && IsInitialized && WavelengthArray.Length > 0)
+                if (SpectralRange == SpectralRange.UNKNOWN && IsInitialized && WavelengthArray.Length > 0)
                     result = Math.Max(WavelengthArray.First(), WavelengthArray.Last()) >= WaveTrace.CheckWavelengthNominal;
                 return result;
             }

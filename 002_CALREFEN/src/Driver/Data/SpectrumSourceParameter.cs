@@ -118,7 +118,7 @@ namespace CALREFEN.Driver.Data
         /// <summary>
         /// Initializes a new instance of the <see cref="SpectrumSourceParameter"/> class.
         /// </summary>
-        public SpectrumSourceParameter() : this(Guid.Empty, string.Empty, null, null, SpectralMeasurementChannelType.CCD_LINEAR, SpectralRange.VNIR, null, false, 0, 0) { }
+        public SpectrumSourceParameter() : this(Guid.Empty, string.Empty, null, null, SpectralMeasurementChannelType.CCD_LINEAR, SpectralRange.VIS_NIR, null, false, 0, 0) { }
 
         /// <summary>
         /// Stores the arguments as given. AdcMin and LinkedSpectrumSources are not parameters:

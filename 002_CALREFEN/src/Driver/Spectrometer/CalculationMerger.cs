@@ -304,7 +304,7 @@ namespace CALREFEN.Driver.Spectrometer
             info = null;
             // Defaults used when there are no sources: info null, current time, raw type.
             dateTime = CalrefenDateTime.Now;
-            type = SpectrumType.Raw;
+            type = SpectrumType.Energy;
 
             if (sources != null && sources.Length == 0)
                 return;

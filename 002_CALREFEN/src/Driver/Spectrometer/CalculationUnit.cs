@@ -666,7 +666,7 @@ namespace CALREFEN.Driver.Spectrometer
             var result = new Spectrum(relPow, _destWavelengths)
             {
                 ExtendedInfo = metaInfo,
-                Type = SpectrumType.Relativepower
+                Type = SpectrumType.RelativePower
             };
 
             return result;
@@ -805,7 +805,7 @@ namespace CALREFEN.Driver.Spectrometer
             var result = new Spectrum(compSpectra, _destWavelengths)
             {
                 ExtendedInfo = newMetaInfo,
-                Type = isReflection ? SpectrumType.Reflection : SpectrumType.Transmission
+                Type = isReflection ? SpectrumType.R : SpectrumType.T
             };
 
             return result;
@@ -840,7 +840,7 @@ namespace CALREFEN.Driver.Spectrometer
             if (!calcMaxCert && !calcMinCert)
                 return normalizationReflection;
 
-            var spectrumType = SpectrumType.Reflection;
+            var spectrumType = SpectrumType.R;
             var minMax = MinMaxCertificateCompensation.Calculate(normalizationReflection, calcMaxCert ? _certificateMaximumReference : null, calcMinCert ? _certificateMinimumReference : null, false);
 
             var metaInfo = normalizationReflection.ExtendedInfo.Clone();
@@ -858,7 +858,7 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     // An emission result calibrated against the maximum certificate takes the
                     // certificate's own type, with Irradiance when that type is Unknown.
-                    spectrumType = _certificateMaximumReferenceSpectrumType == SpectrumType.Unknown ? SpectrumType.Irradiance : _certificateMaximumReferenceSpectrumType;
+                    spectrumType = _certificateMaximumReferenceSpectrumType == SpectrumType.Unknown ? SpectrumType.KjSr : _certificateMaximumReferenceSpectrumType;
                 }
             }
 
@@ -916,7 +916,7 @@ namespace CALREFEN.Driver.Spectrometer
             var result = new Spectrum(rfb, _destWavelengths)
             {
                 ExtendedInfo = metaInfo,
-                Type = SpectrumType.Reflection
+                Type = SpectrumType.R
             };
 
             return result;
@@ -948,7 +948,7 @@ namespace CALREFEN.Driver.Spectrometer
             var result = new Spectrum(rfb, _destWavelengths)
             {
                 ExtendedInfo = metaInfo,
-                Type = SpectrumType.Transmission
+                Type = SpectrumType.T
             };
 
             return result;
@@ -975,7 +975,7 @@ namespace CALREFEN.Driver.Spectrometer
             var result = new Spectrum(rfbTmpSource, _destWavelengths)
             {
                 ExtendedInfo = metaInfo,
-                Type = isReflection ? SpectrumType.Reflection : SpectrumType.Transmission
+                Type = isReflection ? SpectrumType.R : SpectrumType.T
             };
 
             return result;

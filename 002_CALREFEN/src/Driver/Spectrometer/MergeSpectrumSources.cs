@@ -61,7 +61,7 @@ namespace CALREFEN.Driver.Spectrometer
                     {
                         var spectrumSourceIndexI = _indexes[i];
                         var spectrumSourceIndexJ = _indexes[j];
-                        if (ss[spectrumSourceIndexI].SpectralRange != SpectralRange.None && ss[spectrumSourceIndexI].SpectralRange == ss[spectrumSourceIndexJ].SpectralRange)
+                        if (ss[spectrumSourceIndexI].SpectralRange != SpectralRange.UNKNOWN && ss[spectrumSourceIndexI].SpectralRange == ss[spectrumSourceIndexJ].SpectralRange)
                             throw new ComposableException($"{ss[spectrumSourceIndexI].Name} and {ss[spectrumSourceIndexJ].Name} are both {_channelType} and have an identical spectral range type. Is this intended ?");
                     }
                 }
@@ -217,7 +217,7 @@ namespace CALREFEN.Driver.Spectrometer
             var executionSteps = ModuleCompensationFlags.NothingModuleCompensation;
             var sumDist = 0;
             var sumCount = 0;
-            var destSpectrumType = SpectrumType.None;
+            var destSpectrumType = SpectrumType.Unknown;
             var sl = new SpectralArgument[Count];
             var wShiftCheck = new double?[Count];
             var wShiftCheckOrig = new double?[Count];

@@ -449,7 +449,7 @@ namespace CALREFEN.Driver.Spectrometer
 			return new Spectrum(LastStep, Sample.WavelengthsAdapted)
 			{
 				ExtendedInfo = infoClone,
-				Type = isReflection ? SpectrumType.Reflection : SpectrumType.Transmission
+				Type = isReflection ? SpectrumType.R : SpectrumType.T
 			};
 		}
 
@@ -526,7 +526,7 @@ namespace CALREFEN.Driver.Spectrometer
 
 		private Spectrum CalcMinMaxRefCertInternal(bool calcMinCert, bool calcMaxCert, SpectrumInformation info, bool applyMaxCertSpectralType)
 		{
-			var spectrumType = SpectrumType.Reflection;
+			var spectrumType = SpectrumType.R;
 
 			var minMax = MinMaxCertificateCompensation.Calculate(
 				LastStep,
@@ -628,7 +628,7 @@ namespace CALREFEN.Driver.Spectrometer
 			return new Spectrum(LastStep, Sample.WavelengthsAdapted)
 			{
 				ExtendedInfo = infoClone,
-				Type = SpectrumType.Reflection
+				Type = SpectrumType.R
 			};
 		}
 
@@ -657,7 +657,7 @@ namespace CALREFEN.Driver.Spectrometer
 			return new Spectrum(LastStep, Sample.WavelengthsAdapted)
 			{
 				ExtendedInfo = infoClone,
-				Type = SpectrumType.Transmission
+				Type = SpectrumType.T
 			};
 		}
 

@@ -45,10 +45,10 @@ namespace CALREFEN.Driver.Spectrometer
         /// </summary>
         LastSupportedIndex = MaxRefInt,
 
-        // Names callers use for the indices above: the buffers by number, and the reflectance
-        // reference slots from the white standard to the dark of the black glass.
-        Zero = Dark,
-        One = MaxRefExt,
+        // Names callers use for the indices above: the two external buffers by number, and the
+        // reflectance reference slots from the white standard to the dark of the black glass.
+        Zero = MaxRefExt,
+        One = MinRefExt,
         ReflectanceWhite = MaxRefExt,
         DarkBlackGlass = MinRefExtDark,
         External = MaxRefExt,
@@ -57,7 +57,7 @@ namespace CALREFEN.Driver.Spectrometer
         InternalMinimum = MinRefExt,
         Internal = Dark,
         ReferenceDark = Dark,
-        ReferenceWhite14 = MaxRefInt,
+        ReferenceWhite14 = MinRefExt,
         WhiteFlex = MaxRefExt,
         OffsetTarget = MinRefExt,
         Min = Dark,

@@ -868,7 +868,7 @@ namespace CALREFEN.Driver.Spectrometer
                 }
                 else if (spectralType == SpectralMeasurementChannelType.Transmission)
                 {
-                    ISpectrumSource ss = GetSpectrumSource(spectralType, SpectralRange.Any);
+                    ISpectrumSource ss = GetSpectrumSource(spectralType, SpectralRange.All);
                     if ((ss.Module is SimSpectrometerModule && !(this is IOfrA10)) || ss.Module is SpectraFileModule)
                     {
                         rv = SpectralOperationBehavior.Rfb;

@@ -118,9 +118,9 @@ namespace CALREFEN.Driver.Spectrometer
             // The white reference is always checked. The maximum reference is added only when this
             // unit offers it.
             var behavoir = new List<SpectralOperationBehavior> { SpectralOperationBehavior.WhiteReference };
-            if (AvailableOperationBehavior.Contains(SpectralOperationBehavior.MaximumReference))
+            if (AvailableOperationBehavior.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern))
             {
-                behavoir.Add(SpectralOperationBehavior.MaximumReference);
+                behavoir.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern);
             }
 
             // Both checks run before anything is combined, and both add to unsafeFlags. The order
@@ -196,7 +196,7 @@ namespace CALREFEN.Driver.Spectrometer
             DateTime currentTimeAsUtc, ref KeyedSpectralStatusFlagCollection unsafeFlags, ref KeyedSpectralStatusFlagCollection invalidFlags, bool ignoreKarenzTimeForUnsafeFlags)
         {
             var ret = false;
-            var hasInternalMaximumReference = AvailableOperationBehavior.Contains(SpectralOperationBehavior.MaximumReference);
+            var hasInternalMaximumReference = AvailableOperationBehavior.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern);
             foreach (var behavior in referencingBehaviors)
             {
                 foreach (var sspecCompTuple in _compensationInfo.SpectrumSourceCompensationList)
@@ -214,14 +214,14 @@ namespace CALREFEN.Driver.Spectrometer
                     }
 
                     // The maximum reference is checked only on bypass sources.
-                    if (behavior == SpectralOperationBehavior.MaximumReference && !sspecCompTuple.IsBypass)
+                    if (behavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern && !sspecCompTuple.IsBypass)
                     {
                         continue;
                     }
 
                     // When an internal maximum reference exists and reflection or transmission is
                     // in use, bypass buffers are checked only for white and maximum references.
-                    if (sspecCompTuple.IsBypass && (!_ignoreR || !_ignoreT) && hasInternalMaximumReference && behavior != SpectralOperationBehavior.WhiteReference && behavior != SpectralOperationBehavior.MaximumReference)
+                    if (sspecCompTuple.IsBypass && (!_ignoreR || !_ignoreT) && hasInternalMaximumReference && behavior != SpectralOperationBehavior.WhiteReference && behavior != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
                     {
                         continue;
                     }
@@ -230,7 +230,7 @@ namespace CALREFEN.Driver.Spectrometer
                     {
                         statusFlag = SpectralStatusFlags.Unsafe_Apertura_TooOld;
                     }
-                    else if (behavior == SpectralOperationBehavior.MaximumReference)
+                    else if (behavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
                     {
                         statusFlag = SpectralStatusFlags.Unsafe_BlackApertura_TooOld;
                     }
@@ -271,7 +271,7 @@ namespace CALREFEN.Driver.Spectrometer
             {
                 return;
             }
-            if (AvailableOperationBehavior.Contains(SpectralOperationBehavior.MaximumReference) && missingBehaviors != null && missingBehaviors.Contains(SpectralOperationBehavior.MaximumReference))
+            if (AvailableOperationBehavior.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern) && missingBehaviors != null && missingBehaviors.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern))
             {
                 return;
             }
@@ -424,7 +424,7 @@ namespace CALREFEN.Driver.Spectrometer
                         continue;
                     }
 
-                    if (!RequiresInternalMaximumReference && referencingBehavior == SpectralOperationBehavior.MaximumReference)
+                    if (!RequiresInternalMaximumReference && referencingBehavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
                     {
                         continue;
                     }
@@ -432,7 +432,7 @@ namespace CALREFEN.Driver.Spectrometer
                     for (var a = 0; a < SpectrumSources.Count; a++)
                     {
                         var spectrumSource = SpectrumSources[a];
-                        if (referencingBehavior == SpectralOperationBehavior.MaximumReference && spectrumSource.SpectralType != SpectralMeasurementChannelType.Bypass)
+                        if (referencingBehavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern && spectrumSource.SpectralType != SpectralMeasurementChannelType.Bypass)
                         {
                             continue;
                         }

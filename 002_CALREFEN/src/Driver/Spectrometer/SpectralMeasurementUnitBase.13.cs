@@ -109,7 +109,7 @@ namespace CALREFEN.Driver.Spectrometer {
                     // Unknown as rangeType accepts any range unless exactRangeType is set. In that
                     // case only a module whose range is Unknown matches, and a source without a
                     // module never does.
-                    if (rangeType == SpectralRange.Unknown && !exactRangeType) {
+                    if (rangeType == SpectralRange.UNKNOWN && !exactRangeType) {
                         return ss;
                     }
                     if (ss.Module != null && ss.Module.SpectralRange == rangeType) {

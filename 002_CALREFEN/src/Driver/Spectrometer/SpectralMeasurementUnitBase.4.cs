@@ -453,7 +453,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
 
             foreach (SpectralRange range in Enum.GetValues(typeof(SpectralRange)).Cast<SpectralRange>().Distinct())
             {
-                if (range == SpectralRange.Unknown)
+                if (range == SpectralRange.UNKNOWN)
                 {
                     continue;
                 }
@@ -529,7 +529,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
 
             foreach (SpectralRange range in Enum.GetValues(typeof(SpectralRange)).Cast<SpectralRange>().Distinct())
             {
-                if (range == SpectralRange.Unknown)
+                if (range == SpectralRange.UNKNOWN)
                 {
                     continue;
                 }
@@ -563,7 +563,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
 
             // An unknown range is tolerated only when both units have a single source, where the
             // lookup is unambiguous.
-            if (range == SpectralRange.Unknown)
+            if (range == SpectralRange.UNKNOWN)
             {
                 if (nrOfSAsrc > 1 || nrOfSAdst > 1)
                 {
@@ -678,7 +678,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
 
         var specSrc = SpectrumSources.FirstOrDefault(x =>
             x.SpectralType == SpectralMeasurementChannelType.Absorption &&
-            x.SpectralRange == SpectralRange.Nir);
+            x.SpectralRange == SpectralRange.NIR);
 
         if (specSrc != null)
         {
@@ -694,7 +694,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
     {
         var idevSpecSrc = SpectrumSources.FirstOrDefault(x =>
             x.SpectralType == SpectralMeasurementChannelType.Absorption &&
-            x.SpectralRange == SpectralRange.Nir);
+            x.SpectralRange == SpectralRange.NIR);
 
         var device = idevSpecSrc?.Module as SpectralModuleBase;
 
@@ -710,7 +710,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
 
         var hwSpecSrc = hwUnit.SpectrumSources.FirstOrDefault(x =>
             x.SpectralType == SpectralMeasurementChannelType.Absorption &&
-            x.SpectralRange == SpectralRange.Nir);
+            x.SpectralRange == SpectralRange.NIR);
 
         if (hwSpecSrc == null)
         {

@@ -502,14 +502,14 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
 
             foreach (SpectralRange rng in Enum.GetValues(typeof(SpectralRange)).Cast<SpectralRange>().Distinct())
             {
-                if (rng == SpectralRange.Unknown)
+                if (rng == SpectralRange.UNKNOWN)
                 {
                     continue;
                 }
 
                 // When this unit has a single source of the type, it is looked up by Unknown
                 // range. When it has several, each range is looked up in turn.
-                var niuSpectrumSource = GetSpectrumSource(cha, niu > 1 ? rng : SpectralRange.Unknown, false);
+                var niuSpectrumSource = GetSpectrumSource(cha, niu > 1 ? rng : SpectralRange.UNKNOWN, false);
                 if (niuSpectrumSource == null)
                 {
                     continue;
@@ -517,7 +517,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
 
                 // The file's source is looked up by range only if the file has several sources of
                 // the type. Otherwise its single source is used.
-                var couSpectrumSource = msrData.GetSpectrumSource(cha, cou > 1 ? niuSpectrumSource.SpectralRange : SpectralRange.Unknown, false);
+                var couSpectrumSource = msrData.GetSpectrumSource(cha, cou > 1 ? niuSpectrumSource.SpectralRange : SpectralRange.UNKNOWN, false);
                 if (couSpectrumSource == null)
                 {
                     throw new ComposableBuilderException(string.Format("Spectrum source of type '{0} {1}' not found in '{2}'".Localize(), niuSpectrumSource.SpectralRange, cha, ((IComposable)msrData).ComposableType));
@@ -684,7 +684,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
             AverageAll = allAveragesStr,
             TimeStamp = aspectTimestamp,
             XType = "nm",
-            Normalization = SpectrumType.RawMeasurement
+            Normalization = SpectrumType.Energy
         };
         var outfile = new AspectParser(path, amd);
         outfile.AspectWrite(ret4, data3.ToArray());

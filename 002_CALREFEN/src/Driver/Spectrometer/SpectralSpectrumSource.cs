@@ -307,7 +307,7 @@ namespace CALREFEN.Driver.Spectrometer
                 }
                 else
                 {
-                    return SpectralRange.Undefined;
+                    return SpectralRange.UNKNOWN;
                 }
             }
         }

@@ -608,7 +608,7 @@ namespace CALREFEN.Driver.Spectrometer
 		/// </summary>
 		public ISpectralModule GetModule(SpectralMeasurementChannelType spectralType)
 		{
-			return GetModule(spectralType, SpectralRange.Unknown);
+			return GetModule(spectralType, SpectralRange.UNKNOWN);
 		}
 
 		/// <summary>

@@ -394,7 +394,7 @@ namespace CALREFEN.Driver.Spectrometer
                         // A destination set to auto-detect can only be paired without doubt when
                         // the source has exactly one module of this channel type. If there are
                         // several, the module is skipped.
-                        if (destModule.SpectralRange == SpectralRange.AutoDetect)
+                        if (destModule.SpectralRange == SpectralRange.UNKNOWN)
                         {
                             if (srcModules.Count == 1)
                             {
@@ -413,7 +413,7 @@ namespace CALREFEN.Driver.Spectrometer
                                 // When no source module has the same range, a single auto-detect
                                 // source module is used instead. Otherwise nothing is copied,
                                 // rather than copying the wrong range.
-                                if (srcModules.Count == 1 && srcModules[0].SpectralRange == SpectralRange.AutoDetect)
+                                if (srcModules.Count == 1 && srcModules[0].SpectralRange == SpectralRange.UNKNOWN)
                                 {
                                     srcModule = srcModules[0];
                                 }

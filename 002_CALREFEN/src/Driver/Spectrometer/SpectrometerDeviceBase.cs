@@ -274,7 +274,7 @@ namespace CALREFEN.Driver.Spectrometer
             : new List<PropertyAttribute>();
           List<PropertyAttribute> newPropList = new List<PropertyAttribute>();
           SpectralRange type = module.SpectralRange;
-          string srType = type == SpectralRange.unspecified
+          string srType = type == SpectralRange.UNKNOWN
             ? string.Empty
             : type.ToDescription();
           // The channel type is added to the label only when the unit has more than one module
@@ -484,7 +484,7 @@ namespace CALREFEN.Driver.Spectrometer
           // is used.
           string unitPrefix = containedInAllUnits.Contains(module) ? string.Empty : (smu.FindParentComponentsOfTypeRecursive<ProfiledDevice>().Any() ? smu.ProfileName + " " : smu.Name + " ");
           SpectralRange type = module.SpectralRange;
-          string srType = type == SpectralRange.unspecified
+          string srType = type == SpectralRange.UNKNOWN
             ? string.Empty
             : type.ToDescription();
           string srcSpType = smct.ToDescription();

@@ -435,7 +435,7 @@ namespace CALREFEN.Driver.Spectrometer
                 SerialNumber = spectrumInformation.DeviceSerial,
                 TimeStamp = spectrumInformation.TimeStamp.ToLocalTime(),
                 XType = "nm",
-                Normalization = SpectrumType.ReferenceTransmission,
+                Normalization = SpectrumType.T,
                 ValidityInfoShort = SpectralMetaDataBase.BuildValidityInfoShort(foundInvalid, foundUnsafe),
                 ValidityInfoLong = (foundInvalid ? invalidFlagsCollection : unsafeFlagsCollection).BuildValidityInfoLong(),
                 MetaDataJson = spectrumInformation.ToJson()

@@ -112,13 +112,13 @@ namespace CALREFEN.IO.Grams
             // The first spectrum's type decides for all spectra. An empty collection skips the
             // rescale and then throws in SpectrumData2GramsData.
             var type = metaSpectra.FirstOrDefault()?.MetaDataBase.Normalization ?? 0;
-            if ((type == SpectrumType.Reflectance100Percent) || (type == SpectrumType.Transmittance100Percent))
+            if ((type == SpectrumType.RPercent) || (type == SpectrumType.TPercent))
             {
                 // This changes the caller's spectra in place. Afterwards their type is no longer a
                 // percent type, so writing them again does not rescale them a second time.
                 foreach (var spectrum in metaSpectra)    // falls lehrspektren nicht abgezogen werden sollen. identisch zu Skript 'Base[T],[T]BaseSub[R,R%]100%
                 {
-                    spectrum.MetaDataBase.Normalization = (type == SpectrumType.Reflectance100Percent) ? SpectrumType.ReflectanceWithSubBase : SpectrumType.TransmittanceWithSubBase;
+                    spectrum.MetaDataBase.Normalization = (type == SpectrumType.RPercent) ? SpectrumType.ReflectanceWithSubBase : SpectrumType.TransmittanceWithSubBase;
                     var specli1 = spectrum.Spectrum;
                     specli1.Type = spectrum.MetaDataBase.Normalization;
                     specli1.Scale(100, 0);

@@ -72,7 +72,8 @@ namespace CALREFEN.Math.Calculation
         SpectrumValue = Spectrum,
         ComplexSpectrum = Complex,
         Trend = DoubleTrend,
-        DoubleTrendElement = DoubleTrend,
+        // The element type of a trend of double results (TrendService, Trend.ElementType).
+        DoubleTrendElement = Double,
         Temporal = DoubleTrend,
     }
 }

@@ -489,32 +489,32 @@ public class SpectrumChartViewModel : ChartViewModelBase
             YLabel = CurrentSpectraSourceInfo.TypeNew switch
             {
                 SpectrumType.Absorbance => (LazyLocalizationString)"Absorbance".ToLocalizableText(),
-                SpectrumType.RawCountsSignal => (LazyLocalizationString)"Signal".ToLocalizableText(),
-                SpectrumType.LogInverseReflectance => new LazyLocalizationString("Log 1/R"),
-                SpectrumType.Reflectance => new LazyLocalizationString("R"),
-                SpectrumType.ReflectancePercent => new LazyLocalizationString("R [%]"),
-                SpectrumType.Transmission => new LazyLocalizationString("T"),
-                SpectrumType.TransmissionPercent => new LazyLocalizationString("T [%]"),
-                SpectrumType.Irradiance => new LazyLocalizationString("kJ/(m³ sr)"),
-                SpectrumType.IrradianceMega => new LazyLocalizationString("MJ/(m³ sr)"),
-                SpectrumType.OpticalRadiation => new LazyLocalizationString("nJ/(m² nm)"),
-                SpectrumType.OpticalRadiation2 => new LazyLocalizationString("µJ/(m² nm)"),
-                SpectrumType.PowerMega => new LazyLocalizationString("MW/(m³ sr)"),
-                SpectrumType.PowerGiga => new LazyLocalizationString("GW/(m³ sr)"),
-                SpectrumType.Power => new LazyLocalizationString("µW/(m² nm)"),
-                SpectrumType.PowerMilli => new LazyLocalizationString("mW/(m² nm)"),
-                SpectrumType.IrradiancePerWavelength => new LazyLocalizationString("W / (m² nm)"),
+                SpectrumType.Energy => (LazyLocalizationString)"Signal".ToLocalizableText(),
+                SpectrumType.Log1R => new LazyLocalizationString("Log 1/R"),
+                SpectrumType.R => new LazyLocalizationString("R"),
+                SpectrumType.RPercent => new LazyLocalizationString("R [%]"),
+                SpectrumType.T => new LazyLocalizationString("T"),
+                SpectrumType.TPercent => new LazyLocalizationString("T [%]"),
+                SpectrumType.KjSr => new LazyLocalizationString("kJ/(m³ sr)"),
+                SpectrumType.MjSr => new LazyLocalizationString("MJ/(m³ sr)"),
+                SpectrumType.NjNm => new LazyLocalizationString("nJ/(m² nm)"),
+                SpectrumType.microjNm => new LazyLocalizationString("µJ/(m² nm)"),
+                SpectrumType.MwSr => new LazyLocalizationString("MW/(m³ sr)"),
+                SpectrumType.GwSr => new LazyLocalizationString("GW/(m³ sr)"),
+                SpectrumType.microwNm => new LazyLocalizationString("µW/(m² nm)"),
+                SpectrumType.mwNm => new LazyLocalizationString("mW/(m² nm)"),
+                SpectrumType.wNm => new LazyLocalizationString("W / (m² nm)"),
 
-                SpectrumType.OpticalDepth => (LazyLocalizationString)"Intensity".ToLocalizableText(),
-                SpectrumType.OpticalDepthDerivative => (LazyLocalizationString)"DerivativeLabel".ToLocalizableText(),
-                SpectrumType.RadianceSpectralPerArea => new LazyLocalizationString("W / (sr m² nm)"),
-                SpectrumType.RadianceSpectralPerAreaPerSteradian => new LazyLocalizationString("W / (sr cm² nm)"),
-                SpectrumType.SpectralIrradiancePerSteradian => new LazyLocalizationString("mW / (sr m² nm)"),
+                SpectrumType.Fft => (LazyLocalizationString)"Intensity".ToLocalizableText(),
+                SpectrumType.Derivative => (LazyLocalizationString)"DerivativeLabel".ToLocalizableText(),
+                SpectrumType.wSrMNm => new LazyLocalizationString("W / (sr m² nm)"),
+                SpectrumType.wSrCmNm => new LazyLocalizationString("W / (sr cm² nm)"),
+                SpectrumType.mwSrMNm => new LazyLocalizationString("mW / (sr m² nm)"),
                 _ => new LazyLocalizationString(string.Empty)
             };
             // Optical depth spectra plot against thickness rather than wavelength, so the X label
             // set above is replaced.
-            if (CurrentSpectraSourceInfo.TypeNew == SpectrumType.OpticalDepth)
+            if (CurrentSpectraSourceInfo.TypeNew == SpectrumType.Fft)
                 XLabel = (LazyLocalizationString)"Optical Thickness [µm]".ToLocalizableText();
 
             return;
@@ -803,7 +803,7 @@ public class SpectrumChartViewModel : ChartViewModelBase
                     {
                         Name = spectrumResults.Count == 1 ? spectrumResults.First().ProcessControllerName : null,
                         Type = SpectralMeasurementChannelType.Unknown,
-                        TypeNew = spectrumResults.All(x => x.Value.Type == spectrumResults[0].Value.Type) ? spectrumResults[0].Value.Type : SpectrumType.None
+                        TypeNew = spectrumResults.All(x => x.Value.Type == spectrumResults[0].Value.Type) ? spectrumResults[0].Value.Type : SpectrumType.Unknown
                     };
                     foreach (var group in spectrumResults.GroupBy(ResultExtensions.GetResultOrEmptyId))
                     {
@@ -874,7 +874,7 @@ public class SpectrumChartViewModel : ChartViewModelBase
                     {
                         Name = spectraArrays.Count == 1 ? spectraArrays.First().ProcessControllerName : null,
                         Type = SpectralMeasurementChannelType.Unknown,
-                        TypeNew = spectraArrays.All(x => spectraArrays[0].Value.First().Type == x.Value.First().Type) && (sourceInfo == null || sourceInfo.TypeNew == spectraArrays[0].Value.First().Type) ? spectraArrays[0].Value.First().Type : SpectrumType.None,
+                        TypeNew = spectraArrays.All(x => spectraArrays[0].Value.First().Type == x.Value.First().Type) && (sourceInfo == null || sourceInfo.TypeNew == spectraArrays[0].Value.First().Type) ? spectraArrays[0].Value.First().Type : SpectrumType.Unknown,
                     };
 
                     foreach (var group in spectraArrays.GroupBy(ResultExtensions.GetResultOrEmptyId))

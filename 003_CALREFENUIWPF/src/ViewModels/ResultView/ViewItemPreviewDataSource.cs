@@ -826,7 +826,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                 element.Tolerance = evalDesc?.Evaluate(element.Data, DefaultToleranceLevel) ?? DefaultToleranceLevel;
                 elements.Add(element);
             }
-            var trend = new Trend(ResultType.Trend) { Elements = elements };
+            var trend = new Trend(ResultType.DoubleTrendElement) { Elements = elements };
             // Without an evaluation description, a bare description carrying only the requested id
             // is attached.
             return new TrendResult(trend, evalDesc?.Result ?? new ResultDescription { ResultID = resultId });

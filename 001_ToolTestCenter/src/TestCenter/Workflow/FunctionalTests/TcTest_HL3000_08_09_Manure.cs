@@ -136,7 +136,7 @@ namespace TestCenter.Workflow.FunctionalTests
                     // Check if we have a valid internal reference measurement
                     var sampleSourceIndex = manureUnit.SpectrumSources.IndexOf(manureUnit.GetSpectrumSource(
                         SpectralMeasurementChannelType.Sample,
-                        SpectralRange.VisibleNearInfrared, false));
+                        SpectralRange.VIS_NIR, false));
 
                     // It stays 0.0 when the unit has no SpectralUnitParameter, and the
                     // dark-reference time check below then compares against 0.

@@ -204,7 +204,7 @@ internal class TcTaskCreateEquipmentControl : TcTaskRegistrar
 							| ModuleCompensationFlags.NonLinearityCorrection
 							| ModuleCompensationFlags.TemperatureTable
 							| ModuleCompensationFlags.TemperatureTableNL;
-			var module1 = dev0.GetModule(channelType, resultValues1x == 1 ? SpectralRange.VisNIR : SpectralRange.VIS, false, 0);
+			var module1 = dev0.GetModule(channelType, resultValues1x == 1 ? SpectralRange.VIS_NIR : SpectralRange.VIS, false, 0);
 			var requiredCompensations1 = GetRequiredCompensations(channelType, 1);
 			// A general compensation file is looked for when any of the matrix-value flags is
 			// required for this module index.
@@ -232,7 +232,7 @@ internal class TcTaskCreateEquipmentControl : TcTaskRegistrar
 			// module object, that throw would end the preparation.
 			if (resultValues1x > 1)
 			{
-				var module2 = dev0.GetModule(channelType, SpectralRange.log, false, 0);
+				var module2 = dev0.GetModule(channelType, SpectralRange.NIR, false, 0);
 				var requiredCompensations2 = GetRequiredCompensations(channelType, 2);
 				if ((requiredCompensations2 & matrixCompensationValueFlags) != 0)
 				{
@@ -477,7 +477,7 @@ internal class TcTaskCreateEquipmentControl : TcTaskRegistrar
 		if (Enum.TryParse(setupVal, out ModuleCompensationFlags requiredFlags))
 		{
 			var istFlags = TcHardwareDeviceManager.SupportedCompensations(smu, chType,
-				smuResult == 1 ? SpectralRange.VisNIR : SpectralRange.VIS,
+				smuResult == 1 ? SpectralRange.VIS_NIR : SpectralRange.VIS,
 				out var modulSerial);
 			// Every required flag must be present on the module. Extra flags on the device are
 			// allowed.
@@ -495,7 +495,7 @@ internal class TcTaskCreateEquipmentControl : TcTaskRegistrar
 			setupVal = DataContext.GetSetupValueAsString(setupKey);
 			if (Enum.TryParse(setupVal, out requiredFlags))
 			{
-				var istFlags = TcHardwareDeviceManager.SupportedCompensations(smu, chType, SpectralRange.log, out var modulSerial);
+				var istFlags = TcHardwareDeviceManager.SupportedCompensations(smu, chType, SpectralRange.NIR, out var modulSerial);
 				if (requiredFlags.GetFlags().Any(x => !istFlags.HasFlag(x)))
 				{
 					error = "MissingRequiredCompensation{0}{1}{2}{3}";

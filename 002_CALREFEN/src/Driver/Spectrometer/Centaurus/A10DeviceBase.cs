@@ -299,22 +299,22 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             }
             if (modulesDescriptorTypeT == ModulesDescriptorType.VisNirDoubleBeam)
             {
-                var newModule = unitT.SpectrumSources.FirstOrDefault(x => x.SpectralType == SpectralMeasurementChannelType.Reflection && x.SpectralRange == SpectralRange.Vis)?.Module as CenSpectrometerModule;
+                var newModule = unitT.SpectrumSources.FirstOrDefault(x => x.SpectralType == SpectralMeasurementChannelType.Reflection && x.SpectralRange == SpectralRange.VIS)?.Module as CenSpectrometerModule;
                 if (newModule != null)
                 {
                     newModule.Index = 3;
                 }
-                newModule = unitT.SpectrumSources.FirstOrDefault(x => x.SpectralType == SpectralMeasurementChannelType.Reflection && x.SpectralRange == SpectralRange.Nir)?.Module as CenSpectrometerModule;
+                newModule = unitT.SpectrumSources.FirstOrDefault(x => x.SpectralType == SpectralMeasurementChannelType.Reflection && x.SpectralRange == SpectralRange.NIR)?.Module as CenSpectrometerModule;
                 if (newModule != null)
                 {
                     newModule.Index = 2;
                 }
-                newModule = unitT.SpectrumSources.FirstOrDefault(x => x.SpectralType == SpectralMeasurementChannelType.Transmission && x.SpectralRange == SpectralRange.Vis)?.Module as CenSpectrometerModule;
+                newModule = unitT.SpectrumSources.FirstOrDefault(x => x.SpectralType == SpectralMeasurementChannelType.Transmission && x.SpectralRange == SpectralRange.VIS)?.Module as CenSpectrometerModule;
                 if (newModule != null)
                 {
                     newModule.Index = 4;
                 }
-                newModule = unitT.SpectrumSources.FirstOrDefault(x => x.SpectralType == SpectralMeasurementChannelType.Transmission && x.SpectralRange == SpectralRange.Nir)?.Module as CenSpectrometerModule;
+                newModule = unitT.SpectrumSources.FirstOrDefault(x => x.SpectralType == SpectralMeasurementChannelType.Transmission && x.SpectralRange == SpectralRange.NIR)?.Module as CenSpectrometerModule;
                 if (newModule != null)
                 {
                     newModule.Index = 1;
@@ -548,7 +548,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                     UserID = Environment.UserName,
                     MachineID = Environment.MachineName,
                     InfoShort = partOfName,
-                    Normalization = SpectrumType.Raw,
+                    Normalization = SpectrumType.Energy,
                 };
                 var metaDataSpectrumCollection = new IO.MetaDataSpectrumCollection();
                 foreach (var item in listData)

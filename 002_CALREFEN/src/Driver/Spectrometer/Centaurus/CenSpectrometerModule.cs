@@ -459,7 +459,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 // NIR module starting below 500 becomes UVVIS, and a UVVIS module reaching above
                 // 1400 becomes NIR. A first wavelength of 10 or less is treated as an unusable
                 // calibration and skips the check.
-                if (SpectralRange != SpectralRange.Undefined && _pixelNumber > 0)
+                if (SpectralRange != SpectralRange.UNKNOWN && _pixelNumber > 0)
                 {
                     var lowest = wavelengthArray.First();
                     if (lowest > 10)
@@ -467,9 +467,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                         var highest = wavelengthArray.Last();
                         if (SpectralRange == SpectralRange.NIR && lowest < 500)
                         {
-                            SpectralRange = SpectralRange.UVVIS;
+                            SpectralRange = SpectralRange.UV_VIS;
                         }
-                        else if (SpectralRange == SpectralRange.UVVIS && highest > 1400)
+                        else if (SpectralRange == SpectralRange.UV_VIS && highest > 1400)
                         {
                             SpectralRange = SpectralRange.NIR;
                         }

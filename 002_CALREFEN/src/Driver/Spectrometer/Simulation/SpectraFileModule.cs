@@ -260,7 +260,7 @@ namespace CALREFEN.Driver.Spectrometer.Simulation
 
             if (ReferenceEquals(selectedSpectraValuesObject, _SampleSpectra))
             {
-                if ((selectedSpectraValuesObject.Norm == SpectrumType.Transmission) ||
+                if ((selectedSpectraValuesObject.Norm == SpectrumType.T) ||
                     (selectedSpectraValuesObject.Norm == SpectrumType.AbsoluteIrradiance) ||
                     (selectedSpectraValuesObject.Norm == SpectrumType.TransmissionIrradiance) ||
                     (selectedSpectraValuesObject.Norm == SpectrumType.AbsoluteTransmissionIrradiance))
@@ -270,7 +270,7 @@ namespace CALREFEN.Driver.Spectrometer.Simulation
                     {
                         // Transmission values are in percent, so they are scaled to a fraction
                         // first. Example: -5 % becomes -0.05.
-                        if ((selectedSpectraValuesObject.Norm == SpectrumType.Transmission) || (selectedSpectraValuesObject.Norm == SpectrumType.TransmissionIrradiance))
+                        if ((selectedSpectraValuesObject.Norm == SpectrumType.T) || (selectedSpectraValuesObject.Norm == SpectrumType.TransmissionIrradiance))
                         {
                             minValue /= 100.0;
                         }

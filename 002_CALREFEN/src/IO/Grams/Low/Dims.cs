@@ -16,7 +16,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 4,
                 AspectUnit = "I(M)",
-                Normalization = SpectrumType.AbsMultiple
+                Normalization = SpectrumType.Energy
             });
 
             DimList.Add(new Dim
@@ -26,7 +26,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 22,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
 
             DimList.Add(new Dim
@@ -36,7 +36,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 16,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
 
             DimList.Add(new Dim
@@ -46,7 +46,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 17,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -55,7 +55,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -64,7 +64,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 7,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -73,7 +73,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 9,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -82,7 +82,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 5,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -91,7 +91,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 14,
                 GramsYid = -1,
                 AspectUnit = "eV",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -100,7 +100,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 12,
                 AspectUnit = "I(M)",
-                Normalization = SpectrumType.AbsMultiple
+                Normalization = SpectrumType.Energy
             });
             DimList.Add(new Dim
             {
@@ -109,7 +109,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 13,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -118,7 +118,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 14,
                 AspectUnit = "I(M)",
-                Normalization = SpectrumType.AbsMultiple
+                Normalization = SpectrumType.Energy
             });
             DimList.Add(new Dim
             {
@@ -127,7 +127,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 130,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -136,7 +136,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 131,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -145,7 +145,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 6,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -154,7 +154,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 7,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -163,7 +163,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 8,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -172,7 +172,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 26,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -181,7 +181,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 3,
                 GramsYid = -1,
                 AspectUnit = "nm",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             
             DimList.Add(new Dim
@@ -191,7 +191,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 31,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -200,7 +200,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 2,
                 GramsYid = -1,
                 AspectUnit = "µm",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -209,7 +209,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 29,
                 GramsYid = 8,
                 AspectUnit = "mm",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -218,7 +218,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 27,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -227,7 +227,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 28,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -236,7 +236,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 13,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -245,7 +245,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 1,
                 GramsYid = -1,
                 AspectUnit = "cm-1",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -254,7 +254,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 27,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -263,7 +263,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 28,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -272,7 +272,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 29,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -281,7 +281,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 9,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -290,7 +290,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 10,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -299,7 +299,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 18,
                 GramsYid = 6,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -308,7 +308,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 11,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -317,7 +317,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 16,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -326,7 +326,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 17,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -335,7 +335,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 18,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -344,7 +344,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 22,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -353,7 +353,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 24,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -362,7 +362,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 25,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -371,7 +371,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 26,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -380,7 +380,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 30,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -389,7 +389,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 0,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -398,7 +398,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 0,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -407,7 +407,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -416,7 +416,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 255,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -434,7 +434,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 3,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -443,7 +443,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 10,
                 AspectUnit = "Log(1/R)",
-                Normalization = SpectrumType.ReflectanceLogt
+                Normalization = SpectrumType.Log1R
             });
             DimList.Add(new Dim
             {
@@ -452,7 +452,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 23,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -461,7 +461,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 128,
                 AspectUnit = "%T",
-                Normalization = SpectrumType.Transmittance
+                Normalization = SpectrumType.T
             });
             DimList.Add(new Dim
             {
@@ -470,7 +470,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = -1,
                 GramsYid = 129,
                 AspectUnit = "%R",
-                Normalization = SpectrumType.Reflectance
+                Normalization = SpectrumType.R
             });
             DimList.Add(new Dim
             {
@@ -479,7 +479,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 19,
                 GramsYid = 19,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -488,7 +488,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 20,
                 GramsYid = 20,
                 AspectUnit = "C",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -497,7 +497,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 21,
                 GramsYid = 21,
                 AspectUnit = "K",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -506,7 +506,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 25,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -515,7 +515,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 24,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -524,7 +524,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 23,
                 GramsYid = -1,
                 AspectUnit = "",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -533,7 +533,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 4,
                 GramsYid = -1,
                 AspectUnit = "sec",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -542,7 +542,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 5,
                 GramsYid = -1,
                 AspectUnit = "min",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -551,7 +551,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 30,
                 GramsYid = -1,
                 AspectUnit = "h",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -560,7 +560,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 11,
                 GramsYid = -1,
                 AspectUnit = "d",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
             DimList.Add(new Dim
             {
@@ -569,7 +569,7 @@ namespace CALREFEN.IO.Grams.Low
                 GramsXzId = 12,
                 GramsYid = -1,
                 AspectUnit = "y",
-                Normalization = SpectrumType.Arbitrary
+                Normalization = SpectrumType.Other
             });
         }
 

@@ -73,10 +73,10 @@ namespace CALREFEN.Math.Calculation.Prediction
 			// rejected before the data is touched.
 			switch (normalization)
 			{
-				case SpectrumType.Abs:
+				case SpectrumType.Absorbance:
 					gramsNormalization = GramsType.Absorbance;
 					break;
-				case SpectrumType.E:
+				case SpectrumType.Emission:
 					gramsNormalization = GramsType.Energy;
 					break;
 				case SpectrumType.Log1R:
@@ -118,10 +118,10 @@ namespace CALREFEN.Math.Calculation.Prediction
 
 			switch (input.Type)
 			{
-				case SpectrumType.Abs:
+				case SpectrumType.Absorbance:
 					inputNormalization = GramsType.Absorbance;
 					break;
-				case SpectrumType.E:
+				case SpectrumType.Emission:
 					inputNormalization = GramsType.Energy;
 					break;
 				case SpectrumType.Log1R:

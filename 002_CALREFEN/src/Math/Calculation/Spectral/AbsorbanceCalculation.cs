@@ -41,7 +41,7 @@ public class AbsorbanceCalculation : CalculationBase
             var inSpectrum = spectralResult.Value;
             // Percent is preferred; the fraction form is the fallback when the source type cannot
             // convert to percent.
-            var newSpectrumType = inSpectrum.CanConvertValuesTo(SpectrumType.AbsorbancePercent) ? SpectrumType.AbsorbancePercent : SpectrumType.AbsorbanceFraction;
+            var newSpectrumType = inSpectrum.CanConvertValuesTo(SpectrumType.AbsorbancePercent) ? SpectrumType.AbsorbancePercent : SpectrumType.Absorbance;
             var abSpectrum = inSpectrum.WithValuesConvertedTo(newSpectrumType);
             var result = spectralResult.CreateSpectrumResult(Outputs[ResultInfo].Output.Clone(), abSpectrum);
             return new ResultCollection(result);
@@ -54,7 +54,7 @@ public class AbsorbanceCalculation : CalculationBase
             var abSpectraCollection = new SpectrumCollection();
             foreach (var spectrum in spectraResult.Value)
             {
-                var newSpectrumType = spectrum.CanConvertValuesTo(SpectrumType.AbsorbancePercent) ? SpectrumType.AbsorbancePercent : SpectrumType.AbsorbanceFraction;
+                var newSpectrumType = spectrum.CanConvertValuesTo(SpectrumType.AbsorbancePercent) ? SpectrumType.AbsorbancePercent : SpectrumType.Absorbance;
                 abSpectraCollection.Add(spectrum.WithValuesConvertedTo(newSpectrumType));
             }
             var result = spectraResult.CreateSpectrumArrayResult(Outputs[ResultInfo].Output.Clone(), abSpectraCollection);

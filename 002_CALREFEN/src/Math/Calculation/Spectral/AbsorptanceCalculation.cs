@@ -50,9 +50,9 @@ public class AbsorptanceCalculation : CalculationBase
 
         // Both percent and fraction forms are accepted; the factors below bring each to percent.
         if (spectrumR.Type != SpectrumType.RPercent &&
-            spectrumR.Type != SpectrumType.RFraction ||
+            spectrumR.Type != SpectrumType.R ||
             spectrumT.Type != SpectrumType.TPercent &&
-            spectrumT.Type != SpectrumType.TFraction)
+            spectrumT.Type != SpectrumType.T)
         {
             throw new CalculationException("Input does not contain both expected SpectrumType.TPercent and SpectrumType.RPercent.");
         }
@@ -110,7 +110,7 @@ public class AbsorptanceCalculation : CalculationBase
         }
 
         // Always percent, whatever units the inputs used, because of the factors above.
-        spectrum.Type = SpectrumType.APercent;
+        spectrum.Type = SpectrumType.AbsorptancePercent;
         var spectralResult = GetInputToDeriveResultsFrom(inputs).CreateSpectrumResult(Outputs[ResultInfo].Output.Clone(), spectrum);
 
         outputs.Add(spectralResult);

@@ -74,8 +74,8 @@ public class ISO9050EN410Calculation : CalculationBase
         var spectrumOrg = input.Value;
         // Reflectance is tried first; the algorithms always receive fractions, whether the input
         // was in percent or not.
-        var spectrum = spectrumOrg.TryWithValuesConvertedTo(SpectrumType.RFraction) ??
-                       spectrumOrg.TryWithValuesConvertedTo(SpectrumType.TFraction);
+        var spectrum = spectrumOrg.TryWithValuesConvertedTo(SpectrumType.R) ??
+                       spectrumOrg.TryWithValuesConvertedTo(SpectrumType.T);
 
         if (spectrum == null)
         {

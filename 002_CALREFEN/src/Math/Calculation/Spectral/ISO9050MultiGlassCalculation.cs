@@ -128,19 +128,19 @@ namespace CALREFEN.Math.Calculation.Spectral
 
 			// T1 must be read first, because it becomes the wavelength reference for all other
 			// inputs.
-			var tau1 = GetInputSpectrum(inputs, InputT1, SpectrumType.TFraction, null);
-			var rho11 = GetInputSpectrum(inputs, InputR11, SpectrumType.RFraction, tau1);
-			var rho12 = GetInputSpectrum(inputs, InputR12, SpectrumType.RFraction, tau1);
+			var tau1 = GetInputSpectrum(inputs, InputT1, SpectrumType.T, null);
+			var rho11 = GetInputSpectrum(inputs, InputR11, SpectrumType.R, tau1);
+			var rho12 = GetInputSpectrum(inputs, InputR12, SpectrumType.R, tau1);
 
-			var tau2 = GetInputSpectrum(inputs, Panes == PaneMode.DoublePane ? InputDoubleGlazingT2 : InputTripleGlazingT2, SpectrumType.TFraction, tau1);
-			var rho21 = GetInputSpectrum(inputs, Panes == PaneMode.DoublePane ? InputDoubleGlazingR21 : InputTripleGlazingR21, SpectrumType.RFraction, tau1);
-			var rho22 = GetInputSpectrum(inputs, Panes == PaneMode.DoublePane ? InputDoubleGlazingR22 : InputTripleGlazingR22, SpectrumType.RFraction, tau1);
+			var tau2 = GetInputSpectrum(inputs, Panes == PaneMode.DoublePane ? InputDoubleGlazingT2 : InputTripleGlazingT2, SpectrumType.T, tau1);
+			var rho21 = GetInputSpectrum(inputs, Panes == PaneMode.DoublePane ? InputDoubleGlazingR21 : InputTripleGlazingR21, SpectrumType.R, tau1);
+			var rho22 = GetInputSpectrum(inputs, Panes == PaneMode.DoublePane ? InputDoubleGlazingR22 : InputTripleGlazingR22, SpectrumType.R, tau1);
 
 			// In double-pane mode the third-pane spectra stay null. The MultiGlass algorithms
 			// receive null for Tau3, Rho31 and Rho32 then.
-			var tau3 = Panes == PaneMode.TriplePane ? GetInputSpectrum(inputs, InputT3, SpectrumType.TFraction, tau1) : null;
-			var rho31 = Panes == PaneMode.TriplePane ? GetInputSpectrum(inputs, InputR31, SpectrumType.RFraction, tau1) : null;
-			var rho32 = Panes == PaneMode.TriplePane ? GetInputSpectrum(inputs, InputR32, SpectrumType.RFraction, tau1) : null;
+			var tau3 = Panes == PaneMode.TriplePane ? GetInputSpectrum(inputs, InputT3, SpectrumType.T, tau1) : null;
+			var rho31 = Panes == PaneMode.TriplePane ? GetInputSpectrum(inputs, InputR31, SpectrumType.R, tau1) : null;
+			var rho32 = Panes == PaneMode.TriplePane ? GetInputSpectrum(inputs, InputR32, SpectrumType.R, tau1) : null;
 
 			var results = new ResultCollection();
 

@@ -10,7 +10,7 @@ namespace CALREFEN.Math.Solar.Algorithms
     {
         public override void Calculate()
         {
-            Result = new Spectrum(new double[Tau1.Length], (double[])Tau1.WavelengthArray) { Type = SpectrumType.Reflectance };
+            Result = new Spectrum(new double[Tau1.Length], (double[])Tau1.WavelengthArray) { Type = SpectrumType.R };
             if (Tau3 == null || Rho31 == null || Rho32 == null)
             {
                 CalculateDoubleGlazing();

@@ -12,7 +12,7 @@ namespace CALREFEN.Math.Solar.Algorithms
         {
             // Result takes Tau1's length and wavelength grid. Only Data[0] of each spectrum is
             // read.
-            Result = new Spectrum(new double[Tau1.Length], (double[])Tau1.WavelengthArray){Type = SpectrumType.Transmittance};
+            Result = new Spectrum(new double[Tau1.Length], (double[])Tau1.WavelengthArray){Type = SpectrumType.T};
             if (Tau3 == null || Rho31 == null || Rho32 == null)
             {
                 CalculateDoubleGlazing();

@@ -568,7 +568,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
 
                 var bypass = unit.SpectrumSources.FirstOrDefault(x => x.SpectralType == CALREFEN.Common.Constants.SpectralMeasurementChannelType.Bypass && 
                                                                  (x.SpectralRange == CALREFEN.Common.Constants.SpectralRange.NIR 
-                                                                  || x.SpectralRange == CALREFEN.Common.Constants.SpectralRange.NotSpecified));
+                                                                  || x.SpectralRange == CALREFEN.Common.Constants.SpectralRange.UNKNOWN));
                 if (bypass == null)
                     throw new ComposableException("Missing configured NIR bypass".Localize());
 
@@ -596,7 +596,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
 
                     factoryBypass = factoryUnit.SpectrumSources.FirstOrDefault(x => x.SpectralType == CALREFEN.Common.Constants.SpectralMeasurementChannelType.Bypass &&
                                                                                     (x.SpectralRange == CALREFEN.Common.Constants.SpectralRange.NIR
-                                                                                     || x.SpectralRange == CALREFEN.Common.Constants.SpectralRange.NotSpecified));
+                                                                                     || x.SpectralRange == CALREFEN.Common.Constants.SpectralRange.UNKNOWN));
 
                     if (CALREFEN.Common.Data.NamedByteData.HasData(factoryBypass?.ReferenceData))
                     {

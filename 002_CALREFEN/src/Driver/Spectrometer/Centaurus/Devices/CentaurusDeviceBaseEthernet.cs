@@ -741,7 +741,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
       for (uint idx = 0; idx < dc.GetModuleNumb(); idx++)
       {
         var module = dcBase.GetModule(idx);
-        if (module.SpectralRange != SpectralRange.Vis)
+        if (module.SpectralRange != SpectralRange.VIS)
         {
           continue;
         }

@@ -791,7 +791,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                     UserID = Environment.UserName,
                     MachineID = Environment.MachineName,
                     InfoShort = partOfName+(nir? " NIR" : ""),
-                    Normalization = SpectrumType.Raw
+                    Normalization = SpectrumType.Energy
                 };
                 
                 var specs = new MetaDataSpectrumCollection();
@@ -2512,7 +2512,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                         UserID = Environment.UserName,
                         MachineID = Environment.MachineName,
                         InfoShort = profile,
-                        Normalization = SpectrumType.Abs,
+                        Normalization = SpectrumType.Absorbance,
                         InfoLong = val.extendedInfo?.ExecutionStep.GetCompensationsDescription() ?? ""
                     };
                     var spec = new Spectrum(val.valuesReflection, DistanceData.waves);
@@ -2557,7 +2557,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                 md.UserID = Environment.UserName;
                 md.MachineID = Environment.MachineName;
                 md.InfoShort = profile;
-                md.Normalization = SpectrumType.Abs;
+                md.Normalization = SpectrumType.Absorbance;
                 var specs = new MetaDataSpectrumCollection();
                 foreach (var val in listData)
                 {
