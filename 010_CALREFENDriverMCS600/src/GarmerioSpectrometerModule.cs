@@ -287,7 +287,7 @@ namespace CALREFEN.Driver.MCS600
 
       // Stream mode is used only for sequence reads of samples without both-edge triggering; every
       // other case counts as a single measurement.
-      IsSingleMeasurement = ReadMode != ReadMode.Sequence || OperationBehavior != SpectralOperationBehavior.Sample || TriggerMode == TriggerMode.ExternalBothEdge;
+      IsSingleMeasurement = ReadMode != ReadMode.Sequence || OperationBehavior != SpectralOperationBehavior.SampleMeasurementBehaviour || TriggerMode == TriggerMode.ExternalBothEdge;
 
       //only supported for Garmerio
       _userPara4eoStartMeasurement.nAverage = (Int16) AverageWithRange.Value;
@@ -393,22 +393,22 @@ namespace CALREFEN.Driver.MCS600
         switch (type)
         {
           case 1:
-            OperationBehavior = SpectralOperationBehavior.StandardReference;
+            OperationBehavior = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
             break;
           case 2:
-            OperationBehavior = SpectralOperationBehavior.Sample;
+            OperationBehavior = SpectralOperationBehavior.SampleMeasurementBehaviour;
             break;
           case 3:
-            OperationBehavior = SpectralOperationBehavior.DarkReference;
+            OperationBehavior = SpectralOperationBehavior.DarkMeasurementBehaviour;
             break;
           case 4:
-            OperationBehavior = SpectralOperationBehavior.LightReference;
+            OperationBehavior = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
             break;
         }
 
         // Only one reference is skipped, because the flag is cleared here. State stays IsMeasuring
         // so the next poll fetches the following spectrum.
-        if (_skipFirstReference && OperationBehavior == SpectralOperationBehavior.StandardReference)
+        if (_skipFirstReference && OperationBehavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
         {
           _skipFirstReference = !_skipFirstReference;
           Logger.Information(Name, "Skipping first reference spectrum because of uncertainty...", false);

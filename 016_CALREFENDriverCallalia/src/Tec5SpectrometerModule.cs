@@ -195,7 +195,7 @@ namespace CALREFEN.Driver.Callalia
 		{
 			get
 			{
-				if (TriggerMode == TriggerMode.External && OperationBehavior == SpectralOperationBehavior.Measure)
+				if (TriggerMode == TriggerMode.External && OperationBehavior == SpectralOperationBehavior.SampleMeasurementBehaviour)
 				{
 					// External mode only acts as hardware trigger while measuring and when the
 					// frame supports it.
@@ -265,7 +265,7 @@ namespace CALREFEN.Driver.Callalia
 
 			// Stream acquisition applies only to stream read mode while measuring, and never to
 			// Trigger or Internal modes.
-			IsSingleMeasurement = !(ReadMode == ReadMode.Stream && OperationBehavior == SpectralOperationBehavior.Measure)
+			IsSingleMeasurement = !(ReadMode == ReadMode.Stream && OperationBehavior == SpectralOperationBehavior.SampleMeasurementBehaviour)
 				|| TriggerMode == TriggerMode.Trigger
 				|| TriggerMode == TriggerMode.Internal;
 

@@ -210,10 +210,10 @@ namespace CALREFEN.Toolkit
                     {
                         // Black and blank reference behaviors are dropped only when the requested
                         // type shares no bit with All.
-                        if (operationBehaviors.Contains(SpectralOperationBehavior.PerformBlackReference))
-                            operationBehaviors.Remove(SpectralOperationBehavior.PerformBlackReference);
-                        if (operationBehaviors.Contains(SpectralOperationBehavior.PerformBlankReference))
-                            operationBehaviors.Remove(SpectralOperationBehavior.PerformBlankReference);
+                        if (operationBehaviors.Contains(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour))
+                            operationBehaviors.Remove(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour);
+                        if (operationBehaviors.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour))
+                            operationBehaviors.Remove(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour);
                     }
 
                     // Each flag bit keeps or drops its behavior independently, so a combined type
@@ -221,15 +221,15 @@ namespace CALREFEN.Toolkit
                     if ((referenceMeasurementType & ReferenceMeasurementType.Internal) == 0)
                     {
                         // filter out internal references
-                        if (operationBehaviors.Contains(SpectralOperationBehavior.PerformInternalReference))
-                            operationBehaviors.Remove(SpectralOperationBehavior.PerformInternalReference);
+                        if (operationBehaviors.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern))
+                            operationBehaviors.Remove(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern);
                     }
 
                     if ((referenceMeasurementType & ReferenceMeasurementType.External) == 0)
                     {
                         // filter out external references
-                        if (operationBehaviors.Contains(SpectralOperationBehavior.PerformExternalReference))
-                            operationBehaviors.Remove(SpectralOperationBehavior.PerformExternalReference);
+                        if (operationBehaviors.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour))
+                            operationBehaviors.Remove(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour);
                     }
 
                     DetailedReferenceStatusFlags detailedReferenceStatusFlags;

@@ -103,9 +103,9 @@ namespace Robotics.Tests
 			unit.ErrorMinSignalLevelPercent = 0;
 			unit.ErrorMaxSignalLevelPercent = 1;
 			unit.ApplyParameter();
-			unit.OperationBehaviour = SpectralOperationBehavior.Dark;
+			unit.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
 			unit.Read();
-			unit.OperationBehaviour = SpectralOperationBehavior.MaximumReference;
+			unit.OperationBehaviour = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
 			unit.Read();
 
 			var bypass = unit.SpectrumSources.Where(ss => ss.SpectralType == SpectralMeasurementChannelType.Bypass).Select(ss => ss.SourceCompensation.BufferMaxRef);
@@ -146,6 +146,21 @@ namespace Robotics.Tests
 
 			Assert.Equal(ResultType.DoubleTrendElement, trend.ElementType);
 			Assert.Single(trend.Elements);
+		}
+
+		/// <summary>
+		/// Issue 34 item 5: a spectrum's information is written with each value's own name, the
+		/// dark behaviour as "DarkMeasurementBehaviour" and the dark compensation step as "NettoSignal".
+		/// </summary>
+		[Fact]
+		public void SpectrumInformation_WrittenAsXml_NamesBehaviourAndStepByTheirOwnNames()
+		{
+			var info = new SpectrumInformation(CalrefenDateTime.UtcNow) { OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour, ExecutionStep = ModuleCompensationFlags.NettoSignal };
+
+			var xml = info.ToXml();
+
+			Assert.Contains(">DarkMeasurementBehaviour<", xml);
+			Assert.Contains(">NettoSignal<", xml);
 		}
 	}
 }

@@ -82,7 +82,7 @@ namespace Robotics.Tests
 			Assert.True(result.Used, result.ExceptionMessage);
 			Assert.Equal(ReferenceMeasurementType.Internal, result.ReferenceMeasurementType);
 			var spectrum = Assert.IsAssignableFrom<ISpectrumResult>(Assert.Single(result.Results)).Value;
-			Assert.Equal(SpectralOperationBehavior.Dark, spectrum.ExtendedInfo.OperationBehaviour);
+			Assert.Equal(SpectralOperationBehavior.DarkMeasurementBehaviour, spectrum.ExtendedInfo.OperationBehaviour);
 			Assert.NotEmpty(spectrum.Data[0]);
 			Assert.Same(result, Assert.Single(service.GetReferences(unit.Name)));
 		}

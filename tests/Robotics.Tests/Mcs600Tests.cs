@@ -29,9 +29,9 @@ namespace Robotics.Tests
             var unit = simulated.GetChildComponents().OfType<ISpectralMeasurementUnit>().First();
 
             unit.ApplyParameter();
-            unit.OperationBehaviour = SpectralOperationBehavior.Dark;
+            unit.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
             var dark = unit.Read().GetSpectralChannelDataArray();
-            unit.OperationBehaviour = SpectralOperationBehavior.Sample;
+            unit.OperationBehaviour = SpectralOperationBehavior.SampleMeasurementBehaviour;
             var sample = unit.Read().GetSpectralChannelDataArray();
 
             Assert.NotEmpty(sample);

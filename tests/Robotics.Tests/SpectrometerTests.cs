@@ -86,9 +86,9 @@ namespace Robotics.Tests
             var unit = device.MeasurementUnits.OfType<ISpectralMeasurementUnit>().First();
 
             unit.ApplyParameter();
-            unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.DarkTimeLast;
+            unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.DarkMeasurementBehaviour;
             unit.Read();
-            unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.Sample;
+            unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.SampleMeasurementBehaviour;
             var channels = unit.Read().GetSpectralChannelDataArray();
 
             Assert.NotEmpty(channels);
@@ -111,11 +111,11 @@ namespace Robotics.Tests
             var unit = device.GetChildComponents().OfType<ISpectralMeasurementUnit>().First();
 
             unit.ApplyParameter();
-            unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.Dark;
+            unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.DarkMeasurementBehaviour;
             var dark = unit.Read().GetSpectralChannelDataArray();
-            unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.MaximumReference;
+            unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
             var reference = unit.Read().GetSpectralChannelDataArray();
-            unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.Sample;
+            unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.SampleMeasurementBehaviour;
             var sample = unit.Read().GetSpectralChannelDataArray();
 
             Assert.IsType<SimCoronaVisNirSingleBeamDevice>(device);

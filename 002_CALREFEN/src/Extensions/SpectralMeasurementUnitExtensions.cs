@@ -96,7 +96,7 @@ namespace CALREFEN.Extensions
 		{
 			// A unit without spectrum sources also counts as single beam transmission here,
 			// because All on an empty set is true.
-			return spectralMeasurementUnit.SpectrumSources.All(ss => ss.SpectralType == SpectralMeasurementChannelType.TransmissionSample);
+			return spectralMeasurementUnit.SpectrumSources.All(ss => ss.SpectralType == SpectralMeasurementChannelType.Transmission);
 		}
 
 		/// <summary>
@@ -117,7 +117,7 @@ namespace CALREFEN.Extensions
 		public static bool IsSingleBeamReflectionWithSwitchableMeasuringBeam(this ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			// not all SpectrumSources are single beam
-			if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType != SpectralMeasurementChannelType.ReflectionSample))
+			if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType != SpectralMeasurementChannelType.Reflection))
 				return false;
 
 			// units with automatic dark reference read the dark ref themselves
@@ -155,7 +155,7 @@ namespace CALREFEN.Extensions
 		public static bool IsSingleBeamReflectionWithNonSwitchableMeasuringBeam(this ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			// not all SpectrumSources are single beam
-			if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType != SpectralMeasurementChannelType.ReflectionSample))
+			if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType != SpectralMeasurementChannelType.Reflection))
 				return false;
 
 			// measuring beam is switchable
@@ -175,7 +175,7 @@ namespace CALREFEN.Extensions
 		public static bool IsDoubleBeamTransmission(this ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			// no single beam device
-			if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.ReflectionSample))
+			if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Reflection))
 				return false;
 
 			// Parallel double beam requires that no source has a multiplexer; sequential units are
@@ -184,9 +184,9 @@ namespace CALREFEN.Extensions
 			{
 				// in case of double beam all spectrum sources must have a reference
 				// reference measurment is not present in case of CLD 5xx
-				if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.TransmissionSample))
+				if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Transmission))
 				{
-					return spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.TransmissionReference);
+					return spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Bypass);
 				}
 			}
 
@@ -201,18 +201,18 @@ namespace CALREFEN.Extensions
 		public static bool IsDoubleBeamReflection(this ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			// no single beam device
-			if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.TransmissionSample))
+			if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Transmission))
 				return false;
 
 			if (!spectralMeasurementUnit.IsSequential())
 			{
 				// in case of double beam all spectrum sources must have a reference
 				// reference measurment is not present in case of CLD 5xx
-				if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.ReflectionSample))
+				if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Reflection))
 				{
-					// A reflection double beam also counts its reference as TransmissionReference,
+					// A reflection double beam also counts its reference as Bypass,
 					// which is the only reference channel type.
-					return spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.TransmissionReference);
+					return spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Bypass);
 				}
 			}
 
@@ -227,16 +227,16 @@ namespace CALREFEN.Extensions
 		public static bool IsSequentialDoubleBeamReflection(this ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			// no single beam device
-			if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.TransmissionSample))
+			if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Transmission))
 				return false;
 
 			if (spectralMeasurementUnit.IsSequential())
 			{
 				// in case of double beam all spectrum sources must have a reference
 				// reference measurment is not present in case of CLD 5xx
-				if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.ReflectionSample))
+				if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Reflection))
 				{
-					return spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.TransmissionReference);
+					return spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Bypass);
 				}
 			}
 
@@ -251,16 +251,16 @@ namespace CALREFEN.Extensions
 		public static bool IsSequentialDoubleBeamTransmission(this ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			// no reflection (sample) device
-			if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.ReflectionSample))
+			if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Reflection))
 				return false;
 
 			if (spectralMeasurementUnit.IsSequential())
 			{
 				// in case of double beam all spectrum sources must have a reference
 				// reference measurment is not present in case of CLD 5xx
-				if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.TransmissionSample))
+				if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Transmission))
 				{
-					return spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.TransmissionReference);
+					return spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Bypass);
 				}
 			}
 
@@ -276,11 +276,11 @@ namespace CALREFEN.Extensions
 		{
 			// Triple beam needs all three channel types at once: reflection sample, transmission
 			// sample and reference.
-			if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.ReflectionSample))
+			if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Reflection))
 			{
-				if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.TransmissionSample))
+				if (spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Transmission))
 				{
-					return spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.TransmissionReference);
+					return spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Bypass);
 				}
 			}
 
@@ -294,7 +294,7 @@ namespace CALREFEN.Extensions
 		/// <returns>True if transmission device. False if not.</returns>
 		public static bool IsTransmission(this ISpectralMeasurementUnit unit)
 		{
-			return unit.SpectrumSources.Any(x => x.SpectralType == SpectralMeasurementChannelType.TransmissionSample);
+			return unit.SpectrumSources.Any(x => x.SpectralType == SpectralMeasurementChannelType.Transmission);
 		}
 
 		/// <summary>
@@ -307,9 +307,9 @@ namespace CALREFEN.Extensions
 		{
 			if (unit.IsTransmission())
 			{
-				// A bypass (TransmissionReference) source does not break transmission only, since
+				// A Bypass source does not break transmission only, since
 				// it belongs to the transmission measurement.
-				return unit.SpectrumSources.All(x => x.SpectralType == SpectralMeasurementChannelType.TransmissionSample || x.SpectralType == SpectralMeasurementChannelType.TransmissionReference);
+				return unit.SpectrumSources.All(x => x.SpectralType == SpectralMeasurementChannelType.Transmission || x.SpectralType == SpectralMeasurementChannelType.Bypass);
 			}
 
 			return false;
@@ -322,7 +322,7 @@ namespace CALREFEN.Extensions
 		/// <returns>True if reflection device. False if not.</returns>
 		public static bool IsReflection(this ISpectralMeasurementUnit unit)
 		{
-			return unit.SpectrumSources.Any(x => x.SpectralType == SpectralMeasurementChannelType.ReflectionSample);
+			return unit.SpectrumSources.Any(x => x.SpectralType == SpectralMeasurementChannelType.Reflection);
 		}
 
 		/// <summary>
@@ -334,9 +334,9 @@ namespace CALREFEN.Extensions
 		{
 			if (unit.IsReflection())
 			{
-				// A TransmissionReference source is allowed here too, because it is the reference
+				// A Bypass source is allowed here too, because it is the reference
 				// for reflection double beam devices.
-				return unit.SpectrumSources.All(x => x.SpectralType == SpectralMeasurementChannelType.ReflectionSample || x.SpectralType == SpectralMeasurementChannelType.TransmissionReference);
+				return unit.SpectrumSources.All(x => x.SpectralType == SpectralMeasurementChannelType.Reflection || x.SpectralType == SpectralMeasurementChannelType.Bypass);
 			}
 
 			return false;
@@ -350,7 +350,7 @@ namespace CALREFEN.Extensions
 		public static bool HasBypass(this ISpectralMeasurementUnit unit)
 		{
 			return unit.SpectrumSources.Any(x =>
-				x.SpectralType == SpectralMeasurementChannelType.TransmissionReference);
+				x.SpectralType == SpectralMeasurementChannelType.Bypass);
 		}
 
 		/// <summary>
@@ -373,12 +373,12 @@ namespace CALREFEN.Extensions
 		{
 			// Counts are checked per sample type, so one transmission and one reflection module
 			// together do not count as multi module.
-			if (unit.SpectrumSources.Count(ss => ss.SpectralType == SpectralMeasurementChannelType.TransmissionSample) > 1)
+			if (unit.SpectrumSources.Count(ss => ss.SpectralType == SpectralMeasurementChannelType.Transmission) > 1)
 			{
 				return true;
 			}
 
-			if (unit.SpectrumSources.Count(ss => ss.SpectralType == SpectralMeasurementChannelType.ReflectionSample) > 1)
+			if (unit.SpectrumSources.Count(ss => ss.SpectralType == SpectralMeasurementChannelType.Reflection) > 1)
 			{
 				return true;
 			}
@@ -651,7 +651,7 @@ namespace CALREFEN.Extensions
 								var modulIndex = unitParameters.ModuleParameters.IndexOf(ss);
 
 								// is a reference measurement
-								if (ss.ModuleType == SpectralMeasurementChannelType.TransmissionReference)
+								if (ss.ModuleType == SpectralMeasurementChannelType.Bypass)
 								{
 									// A bypass module measures the same light in sample and
 									// reference runs, so it keeps its reference time unscaled and
@@ -678,7 +678,7 @@ namespace CALREFEN.Extensions
 				double minMeasureTimeMs = sampleIntegrationTimes.Where((x, i) =>
 				{
 					// Remove any Reference Measurement in case of sequential double beam (PG-891)
-					if (isSequentialDoubleBeamDevice && unitParameters.ModuleParameters[i].ModuleType == SpectralMeasurementChannelType.TransmissionReference)
+					if (isSequentialDoubleBeamDevice && unitParameters.ModuleParameters[i].ModuleType == SpectralMeasurementChannelType.Bypass)
 					{
 						return false;
 					}
@@ -697,7 +697,7 @@ namespace CALREFEN.Extensions
 				// did not take part in finding the minimum would still be forced onto it.
 				for (int i = 0; i < unitParameters.ModuleParameters.Count; i++)
 				{
-					if (!(unitParameters.ModuleParameters[i].ModuleType == SpectralMeasurementChannelType.TransmissionReference && isSequentialDoubleBeamDevice))
+					if (!(unitParameters.ModuleParameters[i].ModuleType == SpectralMeasurementChannelType.Bypass && isSequentialDoubleBeamDevice))
 					{
 						if ((ignoreChannelTypes == null) || !ignoreChannelTypes.Contains(unitParameters.ModuleParameters[i].ModuleType))
 						{
@@ -758,7 +758,7 @@ namespace CALREFEN.Extensions
 			// The computed sample times become the current module settings only when the unit does
 			// nothing but sample measurements; other behaviours keep their current values until
 			// set below.
-			bool setAsCurrentModulePara = unitParameters.OperationBehaviour == SpectralOperationBehavior.MeasurementOnly;
+			bool setAsCurrentModulePara = unitParameters.OperationBehaviour == SpectralOperationBehavior.SampleMeasurementBehaviour;
 
 			// The manual flag is forced only for the length of the calculation and then restored,
 			// so a forced recalculation keeps the user's stored times and does not change the
@@ -780,7 +780,7 @@ namespace CALREFEN.Extensions
 			{
 				for (int i = 0; i < unitParameters.SampleMeasurementModuleIntegrationTimesMs.Length; i++)
 				{
-					if (unitParameters.ModuleParameters[i].ModuleType == SpectralMeasurementChannelType.TransmissionReference)
+					if (unitParameters.ModuleParameters[i].ModuleType == SpectralMeasurementChannelType.Bypass)
 					{
 						unitParameters.ReferenceMeasurementModuleIntegrationTimesMs[i] = unitParameters.SampleMeasurementModuleIntegrationTimesMs[i];
 					}

@@ -1277,7 +1277,7 @@ namespace CALREFEN.Referencing
                 {
                     // Duplicates are counted across units. Distinct per unit first keeps one
                     // unit's own repeated children from counting as shared.
-                    spectralSources.AddRange(smu.SpectrumSources.Where(x => x.SpectralType == SpectralMeasurementChannelType.Internal).Distinct());
+                    spectralSources.AddRange(smu.SpectrumSources.Where(x => x.SpectralType == SpectralMeasurementChannelType.Bypass).Distinct());
                     spectralLamps.AddRange(smu.FindChildComponentsOfTypeRecursive<ISpectralContinuousLampControl>().Distinct());
                     spectralMuxes.AddRange(smu.FindChildComponentsOfTypeRecursive<ISpectralMultiplexerControl>().Distinct());
                 }
@@ -2135,7 +2135,7 @@ namespace CALREFEN.Referencing
 
         protected static int GetSpectrumSourceCompensationDataIndex(ReferenceMeasurementType referenceMeasurementType, SpectralOperationBehavior operationBehavior)
         {
-            if (operationBehavior == SpectralOperationBehavior.None)
+            if (operationBehavior == SpectralOperationBehavior.UnknownBehaviour)
             {
                 throw new ArgumentException(string.Format("Operation behavior \"{0}\" is not a valid argument for this function!", operationBehavior));
             }
@@ -2638,7 +2638,7 @@ namespace CALREFEN.Referencing
 
             if (referenceMeasurementType == ReferenceMeasurementType.ExternalMin)
             {
-                if (spectralChannelType == SpectralMeasurementChannelType.Internal)
+                if (spectralChannelType == SpectralMeasurementChannelType.Bypass)
                 {
                     return new LocalizableText(false, " {0}", "(for Black)".ToLocalizableText());
                 }
@@ -2660,7 +2660,7 @@ namespace CALREFEN.Referencing
                     return "Reflection".ToLocalizableText();
                 case SpectralMeasurementChannelType.Transmission:
                     return "Transmission".ToLocalizableText();
-                case SpectralMeasurementChannelType.Internal:
+                case SpectralMeasurementChannelType.Bypass:
                     return "internal".ToLocalizableText();
                 case SpectralMeasurementChannelType.All:
                     return "Unspecified".ToLocalizableText();
@@ -2879,9 +2879,9 @@ namespace CALREFEN.Referencing
             {
                 tmpList.Add(SpectralMeasurementChannelType.Reflection);
             }
-            if (spectralTypes.Contains(SpectralMeasurementChannelType.Internal))
+            if (spectralTypes.Contains(SpectralMeasurementChannelType.Bypass))
             {
-                tmpList.Add(SpectralMeasurementChannelType.Internal);
+                tmpList.Add(SpectralMeasurementChannelType.Bypass);
             }
             if (spectralTypes.Contains(SpectralMeasurementChannelType.Transmission))
             {

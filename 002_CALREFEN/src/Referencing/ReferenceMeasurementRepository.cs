@@ -388,7 +388,7 @@ namespace CALREFEN.Referencing
             foreach (var spectrumSourceCompensationData in srmr.RawData ?? new List<SpectrumSourceCompensationData>())
             {
                 var moduleSerial = spectrumSourceCompensationData.ModuleSerial;
-                var actualType = spectrumSourceCompensationData.FirstOrDefault()?.ExtendedInfo?.SourceType ?? Common.Constants.SpectralMeasurementChannelType.Unknown;
+                var actualType = spectrumSourceCompensationData.FirstOrDefault()?.ExtendedInfo?.SourceType ?? Common.Constants.SpectralMeasurementChannelType.Unspecified;
                 // One file per module, named "<moduleSerial>_<sourceType>_reference.dat", for
                 // example "A1_Reflection_reference.dat".
                 SpectrumSourceCompensation.SaveReferencesInternal(Path.Combine(directory, $"{moduleSerial}_{actualType}_reference.dat"),moduleSerial, deviceSerial, spectrumSourceCompensationData);
@@ -542,7 +542,7 @@ namespace CALREFEN.Referencing
             
             // Internal sources leave out the channel type text, because the word "Internal"
             // already names the source.
-            if (spectralMeasurementChannelType == Common.Constants.SpectralMeasurementChannelType.Internal)
+            if (spectralMeasurementChannelType == Common.Constants.SpectralMeasurementChannelType.Bypass)
             {
                 source = "Internal";
                 extended = "";
@@ -568,15 +568,15 @@ namespace CALREFEN.Referencing
         {
             switch (spectralOperationBehavior)
             {
-                case Common.Constants.SpectralOperationBehavior.Dark:
+                case Common.Constants.SpectralOperationBehavior.DarkMeasurementBehaviour:
                     return "Dark";
-                case Common.Constants.SpectralOperationBehavior.Reference:
+                case Common.Constants.SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern:
                 case Common.Constants.SpectralOperationBehavior.Update:
                     // Reference and Update map to the same word, so their trends share file names.
                     return "White";
-                case Common.Constants.SpectralOperationBehavior.Black:
+                case Common.Constants.SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour:
                     return "Black";
-                case Common.Constants.SpectralOperationBehavior.Sample:
+                case Common.Constants.SpectralOperationBehavior.SampleMeasurementBehaviour:
                     return "Sample";
             }
 
@@ -604,7 +604,7 @@ namespace CALREFEN.Referencing
                 {
                     if (referenceMeasurementResult.ReferenceMeasurementType.HasFlag(ReferenceMeasurementType.ExternalMax))
                     {
-                        var targetType = Common.Constants.SpectralMeasurementChannelType.Unknown;
+                        var targetType = Common.Constants.SpectralMeasurementChannelType.Unspecified;
                         if (para.IsReflectionUnit())
                         {
                             targetType = Common.Constants.SpectralMeasurementChannelType.Reflection;

@@ -80,11 +80,11 @@ namespace CALREFEN.Referencing
 		{
 			ReferenceResultMap referenceResultMap = new ReferenceResultMap(resistanceMeasurementUnit.Name);
 
-			// The resistance plan has a single ExternalMin entry for SingleShotMinimum with no
+			// The resistance plan has a single ExternalMin entry for MinimumReferenceMeasurementBehaviour with no
 			// module assignment (null). Consumers of this map must accept a null value.
 			SpectralOperationResultMap externalMinResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMin)
 			{
-				{ SpectralOperationBehavior.SingleShotMinimum, null }
+				{ SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, null }
 			};
 
 			referenceResultMap.Add(ReferenceMeasurementType.ExternalMin, externalMinResultMap);
@@ -158,17 +158,17 @@ namespace CALREFEN.Referencing
 		private static ReferenceResultMap BuildSingleBeamReflectionWithSwitchableMeasuringBeamResultMap(ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			List<ModuleIdentifier> integrationTimeReferenceModulesSingleShot = new List<ModuleIdentifier>();
-			integrationTimeReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShot));
+			integrationTimeReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 
 			List<ModuleIdentifier> pseudoReferenceModulesSingleShot = new List<ModuleIdentifier>();
-			pseudoReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShotInline));
+			pseudoReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMaxResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMax);
-			externalMaxResultMap.Add(SpectralOperationBehavior.SingleShot, integrationTimeReferenceModulesSingleShot);
+			externalMaxResultMap.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, integrationTimeReferenceModulesSingleShot);
 			// The first flag is the negation of whether dark is measured on the external maximum.
 			// The last flag is false for the regular inline shot and true for the additional dark
 			// assignment set below.
-			externalMaxResultMap.Add(SpectralOperationBehavior.SingleShotInline, new BehaviorModuleAssignment(pseudoReferenceModulesSingleShot, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
+			externalMaxResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, new BehaviorModuleAssignment(pseudoReferenceModulesSingleShot, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
 			if (HasAdditionDarkMeasurementForSampleParameters(spectralMeasurementUnit))
 			{
 				// Set only when the sample settings differ enough from the reference settings that
@@ -178,7 +178,7 @@ namespace CALREFEN.Referencing
 			}
 
 			SpectralOperationResultMap internalResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.Internal);
-			internalResultMap.Add(SpectralOperationBehavior.SingleShotInline, pseudoReferenceModulesSingleShot);
+			internalResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, pseudoReferenceModulesSingleShot);
 
 			return new ReferenceResultMap(spectralMeasurementUnit.Name)
 			{
@@ -194,26 +194,26 @@ namespace CALREFEN.Referencing
 		private static ReferenceResultMap BuildSingleBeamReflectionWithNonSwitchableMeasuringBeamResultMap(ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			List<ModuleIdentifier> integrationTimeReferenceModulesSingleShot = new List<ModuleIdentifier>();
-			integrationTimeReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShot));
+			integrationTimeReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMaxResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMax);
-			externalMaxResultMap.Add(SpectralOperationBehavior.SingleShot, integrationTimeReferenceModulesSingleShot);
+			externalMaxResultMap.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, integrationTimeReferenceModulesSingleShot);
 
 			List<ModuleIdentifier> pseudoReferenceModulesSingleShot = new List<ModuleIdentifier>();
-			pseudoReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShotInline));
+			pseudoReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMinResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMin);
 			// In the non-switchable variant the inline pseudo-reference is taken under ExternalMin
 			// rather than ExternalMax, so the additional dark depends on the external-minimum dark
 			// setting.
-			externalMinResultMap.Add(SpectralOperationBehavior.SingleShotInline, pseudoReferenceModulesSingleShot);
+			externalMinResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, pseudoReferenceModulesSingleShot);
 			if (HasAdditionDarkMeasurementForSampleParameters(spectralMeasurementUnit))
 			{
 				externalMinResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(pseudoReferenceModulesSingleShot, !MeasureDarkOnExternalMin(spectralMeasurementUnit), true);
 			}
 
 			SpectralOperationResultMap internalResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.Internal);
-			internalResultMap.Add(SpectralOperationBehavior.SingleShotInline, pseudoReferenceModulesSingleShot);
+			internalResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, pseudoReferenceModulesSingleShot);
 
 			return new ReferenceResultMap(spectralMeasurementUnit.Name)
 			{
@@ -231,36 +231,36 @@ namespace CALREFEN.Referencing
 		private static ReferenceResultMap BuildSequentialDoubleBeamTransmissionResultMap(ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			List<ModuleIdentifier> referenceModulesSample = new List<ModuleIdentifier>();
-			referenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotChopper));
+			referenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern));
 
 			List<ModuleIdentifier> integrationTimeReferenceModulesSample = new List<ModuleIdentifier>();
-			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.SingleBeam, SpectralOperationBehavior.SingleShot));
+			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Transmission, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 
 			List<ModuleIdentifier> pseudoReferenceModulesSample = new List<ModuleIdentifier>();
-			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.SingleBeam, SpectralOperationBehavior.SingleShotInline));
-			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotInline));
+			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Transmission, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMaxInlineResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMax);
-			externalMaxInlineResultMap.Add(SpectralOperationBehavior.SingleShot, integrationTimeReferenceModulesSample);
+			externalMaxInlineResultMap.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, integrationTimeReferenceModulesSample);
 			// The chopper and inline entries share the external-maximum dark setting, so both are
 			// either measured with dark or without.
-			externalMaxInlineResultMap.Add(SpectralOperationBehavior.SingleShotChopper, new BehaviorModuleAssignment(referenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
-			externalMaxInlineResultMap.Add(SpectralOperationBehavior.SingleShotInline, new BehaviorModuleAssignment(pseudoReferenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
+			externalMaxInlineResultMap.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, new BehaviorModuleAssignment(referenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
+			externalMaxInlineResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, new BehaviorModuleAssignment(pseudoReferenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
 			if (HasAdditionDarkMeasurementForSampleParameters(spectralMeasurementUnit))
 			{
 				externalMaxInlineResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(pseudoReferenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), true);
 			}
 
 			List<ModuleIdentifier> integrationTimeReferenceModulesChopper = new List<ModuleIdentifier>();
-			integrationTimeReferenceModulesChopper.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotChopper));
+			integrationTimeReferenceModulesChopper.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern));
 
 			List<ModuleIdentifier> pseudoReferenceModulesChopper = new List<ModuleIdentifier>();
-			pseudoReferenceModulesChopper.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.SingleBeam, SpectralOperationBehavior.SingleShotInline));
-			pseudoReferenceModulesChopper.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotInline));
+			pseudoReferenceModulesChopper.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Transmission, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			pseudoReferenceModulesChopper.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap internalResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.Internal);
-			internalResultMap.Add(SpectralOperationBehavior.SingleShotChopper, integrationTimeReferenceModulesChopper);
-			internalResultMap.Add(SpectralOperationBehavior.SingleShotInline, pseudoReferenceModulesChopper);
+			internalResultMap.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, integrationTimeReferenceModulesChopper);
+			internalResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, pseudoReferenceModulesChopper);
 
 			return new ReferenceResultMap(spectralMeasurementUnit.Name)
 			{
@@ -277,55 +277,55 @@ namespace CALREFEN.Referencing
 		private static ReferenceResultMap BuildSequentialDoubleBeamReflectionResultMap(ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			List<ModuleIdentifier> referenceModulesSample = new List<ModuleIdentifier>();
-			referenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotChopper));
+			referenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern));
 
 			List<ModuleIdentifier> integrationTimeReferenceModulesSample = new List<ModuleIdentifier>();
-			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShot));
+			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 
 			List<ModuleIdentifier> pseudoReferenceModulesSample = new List<ModuleIdentifier>();
-			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShotInline));
-			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotInline));
+			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMaxInlineResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMax);
-			externalMaxInlineResultMap.Add(SpectralOperationBehavior.SingleShot, integrationTimeReferenceModulesSample);
-			externalMaxInlineResultMap.Add(SpectralOperationBehavior.SingleShotChopper, new BehaviorModuleAssignment(referenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
-			externalMaxInlineResultMap.Add(SpectralOperationBehavior.SingleShotInline, new BehaviorModuleAssignment(pseudoReferenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
+			externalMaxInlineResultMap.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, integrationTimeReferenceModulesSample);
+			externalMaxInlineResultMap.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, new BehaviorModuleAssignment(referenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
+			externalMaxInlineResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, new BehaviorModuleAssignment(pseudoReferenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
 			if (HasAdditionDarkMeasurementForSampleParameters(spectralMeasurementUnit))
 			{
 				// The additional dark here uses only the Sample inline modules, built afresh, and
 				// not the Sample plus Reference list used for the inline shot above.
-				externalMaxInlineResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShotInline), !MeasureDarkOnExternalMax(spectralMeasurementUnit), true);
+				externalMaxInlineResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour), !MeasureDarkOnExternalMax(spectralMeasurementUnit), true);
 			}
 
 			List<ModuleIdentifier> integrationTimeReferenceModulesChopper = new List<ModuleIdentifier>();
-			integrationTimeReferenceModulesChopper.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotChopper));
+			integrationTimeReferenceModulesChopper.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern));
 
 			List<ModuleIdentifier> pseudoReferenceModulesReference = new List<ModuleIdentifier>();
 			// The minimum shot in this plan uses the Sample channel only. The Reference channel
 			// takes part through the chopper and inline entries below.
-			pseudoReferenceModulesReference.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShotMinimum));
+			pseudoReferenceModulesReference.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMinChopperResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMin);
-			externalMinChopperResultMap.Add(SpectralOperationBehavior.SingleShotMinimum, pseudoReferenceModulesReference);
-			externalMinChopperResultMap.Add(SpectralOperationBehavior.SingleShotChopper, new BehaviorModuleAssignment(integrationTimeReferenceModulesChopper, !MeasureDarkOnExternalMin(spectralMeasurementUnit), false));
-			externalMinChopperResultMap.Add(SpectralOperationBehavior.SingleShotInline, new BehaviorModuleAssignment(pseudoReferenceModulesSample, !MeasureDarkOnExternalMin(spectralMeasurementUnit), false));
+			externalMinChopperResultMap.Add(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, pseudoReferenceModulesReference);
+			externalMinChopperResultMap.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, new BehaviorModuleAssignment(integrationTimeReferenceModulesChopper, !MeasureDarkOnExternalMin(spectralMeasurementUnit), false));
+			externalMinChopperResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, new BehaviorModuleAssignment(pseudoReferenceModulesSample, !MeasureDarkOnExternalMin(spectralMeasurementUnit), false));
 			if (HasAdditionDarkMeasurementForSampleParameters(spectralMeasurementUnit))
 			{
 				// As for ExternalMax, the additional dark covers Sample inline modules only, not
 				// the Reference ones.
-				externalMinChopperResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShotInline), !MeasureDarkOnExternalMin(spectralMeasurementUnit), true);
+				externalMinChopperResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour), !MeasureDarkOnExternalMin(spectralMeasurementUnit), true);
 			}
 
 			List<ModuleIdentifier> referenceModulesChopper = new List<ModuleIdentifier>();
-			referenceModulesChopper.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotChopper));
+			referenceModulesChopper.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern));
 
 			List<ModuleIdentifier> pseudoReferenceModulesSample1 = new List<ModuleIdentifier>();
-			pseudoReferenceModulesSample1.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShotInline));
-			pseudoReferenceModulesSample1.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotInline));
+			pseudoReferenceModulesSample1.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			pseudoReferenceModulesSample1.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap internalResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.Internal);
-			internalResultMap.Add(SpectralOperationBehavior.SingleShotChopper, referenceModulesChopper);
-			internalResultMap.Add(SpectralOperationBehavior.SingleShotInline, pseudoReferenceModulesSample1);
+			internalResultMap.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, referenceModulesChopper);
+			internalResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, pseudoReferenceModulesSample1);
 
 			ReferenceResultMap referenceResultMap = new ReferenceResultMap(spectralMeasurementUnit.Name);
 			referenceResultMap.Add(externalMaxInlineResultMap.ReferenceMeasurementType, externalMaxInlineResultMap);
@@ -347,50 +347,50 @@ namespace CALREFEN.Referencing
 		private static ReferenceResultMap BuildTripleBeamResultMap(ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			List<ModuleIdentifier> integrationTimeReferenceModulesSample = new List<ModuleIdentifier>();
-			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShot));
-			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShot));
+			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
+			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 
 			List<ModuleIdentifier> pseudoReferenceModulesSample = new List<ModuleIdentifier>();
-			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShotInline));
-			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotInline));
+			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMaxInlineResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMax);
-			externalMaxInlineResultMap.Add(SpectralOperationBehavior.SingleShot, integrationTimeReferenceModulesSample);
-			externalMaxInlineResultMap.Add(SpectralOperationBehavior.SingleShotInline, new BehaviorModuleAssignment(pseudoReferenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
+			externalMaxInlineResultMap.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, integrationTimeReferenceModulesSample);
+			externalMaxInlineResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, new BehaviorModuleAssignment(pseudoReferenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
 			if (HasAdditionDarkMeasurementForSampleParameters(spectralMeasurementUnit))
 			{
 				externalMaxInlineResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(pseudoReferenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), true);
 			}
 
 			List<ModuleIdentifier> minimumReferenceModules = new List<ModuleIdentifier>();
-			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShotMinimum));
-			// The SingleBeam channel is included with a plain SingleShot behaviour here, while
-			// Sample and Reference use SingleShotMinimum.
-			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.SingleBeam, SpectralOperationBehavior.SingleShot));
-			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotMinimum));
+			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour));
+			// The SingleBeam channel is included with MaximumReferenceMeasurementBehaviour here, while
+			// Sample and Reference use MinimumReferenceMeasurementBehaviour.
+			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Transmission, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
+			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour));
 
 			List<ModuleIdentifier> pseudoReferenceModulesMinimum = new List<ModuleIdentifier>();
-			pseudoReferenceModulesMinimum.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShotInline));
-			pseudoReferenceModulesMinimum.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.SingleBeam, SpectralOperationBehavior.SingleShotInline));
-			pseudoReferenceModulesMinimum.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotInline));
+			pseudoReferenceModulesMinimum.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			pseudoReferenceModulesMinimum.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Transmission, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			pseudoReferenceModulesMinimum.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMinResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMin);
-			externalMinResultMap.Add(SpectralOperationBehavior.SingleShotMinimum, minimumReferenceModules);
+			externalMinResultMap.Add(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, minimumReferenceModules);
 			// The minimum plan's inline shot and its additional dark both use the three-channel
 			// inline list, so they always cover the same modules.
-			externalMinResultMap.Add(SpectralOperationBehavior.SingleShotInline, new BehaviorModuleAssignment(pseudoReferenceModulesMinimum, !MeasureDarkOnExternalMin(spectralMeasurementUnit), false));
+			externalMinResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, new BehaviorModuleAssignment(pseudoReferenceModulesMinimum, !MeasureDarkOnExternalMin(spectralMeasurementUnit), false));
 			if (HasAdditionDarkMeasurementForSampleParameters(spectralMeasurementUnit))
 			{
 				externalMinResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(pseudoReferenceModulesMinimum, !MeasureDarkOnExternalMin(spectralMeasurementUnit), true);
 			}
 
 			List<ModuleIdentifier> integrationTimeInlineReferenceModules = new List<ModuleIdentifier>();
-			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShotInline));
-			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.SingleBeam, SpectralOperationBehavior.SingleShotInline));
-			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotInline));
+			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Transmission, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap internalResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.Internal);
-			internalResultMap.Add(SpectralOperationBehavior.SingleShotInline, integrationTimeInlineReferenceModules);
+			internalResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, integrationTimeInlineReferenceModules);
 
 			return new ReferenceResultMap(spectralMeasurementUnit.Name)
 			{
@@ -407,42 +407,42 @@ namespace CALREFEN.Referencing
 		private static ReferenceResultMap BuildTransmissionResultMap(ISpectralMeasurementUnit spectralMeasurementUnit, bool isDoubleBeam = false)
 		{
 			List<ModuleIdentifier> integrationTimeReferenceModulesSingleShot = new List<ModuleIdentifier>();
-			integrationTimeReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.SingleBeam, SpectralOperationBehavior.SingleShot));
+			integrationTimeReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Transmission, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 
 			// The double-beam variant adds reference-channel modules only when the unit has at
 			// least one Reference source. Without one it builds the same plan as single-beam
 			// transmission.
-			if (isDoubleBeam && spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Reference))
+			if (isDoubleBeam && spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Bypass))
 			{
-				integrationTimeReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShot));
+				integrationTimeReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 			}
 
 			List<ModuleIdentifier> pseudoReferenceModulesSingleShot = new List<ModuleIdentifier>();
-			pseudoReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.SingleBeam, SpectralOperationBehavior.SingleShotInline));
+			pseudoReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Transmission, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
-			if (isDoubleBeam && spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Reference))
+			if (isDoubleBeam && spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Bypass))
 			{
-				pseudoReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotInline));
+				pseudoReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 			}
 
 			SpectralOperationResultMap externalMaxResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMax);
-			externalMaxResultMap.Add(SpectralOperationBehavior.SingleShot, integrationTimeReferenceModulesSingleShot);
-			externalMaxResultMap.Add(SpectralOperationBehavior.SingleShotInline, new BehaviorModuleAssignment(pseudoReferenceModulesSingleShot, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
+			externalMaxResultMap.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, integrationTimeReferenceModulesSingleShot);
+			externalMaxResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, new BehaviorModuleAssignment(pseudoReferenceModulesSingleShot, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
 			if (HasAdditionDarkMeasurementForSampleParameters(spectralMeasurementUnit))
 			{
 				externalMaxResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(pseudoReferenceModulesSingleShot, !MeasureDarkOnExternalMax(spectralMeasurementUnit), true);
 			}
 
 			List<ModuleIdentifier> integrationTimeInlineReferenceModulesSingleShot = new List<ModuleIdentifier>();
-			integrationTimeInlineReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.SingleBeam, SpectralOperationBehavior.SingleShotInline));
+			integrationTimeInlineReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Transmission, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
-			if (isDoubleBeam && spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Reference))
+			if (isDoubleBeam && spectralMeasurementUnit.SpectrumSources.Any(ss => ss.SpectralType == SpectralMeasurementChannelType.Bypass))
 			{
-				integrationTimeInlineReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotInline));
+				integrationTimeInlineReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 			}
 
 			SpectralOperationResultMap internalResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.Internal);
-			internalResultMap.Add(SpectralOperationBehavior.SingleShotInline, integrationTimeInlineReferenceModulesSingleShot);
+			internalResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, integrationTimeInlineReferenceModulesSingleShot);
 
 			return new ReferenceResultMap(spectralMeasurementUnit.Name)
 			{
@@ -458,24 +458,24 @@ namespace CALREFEN.Referencing
 		private static ReferenceResultMap BuildEmissionResultMap(ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			List<ModuleIdentifier> integrationTimeReferenceModulesSingleShot = new List<ModuleIdentifier>();
-			integrationTimeReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Emission, SpectralOperationBehavior.SingleShot));
+			integrationTimeReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Emission, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 
 			List<ModuleIdentifier> pseudoReferenceModulesSingleShot = new List<ModuleIdentifier>();
-			pseudoReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Emission, SpectralOperationBehavior.SingleShotInline));
+			pseudoReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Emission, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMaxResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMax);
-			externalMaxResultMap.Add(SpectralOperationBehavior.SingleShot, integrationTimeReferenceModulesSingleShot);
-			externalMaxResultMap.Add(SpectralOperationBehavior.SingleShotInline, new BehaviorModuleAssignment(pseudoReferenceModulesSingleShot, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
+			externalMaxResultMap.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, integrationTimeReferenceModulesSingleShot);
+			externalMaxResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, new BehaviorModuleAssignment(pseudoReferenceModulesSingleShot, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
 			if (HasAdditionDarkMeasurementForSampleParameters(spectralMeasurementUnit))
 			{
 				externalMaxResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(pseudoReferenceModulesSingleShot, !MeasureDarkOnExternalMax(spectralMeasurementUnit), true);
 			}
 
 			List<ModuleIdentifier> integrationTimeInlineReferenceModulesSingleShot = new List<ModuleIdentifier>();
-			integrationTimeInlineReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Emission, SpectralOperationBehavior.SingleShotInline));
+			integrationTimeInlineReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Emission, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap internalResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.Internal);
-			internalResultMap.Add(SpectralOperationBehavior.SingleShotInline, integrationTimeInlineReferenceModulesSingleShot);
+			internalResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, integrationTimeInlineReferenceModulesSingleShot);
 
 			return new ReferenceResultMap(spectralMeasurementUnit.Name)
 			{
@@ -491,45 +491,45 @@ namespace CALREFEN.Referencing
 		private static ReferenceResultMap BuildDoubleBeamReflectionResultMap(ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			List<ModuleIdentifier> integrationTimeReferenceModulesSample = new List<ModuleIdentifier>();
-			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShot));
-			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShot));
+			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
+			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 
 			List<ModuleIdentifier> referenceModulesSample = new List<ModuleIdentifier>();
-			referenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShotInline));
-			referenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotInline));
+			referenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			referenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMaxInlineResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMax);
-			externalMaxInlineResultMap.Add(SpectralOperationBehavior.SingleShot, integrationTimeReferenceModulesSample);
-			externalMaxInlineResultMap.Add(SpectralOperationBehavior.SingleShotInline, new BehaviorModuleAssignment(referenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
+			externalMaxInlineResultMap.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, integrationTimeReferenceModulesSample);
+			externalMaxInlineResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, new BehaviorModuleAssignment(referenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
 			if (HasAdditionDarkMeasurementForSampleParameters(spectralMeasurementUnit))
 			{
 				externalMaxInlineResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(referenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), true);
 			}
 
 			List<ModuleIdentifier> minimumReferenceModules = new List<ModuleIdentifier>();
-			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShotMinimum));
-			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotMinimum));
+			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour));
+			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour));
 
 			List<ModuleIdentifier> referenceModulesReference = new List<ModuleIdentifier>();
-			referenceModulesReference.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShotInline));
-			referenceModulesReference.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotInline));
+			referenceModulesReference.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			referenceModulesReference.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMinInlineResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMin);
-			externalMinInlineResultMap.Add(SpectralOperationBehavior.SingleShotMinimum, minimumReferenceModules);
+			externalMinInlineResultMap.Add(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, minimumReferenceModules);
 			// The inline shot of ExternalMin follows the external-minimum dark setting, unlike the
 			// ExternalMax entry above.
-			externalMinInlineResultMap.Add(SpectralOperationBehavior.SingleShotInline, new BehaviorModuleAssignment(referenceModulesReference, !MeasureDarkOnExternalMin(spectralMeasurementUnit), false));
+			externalMinInlineResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, new BehaviorModuleAssignment(referenceModulesReference, !MeasureDarkOnExternalMin(spectralMeasurementUnit), false));
 			if (HasAdditionDarkMeasurementForSampleParameters(spectralMeasurementUnit))
 			{
 				externalMinInlineResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(referenceModulesReference, !MeasureDarkOnExternalMin(spectralMeasurementUnit), true);
 			}
 
 			List<ModuleIdentifier> integrationTimeInlineReferenceModules = new List<ModuleIdentifier>();
-			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.SingleShotInline));
-			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reference, SpectralOperationBehavior.SingleShotInline));
+			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap internalResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.Internal);
-			internalResultMap.Add(SpectralOperationBehavior.SingleShotInline, integrationTimeInlineReferenceModules);
+			internalResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, integrationTimeInlineReferenceModules);
 
 			ReferenceResultMap referenceResultMap = new ReferenceResultMap(spectralMeasurementUnit.Name);
 			referenceResultMap.Add(externalMaxInlineResultMap.ReferenceMeasurementType, externalMaxInlineResultMap);

@@ -57,7 +57,7 @@ namespace CALREFEN.Referencing
             List<SpectralOperationBehavior> missingBehaviors = new List<SpectralOperationBehavior>();
             // Fills missingBehaviors with behaviours this unit cannot normalize, given the
             // photometric gain linearity compensation and unitParameter.
-            smu.CheckNormalizationCanBeDone(missingBehaviors, ModuleCompensationFlags.PhotometricGainLinearity, unitParameter);
+            smu.CheckNormalizationCanBeDone(missingBehaviors, ModuleCompensationFlags.Nonlinearity, unitParameter);
 
             // Internal is a flag bit, so a type holding both Internal and External also checks the
             // internal reference.
@@ -67,13 +67,13 @@ namespace CALREFEN.Referencing
             if (!internalReferenceIsToCheck)
             {
                 // remove interal reference behaviours from the behaviour list
-                SpectralOperationBehavior opBehavior = SpectralOperationBehavior.NormalizeToDesiredInt;
+                SpectralOperationBehavior opBehavior = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
                 if (operationBehaviorsList.Contains(opBehavior))
                 {
                     operationBehaviorsList.Remove(opBehavior);
                 }
 
-                opBehavior = SpectralOperationBehavior.BackgroundMeasurement;
+                opBehavior = SpectralOperationBehavior.DarkMeasurementBehaviour;
                 if (operationBehaviorsList.Contains(opBehavior))
                 {
                     operationBehaviorsList.Remove(opBehavior);
@@ -170,20 +170,20 @@ namespace CALREFEN.Referencing
 
             // In case one or more behaviors are in 'missingBehaviors' we believe that cannot be fixed by adding a new measurement, so
             // we do not check ref age for these behaviors
-            if ((missingBehaviours.Contains(SpectralOperationBehavior.NormalizeToDesiredInt) && operationBehaviors.Contains(SpectralOperationBehavior.NormalizeToDesiredInt))
-                || (missingBehaviours.Contains(SpectralOperationBehavior.BackgroundMeasurement) && operationBehaviors.Contains(SpectralOperationBehavior.BackgroundMeasurement)))
+            if ((missingBehaviours.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern) && operationBehaviors.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern))
+                || (missingBehaviours.Contains(SpectralOperationBehavior.DarkMeasurementBehaviour) && operationBehaviors.Contains(SpectralOperationBehavior.DarkMeasurementBehaviour)))
             {
                 detailedReferenceFlags.ReferenceFlags = detailedReferenceFlags.ReferenceFlags | (ReferenceStatusFlags.ReferenceInvalid | ReferenceStatusFlags.Reference_MissingInternal);
                 hasInvalidOrUnsafeFlags = true;
             }
 
-            if (missingBehaviours.Contains(SpectralOperationBehavior.NormalizeToDark) && operationBehaviors.Contains(SpectralOperationBehavior.NormalizeToDark))
+            if (missingBehaviours.Contains(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour) && operationBehaviors.Contains(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour))
             {
                 detailedReferenceFlags.ReferenceFlags = detailedReferenceFlags.ReferenceFlags | (ReferenceStatusFlags.ReferenceInvalid | ReferenceStatusFlags.Reference_MissingExternalMin);
                 hasInvalidOrUnsafeFlags = true;
             }
 
-            if (missingBehaviours.Contains(SpectralOperationBehavior.MeasureMaximumSignal) && operationBehaviors.Contains(SpectralOperationBehavior.MeasureMaximumSignal))
+            if (missingBehaviours.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour) && operationBehaviors.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour))
             {
                 detailedReferenceFlags.ReferenceFlags = detailedReferenceFlags.ReferenceFlags | (ReferenceStatusFlags.ReferenceInvalid | ReferenceStatusFlags.Reference_MissingExternalMax);
                 hasInvalidOrUnsafeFlags = true;
@@ -198,12 +198,12 @@ namespace CALREFEN.Referencing
                     if (detailedReferenceFlags.InvalidFlags.Contains(operationBehavior))
                     {
                         // Both internal behaviours share the same internal flags; every behaviour
-                        // that is neither internal nor MeasureMaximumSignal counts as ExternalMin.
-                        if (operationBehavior == SpectralOperationBehavior.NormalizeToDesiredInt || operationBehavior == SpectralOperationBehavior.BackgroundMeasurement)
+                        // that is neither internal nor MaximumReferenceMeasurementBehaviour counts as ExternalMin.
+                        if (operationBehavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern || operationBehavior == SpectralOperationBehavior.DarkMeasurementBehaviour)
                         {
                             detailedReferenceFlags.ReferenceFlags |= ReferenceStatusFlags.Reference_InvalidInternal;
                         }
-                        else if (operationBehavior == SpectralOperationBehavior.MeasureMaximumSignal)
+                        else if (operationBehavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
                         {
                             detailedReferenceFlags.ReferenceFlags |= ReferenceStatusFlags.Reference_InvalidExternalMax;
                         }
@@ -220,11 +220,11 @@ namespace CALREFEN.Referencing
 
                     if (detailedReferenceFlags.UnsafeFlags.Contains(operationBehavior))
                     {
-                        if (operationBehavior == SpectralOperationBehavior.NormalizeToDesiredInt || operationBehavior == SpectralOperationBehavior.BackgroundMeasurement)
+                        if (operationBehavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern || operationBehavior == SpectralOperationBehavior.DarkMeasurementBehaviour)
                         {
                             detailedReferenceFlags.ReferenceFlags |= ReferenceStatusFlags.Reference_UnsafeInternal;
                         }
-                        else if (operationBehavior == SpectralOperationBehavior.MeasureMaximumSignal)
+                        else if (operationBehavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
                         {
                             detailedReferenceFlags.ReferenceFlags |= ReferenceStatusFlags.Reference_UnsafeExternalMax;
                         }
@@ -240,7 +240,7 @@ namespace CALREFEN.Referencing
 
             // Only the two external behaviours go through the age check.
             var checkedOperationBehaviors = operationBehaviors
-                .Where(opBeh => opBeh == SpectralOperationBehavior.MeasureMaximumSignal || opBeh == SpectralOperationBehavior.NormalizeToDark)
+                .Where(opBeh => opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour || opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
                 .ToList();
 
             // Check if a previous reference/normalization was done too long ago
@@ -251,19 +251,19 @@ namespace CALREFEN.Referencing
                     // Only an external timeout is turned into a TooOld flag for that behaviour;
                     // other unsafe bits stay as they are.
                     if (detailedReferenceFlags.UnsafeFlags.Contains(operationBehavior)
-                        && (((int)detailedReferenceFlags.UnsafeFlags.GetFlagsForBehaviour(operationBehavior) & (int)SpectralStatusFlags.TimeoutExternal) != 0))
+                        && (((int)detailedReferenceFlags.UnsafeFlags.GetFlagsForBehaviour(operationBehavior) & (int)SpectralStatusFlags.Unsafe_ExternalReferenceTooOld) != 0))
                     {
-                        if (operationBehavior == SpectralOperationBehavior.NormalizeToDark)
+                        if (operationBehavior == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
                         {
                             detailedReferenceFlags.ReferenceFlags |= ReferenceStatusFlags.Reference_TooOldExternalMin;
                         }
-                        else if (operationBehavior == SpectralOperationBehavior.MeasureMaximumSignal)
+                        else if (operationBehavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
                         {
                             detailedReferenceFlags.ReferenceFlags |= ReferenceStatusFlags.Reference_TooOldExternalMax;
                         }
 
                         // Remove the "Too old" flag from the flags, since we already reacted upon it.
-                        detailedReferenceFlags.UnsafeFlags[operationBehavior].Value &= ~SpectralStatusFlags.Timeout;
+                        detailedReferenceFlags.UnsafeFlags[operationBehavior].Value &= ~SpectralStatusFlags.Unsafe_BypassTooOld;
                     }
                 }
 
@@ -297,8 +297,8 @@ namespace CALREFEN.Referencing
             // With a split Max or Min bit present, the combined Clipping and Aliasing values are
             // cleared so each limit is described only once.
             SpectralStatusFlags ignoreCheckFlags = SpectralStatusFlags.ClippingMax | SpectralStatusFlags.ClippingMin
-                                                                                   | SpectralStatusFlags.AliasingMax |
-                                                                                   SpectralStatusFlags.AliasingMin;
+                                                                                   | SpectralStatusFlags.EnergyOverflow |
+                                                                                   SpectralStatusFlags.InsufficientEnergy;
             // If there were errors or warnings that are too long ignored, inform the user
             bool foundReasons = !first;
             // Walks the enum in declaration order so messages come out in a fixed order, whatever
@@ -311,7 +311,7 @@ namespace CALREFEN.Referencing
                     SpectralStatusFlags temp = invalidFlags.GetFlagsForBehaviour(behavior);
                     if ((temp & ignoreCheckFlags) != 0)
                     {
-                        temp &= ~(SpectralStatusFlags.Clipping | SpectralStatusFlags.Aliasing);
+                        temp &= ~(SpectralStatusFlags.Unsafe_SignalLevel | SpectralStatusFlags.Invalid_SignalLevel);
                     }
 
                     foreach (SpectralStatusFlags spectralStatusReason in temp.GetFlags().OfType<SpectralStatusFlags>().Where(sr => sr != 0))
@@ -338,7 +338,7 @@ namespace CALREFEN.Referencing
                         SpectralStatusFlags temp = unsafeFlags.GetFlagsForBehaviour(behavior);
                         if ((temp & ignoreCheckFlags) != 0)
                         {
-                            temp &= ~(SpectralStatusFlags.Clipping | SpectralStatusFlags.Aliasing);
+                            temp &= ~(SpectralStatusFlags.Unsafe_SignalLevel | SpectralStatusFlags.Invalid_SignalLevel);
                         }
 
                         foreach (SpectralStatusFlags spectralStatusReason in temp.GetFlags().OfType<SpectralStatusFlags>().Where(sr => sr != 0))
@@ -417,7 +417,7 @@ namespace CALREFEN.Referencing
             // the unit's external refresh and deferment times as message arguments.
             if (referenceStatusFlags.HasFlag(ReferenceStatusFlags.Reference_TooOldExternalMin))
             {
-                LocalizableText reasonDescription = new LocalizableText(SpectralStatusFlags.TimeoutExternal.ToDescription(), unit.MaxRefreshTimeInSecondsForExternalReference, unit.DefermentPeriodForExternalReference);
+                LocalizableText reasonDescription = new LocalizableText(SpectralStatusFlags.Unsafe_ExternalReferenceTooOld.ToDescription(), unit.MaxRefreshTimeInSecondsForExternalReference, unit.DefermentPeriodForExternalReference);
                 // first is not reset afterwards because this is the last reason added.
                 reasons.Add(new LocalizableText(false, first ? "- {0} ({1})" : "{0} ({1})", reasonDescription, ResistanceOperationBehavior.ResistanceMeasurement.ToLocalizableText()));
             }
@@ -477,41 +477,41 @@ namespace CALREFEN.Referencing
             string description = flag.ToDescription();
             switch (flag)
             {
-                case SpectralStatusFlags.Timeout:
-                case SpectralStatusFlags.DarkTimeout:
+                case SpectralStatusFlags.Unsafe_BypassTooOld:
+                case SpectralStatusFlags.Unsafe_DarkMeasurementTooOld:
                     return new LocalizableText(description, unit.ReferenceVerification.MaxRefreshTimeInSecondsForInternalReference, unit.ReferenceVerification.DefermentPeriodForInternalReference);
-                case SpectralStatusFlags.TimeoutExternal:
+                case SpectralStatusFlags.Unsafe_ExternalReferenceTooOld:
                     return new LocalizableText(description, unit.ReferenceVerification.MaxRefreshTimeInSecondsForExternalReference, unit.ReferenceVerification.DefermentPeriodForExternalReference);
-                case SpectralStatusFlags.LampSwitch:
+                case SpectralStatusFlags.Unsafe_ExtendedSwitchTime:
                     // Takes the first continuous lamp found under the unit; a unit without one
                     // makes the next line throw.
                     SpectralContinuousLampBase lamp = unit.FindChildComponentsOfTypeRecursive<SpectralContinuousLampBase>().FirstOrDefault();
                     return new LocalizableText(description, lamp.LampSwitchExtendedDelay);
-                case SpectralStatusFlags.ChangeTooBig:
+                case SpectralStatusFlags.Unsafe_NettoTooLowAtMaximum:
                     return new LocalizableText(description, unit.ReferenceVerification.CriticalNettoSignalAtMaxLevelPercent);
-                case SpectralStatusFlags.CriticalNettoSignalInInterpolRange:
+                case SpectralStatusFlags.Unsafe_NettoTooLowInInterpolationRange:
                     return new LocalizableText(description, unit.ReferenceVerification.CriticalNettoSignalInInterpolRangeLevelPercent);
-                case SpectralStatusFlags.BigChange:
+                case SpectralStatusFlags.Unsafe_BlackLevel:
                     return new LocalizableText(description, unit.ReferenceVerification.CriticalBlackLevelPercent);
-                case SpectralStatusFlags.Dark:
+                case SpectralStatusFlags.Unsafe_DarkTooHigh:
                     return new LocalizableText(description, unit.ReferenceVerification.CriticalDarkLevelPercent);
-                case SpectralStatusFlags.Clipping:
+                case SpectralStatusFlags.Unsafe_SignalLevel:
                     return new LocalizableText(description, unit.ReferenceVerification.WarningMaxSignalLevelPercent, unit.ReferenceVerification.WarningMinSignalLevelPercent);
                 case SpectralStatusFlags.ClippingMax:
                     return new LocalizableText(description, unit.ReferenceVerification.WarningMaxSignalLevelPercent);
                 case SpectralStatusFlags.ClippingMin:
                     return new LocalizableText(description, unit.ReferenceVerification.WarningMinSignalLevelPercent);
-                case SpectralStatusFlags.Aliasing:
+                case SpectralStatusFlags.Invalid_SignalLevel:
                     return new LocalizableText(description, unit.ReferenceVerification.ErrorMaxSignalLevelPercent, unit.ReferenceVerification.ErrorMinSignalLevelPercent);
-                case SpectralStatusFlags.AliasingMax:
+                case SpectralStatusFlags.EnergyOverflow:
                     return new LocalizableText(description, unit.ReferenceVerification.ErrorMaxSignalLevelPercent);
-                case SpectralStatusFlags.AliasingMin:
+                case SpectralStatusFlags.InsufficientEnergy:
                     return new LocalizableText(description, unit.ReferenceVerification.ErrorMinSignalLevelPercent);
-                case SpectralStatusFlags.DeltaTemp:
+                case SpectralStatusFlags.Unsafe_TemperatureDrift:
                     return new LocalizableText(description, unit.ReferenceVerification.DeltaTemperatureInGrad);
-                case SpectralStatusFlags.CheckDistanceOutOfTolerance:
+                case SpectralStatusFlags.Invalid_DistanceOutOfRange:
                     return new LocalizableText(description, unit.ReferenceVerification.AllowedMinDistanceMm, unit.ReferenceVerification.AllowedMaxDistanceMm);
-                case SpectralStatusFlags.IntegTimeToBig:
+                case SpectralStatusFlags.Unsafe_IntegrationTimeTooHigh:
                     return new LocalizableText(description, unit.ReferenceVerification.CriticalIntegrationTime);
                 default:
                     return description.ToLocalizableText();

@@ -97,7 +97,7 @@ namespace CALREFEN.Referencing
 
                 // Measures with the reference integration times and averages, tagged with the
                 // given behaviour.
-                SetMeasurementParametersForExternalReference(SpectralOperationBehavior.ReferenceMeasurement);
+                SetMeasurementParametersForExternalReference(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour);
 
                 // Null means no channel type is ignored.
                 var channelTypesToIgnore = GetChannelTypesToIgnoreForSampleMeasurementTimeDeterminationForExternamMaximumReference();
@@ -135,7 +135,7 @@ namespace CALREFEN.Referencing
                 // Sample times are derived after the reference data exists. They are set with
                 // behaviour None so that the unit holds sample parameters, not reference ones.
                 var sampleModuleIntegrationTimes = DetermineIntegrationTimesForSampleMeasurement(channelTypesToIgnore);
-                sampleModuleIntegrationTimes.OperationBehaviour = SpectralOperationBehavior.None;
+                sampleModuleIntegrationTimes.OperationBehaviour = SpectralOperationBehavior.UnknownBehaviour;
                 SpectralMeasurementUnit.SetUnitParameter(sampleModuleIntegrationTimes);
 
                 // Single-beam reflection units with a fixed beam skip the extra dark, as do units
@@ -152,7 +152,7 @@ namespace CALREFEN.Referencing
                     // missing and no external minimum step will follow to take it, or whenever the
                     // unit's dark setting asks for it on the maximum measurement, even if no dark
                     // is missing.
-                    if (missingReferencesBehaviors.Contains(SpectralOperationBehavior.Dark) &&
+                    if (missingReferencesBehaviors.Contains(SpectralOperationBehavior.DarkMeasurementBehaviour) &&
                         (!ReferenceMeasurementType.HasFlag(ReferenceMeasurementType.ExternalMin) ||
                          !ExternalMinimumReferenceStep)
                         || SpectralMeasurementUnit.DarkOnExternalReferenceBehavior ==
@@ -168,7 +168,7 @@ namespace CALREFEN.Referencing
                 // can appear twice.
                 SpectralMeasurementUnit.CheckNormalizationCanBeDone(missingReferencesBehaviors, ModuleCompensationFlags.NormalizeAll, sampleModuleIntegrationTimes);
                 // Only a missing bright is an error; other gaps are informational.
-                if (missingReferencesBehaviors.Contains(SpectralOperationBehavior.Bright))
+                if (missingReferencesBehaviors.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour))
                 {
                     Logger.Error(GetLoggingCatecory(), "Missing behaviors after maximum reference: " + String.Join(",", missingReferencesBehaviors));
                 }
@@ -245,10 +245,10 @@ namespace CALREFEN.Referencing
             Logger.Information(GetLoggingCatecory(), String.Format("Performing dark measurement for {0} on {1} with parameters for sample measurement...", SpectralMeasurementUnit.Name, referenceMeasurementType), ForceLogging);
 
             // can't modify the map while iterating it...
-            var resultMap = new SpectralOperationResultMap(referenceMeasurementType) { [SpectralOperationBehavior.Dark] = ReferenceResultMap[referenceMeasurementType].GetAllModuleIdentifiers().ToList() };
+            var resultMap = new SpectralOperationResultMap(referenceMeasurementType) { [SpectralOperationBehavior.DarkMeasurementBehaviour] = ReferenceResultMap[referenceMeasurementType].GetAllModuleIdentifiers().ToList() };
             // Marks the dark so it is taken with the sample parameters rather than the reference
             // ones.
-            resultMap[SpectralOperationBehavior.Dark].WithSampleMeasurementParameters = true;
+            resultMap[SpectralOperationBehavior.DarkMeasurementBehaviour].WithSampleMeasurementParameters = true;
 
             MeasureSpectralOperationBehaviorsInResultMap(referenceMeasurementType, null, cancellationToken, contextFlags, resultMap);
         }
@@ -304,7 +304,7 @@ namespace CALREFEN.Referencing
                 cancellationToken.ThrowIfCancellationRequested();
 
                 var sampleModuleIntegrationTimes = DetermineIntegrationTimesForSampleMeasurement();
-                sampleModuleIntegrationTimes.OperationBehaviour = SpectralOperationBehavior.None;
+                sampleModuleIntegrationTimes.OperationBehaviour = SpectralOperationBehavior.UnknownBehaviour;
                 SpectralMeasurementUnit.SetUnitParameter(sampleModuleIntegrationTimes);
 
                 var missingReferencesBehaviors = new List<SpectralOperationBehavior>();
@@ -318,7 +318,7 @@ namespace CALREFEN.Referencing
 
                     // Unlike the maximum step, a missing dark here is always measured, because no
                     // later step would supply it.
-                    if (missingReferencesBehaviors.Contains(SpectralOperationBehavior.Dark)
+                    if (missingReferencesBehaviors.Contains(SpectralOperationBehavior.DarkMeasurementBehaviour)
                         || SpectralMeasurementUnit.DarkOnExternalReferenceBehavior == Driver.DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurement
                         || SpectralMeasurementUnit.DarkOnExternalReferenceBehavior == Driver.DarkOnExternalReferenceBehavior.OnExternalMinimumMeasurementAndOnExternalMaximumMeasurement)
                     {
@@ -363,7 +363,7 @@ namespace CALREFEN.Referencing
             // The minimum reference is supported unless the unit both offers background
             // measurement and ignores the minimum reference for normalization. A null unit never
             // supports it.
-            return !measurementUnit.AvailableOperationBehavior.Contains(SpectralOperationBehavior.BackgroundMeasurement)
+            return !measurementUnit.AvailableOperationBehavior.Contains(SpectralOperationBehavior.DarkMeasurementBehaviour)
                    || !measurementUnit.IgnoresMinimumReferenceForNormalization;
         }
 
@@ -391,7 +391,7 @@ namespace CALREFEN.Referencing
                 cancellationToken.ThrowIfCancellationRequested();
                 // Only mandatory bright results drive the exposure search. Optional brights and
                 // other behaviours keep their current times.
-                if (kvp.Key == SpectralOperationBehavior.Bright && !kvp.Value.Optional)
+                if (kvp.Key == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour && !kvp.Value.Optional)
                 {
                     // Distinct makes each channel type get adjusted once, however many modules
                     // share it.

@@ -149,7 +149,7 @@ namespace CALREFEN.Referencing
 				if (CreateInterlinkedReferenceSpectra)
 				{
 					this.SpectralMeasurementUnit.RequestedCompensationsForReferences |=
-						ModuleCompensationFlags.RequireInterlinkedMeasurement;
+						ModuleCompensationFlags.Interlink;
 				}
 
 				// Results is recreated on every prepare. The overloads that read it without an
@@ -269,7 +269,7 @@ namespace CALREFEN.Referencing
 				// Temperatures of the last internal reference are refreshed when an internal
 				// reference was requested, or when the map for the requested type includes a dark
 				// or last-internal measurement.
-				if ((referenceMeasurementType & ReferenceMeasurementType.Internal) == ReferenceMeasurementType.Internal || measTypesToStateFlags.Contains(SpectralOperationBehavior.DarkMeasurement) || measTypesToStateFlags.Contains(SpectralOperationBehavior.LastInternalReference))
+				if ((referenceMeasurementType & ReferenceMeasurementType.Internal) == ReferenceMeasurementType.Internal || measTypesToStateFlags.Contains(SpectralOperationBehavior.DarkMeasurementBehaviour) || measTypesToStateFlags.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern))
 				{
 					((IInternalReferenceMeasurementRefreshTemperatures) this.SpectralMeasurementUnit)?.RefreshTemperaturesOfLastInternalRef();
 				}
@@ -422,10 +422,10 @@ namespace CALREFEN.Referencing
 				{
 					if (referenceMeasurementType.HasFlag(ReferenceMeasurementType.ExternalMax))
 					{
-						bool hasMaxReference = this.ReferenceResultMap[ReferenceMeasurementType.ExternalMax].ContainsKey(SpectralOperationBehavior.DarkMeasurement);
+						bool hasMaxReference = this.ReferenceResultMap[ReferenceMeasurementType.ExternalMax].ContainsKey(SpectralOperationBehavior.DarkMeasurementBehaviour);
 						if (!hasMaxReference && referenceMeasurementType.HasFlag(ReferenceMeasurementType.ExternalMin))
 						{
-							hasMaxReference = this.ReferenceResultMap[ReferenceMeasurementType.ExternalMin].ContainsKey(SpectralOperationBehavior.DarkMeasurement);
+							hasMaxReference = this.ReferenceResultMap[ReferenceMeasurementType.ExternalMin].ContainsKey(SpectralOperationBehavior.DarkMeasurementBehaviour);
 						}
 
 						// When neither the max nor the min map holds a dark measurement on a
@@ -453,11 +453,11 @@ namespace CALREFEN.Referencing
 						referenceStatusices, detailedReferenceStatusFlags.ReferenceFlags.GetValueOrDefault(),
 						detailedReferenceStatusFlags.UnsafeFlags, detailedReferenceStatusFlags.InvalidFlags,
 						measurementUnitBase?.CheckNormalizationCanBeDone(null,
-							ModuleCompensationFlags.ApplyWhiteCompensation |
-							ModuleCompensationFlags.ApplyDarkCompensation |
-							ModuleCompensationFlags.ApplyProbeStateNormalization |
-							ModuleCompensationFlags.DividedError |
-							ModuleCompensationFlags.ApplyBlackSampleCopy,
+							ModuleCompensationFlags.White |
+							ModuleCompensationFlags.NettoSignal |
+							ModuleCompensationFlags.Normalized |
+							ModuleCompensationFlags.RelativePower |
+							ModuleCompensationFlags.Black,
 							unitParameter)
 					);
 					result.CopySampleMeasurementParametersFrom(this.SpectralMeasurementUnit);
@@ -517,7 +517,7 @@ namespace CALREFEN.Referencing
 
 				// With interlinked spectra, only spectra already compensated are turned into
 				// results.
-				if (this.CreateInterlinkedReferenceSpectra && !spectralChannelData.Data.ExtendedInfo.ExecutionStep.HasFlag(ModuleCompensationFlags.CompensationsWereApplied))
+				if (this.CreateInterlinkedReferenceSpectra && !spectralChannelData.Data.ExtendedInfo.ExecutionStep.HasFlag(ModuleCompensationFlags.Interlink))
 					continue;
 
 				var referenceResultKey = new ReferenceResultKey(this.CreateInterlinkedReferenceSpectra, this.SpectralMeasurementUnit.Name,
@@ -674,14 +674,14 @@ namespace CALREFEN.Referencing
 			}
 
 			// Internal non-dark results are named by channel type only.
-			if (spectralMeasurementChannelType == SpectralMeasurementChannelType.Internal &&
-				spectralOperationBehavior != SpectralOperationBehavior.DarkMeasurement)
+			if (spectralMeasurementChannelType == SpectralMeasurementChannelType.Bypass &&
+				spectralOperationBehavior != SpectralOperationBehavior.DarkMeasurementBehaviour)
 			{
 				return new LocalizableText(false, "{0} - {1} {2}",
 					this.MeasurementUnit.Name, typeDescriptor, measurementTypeSuffix);
 			}
 
-			if (spectralOperationBehavior == SpectralOperationBehavior.DarkMeasurement)
+			if (spectralOperationBehavior == SpectralOperationBehavior.DarkMeasurementBehaviour)
 			{
 				return new LocalizableText(
 					false, "{0} - {1} {2} {3}",
@@ -708,8 +708,8 @@ namespace CALREFEN.Referencing
 
 			if (withSampleMeasurementParameters)
 			{
-				if (spectralOperationBehavior == SpectralOperationBehavior.DarkMeasurement ||
-				    spectralChannelType == SpectralMeasurementChannelType.Internal)
+				if (spectralOperationBehavior == SpectralOperationBehavior.DarkMeasurementBehaviour ||
+				    spectralChannelType == SpectralMeasurementChannelType.Bypass)
 				{
 					return new LocalizableText(
 						true,
@@ -718,8 +718,8 @@ namespace CALREFEN.Referencing
 				}
 			}
 
-			if (spectralOperationBehavior == SpectralOperationBehavior.DarkMeasurement ||
-				spectralChannelType == SpectralMeasurementChannelType.Internal)
+			if (spectralOperationBehavior == SpectralOperationBehavior.DarkMeasurementBehaviour ||
+				spectralChannelType == SpectralMeasurementChannelType.Bypass)
 			{
 				return new LocalizableText(
 					true,
@@ -741,7 +741,7 @@ namespace CALREFEN.Referencing
 				case SpectralMeasurementChannelType.Transmission:
 					return "Transmission".ToLocalizableText();
 
-				case SpectralMeasurementChannelType.Internal:
+				case SpectralMeasurementChannelType.Bypass:
 					return "internal".ToLocalizableText();
 
 				case SpectralMeasurementChannelType.Unspecified:
@@ -757,25 +757,25 @@ namespace CALREFEN.Referencing
 			SpectralMeasurementChannelType spectralChannelType)
 		{
 			// On the internal channel a lower reference is labelled White, not Black.
-			if (spectralChannelType == SpectralMeasurementChannelType.Internal &&
-				spectralOperationBehavior == SpectralOperationBehavior.LowerReference)
+			if (spectralChannelType == SpectralMeasurementChannelType.Bypass &&
+				spectralOperationBehavior == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
 			{
 				return "White".ToLocalizableText();
 			}
 
 			switch (spectralOperationBehavior)
 			{
-				case SpectralOperationBehavior.DarkMeasurement:
+				case SpectralOperationBehavior.DarkMeasurementBehaviour:
 					return "DarkUc".ToLocalizableText();
 
-				case SpectralOperationBehavior.UpperReference:
-				case SpectralOperationBehavior.LastInternalReference:
+				case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour:
+				case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern:
 					return "White".ToLocalizableText();
 
-				case SpectralOperationBehavior.LowerReference:
+				case SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour:
 					return "Black".ToLocalizableText();
 
-				case SpectralOperationBehavior.Sample:
+				case SpectralOperationBehavior.SampleMeasurementBehaviour:
 					return "Sample".ToLocalizableText();
 
 				default:
@@ -796,27 +796,27 @@ namespace CALREFEN.Referencing
 			// measuring then rates only what this run will replace.
 			if ((referenceMeasurementType & ReferenceMeasurementType.Internal) == ReferenceMeasurementType.Undefined)
 			{
-				if (measTypesToStateFlags.Contains(SpectralOperationBehavior.DarkMeasurement))
+				if (measTypesToStateFlags.Contains(SpectralOperationBehavior.DarkMeasurementBehaviour))
 				{
-					measTypesToStateFlags.Remove(SpectralOperationBehavior.DarkMeasurement);
+					measTypesToStateFlags.Remove(SpectralOperationBehavior.DarkMeasurementBehaviour);
 				}
-				if (measTypesToStateFlags.Contains(SpectralOperationBehavior.LastInternalReference))
+				if (measTypesToStateFlags.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern))
 				{
-					measTypesToStateFlags.Remove(SpectralOperationBehavior.LastInternalReference);
+					measTypesToStateFlags.Remove(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern);
 				}
 			}
 			if ((referenceMeasurementType & ReferenceMeasurementType.ExternalMax) == ReferenceMeasurementType.Undefined)
 			{
-				if (measTypesToStateFlags.Contains(SpectralOperationBehavior.UpperReference))
+				if (measTypesToStateFlags.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour))
 				{
-					measTypesToStateFlags.Remove(SpectralOperationBehavior.UpperReference);
+					measTypesToStateFlags.Remove(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour);
 				}
 			}
 			if ((referenceMeasurementType & ReferenceMeasurementType.ExternalMin) == ReferenceMeasurementType.Undefined)
 			{
-				if (measTypesToStateFlags.Contains(SpectralOperationBehavior.LowerReference))
+				if (measTypesToStateFlags.Contains(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour))
 				{
-					measTypesToStateFlags.Remove(SpectralOperationBehavior.LowerReference);
+					measTypesToStateFlags.Remove(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour);
 				}
 			}
 
@@ -857,7 +857,7 @@ namespace CALREFEN.Referencing
 		{
 			// A dark measurement needs the lamp off or shuttered. The matching action after the
 			// measurement turns it back on.
-			if (operationBehaviour == SpectralOperationBehavior.DarkMeasurement)
+			if (operationBehaviour == SpectralOperationBehavior.DarkMeasurementBehaviour)
 			{
 				ReferenceConditionProvider.WaitForLampOffOrShuttered(measurementUnit, cancellationToken, contextFlags);
 			}
@@ -867,7 +867,7 @@ namespace CALREFEN.Referencing
 			ReferenceMeasurementType referenceMeasurementType, SpectralOperationBehavior operationBehaviour,
 			ReferencingServiceExecutionContextFlags contextFlags, CancellationToken cancellationToken)
 		{
-			if (operationBehaviour == SpectralOperationBehavior.DarkMeasurement)
+			if (operationBehaviour == SpectralOperationBehavior.DarkMeasurementBehaviour)
 			{
 				ReferenceConditionProvider.WaitForLampOnOrUnshuttered(measurementUnit, cancellationToken, contextFlags);
 			}
@@ -906,7 +906,7 @@ namespace CALREFEN.Referencing
 
 				// An optional non-dark behaviour is skipped when its reference is neither missing
 				// nor past a duration or distance timeout.
-				if (operationBehaviour.Key != SpectralOperationBehavior.DarkMeasurement
+				if (operationBehaviour.Key != SpectralOperationBehavior.DarkMeasurementBehaviour
 					&& !missingReferences.Contains(operationBehaviour.Key)
 					&& !outFlagsDurationTimeoutExceeded.Contains(operationBehaviour.Key)
 					&& !outFlagsDistanceTimeoutExceeded.Contains(operationBehaviour.Key)
@@ -921,7 +921,7 @@ namespace CALREFEN.Referencing
 				// deferred only when the run includes ExternalMin and the min map also measures
 				// dark.
 				bool dependOnMinReference =
-					operationBehaviour.Key == SpectralOperationBehavior.DarkMeasurement
+					operationBehaviour.Key == SpectralOperationBehavior.DarkMeasurementBehaviour
 					&& this.ReferenceResultMap.ContainsKey(ReferenceMeasurementType.ExternalMin)
 					&& this.ReferenceResultMap[ReferenceMeasurementType.ExternalMin].ContainsKey(operationBehaviour.Key)
 					&& referenceMeasurementType.HasFlag(ReferenceMeasurementType.ExternalMax)
@@ -937,15 +937,15 @@ namespace CALREFEN.Referencing
 
 				// An optional dark that is neither missing nor timed out is skipped, unless some
 				// timeout flag reports reflected light out of range.
-				if (operationBehaviour.Key == SpectralOperationBehavior.DarkMeasurement
+				if (operationBehaviour.Key == SpectralOperationBehavior.DarkMeasurementBehaviour
 					&& isOptional
 					&& !missingReferences.Contains(operationBehaviour.Key)
 					&& !outFlagsDurationTimeoutExceeded.Contains(operationBehaviour.Key)
 					&& !outFlagsDistanceTimeoutExceeded.Contains(operationBehaviour.Key))
 				{
-					if (!outFlagsDurationTimeoutExceeded.Any(bh => bh.Value.HasFlag(SpectralStatusFlags.ReflectedLightOutOfRange)))
+					if (!outFlagsDurationTimeoutExceeded.Any(bh => bh.Value.HasFlag(SpectralStatusFlags.Invalid_DistanceOutOfRange)))
 					{
-						if (!outFlagsDistanceTimeoutExceeded.Any(bh => bh.Value.HasFlag(SpectralStatusFlags.ReflectedLightOutOfRange)))
+						if (!outFlagsDistanceTimeoutExceeded.Any(bh => bh.Value.HasFlag(SpectralStatusFlags.Invalid_DistanceOutOfRange)))
 						{
 							Logger.Information(GetLoggingCatecory(),
 								"Skipping optional dark measurement!");
@@ -968,7 +968,7 @@ namespace CALREFEN.Referencing
 				// For the last internal reference, integration times are determined again. After a
 				// data service error the device is reset and one more attempt is made. A second
 				// failure propagates to the caller.
-				if (this.SpectralMeasurementUnit.OperationBehaviour == SpectralOperationBehavior.LastInternalReference)
+				if (this.SpectralMeasurementUnit.OperationBehaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
 				{
 					try
 					{
@@ -1003,7 +1003,7 @@ namespace CALREFEN.Referencing
 				{
 					// For external runs, only the dark measurement's module parameters are
 					// overwritten. Other behaviours keep what the unit already holds.
-					if (this.SpectralMeasurementUnit.OperationBehaviour == SpectralOperationBehavior.DarkMeasurement)
+					if (this.SpectralMeasurementUnit.OperationBehaviour == SpectralOperationBehavior.DarkMeasurementBehaviour)
 					{
 						for (var index = 0; index < unitParameter.ModuleParameters.Count; index++)
 						{
@@ -1105,7 +1105,7 @@ namespace CALREFEN.Referencing
 			if (referenceMeasurementType == ReferenceMeasurementType.ExternalMax ||
 				referenceMeasurementType == ReferenceMeasurementType.Internal)
 			{
-				if (this.SpectralMeasurementUnit.OperationBehaviour == SpectralOperationBehavior.LastInternalReference)
+				if (this.SpectralMeasurementUnit.OperationBehaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
 				{
 					// The target is the middle of the warning band as a fraction, and the
 					// tolerance is half its width. For example, max 90 and min 70 give a desired
@@ -1115,13 +1115,13 @@ namespace CALREFEN.Referencing
 					var tolSignalLevelIn = (this.SpectralMeasurementUnit.ReferenceVerification.WarningMaxSignalLevelPercent -
 											this.SpectralMeasurementUnit.ReferenceVerification.WarningMinSignalLevelPercent) / 200.0;
 					Logger.Information(this.GetLoggingCatecory(),
-						$"Adjusting sequential bypass integration time for {this.SpectralMeasurementUnit.Name} ({SpectralMeasurementChannelType.Internal})...");
+						$"Adjusting sequential bypass integration time for {this.SpectralMeasurementUnit.Name} ({SpectralMeasurementChannelType.Bypass})...");
 					var needSampleMeasurement =
 						this.SpectralMeasurementUnit.HasValuesForOrDoNotNeedAny4SampleMeasurement(
-							this.SpectralMeasurementUnit.OperationBehaviour, ModuleCompensationFlags.BeforeCompensation);
+							this.SpectralMeasurementUnit.OperationBehaviour, ModuleCompensationFlags.None);
 					var oldIntegrationTimes = this.SpectralMeasurementUnit.SpectrumSources.ToDictionary(x => x, x => x.IntegrationTimeMs);
 					this.SpectralMeasurementUnit.DetermineIntegrationTime(
-						SpectralMeasurementChannelType.Internal,
+						SpectralMeasurementChannelType.Bypass,
 						desiSignalLevelIn,
 						tolSignalLevelIn,
 						-1,
@@ -1132,7 +1132,7 @@ namespace CALREFEN.Referencing
 					var unitParameter = this.SpectralMeasurementUnit.GetUnitParameter().ToSpectralUnitParameter().AdjustIntegrationTimesOfDependentModules();
 					for (int i = 0; i < unitParameter.ModuleParameters.Count; ++i)
 					{
-						if (unitParameter.ModuleParameters[i].ModuleType == SpectralMeasurementChannelType.Internal)
+						if (unitParameter.ModuleParameters[i].ModuleType == SpectralMeasurementChannelType.Bypass)
 						{
 							// The integration times just determined for internal modules become
 							// their reference integration times.

@@ -187,143 +187,14 @@ namespace CALREFEN.Common.Constants
     [LocalizedDescription("Unknown")]
     [XmlEnum("UnknownBehaviour")]
     UnknownBehaviour,
-    // Names callers use for the members above.
-    [LocalizedDescription("Sample")]
-    SampleMeasurement = SampleMeasurementBehaviour,
-    [LocalizedDescription("Dark or internal minimum reference")]
-    DarkMeasurement = DarkMeasurementBehaviour,
-    [LocalizedDescription("External minimum reference")]
-    MinimumReferenceMeasurement = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    MaximumReferenceMeasurement = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("Sample")]
-    Sample = SampleMeasurementBehaviour,
-    [LocalizedDescription("Sample")]
-    Measurement = SampleMeasurementBehaviour,
-    [LocalizedDescription("Sample")]
-    MeasurementOnly = SampleMeasurementBehaviour,
-    [LocalizedDescription("Sample")]
-    Default = SampleMeasurementBehaviour,
-    [LocalizedDescription("Sample")]
-    MEASURE_DEFAULT = SampleMeasurementBehaviour,
-    [LocalizedDescription("Dark or internal minimum reference")]
-    Dark = DarkMeasurementBehaviour,
-    [LocalizedDescription("Dark or internal minimum reference")]
-    DarkSpectrum = DarkMeasurementBehaviour,
-    [LocalizedDescription("Dark or internal minimum reference")]
-    DarkTimeLast = DarkMeasurementBehaviour,
-    [LocalizedDescription("Dark or internal minimum reference")]
-    DarkValue = DarkMeasurementBehaviour,
-    [LocalizedDescription("Dark or internal minimum reference")]
-    IntegTimeDefault = DarkMeasurementBehaviour,
-    [LocalizedDescription("Dark or internal minimum reference")]
-    MEASURE_DARK = DarkMeasurementBehaviour,
-    [LocalizedDescription("External minimum reference")]
-    MinimumReference = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External minimum reference")]
-    MinRef = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External minimum reference")]
-    ExtMinRef = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External minimum reference")]
-    ExternalMinimum = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External minimum reference")]
-    ExternalMinimumReference = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External minimum reference")]
-    ExternalIncludingReference = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External minimum reference")]
-    USE_CURRENT_DARK_REFERENCE = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External minimum reference")]
-    FieldVerification = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External minimum reference")]
-    Min = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External minimum reference")]
-    LowerReference = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External minimum reference")]
-    BlackReference = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External minimum reference")]
-    Black = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    MaximumReference = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    ExtMaxRef = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    ExternalMaximum = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    ExternalMaximumReference = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    ExtRef = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    ExternalExcludingReference = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    USE_CURRENT_WHITE_REFERENCE = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    WavelengthVerification = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    Max = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    UpperReference = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    WhiteReference = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    White = MaximumReferenceMeasurementBehaviour,
-    // The internal maximum reference is the one measured over the bypass.
-    [LocalizedDescription("Internal maximum reference")]
-    MaxRef = MaximumReferenceMeasurementBehaviourIntern,
-    [LocalizedDescription("Internal maximum reference")]
-    InternalMaximum = MaximumReferenceMeasurementBehaviourIntern,
-    [LocalizedDescription("Internal maximum reference")]
-    InternalReferenceMax = MaximumReferenceMeasurementBehaviourIntern,
-    [LocalizedDescription("Internal maximum reference")]
-    InternalReference = MaximumReferenceMeasurementBehaviourIntern,
-    [LocalizedDescription("Internal maximum reference")]
-    LastInternalReference = MaximumReferenceMeasurementBehaviourIntern,
-    [LocalizedDescription("Internal maximum reference")]
-    USE_CURRENT_INTENSITY = MaximumReferenceMeasurementBehaviourIntern,
-    [LocalizedDescription("Internal maximum reference")]
-    IntegTimeMaximum = MaximumReferenceMeasurementBehaviourIntern,
-    [LocalizedDescription("Internal maximum reference")]
-    InternalExcludingReference = MaximumReferenceMeasurementBehaviourIntern,
-    [LocalizedDescription("Internal maximum reference")]
-    Intern = MaximumReferenceMeasurementBehaviourIntern,
-    [LocalizedDescription("Unknown")]
-    Unknown = UnknownBehaviour,
-    [LocalizedDescription("Unknown")]
-    None = UnknownBehaviour,
-    [LocalizedDescription("Unknown")]
-    NONE = UnknownBehaviour,
-    [LocalizedDescription("Unknown")]
-    Nothing = UnknownBehaviour,
-    [LocalizedDescription("Unknown")]
-    Empty = UnknownBehaviour,
-    // The Centaurus multiplexers give the measuring beam (the external maximum) and the external
-    // reference port channels of their own, so the external reference is the external minimum.
-    [LocalizedDescription("External minimum reference")]
-    ExternalReference = MinimumReferenceMeasurementBehaviour,
     // Behaviours of their own: explicit numbers from 10 on, so that none meets a member above.
-    // The five behaviours a spectrum source offers (SpectralSpectrumSource) are the five above:
-    // ambient light is the external minimum, the measuring beam the external maximum and the
-    // reference the internal maximum reference.
-    Reference = MaximumReferenceMeasurementBehaviourIntern,
-    // The single shots the reference maps take: the integration time shot on the external maximum,
-    // the one on the external minimum, the chopped shot over the reference beam (the internal
-    // maximum reference, whose integration time the sequential double beam adapts), and the inline
-    // shot: the dark, i.e. the internal minimum reference, which the internal referencing repeats
-    // and which the maps mark optional unless the dark is to be measured on the external reference.
-    SingleShot = MaximumReferenceMeasurementBehaviour,
-    SingleShotInline = DarkMeasurementBehaviour,
-    SingleShotChopper = MaximumReferenceMeasurementBehaviourIntern,
-    SingleShotMinimum = MinimumReferenceMeasurementBehaviour,
     SingleBeam = 15,
     SequentialDoubleBeam = 16,
     DoubleBeamTransmission = 17,
     DoubleBeamReflection = 18,
-    [LocalizedDescription("Dark or internal minimum reference")]
-    BackgroundMeasurement = DarkMeasurementBehaviour,
     BackgroundReference = 20,
-    AmbientLight = MinimumReferenceMeasurementBehaviour,
     BypassReference = 22,
     InternalReferenceDynamic = 23,
-    MeasuringBeam = MaximumReferenceMeasurementBehaviour,
     NativeSample = 25,
     Transmission = 26,
     Reflection = 27,
@@ -341,16 +212,6 @@ namespace CALREFEN.Common.Constants
     MinMaxSequential = 39,
     InterpolatedResult = 40,
     MergeSpectrumSources = 41,
-    // The referencing maps and ReferencingServiceHelper name the four references so.
-    [LocalizedDescription("External maximum reference")]
-    MeasureMaximumSignal = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External minimum reference")]
-    NormalizeToDark = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("Internal maximum reference")]
-    NormalizeToDesiredInt = MaximumReferenceMeasurementBehaviourIntern,
-    // The external maximum reference step measures under this name: the reference averages apply
-    // and the merged reference file takes it as the external maximum set.
-    ReferenceMeasurement = MaximumReferenceMeasurementBehaviour,
     ReferenceVerification = 46,
     ReferenceRfb = 49,
     Rfb = 50,
@@ -368,8 +229,6 @@ namespace CALREFEN.Common.Constants
     WhiteMeasurement = 67,
     RefAdjustMeasurement = 68,
     MeasureReflectionReference = 69,
-    [LocalizedDescription("External maximum reference")]
-    Bright = MaximumReferenceMeasurementBehaviour,
     NonDestructive = 71,
     ReflectionMeasurementUnit = 72,
     OpticalDensityMeasurementUnit = 73,
@@ -393,57 +252,6 @@ namespace CALREFEN.Common.Constants
     source_sample_simultaneous = 91,
     All = 92,
     Continuous = 93,
-    // Other spellings callers use for the members above.
-    Reflective = Reflection,
-    Trasmissive = Transmission,
-    [LocalizedDescription("Internal maximum reference")]
-    BYPASS = MaximumReferenceMeasurementBehaviourIntern,
-    BypassMeasurement = BypassReference,
-    // Names the test programs use for the members above.
-    [LocalizedDescription("Sample")]
-    Average = SampleMeasurementBehaviour,
-    [LocalizedDescription("Sample")]
-    Regular = SampleMeasurementBehaviour,
-    [LocalizedDescription("Sample")]
-    FullMeasurement = SampleMeasurementBehaviour,
-    [LocalizedDescription("Sample")]
-    ExecuteMeasurement = SampleMeasurementBehaviour,
-    ExecuteMeasurementBypass = BypassReference,
-    ExecuteReferenceAndMeasurement = MeasurementAndReference,
-    ExecuteReferenceOnly = ReferenceOnly,
-    Compensate = COMPENSATED,
-    [LocalizedDescription("Dark or internal minimum reference")]
-    NoiseDark = DarkMeasurementBehaviour,
-    [LocalizedDescription("External minimum reference")]
-    MinValue = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    MaxValue = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("Internal maximum reference")]
-    InternMax = MaximumReferenceMeasurementBehaviourIntern,
-    [LocalizedDescription("Internal maximum reference")]
-    InternalReflectionReference = MaximumReferenceMeasurementBehaviourIntern,
-    // Names the MCS600 and Tec5 drivers use for the members above.
-    [LocalizedDescription("Sample")]
-    Measure = SampleMeasurementBehaviour,
-    [LocalizedDescription("Sample")]
-    SpectralMeasurement = SampleMeasurementBehaviour,
-    [LocalizedDescription("Internal maximum reference")]
-    StandardReference = MaximumReferenceMeasurementBehaviourIntern,
-    [LocalizedDescription("Dark or internal minimum reference")]
-    DarkReference = DarkMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    LightReference = MaximumReferenceMeasurementBehaviour,
-    // Names the referencing control uses for the reference passes.
-    [LocalizedDescription("External minimum reference")]
-    PerformBlackReference = MinimumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    PerformBlankReference = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("External maximum reference")]
-    PerformExternalReference = MaximumReferenceMeasurementBehaviour,
-    [LocalizedDescription("Internal maximum reference")]
-    PerformInternalReference = MaximumReferenceMeasurementBehaviourIntern,
-    [LocalizedDescription("Sample")]
-    Raw = SampleMeasurementBehaviour,
   }
 
   /// <summary>
@@ -668,183 +476,8 @@ namespace CALREFEN.Common.Constants
     [Description(@"Manipulated")]
     Manipulated = 0x100000000,
 
-    // Names callers use for the flags above.
-    [Description("None")]
-    Undefined = None,
-    [Description("None")]
-    Valid = None,
-    [Description("None")]
-    NoIssue = None,
-    [Description("None")]
-    OperationSuccess = None,
-    [Description("None")]
-    EnergyMaximumOk = None,
-    [Description("None")]
-    AtPort = None,
-    [Description("IsSimulated")]
-    Simulated = IsSimulated,
-    // The wave trace check reports its result under these two names.
-    [Description("Unsafe_wave trace")]
-    IsUnsafe = Unsafe_WaveTrace,
-    [Description("Invalid_wave trace")]
-    IsInvalid = Invalid_WaveTrace,
-    [Description(@"Unsafe_raw signal in warning range{0}{1}")]
-    Clipping = Unsafe_SignalLevel,
-    [Description(@"Invalid_raw signal in error range{0}{1}")]
-    Aliasing = Invalid_SignalLevel,
-    [Description(@"Invalid_signal overflow")]
-    AliasingMax = EnergyOverflow,
-    [Description(@"Invalid_signal underflow")]
-    AliasingMin = InsufficientEnergy,
-    [Description(@"Invalid_signal overflow")]
-    InvalidTooMuchSignalLevel = EnergyOverflow,
-    [Description(@"Invalid_signal underflow")]
-    InvalidTooWeakSignalLevel = InsufficientEnergy,
-    [Description(@"Invalid_raw signal in error range{0}{1}")]
-    BelowErrorMinSignalLevel = Invalid_SignalLevel,
-    [Description(@"Invalid_signal overflow")]
-    OperationModeClear = EnergyOverflow,
-    [Description(@"Invalid_signal underflow")]
-    OperationModeDark = InsufficientEnergy,
-    [Description(@"Invalid_signal overflow")]
-    ReferenceMeasurementSaturated = EnergyOverflow,
-    [Description(@"Unsafe_raw signal above warning level{0}")]
-    UnsafeTooMuchSignalLevel = ClippingMax,
-    [Description(@"Unsafe_raw signal below warning level{0}")]
-    UnsafeTooWeakSignalLevel = ClippingMin,
-    [Description(@"Unsafe_raw signal in warning range{0}{1}")]
-    BelowWarningMinSignalLevel = Unsafe_SignalLevel,
-    [Description(@"Edge detected")]
-    Detected = EdgeDetected,
-    [Description(@"Gap detected")]
-    NoPlate = GapDetected,
-    [Description(@"Gap detected")]
-    WarningPlateNotPresent = GapDetected,
-    [Description(@"Unsafe_general")]
-    WarningPlateMovedInBetween = Unsafe_General,
-    [Description(@"Unsafe_within stabilization time{0}")]
-    LampSwitch = Unsafe_ExtendedSwitchTime,
-    [Description(@"Unsafe_within stabilization time{0}")]
-    UnsafeLampSwitchTime = Unsafe_ExtendedSwitchTime,
-    [Description(@"Unsafe_bypass too old{0}{1}")]
-    Timeout = Unsafe_BypassTooOld,
-    [Description(@"Unsafe_dark measurement mistimed{0}{1}")]
-    UnsafeMaxRefreshTimeInternal = Unsafe_DarkMeasurementTooOld,
-    [Description(@"Unsafe_bypass too old{0}{1}")]
-    UnsafeMaxRefreshTimeInternalRef = Unsafe_BypassTooOld,
-    [Description(@"Unsafe_black level too high{0}")]
-    BigChange = Unsafe_BlackLevel,
-    [Description(@"Unsafe_black level too high{0}")]
-    ReferenceBlackUnsafe = Unsafe_BlackLevel,
-    [Description(@"Unsafe_black level too high{0}")]
-    Unsafe_BlackValue_NegativeToHigh = Unsafe_BlackLevel,
-    [Description(@"Unsafe_net signal too low at maximum{0}")]
-    ChangeTooBig = Unsafe_NettoTooLowAtMaximum,
-    [Description(@"Unsafe_net signal too low at maximum{0}")]
-    UnsafeCriticalNettoSignalLevelMax = Unsafe_NettoTooLowAtMaximum,
-    [Description(@"Unsafe_integration time too high{0}")]
-    IntegTimeToBig = Unsafe_IntegrationTimeTooHigh,
-    [Description(@"Unsafe_integration time too high{0}")]
-    UnsafeIntegrationTime = Unsafe_IntegrationTimeTooHigh,
-    [Description(@"Unsafe_dark signal too high{0}")]
-    Dark = Unsafe_DarkTooHigh,
-    [Description(@"Unsafe_dark signal too high{0}")]
-    UnsafeCriticalDarkLevel = Unsafe_DarkTooHigh,
-    [Description(@"Unsafe_temperature changed{0}")]
-    DeltaTemp = Unsafe_TemperatureDrift,
-    [Description(@"Unsafe_temperature changed{0}")]
-    InvalidExceedsTempDeviation = Unsafe_TemperatureDrift,
-    [Description(@"Unsafe_temperature changed{0}")]
-    ReferenceVerificationRequired_InternalMaximumReference_DeltaTemperature = Unsafe_TemperatureDrift,
-    [Description(@"Unsafe_external reference too old{0}{1}")]
-    TimeoutExternal = Unsafe_ExternalReferenceTooOld,
-    [Description(@"Unsafe_external reference too old{0}{1}")]
-    UnsafeMaxRefreshTimeExternal = Unsafe_ExternalReferenceTooOld,
-    [Description(@"Unsafe_external reference too old{0}{1}")]
-    Unsafe_Timestamp_TooOld = Unsafe_ExternalReferenceTooOld,
-    [Description(@"Unsafe_external reference too old{0}{1}")]
-    Unsafe_Apertura_TooOld = Unsafe_ExternalReferenceTooOld,
-    [Description(@"Unsafe_dark measurement mistimed{0}{1}")]
-    DarkTimeout = Unsafe_DarkMeasurementTooOld,
-    [Description(@"Unsafe_dark measurement mistimed{0}{1}")]
-    UnsafeMaxRefreshTimeInternalDark = Unsafe_DarkMeasurementTooOld,
-    [Description(@"Unsafe_bypass too old{0}{1}")]
-    Unsafe_BlackApertura_TooOld = Unsafe_BypassTooOld,
-    [Description("Invalid_out of distance range{0}{1}")]
-    CheckDistanceOutOfTolerance = Invalid_DistanceOutOfRange,
-    [Description("Invalid_out of distance range{0}{1}")]
-    MeasurementDistanceInvalid = Invalid_DistanceOutOfRange,
-    [Description("Invalid_out of distance range{0}{1}")]
-    ReflectedLightOutOfRange = Invalid_DistanceOutOfRange,
-    [Description(@"Unsafe_net signal too low in interpolation range{0}")]
-    CriticalNettoSignalInInterpolRange = Unsafe_NettoTooLowInInterpolationRange,
-    [Description(@"Unsafe_net signal too low in interpolation range{0}")]
-    Unsafe_InterpolRef_NotSafe = Unsafe_NettoTooLowInInterpolationRange,
-    [Description(@"Unsafe_net signal too low in interpolation range{0}")]
-    Compensation_Interpolation_Unsafe_NegativeNetto = Unsafe_NettoTooLowInInterpolationRange,
-    [Description(@"Unsafe_reflection feedback without maximum reference")]
-    RfbFoundEmptyMaxRef = RfbWoMaxRef,
-    [Description(@"Unsafe_upper warning limit violated{0}")]
-    CustomPreProcessingUpperWarningLimitExceeded = Unsafe_UpperWarnLimitViolation,
-    [Description(@"Unsafe_upper warning limit violated{0}")]
-    CalibrationDataMostlySaturated = Unsafe_UpperWarnLimitViolation,
-    [Description(@"Unsafe_lower warning limit violated{0}")]
-    CustomPreProcessingLowerBlackLimitExceeded = Unsafe_LowerWarnLimitViolation,
-    [Description(@"Unsafe_lower warning limit violated{0}")]
-    CalibrationDataMinimalSaturation = Unsafe_LowerWarnLimitViolation,
-    [Description(@"Unsafe_lower warning limit violated{0}")]
-    Unsafe_TransmiValue_NegativeToHigh = Unsafe_LowerWarnLimitViolation,
-    [Description(@"Invalid_upper error limit violated{0}")]
-    CalibrationDataSaturated = Invalid_UpperErrLimitViolation,
-    [Description(@"Invalid_upper error limit violated{0}")]
-    MaximumCalibrationDataSaturated = Invalid_UpperErrLimitViolation,
-    [Description("Invalid_system time")]
-    FutureTimeStamp = Invalid_SystemTime,
-    [Description("Invalid_system time")]
-    Invalid_Timestamp_TooNew = Invalid_SystemTime,
-    [Description("Unsafe_wave trace")]
-    UnsafeWavelengthNotTraceable = Unsafe_WaveTrace,
-    [Description("Unsafe_wave trace")]
-    WavelengthCorrectionFailed = Unsafe_WaveTrace,
-    [Description("Invalid_wave trace")]
-    WavelengthMissingCompensation = Invalid_WaveTrace,
-    [Description("Unsafe_wave trace")]
-    Compensation_Interpolation_Unsafe_WavelengthDrift = Unsafe_WaveTrace,
-    [Description("Invalid_wave trace")]
-    InvalidWavelengthNotTraceable = Invalid_WaveTrace,
-    [Description(@"Unsafe_general")]
-    SpectralCalibrationDataOutdated = Unsafe_General,
-    [Description(@"Unsafe_general")]
-    UnsafeFromFile = Unsafe_General,
-    [Description(@"Unsafe_general")]
-    UnsafeInputValuesRawSpectrumOfSpectrum = Unsafe_General,
-    [Description(@"Invalid_general")]
-    InvalidFromFile = Invalid_General,
-    [Description(@"Invalid_general")]
-    InvalidateInputValuesRawSpectrumOfSpectrum = Invalid_General,
-    [Description(@"Invalid_general")]
-    Compensation_Interpolation_Invalid = Invalid_General,
-    [Description(@"Invalid_signal overflow")]
-    AllSatured = EnergyOverflow,
-    [Description(@"Invalid_signal overflow")]
-    Saturated = EnergyOverflow,
-    [Description(@"Unsafe_net signal too low in interpolation range{0}")]
-    InterpolationNettoSignalLow = Unsafe_NettoTooLowInInterpolationRange,
-    [Description("Invalid_out of distance range{0}{1}")]
-    InvalidDistanceOutOfRange = Invalid_DistanceOutOfRange,
-    [Description("Invalid_wave trace")]
-    InvalidReferenceWavelengthExtrapolation = Invalid_WaveTrace,
-    [Description("Unsafe_wave trace")]
-    UnsafeReferenceWavelengthExtrapolation = Unsafe_WaveTrace,
-    [Description(@"Unsafe_missing white certificate for Rfb")]
-    RfbWithoutMaximumCertificate = Unsafe_MissingWhiteCertificateForRfb,
-    [Description(@"Unsafe_missing white certificate")]
-    InternalMaximumReferenceWithoutUpperReferenceStandard = Unsafe_MissingWhiteCertificate,
-    [Description(@"Unsafe_general")]
-    UnsafeNotUsedRangesNotZero = Unsafe_General,
     // Every flag, e.g. to clear all flags of each behaviour.
     ForEachBehaviour = 0xFFFFFFFF,
-    All = ForEachBehaviour,
   }
 
   /// <summary>
@@ -959,34 +592,8 @@ namespace CALREFEN.Common.Constants
                    | RelativePower
                    | AdditionalCorrection,
 
-    // Names the compensation buffer uses for its steps (the hex value is in the name); Raw is the uncompensated step.
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
-    m0_NoCorrections = None,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
-    Raw = None,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RevisionPixelCompensated")]
-    m2_RevisionPixel = RevisionPixelCompensated,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.3SCompensated")]
-    m8_3SCompensation = Correction3S,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
-    m20_DarkSignalCompensation = NettoSignal,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
-    m80_NonlinearityCorrect = Nonlinearity,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DiffuseStraylight")]
-    m200_StraylightDiffuseSuppress = StraylightDiffuse,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
-    m400_MatrixCompensation = Matrix,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.ExternalInfluence")]
-    m800_ExternalInfluence = ExternalInfluence,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
-    m2000_TemperatureCompensation = InternalDetectorTemperature,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.SpectralSensitivity")]
-    m4000_SpectralSensitivityCompensation = SpectralSensitivity,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalRate")]
-    m8000_NettoSignalRate = NettoSignalRate,
+    // Step key of the final module buffer: the module steps apply no wavelength correction.
     mFB0_UnsafeMask = 0x00000FB0,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
-    m1000000_ScriptSpecific = Normalized,
     // Step groups CalculationSource asks for together; each takes a bit no compensation flag uses.
     Final = 0x00000001,
     CompensatingGeneral = 0x00000004,
@@ -995,274 +602,21 @@ namespace CALREFEN.Common.Constants
 
     // Steps a spectral measurement unit offers in this order (GetResultSteps compares them by
     // value): the module steps, the extrapolation of the sample's light setting and the flat-area
-    // interpolation up to BestRange, then the wave trace, light normalization, Normalize and the
+    // interpolation up to Interlink, then the wave trace, light normalization, Normalized and the
     // normalizations based on it.
     TimeStampSynchronization = 0x00000010,
     ExtendedInformation = 0x00000100,
-    // The best range of the modules is what the interlinking of their spectra takes: the last of
-    // the module steps.
-    BestRange = Interlink,
     ExtrapolateLightSettingOfSampleMeasurement = 0x00020000,
     InterpolateFlatAreas = 0x00040000,
     MeasuringBeamStateEnvelope = 0x00080000,
     ReservedForFutore0 = 0x00800000,
-    // The interlinking the reference measurement asks for (RequireInterlinkedMeasurement): the
-    // merging of the spectrum sources marks the spectra it made with it.
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
-    CompensationsWereApplied = Interlink,
     MeasurementVerification = 0x80000000,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.WavelengthShift")]
-    ApplyWaveformLoadedFromIntensityCalibrationFile = WavelengthShift,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RelativePower")]
-    NormalizationUsingLight = RelativePower,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
-    Normalize = Normalized,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Black")]
-    InfoNormalizeUsingMinimumReferenceAndDiffuse = Black,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.White")]
-    InfoNormalizeUsingMaximumReference = White,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Rfb")]
-    InfoNormalizeUsingDistanceMeasurement = RfbCorrected,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Distance")]
-    InfoFlippedNormalizeUsingDistanceMeasurement = Distance,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.AdditionalCorrection")]
-    LoadDarkReferenceFromMeasurementFile = AdditionalCorrection,
     BasicCompensations = RevisionPixelCompensated | Correction3S | NettoSignal | Nonlinearity,
     NormalizeAll = Normalized | Black | White,
     All_Without_Nonlinearity = AllAvailable & ~Nonlinearity,
-    // Step key of the final module buffer: the module steps apply no wavelength correction.
-    All_Without_Wavelength_Correction = mFB0_UnsafeMask,
-    // Names callers use for the flags above.
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RevisionPixelCompensated")]
-    RevisionPixelCompensation = RevisionPixelCompensated,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RevisionPixelCompensated")]
-    DeadPixelLinearization = RevisionPixelCompensated,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.3SCompensated")]
-    ThreeStepsCompensation = Correction3S,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.3SCompensated")]
-    ThreeSCompensated = Correction3S,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
-    NettoSignalCompensated = NettoSignal,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
-    AlwaysDarkCorrection = NettoSignal,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
-    DarkCompensation = NettoSignal,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
-    ApplyDarkCompensation = NettoSignal,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
-    DarkMeasurement = NettoSignal,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
-    CompDarkReference = NettoSignal,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
-    SampleNettingRequired = NettoSignal,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
-    NullIntegrationTime = NettoSignal,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
-    LinearizationPixel = Nonlinearity,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
-    NonlinearityCompensated = Nonlinearity,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
-    SignalLinearization = Nonlinearity,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
-    PhotometricGainLinearity = Nonlinearity,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
-    ReferenceLinearization = Nonlinearity,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DiffuseStraylight")]
-    StraylightPixel = StraylightDiffuse,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DiffuseStraylight")]
-    DiffuseStraylight = StraylightDiffuse,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DiffuseStraylight")]
-    StraylightCompensation = StraylightDiffuse,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DiffuseStraylight")]
-    SpectralStrayLightCompensation = StraylightDiffuse,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DiffuseStraylight")]
-    StoerlichtAutomatic = StraylightDiffuse,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
-    MatrixCorrection = Matrix,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
-    DirectStraylight = Matrix,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
-    StraylightWithRef = Matrix,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
-    StraylightWithMaximum = Matrix,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
-    StoerlichtUseCalib = Matrix,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
-    ExtendedAdvancedStraylight = Matrix,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.ExternalInfluence")]
-    ExternalInfluences = ExternalInfluence,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
-    TemperatureCorrection = InternalDetectorTemperature,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.SpectralSensitivity")]
-    InfoSpectralSensitivityCorrection = SpectralSensitivity,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalRate")]
-    SampleConvertToStandardRate = NettoSignalRate,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalRate")]
-    CompDefaultDataWithMeasIntTime = NettoSignalRate,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
-    SpectralProcessor = Interlink,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
-    RequireInterlinkedMeasurement = Interlink,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.WavelengthShift")]
-    WaveTrace = WavelengthShift,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.WavelengthShift")]
-    WavelengthInterpolation = WavelengthShift,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.WavelengthShift")]
-    InterpolatedWavelengthTraceCompensation = WavelengthShift,
-    Interpolated = InterpolateFlatAreas,
-    ReferenceInterpolation = InterpolateFlatAreas,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RelativePower")]
-    RelativePowerValid = RelativePower,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RelativePower")]
-    DividedError = RelativePower,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
-    StandardCurveValid = Normalized,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
-    SampleNormalizationByReferenceCertificate = Normalized,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
-    ApplyProbeStateNormalization = Normalized,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
-    CompRAbsorbanceAndNormalizeReflection = Normalized,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
-    FromReference = Normalized,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Normalized")]
-    Renormalisation2to4Factor = Normalized,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Black")]
-    StandardCurveMinValid = Black,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Black")]
-    MinimumReferenceCertificate = Black,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Black")]
-    ApplyBlackSampleCopy = Black,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.White")]
-    StandardCurveMaxValid = White,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.White")]
-    ReferenceMaxValid = White,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.White")]
-    MaximumReferenceCertificate = White,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.White")]
-    ApplyWhiteCompensation = White,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Rfb")]
-    Rfb = RfbCorrected,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Rfb")]
-    RfbValid = RfbCorrected,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Rfb")]
-    ReflectionFeedBack = RfbCorrected,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Rfb")]
-    SpareLampDistanceCompensationV1 = RfbCorrected,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Distance")]
-    DistanceCorrection = Distance,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Distance")]
-    RfbDistanceCompensationValid = Distance,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Distance")]
-    SpareLampDistanceCompensationV2 = Distance,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.AdditionalCorrection")]
-    StepAdditionalCorrectionValid = AdditionalCorrection,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.AdditionalCorrection")]
-    ReferenceCorrection1 = AdditionalCorrection,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
-    Dark = NettoSignal,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Black")]
-    CertificateMinimum = Black,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.White")]
-    CertificateMaximum = White,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Distance")]
-    DistanceCompensation = Distance,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
-    Merge = Interlink,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
-    SpectraMerged = Interlink,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
-    AllMerge = Interlink,
-    // Step key of the final module buffer, which holds no relative power, normalization or merge.
-    AllMinusRelativePowerAndNormalizeAndMerge = mFB0_UnsafeMask,
-    // Flags below this one are handled by the modules (see IsModuleSpecific).
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Interlink")]
-    ModuleSpecificMask = Interlink,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
-    BeforeCompensation = None,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
-    Default = None,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
-    NothingModuleCompensation = None,
     // A reference measurement takes the module compensations as rates (which the flat-area
     // interpolation carries), so that the sources can be merged (interlinked) as the referencing asks.
     ReferenceMeasurement = BasicCompensations | NettoSignalRate | InterpolateFlatAreas,
-    RequestedForReferenceInCalculation = BasicCompensations,
-    // Names the test programs use for the flags above.
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.RevisionPixelCompensated")]
-    RevisionPixel = RevisionPixelCompensated,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.3SCompensated")]
-    ThreeSensitivity = Correction3S,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
-    ADCOffset = NettoSignal,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
-    DarkCurrent = NettoSignal,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NettoSignalCompensated")]
-    FastSequentialDarkCompensation = NettoSignal,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
-    NonLinearity = Nonlinearity,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
-    NonLinearityCorrection = Nonlinearity,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
-    UseLinearization = Nonlinearity,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.NonlinearityCompensated")]
-    TemperatureTableNL = Nonlinearity,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DiffuseStraylight")]
-    StrayLight = StraylightDiffuse,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
-    DirectedStraylightCompensation = Matrix,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
-    SlitFunction = Matrix,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.DirectStraylight")]
-    UseSpectralResolution = Matrix,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.ExternalInfluence")]
-    AmbientLight = ExternalInfluence,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.ExternalInfluence")]
-    EnvironmentalTemperature = ExternalInfluence,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
-    ModuleTemperatureDependency = InternalDetectorTemperature,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
-    TemperatureCompensation = InternalDetectorTemperature,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
-    TemperatureTable = InternalDetectorTemperature,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
-    Temperature_Sensor_Based = InternalDetectorTemperature,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
-    HeatUpCompensation = InternalDetectorTemperature,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
-    SelfHeating = InternalDetectorTemperature,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.InternalDetectorTemperature")]
-    PreampTemp = InternalDetectorTemperature,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.SpectralSensitivity")]
-    SpectralResponse = SpectralSensitivity,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.SpectralSensitivity")]
-    UseNormalizePixelSensitivity = SpectralSensitivity,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.WavelengthShift")]
-    Wavetrace = WavelengthShift,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.Distance")]
-    LampPosition = Distance,
-    GeneralCompensation = CompensatingGeneral,
-    NormalSetting = BasicCompensations,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.AllAvailable")]
-    AllWithNLS = AllAvailable,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.AllAvailable")]
-    ExtendedAll = AllAvailable,
-    // The production data snapshot takes every available compensation.
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.AllAvailable")]
-    DataSnapshotProd = AllAvailable,
-    // Measurement settings the programs pass along with compensations; they request none.
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
-    Average = None,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
-    Sample = None,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
-    Scan = None,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
-    Module = None,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
-    Regular = None,
-    [LocalizedDescription("CALREFEN.Common.ModuleCompensationFlags.None")]
-    UseKinetics = None,
   }
 
   /// <summary>
@@ -1301,18 +655,10 @@ namespace CALREFEN.Common.Constants
     /// </summary>
     [LocalizedDescription("Emission")]
     Emission,
-    // All matches every channel type in a filter; Unknown names Unspecified.
+    // All matches every channel type in a filter.
     All,
     TransmissionReflectance,
     Sample,
-    [LocalizedDescription("Unspecified")]
-    Unknown = Unspecified,
-    [LocalizedDescription("Unspecified")]
-    NotDefined = Unspecified,
-    // The single beam is the transmission sample beam: the reference result maps take the
-    // transmission sources of a single, double and triple beam unit under this name.
-    [LocalizedDescription("Transmission")]
-    SingleBeam = Transmission,
     // Channel types of their own: explicit numbers from 10 on, so that none meets a member above.
     Result = 11,
     Absorption = 12,
@@ -1342,92 +688,6 @@ namespace CALREFEN.Common.Constants
     Flat = 27,
     TransmissionCabelChecking = 28,
     BypassOrReflectionOrTransmission = 29,
-    // Names callers use for the members above. The bypass is the reference (internal) channel.
-    [LocalizedDescription("Transmission")]
-    TRANSMISSION = Transmission,
-    [LocalizedDescription("Transmission")]
-    TransmissionSample = Transmission,
-    [LocalizedDescription("Transmission")]
-    EmitterTransmission = Transmission,
-    [LocalizedDescription("Transmission")]
-    AbsorptionStandard = Transmission,
-    [LocalizedDescription("Reflection")]
-    REFLECTION = Reflection,
-    [LocalizedDescription("Reflection")]
-    Reflectance = Reflection,
-    [LocalizedDescription("Reflection")]
-    ReflectionSample = Reflection,
-    [LocalizedDescription("Reflection")]
-    EmitterReflection = Reflection,
-    [LocalizedDescription("Reflection")]
-    EmissionStandard = Reflection,
-    [LocalizedDescription("Bypass")]
-    BYPASS = Bypass,
-    [LocalizedDescription("Bypass")]
-    Reference = Bypass,
-    [LocalizedDescription("Bypass")]
-    REFERENCE = Bypass,
-    [LocalizedDescription("Bypass")]
-    Internal = Bypass,
-    [LocalizedDescription("Bypass")]
-    InternalReference = Bypass,
-    [LocalizedDescription("Bypass")]
-    TransmissionReference = Bypass,
-    [LocalizedDescription("Bypass")]
-    BypassedReference = Bypass,
-    [LocalizedDescription("Bypass")]
-    CloneForBypass = Bypass,
-    [LocalizedDescription("Bypass")]
-    MultipleReference = Bypass,
-    // The sample source that the reference switch (SwitchExternalMinAndMaxRefForTransmission) applies to.
-    [LocalizedDescription("Transmission")]
-    SampleWithReference = Transmission,
-    [LocalizedDescription("Emission")]
-    EMISSION = Emission,
-    SAMPLE = Sample,
-    Measurement = Sample,
-    [LocalizedDescription("Reflection")]
-    ReflectanceSample = Reflection,
-    Measuring = Sample,
-    Any = All,
-    Both = TransmissionReflectance,
-    Transflectance = TransmissionReflectance,
-    ReflectionTransmission = TransmissionReflectance,
-    [LocalizedDescription("Unspecified")]
-    Undef = Unspecified,
-    [LocalizedDescription("Unspecified")]
-    Undefined = Unspecified,
-    [LocalizedDescription("Unspecified")]
-    NotSpecified = Unspecified,
-    [LocalizedDescription("Unspecified")]
-    None = Unspecified,
-    [LocalizedDescription("Unspecified")]
-    Default = Unspecified,
-    // Names the test programs use for the members above.
-    [LocalizedDescription("Transmission")]
-    _Transmittance = Transmission,
-    _Sample = Sample,
-    SampleMeasurement = Sample,
-    HDSampleMeasurement = Sample,
-    [LocalizedDescription("Bypass")]
-    _Reference = Bypass,
-    [LocalizedDescription("Bypass")]
-    ReferenceMeasurement = Bypass,
-    SingleSpectralChannel = SingleBeam,
-    // Names the MCS600 devices use for the members above.
-    [LocalizedDescription("Transmission")]
-    T = Transmission,
-    [LocalizedDescription("Reflection")]
-    R = Reflection,
-    SampleA = Sample,
-    Measure = Sample,
-    [LocalizedDescription("Bypass")]
-    Reference1 = Bypass,
-    [LocalizedDescription("Bypass")]
-    B1 = Bypass,
-    [LocalizedDescription("Bypass")]
-    SampleBypass = Bypass,
-    Sb = SingleBeam,
   }
 
   /// <summary>

@@ -25,10 +25,10 @@ namespace CALREFEN.Common.Extensions
         /// The normalization steps that build on Normalize.
         /// </summary>
         public static readonly ModuleCompensationFlags CompensationsBasedOnNormalize =
-            ModuleCompensationFlags.InfoNormalizeUsingMinimumReferenceAndDiffuse
-            | ModuleCompensationFlags.InfoNormalizeUsingMaximumReference
-            | ModuleCompensationFlags.InfoNormalizeUsingDistanceMeasurement
-            | ModuleCompensationFlags.InfoFlippedNormalizeUsingDistanceMeasurement;
+            ModuleCompensationFlags.Black
+            | ModuleCompensationFlags.White
+            | ModuleCompensationFlags.RfbCorrected
+            | ModuleCompensationFlags.Distance;
 
         /// <summary>
         /// The descriptions of the single flags set in the value, lowest bit first, separated by ", ".

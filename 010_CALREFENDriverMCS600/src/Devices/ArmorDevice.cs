@@ -13,8 +13,8 @@ namespace CALREFEN.Driver.MCS600.Devices
 
     public uint SlotIndexSampleA
     {
-      get { return GetSlotIndex(SpectralRange.VIS, SpectralMeasurementChannelType.SampleA); }
-      set { SetSlotIndex(value, SpectralRange.VIS, SpectralMeasurementChannelType.SampleA); }
+      get { return GetSlotIndex(SpectralRange.VIS, SpectralMeasurementChannelType.Sample); }
+      set { SetSlotIndex(value, SpectralRange.VIS, SpectralMeasurementChannelType.Sample); }
     }
     
 

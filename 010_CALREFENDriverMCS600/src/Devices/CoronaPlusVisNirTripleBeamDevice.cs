@@ -36,7 +36,7 @@ namespace CALREFEN.Driver.MCS600.Devices
 		{
 			get
 			{
-				var frame = GetFrame(SpectralMeasurementChannelType.Measure);
+				var frame = GetFrame(SpectralMeasurementChannelType.Sample);
 				// Before children exist there is no frame, so get returns empty and set is
 				// silently dropped.
 				if (frame == null)
@@ -48,7 +48,7 @@ namespace CALREFEN.Driver.MCS600.Devices
 			}
 			set
 			{
-				var frame = GetFrame(SpectralMeasurementChannelType.Measure);
+				var frame = GetFrame(SpectralMeasurementChannelType.Sample);
 				if (frame == null)
 				{
 					return;
@@ -74,7 +74,7 @@ namespace CALREFEN.Driver.MCS600.Devices
 		{
 			get
 			{
-				var frame = GetFrame(SpectralMeasurementChannelType.Reference1);
+				var frame = GetFrame(SpectralMeasurementChannelType.Bypass);
 				if (frame == null)
 				{
 					return string.Empty;
@@ -84,7 +84,7 @@ namespace CALREFEN.Driver.MCS600.Devices
 			}
 			set
 			{
-				var frame = GetFrame(SpectralMeasurementChannelType.Reference1);
+				var frame = GetFrame(SpectralMeasurementChannelType.Bypass);
 				if (frame == null)
 				{
 					return;
@@ -134,7 +134,7 @@ namespace CALREFEN.Driver.MCS600.Devices
 			SpectrometerDeviceBase.AddSpectrumSourcesAndDioChannelsFromSingleBeamToTripeBeamDevice(dev, device);
 
 			//disable measuring channel in dark
-			unit.BehaviourMappingSetDontMeasure(SpectralOperationBehavior.Dark, SpectralMeasurementChannelType.Measure, true);
+			unit.BehaviourMappingSetDontMeasure(SpectralOperationBehavior.DarkMeasurementBehaviour, SpectralMeasurementChannelType.Sample, true);
 
 			// scpecific values
 			device.DefaultMeasuringBeamState = Common.Constants.MeasuringBeamState.DarkOnStandby;

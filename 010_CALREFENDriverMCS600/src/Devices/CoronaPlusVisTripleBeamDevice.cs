@@ -41,7 +41,7 @@ namespace CALREFEN.Driver.MCS600.Devices
         {
             get
             {
-                var framSb = GetFrame(this, SpectralMeasurementChannelType.Sb);
+                var framSb = GetFrame(this, SpectralMeasurementChannelType.Transmission);
                 // Reads as empty and ignores writes while no SB frame exists, so it is harmless
                 // before the child components are built.
                 if (framSb == null)
@@ -52,7 +52,7 @@ namespace CALREFEN.Driver.MCS600.Devices
             }
             set
             {
-                var framSb = GetFrame(this, SpectralMeasurementChannelType.Sb);
+                var framSb = GetFrame(this, SpectralMeasurementChannelType.Transmission);
                 if (framSb == null)
                 {
                     return;
@@ -135,7 +135,7 @@ namespace CALREFEN.Driver.MCS600.Devices
             AddSpectrumSourcesAndDioChannelsFromSingleBeamToTripeBeamDevice(remoteVisDevice, device);
             // This must come after the merge, because the SB channel only exists once the
             // single-beam sources have been added; it is then skipped for spectral measurement.
-            unit.BehaviourMappingSetDontMeasure(SpectralOperationBehavior.SpectralMeasurement, SpectralMeasurementChannelType.Sb, true);
+            unit.BehaviourMappingSetDontMeasure(SpectralOperationBehavior.SampleMeasurementBehaviour, SpectralMeasurementChannelType.Transmission, true);
             device.DefaultMeasuringBeamState = MeasuringBeamState.Db;
             device.LampShutterSwitchingTimeMs = 2500;
             device.LampShutterSwitchingOffTimeMs = 1000;

@@ -43,7 +43,7 @@ namespace CALREFEN.Driver.MCS600.Devices
 
             LampTypeContinous600 = SpectralContinuousLampBase.LampTypeContinous600.DualBeam;
             // Marks every operation on an Unknown channel as not measured.
-            mu.BehaviourMappingSetDontMeasure(SpectralOperationBehavior.All, SpectralMeasurementChannelType.Unknown, true);
+            mu.BehaviourMappingSetDontMeasure(SpectralOperationBehavior.All, SpectralMeasurementChannelType.Unspecified, true);
 
         }
          

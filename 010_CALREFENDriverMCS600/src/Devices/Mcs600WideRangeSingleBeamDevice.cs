@@ -46,8 +46,8 @@ namespace CALREFEN.Driver.MCS600.Devices
         {
             // The channel type is picked per access from _isTransmission, so the NIR sample slot
             // maps to the T channel for transmission and to the R channel for reflection.
-            get => GetSlotIndex(CALREFEN.Common.Constants.SpectralRange.NIR, _isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R);
-            set => SetSlotIndex(value, CALREFEN.Common.Constants.SpectralRange.NIR, _isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R);
+            get => GetSlotIndex(CALREFEN.Common.Constants.SpectralRange.NIR, _isTransmission ? SpectralMeasurementChannelType.Transmission : SpectralMeasurementChannelType.Reflection);
+            set => SetSlotIndex(value, CALREFEN.Common.Constants.SpectralRange.NIR, _isTransmission ? SpectralMeasurementChannelType.Transmission : SpectralMeasurementChannelType.Reflection);
         }
 
         /// <summary>
@@ -55,8 +55,8 @@ namespace CALREFEN.Driver.MCS600.Devices
         /// </summary>
         public uint ModuleIndexSampleNIR
         {
-            get => GetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R, CALREFEN.Common.Constants.SpectralRange.NIR);
-            set => SetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R, CALREFEN.Common.Constants.SpectralRange.NIR, value);
+            get => GetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.Transmission : SpectralMeasurementChannelType.Reflection, CALREFEN.Common.Constants.SpectralRange.NIR);
+            set => SetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.Transmission : SpectralMeasurementChannelType.Reflection, CALREFEN.Common.Constants.SpectralRange.NIR, value);
         }
 
         /// <summary>
@@ -64,8 +64,8 @@ namespace CALREFEN.Driver.MCS600.Devices
         /// </summary>
         public uint SlotIndexSampleVIS
         {
-            get => GetSlotIndex(CALREFEN.Common.Constants.SpectralRange.VIS, _isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R);
-            set => SetSlotIndex(value, CALREFEN.Common.Constants.SpectralRange.VIS, _isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R);
+            get => GetSlotIndex(CALREFEN.Common.Constants.SpectralRange.VIS, _isTransmission ? SpectralMeasurementChannelType.Transmission : SpectralMeasurementChannelType.Reflection);
+            set => SetSlotIndex(value, CALREFEN.Common.Constants.SpectralRange.VIS, _isTransmission ? SpectralMeasurementChannelType.Transmission : SpectralMeasurementChannelType.Reflection);
         }
 
         /// <summary>
@@ -73,8 +73,8 @@ namespace CALREFEN.Driver.MCS600.Devices
         /// </summary>
         public uint ModuleIndexSampleVIS
         {
-            get => GetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R, CALREFEN.Common.Constants.SpectralRange.VIS);
-            set => SetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R, CALREFEN.Common.Constants.SpectralRange.VIS, value);
+            get => GetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.Transmission : SpectralMeasurementChannelType.Reflection, CALREFEN.Common.Constants.SpectralRange.VIS);
+            set => SetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.Transmission : SpectralMeasurementChannelType.Reflection, CALREFEN.Common.Constants.SpectralRange.VIS, value);
         }
 
         #endregion Properties

@@ -23,8 +23,8 @@ namespace CALREFEN.Driver.MCS600.Devices
         /// </summary>
         public uint SlotIndexBypassA
         {
-            get => GetSlotIndex(CALREFEN.Common.Constants.SpectralRange.VIS, SpectralMeasurementChannelType.B1);
-            set => SetSlotIndex(value, CALREFEN.Common.Constants.SpectralRange.VIS, SpectralMeasurementChannelType.B1);
+            get => GetSlotIndex(CALREFEN.Common.Constants.SpectralRange.VIS, SpectralMeasurementChannelType.Bypass);
+            set => SetSlotIndex(value, CALREFEN.Common.Constants.SpectralRange.VIS, SpectralMeasurementChannelType.Bypass);
         }
 
         /// <summary>
@@ -32,8 +32,8 @@ namespace CALREFEN.Driver.MCS600.Devices
         /// </summary>
         public uint ModuleIndexBypassA
         {
-            get => GetModuleIndex(SpectralMeasurementChannelType.B1, CALREFEN.Common.Constants.SpectralRange.VIS);
-            set => SetModuleIndex(SpectralMeasurementChannelType.B1, CALREFEN.Common.Constants.SpectralRange.VIS, value);
+            get => GetModuleIndex(SpectralMeasurementChannelType.Bypass, CALREFEN.Common.Constants.SpectralRange.VIS);
+            set => SetModuleIndex(SpectralMeasurementChannelType.Bypass, CALREFEN.Common.Constants.SpectralRange.VIS, value);
         }
 
         #endregion Properties

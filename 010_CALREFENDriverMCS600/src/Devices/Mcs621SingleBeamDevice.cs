@@ -40,15 +40,15 @@ namespace CALREFEN.Driver.MCS600.Devices
         /// </summary>
         public uint SlotIndexSampleA
         {
-            get => GetSlotIndex(CALREFEN.Common.Constants.SpectralRange.VIS, _isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R);
-            set => SetSlotIndex(value, CALREFEN.Common.Constants.SpectralRange.VIS, _isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R);
+            get => GetSlotIndex(CALREFEN.Common.Constants.SpectralRange.VIS, _isTransmission ? SpectralMeasurementChannelType.Transmission : SpectralMeasurementChannelType.Reflection);
+            set => SetSlotIndex(value, CALREFEN.Common.Constants.SpectralRange.VIS, _isTransmission ? SpectralMeasurementChannelType.Transmission : SpectralMeasurementChannelType.Reflection);
         }
 
         // Module index of the sample module on the same channel type as SlotIndexSampleA.
         public uint ModuleIndexSampleA
         {
-            get => GetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R, CALREFEN.Common.Constants.SpectralRange.VIS);
-            set => SetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.T : SpectralMeasurementChannelType.R, CALREFEN.Common.Constants.SpectralRange.VIS, value);
+            get => GetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.Transmission : SpectralMeasurementChannelType.Reflection, CALREFEN.Common.Constants.SpectralRange.VIS);
+            set => SetModuleIndex(_isTransmission ? SpectralMeasurementChannelType.Transmission : SpectralMeasurementChannelType.Reflection, CALREFEN.Common.Constants.SpectralRange.VIS, value);
         }
 
         #endregion Properties

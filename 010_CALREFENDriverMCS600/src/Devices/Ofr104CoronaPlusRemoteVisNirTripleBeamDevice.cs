@@ -62,12 +62,12 @@ namespace CALREFEN.Driver.MCS600.Devices
       {
             get
             {
-                Mcs600SpectrometerFrame frame = Mcs600DeviceBase.GetFrame(this, CALREFEN.Common.Constants.SpectralMeasurementChannelType.Sb);
+                Mcs600SpectrometerFrame frame = Mcs600DeviceBase.GetFrame(this, CALREFEN.Common.Constants.SpectralMeasurementChannelType.Transmission);
                 return frame != null ? frame.IpAddress : string.Empty;
             }
             set
             {
-                Mcs600SpectrometerFrame frame = Mcs600DeviceBase.GetFrame(this, CALREFEN.Common.Constants.SpectralMeasurementChannelType.Sb);
+                Mcs600SpectrometerFrame frame = Mcs600DeviceBase.GetFrame(this, CALREFEN.Common.Constants.SpectralMeasurementChannelType.Transmission);
                 if (frame != null) frame.IpAddress = value;
             }
         }

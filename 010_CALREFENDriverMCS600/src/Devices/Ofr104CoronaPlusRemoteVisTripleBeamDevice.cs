@@ -69,14 +69,14 @@ namespace CALREFEN.Driver.MCS600.Devices
       {
             get
             {
-                Mcs600SpectrometerFrame frame = Mcs600DeviceBase.GetFrame(this, CALREFEN.Common.Constants.SpectralMeasurementChannelType.Sb);
+                Mcs600SpectrometerFrame frame = Mcs600DeviceBase.GetFrame(this, CALREFEN.Common.Constants.SpectralMeasurementChannelType.Transmission);
                 // With no SB frame the getter gives an empty string and the setter drops the
                 // value.
                 return frame != null ? frame.IpAddress : string.Empty;
             }
             set
             {
-                Mcs600SpectrometerFrame frame = Mcs600DeviceBase.GetFrame(this, CALREFEN.Common.Constants.SpectralMeasurementChannelType.Sb);
+                Mcs600SpectrometerFrame frame = Mcs600DeviceBase.GetFrame(this, CALREFEN.Common.Constants.SpectralMeasurementChannelType.Transmission);
                 if (frame != null) frame.IpAddress = value;
             }
         }

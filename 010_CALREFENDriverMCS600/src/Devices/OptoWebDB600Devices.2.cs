@@ -22,26 +22,26 @@ namespace CALREFEN.Driver.MCS600.Devices
         /// </summary>
         public uint SlotIndexBypassNIR
         {
-            get { return GetSlotIndex(SpectralRange.NIR, SpectralMeasurementChannelType.SampleBypass); }
-            set { SetSlotIndex(value, SpectralRange.NIR, SpectralMeasurementChannelType.SampleBypass); }
+            get { return GetSlotIndex(SpectralRange.NIR, SpectralMeasurementChannelType.Bypass); }
+            set { SetSlotIndex(value, SpectralRange.NIR, SpectralMeasurementChannelType.Bypass); }
         }
 
         public uint ModuleIndexBypassNIR
         {
-            get { return GetModuleIndex(SpectralMeasurementChannelType.SampleBypass, SpectralRange.NIR); }
-            set { SetModuleIndex(SpectralMeasurementChannelType.SampleBypass, SpectralRange.NIR, value); }
+            get { return GetModuleIndex(SpectralMeasurementChannelType.Bypass, SpectralRange.NIR); }
+            set { SetModuleIndex(SpectralMeasurementChannelType.Bypass, SpectralRange.NIR, value); }
         }
 
         public uint SlotIndexBypassVIS
         {
-            get { return GetSlotIndex(SpectralRange.VIS, SpectralMeasurementChannelType.SampleBypass); }
-            set { SetSlotIndex(value, SpectralRange.VIS, SpectralMeasurementChannelType.SampleBypass); }
+            get { return GetSlotIndex(SpectralRange.VIS, SpectralMeasurementChannelType.Bypass); }
+            set { SetSlotIndex(value, SpectralRange.VIS, SpectralMeasurementChannelType.Bypass); }
         }
 
         public uint ModuleIndexBypassVIS
         {
-            get { return GetModuleIndex(SpectralMeasurementChannelType.SampleBypass, SpectralRange.VIS); }
-            set { SetModuleIndex(SpectralMeasurementChannelType.SampleBypass, SpectralRange.VIS, value); }
+            get { return GetModuleIndex(SpectralMeasurementChannelType.Bypass, SpectralRange.VIS); }
+            set { SetModuleIndex(SpectralMeasurementChannelType.Bypass, SpectralRange.VIS, value); }
         }
 
 

@@ -335,7 +335,7 @@ namespace CALREFEN.Toolkit.Process
 				{
 					return;
 				}
-				if (information.StatusFlags.HasFlag(SpectralStatusFlags.Saturated))
+				if (information.StatusFlags.HasFlag(SpectralStatusFlags.EnergyOverflow))
 				{
 					result.ResultFlags |= ResultFlags.Saturated;
 				}
@@ -360,7 +360,7 @@ namespace CALREFEN.Toolkit.Process
 				{
 					return;
 				}
-				if (informations.Any(x => x.StatusFlags.HasFlag(SpectralStatusFlags.Saturated)))
+				if (informations.Any(x => x.StatusFlags.HasFlag(SpectralStatusFlags.EnergyOverflow)))
 				{
 					result.ResultFlags |= ResultFlags.Saturated;
 				}
@@ -567,7 +567,7 @@ namespace CALREFEN.Toolkit.Process
 				ISpectralMeasurementUnit spectralUnit = measurementUnit as ISpectralMeasurementUnit;
 				if (spectralUnit != null)
 				{
-					if (!spectralUnit.IsInitialized || !spectralUnit.CheckNormalizationCanBeDone(null, ModuleCompensationFlags.Default, unitParameter))
+					if (!spectralUnit.IsInitialized || !spectralUnit.CheckNormalizationCanBeDone(null, ModuleCompensationFlags.None, unitParameter))
 					{
 						return false;
 					}
@@ -594,7 +594,7 @@ namespace CALREFEN.Toolkit.Process
 				ISpectralMeasurementUnit spectralUnit = measurementUnit as ISpectralMeasurementUnit;
 				if (spectralUnit != null)
 				{
-					spectralUnit.RequestedCompensations = ModuleCompensationFlags.Default;
+					spectralUnit.RequestedCompensations = ModuleCompensationFlags.None;
 				}
 				try
 				{
@@ -1514,11 +1514,11 @@ namespace CALREFEN.Toolkit.Process
 					UnitParameter previousParameter = mu.GetUnitParameter();
 					CALREFEN.Extensions.SpectralMeasurementUnitExtensions.SetIntegrationTimeAndAverage(spectralUnit, null, 1u, false);
 					spectralUnit.TriggerMode = TriggerMode.Internal;
-					bool supportsRawOperation = spectralUnit.AvailableOperationBehavior.Contains(SpectralOperationBehavior.Raw);
+					bool supportsRawOperation = spectralUnit.AvailableOperationBehavior.Contains(SpectralOperationBehavior.SampleMeasurementBehaviour);
 					IEnumerable<CALREFEN.Driver.Spectrometer.SpectrumSourceCompensationData> references = supportsRawOperation ? spectralUnit.GetReferences() : null;
 					if (supportsRawOperation)
 					{
-						spectralUnit.OperationBehaviour = SpectralOperationBehavior.Raw;
+						spectralUnit.OperationBehaviour = SpectralOperationBehavior.SampleMeasurementBehaviour;
 					}
 					spectralUnit.RequestedCompensations = ModuleCompensationFlags.None;
 					try

@@ -384,11 +384,11 @@ public partial class TcHardwareDeviceManager
         // type.
         if (deviceSerial == tcTestManager.HwDeviceSerialNumberSimulated)
         {
-            var type = SpectralMeasurementChannelType._Sample;
+            var type = SpectralMeasurementChannelType.Sample;
             SetModuleSerial(dev, tcTestManager.GetHwModuleSerialNumberSimulated(deviceSerial, type), type);
-            type = SpectralMeasurementChannelType._Reference;
+            type = SpectralMeasurementChannelType.Bypass;
             SetModuleSerial(dev, tcTestManager.GetHwModuleSerialNumberSimulated(deviceSerial, type), type);
-            type = SpectralMeasurementChannelType._Transmittance;
+            type = SpectralMeasurementChannelType.Transmission;
             SetModuleSerial(dev, tcTestManager.GetHwModuleSerialNumberSimulated(deviceSerial, type), type);
         }
 
@@ -408,7 +408,7 @@ public partial class TcHardwareDeviceManager
         {
             foreach (var spectrumSource in measurementUnit.SpectrumSources.OfType<SpectralSpectrumSource>())
             {
-                if (spectrumSource.SpectralType != type && type != SpectralMeasurementChannelType.Undefined) continue;
+                if (spectrumSource.SpectralType != type && type != SpectralMeasurementChannelType.Unspecified) continue;
                 if (spectrumSource.Module is SimSpectrometerModule m)
                     modules.Add(m);
             }
@@ -563,13 +563,13 @@ public partial class TcHardwareDeviceManager
 
         // An undefined channel type means the reference channel if the unit has one, otherwise the
         // sample channel. Double beam units with a transmittance channel throw here.
-        if (channelType == SpectralMeasurementChannelType.Undefined)
+        if (channelType == SpectralMeasurementChannelType.Unspecified)
         {
             // Double beam affects only unspecified channel types
-            if (smuBase.SupportResultValuesFor(SpectralMeasurementChannelType._Transmittance) > 0)
+            if (smuBase.SupportResultValuesFor(SpectralMeasurementChannelType.Transmission) > 0)
                 throw new NotSupportedException("Unspecified channel type for double beam spectrometer not allowed");
 
-            channelType = smuBase.SupportResultValuesFor(SpectralMeasurementChannelType._Reference) > 0 ? SpectralMeasurementChannelType._Reference : SpectralMeasurementChannelType._Sample;
+            channelType = smuBase.SupportResultValuesFor(SpectralMeasurementChannelType.Bypass) > 0 ? SpectralMeasurementChannelType.Bypass : SpectralMeasurementChannelType.Sample;
         }
 
         int numResources = smuBase.SupportResultValuesFor(channelType);
@@ -583,17 +583,17 @@ public partial class TcHardwareDeviceManager
         var mci = ss.CompensationInfo; // requires successful Init of module
         moduleSerial = ss.Module.ModuleSerial;
 
-        if (mci.HasRevisionPixelInfo) compensations |= ModuleCompensationFlags.RevisionPixel;
-        if (mci.Has3SCompensationInfo) compensations |= ModuleCompensationFlags.ThreeSensitivity;
+        if (mci.HasRevisionPixelInfo) compensations |= ModuleCompensationFlags.RevisionPixelCompensated;
+        if (mci.Has3SCompensationInfo) compensations |= ModuleCompensationFlags.Correction3S;
         if (mci.HasStraylightDiffuseInfo) compensations |= ModuleCompensationFlags.StraylightDiffuse;
         if (mci.HasMatrixCompensationInfo) compensations |= ModuleCompensationFlags.Matrix;
-        if (mci.HasTemperatureCompensationInfo) compensations |= ModuleCompensationFlags.ModuleTemperatureDependency;
-        if (mci.HasSpectralSensitivityInfo) compensations |= ModuleCompensationFlags.SpectralResponse;
+        if (mci.HasTemperatureCompensationInfo) compensations |= ModuleCompensationFlags.InternalDetectorTemperature;
+        if (mci.HasSpectralSensitivityInfo) compensations |= ModuleCompensationFlags.SpectralSensitivity;
 
         // Wavetrace is added only for single-source or Nir cases, when the unit applies it, and
         // never for transmittance.
-        if ((unknownRangeAllowed || spectralRange == SpectralRange.NIR) && smuBase.ApplyWaveTrace && channelType != SpectralMeasurementChannelType._Transmittance)
-            compensations |= ModuleCompensationFlags.Wavetrace;
+        if ((unknownRangeAllowed || spectralRange == SpectralRange.NIR) && smuBase.ApplyWaveTrace && channelType != SpectralMeasurementChannelType.Transmission)
+            compensations |= ModuleCompensationFlags.WavelengthShift;
 
         return compensations;
     }
@@ -917,7 +917,7 @@ public partial class TcHardwareDeviceManager
     {
         pos = null;
         // Uses the first non-transmittance source that has multiplexers, and its first mapping.
-        var ss = smu?.SpectrumSources.FirstOrDefault(x => x.SpectralType != SpectralMeasurementChannelType._Transmittance && x.Multiplexers?.Count > 0);
+        var ss = smu?.SpectrumSources.FirstOrDefault(x => x.SpectralType != SpectralMeasurementChannelType.Transmission && x.Multiplexers?.Count > 0);
         var mapping = ss?.OperationBehaviourMapping.MultiplexerSettings.FirstOrDefault();
         if (mapping == null) return null;
 
@@ -962,7 +962,7 @@ public partial class TcHardwareDeviceManager
     private static ISpectralContinuousLampControl FindLamp(ISpectralMeasurementUnit smu, SpectralOperationBehavior? beh, out bool? lampOn)
     {
         lampOn = null;
-        var ss = smu?.SpectrumSources.FirstOrDefault(x => x.SpectralType != SpectralMeasurementChannelType._Transmittance && x.ContinuousLamps?.Count > 0);
+        var ss = smu?.SpectrumSources.FirstOrDefault(x => x.SpectralType != SpectralMeasurementChannelType.Transmission && x.ContinuousLamps?.Count > 0);
         var mapping = ss?.OperationBehaviourMapping.LampSettings.FirstOrDefault();
         if (mapping == null) return null;
 
@@ -1236,15 +1236,15 @@ public partial class TcHardwareDeviceManager
                     if (!string.IsNullOrEmpty(resultFolder) && Directory.Exists(resultFolder))
                     {
                         var refsPerSs = smu.GetReferencesAsSpectra();
-                        var indicesSsS = GetSsIndices(smu, SpectralMeasurementChannelType._Sample);
-                        var indicesSsR = GetSsIndices(smu, SpectralMeasurementChannelType._Reference);
-                        var indicesSsT = GetSsIndices(smu, SpectralMeasurementChannelType._Transmittance);
+                        var indicesSsS = GetSsIndices(smu, SpectralMeasurementChannelType.Sample);
+                        var indicesSsR = GetSsIndices(smu, SpectralMeasurementChannelType.Bypass);
+                        var indicesSsT = GetSsIndices(smu, SpectralMeasurementChannelType.Transmission);
                         double[] wavelengths = smu.WavelengthArray;
 
                         var serial = smu.DeviceSerial;
                         var preFix = TcCenterTaskBase.GetResultFilenameNamePrefix(serial, inst.ToLocalTime(), profile);
-                        bool supportsDark = smu.AvailableOperationBehavior.Contains(SpectralOperationBehavior.Dark);
-                        bool supportsInternalRef = smu.AvailableOperationBehavior.Contains(SpectralOperationBehavior.InternalReference);
+                        bool supportsDark = smu.AvailableOperationBehavior.Contains(SpectralOperationBehavior.DarkMeasurementBehaviour);
+                        bool supportsInternalRef = smu.AvailableOperationBehavior.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern);
                         var mergeWaves = new[] { smu.MergeWavelength };
 
                         if (isExternalDone)
@@ -1605,15 +1605,15 @@ public partial class TcHardwareDeviceManager
     {
         if (smu.GetUnitParameter() is SpectralUnitParameter measPara)
         {
-            var oldValue = (measPara.Compensations & ModuleCompensationFlags.Wavetrace) != 0;
+            var oldValue = (measPara.Compensations & ModuleCompensationFlags.WavelengthShift) != 0;
             // Parameters change only when a value is given and it differs from the current one;
             // the earlier state is returned.
             if (use != null && oldValue ^ use.Value)
             {
                 if (use.Value)
-                    measPara.Compensations |= ModuleCompensationFlags.Wavetrace;
+                    measPara.Compensations |= ModuleCompensationFlags.WavelengthShift;
                 else
-                    measPara.Compensations &= ~ModuleCompensationFlags.Wavetrace;
+                    measPara.Compensations &= ~ModuleCompensationFlags.WavelengthShift;
                 smu.SetUnitParameter(measPara);
                 smu.ApplyParameter();
             }

@@ -80,8 +80,8 @@ public class TcTest_Measurement : TcTaskRegistrar
             InitHardware(profiledDevice, profile);
 
             var measUnit = profiledDevice.MeasurementUnits.OfType<ISpectralMeasurementUnit>().FirstOrDefault();
-            measUnit!.OperationBehaviour = SpectralOperationBehavior.Default;
-            measUnit.RequestedCompensations = ModuleCompensationFlags.AllWithNLS;
+            measUnit!.OperationBehaviour = SpectralOperationBehavior.SampleMeasurementBehaviour;
+            measUnit.RequestedCompensations = ModuleCompensationFlags.AllAvailable;
 
             // Simulated units get wavelength-pixel and calibration references first; both use the
             // profile that was active on entry.

@@ -88,10 +88,10 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
                 bool usingMolecularChannel = spectrometerModule.SupportResultValuesFor(SpectralMeasurementChannelType.Molecular) > 0;
 
                 // Find single spectral channel indices to implement multithreaded DC correction by distributing measurements over the channels and taking the mean dark current and temperature of all for storing in the quality database
-                var ssIndices = TcHardwareDeviceManager.GetSsIndices(spectrometerModule, usingMolecularChannel ? SpectralMeasurementChannelType.Molecular : SpectralMeasurementChannelType.SingleSpectralChannel);
+                var ssIndices = TcHardwareDeviceManager.GetSsIndices(spectrometerModule, usingMolecularChannel ? SpectralMeasurementChannelType.Molecular : SpectralMeasurementChannelType.Transmission);
 
                 // Use always noise dark (dc) for measurement.
-                spectrometerModule.OperationBehaviour = SpectralOperationBehavior.NoiseDark;
+                spectrometerModule.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                 // Noise dark is set for all warm-up reads, overriding the fast-dark mode chosen
                 // above.
                 spectrometerModule.ApplyParameter();

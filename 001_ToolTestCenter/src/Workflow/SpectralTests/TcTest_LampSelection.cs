@@ -134,7 +134,7 @@ internal class TcTest_LampSelection : TcTaskRegistrar
 				WaitingTimeSeconds = WaitingTimeSeconds == 0 ? 20.0 : WaitingTimeSeconds;
 				if (WaitForStabilization())
 				{
-					bool readBypass = module.AvailableOperationBehavior.Contains(SpectralOperationBehavior.ExecuteMeasurementBypass);
+					bool readBypass = module.AvailableOperationBehavior.Contains(SpectralOperationBehavior.BypassReference);
 					StartWavelength = module.InterpolatedStartWave;
 					EndWavelength = module.InterpolatedEndWave;
 
@@ -149,7 +149,7 @@ internal class TcTest_LampSelection : TcTaskRegistrar
 					// values.
 					if (readBypass)
 						module.DetermineIntegrationTime(SpectralMeasurementChannelType.Bypass, warningMeanLevelRatio, warningLevelRatioWidth, specEntryNumber, integrationTimeIncrementMs);
-					var referenceType = module.SupportResultValuesFor(SpectralMeasurementChannelType.Reference) > 0 ? SpectralMeasurementChannelType.Reference : SpectralMeasurementChannelType.Sample;
+					var referenceType = module.SupportResultValuesFor(SpectralMeasurementChannelType.Bypass) > 0 ? SpectralMeasurementChannelType.Bypass : SpectralMeasurementChannelType.Sample;
 					module.DetermineIntegrationTime(referenceType, warningMeanLevelRatio, warningLevelRatioWidth, specEntryNumber, integrationTimeIncrementMs);
 
 					// Netto-Signalmessung Weißstandard in Lage 1
@@ -159,23 +159,23 @@ internal class TcTest_LampSelection : TcTaskRegistrar
 					var avg = Average == 0.0 ? 10.0 : Average;
 					foreach (var item in parameter.ModuleParameters)
 						item.Average.Value = Convert.ToUInt32(avg);
-					parameter.Compensations = ModuleCompensationFlags.Temperature_Sensor_Based | ModuleCompensationFlags.LampPosition;
+					parameter.Compensations = ModuleCompensationFlags.InternalDetectorTemperature | ModuleCompensationFlags.Distance;
 					parameter.ResultMode = ModuleResultFlags.ShowNettoValues;
 					parameter.CompensationsForReferences = parameter.Compensations;
 					parameter.ResultModeForReferences = parameter.ResultMode;
 
 					UILink.ShowStatusMessage("ActionExecuteMeasurementPhotometricStandard");
-					parameter.OperationBehaviour = SpectralOperationBehavior.ExecuteReferenceAndMeasurement;
+					parameter.OperationBehaviour = SpectralOperationBehavior.MeasurementAndReference;
 					module.SetUnitParameter(parameter);
 					Measure(module, out var singlebeamReference, out _);
 					if (readBypass)
 					{
-						parameter.OperationBehaviour = SpectralOperationBehavior.ExecuteMeasurementBypass;
+						parameter.OperationBehaviour = SpectralOperationBehavior.BypassReference;
 						module.SetUnitParameter(parameter);
 						Measure(module, out _, out _);
 					}
 
-					parameter.OperationBehaviour = SpectralOperationBehavior.ExecuteReferenceOnly;
+					parameter.OperationBehaviour = SpectralOperationBehavior.ReferenceOnly;
 					module.SetUnitParameter(parameter);
 					// The reference measured here is the Lage-1 baseline for all later positions.
 					// Its integration time and average are the values reported.
@@ -206,12 +206,12 @@ internal class TcTest_LampSelection : TcTaskRegistrar
 
 						if (readBypass)
 						{
-							parameter.OperationBehaviour = SpectralOperationBehavior.ExecuteMeasurementBypass;
+							parameter.OperationBehaviour = SpectralOperationBehavior.BypassReference;
 							module.SetUnitParameter(parameter);
 							Measure(module, out _, out _);
 						}
 
-						parameter.OperationBehaviour = SpectralOperationBehavior.ExecuteMeasurement;
+						parameter.OperationBehaviour = SpectralOperationBehavior.SampleMeasurementBehaviour;
 						module.SetUnitParameter(parameter);
 						Measure(module, out var singlebeam, out var singlebeamBypass);
 

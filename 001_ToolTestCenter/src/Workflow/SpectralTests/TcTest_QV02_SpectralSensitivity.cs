@@ -259,7 +259,7 @@ internal class TcTest_QV02_SpectralSensitivity : TcTaskRegistrar
 
                     // init the single spectrum arrays
                     var refsPerSs = smu.GetReferencesAsSpectra();
-                    var indicesSsSample = TcHardwareDeviceManager.GetSsIndices(smu, _supportsReflection ? SpectralMeasurementChannelType.Reflectance : SpectralMeasurementChannelType.Transmission);
+                    var indicesSsSample = TcHardwareDeviceManager.GetSsIndices(smu, _supportsReflection ? SpectralMeasurementChannelType.Reflection : SpectralMeasurementChannelType.Transmission);
                     var indicesSsBypass = TcHardwareDeviceManager.GetSsIndices(smu, SpectralMeasurementChannelType.Bypass);
 
                     // (extended) minimum reference is considered as dark signal
@@ -447,7 +447,7 @@ internal class TcTest_QV02_SpectralSensitivity : TcTaskRegistrar
             // set the compenstions to the same as measurement with extended minimum
             smu.OperationBehaviour = SpectralOperationBehavior.Absolute;
             smu.ResultModeForReferences = ModuleResultFlags.AbsoluteSensitivity | ModuleResultFlags.NetSignal;
-            smu.RequestedCompensationsForReferences = ModuleCompensationFlags.DataSnapshotProd;
+            smu.RequestedCompensationsForReferences = ModuleCompensationFlags.AllAvailable;
 
             // test measurement for for sample
             // measure with minimum integration time to get same baseline as in measurement with extended minimum
@@ -554,7 +554,7 @@ internal class TcTest_QV02_SpectralSensitivity : TcTaskRegistrar
     {
         var netto = sample - dark;
         netto.ExtendedInfo = (SpectrumInformation)sample.ExtendedInfo.Clone();
-        netto.ExtendedInfo.ExecutionStep |= ModuleCompensationFlags.Regular;
+        netto.ExtendedInfo.ExecutionStep |= ModuleCompensationFlags.None;
 
         // The netto is scaled so that its peak becomes 100. The relative signal is therefore the
         // percentage of the weakest point against the strongest one. Example: with a peak of 4000
@@ -904,7 +904,7 @@ internal class TcTest_QV02_SpectralSensitivity : TcTaskRegistrar
         _supportsBypass = smu.HasBypass();
         // The reflectance channel is preferred. Transmission is used only when the unit reports no
         // reflectance modules, and that choice also decides which indices are the sample indices.
-        var moduleNumbForChannel = smu.SupportResultValuesFor(SpectralMeasurementChannelType.Reflectance);
+        var moduleNumbForChannel = smu.SupportResultValuesFor(SpectralMeasurementChannelType.Reflection);
         _supportsReflection = moduleNumbForChannel > 0;
         if (!_supportsReflection)
             moduleNumbForChannel = smu.SupportResultValuesFor(SpectralMeasurementChannelType.Transmission);
@@ -945,11 +945,10 @@ internal class TcTest_QV02_SpectralSensitivity : TcTaskRegistrar
         //RalsaRo data.. average must be set to 10 for each integ time!
         if (smu.GetUnitParameter() is SpectralUnitParameter aup)
         {
-            aup.OperationBehaviour = SpectralOperationBehavior.Regular;
+            aup.OperationBehaviour = SpectralOperationBehavior.SampleMeasurementBehaviour;
             aup.ResultMode = ModuleResultFlags.Spectrum;
             aup.ResultModeForReferences = ModuleResultFlags.Spectrum;
-            aup.Compensations = ModuleCompensationFlags.ExtendedAll | ModuleCompensationFlags.Nonlinearity |
-                                ModuleCompensationFlags.DataSnapshotProd;
+            aup.Compensations = ModuleCompensationFlags.AllAvailable | ModuleCompensationFlags.Nonlinearity;
 
             foreach (var mp in aup.ModuleParameters)
             {

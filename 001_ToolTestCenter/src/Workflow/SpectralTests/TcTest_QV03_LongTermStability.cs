@@ -271,7 +271,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
 
                     // A measurement unit that delivers bypass values cannot be combined with the
                     // sample-maximum reference.
-                    if (this.Qv3_useMaxRef && smu.SupportResultValuesFor(CALREFEN.Common.Constants.SpectralMeasurementChannelType.BYPASS) > 0)
+                    if (this.Qv3_useMaxRef && smu.SupportResultValuesFor(CALREFEN.Common.Constants.SpectralMeasurementChannelType.Bypass) > 0)
                     {
                         errorText = "Double beam spectrometer not supported for Qv3_useMaxRef = true";
                         LogError(errorText);
@@ -279,7 +279,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
                     else
                     {
                         bool hasOperationSucceeded = false;
-                        string yType = smu.SupportResultValuesFor(CALREFEN.Common.Constants.SpectralMeasurementChannelType.TRANSMISSION) > 0 ? "%T" : "%R";
+                        string yType = smu.SupportResultValuesFor(CALREFEN.Common.Constants.SpectralMeasurementChannelType.Transmission) > 0 ? "%T" : "%R";
                         UpdateInitialProtocolTestData(yType);
 
                         //---------------------------------------------------------
@@ -1318,9 +1318,9 @@ namespace Tool.TestCenter.Workflow.SpectralTests
 
         private void GetModuleSerial(ISpectralMeasurementUnit smu, out List<string> listModuleSerialT, out List<string> listModuleSerialR, out List<string> listModuleSerialB)
         {
-            listModuleSerialT = smu.SpectrumSources.Where(x => x.SpectralType == SpectralMeasurementChannelType.TRANSMISSION).Select(y => y.Module.ModuleSerial).ToList();
-            listModuleSerialR = smu.SpectrumSources.Where(x => x.SpectralType == SpectralMeasurementChannelType.REFLECTION).Select(y => y.Module.ModuleSerial).ToList();
-            listModuleSerialB = smu.SpectrumSources.Where(x => x.SpectralType == SpectralMeasurementChannelType.BYPASS).Select(y => y.Module.ModuleSerial).ToList();
+            listModuleSerialT = smu.SpectrumSources.Where(x => x.SpectralType == SpectralMeasurementChannelType.Transmission).Select(y => y.Module.ModuleSerial).ToList();
+            listModuleSerialR = smu.SpectrumSources.Where(x => x.SpectralType == SpectralMeasurementChannelType.Reflection).Select(y => y.Module.ModuleSerial).ToList();
+            listModuleSerialB = smu.SpectrumSources.Where(x => x.SpectralType == SpectralMeasurementChannelType.Bypass).Select(y => y.Module.ModuleSerial).ToList();
         }
 
         /// <summary>
@@ -1381,7 +1381,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
                         }
 
                         var maxcd = sources[0];
-                        maxcd.Data.ExtendedInfo.SourceType = CALREFEN.Common.Constants.SpectralMeasurementChannelType.BYPASS;
+                        maxcd.Data.ExtendedInfo.SourceType = CALREFEN.Common.Constants.SpectralMeasurementChannelType.Bypass;
                         spec.Add(maxcd);
                         _lastMaxRefChannelData = maxcd;
                     }
@@ -1410,17 +1410,17 @@ namespace Tool.TestCenter.Workflow.SpectralTests
             var spectra = ch?.GetSpectralChannelDataArray().Select(x => x.Data).ToArray();
             var sT =
                 (spectra != null) ?
-                Array.Find(spectra, x => x.ExtendedInfo.SourceType == CALREFEN.Common.Constants.SpectralMeasurementChannelType.TRANSMISSION) :
+                Array.Find(spectra, x => x.ExtendedInfo.SourceType == CALREFEN.Common.Constants.SpectralMeasurementChannelType.Transmission) :
                 null;
 
             var sR =
                 (spectra != null) ?
-                Array.Find(spectra, x => x.ExtendedInfo.SourceType == CALREFEN.Common.Constants.SpectralMeasurementChannelType.REFLECTION) :
+                Array.Find(spectra, x => x.ExtendedInfo.SourceType == CALREFEN.Common.Constants.SpectralMeasurementChannelType.Reflection) :
                 null;
 
             var sB =
                 (spectra != null) ?
-                Array.Find(spectra, x => x.ExtendedInfo.SourceType == CALREFEN.Common.Constants.SpectralMeasurementChannelType.BYPASS) :
+                Array.Find(spectra, x => x.ExtendedInfo.SourceType == CALREFEN.Common.Constants.SpectralMeasurementChannelType.Bypass) :
                 null;
 
             if (sT != null)
@@ -1803,7 +1803,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
                 bgPara.OperationBehaviour = SpectralOperationBehavior.COMPENSATED;
                 bgPara.ResultMode = ModuleResultFlags.NoResult;
                 bgPara.ResultModeForReferences = ModuleResultFlags.NoResult;
-                bgPara.Compensations = ModuleCompensationFlags.UseSpectralResolution | ModuleCompensationFlags.UseNormalizePixelSensitivity | ModuleCompensationFlags.UseLinearization | ModuleCompensationFlags.UseKinetics;
+                bgPara.Compensations = ModuleCompensationFlags.Matrix | ModuleCompensationFlags.SpectralSensitivity | ModuleCompensationFlags.Nonlinearity | ModuleCompensationFlags.None;
 
                 for (int module = 0; module < bgPara.ModuleParameters.Count; module++)
                 {

@@ -675,12 +675,12 @@ namespace Tool.TestCenter.Workflow.SpectralTests
         {
             if (smu.GetUnitParameter() is SpectralUnitParameter uP)
             {
-                uP.OperationBehaviour = SpectralOperationBehavior.FullMeasurement;
+                uP.OperationBehaviour = SpectralOperationBehavior.SampleMeasurementBehaviour;
                 uP.ResultMode = ModuleResultFlags.Counts;
                 uP.ResultModeForReferences = ModuleResultFlags.Counts;
-                uP.Compensations = ModuleCompensationFlags.NonLinearity | ModuleCompensationFlags.SelfHeating | ModuleCompensationFlags.TemperatureCompensation
-                                               | ModuleCompensationFlags.FastSequentialDarkCompensation | ModuleCompensationFlags.HeatUpCompensation | ModuleCompensationFlags.AmbientLight
-                                               | ModuleCompensationFlags.Average | ModuleCompensationFlags.Sample | ModuleCompensationFlags.Scan | ModuleCompensationFlags.Module;
+                uP.Compensations = ModuleCompensationFlags.Nonlinearity | ModuleCompensationFlags.InternalDetectorTemperature
+                                               | ModuleCompensationFlags.NettoSignal | ModuleCompensationFlags.ExternalInfluence
+                                               | ModuleCompensationFlags.None;
 
                 for (int j = 0; j < uP.ModuleParameters.Count; j++)
                 {
@@ -737,7 +737,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
             }
 
             // first measurement cycle
-            smu.OperationBehaviour = SpectralOperationBehavior.FullMeasurement;
+            smu.OperationBehaviour = SpectralOperationBehavior.SampleMeasurementBehaviour;
             smu.ApplyParameter();
             cycleTime = DateTime.Now;
             int wupt = TcHardwareDeviceManager.EnsureRequiredLampStabilizationTime(smu, UILink, false);
@@ -871,7 +871,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
                 bool measBeamIsOn = orgMba == MeasuringBeamState.LampOn;
                 // The switches are reset according to the beam state that was active before this
                 // method changed it.
-                SpectralOperationBehavior soB = measBeamIsOn ? SpectralOperationBehavior.VirtualMeasurement : SpectralOperationBehavior.FullMeasurement;
+                SpectralOperationBehavior soB = measBeamIsOn ? SpectralOperationBehavior.VirtualMeasurement : SpectralOperationBehavior.SampleMeasurementBehaviour;
                 if (internalBlack)
                 {
                     TcHardwareDeviceManager.MuxManualMoveForSampleAnalogTo(smu, soB, false);
@@ -927,10 +927,10 @@ namespace Tool.TestCenter.Workflow.SpectralTests
             SaveSpectraInFiles(cycle, SpectralOperationBehavior.VirtualMeasurement, darkSpecs, cycleTime, index, saveInMemory, saveBypass);
 
             Spectrum[] internMaxSpecs = internMaxCh?.GetSpectralChannelDataArray().Select(x => x.Data).ToArray();
-            SaveSpectraInFiles(cycle, SpectralOperationBehavior.InternalReflectionReference, internMaxSpecs, cycleTime, index, saveInMemory, saveBypass);
+            SaveSpectraInFiles(cycle, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, internMaxSpecs, cycleTime, index, saveInMemory, saveBypass);
 
             Spectrum[] sampleSpecs = sampleCh?.GetSpectralChannelDataArray().Select(x => x.Data).ToArray();
-            SaveSpectraInFiles(cycle, SpectralOperationBehavior.FullMeasurement, sampleSpecs, cycleTime, index, saveInMemory, saveBypass);
+            SaveSpectraInFiles(cycle, SpectralOperationBehavior.SampleMeasurementBehaviour, sampleSpecs, cycleTime, index, saveInMemory, saveBypass);
 
             double maxSigLim = Qv5_maxSignal[index];
             // Bypass spectra count towards the signal limit only when they are being saved. The
@@ -956,7 +956,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
 
             {
                 // Internal maximum references are not written to file.
-                if (opBeh == SpectralOperationBehavior.InternalReflectionReference) return;   // no need to save...
+                if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern) return;   // no need to save...
                 foreach (var spec in spectra)
                 {
                     SpectrumInformation specInfo = spec.ExtendedInfo;

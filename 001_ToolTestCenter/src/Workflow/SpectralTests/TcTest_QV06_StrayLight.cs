@@ -482,10 +482,10 @@ namespace Tool.TestCenter.Workflow.SpectralTests
             if (((IMeasurementUnit)smu).GetUnitParameter() is SpectralUnitParameter sp)
             {
                 // set the measurement parameters following master configuration
-                sp.OperationBehaviour = SpectralOperationBehavior.Compensate;
+                sp.OperationBehaviour = SpectralOperationBehavior.COMPENSATED;
                 sp.ResultMode = ModuleResultFlags.None;
                 sp.ResultModeForReferences = ModuleResultFlags.None;
-                sp.Compensations = ModuleCompensationFlags.NormalSetting;
+                sp.Compensations = ModuleCompensationFlags.BasicCompensations;
 
                 foreach (SpectrumSourceParameter ms in sp.ModuleParameters)
                 {

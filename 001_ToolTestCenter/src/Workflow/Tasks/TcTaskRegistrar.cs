@@ -299,7 +299,7 @@ namespace Tool.TestCenter.Workflow.Tasks
                     {
                         spec = r.Value as Spectrum;
                         if (spec == null) continue;
-                        if (spec.ExtendedInfo.OperationBehaviour == SpectralOperationBehavior.Dark)
+                        if (spec.ExtendedInfo.OperationBehaviour == SpectralOperationBehavior.DarkMeasurementBehaviour)
                         {
                             chn = new SpectralChannelData(smuId, smuName, spec);
                             if (dark == null)
@@ -311,7 +311,7 @@ namespace Tool.TestCenter.Workflow.Tasks
                                 dark.Add(chn);
                             }
                         }
-                        else if (spec.ExtendedInfo.OperationBehaviour == SpectralOperationBehavior.InternMax)
+                        else if (spec.ExtendedInfo.OperationBehaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
                         {
                             chn = new SpectralChannelData(smuId, smuName, spec);
                             if (internMax == null)
@@ -349,7 +349,7 @@ namespace Tool.TestCenter.Workflow.Tasks
                     if (r.ResultType == ResultType.Spectrum)
                     {
                         if (!(r.Value is Spectrum spec)) continue;
-                        if (spec.ExtendedInfo.OperationBehaviour == SpectralOperationBehavior.MinValue)
+                        if (spec.ExtendedInfo.OperationBehaviour == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
                         {
                             SpectralChannelData chn = new SpectralChannelData(smuId, smuName, spec);
                             if (min == null)
@@ -361,7 +361,7 @@ namespace Tool.TestCenter.Workflow.Tasks
                                 min.Add(chn);
                             }
                         }
-                        else if (spec.ExtendedInfo.OperationBehaviour == SpectralOperationBehavior.MaxValue)
+                        else if (spec.ExtendedInfo.OperationBehaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
                         {
                             SpectralChannelData chn = new SpectralChannelData(smuId, smuName, spec);
                             if (max == null)

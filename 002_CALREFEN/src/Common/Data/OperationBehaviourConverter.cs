@@ -12,22 +12,22 @@ namespace CALREFEN.Common.Data
         {
             // Any value outside the four listed, including undefined enum values, returns the
             // sample name.
-            if (operationBehaviour.Equals(SpectralOperationBehavior.SampleMeasurement))
+            if (operationBehaviour.Equals(SpectralOperationBehavior.SampleMeasurementBehaviour))
             {
                 return "SampleMeasurementBehaviour";
             }
 
-            if (operationBehaviour.Equals(SpectralOperationBehavior.DarkMeasurement))
+            if (operationBehaviour.Equals(SpectralOperationBehavior.DarkMeasurementBehaviour))
             {
                 return "DarkMeasurementBehaviour";
             }
 
-            if (operationBehaviour.Equals(SpectralOperationBehavior.MinimumReferenceMeasurement))
+            if (operationBehaviour.Equals(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour))
             {
                 return "MinimumReferenceMeasurementBehaviour";
             }
 
-            if (operationBehaviour.Equals(SpectralOperationBehavior.MaximumReferenceMeasurement))
+            if (operationBehaviour.Equals(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour))
             {
                 return "MaximumReferenceMeasurementBehaviour";
             }
@@ -42,25 +42,25 @@ namespace CALREFEN.Common.Data
         {
             if (operationBehaviour.Equals("SampleMeasurementBehaviour"))
             {
-                return SpectralOperationBehavior.SampleMeasurement;
+                return SpectralOperationBehavior.SampleMeasurementBehaviour;
             }
 
             if (operationBehaviour.Equals("DarkMeasurementBehaviour"))
             {
-                return SpectralOperationBehavior.DarkMeasurement;
+                return SpectralOperationBehavior.DarkMeasurementBehaviour;
             }
 
             if (operationBehaviour.Equals("MinimumReferenceMeasurementBehaviour"))
             {
-                return SpectralOperationBehavior.MinimumReferenceMeasurement;
+                return SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
             }
 
             if (operationBehaviour.Equals("MaximumReferenceMeasurementBehaviour"))
             {
-                return SpectralOperationBehavior.MaximumReferenceMeasurement;
+                return SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
             }
-            // Unknown or differently cased text silently becomes SampleMeasurement.
-            return SpectralOperationBehavior.SampleMeasurement;
+            // Unknown or differently cased text silently becomes SampleMeasurementBehaviour.
+            return SpectralOperationBehavior.SampleMeasurementBehaviour;
         }
     }
 }

@@ -304,7 +304,7 @@ namespace CALREFEN.Common.Data
                 Behaviour = new List<SpectrumSourceSetting>();
                 foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
-                    if (behaviour != SpectralOperationBehavior.Unknown)
+                    if (behaviour != SpectralOperationBehavior.UnknownBehaviour)
                         Behaviour.Add(new SpectrumSourceSetting(behaviour, false));
                 }
             }
@@ -318,7 +318,7 @@ namespace CALREFEN.Common.Data
                 else
                 {
                     // remove unknown
-                    foreach (var behaviour in Behaviour.ToList().Where(x => x.OperationBehaviour == SpectralOperationBehavior.Unknown))
+                    foreach (var behaviour in Behaviour.ToList().Where(x => x.OperationBehaviour == SpectralOperationBehavior.UnknownBehaviour))
                     {
                         Behaviour.Remove(behaviour);
                     }
@@ -326,7 +326,7 @@ namespace CALREFEN.Common.Data
                     // add missing
                     foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                     {
-                        if (behaviour != SpectralOperationBehavior.Unknown)
+                        if (behaviour != SpectralOperationBehavior.UnknownBehaviour)
                         {
                             // This condition is true when a setting for the behaviour already
                             // exists, so only absent behaviours are added below. Behaviours added
@@ -355,7 +355,7 @@ namespace CALREFEN.Common.Data
 
                 foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
-                    if (behaviour == SpectralOperationBehavior.Unknown)
+                    if (behaviour == SpectralOperationBehavior.UnknownBehaviour)
                         continue;
 
                     if (internalMaximumReferenceSupport)
@@ -432,7 +432,7 @@ namespace CALREFEN.Common.Data
                         if (Enum.TryParse(value, true, out SpectralOperationBehavior parsed))
                             OperationBehaviour = parsed;
                         else
-                            OperationBehaviour = SpectralOperationBehavior.Unknown;
+                            OperationBehaviour = SpectralOperationBehavior.UnknownBehaviour;
                     }
                 }
 
@@ -451,7 +451,7 @@ namespace CALREFEN.Common.Data
                 /// A parameterless constructor is required by XmlSerializer. The values it sets are
                 /// replaced by the XML content.
                 /// </summary>
-                public SpectrumSourceSetting() : this(SpectralOperationBehavior.Reference, false) { }
+                public SpectrumSourceSetting() : this(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, false) { }
 
                 public SpectrumSourceSetting(SpectralOperationBehavior operationBehaviour, bool dontMeasure)
                 {
@@ -486,7 +486,7 @@ namespace CALREFEN.Common.Data
                 if (Behaviour == null) Behaviour = new List<LampSetting>();
 
                 // remove unknown
-                foreach (var behaviour in Behaviour.ToList().Where(x => x.OperationBehaviour == SpectralOperationBehavior.Unknown))
+                foreach (var behaviour in Behaviour.ToList().Where(x => x.OperationBehaviour == SpectralOperationBehavior.UnknownBehaviour))
                 {
                     Behaviour.Remove(behaviour);
                 }
@@ -494,7 +494,7 @@ namespace CALREFEN.Common.Data
                 // add missing
                 foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
-                    if (behaviour != SpectralOperationBehavior.Unknown)
+                    if (behaviour != SpectralOperationBehavior.UnknownBehaviour)
                     {
                         // Existing entries keep their stored beam state. Only behaviours with no
                         // entry receive the alwaysOn-based default.
@@ -545,7 +545,7 @@ namespace CALREFEN.Common.Data
                         if (Enum.TryParse(value, true, out SpectralOperationBehavior parsed))
                             OperationBehaviour = parsed;
                         else
-                            OperationBehaviour = SpectralOperationBehavior.Unknown;
+                            OperationBehaviour = SpectralOperationBehavior.UnknownBehaviour;
                     }
                 }
 
@@ -556,7 +556,7 @@ namespace CALREFEN.Common.Data
                 [XmlElement(ElementName = "LampState")]
                 public bool MeasuringBeamOpen { get; set; }
 
-                public LampSetting() : this(SpectralOperationBehavior.Reference, true) { }
+                public LampSetting() : this(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, true) { }
 
                 public LampSetting(SpectralOperationBehavior operationBehaviour, bool lampState)
                 {
@@ -590,7 +590,7 @@ namespace CALREFEN.Common.Data
                 if (Behaviour == null) Behaviour = new List<MultiplexerSetting>();
 
                 // remove unknown
-                foreach (var behaviour in Behaviour.ToList().Where(x => x.OperationBehaviour == SpectralOperationBehavior.Unknown))
+                foreach (var behaviour in Behaviour.ToList().Where(x => x.OperationBehaviour == SpectralOperationBehavior.UnknownBehaviour))
                 {
                     Behaviour.Remove(behaviour);
                 }
@@ -598,7 +598,7 @@ namespace CALREFEN.Common.Data
                 // add missing
                 foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
-                    if (behaviour != SpectralOperationBehavior.Unknown)
+                    if (behaviour != SpectralOperationBehavior.UnknownBehaviour)
                     {
                         if (Behaviour.Any(aaa => aaa.OperationBehaviour == behaviour))
                             continue;
@@ -654,14 +654,14 @@ namespace CALREFEN.Common.Data
                         if (Enum.TryParse(value, true, out SpectralOperationBehavior parsed))
                             OperationBehaviour = parsed;
                         else
-                            OperationBehaviour = SpectralOperationBehavior.Unknown;
+                            OperationBehaviour = SpectralOperationBehavior.UnknownBehaviour;
                     }
                 }
 
                 [XmlElement(ElementName = "Channel")]
                 public uint Channel { get; set; }
 
-                public MultiplexerSetting() : this(SpectralOperationBehavior.Reference, 0) { }
+                public MultiplexerSetting() : this(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, 0) { }
 
                 public MultiplexerSetting(SpectralOperationBehavior operationBehaviour, uint channel)
                 {

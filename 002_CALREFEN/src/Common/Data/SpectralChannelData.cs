@@ -83,9 +83,9 @@ namespace CALREFEN.Common.Data
                         if (type == Constants.SpectralMeasurementChannelType.All || data.Data.ExtendedInfo.SourceType == type)
                         {
                             // filter by most advanced execution step
-                            if ((data.Data.ExtendedInfo.ExecutionStep == Constants.ModuleCompensationFlags.Raw &&
-                                 (forceAvailableRawData || flags == Constants.ModuleCompensationFlags.Raw)) ||
-                                (data.Data.ExtendedInfo.ExecutionStep & flags) != Constants.ModuleCompensationFlags.Raw)
+                            if ((data.Data.ExtendedInfo.ExecutionStep == Constants.ModuleCompensationFlags.None &&
+                                 (forceAvailableRawData || flags == Constants.ModuleCompensationFlags.None)) ||
+                                (data.Data.ExtendedInfo.ExecutionStep & flags) != Constants.ModuleCompensationFlags.None)
                             {
                                     list.Add(data);
                                 // add the ones that are selected after above filter processing to the new list

@@ -157,7 +157,7 @@ namespace CALREFEN.Common.Data
             ListMetaInfoModule = new List<ModuleInformation>();
             ListMetaInfoLamp = new List<LampInformation>();
             ListMetaInfoHead = new List<HeadInformation>();
-            SourceType = SpectralMeasurementChannelType.Unknown;
+            SourceType = SpectralMeasurementChannelType.Unspecified;
             StatusFlags = SpectralStatusFlags.None;
             // This also creates the two flag collections, so a new instance starts valid and safe
             // with no keyed flags.

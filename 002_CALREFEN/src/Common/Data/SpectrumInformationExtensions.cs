@@ -239,7 +239,7 @@ namespace CALREFEN.Common.Data
 
         public static string StatusToLocalizedString(this SpectrumInformation info)
         {
-            string s = ((info.StatusFlags & SpectralStatusFlags.Simulated) == SpectralStatusFlags.Simulated) ? ", " + "simulated".Localize() : string.Empty;
+            string s = ((info.StatusFlags & SpectralStatusFlags.IsSimulated) == SpectralStatusFlags.IsSimulated) ? ", " + "simulated".Localize() : string.Empty;
             if(info.IsInvalid || info.IsUnsafe)
             {
                 s = s + ", " + (info.IsInvalid ? "invalid".Localize() : "unsafe".Localize());
@@ -272,14 +272,14 @@ namespace CALREFEN.Common.Data
             }
 
             List<LocalizableText> descriptions = new List<LocalizableText>();
-            SpectralStatusFlags calibrationSaturatedFlags = SpectralStatusFlags.CalibrationDataSaturated | SpectralStatusFlags.CalibrationDataMostlySaturated | SpectralStatusFlags.MaximumCalibrationDataSaturated | SpectralStatusFlags.CalibrationDataMinimalSaturation;
+            SpectralStatusFlags calibrationSaturatedFlags = SpectralStatusFlags.Invalid_UpperErrLimitViolation | SpectralStatusFlags.Unsafe_UpperWarnLimitViolation | SpectralStatusFlags.Unsafe_LowerWarnLimitViolation;
             foreach(var statusFlag in statusFlags.OrderBy(x => x.Key))
             {
                 descriptions.Add(new LocalizableText("DetailInfo_" + statusFlag.Key.GetDescription(true)));
                 SpectralStatusFlags flags = statusFlag.Value;
                 if((flags & calibrationSaturatedFlags) != (SpectralStatusFlags)0)
                 {
-                    flags &= ~SpectralStatusFlags.ReferenceMeasurementSaturated;
+                    flags &= ~SpectralStatusFlags.EnergyOverflow;
                 }
 
                 var flagsList = flags.GetFlags().Where(x => !x.Equals(SpectralStatusFlags.None));
@@ -498,7 +498,7 @@ namespace CALREFEN.Common.Data
                 return "CALREFEN.Common.Results.Distance";
             }
 
-            if(flags.HasFlag(ModuleCompensationFlags.Rfb))
+            if(flags.HasFlag(ModuleCompensationFlags.RfbCorrected))
             {
                 return "CALREFEN.Common.Results.Rfb";
             }
@@ -548,32 +548,32 @@ namespace CALREFEN.Common.Data
                 return "CALREFEN.Common.Results.InternalDetectorTemperature";
             }
 
-            if(flags.HasFlag(ModuleCompensationFlags.ExternalInfluences))
+            if(flags.HasFlag(ModuleCompensationFlags.ExternalInfluence))
             {
                 return "CALREFEN.Common.Results.ExternalInfluence";
             }
 
-            if(flags.HasFlag(ModuleCompensationFlags.DirectStraylight))
+            if(flags.HasFlag(ModuleCompensationFlags.Matrix))
             {
                 return "CALREFEN.Common.Results.DirectStraylight";
             }
 
-            if(flags.HasFlag(ModuleCompensationFlags.DiffuseStraylight))
+            if(flags.HasFlag(ModuleCompensationFlags.StraylightDiffuse))
             {
                 return "CALREFEN.Common.Results.DiffuseStraylight";
             }
 
-            if(flags.HasFlag(ModuleCompensationFlags.NonlinearityCompensated))
+            if(flags.HasFlag(ModuleCompensationFlags.Nonlinearity))
             {
                 return "CALREFEN.Common.Results.NonLinearityCompensated";
             }
 
-            if(flags.HasFlag(ModuleCompensationFlags.NettoSignalCompensated))
+            if(flags.HasFlag(ModuleCompensationFlags.NettoSignal))
             {
                 return "CALREFEN.Common.Results.NettoSignalCompensated";
             }
 
-            if(flags.HasFlag(ModuleCompensationFlags.ThreeSCompensated))
+            if(flags.HasFlag(ModuleCompensationFlags.Correction3S))
             {
                 return "CALREFEN.Common.Results.3SCompensated";
             }

@@ -20,7 +20,7 @@ namespace CALREFEN.Common.Extensions
             // A unit counts as transmission when any channel is a Measurement channel, so one unit
             // can be both transmission and reflection.
             return spectralUnitParameter.SpectralChannelParameters.Any(
-                scp => scp.SpectralChannelType == SpectralMeasurementChannelType.Measurement);
+                scp => scp.SpectralChannelType == SpectralMeasurementChannelType.Sample);
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace CALREFEN.Common.Extensions
         public static bool IsReflectionUnit(this SpectralUnitParameter spectralUnitParameter)
         {
             return spectralUnitParameter.SpectralChannelParameters.Any(
-                scp => scp.SpectralChannelType == SpectralMeasurementChannelType.ReflectanceSample);
+                scp => scp.SpectralChannelType == SpectralMeasurementChannelType.Reflection);
         }
 
         /// <summary>

@@ -126,7 +126,7 @@ namespace CALREFEN.Driver.Actions
                 mu is TripleBeamStandardUnit ||
                 mu is GarmerioReflectionTransmissionMeasurementUnit;
             var isInternalReference = ss != null &&
-                                      ss.SpectralType == SpectralMeasurementChannelType.REFERENCE;
+                                      ss.SpectralType == SpectralMeasurementChannelType.Bypass;
             // For the internal reference channel of these measurement units the simulated min and
             // max levels are swapped, so the simulated signal runs inverted.
             if (isOfrOrBypass && isInternalReference)

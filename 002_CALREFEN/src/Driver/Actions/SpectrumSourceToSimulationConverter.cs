@@ -35,7 +35,7 @@ namespace CALREFEN.Driver.Actions
                     .FirstOrDefault();
 
                 var isBypass = parentMeasurementUnit != null
-                    ? parentMeasurementUnit.AvailableOperationBehavior.Contains(SpectralOperationBehavior.BYPASS)
+                    ? parentMeasurementUnit.AvailableOperationBehavior.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
                     : false;
 
                 // For each recorded measurement, takes the entry belonging to this source; entries
@@ -61,10 +61,10 @@ namespace CALREFEN.Driver.Actions
                     Spectrum[] sampleReference = null;
                     // In bypass mode the sample channel is compared against the references of the
                     // reference channel with the same spectral range.
-                    if (isBypass && parentSs.SpectralType == SpectralMeasurementChannelType.SAMPLE)
+                    if (isBypass && parentSs.SpectralType == SpectralMeasurementChannelType.Sample)
                     {
                         var referenceSs = parentMeasurementUnit.SpectrumSources
-                            .Where(x => x.SpectralType != SpectralMeasurementChannelType.SAMPLE &&
+                            .Where(x => x.SpectralType != SpectralMeasurementChannelType.Sample &&
                                         x.SpectralRange == parentSs.SpectralRange).FirstOrDefault();
 
                         GetReferencesAsSpectra(referenceSs, out sampleReference);

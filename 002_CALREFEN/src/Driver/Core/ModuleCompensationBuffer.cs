@@ -15,16 +15,16 @@ namespace CALREFEN.Driver.Core
         #region [ Fields ]
 
         public const ModuleCompensationFlags ModuleSpecific =
-            ModuleCompensationFlags.m2_RevisionPixel
-            | ModuleCompensationFlags.m8_3SCompensation
-            | ModuleCompensationFlags.m20_DarkSignalCompensation
-            | ModuleCompensationFlags.m80_NonlinearityCorrect
-            | ModuleCompensationFlags.m200_StraylightDiffuseSuppress
-            | ModuleCompensationFlags.m400_MatrixCompensation
-            | ModuleCompensationFlags.m800_ExternalInfluence
-            | ModuleCompensationFlags.m2000_TemperatureCompensation
-            | ModuleCompensationFlags.m4000_SpectralSensitivityCompensation
-            | ModuleCompensationFlags.m8000_NettoSignalRate;
+            ModuleCompensationFlags.RevisionPixelCompensated
+            | ModuleCompensationFlags.Correction3S
+            | ModuleCompensationFlags.NettoSignal
+            | ModuleCompensationFlags.Nonlinearity
+            | ModuleCompensationFlags.StraylightDiffuse
+            | ModuleCompensationFlags.Matrix
+            | ModuleCompensationFlags.ExternalInfluence
+            | ModuleCompensationFlags.InternalDetectorTemperature
+            | ModuleCompensationFlags.SpectralSensitivity
+            | ModuleCompensationFlags.NettoSignalRate;
 
         private ModuleCompensationInfo _info;
         private readonly bool _isDark;
@@ -112,7 +112,7 @@ namespace CALREFEN.Driver.Core
             Processed = new BufferWithStepInfo();
             AdcMin = double.PositiveInfinity;
             AdcMax = double.NegativeInfinity;
-            _lastDarkDestinationMode = ModuleCompensationFlags.m0_NoCorrections;
+            _lastDarkDestinationMode = ModuleCompensationFlags.None;
             _processedDark = null;
             _temperatureTimeOfLast = DateTime.MinValue;
             _timeOfDarkAsUtc = DateTime.MinValue;
@@ -132,15 +132,15 @@ namespace CALREFEN.Driver.Core
                 throw new ProgrammableChannelException(_ssID, $"missing module compensation info", _ssName);
             UpdateReferenceVerification(referenceVerification, info, iis);
             SpectralType = spectralType;
-            IsBypass = (SpectralType == SpectralMeasurementChannelType.CloneForBypass);
+            IsBypass = (SpectralType == SpectralMeasurementChannelType.Bypass);
             _opBeh = opBeh;
             // Bypass channels do not take part in a min/max sequence, so that behaviour is dropped
             // for them; that also keeps _isDark false.
             if (IsBypass && _opBeh == SpectralOperationBehavior.MinMaxSequential)
             {
-                _opBeh = SpectralOperationBehavior.None;     // replace this behaviour for free channels
+                _opBeh = SpectralOperationBehavior.UnknownBehaviour;     // replace this behaviour for free channels
             }
-            _isDark = (_opBeh == SpectralOperationBehavior.DarkSpectrum);
+            _isDark = (_opBeh == SpectralOperationBehavior.DarkMeasurementBehaviour);
             _range = range;
         }
 
@@ -264,8 +264,8 @@ namespace CALREFEN.Driver.Core
                 // Asking for dark subtraction when no dark is stored is an error for normal
                 // channels; a dark channel silently drops it because dark subtraction is never
                 // supported there.
-                if ((mode & ModuleCompensationFlags.m20_DarkSignalCompensation) == ModuleCompensationFlags.m20_DarkSignalCompensation &&
-                    (newMode & ModuleCompensationFlags.m20_DarkSignalCompensation) != ModuleCompensationFlags.m20_DarkSignalCompensation &&
+                if ((mode & ModuleCompensationFlags.NettoSignal) == ModuleCompensationFlags.NettoSignal &&
+                    (newMode & ModuleCompensationFlags.NettoSignal) != ModuleCompensationFlags.NettoSignal &&
                     !_isDark)
                     throw new ProgrammableChannelException(_ssID,
                         $"{"Please measure dark values before.".Localize()} ({behaviour.ToDescription().Localize()})",
@@ -282,7 +282,7 @@ namespace CALREFEN.Driver.Core
                 if (IsEmpty)
                     return true;
                 DoApply(newMode);
-                var forceRevisionPixelCompensation = (newMode & ModuleCompensationFlags.m2_RevisionPixel) != 0;
+                var forceRevisionPixelCompensation = (newMode & ModuleCompensationFlags.RevisionPixelCompensated) != 0;
                 VerifyReference(behaviour, false, forceRevisionPixelCompensation, checkTimeAsUtc);
                 return true;
             }
@@ -349,16 +349,16 @@ namespace CALREFEN.Driver.Core
         {
             if (!_referenceVerification.VerifyIntegrationTime)
                 return;
-            if (opBeh != SpectralOperationBehavior.DarkSpectrum && opBeh != SpectralOperationBehavior.None)
+            if (opBeh != SpectralOperationBehavior.DarkMeasurementBehaviour && opBeh != SpectralOperationBehavior.UnknownBehaviour)
             {
                 if (LastIntegrationTimeMs > _referenceVerification.CriticalIntegrationTime)
                 {
-                    _minCompensationLevel4Unsafe = ModuleCompensationFlags.m0_NoCorrections;
-                    UpdateUnsafeFlag(SpectralStatusFlags.UnsafeIntegrationTime, true);
+                    _minCompensationLevel4Unsafe = ModuleCompensationFlags.None;
+                    UpdateUnsafeFlag(SpectralStatusFlags.Unsafe_IntegrationTimeTooHigh, true);
                 }
                 else
                 {
-                    UpdateUnsafeFlag(SpectralStatusFlags.UnsafeIntegrationTime, false);
+                    UpdateUnsafeFlag(SpectralStatusFlags.Unsafe_IntegrationTimeTooHigh, false);
                 }
             }
         }
@@ -419,11 +419,11 @@ namespace CALREFEN.Driver.Core
 
             if (correct && check > criticalDarkLevel)
             {
-                _minCompensationLevel4Unsafe = ModuleCompensationFlags.m0_NoCorrections;
-                UpdateUnsafeFlag(SpectralStatusFlags.UnsafeCriticalDarkLevel, true);
+                _minCompensationLevel4Unsafe = ModuleCompensationFlags.None;
+                UpdateUnsafeFlag(SpectralStatusFlags.Unsafe_DarkTooHigh, true);
             }
             else
-                UpdateUnsafeFlag(SpectralStatusFlags.UnsafeCriticalDarkLevel, false);
+                UpdateUnsafeFlag(SpectralStatusFlags.Unsafe_DarkTooHigh, false);
         }
 
         /// <summary>
@@ -445,20 +445,20 @@ namespace CALREFEN.Driver.Core
                 var maxInvalidSignalLevel = _referenceVerification.ErrorMaxSignalLevelPercent * _onePercentOfAdcRange + AdcMin;
                 if (correct && (check > maxInvalidSignalLevel || check < minInvalidSignalLevel))
                 {
-                    _minCompensationLevel4Invalid = ModuleCompensationFlags.m0_NoCorrections;
-                    UpdateInvalidFlag(SpectralStatusFlags.BelowErrorMinSignalLevel, true);
-                    // BelowErrorMinSignalLevel is set for both directions, with the specific
+                    _minCompensationLevel4Invalid = ModuleCompensationFlags.None;
+                    UpdateInvalidFlag(SpectralStatusFlags.Invalid_SignalLevel, true);
+                    // Invalid_SignalLevel is set for both directions, with the specific
                     // too-much or too-weak flag beside it.
                     UpdateInvalidFlag(check > maxInvalidSignalLevel
-                        ? SpectralStatusFlags.InvalidTooMuchSignalLevel
-                        : SpectralStatusFlags.InvalidTooWeakSignalLevel, true);
+                        ? SpectralStatusFlags.EnergyOverflow
+                        : SpectralStatusFlags.InsufficientEnergy, true);
                     return;
                 }
                 else
                 {
-                    UpdateInvalidFlag(SpectralStatusFlags.BelowErrorMinSignalLevel, false);
-                    UpdateInvalidFlag(SpectralStatusFlags.InvalidTooMuchSignalLevel, false);
-                    UpdateInvalidFlag(SpectralStatusFlags.InvalidTooWeakSignalLevel, false);
+                    UpdateInvalidFlag(SpectralStatusFlags.Invalid_SignalLevel, false);
+                    UpdateInvalidFlag(SpectralStatusFlags.EnergyOverflow, false);
+                    UpdateInvalidFlag(SpectralStatusFlags.InsufficientEnergy, false);
                 }
                 if (!IsBypass)
                 {
@@ -468,15 +468,15 @@ namespace CALREFEN.Driver.Core
                                          AdcMin;
                     if (correct && (check > maxSignalLevel || check < minSignalLevel))
                     {
-                        _minCompensationLevel4Unsafe = ModuleCompensationFlags.m0_NoCorrections;
-                        UpdateUnsafeFlag(SpectralStatusFlags.BelowWarningMinSignalLevel, true);
-                        UpdateUnsafeFlag(check > maxSignalLevel ? SpectralStatusFlags.UnsafeTooMuchSignalLevel : SpectralStatusFlags.UnsafeTooWeakSignalLevel, true);
+                        _minCompensationLevel4Unsafe = ModuleCompensationFlags.None;
+                        UpdateUnsafeFlag(SpectralStatusFlags.Unsafe_SignalLevel, true);
+                        UpdateUnsafeFlag(check > maxSignalLevel ? SpectralStatusFlags.ClippingMax : SpectralStatusFlags.ClippingMin, true);
                     }
                     else
                     {
-                        UpdateUnsafeFlag(SpectralStatusFlags.BelowWarningMinSignalLevel, false);
-                        UpdateUnsafeFlag(SpectralStatusFlags.UnsafeTooMuchSignalLevel, false);
-                        UpdateUnsafeFlag(SpectralStatusFlags.UnsafeTooWeakSignalLevel, false);
+                        UpdateUnsafeFlag(SpectralStatusFlags.Unsafe_SignalLevel, false);
+                        UpdateUnsafeFlag(SpectralStatusFlags.ClippingMax, false);
+                        UpdateUnsafeFlag(SpectralStatusFlags.ClippingMin, false);
                     }
                 }
             }
@@ -496,10 +496,10 @@ namespace CALREFEN.Driver.Core
                                   lastTemperatures.Length >= 3) || lastTemperatures.Any(ttt =>
                                       System.Math.Abs(ttt - temperatureToCheck.Value) <
                                       _referenceVerification.DeltaTemperatureInGrad);
-                var tempMask = SpectralStatusFlags.InvalidExceedsTempDeviation;
+                var tempMask = SpectralStatusFlags.Unsafe_TemperatureDrift;
                 if (!tempValid)
                 {
-                    _minCompensationLevel4Unsafe = ModuleCompensationFlags.m0_NoCorrections;
+                    _minCompensationLevel4Unsafe = ModuleCompensationFlags.None;
                     UpdateUnsafeFlag(tempMask, true);
                 }
                 else
@@ -522,7 +522,7 @@ namespace CALREFEN.Driver.Core
                     return;
                 if (isValid)
                 {
-                    _darkStatusFlags &= ~SpectralStatusFlags.InvalidExceedsTempDeviation;
+                    _darkStatusFlags &= ~SpectralStatusFlags.Unsafe_TemperatureDrift;
                     _darkIsUnsafe = (
                         (_darkStatusFlags & ~(FlagsExtension.AllPossibleInvalidFlags |
                                               FlagsExtension.NotUnsafeOrInvalidFlags)) != 0);
@@ -530,7 +530,7 @@ namespace CALREFEN.Driver.Core
                 else
                 {
                     _darkIsUnsafe = true;
-                    _darkStatusFlags |= SpectralStatusFlags.InvalidExceedsTempDeviation;
+                    _darkStatusFlags |= SpectralStatusFlags.Unsafe_TemperatureDrift;
                 }
             }
         }
@@ -548,7 +548,7 @@ namespace CALREFEN.Driver.Core
                 var totalSeconds = (timeToCheckAsUtc - refTimeAsUtc).TotalSeconds;
                 if (maxDiffInSeconds > 0 && totalSeconds > maxDiffInSeconds + karenzTimeInSeconds)
                 {
-                    _minCompensationLevel4Unsafe = ModuleCompensationFlags.m0_NoCorrections;
+                    _minCompensationLevel4Unsafe = ModuleCompensationFlags.None;
                     UpdateUnsafeFlag(flagToSet, true);
                     return true;
                 }
@@ -569,12 +569,12 @@ namespace CALREFEN.Driver.Core
                 if (invalid)
                 {
                     returnValue = true;     // Unabhängig vom gesetzten Flag soll es hier wieder herausreichen
-                    _minCompensationLevel4Invalid = ModuleCompensationFlags.m0_NoCorrections;
-                    UpdateInvalidFlag(SpectralStatusFlags.FutureTimeStamp, true);
+                    _minCompensationLevel4Invalid = ModuleCompensationFlags.None;
+                    UpdateInvalidFlag(SpectralStatusFlags.Invalid_SystemTime, true);
                 }
                 else
                 {
-                    UpdateInvalidFlag(SpectralStatusFlags.FutureTimeStamp, false);
+                    UpdateInvalidFlag(SpectralStatusFlags.Invalid_SystemTime, false);
                 }
                 return returnValue;
             }
@@ -594,7 +594,7 @@ namespace CALREFEN.Driver.Core
             CheckMaxRefreshTimeInternal(checkTimeAsUtc, stampOfDataAsUtc,
                 _referenceVerification.MaxRefreshTimeInSecondsForExternalReference,
                 _referenceVerification.DefermentPeriodForExternalReference,
-                SpectralStatusFlags.UnsafeMaxRefreshTimeExternal);
+                SpectralStatusFlags.Unsafe_ExternalReferenceTooOld);
 
             return (wasUnsafe != IsUnsafe);
         }
@@ -614,7 +614,7 @@ namespace CALREFEN.Driver.Core
                 return CheckMaxRefreshTimeInternal(checkTimeAsUtc, stampOfDataAsUtc,
                     _referenceVerification.MaxRefreshTimeInSecondsForInternalReference,
                     _referenceVerification.DefermentPeriodForInternalReference,
-                    SpectralStatusFlags.UnsafeMaxRefreshTimeInternal);
+                    SpectralStatusFlags.Unsafe_DarkMeasurementTooOld);
             }
             
             // Flag bereits unsicher?
@@ -627,20 +627,20 @@ namespace CALREFEN.Driver.Core
                 var stampOfDataAsUtc = StampOfRaw.ToUniversalTime();
                 returnValue |= CheckMaxRefreshTimeInternal(stampOfDataAsUtc, _timeOfDarkAsUtc,
                     _referenceVerification.MaxRefreshTimeInSecondsForInternalReference,
-                    _referenceVerification.DefermentPeriodForInternalReference, SpectralStatusFlags.UnsafeMaxRefreshTimeInternal);
+                    _referenceVerification.DefermentPeriodForInternalReference, SpectralStatusFlags.Unsafe_DarkMeasurementTooOld);
             }
             if (isInternalMaximum)
             {
                 var stampOfRefAsUtc = StampOfRaw.ToUniversalTime();
                 returnValue |= CheckMaxRefreshTimeInternal(checkTimeAsUtc, stampOfRefAsUtc,
                     _referenceVerification.MaxRefreshTimeInSecondsForInternalReference,
-                    _referenceVerification.DefermentPeriodForInternalReference, SpectralStatusFlags.UnsafeMaxRefreshTimeInternalRef);
+                    _referenceVerification.DefermentPeriodForInternalReference, SpectralStatusFlags.Unsafe_BypassTooOld);
             }
             // The cap is applied only when the level was not already lower, so a stricter level
             // from an earlier check survives.
-            if (returnValue && oldMinCompensationLevel4Unsafe >= ModuleCompensationFlags.m20_DarkSignalCompensation)
+            if (returnValue && oldMinCompensationLevel4Unsafe >= ModuleCompensationFlags.NettoSignal)
             {
-                _minCompensationLevel4Unsafe = ModuleCompensationFlags.m20_DarkSignalCompensation;
+                _minCompensationLevel4Unsafe = ModuleCompensationFlags.NettoSignal;
             }
 
             return (wasUnsafe != IsUnsafe);
@@ -652,11 +652,11 @@ namespace CALREFEN.Driver.Core
         /// </summary>
         private void CheckNettoSignal(SpectralOperationBehavior opBeh)
         {
-            if ((Processed.PerformedCompensationSteps & ModuleCompensationFlags.m20_DarkSignalCompensation) == 0)
+            if ((Processed.PerformedCompensationSteps & ModuleCompensationFlags.NettoSignal) == 0)
                 return;
             if (!_referenceVerification.VerifyNettoSignalLevel)
                 return;
-            if (opBeh == SpectralOperationBehavior.DarkSpectrum)
+            if (opBeh == SpectralOperationBehavior.DarkMeasurementBehaviour)
                 return;
             if (opBeh != SpectralOperationBehavior.MinMaxContinuous && !IsBypass)
                 return;
@@ -665,15 +665,15 @@ namespace CALREFEN.Driver.Core
             var criticalNettoSignal = _referenceVerification.CriticalNettoSignalAtMaxLevelPercent * _onePercentOfAdcRange;
             if (GetMaxOfVerifyRange(NettoSignal.Buffer.Data, out var max) && max < criticalNettoSignal)
             {
-                if (_minCompensationLevel4Unsafe >= ModuleCompensationFlags.m20_DarkSignalCompensation)
+                if (_minCompensationLevel4Unsafe >= ModuleCompensationFlags.NettoSignal)
                 {
-                    _minCompensationLevel4Unsafe = ModuleCompensationFlags.m20_DarkSignalCompensation;
+                    _minCompensationLevel4Unsafe = ModuleCompensationFlags.NettoSignal;
                 }
-                UpdateUnsafeFlag(SpectralStatusFlags.UnsafeCriticalNettoSignalLevelMax, true);
+                UpdateUnsafeFlag(SpectralStatusFlags.Unsafe_NettoTooLowAtMaximum, true);
             }
             else
             {
-                UpdateUnsafeFlag(SpectralStatusFlags.UnsafeCriticalNettoSignalLevelMax, false);
+                UpdateUnsafeFlag(SpectralStatusFlags.Unsafe_NettoTooLowAtMaximum, false);
             }
         }
 
@@ -702,14 +702,14 @@ namespace CALREFEN.Driver.Core
                 if (_referenceVerification.VerifyNettoSignalLevel &
                     forceNettoCheck
                     && !_isDark && Dark != null &&
-                    (Processed.PerformedCompensationSteps & ModuleCompensationFlags.m20_DarkSignalCompensation) == 0)
+                    (Processed.PerformedCompensationSteps & ModuleCompensationFlags.NettoSignal) == 0)
                 {
                     var compensation =
-                        (LastDestinationMode | ModuleCompensationFlags.m20_DarkSignalCompensation);
+                        (LastDestinationMode | ModuleCompensationFlags.NettoSignal);
 
                     if (forceRevisionPixelCompensation)
                     {
-                        compensation |=  ModuleCompensationFlags.m2_RevisionPixel;
+                        compensation |=  ModuleCompensationFlags.RevisionPixelCompensated;
                     }
                     DoApply(compensation);
                 }
@@ -727,7 +727,7 @@ namespace CALREFEN.Driver.Core
 
                 CheckIntegrationTime(opBeh);
                 CheckDarkLevel();
-                if (opBeh != SpectralOperationBehavior.DarkSpectrum)
+                if (opBeh != SpectralOperationBehavior.DarkMeasurementBehaviour)
                 {
                     CheckSignalLevel(opBeh);
                     CheckNettoSignal(opBeh);
@@ -774,7 +774,7 @@ namespace CALREFEN.Driver.Core
         {
             ResetResults();
             LastDestinationMode = mode;
-            Processed.PerformedCompensationSteps = ModuleCompensationFlags.m0_NoCorrections;
+            Processed.PerformedCompensationSteps = ModuleCompensationFlags.None;
             Processed.Buffer = Raw.Buffer;
             if (Processed.Buffer == null)
             {
@@ -788,7 +788,7 @@ namespace CALREFEN.Driver.Core
             CheckAdcRange();
             Apply3SCompensation();
             // bei Modus 0 oder bei Verifikation eines Darks, wird die Bearbeitung abgebrochen
-            if (mode == ModuleCompensationFlags.m0_NoCorrections || _isDark)
+            if (mode == ModuleCompensationFlags.None || _isDark)
                 return;
             // Dark subtraction must come before nonlinearity and the later steps, which all work
             // on the netto signal.
@@ -813,16 +813,16 @@ namespace CALREFEN.Driver.Core
         {
             lock (CalculationLockObject)
             {
-                StatusFlags = SpectralStatusFlags.OperationSuccess;
+                StatusFlags = SpectralStatusFlags.None;
                 IsInvalid = false;
                 IsUnsafe = false;
                 if (_extendedInfo != null)
                 {
                     var mask = _extendedInfo.StatusFlags & FlagsExtension.NotUnsafeOrInvalidFlags;
-                    var removalMask = (SpectralStatusFlags.UnsafeMaxRefreshTimeInternalDark |
-                                       SpectralStatusFlags.UnsafeMaxRefreshTimeInternalRef |
-                                       SpectralStatusFlags.UnsafeWavelengthNotTraceable |
-                                       SpectralStatusFlags.InvalidWavelengthNotTraceable
+                    var removalMask = (SpectralStatusFlags.Unsafe_DarkMeasurementTooOld |
+                                       SpectralStatusFlags.Unsafe_BypassTooOld |
+                                       SpectralStatusFlags.Unsafe_WaveTrace |
+                                       SpectralStatusFlags.Invalid_WaveTrace
                     );
                     _extendedInfo.UnsafeFlags.Clear(removalMask);
                     _extendedInfo.InvalidFlags.Clear(removalMask);
@@ -838,8 +838,8 @@ namespace CALREFEN.Driver.Core
                 }
                 _minCompensationLevel4Unsafe = ModuleCompensationFlags.mFB0_UnsafeMask;
                 _minCompensationLevel4Invalid = ModuleCompensationFlags.mFB0_UnsafeMask;
-                Processed.PerformedCompensationSteps = ModuleCompensationFlags.m0_NoCorrections;
-                Raw.PerformedCompensationSteps = ModuleCompensationFlags.m0_NoCorrections;
+                Processed.PerformedCompensationSteps = ModuleCompensationFlags.None;
+                Raw.PerformedCompensationSteps = ModuleCompensationFlags.None;
                 RevisionPixelCorrected.Buffer = null;
                 Compensated3S.Buffer = null;
                 NettoSignal.Buffer = null;
@@ -851,21 +851,21 @@ namespace CALREFEN.Driver.Core
                 SpectralSensitivity.Buffer = null;
                 NettoSignalRate.Buffer = null;
                 Processed.Buffer = null;
-                _lastDestinationMode = ModuleCompensationFlags.m0_NoCorrections;
+                _lastDestinationMode = ModuleCompensationFlags.None;
                 _darkChanged = false;
             }
         }
 
         private void ApplyRevisionPixel()
         {
-            if ((LastDestinationMode & ModuleCompensationFlags.m2_RevisionPixel) == 0)
+            if ((LastDestinationMode & ModuleCompensationFlags.RevisionPixelCompensated) == 0)
                 return;
             if (!_info.HasRevisionPixelInfo)
                 return;
             RevisionPixelCorrected.Buffer = RevisionPixelCompensation.Calculate(Processed.Buffer,
                 _info.OrigWavelengths, _info.RevisionPixels, true);
             Processed.Buffer = RevisionPixelCorrected.Buffer;
-            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.m2_RevisionPixel;
+            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.RevisionPixelCompensated;
             RevisionPixelCorrected.PerformedCompensationSteps = Processed.PerformedCompensationSteps;
         }
 
@@ -888,13 +888,13 @@ namespace CALREFEN.Driver.Core
                         isMax = true;
                     else if (data[n][x] <= lowerLimit)
                         isMin = true;
-            UpdateInvalidFlag(SpectralStatusFlags.OperationModeDark, isMin);
-            UpdateInvalidFlag(SpectralStatusFlags.OperationModeClear, isMax);
+            UpdateInvalidFlag(SpectralStatusFlags.InsufficientEnergy, isMin);
+            UpdateInvalidFlag(SpectralStatusFlags.EnergyOverflow, isMax);
         }
 
         private void Apply3SCompensation()
         {
-            if ((LastDestinationMode & ModuleCompensationFlags.m8_3SCompensation) == 0)
+            if ((LastDestinationMode & ModuleCompensationFlags.Correction3S) == 0)
                 return;
             if (!_info.Has3SCompensationInfo)
                 return;
@@ -902,7 +902,7 @@ namespace CALREFEN.Driver.Core
                 (double[][])_info.InfoNonlinearity.AdaptedCompensationFields, _info.InfoNonlinearity.Grad3S, true);
 
             Processed.Buffer = Compensated3S.Buffer;
-            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.m8_3SCompensation;
+            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.Correction3S;
             Compensated3S.PerformedCompensationSteps = Processed.PerformedCompensationSteps;
         }
 
@@ -912,7 +912,7 @@ namespace CALREFEN.Driver.Core
         /// </summary>
         private void ApplyNettoSignal()
         {
-            if ((LastDestinationMode & ModuleCompensationFlags.m20_DarkSignalCompensation) == 0)
+            if ((LastDestinationMode & ModuleCompensationFlags.NettoSignal) == 0)
                 return;
             // Reaching this with no dark means the mode was not masked by
             // SupportedCompensationsMask, which only allows this step while a dark is set.
@@ -924,7 +924,7 @@ namespace CALREFEN.Driver.Core
             if (oldDark != LastDarkDestinationMode || _processedDark == null)
             {
                 _processedDark = Dark;
-                if ((LastDestinationMode & ModuleCompensationFlags.m2_RevisionPixel) != 0 &&
+                if ((LastDestinationMode & ModuleCompensationFlags.RevisionPixelCompensated) != 0 &&
                     _info.HasRevisionPixelInfo)
                 {
                     _processedDark = RevisionPixelCompensation.Calculate(_processedDark,
@@ -933,7 +933,7 @@ namespace CALREFEN.Driver.Core
                 // Unlike the measurement path, this does not check Has3SCompensationInfo; the mode
                 // bit is kept only when SupportedCompensationsMask allowed it, which requires that
                 // info.
-                if ((LastDestinationMode & ModuleCompensationFlags.m8_3SCompensation) != 0)
+                if ((LastDestinationMode & ModuleCompensationFlags.Correction3S) != 0)
                 {
                     _processedDark = Nonlinear3SCompensation.Calculate(_processedDark,
                         (double[][])_info.InfoNonlinearity.AdaptedCompensationFields,
@@ -943,7 +943,7 @@ namespace CALREFEN.Driver.Core
             // ggf. jetziges Dunkelergebnis kompensieren
             NettoSignal.Buffer = DarkSignalCompensation.Calculate(Processed.Buffer, _processedDark, true);
             Processed.Buffer = NettoSignal.Buffer;
-            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.m20_DarkSignalCompensation;
+            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.NettoSignal;
             NettoSignal.PerformedCompensationSteps = Processed.PerformedCompensationSteps;
         }
 
@@ -953,7 +953,7 @@ namespace CALREFEN.Driver.Core
         /// </summary>
         private void ApplyNonlinearity()
         {
-            if ((LastDestinationMode & ModuleCompensationFlags.m80_NonlinearityCorrect) == 0)
+            if ((LastDestinationMode & ModuleCompensationFlags.Nonlinearity) == 0)
                 return;
             if (!_info.HasNonLinearityInfo)
                 return;
@@ -966,31 +966,31 @@ namespace CALREFEN.Driver.Core
                 a0V, a1V, a2V, a3V,
                 _info.InfoNonlinearity.A0, true);
             Processed.Buffer = NonlinearityCorrected.Buffer;
-            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.m80_NonlinearityCorrect;
+            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.Nonlinearity;
             NonlinearityCorrected.PerformedCompensationSteps = Processed.PerformedCompensationSteps;
         }
 
         private void ApplyStraylightDiffuse()
         {
-            if ((LastDestinationMode & ModuleCompensationFlags.m200_StraylightDiffuseSuppress) == 0)
+            if ((LastDestinationMode & ModuleCompensationFlags.StraylightDiffuse) == 0)
                 return;
             if (!_info.HasStraylightDiffuseInfo)
                 return;
             StraylightDiffuseCorrected.Buffer = _info.InfoStraylightDiffuse.Info.Calculate(Processed.Buffer, true);
             Processed.Buffer = StraylightDiffuseCorrected.Buffer;
-            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.m200_StraylightDiffuseSuppress;
+            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.StraylightDiffuse;
             StraylightDiffuseCorrected.PerformedCompensationSteps = Processed.PerformedCompensationSteps;
         }
 
         private void ApplyMatrixCompensation()
         {
-            if ((LastDestinationMode & ModuleCompensationFlags.m400_MatrixCompensation) == 0)
+            if ((LastDestinationMode & ModuleCompensationFlags.Matrix) == 0)
                 return;
             if (!_info.HasMatrixCompensationInfo)
                 return;
             MatrixCompensated.Buffer = MatrixCompensation.Calculate(Processed.Buffer, _info.Matrix);
             Processed.Buffer = MatrixCompensated.Buffer;
-            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.m400_MatrixCompensation;
+            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.Matrix;
             MatrixCompensated.PerformedCompensationSteps = Processed.PerformedCompensationSteps;
         }
 
@@ -1001,18 +1001,18 @@ namespace CALREFEN.Driver.Core
         /// </summary>
         private void ApplySpectralSensitivityCompensation()
         {
-            if ((LastDestinationMode & ModuleCompensationFlags.m4000_SpectralSensitivityCompensation) == 0)
+            if ((LastDestinationMode & ModuleCompensationFlags.SpectralSensitivity) == 0)
                 return;
             if (!_info.HasSpectralSensitivityInfo)
             {
-                if(LastDestinationMode >= ModuleCompensationFlags.m1000000_ScriptSpecific)
+                if(LastDestinationMode >= ModuleCompensationFlags.Normalized)
                     return;
-                throw new ProgrammableChannelException(_ssID, $"Missing {ModuleCompensationFlags.m4000_SpectralSensitivityCompensation.ToDescription()}",
+                throw new ProgrammableChannelException(_ssID, $"Missing {ModuleCompensationFlags.SpectralSensitivity.ToDescription()}",
                     _ssName);
             }
             SpectralSensitivity.Buffer = SpectralSensitivityCompensation.Calculate(Processed.Buffer, _info.InfoSpectralSensitivity.Weight);
             Processed.Buffer = SpectralSensitivity.Buffer;
-            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.m4000_SpectralSensitivityCompensation;
+            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.SpectralSensitivity;
             SpectralSensitivity.PerformedCompensationSteps = Processed.PerformedCompensationSteps;
         }
         /// <summary>
@@ -1021,19 +1021,19 @@ namespace CALREFEN.Driver.Core
         /// </summary>
         private void ApplyNettoSignalRate()
         {
-            if ((LastDestinationMode & ModuleCompensationFlags.m8000_NettoSignalRate) == 0)
+            if ((LastDestinationMode & ModuleCompensationFlags.NettoSignalRate) == 0)
                 return;
             if (LastIntegrationTimeMs <= 0)
                 throw new ProgrammableChannelException(_ssID, $"Invalid integration time for compensation", _ssName);
             NettoSignalRate.Buffer = NettoSignalRates.Calculate(Processed.Buffer, null, LastIntegrationTimeMs, true);
             Processed.Buffer = NettoSignalRate.Buffer;
-            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.m8000_NettoSignalRate;
+            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.NettoSignalRate;
             NettoSignalRate.PerformedCompensationSteps = Processed.PerformedCompensationSteps;
         }
 
         private void ApplyExternalInfluence()
         {
-            if ((LastDestinationMode & ModuleCompensationFlags.m800_ExternalInfluence) == 0)
+            if ((LastDestinationMode & ModuleCompensationFlags.ExternalInfluence) == 0)
                 return;
         }
 
@@ -1044,7 +1044,7 @@ namespace CALREFEN.Driver.Core
         /// </summary>
         private void ApplyInternalDetectorTemperature()
         {
-            if ((LastDestinationMode & ModuleCompensationFlags.m2000_TemperatureCompensation) == 0)
+            if ((LastDestinationMode & ModuleCompensationFlags.InternalDetectorTemperature) == 0)
                 return;
             if (!_info.HasTemperatureCompensationInfo)
                 return;
@@ -1073,7 +1073,7 @@ namespace CALREFEN.Driver.Core
                 _info.InfoTemperatureCompensation.LambdaMax, _info.InfoTemperatureCompensation.LambdaLim,
                 _info.InfoTemperatureCompensation.A2Eg, _extendedInfo.DeviceTemperature.Value, true);
             Processed.Buffer = InternalDetectorTemperatureCorrected.Buffer;
-            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.m2000_TemperatureCompensation;
+            Processed.PerformedCompensationSteps |= ModuleCompensationFlags.InternalDetectorTemperature;
             InternalDetectorTemperatureCorrected.PerformedCompensationSteps = Processed.PerformedCompensationSteps;
         }
 
@@ -1094,14 +1094,14 @@ namespace CALREFEN.Driver.Core
         /// </summary>
         public void SetWaveTraceFlag(SpectralStatusFlags? flag)
         {
-            var unsafeFlag = (flag ?? SpectralStatusFlags.OperationSuccess) & SpectralStatusFlags.UnsafeWavelengthNotTraceable;
-            var invalidFlag = (flag ?? SpectralStatusFlags.OperationSuccess) & SpectralStatusFlags.InvalidWavelengthNotTraceable;
+            var unsafeFlag = (flag ?? SpectralStatusFlags.None) & SpectralStatusFlags.Unsafe_WaveTrace;
+            var invalidFlag = (flag ?? SpectralStatusFlags.None) & SpectralStatusFlags.Invalid_WaveTrace;
 
             var unsafeSet = unsafeFlag != 0;
             var invalidSet = invalidFlag != 0;
 
-            UpdateUnsafeFlag(SpectralStatusFlags.UnsafeWavelengthNotTraceable, unsafeSet, true);
-            UpdateInvalidFlag(SpectralStatusFlags.InvalidWavelengthNotTraceable, invalidSet, true);
+            UpdateUnsafeFlag(SpectralStatusFlags.Unsafe_WaveTrace, unsafeSet, true);
+            UpdateInvalidFlag(SpectralStatusFlags.Invalid_WaveTrace, invalidSet, true);
         }
 
         public void SetCheckWavelengthCurrent(double? value, SpectralStatusFlags? flag)
@@ -1144,7 +1144,7 @@ namespace CALREFEN.Driver.Core
                 // Only the steps applied to the dark itself are kept, so changes to later steps do
                 // not force the dark to be recomputed.
                 _lastDarkDestinationMode = value & SupportedCompensationsMask &
-                                           (ModuleCompensationFlags.m2_RevisionPixel | ModuleCompensationFlags.m8_3SCompensation);
+                                           (ModuleCompensationFlags.RevisionPixelCompensated | ModuleCompensationFlags.Correction3S);
             }
         }
 
@@ -1157,10 +1157,10 @@ namespace CALREFEN.Driver.Core
             lock (CalculationLockObject)
             {
                 var result = SpectrumType.Energy;
-                if((processedSteps & ModuleCompensationFlags.m4000_SpectralSensitivityCompensation) == ModuleCompensationFlags.m4000_SpectralSensitivityCompensation)
+                if((processedSteps & ModuleCompensationFlags.SpectralSensitivity) == ModuleCompensationFlags.SpectralSensitivity)
                 {
                     result = _info.InfoSpectralSensitivity.Label.GetLabelType();
-                    if ((processedSteps & ModuleCompensationFlags.m8000_NettoSignalRate) == ModuleCompensationFlags.m8000_NettoSignalRate)
+                    if ((processedSteps & ModuleCompensationFlags.NettoSignalRate) == ModuleCompensationFlags.NettoSignalRate)
                     {
                         switch (result)
                         {
@@ -1335,7 +1335,7 @@ namespace CALREFEN.Driver.Core
                     var darkChanged = _darkChanged || (_dark != value);
                     _darkIsInvalid = false;
                     _darkIsUnsafe = false;
-                    _darkStatusFlags = SpectralStatusFlags.OperationSuccess;
+                    _darkStatusFlags = SpectralStatusFlags.None;
                     if (null != value)
                     {
                         _timeOfDarkAsUtc = value.TimeStamp.ToUniversalTime();
@@ -1364,7 +1364,7 @@ namespace CALREFEN.Driver.Core
                     if (darkChanged)
                     {
                         ResetResults();
-                        LastDarkDestinationMode = ModuleCompensationFlags.m0_NoCorrections;
+                        LastDarkDestinationMode = ModuleCompensationFlags.None;
                         _processedDark = null;
                     }
                     _darkChanged = darkChanged;
@@ -1593,7 +1593,7 @@ namespace CALREFEN.Driver.Core
             }
         }
 
-        public Spectrum RawSpectrum => CompensationStepSpectrum(ModuleCompensationFlags.m0_NoCorrections);
+        public Spectrum RawSpectrum => CompensationStepSpectrum(ModuleCompensationFlags.None);
 
         public Spectrum CompensationStepSpectrum(ModuleCompensationFlags step)
         {
@@ -1602,37 +1602,37 @@ namespace CALREFEN.Driver.Core
                 BufferWithStepInfo stepSpectrum = null;
                 switch (step)
                 {
-                    case ModuleCompensationFlags.m0_NoCorrections:
+                    case ModuleCompensationFlags.None:
                         stepSpectrum = Raw;
                         break;
-                    case ModuleCompensationFlags.m2_RevisionPixel:
+                    case ModuleCompensationFlags.RevisionPixelCompensated:
                         stepSpectrum = RevisionPixelCorrected;
                         break;
-                    case ModuleCompensationFlags.m8_3SCompensation:
+                    case ModuleCompensationFlags.Correction3S:
                         stepSpectrum = Compensated3S;
                         break;
-                    case ModuleCompensationFlags.m20_DarkSignalCompensation:
+                    case ModuleCompensationFlags.NettoSignal:
                         stepSpectrum = NettoSignal;
                         break;
-                    case ModuleCompensationFlags.m80_NonlinearityCorrect:
+                    case ModuleCompensationFlags.Nonlinearity:
                         stepSpectrum = NonlinearityCorrected;
                         break;
-                    case ModuleCompensationFlags.m200_StraylightDiffuseSuppress:
+                    case ModuleCompensationFlags.StraylightDiffuse:
                         stepSpectrum = StraylightDiffuseCorrected;
                         break;
-                    case ModuleCompensationFlags.m400_MatrixCompensation:
+                    case ModuleCompensationFlags.Matrix:
                         stepSpectrum = MatrixCompensated;
                         break;
-                    case ModuleCompensationFlags.m4000_SpectralSensitivityCompensation:
+                    case ModuleCompensationFlags.SpectralSensitivity:
                         stepSpectrum = SpectralSensitivity;
                         break;
-                    case ModuleCompensationFlags.m8000_NettoSignalRate:
+                    case ModuleCompensationFlags.NettoSignalRate:
                         stepSpectrum = NettoSignalRate;
                         break;
-                    case ModuleCompensationFlags.m800_ExternalInfluence:
+                    case ModuleCompensationFlags.ExternalInfluence:
                         stepSpectrum = ExternalInfluenceCorrected;
                         break;
-                    case ModuleCompensationFlags.m2000_TemperatureCompensation:
+                    case ModuleCompensationFlags.InternalDetectorTemperature:
                         stepSpectrum = InternalDetectorTemperatureCorrected;
                         break;
                     case ModuleCompensationFlags.mFB0_UnsafeMask:
@@ -1659,37 +1659,37 @@ namespace CALREFEN.Driver.Core
                 BufferWithStepInfo stepSpectrum = null;
                 switch (step)
                 {
-                    case ModuleCompensationFlags.m0_NoCorrections:
+                    case ModuleCompensationFlags.None:
                         stepSpectrum = Raw;
                         break;
-                    case ModuleCompensationFlags.m2_RevisionPixel:
+                    case ModuleCompensationFlags.RevisionPixelCompensated:
                         stepSpectrum = RevisionPixelCorrected;
                         break;
-                    case ModuleCompensationFlags.m8_3SCompensation:
+                    case ModuleCompensationFlags.Correction3S:
                         stepSpectrum = Compensated3S;
                         break;
-                    case ModuleCompensationFlags.m20_DarkSignalCompensation:
+                    case ModuleCompensationFlags.NettoSignal:
                         stepSpectrum = NettoSignal;
                         break;
-                    case ModuleCompensationFlags.m80_NonlinearityCorrect:
+                    case ModuleCompensationFlags.Nonlinearity:
                         stepSpectrum = NonlinearityCorrected;
                         break;
-                    case ModuleCompensationFlags.m200_StraylightDiffuseSuppress:
+                    case ModuleCompensationFlags.StraylightDiffuse:
                         stepSpectrum = StraylightDiffuseCorrected;
                         break;
-                    case ModuleCompensationFlags.m400_MatrixCompensation:
+                    case ModuleCompensationFlags.Matrix:
                         stepSpectrum = MatrixCompensated;
                         break;
-                    case ModuleCompensationFlags.m4000_SpectralSensitivityCompensation:
+                    case ModuleCompensationFlags.SpectralSensitivity:
                         stepSpectrum = SpectralSensitivity;
                         break;
-                    case ModuleCompensationFlags.m8000_NettoSignalRate:
+                    case ModuleCompensationFlags.NettoSignalRate:
                         stepSpectrum = NettoSignalRate;
                         break;
-                    case ModuleCompensationFlags.m800_ExternalInfluence:
+                    case ModuleCompensationFlags.ExternalInfluence:
                         stepSpectrum = ExternalInfluenceCorrected;
                         break;
-                    case ModuleCompensationFlags.m2000_TemperatureCompensation:
+                    case ModuleCompensationFlags.InternalDetectorTemperature:
                         stepSpectrum = InternalDetectorTemperatureCorrected;
                         break;
                     case ModuleCompensationFlags.mFB0_UnsafeMask:
@@ -1745,52 +1745,52 @@ namespace CALREFEN.Driver.Core
                 // Dark-related flags are replaced only on steps that actually subtracted the dark;
                 // the dark's own quality then decides them instead of whatever the input spectrum
                 // carried.
-                if ((extendedInfoCloned.ExecutionStep & ModuleCompensationFlags.m20_DarkSignalCompensation) != 0)
+                if ((extendedInfoCloned.ExecutionStep & ModuleCompensationFlags.NettoSignal) != 0)
                 {
-                    extendedInfoCloned.ClearInvalidFlag(SpectralOperationBehavior.DarkSpectrum, FlagsExtension.AllPossibleInvalidFlags);
+                    extendedInfoCloned.ClearInvalidFlag(SpectralOperationBehavior.DarkMeasurementBehaviour, FlagsExtension.AllPossibleInvalidFlags);
                     if (_darkIsInvalid)
                     {
-                        extendedInfoCloned.SetInvalidFlag(SpectralOperationBehavior.DarkSpectrum, _darkStatusFlags);
+                        extendedInfoCloned.SetInvalidFlag(SpectralOperationBehavior.DarkMeasurementBehaviour, _darkStatusFlags);
                     }
                     // Clears every unsafe bit except the neutral ones before re-adding the current
                     // dark state, so a stale dark warning does not survive a dark refresh.
-                    extendedInfoCloned.ClearUnsafeFlag(SpectralOperationBehavior.DarkSpectrum, ~FlagsExtension.NotUnsafeOrInvalidFlags);
+                    extendedInfoCloned.ClearUnsafeFlag(SpectralOperationBehavior.DarkMeasurementBehaviour, ~FlagsExtension.NotUnsafeOrInvalidFlags);
                     if (_darkIsUnsafe)
                     {
-                        extendedInfoCloned.SetUnsafeFlag(SpectralOperationBehavior.DarkSpectrum, _darkStatusFlags);
+                        extendedInfoCloned.SetUnsafeFlag(SpectralOperationBehavior.DarkMeasurementBehaviour, _darkStatusFlags);
                         var isRefreshTimeUnsafe = (_darkStatusFlags &
-                                                   SpectralStatusFlags.UnsafeMaxRefreshTimeInternal) != 0;
+                                                   SpectralStatusFlags.Unsafe_DarkMeasurementTooOld) != 0;
                         var isDarkLevelUnsafe = (_darkStatusFlags &
-                                                 SpectralStatusFlags.UnsafeCriticalDarkLevel) != 0;
+                                                 SpectralStatusFlags.Unsafe_DarkTooHigh) != 0;
                         // Refresh-time and dark-level warnings of the dark are moved onto this
                         // channel's own behaviour, then removed from the dark behaviour below, so
                         // each is reported once and under the measured channel.
                         if (isRefreshTimeUnsafe)
                             extendedInfoCloned.SetUnsafeFlag(_opBeh,
-                                SpectralStatusFlags.UnsafeMaxRefreshTimeInternal);
+                                SpectralStatusFlags.Unsafe_DarkMeasurementTooOld);
                         else
                             extendedInfoCloned.ClearUnsafeFlag(_opBeh,
-                                SpectralStatusFlags.UnsafeMaxRefreshTimeInternal);
+                                SpectralStatusFlags.Unsafe_DarkMeasurementTooOld);
 
                         if (isDarkLevelUnsafe)
                             extendedInfoCloned.SetUnsafeFlag(_opBeh,
-                                SpectralStatusFlags.UnsafeCriticalDarkLevel);
+                                SpectralStatusFlags.Unsafe_DarkTooHigh);
                         else
                             extendedInfoCloned.ClearUnsafeFlag(_opBeh,
-                                SpectralStatusFlags.UnsafeCriticalDarkLevel);
+                                SpectralStatusFlags.Unsafe_DarkTooHigh);
 
-                        extendedInfoCloned.SetUnsafeFlag(SpectralOperationBehavior.DarkSpectrum,
-                            _darkStatusFlags & ~SpectralStatusFlags.UnsafeMaxRefreshTimeInternal &
-                            ~SpectralStatusFlags.UnsafeCriticalDarkLevel);
+                        extendedInfoCloned.SetUnsafeFlag(SpectralOperationBehavior.DarkMeasurementBehaviour,
+                            _darkStatusFlags & ~SpectralStatusFlags.Unsafe_DarkMeasurementTooOld &
+                            ~SpectralStatusFlags.Unsafe_DarkTooHigh);
                     }
                 }
                 else
                 {
                     // Without dark subtraction the result does not depend on the dark, so all dark
                     // flags and the dark-derived warnings of this channel are dropped.
-                    extendedInfoCloned.ClearUnsafeFlag(SpectralOperationBehavior.DarkSpectrum, unchecked((SpectralStatusFlags)~0));
-                    extendedInfoCloned.ClearInvalidFlag(SpectralOperationBehavior.DarkSpectrum, unchecked((SpectralStatusFlags)~0));
-                    extendedInfoCloned.ClearUnsafeFlag(_opBeh, SpectralStatusFlags.UnsafeMaxRefreshTimeInternal | SpectralStatusFlags.UnsafeCriticalDarkLevel);
+                    extendedInfoCloned.ClearUnsafeFlag(SpectralOperationBehavior.DarkMeasurementBehaviour, unchecked((SpectralStatusFlags)~0));
+                    extendedInfoCloned.ClearInvalidFlag(SpectralOperationBehavior.DarkMeasurementBehaviour, unchecked((SpectralStatusFlags)~0));
+                    extendedInfoCloned.ClearUnsafeFlag(_opBeh, SpectralStatusFlags.Unsafe_DarkMeasurementTooOld | SpectralStatusFlags.Unsafe_DarkTooHigh);
                 }
             }
             extendedInfoCloned?.CheckCorrectness();
@@ -1807,26 +1807,26 @@ namespace CALREFEN.Driver.Core
             {
                 lock (CalculationLockObject)
                 {
-                    var result = ModuleCompensationFlags.m0_NoCorrections;
+                    var result = ModuleCompensationFlags.None;
                     if (_info.HasRevisionPixelInfo)
-                        result |= ModuleCompensationFlags.m2_RevisionPixel;
+                        result |= ModuleCompensationFlags.RevisionPixelCompensated;
                     if (_info.Has3SCompensationInfo)
-                        result |= ModuleCompensationFlags.m8_3SCompensation;
+                        result |= ModuleCompensationFlags.Correction3S;
                     if (!_isDark)
                     {
                         if (Dark != null)
-                            result |= ModuleCompensationFlags.m20_DarkSignalCompensation;
+                            result |= ModuleCompensationFlags.NettoSignal;
                         if (_info.HasNonLinearityInfo)
-                            result |= ModuleCompensationFlags.m80_NonlinearityCorrect;
+                            result |= ModuleCompensationFlags.Nonlinearity;
                         if (_info.HasStraylightDiffuseInfo)
-                            result |= ModuleCompensationFlags.m200_StraylightDiffuseSuppress;
+                            result |= ModuleCompensationFlags.StraylightDiffuse;
                         if (_info.HasMatrixCompensationInfo)
-                            result |= ModuleCompensationFlags.m400_MatrixCompensation;
+                            result |= ModuleCompensationFlags.Matrix;
                         if (_info.HasSpectralSensitivityInfo)
-                            result |= ModuleCompensationFlags.m4000_SpectralSensitivityCompensation;
+                            result |= ModuleCompensationFlags.SpectralSensitivity;
                         if (_info.HasTemperatureCompensationInfo)
-                            result |= ModuleCompensationFlags.m2000_TemperatureCompensation;
-                        result |= ModuleCompensationFlags.m8000_NettoSignalRate;
+                            result |= ModuleCompensationFlags.InternalDetectorTemperature;
+                        result |= ModuleCompensationFlags.NettoSignalRate;
                     }
                     return result;
                 }
@@ -1845,9 +1845,9 @@ namespace CALREFEN.Driver.Core
             if (_dark == null)
                 return;
             flag &= ~(FlagsExtension.AllPossibleInvalidFlags | FlagsExtension.NotUnsafeOrInvalidFlags);
-            if (flag == SpectralStatusFlags.OperationSuccess)
+            if (flag == SpectralStatusFlags.None)
                 return;
-            var behaviour = SpectralOperationBehavior.DarkSpectrum;
+            var behaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
             if (set)
             {
                 _darkStatusFlags |= flag;
@@ -1858,7 +1858,7 @@ namespace CALREFEN.Driver.Core
                 _darkStatusFlags &= ~flag;
                 _dark?.ExtendedInfo?.ClearUnsafeFlag(behaviour, flag);
             }
-            _darkIsUnsafe = (_darkStatusFlags != SpectralStatusFlags.OperationSuccess);
+            _darkIsUnsafe = (_darkStatusFlags != SpectralStatusFlags.None);
         }
 
         private void UpdateInvalidDarkFlag(SpectralStatusFlags flag, bool set)
@@ -1866,9 +1866,9 @@ namespace CALREFEN.Driver.Core
             if (_dark == null)
                 return;
             flag &= FlagsExtension.AllPossibleInvalidFlags;
-            if (flag == SpectralStatusFlags.OperationSuccess)
+            if (flag == SpectralStatusFlags.None)
                 return;
-            var behaviour = SpectralOperationBehavior.DarkSpectrum;
+            var behaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
             if (set)
             {
                 _darkStatusFlags |= flag;
@@ -1879,7 +1879,7 @@ namespace CALREFEN.Driver.Core
                 _darkStatusFlags &= ~flag;
                 _dark?.ExtendedInfo?.ClearInvalidFlag(behaviour, flag);
             }
-            _darkIsInvalid = (_darkStatusFlags != SpectralStatusFlags.OperationSuccess);
+            _darkIsInvalid = (_darkStatusFlags != SpectralStatusFlags.None);
         }
 
         /// <summary>

@@ -377,7 +377,7 @@ namespace CALREFEN.Driver.Core
         {
             _runtimeState = SpectralModuleRuntimeState.Idle;
             _result = null;
-            StatusFlags = SpectralStatusFlags.Undefined;
+            StatusFlags = SpectralStatusFlags.None;
             _callerIdParent = callerIdParent;
         }
 
@@ -509,7 +509,7 @@ namespace CALREFEN.Driver.Core
                 Logger.Warning(ex.Message);
             }
             _result = null;
-            StatusFlags = SpectralStatusFlags.Undefined;
+            StatusFlags = SpectralStatusFlags.None;
             return true;
         }
 
@@ -656,7 +656,7 @@ namespace CALREFEN.Driver.Core
         {
             _runtimeState = SpectralModuleRuntimeState.Measuring;
             _result = null;
-            StatusFlags = SpectralStatusFlags.Undefined;
+            StatusFlags = SpectralStatusFlags.None;
         }
         #region Xml Parameter List
 
@@ -683,9 +683,9 @@ namespace CALREFEN.Driver.Core
         {
             _runtimeState = SpectralModuleRuntimeState.Undefined;
             _result = null;
-            StatusFlags = SpectralStatusFlags.Undefined;
+            StatusFlags = SpectralStatusFlags.None;
             ResultRows = 1;
-            SpectralType = SpectralMeasurementChannelType.NotSpecified;
+            SpectralType = SpectralMeasurementChannelType.Unspecified;
 
             MeasurementParameter = new PropertyCollection
             {
@@ -737,7 +737,7 @@ namespace CALREFEN.Driver.Core
                 TriggerMode.Hardware
             });
 
-            OperationBehavior = SpectralOperationBehavior.Measurement;
+            OperationBehavior = SpectralOperationBehavior.SampleMeasurementBehaviour;
             CompensationInfoData = new NamedByteData();
             CompensationMatrixData = new NamedByteData();
             SpectralSensitivityInfoData = new NamedByteData();

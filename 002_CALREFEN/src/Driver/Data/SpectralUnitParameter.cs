@@ -166,7 +166,7 @@ namespace CALREFEN.Driver.Data
             // and Pb result mode.
             ModuleParameters = new SpectrumSourceParameterList();
             OperationBehaviour = SpectralOperationBehavior.Manual;
-            Compensations = ModuleCompensationFlags.DarkMeasurement;
+            Compensations = ModuleCompensationFlags.NettoSignal;
             ResultMode = ModuleResultFlags.Pb;
             MeasurementDurationMs = measurementDurationMs;
             DurationBetweenMeasurementsMs = durationBetweenMeasurementsMs;

@@ -96,7 +96,7 @@ namespace CALREFEN.Driver.MeasurementUnits
         // other combination is valid.
         protected override ScanValidity GetValidityForOperationBehavior(SpectralOperationBehavior spectralOperationBehavior, bool hasGlass)
         {
-            if (spectralOperationBehavior == SpectralOperationBehavior.Dark && hasGlass == false)
+            if (spectralOperationBehavior == SpectralOperationBehavior.DarkMeasurementBehaviour && hasGlass == false)
             {
                 Logger.Trace(Name, $"GetValidityForOperationBehavior returning {ScanValidity.Invalid} for {spectralOperationBehavior} and hasGlass=false...");
                 return ScanValidity.Invalid;

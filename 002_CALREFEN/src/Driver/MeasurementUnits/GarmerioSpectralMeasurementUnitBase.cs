@@ -389,10 +389,10 @@ namespace CALREFEN.Driver.MeasurementUnits
                 {
                     if (GlassDetected != null)
                     {
-                        // On non-IIIP hardware a scan flagged Detected raises GlassDetected and
+                        // On non-IIIP hardware a scan flagged EdgeDetected raises GlassDetected and
                         // returns early, so the base data-read event is not raised for that scan;
-                        // the same holds for NoPlate and GapDetected below.
-                        if (channelScan.GetSpectralChannelDataArray().Any(scd => SpectrumHasFlag(SpectralStatusFlags.Detected, scd.Data)))
+                        // the same holds for GapDetected below.
+                        if (channelScan.GetSpectralChannelDataArray().Any(scd => SpectrumHasFlag(SpectralStatusFlags.EdgeDetected, scd.Data)))
                         {
                             GlassDetected(this, new GlassOrGapDetectedEventArgs(channelScan.GetOldestTimestamp()));
                             return;
@@ -401,7 +401,7 @@ namespace CALREFEN.Driver.MeasurementUnits
 
                     if (GapDetected != null)
                     {
-                        if (channelScan.GetSpectralChannelDataArray().Any(scd => SpectrumHasFlag(SpectralStatusFlags.NoPlate, scd.Data)))
+                        if (channelScan.GetSpectralChannelDataArray().Any(scd => SpectrumHasFlag(SpectralStatusFlags.GapDetected, scd.Data)))
                         {
                             GapDetected(this, new GlassOrGapDetectedEventArgs(channelScan.GetOldestTimestamp()));
                             return;

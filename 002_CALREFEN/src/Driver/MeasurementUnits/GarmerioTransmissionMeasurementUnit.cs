@@ -31,7 +31,7 @@ namespace CALREFEN.Driver.MeasurementUnits
                 // A channel typed Both is narrowed to Transmission here, so it counts as a
                 // transmission channel from now on; this change is made to the shared source
                 // object, not to a copy.
-                if (spectrumSource.SpectralType == SpectralMeasurementChannelType.Both)
+                if (spectrumSource.SpectralType == SpectralMeasurementChannelType.TransmissionReflectance)
                 {
                     spectrumSource.SpectralType = SpectralMeasurementChannelType.Transmission;
                 }

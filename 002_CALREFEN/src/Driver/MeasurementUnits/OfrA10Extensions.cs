@@ -31,7 +31,7 @@ namespace CALREFEN.Driver.MeasurementUnits
 
                 foreach (var behaviour in System.Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
-                    if (behaviour == SpectralOperationBehavior.Empty)
+                    if (behaviour == SpectralOperationBehavior.UnknownBehaviour)
                     {
                         continue;
                     }
@@ -49,7 +49,7 @@ namespace CALREFEN.Driver.MeasurementUnits
                         mapping.SpectrumSourceSettings.DontMeasure(behaviour, !ssIsTransmissionOrUV);
                         SetMuxChannel(ss, behaviour, 2);
                     }
-                    else if (behaviour == SpectralOperationBehavior.Dark)
+                    else if (behaviour == SpectralOperationBehavior.DarkMeasurementBehaviour)
                     {
                         if (ssIsTransmissionOrUV)
                         {
@@ -71,7 +71,7 @@ namespace CALREFEN.Driver.MeasurementUnits
                             SetMuxChannel(ss, behaviour, (uint)(ssIsReflectionOrUV ? 2 : (isA10cParallel ? 3u : 4u)));
                         }
                     }
-                    else if (behaviour == SpectralOperationBehavior.White)
+                    else if (behaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
                     {
                         SetMuxChannel(ss, behaviour, (uint)((isA10cParallel && !ssIsTransmissionOrUV && !ssIsReflectionOrUV) ? 2u : 1u));
                     }

@@ -122,7 +122,7 @@ namespace CALREFEN.Driver.MeasurementUnits
                 // A channel typed Both is narrowed to Reflection here, so it counts as a
                 // reflection channel from now on, and the transmission side of that channel is no
                 // longer used by this unit.
-                if (spectrumSource.SpectralType == SpectralMeasurementChannelType.Both)
+                if (spectrumSource.SpectralType == SpectralMeasurementChannelType.TransmissionReflectance)
                 {
                     spectrumSource.SpectralType = SpectralMeasurementChannelType.Reflection;
                 }

@@ -105,7 +105,7 @@ namespace CALREFEN.Driver.Spectrometer
             // The spectral type is prefixed only when the unit has NIR results and either this
             // source is NIR or the unit also has both reflectance and transflectance results;
             // otherwise range plus "Temperature" is enough to tell channels apart.
-            if ((smuBase?.SupportResultValuesFor(SpectralMeasurementChannelType.NIR) > 0) && (tpm.SpectralType == SpectralMeasurementChannelType.NIR || (smuBase.SupportResultValuesFor(SpectralMeasurementChannelType.Reflectance) > 0 && smuBase.SupportResultValuesFor(SpectralMeasurementChannelType.Transflectance) > 0)))
+            if ((smuBase?.SupportResultValuesFor(SpectralMeasurementChannelType.NIR) > 0) && (tpm.SpectralType == SpectralMeasurementChannelType.NIR || (smuBase.SupportResultValuesFor(SpectralMeasurementChannelType.Reflection) > 0 && smuBase.SupportResultValuesFor(SpectralMeasurementChannelType.TransmissionReflectance) > 0)))
             {
                 return (string)new LocalizableText(false, "{0} {1} {2}", tpm.SpectralType.ToLocalizableText(), tpm.SpectralRange.ToLocalizableText(), NumericalMeasurementType.Temperature.ToLocalizableText());
             }
@@ -145,7 +145,7 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     continue;
                 }
-                var info = moduleCompensationBuffer.CompensationStepExtendedInfo(ModuleCompensationFlags.Raw);
+                var info = moduleCompensationBuffer.CompensationStepExtendedInfo(ModuleCompensationFlags.None);
                 if (info == null)
                 {
                     continue;

@@ -322,8 +322,8 @@ namespace CALREFEN.Driver.Spectrometer
             {
                 DefaultChannels = new Dictionary<SpectralOperationBehavior, uint>
                 {
-                    { SpectralOperationBehavior.Reflective, 1 },
-                    { SpectralOperationBehavior.Trasmissive, 3 },
+                    { SpectralOperationBehavior.Reflection, 1 },
+                    { SpectralOperationBehavior.Transmission, 3 },
                     { SpectralOperationBehavior.Transflective, 2 }
                 };
             }

@@ -121,7 +121,7 @@ namespace CALREFEN.Driver.Spectrometer
             _waveEnd = System.Math.Max(waveStart, waveEnd);
             _waveStep = System.Math.Abs(waveStep);
             WaveCut = waveCut;
-            _mergeReflexion = new SpectralTypeMerger(SpectralMeasurementChannelType.Reflectance, maxAllowedWavelengthShift,
+            _mergeReflexion = new SpectralTypeMerger(SpectralMeasurementChannelType.Reflection, maxAllowedWavelengthShift,
                 maxAllowedWavelengthExtrapolation, checkWavelengthToleranceOrig);
             _mergeTransmission = new SpectralTypeMerger(SpectralMeasurementChannelType.Transmission, maxAllowedWavelengthShift,
                 maxAllowedWavelengthExtrapolation, checkWavelengthToleranceOrig);
@@ -185,17 +185,17 @@ namespace CALREFEN.Driver.Spectrometer
                 if (wavelengthExtrapolation)
                 {
                     if (spectrumInformationOverall.OperationBehaviour == SpectralOperationBehavior.ReferenceVerification)
-                        spectrumInformationOverall.SetInvalidFlag(spectrumInformationOverall.OperationBehaviour, SpectralStatusFlags.InvalidReferenceWavelengthExtrapolation);
+                        spectrumInformationOverall.SetInvalidFlag(spectrumInformationOverall.OperationBehaviour, SpectralStatusFlags.Invalid_WaveTrace);
                     else
-                        spectrumInformationOverall.SetUnsafeFlag(spectrumInformationOverall.OperationBehaviour, SpectralStatusFlags.UnsafeReferenceWavelengthExtrapolation);
+                        spectrumInformationOverall.SetUnsafeFlag(spectrumInformationOverall.OperationBehaviour, SpectralStatusFlags.Unsafe_WaveTrace);
                 }
             }
             else if (spectrumInformationOverall.OperationBehaviour == SpectralOperationBehavior.ReferenceVerification)
             {
                 // Without shift no extrapolation can be caused here, so leftover extrapolation
                 // flags from the sources are cleared in Pass mode.
-                spectrumInformationOverall.ClearUnsafeInvalidFlag(SpectralStatusFlags.UnsafeReferenceWavelengthExtrapolation |
-                    SpectralStatusFlags.InvalidReferenceWavelengthExtrapolation);
+                spectrumInformationOverall.ClearUnsafeInvalidFlag(SpectralStatusFlags.Unsafe_WaveTrace |
+                    SpectralStatusFlags.Invalid_WaveTrace);
             }
 
             Spectrum s = new Spectrum(merged, _destWavelengths)
@@ -354,7 +354,7 @@ namespace CALREFEN.Driver.Spectrometer
                     info.AddHeadMetaInfos(sInfo);
                 }
             }
-            info.ExecutionStep = execFlags | ModuleCompensationFlags.SpectraMerged;
+            info.ExecutionStep = execFlags | ModuleCompensationFlags.Interlink;
             info.SourceType = spectralType;
             // Only positive distances are averaged with integer division, e.g. 100 and 105 mm give
             // 102; none gives null.
@@ -368,7 +368,7 @@ namespace CALREFEN.Driver.Spectrometer
                 CalculationSource s = CalculationSources[i];
 
                 // Sources of any other channel type are ignored.
-                if (s.SpectralType == SpectralMeasurementChannelType.Reflectance)
+                if (s.SpectralType == SpectralMeasurementChannelType.Reflection)
                     _mergeReflexion.AddCalculationSource(s, i);
                 else if (s.SpectralType == SpectralMeasurementChannelType.Transmission)
                     _mergeTransmission.AddCalculationSource(s, i);
@@ -443,7 +443,7 @@ namespace CALREFEN.Driver.Spectrometer
             // type fails there.
             if (spectralType == SpectralMeasurementChannelType.Bypass)
                 return _mergeBypass;
-            if (spectralType == SpectralMeasurementChannelType.Reflectance)
+            if (spectralType == SpectralMeasurementChannelType.Reflection)
                 return _mergeReflexion;
             if (spectralType == SpectralMeasurementChannelType.Transmission)
                 return _mergeTransmission;

@@ -225,10 +225,10 @@ namespace CALREFEN.Driver.Spectrometer
         {
             // Each buffer gets a fresh instance, which drops loaded spectra and darks; the
             // compensation info is shared and kept.
-            _darkRef = new ModuleCompensationBuffer(this._compensationInfo, this.SpectralRange, this.ReferenceVerification, this.SpectralType, this.UniqueId, this._name, SpectralOperationBehavior.Dark, this.Iis) { AdcMax = this.AdcMax, AdcMin = this.AdcMin };
-            _extMinRef = new ModuleCompensationBuffer(this._compensationInfo, this.SpectralRange, this.ReferenceVerification, this.SpectralType, this.UniqueId, this._name, SpectralOperationBehavior.ExtMinRef, this.Iis) { AdcMax = this.AdcMax, AdcMin = this.AdcMin };
-            _extMaxRef = new ModuleCompensationBuffer(this._compensationInfo, this.SpectralRange, this.ReferenceVerification, this.SpectralType, this.UniqueId, this._name, SpectralOperationBehavior.ExtMaxRef, this.Iis) { AdcMax = this.AdcMax, AdcMin = this.AdcMin };
-            _intMaxRefOrSample = new ModuleCompensationBuffer(this._compensationInfo, this.SpectralRange, this.ReferenceVerification, this.SpectralType, this.UniqueId, this._name, SpectralOperationBehavior.Sample, this.Iis) { AdcMax = this.AdcMax, AdcMin = this.AdcMin };
+            _darkRef = new ModuleCompensationBuffer(this._compensationInfo, this.SpectralRange, this.ReferenceVerification, this.SpectralType, this.UniqueId, this._name, SpectralOperationBehavior.DarkMeasurementBehaviour, this.Iis) { AdcMax = this.AdcMax, AdcMin = this.AdcMin };
+            _extMinRef = new ModuleCompensationBuffer(this._compensationInfo, this.SpectralRange, this.ReferenceVerification, this.SpectralType, this.UniqueId, this._name, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, this.Iis) { AdcMax = this.AdcMax, AdcMin = this.AdcMin };
+            _extMaxRef = new ModuleCompensationBuffer(this._compensationInfo, this.SpectralRange, this.ReferenceVerification, this.SpectralType, this.UniqueId, this._name, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, this.Iis) { AdcMax = this.AdcMax, AdcMin = this.AdcMin };
+            _intMaxRefOrSample = new ModuleCompensationBuffer(this._compensationInfo, this.SpectralRange, this.ReferenceVerification, this.SpectralType, this.UniqueId, this._name, SpectralOperationBehavior.SampleMeasurementBehaviour, this.Iis) { AdcMax = this.AdcMax, AdcMin = this.AdcMin };
         }
 
         /// <summary>
@@ -516,22 +516,22 @@ namespace CALREFEN.Driver.Spectrometer
             ModuleCompensationBuffer dataBuffer = GetBuffer(opBeh);
 
             // figure out what to do
-            bool useNettoSignal = (requestedCompensationsSample.HasFlag(ModuleCompensationFlags.SampleNettingRequired));
-            bool useNettoSignalrate = (requestedCompensationsSample.HasFlag(ModuleCompensationFlags.SampleConvertToStandardRate));
+            bool useNettoSignal = (requestedCompensationsSample.HasFlag(ModuleCompensationFlags.NettoSignal));
+            bool useNettoSignalrate = (requestedCompensationsSample.HasFlag(ModuleCompensationFlags.NettoSignalRate));
 
-            bool isDark = opBeh == SpectralOperationBehavior.Dark;
-            bool isMaxRef = opBeh == SpectralOperationBehavior.MaxRef;
+            bool isDark = opBeh == SpectralOperationBehavior.DarkMeasurementBehaviour;
+            bool isMaxRef = opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
 
             if (!isDark)
             {
-                if (opBeh == SpectralOperationBehavior.Sample || isMaxRef)
+                if (opBeh == SpectralOperationBehavior.SampleMeasurementBehaviour || isMaxRef)
                 {
                     // in case the processed spectrum is required:
                     // processed spectrum on min/max reference spectra only required for normalization to make it conformable to measured spectrum     
-                    EvaluateBestDark(SpectralOperationBehavior.ExtMaxRef, useNettoSignal, useNettoSignalrate, false);
+                    EvaluateBestDark(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, useNettoSignal, useNettoSignalrate, false);
                     if (!this._ignoresMinimumReferenceForNormalization)
                     {
-                        EvaluateBestDark(SpectralOperationBehavior.ExtMinRef, useNettoSignal, useNettoSignalrate, false);
+                        EvaluateBestDark(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, useNettoSignal, useNettoSignalrate, false);
                     }
                 }
 
@@ -544,10 +544,10 @@ namespace CALREFEN.Driver.Spectrometer
             // try to update internal reference for max_ext and min_ext, if not actual Bypass type is requested or pretending Bypass type is requested
             if (SupportsInternalReference && dataBuffer.IsBypass)
             {
-                EvaluateBestInternalMax(SpectralOperationBehavior.ExtMaxRef, correspondingSampleSource);
+                EvaluateBestInternalMax(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, correspondingSampleSource);
                 if (!this._ignoresMinimumReferenceForNormalization)
                 {
-                    EvaluateBestInternalMax(SpectralOperationBehavior.ExtMinRef, correspondingSampleSource);
+                    EvaluateBestInternalMax(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, correspondingSampleSource);
                 }
             }
 
@@ -556,21 +556,21 @@ namespace CALREFEN.Driver.Spectrometer
             if (isDark)
             {
                 // update reference after each dark measurement inside darkRef only for darkRef or VELTEVIK raw main and sampleRateCorrection main
-                EvaluateBestDark(SpectralOperationBehavior.ExtMaxRef, useNettoSignal, useNettoSignalrate, true);
+                EvaluateBestDark(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, useNettoSignal, useNettoSignalrate, true);
                 if (!this._ignoresMinimumReferenceForNormalization)
                 {
-                    EvaluateBestDark(SpectralOperationBehavior.ExtMinRef, useNettoSignal, useNettoSignalrate, true);
+                    EvaluateBestDark(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, useNettoSignal, useNettoSignalrate, true);
                 }
 
                 if (SupportsInternalReference)
                 {
-                    EvaluateBestDark(SpectralOperationBehavior.MaxRef, useNettoSignal, useNettoSignalrate, true);
+                    EvaluateBestDark(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, useNettoSignal, useNettoSignalrate, true);
                 }
             }
 
             // set all of available steps into the result spectrum for the operation behavior
             return dataBuffer.CompensationStepSpectrum(
-                ModuleCompensationFlags.Final | ModuleCompensationFlags.Raw |
+                ModuleCompensationFlags.Final | ModuleCompensationFlags.None |
                 ModuleCompensationFlags.CompensatingGeneral |
                 ModuleCompensationFlags.CompensatingResponsiveness |
                 ModuleCompensationFlags.CompensatingStraylightDiffuse);
@@ -582,7 +582,7 @@ namespace CALREFEN.Driver.Spectrometer
         /// <param name="opBeh">requested compensation</param>
         /// <param name="step">step of computation</param>
         /// <returns>computed Spectrum</returns>
-        public Spectrum GetCompensatedSpectrum(SpectralOperationBehavior opBeh, ModuleCompensationFlags step = ModuleCompensationFlags.Final | ModuleCompensationFlags.Raw | ModuleCompensationFlags.CompensatingGeneral | ModuleCompensationFlags.CompensatingResponsiveness | ModuleCompensationFlags.CompensatingStraylightDiffuse)
+        public Spectrum GetCompensatedSpectrum(SpectralOperationBehavior opBeh, ModuleCompensationFlags step = ModuleCompensationFlags.Final | ModuleCompensationFlags.None | ModuleCompensationFlags.CompensatingGeneral | ModuleCompensationFlags.CompensatingResponsiveness | ModuleCompensationFlags.CompensatingStraylightDiffuse)
         {
             return GetBuffer(opBeh).CompensationStepSpectrum(step);
         }
@@ -741,14 +741,14 @@ namespace CALREFEN.Driver.Spectrometer
                     // lost when the unknown bits are dropped.
                     if (isInvalid[i] && invalidFlagsAffecting != invalidFlags[i])
                     {
-                        flagsOfRefSpec |= SpectralStatusFlags.InvalidateInputValuesRawSpectrumOfSpectrum;
+                        flagsOfRefSpec |= SpectralStatusFlags.Invalid_General;
                     }
 
                     // Same rule for unsafe: unknown bits are replaced by the generic raw-input
                     // unsafe flag.
                     if (isUnsafe[i] && unsafeFlagsAffecting != unsafeFlags[i])
                     {
-                        flagsOfRefSpec |= SpectralStatusFlags.UnsafeInputValuesRawSpectrumOfSpectrum;
+                        flagsOfRefSpec |= SpectralStatusFlags.Unsafe_General;
                     }
 
                     hasSpectra = true;
@@ -809,7 +809,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case ReferenceBufferIndex.Dark:
                     if (null != values)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.Dark;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                         values.ExtendedInfo.SetUnsafeFlag(values.ExtendedInfo.OperationBehaviour, flags);
                         values.ExtendedInfo.SetInvalidFlag(values.ExtendedInfo.OperationBehaviour, flags);
                     }
@@ -823,7 +823,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case ReferenceBufferIndex.MaxRefExt:
                     if (null != values)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.ExtMaxRef;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
                         values.ExtendedInfo.SetUnsafeFlag(values.ExtendedInfo.OperationBehaviour, flags);
                         values.ExtendedInfo.SetInvalidFlag(values.ExtendedInfo.OperationBehaviour, flags);
                     }
@@ -834,7 +834,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case ReferenceBufferIndex.MaxRefExtDark:
                     if (null != values)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.Dark;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                         values.ExtendedInfo.SetUnsafeFlag(values.ExtendedInfo.OperationBehaviour, flags);
                         values.ExtendedInfo.SetInvalidFlag(values.ExtendedInfo.OperationBehaviour, flags);
                     }
@@ -845,7 +845,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case ReferenceBufferIndex.MinRefExt:
                     if (null != values)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.ExtMinRef;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
                         values.ExtendedInfo.SetUnsafeFlag(values.ExtendedInfo.OperationBehaviour, flags);
                         values.ExtendedInfo.SetInvalidFlag(values.ExtendedInfo.OperationBehaviour, flags);
                     }
@@ -856,7 +856,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case ReferenceBufferIndex.MinRefExtDark:
                     if (null != values)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.Dark;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                         values.ExtendedInfo.SetUnsafeFlag(values.ExtendedInfo.OperationBehaviour, flags);
                         values.ExtendedInfo.SetInvalidFlag(values.ExtendedInfo.OperationBehaviour, flags);
                     }
@@ -867,7 +867,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case ReferenceBufferIndex.MaxRefInt:
                     if (null != values)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MaxRef;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
                         values.ExtendedInfo.SetUnsafeFlag(values.ExtendedInfo.OperationBehaviour, flags);
                         values.ExtendedInfo.SetInvalidFlag(values.ExtendedInfo.OperationBehaviour, flags);
                     }
@@ -887,7 +887,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case 0:
                     if (null != values)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.Dark;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
 
                     }
 
@@ -898,7 +898,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case 1:
                     if (null != values)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.ExtMaxRef;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
                     }
 
                     this._extMaxRef.SetSpectrum(values);
@@ -907,7 +907,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case 2:
                     if (null != values)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.Dark;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                     }
 
                     this._extMaxRef.Dark = values;
@@ -916,7 +916,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case 3:
                     if (null != values)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.ExtMinRef;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
                     }
 
                     this._extMinRef.SetSpectrum(values);
@@ -925,7 +925,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case 4:
                     if (null != values)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.Dark;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                     }
 
                     this._extMinRef.Dark = values;
@@ -936,7 +936,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case 5:
                     if (null != values)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.ExtMinRef;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
                     }
 
                     break;
@@ -944,7 +944,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case 6:
                     if (null != values)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.Dark;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                     }
 
                     break;
@@ -952,7 +952,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case 7:
                     if (null != values)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MaxRef;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
                     }
 
                     this._intMaxRefOrSample.SetSpectrum(values);
@@ -961,7 +961,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case 8:
                     if (null != values)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.Dark;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                     }
 
                     break;
@@ -1114,7 +1114,7 @@ namespace CALREFEN.Driver.Spectrometer
             StringBuilder temperature = new StringBuilder(MyExtension.TEMPERATUREINGRAD);
             StringBuilder dateTimes = new StringBuilder(MyExtension.TIMESTAMPS);
             StringBuilder dateTimesIso8601 = new StringBuilder(MyExtension.TIMESTAMPSIso8601);
-            SpectralMeasurementChannelType spectralType = SpectralMeasurementChannelType.Undefined;
+            SpectralMeasurementChannelType spectralType = SpectralMeasurementChannelType.Unspecified;
             StringBuilder unsafe3 = new StringBuilder(MyExtension.UNSAFE);
             StringBuilder invalid = new StringBuilder(MyExtension.INVALID);
             StringBuilder checkWaveLength = new StringBuilder(MyExtension.CHECKWAVELENGTH);
@@ -1138,7 +1138,7 @@ namespace CALREFEN.Driver.Spectrometer
 
                 // The source type of the first spectrum that has a defined type applies to the
                 // whole file.
-                if (spectralType == SpectralMeasurementChannelType.Undefined)
+                if (spectralType == SpectralMeasurementChannelType.Unspecified)
                 {
                     spectralType = reference.ExtendedInfo.SourceType;
                 }
@@ -1385,9 +1385,9 @@ namespace CALREFEN.Driver.Spectrometer
             bool hasDark = bufferToEvaluate.Dark != null;
             bool hasRawSpectrum = bufferToEvaluate.Raw.Buffer != null;
 
-            // Sample and MaxRef share one buffer, the one that is actually measured; ExtMax/ExtMin
+            // Sample and MaximumReferenceMeasurementBehaviourIntern share one buffer, the one that is actually measured; ExtMax/ExtMin
             // are inactive references.
-            bool isActiveBuffer = opBeh == SpectralOperationBehavior.Sample || opBeh == SpectralOperationBehavior.MaxRef; // sample or bypass
+            bool isActiveBuffer = opBeh == SpectralOperationBehavior.SampleMeasurementBehaviour || opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern; // sample or bypass
 
             bool doReset = false;
             bool updateDark = false;
@@ -1507,7 +1507,7 @@ namespace CALREFEN.Driver.Spectrometer
                 return false;
             }
 
-            if (behaviourOfBuffer2Check != SpectralOperationBehavior.ExtMaxRef && behaviourOfBuffer2Check != SpectralOperationBehavior.ExtMinRef)
+            if (behaviourOfBuffer2Check != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour && behaviourOfBuffer2Check != SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
             {
                 return false;
             }
@@ -1587,19 +1587,19 @@ namespace CALREFEN.Driver.Spectrometer
         {
             switch (opBeh)
             {
-                case SpectralOperationBehavior.Dark:
+                case SpectralOperationBehavior.DarkMeasurementBehaviour:
                     return this._darkRef;
 
-                case SpectralOperationBehavior.ExtMinRef:
+                case SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour:
                     return this._extMinRef;
 
-                case SpectralOperationBehavior.ExtMaxRef:
+                case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour:
                     return this._extMaxRef;
 
-                // Sample and MaxRef both map to the one shared buffer, so setting either replaces
+                // Sample and MaximumReferenceMeasurementBehaviourIntern both map to the one shared buffer, so setting either replaces
                 // the other.
-                case SpectralOperationBehavior.Sample:
-                case SpectralOperationBehavior.MaxRef:
+                case SpectralOperationBehavior.SampleMeasurementBehaviour:
+                case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern:
                     return this._intMaxRefOrSample;
 
                 default:

@@ -187,7 +187,7 @@ namespace CALREFEN.Driver.Spectrometer
             CalculateMergeAndInterpolate(opBeh, compensationsToApply, modCompSpectraCorrectWl);
 
             // for every operation behaviour
-            if (opBeh == SpectralOperationBehavior.Intern)
+            if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
             {
                 // Bypass and the external references are merged again here, because a sequence
                 // over all heads can leave their merged spectra unset while GetResults may still
@@ -201,7 +201,7 @@ namespace CALREFEN.Driver.Spectrometer
             CheckInterpolatedNettoSignal(opBeh, compensationsToApply);
 
             // calculate relative power
-            var hasMergeCompensation = (compensationsToApply & ModuleCompensationFlags.Normalize) > 0;
+            var hasMergeCompensation = (compensationsToApply & ModuleCompensationFlags.Normalized) > 0;
 
             if (hasMergeCompensation)
             {
@@ -212,22 +212,22 @@ namespace CALREFEN.Driver.Spectrometer
 
             CalculateRelativePower(opBeh, compensationsToApply);
 
-            if (opBeh == SpectralOperationBehavior.Intern)
+            if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
             {
                 // The external references are recomputed from the buffers filled above. A sample
                 // run can then normalize against them without the references being processed in
                 // this call.
-                CalculateRelativePower(SpectralOperationBehavior.ExternalMaximum, compensationsToApply);
+                CalculateRelativePower(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, compensationsToApply);
 
                 if (!_ignoresMinimumReferenceForNormalization)
                 {
-                    CalculateRelativePower(SpectralOperationBehavior.ExternalMinimum, compensationsToApply);
+                    CalculateRelativePower(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, compensationsToApply);
                 }
             }
 
             // Normalization, certificates and rfb run only for an intern sample with Normalize
             // requested. Reference runs stop after relative power.
-            if (opBeh != SpectralOperationBehavior.Intern || !hasMergeCompensation)
+            if (opBeh != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern || !hasMergeCompensation)
                 return;
 
             GetAdditionalNormalizationSteps(compensationsToApply, out bool calcMinCert, out bool calcMaxCert,
@@ -295,7 +295,7 @@ namespace CALREFEN.Driver.Spectrometer
                                SpectralOperationBehavior opBeh,
                                ModuleResultFlags resultMode, ModuleCompensationFlags requestedCompensations)
         {
-            if (opBeh == SpectralOperationBehavior.BypassMeasurement && !_merger.HasBypass)
+            if (opBeh == SpectralOperationBehavior.BypassReference && !_merger.HasBypass)
                 return;
 
             // Without a bypass there is nothing to divide by, so relative power is never reported.
@@ -304,19 +304,19 @@ namespace CALREFEN.Driver.Spectrometer
 
             AddModuleResults(allRequestedResults, opBeh, resultMode, requestedCompensations);
 
-            if ((requestedCompensations & ModuleCompensationFlags.AllMerge) == 0)
+            if ((requestedCompensations & ModuleCompensationFlags.Interlink) == 0)
                 return;
 
             AddMergedResults(allRequestedResults, opBeh, resultMode, requestedCompensations);
 
             // Dark and bypass spectra are references themselves and have no relative power or
             // normalized form.
-            if (opBeh == SpectralOperationBehavior.DarkMeasurement || opBeh == SpectralOperationBehavior.BypassMeasurement)
+            if (opBeh == SpectralOperationBehavior.DarkMeasurementBehaviour || opBeh == SpectralOperationBehavior.BypassReference)
                 return;
 
             AddRelativePowerResults(allRequestedResults, opBeh, resultMode, requestedCompensations);
 
-            if (opBeh != SpectralOperationBehavior.Intern)
+            if (opBeh != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
                 return;
 
             AddNormalizedResults(allRequestedResults, resultMode, requestedCompensations);
@@ -375,9 +375,9 @@ namespace CALREFEN.Driver.Spectrometer
                 // Only internal-reference sources get a partner: the first non-reference source
                 // with the same spectral range. Every other entry stays null, so the list stays
                 // index-aligned with CalculationSources.
-                var referenceSource = (sampleSource.SpectralType != SpectralMeasurementChannelType.InternalReference)
+                var referenceSource = (sampleSource.SpectralType != SpectralMeasurementChannelType.Bypass)
                     ? null
-                    : _merger.CalculationSources.FirstOrDefault(x => x.SpectralType != SpectralMeasurementChannelType.InternalReference && x.SpectralRange == sampleSource.SpectralRange);
+                    : _merger.CalculationSources.FirstOrDefault(x => x.SpectralType != SpectralMeasurementChannelType.Bypass && x.SpectralRange == sampleSource.SpectralRange);
                 _listCorrespondingSampleSource.Add(referenceSource);
             }
         }
@@ -385,7 +385,7 @@ namespace CALREFEN.Driver.Spectrometer
         private void CalculateCriticalNettoSignalLevel()
         {
             var criticalNettoSignalLevelInterpol = _merger.ReferenceVerification?.CriticalNettoSignalInInterpolRangeLevelPercent ?? 0;
-            _criticalNettoSignalLevelBypass = _merger.CalculateCriticalNettoSignalLevel(SpectralMeasurementChannelType.InternalReference, criticalNettoSignalLevelInterpol);
+            _criticalNettoSignalLevelBypass = _merger.CalculateCriticalNettoSignalLevel(SpectralMeasurementChannelType.Bypass, criticalNettoSignalLevelInterpol);
             _criticalNettoSignalLevelTransmission = _merger.CalculateCriticalNettoSignalLevel(SpectralMeasurementChannelType.Transmission, criticalNettoSignalLevelInterpol);
             _criticalNettoSignalLevelReflection = _merger.CalculateCriticalNettoSignalLevel(SpectralMeasurementChannelType.Reflection, criticalNettoSignalLevelInterpol);
             _criticalNettoSignalLevelEmission = _merger.CalculateCriticalNettoSignalLevel(SpectralMeasurementChannelType.Emission, criticalNettoSignalLevelInterpol);
@@ -484,7 +484,7 @@ namespace CALREFEN.Driver.Spectrometer
         {
             if (_supportsInternalReference)
             {
-                const SpectralOperationBehavior opBeh = SpectralOperationBehavior.BypassMeasurement;
+                const SpectralOperationBehavior opBeh = SpectralOperationBehavior.BypassReference;
                 var modCompSpectraCorrectWl = CalculateModuleCompensation(opBeh, compensationsToApply, compensationsToApply, checkTimeAsUtc);
                 CalculateMergeAndInterpolate(opBeh, compensationsToApply, modCompSpectraCorrectWl);
             }
@@ -492,18 +492,18 @@ namespace CALREFEN.Driver.Spectrometer
             // This relies on the numeric order of the flag enum. Any mask whose value is below
             // Normalize skips the external reference merges, even when higher bits would be set by
             // other combinations.
-            if (compensationsToApply < ModuleCompensationFlags.Normalize)
+            if (compensationsToApply < ModuleCompensationFlags.Normalized)
                 return;
 
             {
-                const SpectralOperationBehavior opBeh = SpectralOperationBehavior.ExternalMaximum;
+                const SpectralOperationBehavior opBeh = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
                 var listModuleCompensatedSpectra2 = CalculateModuleCompensation(opBeh, compensationsToApply, compensationsToApply, checkTimeAsUtc);
                 CalculateMergeAndInterpolate(opBeh, compensationsToApply, listModuleCompensatedSpectra2);
             }
 
             if (!_ignoresMinimumReferenceForNormalization)
             {
-                const SpectralOperationBehavior opBeh = SpectralOperationBehavior.ExternalMinimum;
+                const SpectralOperationBehavior opBeh = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
                 var listModuleCompensatedSpectra2 = CalculateModuleCompensation(opBeh, compensationsToApply, compensationsToApply, checkTimeAsUtc);
                 CalculateMergeAndInterpolate(opBeh, compensationsToApply, listModuleCompensatedSpectra2);
             }
@@ -521,7 +521,7 @@ namespace CALREFEN.Driver.Spectrometer
 
                 // Each source returns its spectrum at the highest module stage below relative
                 // power, normalize and merge. That stage is the input for merging.
-                listCompSpectra.Add(src.GetCompensatedSpectrum(opBeh, ModuleCompensationFlags.AllMinusRelativePowerAndNormalizeAndMerge));
+                listCompSpectra.Add(src.GetCompensatedSpectrum(opBeh, ModuleCompensationFlags.mFB0_UnsafeMask));
             }
 
             return listCompSpectra;
@@ -531,11 +531,11 @@ namespace CALREFEN.Driver.Spectrometer
         {
             // Without Merge nothing is written, so the buffers keep the null values set by
             // ResetResults.
-            if ((compensationsToApply & ModuleCompensationFlags.Merge) == 0)
+            if ((compensationsToApply & ModuleCompensationFlags.Interlink) == 0)
                 return;
 
-            var applyWavelengthShift = _supportsWavelengthShift && (compensationsToApply & ModuleCompensationFlags.WaveTrace) != 0;
-            var mergedCompensatedSpectrumBypass = _merger.MergeAndInterpolate(listModuleCompensatedSpectra, SpectralMeasurementChannelType.InternalReference, applyWavelengthShift);
+            var applyWavelengthShift = _supportsWavelengthShift && (compensationsToApply & ModuleCompensationFlags.WavelengthShift) != 0;
+            var mergedCompensatedSpectrumBypass = _merger.MergeAndInterpolate(listModuleCompensatedSpectra, SpectralMeasurementChannelType.Bypass, applyWavelengthShift);
             var mergedCompensatedSpectrumTransmission = _merger.MergeAndInterpolate(listModuleCompensatedSpectra, SpectralMeasurementChannelType.Transmission, applyWavelengthShift);
             var mergedCompensatedSpectrumReflection = _merger.MergeAndInterpolate(listModuleCompensatedSpectra, SpectralMeasurementChannelType.Reflection, applyWavelengthShift);
             var mergedCompensatedSpectrumEmission = _merger.MergeAndInterpolate(listModuleCompensatedSpectra, SpectralMeasurementChannelType.Emission, applyWavelengthShift);
@@ -546,18 +546,18 @@ namespace CALREFEN.Driver.Spectrometer
             // overwrites it.
             if (_switchExternalMinAndMaxRefForTransmission)
             {
-                if (opBeh == SpectralOperationBehavior.ExternalMinimum || opBeh == SpectralOperationBehavior.ExternalMaximum)
+                if (opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour || opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
                 {
-                    if (opBeh == SpectralOperationBehavior.ExternalMinimum)
+                    if (opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
                     {
                         // The behaviour in the metadata is rewritten as well, so downstream flags
                         // and results treat this spectrum as an external maximum.
-                        mergedCompensatedSpectrumTransmission.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.ExternalMaximum;
-                        _mergedInterpolatedTransmission.SetBuffer(SpectralOperationBehavior.ExternalMaximum, mergedCompensatedSpectrumTransmission);
+                        mergedCompensatedSpectrumTransmission.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
+                        _mergedInterpolatedTransmission.SetBuffer(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, mergedCompensatedSpectrumTransmission);
                         // The bypass taken during the same minimum run is kept apart, so relative
                         // power for transmission divides by the bypass from that run rather than
                         // by the bypass from the maximum run.
-                        _mergedInterpolatedSwitchedBypass.SetBuffer(SpectralOperationBehavior.ExternalMaximum, mergedCompensatedSpectrumBypass);
+                        _mergedInterpolatedSwitchedBypass.SetBuffer(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, mergedCompensatedSpectrumBypass);
                     }
                 }
                 else
@@ -578,7 +578,7 @@ namespace CALREFEN.Driver.Spectrometer
 
         private void CalculateRelativePower(SpectralOperationBehavior opBeh, ModuleCompensationFlags compensationsToApply)
         {
-            if (opBeh == SpectralOperationBehavior.DarkMeasurement || opBeh == SpectralOperationBehavior.BypassMeasurement)
+            if (opBeh == SpectralOperationBehavior.DarkMeasurementBehaviour || opBeh == SpectralOperationBehavior.BypassReference)
                 return;
 
             if ((compensationsToApply & ModuleCompensationFlags.RelativePower) == 0)
@@ -592,17 +592,17 @@ namespace CALREFEN.Driver.Spectrometer
 
             if (_switchExternalMinAndMaxRefForTransmission)
             {
-                if (opBeh == SpectralOperationBehavior.ExternalMinimum || opBeh == SpectralOperationBehavior.ExternalMaximum)
+                if (opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour || opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
                 {
                     // Mirrors the buffer swap in CalculateMergeAndInterpolate. Transmission
                     // relative power for the maximum slot is only produced while processing the
                     // minimum behaviour. During the maximum behaviour nothing is written for
                     // transmission.
-                    if (opBeh == SpectralOperationBehavior.ExternalMinimum)
+                    if (opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
                     {
-                        var switchedMergedBypass = _mergedInterpolatedSwitchedBypass.GetBuffer(SpectralOperationBehavior.ExternalMaximum);
+                        var switchedMergedBypass = _mergedInterpolatedSwitchedBypass.GetBuffer(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour);
                         relPowerCalcTransmission = CalculateRelativePower(mergedSpectrumT, switchedMergedBypass);
-                        SetRelativePowerBuffer(SpectralOperationBehavior.ExternalMaximum, SpectralMeasurementChannelType.Transmission, relPowerCalcTransmission);
+                        SetRelativePowerBuffer(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, SpectralMeasurementChannelType.Transmission, relPowerCalcTransmission);
                     }
                 }
                 else
@@ -631,12 +631,12 @@ namespace CALREFEN.Driver.Spectrometer
 
             // Relative power is only defined on dark-corrected data. An uncorrected input fails
             // loudly here and is not silently divided.
-            if ((srcSample.ExtendedInfo.ExecutionStep & ModuleCompensationFlags.Dark) == 0)
+            if ((srcSample.ExtendedInfo.ExecutionStep & ModuleCompensationFlags.NettoSignal) == 0)
                 throw new ProgrammableChannelException(_uniqueId, "Missing dark compensation for sample", _name);
 
             // A missing bypass is treated as corrected: the null case falls back to Dark, which is
             // non-zero.
-            if ((srcBypass?.ExtendedInfo.ExecutionStep ?? ModuleCompensationFlags.Dark) == 0)
+            if ((srcBypass?.ExtendedInfo.ExecutionStep ?? ModuleCompensationFlags.NettoSignal) == 0)
                 throw new ProgrammableChannelException(_uniqueId, "Missing dark compensation for bypass", _name);
 
             var metaInfo = srcSample.ExtendedInfo.Clone();
@@ -674,7 +674,7 @@ namespace CALREFEN.Driver.Spectrometer
 
         private void CheckInterpolatedNettoSignal(SpectralOperationBehavior opBeh, ModuleCompensationFlags compensationsToApply)
         {
-            if (opBeh == SpectralOperationBehavior.DarkMeasurement)
+            if (opBeh == SpectralOperationBehavior.DarkMeasurementBehaviour)
                 return;
 
             // The check runs only when verification is configured and interpolation is active.
@@ -685,10 +685,10 @@ namespace CALREFEN.Driver.Spectrometer
             if (!_merger.DoInterpol)
                 return;
 
-            if ((compensationsToApply & ModuleCompensationFlags.Dark) == 0)
+            if ((compensationsToApply & ModuleCompensationFlags.NettoSignal) == 0)
                 return;
 
-            var applyWavelengthShift = _supportsWavelengthShift && ((compensationsToApply & ModuleCompensationFlags.WaveTrace) != 0);
+            var applyWavelengthShift = _supportsWavelengthShift && ((compensationsToApply & ModuleCompensationFlags.WavelengthShift) != 0);
             var listModuleCompensatedSpectra = new List<Spectrum>();
 
             {
@@ -697,17 +697,17 @@ namespace CALREFEN.Driver.Spectrometer
                 for (var index = 0; index < numSrcSpectra; index++)
                 {
                     var src = _merger.CalculationSources[index];
-                    listModuleCompensatedSpectra.Add(src.GetCompensatedSpectrum(opBeh, ModuleCompensationFlags.Dark));
+                    listModuleCompensatedSpectra.Add(src.GetCompensatedSpectrum(opBeh, ModuleCompensationFlags.NettoSignal));
                 }
             }
 
             {
-                var spectrum = _merger.MergeAndInterpolate(listModuleCompensatedSpectra, SpectralMeasurementChannelType.InternalReference, applyWavelengthShift);
-                VerifyInterpolatedNettoSignal(spectrum, SpectralMeasurementChannelType.InternalReference);
+                var spectrum = _merger.MergeAndInterpolate(listModuleCompensatedSpectra, SpectralMeasurementChannelType.Bypass, applyWavelengthShift);
+                VerifyInterpolatedNettoSignal(spectrum, SpectralMeasurementChannelType.Bypass);
 
                 // Transmission, reflection and emission are only checked on the external maximum
                 // run. Other behaviours verify the bypass alone.
-                if (opBeh == SpectralOperationBehavior.ExternalMaximum)
+                if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
                 {
                     spectrum = _merger.MergeAndInterpolate(listModuleCompensatedSpectra, SpectralMeasurementChannelType.Transmission, applyWavelengthShift);
                     VerifyInterpolatedNettoSignal(spectrum, SpectralMeasurementChannelType.Transmission);
@@ -763,17 +763,17 @@ namespace CALREFEN.Driver.Spectrometer
 
             // The flag is set on the merged minimum reference as well, so GetResults reports the
             // same status for it.
-            var minRefInterpol = _mergedInterpolatedReflection.GetBuffer(SpectralOperationBehavior.ExternalMinimum);
+            var minRefInterpol = _mergedInterpolatedReflection.GetBuffer(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour);
 
             if (isBlackValid)
             {
-                RelativePowerMinimumReflection.ExtendedInfo.ClearUnsafeFlag(SpectralOperationBehavior.ExternalMinimum, SpectralStatusFlags.UnsafeNotUsedRangesNotZero);
-                minRefInterpol.ExtendedInfo.ClearUnsafeFlag(SpectralOperationBehavior.ExternalMinimum, SpectralStatusFlags.UnsafeNotUsedRangesNotZero);
+                RelativePowerMinimumReflection.ExtendedInfo.ClearUnsafeFlag(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, SpectralStatusFlags.Unsafe_General);
+                minRefInterpol.ExtendedInfo.ClearUnsafeFlag(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, SpectralStatusFlags.Unsafe_General);
             }
             else
             {
-                RelativePowerMinimumReflection.ExtendedInfo.SetUnsafeFlag(SpectralOperationBehavior.ExternalMinimum, SpectralStatusFlags.UnsafeNotUsedRangesNotZero);
-                minRefInterpol.ExtendedInfo.SetUnsafeFlag(SpectralOperationBehavior.ExternalMinimum, SpectralStatusFlags.UnsafeNotUsedRangesNotZero);
+                RelativePowerMinimumReflection.ExtendedInfo.SetUnsafeFlag(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, SpectralStatusFlags.Unsafe_General);
+                minRefInterpol.ExtendedInfo.SetUnsafeFlag(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, SpectralStatusFlags.Unsafe_General);
             }
         }
 
@@ -800,7 +800,7 @@ namespace CALREFEN.Driver.Spectrometer
             if (hasMinRef)
                 CopyStatusFlags(minRef.ExtendedInfo, newMetaInfo);
 
-            newMetaInfo.ExecutionStep |= ModuleCompensationFlags.Normalize;
+            newMetaInfo.ExecutionStep |= ModuleCompensationFlags.Normalized;
 
             var result = new Spectrum(compSpectra, _destWavelengths)
             {
@@ -833,7 +833,7 @@ namespace CALREFEN.Driver.Spectrometer
             // The unsafe flag is set on the input normalization spectrum itself, not on a copy, so
             // the already stored normalization result is marked as well.
             if (!calcMaxCert)
-                normalizationReflection.ExtendedInfo.SetUnsafeFlag(SpectralOperationBehavior.Intern, SpectralStatusFlags.InternalMaximumReferenceWithoutUpperReferenceStandard);
+                normalizationReflection.ExtendedInfo.SetUnsafeFlag(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, SpectralStatusFlags.Unsafe_MissingWhiteCertificate);
 
             // With no certificate to apply, the input object itself is returned. MinMax and
             // Normalization then refer to the same spectrum.
@@ -848,11 +848,11 @@ namespace CALREFEN.Driver.Spectrometer
             // A step flag is set only when the certificate actually exists. The null check repeats
             // the rule in GetAdditionalNormalizationSteps.
             if (calcMinCert && _certificateMinimumReference != null)
-                metaInfo.ExecutionStep |= ModuleCompensationFlags.CertificateMinimum;
+                metaInfo.ExecutionStep |= ModuleCompensationFlags.Black;
 
             if (calcMaxCert && _certificateMaximumReference != null)
             {
-                metaInfo.ExecutionStep |= ModuleCompensationFlags.CertificateMaximum;
+                metaInfo.ExecutionStep |= ModuleCompensationFlags.White;
 
                 if (applyMaxCertSpectralType)
                 {
@@ -886,7 +886,7 @@ namespace CALREFEN.Driver.Spectrometer
             {
                 _infoDistanceCompensation.CalcRfbAndF(metaInfo.DistanceInMm.GetValueOrDefault());
                 rfb = RfbCorrection.Calculate4ReflectionDistanceCompensated(minMaxReflection, _certificateRfb, _certificateMaximumReference, requiresMinimumReference ? _certificateMinimumReference : null, false, _infoDistanceCompensation.RfbZ, _infoDistanceCompensation.F);
-                metaInfo.ExecutionStep |= ModuleCompensationFlags.DistanceCompensation;
+                metaInfo.ExecutionStep |= ModuleCompensationFlags.Distance;
                 var reflCompCheck = _merger.ReferenceVerification;
 
                 if (reflCompCheck.VerifyDistanceRange)
@@ -896,7 +896,7 @@ namespace CALREFEN.Driver.Spectrometer
 
                     if (metaInfo.DistanceInMm < distanceMinRef || metaInfo.DistanceInMm > distanceMaxRef)
                     {
-                        metaInfo.SetInvalidFlag(metaInfo.OperationBehaviour, SpectralStatusFlags.InvalidDistanceOutOfRange);
+                        metaInfo.SetInvalidFlag(metaInfo.OperationBehaviour, SpectralStatusFlags.Invalid_DistanceOutOfRange);
                     }
                 }
 
@@ -911,7 +911,7 @@ namespace CALREFEN.Driver.Spectrometer
                 rfb = RfbCorrection.Calculate4Reflection(minMaxReflection, _certificateRfb, _certificateMaximumReference, requiresMinimumReference ? _certificateMinimumReference : null, false);
             }
 
-            metaInfo.ExecutionStep |= ModuleCompensationFlags.Rfb;
+            metaInfo.ExecutionStep |= ModuleCompensationFlags.RfbCorrected;
 
             var result = new Spectrum(rfb, _destWavelengths)
             {
@@ -939,11 +939,11 @@ namespace CALREFEN.Driver.Spectrometer
             // As with the maximum certificate, the flag is set on the input normalization
             // spectrum, after metaInfo was cloned, so the rfb result itself does not carry it.
             if (!calcMaxCert)
-                normalizationTransmission.ExtendedInfo.SetUnsafeFlag(SpectralOperationBehavior.Intern, SpectralStatusFlags.RfbWithoutMaximumCertificate);
+                normalizationTransmission.ExtendedInfo.SetUnsafeFlag(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, SpectralStatusFlags.Unsafe_MissingWhiteCertificateForRfb);
 
             CopyStatusFlags(rfbReflection.ExtendedInfo, metaInfo);
 
-            metaInfo.ExecutionStep |= ModuleCompensationFlags.Rfb;
+            metaInfo.ExecutionStep |= ModuleCompensationFlags.RfbCorrected;
 
             var result = new Spectrum(rfb, _destWavelengths)
             {
@@ -993,7 +993,7 @@ namespace CALREFEN.Driver.Spectrometer
             if (resultMode != ModuleResultFlags.Irradiance && resultMode != ModuleResultFlags.None && resultMode != ModuleResultFlags.Module)
                 return;
 
-            requestedCompensations &= ~ModuleCompensationFlags.AllMerge;
+            requestedCompensations &= ~ModuleCompensationFlags.Interlink;
 
             // In None mode, module spectra are added only when no module-level compensation was
             // requested.
@@ -1041,13 +1041,13 @@ namespace CALREFEN.Driver.Spectrometer
                                       SpectralOperationBehavior opBeh,
                                       ModuleResultFlags resultMode, ModuleCompensationFlags requestedCompensations)
         {
-            bool isBypassOrDarkMeasurement = opBeh == SpectralOperationBehavior.BypassMeasurement || opBeh == SpectralOperationBehavior.DarkMeasurement;
+            bool isBypassOrDarkMeasurement = opBeh == SpectralOperationBehavior.BypassReference || opBeh == SpectralOperationBehavior.DarkMeasurementBehaviour;
 
             // Merged raw spectra are reported only when no later stage will replace them, or for
             // dark and bypass runs, or in Irradiance mode.
             if (resultMode != ModuleResultFlags.Irradiance &&
                 !isBypassOrDarkMeasurement &&
-                (requestedCompensations & (ModuleCompensationFlags.RelativePower | ModuleCompensationFlags.Normalize)) != 0)
+                (requestedCompensations & (ModuleCompensationFlags.RelativePower | ModuleCompensationFlags.Normalized)) != 0)
             {
                 return;
             }
@@ -1110,8 +1110,8 @@ namespace CALREFEN.Driver.Spectrometer
                     // For an intern sample with Normalize requested, relative power is an
                     // intermediate stage and is left out. Other behaviours show it only when asked
                     // for.
-                    if ((opBeh == SpectralOperationBehavior.Intern && (requestedCompensations & ModuleCompensationFlags.Normalize) != 0) ||
-                        (opBeh != SpectralOperationBehavior.Intern && (requestedCompensations & ModuleCompensationFlags.RelativePower) == 0))
+                    if ((opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern && (requestedCompensations & ModuleCompensationFlags.Normalized) != 0) ||
+                        (opBeh != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern && (requestedCompensations & ModuleCompensationFlags.RelativePower) == 0))
                     {
                         return;
                     }
@@ -1226,11 +1226,11 @@ namespace CALREFEN.Driver.Spectrometer
 
             // The minimum certificate applies with a bypass unless the minimum reference is
             // ignored, or without a bypass only when auto dark reference is off.
-            calcMinCert = (requestedCompensations & ModuleCompensationFlags.CertificateMinimum) != 0 && _certificateMinimumReference != null &&
+            calcMinCert = (requestedCompensations & ModuleCompensationFlags.Black) != 0 && _certificateMinimumReference != null &&
                 ((!_ignoresMinimumReferenceForNormalization && hasBypass) || (!hasBypass && !_autoDarkReference));
-            calcMaxCert = (requestedCompensations & ModuleCompensationFlags.CertificateMaximum) != 0 && _certificateMaximumReference != null;
-            calcRfb = (requestedCompensations & ModuleCompensationFlags.Rfb) != 0 && _certificateRfb != null;
-            calcDistanceCompensation = ((requestedCompensations & ModuleCompensationFlags.DistanceCompensation) != 0) && _infoDistanceCompensation?.IsAvailable == true && calcRfb;
+            calcMaxCert = (requestedCompensations & ModuleCompensationFlags.White) != 0 && _certificateMaximumReference != null;
+            calcRfb = (requestedCompensations & ModuleCompensationFlags.RfbCorrected) != 0 && _certificateRfb != null;
+            calcDistanceCompensation = ((requestedCompensations & ModuleCompensationFlags.Distance) != 0) && _infoDistanceCompensation?.IsAvailable == true && calcRfb;
             // Transmission rfb needs an intern transmission relative-power result. It is evaluated
             // against the current state, so it depends on the last ApplyCompensations.
             calcRfb4Transmission = calcRfb && RelativePowerTransmission != null;
@@ -1250,7 +1250,7 @@ namespace CALREFEN.Driver.Spectrometer
                 // take precedence.
                 case SpectralMeasurementChannelType.Reflection: return _nameReflection ?? (_nameReflection = _name + " Reflection");
                 case SpectralMeasurementChannelType.Transmission: return _nameTransmission ?? (_nameTransmission = _name + " Transmission");
-                case SpectralMeasurementChannelType.InternalReference: return _nameBypass ?? (_nameBypass = _name + " Bypass");
+                case SpectralMeasurementChannelType.Bypass: return _nameBypass ?? (_nameBypass = _name + " Bypass");
                 case SpectralMeasurementChannelType.Emission: return _nameEmission ?? (_nameEmission = _name + " Emission");
             }
 
@@ -1259,7 +1259,7 @@ namespace CALREFEN.Driver.Spectrometer
 
         private Spectrum GetRelativePowerBuffer(SpectralOperationBehavior opBeh, SpectralMeasurementChannelType type)
         {
-            if (opBeh == SpectralOperationBehavior.Intern)
+            if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
             {
                 if (type == SpectralMeasurementChannelType.Reflection)
                     return RelativePowerReflection;
@@ -1273,7 +1273,7 @@ namespace CALREFEN.Driver.Spectrometer
                 return null;
             }
 
-            if (opBeh == SpectralOperationBehavior.ExternalMaximum)
+            if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
             {
                 if (type == SpectralMeasurementChannelType.Reflection)
                     return RelativePowerMaximumReflection;
@@ -1287,7 +1287,7 @@ namespace CALREFEN.Driver.Spectrometer
                 return null;
             }
 
-            if (opBeh == SpectralOperationBehavior.ExternalMinimum && type == SpectralMeasurementChannelType.Reflection)
+            if (opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour && type == SpectralMeasurementChannelType.Reflection)
                 return RelativePowerMinimumReflection;
 
             return null;
@@ -1295,7 +1295,7 @@ namespace CALREFEN.Driver.Spectrometer
 
         private void SetRelativePowerBuffer(SpectralOperationBehavior opBeh, SpectralMeasurementChannelType type, Spectrum spectrum)
         {
-            if (opBeh == SpectralOperationBehavior.Intern)
+            if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
             {
                 if (type == SpectralMeasurementChannelType.Reflection)
                 {
@@ -1310,7 +1310,7 @@ namespace CALREFEN.Driver.Spectrometer
                     RelativePowerEmission = spectrum;
                 }
             }
-            else if (opBeh == SpectralOperationBehavior.ExternalMaximum)
+            else if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
             {
                 if (type == SpectralMeasurementChannelType.Reflection)
                 {
@@ -1325,7 +1325,7 @@ namespace CALREFEN.Driver.Spectrometer
                     RelativePowerMaximumEmission = spectrum;
                 }
             }
-            else if (opBeh == SpectralOperationBehavior.ExternalMinimum && type == SpectralMeasurementChannelType.Reflection)
+            else if (opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour && type == SpectralMeasurementChannelType.Reflection)
             {
                 RelativePowerMinimumReflection = spectrum;
             }
@@ -1350,21 +1350,21 @@ namespace CALREFEN.Driver.Spectrometer
 
             var executionStep = srcInterpolatedNettoSignal?.ExtendedInfo?.ExecutionStep ?? ModuleCompensationFlags.None;
 
-            if ((executionStep & ModuleCompensationFlags.Dark) == 0)
+            if ((executionStep & ModuleCompensationFlags.NettoSignal) == 0)
                 return true;
 
-            executionStep &= ~ModuleCompensationFlags.Merge;
+            executionStep &= ~ModuleCompensationFlags.Interlink;
 
             // Only spectra corrected by dark alone, apart from merge, are checked. Any further
             // step skips the check.
-            if ((executionStep & ~ModuleCompensationFlags.Dark) > ModuleCompensationFlags.Dark)
+            if ((executionStep & ~ModuleCompensationFlags.NettoSignal) > ModuleCompensationFlags.NettoSignal)
                 return true;
 
             double[] criticalNettoSignalLevelInterpol;
 
             switch (spectralType)
             {
-                case SpectralMeasurementChannelType.InternalReference:
+                case SpectralMeasurementChannelType.Bypass:
                     criticalNettoSignalLevelInterpol = _criticalNettoSignalLevelBypass;
                     break;
                 case SpectralMeasurementChannelType.Transmission:
@@ -1415,7 +1415,7 @@ namespace CALREFEN.Driver.Spectrometer
 
             if (!verificationResult && info != null)
             {
-                info.SetUnsafeFlag(info.OperationBehaviour, SpectralStatusFlags.InterpolationNettoSignalLow);
+                info.SetUnsafeFlag(info.OperationBehaviour, SpectralStatusFlags.Unsafe_NettoTooLowInInterpolationRange);
             }
 
             return verificationResult;
@@ -1451,7 +1451,7 @@ namespace CALREFEN.Driver.Spectrometer
         {
             // Checks run in a fixed order of bypass, external minimum, external maximum, then
             // dark. The first missing one decides which message is thrown.
-            if (!HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.BypassMeasurement, requestedCompensations, unitParameter))
+            if (!HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.BypassReference, requestedCompensations, unitParameter))
             {
                 if (ignoreMissingReferences)
                     return false;
@@ -1459,7 +1459,7 @@ namespace CALREFEN.Driver.Spectrometer
                 throw new MissingInternalMaximumReferenceException(_uniqueId, "Please measure internal maximum reference before.".Localize(), _name);
             }
 
-            if (!HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.ExternalMinimum, requestedCompensations, unitParameter))
+            if (!HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, requestedCompensations, unitParameter))
             {
                 if (ignoreMissingReferences)
                     return false;
@@ -1467,7 +1467,7 @@ namespace CALREFEN.Driver.Spectrometer
                 throw new ProgrammableChannelException(_uniqueId, "Please measure external minimum reference before.".Localize(), _name);
             }
 
-            if (!HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.ExternalMaximum, requestedCompensations, unitParameter))
+            if (!HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, requestedCompensations, unitParameter))
             {
                 if (ignoreMissingReferences)
                     return false;
@@ -1475,7 +1475,7 @@ namespace CALREFEN.Driver.Spectrometer
                 throw new ProgrammableChannelException(_uniqueId, "Please measure external maximum reference before.".Localize(), _name);
             }
 
-            if (!HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.DarkMeasurement, requestedCompensations, unitParameter))
+            if (!HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.DarkMeasurementBehaviour, requestedCompensations, unitParameter))
             {
                 if (ignoreMissingReferences)
                     return false;
@@ -1492,33 +1492,33 @@ namespace CALREFEN.Driver.Spectrometer
             if (_merger?.CalculationSources == null)
                 return false;
 
-            if (opBeh != SpectralOperationBehavior.DarkMeasurement &&
-                opBeh != SpectralOperationBehavior.ExternalMaximum &&
-                opBeh != SpectralOperationBehavior.ExternalMinimum &&
-                opBeh != SpectralOperationBehavior.BypassMeasurement)
+            if (opBeh != SpectralOperationBehavior.DarkMeasurementBehaviour &&
+                opBeh != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour &&
+                opBeh != SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour &&
+                opBeh != SpectralOperationBehavior.BypassReference)
             {
                 return true;
             }
 
-            if (opBeh == SpectralOperationBehavior.BypassMeasurement && !_supportsInternalReference)
+            if (opBeh == SpectralOperationBehavior.BypassReference && !_supportsInternalReference)
             {
                 return true;
             }
 
-            var lastStepNormalize = (requestedCompensations & ModuleCompensationFlags.Normalize) != 0;
+            var lastStepNormalize = (requestedCompensations & ModuleCompensationFlags.Normalized) != 0;
 
-            if (opBeh == SpectralOperationBehavior.ExternalMinimum)
+            if (opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
             {
                 if (_ignoresMinimumReferenceForNormalization || !lastStepNormalize || !_merger.HasBypass)
                     return true;
             }
 
-            if (opBeh == SpectralOperationBehavior.ExternalMaximum && !lastStepNormalize)
+            if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour && !lastStepNormalize)
                 return true;
 
-            var lastStepDark = (requestedCompensations & ModuleCompensationFlags.Dark) != 0;
+            var lastStepDark = (requestedCompensations & ModuleCompensationFlags.NettoSignal) != 0;
 
-            if (opBeh == SpectralOperationBehavior.DarkMeasurement && !lastStepDark)
+            if (opBeh == SpectralOperationBehavior.DarkMeasurementBehaviour && !lastStepDark)
                 return true;
 
             var measurementMissing = false;
@@ -1529,28 +1529,28 @@ namespace CALREFEN.Driver.Spectrometer
             if (null != spectralParam)
             {
                 var useNettoSignal = (requestedCompensations & ModuleCompensationFlags.NettoSignal) != 0;
-                var sample = _merger.CalculationSources.FirstOrDefault(x => x.SpectralType != SpectralMeasurementChannelType.InternalReference);
+                var sample = _merger.CalculationSources.FirstOrDefault(x => x.SpectralType != SpectralMeasurementChannelType.Bypass);
 
                 for (var index = 0; index < _merger.CalculationSources.Count; index++)
                 {
                     var src = _merger.CalculationSources[index];
 
-                    if (opBeh == SpectralOperationBehavior.BypassMeasurement &&
-                        src.SpectralType != SpectralMeasurementChannelType.InternalReference)
+                    if (opBeh == SpectralOperationBehavior.BypassReference &&
+                        src.SpectralType != SpectralMeasurementChannelType.Bypass)
                     {
                         continue;
                     }
 
                     // External minimum is never checked on transmission heads.
-                    if (opBeh == SpectralOperationBehavior.ExternalMinimum &&
+                    if (opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour &&
                         src.SpectralType == SpectralMeasurementChannelType.Transmission)
                     {
                         continue;
                     }
 
                     if (_supportsInternalReference &&
-                        src.SpectralType == SpectralMeasurementChannelType.InternalReference &&
-                        (opBeh == SpectralOperationBehavior.ExternalMaximum || opBeh == SpectralOperationBehavior.ExternalMinimum))
+                        src.SpectralType == SpectralMeasurementChannelType.Bypass &&
+                        (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour || opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour))
                     {
                         continue;
                     }
@@ -1559,8 +1559,8 @@ namespace CALREFEN.Driver.Spectrometer
 
                     // In the switched layout, the transmission head's maximum is stored under the
                     // minimum behaviour, so availability is checked there.
-                    if (opBeh == SpectralOperationBehavior.ExternalMaximum && src.SpectralType == SpectralMeasurementChannelType.Transmission && _switchExternalMinAndMaxRefForTransmission)
-                        behaviorToCheck = SpectralOperationBehavior.ExternalMinimum;
+                    if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour && src.SpectralType == SpectralMeasurementChannelType.Transmission && _switchExternalMinAndMaxRefForTransmission)
+                        behaviorToCheck = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
 
                     measurementMissing = !src.IsAvailable(behaviorToCheck);
                     if (measurementMissing) break;
@@ -1571,7 +1571,7 @@ namespace CALREFEN.Driver.Spectrometer
                     var timeToCheck = GetIntegrationTimeMsToCheck(spectralParam, index, behaviorToCheck, lastStepDark, useNettoSignal);
                     var hasDifferentIntegrationTime = !src.HasMatchingIntegrationTime(behaviorToCheck, timeToCheck);
 
-                    if (opBeh == SpectralOperationBehavior.BypassMeasurement)
+                    if (opBeh == SpectralOperationBehavior.BypassReference)
                     {
                         measurementMissing = hasDifferentIntegrationTime;
 
@@ -1579,7 +1579,7 @@ namespace CALREFEN.Driver.Spectrometer
                         {
                             if (!_ignoresMinimumReferenceForNormalization)
                             {
-                                behaviorToCheck = SpectralOperationBehavior.ExternalMinimum;
+                                behaviorToCheck = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
 
                                 // The bypass must also match every external reference that the
                                 // sample already has, otherwise that reference pair could not be
@@ -1593,7 +1593,7 @@ namespace CALREFEN.Driver.Spectrometer
 
                             if (!measurementMissing)
                             {
-                                behaviorToCheck = SpectralOperationBehavior.ExternalMaximum;
+                                behaviorToCheck = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
 
                                 if (sample.IsAvailable(behaviorToCheck) &&
                                     (!src.IsAvailable(behaviorToCheck) || (!useNettoSignal && !src.HasMatchingIntegrationTime(behaviorToCheck, timeToCheck))))
@@ -1603,7 +1603,7 @@ namespace CALREFEN.Driver.Spectrometer
                             }
                         }
                     }
-                    else if (opBeh == SpectralOperationBehavior.DarkMeasurement)
+                    else if (opBeh == SpectralOperationBehavior.DarkMeasurementBehaviour)
                     {
                         measurementMissing = hasDifferentIntegrationTime;
 
@@ -1611,7 +1611,7 @@ namespace CALREFEN.Driver.Spectrometer
                         {
                             if (!_ignoresMinimumReferenceForNormalization)
                             {
-                                behaviorToCheck = SpectralOperationBehavior.ExternalMinimum;
+                                behaviorToCheck = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
                                 // Counted as missing only when the dark is absent and the
                                 // integration time also differs.
                                 if (!src.HasDark(behaviorToCheck) && !src.HasMatchingIntegrationTime(behaviorToCheck, timeToCheck))
@@ -1622,7 +1622,7 @@ namespace CALREFEN.Driver.Spectrometer
 
                             if (!measurementMissing && (!_switchExternalMinAndMaxRefForTransmission || src.SpectralType != SpectralMeasurementChannelType.Transmission))
                             {
-                                behaviorToCheck = SpectralOperationBehavior.ExternalMaximum;
+                                behaviorToCheck = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
                                 if (!src.HasDark(behaviorToCheck) && !src.HasMatchingIntegrationTime(behaviorToCheck, timeToCheck))
                                 {
                                     measurementMissing = true;
@@ -1665,8 +1665,8 @@ namespace CALREFEN.Driver.Spectrometer
             {
                 switch (opBeh)
                 {
-                    case SpectralOperationBehavior.ExternalMinimum:
-                    case SpectralOperationBehavior.ExternalMaximum:
+                    case SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour:
+                    case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour:
                         integrationTimeMs = sup.ReferenceMeasurementModuleIntegrationTimesMs[ssIndex];
                         break;
                     default:
@@ -1711,11 +1711,11 @@ namespace CALREFEN.Driver.Spectrometer
             {
                 switch (opBeh)
                 {
-                    case SpectralOperationBehavior.DarkMeasurement: return _darkRef;
-                    case SpectralOperationBehavior.ExternalMinimum: return _extMinRef;
-                    case SpectralOperationBehavior.ExternalMaximum: return _extMaxRef;
-                    case SpectralOperationBehavior.Intern:
-                    case SpectralOperationBehavior.BypassMeasurement: return _intMaxRefOrSample;
+                    case SpectralOperationBehavior.DarkMeasurementBehaviour: return _darkRef;
+                    case SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour: return _extMinRef;
+                    case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour: return _extMaxRef;
+                    case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern:
+                    case SpectralOperationBehavior.BypassReference: return _intMaxRefOrSample;
                     default: return null;
                 }
             }
@@ -1724,11 +1724,11 @@ namespace CALREFEN.Driver.Spectrometer
             {
                 switch (opBeh)
                 {
-                    case SpectralOperationBehavior.DarkMeasurement: _darkRef = spectrum; break;
-                    case SpectralOperationBehavior.ExternalMinimum: _extMinRef = spectrum; break;
-                    case SpectralOperationBehavior.ExternalMaximum: _extMaxRef = spectrum; break;
-                    case SpectralOperationBehavior.Intern:
-                    case SpectralOperationBehavior.BypassMeasurement: _intMaxRefOrSample = spectrum; break;
+                    case SpectralOperationBehavior.DarkMeasurementBehaviour: _darkRef = spectrum; break;
+                    case SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour: _extMinRef = spectrum; break;
+                    case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour: _extMaxRef = spectrum; break;
+                    case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern:
+                    case SpectralOperationBehavior.BypassReference: _intMaxRefOrSample = spectrum; break;
                 }
             }
         }

@@ -106,7 +106,7 @@ namespace CALREFEN.Driver.Spectrometer
 								.All(compBehaviour => compBehaviour.ExtendedInfo.SourceType == compDest.SpectrumSource.SpectralType);
 						else
 							sourceTypeMatches = data.Where(compBehaviour => compBehaviour != null && compBehaviour.ExtendedInfo != null)
-								.All(compBehaviour => compBehaviour.ExtendedInfo.SourceType == SpectralMeasurementChannelType.Any || compBehaviour.ExtendedInfo.SourceType == compDest.SpectrumSource.SpectralType);
+								.All(compBehaviour => compBehaviour.ExtendedInfo.SourceType == SpectralMeasurementChannelType.All || compBehaviour.ExtendedInfo.SourceType == compDest.SpectrumSource.SpectralType);
 
 						if (sourceTypeMatches)
 						{
@@ -248,7 +248,7 @@ namespace CALREFEN.Driver.Spectrometer
 				int validitySeconds = 0;
 				switch (opBeh)
 				{
-					case SpectralOperationBehavior.InternalReference:
+					case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern:
 					case SpectralOperationBehavior.BypassReference:
 						validitySeconds = ReferenceVerification.MaxRefreshTimeInSecondsForInternalReference;
 						// A deferment period is added only when a refresh limit is set. Example: a
@@ -258,8 +258,8 @@ namespace CALREFEN.Driver.Spectrometer
 						if (validitySeconds > 0)
 							validitySeconds += ReferenceVerification.DefermentPeriodForInternalReference;
 						break;
-					case SpectralOperationBehavior.ExternalMaximumReference:
-					case SpectralOperationBehavior.ExternalMinimumReference:
+					case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour:
+					case SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour:
 						validitySeconds = ReferenceVerification.MaxRefreshTimeInSecondsForExternalReference;
 						if (validitySeconds > 0)
 							validitySeconds += ReferenceVerification.DefermentPeriodForExternalReference;

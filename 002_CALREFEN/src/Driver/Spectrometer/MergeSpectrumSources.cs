@@ -162,7 +162,7 @@ namespace CALREFEN.Driver.Spectrometer
             if (unsafeWavelengthDrift && info != null)
             {
                 info.SetUnsafeFlag(info.OperationBehaviour,
-                    SpectralStatusFlags.Compensation_Interpolation_Unsafe_WavelengthDrift);
+                    SpectralStatusFlags.Unsafe_WaveTrace);
             }
             // ReferenceVerification is read without a null check once interpolated wavelengths are
             // in use, so it must be set before this point.
@@ -177,12 +177,12 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     // A low netto only counts for reference spectra, or for transmission on the
                     // main channel. In every other case it is forced back to ok.
-                    if (info.OperationBehaviour == SpectralOperationBehavior.Reference ||
+                    if (info.OperationBehaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern ||
                         ((_channelType == SpectralMeasurementChannelType.ChannelMain) &&
                          (info.OperationBehaviour == SpectralOperationBehavior.Transmission)))
                     {
                         info.SetUnsafeFlag(info.OperationBehaviour,
-                            SpectralStatusFlags.Compensation_Interpolation_Unsafe_NegativeNetto);
+                            SpectralStatusFlags.Unsafe_NettoTooLowInInterpolationRange);
                     }
                     else
                     {
@@ -214,7 +214,7 @@ namespace CALREFEN.Driver.Spectrometer
             var si = s1.ExtendedInfo != null ? (SpectrumInformation)s1.ExtendedInfo.Clone() : new SpectrumInformation(timestamp);
             si.CheckCorrectness();
 
-            var executionSteps = ModuleCompensationFlags.NothingModuleCompensation;
+            var executionSteps = ModuleCompensationFlags.None;
             var sumDist = 0;
             var sumCount = 0;
             var destSpectrumType = SpectrumType.Unknown;
@@ -259,8 +259,8 @@ namespace CALREFEN.Driver.Spectrometer
             si.SourceType = _channelType;
             // Marks the spectrum as interpolated only when a shift was actually applied.
             if(doneWavelengthDrift)
-                executionSteps |= ModuleCompensationFlags.Interpolated;
-            si.ExecutionStep = executionSteps | ModuleCompensationFlags.SpectralProcessor;
+                executionSteps |= ModuleCompensationFlags.InterpolateFlatAreas;
+            si.ExecutionStep = executionSteps | ModuleCompensationFlags.Interlink;
 
             if (applyWavelengthShift)
             {
@@ -268,16 +268,16 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     // With no operation behaviour, drift makes the spectrum invalid instead of
                     // unsafe, and the unsafe drift flag is replaced.
-                    if (si.OperationBehaviour == SpectralOperationBehavior.Nothing)
+                    if (si.OperationBehaviour == SpectralOperationBehavior.UnknownBehaviour)
                     {
                         si.SetInvalidFlag(si.OperationBehaviour,
-                            SpectralStatusFlags.Compensation_Interpolation_Invalid);
-                        si.ClearUnsafeInvalidFlag(SpectralStatusFlags.Compensation_Interpolation_Unsafe_WavelengthDrift);
+                            SpectralStatusFlags.Invalid_General);
+                        si.ClearUnsafeInvalidFlag(SpectralStatusFlags.Unsafe_WaveTrace);
                     }
                     else
                     {
                         si.SetUnsafeFlag(si.OperationBehaviour,
-                            SpectralStatusFlags.Compensation_Interpolation_Unsafe_WavelengthDrift);
+                            SpectralStatusFlags.Unsafe_WaveTrace);
                     }
                 }
             }
@@ -285,8 +285,8 @@ namespace CALREFEN.Driver.Spectrometer
             {
                 // Without a shift, drift and interpolation flags copied from the sources no longer
                 // apply.
-                si.ClearUnsafeInvalidFlag(SpectralStatusFlags.Compensation_Interpolation_Invalid |
-                                          SpectralStatusFlags.Compensation_Interpolation_Unsafe_WavelengthDrift);
+                si.ClearUnsafeInvalidFlag(SpectralStatusFlags.Invalid_General |
+                                          SpectralStatusFlags.Unsafe_WaveTrace);
             }
             si.CheckCorrectness();
 

@@ -269,14 +269,14 @@ namespace CALREFEN.Driver.Spectrometer
 		{
 			switch (behaviour)
 			{
-				case SpectralOperationBehavior.Dark:
+				case SpectralOperationBehavior.DarkMeasurementBehaviour:
 					return Dark;
-				case SpectralOperationBehavior.MinimumReference:
+				case SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour:
 					return MinRef;
-				case SpectralOperationBehavior.MaximumReference:
+				case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour:
 					return MaxRef;
-				case SpectralOperationBehavior.Reference:
-				case SpectralOperationBehavior.Sample:
+				case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern:
+				case SpectralOperationBehavior.SampleMeasurementBehaviour:
 					return Sample;
 			}
 
@@ -285,7 +285,7 @@ namespace CALREFEN.Driver.Spectrometer
 
 		public void AdaptCertificatesToWavelengths()
 		{
-			var part = GetMergedBuffer(SpectralOperationBehavior.Reference);
+			var part = GetMergedBuffer(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern);
 			// The certificate arrays are interpolated once per wavelength setting; the flag is
 			// cleared when the bypass adaption switch changes so they are rebuilt on the next
 			// call. If the adapted wavelengths are not known yet, nothing is computed and the flag
@@ -362,7 +362,7 @@ namespace CALREFEN.Driver.Spectrometer
 				info.AddHeadMetaInfos(part.Bypass.ExtendedInfo);
 			}
 			info.SourceType = _channelType;
-			info.ExecutionStep |= ModuleCompensationFlags.RelativePowerValid;
+			info.ExecutionStep |= ModuleCompensationFlags.RelativePower;
 			info.OperationBehaviour = behaviour;
 			return new Spectrum(part.RelativePower, part.WavelengthsAdapted)
 			{
@@ -428,12 +428,12 @@ namespace CALREFEN.Driver.Spectrometer
 
 			infoClone.TimeStamp = Sample.Sample.TimeStamp;
 			infoClone.SourceType = _channelType;
-			_lastNormalizedExecutionStep |= ModuleCompensationFlags.StandardCurveValid;
-			_lastNormalizedExecutionStep |= ModuleCompensationFlags.ReferenceMaxValid;
+			_lastNormalizedExecutionStep |= ModuleCompensationFlags.Normalized;
+			_lastNormalizedExecutionStep |= ModuleCompensationFlags.White;
 			infoClone.ExecutionStep = _lastNormalizedExecutionStep;
 
-			infoClone.SetUnsafeFlag(SpectralOperationBehavior.Reference, Sample.StatusFlags);
-			infoClone.SetInvalidFlag(SpectralOperationBehavior.Reference, Sample.StatusFlags);
+			infoClone.SetUnsafeFlag(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, Sample.StatusFlags);
+			infoClone.SetInvalidFlag(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, Sample.StatusFlags);
 			MaxRef.SetUnsafeFlags(infoClone);
 			MaxRef.SetInvalidFlags(infoClone);
 			if (requiresMinimumReference)
@@ -457,7 +457,7 @@ namespace CALREFEN.Driver.Spectrometer
 		{
 			// The flag is cleared first so a earlier unsafe result does not stick once
 			// verification is off or the level is back in range.
-			MinRef.Sample.ExtendedInfo.ClearUnsafeFlag(MinRef.Sample.ExtendedInfo.OperationBehaviour, SpectralStatusFlags.ReferenceBlackUnsafe);
+			MinRef.Sample.ExtendedInfo.ClearUnsafeFlag(MinRef.Sample.ExtendedInfo.OperationBehaviour, SpectralStatusFlags.Unsafe_BlackLevel);
 			if (!_referenceVerification.VerifyBlackLevel)
 			{
 				return true;
@@ -466,7 +466,7 @@ namespace CALREFEN.Driver.Spectrometer
 
 			if (!isSafe)
 			{
-				MinRef.Sample.ExtendedInfo.SetUnsafeFlag(MinRef.Sample.ExtendedInfo.OperationBehaviour, SpectralStatusFlags.ReferenceBlackUnsafe);
+				MinRef.Sample.ExtendedInfo.SetUnsafeFlag(MinRef.Sample.ExtendedInfo.OperationBehaviour, SpectralStatusFlags.Unsafe_BlackLevel);
 			}
 
 			return isSafe;
@@ -545,11 +545,11 @@ namespace CALREFEN.Driver.Spectrometer
 			infoClone.SourceType = _channelType;
 			if (calcMinCert && _lowerReferenceStandardAdapted != null)
 			{
-				_lastNormalizedExecutionStep |= ModuleCompensationFlags.StandardCurveMinValid;
+				_lastNormalizedExecutionStep |= ModuleCompensationFlags.Black;
 			}
 			if (calcMaxCert && _upperReferenceStandardAdapted != null)
 			{
-				_lastNormalizedExecutionStep |= ModuleCompensationFlags.StandardCurveMaxValid;
+				_lastNormalizedExecutionStep |= ModuleCompensationFlags.White;
 				if (applyMaxCertSpectralType)
 				{
 					// A certificate without a declared type is reported as diffuse normalized.
@@ -608,15 +608,15 @@ namespace CALREFEN.Driver.Spectrometer
 			var infoClone = info.Clone();
 
 			infoClone.TimeStamp = Sample.Sample.TimeStamp;
-			_lastNormalizedExecutionStep |= ModuleCompensationFlags.RfbValid;
+			_lastNormalizedExecutionStep |= ModuleCompensationFlags.RfbCorrected;
 			if (doDistanceCompensation)
 			{
-				_lastNormalizedExecutionStep |= ModuleCompensationFlags.RfbDistanceCompensationValid;
+				_lastNormalizedExecutionStep |= ModuleCompensationFlags.Distance;
 				// A distance outside the allowed range still yields a spectrum, only marked
 				// invalid.
 				if ((_referenceVerification.VerifyDistanceRange && (infoClone.DistanceInMm < _referenceVerification.AllowedMinDistanceMm || infoClone.DistanceInMm > _referenceVerification.AllowedMaxDistanceMm)))
 				{
-					infoClone.SetInvalidFlag(infoClone.OperationBehaviour, SpectralStatusFlags.MeasurementDistanceInvalid);
+					infoClone.SetInvalidFlag(infoClone.OperationBehaviour, SpectralStatusFlags.Invalid_DistanceOutOfRange);
 				}
 
 				var version = _infoDistanceCompensation.V2Loaded ? 2 : 1;
@@ -651,7 +651,7 @@ namespace CALREFEN.Driver.Spectrometer
 
 			var infoClone = info.Clone();
 			infoClone.TimeStamp = Sample.Sample.TimeStamp;
-			_lastNormalizedExecutionStep |= ModuleCompensationFlags.RfbValid;
+			_lastNormalizedExecutionStep |= ModuleCompensationFlags.RfbCorrected;
 			infoClone.ExecutionStep = _lastNormalizedExecutionStep;
 			infoClone.SourceType = _channelType;
 			return new Spectrum(LastStep, Sample.WavelengthsAdapted)
@@ -678,7 +678,7 @@ namespace CALREFEN.Driver.Spectrometer
 			var infoClone = info.Clone();
 			infoClone.TimeStamp = Sample.Sample.TimeStamp;
 			infoClone.SourceType = _channelType;
-			_lastNormalizedExecutionStep |= ModuleCompensationFlags.StepAdditionalCorrectionValid;
+			_lastNormalizedExecutionStep |= ModuleCompensationFlags.AdditionalCorrection;
 			infoClone.ExecutionStep = _lastNormalizedExecutionStep;
 			return new Spectrum(LastStep, Sample.WavelengthsAdapted)
 			{

@@ -163,7 +163,7 @@ namespace CALREFEN.Driver.Spectrometer
         {
             get
             {
-                var result = CALREFEN.Common.Constants.SpectralStatusFlags.Valid;
+                var result = CALREFEN.Common.Constants.SpectralStatusFlags.None;
                 if (Sample != null && Sample.ExtendedInfo != null)
                 {
                     if (HasBypass && Bypass.ExtendedInfo != null)

@@ -46,7 +46,7 @@ namespace CALREFEN.Driver.Spectrometer
             SpectrumInformation infoEmi = null;
 
             bool hasRelativePower = (requestedCompensations & ModuleCompensationFlags.RelativePower) != ModuleCompensationFlags.None;
-            bool hasNormalization = (requestedCompensations & ModuleCompensationFlags.SampleNormalizationByReferenceCertificate) != ModuleCompensationFlags.None;
+            bool hasNormalization = (requestedCompensations & ModuleCompensationFlags.Normalized) != ModuleCompensationFlags.None;
             bool hasExtendedInformation = (requestedCompensations & ModuleCompensationFlags.ExtendedInformation) != ModuleCompensationFlags.None;
 
             if (hasNormalization | hasRelativePower)
@@ -55,7 +55,7 @@ namespace CALREFEN.Driver.Spectrometer
                 bool withRelativePowerChannels = hasRelativePower &&
                     (resultMode == ModuleResultFlags.IntermediateResults ||
                      resultMode == ModuleResultFlags.RelativePower ||
-                     behaviour != SpectralOperationBehavior.Sample ||
+                     behaviour != SpectralOperationBehavior.SampleMeasurementBehaviour ||
                      !hasNormalization);
 
                 // Passing null instead of the scan still computes relative power and fills the
@@ -72,7 +72,7 @@ namespace CALREFEN.Driver.Spectrometer
 
             // Everything after relative power applies only to a sample with normalization
             // requested; references, black and feedback readings stop here.
-            if (behaviour != SpectralOperationBehavior.Sample || !hasNormalization)
+            if (behaviour != SpectralOperationBehavior.SampleMeasurementBehaviour || !hasNormalization)
             {
                 return;
             }
@@ -106,13 +106,13 @@ namespace CALREFEN.Driver.Spectrometer
             // The minimum reference certificate applies with a bypass sample channel unless the
             // minimum reference is ignored, and without one only when no automatic dark reference
             // is taken.
-            bool withMinRef = (requestedCompensations & ModuleCompensationFlags.MinimumReferenceCertificate) != ModuleCompensationFlags.None &&
+            bool withMinRef = (requestedCompensations & ModuleCompensationFlags.Black) != ModuleCompensationFlags.None &&
                               this._reflectionResultChannel.IsMinRefCertApplicable &&
                               ((!IgnoresMinimumReferenceForNormalization && hasBlack) ||
                                (!hasBlack && !AutoDarkReference));
-            bool withMaxRef = (requestedCompensations & ModuleCompensationFlags.MaximumReferenceCertificate) != ModuleCompensationFlags.None &&
+            bool withMaxRef = (requestedCompensations & ModuleCompensationFlags.White) != ModuleCompensationFlags.None &&
                               (_reflectionResultChannel.IsMaxRefCertApplicable || _emissionResultChannel.IsMaxRefCertApplicable);
-            bool withRfb = (requestedCompensations & ModuleCompensationFlags.ReflectionFeedBack) != ModuleCompensationFlags.None &&
+            bool withRfb = (requestedCompensations & ModuleCompensationFlags.RfbCorrected) != ModuleCompensationFlags.None &&
                               this._reflectionResultChannel.IsRfbApplicable;
             bool withAdditinalCorrection =
                 (requestedCompensations & ModuleCompensationFlags.AdditionalCorrection) !=
@@ -120,7 +120,7 @@ namespace CALREFEN.Driver.Spectrometer
             bool withAdditinalTransmissionCorrection =
                 (requestedCompensations & ModuleCompensationFlags.AdditionalCorrection) !=
                 ModuleCompensationFlags.None && _transmissionResultChannel.IsAdditionalCorrectionApplicable;
-            bool withDistanceForRfb = ((requestedCompensations & ModuleCompensationFlags.DistanceCorrection) != ModuleCompensationFlags.None) &&
+            bool withDistanceForRfb = ((requestedCompensations & ModuleCompensationFlags.Distance) != ModuleCompensationFlags.None) &&
                                       InfoDistanceCompensation != null && InfoDistanceCompensation.IsAvailable && withRfb;
             // Absolute transmission compensation needs feedback and a relative power already
             // computed for the transmission sample.
@@ -141,7 +141,7 @@ namespace CALREFEN.Driver.Spectrometer
                     // dann ignoriere pixelüberschreiungen
                     // falls die infos aus dem maxRef zertifikat kommen, dann seien wir kulant
                     infoRef = infoRef.Clone();
-                    infoRef.SetUnsafeFlag(SpectralOperationBehavior.Sample, SpectralStatusFlags.RfbWoMaxRef);
+                    infoRef.SetUnsafeFlag(SpectralOperationBehavior.SampleMeasurementBehaviour, SpectralStatusFlags.RfbWoMaxRef);
                 }
                 // Normalization runs before certificate compensation so the min/max certificate
                 // step below works on normalized spectra; the black flag is passed only when a
@@ -191,8 +191,8 @@ namespace CALREFEN.Driver.Spectrometer
                 // dereferences infoRef and infoTra, so both must be set whenever feedback applies.
                 if (!withMaxRef && withRfb)
                 {
-                    infoRef.SetUnsafeFlag(SpectralOperationBehavior.Sample, SpectralStatusFlags.RfbFoundEmptyMaxRef);
-                    infoTra.SetUnsafeFlag(SpectralOperationBehavior.Sample, SpectralStatusFlags.RfbFoundEmptyMaxRef);
+                    infoRef.SetUnsafeFlag(SpectralOperationBehavior.SampleMeasurementBehaviour, SpectralStatusFlags.RfbWoMaxRef);
+                    infoTra.SetUnsafeFlag(SpectralOperationBehavior.SampleMeasurementBehaviour, SpectralStatusFlags.RfbWoMaxRef);
                 }
 
                 // feedback compensation for relevant channels
@@ -284,7 +284,7 @@ namespace CALREFEN.Driver.Spectrometer
         {
             switch (type)
             {
-                case SpectralMeasurementChannelType.Reflectance:
+                case SpectralMeasurementChannelType.Reflection:
                     return _reflectionResultChannel.Name;
                 case SpectralMeasurementChannelType.Transmission:
                     return _transmissionResultChannel.Name;
@@ -480,7 +480,7 @@ namespace CALREFEN.Driver.Spectrometer
             }
             // lots of work is done in the PLCs
             // waiting times should be normal set in measurement unit
-            if (OperationBehaviour == SpectralOperationBehavior.Reference ||
+            if (OperationBehaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern ||
                 OperationBehaviour == SpectralOperationBehavior.ReferenceRfb)
             {
                 // reference - White is in
@@ -859,12 +859,12 @@ namespace CALREFEN.Driver.Spectrometer
         {
             // Sample is the default; units with both transmission and reflection use the reference
             // behaviour except for transmission on simulated or file modules.
-            SpectralOperationBehavior rv = SpectralOperationBehavior.Sample;
-            if (SupportResultValuesFor(SpectralMeasurementChannelType.Transmission) > 0 && SupportResultValuesFor(SpectralMeasurementChannelType.Reflectance) > 0)
+            SpectralOperationBehavior rv = SpectralOperationBehavior.SampleMeasurementBehaviour;
+            if (SupportResultValuesFor(SpectralMeasurementChannelType.Transmission) > 0 && SupportResultValuesFor(SpectralMeasurementChannelType.Reflection) > 0)
             {
-                if (spectralType == SpectralMeasurementChannelType.Reflectance)
+                if (spectralType == SpectralMeasurementChannelType.Reflection)
                 {
-                    rv = SpectralOperationBehavior.Reference;
+                    rv = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
                 }
                 else if (spectralType == SpectralMeasurementChannelType.Transmission)
                 {
@@ -876,14 +876,14 @@ namespace CALREFEN.Driver.Spectrometer
                 }
                 else
                 {
-                    rv = SpectralOperationBehavior.Reference;
+                    rv = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
                 }
             }
             else
             {
-                if (AvailableOperationBehavior.Contains(SpectralOperationBehavior.Reference))
+                if (AvailableOperationBehavior.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern))
                 {
-                    rv = SpectralOperationBehavior.Reference;
+                    rv = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
                 }
             }
 

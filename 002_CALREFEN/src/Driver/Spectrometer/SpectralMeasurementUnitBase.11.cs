@@ -88,7 +88,7 @@ namespace CALREFEN.Driver.Spectrometer
                         // behaviour is chosen from the spectral type and from the saved internal
                         // maximum reference flag, which is read before that flag is set to false
                         // below.
-                        SpectralOperationBehavior seekOperationBehaviour = isSampleMeasurement ? SpectralOperationBehavior.Measurement : DetermineOperationBehavior(spectralType, requiresInternalMaximumReference);
+                        SpectralOperationBehavior seekOperationBehaviour = isSampleMeasurement ? SpectralOperationBehavior.SampleMeasurementBehaviour : DetermineOperationBehavior(spectralType, requiresInternalMaximumReference);
 
                         for (int i = 0; i < SpectrumSources.Count; i++)
                         {
@@ -111,8 +111,8 @@ namespace CALREFEN.Driver.Spectrometer
                             // average of 1. Peak values then come straight from the detector and
                             // each iteration stays short.
                             RequiresInternalMaximumReference = false;
-                            RequestedCompensations = ModuleCompensationFlags.DarkCompensation;
-                            RequestedCompensationsForReferences = ModuleCompensationFlags.DarkCompensation;
+                            RequestedCompensations = ModuleCompensationFlags.NettoSignal;
+                            RequestedCompensationsForReferences = ModuleCompensationFlags.NettoSignal;
                             ResultMode = ModuleResultFlags.Raw;
                             ResultModeForReferences = ModuleResultFlags.Raw;
                             bool isTransmission = false;
@@ -554,7 +554,7 @@ namespace CALREFEN.Driver.Spectrometer
                 // ones.
                 if ((lamp == null || !continuousLamps.Contains(lamp)) && (mux == null || !multiplexers.Contains(mux)))
                 {
-                    if (ss.OperationBehaviourMapping.Execute(SpectralOperationBehavior.Measurement, ss, 30000))
+                    if (ss.OperationBehaviourMapping.Execute(SpectralOperationBehavior.SampleMeasurementBehaviour, ss, 30000))
                     {
                         continuousLamps.AddRange(ss.ContinuousLamps);
                         multiplexers.AddRange(ss.Multiplexers);

@@ -117,7 +117,7 @@ namespace CALREFEN.Driver.Spectrometer
 
             // The white reference is always checked. The maximum reference is added only when this
             // unit offers it.
-            var behavoir = new List<SpectralOperationBehavior> { SpectralOperationBehavior.WhiteReference };
+            var behavoir = new List<SpectralOperationBehavior> { SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour };
             if (AvailableOperationBehavior.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern))
             {
                 behavoir.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern);
@@ -145,13 +145,13 @@ namespace CALREFEN.Driver.Spectrometer
                 // These flags are scanned across all available behaviors, not only the internal
                 // ones checked above. A too-new flag already present in invalidFlags also sets
                 // Reference_TooNewInternal.
-                if (AvailableOperationBehavior.Any(x => (invalidFlagsLocal.GetFlagsForBehaviour(x) & SpectralStatusFlags.Invalid_Timestamp_TooNew) != SpectralStatusFlags.None))
+                if (AvailableOperationBehavior.Any(x => (invalidFlagsLocal.GetFlagsForBehaviour(x) & SpectralStatusFlags.Invalid_SystemTime) != SpectralStatusFlags.None))
                 {
                     referenceStatus |= ReferenceStatusFlags.Reference_TooNewInternal;
                 }
 
                 var unsafeFlagsLocal = unsafeFlags;
-                if (AvailableOperationBehavior.Any(x => (unsafeFlagsLocal.GetFlagsForBehaviour(x) & (SpectralStatusFlags.Unsafe_Apertura_TooOld | SpectralStatusFlags.Unsafe_BlackApertura_TooOld)) != SpectralStatusFlags.None))
+                if (AvailableOperationBehavior.Any(x => (unsafeFlagsLocal.GetFlagsForBehaviour(x) & (SpectralStatusFlags.Unsafe_ExternalReferenceTooOld | SpectralStatusFlags.Unsafe_BypassTooOld)) != SpectralStatusFlags.None))
                 {
                     referenceStatus |= ReferenceStatusFlags.Reference_TooOldInternal;
                 }
@@ -221,22 +221,22 @@ namespace CALREFEN.Driver.Spectrometer
 
                     // When an internal maximum reference exists and reflection or transmission is
                     // in use, bypass buffers are checked only for white and maximum references.
-                    if (sspecCompTuple.IsBypass && (!_ignoreR || !_ignoreT) && hasInternalMaximumReference && behavior != SpectralOperationBehavior.WhiteReference && behavior != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
+                    if (sspecCompTuple.IsBypass && (!_ignoreR || !_ignoreT) && hasInternalMaximumReference && behavior != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour && behavior != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
                     {
                         continue;
                     }
                     SpectralStatusFlags statusFlag;
-                    if (behavior == SpectralOperationBehavior.WhiteReference)
+                    if (behavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
                     {
-                        statusFlag = SpectralStatusFlags.Unsafe_Apertura_TooOld;
+                        statusFlag = SpectralStatusFlags.Unsafe_ExternalReferenceTooOld;
                     }
                     else if (behavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
                     {
-                        statusFlag = SpectralStatusFlags.Unsafe_BlackApertura_TooOld;
+                        statusFlag = SpectralStatusFlags.Unsafe_BypassTooOld;
                     }
                     else
                     {
-                        statusFlag = SpectralStatusFlags.Unsafe_Timestamp_TooOld;
+                        statusFlag = SpectralStatusFlags.Unsafe_ExternalReferenceTooOld;
                     }
                     var rawTimestamp = compensationBuffer.StampOfRaw.ToUniversalTime();
                     // The buffer records its own status. The flags returned to the caller are then
@@ -251,7 +251,7 @@ namespace CALREFEN.Driver.Spectrometer
                     // allow for clock skew.
                     if ((rawTimestamp - currentTimeAsUtc).TotalSeconds > 60)
                     {
-                        invalidFlags.Add(behavior, SpectralStatusFlags.Invalid_Timestamp_TooNew);
+                        invalidFlags.Add(behavior, SpectralStatusFlags.Invalid_SystemTime);
                         ret = true;
                     }
                 }
@@ -267,7 +267,7 @@ namespace CALREFEN.Driver.Spectrometer
         /// </summary>
         protected void CheckBlackLevelAndInterpolatedNetto(ref KeyedSpectralStatusFlagCollection unsafeFlags, DateTime checkTimeAsUtc, IEnumerable<SpectralOperationBehavior> missingBehaviors, bool checkBlack)
         {
-            if (AvailableOperationBehavior.Contains(SpectralOperationBehavior.WhiteReference) && missingBehaviors != null && missingBehaviors.Contains(SpectralOperationBehavior.WhiteReference))
+            if (AvailableOperationBehavior.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour) && missingBehaviors != null && missingBehaviors.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour))
             {
                 return;
             }
@@ -276,11 +276,11 @@ namespace CALREFEN.Driver.Spectrometer
                 return;
             }
 
-            var canCheckBlackReference = AvailableOperationBehavior.Contains(SpectralOperationBehavior.BlackReference) && (missingBehaviors == null || !missingBehaviors.Contains(SpectralOperationBehavior.BlackReference));
-            var canCheckMinimumReference = AvailableOperationBehavior.Contains(SpectralOperationBehavior.MinimumReference) && (missingBehaviors == null || !missingBehaviors.Contains(SpectralOperationBehavior.MinimumReference));
+            var canCheckBlackReference = AvailableOperationBehavior.Contains(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour) && (missingBehaviors == null || !missingBehaviors.Contains(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour));
+            var canCheckMinimumReference = AvailableOperationBehavior.Contains(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour) && (missingBehaviors == null || !missingBehaviors.Contains(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour));
 
             var spectrumSourceCount = _compensationInfo.SpectrumSourceCompensationList.Count;
-            var compensationPreCheck = RequestedCompensations | ModuleCompensationFlags.AlwaysDarkCorrection | ModuleCompensationFlags.SpectralStrayLightCompensation;
+            var compensationPreCheck = RequestedCompensations | ModuleCompensationFlags.NettoSignal | ModuleCompensationFlags.StraylightDiffuse;
             var blackResultsLastChecked = new Spectrum[spectrumSourceCount];
             var minimumResultsLastChecked = new Spectrum[spectrumSourceCount];
             for (var i = 0; i < _compensationInfo.SpectrumSourceCompensationList.Count; ++i)
@@ -294,19 +294,19 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     // The buffer is cloned so that Apply and ResetResults do not change the stored
                     // reference.
-                    var blackRef = spectrumSourceCompensation.GetCompensationBuffer(SpectralOperationBehavior.BlackReference).Clone() as ModuleCompensationBuffer;
+                    var blackRef = spectrumSourceCompensation.GetCompensationBuffer(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour).Clone() as ModuleCompensationBuffer;
                     if (!blackRef.IsEmpty && blackRef.Dark != null)
                     {
                         // A buffer already in dark-correction mode holds a dark-corrected step, so
                         // it is read as is without applying the compensation again.
-                        var srcInDarkMode = (blackRef.LastDestinationMode & ModuleCompensationFlags.AlwaysDarkCorrection) != ModuleCompensationFlags.None;
+                        var srcInDarkMode = (blackRef.LastDestinationMode & ModuleCompensationFlags.NettoSignal) != ModuleCompensationFlags.None;
                         if (!srcInDarkMode)
                         {
-                            blackRef.Apply(compensationPreCheck, SpectralOperationBehavior.Unknown, checkTimeAsUtc);
+                            blackRef.Apply(compensationPreCheck, SpectralOperationBehavior.UnknownBehaviour, checkTimeAsUtc);
                         }
                         // This slot stays null when the buffer is empty or has no dark spectrum.
                         // CheckInterpolatedNetto receives the array with such gaps.
-                        blackResultsLastChecked[i] = blackRef.CompensationStepSpectrum(ModuleCompensationFlags.AlwaysDarkCorrection);
+                        blackResultsLastChecked[i] = blackRef.CompensationStepSpectrum(ModuleCompensationFlags.NettoSignal);
                         if (!srcInDarkMode)
                         {
                             blackRef.ResetResults();
@@ -315,16 +315,16 @@ namespace CALREFEN.Driver.Spectrometer
                 }
                 if (canCheckMinimumReference)
                 {
-                    var behavior = isTransmissionInThreeBeam ? SpectralOperationBehavior.BlackReference : SpectralOperationBehavior.MinimumReference;
+                    var behavior = isTransmissionInThreeBeam ? SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour : SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
                     var minimumRef = spectrumSourceCompensation.GetCompensationBuffer(behavior).Clone() as ModuleCompensationBuffer;
                     if (!minimumRef.IsEmpty && minimumRef.Dark != null)
                     {
-                        var srcInDarkMode = (minimumRef.LastDestinationMode & ModuleCompensationFlags.AlwaysDarkCorrection) != ModuleCompensationFlags.None;
+                        var srcInDarkMode = (minimumRef.LastDestinationMode & ModuleCompensationFlags.NettoSignal) != ModuleCompensationFlags.None;
                         if (!srcInDarkMode)
                         {
-                            minimumRef.Apply(compensationPreCheck, SpectralOperationBehavior.Unknown, checkTimeAsUtc);
+                            minimumRef.Apply(compensationPreCheck, SpectralOperationBehavior.UnknownBehaviour, checkTimeAsUtc);
                         }
-                        minimumResultsLastChecked[i] = minimumRef.CompensationStepSpectrum(ModuleCompensationFlags.AlwaysDarkCorrection);
+                        minimumResultsLastChecked[i] = minimumRef.CompensationStepSpectrum(ModuleCompensationFlags.NettoSignal);
                         if (!srcInDarkMode)
                         {
                             minimumRef.ResetResults();
@@ -336,10 +336,10 @@ namespace CALREFEN.Driver.Spectrometer
             double[] bypassBlackValues = null;
             double[] reflectionMinimumValues = null;
             double[] bypassMinimumValues = null;
-            var checkInterpolatedWavelengthTrace = ApplyWaveTrace && (RequestedCompensations & ModuleCompensationFlags.InterpolatedWavelengthTraceCompensation) != 0;
+            var checkInterpolatedWavelengthTrace = ApplyWaveTrace && (RequestedCompensations & ModuleCompensationFlags.WavelengthShift) != 0;
             if (canCheckBlackReference && !BypassChannels.CheckInterpolatedNetto(blackResultsLastChecked, null, checkInterpolatedWavelengthTrace, out bypassBlackValues))
             {
-                unsafeFlags.Add(SpectralOperationBehavior.BlackReference, SpectralStatusFlags.Unsafe_InterpolRef_NotSafe);
+                unsafeFlags.Add(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, SpectralStatusFlags.Unsafe_NettoTooLowInInterpolationRange);
             }
 
             if (canCheckMinimumReference)
@@ -361,7 +361,7 @@ namespace CALREFEN.Driver.Spectrometer
                 }
                 if (!minimumResultOk)
                 {
-                    unsafeFlags.Add(SpectralOperationBehavior.MinimumReference, SpectralStatusFlags.Unsafe_InterpolRef_NotSafe);
+                    unsafeFlags.Add(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, SpectralStatusFlags.Unsafe_NettoTooLowInInterpolationRange);
                 }
             }
 
@@ -379,7 +379,7 @@ namespace CALREFEN.Driver.Spectrometer
 
             if (logError)
             {
-                unsafeFlags.Add(SpectralOperationBehavior.BlackReference, SpectralStatusFlags.Unsafe_TransmiValue_NegativeToHigh);
+                unsafeFlags.Add(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, SpectralStatusFlags.Unsafe_LowerWarnLimitViolation);
             }
 
             // The relative minimum and relative black arrays are reflection divided by bypass,
@@ -398,7 +398,7 @@ namespace CALREFEN.Driver.Spectrometer
             }
             if (!_reflectionResultChannel.IsBlackLevelSafe(reflectionMinimumValues, relativeMinimumValues, relativeBlackValues))
             {
-                unsafeFlags.Add(SpectralOperationBehavior.BlackReference, SpectralStatusFlags.Unsafe_BlackValue_NegativeToHigh);
+                unsafeFlags.Add(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, SpectralStatusFlags.Unsafe_BlackLevel);
             }
         }
 
@@ -414,12 +414,12 @@ namespace CALREFEN.Driver.Spectrometer
 
                 var isTripleBeam = IsTripleBeam();
 
-                var hasIntegratedBlackReference = AvailableOperationBehavior.Contains(SpectralOperationBehavior.BlackReference);
+                var hasIntegratedBlackReference = AvailableOperationBehavior.Contains(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour);
                 // The input is enumerated once, reusing an existing list where possible. Unknown
                 // entries are skipped.
-                foreach (var referencingBehavior in (referencingBehaviors as IList<SpectralOperationBehavior> ?? referencingBehaviors.ToList()).Where(x => x != SpectralOperationBehavior.Unknown))
+                foreach (var referencingBehavior in (referencingBehaviors as IList<SpectralOperationBehavior> ?? referencingBehaviors.ToList()).Where(x => x != SpectralOperationBehavior.UnknownBehaviour))
                 {
-                    if (!hasIntegratedBlackReference && referencingBehavior == SpectralOperationBehavior.BlackReference)
+                    if (!hasIntegratedBlackReference && referencingBehavior == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
                     {
                         continue;
                     }
@@ -441,14 +441,14 @@ namespace CALREFEN.Driver.Spectrometer
                         // minimum reference. Otherwise it skips the black reference.
                         if (isTripleBeam && SwitchExternalMinAndMaxRefForTransmission)
                         {
-                            if (referencingBehavior == SpectralOperationBehavior.MinimumReference && spectrumSource.SpectralType == SpectralMeasurementChannelType.Transmission)
+                            if (referencingBehavior == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour && spectrumSource.SpectralType == SpectralMeasurementChannelType.Transmission)
                             {
                                 continue;
                             }
                         }
                         else
                         {
-                            if (referencingBehavior == SpectralOperationBehavior.BlackReference && spectrumSource.SpectralType == SpectralMeasurementChannelType.Transmission)
+                            if (referencingBehavior == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour && spectrumSource.SpectralType == SpectralMeasurementChannelType.Transmission)
                             {
                                 continue;
                             }
@@ -461,16 +461,16 @@ namespace CALREFEN.Driver.Spectrometer
                             continue;
                         }
 
-                        var isSpecRefVerificationFromLastApplied = (RequestedCompensationsForReferences & ModuleCompensationFlags.SpectralStrayLightCompensation) != 0;
+                        var isSpecRefVerificationFromLastApplied = (RequestedCompensationsForReferences & ModuleCompensationFlags.StraylightDiffuse) != 0;
                         compensationBuffer.VerifyReference(referencingBehavior, true, isSpecRefVerificationFromLastApplied, currentTimeAsUtc);
 
                         // The dark-corrected step is preferred, falling back to the raw spectrum
                         // when that step does not exist.
-                        var raw = compensationBuffer.CompensationStepSpectrum(ModuleCompensationFlags.AlwaysDarkCorrection) ?? compensationBuffer.RawSpectrum;
+                        var raw = compensationBuffer.CompensationStepSpectrum(ModuleCompensationFlags.NettoSignal) ?? compensationBuffer.RawSpectrum;
 
                         // Flags of a maximum reference are stored under Unknown on the spectrum,
-                        // but they are reported under MaximumReference.
-                        var spectrumSourceBehavior = referencingBehavior == SpectralOperationBehavior.MaximumReference ? SpectralOperationBehavior.Unknown : referencingBehavior;
+                        // but they are reported under MaximumReferenceMeasurementBehaviour.
+                        var spectrumSourceBehavior = referencingBehavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour ? SpectralOperationBehavior.UnknownBehaviour : referencingBehavior;
 
                         if (raw.ExtendedInfo.UnsafeFlags.Contains(spectrumSourceBehavior))
                         {
@@ -483,7 +483,7 @@ namespace CALREFEN.Driver.Spectrometer
                     }
                 }
 
-                var checkBlackRef = VerifyBlackLevel && hasIntegratedBlackReference && referencingBehaviors.Contains(SpectralOperationBehavior.BlackReference);
+                var checkBlackRef = VerifyBlackLevel && hasIntegratedBlackReference && referencingBehaviors.Contains(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour);
 
                 CheckBlackLevelAndInterpolatedNetto(ref unsafeFlags, currentTimeAsUtc, missingBehaviors, checkBlackRef);
 
@@ -491,7 +491,7 @@ namespace CALREFEN.Driver.Spectrometer
                 // Without wave tracing, its flags are removed from both collections.
                 if (ApplyWaveTrace)
                 {
-                    if (referencingBehaviors.Contains(SpectralOperationBehavior.MaximumReference))
+                    if (referencingBehaviors.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour))
                     {
                         WaveTrace.SynchronizeCurrentWaveTraceFromReferences(this, true, unsafeFlags, invalidFlags);
                     }

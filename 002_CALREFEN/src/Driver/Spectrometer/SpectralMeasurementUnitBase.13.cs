@@ -32,12 +32,12 @@ namespace CALREFEN.Driver.Spectrometer {
             var allOk = true;
             // Clears only the delta-temperature flag, so each call sets it again from scratch
             // while other flags keep their state.
-            unsafeFlags.Clear (~SpectralStatusFlags.ReferenceVerificationRequired_InternalMaximumReference_DeltaTemperature);
-            // InternalMaximum is always checked. InternalReference is added only when this unit
+            unsafeFlags.Clear (~SpectralStatusFlags.Unsafe_TemperatureDrift);
+            // MaximumReferenceMeasurementBehaviourIntern is always checked, and once more when this unit
             // supports that behavior.
-            var behaviors = new List<SpectralOperationBehavior> () { SpectralOperationBehavior.InternalMaximum };
-            if (AvailableOperationBehavior.Contains (SpectralOperationBehavior.InternalReference))
-                behaviors.Add (SpectralOperationBehavior.InternalReference);
+            var behaviors = new List<SpectralOperationBehavior> () { SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern };
+            if (AvailableOperationBehavior.Contains (SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern))
+                behaviors.Add (SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern);
             foreach (var spectrumSourceCompensation in _compensationInfo.SpectrumSourceCompensationList) {
                 var ss = spectrumSourceCompensation.SpectrumSource;
                 var darkDriftOkay = true;
@@ -77,7 +77,7 @@ namespace CALREFEN.Driver.Spectrometer {
                     }
 
                     if (drifted) {
-                        unsafeFlags.Add (behavior, SpectralStatusFlags.ReferenceVerificationRequired_InternalMaximumReference_DeltaTemperature);
+                        unsafeFlags.Add (behavior, SpectralStatusFlags.Unsafe_TemperatureDrift);
                         // A drift in any reference behavior marks the dark reference of the same
                         // spectrum source as drifted too, and also makes the whole check report
                         // drift.
@@ -87,7 +87,7 @@ namespace CALREFEN.Driver.Spectrometer {
 
                 // The dark buffer is updated once per spectrum source, after all reference
                 // behaviors were checked, so its flag reflects every behavior of that source.
-                var darkCompensationBuffer = spectrumSourceCompensation.GetCompensationBuffer (SpectralOperationBehavior.DarkValue);
+                var darkCompensationBuffer = spectrumSourceCompensation.GetCompensationBuffer (SpectralOperationBehavior.DarkMeasurementBehaviour);
                 if (!darkCompensationBuffer.IsEmpty) {
                     darkCompensationBuffer.UpdateDarkTemperatureFlag (darkDriftOkay);
                 }
@@ -105,7 +105,7 @@ namespace CALREFEN.Driver.Spectrometer {
             foreach (var ss in SpectrumSources) {
                 // Unknown as spectralType matches every source. Sources are tried in order and the
                 // first match wins.
-                if (ss.SpectralType == spectralType || spectralType == SpectralMeasurementChannelType.Unknown) {
+                if (ss.SpectralType == spectralType || spectralType == SpectralMeasurementChannelType.Unspecified) {
                     // Unknown as rangeType accepts any range unless exactRangeType is set. In that
                     // case only a module whose range is Unknown matches, and a source without a
                     // module never does.
@@ -144,10 +144,10 @@ namespace CALREFEN.Driver.Spectrometer {
             var isMeasuredWithMultipleSources = TransmissionChannels.Count > 1 || ReflectionChannels.Count > 1 || BypassChannels.Count > 1;
 
             // none normalization -> we want a sample measurement
-            if ((requestedCompensations & (Normalize | ModuleCompensationFlagsExtensions.CompensationsBasedOnNormalize)) == 0) {
+            if ((requestedCompensations & (Normalized | ModuleCompensationFlagsExtensions.CompensationsBasedOnNormalize)) == 0) {
                 // Without normalization, extrapolation is only needed when light normalization was
                 // requested. Otherwise the flags are left as they are.
-                if (requestedCompensations.HasFlag (NormalizationUsingLight) && (requestedCompensations.HasFlag (ExtrapolateLightSettingOfSampleMeasurement) == false)) {
+                if (requestedCompensations.HasFlag (RelativePower) && (requestedCompensations.HasFlag (ExtrapolateLightSettingOfSampleMeasurement) == false)) {
                     if (isMeasuredWithMultipleSources)
                         throw new ProgrammableChannelException(UniqueID,
                             string.Format("{0} '{1}' not specified".Localize(), "Compensations".Localize(), ExtrapolateLightSettingOfSampleMeasurement.ToDescription().Localize()),
@@ -166,24 +166,24 @@ namespace CALREFEN.Driver.Spectrometer {
                 else
                     requestedCompensations |= ExtrapolateLightSettingOfSampleMeasurement;
             }
-            // Bypass channels require NormalizationUsingLight whenever a normalizing compensation
+            // Bypass channels require RelativePower whenever a normalizing compensation
             // is requested.
-            if (requestedCompensations.HasFlag (NormalizationUsingLight) == false
+            if (requestedCompensations.HasFlag (RelativePower) == false
                     && BypassChannels.Count > 0)
                 throw new ProgrammableChannelException(UniqueID,
-                    string.Format("{0} '{1}' not specified".Localize(), "Compensations".Localize(), NormalizationUsingLight.ToDescription().Localize()),
+                    string.Format("{0} '{1}' not specified".Localize(), "Compensations".Localize(), RelativePower.ToDescription().Localize()),
                         Name);
-            if (requestedCompensations.HasFlag (Normalize) == false) {
+            if (requestedCompensations.HasFlag (Normalized) == false) {
                 throw new ProgrammableChannelException(UniqueID,
-                    string.Format("{0} '{1}' not specified".Localize(), "Compensations".Localize(), Normalize.ToDescription().Localize()),
+                    string.Format("{0} '{1}' not specified".Localize(), "Compensations".Localize(), Normalized.ToDescription().Localize()),
                         Name);
             }
             // The flipped distance normalization is only valid together with the plain distance
             // normalization.
-            if (requestedCompensations.HasFlag (InfoNormalizeUsingDistanceMeasurement) == false
-                    && requestedCompensations.HasFlag (InfoFlippedNormalizeUsingDistanceMeasurement)) {
+            if (requestedCompensations.HasFlag (RfbCorrected) == false
+                    && requestedCompensations.HasFlag (Distance)) {
                 throw new ProgrammableChannelException(UniqueID,
-                    string.Format("{0} '{1}' not specified".Localize(), "Compensations".Localize(), InfoNormalizeUsingDistanceMeasurement.ToDescription().Localize()),
+                    string.Format("{0} '{1}' not specified".Localize(), "Compensations".Localize(), RfbCorrected.ToDescription().Localize()),
                         Name);
             }
         }
@@ -195,22 +195,22 @@ namespace CALREFEN.Driver.Spectrometer {
         /// </summary>
         public bool CheckAvailableReferences4Normalization(ModuleCompensationFlags requestedCompensations, bool ignoreMissingReferences,
                 UnitParameter unitParameter) {
-            if (HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.InternalMaximum,
+            if (HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern,
                     requestedCompensations, unitParameter) == false) {
                 if (ignoreMissingReferences) return false;
                 else throw new MissingInternalMaximumReferenceException(UniqueID, "Please measure internal maximum reference before.".Localize(), Name);
             }
-            if (HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.ExternalMinimum,
+            if (HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour,
                     requestedCompensations, unitParameter) == false) {
                 if (ignoreMissingReferences) return false;
                 else throw new ProgrammableChannelException(UniqueID, "Please measure external minimum reference before.".Localize(), Name);
             }
-            if (HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.ExternalMaximum,
+            if (HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour,
                     requestedCompensations, unitParameter) == false) {
                 if (ignoreMissingReferences) return false;
                 else throw new ProgrammableChannelException(UniqueID, "Please measure external maximum reference before.".Localize(), Name);
             }
-            if (HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.DarkValue,
+            if (HasValuesForOrDoNotNeedAny4SampleMeasurement(SpectralOperationBehavior.DarkMeasurementBehaviour,
                     requestedCompensations, unitParameter) == false) {
                 if (ignoreMissingReferences) return false;
                 else throw new ProgrammableChannelException(UniqueID, "Please measure dark values before.".Localize(), Name);
@@ -275,16 +275,16 @@ namespace CALREFEN.Driver.Spectrometer {
                 return new ModuleCompensationFlags[] { maxNormalizationCompensation };
             }
             if (resultMode == ModuleResultFlags.SameChannelsForRefMeas) {
-                if (compensationFlags.HasFlag (NormalizationUsingLight) == false) {
+                if (compensationFlags.HasFlag (RelativePower) == false) {
                     return new ModuleCompensationFlags[] { maxNormalizationCompensation };
                 }
-                if (maxNormalizationCompensation == ModuleCompensationFlags.NormalizationUsingLight) {
-                    return new ModuleCompensationFlags[] { ModuleCompensationFlags.NormalizationUsingLight };
+                if (maxNormalizationCompensation == ModuleCompensationFlags.RelativePower) {
+                    return new ModuleCompensationFlags[] { ModuleCompensationFlags.RelativePower };
                 }
                 // Light normalization needs its own reference channel, so it is returned next to
                 // the highest step unless it is itself the highest.
                 return new ModuleCompensationFlags[] { maxNormalizationCompensation,
-                    ModuleCompensationFlags.NormalizationUsingLight };
+                    ModuleCompensationFlags.RelativePower };
             }
             if (resultMode == ModuleResultFlags.SameChannelsForERVerification) {
                 // If the highest step is module-specific, a single step suffices. Otherwise the
@@ -300,19 +300,19 @@ namespace CALREFEN.Driver.Spectrometer {
 
         /// <summary>
         /// Lists the compensations usable under the given flags and removes the unusable ones from
-        /// current by masking it with the ones kept. For example, if current holds Normalize but
-        /// light normalization is neither requested nor implied, Normalize is not listed and is
+        /// current by masking it with the ones kept. For example, if current holds Normalized but
+        /// light normalization is neither requested nor implied, Normalized is not listed and is
         /// cleared from current.
         /// </summary>
         public List<ModuleCompensationFlags> GetPossibleCompensationValues (ref ModuleCompensationFlags current, 
                 bool forReferences, bool checkAvailability, bool getModuleSpecific = true, bool getModuleUnspecific = true, 
                 ISpectrumSource ssToCheck = null) {
-            var allowCombinations = current.HasFlag(BestRange);
-            var useNormalize = current.HasFlag(ModuleCompensationFlags.Normalize);
-            var useDistance = current.HasFlag(ModuleCompensationFlags.InfoNormalizeUsingDistanceMeasurement);
+            var allowCombinations = current.HasFlag(Interlink);
+            var useNormalize = current.HasFlag(ModuleCompensationFlags.Normalized);
+            var useDistance = current.HasFlag(ModuleCompensationFlags.RfbCorrected);
             // With no bypass channels, light normalization is treated as given. With at most one
             // channel of each kind, extrapolation is treated as given.
-            var useLight = current.HasFlag(ModuleCompensationFlags.NormalizationUsingLight) || BypassChannels.Count == 0;
+            var useLight = current.HasFlag(ModuleCompensationFlags.RelativePower) || BypassChannels.Count == 0;
             var useExtrapolation = current.HasFlag(ModuleCompensationFlags.ExtrapolateLightSettingOfSampleMeasurement)
                 || ReflectionChannels.Count < 2 && TransmissionChannels.Count < 2 && BypassChannels.Count < 2;
             var availableCompensations = new List<ModuleCompensationFlags>();
@@ -326,57 +326,57 @@ namespace CALREFEN.Driver.Spectrometer {
                 // skip unspecific values if needed
                 if (!smuc.IsModuleSpecific() && !getModuleUnspecific)
                     continue;
-                // Steps up to BestRange are always offered. Higher steps need BestRange for
-                // combinations. Normalize and the steps above it also need extrapolation and light
-                // normalization, must not be for references, and Normalize must be requested for
+                // Steps up to Interlink are always offered. Higher steps need Interlink for
+                // combinations. Normalized and the steps above it also need extrapolation and light
+                // normalization, must not be for references, and Normalized must be requested for
                 // the steps above it.
-                if (smuc <= ModuleCompensationFlags.BestRange
+                if (smuc <= ModuleCompensationFlags.Interlink
                         || (smuc < ModuleCompensationFlags.ExtrapolateLightSettingOfSampleMeasurement && allowCombinations)
                         || smuc == ModuleCompensationFlags.ExtrapolateLightSettingOfSampleMeasurement
-                        || (smuc == ModuleCompensationFlags.ApplyWaveformLoadedFromIntensityCalibrationFile
+                        || (smuc == ModuleCompensationFlags.WavelengthShift
                                 && current.HasFlag(ModuleCompensationFlags.ExtrapolateLightSettingOfSampleMeasurement) && ApplyWaveTrace)
-                        || (smuc == ModuleCompensationFlags.NormalizationUsingLight
+                        || (smuc == ModuleCompensationFlags.RelativePower
                                 && useExtrapolation && allowCombinations && BypassChannels.Count > 0)
-                        || (smuc == ModuleCompensationFlags.Normalize
+                        || (smuc == ModuleCompensationFlags.Normalized
                                 && useExtrapolation && allowCombinations && useLight && forReferences == false)
-                        || (smuc > ModuleCompensationFlags.Normalize && useExtrapolation
+                        || (smuc > ModuleCompensationFlags.Normalized && useExtrapolation
                                 && allowCombinations && useLight && forReferences == false && useNormalize)
                         ) {
-                    if (smuc == ModuleCompensationFlags.InfoFlippedNormalizeUsingDistanceMeasurement
+                    if (smuc == ModuleCompensationFlags.Distance
                             && !useDistance) {
                         continue;
                     }
                     // Availability checks run only when checkAvailability is set. Without them
                     // every step allowed by the flags is offered.
                     if (checkAvailability) {
-                        if (smuc == ModuleCompensationFlags.InfoNormalizeUsingMinimumReferenceAndDiffuse) {
+                        if (smuc == ModuleCompensationFlags.Black) {
                             if (ReflectionMinimumReferenceStandard == null || ReflectionChannels.Count == 0 || (BypassChannels.Count == 0 && AutoDarkReference)) {
                                 continue;
                             }
                             if (BypassChannels.Count > 0 && IgnoresMinimumReferenceForNormalization) {
                                 continue;
                             }
-                        } else if (smuc == ModuleCompensationFlags.InfoNormalizeUsingMaximumReference) {
+                        } else if (smuc == ModuleCompensationFlags.White) {
                             if (ReflectionMaximumReferenceStandard == null) {
                                 continue;
                             }
                             if (ReflectionChannels.Count == 0 && EmissionChannels.Count == 0) {
                                 continue;
                             }
-                        } else if (smuc == ModuleCompensationFlags.InfoNormalizeUsingDistanceMeasurement
-                                || smuc == ModuleCompensationFlags.InfoFlippedNormalizeUsingDistanceMeasurement) {
+                        } else if (smuc == ModuleCompensationFlags.RfbCorrected
+                                || smuc == ModuleCompensationFlags.Distance) {
                             if (ReflectionFeedBack == null) {
                                 continue;
                             }
-                            if (IsInitialized && smuc == ModuleCompensationFlags.InfoFlippedNormalizeUsingDistanceMeasurement
+                            if (IsInitialized && smuc == ModuleCompensationFlags.Distance
                                     && InfoDistanceCompensation.IsAvailable == false) {
                                 continue;
                             }
-                        } else if (smuc == ModuleCompensationFlags.LoadDarkReferenceFromMeasurementFile) {
+                        } else if (smuc == ModuleCompensationFlags.AdditionalCorrection) {
                             if (AdditionalCorrectionR == null && AdditionalCorrectionT == null) {
                                 continue;
                             }
-                        } else if (smuc == ModuleCompensationFlags.RevisionPixelCompensation) {
+                        } else if (smuc == ModuleCompensationFlags.RevisionPixelCompensated) {
                             // With a given source, only that source's data counts. Without one, it
                             // is enough that any source has the data.
                             if (ssToCheck != null && ssToCheck.CompensationInfo.HasRevisionPixelInfo == false) {
@@ -385,42 +385,42 @@ namespace CALREFEN.Driver.Spectrometer {
                             if (ssToCheck == null && SpectrumSources.Any(ss => ss.CompensationInfo.HasRevisionPixelInfo) == false) {
                                 continue;
                             }
-                        } else if (smuc == ModuleCompensationFlags.ThreeStepsCompensation) {
+                        } else if (smuc == ModuleCompensationFlags.Correction3S) {
                             if (ssToCheck != null && ssToCheck.CompensationInfo.Has3SCompensationInfo == false) {
                                 continue;
                             }
                             if (ssToCheck == null && SpectrumSources.Any(ss => ss.CompensationInfo.Has3SCompensationInfo) == false) {
                                 continue;
                             }
-                        } else if (smuc == ModuleCompensationFlags.LinearizationPixel) {
+                        } else if (smuc == ModuleCompensationFlags.Nonlinearity) {
                             if (ssToCheck != null && ssToCheck.CompensationInfo.HasNonLinearityInfo == false) {
                                 continue;
                             }
                             if (ssToCheck == null && SpectrumSources.Any(ss => ss.CompensationInfo.HasNonLinearityInfo) == false) {
                                 continue;
                             }
-                        } else if (smuc == ModuleCompensationFlags.StraylightPixel) {
+                        } else if (smuc == ModuleCompensationFlags.StraylightDiffuse) {
                             if (ssToCheck != null && ssToCheck.CompensationInfo.HasStraylightDiffuseInfo == false) {
                                 continue;
                             }
                             if (ssToCheck == null && SpectrumSources.Any(ss => ss.CompensationInfo.HasStraylightDiffuseInfo) == false) {
                                 continue;
                             }
-                        } else if (smuc == ModuleCompensationFlags.MatrixCorrection) {
+                        } else if (smuc == ModuleCompensationFlags.Matrix) {
                             if (ssToCheck != null && ssToCheck.CompensationInfo.HasMatrixCompensationInfo == false) {
                                 continue;
                             }
                             if (ssToCheck == null && SpectrumSources.Any(ss => ss.CompensationInfo.HasMatrixCompensationInfo) == false) {
                                 continue;
                             }
-                        } else if (smuc == ModuleCompensationFlags.TemperatureCorrection) {
+                        } else if (smuc == ModuleCompensationFlags.InternalDetectorTemperature) {
                             if (ssToCheck != null && ssToCheck.CompensationInfo.HasTemperatureCompensationInfo == false) {
                                 continue;
                             }
                             if (ssToCheck == null && SpectrumSources.Any(ss => ss.CompensationInfo.HasTemperatureCompensationInfo) == false) {
                                 continue;
                             }
-                        } else if (smuc == ModuleCompensationFlags.InfoSpectralSensitivityCorrection) {
+                        } else if (smuc == ModuleCompensationFlags.SpectralSensitivity) {
                             if (ssToCheck != null && ssToCheck.CompensationInfo.HasSpectralSensitivityInfo == false) {
                                 continue;
                             }

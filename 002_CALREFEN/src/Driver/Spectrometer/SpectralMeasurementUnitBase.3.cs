@@ -76,9 +76,9 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     // only reference behaviours are checked
                     if (behave != SpectralOperationBehavior.BackgroundReference
-                        && behave != SpectralOperationBehavior.MaximumReference
-                        && behave != SpectralOperationBehavior.Reference
-                        && behave != SpectralOperationBehavior.MinimumReference)
+                        && behave != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour
+                        && behave != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern
+                        && behave != SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
                     {
                         continue;
                     }
@@ -89,12 +89,12 @@ namespace CALREFEN.Driver.Spectrometer
                     }
                     // The plain reference is checked only for devices that need an internal
                     // maximum reference.
-                    if (behave == SpectralOperationBehavior.Reference && !RequiresInternalMaximumReference)
+                    if (behave == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern && !RequiresInternalMaximumReference)
                     {
                         continue;
                     }
                     // if a device ignores the minimum reference for normalization or has no bypass, the minimum reference is not checked
-                    if (behave == SpectralOperationBehavior.MinimumReference &&
+                    if (behave == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour &&
                         (IgnoresMinimumReferenceForNormalization || BypassChannels.Count == 0))
                     {
                         continue;
@@ -109,29 +109,29 @@ namespace CALREFEN.Driver.Spectrometer
                         {
                             continue;
                         }
-                        if (src.SpectralType == SpectralMeasurementChannelType.EmitterReflection && _ignoreR)
+                        if (src.SpectralType == SpectralMeasurementChannelType.Reflection && _ignoreR)
                         {
                             continue;
                         }
-                        if (src.SpectralType == SpectralMeasurementChannelType.EmitterTransmission && _ignoreT)
+                        if (src.SpectralType == SpectralMeasurementChannelType.Transmission && _ignoreT)
                         {
                             continue;
                         }
 
                         // Configurations which have a bypass but require an internal max reference to calculate the transmission
                         // should only do dark pedestal and bypass calculation, not reflection with maximum references.
-                        if (behave != SpectralOperationBehavior.Reference || src.SpectralType == SpectralMeasurementChannelType.Bypass)
+                        if (behave != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern || src.SpectralType == SpectralMeasurementChannelType.Bypass)
                         {
                             // Transmission channels keep no minimum reference buffer, so none is
                             // required for them.
-                            if (behave == SpectralOperationBehavior.MinimumReference && src.SpectralType == SpectralMeasurementChannelType.EmitterTransmission)
+                            if (behave == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour && src.SpectralType == SpectralMeasurementChannelType.Transmission)
                             {
                                 continue;
                             }
 
                             // With an internal maximum reference the bypass only needs its
                             // Reference buffer, not the maximum or minimum buffers.
-                            if (RequiresInternalMaximumReference && src.SpectralType == SpectralMeasurementChannelType.Bypass && (behave == SpectralOperationBehavior.MaximumReference || behave == SpectralOperationBehavior.MinimumReference))
+                            if (RequiresInternalMaximumReference && src.SpectralType == SpectralMeasurementChannelType.Bypass && (behave == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour || behave == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour))
                             {
                                 continue;
                             }
@@ -148,12 +148,12 @@ namespace CALREFEN.Driver.Spectrometer
                             // The resulting transmission is thus calculated: Transmission = ((t_emitter - emitter_BG)/(emitter_max - emitter_BG)) * ((t_extern - extern_BG)/(extern_max - extern_BG))
                             // This allows to normalize without modifying the mechanical setup.
                             // Also this procedure cancels the NA dependency of the color on an integrating sphere setup
-                            if (behave == SpectralOperationBehavior.MaximumReference && src.SpectralType == SpectralMeasurementChannelType.EmitterTransmission
+                            if (behave == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour && src.SpectralType == SpectralMeasurementChannelType.Transmission
                                 && SwitchExternalMinAndMaxRefForTransmission)
                             {
                                 // In switched mode the transmission maximum is stored in the
                                 // minimum-reference slot, so that buffer is the one checked.
-                                compBuffer = comp.GetCompensationBuffer(SpectralOperationBehavior.MinimumReference);
+                                compBuffer = comp.GetCompensationBuffer(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour);
                             }
 
                             // Each behaviour is listed once, however many sources lack its buffer.
@@ -183,9 +183,9 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     // only reference behaviours are checked
                     if (behaviour != SpectralOperationBehavior.BackgroundReference
-                        && behaviour != SpectralOperationBehavior.MaximumReference
-                        && behaviour != SpectralOperationBehavior.Reference
-                        && behaviour != SpectralOperationBehavior.MinimumReference)
+                        && behaviour != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour
+                        && behaviour != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern
+                        && behaviour != SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
                     {
                         continue;
                     }
@@ -194,12 +194,12 @@ namespace CALREFEN.Driver.Spectrometer
                     {
                         continue;
                     }
-                    if (behaviour == SpectralOperationBehavior.Reference && !RequiresInternalMaximumReference)
+                    if (behaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern && !RequiresInternalMaximumReference)
                     {
                         continue;
                     }
                     // if a device ignores the minimum reference for normalization or has no bypass, the minimum reference is not checked
-                    if (behaviour == SpectralOperationBehavior.MinimumReference && (IgnoresMinimumReferenceForNormalization || BypassChannels.Count == 0))
+                    if (behaviour == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour && (IgnoresMinimumReferenceForNormalization || BypassChannels.Count == 0))
                     {
                         continue;
                     }
@@ -279,8 +279,8 @@ namespace CALREFEN.Driver.Spectrometer
                 // The setter follows the supported result channels. No result channels keeps the
                 // given value. Reflection together with transmission forces false. Transmission or
                 // emission alone forces true.
-                bool hasReflection = SupportResultValuesFor(SpectralMeasurementChannelType.EmitterReflection) > 0;
-                bool hasTransmission = SupportResultValuesFor(SpectralMeasurementChannelType.EmitterTransmission) > 0;
+                bool hasReflection = SupportResultValuesFor(SpectralMeasurementChannelType.Reflection) > 0;
+                bool hasTransmission = SupportResultValuesFor(SpectralMeasurementChannelType.Transmission) > 0;
                 bool hasBypass = SupportResultValuesFor(SpectralMeasurementChannelType.Bypass) > 0;
                 bool hasEmission = SupportResultValuesFor(SpectralMeasurementChannelType.Emission) > 0;
                 if (!hasReflection && !hasTransmission && !hasBypass && !hasEmission)
@@ -564,7 +564,7 @@ namespace CALREFEN.Driver.Spectrometer
             {
                 if (!IsInitialized)
                 {
-                    return SpectralOperationBehavior.None;
+                    return SpectralOperationBehavior.UnknownBehaviour;
                 }
 
                 return SpectrumSources.FirstOrDefault().OperationBehaviour;
@@ -594,7 +594,7 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     CheckOperationBehaviourMapping();
 
-                    bool containsReflectance = SpectrumSources.Any(x => x.SpectralType == SpectralMeasurementChannelType.EmitterReflection);
+                    bool containsReflectance = SpectrumSources.Any(x => x.SpectralType == SpectralMeasurementChannelType.Reflection);
                     bool containsBypass = SpectrumSources.Any(x => x.SpectralType == SpectralMeasurementChannelType.Bypass);
                     // Device can only perform reflection normalization if it has reflection and bypass sources
                     // and does not ignore the minimum reference
@@ -606,14 +606,14 @@ namespace CALREFEN.Driver.Spectrometer
                     // actually possible and not switched off.
                     if (!requiresReflectanceNormalization || IgnoresMinimumReferenceForNormalization)
                     {
-                        list.Remove(SpectralOperationBehavior.MinimumReference);
+                        list.Remove(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour);
                     }
 
                     // Reference is offered only to devices that require an internal maximum
                     // reference.
                     if (!RequiresInternalMaximumReference)
                     {
-                        list.Remove(SpectralOperationBehavior.Reference);
+                        list.Remove(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern);
                     }
 
                     _availableOperationBehavior = new OperationBehaviorCollection(list);
@@ -682,7 +682,7 @@ namespace CALREFEN.Driver.Spectrometer
         /// Wavelengths of the default channel type.
         /// </summary>
         /// <value>An array of wavelengths.</value>
-        public double[] WavelengthArray => GetWavelengthArray(SpectralMeasurementChannelType.Default);
+        public double[] WavelengthArray => GetWavelengthArray(SpectralMeasurementChannelType.Unspecified);
 
         /// <summary>
         /// Gets or sets a value indicating whether TransmissionChannel changes to <see cref="MergeSpectrumSources.MergedWaves"/> in <see cref="WavelengthArray"/> when <see cref="BypassChannels"/> are not empty.
@@ -735,10 +735,10 @@ namespace CALREFEN.Driver.Spectrometer
             new MergeSpectrumSources(SpectralMeasurementChannelType.Bypass);
 
         protected MergeSpectrumSources ReflectionChannels =
-            new MergeSpectrumSources(SpectralMeasurementChannelType.EmitterReflection);
+            new MergeSpectrumSources(SpectralMeasurementChannelType.Reflection);
 
         protected MergeSpectrumSources TransmissionChannels =
-            new MergeSpectrumSources(SpectralMeasurementChannelType.EmitterTransmission);
+            new MergeSpectrumSources(SpectralMeasurementChannelType.Transmission);
 
         protected MergeSpectrumSources EmissionChannels =
             new MergeSpectrumSources(SpectralMeasurementChannelType.Emission);
@@ -954,7 +954,7 @@ namespace CALREFEN.Driver.Spectrometer
             double[] waves;
             switch (type)
             {
-                case SpectralMeasurementChannelType.EmitterReflection:
+                case SpectralMeasurementChannelType.Reflection:
                     waves = ReflectionChannels.MergedWaves;
                     // Adapting to bypass wavelengths applies only when bypass wavelengths exist.
                     // Otherwise the channel's own wavelengths are kept.
@@ -963,7 +963,7 @@ namespace CALREFEN.Driver.Spectrometer
                         waves = BypassChannels.MergedWaves;
                     }
                     break;
-                case SpectralMeasurementChannelType.EmitterTransmission:
+                case SpectralMeasurementChannelType.Transmission:
                     waves = TransmissionChannels.MergedWaves;
                     if (UseAdaptionToBypassWavelengths && BypassChannels.MergedWaves != null)
                     {
@@ -976,7 +976,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case SpectralMeasurementChannelType.Emission:
                     waves = EmissionChannels.MergedWaves;
                     break;
-                case SpectralMeasurementChannelType.Default:
+                case SpectralMeasurementChannelType.Unspecified:
                     // Fallback order is reflection (or bypass when adapting), then transmission,
                     // then bypass. The result stays null if all are null.
                     waves = UseAdaptionToBypassWavelengths ?

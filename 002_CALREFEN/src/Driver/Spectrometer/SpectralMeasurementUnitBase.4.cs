@@ -413,7 +413,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
                     return false;
                 }
 
-                var maxBuffer = buffer.GetCompensationBuffer(SpectralOperationBehavior.MaxRef);
+                var maxBuffer = buffer.GetCompensationBuffer(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern);
 
                 // Null or empty max buffer both count as unavailable.
                 if (maxBuffer?.IsEmpty != false)
@@ -436,11 +436,11 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
         newestSrcTime = DateTime.MinValue;
         newestDestTime = DateTime.MinValue;
 
-        var hasExtRef = destMu.AvailableOperationBehavior.Contains(SpectralOperationBehavior.ExtRef);
+        var hasExtRef = destMu.AvailableOperationBehavior.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour);
 
         foreach (SpectralMeasurementChannelType ch in Enum.GetValues(typeof(SpectralMeasurementChannelType)).Cast<SpectralMeasurementChannelType>().Distinct())
         {
-            if (ch == SpectralMeasurementChannelType.None)
+            if (ch == SpectralMeasurementChannelType.Unspecified)
             {
                 continue;
             }
@@ -479,7 +479,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
                         return false;
                     }
 
-                    var behavior = SpectralOperationBehavior.MaxRef;
+                    var behavior = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
                     var maxBuffer = buffer.GetCompensationBuffer(behavior);
 
                     if (maxBuffer == null || maxBuffer.IsEmpty)
@@ -522,7 +522,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
     {
         foreach (SpectralMeasurementChannelType ch in Enum.GetValues(typeof(SpectralMeasurementChannelType)).Cast<SpectralMeasurementChannelType>().Distinct())
         {
-            if (ch == SpectralMeasurementChannelType.None)
+            if (ch == SpectralMeasurementChannelType.Unspecified)
             {
                 continue;
             }

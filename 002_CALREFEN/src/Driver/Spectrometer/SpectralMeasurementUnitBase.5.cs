@@ -315,7 +315,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
 
             // Reference measurement and reference verification take the reference average. Every
             // other behaviour takes the sample average. A null average leaves Average as it was.
-            if (OperationBehaviour != SpectralOperationBehavior.ReferenceMeasurement && OperationBehaviour != SpectralOperationBehavior.ReferenceVerification)
+            if (OperationBehaviour != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour && OperationBehaviour != SpectralOperationBehavior.ReferenceVerification)
             {
                 if (spectrumSource.SampleMeasurementAverage != null)
                 {
@@ -481,7 +481,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
 
         foreach (SpectralMeasurementChannelType cha in Enum.GetValues(typeof(SpectralMeasurementChannelType)).Cast<SpectralMeasurementChannelType>().Distinct())
         {
-            if (cha == SpectralMeasurementChannelType.Unknown)
+            if (cha == SpectralMeasurementChannelType.Unspecified)
             {
                 continue;
             }
@@ -580,12 +580,12 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
         int usedSpectrumSet;
         switch (opBeh)
         {
-            case SpectralOperationBehavior.DarkMeasurement:
+            case SpectralOperationBehavior.DarkMeasurementBehaviour:
             {
                 usedSpectrumSet = 0;
                 break;
             }
-            case SpectralOperationBehavior.ReferenceMeasurement:
+            case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour:
             {
                 usedSpectrumSet = 1;
                 break;
@@ -855,7 +855,7 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
             {
                 // Every non-bypass source must measure in sample mode, or its update rate can't be
                 // determined.
-                if (ss.OperationBehaviourMapping.SpectrumSourceSettings.DontMeasure(SpectralOperationBehavior.SampleMeasurement))
+                if (ss.OperationBehaviourMapping.SpectrumSourceSettings.DontMeasure(SpectralOperationBehavior.SampleMeasurementBehaviour))
                 {
                     // NOTE Not intended. Issue in that case is that the update rate is not determined because of measuring time set to zero.
                     throw new DataServiceException(UniqueID,
@@ -871,8 +871,8 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
                 var ignoreComplianceForBypass = false;
                 foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
                 {
-                    if (behaviour != SpectralOperationBehavior.ReferenceMeasurement && behaviour != SpectralOperationBehavior.ReferenceVerification
-                                                                                    && behaviour != SpectralOperationBehavior.SampleMeasurement)
+                    if (behaviour != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour && behaviour != SpectralOperationBehavior.ReferenceVerification
+                                                                                    && behaviour != SpectralOperationBehavior.SampleMeasurementBehaviour)
                     {
                         continue;
                     }

@@ -473,9 +473,9 @@ namespace CALREFEN.Driver.Spectrometer
                 // behaviour is already dark; otherwise it switches to default. The old behaviour
                 // is restored in finally.
                 OperationBehaviour = (DefaultMeasuringBeamState == MeasuringBeamState.DARK ||
-                                      OperationBehaviour == SpectralOperationBehavior.MEASURE_DARK)
-                    ? SpectralOperationBehavior.MEASURE_DARK
-                    : SpectralOperationBehavior.MEASURE_DEFAULT;
+                                      OperationBehaviour == SpectralOperationBehavior.DarkMeasurementBehaviour)
+                    ? SpectralOperationBehavior.DarkMeasurementBehaviour
+                    : SpectralOperationBehavior.SampleMeasurementBehaviour;
                 var ag = _actionGroups[0];
                 ag.Reset();
                 ActionCommandState state;
@@ -510,10 +510,10 @@ namespace CALREFEN.Driver.Spectrometer
         {
             switch (opBeh)
             {
-                case SpectralOperationBehavior.MEASURE_DARK:
-                case SpectralOperationBehavior.USE_CURRENT_DARK_REFERENCE:
-                case SpectralOperationBehavior.USE_CURRENT_WHITE_REFERENCE:
-                case SpectralOperationBehavior.USE_CURRENT_INTENSITY:
+                case SpectralOperationBehavior.DarkMeasurementBehaviour:
+                case SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour:
+                case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour:
+                case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern:
                     break;
 
                 default:
@@ -521,73 +521,73 @@ namespace CALREFEN.Driver.Spectrometer
             }
 
             // Intensity data is needed only when the unit needs an internal maximum reference.
-            if (opBeh == SpectralOperationBehavior.USE_CURRENT_INTENSITY && !RequiresInternalMaximumReference)
+            if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern && !RequiresInternalMaximumReference)
                 return true;
 
             bool referenceCompCanBeUsed =
-                    (requestedCompensations & ModuleCompensationFlags.CompRAbsorbanceAndNormalizeReflection) ==
-                    ModuleCompensationFlags.CompRAbsorbanceAndNormalizeReflection;
-            if (opBeh == SpectralOperationBehavior.USE_CURRENT_DARK_REFERENCE)
+                    (requestedCompensations & ModuleCompensationFlags.Normalized) ==
+                    ModuleCompensationFlags.Normalized;
+            if (opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
             {
                 if (IgnoresMinimumReferenceForNormalization || !referenceCompCanBeUsed ||
                     this.BypassChannels.Count == 0)
                     return true;
             }
 
-            if (opBeh == SpectralOperationBehavior.USE_CURRENT_WHITE_REFERENCE && !referenceCompCanBeUsed)
+            if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour && !referenceCompCanBeUsed)
             {
                 return true;
             }
 
-            var bypassCompensationCanBeUsed = (requestedCompensations & ModuleCompensationFlags.CompDarkReference) ==
-                                              ModuleCompensationFlags.CompDarkReference;
-            if (opBeh == SpectralOperationBehavior.MEASURE_DARK && !bypassCompensationCanBeUsed)
+            var bypassCompensationCanBeUsed = (requestedCompensations & ModuleCompensationFlags.NettoSignal) ==
+                                              ModuleCompensationFlags.NettoSignal;
+            if (opBeh == SpectralOperationBehavior.DarkMeasurementBehaviour && !bypassCompensationCanBeUsed)
                 return true;
 
             var done = false;
             var isDefaultDataCompensationWithOtherIntTime =
-                (requestedCompensations & ModuleCompensationFlags.CompDefaultDataWithMeasIntTime) ==
-                ModuleCompensationFlags.CompDefaultDataWithMeasIntTime;
+                (requestedCompensations & ModuleCompensationFlags.NettoSignalRate) ==
+                ModuleCompensationFlags.NettoSignalRate;
             var isTripleBeam = this.IsTripleBeam();
 
             SpectrumSourceCompensation spectrumSourceCompensationForMax =
-                this.SpectrumSources.FirstOrDefault(x => x.SpectralType != SpectralMeasurementChannelType.BYPASS)?.SourceCompensation;
+                this.SpectrumSources.FirstOrDefault(x => x.SpectralType != SpectralMeasurementChannelType.Bypass)?.SourceCompensation;
 
             // Stops at the first spectrum source whose buffer is empty or whose integration time
             // or flash number no longer fits. Channel types that are ignored are skipped.
             for (var index = 0; index < this.SpectrumSources.Count; index++)
             {
                 var spectrumSource = this.SpectrumSources[index];
-                if (spectrumSource.SpectralType == SpectralMeasurementChannelType.BYPASS && this._ignoreBypass)
+                if (spectrumSource.SpectralType == SpectralMeasurementChannelType.Bypass && this._ignoreBypass)
                     continue;
                 
-                if (spectrumSource.SpectralType == SpectralMeasurementChannelType.REFLECTION && this._ignoreR)
+                if (spectrumSource.SpectralType == SpectralMeasurementChannelType.Reflection && this._ignoreR)
                     continue;
                 
-                if (spectrumSource.SpectralType == SpectralMeasurementChannelType.TRANSMISSION && this._ignoreT)
+                if (spectrumSource.SpectralType == SpectralMeasurementChannelType.Transmission && this._ignoreT)
                     continue;
                 
-                if (spectrumSource.SpectralType == SpectralMeasurementChannelType.EMISSION && this._ignoreE)
+                if (spectrumSource.SpectralType == SpectralMeasurementChannelType.Emission && this._ignoreE)
                     continue;
                 
-                if (opBeh == SpectralOperationBehavior.USE_CURRENT_INTENSITY &&
-                    spectrumSource.SpectralType != SpectralMeasurementChannelType.BYPASS)
+                if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern &&
+                    spectrumSource.SpectralType != SpectralMeasurementChannelType.Bypass)
                     continue;
                 
                 if (RequiresInternalMaximumReference && 
-                    spectrumSource.SpectralType == SpectralMeasurementChannelType.BYPASS)
-                    if (opBeh == SpectralOperationBehavior.USE_CURRENT_WHITE_REFERENCE || 
-                        opBeh == SpectralOperationBehavior.USE_CURRENT_DARK_REFERENCE)
+                    spectrumSource.SpectralType == SpectralMeasurementChannelType.Bypass)
+                    if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour || 
+                        opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
                         continue;
 
                 if (isTripleBeam && this.SwitchExternalMinAndMaxRefForTransmission)
                 {
-                    if (opBeh == SpectralOperationBehavior.USE_CURRENT_WHITE_REFERENCE &&
-                        spectrumSource.SpectralType == SpectralMeasurementChannelType.TRANSMISSION)
+                    if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour &&
+                        spectrumSource.SpectralType == SpectralMeasurementChannelType.Transmission)
                         continue;
                 }
-                else if (opBeh == SpectralOperationBehavior.USE_CURRENT_DARK_REFERENCE &&
-                         spectrumSource.SpectralType == SpectralMeasurementChannelType.TRANSMISSION)
+                else if (opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour &&
+                         spectrumSource.SpectralType == SpectralMeasurementChannelType.Transmission)
                     continue;
 
                 var spectrumSourceCompensation = spectrumSource.SourceCompensation;
@@ -610,8 +610,8 @@ namespace CALREFEN.Driver.Spectrometer
                         // there are SpectrumSources.
                         if (bypassCompensationCanBeUsed && !isDefaultDataCompensationWithOtherIntTime)
                             intTime = para.SampleMeasurementModuleIntegrationTimesMs[index];
-                        else if (opBeh == SpectralOperationBehavior.USE_CURRENT_DARK_REFERENCE || 
-                                 opBeh == SpectralOperationBehavior.USE_CURRENT_WHITE_REFERENCE)
+                        else if (opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour || 
+                                 opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
                             intTime = para.ReferenceMeasurementModuleIntegrationTimesMs[index];
                         else
                             intTime = para.SampleMeasurementModuleIntegrationTimesMs[index];
@@ -624,7 +624,7 @@ namespace CALREFEN.Driver.Spectrometer
                         integFlash == 0d ||
                         System.Math.Abs(integFlash - intTime) > MaxAllowedIntegTimeDifference;
                     
-                    if (opBeh == SpectralOperationBehavior.USE_CURRENT_INTENSITY)
+                    if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
                     {
                         done = integFlashWrong;
                         if (!done && referenceCompCanBeUsed)
@@ -633,12 +633,12 @@ namespace CALREFEN.Driver.Spectrometer
                             {
                                 var minRefBufferForMax =
                                     spectrumSourceCompensationForMax?.GetCompensationBuffer(
-                                        SpectralOperationBehavior.USE_CURRENT_DARK_REFERENCE);
+                                        SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour);
                                 if (!(minRefBufferForMax?.IsEmpty ?? true))
                                 {
                                     var referenceCompBuf =
                                         spectrumSourceCompensation.GetCompensationBuffer(
-                                            SpectralOperationBehavior.USE_CURRENT_DARK_REFERENCE);
+                                            SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour);
                                     spectralSpectrumSource.GetIntegFlash(referenceCompBuf.LastIntegrationTimeMs);
                                     if (referenceCompBuf?.IsEmpty != false)
                                         done = true;
@@ -649,12 +649,12 @@ namespace CALREFEN.Driver.Spectrometer
                             {
                                 var maxRefBufferForMax =
                                     spectrumSourceCompensationForMax?.GetCompensationBuffer(
-                                        SpectralOperationBehavior.USE_CURRENT_WHITE_REFERENCE);
+                                        SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour);
                                 if (!(maxRefBufferForMax?.IsEmpty ?? true))
                                 {
                                     var referenceCompBuf =
                                         spectrumSourceCompensation.GetCompensationBuffer(
-                                            SpectralOperationBehavior.USE_CURRENT_WHITE_REFERENCE);
+                                            SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour);
                                     spectralSpectrumSource.GetIntegFlash(referenceCompBuf.LastIntegrationTimeMs);
                                     if (referenceCompBuf?.IsEmpty != false)
                                         done = true;
@@ -662,7 +662,7 @@ namespace CALREFEN.Driver.Spectrometer
                             }
                         }
                     }
-                    else if (opBeh == SpectralOperationBehavior.MEASURE_DARK)
+                    else if (opBeh == SpectralOperationBehavior.DarkMeasurementBehaviour)
                     {
                         done = integFlashWrong;
                         if (!done && referenceCompCanBeUsed)
@@ -671,7 +671,7 @@ namespace CALREFEN.Driver.Spectrometer
                             {
                                 var minRefBuffer =
                                     spectrumSourceCompensation.GetCompensationBuffer(
-                                        SpectralOperationBehavior.USE_CURRENT_DARK_REFERENCE);
+                                        SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour);
                                 var integfTimeLast =
                                     spectralSpectrumSource.GetIntegFlash(minRefBuffer.LastIntegrationTimeMs);
                                 // Stored references without their own dark fail only if they were
@@ -681,12 +681,12 @@ namespace CALREFEN.Driver.Spectrometer
                                     done = true;
                             }
 
-                            if (!done && (spectrumSource.SpectralType != SpectralMeasurementChannelType.TRANSMISSION ||
+                            if (!done && (spectrumSource.SpectralType != SpectralMeasurementChannelType.Transmission ||
                                           !this.SwitchExternalMinAndMaxRefForTransmission))
                             {
                                 var maxRefBuffer =
                                     spectrumSourceCompensation.GetCompensationBuffer(
-                                        SpectralOperationBehavior.USE_CURRENT_WHITE_REFERENCE);
+                                        SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour);
                                 var integfTimeLast =
                                     spectralSpectrumSource.GetIntegFlash(maxRefBuffer.LastIntegrationTimeMs);
                                 if (maxRefBuffer.Dark == null && System.Math.Abs(integfTimeLast - integFlash) > 0.001)
@@ -759,7 +759,7 @@ namespace CALREFEN.Driver.Spectrometer
                 return null;
 
             // Intensity buffers exist only on bypass sources, so every other source gives null.
-            if (beh == SpectralOperationBehavior.USE_CURRENT_INTENSITY && !ssComp.IsBypass)
+            if (beh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern && !ssComp.IsBypass)
                 return null;
 
             return ssComp.GetCompensationBuffer(beh);

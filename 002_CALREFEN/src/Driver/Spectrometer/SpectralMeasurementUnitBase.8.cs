@@ -96,7 +96,7 @@ namespace CALREFEN.Driver.Spectrometer
           $"{OperationBehaviour.ToString().Localize()} not supported".Localize(), Name);
 
       //Check if a time resychronization is required
-      if (OperationBehaviour == SpectralOperationBehavior.IntegTimeDefault)
+      if (OperationBehaviour == SpectralOperationBehavior.DarkMeasurementBehaviour)
       {
         var now = DateTime.UtcNow;
         var timeSpan = now - _lastSynchronizeTimeUtc;
@@ -136,7 +136,7 @@ namespace CALREFEN.Driver.Spectrometer
         SpectralOperationBehavior conventionalBehaviour =
           CompensateSpectrumSourcesAndAddResults(allRequestedResults, out moduleCompensationFlags, out moduleResultFlags);
 
-        if (OperationBehaviour == SpectralOperationBehavior.SampleMeasurement)
+        if (OperationBehaviour == SpectralOperationBehavior.SampleMeasurementBehaviour)
         {
           //Channel-Data PushSampleMeasurement event ("RawData") Fire Event ...
           SpectralChannelData[] spSig = SpectrumSources.OfType<SpectralSpectrumSource>().Select(x => x.Result).ToArray();
@@ -322,11 +322,11 @@ namespace CALREFEN.Driver.Spectrometer
         return false;
       if (ssSampleCompensation == null)
         return false;
-      if (refToCheck != SpectralOperationBehavior.WavelengthVerification &&
-          refToCheck != SpectralOperationBehavior.FieldVerification)
+      if (refToCheck != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour &&
+          refToCheck != SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
         return false;
 
-      var bypassBuf = ssBypassCompensation.GetCompensationBuffer(SpectralOperationBehavior.IntegTimeMaximum);
+      var bypassBuf = ssBypassCompensation.GetCompensationBuffer(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern);
       if (bypassBuf?.IsEmpty ?? true)
         return false;
       var bypassV2Chk = ssBypassCompensation.GetCompensationBuffer(refToCheck);
@@ -415,7 +415,7 @@ namespace CALREFEN.Driver.Spectrometer
     private static bool EvaluateBestDark(SpectralOperationBehavior behaviourOfBuffer2Check, SpectralOperationBehavior measuredBehaviour,
       SpectrumSourceCompensation ssComp, Spectrum newDark, bool useNettoSignalrate, bool useNettoSignal, bool supportsInternalMaximumReference)
     {
-      if (behaviourOfBuffer2Check == SpectralOperationBehavior.IntegTimeDefault)
+      if (behaviourOfBuffer2Check == SpectralOperationBehavior.DarkMeasurementBehaviour)
         return false;
 
       ModuleCompensationBuffer cpb = ssComp.GetCompensationBuffer(behaviourOfBuffer2Check);
@@ -429,11 +429,11 @@ namespace CALREFEN.Driver.Spectrometer
       // comparison below then passes.
       double darkIntegTime = (newDark.ExtendedInfo != null) ? mi.IntegTimeMs : cpb.LastIntegrationTimeMs;
 
-      bool measureIsBypass = measuredBehaviour == SpectralOperationBehavior.IntegTimeDefault;
+      bool measureIsBypass = measuredBehaviour == SpectralOperationBehavior.DarkMeasurementBehaviour;
       bool oldValid = cpb.Dark != null;
       bool bestValid = cpb.Raw.Buffer != null;
-      bool isBypass2Check = behaviourOfBuffer2Check == SpectralOperationBehavior.SampleMeasurement ||
-                            behaviourOfBuffer2Check == SpectralOperationBehavior.IntegTimeMaximum;
+      bool isBypass2Check = behaviourOfBuffer2Check == SpectralOperationBehavior.SampleMeasurementBehaviour ||
+                            behaviourOfBuffer2Check == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
 
       bool unconditional = false;
       bool magnitude = false;

@@ -74,22 +74,22 @@ namespace CALREFEN.Driver.Spectrometer
                     if (false == RequiresInternalMaximumReference)
                     {
                         //Warn only when dark or external references are skipped for this spectrum source
-                        if (OperationBehaviour == SpectralOperationBehavior.ExternalExcludingReference
-                            || OperationBehaviour == SpectralOperationBehavior.ExternalIncludingReference
-                            || OperationBehaviour == SpectralOperationBehavior.Dark)
+                        if (OperationBehaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour
+                            || OperationBehaviour == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour
+                            || OperationBehaviour == SpectralOperationBehavior.DarkMeasurementBehaviour)
                         {
                             Logger.Warning(string.Format("Measuring of {0} for {1} not activated", OperationBehaviour, soComponent.Name));
                         }
                         continue;
                     }
-                    else if (soComponent.SpectralType != SpectralMeasurementChannelType.Bypass || OperationBehaviour == SpectralOperationBehavior.Dark)
+                    else if (soComponent.SpectralType != SpectralMeasurementChannelType.Bypass || OperationBehaviour == SpectralOperationBehavior.DarkMeasurementBehaviour)
                     {
                         // A dark pass never reuses the internal maximum buffer, so the bypass does
                         // not feed it into the dark compensation.
                         continue; // NOTE: else we get into troubles with the internal extern dark reference
                     }
 
-                    buffer = soCompensation.GetCompensationBuffer(SpectralOperationBehavior.InternalExcludingReference);
+                    buffer = soCompensation.GetCompensationBuffer(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern);
 
                     string lastCheck = string.Empty;
                     
@@ -109,8 +109,8 @@ namespace CALREFEN.Driver.Spectrometer
                     {
                         // For an external reference pass the reference buffer is cleared and the
                         // source skipped instead of failing; every other behaviour throws.
-                        if (OperationBehaviour == SpectralOperationBehavior.ExternalExcludingReference
-                            || OperationBehaviour == SpectralOperationBehavior.ExternalIncludingReference)
+                        if (OperationBehaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour
+                            || OperationBehaviour == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
                         {
                             soCompensation.GetCompensationBuffer(OperationBehaviour).SetSpectrum(null);
                             continue;
@@ -125,28 +125,28 @@ namespace CALREFEN.Driver.Spectrometer
                     // For a sample the internal maximum only fills external reference buffers that
                     // are still empty, so measured references are kept; an explicit external
                     // reference pass always overwrites its own buffer.
-                    if (OperationBehaviour == SpectralOperationBehavior.Sample)
+                    if (OperationBehaviour == SpectralOperationBehavior.SampleMeasurementBehaviour)
                     {
-                        refSpBuffer = soCompensation.GetCompensationBuffer(SpectralOperationBehavior.ExternalExcludingReference);
+                        refSpBuffer = soCompensation.GetCompensationBuffer(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour);
                         if (refSpBuffer.IsEmpty)
                         {
                             refSpBuffer.CloneRawData(buffer);
                         }
 
-                        refSpBuffer = soCompensation.GetCompensationBuffer(SpectralOperationBehavior.ExternalIncludingReference);
+                        refSpBuffer = soCompensation.GetCompensationBuffer(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour);
                         if (refSpBuffer.IsEmpty)
                         {
                             refSpBuffer.CloneRawData(buffer);
                         }
                     }
-                    else if (OperationBehaviour == SpectralOperationBehavior.ExternalIncludingReference)
+                    else if (OperationBehaviour == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
                     {
-                        refSpBuffer = soCompensation.GetCompensationBuffer(SpectralOperationBehavior.ExternalIncludingReference);
+                        refSpBuffer = soCompensation.GetCompensationBuffer(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour);
                         refSpBuffer.CloneRawData(buffer);
                     }
-                    else if (OperationBehaviour == SpectralOperationBehavior.ExternalExcludingReference)
+                    else if (OperationBehaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
                     {
-                        refSpBuffer = soCompensation.GetCompensationBuffer(SpectralOperationBehavior.ExternalExcludingReference);
+                        refSpBuffer = soCompensation.GetCompensationBuffer(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour);
                         refSpBuffer.CloneRawData(buffer);
                     }
 
@@ -158,7 +158,7 @@ namespace CALREFEN.Driver.Spectrometer
                                                 refSpTime,
                                                 _compensationInfo.ReferenceVerification.MaxRefreshTimeInSecondsForInternalReference,
                                                 _compensationInfo.ReferenceVerification.DefermentPeriodForInternalReference,
-                                                SpectralStatusFlags.SpectralCalibrationDataOutdated);
+                                                SpectralStatusFlags.Unsafe_General);
 
                     rawspectrum = buffer.RawSpectrum;
 
@@ -166,8 +166,8 @@ namespace CALREFEN.Driver.Spectrometer
                     // tagged with the current behaviour and gets its invalid and unsafe flags
                     // moved from the internal maximum to that behaviour.
                     rawspectrum.ExtendedInfo.OperationBehaviour = OperationBehaviour;
-                    rawspectrum.ExtendedInfo.InvalidFlags.MoveFlags(SpectralOperationBehavior.InternalExcludingReference, OperationBehaviour);
-                    rawspectrum.ExtendedInfo.UnsafeFlags.MoveFlags(SpectralOperationBehavior.InternalExcludingReference, OperationBehaviour);
+                    rawspectrum.ExtendedInfo.InvalidFlags.MoveFlags(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, OperationBehaviour);
+                    rawspectrum.ExtendedInfo.UnsafeFlags.MoveFlags(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, OperationBehaviour);
 
                     (soComponent as SpectralSpectrumSource).Result = new SpectralChannelData(soComponent.UniqueID, soComponent.Name, rawspectrum);
                 }
@@ -188,7 +188,7 @@ namespace CALREFEN.Driver.Spectrometer
 
                 // The internal maximum path keeps its own behaviour out of the returned value; any
                 // other spectrum overwrites it, so the last such source processed wins.
-                if (rawspectrum.ExtendedInfo.OperationBehaviour != SpectralOperationBehavior.InternalExcludingReference)
+                if (rawspectrum.ExtendedInfo.OperationBehaviour != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
                 {
                     spectrumSourceOperationBehavior = rawspectrum.ExtendedInfo.OperationBehaviour;
                 }
@@ -197,21 +197,21 @@ namespace CALREFEN.Driver.Spectrometer
                 // transmission only.
                 if (soComponent.SpectralType == SpectralMeasurementChannelType.Transmission && SwitchExternalMinAndMaxRefForTransmission)
                 {
-                    if( spectrumSourceOperationBehavior == SpectralOperationBehavior.ExternalIncludingReference)
+                    if( spectrumSourceOperationBehavior == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
                     {
-                        rawspectrum.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.ExternalExcludingReference;
+                        rawspectrum.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
                     }
-                    else if (spectrumSourceOperationBehavior == SpectralOperationBehavior.ExternalExcludingReference)
+                    else if (spectrumSourceOperationBehavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
                     {
-                        rawspectrum.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.ExternalIncludingReference;
+                        rawspectrum.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
                     }
                 }
 
                 // Reference passes use the reference compensation flags and result mode; only a
                 // sample pass uses the normal ones. These are also the values handed back through
                 // the out parameters.
-                requestedCompensations = spectrumSourceOperationBehavior == SpectralOperationBehavior.Sample ? RequestedCompensations : RequestedCompensationsForReferences;
-                resultMode = spectrumSourceOperationBehavior == SpectralOperationBehavior.Sample ? ResultMode : ResultModeForReferences;
+                requestedCompensations = spectrumSourceOperationBehavior == SpectralOperationBehavior.SampleMeasurementBehaviour ? RequestedCompensations : RequestedCompensationsForReferences;
+                resultMode = spectrumSourceOperationBehavior == SpectralOperationBehavior.SampleMeasurementBehaviour ? ResultMode : ResultModeForReferences;
 
                 var behaviour = spectrumSourceOperationBehavior;
 
@@ -220,28 +220,28 @@ namespace CALREFEN.Driver.Spectrometer
 
                 // Both flags are read from RequestedCompensations, not from the per-behaviour
                 // requestedCompensations chosen above.
-                bool nettoCompensation = (RequestedCompensations & ModuleCompensationFlags.NullIntegrationTime) != ModuleCompensationFlags.None;
+                bool nettoCompensation = (RequestedCompensations & ModuleCompensationFlags.NettoSignal) != ModuleCompensationFlags.None;
                 bool interpolFlatAreasStepActive = (RequestedCompensations & ModuleCompensationFlags.InterpolateFlatAreas) != ModuleCompensationFlags.None;
-                bool useInternalMaximumReference = AvailableOperationBehavior.Contains(SpectralOperationBehavior.InternalExcludingReference);
+                bool useInternalMaximumReference = AvailableOperationBehavior.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern);
 
-                var lastDark = soCompensation.GetCompensationBuffer(SpectralOperationBehavior.Dark)?.RawSpectrum;
+                var lastDark = soCompensation.GetCompensationBuffer(SpectralOperationBehavior.DarkMeasurementBehaviour)?.RawSpectrum;
 
                 // Examination not on noise correction spectra belonging to sample spectrum
-                if (behaviour != SpectralOperationBehavior.Dark && lastDark != null)
+                if (behaviour != SpectralOperationBehavior.DarkMeasurementBehaviour && lastDark != null)
                 {
                     // For a sample or internal maximum pass the external reference buffers are
                     // re-evaluated first, so the sample's own evaluation below sees references
                     // fitted to the same dark.
-                    if (behaviour == SpectralOperationBehavior.Sample || behaviour == SpectralOperationBehavior.InternalExcludingReference)
+                    if (behaviour == SpectralOperationBehavior.SampleMeasurementBehaviour || behaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
                     {
-                        if (false == soCompensation.GetCompensationBuffer(SpectralOperationBehavior.ExternalIncludingReference).IsEmpty)
+                        if (false == soCompensation.GetCompensationBuffer(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour).IsEmpty)
                         {
-                            EvaluateBestDark(SpectralOperationBehavior.ExternalIncludingReference, behaviour, soCompensation, lastDark,
+                            EvaluateBestDark(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, behaviour, soCompensation, lastDark,
                                 nettoCompensation, interpolFlatAreasStepActive, useInternalMaximumReference);
                         }
-                        if (false == soCompensation.GetCompensationBuffer(SpectralOperationBehavior.ExternalExcludingReference).IsEmpty)
+                        if (false == soCompensation.GetCompensationBuffer(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour).IsEmpty)
                         {
-                            EvaluateBestDark(SpectralOperationBehavior.ExternalExcludingReference, behaviour, soCompensation, lastDark,
+                            EvaluateBestDark(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, behaviour, soCompensation, lastDark,
                                 nettoCompensation, interpolFlatAreasStepActive, useInternalMaximumReference);
                         }
                     }
@@ -254,7 +254,7 @@ namespace CALREFEN.Driver.Spectrometer
 
                 // For the bypass it's necessary to take care on the fact, that explicit the internalMinRef and explicit internalMaxRef options are not expliciately measured.
                 // Therefore the buffered dark is used, so it must be set rawData
-                if (behaviour != SpectralOperationBehavior.Sample && useInternalMaximumReference && soCompensation.IsBypass)
+                if (behaviour != SpectralOperationBehavior.SampleMeasurementBehaviour && useInternalMaximumReference && soCompensation.IsBypass)
                 {
                     //Find for which we measure the internalMaxRef
                     var refSpInfo = _compensationInfo.SpectrumSourceCompensationList.Where(x => x.SpectrumSource.SpectralType != SpectralMeasurementChannelType.Bypass).ToList();
@@ -263,22 +263,22 @@ namespace CALREFEN.Driver.Spectrometer
                     // results if none matches.
                     var sourceRefSpInfo = refSpInfo.Count <= 1 ? refSpInfo.FirstOrDefault() : refSpInfo.FirstOrDefault(x => x.SpectrumSource.SpectralRange == soComponent.SpectralRange);
 
-                    EvaluateBestInternalMax(SpectralOperationBehavior.ExternalIncludingReference, soCompensation, sourceRefSpInfo);
-                    EvaluateBestInternalMax(SpectralOperationBehavior.ExternalExcludingReference, soCompensation, sourceRefSpInfo);
+                    EvaluateBestInternalMax(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, soCompensation, sourceRefSpInfo);
+                    EvaluateBestInternalMax(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, soCompensation, sourceRefSpInfo);
                 }
 
                 // A fresh dark is pushed into the sample and both external reference buffers, so
                 // the next sample or reference pass is compensated with this dark without
                 // measuring it again.
-                if (behaviour == SpectralOperationBehavior.Dark)
+                if (behaviour == SpectralOperationBehavior.DarkMeasurementBehaviour)
                 {
                     // Last dark should always be stored. Even if DarkNoiseIncluded flag is not set.
                     lastDark = buffer.RawSpectrum;
-                    EvaluateBestDark(SpectralOperationBehavior.Sample, SpectralOperationBehavior.Dark, soCompensation, lastDark, nettoCompensation, interpolFlatAreasStepActive, useInternalMaximumReference);
+                    EvaluateBestDark(SpectralOperationBehavior.SampleMeasurementBehaviour, SpectralOperationBehavior.DarkMeasurementBehaviour, soCompensation, lastDark, nettoCompensation, interpolFlatAreasStepActive, useInternalMaximumReference);
                     // Both flags are forced to true here, so the external reference buffers always
                     // get interpolation against the new dark whatever RequestedCompensations says.
-                    EvaluateBestDark(SpectralOperationBehavior.ExternalIncludingReference, SpectralOperationBehavior.Dark, soCompensation, lastDark, true, true, useInternalMaximumReference); //Always with interpolation. Else no interpolation supported between the behaviors
-                    EvaluateBestDark(SpectralOperationBehavior.ExternalExcludingReference, SpectralOperationBehavior.Dark, soCompensation, lastDark, true, true, useInternalMaximumReference);
+                    EvaluateBestDark(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, SpectralOperationBehavior.DarkMeasurementBehaviour, soCompensation, lastDark, true, true, useInternalMaximumReference); //Always with interpolation. Else no interpolation supported between the behaviors
+                    EvaluateBestDark(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, SpectralOperationBehavior.DarkMeasurementBehaviour, soCompensation, lastDark, true, true, useInternalMaximumReference);
                 } 
             }
             return spectrumSourceOperationBehavior;
@@ -326,9 +326,9 @@ namespace CALREFEN.Driver.Spectrometer
                 if ( resultMode == ModuleResultFlags.Plain)
                 {
                     // Plain mode only outputs data when no flag is requested apart from
-                    // RequestedForReferenceInCalculation; otherwise nothing is added for this
+                    // BasicCompensations; otherwise nothing is added for this
                     // buffer.
-                    if( (requestedCompensations & ~ModuleCompensationFlags.RequestedForReferenceInCalculation) == ModuleCompensationFlags.None)
+                    if( (requestedCompensations & ~ModuleCompensationFlags.BasicCompensations) == ModuleCompensationFlags.None)
                     {
                         SpectralChannelData data = new SpectralChannelData(ss.UniqueID, channelName, aktCompBuffer.ProcessedSpectrum);
                         allRequestedResults.Add(data);
@@ -355,15 +355,15 @@ namespace CALREFEN.Driver.Spectrometer
                         var resultSpectrum = aktCompBuffer.CompensationStepSpectrum(aktStep);
                         if (resultSpectrum != null)
                         {
-                            if (SaveRawDataWithReferences && aktStep == ModuleCompensationFlags.None && behaviour == SpectralOperationBehavior.Sample
+                            if (SaveRawDataWithReferences && aktStep == ModuleCompensationFlags.None && behaviour == SpectralOperationBehavior.SampleMeasurementBehaviour
                                 && NamedByteData.HasData(ss.ReferenceData))
                             {
                                 resultSpectrum.ExtendedInfo.AdditionalProperties.Add(new Property("References_NBD", ss.ReferenceData));
                                 // Index 4 means the dark shared with the including reference, 2
                                 // the one shared with the excluding reference, 0 neither; it is
                                 // compared by reference identity, not by content.
-                                int darkindex = ReferenceEquals(ssComp.GetCompensationBuffer(SpectralOperationBehavior.ExternalIncludingReference)?.Dark, aktCompBuffer.Dark) ? 4
-                                    : ReferenceEquals(ssComp.GetCompensationBuffer(SpectralOperationBehavior.ExternalExcludingReference)?.Dark, aktCompBuffer.Dark) ? 2
+                                int darkindex = ReferenceEquals(ssComp.GetCompensationBuffer(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)?.Dark, aktCompBuffer.Dark) ? 4
+                                    : ReferenceEquals(ssComp.GetCompensationBuffer(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)?.Dark, aktCompBuffer.Dark) ? 2
                                     : 0;
                                 resultSpectrum.ExtendedInfo.AdditionalProperties.Add(new Property("UsedDarkReferenceIndex", darkindex));
                             }
@@ -380,7 +380,7 @@ namespace CALREFEN.Driver.Spectrometer
             ModuleCompensationFlags requestedCompensations, ModuleResultFlags resultMode)
         {
             bool anyCompensation = false;
-            bool maximumRefBehaviour = behaviour == SpectralOperationBehavior.InternalExcludingReference;
+            bool maximumRefBehaviour = behaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
             // The internal maximum behaviour only merges bypass channels; reflection, transmission
             // and emission are left out of it.
             bool mergeT = TransmissionChannels.Count > 0 && false == maximumRefBehaviour && false == _ignoreT;
@@ -403,7 +403,7 @@ namespace CALREFEN.Driver.Spectrometer
                     //The exception for EXTERNAL_GMAX_T is necessary as this is maximum reference for transmission   (DA-4632)                       
                     continue;
                 }
-                else if (soComponent.SpectralType == SpectralMeasurementChannelType.Transmission && behaviour == SpectralOperationBehavior.ExternalExcludingReference
+                else if (soComponent.SpectralType == SpectralMeasurementChannelType.Transmission && behaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour
                     && SwitchExternalMinAndMaxRefForTransmission)
                 {
                     // Under the switch the transmission maximum is stored as the including
@@ -447,8 +447,8 @@ namespace CALREFEN.Driver.Spectrometer
             // Results are only added for compensation step mode, when neither reference
             // interpolation nor linearization is requested, or for the internal maximum.
             save2Results &= ( resultMode == ModuleResultFlags.CompensationSteps 
-                || ((requestedCompensations & ModuleCompensationFlags.ReferenceInterpolation) == ModuleCompensationFlags.None
-                   && (requestedCompensations & ModuleCompensationFlags.ReferenceLinearization) == ModuleCompensationFlags.None) 
+                || ((requestedCompensations & ModuleCompensationFlags.InterpolateFlatAreas) == ModuleCompensationFlags.None
+                   && (requestedCompensations & ModuleCompensationFlags.Nonlinearity) == ModuleCompensationFlags.None) 
                 || maximumRefBehaviour);
 
             var sampleBehaviour = behaviour;
@@ -456,13 +456,13 @@ namespace CALREFEN.Driver.Spectrometer
             // transmission spectra, while reflection and emission keep the original one.
             if (SwitchExternalMinAndMaxRefForTransmission)
             {
-                if(behaviour == SpectralOperationBehavior.ExternalIncludingReference)
+                if(behaviour == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
                 {
-                    sampleBehaviour = SpectralOperationBehavior.ExternalExcludingReference;
+                    sampleBehaviour = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
                 }
-                else if (behaviour == SpectralOperationBehavior.ExternalExcludingReference)
+                else if (behaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
                 {
-                    sampleBehaviour = SpectralOperationBehavior.ExternalIncludingReference;
+                    sampleBehaviour = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
                 }
             }
             NormalizationChannelPart ncTransmission = _transmissionResultChannel.GetMergedBuffer(sampleBehaviour);
@@ -501,7 +501,7 @@ namespace CALREFEN.Driver.Spectrometer
 
             if (merge)
             {
-                bool waveTraceMerge = ApplyWaveTrace && 0 != (requestedCompensations & ModuleCompensationFlags.WaveTrace);
+                bool waveTraceMerge = ApplyWaveTrace && 0 != (requestedCompensations & ModuleCompensationFlags.WavelengthShift);
 
                 if( mergeBYPASS )
                 {
@@ -578,24 +578,24 @@ namespace CALREFEN.Driver.Spectrometer
             // After a sample, the internal maximum and the external references are merged again
             // with null results, so their merged buffers match the current compensation without
             // adding output.
-            if (SpectralOperationBehavior.Sample == behaviour)
+            if (SpectralOperationBehavior.SampleMeasurementBehaviour == behaviour)
             {
-                if (AvailableOperationBehavior.Contains(SpectralOperationBehavior.InternalExcludingReference))
+                if (AvailableOperationBehavior.Contains(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern))
                 {
-                    MergeSpectrumSources4Behaviour(null, SpectralOperationBehavior.InternalExcludingReference, false, requestedCompensations, resultMode);
+                    MergeSpectrumSources4Behaviour(null, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, false, requestedCompensations, resultMode);
                 }
 
                 // This compares the flag values numerically, so any combination with a value at
-                // least that of ReferenceLinearization qualifies, not only those containing that
+                // least that of Nonlinearity qualifies, not only those containing that
                 // bit.
-                if( requestedCompensations >= ModuleCompensationFlags.ReferenceLinearization)
+                if( requestedCompensations >= ModuleCompensationFlags.Nonlinearity)
                 {
                     // make sure at least linearized trace merges have done as well. This can't be done as long as GMin & GMax aren't measured consecutively. 
                     // [0106776] When measuring remainder merge state within next call of calculation the last call on GMIN gets lost.
-                    MergeSpectrumSources4Behaviour(null, SpectralOperationBehavior.ExternalExcludingReference, false, requestedCompensations, resultMode);
-                    if (AvailableOperationBehavior.Contains(SpectralOperationBehavior.ExternalIncludingReference))
+                    MergeSpectrumSources4Behaviour(null, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, false, requestedCompensations, resultMode);
+                    if (AvailableOperationBehavior.Contains(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour))
                     {
-                        MergeSpectrumSources4Behaviour(null, SpectralOperationBehavior.ExternalIncludingReference, false, requestedCompensations, resultMode);
+                        MergeSpectrumSources4Behaviour(null, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, false, requestedCompensations, resultMode);
                     }
                 }
             }

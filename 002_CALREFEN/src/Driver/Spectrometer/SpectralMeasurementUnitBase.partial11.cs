@@ -46,7 +46,7 @@ namespace CALREFEN.Driver.Spectrometer
             prop.SortOrder = 10;
 	        MeasurementParameter.Add(prop);            
 
-	        prop = new Property("OperationBehaviourEnum", typeof (SpectralOperationBehavior), SpectralOperationBehavior.NONE)
+	        prop = new Property("OperationBehaviourEnum", typeof (SpectralOperationBehavior), SpectralOperationBehavior.UnknownBehaviour)
 	        {
                 Category = CommonResources.General,
 	            Description = "OperationBehavior_Description",
@@ -64,7 +64,7 @@ namespace CALREFEN.Driver.Spectrometer
             //
             // compensations
             //
-            ModuleCompensationFlags compensations = ModuleCompensationFlags.DarkMeasurement;
+            ModuleCompensationFlags compensations = ModuleCompensationFlags.NettoSignal;
             // Reads a value left by an earlier build so it carries over, then removes the old
             // entry so the key can be added again.
             if(MeasurementParameter.Contains("CompensationsToBeDone"))
@@ -92,7 +92,7 @@ namespace CALREFEN.Driver.Spectrometer
 
             // Starts again from the dark measurement default so the result setting does not leak
             // into the reference setting.
-            compensations = ModuleCompensationFlags.DarkMeasurement;
+            compensations = ModuleCompensationFlags.NettoSignal;
             if (MeasurementParameter.Contains("CompensationsToBeDoneForReferences"))
             {
                 compensations = (ModuleCompensationFlags)MeasurementParameter["CompensationsToBeDoneForReferences"].Value;

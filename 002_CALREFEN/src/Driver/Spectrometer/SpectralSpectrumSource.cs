@@ -264,7 +264,7 @@ namespace CALREFEN.Driver.Spectrometer
         {
             get
             {
-                return ModuleCommand?.OperationBehaviour ?? SpectralOperationBehavior.AmbientLight;
+                return ModuleCommand?.OperationBehaviour ?? SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
             }
             set
             {
@@ -444,7 +444,7 @@ namespace CALREFEN.Driver.Spectrometer
                         {
                             return true;
                         }
-                        if (OperationBehaviourMapping.MultiplexerSettings.Where(mm => mm.MultiplexerGuid == darkMux.UniqueID).All(mm => mm.GetChannel(SpectralOperationBehavior.MeasuringBeam) != mm.GetChannel(SpectralOperationBehavior.Reference)))
+                        if (OperationBehaviourMapping.MultiplexerSettings.Where(mm => mm.MultiplexerGuid == darkMux.UniqueID).All(mm => mm.GetChannel(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour) != mm.GetChannel(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)))
                         {
                             return true;
                         }
@@ -464,7 +464,7 @@ namespace CALREFEN.Driver.Spectrometer
                     var result = ContinuousLamps.All(ll => ll.LampIsSwitchable);
                     if (result)
                     {
-                        result = OperationBehaviourMapping.LampSettings.All(lampSetting => !lampSetting.MeasuringBeamOpen(SpectralOperationBehavior.Dark));
+                        result = OperationBehaviourMapping.LampSettings.All(lampSetting => !lampSetting.MeasuringBeamOpen(SpectralOperationBehavior.DarkMeasurementBehaviour));
                     }
 
                     return result;
@@ -795,7 +795,7 @@ namespace CALREFEN.Driver.Spectrometer
                 throw new ArgumentNullException("measurementParameter".Localize());
             }
 
-            var propertyItem = new Property("OperationBehaviourEnum", typeof(SpectralOperationBehavior), SpectralOperationBehavior.AmbientLight)
+            var propertyItem = new Property("OperationBehaviourEnum", typeof(SpectralOperationBehavior), SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
             {
                 IsReadOnly = false,
                 IsVisible = false,
@@ -804,7 +804,7 @@ namespace CALREFEN.Driver.Spectrometer
                 SortOrder = 30
             };
             measurementParameter.Add(propertyItem);
-            propertyItem = new Property("OperationBehaviour", typeof(string), OperationBehaviourConverter.GetString(SpectralOperationBehavior.AmbientLight))
+            propertyItem = new Property("OperationBehaviour", typeof(string), OperationBehaviourConverter.GetString(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour))
             {
                 IsReadOnly = false,
                 IsVisible = false,                
@@ -927,11 +927,11 @@ namespace CALREFEN.Driver.Spectrometer
 
             var availableBehaviors = new OperationBehaviorCollection
             {
-                SpectralOperationBehavior.AmbientLight,
-                SpectralOperationBehavior.MeasuringBeam,
-                SpectralOperationBehavior.Reference,
-                SpectralOperationBehavior.Dark,
-                SpectralOperationBehavior.Sample
+                SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour,
+                SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour,
+                SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern,
+                SpectralOperationBehavior.DarkMeasurementBehaviour,
+                SpectralOperationBehavior.SampleMeasurementBehaviour
             };
 
             AvailableOperationBehavior = availableBehaviors;
@@ -1194,14 +1194,14 @@ namespace CALREFEN.Driver.Spectrometer
                             // A spectrum taken before a switchable, shutterless lamp's extended
                             // switch delay has elapsed is flagged unsafe. Measuring-beam mode is
                             // exempt from this check.
-                            if (ReferenceVerification.VerifyExtendedLampSwitchTime && Module.OperationBehavior != SpectralOperationBehavior.MeasuringBeam)
+                            if (ReferenceVerification.VerifyExtendedLampSwitchTime && Module.OperationBehavior != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
                             {
                                 var checkTime = _resultInput.Data.TimeStamp.ToUniversalTime();
                                 if (ContinuousLamps.Any(lamp => lamp.LampIsSwitchable && lamp.LampSwitchExtendedDelay > 0 && !lamp.LampHasShutter &&
                                                                         lamp.LastExtendedSwitchTimeUtc != null &&
                                                                         checkTime < lamp.LastExtendedSwitchTimeUtc))
                                 {
-                                    info.SetUnsafeFlag(info.OperationBehaviour, SpectralStatusFlags.UnsafeLampSwitchTime);
+                                    info.SetUnsafeFlag(info.OperationBehaviour, SpectralStatusFlags.Unsafe_ExtendedSwitchTime);
                                 }
                             }
 
@@ -1213,13 +1213,13 @@ namespace CALREFEN.Driver.Spectrometer
                                 // Ambient light with only a missing compensation makes the
                                 // spectrum invalid. Every other combination of wavelength flags
                                 // only marks it unsafe.
-                                if (info.OperationBehaviour == SpectralOperationBehavior.AmbientLight && flags == SpectralStatusFlags.WavelengthMissingCompensation)
+                                if (info.OperationBehaviour == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour && flags == SpectralStatusFlags.Invalid_WaveTrace)
                                 {
-                                    info.SetInvalidFlag(info.OperationBehaviour, SpectralStatusFlags.WavelengthMissingCompensation);
+                                    info.SetInvalidFlag(info.OperationBehaviour, SpectralStatusFlags.Invalid_WaveTrace);
                                 }
                                 else
                                 {
-                                    info.SetUnsafeFlag(info.OperationBehaviour, SpectralStatusFlags.WavelengthCorrectionFailed);
+                                    info.SetUnsafeFlag(info.OperationBehaviour, SpectralStatusFlags.Unsafe_WaveTrace);
                                 }
                             }
 
@@ -1664,20 +1664,20 @@ namespace CALREFEN.Driver.Spectrometer
             // only counts for weather sources, where it sets both.
             switch (OperationBehaviour)
             {
-                case SpectralOperationBehavior.Dark:
-                case SpectralOperationBehavior.Reference:
+                case SpectralOperationBehavior.DarkMeasurementBehaviour:
+                case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern:
                     {
                         ReferenceMeasurementModuleIntegrationTimeMs = IntegrationTimeMs;
                         ReferenceMeasurementAverage = Average;
                         break;
                     }
-                case SpectralOperationBehavior.Sample:
+                case SpectralOperationBehavior.SampleMeasurementBehaviour:
                     {
                         SampleMeasurementModuleIntegrationTimeMs = IntegrationTimeMs;
                         SampleMeasurementAverage = Average;
                         break;
                     }
-                case SpectralOperationBehavior.AmbientLight:
+                case SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour:
                     {
                         if (SpectralType != SpectralMeasurementChannelType.Weather)
                         {
@@ -1690,7 +1690,7 @@ namespace CALREFEN.Driver.Spectrometer
                         ReferenceMeasurementAverage = Average;
                         break;
                     }
-                case SpectralOperationBehavior.MeasuringBeam:
+                case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour:
                     {
                         // In measuring-beam mode both defaults move together, but only if neither
                         // already equals the new time.
@@ -1736,7 +1736,7 @@ namespace CALREFEN.Driver.Spectrometer
                 IntegrationTimeMs = GetIntegFlash(ModuleCommand.IntegrationTimeMsWithRange.Value);
                 Average = ModuleCommand.AverageWithRange.Value;
                 // Leaves the source in dark mode after initialization.
-                OperationBehaviour = SpectralOperationBehavior.Dark; //für wtc3
+                OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour; //für wtc3
                 var whiteFlashAvail = LampsFlashCommands.Count > 0;
                 var integTime = IntegrationTimeMsWithRange;
                 paraName = "IntegrationTimeMs";

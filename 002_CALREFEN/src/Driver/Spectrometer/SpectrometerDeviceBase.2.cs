@@ -870,7 +870,7 @@ namespace CALREFEN.Driver.Spectrometer
                     // the same modules.
                     for (var refType = (int)ReferenceBufferIndex.ReflectanceWhite; refType <= (int)ReferenceBufferIndex.DarkBlackGlass; refType++)
                     {
-                        var spectrum = spectrumSource.ReferenceData.ExtractReference((ReferenceBufferIndex)refType, SpectralMeasurementChannelType.Reflectance);
+                        var spectrum = spectrumSource.ReferenceData.ExtractReference((ReferenceBufferIndex)refType, SpectralMeasurementChannelType.Reflection);
                         if (spectrum != null)
                         {
                             var serial = spectrum.ExtendedInfo?.ListMetaInfoModule.FirstOrDefault()?.SerialNumber?.TrimLeadingZeros();

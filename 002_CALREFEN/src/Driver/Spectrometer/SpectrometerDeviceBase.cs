@@ -104,7 +104,7 @@ namespace CALREFEN.Driver.Spectrometer
         source.ParentComponents.Clear();
         source.RemoveLink(slSource);
         source.AddLink(tlSource, false);
-        source.SpectralType = SpectralMeasurementChannelType.Measuring; //All Spectrumsources are measurement
+        source.SpectralType = SpectralMeasurementChannelType.Sample; //All Spectrumsources are measurement
         SimSpectrometerModule simModule = source.Module as SimSpectrometerModule;
         if (simModule != null)
         {
@@ -261,7 +261,7 @@ namespace CALREFEN.Driver.Spectrometer
         while ((ss = GetSpectrumSource(j++, i)) != null)
         {
           SpectralMeasurementChannelType smct = ss.SpectralType;
-          if (smct == SpectralMeasurementChannelType.Undef)
+          if (smct == SpectralMeasurementChannelType.Unspecified)
             continue;
           ISpectralModule module = ss.Module;
           if (module == null)
@@ -316,7 +316,7 @@ namespace CALREFEN.Driver.Spectrometer
               newPropList.Add(newProp);
             }
           }
-          if (smct != SpectralMeasurementChannelType.Reference)
+          if (smct != SpectralMeasurementChannelType.Bypass)
           {
             propName = "CompensationMatrixFile";
             // The channel type is part of the ID because one module can feed several channel
@@ -334,7 +334,7 @@ namespace CALREFEN.Driver.Spectrometer
               newPropList.Add(newProp);
             }
           }
-          if (module.CompensationMatrixOnDevice.HasData() && smct != SpectralMeasurementChannelType.Reference)
+          if (module.CompensationMatrixOnDevice.HasData() && smct != SpectralMeasurementChannelType.Bypass)
           {
             propName = "DirectedStraylightInfoOnDevice";
             uniqueID = module.UniqueID + propName + smct;
@@ -389,8 +389,8 @@ namespace CALREFEN.Driver.Spectrometer
         bool isOFRMeasurmentHead = (smu as Ofr104MeasurementUnit)?.Type == OfrType.Ofr155;
         bool isStandardLight = (srcRfbCertificate == null || smu is IOfrA10) || isOFRMeasurmentHead;
         bool hasTransmissionInMeasuring = smu.SupportResultValuesFor(SpectralMeasurementChannelType.Flat) > 0;
-        bool hasTransmissionInReference = smu.SupportResultValuesFor(SpectralMeasurementChannelType.Measuring) > 0;
-        bool hasReflectionInReference = smu.SupportResultValuesFor(SpectralMeasurementChannelType.Reference) > 0;
+        bool hasTransmissionInReference = smu.SupportResultValuesFor(SpectralMeasurementChannelType.Sample) > 0;
+        bool hasReflectionInReference = smu.SupportResultValuesFor(SpectralMeasurementChannelType.Bypass) > 0;
         bool hasReflectionInMeasuring = smu.SupportResultValuesFor(SpectralMeasurementChannelType.Emission) > 0;
         // A unit with a reflection certificate source still counts as standard light if it
         // delivers no Flat-channel results.
@@ -470,7 +470,7 @@ namespace CALREFEN.Driver.Spectrometer
         while ((ss = GetSpectrumSource(j++, i)) != null)
         {
           SpectralMeasurementChannelType smct = ss.SpectralType;
-          if (smct == SpectralMeasurementChannelType.Undef)
+          if (smct == SpectralMeasurementChannelType.Unspecified)
             continue;
           ISpectralModule module = ss.Module;
           if (module == null || newSlotModules.ContainsKey(module))
@@ -530,7 +530,7 @@ namespace CALREFEN.Driver.Spectrometer
         string unitPrefix = (MeasurementUnits.Count > 1) ? smu.ProfileName + " " : string.Empty;
         IComposable src = smu;
         bool takesTransmissionMeasurement = smu.SupportResultValuesFor(SpectralMeasurementChannelType.Flat) > 0;
-        bool takesTransmissionReference = smu.SupportResultValuesFor(SpectralMeasurementChannelType.Measuring) > 0;
+        bool takesTransmissionReference = smu.SupportResultValuesFor(SpectralMeasurementChannelType.Sample) > 0;
         {
           string propName = "HasSwivelingBlackReference";
           string uniqueID = smu.UniqueID + propName;
@@ -658,10 +658,10 @@ namespace CALREFEN.Driver.Spectrometer
         // Measuring. Types that are already set are kept.
         SpectralMeasurementChannelType defSmt = smu is IReflectionMeasurementUnit
           ? SpectralMeasurementChannelType.Flat
-          : SpectralMeasurementChannelType.Measuring;
+          : SpectralMeasurementChannelType.Sample;
         foreach (ISpectrumSource ss in smu.SpectrumSources)
         {
-          if (ss.SpectralType == SpectralMeasurementChannelType.Undef)
+          if (ss.SpectralType == SpectralMeasurementChannelType.Unspecified)
             ss.SpectralType = defSmt;
         }
       }

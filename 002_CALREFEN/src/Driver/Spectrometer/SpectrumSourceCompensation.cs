@@ -69,7 +69,7 @@ namespace CALREFEN.Driver.Spectrometer
         {
             // Must be set before the buffers are loaded, because loading compares it with the
             // file's source type.
-            IsBypass = ss.SpectralType == SpectralMeasurementChannelType.BypassedReference;
+            IsBypass = ss.SpectralType == SpectralMeasurementChannelType.Bypass;
             InitBuffers(ss, referenceVerification, iis);
             _wavelengths = (double[])ss.WavelengthArray;
             _resultRows = ss.ResultRows;
@@ -89,15 +89,15 @@ namespace CALREFEN.Driver.Spectrometer
         {
             switch (behaviour)
             {
-                case SpectralOperationBehavior.DarkTimeLast:
+                case SpectralOperationBehavior.DarkMeasurementBehaviour:
                     return BufferDarkTimeLast;
-                case SpectralOperationBehavior.MinRef:
+                case SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour:
                     return BufferMinRef;
-                case SpectralOperationBehavior.MaxRef:
-                case SpectralOperationBehavior.MaximumReference:
+                case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern:
+                case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour:
                     return BufferMaxRef;
-                case SpectralOperationBehavior.None:
-                case SpectralOperationBehavior.Sample:
+                case SpectralOperationBehavior.UnknownBehaviour:
+                case SpectralOperationBehavior.SampleMeasurementBehaviour:
                     return BufferSample;
                 default:
                     return null;
@@ -107,10 +107,10 @@ namespace CALREFEN.Driver.Spectrometer
         private void InitBuffers(ISpectrumSource ss, IReferenceMeasurementVerificationSettings referenceVerification, IInterpolationSettings iis)
         {
             var ci = ss.CompensationInfo;
-            BufferDarkTimeLast = new ModuleCompensationBuffer(ci, ss.SpectralRange, referenceVerification, ss.SpectralType, ss.UniqueID, ss.Name, SpectralOperationBehavior.DarkTimeLast, iis);
-            BufferMinRef = new ModuleCompensationBuffer(ci, ss.SpectralRange, referenceVerification, ss.SpectralType, ss.UniqueID, ss.Name, SpectralOperationBehavior.MinRef, iis);
-            BufferMaxRef = new ModuleCompensationBuffer(ci, ss.SpectralRange, referenceVerification, ss.SpectralType, ss.UniqueID, ss.Name, SpectralOperationBehavior.MaxRef, iis);
-            BufferSample = new ModuleCompensationBuffer(ci, ss.SpectralRange, referenceVerification, ss.SpectralType, ss.UniqueID, ss.Name, SpectralOperationBehavior.None, iis);
+            BufferDarkTimeLast = new ModuleCompensationBuffer(ci, ss.SpectralRange, referenceVerification, ss.SpectralType, ss.UniqueID, ss.Name, SpectralOperationBehavior.DarkMeasurementBehaviour, iis);
+            BufferMinRef = new ModuleCompensationBuffer(ci, ss.SpectralRange, referenceVerification, ss.SpectralType, ss.UniqueID, ss.Name, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, iis);
+            BufferMaxRef = new ModuleCompensationBuffer(ci, ss.SpectralRange, referenceVerification, ss.SpectralType, ss.UniqueID, ss.Name, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, iis);
+            BufferSample = new ModuleCompensationBuffer(ci, ss.SpectralRange, referenceVerification, ss.SpectralType, ss.UniqueID, ss.Name, SpectralOperationBehavior.UnknownBehaviour, iis);
             this._moduleSerial = ci.ModuleSerial;
             this._deviceSerial = ss.DeviceSerial;
 
@@ -135,7 +135,7 @@ namespace CALREFEN.Driver.Spectrometer
         {
             // Passing null averages makes AssignValuesToBuffers return at once. This call does not
             // empty any buffer.
-            AssignValuesToBuffers(this, null, SpectralMeasurementChannelType.Unknown, null, null, null, null, null, null, null, null, null, null, null);
+            AssignValuesToBuffers(this, null, SpectralMeasurementChannelType.Unspecified, null, null, null, null, null, null, null, null, null, null, null);
         }
 
         /// <summary>
@@ -287,7 +287,7 @@ namespace CALREFEN.Driver.Spectrometer
 
             bool haveCheckWavelength = false;
             bool currentWavelengthsMissing = false;
-            SpectralMeasurementChannelType src = SpectralMeasurementChannelType.Unknown;
+            SpectralMeasurementChannelType src = SpectralMeasurementChannelType.Unspecified;
             for (int i = 0; i < allRef; i++)
             {
                 var spec = refSpectra[i];
@@ -297,7 +297,7 @@ namespace CALREFEN.Driver.Spectrometer
                 }
                 // The source type of the first spectrum that reports a known type is used for the
                 // whole file.
-                if (src == SpectralMeasurementChannelType.Unknown)
+                if (src == SpectralMeasurementChannelType.Unspecified)
                 {
                     src = spec.ExtendedInfo.SourceType;
                 }
@@ -347,7 +347,7 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     haveCheckWavelength = true;
                 }
-                else if (src == SpectralMeasurementChannelType.BypassedReference || refCycle != ReferenceBufferIndex.MaxRefInt)
+                else if (src == SpectralMeasurementChannelType.Bypass || refCycle != ReferenceBufferIndex.MaxRefInt)
                 {
                     currentWavelengthsMissing = true;
                 }
@@ -614,7 +614,7 @@ namespace CALREFEN.Driver.Spectrometer
 
             // A bypassed channel that needs its internal maximum reference picks the newer of the
             // dark buffer and the sample buffer. With equal timestamps, the sample buffer wins.
-            if (requiresInternalMaximumReference && SpectrumSource.SpectralType == SpectralMeasurementChannelType.BypassedReference)
+            if (requiresInternalMaximumReference && SpectrumSource.SpectralType == SpectralMeasurementChannelType.Bypass)
             {
                 if (!BufferDarkTimeLast.IsEmpty)
                 {
@@ -632,7 +632,7 @@ namespace CALREFEN.Driver.Spectrometer
                 // When min and max are swapped for transmission on a sample-with-reference
                 // channel, the max buffer is never used. The min buffer wins ties because of the
                 // >= comparison, and dark is used only when no reference was found.
-                if (!BufferMaxRef.IsEmpty && BufferMaxRef.StampOfRaw >= best && (SpectrumSource.SpectralType != SpectralMeasurementChannelType.SampleWithReference || !SwitchExternalMinAndMaxRefForTransmission))
+                if (!BufferMaxRef.IsEmpty && BufferMaxRef.StampOfRaw >= best && (SpectrumSource.SpectralType != SpectralMeasurementChannelType.Transmission || !SwitchExternalMinAndMaxRefForTransmission))
                 {
                     best = BufferMaxRef.StampOfRaw;
                     referenceSpectrum = BufferMaxRef.RawSpectrum;
@@ -664,7 +664,7 @@ namespace CALREFEN.Driver.Spectrometer
             // This is the default if the source-type line is unparsable, because a failed TryParse
             // leaves out variables at their default value. If the line is missing entirely,
             // First() throws instead.
-            spectralType = SpectralMeasurementChannelType.SampleWithReference;
+            spectralType = SpectralMeasurementChannelType.Transmission;
             try
             {
                 var key = MyExtension.SOURCETYPE;
@@ -849,7 +849,7 @@ namespace CALREFEN.Driver.Spectrometer
             // passes the channel-type check in AssignValuesToBuffers.
             if (IsBypass)
             {
-                result.ExtendedInfo.SourceType = SpectralMeasurementChannelType.BypassedReference;
+                result.ExtendedInfo.SourceType = SpectralMeasurementChannelType.Bypass;
             }
             return result;
         }
@@ -931,7 +931,7 @@ namespace CALREFEN.Driver.Spectrometer
 
             for (int cycle = 0; cycle < averages.Length; cycle++)
             {
-                var flags = SpectralStatusFlags.Valid;
+                var flags = SpectralStatusFlags.None;
 
                 var values = new double[rows][];
                 for (int row = 0; row < rows; row++)
@@ -952,7 +952,7 @@ namespace CALREFEN.Driver.Spectrometer
                     // channel, and the same holds the other way round. If the types differ,
                     // loading stops at the first non-empty cycle. Buffers from earlier cycles may
                     // already have been assigned by then.
-                    if (ssCompensation.IsBypass != (spectralType == SpectralMeasurementChannelType.BypassedReference))
+                    if (ssCompensation.IsBypass != (spectralType == SpectralMeasurementChannelType.Bypass))
                     {
                         return false;
                     }
@@ -994,15 +994,15 @@ namespace CALREFEN.Driver.Spectrometer
                     flags |= (SpectralStatusFlags)iFlags;
 
                     // If a cycle is marked invalid in the file but its flag word had bits that
-                    // were masked off, InvalidFromFile records that the state came from the file.
-                    // The unsafe branch below does the same with UnsafeFromFile.
+                    // were masked off, Invalid_General records that the state came from the file.
+                    // The unsafe branch below does the same with Unsafe_General.
                     if (isInvalid[cycle] && iFlags != invalidFlags[cycle])
                     {
-                        flags |= SpectralStatusFlags.InvalidFromFile;
+                        flags |= SpectralStatusFlags.Invalid_General;
                     }
                     if (isUnsafe[cycle] && uFlags != unsafeFlags[cycle])
                     {
-                        flags |= SpectralStatusFlags.UnsafeFromFile;
+                        flags |= SpectralStatusFlags.Unsafe_General;
                     }
                     haveReference = true;
                 }
@@ -1027,14 +1027,14 @@ namespace CALREFEN.Driver.Spectrometer
 
             // Each reference buffer that has no dark of its own gets the general dark spectrum,
             // but only when their integration times agree within 0.001 ms.
-            var darkBuffer = ssCompensation.GetCompensationBuffer(SpectralOperationBehavior.DarkTimeLast);
+            var darkBuffer = ssCompensation.GetCompensationBuffer(SpectralOperationBehavior.DarkMeasurementBehaviour);
             if (!darkBuffer.IsEmpty)
             {
                 var buffers = new List<SpectralOperationBehavior>
                 {
-                    SpectralOperationBehavior.MinRef,
-                    SpectralOperationBehavior.MaxRef,
-                    SpectralOperationBehavior.Sample
+                    SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour,
+                    SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern,
+                    SpectralOperationBehavior.SampleMeasurementBehaviour
                 };
                 foreach (var buffer in buffers)
                 {
@@ -1091,7 +1091,7 @@ namespace CALREFEN.Driver.Spectrometer
 
             // When min and max are swapped for transmission, the external maximum reference and
             // its dark are cleared instead of being loaded.
-            var bypass = ssCompensation.SpectrumSource.SpectralType == SpectralMeasurementChannelType.SampleWithReference && ssCompensation.SwitchExternalMinAndMaxRefForTransmission;
+            var bypass = ssCompensation.SpectrumSource.SpectralType == SpectralMeasurementChannelType.Transmission && ssCompensation.SwitchExternalMinAndMaxRefForTransmission;
 
             switch (cycleNumb)
             {
@@ -1099,7 +1099,7 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     if (values != null)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkTimeLast;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                         values.ExtendedInfo.SetUnsafeFlag(values.ExtendedInfo.OperationBehaviour, flags);
                         values.ExtendedInfo.SetInvalidFlag(values.ExtendedInfo.OperationBehaviour, flags);
                     }
@@ -1111,7 +1111,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case ReferenceBufferIndex.MaxRefExt:
                     if (values != null)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MaxRef;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
                         values.ExtendedInfo.SetUnsafeFlag(values.ExtendedInfo.OperationBehaviour, flags);
                         values.ExtendedInfo.SetInvalidFlag(values.ExtendedInfo.OperationBehaviour, flags);
                     }
@@ -1121,7 +1121,7 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     if (values != null)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkTimeLast;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                         values.ExtendedInfo.SetUnsafeFlag(values.ExtendedInfo.OperationBehaviour, flags);
                         values.ExtendedInfo.SetInvalidFlag(values.ExtendedInfo.OperationBehaviour, flags);
                     }
@@ -1132,7 +1132,7 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     if (values != null)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MinRef;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
                         values.ExtendedInfo.SetUnsafeFlag(values.ExtendedInfo.OperationBehaviour, flags);
                         values.ExtendedInfo.SetInvalidFlag(values.ExtendedInfo.OperationBehaviour, flags);
                     }
@@ -1143,7 +1143,7 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     if (values != null)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkTimeLast;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                         values.ExtendedInfo.SetUnsafeFlag(values.ExtendedInfo.OperationBehaviour, flags);
                         values.ExtendedInfo.SetInvalidFlag(values.ExtendedInfo.OperationBehaviour, flags);
                     }
@@ -1153,7 +1153,7 @@ namespace CALREFEN.Driver.Spectrometer
                 case ReferenceBufferIndex.MaxRefInt:
                     if (values != null)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.Sample;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.SampleMeasurementBehaviour;
                         values.ExtendedInfo.SetUnsafeFlag(values.ExtendedInfo.OperationBehaviour, flags);
                         values.ExtendedInfo.SetInvalidFlag(values.ExtendedInfo.OperationBehaviour, flags);
                     }
@@ -1175,7 +1175,7 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     if (values != null)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkTimeLast;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                     }
                     ssCompensation.BufferDarkTimeLast.SetSpectrum(values);
                     ssCompensation.BufferSample.Dark = values;
@@ -1184,28 +1184,28 @@ namespace CALREFEN.Driver.Spectrometer
                 case 1:
                     if (values != null)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MaxRef;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
                     }
                     ssCompensation.BufferMaxRef.SetSpectrum(values);
                     break;
                 case 2:
                     if (values != null)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkTimeLast;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                     }
                     ssCompensation.BufferMaxRef.Dark = values;
                     break;
                 case 3:
                     if (values != null)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MinRef;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
                     }
                     ssCompensation.BufferMinRef.SetSpectrum(values);
                     break;
                 case 4:
                     if (values != null)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkTimeLast;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                     }
                     ssCompensation.BufferMinRef.Dark = values;
                     break;
@@ -1213,27 +1213,27 @@ namespace CALREFEN.Driver.Spectrometer
                 {
                     if (values != null)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MinRef;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
                     }
                     break;
                 }
                 case 6:
                     if (values != null)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkTimeLast;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                     }
                     break;
                 case 7:
                     if (values != null)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.Sample;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.SampleMeasurementBehaviour;
                     }
                     ssCompensation.BufferSample.SetSpectrum(values);
                     break;
                 case 8:
                     if (values != null)
                     {
-                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkTimeLast;
+                        values.ExtendedInfo.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                     }
                     break;
             }

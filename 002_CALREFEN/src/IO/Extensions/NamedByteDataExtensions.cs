@@ -45,7 +45,7 @@ namespace CALREFEN.IO.Extensions
     /// slots, when the chosen slot is all zeros, or when a defined channel type differs from the
     /// stored source type.
     /// </summary>
-    public static Spectrum ExtractReference(this NamedByteData m, ReferenceBufferIndex type, SpectralMeasurementChannelType channelType = SpectralMeasurementChannelType.NotDefined)
+    public static Spectrum ExtractReference(this NamedByteData m, ReferenceBufferIndex type, SpectralMeasurementChannelType channelType = SpectralMeasurementChannelType.Unspecified)
     {
       if (!NamedByteData.HasData(m))
         return null;
@@ -78,9 +78,9 @@ namespace CALREFEN.IO.Extensions
       if (icTimes.Length != count)
         return null;
 
-      // NotDefined on either side acts as a wildcard, so only two defined and different types
+      // Unspecified on either side acts as a wildcard, so only two defined and different types
       // reject the reference.
-      if (channelType != SpectralMeasurementChannelType.NotDefined && sourceTypes != SpectralMeasurementChannelType.NotDefined && channelType != sourceTypes)
+      if (channelType != SpectralMeasurementChannelType.Unspecified && sourceTypes != SpectralMeasurementChannelType.Unspecified && channelType != sourceTypes)
         return null;
 
       var referenceInfo = new Spectrum(refPixD, pixelsD)

@@ -290,7 +290,7 @@ namespace CALREFEN.Math.Compensation
             // A new buffer is built from the destination's settings so that the saved reference
             // can be compensated without touching the live compensation of either source.
             var srcBuf = new ModuleCompensationBuffer(dest.CompensationInfo, dest.SpectralRange, dest.ReferenceVerification, dest.SpectralType,
-            Guid.NewGuid(), dest.Name, SpectralOperationBehavior.None, null)
+            Guid.NewGuid(), dest.Name, SpectralOperationBehavior.UnknownBehaviour, null)
             {
                 AdcMax = dest.AdcMax,
                 AdcMin = dest.AdcMin,
@@ -299,7 +299,7 @@ namespace CALREFEN.Math.Compensation
             srcBuf.Apply(refRaw, ModuleCompensationFlags.All_Without_Nonlinearity);
             // Wavelength correction is excluded so that the peak is located on the uncorrected
             // wavelength axis, which makes the drift measurable.
-            var netto = srcBuf.CompensationStepSpectrum(ModuleCompensationFlags.All_Without_Wavelength_Correction);
+            var netto = srcBuf.CompensationStepSpectrum(ModuleCompensationFlags.mFB0_UnsafeMask);
             average = srcBuf.LastAverage;
             return WaveTrace.CalcH2oPeakPos(netto, out peakX, out deriv2nd, out Spectrum _);
         }
@@ -442,21 +442,21 @@ namespace CALREFEN.Math.Compensation
                         var mergeChannel = SpectralOperationBehavior.MergeSpectrumSources;
                         if (index == ReferenceBufferIndex.MaxRefExt)
                         {
-                            mergeChannel = SpectralOperationBehavior.ExternalMaximumReference;
+                            mergeChannel = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
                         }
                         else if (index == ReferenceBufferIndex.MinRefExt)
                         {
-                            mergeChannel = SpectralOperationBehavior.ExternalMinimumReference;
+                            mergeChannel = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
                         }
                         else if (index == ReferenceBufferIndex.MaxRefInt)
                         {
-                            mergeChannel = SpectralOperationBehavior.InternalReference;
+                            mergeChannel = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
                         }
-                        if (flagCurrent == SpectralStatusFlags.IsUnsafe)
+                        if (flagCurrent == SpectralStatusFlags.Unsafe_WaveTrace)
                         {
                             unsafeFlags?.Add(mergeChannel, flagCurrent.Value);
                         }
-                        else if (flagCurrent == SpectralStatusFlags.IsInvalid)
+                        else if (flagCurrent == SpectralStatusFlags.Invalid_WaveTrace)
                         {
                             invalidFlags?.Add(mergeChannel, flagCurrent.Value);
                         }
@@ -486,11 +486,11 @@ namespace CALREFEN.Math.Compensation
             // enumerated.
             foreach (var key in unsafeFlags.Select(x => x.Key).ToList())
             {
-                unsafeFlags.Clear(key, SpectralStatusFlags.IsUnsafe);
+                unsafeFlags.Clear(key, SpectralStatusFlags.Unsafe_WaveTrace);
             }
             foreach (var key in invalidFlags.Select(x => x.Key).ToList())
             {
-                invalidFlags.Clear(key, SpectralStatusFlags.IsInvalid);
+                invalidFlags.Clear(key, SpectralStatusFlags.Invalid_WaveTrace);
             }
         }
 
@@ -610,7 +610,7 @@ namespace CALREFEN.Math.Compensation
             // state of srcBuf.
             var tmpBuf = new ModuleCompensationBuffer();
             tmpBuf.CloneRawData(srcBuf, ModuleCompensationFlags.All_Without_Nonlinearity);
-            var netto = tmpBuf.CompensationStepSpectrum(ModuleCompensationFlags.All_Without_Wavelength_Correction);
+            var netto = tmpBuf.CompensationStepSpectrum(ModuleCompensationFlags.mFB0_UnsafeMask);
             average = tmpBuf.LastAverage;
             var success = WaveTrace.CalcH2oPeakPos(netto, out peakX, out deriv2nd, out Spectrum _);
             if (success)
@@ -748,8 +748,8 @@ namespace CALREFEN.Math.Compensation
                                             // A shift that is too large makes the current
                                             // reference unsafe, and later references are marked
                                             // invalid.
-                                            flagCurrent = SpectralStatusFlags.IsUnsafe;
-                                            flagNext = SpectralStatusFlags.IsInvalid;
+                                            flagCurrent = SpectralStatusFlags.Unsafe_WaveTrace;
+                                            flagNext = SpectralStatusFlags.Invalid_WaveTrace;
                                         }
                                         else
                                         {
@@ -761,8 +761,8 @@ namespace CALREFEN.Math.Compensation
                                     else
                                     {
                                         Logger.Warning(mod.Name, $"WaveTrace difference too high: {drift} nm (detection quality: {deriv2nd})");
-                                        flagCurrent = SpectralStatusFlags.IsUnsafe;
-                                        flagNext = SpectralStatusFlags.IsInvalid;
+                                        flagCurrent = SpectralStatusFlags.Unsafe_WaveTrace;
+                                        flagNext = SpectralStatusFlags.Invalid_WaveTrace;
                                     }
                                 }
                                 else
@@ -770,8 +770,8 @@ namespace CALREFEN.Math.Compensation
                                     Logger.Warning(mod.Name, $"Detected peak for WaveTrace ({peakX.Value:F2} nm) may be invalid (2nd derivative is {deriv2nd.Value:F5} and < {threshold.Value:F5}, average = {average})");
                                     // A weak peak makes both the current and the next result
                                     // unsafe, but not invalid.
-                                    flagCurrent = SpectralStatusFlags.IsUnsafe;
-                                    flagNext = SpectralStatusFlags.IsUnsafe;
+                                    flagCurrent = SpectralStatusFlags.Unsafe_WaveTrace;
+                                    flagNext = SpectralStatusFlags.Unsafe_WaveTrace;
                                 }
                             }
                             else
@@ -782,12 +782,12 @@ namespace CALREFEN.Math.Compensation
                                 // be trusted, so both flags are set to invalid.
                                 if(!curr.HasValue)
                                 {
-                                    flagCurrent = SpectralStatusFlags.IsInvalid;
-                                    flagNext = SpectralStatusFlags.IsInvalid;
+                                    flagCurrent = SpectralStatusFlags.Invalid_WaveTrace;
+                                    flagNext = SpectralStatusFlags.Invalid_WaveTrace;
                                 }
                                 else
                                 {
-                                    flagCurrent = SpectralStatusFlags.IsUnsafe;
+                                    flagCurrent = SpectralStatusFlags.Unsafe_WaveTrace;
                                     curr = mod.CheckWavelengthCurrent;
                                     if (!curr.HasValue)
                                     {
@@ -796,7 +796,7 @@ namespace CALREFEN.Math.Compensation
                                         // compare against.
                                         mod.CheckWavelengthCurrent = mod.CheckWavelengthOrig;
                                     }
-                                    flagNext = SpectralStatusFlags.IsUnsafe;
+                                    flagNext = SpectralStatusFlags.Unsafe_WaveTrace;
                                 }
                             }
                         }

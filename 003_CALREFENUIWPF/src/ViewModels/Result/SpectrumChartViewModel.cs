@@ -467,7 +467,7 @@ public class SpectrumChartViewModel : ChartViewModelBase
 
         // The spectrum type is appended only for known channel types, shown after the name with a
         // slash between them.
-        if (ShowSpectrumType && CurrentSpectraSourceInfo != null && CurrentSpectraSourceInfo.Type != SpectralMeasurementChannelType.Unknown)
+        if (ShowSpectrumType && CurrentSpectraSourceInfo != null && CurrentSpectraSourceInfo.Type != SpectralMeasurementChannelType.Unspecified)
         {
             if (sb.Length > 0) sb.Append(" / ");
             sb.Append(LocalizedObjectOperation.GetString("CALREFEN.UI.WPF", "Text", "SpectrumType" + CurrentSpectraSourceInfo.Type));
@@ -483,7 +483,7 @@ public class SpectrumChartViewModel : ChartViewModelBase
         // Sources with an unknown channel type get labels from their spectrum type; known channel
         // types use the generic localized labels below.
         if (CurrentSpectraSourceInfo != null
-            && CurrentSpectraSourceInfo.Type == SpectralMeasurementChannelType.Unknown)
+            && CurrentSpectraSourceInfo.Type == SpectralMeasurementChannelType.Unspecified)
         {
             XLabel = (LazyLocalizationString)"Wavelength [nm]".ToLocalizableText();
             YLabel = CurrentSpectraSourceInfo.TypeNew switch
@@ -585,7 +585,7 @@ public class SpectrumChartViewModel : ChartViewModelBase
             sourceInfo = new SourceInfo
             {
                 Name = null,
-                Type = SpectralMeasurementChannelType.Unknown,
+                Type = SpectralMeasurementChannelType.Unspecified,
                 TypeNew = spectrum.Type
             };
             var graph = new LineGraphViewModel
@@ -616,7 +616,7 @@ public class SpectrumChartViewModel : ChartViewModelBase
                 sourceInfo = new SourceInfo
                 {
                     Name = null,
-                    Type = SpectralMeasurementChannelType.Unknown,
+                    Type = SpectralMeasurementChannelType.Unspecified,
                     TypeNew = s.Type
                 };
                 var graph = new LineGraphViewModel
@@ -643,7 +643,7 @@ public class SpectrumChartViewModel : ChartViewModelBase
             sourceInfo = new SourceInfo
             {
                 Name = spectrumResult.Info?.ResultLabel,
-                Type = SpectralMeasurementChannelType.Unknown,
+                Type = SpectralMeasurementChannelType.Unspecified,
                 TypeNew = s.Type
             };
 
@@ -684,7 +684,7 @@ public class SpectrumChartViewModel : ChartViewModelBase
             sourceInfo = new SourceInfo
             {
                 Name = spectrumArrayResult.Info?.ResultLabel,
-                Type = SpectralMeasurementChannelType.Unknown
+                Type = SpectralMeasurementChannelType.Unspecified
             };
             var firstSpectrum = s.FirstOrDefault();
             if (firstSpectrum != null)
@@ -727,7 +727,7 @@ public class SpectrumChartViewModel : ChartViewModelBase
             sourceInfo = new SourceInfo
             {
                 Name = spectralResults.Count == 1 ? spectralResults.First().ProcessControllerName : null,
-                Type = spectralResults.Count == 1 && spectralResults.First().Value != null && spectralResults.First().Value.ExtendedInfo != null ? spectralResults.First().Value.ExtendedInfo.SourceType : SpectralMeasurementChannelType.Unknown
+                Type = spectralResults.Count == 1 && spectralResults.First().Value != null && spectralResults.First().Value.ExtendedInfo != null ? spectralResults.First().Value.ExtendedInfo.SourceType : SpectralMeasurementChannelType.Unspecified
             };
             var resultIndex = 0;
             foreach (var result in spectralResults)
@@ -802,7 +802,7 @@ public class SpectrumChartViewModel : ChartViewModelBase
                     sourceInfo = new SourceInfo
                     {
                         Name = spectrumResults.Count == 1 ? spectrumResults.First().ProcessControllerName : null,
-                        Type = SpectralMeasurementChannelType.Unknown,
+                        Type = SpectralMeasurementChannelType.Unspecified,
                         TypeNew = spectrumResults.All(x => x.Value.Type == spectrumResults[0].Value.Type) ? spectrumResults[0].Value.Type : SpectrumType.Unknown
                     };
                     foreach (var group in spectrumResults.GroupBy(ResultExtensions.GetResultOrEmptyId))
@@ -873,7 +873,7 @@ public class SpectrumChartViewModel : ChartViewModelBase
                     sourceInfo = new SourceInfo
                     {
                         Name = spectraArrays.Count == 1 ? spectraArrays.First().ProcessControllerName : null,
-                        Type = SpectralMeasurementChannelType.Unknown,
+                        Type = SpectralMeasurementChannelType.Unspecified,
                         TypeNew = spectraArrays.All(x => spectraArrays[0].Value.First().Type == x.Value.First().Type) && (sourceInfo == null || sourceInfo.TypeNew == spectraArrays[0].Value.First().Type) ? spectraArrays[0].Value.First().Type : SpectrumType.Unknown,
                     };
 
@@ -963,7 +963,7 @@ public class SpectrumChartViewModel : ChartViewModelBase
             sourceInfo = new SourceInfo
             {
                 Name = channelScan.SourceName,
-                Type = channelData.Length == 1 && channelData[0].Data != null && channelData[0].Data.ExtendedInfo != null ? channelData[0].Data.ExtendedInfo.SourceType : SpectralMeasurementChannelType.Unknown
+                Type = channelData.Length == 1 && channelData[0].Data != null && channelData[0].Data.ExtendedInfo != null ? channelData[0].Data.ExtendedInfo.SourceType : SpectralMeasurementChannelType.Unspecified
             };
             foreach (var channel in channelData)
             {

@@ -66,7 +66,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                     {
                         if(info.OperationBehaviour == SpectralOperationBehavior.MainStream || info.OperationBehaviour == SpectralOperationBehavior.IndependentScan)
                         {
-                            info.ClearUnsafeFlag(info.OperationBehaviour, SpectralStatusFlags.AllSatured);
+                            info.ClearUnsafeFlag(info.OperationBehaviour, SpectralStatusFlags.EnergyOverflow);
                             if (!info.IsUnsafe)
                             {
                                 r.ResultFlags &= ~ResultFlags.IsUnsafe;

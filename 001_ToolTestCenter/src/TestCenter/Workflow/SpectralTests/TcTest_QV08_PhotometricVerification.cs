@@ -772,15 +772,15 @@ namespace TestCenter.Workflow.SpectralTests
         {
             if (smu.GetUnitParameter() is SpectralUnitParameter para)
             {
-                para.OperationBehaviour = SpectralOperationBehavior.Average;
+                para.OperationBehaviour = SpectralOperationBehavior.SampleMeasurementBehaviour;
                 // Result flags are cleared and the compensation set is fixed here, so earlier
                 // tasks' settings do not affect this measurement.
                 para.ResultMode = (ModuleResultFlags)0;
                 para.ResultModeForReferences = (ModuleResultFlags)0;
 
-                para.Compensations = ModuleCompensationFlags.DarkCurrent |
-                               ModuleCompensationFlags.EnvironmentalTemperature | ModuleCompensationFlags.PreampTemp |
-                               ModuleCompensationFlags.ADCOffset | ModuleCompensationFlags.SlitFunction | ModuleCompensationFlags.StrayLight;
+                para.Compensations = ModuleCompensationFlags.NettoSignal |
+                               ModuleCompensationFlags.ExternalInfluence | ModuleCompensationFlags.InternalDetectorTemperature |
+                               ModuleCompensationFlags.Matrix | ModuleCompensationFlags.StraylightDiffuse;
 
                 foreach (SpectrumSourceParameter param in para.ModuleParameters)
                 param.Average.Value = Average;

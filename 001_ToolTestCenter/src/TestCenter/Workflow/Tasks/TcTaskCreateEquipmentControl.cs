@@ -200,10 +200,9 @@ internal class TcTaskCreateEquipmentControl : TcTaskRegistrar
 		var resultValues1x = smu.SupportResultValuesFor(channelType);
 		if (resultValues1x > 0)
 		{
-			var matrixCompensationValueFlags = ModuleCompensationFlags.GeneralCompensation
-							| ModuleCompensationFlags.NonLinearityCorrection
-							| ModuleCompensationFlags.TemperatureTable
-							| ModuleCompensationFlags.TemperatureTableNL;
+			var matrixCompensationValueFlags = ModuleCompensationFlags.CompensatingGeneral
+							| ModuleCompensationFlags.Nonlinearity
+							| ModuleCompensationFlags.InternalDetectorTemperature;
 			var module1 = dev0.GetModule(channelType, resultValues1x == 1 ? SpectralRange.VIS_NIR : SpectralRange.VIS, false, 0);
 			var requiredCompensations1 = GetRequiredCompensations(channelType, 1);
 			// A general compensation file is looked for when any of the matrix-value flags is
@@ -219,7 +218,7 @@ internal class TcTaskCreateEquipmentControl : TcTaskRegistrar
 			}
 			// Directed stray light is only handled for the first module. The second module is only
 			// searched for a general compensation.
-			if ((int) requiredCompensations1 != 0 && (requiredCompensations1 & ModuleCompensationFlags.DirectedStraylightCompensation) != 0)
+			if ((int) requiredCompensations1 != 0 && (requiredCompensations1 & ModuleCompensationFlags.Matrix) != 0)
 			{
 				var pathForDirectedStraylight = GetPathForDirectedStraylight(moduleMaterialNoVis, module1.ModuleSerial);
 				if (pathForDirectedStraylight != null)
@@ -260,9 +259,9 @@ internal class TcTaskCreateEquipmentControl : TcTaskRegistrar
 		}
 		var dictGeneralCompensation = new Dictionary<ISpectralModule, string>(); //Modul -> Pfad
 		var dictDirectedStraylight = new Dictionary<ISpectralModule, string>(); //Modul -> Pfad
-		FillCompensationDictionaries(SpectralMeasurementChannelType.SampleMeasurement, dictGeneralCompensation, dictDirectedStraylight, dev, deviceMaterialNo, moduleMaterialNoVis, devSerial);
-		FillCompensationDictionaries(SpectralMeasurementChannelType.ReferenceMeasurement, dictGeneralCompensation, dictDirectedStraylight, dev, deviceMaterialNo, moduleMaterialNoVis, devSerial);
-		FillCompensationDictionaries(SpectralMeasurementChannelType.HDSampleMeasurement, dictGeneralCompensation, dictDirectedStraylight, dev, deviceMaterialNo, moduleMaterialNoVis, devSerial);
+		FillCompensationDictionaries(SpectralMeasurementChannelType.Sample, dictGeneralCompensation, dictDirectedStraylight, dev, deviceMaterialNo, moduleMaterialNoVis, devSerial);
+		FillCompensationDictionaries(SpectralMeasurementChannelType.Bypass, dictGeneralCompensation, dictDirectedStraylight, dev, deviceMaterialNo, moduleMaterialNoVis, devSerial);
+		FillCompensationDictionaries(SpectralMeasurementChannelType.Sample, dictGeneralCompensation, dictDirectedStraylight, dev, deviceMaterialNo, moduleMaterialNoVis, devSerial);
 		if (dictGeneralCompensation.Count == 0 && dictDirectedStraylight.Count == 0)
 			return true; // Nothing to be prepared
 		//De-Initialize, prepare things for next init
@@ -406,19 +405,19 @@ internal class TcTaskCreateEquipmentControl : TcTaskRegistrar
 		var smu = dev.MeasurementUnits.OfType<ISpectralMeasurementUnit>().FirstOrDefault();
 		try
 		{
-			if (!CheckCompensation(smu, SpectralMeasurementChannelType.SampleMeasurement, out var errorNormal, out var errorParamsNormal))
+			if (!CheckCompensation(smu, SpectralMeasurementChannelType.Sample, out var errorNormal, out var errorParamsNormal))
 			{
 				result = false;
 				error ??= errorNormal;
 				errorParameters ??= errorParamsNormal;
 			}
-			if (!CheckCompensation(smu, SpectralMeasurementChannelType.ReferenceMeasurement, out var errorReference, out var errorParamsReference))
+			if (!CheckCompensation(smu, SpectralMeasurementChannelType.Bypass, out var errorReference, out var errorParamsReference))
 			{
 				result = false;
 				error ??= errorReference;
 				errorParameters ??= errorParamsReference;
 			}
-			if (!CheckCompensation(smu, SpectralMeasurementChannelType.HDSampleMeasurement, out var errorHD, out var errorParamsHD))
+			if (!CheckCompensation(smu, SpectralMeasurementChannelType.Sample, out var errorHD, out var errorParamsHD))
 			{
 				result = false;
 				error ??= errorHD;

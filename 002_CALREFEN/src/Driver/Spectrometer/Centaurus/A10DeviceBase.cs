@@ -2181,7 +2181,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 var info = new SpectrumInformation(date);
                 var module1 = dcb.GetModule(indexModule);
 
-                SpectralSpectrumSource.InitBasicInfoMembers(info, date, module1.Name, null, SpectralMeasurementChannelType.ReflectionTransmission,
+                SpectralSpectrumSource.InitBasicInfoMembers(info, date, module1.Name, null, SpectralMeasurementChannelType.TransmissionReflectance,
                                         module1, new[] { lamp }, null, null);
 
                 var resultFile2 = WriteAspectFileToTempPath(waves, data2[0], average, integTimeMs, deviceSerial, moduleSerial,

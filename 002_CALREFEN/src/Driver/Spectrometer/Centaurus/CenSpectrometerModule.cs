@@ -664,9 +664,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             }
 
             // A stream is only used when all hold: read mode is Stream, the behaviour is
-            // MeasurementOnly, opto commands are supported, and the trigger is not Software. Any
+            // SampleMeasurementBehaviour, opto commands are supported, and the trigger is not Software. Any
             // other combination falls back to single measurements.
-            IsSingleMeasurement = ReadMode != ReadMode.Stream || OperationBehavior != SpectralOperationBehavior.MeasurementOnly || !SupportsGarmerioCommands || TriggerMode == TriggerMode.Software;
+            IsSingleMeasurement = ReadMode != ReadMode.Stream || OperationBehavior != SpectralOperationBehavior.SampleMeasurementBehaviour || !SupportsGarmerioCommands || TriggerMode == TriggerMode.Software;
 
             TransmitPara();
         }
@@ -1770,12 +1770,12 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                                 PointNumber = spec.MeasurementNumberOnPlate;
                                 break;
                             case 2:
-                                OperationBehavior = SpectralOperationBehavior.MeasurementOnly;
+                                OperationBehavior = SpectralOperationBehavior.SampleMeasurementBehaviour;
                                 PlateNumber = spec.PlateNumber;
                                 PointNumber = spec.MeasurementNumberOnPlate;
                                 break;
                             case 3:
-                                OperationBehavior = SpectralOperationBehavior.DarkMeasurement;
+                                OperationBehavior = SpectralOperationBehavior.DarkMeasurementBehaviour;
                                 PlateNumber = spec.PlateNumber;
                                 PointNumber = spec.MeasurementNumberOnPlate;
                                 break;
@@ -1785,18 +1785,18 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                                 PointNumber = spec.MeasurementNumberOnPlate;
                                 break;
                             case 5:
-                                OperationBehavior = SpectralOperationBehavior.MeasurementOnly;
+                                OperationBehavior = SpectralOperationBehavior.SampleMeasurementBehaviour;
                                 PlateNumber = spec.PlateNumber;
                                 PointNumber = spec.MeasurementNumberOnPlate;
                                 // Tags 5 and 6 are still sample measurements, but the plate flag
                                 // is added to StatusFlags.
-                                StatusFlags = SpectralStatusFlags.WarningPlateNotPresent;
+                                StatusFlags = SpectralStatusFlags.GapDetected;
                                 break;
                             case 6:
-                                OperationBehavior = SpectralOperationBehavior.MeasurementOnly;
+                                OperationBehavior = SpectralOperationBehavior.SampleMeasurementBehaviour;
                                 PlateNumber = spec.PlateNumber;
                                 PointNumber = spec.MeasurementNumberOnPlate;
-                                StatusFlags = SpectralStatusFlags.WarningPlateMovedInBetween;
+                                StatusFlags = SpectralStatusFlags.Unsafe_General;
                                 break;
                         }
                     }

@@ -191,7 +191,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             {
                 DefaultChannels = new Dictionary<CALREFEN.Common.Constants.SpectralOperationBehavior, uint>();
                 DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Light, 6);
-                DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Dark, 3);
+                DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.DarkMeasurementBehaviour, 3);
                 DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Carrier, 5);
             }
 
@@ -797,7 +797,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             {
                 DefaultChannels = new Dictionary<CALREFEN.Common.Constants.SpectralOperationBehavior, uint>();
                 DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Light, 6);
-                DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Dark, 3);
+                DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.DarkMeasurementBehaviour, 3);
                 DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.Carrier, 5);
             }
 

@@ -55,8 +55,8 @@ namespace CALREFEN.Driver.Spectrometer.Common
             _spectrumSources2Check.Clear();
             foreach (var d in allSpectrumSources.Where(x => !x.OperationBehaviourMapping.SpectrumSourceSettings.DontMeasure(operationBehavior)))
             {
-                if (d.SpectralType == SpectralMeasurementChannelType.EmissionStandard && _ignoreR) continue;
-                if (d.SpectralType == SpectralMeasurementChannelType.AbsorptionStandard && _ignoreT) continue;
+                if (d.SpectralType == SpectralMeasurementChannelType.Reflection && _ignoreR) continue;
+                if (d.SpectralType == SpectralMeasurementChannelType.Transmission && _ignoreT) continue;
                 if (d.SpectralType == SpectralMeasurementChannelType.Bypass && _ignoreBypass) continue;
 
                 var iSpectrumSourceActionCommand = d as ISpectrumSourceActionCommand;

@@ -406,22 +406,22 @@ public class SimSpectrometerModule :SpectralModuleBase, IModuleControlStatus, IS
 
       // Dark skips the level entirely; the simulator gets the dark flag and the old _currentLevel
       // remains unused.
-      _isDarkSimulated = OperationBehavior == SpectralOperationBehavior.Dark;
+      _isDarkSimulated = OperationBehavior == SpectralOperationBehavior.DarkMeasurementBehaviour;
       if (!_isDarkSimulated)
       {
         //simulated signal, depends on port
         _currentLevel = IsBypass ? SimulatedMaxLevel : SimulatedSampleLevel;
 
         //black, white and reference levels use their own simulation signal
-        if (OperationBehavior == SpectralOperationBehavior.Black)
+        if (OperationBehavior == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
         {
           _currentLevel = IsBypass ? SimulatedMaxLevel : SimulatedMinLevel;
         }
-        if (OperationBehavior == SpectralOperationBehavior.White)
+        if (OperationBehavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
         {
           _currentLevel = SimulatedMaxLevel;
         }
-        if (OperationBehavior == SpectralOperationBehavior.Reference)
+        if (OperationBehavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
         {
           _currentLevel = SimulatedMaxLevel;
         }
@@ -552,7 +552,7 @@ public class SimSpectrometerModule :SpectralModuleBase, IModuleControlStatus, IS
       // Jitter adds 0 to <5 mm before truncation to int.
       DistanceInMm = (int)(DistanceInMmForSimulatedValues + (IsConstantDistance ? 0 : (_random.NextDouble() * 5)));
       DigInCounter = Frame.GetDiginCounters();
-      StatusFlags = SpectralStatusFlags.AtPort;
+      StatusFlags = SpectralStatusFlags.None;
       WriteRawSpectrum();
       // Advances the end time by one stream interval so the next poll waits for the next cycle.
       if (TriggerMode == TriggerMode.Hardware || StreamCycleIntervalMs > 0)

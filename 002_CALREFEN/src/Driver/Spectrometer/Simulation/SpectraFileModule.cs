@@ -341,7 +341,7 @@ namespace CALREFEN.Driver.Spectrometer.Simulation
                     // Reflection modules under an enabled unit that reports reflection,
                     // transmission and multiple-reference results get minimum and maximum
                     // reference swapped when spectra are picked.
-                    _switchMinMaxForTb = parentSpectralMeasruementUnits.Any(smu => smu.IsEnabled && smu.SupportResultValuesFor(SpectralMeasurementChannelType.Reflection) > 0 && smu.SupportResultValuesFor(SpectralMeasurementChannelType.Transmission) > 0 && smu.SupportResultValuesFor(SpectralMeasurementChannelType.MultipleReference) > 0);
+                    _switchMinMaxForTb = parentSpectralMeasruementUnits.Any(smu => smu.IsEnabled && smu.SupportResultValuesFor(SpectralMeasurementChannelType.Reflection) > 0 && smu.SupportResultValuesFor(SpectralMeasurementChannelType.Transmission) > 0 && smu.SupportResultValuesFor(SpectralMeasurementChannelType.Bypass) > 0);
                 }
             }
 
@@ -381,15 +381,15 @@ namespace CALREFEN.Driver.Spectrometer.Simulation
             // Calculate spectral values
             SpectralSimulData spectraValues;
 
-            if (OperationBehavior == SpectralOperationBehavior.MinRef)
+            if (OperationBehavior == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
             {
                 spectraValues = _switchMinMaxForTb.GetValueOrDefault() ? _MaxRefSpectra : _MinRefSpectra;
             }
-            else if (OperationBehavior == SpectralOperationBehavior.MaxRef)
+            else if (OperationBehavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
             {
                 spectraValues = _switchMinMaxForTb.GetValueOrDefault() ? _MinRefSpectra : _MaxRefSpectra;
             }
-            else if (OperationBehavior == SpectralOperationBehavior.Dark)
+            else if (OperationBehavior == SpectralOperationBehavior.DarkMeasurementBehaviour)
             {
                 spectraValues = _DarkSpectra;
             }
@@ -423,7 +423,7 @@ namespace CALREFEN.Driver.Spectrometer.Simulation
             Debug.Assert(result.All(i => i >= AdcMin && AdcMax >= i));
 
             // Set meta values
-            StatusFlags = SpectralStatusFlags.EnergyMaximumOk; // 2^16, set status to "energy ok"
+            StatusFlags = SpectralStatusFlags.None; // 2^16, set status to "energy ok"
             // The added noise ranges over [0, 2) K above the configured temperature and is never
             // below it.
             Temperature = (float) (TemperatureInGradForSimulatedValues + (IsConstantTemperature ? 0 : _random.NextDouble() * 2)); // Random temperature in range of 2 K
@@ -461,7 +461,7 @@ namespace CALREFEN.Driver.Spectrometer.Simulation
             parentSrcs = parentSrcs.Where(x => x.IsParentDeviceEnabled()).ToList();
             if (parentSrcs.Count == 0) { return; }
 
-            var parentSupportMultipleReferenceSrcs = parentSrcs.Where(x => x.SpectralType == SpectralMeasurementChannelType.MultipleReference).ToList();
+            var parentSupportMultipleReferenceSrcs = parentSrcs.Where(x => x.SpectralType == SpectralMeasurementChannelType.Bypass).ToList();
             if (parentSupportMultipleReferenceSrcs.Count > 0)
             {
                 // One file module cannot serve two multiple-reference sources, because it holds
@@ -480,7 +480,7 @@ namespace CALREFEN.Driver.Spectrometer.Simulation
                 SpectralType = parentSupportMultipleReferenceSrcs[0].SpectralType;
             }
 
-            parentSupportMultipleReferenceSrcs = parentSrcs.Where(x => x.SpectralType != SpectralMeasurementChannelType.MultipleReference).ToList();
+            parentSupportMultipleReferenceSrcs = parentSrcs.Where(x => x.SpectralType != SpectralMeasurementChannelType.Bypass).ToList();
             if (parentSupportMultipleReferenceSrcs.Count > 0)
             {
                 // Likewise, at most one other source may share this module.

@@ -191,9 +191,9 @@ public class AutoCalculateIntegrationTimesDialogContentViewModel : ViewModelBase
         if (!_isSequentialDoubleBeam)
         {
             if (_deviceProperties.HasBypassRange1Source)
-                Displays.Items.Add(new(_deviceProperties.Range1Type ?? default, SpectralMeasurementChannelType.Reference));
+                Displays.Items.Add(new(_deviceProperties.Range1Type ?? default, SpectralMeasurementChannelType.Bypass));
             if (_deviceProperties.HasBypassRange2Source)
-                Displays.Items.Add(new(_deviceProperties.Range2Type ?? default, SpectralMeasurementChannelType.Reference));
+                Displays.Items.Add(new(_deviceProperties.Range2Type ?? default, SpectralMeasurementChannelType.Bypass));
         }
 
         // With a single channel the synchronized value would equal that channel's own time, so it

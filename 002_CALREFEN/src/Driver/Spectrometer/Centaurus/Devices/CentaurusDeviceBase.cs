@@ -148,17 +148,17 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                     multiplexerStandard.DefaultChannels = new Dictionary<CALREFEN.Common.Constants.SpectralOperationBehavior, uint>();
                     if (flags.HasA10)
                     {
-                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MeasuringBeam, 3);
-                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.ExternalReference, 1);
+                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, 3);
+                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, 1);
                         multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.InternalReferenceDynamic, 4);
-                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.InternalReferenceMax, 2);
+                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, 2);
                     }
                     else
                     {
-                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MeasuringBeam, 6);
-                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.ExternalReference, 3);
+                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, 6);
+                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, 3);
                         multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.InternalReferenceDynamic, 6);
-                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.InternalReferenceMax, 5);
+                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, 5);
                     }
 
                     // The A10 multiplexer may create the combined frame itself when no lamp
@@ -177,9 +177,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                         multiplexerStandard = DriverComposableFactory.CreateRevolverMultiplexer(connection, flags.HasOssMotor, flags.HasOssMotor ? 1u : 3);
                         ((IComposable)multiplexerStandard).GenericNameAppendix = flags.HasOssMotor ? " Reference D0" : " Reference D6";
                         multiplexerStandard.DefaultChannels = new Dictionary<CALREFEN.Common.Constants.SpectralOperationBehavior, uint>();
-                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MeasuringBeam, 2);
-                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.ExternalReference, 2);
-                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.InternalReferenceMax, 1);
+                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, 2);
+                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, 2);
+                        multiplexerStandard.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, 1);
                         muxFrame = multiplexerStandard.Frame as CenFrameBase;
                         multiplexerList.Add(multiplexerStandard);
 
@@ -187,9 +187,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
 
                         ((IComposable)multiplexerSpare).GenericNameAppendix = flags.HasOssMotor ? " Tilt mirror D0" : " Tilt mirror D5";
                         multiplexerSpare.DefaultChannels = new Dictionary<CALREFEN.Common.Constants.SpectralOperationBehavior, uint>();
-                        multiplexerSpare.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MeasuringBeam, 2);
-                        multiplexerSpare.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.ExternalReference, 1);
-                        multiplexerSpare.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.InternalReferenceMax, 2);
+                        multiplexerSpare.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, 2);
+                        multiplexerSpare.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, 1);
+                        multiplexerSpare.DefaultChannels.Add(CALREFEN.Common.Constants.SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, 2);
                         multiplexerSpare.MuxCanDark = true;
 
                         muxSpareFrame = multiplexerSpare.Frame as CenFrameBase; // no frame (=> need another one)
@@ -547,7 +547,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
 
             // The drift check relies on the internal maximum reference, so devices without it are
             // rejected before Init.
-            if (!unit.AvailableOperationBehavior.Contains(CALREFEN.Common.Constants.SpectralOperationBehavior.InternalReferenceMax))
+            if (!unit.AvailableOperationBehavior.Contains(CALREFEN.Common.Constants.SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern))
                 throw new ComposableException("Internal maximum reference not supported".Localize());
 
             // ignore device configuration on software side:
@@ -636,12 +636,12 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
 
                 // measure results (internal max reference):
                 unit.ClearReferences();
-                unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.InternalReferenceMax;
+                unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
                 unit.Read();
                 
                 // The external reference read follows the internal maximum read. SaveReferences
                 // then stores both to the bypass ReferenceData that is extracted below.
-                unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.ExternalReference;
+                unit.OperationBehaviour = CALREFEN.Common.Constants.SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
                 unit.Read();
 
                 unit.SaveReferences();

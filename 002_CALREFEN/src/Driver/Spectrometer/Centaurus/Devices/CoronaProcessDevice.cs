@@ -292,7 +292,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                 {
                     // Driving to Dark and running anti-solarization exercises the motor. The entry
                     // is marked OK unless this throws.
-                    mu.OperationBehaviour = SpectralOperationBehavior.Dark;
+                    mu.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                     mu.ApplyParameter();
 
                     mu.AntiSolarization();
@@ -390,7 +390,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
         {
             foreach (var ss in ch.SpectrumSources)
             {
-                bool isReferenceChannel = ss.SpectralType == SpectralMeasurementChannelType.Reference;
+                bool isReferenceChannel = ss.SpectralType == SpectralMeasurementChannelType.Bypass;
                 var opBehaviourMap = ss.OperationBehaviourMapping;
                 opBehaviourMap.Refresh(ss);
                 foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())
@@ -431,16 +431,16 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             uint iMatOnMux;
             switch (behaviour)
             {
-                case SpectralOperationBehavior.Dark:
+                case SpectralOperationBehavior.DarkMeasurementBehaviour:
                     iMatOnMux = (uint)(isBypass ? 1 : 2);
                     break;
-                case SpectralOperationBehavior.Min:
+                case SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour:
                     iMatOnMux = 2;
                     break;
-                case SpectralOperationBehavior.Reference:
+                case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern:
                     iMatOnMux = (uint)(isBypass ? 1 : 2);
                     break;
-                case SpectralOperationBehavior.Max:
+                case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour:
                     iMatOnMux = 2;
                     break;
                 default:
@@ -461,11 +461,11 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             uint iMatOnMux;
             switch (behaviour)
             {
-                case SpectralOperationBehavior.Dark:
+                case SpectralOperationBehavior.DarkMeasurementBehaviour:
                     iMatOnMux = (uint)(defaultLamp ? 4 : 3);
                     break;
-                case SpectralOperationBehavior.Min:
-                case SpectralOperationBehavior.Max:
+                case SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour:
+                case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour:
                 default:
                     iMatOnMux = (uint)(defaultLamp ? 2 : 1);
                     break;
@@ -588,7 +588,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                     dc.FindZeroIncrement(1);
                 }
                 mu.CheckProfileCompatibility = checkCompat;
-                dc.DriveToPosition(0, GetIndexForReference(SpectralOperationBehavior.Reference, true));
+                dc.DriveToPosition(0, GetIndexForReference(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, true));
                 uint iModule = GetModule(dc, SpectralRange.VIS);
                 uint iModuleNir = GetModule(dc, SpectralRange.NIR);
                 double integTimeMs = 20;
@@ -839,7 +839,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
             WarmupLamp(dc, indexLampWarmup, 5);
 
             //drive to bypass
-            dc.DriveToPosition(0, GetIndexForReference(SpectralOperationBehavior.Reference, true));
+            dc.DriveToPosition(0, GetIndexForReference(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, true));
 
             // On a simulated tilt mirror no scan runs. Fixed plausible values are returned, with
             // an empty result list and null section arrays. Callers must handle both.
@@ -1856,7 +1856,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                 var param = mu.GetUnitParameter() as SpectralUnitParameter;
                 // Average 10 applies to the white/black references. The average argument is not
                 // applied here.
-                param.OperationBehaviour = SpectralOperationBehavior.Default;
+                param.OperationBehaviour = SpectralOperationBehavior.SampleMeasurementBehaviour;
 
                 foreach (SpectrumSourceParameter mod in param.ModuleParameters)
                 {
@@ -1922,31 +1922,28 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                     string tmpPath = Path.GetTempPath();
                     string file = Path.Combine(tmpPath,
                         $"SN{deviceSerial}_Dark_{date:yyyyMMdd-HHmmss}.dat");
-                    smu.SaveReferenceAsMergedAspectFile(SpectralOperationBehavior.Dark, file, refss);
+                    smu.SaveReferenceAsMergedAspectFile(SpectralOperationBehavior.DarkMeasurementBehaviour, file, refss);
                     filesToZip.Add(file);
                     file = Path.Combine(tmpPath,
                         $"SN{deviceSerial}_ExternMax_{date:yyyyMMdd-HHmmss}.dat");
-                    smu.SaveReferenceAsMergedAspectFile(SpectralOperationBehavior.Max, file, refss);
+                    smu.SaveReferenceAsMergedAspectFile(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, file, refss);
                     filesToZip.Add(file);
                     file = Path.Combine(tmpPath,
                         $"SN{deviceSerial}_ExternMin_{date:yyyyMMdd-HHmmss}.dat");
-                    smu.SaveReferenceAsMergedAspectFile(SpectralOperationBehavior.Min, file, refss);
+                    smu.SaveReferenceAsMergedAspectFile(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, file, refss);
                     filesToZip.Add(file);
                 }
 
                 // Straylight compensation variants are requested and then masked out again with
                 // ~flag, so the distance spectra are taken without straylight correction.
-                ModuleCompensationFlags flag = ModuleCompensationFlags.StraylightCompensation | ModuleCompensationFlags.StraylightWithRef |
-                                               ModuleCompensationFlags.StraylightWithMaximum;
+                ModuleCompensationFlags flag = ModuleCompensationFlags.StraylightDiffuse | ModuleCompensationFlags.Matrix;
 
                 mu.RequestedCompensations =
-                    (ModuleCompensationFlags.DeadPixelLinearization | ModuleCompensationFlags.WavelengthInterpolation |
-                     ModuleCompensationFlags.MeasurementVerification | ModuleCompensationFlags.SignalLinearization |
-                     ModuleCompensationFlags.StoerlichtAutomatic | ModuleCompensationFlags.ExtendedAdvancedStraylight |
-                     ModuleCompensationFlags.StoerlichtUseCalib | ModuleCompensationFlags.ReferenceCorrection1 |
-                     ModuleCompensationFlags.FromReference | ModuleCompensationFlags.Renormalisation2to4Factor |
-                     ModuleCompensationFlags.StraylightCompensation | ModuleCompensationFlags.StraylightWithRef |
-                     ModuleCompensationFlags.StraylightWithMaximum) & ~flag;
+                    (ModuleCompensationFlags.RevisionPixelCompensated | ModuleCompensationFlags.WavelengthShift |
+                     ModuleCompensationFlags.MeasurementVerification | ModuleCompensationFlags.Nonlinearity |
+                     ModuleCompensationFlags.StraylightDiffuse | ModuleCompensationFlags.Matrix |
+                     ModuleCompensationFlags.AdditionalCorrection |
+                     ModuleCompensationFlags.Normalized) & ~flag;
                 mu.ResultMode = ModuleResultFlags.None;
 
                 double lastZ = 0;
@@ -1987,16 +1984,16 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                             // the measurement, so every position is referenced under the current
                             // conditions.
                             var spUnitParam = mu.GetUnitParameter() as SpectralUnitParameter;
-                            spUnitParam.OperationBehaviour = SpectralOperationBehavior.Reference;
+                            spUnitParam.OperationBehaviour = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
                             mu.SetUnitParameter(spUnitParam);
                             mu.Read().GetSpectralChannelDataArray();
                             spUnitParam = mu.GetUnitParameter() as SpectralUnitParameter;
-                            spUnitParam.OperationBehaviour = SpectralOperationBehavior.Dark;
+                            spUnitParam.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
                             mu.SetUnitParameter(spUnitParam);
                             mu.Read().GetSpectralChannelDataArray();
 
                             spUnitParam = mu.GetUnitParameter() as SpectralUnitParameter;
-                            spUnitParam.OperationBehaviour = SpectralOperationBehavior.Default;
+                            spUnitParam.OperationBehaviour = SpectralOperationBehavior.SampleMeasurementBehaviour;
                             mu.SetUnitParameter(spUnitParam);
 
                             spectr = mu.Read().GetSpectralChannelDataArray().First().Data;
@@ -2006,7 +2003,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                             {
                                 var title1 = string.Format("IncorrectMeasPos_Title{0}".Localize(), iPos);
                                 var msg = spectr.ExtendedInfo.GetReasonsFromSpectrumFlags().Localize();
-                                if ((spectr.ExtendedInfo.StatusFlags & (SpectralStatusFlags.CustomPreProcessingUpperWarningLimitExceeded | SpectralStatusFlags.CustomPreProcessingLowerBlackLimitExceeded)) != 0)
+                                if ((spectr.ExtendedInfo.StatusFlags & (SpectralStatusFlags.Unsafe_UpperWarnLimitViolation | SpectralStatusFlags.Unsafe_LowerWarnLimitViolation)) != 0)
                                     msg += "\n" + "CheckUpperWarningLimitRawSignal".Localize();
                                 SpectrometerDeviceBase.MsgBox(title1, msg, MessageDialogStyle.Ok | MessageDialogStyle.Error, 0, new[] { "Button_Ok".Localize() });
                                 return new ComposableActionResult(false, actionTitle, title1);
@@ -2562,8 +2559,8 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                 foreach (var val in listData)
                 {
                     var spec = new Spectrum(val.valuesCompensated, DistanceData.waves);
-                    var flags = val.extendedInfo.ExecutionStep | ModuleCompensationFlags.SpareLampDistanceCompensationV1 |
-                                ModuleCompensationFlags.SpareLampDistanceCompensationV2;
+                    var flags = val.extendedInfo.ExecutionStep | ModuleCompensationFlags.RfbCorrected |
+                                ModuleCompensationFlags.Distance;
                     md.InfoLong = flags.GetCompensationsDescription();
                     specs.Add(new MetaDataSpectrum(spec, md, val.distanceZ));
                 }

@@ -119,7 +119,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
 
             // The internal reference behaviour skips the black channel, since this model has no
             // swiveling black.
-            unit.BehaviourMappingSetDontMeasure(CALREFEN.Common.Constants.SpectralOperationBehavior.InternalReference, CALREFEN.Common.Constants.SpectralMeasurementChannelType.BlackChannel, true);
+            unit.BehaviourMappingSetDontMeasure(CALREFEN.Common.Constants.SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern, CALREFEN.Common.Constants.SpectralMeasurementChannelType.BlackChannel, true);
 
             unit.HasBlueLed = true;
             unit.Type = OfrType.Ofr104;

@@ -296,7 +296,7 @@ namespace CALREFEN.Driver.Spectrometer.Simulation.Devices
 
             //disable measurements in wavelength-calibration mode
             tripleBeamUnit.BehaviourMappingSetDontMeasure(CALREFEN.Common.Constants.SpectralOperationBehavior.WavelengthCalibration,
-                CALREFEN.Common.Constants.SpectralMeasurementChannelType.Unknown, true);
+                CALREFEN.Common.Constants.SpectralMeasurementChannelType.Unspecified, true);
         }
 
         /// <summary>
@@ -368,7 +368,7 @@ namespace CALREFEN.Driver.Spectrometer.Simulation.Devices
 
             //disable measurements in wavelength-calibration mode
             tripleBeamUnit.BehaviourMappingSetDontMeasure(CALREFEN.Common.Constants.SpectralOperationBehavior.WavelengthCalibration,
-                CALREFEN.Common.Constants.SpectralMeasurementChannelType.Unknown, true);
+                CALREFEN.Common.Constants.SpectralMeasurementChannelType.Unspecified, true);
         }
 
         /// <summary>

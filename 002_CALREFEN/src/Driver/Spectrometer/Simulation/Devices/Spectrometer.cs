@@ -82,8 +82,8 @@ namespace CALREFEN.Driver.Spectrometer.Simulation.Devices
                         // sample to channel 1. The tilt mirror multiplexer below sends dark to
                         // channel 1 and the others to channel 2.
                         mux.DefaultChannels = new Dictionary<SpectralOperationBehavior, uint>();
-                        mux.DefaultChannels.Add(SpectralOperationBehavior.Sample, 2);
-                        mux.DefaultChannels.Add(SpectralOperationBehavior.Dark, 2);
+                        mux.DefaultChannels.Add(SpectralOperationBehavior.SampleMeasurementBehaviour, 2);
+                        mux.DefaultChannels.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, 2);
                         mux.DefaultChannels.Add(SpectralOperationBehavior.NativeSample, 1);
                         muxs.Add(mux);
 
@@ -91,8 +91,8 @@ namespace CALREFEN.Driver.Spectrometer.Simulation.Devices
                         ((IComposable)tiltMuxm).GenericNameAppendix = " Tilt mirror D5";
                         tiltMuxm.SlotIndex = 3;
                         tiltMuxm.DefaultChannels = new Dictionary<SpectralOperationBehavior, uint>();
-                        tiltMuxm.DefaultChannels.Add(SpectralOperationBehavior.Sample, 2);
-                        tiltMuxm.DefaultChannels.Add(SpectralOperationBehavior.Dark, 1);
+                        tiltMuxm.DefaultChannels.Add(SpectralOperationBehavior.SampleMeasurementBehaviour, 2);
+                        tiltMuxm.DefaultChannels.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, 1);
                         tiltMuxm.DefaultChannels.Add(SpectralOperationBehavior.NativeSample, 2);
                         muxs.Add(tiltMuxm);
                     }
