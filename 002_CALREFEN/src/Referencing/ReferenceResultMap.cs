@@ -152,16 +152,16 @@ namespace CALREFEN.Referencing
 
 		/// <summary>
 		/// Switchable measuring beam: ExternalMax sets the integration time with a single shot and
-		/// takes the inline pseudo-reference. Internal repeats the inline shot on the Sample
+		/// takes the inline pseudo-reference. Internal repeats the inline shot on the Reflection
 		/// channel. There is no ExternalMin.
 		/// </summary>
 		private static ReferenceResultMap BuildSingleBeamReflectionWithSwitchableMeasuringBeamResultMap(ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			List<ModuleIdentifier> integrationTimeReferenceModulesSingleShot = new List<ModuleIdentifier>();
-			integrationTimeReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
+			integrationTimeReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 
 			List<ModuleIdentifier> pseudoReferenceModulesSingleShot = new List<ModuleIdentifier>();
-			pseudoReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			pseudoReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMaxResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMax);
 			externalMaxResultMap.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, integrationTimeReferenceModulesSingleShot);
@@ -189,18 +189,18 @@ namespace CALREFEN.Referencing
 
 		/// <summary>
 		/// Non-switchable measuring beam: ExternalMax only sets the integration time. The inline
-		/// shot moves to ExternalMin, and Internal uses the same Sample inline modules.
+		/// shot moves to ExternalMin, and Internal uses the same Reflection inline modules.
 		/// </summary>
 		private static ReferenceResultMap BuildSingleBeamReflectionWithNonSwitchableMeasuringBeamResultMap(ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			List<ModuleIdentifier> integrationTimeReferenceModulesSingleShot = new List<ModuleIdentifier>();
-			integrationTimeReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
+			integrationTimeReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMaxResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMax);
 			externalMaxResultMap.Add(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, integrationTimeReferenceModulesSingleShot);
 
 			List<ModuleIdentifier> pseudoReferenceModulesSingleShot = new List<ModuleIdentifier>();
-			pseudoReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			pseudoReferenceModulesSingleShot.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMinResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMin);
 			// In the non-switchable variant the inline pseudo-reference is taken under ExternalMin
@@ -224,8 +224,8 @@ namespace CALREFEN.Referencing
 		}
 
 		/// <summary>
-		/// Sequential double-beam transmission: the Reference channel runs in chopper mode next to
-		/// SingleBeam single and inline shots. Internal repeats the chopper shot and the inline
+		/// Sequential double-beam transmission: the Bypass channel runs in chopper mode next to
+		/// Transmission single and inline shots. Internal repeats the chopper shot and the inline
 		/// shot on both channels.
 		/// </summary>
 		private static ReferenceResultMap BuildSequentialDoubleBeamTransmissionResultMap(ISpectralMeasurementUnit spectralMeasurementUnit)
@@ -270,7 +270,7 @@ namespace CALREFEN.Referencing
 		}
 
 		/// <summary>
-		/// Sequential double-beam reflection: like the transmission variant but on the Sample
+		/// Sequential double-beam reflection: like the transmission variant but on the Reflection
 		/// channel. It adds an ExternalMin plan whose inclusion depends on the normalisation
 		/// setting.
 		/// </summary>
@@ -280,10 +280,10 @@ namespace CALREFEN.Referencing
 			referenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern));
 
 			List<ModuleIdentifier> integrationTimeReferenceModulesSample = new List<ModuleIdentifier>();
-			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
+			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 
 			List<ModuleIdentifier> pseudoReferenceModulesSample = new List<ModuleIdentifier>();
-			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.DarkMeasurementBehaviour));
 			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMaxInlineResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMax);
@@ -292,18 +292,18 @@ namespace CALREFEN.Referencing
 			externalMaxInlineResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, new BehaviorModuleAssignment(pseudoReferenceModulesSample, !MeasureDarkOnExternalMax(spectralMeasurementUnit), false));
 			if (HasAdditionDarkMeasurementForSampleParameters(spectralMeasurementUnit))
 			{
-				// The additional dark here uses only the Sample inline modules, built afresh, and
-				// not the Sample plus Reference list used for the inline shot above.
-				externalMaxInlineResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour), !MeasureDarkOnExternalMax(spectralMeasurementUnit), true);
+				// The additional dark here uses only the Reflection inline modules, built afresh, and
+				// not the Reflection plus Bypass list used for the inline shot above.
+				externalMaxInlineResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.DarkMeasurementBehaviour), !MeasureDarkOnExternalMax(spectralMeasurementUnit), true);
 			}
 
 			List<ModuleIdentifier> integrationTimeReferenceModulesChopper = new List<ModuleIdentifier>();
 			integrationTimeReferenceModulesChopper.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern));
 
 			List<ModuleIdentifier> pseudoReferenceModulesReference = new List<ModuleIdentifier>();
-			// The minimum shot in this plan uses the Sample channel only. The Reference channel
+			// The minimum shot in this plan uses the Reflection channel only. The Bypass channel
 			// takes part through the chopper and inline entries below.
-			pseudoReferenceModulesReference.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour));
+			pseudoReferenceModulesReference.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMinChopperResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMin);
 			externalMinChopperResultMap.Add(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour, pseudoReferenceModulesReference);
@@ -311,16 +311,16 @@ namespace CALREFEN.Referencing
 			externalMinChopperResultMap.Add(SpectralOperationBehavior.DarkMeasurementBehaviour, new BehaviorModuleAssignment(pseudoReferenceModulesSample, !MeasureDarkOnExternalMin(spectralMeasurementUnit), false));
 			if (HasAdditionDarkMeasurementForSampleParameters(spectralMeasurementUnit))
 			{
-				// As for ExternalMax, the additional dark covers Sample inline modules only, not
-				// the Reference ones.
-				externalMinChopperResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour), !MeasureDarkOnExternalMin(spectralMeasurementUnit), true);
+				// As for ExternalMax, the additional dark covers Reflection inline modules only, not
+				// the Bypass ones.
+				externalMinChopperResultMap.AdditionalDarkMeasurementsForSampleMeasurementParameters = new BehaviorModuleAssignment(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.DarkMeasurementBehaviour), !MeasureDarkOnExternalMin(spectralMeasurementUnit), true);
 			}
 
 			List<ModuleIdentifier> referenceModulesChopper = new List<ModuleIdentifier>();
 			referenceModulesChopper.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern));
 
 			List<ModuleIdentifier> pseudoReferenceModulesSample1 = new List<ModuleIdentifier>();
-			pseudoReferenceModulesSample1.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			pseudoReferenceModulesSample1.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.DarkMeasurementBehaviour));
 			pseudoReferenceModulesSample1.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap internalResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.Internal);
@@ -341,17 +341,17 @@ namespace CALREFEN.Referencing
 		}
 
 		/// <summary>
-		/// Triple beam: Sample and Reference set the integration time on ExternalMax. ExternalMin
+		/// Triple beam: Reflection and Bypass set the integration time on ExternalMax. ExternalMin
 		/// and Internal cover all three channels inline.
 		/// </summary>
 		private static ReferenceResultMap BuildTripleBeamResultMap(ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			List<ModuleIdentifier> integrationTimeReferenceModulesSample = new List<ModuleIdentifier>();
-			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
+			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 
 			List<ModuleIdentifier> pseudoReferenceModulesSample = new List<ModuleIdentifier>();
-			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.DarkMeasurementBehaviour));
 			pseudoReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMaxInlineResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMax);
@@ -363,14 +363,14 @@ namespace CALREFEN.Referencing
 			}
 
 			List<ModuleIdentifier> minimumReferenceModules = new List<ModuleIdentifier>();
-			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour));
-			// The SingleBeam channel is included with MaximumReferenceMeasurementBehaviour here, while
-			// Sample and Reference use MinimumReferenceMeasurementBehaviour.
+			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour));
+			// The Transmission channel is included with MaximumReferenceMeasurementBehaviour here, while
+			// Reflection and Bypass use MinimumReferenceMeasurementBehaviour.
 			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Transmission, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour));
 
 			List<ModuleIdentifier> pseudoReferenceModulesMinimum = new List<ModuleIdentifier>();
-			pseudoReferenceModulesMinimum.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			pseudoReferenceModulesMinimum.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.DarkMeasurementBehaviour));
 			pseudoReferenceModulesMinimum.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Transmission, SpectralOperationBehavior.DarkMeasurementBehaviour));
 			pseudoReferenceModulesMinimum.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
@@ -385,7 +385,7 @@ namespace CALREFEN.Referencing
 			}
 
 			List<ModuleIdentifier> integrationTimeInlineReferenceModules = new List<ModuleIdentifier>();
-			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.DarkMeasurementBehaviour));
 			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Transmission, SpectralOperationBehavior.DarkMeasurementBehaviour));
 			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
@@ -485,17 +485,17 @@ namespace CALREFEN.Referencing
 		}
 
 		/// <summary>
-		/// Double-beam reflection: Sample and Reference take part in every shot. ExternalMin is
+		/// Double-beam reflection: Reflection and Bypass take part in every shot. ExternalMin is
 		/// added only when the unit uses the minimum reference for normalisation.
 		/// </summary>
 		private static ReferenceResultMap BuildDoubleBeamReflectionResultMap(ISpectralMeasurementUnit spectralMeasurementUnit)
 		{
 			List<ModuleIdentifier> integrationTimeReferenceModulesSample = new List<ModuleIdentifier>();
-			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
+			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 			integrationTimeReferenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour));
 
 			List<ModuleIdentifier> referenceModulesSample = new List<ModuleIdentifier>();
-			referenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			referenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.DarkMeasurementBehaviour));
 			referenceModulesSample.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMaxInlineResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMax);
@@ -507,11 +507,11 @@ namespace CALREFEN.Referencing
 			}
 
 			List<ModuleIdentifier> minimumReferenceModules = new List<ModuleIdentifier>();
-			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour));
+			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour));
 			minimumReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour));
 
 			List<ModuleIdentifier> referenceModulesReference = new List<ModuleIdentifier>();
-			referenceModulesReference.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			referenceModulesReference.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.DarkMeasurementBehaviour));
 			referenceModulesReference.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap externalMinInlineResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMin);
@@ -525,7 +525,7 @@ namespace CALREFEN.Referencing
 			}
 
 			List<ModuleIdentifier> integrationTimeInlineReferenceModules = new List<ModuleIdentifier>();
-			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Sample, SpectralOperationBehavior.DarkMeasurementBehaviour));
+			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Reflection, SpectralOperationBehavior.DarkMeasurementBehaviour));
 			integrationTimeInlineReferenceModules.AddRange(BuildModuleIdentifiers(spectralMeasurementUnit.SpectrumSources, SpectralMeasurementChannelType.Bypass, SpectralOperationBehavior.DarkMeasurementBehaviour));
 
 			SpectralOperationResultMap internalResultMap = new SpectralOperationResultMap(ReferenceMeasurementType.Internal);

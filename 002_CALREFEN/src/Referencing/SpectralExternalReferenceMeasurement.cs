@@ -229,7 +229,7 @@ namespace CALREFEN.Referencing
         {
             if ( SpectralMeasurementUnit.IsTripleBeam())
             {
-                return new[] {SpectralMeasurementChannelType.Excitation};
+                return new[] {SpectralMeasurementChannelType.Transmission};
             }
 
             if ((SpectralMeasurementUnit.IsSequentialDoubleBeamReflection() || SpectralMeasurementUnit.IsSequentialDoubleBeamReflection()))
@@ -451,7 +451,7 @@ namespace CALREFEN.Referencing
             integrationTimeChanged = false;
 
             // Only triple-beam units adjust exposure on the minimum reference, and only for the
-            // excitation channel.
+            // transmission channel (its maximum is measured there).
             if (!SpectralMeasurementUnit.IsTripleBeam())
             {
                 return;
@@ -471,12 +471,12 @@ namespace CALREFEN.Referencing
                 (SpectralMeasurementUnit.ReferenceVerification.WarningMaxSignalLevelPercent - SpectralMeasurementUnit.ReferenceVerification.WarningMinSignalLevelPercent) / 200d;
 
             Logger.Information(GetLoggingCatecory(),
-                               string.Format("Adjusting integration time on external minimum reference for {0} ({1})...", SpectralMeasurementUnit.Name, SpectralMeasurementChannelType.Excitation));
+                               string.Format("Adjusting integration time on external minimum reference for {0} ({1})...", SpectralMeasurementUnit.Name, SpectralMeasurementChannelType.Transmission));
 
             bool resetDevice = false;
             try
             {
-                SpectralMeasurementUnit.DetermineIntegrationTime(SpectralMeasurementChannelType.Excitation, maximumTreshold, deviation, -1,
+                SpectralMeasurementUnit.DetermineIntegrationTime(SpectralMeasurementChannelType.Transmission, maximumTreshold, deviation, -1,
                     ApplicationSettings.IsDebug() ? Int32.MaxValue : 20, out integrationTimeChanged, resetDevice);
             }
             catch (DataServiceException e)
@@ -487,7 +487,7 @@ namespace CALREFEN.Referencing
                 // catch and is recorded there.
                 ResetDevice();
 
-                SpectralMeasurementUnit.DetermineIntegrationTime(SpectralMeasurementChannelType.Excitation, maximumTreshold,
+                SpectralMeasurementUnit.DetermineIntegrationTime(SpectralMeasurementChannelType.Transmission, maximumTreshold,
                     deviation, -1, ApplicationSettings.IsDebug() ? Int32.MaxValue : 20, out integrationTimeChanged, resetDevice);
                 Logger.Warning(GetLoggingCatecory(),
                     "The device was successfully resetted during reference measurement!");

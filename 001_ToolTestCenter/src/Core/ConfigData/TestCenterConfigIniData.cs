@@ -378,7 +378,7 @@ namespace Tool.TestCenter.Core.ConfigData
             {
                 SpectralMeasurementChannelType.Transmission => KeyModuleSerialNumberT,
                 SpectralMeasurementChannelType.Reflection => KeyModuleSerialNumberR,
-                SpectralMeasurementChannelType.Backscatter => KeyModuleSerialNumberB,
+                SpectralMeasurementChannelType.Bypass => KeyModuleSerialNumberB,
                 _ => null
             };
 

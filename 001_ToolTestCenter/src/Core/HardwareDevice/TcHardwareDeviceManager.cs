@@ -384,7 +384,7 @@ public partial class TcHardwareDeviceManager
         // type.
         if (deviceSerial == tcTestManager.HwDeviceSerialNumberSimulated)
         {
-            var type = SpectralMeasurementChannelType.Sample;
+            var type = SpectralMeasurementChannelType.Reflection;
             SetModuleSerial(dev, tcTestManager.GetHwModuleSerialNumberSimulated(deviceSerial, type), type);
             type = SpectralMeasurementChannelType.Bypass;
             SetModuleSerial(dev, tcTestManager.GetHwModuleSerialNumberSimulated(deviceSerial, type), type);
@@ -1236,7 +1236,7 @@ public partial class TcHardwareDeviceManager
                     if (!string.IsNullOrEmpty(resultFolder) && Directory.Exists(resultFolder))
                     {
                         var refsPerSs = smu.GetReferencesAsSpectra();
-                        var indicesSsS = GetSsIndices(smu, SpectralMeasurementChannelType.Sample);
+                        var indicesSsS = GetSsIndices(smu, SpectralMeasurementChannelType.Reflection);
                         var indicesSsR = GetSsIndices(smu, SpectralMeasurementChannelType.Bypass);
                         var indicesSsT = GetSsIndices(smu, SpectralMeasurementChannelType.Transmission);
                         double[] wavelengths = smu.WavelengthArray;

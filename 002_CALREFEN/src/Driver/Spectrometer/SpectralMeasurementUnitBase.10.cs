@@ -288,7 +288,7 @@ namespace CALREFEN.Driver.Spectrometer
                     return _reflectionResultChannel.Name;
                 case SpectralMeasurementChannelType.Transmission:
                     return _transmissionResultChannel.Name;
-                case SpectralMeasurementChannelType.Sample:
+                case SpectralMeasurementChannelType.Bypass:
                     return Name + " Bypass";
                 default:
                     return Name;
@@ -487,15 +487,15 @@ namespace CALREFEN.Driver.Spectrometer
                 SwivelBlackIn(false, false);
                 SwivelWhiteIn(true, false);
             }
-            else if (OperationBehaviour == SpectralOperationBehavior.Rfb)
+            else if (OperationBehaviour == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
             {
-                // feedback
+                // feedback (minimum reference) - Black is in
                 SwivelWhiteIn(false, false);
                 SwivelBlackIn(true, false);
             }
             else
             {
-                // black or sample is user friendly
+                // dark or sample is user friendly
                 // Blacklamp out; Whitereference out
                 SwivelBlackIn(false, false);
                 SwivelWhiteIn(false, false);
@@ -858,7 +858,8 @@ namespace CALREFEN.Driver.Spectrometer
         private SpectralOperationBehavior DetermineOperationBehavior(SpectralMeasurementChannelType spectralType, bool oldRequiresInternalMaximumReference)
         {
             // Sample is the default; units with both transmission and reflection use the reference
-            // behaviour except for transmission on simulated or file modules.
+            // behaviour except for transmission on simulated or file modules, which read their
+            // transmission maximum under the (switched) minimum reference.
             SpectralOperationBehavior rv = SpectralOperationBehavior.SampleMeasurementBehaviour;
             if (SupportResultValuesFor(SpectralMeasurementChannelType.Transmission) > 0 && SupportResultValuesFor(SpectralMeasurementChannelType.Reflection) > 0)
             {
@@ -868,10 +869,10 @@ namespace CALREFEN.Driver.Spectrometer
                 }
                 else if (spectralType == SpectralMeasurementChannelType.Transmission)
                 {
-                    ISpectrumSource ss = GetSpectrumSource(spectralType, SpectralRange.All);
+                    ISpectrumSource ss = GetSpectrumSource(spectralType, SpectralRange.UNKNOWN);
                     if ((ss.Module is SimSpectrometerModule && !(this is IOfrA10)) || ss.Module is SpectraFileModule)
                     {
-                        rv = SpectralOperationBehavior.Rfb;
+                        rv = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
                     }
                 }
                 else

@@ -104,7 +104,7 @@ namespace CALREFEN.Driver.Spectrometer
         source.ParentComponents.Clear();
         source.RemoveLink(slSource);
         source.AddLink(tlSource, false);
-        source.SpectralType = SpectralMeasurementChannelType.Sample; //All Spectrumsources are measurement
+        source.SpectralType = SpectralMeasurementChannelType.Transmission; //All Spectrumsources measure transmission
         SimSpectrometerModule simModule = source.Module as SimSpectrometerModule;
         if (simModule != null)
         {

@@ -135,7 +135,7 @@ namespace TestCenter.Workflow.FunctionalTests
 
                     // Check if we have a valid internal reference measurement
                     var sampleSourceIndex = manureUnit.SpectrumSources.IndexOf(manureUnit.GetSpectrumSource(
-                        SpectralMeasurementChannelType.Sample,
+                        SpectralMeasurementChannelType.Reflection,
                         SpectralRange.VIS_NIR, false));
 
                     // It stays 0.0 when the unit has no SpectralUnitParameter, and the
