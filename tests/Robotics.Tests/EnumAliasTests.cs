@@ -22,7 +22,9 @@ namespace Robotics.Tests
 	{
 		/// <summary>
 		/// The simulated single beam unit referenced internally (dark), then externally (maximum)
-		/// with the reference averages set to <paramref name="externalAverage"/>.
+		/// with the reference averages set to <paramref name="externalAverage"/>. Without the exposure
+		/// search the maximum is shot at the simulation's short default time, so the signal bands
+		/// are opened down to it.
 		/// </summary>
 		private static SpectralMeasurementUnitBase ReferenceExternally(uint internalAverage, uint externalAverage, out CalrefenReferencingService service)
 		{
@@ -31,6 +33,9 @@ namespace Robotics.Tests
 			var unit = (SpectralMeasurementUnitBase)device.MeasurementUnits.First();
 			unit.AutomaticExternalReferenceMeasurement = false;
 			unit.DetermineIntegrationTimeOnExternalReference = false;
+			unit.ErrorMinSignalLevelPercent = 0;
+			unit.WarningMinSignalLevelPercent = 0;
+			unit.CriticalNettoSignalAtMaxLevelPercent = 0;
 			unit.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior.Never;
 			service = new CalrefenReferencingService("Referencing", new IMeasurementUnit[] { unit });
 			service.Init();

@@ -7,6 +7,7 @@ using CALREFEN.Common.Extensions;
 using CALREFEN.Driver;
 using CALREFEN.Driver.Constants;
 using CALREFEN.Driver.Spectrometer;
+using CALREFEN.Driver.Spectrometer.Simulation;
 using CALREFEN.Driver.Spectrometer.Simulation.Devices;
 using CALREFEN.IO.INI;
 using CALREFEN.Math.Calculation;
@@ -89,13 +90,11 @@ namespace Robotics.Tests
 
 		/// <summary>
 		/// TestCenter's field-service job TC-GEN.03 (001 TcTaskReferenceMeasurement.ExecuteOperations,
-		/// lines 80-125) configures each unit, then runs the external reference through the service
-		/// TcHardwareDeviceManager hands out. The task needs its WPF-bound workflow controller, so its
-		/// lines are repeated here. The job also enables the exposure search, whose dark compensated
-		/// readings (SpectralMeasurementUnitBase.DetermineIntegrationTime) find no dark at their trial
-		/// integration times on the simulated unit, so it is left off here. The maximum is shot before
-		/// the dark: the unit must hold a dark, as a device's stored references give it; here the
-		/// internal reference (the dark) measures it.
+		/// lines 80-125) configures each unit, exposure search included, then runs the external
+		/// reference through the service TcHardwareDeviceManager hands out. The task needs its
+		/// WPF-bound workflow controller, so its lines are repeated here. A white standard is in the
+		/// beam (the simulated modules see 100 % on the sample). The search moves the reference times,
+		/// so a dark is taken at them before the maximum; the job's dark setting adds one after it.
 		/// </summary>
 		[Fact]
 		public void ExternalReference_AsTheTestCenterReferenceJobRunsIt_IsUsedWithTheMaximumAndTheDark()
@@ -105,36 +104,40 @@ namespace Robotics.Tests
 			var unit = (SpectralMeasurementUnitBase)device.MeasurementUnits.First();
 			Assert.True(unit.Init());
 			unit.AutomaticExternalReferenceMeasurement = false;
-			unit.DetermineIntegrationTimeOnExternalReference = false;
+			unit.DetermineIntegrationTimeOnExternalReference = true;
 			unit.SpectrumSources.ForEach(ss => ss.ReferenceMeasurementAverage = 10);
 			unit.IgnoresMinimumReferenceForNormalization = false;
 			unit.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior.AlwaysAndUpdateStoredExternalReferences;
 			unit.MaxRefreshTimeInSecondsForExternalReference = 0;
 			unit.DefermentPeriodForExternalReference = 120;
+			foreach (var module in device.GetAllChildComponents().OfType<SimSpectrometerModule>())
+				module.SimulatedSampleLevel = 100;
+			var timesBefore = unit.ReferenceMeasurementModuleIntegrationTimesMs.ToArray();
 			var service = Tool.TestCenter.Core.HardwareDevice.TcHardwareDeviceManager.GetReferencingService(null, device.MeasurementUnits, out _);
 			Assert.True(service.Init());
-			service.InternalReference(unit.Name, ReferencingServiceExecutionContextFlags.Normal);
 
 			var flags = ReferencingServiceExecutionContextFlags.LightSourceControllerAndSpectrometerStorageEnabled | ReferencingServiceExecutionContextFlags.ExternalReferenceExecution;
 			var result = service.ExternalReference(new[] { unit.Name }, flags).OfType<SpectralReferenceMeasurementResult>().Single();
 
 			Assert.True(result.Used, result.ExceptionMessage);
 			Assert.Equal(ReferenceStatusFlags.None, result.StatusFlags);
-			// The job's dark setting makes the dark a step of the external maximum reference.
-			Assert.Equal(new[] { SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, SpectralOperationBehavior.DarkMeasurementBehaviour },
+			Assert.NotEqual(timesBefore, unit.ReferenceMeasurementModuleIntegrationTimesMs);
+			Assert.Equal(new[] { SpectralOperationBehavior.DarkMeasurementBehaviour, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, SpectralOperationBehavior.DarkMeasurementBehaviour },
 				result.Results.OfType<ISpectrumResult>().Select(r => r.Value.ExtendedInfo.OperationBehaviour));
 		}
 
 		/// <summary>
-		/// On a unit that holds no dark yet, the external reference is not taken: its maximum
-		/// reference asks for dark subtraction before the dark step of the plan has run.
+		/// On a unit that holds no dark yet, the external reference without the exposure search is
+		/// not taken: its maximum reference asks for dark subtraction before the dark step of the
+		/// plan has run.
 		/// </summary>
 		[Fact]
 		public void ExternalReference_OnAUnitWithoutADark_IsNotUsed()
 		{
 			var device = SimCoronaVisNirSingleBeamDevice.CreateInstance();
 			device.Init();
-			var unit = device.MeasurementUnits.OfType<ISpectralMeasurementUnit>().First();
+			var unit = device.MeasurementUnits.OfType<SpectralMeasurementUnitBase>().First();
+			unit.DetermineIntegrationTimeOnExternalReference = false;
 			var service = new CalrefenReferencingService("Referencing", new IMeasurementUnit[] { unit });
 			service.Init();
 

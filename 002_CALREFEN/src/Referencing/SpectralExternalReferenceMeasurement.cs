@@ -102,9 +102,9 @@ namespace CALREFEN.Referencing
                 // Null means no channel type is ignored.
                 var channelTypesToIgnore = GetChannelTypesToIgnoreForSampleMeasurementTimeDeterminationForExternamMaximumReference();
 
+                bool integrationTimeChanged = false;
                 if (IsAutomaticIntegrationDeterminationOnExternalReferenceEnabled)
                 {
-                    bool integrationTimeChanged;
                     try
                     {
                         AdaptIntegrationTimesOnExternalMaximumReference(contextFlags, cancellationToken, out integrationTimeChanged,
@@ -125,6 +125,14 @@ namespace CALREFEN.Referencing
                     }
                 }
 
+                // The new reference times drop the stored dark, so one is taken at them before the
+                // maximum is shot.
+                if (integrationTimeChanged)
+                {
+                    MeasureSpectralOperationBehaviorsInResultMap(ReferenceMeasurementType.ExternalMax, null, cancellationToken, contextFlags,
+                        new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMax) { [SpectralOperationBehavior.DarkMeasurementBehaviour] = ReferenceResultMap[ReferenceMeasurementType.ExternalMax].GetAllModuleIdentifiers().ToList() });
+                }
+
                 // This uses the times adapted above, so adaptation must come first.
                 MeasureSpectralOperationBehaviorsInResultMap(ReferenceMeasurementType.ExternalMax, null, cancellationToken, contextFlags);
 
@@ -133,9 +141,9 @@ namespace CALREFEN.Referencing
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // Sample times are derived after the reference data exists. They are set with
-                // behaviour None so that the unit holds sample parameters, not reference ones.
+                // the sample behaviour so that the unit holds sample parameters, not reference ones.
                 var sampleModuleIntegrationTimes = DetermineIntegrationTimesForSampleMeasurement(channelTypesToIgnore);
-                sampleModuleIntegrationTimes.OperationBehaviour = SpectralOperationBehavior.UnknownBehaviour;
+                sampleModuleIntegrationTimes.OperationBehaviour = SpectralOperationBehavior.SampleMeasurementBehaviour;
                 SpectralMeasurementUnit.SetUnitParameter(sampleModuleIntegrationTimes);
 
                 // Single-beam reflection units with a fixed beam skip the extra dark, as do units
@@ -304,7 +312,7 @@ namespace CALREFEN.Referencing
                 cancellationToken.ThrowIfCancellationRequested();
 
                 var sampleModuleIntegrationTimes = DetermineIntegrationTimesForSampleMeasurement();
-                sampleModuleIntegrationTimes.OperationBehaviour = SpectralOperationBehavior.UnknownBehaviour;
+                sampleModuleIntegrationTimes.OperationBehaviour = SpectralOperationBehavior.SampleMeasurementBehaviour;
                 SpectralMeasurementUnit.SetUnitParameter(sampleModuleIntegrationTimes);
 
                 var missingReferencesBehaviors = new List<SpectralOperationBehavior>();

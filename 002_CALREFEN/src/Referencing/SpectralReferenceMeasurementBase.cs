@@ -970,22 +970,30 @@ namespace CALREFEN.Referencing
 				// failure propagates to the caller.
 				if (this.SpectralMeasurementUnit.OperationBehaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
 				{
+					bool bypassTimesChanged;
 					try
 					{
-						AdaptIntegrationTimesForSequentialDoubleBeam(referenceMeasurementType, contextFlags);
+						bypassTimesChanged = AdaptIntegrationTimesForSequentialDoubleBeam(referenceMeasurementType, contextFlags);
 					}
 					catch (DataServiceException dex)
 					{
 						Logger.Error(GetLoggingCatecory(),
 							$"There was an error during integration time determination, the device will be resetted: {dex.GetWellFormatedExceptionTree()}");
 						ResetDevice();
-						AdaptIntegrationTimesForSequentialDoubleBeam(referenceMeasurementType, contextFlags);
+						bypassTimesChanged = AdaptIntegrationTimesForSequentialDoubleBeam(referenceMeasurementType, contextFlags);
 						Logger.Warning(GetLoggingCatecory(),
 							"The device was successfully resetted during reference measurement!");
 					}
 					// The parameters are re-read because determining the integration times changed
 					// them on the unit.
 					unitParameter = ((IMeasurementUnit) this.SpectralMeasurementUnit).GetUnitParameter().ToSpectralUnitParameter();
+					// The new bypass times drop the stored dark, so one is taken at them before the
+					// shot, as on the external maximum.
+					if (bypassTimesChanged)
+					{
+						MeasureSpectralOperationBehaviorsInResultMap(referenceMeasurementType, null, cancellationToken, contextFlags,
+							new SpectralOperationResultMap(referenceMeasurementType) { [SpectralOperationBehavior.DarkMeasurementBehaviour] = resultsForCurrentMeasurement.GetAllModuleIdentifiers().ToList() });
+					}
 				}
 
 				else if (referenceMeasurementType == ReferenceMeasurementType.Internal)
@@ -1098,7 +1106,7 @@ namespace CALREFEN.Referencing
 			return this.SpectralMeasurementUnit.ReadWithRetries(true, out wasReinitialized);
 		}
 
-		protected void AdaptIntegrationTimesForSequentialDoubleBeam(
+		protected bool AdaptIntegrationTimesForSequentialDoubleBeam(
 			ReferenceMeasurementType referenceMeasurementType,
 			ReferencingServiceExecutionContextFlags contextFlags)
 		{
@@ -1145,7 +1153,7 @@ namespace CALREFEN.Referencing
 					// sample-measurement check returned true.
 					if (!isAdjusted || !needSampleMeasurement)
 					{
-						return;
+						return isAdjusted;
 					}
 					var newIntegrationTimes = this.SpectralMeasurementUnit.SpectrumSources.ToDictionary(x => x, x => x.IntegrationTimeMs);
 					var sb = new StringBuilder();
@@ -1158,8 +1166,10 @@ namespace CALREFEN.Referencing
 					}
 					Logger.Warning(this.GetType().Name, sb.ToString());
 					this.OnBypassIntegrationTimeChangedOnInternalReference();
+					return true;
 				}
 			}
+			return false;
 		}
 
 		protected virtual void OnBypassIntegrationTimeChangedOnInternalReference()

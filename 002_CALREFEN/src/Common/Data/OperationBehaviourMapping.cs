@@ -199,9 +199,9 @@ namespace CALREFEN.Common.Data
                 LampSettings.Remove(lampSetting);
             }
 
-            // A lamp's residual-light beam defaults to open only when there is exactly one
+            // A lamp's dark beam defaults to open only when there is exactly one
             // multiplexer, that multiplexer reports MuxCanDark, and the flag above was cleared. If
-            // any condition fails, ResidualLight defaults to closed. This value only fills
+            // any condition fails, the dark defaults to closed. This value only fills
             // behaviours that are missing and never overwrites stored entries.
             bool alwaysOn = spectrumSource.Multiplexers.Count == 1;
             if (alwaysOn)
@@ -345,9 +345,9 @@ namespace CALREFEN.Common.Data
 
             /// <summary>
             /// This overwrites every behaviour's flag, not just the missing ones. With internal
-            /// maximum reference support, ResidualLight is always measured. CalibrationSpectrum is
+            /// maximum reference support, the dark is always measured. The internal maximum reference is
             /// measured only in bypass, and every other behaviour only when not in bypass. Without
-            /// that support, everything except CalibrationSpectrum is measured.
+            /// that support, everything except the internal maximum reference is measured.
             /// </summary>
             public void SetDefaultBehaviours(bool internalMaximumReferenceSupport, bool isBypass, bool isTripleBeam)
             {
@@ -362,10 +362,10 @@ namespace CALREFEN.Common.Data
                     {
                         switch (behaviour)
                         {
-                            case SpectralOperationBehavior.ResidualLight:
+                            case SpectralOperationBehavior.DarkMeasurementBehaviour:
                                 DontMeasure(behaviour, false);
                                 break;
-                            case SpectralOperationBehavior.CalibrationSpectrum:
+                            case SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern:
                                 DontMeasure(behaviour, !isBypass);
                                 break;
                             default:
@@ -375,7 +375,7 @@ namespace CALREFEN.Common.Data
                     }
                     else
                     {
-                        if (behaviour == SpectralOperationBehavior.CalibrationSpectrum)
+                        if (behaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
                             DontMeasure(behaviour, true);
                         else
                             DontMeasure(behaviour, false);
@@ -502,8 +502,8 @@ namespace CALREFEN.Common.Data
                             continue;
 
                         // Every behaviour added here defaults to an open beam, except
-                        // ResidualLight, which is open only when alwaysOn is true.
-                        Behaviour.Add(new LampSetting(behaviour, alwaysOn || (behaviour != SpectralOperationBehavior.ResidualLight)));
+                        // the dark, which is open only when alwaysOn is true.
+                        Behaviour.Add(new LampSetting(behaviour, alwaysOn || (behaviour != SpectralOperationBehavior.DarkMeasurementBehaviour)));
                     }
                 }
             }

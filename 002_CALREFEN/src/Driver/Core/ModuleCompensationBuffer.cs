@@ -272,8 +272,8 @@ namespace CALREFEN.Driver.Core
                         _ssName);
                 if (IsResultAvailable && newMode == LastDestinationMode && !_darkChanged)
                 {
-                    if (behaviour == SpectralOperationBehavior.MinMaxContinuous ||
-                        behaviour == SpectralOperationBehavior.InterpolatedResult)
+                    if (behaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour ||
+                        behaviour == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
                         return CheckMaxExternalRefreshTime(checkTimeAsUtc);
                     return false;
                 }
@@ -427,14 +427,14 @@ namespace CALREFEN.Driver.Core
         }
 
         /// <summary>
-        /// Applies to external continuous references and bypass channels. Outside the error band
+        /// Applies to external maximum references and bypass channels. Outside the error band
         /// the result is invalid and the warning band is skipped; bypass channels get no warning
         /// band.
         /// </summary>
         private void CheckSignalLevel(SpectralOperationBehavior opBeh)
         {
             if (_referenceVerification.VerifySignalLevel &&
-                (opBeh == SpectralOperationBehavior.MinMaxContinuous || IsBypass))
+                (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour || IsBypass))
             {
                 var compensatedRaw = Raw;
                 var checkValues = (double[])RevisionPixelCompensation.Calculate(compensatedRaw.Buffer,
@@ -601,7 +601,7 @@ namespace CALREFEN.Driver.Core
 
         /// <summary>
         /// A dark channel checks its own age. Other channels check the dark's age relative to the
-        /// raw stamp and, for sequential references, the raw age itself; a too-old value caps the
+        /// raw stamp and, for the internal maximum reference, the raw age itself; a too-old value caps the
         /// unsafe level at dark subtraction.
         /// </summary>
         private bool CheckMaxInternalRefreshTime(bool isInternalMaximum, DateTime checkTimeAsUtc)
@@ -658,7 +658,7 @@ namespace CALREFEN.Driver.Core
                 return;
             if (opBeh == SpectralOperationBehavior.DarkMeasurementBehaviour)
                 return;
-            if (opBeh != SpectralOperationBehavior.MinMaxContinuous && !IsBypass)
+            if (opBeh != SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour && !IsBypass)
                 return;
 
             // No AdcMin offset here, because the netto signal is already dark-subtracted.
@@ -692,10 +692,10 @@ namespace CALREFEN.Driver.Core
                 if (_referenceVerification.SwitchExternalMinAndMaxRefForTransmission && SpectralType == SpectralMeasurementChannelType.Transmission)
                 {
                     // RO-140 - "MinRefTrans" und "MaxRefTrans" können für Transmission getauscht werden
-                    if (opBeh == SpectralOperationBehavior.MinMaxContinuous)
-                        opBeh = SpectralOperationBehavior.InterpolatedResult;
-                    else if (opBeh == SpectralOperationBehavior.InterpolatedResult)
-                        opBeh = SpectralOperationBehavior.MinMaxContinuous;
+                    if (opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
+                        opBeh = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
+                    else if (opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour)
+                        opBeh = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
                 }
                 // Recalculates with dark subtraction forced when a netto check is requested but
                 // the last run skipped it, so CheckNettoSignal has a netto buffer.
@@ -714,10 +714,10 @@ namespace CALREFEN.Driver.Core
                     DoApply(compensation);
                 }
                 _onePercentOfAdcRange = (AdcMax - AdcMin) / 100;
-                var refresh = opBeh == SpectralOperationBehavior.MinMaxSequential;
+                var refresh = opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern;
                 CheckMaxInternalRefreshTime(refresh, checkTimeAsUtc);
-                refresh = opBeh == SpectralOperationBehavior.InterpolatedResult ||
-                                         opBeh == SpectralOperationBehavior.MinMaxContinuous;
+                refresh = opBeh == SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour ||
+                                         opBeh == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
                 if (refresh)
                     CheckMaxExternalRefreshTime(checkTimeAsUtc);
                 // _referenceVerification was already dereferenced above, so this test does not

@@ -33,8 +33,8 @@ namespace CALREFEN.Driver.Spectrometer
         /// <summary>
         /// Finds integration times for every source of the given spectral type by repeated single
         /// readings, then restores the previous configuration. The times it found are kept as the
-        /// new reference times, and also as the sample times in sample mode or white reference
-        /// calibration. Returns the code from AutoIntegInternal, where 1 means every source
+        /// new reference times, and also as the sample times in sample mode or on the internal
+        /// maximum reference. Returns the code from AutoIntegInternal, where 1 means every source
         /// finished and -5 means timeout.
         /// </summary>
         public int DetermineIntegrationTime(SpectralMeasurementChannelType spectralType, double fOptimalePercent, double fTolerancePercent, double fVielfaches, long timeoutInSeconds, out bool isModified, bool reapplyOldPara, bool isSampleMeasurement = false)
@@ -107,12 +107,12 @@ namespace CALREFEN.Driver.Spectrometer
 
                         try
                         {
-                            // The search works on raw, dark-compensated single readings with an
+                            // The search works on raw, uncompensated single readings with an
                             // average of 1. Peak values then come straight from the detector and
                             // each iteration stays short.
                             RequiresInternalMaximumReference = false;
-                            RequestedCompensations = ModuleCompensationFlags.NettoSignal;
-                            RequestedCompensationsForReferences = ModuleCompensationFlags.NettoSignal;
+                            RequestedCompensations = ModuleCompensationFlags.None;
+                            RequestedCompensationsForReferences = ModuleCompensationFlags.None;
                             ResultMode = ModuleResultFlags.Raw;
                             ResultModeForReferences = ModuleResultFlags.Raw;
                             bool isTransmission = false;
@@ -167,10 +167,10 @@ namespace CALREFEN.Driver.Spectrometer
                                         else
                                         {
                                             oldReferenceIntegrationTimes[i] = ss.IntegrationTimeMs;
-                                            // A white reference calibration also uses the new time
-                                            // as the sample time, so reference and sample readings
-                                            // share one exposure.
-                                            if (seekOperationBehaviour == SpectralOperationBehavior.WhiteReferenceCalibration)
+                                            // An internal maximum reference search (the bypass)
+                                            // also uses the new time as the sample time, so
+                                            // reference and sample readings share one exposure.
+                                            if (seekOperationBehaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern)
                                                 oldSampleIntegrationTimes[i] = ss.IntegrationTimeMs;
                                         }
                                     }

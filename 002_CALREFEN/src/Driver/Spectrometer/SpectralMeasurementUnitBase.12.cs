@@ -261,9 +261,9 @@ namespace CALREFEN.Driver.Spectrometer
         }
 
         /// <summary>
-        /// Checks the interpolated net signal of black and minimum references, and, when checkBlack
-        /// is set, checks the black level relative to bypass. The check is skipped entirely if a
-        /// needed white or maximum reference is missing.
+        /// Checks the interpolated net signal of the minimum and maximum references, and, when
+        /// checkBlack is set, checks the black level (the minimum against the maximum, each relative
+        /// to bypass). The check is skipped entirely if a needed maximum reference is missing.
         /// </summary>
         protected void CheckBlackLevelAndInterpolatedNetto(ref KeyedSpectralStatusFlagCollection unsafeFlags, DateTime checkTimeAsUtc, IEnumerable<SpectralOperationBehavior> missingBehaviors, bool checkBlack)
         {
@@ -286,8 +286,8 @@ namespace CALREFEN.Driver.Spectrometer
             for (var i = 0; i < _compensationInfo.SpectrumSourceCompensationList.Count; ++i)
             {
                 var spectrumSourceCompensation = _compensationInfo.SpectrumSourceCompensationList[i];
-                // In triple-beam, transmission has no separate black check. Its BlackReference
-                // buffer is instead used as the minimum reference below.
+                // In triple-beam, transmission has no separate black check. Its minimum reference
+                // buffer is instead used as the maximum reference below.
                 var isTransmissionInThreeBeam = spectrumSourceCompensation.SpectrumSource.SpectralType == SpectralMeasurementChannelType.Transmission && IsTripleBeam();
 
                 if (canCheckBlackReference && !isTransmissionInThreeBeam)
@@ -315,7 +315,7 @@ namespace CALREFEN.Driver.Spectrometer
                 }
                 if (canCheckMinimumReference)
                 {
-                    var behavior = isTransmissionInThreeBeam ? SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour : SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
+                    var behavior = isTransmissionInThreeBeam ? SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour : SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
                     var minimumRef = spectrumSourceCompensation.GetCompensationBuffer(behavior).Clone() as ModuleCompensationBuffer;
                     if (!minimumRef.IsEmpty && minimumRef.Dark != null)
                     {
@@ -468,9 +468,10 @@ namespace CALREFEN.Driver.Spectrometer
                         // when that step does not exist.
                         var raw = compensationBuffer.CompensationStepSpectrum(ModuleCompensationFlags.NettoSignal) ?? compensationBuffer.RawSpectrum;
 
-                        // Flags of a maximum reference are stored under Unknown on the spectrum,
-                        // but they are reported under MaximumReferenceMeasurementBehaviour.
-                        var spectrumSourceBehavior = referencingBehavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour ? SpectralOperationBehavior.UnknownBehaviour : referencingBehavior;
+                        // Flags of a maximum reference are stored under the maximum buffer's own
+                        // MaximumReferenceMeasurementBehaviourIntern on the spectrum, but they are
+                        // reported under MaximumReferenceMeasurementBehaviour.
+                        var spectrumSourceBehavior = referencingBehavior == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour ? SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern : referencingBehavior;
 
                         if (raw.ExtendedInfo.UnsafeFlags.Contains(spectrumSourceBehavior))
                         {

@@ -865,8 +865,8 @@ public abstract partial class SpectralMeasurementUnitBase : ParameterizableBase,
             }
             else
             {
-                // True when the bypass source is not set to skip RevisionPixel.
-                var ignoreBypassChannel = !ss.OperationBehaviourMapping.SpectrumSourceSettings.DontMeasure(SpectralOperationBehavior.RevisionPixel);
+                // True when the bypass source is not set to skip the internal maximum reference.
+                var ignoreBypassChannel = !ss.OperationBehaviourMapping.SpectrumSourceSettings.DontMeasure(SpectralOperationBehavior.MaximumReferenceMeasurementBehaviourIntern);
 
                 var ignoreComplianceForBypass = false;
                 foreach (SpectralOperationBehavior behaviour in Enum.GetValues(typeof(SpectralOperationBehavior)).Cast<SpectralOperationBehavior>().Distinct())

@@ -1978,7 +1978,7 @@ namespace CALREFEN.Driver.Spectrometer
 
         public void SetDefaultBehaviours(bool internalMaximumReferenceSupport, bool isTripleBeam, bool isLampAlwaysOn)
         {
-            OperationBehaviourMapping.SpectrumSourceSettings.SetDefaultBehaviours(internalMaximumReferenceSupport, SpectralType == SpectralMeasurementChannelType.Weather, isTripleBeam);
+            OperationBehaviourMapping.SpectrumSourceSettings.SetDefaultBehaviours(internalMaximumReferenceSupport, SpectralType == SpectralMeasurementChannelType.Bypass, isTripleBeam);
 
             foreach (var lampSetting in OperationBehaviourMapping.LampSettings)
             {
