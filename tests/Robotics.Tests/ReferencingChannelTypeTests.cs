@@ -24,8 +24,8 @@ namespace Robotics.Tests
 	{
 		/// <summary>
 		/// Initializes the device and a referencing service over its unit. A white standard is in the
-		/// beam (every simulated module's sample level at 100 %); there the unit's exposure search (on by
-		/// default) finds its signal in band at 91 ms, so the sources start at 91 ms and it keeps them.
+		/// beam (every simulated module's sample level at 100 %), where the unit's exposure search (on by
+		/// default) finds its signal in band.
 		/// </summary>
 		private static SpectralMeasurementUnitBase Start(ComposableBase device, out CalrefenReferencingService service)
 		{
@@ -33,8 +33,6 @@ namespace Robotics.Tests
 			var unit = (SpectralMeasurementUnitBase)((ISpectrometerDevice)device).MeasurementUnits.First();
 			foreach (var module in device.GetAllChildComponents().OfType<SimSpectrometerModule>())
 				module.SimulatedSampleLevel = 100;
-			foreach (var ss in unit.SpectrumSources)
-				ss.ReferenceMeasurementModuleIntegrationTimeMs = ss.SampleMeasurementModuleIntegrationTimeMs = 91;
 			service = new CalrefenReferencingService("Referencing", new IMeasurementUnit[] { unit });
 			Assert.True(service.Init());
 			return unit;
@@ -56,7 +54,7 @@ namespace Robotics.Tests
 			var external = Spectra(service.ExternalReference(unit.Name, ReferencingServiceExecutionContextFlags.Normal));
 
 			Assert.Equal(2, dark.Value.ExtendedInfo.ListMetaInfoModule.Count);
-			Assert.Equal(new[] { SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, SpectralOperationBehavior.DarkMeasurementBehaviour },
+			Assert.Equal(new[] { SpectralOperationBehavior.DarkMeasurementBehaviour, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, SpectralOperationBehavior.DarkMeasurementBehaviour },
 				external.Select(r => r.Value.ExtendedInfo.OperationBehaviour));
 			Assert.All(external, r => Assert.Equal(2, r.Value.ExtendedInfo.ListMetaInfoModule.Count));
 		}
@@ -89,8 +87,8 @@ namespace Robotics.Tests
 
 		/// <summary>
 		/// Item 5: on the external minimum a triple beam searches its transmission beam's exposure,
-		/// then measures the minimum with the transmission maximum (whether the reference is used
-		/// rests on its black level, which is not this job's).
+		/// takes a dark at the new times and measures the minimum with the transmission maximum
+		/// (whether the reference is used rests on its black level, which is not this job's).
 		/// </summary>
 		[Fact]
 		public void TripleBeam_ExternalMinimumReference_MeasuresTheTransmissionMaximum()

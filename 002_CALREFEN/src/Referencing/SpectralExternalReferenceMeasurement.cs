@@ -307,6 +307,13 @@ namespace CALREFEN.Referencing
                 {
                     AdaptIntegrationTimesOnExternalMinimumReference(cancellationToken, contextFlags, out integrationTimeChanged);
                 }
+                // The new reference times drop the stored dark, so one is taken at them before the
+                // minimum is shot, as on the maximum step.
+                if (integrationTimeChanged)
+                {
+                    MeasureSpectralOperationBehaviorsInResultMap(ReferenceMeasurementType.ExternalMin, null, cancellationToken, contextFlags,
+                        new SpectralOperationResultMap(ReferenceMeasurementType.ExternalMin) { [SpectralOperationBehavior.DarkMeasurementBehaviour] = ReferenceResultMap[ReferenceMeasurementType.ExternalMin].GetAllModuleIdentifiers().ToList() });
+                }
                 MeasureSpectralOperationBehaviorsInResultMap(ReferenceMeasurementType.ExternalMin, null, cancellationToken, contextFlags);
 
                 cancellationToken.ThrowIfCancellationRequested();
