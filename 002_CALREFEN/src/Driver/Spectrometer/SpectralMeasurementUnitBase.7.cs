@@ -230,9 +230,9 @@ namespace CALREFEN.Driver.Spectrometer
         {
             foreach (ISpectrumSource ss in SpectrumSources)
             {
-                // A Raw source is registered in every spectral channel, in addition to the sources
+                // A bypass source is registered in every spectral channel, in addition to the sources
                 // whose type matches the channel.
-                if (ss.SpectralType.Equals(parameter.SpectralChannelType) || ss.SpectralType.Equals(SpectralMeasurementChannelType.Raw))
+                if (ss.SpectralType.Equals(parameter.SpectralChannelType) || ss.SpectralType.Equals(SpectralMeasurementChannelType.Bypass))
                 {
                     parameter.SpectrumSourceIds.Add(ss.UniqueID);
                 }
