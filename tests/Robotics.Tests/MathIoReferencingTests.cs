@@ -100,18 +100,7 @@ namespace Robotics.Tests
 		public void ExternalReference_AsTheTestCenterReferenceJobRunsIt_IsUsedWithTheMaximumAndTheDark()
 		{
 			var device = SimCoronaVisNirSingleBeamDevice.CreateInstance();
-			device.Init();
-			var unit = (SpectralMeasurementUnitBase)device.MeasurementUnits.First();
-			Assert.True(unit.Init());
-			unit.AutomaticExternalReferenceMeasurement = false;
-			unit.DetermineIntegrationTimeOnExternalReference = true;
-			unit.SpectrumSources.ForEach(ss => ss.ReferenceMeasurementAverage = 10);
-			unit.IgnoresMinimumReferenceForNormalization = false;
-			unit.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior.AlwaysAndUpdateStoredExternalReferences;
-			unit.MaxRefreshTimeInSecondsForExternalReference = 0;
-			unit.DefermentPeriodForExternalReference = 120;
-			foreach (var module in device.GetAllChildComponents().OfType<SimSpectrometerModule>())
-				module.SimulatedSampleLevel = 100;
+			var unit = SetUpAsTheReferenceJob(device);
 			var timesBefore = unit.ReferenceMeasurementModuleIntegrationTimesMs.ToArray();
 			var service = Tool.TestCenter.Core.HardwareDevice.TcHardwareDeviceManager.GetReferencingService(null, device.MeasurementUnits, out _);
 			Assert.True(service.Init());
@@ -124,6 +113,24 @@ namespace Robotics.Tests
 			Assert.NotEqual(timesBefore, unit.ReferenceMeasurementModuleIntegrationTimesMs);
 			Assert.Equal(new[] { SpectralOperationBehavior.DarkMeasurementBehaviour, SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour, SpectralOperationBehavior.DarkMeasurementBehaviour },
 				result.Results.OfType<ISpectrumResult>().Select(r => r.Value.ExtendedInfo.OperationBehaviour));
+		}
+
+		/// <summary>The unit set up as TC-GEN.03 sets it, with a white standard in the beam.</summary>
+		internal static SpectralMeasurementUnitBase SetUpAsTheReferenceJob(SimCoronaDeviceBase device)
+		{
+			device.Init();
+			var unit = (SpectralMeasurementUnitBase)device.MeasurementUnits.First();
+			Assert.True(unit.Init());
+			unit.AutomaticExternalReferenceMeasurement = false;
+			unit.DetermineIntegrationTimeOnExternalReference = true;
+			unit.SpectrumSources.ForEach(ss => ss.ReferenceMeasurementAverage = 10);
+			unit.IgnoresMinimumReferenceForNormalization = false;
+			unit.DarkOnExternalReferenceBehavior = DarkOnExternalReferenceBehavior.AlwaysAndUpdateStoredExternalReferences;
+			unit.MaxRefreshTimeInSecondsForExternalReference = 0;
+			unit.DefermentPeriodForExternalReference = 120;
+			foreach (var module in device.GetAllChildComponents().OfType<SimSpectrometerModule>())
+				module.SimulatedSampleLevel = 100;
+			return unit;
 		}
 
 		/// <summary>

@@ -251,7 +251,7 @@ public partial class MeasurementPaneViewModel : MainPaneViewModel
                     // every path that leaves the equipment uninitialized, or the next Init would
                     // register a second one.
                     ServiceLocator.Add(new DatabaseReferenceHistoryService(pathName,
-                                                                            munits.Select(x => (string.Empty, x as IMeasurementUnit))
+                                                                            munits.Select(x => ("ReferencingService", x as IMeasurementUnit))
                                                                                   .ToList()),
                                                                             true);
                     _referencingService =

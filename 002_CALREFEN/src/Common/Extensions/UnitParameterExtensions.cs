@@ -17,10 +17,10 @@ namespace CALREFEN.Common.Extensions
         /// <returns></returns>
         public static bool IsTransmissionUnit(this SpectralUnitParameter spectralUnitParameter)
         {
-            // A unit counts as transmission when any channel is a Measurement channel, so one unit
+            // A unit counts as transmission when any channel is a Transmission channel, so one unit
             // can be both transmission and reflection.
             return spectralUnitParameter.SpectralChannelParameters.Any(
-                scp => scp.SpectralChannelType == SpectralMeasurementChannelType.Sample);
+                scp => scp.SpectralChannelType == SpectralMeasurementChannelType.Transmission);
         }
 
         /// <summary>
