@@ -2,6 +2,8 @@ using System;
 using CALREFEN.Common.Data;
 using CALREFEN.Composables;
 using CALREFEN.Driver.Constants;
+using CALREFEN.Driver.Data.PositioningSystem;
+using CALREFEN.Driver.Positioning;
 using CALREFEN.Driver.Positioning.Simulation;
 using CALREFEN.Driver.Spectrometer.Simulation;
 using CALREFEN.Driver.TestEquipment;
@@ -28,6 +30,39 @@ namespace Robotics.Tests
             finally
             {
                 axis.DeInit();
+            }
+        }
+
+        /// <summary>
+        /// The positioning system runs one pattern on all its axes together: each axis drives to its
+        /// own task of the move, and Execute returns once both have finished.
+        /// </summary>
+        [Fact]
+        public void PositioningSystem_ExecutesThePatternOnEveryAxis()
+        {
+            var channel = new PositioningSystemChannel();
+            var first = new SimulatedLinearAxis();
+            var second = new SimulatedLinearAxis();
+            ((IComposable)channel).AddLink(first, false);
+            ((IComposable)channel).AddLink(second, false);
+            Assert.True(channel.Init());
+            try
+            {
+                var move = new Move { Index = 0 };
+                move.PositioningTasks.Add(new PositioningTask(50, 500, 1000));
+                move.PositioningTasks.Add(new PositioningTask(80, 500, 1000));
+                var pattern = new Pattern();
+                pattern.Moves.Add(move);
+                Assert.True(channel.SetPattern(pattern));
+
+                channel.Execute();
+
+                Assert.InRange(first.CurrentPosition, 50 - first.PositionReachedWindow, 50 + first.PositionReachedWindow);
+                Assert.InRange(second.CurrentPosition, 80 - second.PositionReachedWindow, 80 + second.PositionReachedWindow);
+            }
+            finally
+            {
+                channel.DeInit();
             }
         }
 

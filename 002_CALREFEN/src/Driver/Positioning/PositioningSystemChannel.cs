@@ -86,9 +86,9 @@ namespace CALREFEN.Driver.Positioning
 
       foreach (var axis in Axes)
       {
-        // Each axis runs on its own delegate invocation, so the axes move in parallel and this
+        // Each axis runs on its own thread-pool work item, so the axes move in parallel and this
         // loop never waits on any of them.
-        new ThreadStart(axis.Execute).BeginInvoke(null, null);
+        ThreadPool.QueueUserWorkItem(_ => axis.Execute());
       }
 
       _allAxesFinished.WaitOne();
@@ -97,9 +97,9 @@ namespace CALREFEN.Driver.Positioning
 
     public void ExecuteAsync()
     {
-      // Runs the blocking Execute on another invocation so the caller returns before the axes
+      // Runs the blocking Execute on a thread-pool work item so the caller returns before the axes
       // finish.
-      new ThreadStart(Execute).BeginInvoke(null, null);
+      ThreadPool.QueueUserWorkItem(_ => Execute());
     }
 
     #region PropertyChanged
