@@ -8,7 +8,6 @@ namespace Tool.TestCenter.AppController.Composable.Ateq;
 public enum AteqAlarmCode : UInt16
 {
     None = 0,
-    NoAlarm = None,
     PressureSwitchedAlarm = 1,
     PressureSwitch = 2,
     LeakOnTest = 3,

@@ -209,7 +209,7 @@ public class AteqModbusConnection : ModbusConnection, IConnection
     public double? GetLastPressure(out AteqAlarmCode alarm)
     {
         alarm = GetLastAlarmCode();
-        if (alarm != AteqAlarmCode.NoAlarm)
+        if (alarm != AteqAlarmCode.None)
         {
             return null;
         }
@@ -233,7 +233,7 @@ public class AteqModbusConnection : ModbusConnection, IConnection
     public double? GetLastLeak(out AteqAlarmCode alarm)
     {
         alarm = GetLastAlarmCode();
-        if (alarm != AteqAlarmCode.NoAlarm)
+        if (alarm != AteqAlarmCode.None)
         {
             return null;
         }
