@@ -230,6 +230,11 @@ namespace Tool.TestCenter.Core.CheckList
             {
                 // The sheet is looked up by name; data starts at row 2 after the header row.
                 var worksheet = xlsxPackage.Workbook.Worksheets["Tabelle1"];
+                if (worksheet?.Dimension == null)
+                {
+                    LogWarn($"CheckList filename= {xlsxFileInfo.Name}; worksheet 'Tabelle1' not found or empty");
+                    return false;
+                }
 
                 for (var rowIdx = 2; rowIdx <= worksheet.Dimension.End.Row; rowIdx++)
                 {
