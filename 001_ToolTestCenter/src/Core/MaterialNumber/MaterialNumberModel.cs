@@ -136,9 +136,8 @@ namespace Tool.TestCenter.Core.MaterialNumber
 
         public override int GetHashCode()
         {
-            // This hashes the raw number, so two numbers that differ only in leading zeros compare
-            // equal but can hash differently. A null NumberSap throws.
-            return NumberSap.GetHashCode();
+            // This hashes the formatted short form used by Equals, so leading zeros do not matter.
+            return GetSpcNumberExcel().GetHashCode();
         }
 
         public static bool operator ==(MaterialNumberModel lhs, MaterialNumberModel rhs)
