@@ -91,22 +91,23 @@ namespace Tool.TestCenter.Core.MatrixCode
             var serialNumber = new StringBuilder();
             if (formatted)
             {
-                int itemStart = _mask.IndexOf(placeHolder);
+                string mask = _mask.ToLower();
+                int itemStart = mask.IndexOf(placeHolder);
                 if (itemStart >= 0)
                 {
-                    int itemEnd = _mask.LastIndexOf(placeHolder);
+                    int itemEnd = mask.LastIndexOf(placeHolder);
                     // This index walks the dash-free code in step with the mask, skipping dashes.
                     int itemIndex = _maskWithoutDash.IndexOf(placeHolder);
 
                     for (int i = itemStart; i <= itemEnd; i++)
                     {
-                        if (_mask[i] == '-')
+                        if (mask[i] == '-')
                         {
                             serialNumber.Append('-');
                         }
                         else
                         {
-                            if (_mask[i] == placeHolder)
+                            if (mask[i] == placeHolder)
                             {
                                 serialNumber.Append(_matrixCodeWithoutDash[itemIndex]);
                             }
