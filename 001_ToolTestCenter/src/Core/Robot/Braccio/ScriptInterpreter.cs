@@ -39,6 +39,9 @@ namespace Tool.TestCenter.Core.Robot.Braccio
 		}
 		public bool ReadIn()
 		{
+			var connected = false;
+			try
+			{
 			foreach (var line in this.Compile())
 			{
 				// Text after CommentChar is dropped for argument parsing, but the keyword tests
@@ -49,12 +52,14 @@ namespace Tool.TestCenter.Core.Robot.Braccio
 					_message("RobotControlConnect", null);
 					Console.WriteLine("Connect");
 					Robo.Connect(_comPort, 9600);
+					connected = true;
 				}
 				else if (line.StartsWith("Stop"))
 				{
 					_message("RobotControlDisconnect", null);
 					Console.WriteLine("Disconnect");
 					Robo.Disconnect();
+					connected = false;
 				}
 				else if (line.StartsWith("Motor"))
 				{
@@ -91,6 +96,13 @@ namespace Tool.TestCenter.Core.Robot.Braccio
 					_message("CloseGripper", null);
 					Robo.CloseGripper();
 				}
+			}
+			}
+			catch
+			{
+				if (connected)
+					Robo.Disconnect();
+				throw;
 			}
 			return true;
 		}
