@@ -88,9 +88,14 @@ net start ""ZENLELIO RalsaRo Service""
 
 			UILink.ShowStatusMessage("ResetUserDataHL3000", true);
 
-			ResetUserData(dev);
-
-			SaveResult();
+			try
+			{
+				ResetUserData(dev);
+			}
+			finally
+			{
+				SaveResult();
+			}
 
 			return TcTaskResult.Continue;
 		}
@@ -100,8 +105,8 @@ net start ""ZENLELIO RalsaRo Service""
             try
             {
 				// Every step is wrapped in Assert.IsTrue, so a failed transfer or run throws out
-				// of this method after _result has already been set to Failed, and SaveResult is
-				// then skipped.
+				// of this method after _result has already been set to Failed, and the caller
+				// still saves that result.
 				Assert.IsTrue(ExecuteSystemControlAction(dev, control => control.PutFile(_resetScriptPath, Encoding.ASCII.GetBytes(_resetScriptContent))), "Could not transfer the reset script to the device!");
 				Assert.IsTrue(ExecuteSystemControlAction(dev, control => control.Execute(_resetScriptPath, string.Empty, _executionTimeout)), "Executing the reset script resulted in an error!");
 				// The script restarts the service on the device, so the fixed 60 second wait gives
