@@ -312,8 +312,14 @@ namespace TestCenter.Workflow.SpectralTests
                                 if (!smu.IsSimulated || std == 0)
                                 {
                                     UILink?.ShowStatusMessage("ExecInternalRef");
-                                    TcHardwareDeviceManager.EnsureReference(smu, UILink, ReferenceMeasurementType.Internal,
-                                        true, _dataFolder, currentProfileName, out var referenceResult, currentTestBlock, null, true, out _);
+                                    if (!TcHardwareDeviceManager.EnsureReference(smu, UILink, ReferenceMeasurementType.Internal,
+                                        true, _dataFolder, currentProfileName, out var referenceResult, currentTestBlock, null, true, out _))
+                                    {
+                                        errorLocString = referenceResult?.DetailedError ?? "ActionUserAbort".Localize();
+                                        LogError($"Reference not available for SN{_deviceSerial} ({errorLocString})");
+                                        isCanceled = true;
+                                        break;
+                                    }
                                 }
 
                                 UILink?.ShowStatusMessage("ActionExecuteMeasurementPhotometricStandard");
@@ -803,6 +809,7 @@ namespace TestCenter.Workflow.SpectralTests
         /// <returns></returns>
         public override bool InitializeParameters(string specName)
         {
+            _errorMessageInitializeParameters = null;
             if (base.InitializeParameters(specName))
             {
                 var testSpecSetsLen = Qv8_id.Length;
