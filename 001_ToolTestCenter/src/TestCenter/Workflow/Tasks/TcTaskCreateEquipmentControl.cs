@@ -147,6 +147,7 @@ internal class TcTaskCreateEquipmentControl : TcTaskRegistrar
             // unlocalized and without parameters.
             errorMsg = ex.Message;
             _isDeviceValid = false;
+            return TcTaskResult.AbortAndNewDevice;
         }
         finally
         {
@@ -167,8 +168,7 @@ internal class TcTaskCreateEquipmentControl : TcTaskRegistrar
                 DataContext.SpectrometerDevice = null;
             }
         }
-        // This is also reached after a caught exception. Because the finally block has already
-        // released the device, the workflow continues without one.
+        // This is reached only when every step passed, so the workflow continues with the device.
         return TcTaskResult.Continue;
     }
 
