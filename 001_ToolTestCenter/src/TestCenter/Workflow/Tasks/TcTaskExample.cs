@@ -205,10 +205,9 @@ namespace TestCenter.Workflow.Tasks
                     "Results".Localize(),
                     UserMessageType.Ok);
                 TcCenterTaskBase.SaveQualityDataStore(qds);
-                // The return values are inverted compared with the device dump task: a successful
-                // evaluation ends in abort to the summary page, and only an unevaluated result
-                // continues.
-                if (!succeeded)
+                // A successful evaluation continues; an unevaluated result ends in abort to the
+                // summary page.
+                if (succeeded)
                 {
                     return TcTaskResult.Continue;
                 }
