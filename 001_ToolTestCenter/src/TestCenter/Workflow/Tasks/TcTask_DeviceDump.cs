@@ -107,8 +107,8 @@ namespace TestCenter.Workflow.Tasks
             {
                 List<string> fileNames= new List<string>();
                 // The returned flag is overwritten below. Only a non-empty file list plus a
-                // reported serial makes the step pass, and an empty list always leaves res as
-                // whatever the device returned.
+                // reported serial makes the step pass; an empty list or a missing serial makes
+                // it fail.
                 res = dev.GetDeviceDump(tempDir, dateTime, fileNames, out string deviceSerial);
                 if (fileNames.Count > 0)
                 {
@@ -118,7 +118,7 @@ namespace TestCenter.Workflow.Tasks
                     var uniqueZipFileName = $"{_deviceSerial}_DeviceDump_{dateTime.ToString("yyyyMMdd_HHmmss")}.zip";
                     var zipFile = ZipUtility.GetZipFileAsNamedByteData(uniqueZipFileName, fileNames);
                     // Both save locations need a known device; without a serial nothing is
-                    // written, only a warning is logged.
+                    // written and the step fails.
                     if (!string.IsNullOrEmpty(deviceSerial))
                     {
                         //Save the device dump in results/<serialnumber>/DeviceDump directory
@@ -138,11 +138,13 @@ namespace TestCenter.Workflow.Tasks
                     else
                     {
                         LogWarn("Device serial not available");
+                        res = false;
                     }
                 }
                 else
                 {
                     LogWarn("Device dump is empty");
+                    res = false;
                 }
 
             }
