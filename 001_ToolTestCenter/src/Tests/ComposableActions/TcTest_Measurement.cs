@@ -49,6 +49,7 @@ public class TcTest_Measurement : TcTaskRegistrar
 
       var device = DataContext.SpectrometerDevice!;
       bool initializedAtStart = IsInitializedWithProfile(device);
+      var profileAtStart = DataContext.ActiveDeviceProfile;
 
       try
       {
@@ -112,10 +113,14 @@ public class TcTest_Measurement : TcTaskRegistrar
       finally
       {
          // Releases the device only when this step left it initialized; a device that was
-         // initialized on entry is not restored to its profile.
+         // initialized on entry is restored to its profile.
          if (!initializedAtStart && device.IsInitialized)
          {
             device.DeInit();
+         }
+         else if (initializedAtStart && !device.IsInitialized && device is ProfiledDevice profiledAtStart)
+         {
+            InitHardware(profiledAtStart, profileAtStart);
          }
 
          // Any result other than "Failed", including the empty reset value, becomes "OK" here.
