@@ -71,13 +71,13 @@ namespace Tool.TestCenter.View.Controls
         }
 
         /// <summary>
-        /// The name is looked up in the control template, not the logical tree, so the named
-        /// element must be part of the template.
+        /// The name is looked up in the name scope of the control's content first, then in the
+        /// control template.
         /// </summary>
         private void SetKeyboardFocus2Element()
         {
             // Nothing happens if the name is empty or unknown, or if the element is not a Control.
-            if (Template.FindName(_focusElementName, this) is Control c)
+            if ((FindName(_focusElementName) ?? Template?.FindName(_focusElementName, this)) is Control c)
             {
                 Keyboard.Focus(c);
             }
