@@ -22,12 +22,11 @@ namespace Tool.TestCenter.View.Controls
         /// Register to property changed for numeric enabled
         /// </summary>
         public static readonly DependencyProperty IsNumericProperty =
-            DependencyProperty.Register("IsNumeric", typeof(string), typeof(TcTextBox),
-                new PropertyMetadata(IsNumericPropertyChanged));
+            DependencyProperty.Register("IsNumeric", typeof(bool), typeof(TcTextBox),
+                new PropertyMetadata(true, IsNumericPropertyChanged));
 
         /// <summary>
-        /// The property is registered as string but the value is cast to bool, so only bool values
-        /// get past this cast.
+        /// The property is registered as bool and the value is cast to bool.
         /// </summary>
         private static void IsNumericPropertyChanged(DependencyObject aD, DependencyPropertyChangedEventArgs eD)
         {
@@ -94,8 +93,8 @@ namespace Tool.TestCenter.View.Controls
             if (!IsNumeric && ValidationRegEx == null)
                 return;
 
-            // The whole text before change to use for validation
-            var fullText = this.Text + e.Text;
+            // The whole text after change to use for validation
+            var fullText = this.Text.Remove(this.SelectionStart, this.SelectionLength).Insert(this.SelectionStart, e.Text);
 
             // If matches rule then validation OK, else handled
             e.Handled = !((ValidationRegEx != null && ValidationRegEx.IsMatch(fullText)) || (IsNumeric && ValidateIsNumeric(fullText)));
