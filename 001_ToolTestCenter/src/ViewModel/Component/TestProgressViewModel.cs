@@ -92,11 +92,20 @@ namespace Tool.TestCenter.ViewModel.Component
             // Clears every active flag first, so at most one block is active after this call.
             TestProgressList.Where(item => item.IsActiveTestBlock).ToList().ForEach(item => item.IsActiveTestBlock = false); // resetActive
 
-            // Matches on the short block id. If no item matches, the result is null and the next
-            // line throws.
+            // Matches on the short block id. If no item matches, the result is null and a warning
+            // is logged.
             var newActiveItem = TestProgressList.FirstOrDefault(item => item.TestProgressName==tbi.TestBlockIdShort);
 
-            newActiveItem.IsActiveTestBlock = true;
+            if (newActiveItem == null)
+            {
+                LogWarn("No matching test block found");
+            }
+            else
+            {
+                newActiveItem.IsActiveTestBlock = true;
+            }
+
+            TestProgressList = new ObservableCollection<TestProgressInfo>(TestProgressList);
         }
 
         public void InitializeTestProgressList(IList<CheckProtocolProgress.CheckProtocolProgressListItemViewModel> testProgressInfoList)
