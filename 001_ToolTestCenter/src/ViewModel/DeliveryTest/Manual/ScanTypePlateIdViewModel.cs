@@ -250,7 +250,7 @@ namespace Tool.TestCenter.ViewModel.DeliveryTest.Manual
         }
 
         /// <summary>
-        /// Expects the current test block to be listed in the Configuration column; the value at
+        /// A test block not listed in the Configuration column has none; otherwise the value at
         /// the same row of the ConfigXML column decides.
         /// </summary>
         private bool HasDeviceConnectionConfigured()
@@ -260,6 +260,8 @@ namespace Tool.TestCenter.ViewModel.DeliveryTest.Manual
 
             Dictionary<string, List<string>> columns = dataProvider.GetSetupSpecColumns(new[] { "Configuration", "ConfigXML" });
             int index = columns["Configuration"].IndexOf(testBlockId);
+            if (index < 0)
+                return false;
             return !String.IsNullOrEmpty(columns["ConfigXML"][index]);
         }
 
