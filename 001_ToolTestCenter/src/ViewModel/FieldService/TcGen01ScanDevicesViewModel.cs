@@ -268,8 +268,15 @@ namespace Tool.TestCenter.ViewModel.FieldService
         {
             SetCursorWait();
             var scanDeviceTask = GetTask();
-            scanDeviceTask.ConfigureSelectedDevice(device);
-            HandleOperationResult(true, scanDeviceTask.DeviceInfo, scanDeviceTask.SpectrometerDevice);
+            try
+            {
+                scanDeviceTask.ConfigureSelectedDevice(device);
+                HandleOperationResult(true, scanDeviceTask.DeviceInfo, scanDeviceTask.SpectrometerDevice);
+            }
+            catch (TcTaskOperationException oe)
+            {
+                HandleOperationException(oe);
+            }
             ResetCursor();
         }
 
