@@ -67,9 +67,8 @@ namespace Tool.TestCenter.ViewModel.FieldService
         }
 
         /// <summary>
-        /// Starts the verification on a worker task. Only TcTaskOperationException is caught inside
-        /// the task. The outer catch sees only failures that happen while the task is being
-        /// created.
+        /// Starts the verification on a worker task. Failures inside the task are caught there. The
+        /// outer catch sees only failures that happen while the task is being created.
         /// </summary>
         private void TryPhotoMetricVerification()
         {
@@ -123,6 +122,18 @@ namespace Tool.TestCenter.ViewModel.FieldService
                     {
                         this.AssignErrorMessage(ex.GetLazyLocalizableMessage(), true);
                         this.LogError(ex.Message);
+                        this.ActionRunning = false;
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        this.CurrentActionDescription = new LazyLocalizationString(new LocalizableText("ActionStopped"));
+                        this.ActionRunning = false;
+                    }
+                    catch (Exception e1)
+                    {
+                        HandleException(e1);
+
+                        this.CurrentActionDescription = new LazyLocalizationString(new LocalizableText("ActionStopped"));
                         this.ActionRunning = false;
                     }
                 }, cancellationToken);
