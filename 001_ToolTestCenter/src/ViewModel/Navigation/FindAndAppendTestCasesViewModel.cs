@@ -73,11 +73,13 @@ namespace Tool.TestCenter.ViewModel.Navigation
                 RefreshTestCaseList(taskFindAndAppendTestCases.TestCaseNames);
 
                 var variantDirs = GetWorkflowController().GetTaskIdentifiers();
-                // A failed protocol creation is only logged; navigation still continues through
+                // A failed protocol creation is logged and shown, and navigation stops before
                 // base.OnApply.
                 if (!taskFindAndAppendTestCases.CreateProtocolInitial(variantDirs, false))
                 {
                     LogError("Initial protocol creation failed.");
+                    AssignErrorMessage(taskFindAndAppendTestCases.GetLocalizableErrorMsg(TcTaskErrorNumber.CreateProtocolInitialFailed), true);
+                    return;
                 }
 
                 base.OnApply();
