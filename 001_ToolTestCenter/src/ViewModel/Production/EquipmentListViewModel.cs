@@ -31,6 +31,7 @@ namespace Tool.TestCenter.ViewModel.Production
     {
         private string _dataBaseRowInfo;
         private string _equipmentNumberScanned;
+        private readonly object _scanLock = new object();
         /// <summary>
         /// Equipment numbers already matched in this run; a number in here is never matched a
         /// second time, so one scan cannot tick off two items.
@@ -263,9 +264,8 @@ namespace Tool.TestCenter.ViewModel.Production
                     try
                     {
                         ResetErrorDisplay();
-                        // Locks on the string instance just assigned (empty at this point); it is
-                        // not a lock on a dedicated object.
-                        lock (_dataBaseRowInfo)
+                        // Locks on a dedicated object so concurrent lookups run one after another.
+                        lock (_scanLock)
                         {
                             MouseControl.SetCursorWait();
                             if (GetTask().TryGetEquipmentFromSpcInfoDatabaseView(equipmentNumber,
@@ -430,7 +430,7 @@ namespace Tool.TestCenter.ViewModel.Production
             // entries share one scan.
             foreach (var item in foundMatches)
             {
-                EquipmentDetailsListItemViewModel idv = EquipmentList.Items.FirstOrDefault(x => x.EquipmentId == item.EquipmentId);
+                EquipmentDetailsListItemViewModel idv = EquipmentList.Items.FirstOrDefault(x => x.EquipmentId == item.EquipmentId && !x.SuccessfullyChecked);
                 if (idv != null && !idv.SuccessfullyChecked)
                 {
                     idv.SuccessfullyChecked = true;
