@@ -37,6 +37,10 @@ public class FieldServiceWorkflowController : TestCenterWorkflowControllerBase
         {
             DataContext.TestMode = TestCenterTestMode.SAT;
             block = base.GetCurrentTestBlock();
+            if (block is null)
+            {
+                DataContext.TestMode = TestCenterTestMode.Unknown;
+            }
         }
 
         return block;
