@@ -76,6 +76,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
             {
                 LogError(ex);
                 UILink.ShowUserMessage(ex.Message, string.Empty, UserMessageType.Ok, null, 0, null, null);
+                return TcTaskResult.AbortAndSummaryPage;
             }
 
             // Save results to qdb file
