@@ -176,7 +176,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
                     else
                     {
                         limitReachedMax = 0;
-                        _temperatureModule = tmin;
+                        _temperatureModule = tmax > ModuleTemperatureMax ? tmax : tmin;
                     }
 
                     // Passes only after three consecutive reads with all channels inside min..max.
