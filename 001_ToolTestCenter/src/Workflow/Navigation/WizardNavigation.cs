@@ -2,6 +2,7 @@ using Tool.TestCenter.Core.Logging;
 using CALREFEN.UI.WPF.Base;
 using System;
 using System.Configuration;
+using System.Threading;
 using System.Threading.Tasks;
 using CALREFEN.UI.Base;
 using Tool.TestCenter.ViewModel.Component;
@@ -17,6 +18,7 @@ namespace Tool.TestCenter.Workflow.Navigation
         private readonly TestCenterWorkflowControllerBase _workflowController;
         private readonly TcViewModelManager _viewModelManager;
         private readonly Func<bool> _initializationFunc;
+        private int _nextStepPending;
         
         public WizardNavigation(
             FrameViewModel navigationTargetFrame, 
@@ -70,15 +72,24 @@ namespace Tool.TestCenter.Workflow.Navigation
         public void RequestNextStep()
         {
             if (!_workflowController.HasNextTask) return;
+            if (Interlocked.CompareExchange(ref _nextStepPending, 1, 0) != 0) return;
 #pragma warning disable 4014
             // This is fire-and-forget: the method returns at once, and the delay, the advance and
             // the navigation happen later on a pool thread. HasNextTask is checked before the
-            // delay, so a second call in that window can advance twice.
+            // delay, and a call made while a step is still pending is ignored.
             Task.Run(async () =>
 #pragma warning restore 4014
             {
-                await Task.Delay(_workflowController.GetDelayTimeNextStep());
-                var id = _workflowController.SetCurrentToNextTask().DatabaseIdentifier;
+                string id;
+                try
+                {
+                    await Task.Delay(_workflowController.GetDelayTimeNextStep());
+                    id = _workflowController.SetCurrentToNextTask().DatabaseIdentifier;
+                }
+                finally
+                {
+                    Interlocked.Exchange(ref _nextStepPending, 0);
+                }
                 var viewModel = _viewModelManager.GetViewModelById(id);
                 RequestNavigateTcTaskPage(viewModel);
             });
