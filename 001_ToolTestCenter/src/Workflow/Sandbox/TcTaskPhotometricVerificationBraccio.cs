@@ -65,7 +65,7 @@ namespace Tool.TestCenter.Workflow.Sandbox
 
       _currentAction?.Invoke(TcTaskCurrentAction.ExecuteMeasurementBlackStandard, localizedActionMsg, null, true);
 
-      if (!ExecuteMeasurementStandard(PhotometricVerificationStandardType.Black))
+      if (!ExecuteMeasurementStandard(PhotometricVerificationStandardType.White))
       {
         throw new TcTaskOperationException(TcTaskErrorNumber.ExecuteMeasurementBlackStandardFailed,
           GetLocalizableErrorMsg(TcTaskErrorNumber.ExecuteMeasurementBlackStandardFailed));
