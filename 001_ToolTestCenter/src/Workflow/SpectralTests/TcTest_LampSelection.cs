@@ -336,7 +336,7 @@ internal class TcTest_LampSelection : TcTaskRegistrar
 			Name = "Deviation Range Double Beam",
 			ComparisonOperator = ComparisonOperator.LessThan,
 			DecimalPlaces = 1,
-			Nominal = maxDevAllowedPos6,
+			Nominal = maxDevAllowedDrw,
 			Parameter = "max (" + StartWavelength + " nm ... " + EndWavelength + " nm)",
 			Value = null,
 			Unit = pFmt1
@@ -362,7 +362,7 @@ internal class TcTest_LampSelection : TcTaskRegistrar
 			Name = "Deviation Pos6 Single Beam",
 			ComparisonOperator = ComparisonOperator.AbsLessEqual,
 			DecimalPlaces = 1,
-			Nominal = maxDevAllowedDrw,
+			Nominal = maxDevAllowedPos6,
 			Parameter = "max (" + StartWavelength + " nm ... " + EndWavelength + " nm)",
 			Value = null,
 			Unit = pFmt1,
