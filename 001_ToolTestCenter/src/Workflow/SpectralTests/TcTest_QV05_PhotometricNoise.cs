@@ -275,9 +275,8 @@ namespace Tool.TestCenter.Workflow.SpectralTests
 
         public override void TryGetProtocolInitialTestData(TestBlockInfo testBlock, List<ITestData> listTestData)
         {
-            InitializeParameters(testBlock.SpecName);
-
             _testData.Clear();
+            if (!InitializeParameters(testBlock.SpecName)) return;
             for (int t = 0; t < _testLimits.Length; t++)
             {
                 // Test 1 uses the name "Photometric Noise" and later tests use "Test n". These
