@@ -435,7 +435,12 @@ namespace Tool.TestCenter.Workflow.SpectralTests
         /// </summary>
         public override void TryGetProtocolInitialTestData(TestBlockInfo testBlock, List<ITestData> listTestData)
         {
-            InitializeParameters(testBlock.SpecName);
+            if (!InitializeParameters(testBlock.SpecName))
+            {
+                _testLimits = null;
+                _testCounter = 0;
+            }
+
             var dataName = TestDescription;
             var testData = InitProtocolTestData(dataName);
             _testData.Clear();
