@@ -75,7 +75,7 @@ namespace Tool.TestCenter.Workflow.Tasks
         LoadFactoryConfiguration = 1005,
         LoadAndSaveFactoryConfiguration = 1006,
         DeleteReferencesInProfileAndSetWhiteCertificate = 1002,
-        ResetLampCounter = 1005,
+        ResetLampCounter = 1003,
         SetActiveProfile = 1010,
         RequestInputWhiteStandard = 1050,
         RequestInputPhotometricStandard = 1051,
