@@ -84,11 +84,11 @@ public class TcTaskFactory
             }
 
             // On a duplicate id the first type found wins and the id is recorded in
-            // TcTaskMultipleIdsError; the view model Add below would then throw for a duplicate id
-            // that has a view model.
+            // TcTaskMultipleIdsError; the later type is skipped, keeping the first view model.
             if (_taskIdentifierCache.TryGetValue(dbIdentifier, out _))
             {
                 TcTaskMultipleIdsError.Add(dbIdentifier);
+                continue;
             }
             else
             {
