@@ -515,11 +515,13 @@ namespace Tool.TestCenter.Workflow
             var pos = GetTaskPosition(identifier);
             if (pos < 0)
                 return true;
-            // Removing a task before the cursor does not shift the cursor, so CurrentTask then
-            // refers to the following task.
+            // Removing a task before the cursor shifts the cursor back, so CurrentTask stays the
+            // same task.
             if (CurrentTask != null && CurrentTask == _tcTasks[pos])
                 return false;
             _tcTasks.RemoveAt(pos);
+            if (pos < CurrentTaskCursor)
+                CurrentTaskCursor--;
             return true;
         }
 
