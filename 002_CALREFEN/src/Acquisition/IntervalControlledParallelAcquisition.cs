@@ -74,12 +74,12 @@ namespace CALREFEN.Acquisition
                 _timeout = timeout;
                 _numberOfAcquisitions = numberOfAcquisitions;
                 _actualNumberOfAcquisitions = 0;
+
+                // Reset before the timer is enabled, so a stop from the first tick cannot be
+                // cleared afterwards.
+                _acquisitionFinished.Reset();
                 _intervalTimer = new IntervalActionHelper(interval, OnIntervalElapsed);
                 _intervalTimer.IsEnabled = true;
-
-                // Reset after the timer is enabled, inside the lock, so a stop from the first tick
-                // also takes the lock before it can set the event.
-                _acquisitionFinished.Reset();
             }
         }
 
@@ -102,9 +102,17 @@ namespace CALREFEN.Acquisition
                     // The lock is reentrant on the same thread, so this nested start does not
                     // deadlock.
                     BeginAcquisitionWithInterval(interval, timeout, numberOfAcquisitions);
-                    // Waits while still holding the start/stop lock, so StopAcquisition from
-                    // another thread blocks until this run ends.
-                    WaitUntilAcquisitionComplete();
+                    // Waits with the start/stop lock released, so StopAcquisition from another
+                    // thread can end this run.
+                    Monitor.Exit(_startStopLock);
+                    try
+                    {
+                        WaitUntilAcquisitionComplete();
+                    }
+                    finally
+                    {
+                        Monitor.Enter(_startStopLock);
+                    }
 
                     if (_synchronousOperationException != null)
                         throw _synchronousOperationException;
@@ -193,6 +201,7 @@ namespace CALREFEN.Acquisition
 
         public void Dispose()
         {
+            StopAcquisition();
             _parallelAcquisition?.Dispose();
             _parallelAcquisition = null;
         }
