@@ -218,7 +218,7 @@ namespace CALREFEN.Acquisition
                     {
                         // Merged units keep the order of the parent device's unit list, with
                         // duplicates dropped. The last-scan parameter step depends on that order.
-                        var newAcquisitorUnits = acquisitor.Units.Concat(unitsList).Distinct().OrderBy(x => units.Key.MeasurementUnits.IndexOf(x));
+                        var newAcquisitorUnits = acquisitor.Units.Concat(unitsList).Distinct().OrderBy(x => units.Key.MeasurementUnits.IndexOf(x)).ToList();
 
                         acquisitor.Units.Clear();
                         acquisitor.Units.AddRange(newAcquisitorUnits);
@@ -415,6 +415,10 @@ namespace CALREFEN.Acquisition
                     {
                         InvokeDataAcquired(new DataAcquiredArgs(resultBuffer.ToArray()));
                     }
+                }
+                catch (ThreadInterruptedException)
+                {
+                    break;
                 }
                 catch (Exception e)
                 {
