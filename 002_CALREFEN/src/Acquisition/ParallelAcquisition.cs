@@ -30,6 +30,7 @@ public class ParallelAcquisition : IDisposable
     private ManualResetEvent[] _acquisitionFinished;
     private readonly object _startStopLock = new object();
     private readonly object _resultLock = new object();
+    private int _round;
 
     public ParallelAcquisition(IEnumerable<IMeasurementUnit> measurementUnits)
     {
@@ -112,6 +113,11 @@ public class ParallelAcquisition : IDisposable
 
                 // Finished flags are reset before any trigger fires, so a flag still set from the
                 // previous round cannot complete this one early.
+                lock (_resultLock)
+                {
+                    _round++;
+                }
+
                 _readingComplete.Reset();
 
                 foreach (var finished in _acquisitionFinished)
@@ -214,6 +220,7 @@ public class ParallelAcquisition : IDisposable
         while (!cancellationToken.IsCancellationRequested)
         {
             ChannelScan data = null;
+            var round = -1;
             try
             {
                 // Set on every loop pass, but only the first time matters for preparation;
@@ -223,6 +230,8 @@ public class ParallelAcquisition : IDisposable
                 // WaitOne without a timeout returns only true, so the block runs once per trigger.
                 if (trigger.WaitOne())
                 {
+                    round = Volatile.Read(ref _round);
+
                     if (cancellationToken.IsCancellationRequested)
                         return;
 
@@ -246,7 +255,11 @@ public class ParallelAcquisition : IDisposable
             {
                 Logger.Error($"Error while reading unit \"{unit.Name}\": {e.GetWellFormatedExceptionTree()}");
 
-                _exceptions[index] = e;
+                lock (_resultLock)
+                {
+                    if (round == _round)
+                        _exceptions[index] = e;
+                }
             }
             finally
             {
@@ -254,21 +267,26 @@ public class ParallelAcquisition : IDisposable
                 // reader sees the set complete and signals _readingComplete.
                 lock (_resultLock)
                 {
-                    _acquisitionFinished[index].Set();
-
-                    // The results array captured at task start is written, so this check only
-                    // helps if null was passed in.
-                    if (results != null)
+                    // A reader finishing after its round has ended reports nothing into the next
+                    // round.
+                    if (round == _round)
                     {
-                        results[index] = data;
-                    }
+                        _acquisitionFinished[index].Set();
 
-                    if (_acquisitionFinished.All(mre => mre.WaitOne(0)))
-                    {
-                        _readingComplete.Set();
-                    }
+                        // The results array captured at task start is written, so this check only
+                        // helps if null was passed in.
+                        if (results != null)
+                        {
+                            results[index] = data;
+                        }
 
-                    Logger.Trace(nameof(ParallelAcquisition), $"Finished all measurements!");
+                        if (_acquisitionFinished.All(mre => mre.WaitOne(0)))
+                        {
+                            _readingComplete.Set();
+                        }
+
+                        Logger.Trace(nameof(ParallelAcquisition), $"Finished all measurements!");
+                    }
                 }
             }
         }
