@@ -68,14 +68,14 @@ public class PassiveIndependentAcquisition : IAdvancedParallelAquisition
         _queue = new BlockingCollection<Action>();
         _cts = new CancellationTokenSource();
 
-        _task = Task.Factory.StartNew(Process, _cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current);
-
         foreach (var unit in measurementUnits)
         {
-            // Units start on the calling thread while the worker already runs, before any queued
-            // work can touch the lists.
+            // Units start on the calling thread before the worker runs, so no queued work can
+            // touch the lists yet.
             SafeStartReading(unit);
         }
+
+        _task = Task.Factory.StartNew(Process, _cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Current);
 
         _onUnitParametersChanged?.Invoke(measurementUnits.Select(x => x.GetUnitParameter()).ToList());
     }
@@ -118,9 +118,12 @@ public class PassiveIndependentAcquisition : IAdvancedParallelAquisition
         // Only units that were still measuring are recorded as paused; SafeStopReading returns
         // false for the others.
         var pauseTask = new Task(() => _pausedMeasuringUnits.AddRange(measurementUnits.ToList().Where(SafeStopReading)), _cts.Token);
-        // The task runs on the worker thread while the caller blocks in Wait until it finishes. If
-        // the queue is already null, nothing would run it.
-        _queue?.Add(pauseTask.RunSynchronously);
+        // The task runs on the worker thread while the caller blocks in Wait until it finishes, or
+        // directly when already called on the worker. If the queue is already null, nothing would run it.
+        if (ReferenceEquals(_taskThread, Thread.CurrentThread))
+            pauseTask.RunSynchronously();
+        else
+            _queue?.Add(pauseTask.RunSynchronously);
 
         pauseTask.Wait();
 
@@ -141,7 +144,10 @@ public class PassiveIndependentAcquisition : IAdvancedParallelAquisition
             );
             _onUnitParametersChanged?.Invoke(_measuringUnits.Select(x => x.GetUnitParameter()).ToList());
         }, _cts.Token);
-        _queue?.Add(resumeTask.RunSynchronously);
+        if (ReferenceEquals(_taskThread, Thread.CurrentThread))
+            resumeTask.RunSynchronously();
+        else
+            _queue?.Add(resumeTask.RunSynchronously);
         resumeTask.Wait();
     }
 
@@ -157,7 +163,14 @@ public class PassiveIndependentAcquisition : IAdvancedParallelAquisition
             while (!token.IsCancellationRequested)
             {
                 var task = _queue?.Take(token.Token);
-                task?.Invoke();
+                try
+                {
+                    task?.Invoke();
+                }
+                catch (Exception e)
+                {
+                    Logger.Error($"Queued acquisition action failed: {e}");
+                }
             }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
