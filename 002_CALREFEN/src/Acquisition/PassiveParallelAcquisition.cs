@@ -37,6 +37,7 @@ namespace CALREFEN.Acquisition
         private List<int> _cylcleIdsTriggeredForSlaveDevices = new List<int>();
         private readonly Func<bool> _canUseAcquireData;
         private readonly object _startStopLock = new object();
+        private readonly object _bufferLock = new object();
         /// <summary>
         /// Largest number of scans one unit may hold before the oldest pending cycle is flushed
         /// without waiting for the other units.
@@ -80,6 +81,8 @@ namespace CALREFEN.Acquisition
                     }
                     catch
                     {
+                        measurementUnit.DataReadEvent -= UnitOnDataRead;
+                        measurementUnit.ErrorEvent -= UnitOnErrorEvent;
                         StopAcquisition();
                         throw;
                     }
@@ -144,31 +147,35 @@ namespace CALREFEN.Acquisition
                 }
             }
 
-            unitData.ScanBuffer.Enqueue(data);
-            if (unitData.ScanBuffer.Count == 1)
+            lock (_bufferLock)
             {
-                // Only the head of the queue sets the pending cycle id; later scans wait until
-                // FinishCycle dequeues the head.
-                unitData.FirstBufferedScanCycleId = cycleId;
-            }
-            unitData.ExpectedCycleId = cycleId + 1;
+                unitData.ScanBuffer.Enqueue(data);
+                unitData.ScanCycleIds.Enqueue(cycleId);
+                if (unitData.ScanBuffer.Count == 1)
+                {
+                    // Only the head of the queue sets the pending cycle id; later scans wait until
+                    // FinishCycle dequeues the head.
+                    unitData.FirstBufferedScanCycleId = cycleId;
+                }
+                unitData.ExpectedCycleId = cycleId + 1;
 
-            // When every unit has the same cycle at its head, that cycle is complete. A unit with
-            // an empty buffer holds -1, so the cycle stays open until it reports.
-            bool finishCycle = allUnitData.All(x => x.FirstBufferedScanCycleId == unitData.FirstBufferedScanCycleId);
-            if (finishCycle)
-            {
-                FinishCycle(allUnitData, unitData.FirstBufferedScanCycleId);
-                return;
-            }
+                // When every unit has the same cycle at its head, that cycle is complete. A unit with
+                // an empty buffer holds -1, so the cycle stays open until it reports.
+                bool finishCycle = allUnitData.All(x => x.FirstBufferedScanCycleId == unitData.FirstBufferedScanCycleId);
+                if (finishCycle)
+                {
+                    FinishCycle(allUnitData, unitData.FirstBufferedScanCycleId);
+                    return;
+                }
 
-            // Overflow: flush the lowest pending cycle until this unit is back at MaxInFrontCount.
-            // With 10 and a silent unit, the 11th buffered scan forces cycle N out without that
-            // unit's scan.
-            while (unitData.ScanBuffer.Count > MaxInFrontCount)
-            {
-                int minCycleId = allUnitData.Where(x => x.FirstBufferedScanCycleId != -1).Min(x => x.FirstBufferedScanCycleId);
-                FinishCycle(allUnitData, minCycleId);
+                // Overflow: flush the lowest pending cycle until this unit is back at MaxInFrontCount.
+                // With 10 and a silent unit, the 11th buffered scan forces cycle N out without that
+                // unit's scan.
+                while (unitData.ScanBuffer.Count > MaxInFrontCount)
+                {
+                    int minCycleId = allUnitData.Where(x => x.FirstBufferedScanCycleId != -1).Min(x => x.FirstBufferedScanCycleId);
+                    FinishCycle(allUnitData, minCycleId);
+                }
             }
         }
 
@@ -182,10 +189,10 @@ namespace CALREFEN.Acquisition
             foreach (MeasurementUnitData unitData in measuringUnits.Where(x => x.FirstBufferedScanCycleId == cycleId))
             {
                 scans.Add(unitData.ScanBuffer.Dequeue());
-                // The next head's id is read from the scan's extended info, not from the locally
-                // assigned counter. Units without that info fall back to -1 even when scans are
-                // still queued.
-                unitData.FirstBufferedScanCycleId = unitData.ScanBuffer.FirstOrDefault()?.OfType<SpectralChannelData>().FirstOrDefault()?.Data?.ExtendedInfo?.CycleId ?? -1;
+                unitData.ScanCycleIds.Dequeue();
+                // The next head's id is the cycle id assigned when that scan was buffered; -1 when
+                // no scans are queued.
+                unitData.FirstBufferedScanCycleId = unitData.ScanCycleIds.Count > 0 ? unitData.ScanCycleIds.Peek() : -1;
             }
 
             lock (_startStopLock)
@@ -213,10 +220,7 @@ namespace CALREFEN.Acquisition
             MeasurementUnitData unitData = allUnitData?.FirstOrDefault(x => x.Unit == unit);
             if (unitData == null) return;
 
-            lock (_startStopLock)
-            {
-                SafeStopReading(unitData);
-            }
+            SafeStopReading(unitData);
 
             lock (_startStopLock)
             {
@@ -276,9 +280,10 @@ namespace CALREFEN.Acquisition
         {
             public IMeasurementUnit Unit { get; set; }
             public Queue<ChannelScan> ScanBuffer { get; set; }
+            public Queue<int> ScanCycleIds { get; } = new Queue<int>();
             public int ExpectedCycleId { get; set; }
             /// <summary>
-            /// -1 means the buffer is empty or the head scan has no cycle id.
+            /// -1 means the buffer is empty.
             /// </summary>
             public int FirstBufferedScanCycleId { get; set; } = -1;
         }
