@@ -616,9 +616,11 @@ namespace CALREFEN.Babel
             if (languageList == null)
                 return ReturnKey(key);
 
-            // Throws KeyNotFoundException for a culture that is not a header column, unlike
-            // TryGetString.
-            return languageList[Languages[culture]];
+            // Returns the key for a culture that is not a header column.
+            int idx;
+            if (!Languages.TryGetValue(culture, out idx))
+                return key;
+            return languageList[idx];
         }
 
         public bool TryGetString(string key, string culture, out string localizedText)
