@@ -276,7 +276,7 @@ namespace CALREFEN.Babel
 			unchecked
 			{
 				var hashCode = (Message != null ? Message.GetHashCode() : 0);
-				hashCode = (hashCode * 397) ^ (Parameters != null ? Parameters.GetHashCode() : 0);
+				hashCode = (hashCode * 397) ^ (Parameters != null ? Parameters.Aggregate(0, (h, p) => (h * 397) ^ (p != null ? p.GetHashCode() : 0)) : 0);
 				hashCode = (hashCode * 397) ^ LocalizeMessage.GetHashCode();
 				return hashCode;
 			}
