@@ -99,7 +99,7 @@ namespace CALREFEN
                 throw;
             }            
 
-            return resultPath;
+            return filePath;
         }
 
         protected static void PrepareTestDirectory(string testDirectory)
