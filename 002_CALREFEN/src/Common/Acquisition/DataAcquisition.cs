@@ -74,6 +74,7 @@ namespace CALREFEN.Common.Acquisition
                     try
                     {
                         this._numberOfCycles = numberOfCycles;
+                        this._collectedData.Clear();
                         // The interval and cycle count reach only units that stream in hardware;
                         // otherwise the interval is not applied here.
                         if (this.MeasurementUnit.IsStreamModeAcceleratedByHardware)
