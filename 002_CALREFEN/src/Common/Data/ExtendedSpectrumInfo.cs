@@ -529,10 +529,10 @@ namespace CALREFEN.Common.Data
             {
                 var item = info.InvalidFlags[opBeh];
                 item.Value &= ~flags;
-                // The entry is dropped once nothing outside the invalid and neutral masks remains.
-                // Any bit from those masks that is still set does not keep the entry alive.
+                // The entry is dropped once no bit from the invalid mask remains.
+                // Any other bit that is still set does not keep the entry alive.
                 if ((info.InvalidFlags[opBeh].Value
-                     & ~(AllPossibleInvalidFlags | NotUnsafeOrInvalidFlags))
+                     & AllPossibleInvalidFlags)
                     == SpectralStatusFlags.None)
                 {
                     info.InvalidFlags.Remove(opBeh);
@@ -598,7 +598,7 @@ namespace CALREFEN.Common.Data
             {
                 var item = info.UnsafeFlags[opBeh];
                 item.Value &= ~flags;
-                // Same rule as for invalid entries: bits in the invalid mask or the neutral mask
+                // Bits in the invalid mask or the neutral mask
                 // do not keep an unsafe entry alive, so an entry holding only those is removed.
                 if ((info.UnsafeFlags[opBeh].Value
                      & ~(AllPossibleInvalidFlags | NotUnsafeOrInvalidFlags))
@@ -654,8 +654,8 @@ namespace CALREFEN.Common.Data
             SpectralMetaDataBase.ParseValidityInfoShort(infoShort, out isInvalid, out isUnsafe);
             validity = KeyedSpectralStatusFlagCollection.ParseValidityInfoLong(infoLong);
             // The parsed collection replaces the old one instead of being merged. The other kind
-            // of flag is reset, so whenever the short info is not invalid the object ends up
-            // unsafe, even if no reason was parsed.
+            // of flag is reset, and when the short info is not invalid the unsafe state follows
+            // the short info.
             if (isInvalid)
             {
                 // Invalid takes precedence, so an imported spectrum never carries both states at
@@ -666,7 +666,7 @@ namespace CALREFEN.Common.Data
             }
             else
             {
-                IsUnsafe = true;
+                IsUnsafe = isUnsafe;
                 IsInvalid = false;
                 UnsafeFlags = validity;
             }
