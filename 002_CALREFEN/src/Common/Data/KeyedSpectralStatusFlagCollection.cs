@@ -81,7 +81,7 @@ namespace CALREFEN.Common.Data
 
         /// <summary>
         /// Merges another collection: an existing key ORs the incoming flags in, and a new key adds
-        /// the incoming item instance itself, not a clone.
+        /// a clone of the incoming item.
         /// </summary>
         public void Add(KeyedSpectralStatusFlagCollection items)
         {
@@ -99,7 +99,7 @@ namespace CALREFEN.Common.Data
                     continue;
                 }
 
-                Add(statusFlag);
+                Add(statusFlag.Clone());
             }
         }
 
