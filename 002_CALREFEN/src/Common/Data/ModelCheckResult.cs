@@ -54,6 +54,24 @@ namespace CALREFEN.Common.Data
                    && (this.MessageParameters == other.MessageParameters || (this.MessageParameters != null && other.MessageParameters != null && this.MessageParameters.SequenceEqual(other.MessageParameters)));
         }
 
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                var hash = this.Message == null ? 0 : this.Message.GetHashCode();
+                hash = (hash * 397) ^ (this.Source == null ? 0 : this.Source.GetHashCode());
+                if (this.MessageParameters != null)
+                {
+                    foreach (var parameter in this.MessageParameters)
+                    {
+                        hash = (hash * 397) ^ (parameter == null ? 0 : parameter.GetHashCode());
+                    }
+                }
+
+                return hash;
+            }
+        }
+
         public override string ToString()
         {
             // Unlocalized messages are treated as keys and translated here; a null Message throws
