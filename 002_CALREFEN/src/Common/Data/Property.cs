@@ -56,7 +56,7 @@ namespace CALREFEN.Common.Data
         /// <param name="name"></param>
         /// <param name="value">Item value</param>
         public Property(string name, object value)
-            : this(name, value.GetType(), value)
+            : this(name, value?.GetType(), value)
         {
 
         }
@@ -329,10 +329,10 @@ namespace CALREFEN.Common.Data
         /// <param name="newType">new type</param>
         public void ChangeType(Type newType)
         {
-            Value = CheckTypeAndCastIfPossible(newType, Value);
-            // The type is replaced after the value assignment, and the type change itself raises
+            // The type is replaced before the value assignment, and the type change itself raises
             // no event.
             Type = newType;
+            Value = CheckTypeAndCastIfPossible(newType, Value);
         }
 
         /// <summary>
@@ -426,7 +426,11 @@ namespace CALREFEN.Common.Data
                 IsVisible = IsVisible,
                 FileExtensions = FileExtensions != null ? FileExtensions.ToArray() : null,
                 AvailableValues = AvailableValues != null ? AvailableValues.ToArray() : null,
-                SortOrder = SortOrder
+                SortOrder = SortOrder,
+                DefaultValue = DefaultValue,
+                IsOptional = IsOptional,
+                EditorType = EditorType,
+                IsLocalized = IsLocalized
             };
         }
 
