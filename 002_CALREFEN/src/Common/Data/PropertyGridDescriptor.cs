@@ -32,6 +32,11 @@ namespace CALREFEN.Common.Data
             base.AddValueChanged(this, handler);
         }
 
+        public override void RemoveValueChanged(object component, EventHandler handler)
+        {
+            base.RemoveValueChanged(this, handler);
+        }
+
         public Property TargetProperty => _item;
 
         public override Type ComponentType => _item.GetType();
