@@ -55,9 +55,8 @@ namespace CALREFEN.Common.Data
                 {
                     if (sourceId.Equals(Guid.Empty) || data.SourceID == sourceId) // filter by source if necessary
                     {
-                        // Accesses data.Data without a null check, so every element must carry a
-                        // Spectrum.
-                        if (null != data.Data.ExtendedInfo)
+                        // Elements without a Spectrum are skipped.
+                        if (null != data.Data && null != data.Data.ExtendedInfo)
                         {
                             if (type == Constants.SpectralMeasurementChannelType.All || data.Data.ExtendedInfo.SourceType == type)
                             {
@@ -78,7 +77,7 @@ namespace CALREFEN.Common.Data
             {
                 if (sourceId.Equals(Guid.Empty) || data.SourceID == sourceId) // filter by source if necessary
                 {
-                    if (null != data.Data.ExtendedInfo)
+                    if (null != data.Data && null != data.Data.ExtendedInfo)
                     {
                         if (type == Constants.SpectralMeasurementChannelType.All || data.Data.ExtendedInfo.SourceType == type)
                         {
