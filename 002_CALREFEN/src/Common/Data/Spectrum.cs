@@ -837,8 +837,8 @@ namespace CALREFEN.Common.Data
         {
             // Data and wavelengths are copied through their Clone calls. Type and ExtendedInfo are
             // set afterwards because the constructor always resets them. A null WavelengthArray
-            // throws here.
-            return new Spectrum(base.Clone().Data, WavelengthArray.Clone().Data, TimeStamp)
+            // stays null in the copy.
+            return new Spectrum(base.Clone().Data, WavelengthArray?.Clone().Data, TimeStamp)
                 { Type = Type, ExtendedInfo = ExtendedInfo?.Clone() };
         }
 
@@ -1352,8 +1352,7 @@ namespace CALREFEN.Common.Data
                             break;
                         case SpectrumType.TPercent:
                             // The -2 offset is passed straight to NormalizeFromAbsorbance, where
-                            // it shifts the exponent by -2. Check the resulting scale against
-                            // ComputeAbsorbance(-2) before relying on a round trip.
+                            // it shifts the exponent by +2, so this inverts ComputeAbsorbance(-2).
                             NormalizeFromAbsorbance(-2);
                             break;
                         default:
@@ -1716,9 +1715,8 @@ namespace CALREFEN.Common.Data
         }
 
         /// <summary>
-        /// Inverse of ComputeAbsorbance: value = 10^(logScale - absorbance). With logScale -2 an
-        /// absorbance of 0.301 gives 0.005, not 50. Because of this sign, the percent path is not
-        /// the exact inverse of ComputeAbsorbance(-2).
+        /// Inverse of ComputeAbsorbance: value = 10^(-logScale - absorbance). With logScale -2 an
+        /// absorbance of 0.301 gives 50, so the percent path inverts ComputeAbsorbance(-2).
         /// </summary>
         private void NormalizeFromAbsorbance(double logScale)
         {
@@ -1729,7 +1727,7 @@ namespace CALREFEN.Common.Data
                 for (int j = 0, jMax = Data[i].Length; j < jMax; j++)
                 {
                     double val = Data[i][j];
-                    Data[i][j] = Math.Pow(10, logScale - val);
+                    Data[i][j] = Math.Pow(10, -logScale - val);
                 }
             }
         }
