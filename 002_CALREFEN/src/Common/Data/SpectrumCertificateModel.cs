@@ -76,13 +76,20 @@ namespace CALREFEN.Common.Data
                 return null;
 
             var certificateSpecificationVersion = CertificateVersion.v1;
-            // A missing CertificateSpecificationVersion property, or text that is not an integer,
-            // leaves the default v1. A number is taken as the raw enum value, so "1" gives v0 and
-            // "3" gives v2. Text such as "v2", the form PropertyList writes, fails the parse and
-            // falls back to v1.
-            if (Int32.TryParse((string)metaDataSpectrum.Spectrum.ExtendedInfo.AdditionalProperties
-                .Where(prop => prop.Name == "CertificateSpecificationVersion").FirstOrDefault()?.Value, out var result))
+            // A missing CertificateSpecificationVersion property, or text that is neither an
+            // integer nor a known version name, leaves the default v1. A number is taken as the
+            // raw enum value, so "1" gives v0 and "3" gives v2. Text such as "v2", the form
+            // PropertyList writes, is matched against the version names.
+            var versionText = (string)metaDataSpectrum.Spectrum.ExtendedInfo.AdditionalProperties
+                .Where(prop => prop.Name == "CertificateSpecificationVersion").FirstOrDefault()?.Value;
+            if (Int32.TryParse(versionText, out var result))
                 certificateSpecificationVersion = (CertificateVersion)result;
+            else
+            {
+                var namedVersion = certificateSpecificationVersion.GetValueFromSerializationName<CertificateVersion>(versionText);
+                if (namedVersion != CertificateVersion.None)
+                    certificateSpecificationVersion = namedVersion;
+            }
 
             switch (certificateSpecificationVersion)
             {
@@ -946,8 +953,8 @@ namespace CALREFEN.Common.Data
 
         public override IEnumerable<Property> PropertyList
         {
-            // The keys "Type" and "SubType" are written, while the reader below matches on the
-            // member names.
+            // The keys "Type" and "SubType" are written, and the reader below accepts them as well
+            // as the member names.
             get => _propertyList ??
                    (_propertyList = new List<Property>
                    {
@@ -974,9 +981,11 @@ namespace CALREFEN.Common.Data
                 // Unknown property names, including the version property, are skipped.
                 switch (property.Name)
                 {
+                    case "Type":
                     case nameof(CertificateType):
                         CertificateType = CertificateType.GetValueFromSerializationName<CertType>((string)property.Value);
                         break;
+                    case "SubType":
                     case nameof(MeasurementSetup):
                         MeasurementSetup = MeasurementSetup.GetValueFromSerializationName<MeasSetup>((string)property.Value);
                         break;
