@@ -209,8 +209,10 @@ namespace CALREFEN.Common.Data
                 clone.AdditionalProperties.Add(item.Clone());
             }
 
-            // NumberOfStartTriggerEdges and NumberOfStopTriggerEdges are not replaced, so the
-            // clone shares those arrays with the source.
+            // NumberOfStartTriggerEdges and NumberOfStopTriggerEdges are copied, so the clone
+            // does not share those arrays with the source. A null array stays null.
+            clone.NumberOfStartTriggerEdges = (uint[])NumberOfStartTriggerEdges?.Clone();
+            clone.NumberOfStopTriggerEdges = (uint[])NumberOfStopTriggerEdges?.Clone();
             return clone;
         }
 
