@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using CALREFEN.Babel;
 using CALREFEN.Common;
@@ -837,10 +838,26 @@ namespace CALREFEN.Common.Data
             {
                 memoryStream.Write(data, 0, data.Length);
                 memoryStream.Seek(0, SeekOrigin.Begin);
-                BinaryFormatter formatter = new BinaryFormatter();
+                BinaryFormatter formatter = new BinaryFormatter { Binder = new PropertyValueBinder() };
                 object value = formatter.Deserialize(memoryStream);
 
                 return new Property(name, type, value) { DisplayName = displayName, Category = category };
+            }
+        }
+
+        private sealed class PropertyValueBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if((type != null) && (type.IsPrimitive || type.IsEnum || (type == typeof(string)) || (type == typeof(decimal)) ||
+                                      (type == typeof(DateTime)) || (type == typeof(TimeSpan)) || (type == typeof(Guid)) ||
+                                      (type == typeof(NamedByteData))))
+                {
+                    return type;
+                }
+
+                throw new SerializationException("Type '" + typeName + "' is not permitted as a property value.");
             }
         }
     }
