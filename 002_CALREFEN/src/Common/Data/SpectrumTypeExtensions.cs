@@ -82,18 +82,18 @@ namespace CALREFEN.Common.Data
             // must not be null.
             label = label.Replace(" ", "");
 
-            // Comparisons ignore case, and the first match wins.
+            // Comparisons ignore case, except the "A" and "%A" checks, and the first match wins.
             if (string.Compare(label, "I", true) == 0 ||
                 string.Compare(label, "I(M)", true) == 0) return SpectrumType.Energy;
             if (string.Compare(label, "R", true) == 0) return SpectrumType.R;
             if (string.Compare(label, "%R", true) == 0) return SpectrumType.RPercent;
             if (string.Compare(label, "T", true) == 0) return SpectrumType.T;
             if (string.Compare(label, "%T", true) == 0) return SpectrumType.TPercent;
-            if (string.Compare(label, "A", true) == 0 ||
+            if (string.Compare(label, "A", false) == 0 ||
                 string.Compare(label, "Abs", true) == 0) return SpectrumType.Absorbance;
-            if (string.Compare(label, "%A", true) == 0) return SpectrumType.AbsorbancePercent;
-            // Because case is ignored, "%a" already matched the "%A" check above, and "a" is
-            // caught by the "A" check in the same way.
+            if (string.Compare(label, "%A", false) == 0) return SpectrumType.AbsorbancePercent;
+            // The "A" and "%A" checks above respect case, so "%a" and "a" reach their own
+            // checks below.
             if (string.Compare(label, "%a", true) == 0) return SpectrumType.AbsorptancePercent;
             if (string.Compare(label, "log(1/R)", true) == 0 ||
                 string.Compare(label, "lg(1/R)", true) == 0) return SpectrumType.Log1R;
