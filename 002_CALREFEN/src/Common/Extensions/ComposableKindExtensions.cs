@@ -56,10 +56,10 @@ namespace CALREFEN.Common.Extensions
         {
             if (mask.StartsWith("*")) // *ET24
             {
-                if (mask.EndsWith("*")) // *ET24*
+                if (mask.Length > 1 && mask.EndsWith("*")) // *ET24*
                 {
-                    // For "*ET24*" the inner text "ET24" is searched; a mask of just "*" also ends
-                    // with "*" and hits Substring(1, -1).
+                    // For "*ET24*" the inner text "ET24" is searched; a mask of just "*" is handled
+                    // below as an empty suffix and matches every name.
                     var keyToSearch = mask.Substring(1, mask.Length - 2);
                     return key.Contains(keyToSearch, System.StringComparison.InvariantCultureIgnoreCase);
                 }
