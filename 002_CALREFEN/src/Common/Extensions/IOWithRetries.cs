@@ -160,8 +160,8 @@ namespace CALREFEN.Common.Extensions
             // Set before any read so the out parameter is assigned even if an exception escapes.
             wasReInitialized = false;
 
-            // The reinitialization happens on every fault; instantlyReInitializeOnFault is not
-            // read in this method.
+            // The reinitialization happens on a fault only when instantlyReInitializeOnFault is
+            // set.
             for (int trial = 0; trial < trials; trial++)
             {
                 try
@@ -180,6 +180,7 @@ namespace CALREFEN.Common.Extensions
                             ex.GetWellFormatedExceptionTree()
                         );
 
+                    if (instantlyReInitializeOnFault)
                     try
                     {
                         // Marked before recovery starts, so it stays true even if the recovery
