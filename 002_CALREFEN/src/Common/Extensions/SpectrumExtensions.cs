@@ -312,7 +312,13 @@ namespace CALREFEN.Common.Extensions
                 aspectMetaData.SubFormat = formatType;
             }
 
-            SaveAsAspectFile(spectrum, filePath, aspectMetaData);
+            // Lambdas and sample variability (if exists)
+            AspectParser ap = new AspectParser(filePath,
+                aspectMetaData, null) { ExportTimeFormat = AspectExportTimeFormat.WithMilliSeconds };
+
+            ap.AspectWrite(
+                spectrum.WavelengthArray, spectrum.Data,
+                metaSpectrum.MetaDataBase == null ? null : aspectMetaData.ZData, Encoding.UTF8);
         }
 
         public static Stream SaveAsAspectStream(this Spectrum spectrum, AspectSubFormat formatType = AspectSubFormat.Standard)
