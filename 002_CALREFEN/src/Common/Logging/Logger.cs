@@ -158,6 +158,7 @@ namespace CALREFEN.Common.Logging
                 if (Enum.TryParse(ApplicationSettings.GetAppSetting("Logger.LogLevel"),
                     out appSettingLogLevel))
                 {
+                    DefaultLogLevel = appSettingLogLevel;
                     SetLogLevel(appSettingLogLevel);
                 }
                 else
