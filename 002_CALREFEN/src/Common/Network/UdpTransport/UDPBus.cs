@@ -192,8 +192,15 @@ namespace CALREFEN.Common.Network.UdpTransport
                 
                 if (sendBytes != null && sendEndPoint != null)
                 {
-                    // An exception here is not caught and ends the send thread.
-                    _socket.SendTo(sendBytes, sendEndPoint);
+                    // An exception here is logged and the message is dropped.
+                    try
+                    {
+                        _socket.SendTo(sendBytes, sendEndPoint);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Error(ex);
+                    }
                 }
             }
         }
