@@ -413,11 +413,17 @@ namespace CALREFEN.Common.Reflection
                 }
 
                 // This match is case-sensitive and takes only the first path containing the text.
-                // It bypasses the signature check, but LoadFile still applies the exclusion list.
+                // It bypasses both the signature check and the exclusion list.
                 string compatiblePath4NET = libraryPaths.FirstOrDefault(x => x.Contains("Math.Tensor"));
                 if (!string.IsNullOrEmpty(compatiblePath4NET))
                 {
-                    LoadFile(compatiblePath4NET);
+                    SetResolveMechanism(compatiblePath4NET);
+                    var tensorAssembly = TryLoadAssembly(compatiblePath4NET);
+                    UnsetResolveMechanism();
+                    if (tensorAssembly != null)
+                    {
+                        Add(tensorAssembly);
+                    }
                 }
 
                 // Programs are scanned after all libraries, with the same first-by-file-name rule.
