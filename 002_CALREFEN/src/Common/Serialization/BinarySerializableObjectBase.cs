@@ -87,7 +87,7 @@ namespace CALREFEN.Common.Serialization
         {
             using (var ms = new MemoryStream(new UTF8Encoding().GetBytes(xmlString)))
             {
-                return Load(ms);
+                return (TDerivedClass)GetDataContractSerializer().ReadObject(ms);
             }
         }
 
