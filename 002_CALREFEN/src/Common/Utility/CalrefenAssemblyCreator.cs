@@ -63,9 +63,9 @@ namespace CALREFEN.Common.Utility
             }
 
             //Get any error messages from the compiler
-            if (_compilerResults.Errors.Count > 0)
+            if (_compilerResults.Errors.HasErrors)
             {
-                // The error collection also holds warnings, so a single warning makes this return
+                // The error collection also holds warnings, so only actual errors make this return
                 // null.
                 return null;
             }
