@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading.Tasks;
 using CALREFEN.Common.Logging;
 
 namespace CALREFEN.Common.Utility
@@ -32,9 +33,17 @@ namespace CALREFEN.Common.Utility
                 RedirectStandardInput = true,
             };
             Process proc = null;
+            Task<string> outputTask = null;
+            Task<string> errorTask = null;
             try
             {
                 proc = Process.Start(startInfo);
+                if (proc != null)
+                {
+                    proc.StandardInput.Close();
+                    outputTask = proc.StandardOutput.ReadToEndAsync();
+                    errorTask = proc.StandardError.ReadToEndAsync();
+                }
                 proc?.WaitForExit(timeout);
             }
             catch (Exception ex)
@@ -49,8 +58,8 @@ namespace CALREFEN.Common.Utility
                 error = string.Empty;
                 return 0;
             }
-            output = proc.StandardOutput.ReadToEnd();
-            error = proc.StandardError.ReadToEnd();
+            output = outputTask != null ? outputTask.Result : proc.StandardOutput.ReadToEnd();
+            error = errorTask != null ? errorTask.Result : proc.StandardError.ReadToEnd();
             return proc.ExitCode;
         }
 
