@@ -247,8 +247,8 @@ namespace CALREFEN.Composables.Data
         }
         
         /// <summary>
-        /// Recursion follows every link again even when the target is already listed, so a cycle of
-        /// references never ends and overflows the stack.
+        /// Recursion follows only links whose target is not yet listed, so a cycle of references
+        /// ends.
         /// </summary>
         private static void AddLinkedChildConfigurations(ComposableConfigurationStore store,
                                                          List<ComposableConfiguration> list,
@@ -268,9 +268,11 @@ namespace CALREFEN.Composables.Data
                         if (link != null)
                         {
                             if (list.All(x => x.UniqueID != link.UniqueID))
+                            {
                                 list.Add(link);
 
-                            AddLinkedChildConfigurations(store, list, guid);
+                                AddLinkedChildConfigurations(store, list, guid);
+                            }
                         }
                     }
                 }
