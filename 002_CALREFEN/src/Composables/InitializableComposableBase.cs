@@ -2,6 +2,7 @@ using CALREFEN.Common;
 using CALREFEN.Common.Logging;
 using CALREFEN.Composables.StatusValues;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 
 namespace CALREFEN.Composables
@@ -13,6 +14,8 @@ namespace CALREFEN.Composables
     public abstract class InitializableComposableBase : SubscriptionComponentBase, IInitializableComposable
     {
         private bool _isInitialized;
+
+        private readonly List<IInitializable> _succeededChildren = new List<IInitializable>();
 
         protected InitializableComposableBase()
         {
@@ -62,6 +65,10 @@ namespace CALREFEN.Composables
                     if (!initializable.Init())
                     {
                         result = false;
+                    }
+                    else
+                    {
+                        _succeededChildren.Add(initializable);
                     }
                 }
 
@@ -120,6 +127,7 @@ namespace CALREFEN.Composables
                 }
 
                 bool result;
+                _succeededChildren.Clear();
 
                 try
                 {
@@ -147,12 +155,34 @@ namespace CALREFEN.Composables
                     {
                         InitCount++;
                     }
+                    else
+                    {
+                        RollBackFailedInit();
+                    }
 
                     InitializationComplete(_isInitialized);
                 }
 
                 return _isInitialized;
             }
+        }
+
+        private void RollBackFailedInit()
+        {
+            try
+            {
+                PreSubcomponentsDeInit();
+            }
+            catch (Exception ex)
+            {
+                Logger.Information(string.Format("Error in deinitializing {0} : {1}", Name, ex), false);
+            }
+
+            foreach (IInitializable initializable in _succeededChildren)
+            {
+                initializable.DeInit();
+            }
+            _succeededChildren.Clear();
         }
 
         /// <summary>
