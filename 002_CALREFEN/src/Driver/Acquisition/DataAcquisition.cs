@@ -49,6 +49,7 @@ namespace CALREFEN.Driver.Acquisition
                 try
                 {
                     _numberOfCycles = numberOfCycles;
+                    _collectedData.Clear();
                     // Interval and cycle count are passed to the unit only when it streams in
                     // hardware; otherwise the cycle limit is enforced only by counting scans in
                     // OnData.
@@ -58,8 +59,7 @@ namespace CALREFEN.Driver.Acquisition
                         MeasurementUnit.StreamCycleCount = numberOfCycles;
                     }
 
-                    // ErrorEvent is never unsubscribed, so an instance that is started again gets
-                    // OnError twice.
+                    // ErrorEvent is unsubscribed when the run ends, together with DataReadEvent.
                     MeasurementUnit.ErrorEvent += OnError;
                     MeasurementUnit.DataReadEvent += OnData;
                     MeasurementUnit.StartReading(ReadMode.Stream);
@@ -80,6 +80,7 @@ namespace CALREFEN.Driver.Acquisition
                     // Unsubscribing before StopReading keeps scans that arrive late out of the
                     // collected data.
                     MeasurementUnit.DataReadEvent -= OnData;
+                    MeasurementUnit.ErrorEvent -= OnError;
                     try
                     {
                         MeasurementUnit.StopReading();
