@@ -38,9 +38,9 @@ namespace CALREFEN.Driver.Actions
                 switch (multiplexer)
                 {
                     case CenSpectrometerMultiplexerBase cenMultiplexer:
-                        // The Centaurus index is copied unchanged here, unlike the module
-                        // converter which turns it into a 0-based slot.
-                        simulationMultiplexer.SlotIndex = cenMultiplexer.Index;
+                        // The Centaurus index is turned into a 0-based slot here, like the module
+                        // converter does.
+                        simulationMultiplexer.SlotIndex = cenMultiplexer.Index - 1;
                         break;
                 }
 
