@@ -67,7 +67,10 @@ namespace CALREFEN.Driver.Actions
                             .Where(x => x.SpectralType != SpectralMeasurementChannelType.Sample &&
                                         x.SpectralRange == parentSs.SpectralRange).FirstOrDefault();
 
-                        GetReferencesAsSpectra(referenceSs, out sampleReference);
+                        if (referenceSs != null)
+                        {
+                            GetReferencesAsSpectra(referenceSs, out sampleReference);
+                        }
                     }
 
                     parentSs.Module.Name = parentSs.Name;
