@@ -35,7 +35,7 @@ namespace CALREFEN.Driver.Core
 
         public IntegrationTime(double value, double min, double max, double stepWidth = 0.1)
         {
-            var tempMin = EnsureStepWidth(min, stepWidth);
+            var tempMin = stepWidth != 0 ? EnsureStepWidth(min, stepWidth) : min;
             // If rounding pulled the minimum below the requested one, it moves up one step, e.g.
             // min 0.01 with step 0.1 rounds to 0 and becomes 0.1.
             if (min - tempMin > 1e-5)
