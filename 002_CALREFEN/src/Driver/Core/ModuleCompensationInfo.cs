@@ -70,7 +70,7 @@ namespace CALREFEN.Driver.Core
             AspectParser parserE = new AspectParser(new MemoryStream(compensationData.Data), aspectMeta);
             parserE.Parse();
             // checking the module serial number is matching
-            return DoesSerialMatch(aspectMeta.InfoShort, moduleSerial);
+            return DoesSerialMatch(aspectMeta.InfoShort, moduleSerial?.TrimLeadingZeros());
         }
 
         public void CheckGeneralCompensation(NamedByteData compensationData, bool fromHw = false, bool correctIfPossible = true)
