@@ -85,7 +85,12 @@ namespace CALREFEN.Driver.Core
                     {
                         if (index == 0)
                         {
-                            weights[0] = (weights[1] + weights[2]) / 2.0;
+                            int first = NextValidIndex(zeroIndex, 1, weights.Length);
+                            int second = NextValidIndex(zeroIndex, first + 1, weights.Length);
+                            if (first < weights.Length)
+                            {
+                                weights[0] = second < weights.Length ? (weights[first] + weights[second]) / 2.0 : weights[first];
+                            }
                         }
                         else if (index == weights.Length - 1)
                         {
@@ -93,12 +98,23 @@ namespace CALREFEN.Driver.Core
                         }
                         else
                         {
-                            weights[index] = (weights[index - 1] + weights[index + 1]) / 2.0;
+                            int next = NextValidIndex(zeroIndex, index + 1, weights.Length);
+                            weights[index] = next < weights.Length ? (weights[index - 1] + weights[next]) / 2.0 : weights[index - 1];
                         }
                     }
                 }
             }
             return newSpectrumType;
+        }
+
+        private static int NextValidIndex(List<int> zeroIndex, int start, int length)
+        {
+            int j = start;
+            while (j < length && zeroIndex.Contains(j))
+            {
+                j++;
+            }
+            return j;
         }
 
         public bool IsAvailable => Weight != null;
