@@ -60,10 +60,10 @@ namespace CALREFEN.Driver.Core
 
             string key = MyExtension.TEMPERATURE;
 
-            // The key match ignores case. Only the first matching line is used, and other serials
-            // in later lines are ignored.
+            // The key match ignores case. The first line whose serial matches is used; if none
+            // matches, the first line with the key is kept.
             string[] ll = lines.Where(line => line.StartsWith(key, true, null)).ToArray();
-            temperatureLine = ll.FirstOrDefault();
+            temperatureLine = ll.FirstOrDefault(line => string.Compare(line.Split('=')[0].Substring(key.Length).TrimLeadingZeros(), moduleSerial, true) == 0) ?? ll.FirstOrDefault();
             if (temperatureLine == null)
             {
                 return;
