@@ -51,9 +51,8 @@ namespace CALREFEN.Driver.Data.Positioning
 
         public override int GetHashCode()
         {
-            // Hashes the array reference, not its contents, so points that Equals calls equal can
-            // still hash differently when their arrays are separate instances.
-            return Index * 397 ^ (PositionValues?.GetHashCode() ?? 0);
+            // Hashes the array contents only and ignores Index, matching Equals.
+            return PositionValues?.Aggregate(17, (hash, value) => unchecked(hash * 397 ^ value.GetHashCode())) ?? 0;
         }
 
         public bool Equals(MeasurementPoint other)
