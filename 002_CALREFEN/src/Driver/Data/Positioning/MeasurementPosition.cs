@@ -43,9 +43,8 @@ namespace CALREFEN.Driver.Data.Positioning
 
         public override int GetHashCode()
         {
-            // Uses the array reference for the hash, so equal contents in separate arrays can give
-            // different hashes.
-            return ((PositionValues?.GetHashCode() ?? 0) * 397) ^ GroupIndex;
+            // Hashes the array contents, so equal contents in separate arrays give the same hash.
+            return ((PositionValues?.Aggregate(17, (h, v) => unchecked(h * 31 + v.GetHashCode())) ?? 0) * 397) ^ GroupIndex;
         }
 
         public bool Equals(MeasurementPosition other)
