@@ -179,9 +179,9 @@ namespace CALREFEN.Driver.Data.PositioningSystem
                 var loadBounds = LoadLayout.Samples
                     .Select(x => x.GetBoundsMm())
                     .Aggregate(Rect.Empty, Rect.Union);
-                // The int cast drops fractional degrees. At 0, 90, 180 or 270 degrees length and
+                // The int cast drops fractional degrees. At 90 or 270 degrees length and
                 // width are taken swapped from the bounds.
-                bool rotateRect = (int) posSystemCompartment.LoadRotation % 90 == 0;
+                bool rotateRect = (int) posSystemCompartment.LoadRotation % 180 == 90;
                 result.Length = rotateRect ? loadBounds.Height : loadBounds.Width;
                 result.Width = rotateRect ? loadBounds.Width : loadBounds.Height;
                 // Example: offsetY 100, LoadOffset 0.05 m and Width 400 give Center = 100 + 50 +
