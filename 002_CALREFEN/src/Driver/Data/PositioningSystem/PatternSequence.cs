@@ -20,11 +20,14 @@ namespace CALREFEN.Driver.Data.PositioningSystem
 
         #region Properties
 
+        [DataMember]
         public string Name { get; set; }
 
+        [DataMember]
         public List<Pattern> Patterns { get; set; }
 
         // for multi scan sequences the pattern sequence is edited by the user and not editable by the measurement distribution.
+        [DataMember]
         public bool IsMultiScanSequence { get; set; }
 
         /// <summary>
