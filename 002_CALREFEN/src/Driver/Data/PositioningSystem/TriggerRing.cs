@@ -28,6 +28,6 @@ namespace CALREFEN.Driver.Data.PositioningSystem {
       && object.Equals(this.MeasurementUnitName, r.MeasurementUnitName)
       && this.DetectorSpotDiameter == r.DetectorSpotDiameter
       && (this.DetectorPositionsMm == r.DetectorPositionsMm
-          || this.DetectorPositionsMm != null && this.DetectorPositionsMm.SequenceEqual(r.DetectorPositionsMm));
+          || this.DetectorPositionsMm != null && r.DetectorPositionsMm != null && this.DetectorPositionsMm.SequenceEqual(r.DetectorPositionsMm));
   }
 }
