@@ -17,6 +17,10 @@ namespace CALREFEN.Driver.Data
         {
         }
 
+        public ResistanceResultChannelParameter() : base(string.Empty, default(NumericalMeasurementType))
+        {
+        }
+
         /// <summary>
         /// Protected setter: only derived types can set the unit, yet XmlElement still names it for
         /// XML output.
