@@ -57,7 +57,7 @@ namespace CALREFEN.Driver.Data
         /// No constructor sets this, so it stays null unless assigned or deserialized.
         /// </summary>
         [DataMember(Name = "LinkedSpectrumSources")]
-        [XmlAttribute("LinkedSpectrumSources")]
+        [XmlElement("LinkedSpectrumSources")]
         public List<int> LinkedSpectrumSources { get; set; }
 
         /// <summary>
