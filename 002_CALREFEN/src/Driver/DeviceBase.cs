@@ -285,7 +285,7 @@ namespace CALREFEN.Driver
 
                     if (IPAddress.TryParse(device.DeviceIPAddress, out devicesCurrentIPAddress))
                     {
-                        if (currentIPAddress.Equals(devicesCurrentIPAddress))
+                        if (devicesCurrentIPAddress.Equals(currentIPAddress))
                         {
                             numFoundDevices++;
                             deviceToModify = device;
