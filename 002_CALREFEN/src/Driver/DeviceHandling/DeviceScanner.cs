@@ -31,8 +31,8 @@ namespace CALREFEN.Driver.DeviceHandling
 
         public static List<IDevice> Scan(DeviceClass[] filter)
         {
-            // The filter is null-checked but not used further, so every scan returns all devices
-            // found.
+            // The filter must not be null; only devices whose class is in the filter are
+            // returned.
             if (filter == null)
                 throw new ArgumentNullException("filter".Localize());
 
@@ -40,9 +40,9 @@ namespace CALREFEN.Driver.DeviceHandling
 
             // Centaurus devices are scanned first, so they come before MCS600 devices in the
             // result.
-            var scannedDevices = ScanForCentaurusDevices();
-            var mcs6XxDevices = ScanForMcs6xxDevices();
-            scannedDevices.AddRange(mcs6XxDevices);
+            var scannedDevices = filter.Contains(DeviceClass.CentaurusBased) ? ScanForCentaurusDevices() : new List<IDevice>();
+            if (filter.Contains(DeviceClass.Mcs600Based))
+                scannedDevices.AddRange(ScanForMcs6xxDevices());
 
             // Both scan helpers return lists, never null, so the null-conditional check only
             // guards the count.
