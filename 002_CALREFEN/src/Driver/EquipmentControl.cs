@@ -940,10 +940,9 @@ namespace CALREFEN.Driver
 				Logger.Warning($"Error while driving to position {position}, operation will be retried: {e.GetWellFormatedExceptionTree()}");
 				try
 				{
-					// The run is stopped before the retry so that the new pattern starts from a
-					// halted channel. Stop acts on the first positioning channel whatever
-					// axisIndex or channel is passed.
-					Stop(axisIndex);
+					// The run of the given channel is stopped before the retry so that the new
+					// pattern starts from a halted channel.
+					positioningChannel.StopRun();
 				}
 				catch (Exception stopException)
 				{
@@ -958,15 +957,14 @@ namespace CALREFEN.Driver
 		/// </summary>
 		public void DriveToPositionInternal(IPositioningChannel positioningChannel, int axisIndex, double position, double acceleration, double velocity)
 		{
-			if (!IsReady)
+			if (!GetIsReady(positioningChannel))
 			{
 				throw new NotInitializedException("The positioning system is not ready!");
 			}
 
-			// Current positions are read from the first positioning channel, even when a different
-			// channel is passed in. The readiness check above also looks only at the first
-			// channel.
-			var currentPositions = this.GetCurrentPositions();
+			// Current positions are read from the given positioning channel, which the readiness
+			// check above also looks at.
+			var currentPositions = this.GetCurrentPositions(positioningChannel);
 
 			// No move necessary
 			if (Math.Abs(currentPositions[axisIndex] - position) < 0.1)
@@ -1057,9 +1055,9 @@ namespace CALREFEN.Driver
 		/// <param name="positions">The new positions</param>
 		public void DriveToPosition(IPositioningChannel positioningChannel, double[] positions)
 		{
-			// The position count must match the number of axes the first channel reports, or an
+			// The position count must match the number of axes the given channel reports, or an
 			// exception is thrown before any axis moves.
-			var currentPositions = this.GetCurrentPositions();
+			var currentPositions = this.GetCurrentPositions(positioningChannel);
 			if (positions.Length != currentPositions.Length)
 			{
 				throw new ArgumentException(string.Format("Only {0} axis supported!".Localize(), currentPositions.Length));
@@ -1068,10 +1066,9 @@ namespace CALREFEN.Driver
 			int axisIndex = 0;
 			foreach (var position in positions)
 			{
-				// Each axis is driven separately, one after another, and always on the first
-				// positioning channel, not on the channel argument. Every step waits for its run
-				// to finish before the next axis moves.
-				this.DriveToPosition(this.PositioningChannels.First(), axisIndex, position);
+				// Each axis is driven separately, one after another, on the given positioning
+				// channel. Every step waits for its run to finish before the next axis moves.
+				this.DriveToPosition(positioningChannel, axisIndex, position);
 				axisIndex++;
 			}
 		}
