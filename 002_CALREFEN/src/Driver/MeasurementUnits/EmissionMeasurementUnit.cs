@@ -27,11 +27,6 @@ namespace CALREFEN.Driver.MeasurementUnits
         {
             foreach (var source in SpectrumSources)
             {
-                // Absorption sources are switched to emission before the check, so only other
-                // types are rejected.
-                if (source.SpectralType == SpectralMeasurementChannelType.Absorption)
-                    source.SpectralType = SpectralMeasurementChannelType.Emission;
-
                 if (source.SpectralType != SpectralMeasurementChannelType.Emission)
                     throw new ComposableException(UniqueID, "EmissionSpectrumSourcesOnly".Localize(), Name);
             }
