@@ -462,9 +462,9 @@ public class GarmerioNagyMeasurementUnit : GarmerioResistanceMeasurementUnit
         if (DeviceNativeResultNotEqualToOutputResultUnit())
         {
             // Converts between Ohm and Siemens by taking the reciprocal in SI units and scaling to
-            // the output unit. For example, 2 mS native to Ohm output gives 1/(2×0.001)×1 = 500
+            // the output unit. For example, 2 mS native to Ohm output gives 1/(2×0.001)/1 = 500
             // Ohm. A converted value of zero gives infinity.
-            convertedValue = 1.0 / (convertedValue * GetInputSiFactor()) * GetOutputSiFactor();
+            convertedValue = 1.0 / (convertedValue * GetInputSiFactor()) / GetOutputSiFactor();
         }
         if (_nagyResistanceRange != null)
         {
@@ -669,7 +669,7 @@ public class GarmerioNagyMeasurementUnit : GarmerioResistanceMeasurementUnit
                 // so this relies on MeasBoxWidth being 2 or more.
                 var scan1 = _detectionWindow.ElementAt(_detectionWindow.Count - 2);
                 var scan2 = _detectionWindow.ElementAt(_detectionWindow.Count - 1);
-                var newscan = GetInterpolatedValueFromDetectionWindow(_timestampNextSample, scan1, scan2);
+                var newscan = CloneScan(GetInterpolatedValueFromDetectionWindow(_timestampNextSample, scan1, scan2));
                 ApplyResistanceUnit(newscan);
                 InvokeDataReadEvent(newscan);
                 _measCountInEdgeDetectionMode++;
@@ -743,7 +743,7 @@ public class GarmerioNagyMeasurementUnit : GarmerioResistanceMeasurementUnit
                 ChannelScan newscan = null;
                 if (lastTrueScan != null)
                 {
-                    newscan = GetInterpolatedValueFromDetectionWindow(_timestampNextSample, lastTrueScan, lastScan);
+                    newscan = CloneScan(GetInterpolatedValueFromDetectionWindow(_timestampNextSample, lastTrueScan, lastScan));
                 }
                 else
                 {
