@@ -277,7 +277,8 @@ namespace CALREFEN.Driver.MeasurementUnits
             get { return _deviceName ?? (_deviceName = GetDeviceName()); }
         }
 
-        public object ReferenceCheckLock { get { return new object(); } }
+        private readonly object _referenceCheckLock = new object();
+        public object ReferenceCheckLock { get { return _referenceCheckLock; } }
         public string SourceName { get { return this.Name; } }
         public Guid SourceID { get { return this.UniqueID; } }
 
@@ -410,7 +411,10 @@ namespace CALREFEN.Driver.MeasurementUnits
                     PrepareStart();
                     var result = ReadInternal();
 
-                    ApplyResistanceUnit(result);
+                    if (result != null)
+                    {
+                        ApplyResistanceUnit(result);
+                    }
                     
                     return result;
                 }
@@ -456,15 +460,16 @@ namespace CALREFEN.Driver.MeasurementUnits
 
         /// <summary>
         /// IsReading is set before the worker exists, so a second start is rejected while this one
-        /// is being set up. On any failure the flag is cleared again and the exception is rethrown.
+        /// is being set up. On a failure after that check the flag is cleared again and the exception is
+        /// rethrown.
         /// </summary>
         public void StartReading(ReadMode readMode)
         {
             lock (_startStopReadLock)
             {
+                CheckNotReading();
                 try
                 {
-                    CheckNotReading();
                     IsReading = true;
                     ApplyParameter();
                     // Cleared after IsReading is set. Messages queued before this point are
@@ -664,13 +669,18 @@ namespace CALREFEN.Driver.MeasurementUnits
 
                     ++cycleCount;
 
-                    // Snapshot mode ends after the first non-empty scan.
-                    if (bw.CancellationPending || (readMode == ReadMode.Snapshot))
+                    if (bw.CancellationPending)
                     {
                         break;
                     }
 
                     processingTimeExec = ProcessChannelScan(channelScan, profilingCycleCount);
+
+                    // Snapshot mode ends after the first non-empty scan.
+                    if (readMode == ReadMode.Snapshot)
+                    {
+                        break;
+                    }
 
                     Thread.Sleep(processingTimeExec > 0 ? processingTimeExec : 0);
                 }
@@ -729,6 +739,13 @@ namespace CALREFEN.Driver.MeasurementUnits
         /// </summary>
         public void StopReading()
         {
+            // A synchronous Read waiting for a software trigger holds the lock; wake it so it can
+            // return.
+            if (IsReading && !IsBwBusy())
+            {
+                SubscriptionMessageReceivedEvent.Set();
+            }
+
             lock (_startStopReadLock)
             {
                 if (!IsReading)
