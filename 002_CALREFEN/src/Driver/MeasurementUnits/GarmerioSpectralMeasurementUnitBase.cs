@@ -589,7 +589,7 @@ namespace CALREFEN.Driver.MeasurementUnits
             if (DigitalInputChannels[GlassDetectorConfiguration.DigitalInputChannelId] != null)
             {
                 var data = DigitalInputChannels[GlassDetectorConfiguration.DigitalInputChannelId].Read();
-                return CheckForGlass(this, data.Data);
+                return !CheckForGlass(this, data.Data);
             }
 
             return true;
