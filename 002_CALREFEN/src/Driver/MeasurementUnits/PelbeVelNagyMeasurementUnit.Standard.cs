@@ -614,7 +614,7 @@ namespace CALREFEN.Driver.MeasurementUnits
             {
                 // Indirect conversion. First convert to basic SI unit (Siemens or Ohm),
                 // then convert to output unit:
-                outputValue = 1.0 / (outputValue * GetInputSiFactor()) * GetOutputSiFactor();
+                outputValue = 1.0 / (outputValue * GetInputSiFactor()) / GetOutputSiFactor();
             }
 
             // No clipping happens without a known range, for example when DetermineResistanceRange
@@ -834,7 +834,7 @@ namespace CALREFEN.Driver.MeasurementUnits
                             // unchanged.
                             var cs1 = _detectionWindow.ElementAt(_detectionWindow.Count - 2);
                             var cs2 = _detectionWindow.ElementAt(_detectionWindow.Count - 1);
-                            var interpolatedValue = GetInterpolatedValueFromDetectionWindow(_timestampNextSample, cs1, cs2);
+                            var interpolatedValue = CloneScan(GetInterpolatedValueFromDetectionWindow(_timestampNextSample, cs1, cs2));
                             ApplyResistanceUnit(interpolatedValue);
                             InvokeDataReadEvent(interpolatedValue);
                             _measCountInEdgeDetectionMode++;
@@ -905,7 +905,7 @@ namespace CALREFEN.Driver.MeasurementUnits
                 prev = cs;
                 if (cs.GetOldestTimestamp() >= _timestampNextSample)
                 {
-                    var result = prevPrev == null ? CloneScan(cs) : GetInterpolatedValueFromDetectionWindow(_timestampNextSample, prevPrev, prev);
+                    var result = CloneScan(prevPrev == null ? cs : GetInterpolatedValueFromDetectionWindow(_timestampNextSample, prevPrev, prev));
                     _measCountInEdgeDetectionMode++;
                     ApplyResistanceUnit(result);
                     InvokeDataReadEvent(result);
@@ -1173,7 +1173,7 @@ namespace CALREFEN.Driver.MeasurementUnits
                 var distCompBefore = nagyChannel.IsDistanceCompensationEnabled;
 
                 // correct distance compensation if requested
-                nagyChannel.SetDistanceCompensationEnabled(!enableDistanceCompensation);
+                nagyChannel.SetDistanceCompensationEnabled(enableDistanceCompensation);
 
                 nagyChannel.ResetResistanceCalibration(nagyIndex);
                 nagyChannel.SetResistanceCalibration(sampleResistanceValue.Value,
