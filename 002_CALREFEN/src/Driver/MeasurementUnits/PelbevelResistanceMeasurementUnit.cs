@@ -43,6 +43,7 @@ namespace CALREFEN.Driver.MeasurementUnits
     private BackgroundWorker _readBw;
     private readonly ManualResetEvent _backGroundWorkerFinished = new ManualResetEvent(false);
     private readonly object _startStopReadLock = new object();
+    private readonly object _referenceCheckLock = new object();
     private readonly Stopwatch _lastReadStopwatch = new Stopwatch();
     private string _deviceName;
 
@@ -221,8 +222,7 @@ namespace CALREFEN.Driver.MeasurementUnits
 
     public object ReferenceCheckLock
     {
-      // A new object is returned on every get, so locking on it never excludes another caller.
-      get { return new object(); }
+      get { return _referenceCheckLock; }
     }
 
     public string SourceName
@@ -356,7 +356,7 @@ namespace CALREFEN.Driver.MeasurementUnits
           IsReading = true;
           PrepareStart();
           result = ReadInternal();
-          ApplyResistanceUnit(result);
+          if (result != null) ApplyResistanceUnit(result);
         }
         finally
         {
@@ -396,9 +396,9 @@ namespace CALREFEN.Driver.MeasurementUnits
     {
       lock (_startStopReadLock)
       {
+        CheckNotReading();
         try
         {
-          CheckNotReading();
           // Set before the worker starts, so a message arriving immediately is queued. On any
           // failure it is cleared again and the exception rethrown.
           IsReading = true;
@@ -602,6 +602,9 @@ namespace CALREFEN.Driver.MeasurementUnits
     /// </summary>
     public void StopReading()
     {
+      // A synchronous Read waiting for a software trigger holds the lock; wake it so it can return.
+      if (IsReading && !IsBwBusy())
+        SubscriptionMessageReceivedEvent.Set();
       lock (_startStopReadLock)
       {
         if (!IsReading)
