@@ -12,8 +12,8 @@ namespace CALREFEN.Driver.MeasurementUnits
   public class TransmissionMeasurementUnit : SpectralMeasurementUnitBase
   {
     /// <summary>
-    /// Reflection sources are rejected. Relative sources are rewritten to Transmission before the
-    /// base check runs.
+    /// Reflection sources are rejected. Relative and Both (TransmissionReflectance) sources are
+    /// rewritten to Transmission before the base check runs.
     /// </summary>
     protected override void CheckSpectrumSourceTypes()
     {
@@ -22,7 +22,8 @@ namespace CALREFEN.Driver.MeasurementUnits
         if (entity.SpectralType == SpectralMeasurementChannelType.Reflection)
           throw new ComposableException(entity.UniqueID,
             string.Format("Spectral type '{0}' does not fit".Localize(), entity.SpectralType), entity.Name);
-        if (entity.SpectralType == SpectralMeasurementChannelType.Relative)
+        if (entity.SpectralType == SpectralMeasurementChannelType.Relative ||
+            entity.SpectralType == SpectralMeasurementChannelType.TransmissionReflectance)
           entity.SpectralType = SpectralMeasurementChannelType.Transmission;
       }
 
