@@ -18,8 +18,8 @@ namespace CALREFEN.Driver.Positioning
   public class PositioningSystemChannel : InitializableComposableBase, IPositioningSystemChannel
   {
     /// <summary>
-    /// Stays unset until the finish count equals the axis count. It is never reset here, so after
-    /// the first full run later waits on it return at once.
+    /// Stays unset until the finish count equals the axis count. Execute resets it before starting
+    /// the axes.
     /// </summary>
     private ManualResetEvent _allAxesFinished = new ManualResetEvent(false);
     private int _axesFinishedCount;
@@ -84,6 +84,7 @@ namespace CALREFEN.Driver.Positioning
         throw new ArgumentException(StringExtensions.Localize("Pattern is null"));
       }
 
+      _allAxesFinished.Reset();
       foreach (var axis in Axes)
       {
         // Each axis runs on its own thread-pool work item, so the axes move in parallel and this
