@@ -132,8 +132,12 @@ namespace CALREFEN.Driver.Positioning.Simulation
       foreach (var move in Pattern.Moves)
       {
         // AxisIndex picks this axis's own task out of each move. Moves run one after another, each
-        // blocking until it finishes or times out.
+        // blocking until it finishes or times out; a stop ends the pattern.
         Drive(Pattern.Moves[move.Index], Pattern.Moves[move.Index].PositioningTasks[AxisIndex]);
+        if (_abort)
+        {
+          break;
+        }
       }
     }
 
@@ -158,6 +162,7 @@ namespace CALREFEN.Driver.Positioning.Simulation
       if (timedOut)
       {
         OnPositioningTaskFinished(new PositioningTaskFinishedEventArgs(CurrentPosition, _currentTask.EndPosition, true));
+        _positioningTaskFinished.Reset();
       }
 
       _currentMove = null;
@@ -168,7 +173,7 @@ namespace CALREFEN.Driver.Positioning.Simulation
     internal override void StopInternal()
     {
       // The polling thread sees this, sets the state to Ready and stops moving. It raises no task
-      // finish, so Drive still waits until PositioningTimeout.
+      // finish event, but releases the waiting Drive.
       _abort = true;
     }
 
@@ -240,6 +245,7 @@ namespace CALREFEN.Driver.Positioning.Simulation
           if (_abort)
           {
             SetState(AxisState.Ready);
+            _positioningTaskFinished.Set();
           }
           else
           {
@@ -275,7 +281,13 @@ namespace CALREFEN.Driver.Positioning.Simulation
             // only after a step.
             _positionChanged.WaitOne();
 
-            var measurementPositions = _currentMove.MeasurementPoints.SelectMany(measurementPoint => measurementPoint.MeasurementPositions);
+            var currentMove = _currentMove;
+            if (currentMove == null)
+            {
+              break;
+            }
+
+            var measurementPositions = currentMove.MeasurementPoints.SelectMany(measurementPoint => measurementPoint.MeasurementPositions);
 
             foreach (var measurementPosition in measurementPositions)
             {
