@@ -407,7 +407,7 @@ namespace CALREFEN.Driver.PositioningChannel.CECX
                     catch (ThreadAbortException)
                     {
                     }
-                    catch (SocketException ex)
+                    catch (Exception ex) when (ex is SocketException || ex is TimeoutException)
                     {
                         Error?.Invoke(this, new ErrorEventArgs(0, new LocalizableText("ERR_TRAVERSE_WATCHDOG_PLC {0}", ex.Message), new AxisPosition()));
                         DisconnectFromPLC();
@@ -452,7 +452,7 @@ namespace CALREFEN.Driver.PositioningChannel.CECX
             {
                 try
                 {
-                    if (_eventGrabThread.IsAlive)
+                    if (_eventGrabThread.IsAlive && _eventGrabThread != Thread.CurrentThread)
                     {
                         if (!_eventGrabThread.Join(2000))
                         {
@@ -474,7 +474,7 @@ namespace CALREFEN.Driver.PositioningChannel.CECX
             {
                 try
                 {
-                    if (_watchDogThread.IsAlive)
+                    if (_watchDogThread.IsAlive && _watchDogThread != Thread.CurrentThread)
                     {
                         if (!_watchDogThread.Join(2000))
                         {
@@ -496,8 +496,8 @@ namespace CALREFEN.Driver.PositioningChannel.CECX
         private void DisconnectFromPLC()
         {
             // DisconnectFromPLC is called from the worker threads themselves, on socket errors.
-            // Joining the calling thread then waits out its own timeout and ends in Abort, which
-            // is expected here.
+            // JoinThreads skips the calling thread, which leaves its loop once _isConnected is
+            // false.
             lock (_disconnectLock)
             {
                 if (!_isConnected)
@@ -699,7 +699,7 @@ namespace CALREFEN.Driver.PositioningChannel.CECX
                         Thread.Sleep(5);
                     }
 
-                    if (messageSize != telegramLength)
+                    if (messageSize != telegramLength && (ApplicationSettings.IsDebug() || sw.ElapsedMilliseconds <= 2000))
                     {
                         Thread.Sleep(0);
                     }
@@ -844,7 +844,14 @@ namespace CALREFEN.Driver.PositioningChannel.CECX
                         if (CECXState == CECXState.ERROR && statusTelegram.Status.CECXState != CECXState.ERROR)
                         {
                             //Let's reset on any user request.
-                            SetState(CECXStateRequest.Initialize);
+                            try
+                            {
+                                SetState(CECXStateRequest.Initialize);
+                            }
+                            catch (PositioningException ex)
+                            {
+                                Logger.Warning(Occasion, "Initialize request after error state failed: " + ex.Message);
+                            }
                         }
                         _isTraverseInitialized = statusTelegram.Status.IsInitialized;
                         CECXState = statusTelegram.Status.CECXState;
@@ -892,7 +899,7 @@ namespace CALREFEN.Driver.PositioningChannel.CECX
                     {
                         //n/a
                     }
-                    catch (SocketException ex)
+                    catch (Exception ex) when (ex is SocketException || ex is TimeoutException)
                     {
                         // The thrower is woken up before disconnecting, so it can see _isConnected
                         // become false and exit within the join timeout.
@@ -1012,9 +1019,9 @@ namespace CALREFEN.Driver.PositioningChannel.CECX
             {
                 IsHandled = statusTelegram.Position.IsHandled
             };
-            // Index 0 and 1 are read without bounds checks, so this logging assumes at least two
-            // position values.
-            Logger.Information($"Action position {actionPos.MeasPointIndex}; X: NOM={actionPos.PositionValues[0]} /ACT={actionPos.PositionValuesActual[0]} /DELT={actionPos.PositionValues[0] - actionPos.PositionValuesActual[0]}; Y=NOM={actionPos.PositionValues[1]} /ACT={actionPos.PositionValuesActual[1]} /DELT={actionPos.PositionValues[1] - actionPos.PositionValuesActual[1]}");
+            // Index 0 is read without a bounds check; index 1 is logged only when a second
+            // position value exists.
+            Logger.Information($"Action position {actionPos.MeasPointIndex}; X: NOM={actionPos.PositionValues[0]} /ACT={actionPos.PositionValuesActual[0]} /DELT={actionPos.PositionValues[0] - actionPos.PositionValuesActual[0]}" + (actionPos.PositionValues.Length > 1 ? $"; Y=NOM={actionPos.PositionValues[1]} /ACT={actionPos.PositionValuesActual[1]} /DELT={actionPos.PositionValues[1] - actionPos.PositionValuesActual[1]}" : string.Empty));
             ActionPositionReached?.Invoke(this, eventArgs);
         }
 
@@ -1590,10 +1597,11 @@ namespace CALREFEN.Driver.PositioningChannel.CECX
                         return;
                     }
 
+                    _runStarted.Reset();
                     SetState(CECXStateRequest.UPDATE_POSITIONSET_DONE_START);
 
-                    // _runStarted is a manual-reset event and is never reset in the code shown, so
-                    // once it is set, later runs pass this wait at once.
+                    // _runStarted is reset before the start request, so this wait needs a
+                    // RunStarted status that follows the request.
                     if (!_runStarted.WaitOne(2000))
                     {
                         Logger.Error(Occasion,
