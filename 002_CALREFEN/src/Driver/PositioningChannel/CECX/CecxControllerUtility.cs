@@ -44,7 +44,9 @@ namespace CALREFEN.Driver.PositioningChannel.CECX
                     // to the controller can be reused.
                     request.ConnectionGroupName = "group";
 
-                    request.GetResponse();
+                    using (request.GetResponse())
+                    {
+                    }
                 }
             }
             catch (WebException error)
