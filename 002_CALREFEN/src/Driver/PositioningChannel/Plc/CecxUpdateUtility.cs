@@ -32,7 +32,9 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           request.KeepAlive = true;
           request.Credentials = new NetworkCredential("keba", "PASSWORD_PLACEHOLDER");
           request.ConnectionGroupName = "group";
-          request.GetResponse();
+          using (request.GetResponse())
+          {
+          }
         }
       }
       catch (WebException ex)
@@ -72,12 +74,16 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           request.KeepAlive = true;
           request.Credentials = new NetworkCredential("keba", "PASSWORD_PLACEHOLDER");
           request.ConnectionGroupName = "group";
-          // The request stream is not disposed if CopyTo throws, and the FTP response is never
-          // requested.
-          Stream writeStream = request.GetRequestStream();
-          fileStream.CopyTo(writeStream);
-          writeStream.Flush();
-          writeStream.Close();
+          // The request stream is closed before the FTP response is read to confirm the upload.
+          using (Stream writeStream = request.GetRequestStream())
+          {
+            fileStream.CopyTo(writeStream);
+            writeStream.Flush();
+            writeStream.Close();
+          }
+          using (request.GetResponse())
+          {
+          }
         }
       }
 
