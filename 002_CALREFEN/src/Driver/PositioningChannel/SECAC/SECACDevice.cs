@@ -400,14 +400,21 @@ namespace CALREFEN.Driver.PositioningChannel.SECAC
             {
               if ((0x08 == (0x08 & _statusWord)) || (_controlWord == 0))
               {
-                if ((0x08 == (0x08 & _statusWord)))
+                try
                 {
-                  Logger.Error("CalraLin.Positioning.SECAC.Trace", "Error: Fault on controller at address " + ProfibusOffset + " in ParseStatusword");
-                  ClearError();
+                  if ((0x08 == (0x08 & _statusWord)))
+                  {
+                    Logger.Error("CalraLin.Positioning.SECAC.Trace", "Error: Fault on controller at address " + ProfibusOffset + " in ParseStatusword");
+                    ClearError();
+                  }
+                  Logger.Error("CalraLin.Positioning.SECAC.Trace", "Error: Controller at address " + ProfibusOffset + "was off, reenabled in PollerProc...");
+                  ReenableHardware();
+                  StartMotionTask(_currentTargetAxisPosition, true);
                 }
-                Logger.Error("CalraLin.Positioning.SECAC.Trace", "Error: Controller at address " + ProfibusOffset + "was off, reenabled in PollerProc...");
-                ReenableHardware();
-                StartMotionTask(_currentTargetAxisPosition, true);
+                catch (Exception ex)
+                {
+                  Logger.Error("CalraLin.Positioning.SECAC.Trace", "Error: Reenabling controller at address " + ProfibusOffset + " failed in PollerProc: " + ex.Message);
+                }
               }
             }
           }
@@ -454,14 +461,27 @@ namespace CALREFEN.Driver.PositioningChannel.SECAC
     /// </summary>
     private void TryRecoverFromSlaveOffError()
     {
+      if (_recoveringSlaveOff) return;
+      _recoveringSlaveOff = true;
       _reenablingHW = true;
-      lock (_startTaskSyncObject)
+      try
       {
-        _pbDevice.DeInit();
-        _pbDevice.Init();
-        EnableHardware();
+        lock (_startTaskSyncObject)
+        {
+          _pbDevice.DeInit();
+          _pbDevice.Init();
+          EnableHardware();
+        }
       }
-      _reenablingHW = false;
+      catch (Exception ex)
+      {
+        Logger.Error("CalraLin.Positioning.SECAC.Error", "Recovery of device at address " + ProfibusOffset + " failed with exception: " + ex.Message);
+      }
+      finally
+      {
+        _reenablingHW = false;
+        _recoveringSlaveOff = false;
+      }
     }
 
     public void Home()
@@ -497,6 +517,7 @@ namespace CALREFEN.Driver.PositioningChannel.SECAC
     private bool _lastPosLimit;
     private uint _digInsFiltered;
     private bool _reenablingHW;
+    private bool _recoveringSlaveOff;
 
     public void Enable()
     {
@@ -760,10 +781,16 @@ namespace CALREFEN.Driver.PositioningChannel.SECAC
     private void ReenableHardware()
     {
       _reenablingHW = true;
-      DisableHardware();
-      System.Threading.Thread.Sleep(100);
-      EnableHardware();
-      _reenablingHW = false;
+      try
+      {
+        DisableHardware();
+        System.Threading.Thread.Sleep(100);
+        EnableHardware();
+      }
+      finally
+      {
+        _reenablingHW = false;
+      }
     }
 
     public void Stop()
