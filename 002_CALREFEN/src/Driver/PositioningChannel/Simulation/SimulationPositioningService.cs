@@ -361,6 +361,7 @@ namespace CALREFEN.Driver.PositioningChannel.Simulation
       finally
       {
         // Cleared before the events are raised, so a handler may call Run again.
+        aborted = aborted || _aborting.WaitOne(0, true);
         _positioningThread = null;
         if (RunAborted != null && aborted)
         {
@@ -475,6 +476,7 @@ namespace CALREFEN.Driver.PositioningChannel.Simulation
       }
       finally
       {
+        aborted = aborted || _aborting.WaitOne(0, true);
         _positioningThread = null;
         if (RunAborted != null && aborted)
         {
