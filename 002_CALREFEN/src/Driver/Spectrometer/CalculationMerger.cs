@@ -151,7 +151,7 @@ namespace CALREFEN.Driver.Spectrometer
             if (spectra != null && spectra.Length == 0)
                 return null;
 
-            if (spectra.All(x => x == null)) return null;
+            if (spectra.Any(x => x == null)) return null;
 
             // taking the wavelength check of the first module metainfo
             Nullable<double>[] checkWaveOrig = new Nullable<double>[spectra.Length];
