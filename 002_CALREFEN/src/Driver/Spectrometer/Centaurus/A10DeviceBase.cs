@@ -1022,7 +1022,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                     incrementsR[(int)A10DeviceBase.MirrorPos.SampleR] = DetermineIncrementForSecondPeak(sectX, sectY, sectY.Length - 1, out int refIndex, signalMax - 500);
 
                     var pkIncrementT = incrementsR[(int)A10DeviceBase.MirrorPos.SampleR];
-                    var pkMax2 = sectY[refIndex];
+                    var pkMax2 = refIndex < 0 ? 0d : sectY[refIndex];
 
                     // check signal, otherwise wavelength and min inc for R will be falsely evaluated
                     success = (pkMax2 > signalMax);
@@ -2225,15 +2225,17 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             pers = new AspectFilePersistence {Filename = fileName};
             pers.Read();
             var listSpectra = pers.Spectra;
+            var cycles = pers.CycleArray;
             pers.Dispose();
 
             var listRet = new List<PosResult>();
+            var cycleIndex = 0;
             foreach (var spectrum in listSpectra)
             {
                 var md = AspectMetaData.FromSpectrum(spectrum, AspectSubFormat.Standard);
                 var item = new PosResult
                 {
-                    Increment = (int) System.Math.Round(pers.CycleArray[0]),
+                    Increment = (int) System.Math.Round(cycles[cycleIndex++]),
                     Values = spectrum.Data[0]
                 };
                 waves = waves ?? (double[])spectrum.WavelengthArray;
