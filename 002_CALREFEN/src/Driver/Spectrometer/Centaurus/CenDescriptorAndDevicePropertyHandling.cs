@@ -542,9 +542,10 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
 
             if (!success)
             {
-                // Only the low byte of Status is returned, so 0 always means success and any
-                // failure yields the device error code, e.g. 0x1234 gives 0x34.
-                return (ushort)(_devicePropertyCmd.Status & 0xFF);
+                // Only the low byte of Status is returned, e.g. 0x1234 gives 0x34; a failure whose
+                // low byte is zero (including a timeout) yields ushort.MaxValue, so 0 always means success.
+                ushort errorCode = (ushort)(_devicePropertyCmd.Status & 0xFF);
+                return errorCode != 0 ? errorCode : ushort.MaxValue;
             }
             else
             {
@@ -554,20 +555,24 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
 
         public ushort WriteDeviceProperties(ushort serviceId, PropertyCollection props, int forceDeviceId = -1)
         {
+            byte deviceIdBackup = _devicePropertyCmd.DeviceId;
             _devicePropertyCmd.IsSetCmd = true;
             _devicePropertyCmd.ServiceID = serviceId;
             if (forceDeviceId >= 0)
             {
-                // Unlike ReadDeviceProperties, a forced device id is not restored here or in the
+                // As in ReadDeviceProperties, a forced device id is restored here, but not in the
                 // lock, unlock, update, reset and clear methods, so it stays in effect for later
-                // calls on that command.
+                // calls on those commands.
                 _devicePropertyCmd.DeviceId = (byte)forceDeviceId;
             }
             _devicePropertyCmd.DeviceProperties = props;
             // Writing the whole collection gets a 10000 ms timeout, double the read.
             _devicePropertyCmd.TimeoutMs = 10000;
 
-            if (!_frame.ExecuteCmd(_devicePropertyCmd))
+            bool success = _frame.ExecuteCmd(_devicePropertyCmd);
+            _devicePropertyCmd.DeviceId = deviceIdBackup;
+
+            if (!success)
             {
                 return (ushort)(_devicePropertyCmd.Status & 0xFF);
             }
