@@ -162,7 +162,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
 
                 // Idle time counts toward the off delay only once it has reached the power-save
                 // timeout, e.g. timeout 900000 ms and idle 901000 ms gives 1000 ms credit.
-                var powerSafedMs = inactivityTimeMs < powerSafeTimeMs ? 0 : powerSafeTimeMs;
+                var powerSafedMs = inactivityTimeMs < powerSafeTimeMs ? inactivityTimeMs : powerSafeTimeMs;
                 delay = System.Math.Max(0, delay - (inactivityTimeMs - powerSafedMs));
             }
         }
