@@ -303,7 +303,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 // Channel 0xff asks for all inputs at once; bit j of Value is input j, e.g. Value
                 // 0x5 gives inputs 0 and 2 set.
                 _diginCmd.Channel = 0xff;
-                bRet = Frame.ExecuteCmd(_diginCmd);
+                bRet = bRet && Frame.ExecuteCmd(_diginCmd);
                 if (bRet)
                 {
                     short mask = 0x01;
