@@ -151,7 +151,8 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 catch (Exception)
                 {
                 }
-                GetAlreadySetValues(ref bOK);
+                if (bOK)
+                    GetAlreadySetValues(ref bOK);
 
             }
 
