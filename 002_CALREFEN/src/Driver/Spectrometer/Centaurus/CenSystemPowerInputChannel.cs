@@ -49,10 +49,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                     result = _systemPowerCmd.Voltage;
                     break;
                 case NumericalMeasurementType.Power:
-                    // The product is cast to uint before dividing, so the division is integer and
-                    // drops the fraction and the low digits. For example, 12.5 × 400 = 5000, which
-                    // gives 5; 12.5 × 79 = 987.5, which becomes 987 and then 0.
-                    result = ((uint)(_systemPowerCmd.Voltage * _systemPowerCmd.Current)) / 1000;
+                    // The product is divided as a double, so the fraction is kept. For example,
+                    // 12.5 × 400 = 5000, which gives 5; 12.5 × 79 = 987.5, which gives 0.9875.
+                    result = (_systemPowerCmd.Voltage * _systemPowerCmd.Current) / 1000.0;
                     break;
                 default:
                     // Only Current, Voltage and Power are offered as values; any other value
