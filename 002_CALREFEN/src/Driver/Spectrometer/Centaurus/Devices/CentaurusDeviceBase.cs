@@ -755,7 +755,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                             displayMessage += string.Format("-> Wavelength compensation too great: {0:F3} > {1:F3}".Localize(), drift, mod.MaxAllowedWavelengthShift);
                             retVal = false;
                         }
-                        else if (!CALREFEN.Math.Compensation.WaveTrace.IsExtrapolationPossible(checkRange, drift, unit.MaxAllowedWavelengthExtrapolation, out var extrapolationValue))
+                        else if (!CALREFEN.Math.Compensation.WaveTrace.IsExtrapolationPossible(checkRange, drift, mod.MaxAllowedWavelengthExtrapolation, out var extrapolationValue))
                         {
                             displayMessage += System.Environment.NewLine;
                             displayMessage += string.Format("-> Wavelength extrapolation too great: {0:F3} > {1:F3}".Localize(), extrapolationValue, mod.MaxAllowedWavelengthExtrapolation);
