@@ -366,10 +366,10 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Frames
 
         public override void WriteHardwareInfoToIni(IIniFileWrapper ini, string section)
         {
-            ini.WriteIniValue("Device", "Address", Interface.ConnectionString);
-            ini.WriteIniValue("Device", "FW-Name", FwName);
-            ini.WriteIniValue("Device", "FW-Version", FwVersion);
-            ini.WriteIniValue("Device", "FW-Date", FwDate);
+            ini.WriteIniValue(section, "Address", Interface.ConnectionString);
+            ini.WriteIniValue(section, "FW-Name", FwName);
+            ini.WriteIniValue(section, "FW-Version", FwVersion);
+            ini.WriteIniValue(section, "FW-Date", FwDate);
         }
 
         #endregion
