@@ -754,13 +754,21 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             }
 
             // Lamps must be off during findZeroIncrement revolver multiplexers are combined with white led
-            _lampStateCmd.State = 2; // off=2, on=0
+            _lampStateCmd.State = 0; // 0 = all lamps off, bit 0 = lamp 1, bit 1 = lamp 2
             _lampStateCmd.IsSetCmd = false;
             _lampStateCmd.MaxRetryCount = 1;
             // The lamp state is read only on a possible combi-board; && skips the command
             // otherwise, so lampStateRead stays false and the lamp is never touched later. The
-            // value 2 set above is replaced when the read succeeds.
+            // value 0 set above is replaced when the read succeeds.
             bool lampStateRead = _isPossibleCombiBoard && this.Frame.ExecuteCmd(_lampStateCmd);
+            byte lampState = _lampStateCmd.State;
+            bool lampWasOn = lampStateRead && lampState != 0;
+            if (lampWasOn)
+            {
+                _lampStateCmd.State = 0;
+                _lampStateCmd.IsSetCmd = true;
+                this.Frame.ExecuteCmd(_lampStateCmd);
+            }
 
 
             // Mode 0x01 is the init used for zero search; SaveIncrementsForPosition sends the same
@@ -778,11 +786,12 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 result = this.Frame.ExecuteCmd(_initOssCmd);
             }
 
-            // The lamp is switched back only when the read succeeded and reported on (0); State
-            // still holds the value read, so the set command writes 0 again.
-            if (lampStateRead && _lampStateCmd.State == 0)
+            // The lamp is switched back only when the read succeeded and reported a lamp on
+            // (nonzero); the set command writes the state read before.
+            if (lampWasOn)
             {
                 // was on earlier (when 'lampStateRead' was successful
+                _lampStateCmd.State = lampState;
                 _lampStateCmd.IsSetCmd = true;
                 this.Frame.ExecuteCmd(_lampStateCmd); // command needs no timeout; fire and for get
             }
