@@ -511,15 +511,17 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia {
             // check for device error code
             status = cmd.Status & 255;
             if (isSuccess && status != 0) {
-                // Codes 1 and 127 keep the result false-free only by staying out of the next
-                // check. Any other nonzero code is treated as informational unless the grave-error
-                // bits are set.
+                // Codes 1 and 127 make the command fail. Any other nonzero code is treated as
+                // informational unless the grave-error bits are set.
                 bool infoMessage = (status != 1) && (status != 127); // not general error and not busy
                 if (infoMessage) {
                     // 61440 is 0xF000, bits 12 to 15 of Status. For example, Status 0x1005 has low
                     // byte 5 (informational) and bit 12 set, so the command counts as failed.
                     // Status 0x0005 stays successful and is only logged as information.
                     isSuccess = (cmd.Status & 61440) == 0;  // grave errors, perform actions concerning (sensor offline, hardware error, version unsupported)
+                }
+                else {
+                    isSuccess = false;
                 }
                 var message = $"Error 0x{cmd.Status:X} ({cmd.StatusAsEnum}) during command {cmd} (CmdNr 0x{cmd.CmdNr:x}, CmdSubNr 0x{cmd.CmdSubNr:x}, Addr 0x{cmd.DestAddr:x}, DevId {cmd.DeviceId}), IF: {this.ConnectionString}";
 
