@@ -170,9 +170,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Descriptor
             }
 
             // Finishes when the closing frame has arrived and enough entries have been received.
-            // Invalid entries do not count, so if some entries fail the request ends only by
-            // timeout.
-            if (_lastFrameReceived && _expectedDescriptorEntryCount <= _receivedDescriptorEntryCount)
+            // Invalid entries count as well, so the request also ends when some entries fail to
+            // decode.
+            if (_lastFrameReceived && _expectedDescriptorEntryCount <= _receivedDescriptorEntryCount + _invalidDescriptorEntryCount)
             {
                 _dataReceivingFinished.Set();
             }
