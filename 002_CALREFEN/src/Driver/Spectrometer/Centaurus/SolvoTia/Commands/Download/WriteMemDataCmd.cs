@@ -85,12 +85,16 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Download
         /// <param name="dcp">The incoming device communication protocol.</param>
         protected override void ExtractIncomingData(DeviceComProtocol dcp)
         {
-            // Error comes from the two bytes at offset 3 and 4 of the protocol data, and the
-            // address from its first four bytes.
-            Error = BitConverter.ToUInt16(_deviceComProtocol.Data, _blockaddressLength - 1);
-            var blockaddress = _deviceComProtocol.Data;
-            Array.Resize(ref blockaddress, _blockaddressLength);
-            BlockAddress = BitConverter.ToUInt32(blockaddress, 0);
+            // As in CheckFlashSectorCmd, the reply holds the four address bytes followed by the
+            // two error bytes; a shorter reply leaves Error and BlockAddress unchanged.
+            if (dcp.Data.Length >= _blockaddressLength + 2)
+            {
+                Error = BitConverter.ToUInt16(dcp.Data, _blockaddressLength);
+                var blockaddress = dcp.Data;
+                Array.Resize(ref blockaddress, _blockaddressLength);
+                Array.Reverse(blockaddress);
+                BlockAddress = BitConverter.ToUInt32(blockaddress, 0);
+            }
             _dataReceivingFinished.Set();
         }
     }
