@@ -715,7 +715,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Download
                 // address.
                 if (dcp.Data.Length >= 6)
                 {
-                    Status = BitConverter.ToUInt16(dcp.Data, _sectoraddressLength - 1);
+                    Status = BitConverter.ToUInt16(dcp.Data, _sectoraddressLength);
                 }
                 byte[] buffer = dcp.Data;
                 // Resize copies the leading address bytes into a new array. The reverse after it
@@ -787,7 +787,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Download
             {
                 if (dcp.Data.Length >= 6)
                 {
-                    Status = BitConverter.ToUInt16(dcp.Data, _sectoraddressLength - 1);
+                    Status = BitConverter.ToUInt16(dcp.Data, _sectoraddressLength);
                 }
                 byte[] buffer = dcp.Data;
                 Array.Resize(ref buffer, _sectoraddressLength);
