@@ -23,8 +23,8 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Converter
 			try
 			{
 				// The buffer is freshly allocated, so it holds no old structure for
-				// fDeleteOld=true to free. AllocHGlobal returns uninitialised memory.
-				Marshal.StructureToPtr(obj, buf, true);
+				// fDeleteOld to free. AllocHGlobal returns uninitialised memory.
+				Marshal.StructureToPtr(obj, buf, false);
 				Marshal.Copy(buf, arrReturn, 0, length);
 			}
 			finally
