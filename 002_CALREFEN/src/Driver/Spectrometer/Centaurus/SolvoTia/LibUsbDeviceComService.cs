@@ -320,7 +320,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
                         int writeArrayIndex = 0;
                         // since this method remove padded DLEs, we have to count how many bytes we write to our output
                         // this is done here
-                        for (int i = 0; i < reqBytes; i++)
+                        for (int i = 0; i < received2; i++)
                         {
                             if (received[readOffset + i] == DLE)
                             {
@@ -331,7 +331,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
                                 if (i > 0 || !dlePossible)
                                 {
                                     i++;
-                                    if (i == reqBytes)
+                                    if (i == received2)
                                     {
                                         dlePossible = true;
                                         break;
@@ -343,7 +343,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
                             writeArrayIndex++;
                         }
 
-                        readOffset += reqBytes;
+                        readOffset += received2;
                         // E.g. 7 requested, raw 10 10 01 02 03 04 05: 6 bytes are written, so 1
                         // more raw byte is read in the next pass.
                         reqBytes -= writeArrayIndex;
@@ -496,12 +496,12 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
                     break;
                 }
 
-                if (!cmd.HasFinished)
+                if (cmd.HasFinished)
                 {
                     if (deviceCmd.CheckForNextAnswer)
                     {
-                        // Once more answers may follow, later frames are waited for only 50 ms, so
-                        // the final timeout returns quickly.
+                        // Once the command has finished, further optional frames are waited for
+                        // only 50 ms, so the final timeout returns quickly.
                         timeoutMs = 50;
                     }
                 }
