@@ -43,7 +43,13 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
         /// <returns>List&lt;System.String&gt;.</returns>
         public static List<string> ScanUsbAddresses()
         {
-            return GetDeviceList().Values.ToList();
+            var devices = GetDeviceList();
+            var names = devices.Values.ToList();
+            foreach (var device in devices.Keys)
+            {
+                device.Close();
+            }
+            return names;
         }
 
         /// <summary>
@@ -58,15 +64,17 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
             {
                 return null;
             }
-            if (string.IsNullOrWhiteSpace(usbAddress))
+            // With no name given, the first spectrometer found is used. Names are compared
+            // exactly, case included. With no match, Key is null, so Open returns false.
+            var found = string.IsNullOrWhiteSpace(usbAddress)
+                            ? devices.Keys.FirstOrDefault()
+                            : devices.FirstOrDefault(x => string.Compare(x.Value, usbAddress, StringComparison.InvariantCulture) == 0).Key;
+            // The other devices the scan opened are closed again.
+            foreach (var device in devices.Keys.Where(x => x != found))
             {
-                // With no name given, the first spectrometer found is used.
-                return devices.Keys.FirstOrDefault();
+                device.Close();
             }
-            // Names are compared exactly, case included. With no match, Key is null, so Open
-            // returns false.
-            return devices.FirstOrDefault(x => string.Compare(x.Value, usbAddress, StringComparison.InvariantCulture) == 0)
-                       .Key;
+            return found;
         }
     }
 }
