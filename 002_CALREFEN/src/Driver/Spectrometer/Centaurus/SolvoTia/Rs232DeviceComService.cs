@@ -339,7 +339,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
                     if(read > 0)
                     {
                         int readValid = 0;
-                        for (int i = 0; i < toRead; i++)
+                        for (int i = 0; i < read; i++)
                         {
                             if (received[readOffset + i] == DLE)
                             {
@@ -351,7 +351,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
                                     i++;
                                     // The chunk ended right after a stuffing DLE; remember it so
                                     // the escaped byte at the start of the next chunk is kept.
-                                    if (i == toRead)
+                                    if (i == read)
                                     {
                                         dlePassed = true;
                                         break;
@@ -366,7 +366,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
                         // The whole chunk, stuffing included, is consumed; only the unstuffed
                         // count reduces what is still needed. For example, asking for 7 bytes when
                         // one is stuffed yields 6, and one more byte is read.
-                        readOffset += toRead;
+                        readOffset += read;
                         toRead -= readValid;
                     }
                     else
@@ -509,9 +509,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
                 }
 
                 ++decodedBytes;
-                if (!cmd.HasFinished && cmdBase.CheckForNextAnswer)
+                if (cmd.HasFinished && cmdBase.CheckForNextAnswer)
                 {
-                    // Once the first answer has arrived, further optional answers are waited for
+                    // Once the command has finished, further optional answers are waited for
                     // only 50 ms, so the end of the sequence is reached quickly.
                     timeoutMs = 50;
                 }
