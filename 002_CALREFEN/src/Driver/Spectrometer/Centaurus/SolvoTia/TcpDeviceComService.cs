@@ -64,10 +64,12 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
                 try
                 {
                     // Bounds the connect at 5 s; BeginConnect alone has no timeout.
-                    if (!_socket.BeginConnect(ipAddress, port, null, null).AsyncWaitHandle.WaitOne(5000, true))
+                    IAsyncResult connectResult = _socket.BeginConnect(ipAddress, port, null, null);
+                    if (!connectResult.AsyncWaitHandle.WaitOne(5000, true))
                     {
                         throw new Exception("Unable to connect to '" + ipAddress + "' within timeout!");
                     }
+                    _socket.EndConnect(connectResult);
                 }
                 catch
                 {
@@ -224,7 +226,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
                         return;
                     }
                     _socket.BeginReceive(IncomingBuffer, IncomingBufferIncomingPointer, 
-                                         IncomingBuffer.Length - IncomingBufferIncomingPointer,
+                                         (IncomingBufferIncomingPointer < IncomingBufferDataPointer ? IncomingBufferDataPointer : IncomingBuffer.Length) - IncomingBufferIncomingPointer,
                                          SocketFlags.None, out socketError, SocketCallback, this);
                     switch (socketError)
                     {
@@ -298,6 +300,10 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
                     if (se != SocketError.Success)
                     {
                         throw new CommunicationException($"{_usbNameIpAddress}: {se}");
+                    }
+                    if (bytesReceived == 0)
+                    {
+                        return;
                     }
                     IncomingBufferIncomingPointer += bytesReceived;
                     if (IncomingBufferIncomingPointer >= IncomingBuffer.Length)
