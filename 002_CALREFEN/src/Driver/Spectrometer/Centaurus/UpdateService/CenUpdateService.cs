@@ -223,7 +223,8 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.UpdateService
             {
                 step.MemId = 2;
                 var bootloaderVersionInHw = GetBootloaderVersion(cenDev, canAddress);
-                skip = !bootloaderVersionInFile.Where((t, i) => t > bootloaderVersionInHw[i]).Any();
+                var firstDifference = bootloaderVersionInFile.Select((t, i) => t.CompareTo(bootloaderVersionInHw[i])).FirstOrDefault(c => c != 0);
+                skip = firstDifference <= 0;
             }
             return skip;
         }
