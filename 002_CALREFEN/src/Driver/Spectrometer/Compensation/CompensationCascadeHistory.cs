@@ -60,8 +60,8 @@ namespace CALREFEN.Driver.Spectrometer.Compensation
 
         public ICompensationStepResult Last
         {
-            // Throws if no step has added a result yet, since Last is null on an empty list.
-            get { return _results.Last.Value; }
+            // Returns null if no step has added a result yet, since Last is null on an empty list.
+            get { return _results.Last == null ? null : _results.Last.Value; }
         }
         #endregion
     }
