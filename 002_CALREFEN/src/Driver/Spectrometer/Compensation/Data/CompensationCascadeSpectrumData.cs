@@ -13,8 +13,8 @@ namespace CALREFEN.Driver.Spectrometer.Compensation.Data
 		{
 			SourceID        = spectrum.SourceID;
 			// A spectrum without signal or measurement type yields a null enum value.
-			SignalType      = (SignalTypeData) spectrum.SignalType;
-			MeasurementType = (MeasurementTypeData) spectrum.MeasurementType;
+			SignalType      = (SignalTypeData?) spectrum.SignalType;
+			MeasurementType = (MeasurementTypeData?) spectrum.MeasurementType;
 			// The arrays are assigned, not copied, so this record shares them with the spectrum.
 			Wavelengths     = spectrum.Wavelengths;
 			Values          = spectrum.Values;
