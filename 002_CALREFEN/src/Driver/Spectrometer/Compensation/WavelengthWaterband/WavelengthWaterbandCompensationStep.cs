@@ -92,14 +92,14 @@ namespace CALREFEN.Driver.Spectrometer.Compensation.WavelengthWaterband
             // the threshold. Otherwise the previous shift is kept.
             foreach (var measurementType in _measurementTypes)
             {
-                var currentResult = result.CurrentResults[measurementType];
+                var currentResult = result.CurrentResults.TryGetValue(measurementType, out var added) ? added : CalculateResult(null, null);
                 if (currentResult.CurrentDetectionQuality > _detectionThreshold && currentResult.FactoryDetectionQuality > _detectionThreshold)
                 {
                     _currentResults[measurementType] = currentResult;
                 }
                 else if (_currentResults[measurementType].Shift == 0)
                 {
-                    var currentDetectionResult = currentResults[measurementType].Deriv2 > _detectionThreshold ? currentResults[measurementType] : currentResults.FirstOrDefault(x => x.Key != MeasurementType.Sample && x.Value.Deriv2 > _detectionThreshold).Value;
+                    var currentDetectionResult = currentResults.ContainsKey(measurementType) && currentResults[measurementType].Deriv2 > _detectionThreshold ? currentResults[measurementType] : currentResults.FirstOrDefault(x => x.Key != MeasurementType.Sample && x.Value.Deriv2 > _detectionThreshold).Value;
                     var factoryDetectionResult = _factoryDetectionResults[measurementType]?.Deriv2 > _detectionThreshold ? _factoryDetectionResults[measurementType] : _factoryDetectionResults.FirstOrDefault(x => x.Key != MeasurementType.Sample && x.Value?.Deriv2 > _detectionThreshold).Value;
 
                     if (currentDetectionResult != null && factoryDetectionResult != null)
