@@ -56,6 +56,7 @@ namespace CALREFEN.Driver.Spectrometer.Compensation.Wrapper
                 // Takes the first spectral unit in the profile; if there is none the unit stays
                 // null and later calls return an empty cache.
                 _factoryMeasurementUnit = factoryDevice.MeasurementUnits.OfType<ISpectralMeasurementUnit>().FirstOrDefault();
+                if (_factoryMeasurementUnit == null) return new EmptyReferenceCache();
             }
 
             return new SpectrumSourcePersistantReferenceCache(
