@@ -162,6 +162,9 @@ namespace CALREFEN.Driver.Spectrometer
                     ScanCoefficients(nlines[0], N, 2, name, "N");
                     IsAvailable = true;
                 }
+
+                if (!NirLoaded)
+                    MergeWavelength = double.MaxValue;
             }
             catch (Exception)
             {
