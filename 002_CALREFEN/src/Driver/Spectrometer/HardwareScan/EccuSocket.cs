@@ -31,10 +31,17 @@ namespace CALREFEN.Driver.Spectrometer.HardwareScan
                 }
                 while (CalrefenDateTime.UtcNow.Ticks - t1 <= 50000000L);
 
-                // Drains replies until Receive fails; with an empty queue the result is -6, which
+                // Drains replies until the 5 s window has passed or Receive fails for a reason other
+                // than an empty queue; with an empty queue the result is -6, which
                 // is returned when no unit was found.
-                while ((nErr = this.Receive(out szReply, out remoteAddress)) == 0L)
+                while ((nErr = this.Receive(out szReply, out remoteAddress)) == 0L
+                    || (nErr == -6L && CalrefenDateTime.UtcNow.Ticks - t1 <= 50000000L))
                 {
+                    if (nErr != 0L)
+                    {
+                        Thread.Sleep(100);
+                        continue;
+                    }
                     if (!string.IsNullOrEmpty(szReply))
                     {
                         AsciiUdpReply tempReply = new AsciiUdpReply();
