@@ -21,8 +21,8 @@ namespace CALREFEN.Driver.Spectrometer.HardwareScan
         }
 
         /// <summary>
-        /// Never throws: any failure to open the socket or read replies is swallowed, so the caller
-        /// gets the devices collected so far, possibly none.
+        /// A failure to open the socket is thrown to the caller; any other failure while reading
+        /// replies is logged, so the caller gets the devices collected so far, possibly none.
         /// </summary>
         public static IList<EthDevice> ScanInterface(EthInterface ethInterface)
         {
@@ -52,13 +52,12 @@ namespace CALREFEN.Driver.Spectrometer.HardwareScan
                 }
                 else
                 {
-                    // Thrown only to leave the try block; the catch below swallows it, so a failed
-                    // open yields an empty list.
                     throw new SocketException();
                 }
             }
-            catch (Exception)
+            catch (Exception e) when (!(e is SocketException))
             {
+                Logger.Warning("ScanInterface", e.Message + " IF " + ethInterface);
             }
             finally
             {
@@ -87,8 +86,8 @@ namespace CALREFEN.Driver.Spectrometer.HardwareScan
                     answer._ipAddress = device.DeviceIPAddress;
                     answer._subnetMask = device.DeviceIPMask;
                     answer._sUID = device.DeviceID;
-                    // A nonzero return counts as failure; it is thrown and then swallowed like an
-                    // open failure.
+                    // A nonzero return counts as failure and is thrown to the caller, like an open
+                    // failure.
                     var retval = eccus.SetIpAddressSubnetMask(answer);
                     if (retval != 0)
                     {
@@ -99,9 +98,6 @@ namespace CALREFEN.Driver.Spectrometer.HardwareScan
                 {
                     throw new SocketException();
                 }
-            }
-            catch (Exception)
-            {
             }
             finally
             {
@@ -200,8 +196,9 @@ namespace CALREFEN.Driver.Spectrometer.HardwareScan
                             throw new SocketException();
                         }
                     }
-                    catch (Exception)
+                    catch (Exception e) when (!(e is SocketException))
                     {
+                        Logger.Warning("ResetInterface", e.Message + " IF " + netIf);
                     }
                     finally
                     {
