@@ -130,8 +130,8 @@ namespace CALREFEN.Driver.Spectrometer
                 if (srcSpec == null)
                     return null;
                 v[i] = srcSpec;
-                wShiftCheckOrig[i] = srcSpec.ExtendedInfo.ListMetaInfoModule.FirstOrDefault()?.CheckWavelengthOrig;
-                wShiftCheckMeasured[i] = srcSpec.ExtendedInfo.ListMetaInfoModule.FirstOrDefault()?.CheckWavelengthCurrent;
+                wShiftCheckOrig[i] = srcSpec.ExtendedInfo?.ListMetaInfoModule.FirstOrDefault()?.CheckWavelengthOrig;
+                wShiftCheckMeasured[i] = srcSpec.ExtendedInfo?.ListMetaInfoModule.FirstOrDefault()?.CheckWavelengthCurrent;
             }
             return _merge.CombineValues(v, applyWavelengthShift ? wShiftCheckMeasured : null, applyWavelengthShift ? wShiftCheckOrig : null, out unsafeWavelengthDrift, out doneWavelengthDrift);
         }
