@@ -122,7 +122,7 @@ namespace CALREFEN.Driver.Spectrometer
             {
                 Sample.ExtendedInfo.CopyUnsafeFlags(destInfo);
             }
-            if (!HasBypass || Bypass.ExtendedInfo == null)
+            if (!HasBypass || Bypass == null || Bypass.ExtendedInfo == null)
             {
                 return;
             }
@@ -145,7 +145,7 @@ namespace CALREFEN.Driver.Spectrometer
             {
                 Sample.ExtendedInfo.CopyInvalidFlags(destInfo);
             }
-            if (!HasBypass || Bypass.ExtendedInfo == null)
+            if (!HasBypass || Bypass == null || Bypass.ExtendedInfo == null)
             {
                 return;
             }
@@ -166,7 +166,7 @@ namespace CALREFEN.Driver.Spectrometer
                 var result = CALREFEN.Common.Constants.SpectralStatusFlags.None;
                 if (Sample != null && Sample.ExtendedInfo != null)
                 {
-                    if (HasBypass && Bypass.ExtendedInfo != null)
+                    if (HasBypass && Bypass != null && Bypass.ExtendedInfo != null)
                     {
                         // The bypass is checked before its flags are copied, so flags set by its
                         // own check reach the sample before the sample is checked.
