@@ -233,16 +233,19 @@ namespace CALREFEN.Driver.Spectrometer
                     var localRet = base.LoadModuleCompensationsFromDirectoryHelper(directoryPath);
                     // The first result is kept unless a later profile fails while the kept result
                     // succeeded. So the returned result is the first failure, or else the first
-                    // success. An exception from one profile is swallowed so the remaining
-                    // profiles are still processed.
+                    // success. An exception from one profile is recorded as a failure so the
+                    // remaining profiles are still processed.
                     if (retVal == null || (!localRet.IsSuccessful && retVal.IsSuccessful))
                     {
                         retVal = localRet;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    if (retVal == null || retVal.IsSuccessful)
+                    {
+                        retVal = new ComposableActionResult(false, ex.Message);
+                    }
                 }
 
                 DeInit();
@@ -670,7 +673,7 @@ namespace CALREFEN.Driver.Spectrometer
 
                 // This recursive call takes the branch for a source that is not profiled, so it
                 // imports into the profile that was just activated.
-                ImportCompensationFromDevice(srcDevice.Devices[i]);
+                ImportCompensationFromDevice((IDevice)srcDevice.SpectralDevices.Where(x => x.IsEnabled).ElementAt(i));
 
                 // After the last profile, the original profile is reactivated if it is not already
                 // the active one.
@@ -1124,11 +1127,14 @@ namespace CALREFEN.Driver.Spectrometer
                 }
             }
 
-            //select the first profile to make this profile the active one
-            var spec_dev_first = SpectralDevices.FirstOrDefault();
+            //select the first enabled profile to make this profile the active one (an initialized device keeps its active profile)
+            var spec_dev_first = SpectralDevices.FirstOrDefault(d => d.IsEnabled);
             if (spec_dev_first != null)
             {
-                this.ActiveProfile = spec_dev_first.DisplayName;
+                if (IsInitialized)
+                    _activeProfile = _activeDevice.DisplayName;
+                else
+                    this.ActiveProfile = spec_dev_first.DisplayName;
             }
         }
 
