@@ -238,7 +238,7 @@ public class SimSpectrometerModule :SpectralModuleBase, IModuleControlStatus, IS
     /// </summary>
     public override void PreSubcomponentsInit()
     {
-      _triggerMask = (uint)(1 >> (int)SlotIndex);
+      _triggerMask = (uint)(1 << (int)SlotIndex);
       if (SupportsHardwareTrigger)
       {
         if (!_availableTriggerModes.Contains(TriggerMode.Hardware))
