@@ -252,10 +252,9 @@ namespace CALREFEN.Driver.Spectrometer
             }
             set
             {
-                // In triple-beam mode, once both names are equal (both default to Name plus a
-                // suffix, so this only happens after edits), further sets are ignored so the two
-                // channels cannot be renamed apart here.
-                if (!IsTripleBeam() || TransmissionResultChannelName != ReflectionResultChannelName)
+                // In triple-beam mode, a name equal to the reflection name is ignored so the two
+                // channels keep distinct names.
+                if (!IsTripleBeam() || value != ReflectionResultChannelName)
                     _transmissionResultChannelName = value;
             }
         }
@@ -274,7 +273,7 @@ namespace CALREFEN.Driver.Spectrometer
             {
                 // Same guard as the transmission name; both setters share it so the pair stays
                 // consistent.
-                if (!IsTripleBeam() || TransmissionResultChannelName != ReflectionResultChannelName)
+                if (!IsTripleBeam() || value != TransmissionResultChannelName)
                     _reflectionResultChannelName = value;
             }
         }
