@@ -63,10 +63,10 @@ namespace CALREFEN.Driver.Spectrometer
                 // check is lost.
                 resultMissing.Clear();
 
-                var resultUnsafe = invalidBehaviours ?? new KeyedSpectralStatusFlagCollection();
+                var resultUnsafe = unsafeBehaviours ?? new KeyedSpectralStatusFlagCollection();
                 resultUnsafe.Clear();
 
-                var resultInvalid = unsafeBehaviours ?? new KeyedSpectralStatusFlagCollection();
+                var resultInvalid = invalidBehaviours ?? new KeyedSpectralStatusFlagCollection();
                 resultInvalid.Clear();
 
                 // enumerate the different types of measurement settings we have to check for integrity
