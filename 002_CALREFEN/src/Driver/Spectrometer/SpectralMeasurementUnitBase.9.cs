@@ -415,8 +415,8 @@ namespace CALREFEN.Driver.Spectrometer
 
                 SpectralMeasurementChannelType soType = SpectrumSources[soIndex].SpectralType;
 
-                // Emission sources fall into the last branch, so an empty emission buffer clears
-                // mergeBYPASS, not mergeE.
+                // An empty emission buffer clears mergeE; any other source falls into the last
+                // branch and clears mergeBYPASS.
                 if (soType == SpectralMeasurementChannelType.Transmission)
                 {
                     mergeT &= !buffer.IsEmpty;
@@ -424,6 +424,10 @@ namespace CALREFEN.Driver.Spectrometer
                 else if (soType == SpectralMeasurementChannelType.Reflection)
                 {
                     mergeR &= !buffer.IsEmpty;
+                }
+                else if (soType == SpectralMeasurementChannelType.Emission)
+                {
+                    mergeE &= !buffer.IsEmpty;
                 }
                 else
                 {
