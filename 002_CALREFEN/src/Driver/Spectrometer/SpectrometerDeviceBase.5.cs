@@ -65,8 +65,8 @@ namespace CALREFEN.Driver.Spectrometer
                 }
                 modulesUsed.Add(module);
                 // NotSupportedException is passed on to the caller. Any other failure, including
-                // an unknown entry, is swallowed for this module. If no module succeeds, the
-                // caller gets NoMatchingModule even when the serial did match.
+                // an unknown entry, is passed on as well. If no module matches, the caller gets
+                // NoMatchingModule.
                 try
                 {
                     if (String.Compare(entry, "3S", true) == 0)
@@ -113,6 +113,7 @@ namespace CALREFEN.Driver.Spectrometer
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
             if (!success)
