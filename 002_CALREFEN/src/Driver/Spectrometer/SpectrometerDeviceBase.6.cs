@@ -409,17 +409,22 @@ namespace CALREFEN.Driver.Spectrometer
                     // makes the overall state Failed.
                     if (unit == null) continue;
                     // Triggering is switched off so the read does not wait for an external
-                    // trigger. The parameters are restored only after a read that succeeds; when
-                    // it throws, they are left as changed.
+                    // trigger. The parameters are restored after the read, whether it succeeds
+                    // or throws.
                     MeasurementUnits[i].TriggerMode = TriggerMode.None;
-                    MeasurementUnits[i].Read();
+                    try
+                    {
+                        MeasurementUnits[i].Read();
+                    }
+                    finally
+                    {
+                        MeasurementUnits[i].SetUnitParameter(backup);
+                    }
 
                     lock (TestDiagnosticCase)
                     {
                         TestDiagnosticCase.Entries[i].Ok = true;
                     }
-
-                    MeasurementUnits[i].SetUnitParameter(backup);
                 }
                 catch (Exception ex)
                 {
