@@ -125,7 +125,7 @@ namespace CALREFEN.Driver.Spectrometer
 
             if (response is null)
             {
-                return (request.ShowOkButton);
+                return (false);
             }
 
             return (!response.IsCancelled);
