@@ -93,6 +93,17 @@ namespace CALREFEN.Driver.SystemStatus
         {
             // Each light is switched off before its channel is released, so no output is left
             // driven after shutdown.
+            lock (_updateLock)
+            {
+                lock (_intervalStates)
+                {
+                    foreach (var key in _intervalStates.Keys.ToList())
+                    {
+                        _intervalStates[key] = null;
+                    }
+                }
+                _effectiveConfiguration = new DynamicSignalTowerSignalConfiguration();
+            }
             WriteDigitalOut(WhiteSignalDigitalOutConfiguration, false);
             WhiteSignalDigitalOutConfiguration?.ResetChannel();
 
