@@ -205,7 +205,7 @@ namespace CALREFEN
 
             // Probing folders that do not exist are skipped. A file found twice is deduplicated by
             // file name in LoadAndReflectAssembly.
-            foreach (var probingPath in ProbingPath)
+            foreach (var probingPath in ProbingPath ?? Enumerable.Empty<string>())
             {
                 string absoluteProbingPath = Path.Combine(BasePath, probingPath);
 
@@ -297,18 +297,17 @@ namespace CALREFEN
 
         private static string ProbeAssembly(string basePath, string assemblyFileName, IEnumerable<string> probingPaths)
         {
-            // For each probing folder the base folder is checked first, so a copy in BasePath
-            // always wins.
-            foreach (var probingPath in probingPaths)
+            // The base folder is checked first, so a copy in BasePath always wins.
+            var baseFilePath = Path.Combine(basePath, assemblyFileName);
+
+            if (CalrefenFile.Exists(baseFilePath))
             {
-                var filePath = Path.Combine(basePath, assemblyFileName);
+                return baseFilePath;
+            }
 
-                if (CalrefenFile.Exists(filePath))
-                {
-                    return filePath;
-                }
-
-                filePath = Path.Combine(Path.Combine(basePath, probingPath), assemblyFileName);
+            foreach (var probingPath in probingPaths ?? Enumerable.Empty<string>())
+            {
+                var filePath = Path.Combine(Path.Combine(basePath, probingPath), assemblyFileName);
 
                 if (CalrefenFile.Exists(filePath))
                 {
