@@ -78,7 +78,6 @@ namespace CALREFEN.IO.Blob
         {
             var stopWatch = Stopwatch.StartNew();
             string path = string.IsNullOrWhiteSpace(filePath) ? blob.Header : filePath;
-            string fileName = System.IO.Path.GetFileName(path);
             string dir = System.IO.Path.GetDirectoryName(path);
             if (dir != null && createDirectories && !System.IO.Directory.Exists(dir))
             {
@@ -86,7 +85,7 @@ namespace CALREFEN.IO.Blob
             }
 
             var fileMode = overrideExisting ? FileMode.Create : FileMode.CreateNew;
-            using (var fileStream = CalrefenFile.Open(createDirectories && dir != null ? path : fileName, fileMode,
+            using (var fileStream = CalrefenFile.Open(path, fileMode,
                                               FileAccess.Write, FileShare.None))
             {
                 blob.GetData().CopyTo(fileStream);
