@@ -134,6 +134,8 @@ namespace CALREFEN.IO.CSV
     private void WriteColumnByColumn(MetaDataSpectrumCollection spectra)
     {
       var writeWavelengthArray = true;
+      _data = new List<double[]>();
+      _offsetData = "";
       // Reading the file fills _data and _offsetData, so new columns are appended after the
       // existing ones and the header survives the rewrite.
       if (File.Exists(Filename) && new FileInfo(Filename).Length > 0 && !_overwrite)
