@@ -230,6 +230,8 @@ namespace CALREFEN.IO.Csv
             else
             {
                 _offsetData = new List<string>();
+                _data = new List<double[]>();
+                _units = new List<string>();
             }
 
             var isDataWritten = false;
@@ -378,7 +380,7 @@ namespace CALREFEN.IO.Csv
 
         private void ReadRowByRow()
         {
-            GetRowAndCol(out int rows, out int cols, out _);
+            GetRowAndCol(out int rows, out int cols, out bool foundUnitRow);
 
             _data = new List<double[]>(rows);
             for (int i = 0; i < rows; i++)
@@ -403,6 +405,12 @@ namespace CALREFEN.IO.Csv
                     }
                     else if (!string.IsNullOrEmpty(row))
                     {
+                        if (foundUnitRow)
+                        {
+                            foundUnitRow = false;
+                            continue;
+                        }
+
                         string[] rowContent = row.Split(Separators, StringSplitOptions.RemoveEmptyEntries);
                         var rowDatas = StringToDouble(rowContent);
                         _data[rowIdx - _csvFormatInfo.RowOffset] = rowDatas;
