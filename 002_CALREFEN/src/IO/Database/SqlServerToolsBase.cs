@@ -52,8 +52,8 @@ namespace CALREFEN.IO.Database
     protected SqlServerToolsBase(string connectionString)
     {
       // Opens one connection at construction so that a bad connection string fails early; the
-      // connection it returns is not stored.
-      Connect(connectionString);
+      // connection it returns is closed again at once.
+      Connect(connectionString).Dispose();
     }
 
     private void GetEdition()
