@@ -81,7 +81,7 @@ namespace CALREFEN.IO.Grams
                         GroupBytes.Fnpts);
                     var subHeader0 = elements.ReadSubHeader();
                     subHeader.Add(subHeader0);
-                    current.Y = elements.ReadYvalues(subHeader0.Subnpts, subHeader0.Subexp,
+                    current.Y = elements.ReadYvalues(GroupBytes.Fnpts, subHeader0.Subexp,
                         (GroupBytes.Flags & GramsFlags.Tsprec) == GramsFlags.Tsprec);
                     current = SingleScan(current, groupInfo);
                     current.Z = subHeader0.Subtime;
@@ -101,7 +101,7 @@ namespace CALREFEN.IO.Grams
                     current.X = elements.GetSingleArray((int) GroupBytes.Fnpts);
                     var subHeader0 = elements.ReadSubHeader();
                     subHeader.Add(subHeader0);
-                    current.Y = elements.ReadYvalues(subHeader0.Subnpts, subHeader0.Subexp,
+                    current.Y = elements.ReadYvalues(GroupBytes.Fnpts, subHeader0.Subexp,
                         (GroupBytes.Flags & GramsFlags.Tsprec) == GramsFlags.Tsprec);
                     current = SingleScan(current, groupInfo);
                     current.Z = subHeader0.Subtime;
