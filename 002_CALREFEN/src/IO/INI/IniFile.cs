@@ -25,6 +25,7 @@ namespace CALREFEN.IO.INI
         public KeyData(KeyData ori)
         {
             _value = ori._value;
+            _keyName = ori._keyName;
             // The comments go into a new list, so the clone's comments are independent.
             _comments = new List<string>(ori._comments);
         }
@@ -88,6 +89,7 @@ namespace CALREFEN.IO.INI
             // Comments and keys are copied into new collections.
             _comments = new List<string>(ori._comments);
             _keyDataCollection = new KeyDataCollection(ori._keyDataCollection);
+            _sectionName = ori._sectionName;
         }
         
         public string SectionName
