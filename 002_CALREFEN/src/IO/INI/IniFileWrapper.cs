@@ -36,16 +36,17 @@ namespace CALREFEN.IO.INI
         
         public bool WriteIniValue(string section, string key, string value, Encoding fileEncoding)
         {
-            if (!Data.Sections.ContainsSection(section))
-                Data.Sections.AddSection(section);
+            var data = Data;
+            if (!data.Sections.ContainsSection(section))
+                data.Sections.AddSection(section);
 
             // Replaces any earlier value of the key, then rewrites the whole file. The overload
             // without an encoding uses ASCII.
-            Data[section].SetKeyData(new KeyData(key) { Value = value });
+            data[section].SetKeyData(new KeyData(key) { Value = value });
             
             try
             {
-                new FileIniDataParser().SaveFile(FileName, Data, fileEncoding);
+                new FileIniDataParser().SaveFile(FileName, data, fileEncoding);
                 return true;
             }
             catch
