@@ -105,6 +105,7 @@ namespace CALREFEN.IO
             
             _currentCycle = 0;
             _cycleNumb = 0;
+            _norm = SpectrumType.Unknown;
             _waves = aWaves;
             _waveNumb = iWaveNumb;
             InvertedWavelengthOrder = _waves[0] > _waves[_waveNumb - 1];
@@ -343,7 +344,12 @@ namespace CALREFEN.IO
                     flashNumber = meta.FlashNumber;
             }
             else
+            {
                 moduleSerial = null;
+                integTimeMs = null;
+                average = null;
+                flashNumber = null;
+            }
 
             deviceSerial = sp.ExtendedInfo?.DeviceSerial;
 
