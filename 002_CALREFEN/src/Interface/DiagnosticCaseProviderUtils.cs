@@ -42,13 +42,18 @@ namespace CALREFEN.Interface
         Task.Factory
             .StartNew(() =>
             {
-              runAction(cancellationToken);
-              // This runs only after runAction returns normally; on a fault the source is neither
-              // disposed nor cleared, so later Run calls on the same case return at the active-run
-              // check.
-              cancellationTokenSource.Dispose();
-              setCancellationTokenSource(null);
-            }, cancellationToken)
+              try
+              {
+                runAction(cancellationToken);
+              }
+              finally
+              {
+                // The source is disposed and cleared whether runAction returns or throws, so a
+                // later Run call on the same case can start a new run.
+                cancellationTokenSource.Dispose();
+                setCancellationTokenSource(null);
+              }
+            }, CancellationToken.None)
             .ContinueWith(
                 task =>
                 {
