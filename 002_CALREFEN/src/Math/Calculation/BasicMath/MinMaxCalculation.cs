@@ -168,8 +168,8 @@ namespace CALREFEN.Math.Calculation.BasicMath
                 }
 
                 // Starting at double.MaxValue means any sample in the window replaces it; if no
-                // wavelength falls in the window, minimumIndex stays -1 and GetExtremValue indexes
-                // with -1.
+                // wavelength falls in the window, minimumIndex stays -1 and the outputs are
+                // flagged invalid.
                 minimumY = double.MaxValue;
                 var minimumIndex = -1;
 
@@ -188,10 +188,17 @@ namespace CALREFEN.Math.Calculation.BasicMath
 
                 // The casts assume the spectrum's value and wavelength arrays are plain double
                 // arrays; the fit overwrites the raw minimum found by the scan.
-                GetExtremValue((double[])wavelengthArray, (double[])spectrumArray,
-                    minimumIndex, Range, false,
-                    minSearchStart, minSearchEnd,
-                    out minimumX, out minimumY, ref minimumInvalidOrUnsafeReason);
+                if (minimumIndex < 0)
+                {
+                    minimumY = double.NaN;
+                    minimumInvalidOrUnsafeReason =
+                        InvalidOrUnsafeReasonFromCalculation.Invalid_MinMax_SearchRangeOutsideMeasurementRange;
+                }
+                else
+                    GetExtremValue((double[])wavelengthArray, (double[])spectrumArray,
+                        minimumIndex, Range, false,
+                        minSearchStart, minSearchEnd,
+                        out minimumX, out minimumY, ref minimumInvalidOrUnsafeReason);
             }
 
             if (MaximumRangeEnd < srMinWavelength || MaximumRangeStart > srMaxWavelength) //we're completely outside of the range
@@ -226,10 +233,17 @@ namespace CALREFEN.Math.Calculation.BasicMath
                     }
                 }
         
-                GetExtremValue((double[])wavelengthArray, (double[])spectrumArray,
-                    maximumIndex, Range, true,
-                    maxSearchStart, maxSearchEnd,
-                    out maximumX, out maximumY, ref maximumInvalidOrUnsafeReason);
+                if (maximumIndex < 0)
+                {
+                    maximumY = double.NaN;
+                    maximumInvalidOrUnsafeReason =
+                        InvalidOrUnsafeReasonFromCalculation.Invalid_MinMax_SearchRangeOutsideMeasurementRange;
+                }
+                else
+                    GetExtremValue((double[])wavelengthArray, (double[])spectrumArray,
+                        maximumIndex, Range, true,
+                        maxSearchStart, maxSearchEnd,
+                        out maximumX, out maximumY, ref maximumInvalidOrUnsafeReason);
             }
 
             // If either side is NaN, the distance is NaN and AddIfEnabled marks it critical.
@@ -240,13 +254,12 @@ namespace CALREFEN.Math.Calculation.BasicMath
             AddIfEnabled(Outputs[OutputMinimumXName], results, spectrumResult, minimumX, minimumInvalidOrUnsafeReason);
             AddIfEnabled(Outputs[OutputMaximumYName], results, spectrumResult, maximumY, maximumInvalidOrUnsafeReason);
             AddIfEnabled(Outputs[OutputMaximumXName], results, spectrumResult, maximumX, maximumInvalidOrUnsafeReason);
-            // The larger enum value of the two reasons is taken; a null reason compares false
-            // against anything, so when exactly one side has a reason the maximum's reason
-            // (possibly null) is used.
+            // The larger enum value of the two reasons is taken; when exactly one side has a
+            // reason, that reason is used.
             AddIfEnabled(Outputs[OutputDistanceXName], results, spectrumResult, distanceX,
-                minimumInvalidOrUnsafeReason > maximumInvalidOrUnsafeReason ? minimumInvalidOrUnsafeReason : maximumInvalidOrUnsafeReason);
+                maximumInvalidOrUnsafeReason == null || minimumInvalidOrUnsafeReason > maximumInvalidOrUnsafeReason ? minimumInvalidOrUnsafeReason : maximumInvalidOrUnsafeReason);
             AddIfEnabled(Outputs[OutputDistanceYName], results, spectrumResult, distanceY,
-                minimumInvalidOrUnsafeReason > maximumInvalidOrUnsafeReason ? minimumInvalidOrUnsafeReason : maximumInvalidOrUnsafeReason);
+                maximumInvalidOrUnsafeReason == null || minimumInvalidOrUnsafeReason > maximumInvalidOrUnsafeReason ? minimumInvalidOrUnsafeReason : maximumInvalidOrUnsafeReason);
 
             return results;
         }
