@@ -265,8 +265,8 @@ namespace CALREFEN.Math.Calculation
             foreach(var output in calculationDescription.Outputs)
             {
                 // Outputs are matched by label and category together, the same key that AddOutput
-                // keeps unique. Output.Output is dereferenced here before the null check below.
-                var matching = Outputs.Where(x => x.Output != null).FirstOrDefault(x => (x.Output.ResultLabel == output.Output.ResultLabel) && (x.Output.ResultCategory == output.Output.ResultCategory));
+                // keeps unique. An entry without Output matches nothing.
+                var matching = Outputs.Where(x => x.Output != null).FirstOrDefault(x => (output.Output != null) && (x.Output.ResultLabel == output.Output.ResultLabel) && (x.Output.ResultCategory == output.Output.ResultCategory));
                 if(matching != null)
                 {
                     if(output.Output != null)
