@@ -306,8 +306,10 @@ namespace CALREFEN.Math.Calculation
         [EnumMember]
         [Description("UV Transmittance (ISO 9050)")]
         Tuv9050,
+        [EnumMember]
         [Description("Solar Direct Absorbance (DIN EN 410)")]
         Ae410,
+        [EnumMember]
         [Description("Solar Direct Absorbance (ISO 9050)")]
         Ae9050,
         #endregion
