@@ -24,26 +24,31 @@ namespace CALREFEN.Math.Calculation
     /// <summary>
     /// Gets or sets the number of values inserted into the statistic
     /// </summary>
+    [DataMember]
     public int NumValues { get; set; }
 
     /// <summary>
     /// Gets or sets the number of valid values inserted into the statistic
     /// </summary>
+    [DataMember]
     public int NumValidValues { get; set; }
 
     /// <summary>
     /// Gets or sets the maximum of the result values belonging to this statistic
     /// </summary>
+    [DataMember]
     public double? Max { get; set; }
 
     /// <summary>
     /// Gets or sets the minimum of the result values belonging to this statistic
     /// </summary>
+    [DataMember]
     public double? Min { get; set; }
 
     /// <summary>
     /// Gets or sets the sum of the result values belonging to this statistic
     /// </summary>
+    [DataMember]
     public double? Sum { get; set; }
 
     /// <summary>
@@ -54,32 +59,38 @@ namespace CALREFEN.Math.Calculation
     /// <summary>
     /// Gets or sets the variance of the result values belonging to this statistic
     /// </summary>
+    [DataMember]
     public double? Variance { get; set; }
 
     /// <summary>
     /// Gets or sets the median of the result values belonging to this statistic
     /// </summary>
+    [DataMember]
     public double? Median { get; set; }
 
     /// <summary>
     /// Gets or sets the first value of the result values belonging to this statistic
     /// </summary>
+    [DataMember]
     public double? First { get; set; }
 
     /// <summary>
     /// Gets or sets the last value of the result values belonging to this statistic
     /// </summary>
+    [DataMember]
     public double? Last { get; set; }
 
     /// <summary>
     /// Gets or sets the count of the result values belonging to this statistic
     /// </summary>
+    [DataMember]
     public int Count { get; set; }
 
     /// <summary>
     /// Gets or sets the time stamp of the latest result of this statistic.
     /// The total statistic time is defined by the earliest and latest timestamp.
     /// </summary>
+    [DataMember]
     public DateTime TimeStamp { get; set; }
 
     #endregion
@@ -114,21 +125,25 @@ namespace CALREFEN.Math.Calculation
     /// <summary>
     /// Gets or sets the ResultID
     /// </summary>
+    [DataMember]
     public ulong Identifier { get; set; }
 
     /// <summary>
     /// Gets or sets the name of teh process where the result was created
     /// </summary>
+    [DataMember]
     public string ProcessControllerName { get; set; }
 
     /// <summary>
     /// Gets or set the information describing the result
     /// </summary>
+    [DataMember]
     public ResultDescription Info { get; set; }
 
     /// <summary>
     /// Gets or sets the error of the measurement
     /// </summary>
+    [DataMember]
     public ToleranceLevel Error { get; set; }
 
     /// <summary>
