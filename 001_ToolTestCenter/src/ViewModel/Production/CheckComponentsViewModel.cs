@@ -249,6 +249,10 @@ namespace Tool.TestCenter.ViewModel.Production
             LogError(oex);
             HandleOperationException(oex);
           }
+          catch (Exception e)
+          {
+            HandleException(e);
+          }
           finally
           {
             ResetCursor();
