@@ -319,11 +319,14 @@ namespace Tool.TestCenter.Workflow.SpectralTests
         {
             // The limits must be loaded from the block's spec before the protocol entries can be
             // built from them.
-            InitializeParameters(testBlock.SpecName);
+            _testData.Clear();
+            if (!InitializeParameters(testBlock.SpecName))
+            {
+                return;
+            }
 
             string key = TestDescription;
             EvraFen.QualityData.ITestData testData = InitProtocolTestData(key);
-            _testData.Clear();
             _testData.Add(testData);
             if (listTestData != null)
             {
