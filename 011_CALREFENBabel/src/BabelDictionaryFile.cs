@@ -115,8 +115,9 @@ public class BabelDictionaryFile
 	{
 		if (!IsAvailable || string.IsNullOrEmpty(culture)) return key;
 		_dictionary.TryGetValue(key, out var words);
-		// An unknown culture throws KeyNotFoundException here.
-		return words == null ? ReturnKey(key) : words[_languages[culture]];
+		if (words == null) return ReturnKey(key);
+		// An unknown culture returns the key.
+		return _languages.TryGetValue(culture, out var colIndex) ? words[colIndex] : key;
 	}
 
 	public string[] GetKeys()
