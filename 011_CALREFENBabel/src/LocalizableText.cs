@@ -466,9 +466,8 @@ namespace CALREFEN.Babel
         /// <returns>A hash code for this instance, suitable for use in hashing algorithms and data structures like a hash table.</returns>
         public override int GetHashCode()
         {
-            // The array's reference hash is used, so two equal instances with distinct but equal
-            // parameter arrays can hash differently.
-            return (((((Message != null ? Message.GetHashCode() : 0) * 397) ^ (Parameters != null ? Parameters.GetHashCode() : 0)) * 397) ^ LocalizeMessage.GetHashCode());
+            // Parameters are hashed element by element, as EqualsParameter compares them.
+            return (((((Message != null ? Message.GetHashCode() : 0) * 397) ^ (Parameters != null ? Parameters.Aggregate(0, (h, p) => (h * 397) ^ (p != null ? p.GetHashCode() : 0)) : 0)) * 397) ^ LocalizeMessage.GetHashCode());
         }
 
         /// <summary>
