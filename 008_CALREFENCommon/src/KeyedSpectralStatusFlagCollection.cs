@@ -79,13 +79,13 @@ namespace CALREFEN.Common
                 {
                     var key = item.Key;
                     // Existing keys get the incoming flags OR-ed in, e.g. 0x1 with 0x4 becomes
-                    // 0x5. New keys receive the incoming item object itself, not a copy, so both
-                    // collections then share it.
+                    // 0x5. New keys receive a copy of the incoming item, so the collections share
+                    // no item.
                     if (Contains(key))
                         this[key].Value |= item.Value;
                     else
                     {
-                        Add(item);
+                        Add(item.Clone());
                     }
                 }
             }
