@@ -205,7 +205,7 @@ namespace CALREFEN.Toolkit.Process.Measurement
                     {
                         // The merged list is free of duplicates and follows the order of the
                         // device's own MeasurementUnits list.
-                        var orderedUnits = acquisitor.Units.Concat(unitsList).Distinct().OrderBy(x => units.Key.MeasurementUnits.IndexOf(x));
+                        var orderedUnits = acquisitor.Units.Concat(unitsList).Distinct().OrderBy(x => units.Key.MeasurementUnits.IndexOf(x)).ToList();
                         acquisitor.Units.Clear();
                         acquisitor.Units.AddRange(orderedUnits);
                     }
