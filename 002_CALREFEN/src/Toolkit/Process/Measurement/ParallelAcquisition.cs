@@ -48,6 +48,7 @@ namespace CALREFEN.Toolkit.Process.Measurement
 
         private readonly object _startStopLock = new object();
         private readonly object _resultLock = new object();
+        private int _round;
         private ChannelScan[] _results;
         private AutoResetEvent[] _triggers;
         private CancellationTokenSource _cancellationToken;
@@ -152,6 +153,11 @@ namespace CALREFEN.Toolkit.Process.Measurement
 
                     // Both completion signals are reset before any trigger is set; otherwise a
                     // signal left from the previous round would let this call return at once.
+                    lock (_resultLock)
+                    {
+                        _round++;
+                    }
+
                     _readingComplete.Reset();
 
                     foreach (var f in _acquisitionFinished)
@@ -276,11 +282,13 @@ namespace CALREFEN.Toolkit.Process.Measurement
             while (!cancellationToken.IsCancellationRequested)
             {
                 ChannelScan channelScan = null;
+                var round = -1;
 
                 try
                 {
                     _taskSpawnedWaitHandles[index].Set();
                     trigger.WaitOne();
+                    round = Volatile.Read(ref _round);
 
                     if (cancellationToken.IsCancellationRequested)
                     {
@@ -306,7 +314,11 @@ namespace CALREFEN.Toolkit.Process.Measurement
                     Logger.Error("Error while reading unit \"" + unit.Name + "\": " + ex.GetWellFormatedExceptionTree());
                     // The exception is stored rather than rethrown, so the reader loop survives
                     // and Acquire reports it on the calling thread.
-                    _exceptions[index] = ex;
+                    lock (_resultLock)
+                    {
+                        if (round == _round)
+                            _exceptions[index] = ex;
+                    }
                     // Rethrow exception would be wrong here, because we do not want to cancel main thread
                 }
                 finally
@@ -315,20 +327,25 @@ namespace CALREFEN.Toolkit.Process.Measurement
                     // exactly the last unit to finish sees all flags set.
                     lock (_resultLock)
                     {
-                        _acquisitionFinished[index].Set();
-
-                        // A unit that was skipped or failed stores null in its slot.
-                        if (results != null)
+                        // A reader finishing after its round has ended reports nothing into the next
+                        // round.
+                        if (round == _round)
                         {
-                            results[index] = channelScan;
-                        }
+                            _acquisitionFinished[index].Set();
 
-                        if (_acquisitionFinished.All(mre => mre.WaitOne(0)))
-                        {
-                            _readingComplete.Set(); // Notify Acquire() that reading is finished. It can return now.
-                        }
+                            // A unit that was skipped or failed stores null in its slot.
+                            if (results != null)
+                            {
+                                results[index] = channelScan;
+                            }
 
-                        Logger.Trace(nameof(ParallelAcquisition), "Finished all measurements!");
+                            if (_acquisitionFinished.All(mre => mre.WaitOne(0)))
+                            {
+                                _readingComplete.Set(); // Notify Acquire() that reading is finished. It can return now.
+                            }
+
+                            Logger.Trace(nameof(ParallelAcquisition), "Finished all measurements!");
+                        }
                     }
                 }
             }
