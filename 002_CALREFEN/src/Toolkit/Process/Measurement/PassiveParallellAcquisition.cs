@@ -21,6 +21,7 @@ namespace CALREFEN.Toolkit.Process.Measurement
 
         private List<MeasurementUnitData> _measuringUnits;
         private readonly object _startStopLock = new object();
+        private readonly object _bufferLock = new object();
 
         public void StartAcquisition(IList<IMeasurementUnit> measurementUnits, TimeSpan initialDelay, TimeSpan interval)
         {
@@ -47,6 +48,8 @@ namespace CALREFEN.Toolkit.Process.Measurement
                     }
                     catch
                     {
+                        unit.DataReadEvent -= UnitOnDataRead;
+                        unit.ErrorEvent -= UnitOnErrorEvent;
                         StopAcquisition();
                         throw;
                     }
@@ -83,29 +86,33 @@ namespace CALREFEN.Toolkit.Process.Measurement
                 return; // Ignore cycles with the wrong Id
             }
 
-            unitData.ScanBuffer.Enqueue(data);
-
-            if (unitData.ScanBuffer.Count == 1)
+            lock (_bufferLock)
             {
-                unitData.FirstBufferedScanCycleId = cycleId;
-            }
+                unitData.ScanBuffer.Enqueue(data);
+                unitData.ScanCycleIds.Enqueue(cycleId);
 
-            unitData.ExpectedCycleId = cycleId + 1;
+                if (unitData.ScanBuffer.Count == 1)
+                {
+                    unitData.FirstBufferedScanCycleId = cycleId;
+                }
 
-            // check, if ALL units have buffered at least one scan with the same id - if so, try to submit
-            if (measuringUnits.All(x => x.FirstBufferedScanCycleId == unitData.FirstBufferedScanCycleId))
-            {
-                FinishCycle(measuringUnits, unitData.FirstBufferedScanCycleId);
-                return;
-            }
+                unitData.ExpectedCycleId = cycleId + 1;
 
-            // Overflow emits the lowest pending cycle, which may hold scans from only some of the
-            // units.
-            while (unitData.ScanBuffer.Count > MaxInFrontCount)
-            {
-                // Units with an empty buffer carry -1 and are excluded from the minimum.
-                var minCycleId = measuringUnits.Where(x => x.FirstBufferedScanCycleId != -1).Min(x => x.FirstBufferedScanCycleId);
-                FinishCycle(measuringUnits, minCycleId);
+                // check, if ALL units have buffered at least one scan with the same id - if so, try to submit
+                if (measuringUnits.All(x => x.FirstBufferedScanCycleId == unitData.FirstBufferedScanCycleId))
+                {
+                    FinishCycle(measuringUnits, unitData.FirstBufferedScanCycleId);
+                    return;
+                }
+
+                // Overflow emits the lowest pending cycle, which may hold scans from only some of the
+                // units.
+                while (unitData.ScanBuffer.Count > MaxInFrontCount)
+                {
+                    // Units with an empty buffer carry -1 and are excluded from the minimum.
+                    var minCycleId = measuringUnits.Where(x => x.FirstBufferedScanCycleId != -1).Min(x => x.FirstBufferedScanCycleId);
+                    FinishCycle(measuringUnits, minCycleId);
+                }
             }
         }
 
@@ -120,7 +127,8 @@ namespace CALREFEN.Toolkit.Process.Measurement
             foreach (var unit in measuringUnits.Where(x => x.FirstBufferedScanCycleId == cycleId))
             {
                 toReturn.Add(unit.ScanBuffer.Dequeue());
-                unit.FirstBufferedScanCycleId = unit.ScanBuffer.FirstOrDefault()?.OfType<SpectralChannelData>().FirstOrDefault()?.Data?.ExtendedInfo?.CycleId ?? -1;
+                unit.ScanCycleIds.Dequeue();
+                unit.FirstBufferedScanCycleId = unit.ScanCycleIds.Count > 0 ? unit.ScanCycleIds.Peek() : -1;
             }
 
             lock (_startStopLock)
@@ -158,11 +166,8 @@ namespace CALREFEN.Toolkit.Process.Measurement
                 return;
             }
 
-            lock (_startStopLock)
-            {
-                // Remove faulty unit from controller to avoid receiving callback events for it
-                SafeStopReading(faultyUnitData);
-            }
+            // Remove faulty unit from controller to avoid receiving callback events for it
+            SafeStopReading(faultyUnitData);
 
             lock (_startStopLock)
             {
@@ -234,6 +239,7 @@ namespace CALREFEN.Toolkit.Process.Measurement
         {
             public IMeasurementUnit Unit { get; set; }
             public Queue<ChannelScan> ScanBuffer { get; set; }
+            public Queue<int> ScanCycleIds { get; } = new Queue<int>();
             public int ExpectedCycleId { get; set; }
             /// <summary>
             /// A value of -1 means the buffer is empty.
