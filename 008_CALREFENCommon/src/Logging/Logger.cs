@@ -75,6 +75,7 @@ namespace CALREFEN.Common.Logging
                 LogLevel logLevel;
                 if (Enum.TryParse(loggingLevelSetting, out logLevel))
                 {
+                    DefaultLogLevel = logLevel;
                     SetLogLevel(logLevel);
                 }
                 else
