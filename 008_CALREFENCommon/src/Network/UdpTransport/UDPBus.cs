@@ -182,7 +182,16 @@ namespace CALREFEN.Common.Network.UdpTransport
 
         // Items with a null message or endpoint are dropped without being sent.
         if (data != null && endPoint != null)
-          _socket.SendTo(data, endPoint);
+        {
+          try
+          {
+            _socket.SendTo(data, endPoint);
+          }
+          catch (Exception exception)
+          {
+            Logger.Error(exception);
+          }
+        }
       }
     }
 
