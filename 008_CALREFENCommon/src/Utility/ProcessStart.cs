@@ -64,6 +64,8 @@ namespace CALREFEN.Common.Utility
             {
                 using (process = System.Diagnostics.Process.Start(startInfo))
                 {
+                    // Nothing is written to the input; closing it lets a tool that reads it to the end exit.
+                    process.StandardInput.Close();
                     // Read the output stream first and then wait. (To avoid deadlock says Microsoft!)
                     process.OutputDataReceived += (sender, eventArgs) => outputBuffer.AppendLine(eventArgs.Data);
                     // Data is null at end of stream, so each buffer ends with an extra empty line.
