@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using CALREFEN.Common.Data;
+using CALREFEN.Common.Utility;
+using CALREFEN.Driver.Spectrometer;
+using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia;
+using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
+using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Descriptor;
+using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Download;
+using Xunit;
+
+namespace Robotics.Tests
+{
+    public class CentaurusCommunicationFaultTests
+    {
+        /// <summary>
+        /// Stands in for a Centaurus spectrometer: answers each request at once with the given
+        /// reply frames (command class and data), fed through the service's own receive path.
+        /// </summary>
+        private sealed class DeviceStandIn : DeviceComServiceBase
+        {
+            public readonly List<Tuple<byte, byte[]>> Replies = new List<Tuple<byte, byte[]>>();
+
+            public override bool IsOpen => true;
+
+            protected override bool OpenInternal(string usbNameIpAddress, int port) => true;
+
+            public override bool Close() => true;
+
+            public override void SendData(byte[] buffer)
+            {
+                foreach (var r in Replies)
+                {
+                    var reply = DeviceComProtocol.CreateFrame(buffer[DeviceComProtocol.OffsetSource], buffer[DeviceComProtocol.OffsetDestination], r.Item1,
+                        buffer[DeviceComProtocol.OffsetCommandNumber], buffer[DeviceComProtocol.OffsetCommandSubNumber],
+                        buffer[DeviceComProtocol.OffsetProcessID], buffer[DeviceComProtocol.OffsetDeviceID], 0, r.Item2);
+                    Array.Copy(reply, 0, IncomingBuffer, IncomingBufferIncomingPointer, reply.Length);
+                    IncomingBufferIncomingPointer += reply.Length;
+                    IncomingDataReceived(reply.Length);
+                    IncomingBufferDataPointer = IncomingBufferIncomingPointer = 0;
+                }
+            }
+        }
+
+        [Fact]
+        public void ReadDescriptors_WithOneEntryThatFailsToDecode_EndsWithoutTimeout()
+        {
+            var device = new DeviceStandIn { TimeoutMs = 300 };
+            // Entry 1 is a string "A"; entry 2 has an unknown data format; the closing frame expects 2.
+            device.Replies.Add(Tuple.Create((byte)0x05, new byte[] { 0x00, 0x01, 0x00, 0x00, 0x00, 0x01, 0x01, (byte)'A' }));
+            device.Replies.Add(Tuple.Create((byte)0x05, new byte[] { 0x00, 0x01, 0x00, 0x00, 0x00, 0x02, 0xEE, 0x00 }));
+            device.Replies.Add(Tuple.Create((byte)0x09, new byte[] { 0x00, 0x02 }));
+            var cmd = new ReadDescriptorCmd { DescriptorId = ReadDescriptorCmd.BroadcastDescriptorId, EntryNumber = ReadDescriptorCmd.BroadcastEntryNumber, TimeoutMs = 300 };
+
+            Assert.True(device.ExecuteCmd(cmd));
+            Assert.Equal(1, cmd.Descriptors.Count);
+            Assert.Equal(1, cmd.InvalidDescriptorCount);
+        }
+
+        [Fact]
+        public void CheckFlashSector_DeviceReportsError_StatusIsTheReplysErrorWord()
+        {
+            var device = new DeviceStandIn();
+            // Reply: the sector address 0x00010000 as sent, then the status word 0x0001.
+            device.Replies.Add(Tuple.Create(DeviceComProtocol.CommandAnswerLookupTable[0x19], new byte[] { 0x00, 0x01, 0x00, 0x00, 0x01, 0x00 }));
+            var cmd = new CheckFlashSectorCmd { SectorAddress = 0x00010000, CheckSum = new byte[4] };
+
+            Assert.True(device.ExecuteCmd(cmd));
+            Assert.Equal(1, (int)cmd.Status);
+            Assert.Equal(0x00010000u, cmd.SectorAddress);
+        }
+
+        [Fact]
+        public void TcpOpen_ConnectionRefused_Throws()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var service = new TcpDeviceComService();
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => service.Open("127.0.0.1", port));
+                Assert.False(service.IsOpen);
+            }
+            finally
+            {
+                service.Close();
+            }
+        }
+
+        [Fact]
+        public void NormalizationChannelPart_BypassGridButNoBypassSpectrum_GivesTheSampleFlags()
+        {
+            var part = new NormalizationChannelPart(new[] { 400.0, 500.0 }, new[] { 400.0, 500.0 })
+            {
+                Sample = new Spectrum(new[] { 0.5, 0.25 }, new[] { 400.0, 500.0 }) { ExtendedInfo = new SpectrumInformation(CalrefenDateTime.UtcNow) }
+            };
+
+            var flags = part.StatusFlags;
+
+            Assert.Equal(part.Sample.ExtendedInfo.StatusFlags, flags);
+        }
+    }
+}
