@@ -23,15 +23,15 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
     public override IComposableCollection<ICenInterface> Interfaces { get; set; }
 
     /// <summary>
-    /// The values go to the fixed "Device" section, whatever section is passed in.
+    /// The values go to the section passed in.
     /// </summary>
     public override void WriteHardwareInfoToIni(IIniFileWrapper ini, string section)
     {
-      ini.WriteIniValue("Device", "Address",
+      ini.WriteIniValue(section, "Address",
         Interface.ConnectionString);
-      ini.WriteIniValue("Device", "FW-Name", FwName);
-      ini.WriteIniValue("Device", "FW-Version", FwVersion);
-      ini.WriteIniValue("Device", "FW-Date", FwDate);
+      ini.WriteIniValue(section, "FW-Name", FwName);
+      ini.WriteIniValue(section, "FW-Version", FwVersion);
+      ini.WriteIniValue(section, "FW-Date", FwDate);
     }
   }
 }
