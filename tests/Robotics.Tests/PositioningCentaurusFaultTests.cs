@@ -1,0 +1,115 @@
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+using CALREFEN.Common.Data;
+using CALREFEN.Composables;
+using CALREFEN.Driver;
+using CALREFEN.Driver.Data.PositioningSystem;
+using CALREFEN.Driver.Positioning;
+using CALREFEN.Driver.Positioning.Simulation;
+using CALREFEN.Driver.PositioningChannel.Simulation;
+using Xunit;
+
+namespace Robotics.Tests
+{
+    public class PositioningCentaurusFaultTests
+    {
+        private static Pattern OneMove(double firstEnd, double secondEnd)
+        {
+            var move = new Move { Index = 0 };
+            move.PositioningTasks.Add(new PositioningTask(firstEnd, 500, 1000));
+            move.PositioningTasks.Add(new PositioningTask(secondEnd, 500, 1000));
+            var pattern = new Pattern();
+            pattern.Moves.Add(move);
+            return pattern;
+        }
+
+        /// <summary>
+        /// A positioning system runs a second pattern after a first: Execute returns only once the
+        /// axes have finished the second one too.
+        /// </summary>
+        [Fact]
+        public void PositioningSystem_SecondExecuteWaitsForTheAxes()
+        {
+            var channel = new PositioningSystemChannel();
+            var first = new SimulatedLinearAxis();
+            var second = new SimulatedLinearAxis();
+            ((IComposable)channel).AddLink(first, false);
+            ((IComposable)channel).AddLink(second, false);
+            Assert.True(channel.Init());
+            try
+            {
+                Assert.True(channel.SetPattern(OneMove(50, 80)));
+                channel.Execute();
+
+                Assert.True(channel.SetPattern(OneMove(300, 400)));
+                channel.Execute();
+
+                Assert.InRange(first.CurrentPosition, 300 - first.PositionReachedWindow, 300 + first.PositionReachedWindow);
+                Assert.InRange(second.CurrentPosition, 400 - second.PositionReachedWindow, 400 + second.PositionReachedWindow);
+            }
+            finally
+            {
+                channel.DeInit();
+            }
+        }
+
+        /// <summary>
+        /// Stopping an axis during a move ends the move at once: the move returns with the axis
+        /// ready, not after the positioning timeout.
+        /// </summary>
+        [Fact]
+        public void SimulatedAxis_StopDuringAMoveReleasesTheMove()
+        {
+            var axis = new SimulatedLinearAxis { PositioningTimeout = 3000 };
+            Assert.True(axis.Init());
+            try
+            {
+                axis.Reference();
+                var move = Task.Run(() => axis.MoveToPosition(1000, 50, 50, 50));
+                var watch = Stopwatch.StartNew();
+                while (axis.State != AxisState.Moving && watch.ElapsedMilliseconds < 2000)
+                {
+                    Thread.Sleep(1);
+                }
+                Assert.Equal(AxisState.Moving, axis.State);
+
+                axis.Stop();
+
+                Assert.True(move.Wait(1000));
+                Assert.Equal(AxisState.Ready, axis.State);
+            }
+            finally
+            {
+                axis.DeInit();
+            }
+        }
+
+        /// <summary>
+        /// Aborting the simulated traversing service during a pattern run ends the run with
+        /// RunAborted, not RunFinished.
+        /// </summary>
+        [Fact]
+        public void SimulationPositioningService_AbortDuringARunRaisesRunAborted()
+        {
+            var service = new SimulationPositioningService();
+            service.Init(new PropertyCollection());
+            var pattern = OneMove(0, 0);
+            pattern.Moves[0].EndTimeMs = 1000;
+            service.SetPattern(pattern);
+            var started = new ManualResetEventSlim();
+            var aborted = 0;
+            var finished = 0;
+            service.RunStarted += (s, e) => started.Set();
+            service.RunAborted += (s, e) => Interlocked.Increment(ref aborted);
+            service.RunFinished += (s, e) => Interlocked.Increment(ref finished);
+
+            service.Run();
+            Assert.True(started.Wait(2000));
+            service.Abort();
+
+            Assert.Equal(1, aborted);
+            Assert.Equal(0, finished);
+        }
+    }
+}
