@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using CALREFEN.Common.Data;
@@ -8,6 +10,9 @@ using CALREFEN.Driver.Data.PositioningSystem;
 using CALREFEN.Driver.Positioning;
 using CALREFEN.Driver.Positioning.Simulation;
 using CALREFEN.Driver.PositioningChannel.Simulation;
+using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia;
+using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
+using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.SpectrometerManagement;
 using Xunit;
 
 namespace Robotics.Tests
@@ -41,6 +46,8 @@ namespace Robotics.Tests
             {
                 Assert.True(channel.SetPattern(OneMove(50, 80)));
                 channel.Execute();
+                // An axis reports its finish just before its own Execute returns.
+                Thread.Sleep(100);
 
                 Assert.True(channel.SetPattern(OneMove(300, 400)));
                 channel.Execute();
@@ -50,6 +57,7 @@ namespace Robotics.Tests
             }
             finally
             {
+                Thread.Sleep(100);
                 channel.DeInit();
             }
         }
@@ -110,6 +118,47 @@ namespace Robotics.Tests
 
             Assert.Equal(1, aborted);
             Assert.Equal(0, finished);
+        }
+
+        /// <summary>
+        /// A Centaurus device on loopback answers a command with status 1 (command not
+        /// implemented): the server reports the command as failed.
+        /// </summary>
+        [Fact]
+        public void CenServer_CommandAnsweredNotImplementedFails()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var device = Task.Factory.StartNew(() =>
+            {
+                using (var client = listener.AcceptTcpClient())
+                {
+                    var stream = client.GetStream();
+                    var request = new byte[256];
+                    stream.Read(request, 0, request.Length);
+                    var reply = DeviceComProtocol.CreateFrame(request[DeviceComProtocol.OffsetSource], request[DeviceComProtocol.OffsetDestination],
+                        DeviceComProtocol.CommandAnswerLookupTable[request[DeviceComProtocol.OffsetCommandClass]],
+                        request[DeviceComProtocol.OffsetCommandNumber], request[DeviceComProtocol.OffsetCommandSubNumber],
+                        request[DeviceComProtocol.OffsetProcessID], request[DeviceComProtocol.OffsetDeviceID], (ushort)DeviceCmdStatus.CmdNotImplemented, new byte[0]);
+                    stream.Write(reply, 0, reply.Length);
+                    Thread.Sleep(500);
+                }
+            }, TaskCreationOptions.LongRunning);
+            var server = new CenServer(DeviceConnectionType.Tcp, "127.0.0.1", false, ((IPEndPoint)listener.LocalEndpoint).Port) { VerifyMacAddress = false };
+            try
+            {
+                server.Open();
+                var cmd = new SystemStateCmd { DestAddr = 0x21, MaxRetryCount = 0 };
+
+                Assert.False(server.ExecuteCmd(cmd));
+                Assert.Equal(DeviceCmdStatus.CmdNotImplemented, cmd.StatusAsEnum);
+            }
+            finally
+            {
+                server.Dispose();
+                listener.Stop();
+                device.Wait(2000);
+            }
         }
     }
 }
