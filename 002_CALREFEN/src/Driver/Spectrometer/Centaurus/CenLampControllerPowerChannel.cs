@@ -67,7 +67,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 }
 
                 // Power is voltage times current divided by 1000, e.g. 12 V and 2000 mA give 24.
-                _lastResult = _voltageCmd.Voltage * _voltageCmd.Current / 1000;
+                _lastResult = _voltageCmd.Voltage * _voltageCmd.Current / 1000.0;
                 // The next refresh is scheduled only after a successful read; a failed read throws
                 // and the next call tries again.
                 _nextRefreshTime = now.AddSeconds(MinRefreshTimeInSeconds);
