@@ -419,7 +419,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
             // loop since _isConnected becomes false.
             return;
           }
-          catch (SocketException ex)
+          catch (Exception ex) when (ex is SocketException || ex is TimeoutException)
           {
             Error?.Invoke(this, new ErrorEventArgs(0, new LocalizableText("ERR_TRAVERSE_WATCHDOG_PLC {0}", ex.Message), new AxisPosition()));
             DisconnectFromPLC();
@@ -461,7 +461,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
       {
         try
         {
-          if (_eventGrabThread.IsAlive)
+          if (_eventGrabThread.IsAlive && _eventGrabThread != Thread.CurrentThread)
           {
             if (!_eventGrabThread.Join(2000))
               _eventGrabThread.Interrupt();
@@ -481,7 +481,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
       {
         try
         {
-          if (_watchDogThread.IsAlive)
+          if (_watchDogThread.IsAlive && _watchDogThread != Thread.CurrentThread)
           {
             if (!_watchDogThread.Join(2000))
               _watchDogThread.Interrupt();
@@ -701,7 +701,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
             Thread.Sleep(5);
           }
           
-          if (bytesAvailable != bytesExpected)
+          if (bytesAvailable != bytesExpected && (ApplicationSettings.IsDebug() || sw.ElapsedMilliseconds <= 2000))
           {
             Thread.Sleep(0);
           }
@@ -853,7 +853,16 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
             // Leaving the ERROR state is followed by an Init request so the traverse is usable
             // again without a manual restart.
             if (CurrentState == PlcState.ERROR && statusTel.Status.CECXState != PlcState.ERROR)
-              SetState(PlcStateRequest.GOTO_INITIALIZED);
+            {
+              try
+              {
+                SetState(PlcStateRequest.GOTO_INITIALIZED);
+              }
+              catch (PositioningException ex)
+              {
+                Logger.Warning("CALREFEN.Driver.Positioning", "Initialize request after error state failed: " + ex.Message);
+              }
+            }
 
             _isTraverseInitialized = statusTel.Status.IsInitialized;
             CurrentState = statusTel.Status.CECXState;
@@ -900,7 +909,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           {
             // We're exiting....
           }
-          catch (SocketException ex)
+          catch (Exception ex) when (ex is SocketException || ex is TimeoutException)
           {
             // Wakes the event thrower so it sees the disconnected state and exits.
             _eventQueued.Set();
@@ -1007,7 +1016,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
       };
 
       Logger.Information(
-        $"Action position {ap.MeasPointIndex}; X: NOM={ap.PositionValues[0]} /ACT={ap.PositionValuesActual[0]} /DELT={ap.PositionValues[0] - ap.PositionValuesActual[0]}; Y=NOM={ap.PositionValues[1]} /ACT={ap.PositionValuesActual[1]} /DELT={ap.PositionValues[1] - ap.PositionValuesActual[1]}");
+        $"Action position {ap.MeasPointIndex}; X: NOM={ap.PositionValues[0]} /ACT={ap.PositionValuesActual[0]} /DELT={ap.PositionValues[0] - ap.PositionValuesActual[0]}" + (ap.PositionValues.Length > 1 ? $"; Y=NOM={ap.PositionValues[1]} /ACT={ap.PositionValuesActual[1]} /DELT={ap.PositionValues[1] - ap.PositionValuesActual[1]}" : string.Empty));
       
       ActionPositionReached?.Invoke(this, args);
     }
@@ -1502,6 +1511,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
           return;
         }
 
+        _runStarted.Reset();
         SetState(PlcStateRequest.GOTO_AUTOMATIC_MODE);
 
         // Waits up to 2 s for the RunStarted event telegram; Run retries the whole request up to
