@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using CALREFEN.Common.Constants;
+using CALREFEN.Common.Data;
+using CALREFEN.Composables;
+using CALREFEN.Driver;
+using CALREFEN.Driver.Constants;
+using CALREFEN.Driver.Core;
+using CALREFEN.Driver.Data;
+using CALREFEN.Driver.Data.PositioningSystem;
+using CALREFEN.Driver.MeasurementUnits;
+using CALREFEN.Driver.Nagy;
+using Xunit;
+
+namespace Robotics.Tests
+{
+	/// <summary>
+	/// Faults of the driver core, positioning and resistance units (issue 49).
+	/// </summary>
+	public class DriverCoreFaultTests
+	{
+		/// <summary>
+		/// A positioning channel that stands at the given positions, is ready, and keeps each pattern
+		/// it is told to run.
+		/// </summary>
+		public class ChannelStandIn : DispatchProxy
+		{
+			public List<int> Positions = new List<int>();
+			public List<Pattern> Patterns = new List<Pattern>();
+
+			protected override object Invoke(MethodInfo targetMethod, object[] args)
+			{
+				switch (targetMethod.Name)
+				{
+					case "get_IsInitialized":
+					case "get_IsReadyToMove":
+					case "WaitUntilRunFinishes":
+						return true;
+					case "get_CurrentPositions":
+						return Positions;
+					case "SetPattern":
+						Patterns.Add((Pattern)args[0]);
+						return null;
+				}
+				return targetMethod.ReturnType.IsValueType && targetMethod.ReturnType != typeof(void) ? Activator.CreateInstance(targetMethod.ReturnType) : null;
+			}
+		}
+
+		private static IPositioningChannel Channel(params int[] positions)
+		{
+			var channel = DispatchProxy.Create<IPositioningChannel, ChannelStandIn>();
+			((ChannelStandIn)(object)channel).Positions.AddRange(positions);
+			return channel;
+		}
+
+		[Fact]
+		public void DriveToPositions_OnTheSecondChannel_MovesThatChannelFromItsOwnPositions()
+		{
+			var first = Channel(0, 0);
+			var second = Channel(100, 200);
+			var control = new EquipmentControl(new IMeasurementUnit[0], first);
+			control.PositioningChannels.Add(second);
+
+			control.DriveToPosition(second, new[] { 50.0, 200.0 });
+
+			Assert.Empty(((ChannelStandIn)(object)first).Patterns);
+			var move = Assert.Single(Assert.Single(((ChannelStandIn)(object)second).Patterns).Moves);
+			Assert.Equal(new[] { 50.0, 200.0 }, move.PositioningTasks.Select(t => t.EndPosition));
+		}
+
+		private static PelbeVelNagyMeasurementUnit NagyUnit()
+		{
+			var unit = new PelbeVelNagyMeasurementUnit
+			{
+				DeviceNativeResultUnit = ResistanceResultUnit.OhmsPerSquare,
+				OutputResistanceResultUnit = ResistanceResultUnit.MilliSiemens,
+				DistanceChannelIndex = -1
+			};
+			unit.AddLink(new NagyChannelSimulation());
+			Assert.True(unit.Init());
+			return unit;
+		}
+
+		[Fact]
+		public void NagyUnit_OhmDeviceWithMilliSiemensOutput_ReadsTheConductanceInMilliSiemens()
+		{
+			var unit = NagyUnit();
+
+			// The simulated head reads 42001 to 42999 at three digits: 0.042001 to 0.042999 Ohm.
+			var value = unit.Read().GetResistanceChannelDataArray().Single(x => x.NumericalMeasurementType == NumericalMeasurementType.SheetResistance).Data;
+
+			Assert.InRange(value, 1e6 / 43, 1e6 / 42);
+		}
+
+		[Fact]
+		public void NagyUnit_ReadWaitingForASoftwareTrigger_ReturnsWhenStopped()
+		{
+			var unit = NagyUnit();
+			unit.TriggerMode = TriggerMode.Software;
+			ChannelScan scan = new ChannelScan(Guid.Empty, "none");
+			var reader = new Thread(() => scan = unit.Read()) { IsBackground = true };
+			reader.Start();
+			Assert.True(SpinWait.SpinUntil(() => unit.IsReading, 5000));
+
+			unit.StopReading();
+
+			Assert.True(reader.Join(5000));
+			Assert.Null(scan);
+		}
+
+		[Fact]
+		public void TemperatureCompensation_ModuleLineAfterAnotherModulesLine_IsRead()
+		{
+			var notes = "Det-temp_123=1;2;3;4" + MyExtension.NOTES_LINE_SEPERATOR + "Det-temp_0456=0.5;900;1000;0.1";
+
+			var info = new TemperatureCompensationInfo("456", null, notes, true);
+
+			Assert.True(info.IsAvailable);
+			Assert.Equal(0.5, info.Eps0);
+		}
+	}
+}
