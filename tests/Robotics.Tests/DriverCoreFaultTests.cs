@@ -105,7 +105,8 @@ namespace Robotics.Tests
 			reader.Start();
 			Assert.True(SpinWait.SpinUntil(() => unit.IsReading, 5000));
 
-			unit.StopReading();
+			// Stopped from another thread, as a screen does; a Read that keeps the lock blocks it too.
+			new Thread(unit.StopReading) { IsBackground = true }.Start();
 
 			Assert.True(reader.Join(5000));
 			Assert.Null(scan);
