@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using CALREFEN.Common;
 using CALREFEN.Babel;
 using CALREFEN.Common.Extensions;
@@ -87,9 +88,9 @@ namespace CALREFEN.Driver.Positioning
       _allAxesFinished.Reset();
       foreach (var axis in Axes)
       {
-        // Each axis runs on its own thread-pool work item, so the axes move in parallel and this
-        // loop never waits on any of them.
-        ThreadPool.QueueUserWorkItem(_ => axis.Execute());
+        // Each axis runs on its own task, so the axes move in parallel and this loop never waits
+        // on any of them; an axis failing after its finish report stays with its task.
+        Task.Run(() => axis.Execute());
       }
 
       _allAxesFinished.WaitOne();
@@ -98,9 +99,8 @@ namespace CALREFEN.Driver.Positioning
 
     public void ExecuteAsync()
     {
-      // Runs the blocking Execute on a thread-pool work item so the caller returns before the axes
-      // finish.
-      ThreadPool.QueueUserWorkItem(_ => Execute());
+      // Runs the blocking Execute on a task so the caller returns before the axes finish.
+      Task.Run(() => Execute());
     }
 
     #region PropertyChanged
