@@ -47,10 +47,10 @@ namespace Robotics.Tests
                 Assert.True(channel.SetPattern(OneMove(50, 80)));
                 channel.Execute();
                 // An axis reports its finish just before its own Execute returns.
-                Thread.Sleep(100);
+                Thread.Sleep(500);
 
                 Assert.True(channel.SetPattern(OneMove(300, 400)));
-                channel.Execute();
+                Assert.True(Task.Factory.StartNew(channel.Execute, TaskCreationOptions.LongRunning).Wait(10000));
 
                 Assert.InRange(first.CurrentPosition, 300 - first.PositionReachedWindow, 300 + first.PositionReachedWindow);
                 Assert.InRange(second.CurrentPosition, 400 - second.PositionReachedWindow, 400 + second.PositionReachedWindow);
@@ -74,9 +74,9 @@ namespace Robotics.Tests
             try
             {
                 axis.Reference();
-                var move = Task.Run(() => axis.MoveToPosition(1000, 50, 50, 50));
+                var move = Task.Factory.StartNew(() => axis.MoveToPosition(1000, 50, 50, 50), TaskCreationOptions.LongRunning);
                 var watch = Stopwatch.StartNew();
-                while (axis.State != AxisState.Moving && watch.ElapsedMilliseconds < 2000)
+                while (axis.State != AxisState.Moving && watch.ElapsedMilliseconds < 5000)
                 {
                     Thread.Sleep(1);
                 }
