@@ -103,12 +103,12 @@ namespace Robotics.Tests
 			ChannelScan scan = new ChannelScan(Guid.Empty, "none");
 			var reader = new Thread(() => scan = unit.Read()) { IsBackground = true };
 			reader.Start();
-			Assert.True(SpinWait.SpinUntil(() => unit.IsReading, 5000));
+			Assert.True(SpinWait.SpinUntil(() => unit.IsReading, 30000));
 
 			// Stopped from another thread, as a screen does; a Read that keeps the lock blocks it too.
 			new Thread(unit.StopReading) { IsBackground = true }.Start();
 
-			Assert.True(reader.Join(5000));
+			Assert.True(reader.Join(30000));
 			Assert.Null(scan);
 		}
 

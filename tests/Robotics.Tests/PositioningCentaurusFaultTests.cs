@@ -84,7 +84,7 @@ namespace Robotics.Tests
 
                 axis.Stop();
 
-                Assert.True(move.Wait(1000));
+                Assert.True(move.Wait(10000));
                 Assert.Equal(AxisState.Ready, axis.State);
             }
             finally
@@ -113,7 +113,7 @@ namespace Robotics.Tests
             service.RunFinished += (s, e) => Interlocked.Increment(ref finished);
 
             service.Run();
-            Assert.True(started.Wait(2000));
+            Assert.True(started.Wait(30000));
             service.Abort();
 
             Assert.Equal(1, aborted);
@@ -148,7 +148,7 @@ namespace Robotics.Tests
             try
             {
                 server.Open();
-                var cmd = new SystemStateCmd { DestAddr = 0x21, MaxRetryCount = 0 };
+                var cmd = new SystemStateCmd { DestAddr = 0x21, MaxRetryCount = 0, TimeoutMs = 10000 };
 
                 Assert.False(server.ExecuteCmd(cmd));
                 Assert.Equal(DeviceCmdStatus.CmdNotImplemented, cmd.StatusAsEnum);

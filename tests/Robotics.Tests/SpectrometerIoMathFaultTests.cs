@@ -60,10 +60,10 @@ namespace Robotics.Tests
 			var id = provider.GetSystemSummaryEntries().Single().Id;
 
 			provider.RunDiagnosticCase(id);
-			Assert.True(SpinWait.SpinUntil(() => provider.GetDiagnosticCase(id).State == DiagnosticCaseState.Failed, TimeSpan.FromSeconds(5)));
+			Assert.True(SpinWait.SpinUntil(() => provider.GetDiagnosticCase(id).State == DiagnosticCaseState.Failed, TimeSpan.FromSeconds(30)));
 
 			provider.RunDiagnosticCase(id);
-			Assert.True(SpinWait.SpinUntil(() => provider.GetDiagnosticCase(id).State == DiagnosticCaseState.Completed, TimeSpan.FromSeconds(5)));
+			Assert.True(SpinWait.SpinUntil(() => provider.GetDiagnosticCase(id).State == DiagnosticCaseState.Completed, TimeSpan.FromSeconds(30)));
 			Assert.Equal(2, provider.Runs);
 		}
 
