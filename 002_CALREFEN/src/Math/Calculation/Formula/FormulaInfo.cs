@@ -72,8 +72,8 @@ namespace CALREFEN.Math.Calculation.Formula
             formula = formulaNoQuotes;
 
             // Now go on ...
-            MatchCollection matches = Regex.Matches(formula, "[.]?[A-Za-z]{1}[A-Za-z0-9]*"); // ABc1 does match ABc but not Abc_1
-            string[] split = Regex.Split(formula, "[.]?[A-Za-z]{1}[A-Za-z0-9]*"); // Omit the matches
+            MatchCollection matches = Regex.Matches(formula, "(?<!(?<![A-Za-z0-9_])[0-9]+[.]?[0-9]*)[.]?[A-Za-z]{1}[A-Za-z0-9]*"); // ABc1 does match ABc but not Abc_1
+            string[] split = Regex.Split(formula, "(?<!(?<![A-Za-z0-9_])[0-9]+[.]?[0-9]*)[.]?[A-Za-z]{1}[A-Za-z0-9]*"); // Omit the matches
 
             // Get the list of function infos
             FunctionInfoList functionInfos = FunctionProvider.GetFunctionInfoList();
