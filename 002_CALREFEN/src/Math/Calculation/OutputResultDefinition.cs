@@ -61,12 +61,13 @@ namespace CALREFEN.Math.Calculation
         }
 
         /// <summary>
-        /// Output.Clone is called without a null check, so cloning a definition without Output
-        /// throws.
+        /// Output is cloned when present; a definition without Output is copied with its OldType.
         /// </summary>
         public OutputResultDefinition Clone()
         {
-            return new OutputResultDefinition(OutputType, IsEnabled, Output.Clone());
+            var clone = new OutputResultDefinition(OutputType, IsEnabled, Output?.Clone());
+            clone.OldType = OldType;
+            return clone;
 
         }
 
