@@ -26,9 +26,8 @@ namespace CALREFEN.Math.Calculation
 
         public OutputResultDefinition this[string resultLabel]
         {
-            // Dereferences Output with no null check, so an entry whose Output is null throws on
-            // any label lookup, including Contains and Remove.
-            get { return this.FirstOrDefault(x => x.Output.ResultLabel == resultLabel); }
+            // Entries whose Output is null are skipped by any label lookup, including Contains and Remove.
+            get { return this.FirstOrDefault(x => x.Output != null && x.Output.ResultLabel == resultLabel); }
         }
 
         public bool Contains(string resultLabel)
@@ -45,7 +44,7 @@ namespace CALREFEN.Math.Calculation
         }
 
         /// <summary>
-        /// Deep copy; each item's Clone needs a non-null Output.
+        /// Deep copy; items without Output are copied as well.
         /// </summary>
         public OutputResultDefinitionCollection Clone()
         {
