@@ -28,11 +28,11 @@ namespace CALREFEN.Math.Calculation.Prediction
 			Normalize(normalized, normalization);
 			var adaptedSpectrumAlgo = new PrepareSpectrumAlgorithm(normalized, interpolationStart, interpolationEnd, interpolationStep, InterpolationType.Cubic);
 			adaptedSpectrumAlgo.Calculate();
-			// The result keeps the input's Type even after normalization changed the values. The
-			// Type tag therefore reflects the original, not the converted scale.
+			// The result takes the normalized spectrum's Type, so the Type tag reflects the
+			// converted scale.
 			return new Spectrum(adaptedSpectrumAlgo.OutputSpectrum, adaptedSpectrumAlgo.OutputWavelengthArray)
 			{
-				Type = input.Type
+				Type = normalized.Type
 			};
 		}
 
@@ -100,7 +100,7 @@ namespace CALREFEN.Math.Calculation.Prediction
 			adaptedSpectrumAlgo.Calculate();
 			return new Spectrum(adaptedSpectrumAlgo.OutputSpectrum, adaptedSpectrumAlgo.OutputWavelengthArray)
 			{
-				Type = input.Type
+				Type = normalized.Type
 			};
 		}
 
@@ -175,6 +175,7 @@ namespace CALREFEN.Math.Calculation.Prediction
 					ThrowMismatchException(inputNormalization, normalization);
 					break;
 			}
+			input.Type = normalization == GramsType.Absorbance ? SpectrumType.Absorbance : normalization == GramsType.Log1R ? SpectrumType.Log1R : normalization == GramsType.Transmission ? SpectrumType.T : SpectrumType.R;
 		}
 
 		private static void PercentToLog(Spectrum spectrum)
