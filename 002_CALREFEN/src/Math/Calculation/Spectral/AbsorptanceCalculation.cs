@@ -79,8 +79,8 @@ public class AbsorptanceCalculation : CalculationBase
 
         // A fraction is scaled by 100 so that, for example, T = 0.30 and R = 8% give A = 100 - 30
         // - 8 = 62%.
-        double factorT = spectrumT.Type == SpectrumType.TPercent ? 100 : 1;
-        double factorR = spectrumR.Type == SpectrumType.RPercent ? 100 : 1;
+        double factorT = spectrumT.Type == SpectrumType.TPercent ? 1 : 100;
+        double factorR = spectrumR.Type == SpectrumType.RPercent ? 1 : 100;
 
         // The interpolation buffer is reused to hold absorptance; only indices inside the overlap
         // are overwritten.
