@@ -33,13 +33,16 @@ namespace CALREFEN.Math.Calculation.Statistic
 			{
 				foreach (var buffer in _buffers)
 				{
-					buffer.RemoveCycle(cycleTimestampAsOADate);
+					lock (buffer.SyncRoot)
+					{
+						buffer.RemoveCycle(cycleTimestampAsOADate);
+					}
 				}
 			}
 		}
 
 		/// <summary>
-		/// Callers lock on this themselves; none of the buffer's own members take this lock.
+		/// Callers lock on this themselves; none of the buffer's instance members take this lock.
 		/// </summary>
 		public Object SyncRoot { get; } = new object();
 
