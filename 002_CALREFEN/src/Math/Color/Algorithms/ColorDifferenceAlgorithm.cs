@@ -242,9 +242,8 @@ namespace CALREFEN.Math.Color.Algorithms
 
 			//geht delta h
 			double del_h = (System.Math.Pow(a_sam - a_std, 2.0) + System.Math.Pow(b_sam - b_std, 2.0) - System.Math.Pow(del_c, 2.0));
-			// If rounding makes the squared value slightly negative, Sqrt returns NaN and so does
-			// dE.
-			del_h = System.Math.Sqrt(del_h);
+			// If rounding makes the squared value slightly negative, it is treated as zero.
+			del_h = System.Math.Sqrt(System.Math.Max(0.0, del_h));
 
 			//determine value of sl: Lightness SD weight
 			double Lstandard = L_std;
