@@ -588,6 +588,8 @@ namespace CALREFEN.Math.Compensation
         return;
       }
 
+      _nCombinedSize = srcMerge._nCombinedSize;
+
       for (int nIndex = 0; nIndex < srcMerge.ArrayOrder.Length; nIndex++)
       {
         ArrayOrder[nIndex].DestStartIndex = srcMerge.ArrayOrder[nIndex].DestStartIndex;
