@@ -913,10 +913,12 @@ namespace CALREFEN.Math.Compensation
                     {
                         if (srcSpectrumInformation.IsInvalid)
                         {
+                            result = false;
                             break;
                         }
                         if (srcSpectrumInformation.IsUnsafe)
                         {
+                            result = false;
                             break;
                         }
                     }
@@ -925,10 +927,12 @@ namespace CALREFEN.Math.Compensation
                     {
                         if (srcWhiteSpectrumInformation.IsInvalid)
                         {
+                            result = false;
                             break;
                         }
                         if (srcWhiteSpectrumInformation.IsUnsafe)
                         {
+                            result = false;
                             break;
                         }
                     }
