@@ -1414,9 +1414,10 @@ namespace CALREFEN.Math.Film.FFT // since 2.1.0
                 parts = line.Replace(',', '.').Split(new[] { ' ', '\t', ';' }, StringSplitOptions.RemoveEmptyEntries);
                 if(parts.Length < 2)
                     throw new CalculationException("Product_Calculation_CalrefenFFT_MAT_RiParsing_Error");
-                // A repeated wavelength makes Dictionary.Add throw.
+                // A repeated wavelength makes Dictionary.Add throw. Wavelengths in µm are stored
+                // in nm, as in the yml readers.
                 listWaveLengthN.Add(
-                    double.Parse(parts[0], CultureInfo.InvariantCulture),
+                    1000.0 * double.Parse(parts[0], CultureInfo.InvariantCulture),
                     double.Parse(parts[1], CultureInfo.InvariantCulture));
                 
                 do
@@ -1663,7 +1664,7 @@ namespace CALREFEN.Math.Film.FFT // since 2.1.0
                         break;
                     case 6:
                         fNValue = coefficients[0] + 1.0;
-                        w = Math.Sqrt(lambdaUm);
+                        w = 1.0 / (lambdaUm * lambdaUm);
                         for (var i=0;
                                 i<=4;
                                 i++)
@@ -1694,7 +1695,7 @@ namespace CALREFEN.Math.Film.FFT // since 2.1.0
                         fNValue = coefficients[0];
                         lambdaUmPow2 = lambdaUm * lambdaUm;
                         w = lambdaUm - coefficients[4];
-                        fNValue += coefficients[1] * (lambdaUmPow2 - coefficients[2]);
+                        fNValue += coefficients[1] / (lambdaUmPow2 - coefficients[2]);
                         fNValue += coefficients[3] * w / (w * w + coefficients[5]);
                         fNValue = Math.Sqrt(fNValue);
                         break;
