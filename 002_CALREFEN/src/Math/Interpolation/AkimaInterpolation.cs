@@ -141,7 +141,7 @@ namespace CALREFEN.Math.Interpolation
             {
                 if (xArrayExtrapolated[i - 2] == xArrayExtrapolated[i - 1] && xArrayExtrapolated[i] == xArrayExtrapolated[i + 1])
                 {
-                    DyDx[i - 2] = 0.5 * (xArrayExtrapolated[i + 1] + xArrayExtrapolated[i]);
+                    DyDx[i - 2] = 0.5 * (xArrayExtrapolated[i - 1] + xArrayExtrapolated[i]);
                 }
                 else
                 {
