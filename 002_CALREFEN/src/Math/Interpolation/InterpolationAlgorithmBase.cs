@@ -94,7 +94,7 @@ namespace CALREFEN.Math.Interpolation
         /// </summary>
         private void SetSingle(double value)
         {
-            if (_inputWavelengths != null && (_inputWavelengths.Length == 1 && _inputWavelengths[0].Length == 1))
+            if (_inputWavelengths != null && (_inputWavelengths.Length == 1 && _inputWavelengths[0].Length == 1) && _resultValues != null)
             {
                 _inputWavelengths[0][0] = value;
             }
