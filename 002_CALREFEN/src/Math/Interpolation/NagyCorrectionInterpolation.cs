@@ -59,15 +59,15 @@ namespace CALREFEN.Math.Interpolation
         {
             var pos = cells.TakeWhile(x => x < distanceValue).Count();
             // pos counts leading entries below the value. It is clamped so that Right is at least
-            // 1 and at most the last index. Axes are expected in ascending order.
-            targetIndices.Right = pos == cells.Length ? pos - 1 : pos == 0 ? 1 : pos;
+            // 2 and at most the last index. Axes are expected in ascending order.
+            targetIndices.Right = System.Math.Min(System.Math.Max(pos, 2), cells.Length - 1);
             targetIndices.Left = targetIndices.Right - 1;
         }
 
         private static void SetNearestResistanceIndices(double[] cells, double resistanceValue, ref TargetIndices targetIndices)
         {
             var pos = cells.TakeWhile(x => x < resistanceValue).Count();
-            targetIndices.Bottom = pos == cells.Length ? pos - 1 : pos == 0 ? 1 : pos;
+            targetIndices.Bottom = System.Math.Min(System.Math.Max(pos, 2), cells.Length - 1);
             targetIndices.Top = targetIndices.Bottom - 1;
         }
 
