@@ -11,7 +11,10 @@ namespace CALREFEN.Math.Interpolation
     public class PrepareSpectrumAlgorithm : IExceptionControlledAlgorithm
     {
         public PrepareSpectrumAlgorithm(double startLambda,double endLambda, double stepWidth, InterpolationType interpolationType)
-            :this(null, null, startLambda, endLambda, stepWidth, interpolationType){}
+        {
+            InterpolationType = interpolationType;
+            UpdateSettings(startLambda, endLambda, stepWidth);
+        }
         public PrepareSpectrumAlgorithm(double[] yValues, double[] xValues, double startLambda, double endLamdba, double stepWidth, InterpolationType interpolationType)
             : this(new Spectrum(yValues, xValues), startLambda, endLamdba, stepWidth, interpolationType) { }
         public PrepareSpectrumAlgorithm(Spectrum inputSpectrum, double startLambda,double endLambda, double stepWidth, InterpolationType interpolationType)
