@@ -30,7 +30,7 @@ namespace CALREFEN.Platform.Windows
             var accessControl = new DirectoryInfo(directory).GetAccessControl();
             var si = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
-            var ds = new DirectorySecurity(directory, AccessControlSections.All);
+            var ds = new DirectorySecurity(directory, AccessControlSections.Access);
 
             var found = false;
             foreach (FileSystemAccessRule rule in ds.GetAccessRules(true, true, typeof(NTAccount)))
