@@ -1001,7 +1001,8 @@ namespace CALREFEN.Referencing
 				{
 					Stopwatch sp = Stopwatch.StartNew();
 
-					var filteredMeasurementUnits = ModifySelectedMeasurementUnits(selectedMeasurementUnits);
+					var filteredMeasurementUnits = ModifySelectedMeasurementUnits(selectedMeasurementUnits) ??
+						GetMeasurementUnits().Where(mu => mu.IsInitialized).Select(mu => mu.Name).ToArray();
 
 					StartOperation();
 					EnsureIsInitialized();
@@ -1071,8 +1072,8 @@ namespace CALREFEN.Referencing
 
 					Logger.Trace(Name, $"Reference measurement finished in {sp.Elapsed.TotalSeconds}s");
 
-					// This overload throws whenever ShouldThrowOnException is true, even with an
-					// empty list, unlike the ReferenceConditionType overload.
+					// Throws only when ShouldThrowOnException is true and an exception is left,
+					// like the ReferenceConditionType overload.
 					ThrowExceptions(referenceMeasurementType, exceptions);
 					return referenceMeasurementResults.ToArray();
 				}
@@ -1106,7 +1107,8 @@ namespace CALREFEN.Referencing
                 {
                     var sp = Stopwatch.StartNew();
 
-                    var filteredMeasurementUnits = ModifySelectedMeasurementUnits(selectedMeasurementUnits, referenceConditionType);
+                    var filteredMeasurementUnits = ModifySelectedMeasurementUnits(selectedMeasurementUnits, referenceConditionType) ??
+                        GetMeasurementUnits().Where(mu => mu.IsInitialized).Select(mu => mu.Name).ToArray();
 
                     var referenceMeasurementStepGroups = BuildReferenceMeasurementConditionStepGroupCollection(referenceConditionType, filteredMeasurementUnits);
 
@@ -1327,7 +1329,7 @@ namespace CALREFEN.Referencing
 
         private void ThrowExceptions(ReferenceMeasurementType referenceMeasurementType, List<Exception> exceptions)
         {
-            if (ShouldThrowOnException())
+            if (ShouldThrowOnException() && exceptions.Any())
             {
                 throw new AggregateException($"One or more exception during reference measurement ({referenceMeasurementType})!",
                     exceptions);
@@ -2459,12 +2461,9 @@ namespace CALREFEN.Referencing
 
         public bool WaitUntilOperationCompleted(int timeoutMs)
         {
-            lock (StartStopSync)
-            {
-                // The wait holds StartStopSync, so StartOperation and EndOperation block until it
-                // returns.
-                return OperationComplete.WaitOne(timeoutMs);
-            }
+            // The wait does not hold StartStopSync, so EndOperation can set the event while it
+            // waits.
+            return OperationComplete.WaitOne(timeoutMs);
         }
 
 		public void Cancel()
@@ -3072,7 +3071,7 @@ namespace CALREFEN.Referencing
             get { return _cyclicLampCheckIntervalMs; }
             set
             {
-                if (value == _cyclicLampCheckIntervalMs) return;
+                if (value == _cyclicLampCheckIntervalMs && CyclicLampCheckTask != null && !CyclicLampCheckTask.IsCompleted) return;
 
                 lock (this)
                 {
@@ -3291,7 +3290,7 @@ namespace CALREFEN.Referencing
             get { return _cyclicTemperatureUpdateIntervalMs; }
             set
             {
-                if (value == _cyclicTemperatureUpdateIntervalMs) return;
+                if (value == _cyclicTemperatureUpdateIntervalMs && CyclicTemperatureUpdateTask != null && !CyclicTemperatureUpdateTask.IsCompleted) return;
 
                 lock (this)
                 {
