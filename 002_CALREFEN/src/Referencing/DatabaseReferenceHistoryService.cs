@@ -24,6 +24,7 @@ namespace CALREFEN.Referencing
 
         private readonly LiteDatabase _db;
         private readonly ILiteCollection<DatabaseReferenceHistoryInfoEntry> _infosCollection;
+        private bool _lastAddStored;
 
         private const string InfosCollectionName = "infos";
 
@@ -84,6 +85,7 @@ namespace CALREFEN.Referencing
         }
         private void AddToHistory(SpectralReferenceMeasurementResult result, string unitKey, ISpectralMeasurementUnit unit)
         {
+            _lastAddStored = false;
             try
             {
                 var objectId = ObjectId.NewObjectId();
@@ -129,6 +131,7 @@ namespace CALREFEN.Referencing
                 _infosCollection.Insert(info);
 
                 _db.Commit();
+                _lastAddStored = true;
 
                 Logger.Trace(nameof(ReferenceHistory), $"Added reference measurement to history: {info}.");
 
@@ -396,7 +399,12 @@ namespace CALREFEN.Referencing
                     // twice; the old directory is deleted in both cases.
                     if (_infosCollection.FindOne(x => x.UnitKey == unitKey && x.Timestamp == result.Timestamp && x.ReferenceMeasurementType == result.ReferenceMeasurementType) == null)
                     {
-                        AddToHistory(result, unitKey, measurementUnit);
+                        lock (_db)
+                        {
+                            AddToHistory(result, unitKey, measurementUnit);
+                            if (!_lastAddStored)
+                                throw new InvalidOperationException("Reference measurement could not be stored in history.");
+                        }
                     }
                     else
                     {
