@@ -362,7 +362,14 @@ namespace CALREFEN.Referencing
                 var srmf = new SpectralReferenceMeasurementsFile(r);
                 srmf.Save(Path.Combine(directory, "reference.srm"));
                 AddToQueue(GetQueue(referenceMeasurementResult), r, directory);
-                UpdateEnergyTrends(r);
+                try
+                {
+                    UpdateEnergyTrends(r);
+                }
+                catch (Exception trendEx)
+                {
+                    Logger.Error(nameof(ReferenceMeasurementRepository), $"Error while updating energy trends: {trendEx.GetWellFormatedExceptionTree()}");
+                }
             }
             catch (Exception ex)
             {
