@@ -15,6 +15,7 @@ namespace CALREFEN.Referencing
     [ReflectionKnownType]
     public class ResistanceReferenceMeasurementResult : ReferenceMeasurementResultBase
     {
+        [DataMember]
         public ResultCollection ResistanceValues { get; set; }
 
         public ResistanceReferenceMeasurementResult(string processControllerName, string measurementUnitName, ReferenceMeasurementType referenceMeasurementType, DateTime timestamp,
