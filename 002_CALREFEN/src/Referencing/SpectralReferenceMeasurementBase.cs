@@ -1039,8 +1039,19 @@ namespace CALREFEN.Referencing
 					$"Measuring {operationBehaviour.Key} with {string.Join("/", cmdUnitParameters.GetIntegrationTimes())}", ForceLogging);
 				// The unit is read only after the pre-measurement action. For a dark measurement
 				// that action waits for the lamp to be off or shuttered.
-				ChannelScan scan = ReadReferenceSpectrum(out var wasReinitialized, contextFlags);
-				cancellationToken.ThrowIfCancellationRequested();
+				ChannelScan scan;
+				bool wasReinitialized;
+				try
+				{
+					scan = ReadReferenceSpectrum(out wasReinitialized, contextFlags);
+					cancellationToken.ThrowIfCancellationRequested();
+				}
+				catch
+				{
+					ActionAfterSpectralMeasurement(this.SpectralMeasurementUnit, referenceMeasurementType,
+						operationBehaviour.Key, contextFlags, CancellationToken.None);
+					throw;
+				}
 				ActionAfterSpectralMeasurement(this.SpectralMeasurementUnit, referenceMeasurementType,
 					operationBehaviour.Key, contextFlags, cancellationToken);
 
