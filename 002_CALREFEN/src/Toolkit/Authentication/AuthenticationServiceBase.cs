@@ -147,10 +147,10 @@ namespace CALREFEN.Toolkit.Authentication
         {
             lock (this.Users)
             {
-                // The name being requested is left out of the comparison list, so EnsureUniqueName
+                // Every existing name is in the comparison list, so EnsureUniqueName
                 // decides how a clash with it is resolved. Passing other names only would let an
                 // unchanged name through.
-                username = NamingUtility.EnsureUniqueName(username, this.Users.Where(x => x.Name != username).Select(x => x.Name).ToList());
+                username = NamingUtility.EnsureUniqueName(username, this.Users.Select(x => x.Name).ToList());
 
                 var account = new UserAccount { Name = username, PasswordHash = passwordHash };
 
