@@ -62,9 +62,8 @@ namespace CALREFEN.Toolkit.Authentication
 
             using (MemoryStream memoryStream = Serializer.Serialize(settings))
             {
-                // GetBuffer returns the whole underlying array, which can be longer than the data
-                // actually written.
-                buffer = memoryStream.GetBuffer();
+                // ToArray copies only the data actually written, not the whole underlying array.
+                buffer = memoryStream.ToArray();
             }
 
             byte[] encodedSettingsBuffer = Crypto.EncryptData(buffer);
