@@ -26,7 +26,7 @@ namespace CALREFEN.Toolkit.Configuration
 
         #region Properties
 
-        [DataMember]
+        [IgnoreDataMember]
         public override string SectionName => _sectionName;
 
         [DataMember]
