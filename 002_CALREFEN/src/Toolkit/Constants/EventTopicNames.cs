@@ -31,10 +31,10 @@ namespace CALREFEN.Toolkit.Constants
         public const string CalibrationRequest = "topic://ApplicationController/RequestCalibration";
         public const string CalibrationStarted = "topic://ApplicationController/CalibrationStarted";
         /// <summary>
-        /// Holds the same text as CalculationStarted, so a subscriber to either topic receives both
-        /// events.
+        /// Holds its own text, distinct from CalibrationStarted, so subscribers can tell the two
+        /// events apart.
         /// </summary>
-        public const string CalibrationFinished = "topic://ApplicationController/CalibrationStarted";
+        public const string CalibrationFinished = "topic://ApplicationController/CalibrationFinished";
         public const string GuiStartTrigger = "topic://ApplicationController/GuiStartTrigger";
         public const string TriggerSequenceViaOPC = "topic://ApplicationController/TriggerSequenceViaOPC";
         public const string StatusChannelDataAvailable = "topic://ApplicationController/StatusChannelDataAvailable";
