@@ -44,7 +44,7 @@ namespace CALREFEN.Toolkit.Extensions
             if (m.M21 != 0.0 || m.M22 != 0.0)
             {
                 // The angle is from a vector of (0, 1), which is at 90 degrees to a vector of (1, 0)
-                rotationAngle = Math.Atan2(m.M21, -m.M22);
+                rotationAngle = Math.Atan2(-m.M21, m.M22);
 
                 double cos = Math.Cos(rotationAngle);
                 double sin = Math.Sin(rotationAngle);
