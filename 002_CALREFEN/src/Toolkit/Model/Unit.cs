@@ -220,7 +220,7 @@ namespace CALREFEN.Toolkit.Model
         /// code.
         /// </summary>
         public override int GetHashCode() =>
-            (Type.GetHashCode() * 397) ^ (Id?.GetHashCode() ?? 0);
+            (Type.GetHashCode() * 397) ^ (string.IsNullOrWhiteSpace(Id) ? 0 : Id.GetHashCode());
 
         #endregion
     }
