@@ -48,15 +48,18 @@ namespace CALREFEN.Toolkit.Model
                 while (_unitQueue.Any() && _unitQueue.Peek().StartTime < unstartedUnitTime)
                 {
                     //clean up old units from our tracking
-                    _unitsById.Remove(_unitQueue.Peek().Id);
-                    _unitQueue.Dequeue();
+                    var oldUnit = _unitQueue.Dequeue();
+                    if (_unitsById.TryGetValue(oldUnit.Id, out var tracked) && ReferenceEquals(tracked, oldUnit))
+                    {
+                        _unitsById.Remove(oldUnit.Id);
+                    }
                 }
 
                 var newUnitInfo = new UnitInfo { Id = unitId, StartTime = startTime, Creator = requestorId };
                 _unitQueue.Enqueue(newUnitInfo);
                 // If an expired entry for this id sat behind a newer queue head and was not
-                // pruned, Add throws on the duplicate key.
-                _unitsById.Add(unitId, newUnitInfo);
+                // pruned, it is replaced here; pruning only removes the entry it dequeues.
+                _unitsById[unitId] = newUnitInfo;
 
                 //after 100,000 operations our interal list will grow too large. This should slim it down again.
                 if (++_addOps % 100000 == 0)
