@@ -59,9 +59,9 @@ namespace CALREFEN.Toolkit.Network
                 if (!_networkStates.TryGetValue(nic.Id, out wasUp))
                     continue;
                 var isUp = nic.OperationalStatus == OperationalStatus.Up;
+                _networkStates[nic.Id] = isUp;
                 if (!isUp || wasUp) continue;
 
-                _networkStates[nic.Id] = true;
                 changed = true;
             }
 
