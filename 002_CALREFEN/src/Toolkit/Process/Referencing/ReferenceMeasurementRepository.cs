@@ -72,7 +72,7 @@ namespace CALREFEN.Toolkit.Process.Referencing
     public ReferenceMeasurementRepository(string baseDirectory, IMeasurementUnit measurementUnit, int maxItems)
     {
       var profile = (measurementUnit as ISpectralMeasurementUnit)?.ProfileName;
-      var deviceSerial = measurementUnit.GetUnitParameter().ToSpectralUnitParameter().DeviceSerial;
+      var deviceSerial = measurementUnit.GetUnitParameter().ToSpectralUnitParameter()?.DeviceSerial ?? "";
 
       // Check legacy base directory, rename if needed
       var legacyBaseDirectory = Path.Combine(baseDirectory, "References\\" + FileSystemUtility.EncodeFilename(measurementUnit.Name) + " " + FileSystemUtility.EncodeFilename(deviceSerial));
@@ -95,7 +95,7 @@ namespace CALREFEN.Toolkit.Process.Referencing
       // The profile level is added after the legacy move, so the rename covers all profiles of the
       // unit at once. Without a spectral unit the profile is null and the combine with "" leaves
       // BaseDirectory at the serial level.
-      BaseDirectory = Path.Combine(BaseDirectory, FileSystemUtility.EncodeFilename(profile) ?? "");
+      BaseDirectory = Path.Combine(BaseDirectory, FileSystemUtility.EncodeFilename(profile ?? ""));
       // Older layouts used "Valid" for accepted references; it is renamed before the Accepted
       // paths are built so PrepareDirectory finds the existing entries. If "Accepted" already
       // exists the move fails and is only logged, and the "Valid" entries are then not loaded.
@@ -354,8 +354,8 @@ namespace CALREFEN.Toolkit.Process.Referencing
       }
 
       string subDirectory = GetSubDirectory(referenceMeasurementResult);
-      // On any failure the whole timestamp folder is deleted as rollback. If the exception comes
-      // from UpdateEnergyTrends, the entry is already in the queue but its folder is gone.
+      // On any failure the whole timestamp folder is deleted as rollback. A failure in
+      // UpdateEnergyTrends is only logged, so the queued entry keeps its folder.
       try
       {
         Directory.CreateDirectory(subDirectory);
@@ -369,7 +369,14 @@ namespace CALREFEN.Toolkit.Process.Referencing
         // folder without its reference.srm.
         AddToQueue(GetQueue(referenceMeasurementResult), srmr, subDirectory);
 
-        UpdateEnergyTrends(srmr);
+        try
+        {
+          UpdateEnergyTrends(srmr);
+        }
+        catch (Exception te)
+        {
+          Logger.Error(nameof(ReferenceMeasurementRepository), "Error while updating energy trends: " + te.GetWellFormatedExceptionTree());
+        }
       }
       catch (Exception e)
       {
@@ -631,7 +638,7 @@ namespace CALREFEN.Toolkit.Process.Referencing
       {
         // Indices select spectra within one source: 1 is full and 2 is dark for the normal beam, 3
         // and 4 for the triple-beam transmission beam. Each source must contain at least that many
-        // spectra or the indexer fails and Add rolls back.
+        // spectra or the indexer fails and Add logs the trend error.
         int iMax = 1;
         int iMin = 2;
 
