@@ -16,6 +16,7 @@ namespace CALREFEN.Toolkit.Process.Referencing
     [ReflectionKnownType]
     public class ResistanceReferenceMeasurementResult : ReferenceMeasurementResultBase
     {
+        [DataMember]
         public ResultCollection ResistanceValues { get; set; }
 
         public ResistanceReferenceMeasurementResult(string processControllerName, string measurementUnitName, ReferenceMeasurementType referenceMeasurementType, DateTime timestamp, ToleranceLevel toleranceLevel)
