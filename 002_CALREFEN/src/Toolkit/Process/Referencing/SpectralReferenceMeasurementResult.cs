@@ -248,6 +248,8 @@ namespace CALREFEN.Toolkit.Process.Referencing
                 DeviceCategory = DeviceCategory,
                 ContinuousLampsLampSwitchExtendedDelay = ContinuousLampsLampSwitchExtendedDelay,
                 Used = Used,
+                Cancelled = Cancelled,
+                ExceptionMessage = ExceptionMessage,
                 UseFixedDistance = UseFixedDistance,
                 FixedDistanceInMm = FixedDistanceInMm,
                 DistanceCompensationA = DistanceCompensationA,
