@@ -20,17 +20,17 @@ namespace CALREFEN.Toolkit.Process.Trigger
             _bitMask = bitMask;
             _pattern = pattern;
             _bitMode = bitMode;
+            Reset();
 
             // A negative timeout means no time limit.
             if (timeout >= 0)
             {
-                _timeoutTime = DateTime.Now + new TimeSpan(0, 0, 0, 0, timeout);
+                _timeoutTime = DateTime.UtcNow + new TimeSpan(0, 0, 0, 0, timeout);
             }
             else
             {
                 _timeoutTime = DateTime.MaxValue;
             }
-            Reset();
         }
 
         #endregion Constructors
@@ -108,11 +108,15 @@ namespace CALREFEN.Toolkit.Process.Trigger
 
         public bool WaitUntilTriggered()
         {
-            while (DateTime.UtcNow < _timeoutTime && !IsTriggered(out _))
+            while (DateTime.UtcNow < _timeoutTime)
             {
+                if (IsTriggered(out _))
+                {
+                    return true;
+                }
                 Thread.Sleep((int)PollingDelayMs);
             }
-            return true;
+            return false;
         }
 
         #endregion ITrigger Implementation
