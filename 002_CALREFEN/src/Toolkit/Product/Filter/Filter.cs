@@ -131,6 +131,12 @@ namespace CALREFEN.Toolkit.Product.Filter
         public FilterGateElementCollection Points { get; private set; }
 
         public double[] XValues { get; private set; }
+
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            this.XValues = this.Points.Select(x => x.X).ToArray();
+        }
     }
 
     /// <summary>
