@@ -61,7 +61,8 @@ namespace CALREFEN.Toolkit.Product.Filter
             foreach (double newXValue in xValues)
             {
                 // The bounds are inclusive here, but the search below looks for a strictly greater
-                // X, so an X equal to the last point finds no upper neighbour and is skipped.
+                // X, so an X equal to the last point finds no upper neighbour and takes the last
+                // point's bounds directly.
                 if (newXValue < first.X || newXValue > last.X)
                 {
                     continue;
@@ -89,6 +90,10 @@ namespace CALREFEN.Toolkit.Product.Filter
                     double[] ymin = AdaptSpectrumToTargetLambdas.CalculateCubic(new double[] { lowerElement.YMin, upperElement.YMin }, new double[] { lowerElement.X, upperElement.X }, new double[] { newXValue }, true);
 
                     results.Add(new FilterGateElement(newXValue, ymax[0], ymin[0]));
+                }
+                else
+                {
+                    results.Add(new FilterGateElement(newXValue, last.YMax, last.YMin));
                 }
             }
             // The interpolated value can be NaN when one neighbour is infinite, so NaN is mapped
