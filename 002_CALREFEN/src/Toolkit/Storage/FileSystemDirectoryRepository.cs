@@ -211,9 +211,13 @@ namespace CALREFEN.Toolkit.Storage
 
             string sourcePath = GetPath(sourceFile);
             string destinationPath = GetFileSystemPath(destinationFile);
+            if (string.Equals(sourcePath, destinationPath, StringComparison.Ordinal))
+            {
+                return;
+            }
             // An existing destination is deleted before the move, because File.Move does not
             // overwrite.
-            if (File.Exists(destinationPath))
+            if (File.Exists(destinationPath) && !IsSameEntry(sourcePath, destinationPath))
             {
                 File.Delete(destinationPath);
             }
@@ -232,8 +236,12 @@ namespace CALREFEN.Toolkit.Storage
 
             string sourcePath = GetPath(sourceDirectory);
             string destinationPath = GetFileSystemPath(destinationDirectory);
+            if (string.Equals(sourcePath, destinationPath, StringComparison.Ordinal))
+            {
+                return;
+            }
             // An existing destination directory and all of its contents are deleted first.
-            if (Directory.Exists(destinationPath))
+            if (Directory.Exists(destinationPath) && !IsSameEntry(sourcePath, destinationPath))
             {
                 Directory.Delete(destinationPath, true);
             }
@@ -269,6 +277,26 @@ namespace CALREFEN.Toolkit.Storage
         private string GetFileSystemPath(string path)
         {
             return Path.Combine(_directoryPath, path);
+        }
+
+        /// <summary>
+        /// Checks whether two paths refer to the same file system entry.
+        /// </summary>
+        private static bool IsSameEntry(string sourcePath, string destinationPath)
+        {
+            string source = Path.GetFullPath(sourcePath);
+            string destination = Path.GetFullPath(destinationPath);
+            if (string.Equals(source, destination, StringComparison.Ordinal))
+            {
+                return true;
+            }
+            if (!string.Equals(source, destination, StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+            // Names differing only in case are one entry unless the parent lists both separately.
+            string[] entries = Directory.GetFileSystemEntries(Path.GetDirectoryName(destination));
+            return !(entries.Contains(source, StringComparer.Ordinal) && entries.Contains(destination, StringComparer.Ordinal));
         }
 
         /// <summary>
