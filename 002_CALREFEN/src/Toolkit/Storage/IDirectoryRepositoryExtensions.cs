@@ -123,6 +123,12 @@ namespace CALREFEN.Toolkit.Storage
         /// <param name="file">The file to touch.</param>
         public static void TouchFile(this IDirectoryRepository repository, string file)
         {
+            if (repository.ExistsFile(file))
+            {
+                repository.WriteBytes(file, repository.ReadBytes(file));
+                return;
+            }
+
             // Opening and closing of the stream sets the file timestamp
             using (repository.Write(file))
             {
