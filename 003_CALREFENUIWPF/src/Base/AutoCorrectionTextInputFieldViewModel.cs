@@ -46,6 +46,9 @@ namespace CALREFEN.UI.WPF.Base
                     _input = value;
                     OnPropertyChanged(nameof(Input));
 
+                    AdditionalText = null;
+                    Text = value;
+
                     ThreadingOperations.BeginInvokeInAppThread(() =>
                     {
                         if (string.IsNullOrEmpty(Input))
