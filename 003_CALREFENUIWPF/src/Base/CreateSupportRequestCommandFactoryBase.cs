@@ -390,14 +390,21 @@ namespace CALREFEN.UI.WPF.Base
 
                                         var thread = new Thread(() =>
                                         {
-                                            SendMail.SendInteractive(
-                                                "ServiceMailName".Localize(),
-                                                "ServiceMailAddress".Localize(),
-                                                "ServiceMailGeneralSubject".Localize(),
-                                                comment ?? "",
-                                                filename);
-                                            Thread.Sleep(10000);
-                                            Directory.Delete(tempDir, true);
+                                            try
+                                            {
+                                                SendMail.SendInteractive(
+                                                    "ServiceMailName".Localize(),
+                                                    "ServiceMailAddress".Localize(),
+                                                    "ServiceMailGeneralSubject".Localize(),
+                                                    comment ?? "",
+                                                    filename);
+                                                Thread.Sleep(10000);
+                                                Directory.Delete(tempDir, true);
+                                            }
+                                            catch (Exception ex)
+                                            {
+                                                Logger.Error(ex);
+                                            }
                                         });
                                         // STA is set because the interactive mail call runs on its
                                         // own thread and is assumed to need a single-threaded
