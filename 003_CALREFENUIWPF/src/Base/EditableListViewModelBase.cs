@@ -50,7 +50,7 @@ namespace CALREFEN.UI.WPF.Base
 
 				_addItemDetails = value;
 				OnPropertyChanged();
-				((EditableListAddCommandItemViewModel)RegularAndCommandItems[1]).Details = _addItemDetails;
+				AddItemModel.Details = _addItemDetails;
 			}
 		}
 		public CompositeCollection RegularAndCommandItems { get; }
