@@ -58,13 +58,14 @@ namespace CALREFEN.UI.WPF.Base
         {
             get
             {
-                // Init runs on the first read of any lazy property and fills all of them at once,
-                // so a value set before that first read is overwritten.
+                // Init runs on the first read or write of any lazy property and fills all of them at once,
+                // so a value set afterwards is kept.
                 this.Init();
                 return this._name;
             }
             set
             {
+                this.Init();
                 if (value == this._name)
                     return;
                 this._name = value;
@@ -81,6 +82,7 @@ namespace CALREFEN.UI.WPF.Base
             }
             set
             {
+                this.Init();
                 if (value == this._shortName)
                     return;
                 this._shortName = value;
@@ -97,6 +99,7 @@ namespace CALREFEN.UI.WPF.Base
             }
             set
             {
+                this.Init();
                 if (value == this._help)
                     return;
                 this._help = value;
