@@ -90,12 +90,12 @@ namespace CALREFEN.UI.WPF.Base
                     if (typeof(T).GetEnumUnderlyingType() == typeof(int))
                     {
                         foreach (var i in this.Items)
-                            i.IsSelected = this._selectedValue.HasValue && (((int)(object)this._selectedValue.Value & (int)(object)i.Value) != 0);
+                            i.IsSelected = this._selectedValue.HasValue && (int)(object)i.Value != 0 && (((int)(object)this._selectedValue.Value & (int)(object)i.Value) == (int)(object)i.Value);
                     }
                     else if (typeof(T).GetEnumUnderlyingType() == typeof(uint))
                     {
                         foreach (var i in this.Items)
-                            i.IsSelected = this._selectedValue.HasValue && (((uint)(object)this._selectedValue.Value & (uint)(object)i.Value) != 0);
+                            i.IsSelected = this._selectedValue.HasValue && (uint)(object)i.Value != 0 && (((uint)(object)this._selectedValue.Value & (uint)(object)i.Value) == (uint)(object)i.Value);
                     }
                     else
                     {
