@@ -36,7 +36,7 @@ namespace CALREFEN.UI.WPF.Base
             // previous owner's list before this instance adopts it.
             foreach (FileSpectraSourceListItemViewModel item in RecentFiles)
             {
-                item.List.SelectedItem = null;
+                if (item.List != null) item.List.SelectedItem = null;
                 item.List?.Items.Remove(item);
             }
             this.SpectraSources.Items = new CALREFEN.UI.Base.UIObservableCollection<SpectraSourceListItemViewModelBase>(RecentFiles);
