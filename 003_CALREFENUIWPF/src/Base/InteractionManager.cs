@@ -152,7 +152,10 @@ namespace CALREFEN.UI.WPF.Base
       {
         this._downItem = this._downHitItems.OfType<ILeftButtonInteractionItem>().FirstOrDefault() ?? InteractionManagerBehavior.GetDefaultInteractionItem(this._root) as ILeftButtonInteractionItem;
         if (this._downItem == null)
+        {
+          this.ClearDownData();
           return;
+        }
         this._downPos = new Point?(e.GetPosition((IInputElement) this._root));
         this._downItem.OnLeftButtonDown(this, this._downHitItems.ToArray(), this._downPos.Value);
       }
