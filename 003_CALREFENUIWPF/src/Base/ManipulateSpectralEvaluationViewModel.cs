@@ -830,8 +830,9 @@ namespace CALREFEN.UI.WPF.Base
                     // Stored arr[1] equals UI bending1 times offset times 4, so this divides back
                     // out. Example: offset 25 and stored 20 give 20 / 25 / 4 = 0.2. The offset
                     // field must already hold the value read above, because the property getter is
-                    // used here. An offset of 0 yields infinity or NaN.
-                    _upperErrorBending1 = arr[1] / UpperErrorOffset / 4;
+                    // used here. An offset of 0 stores no bending, so the current value is kept.
+                    if (UpperErrorOffset != 0)
+                        _upperErrorBending1 = arr[1] / UpperErrorOffset / 4;
                 }
 
                 OnPropertyChanged(nameof(Smoothing));
@@ -850,7 +851,8 @@ namespace CALREFEN.UI.WPF.Base
                 if (EvaluationDescription.MaxWarningManipulation.Bending is double[] arr && arr.Length == 2)
                 {
                     _upperWarningBending0 = arr[0] * 2;
-                    _upperWarningBending1 = arr[1] / UpperWarningOffset / 4;
+                    if (UpperWarningOffset != 0)
+                        _upperWarningBending1 = arr[1] / UpperWarningOffset / 4;
                 }
 
                 OnPropertyChanged(nameof(Smoothing));
@@ -874,7 +876,8 @@ namespace CALREFEN.UI.WPF.Base
                     // The stored lower bending1 carries the opposite sign, so dividing by the
                     // negated offset restores a positive UI value. Example: stored -20 with offset
                     // 25 gives -20 / -25 / 4 = 0.2.
-                    _lowerErrorBending1 = arr[1] / -LowerErrorOffset / 4;
+                    if (LowerErrorOffset != 0)
+                        _lowerErrorBending1 = arr[1] / -LowerErrorOffset / 4;
                 }
 
                 OnPropertyChanged(nameof(Smoothing));
@@ -893,7 +896,8 @@ namespace CALREFEN.UI.WPF.Base
                 if (EvaluationDescription.MinWarningManipulation.Bending is double[] arr && arr.Length == 2)
                 {
                     _lowerWarningBending0 = arr[0] * 2;
-                    _lowerWarningBending1 = arr[1] / -LowerWarningOffset / 4;
+                    if (LowerWarningOffset != 0)
+                        _lowerWarningBending1 = arr[1] / -LowerWarningOffset / 4;
                 }
 
                 OnPropertyChanged(nameof(Smoothing));
