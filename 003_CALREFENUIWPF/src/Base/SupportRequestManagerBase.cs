@@ -535,7 +535,7 @@ namespace CALREFEN.UI.WPF.Base
         public void OpenSnapshot(Guid requestId, int windowIndex)
         {
             var picturePath = GetWindowSnapshots(requestId)[windowIndex];
-            var processInfo = new ProcessStartInfo { FileName = "explorer.exe", Arguments = "\"" + picturePath.AbsolutePath.Replace('/', Path.DirectorySeparatorChar) + "\"" };
+            var processInfo = new ProcessStartInfo { FileName = "explorer.exe", Arguments = "\"" + picturePath.LocalPath + "\"" };
             Process.Start(processInfo);
         }
 
