@@ -53,7 +53,7 @@ public static class TextFragmentExtensions
                 _ = sb.Append(">");
             }
 
-            _ = sb.Append(f.Text!.Replace("<", "&lt;").Replace(">", "&gt;"));
+            _ = sb.Append(f.Text!.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;"));
             lastF = f;
         }
 
