@@ -30,13 +30,14 @@ namespace CALREFEN.UI.WPF.Behaviors
 
         /// <summary>
         /// Before the button loads, only a Loaded handler is attached; the real wiring waits until
-        /// then, so setting the property twice before load adds the Loaded handler twice.
+        /// then, and the Loaded handler is attached at most once however often the property is set.
         /// </summary>
         private static void OnIsEnabledChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var btn = (Button)d;
             if (!btn.IsLoaded)
             {
+                btn.Loaded -= btn_Loaded;
                 btn.Loaded += btn_Loaded;
                 return;
             }
