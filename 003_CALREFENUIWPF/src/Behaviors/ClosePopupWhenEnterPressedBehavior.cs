@@ -83,9 +83,15 @@ namespace CALREFEN.UI.WPF.Behaviors
             if (!(e.Source is UIElement uie)) return;
 
             // HasFlag means extra modifiers still match; with the default None, Enter alone or
-            // with any modifiers confirms. Modifiers are read from the event source, not from the
-            // element the property was set on.
-            if (e.Key != Key.Enter || !Keyboard.Modifiers.HasFlag(GetModifiers(uie))) return;
+            // with any modifiers confirms. Modifiers are read from the nearest element, self or
+            // ancestor, on which the behavior is enabled.
+            var modifiers = uie
+                .EnumerateAncestorsAndSelf()
+                .OfType<UIElement>()
+                .Where(x => GetIsEnabled(x))
+                .Select(x => GetModifiers(x))
+                .FirstOrDefault();
+            if (e.Key != Key.Enter || !Keyboard.Modifiers.HasFlag(modifiers)) return;
 
             // A TextBox whose Text binding has a validation error blocks confirmation.
             if (uie is TextBox textBox)
