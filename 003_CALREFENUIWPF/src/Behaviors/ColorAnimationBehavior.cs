@@ -261,10 +261,10 @@ public static class ColorAnimationBehavior
         if (dp is null) return;
 
         var lambda = (double)e.NewValue;
-        // At Lambda 0 the blend is color1 and at Lambda 1 it is color2. Invert swaps which
-        // configured color sits at each end.
-        var color1 = GetInvert(fwe) ? GetTrueColor(fwe) : GetFalseColor(fwe);
-        var color2 = GetInvert(fwe) ? GetFalseColor(fwe) : GetTrueColor(fwe);
+        // At Lambda 0 the blend is color1 and at Lambda 1 it is color2. Invert is already
+        // applied to the target Lambda in Update.
+        var color1 = GetFalseColor(fwe);
+        var color2 = GetTrueColor(fwe);
 
         ColorToHSV(System.Drawing.Color.FromArgb(color1.A, color1.R, color1.G, color1.B),
             out var hue1, out var saturation1, out var value1);
