@@ -232,7 +232,7 @@ public static partial class CustomWindowBehavior {
     private static void OnAttached(Window window) {
         // If the HWND already exists the hook is added now. Otherwise it is added on
         // SourceInitialized, when the handle first becomes available.
-        if (window.IsInitialized) AddHwndHook(window);
+        if (new WindowInteropHelper(window).Handle != IntPtr.Zero) AddHwndHook(window);
         else window.SourceInitialized += OnWindowSourceInitialized;
 
         // Parts are looked up only after Loaded, once the template has been applied and named
