@@ -49,7 +49,7 @@ public static class HotFadeBehavior
 
         if (element is Control)
         {
-            BindingOperations.ClearBinding(element, FadeBehavior.TriggerProperty);
+            element.ClearValue(FadeBehavior.TriggerProperty);
             return;
         }
 
