@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using Binding = System.Windows.Data.Binding;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 
@@ -37,7 +38,10 @@ namespace CALREFEN.UI.WPF.Behaviors
 			// depth-first, else on the element itself.
 			var targetUiElement = uiElement as TextBox ?? uiElement.EnumerateVisualDescendantsDepthFirst().OfType<TextBox>().FirstOrDefault() ?? uiElement;
 			if (e.NewValue != null)
+			{
+				targetUiElement.KeyDown -= OnKeyDown;
 				targetUiElement.KeyDown += OnKeyDown;
+			}
 			else
 				targetUiElement.KeyDown -= OnKeyDown;
 		}
@@ -57,10 +61,12 @@ namespace CALREFEN.UI.WPF.Behaviors
 			// routing.
 			if (e.Key != Key.Enter)
 				return;
-			var targetUiElement = e.Source as UIElement;
+			var targetUiElement = sender as UIElement;
 			if (targetUiElement == null)
 				return;
 			var command = GetCommand(targetUiElement);
+			for (DependencyObject current = targetUiElement; command == null && (current = VisualTreeHelper.GetParent(current)) != null;)
+				command = (ICommand)current.GetValue(CommandProperty);
 			if (command != null && command.CanExecute(null))
 				command.Execute(null);
 		}
