@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 
 namespace CALREFEN.UI.WPF.Behaviors
@@ -35,6 +36,7 @@ namespace CALREFEN.UI.WPF.Behaviors
 			// Key input comes from the inner TextBox when there is one, so that is where the
 			// handler is attached.
 			var targetUiElement = uiElement as TextBox ?? uiElement.EnumerateVisualDescendantsDepthFirst().OfType<TextBox>().FirstOrDefault() ?? uiElement;
+			targetUiElement.KeyDown -= OnKeyDown;
 			if (e.NewValue != null)
 				targetUiElement.KeyDown += OnKeyDown;
 			else
@@ -55,10 +57,18 @@ namespace CALREFEN.UI.WPF.Behaviors
 			// Other keys are ignored and the event is never marked handled.
 			if (e.Key != Key.Escape)
 				return;
-			var targetUiElement = e.Source as UIElement;
+			// The command may be set on an ancestor of the element that owns the handler.
+			var targetUiElement = sender as DependencyObject;
 			if (targetUiElement == null)
 				return;
-			var command = GetCommand(targetUiElement);
+			ICommand command = null;
+			while (targetUiElement != null)
+			{
+				command = targetUiElement.GetValue(CommandProperty) as ICommand;
+				if (command != null)
+					break;
+				targetUiElement = VisualTreeHelper.GetParent(targetUiElement);
+			}
 			if (command != null && command.CanExecute(null))
 				command.Execute(null);
 		}
