@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 
 
 namespace CALREFEN.UI.WPF.Behaviors
@@ -35,10 +36,9 @@ namespace CALREFEN.UI.WPF.Behaviors
 			// Focus loss is watched on the element if it is a TextBox, else on its first TextBox
 			// depth-first, else on the element.
 			var targetUiElement = uiElement as TextBox ?? uiElement.EnumerateVisualDescendantsDepthFirst().OfType<TextBox>().FirstOrDefault() ?? uiElement;
+			targetUiElement.LostKeyboardFocus -= OnLostKeyboardFocus;
 			if (e.NewValue != null)
 				targetUiElement.LostKeyboardFocus += OnLostKeyboardFocus;
-			else
-				targetUiElement.LostKeyboardFocus -= OnLostKeyboardFocus;
 		}
 
 		private static void OnFrameworkElementLoaded(object sender, RoutedEventArgs e)
@@ -59,7 +59,10 @@ namespace CALREFEN.UI.WPF.Behaviors
 			// binding is skipped.
 			if (targetUiElement is TextBox textBox)
                 textBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
-			var command = GetCommand(targetUiElement);
+			var commandOwner = targetUiElement;
+			while (commandOwner != null && GetCommand(commandOwner) == null)
+				commandOwner = VisualTreeHelper.GetParent(commandOwner) as UIElement;
+			var command = commandOwner == null ? null : GetCommand(commandOwner);
 			if (command != null && command.CanExecute(null))
 				command.Execute(null);
 		}
