@@ -19,14 +19,14 @@ namespace CALREFEN.UI.WPF.Behaviors
 		{
 			var fe = (FrameworkElement)s;
 			// True gives FadeBehavior the element's own IsEnabledProperty as its trigger; false
-			// clears only a binding on FadeBehavior.TriggerProperty.
+			// clears the local value of FadeBehavior.TriggerProperty.
 			if (e.NewValue is bool v && v)
 			{
 				FadeBehavior.SetTrigger(fe, UIElement.IsEnabledProperty);
 			}
 			else
 			{
-				System.Windows.Data.BindingOperations.ClearBinding(fe, FadeBehavior.TriggerProperty);
+				fe.ClearValue(FadeBehavior.TriggerProperty);
 			}
 		}
 	}
