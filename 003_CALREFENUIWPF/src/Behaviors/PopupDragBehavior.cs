@@ -8,7 +8,7 @@ namespace CALREFEN.UI.WPF.Behaviors
 	{
 		public static readonly DependencyProperty IsEnabledProperty = DependencyProperty.RegisterAttached("IsEnabled", typeof(bool), typeof(PopupDragBehavior), new UIPropertyMetadata(false, OnIsEnabledChanged));
 		/// <summary>
-		/// The last pointer position from GetPosition(null), stored per popup so several popups
+		/// The last pointer position from GetPosition(popup), stored per popup so several popups
 		/// drag independently.
 		/// </summary>
 		private static readonly DependencyProperty LastMousePosProperty = DependencyProperty.RegisterAttached("LastMousePos", typeof(Point), typeof(PopupDragBehavior));
@@ -39,7 +39,7 @@ namespace CALREFEN.UI.WPF.Behaviors
 		}
 		private static void PopupMouseDown(object sender, MouseButtonEventArgs e)
 		{
-			SetLastMousePos((Popup)sender, e.GetPosition(null));
+			SetLastMousePos((Popup)sender, e.GetPosition((Popup)sender));
 		}
 
 		private static void PopupMouseMove(object sender, MouseEventArgs e)
@@ -50,7 +50,7 @@ namespace CALREFEN.UI.WPF.Behaviors
 				return;
 			var popup = (Popup)sender;
 			var last = GetLastMousePos(popup);
-			var current = e.GetPosition(null);
+			var current = e.GetPosition(popup);
 			// The handler is detached while the offsets change, so a MouseMove raised during the
 			// move is not handled re-entrantly.
 			popup.MouseMove -= PopupMouseMove;
