@@ -249,6 +249,7 @@ namespace CALREFEN.UI.WPF.Behaviors
 
         private static void DisableInnerScrollViewersOnLoaded(object sender, RoutedEventArgs e)
         {
+            ((FrameworkElement)sender).Loaded -= DisableInnerScrollViewersOnLoaded;
             ApplyDisableInnerScrollViewers((FrameworkElement)sender, true);
         }
 
