@@ -47,8 +47,8 @@ namespace CALREFEN.UI.Data
 
         public override int GetHashCode()
         {
-            // A null ApplicationInfo or Filename contributes 0 to the hash.
-            return ((ApplicationInfo != null ? ApplicationInfo.GetHashCode() : 0) * 397) ^ (Filename != null ? Filename.GetHashCode() : 0);
+            // A null ApplicationInfo or Filename contributes 0 to the hash; a set ApplicationInfo contributes only its presence.
+            return ((ApplicationInfo != null ? 1 : 0) * 397) ^ (Filename != null ? Filename.GetHashCode() : 0);
         }
 
         public static bool operator ==(RecentConfigurationInfo left, RecentConfigurationInfo right) => Equals(left, right);
