@@ -118,11 +118,10 @@ namespace CALREFEN.UI.LocalizationHelper
             var modifiers = Keyboard.Modifiers;
             if (modifiers.HasFlag(ModifierKeys.Shift) || modifiers.HasFlag(ModifierKeys.Control))
             {
-                if (!isDebugText && !Babel.DoNotBabel)
+                if (!isDebugText && !Babel.DoNotBabel && tb.FirstAncestor<Window>() is Window mainWindow)
                 {
                     // Temporarily activate "no-babel" mode to see original source text in case we have actually a babelized text block
                     Babel.DoNotBabel = true;
-                    var mainWindow = tb.FirstAncestor<Window>();
                     var mousePos = e.GetPosition(mainWindow);
                     RefreshDisplay(() =>
                                    {
@@ -261,9 +260,16 @@ namespace CALREFEN.UI.LocalizationHelper
             if (watcher == null) return;
 
             var targetPath = Path.Combine(watcher.Path, e.Name);
-            if (CalrefenFile.Exists(targetPath)) CalrefenFile.Delete(targetPath);
+            try
+            {
+                if (CalrefenFile.Exists(targetPath)) CalrefenFile.Delete(targetPath);
 
-            CalrefenFile.Copy(e.FullPath, targetPath);
+                CalrefenFile.Copy(e.FullPath, targetPath);
+            }
+            catch (IOException)
+            {
+                // The file is still in use; a later change event copies it again.
+            }
         }
 
         /// <summary>
