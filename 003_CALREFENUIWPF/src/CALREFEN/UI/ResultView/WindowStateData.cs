@@ -101,6 +101,9 @@ namespace CALREFEN.UI.ResultView
             IsFullscreen = CALREFEN.UI.WPF.Behaviors.CustomWindowBehavior.GetIsFullscreen(window);
             State = window.WindowState;
             RestoreBounds = window.RestoreBounds;
+            IsAeroLeftSnapped = false;
+            IsAeroRightSnapped = false;
+            AeroSnappedLeft = 0;
 
             // In Normal state, RestoreBounds that differ from the actual bounds mean the shell
             // resized the window without updating its restore bounds, which is taken as an Aero
