@@ -74,7 +74,15 @@ namespace CALREFEN.UI.WPF
             foreach (var notification in toUpdate)
             {
                 // Raised on the delivery thread, not on the UI thread.
-                notification.ViewModel.OnPropertyChanged(notification.PropertyName);
+                try
+                {
+                    notification.ViewModel.OnPropertyChanged(notification.PropertyName);
+                }
+                catch (Exception exception) when (!(exception is ThreadAbortException))
+                {
+                    // A failing handler must not stop delivery of the other notifications.
+                    System.Diagnostics.Debug.WriteLine(exception);
+                }
             }
         }
 
