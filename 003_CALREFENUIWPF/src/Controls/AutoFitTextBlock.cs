@@ -154,10 +154,11 @@ public class AutoFitTextBlock : ContentControl
 
             PrivateFontCollection privateFonts = new PrivateFontCollection();
             privateFonts.AddMemoryFont(fontDataPtr, fontData.Length);
-            // The memory is released right after AddMemoryFont while the family is kept for later
-            // use.
-            Marshal.FreeHGlobal(fontDataPtr);
+            // The memory stays allocated while the family is kept for later use; it is released
+            // only when no family was found.
             _robotoFont = privateFonts.Families.FirstOrDefault();
+            if (_robotoFont == null)
+              Marshal.FreeHGlobal(fontDataPtr);
           }
         }
       }
