@@ -109,13 +109,13 @@ namespace CALREFEN.UI.WPF.Controls
             }
 
             // Adds a 10% margin by scaling, not by offset. For X from 400 to 800 this gives 360 to
-            // 880. This holds only for positive values: a negative minimum such as -5 becomes
-            // -4.5, which shrinks the range and can clip data.
-            hMin *= 0.9;
-            hMax *= 1.1;
+            // 880. For negative values the factors swap, so a negative minimum such as -5 becomes
+            // -5.5 and the range still widens.
+            hMin *= hMin < 0 ? 1.1 : 0.9;
+            hMax *= hMax < 0 ? 0.9 : 1.1;
 
-            vMin *= 0.9;
-            vMax *= 1.1;
+            vMin *= vMin < 0 ? 1.1 : 0.9;
+            vMax *= vMax < 0 ? 0.9 : 1.1;
 
             return new Rect(hMin, vMin, Dif(hMax, hMin), Dif(vMax, vMin));
         }
