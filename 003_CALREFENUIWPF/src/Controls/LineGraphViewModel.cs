@@ -113,9 +113,9 @@ namespace CALREFEN.UI.WPF.Controls
                 points.Add(new Point(x, yData[i]));
                 x += xStep;
             }
-            // Invoke runs synchronously on the dispatcher of the calling thread. It does not
-            // marshal the call to the UI thread when called from a worker.
-            Dispatcher.CurrentDispatcher.Invoke(() =>
+            // Invoke runs synchronously on the application's UI dispatcher, so the geometry is
+            // built on the UI thread even when called from a worker.
+            (Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher).Invoke(() =>
             {
                 PathData = BuildLine(points);
                 OnPropertyChanged(nameof(PathData));
