@@ -220,8 +220,11 @@ namespace CALREFEN.UI.WPF.Controls
             }
             else if (_popup is not null)
             {
-                // Dropping the reference does not close or unhook the popup; a later view model
-                // builds a fresh popup.
+                // The old popup is closed, unhooked and detached before the reference is dropped;
+                // a later view model builds a fresh popup.
+                _popup.ClearValue(Popup.IsOpenProperty);
+                _popup.Closed -= OnPopupClosed;
+                _popup.DataContext = null;
                 _popup = null;
                 Command = null;
             }
