@@ -319,9 +319,10 @@ namespace CALREFEN.UI.WPF.Controls
 
                 // Only the latest close animation may collapse and raise Closed; if the popup
                 // reopens first, _opacityAnim is replaced and this stale callback is ignored.
+                var closeAnim = _opacityAnim;
                 _opacityAnim.Completed += (s2, e2) =>
                 {
-                    if (ReferenceEquals(_opacityAnim, s2))
+                    if (ReferenceEquals(_opacityAnim, closeAnim))
                     {
                         // Collapsed only once the fade ends, so the popup stays visible while it
                         // fades.
