@@ -39,16 +39,18 @@ public class ValueBoxLimitsPanel : Panel
 	protected override Size MeasureOverride(Size availableSize)
 	{
 		var width = 0.0;
+		var height = 0.0;
 		// Every child must be a FrameworkElement, or the foreach cast throws.
 		foreach (FrameworkElement child in InternalChildren)
 		{
 			child.Measure(availableSize);
 			width = System.Math.Max(width, child.DesiredSize.Width);
+			height += child.DesiredSize.Height;
 		}
 
-		// Positions are fractions of the height, so the panel asks for all of it; width is the
-		// widest child.
-		return new Size(width, System.Math.Max(0, availableSize.Height));
+		// Positions are fractions of the height, so the panel asks for all of it (with no bound,
+		// the children's total height); width is the widest child.
+		return new Size(width, double.IsInfinity(availableSize.Height) ? height : System.Math.Max(0, availableSize.Height));
 	}
 
 	protected override Size ArrangeOverride(Size finalSize)
@@ -97,6 +99,7 @@ public class ValueBoxLimitsPanel : Panel
 					elementBottom = position;
 					break;
 				case VerticalAlignment.Center:
+				case VerticalAlignment.Stretch:
 					elementTop = position - (element.DesiredSize.Height / 2);
 					elementBottom = position + (element.DesiredSize.Height / 2);
 					break;
@@ -141,6 +144,7 @@ public class ValueBoxLimitsPanel : Panel
 					elementBottom = position;
 					break;
 				case VerticalAlignment.Center:
+				case VerticalAlignment.Stretch:
 					elementTop = position - (element.DesiredSize.Height / 2);
 					elementBottom = position + (element.DesiredSize.Height / 2);
 					break;
