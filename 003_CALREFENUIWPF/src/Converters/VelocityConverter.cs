@@ -41,7 +41,7 @@ namespace CALREFEN.UI.WPF.Converters
       stringValue = stringParts[0].Trim();
 
       string suffix = stringValue;
-      bool velocity = stringParts.Length == 2 && stringParts[1].EndsWith("s");
+      bool velocity = stringParts.Length == 2 && stringParts[1].Trim().StartsWith("s", StringComparison.OrdinalIgnoreCase);
 
       VelocityUnit unit = DefaultUnit;
 
