@@ -19,9 +19,9 @@ namespace CALREFEN.UI.WPF.Effects
             var normalDistribution = new NormalDistribution(0, sigma * sigma);
             Console.WriteLine("{0} {1} {2}", 0, normalDistribution.Pdf(0), 0);
             // Taps are paired so that one bilinear sample covers two texels. For the default
-            // radius of 32, this loop runs for i from 1 to 15, covering offsets 1 to 30, and a
-            // radius of 2 or less prints only the center.
-            for (int i = 1; i < radius / 2; i++)
+            // radius of 32, this loop runs for i from 1 to 16, covering offsets 1 to 32, and a
+            // radius of 1 or less prints only the center.
+            for (int i = 1; i <= radius / 2; i++)
             {
                 var index1 = i * 2 - 1;
                 var weight1 = normalDistribution.Pdf(index1);
