@@ -189,7 +189,7 @@ namespace CALREFEN.UI.WPF.ExternalEditor
         private static void FinishNewOrEdit(NamedByteData result)
         {
             _isEditorOpen = false;
-            _taskCompletionSource.TrySetResult(result);
+            _taskCompletionSource?.TrySetResult(result);
             _taskCompletionSource = null;
         }
 
