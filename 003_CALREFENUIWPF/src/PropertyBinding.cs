@@ -74,6 +74,9 @@ namespace CALREFEN.UI.WPF
 		/// </summary>
 		public void UpdateFromSource()
 		{
+			if (this._targetReactor.ValueSource == null)
+				return;
+
 			var value = this._sourceReactor.Value;
 			if (this.Converter != null)
 			{
