@@ -33,6 +33,16 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
                     return;
                 }
 
+                if (_from == _min)
+                {
+                    _from = value;
+                    OnPropertyChanged(nameof(From));
+                }
+                else
+                {
+                    _to = value;
+                    OnPropertyChanged(nameof(To));
+                }
                 _min = value;
                 OnPropertyChanged();
 
@@ -50,6 +60,16 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
                     return;
                 }
 
+                if (_to == _max)
+                {
+                    _to = value;
+                    OnPropertyChanged(nameof(To));
+                }
+                else
+                {
+                    _from = value;
+                    OnPropertyChanged(nameof(From));
+                }
                 _max = value;
                 OnPropertyChanged();
 
@@ -73,6 +93,8 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
                 // The ends may be entered reversed: From 10 and To 2 store Min 2 and Max 10.
                 _min = System.Math.Min(_from, _to);
                 _max = System.Math.Max(_from, _to);
+                OnPropertyChanged(nameof(Min));
+                OnPropertyChanged(nameof(Max));
 
                 AxisScale = new AxisScale(Mode.SelectedValue ?? default, _min, _max);
             }
@@ -92,6 +114,8 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
 
                 _min = System.Math.Min(_from, _to);
                 _max = System.Math.Max(_from, _to);
+                OnPropertyChanged(nameof(Min));
+                OnPropertyChanged(nameof(Max));
 
                 AxisScale = new AxisScale(Mode.SelectedValue ?? default, _min, _max);
             }
