@@ -299,9 +299,9 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
 		public BrushPropertyViewModel(IProperty model)
 			: base(model)
 		{
-			// Only optional properties get an explicit list; it leaves out None, so the user
-			// cannot clear an optional brush through this selector.
-			this.BrushType = this.Model.IsOptional
+			// Only required properties get an explicit list; it leaves out None, so the user
+			// cannot clear a required brush through this selector.
+			this.BrushType = !this.Model.IsOptional
 				? new EnumViewModel<BrushType>(new[]
 				{
 					PropertyEditor.ViewModel.BrushType.Solid,
