@@ -332,6 +332,7 @@ public class FilmLayerDefinitionSelectMaterialDialogViewModel : MessageDialogVie
             if (_refractiveIndexDatabaseBytes == null)
             {
                 ReadRefractiveIndexDatabase(Assembly.GetEntryAssembly()!, out _refractiveIndexDatabaseBytes, out _refractiveIndexDatabaseIndexEntries);
+                _refractiveIndexDatabaseIndexEntries ??= new List<FilmLayerDefinitionSelectMaterialDialogRefractiveIndexDatabaseIndexEntry>();
             }
         }
 
