@@ -49,7 +49,7 @@ public class FilterListPreviewItemViewModel : FilterListItemViewModel
     private void UpdateGraph()
     {
         // The list holds only configuration items, so a null selection clears the graph.
-        var listItem = Configuration.SelectedItem.Value as FilterListConfigurationItemViewModel;
+        var listItem = Configuration.SelectedItem?.Value as FilterListConfigurationItemViewModel;
 
         if (listItem == null)
         {
