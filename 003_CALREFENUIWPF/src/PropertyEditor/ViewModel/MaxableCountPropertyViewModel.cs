@@ -50,6 +50,7 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
         public MaxableCountPropertyViewModel(IProperty model)
             : base(model, true)
         {
+            _isMax = (Value as MaxableCount)?.Count == -1;
         }
 
         #endregion
