@@ -2,6 +2,7 @@ using CALREFEN.UI.WPF.Theming;
 using System;
 using System.Collections.Generic;
 using System.Windows;
+using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
 
@@ -41,7 +42,7 @@ namespace CALREFEN.UI.WPF.Resources.Icons
         /// Inherited from ancestors. Only a SolidColorBrush is copied into ForeColor; other brush
         /// types are ignored.
         /// </summary>
-        public static readonly DependencyProperty ForegroundProperty = DependencyProperty.Register("Foreground", typeof(Brush), typeof(GlyphIcon), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits, OnForegroundPropertyChanged));
+        public static readonly DependencyProperty ForegroundProperty = TextElement.ForegroundProperty.AddOwner(typeof(GlyphIcon), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits, OnForegroundPropertyChanged));
 
         private System.Windows.Media.Geometry _geometry;
 
@@ -174,9 +175,10 @@ namespace CALREFEN.UI.WPF.Resources.Icons
                 var brush = DorteLinIconsResourceDictionary[resourceKey];
                 if (brush == null)
                     return ErrorBrush;
+                brush = ((System.Windows.Media.DrawingBrush)brush).Clone();
                 // Assumes the resource is a DrawingBrush over a DrawingGroup of GeometryDrawings;
-                // any other shape throws on the cast. Child brushes are replaced on the shared
-                // dictionary resource, so other icons using it change too.
+                // any other shape throws on the cast. Child brushes are replaced on a copy of the
+                // shared dictionary resource, so other icons using it are unaffected.
                 foreach (System.Windows.Media.Drawing drawing in ((DrawingGroup)((System.Windows.Media.DrawingBrush)brush).Drawing).Children)
                 {
                     var solidBrush = (System.Windows.Media.SolidColorBrush) ((System.Windows.Media.GeometryDrawing) drawing).Brush;
@@ -215,7 +217,7 @@ namespace CALREFEN.UI.WPF.Resources.Icons
                 // colors.
                 if (CustomIconsResourceDictionary.Contains($"{KnownGlyphIcon}_Icon"))
                 {
-                    var brush = (System.Windows.Media.DrawingBrush)CustomIconsResourceDictionary[$"{KnownGlyphIcon}_Icon"];
+                    var brush = ((System.Windows.Media.DrawingBrush)CustomIconsResourceDictionary[$"{KnownGlyphIcon}_Icon"]).Clone();
                     foreach (System.Windows.Media.Drawing drawing in ((DrawingGroup)(brush.Drawing)).Children)
                     {
                         var solidBrush = (System.Windows.Media.SolidColorBrush)((System.Windows.Media.GeometryDrawing)drawing).Brush;
