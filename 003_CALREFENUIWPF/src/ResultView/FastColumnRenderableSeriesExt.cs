@@ -181,7 +181,7 @@ namespace CALREFEN.UI.WPF.ResultView
       double columnCenterX, columnTop, columnBottom;
 
       // Updating _minColumnWidth based on the data points density (difference between adjacent points)
-      int expectedSetSize = points.Count * 4; // we need 4 array entities per point
+      int expectedSetSize = points.Count * 5; // we need 5 array entities per point
       int insertIndex = 0;
 
       if (_precalculatedPoints == null || _precalculatedPoints.Length != expectedSetSize)
@@ -235,6 +235,7 @@ namespace CALREFEN.UI.WPF.ResultView
         }
 
         // Updating cached points array
+        _precalculatedPoints[insertIndex++] = i;
         _precalculatedPoints[insertIndex++] = columnCenterX;
         _precalculatedPoints[insertIndex++] = columnTop;
         _precalculatedPoints[insertIndex++] = columnBottom;
@@ -247,11 +248,11 @@ namespace CALREFEN.UI.WPF.ResultView
       double left;
       double right;
       bool useUniformWidth = UseUniformWidth;
-      // i and j advance together only while no point has been skipped. After a skip, points[i]
-      // used for the palette no longer matches the buffered column.
+      // Each buffered entry starts with the index of its point, so the palette is queried for
+      // the point whose column is drawn.
       for (int i = 0, j = 0; i < setCount && j < insertIndex; i++, j++)
       {
-        IPoint point = points[i];
+        IPoint point = points[(int)_precalculatedPoints[j++]];
 
         //we do that in GetColumnCenterTopAndBottom. However, part of that calculations might be heavy, which is why we do it manually
         columnCenterX = _precalculatedPoints[j++];
