@@ -55,14 +55,14 @@ public class FastLineRenderableSeriesExt
     double left = renderPassData.XCoordinateCalculator.GetDataValue(0);
     // Extend only when the edge lies beyond the end point. The extension keeps the end point's Y,
     // so the added segment is horizontal.
-    if (left < psLeft.X || (XAxis.FlipCoordinates && left > psLeft.X)) {
+    if ((!XAxis.FlipCoordinates && left < psLeft.X) || (XAxis.FlipCoordinates && left > psLeft.X)) {
       leftExtension = new Point2D(left, psLeft.Y);
     }
 
     // Data value at the right edge, found from the surface's pixel width.
     double width = GetParentSurface().RenderSurface.ActualWidth;
     double right = renderPassData.XCoordinateCalculator.GetDataValue(width);
-    if (right > psRight.X || (XAxis.FlipCoordinates && right < psRight.X)) {
+    if ((!XAxis.FlipCoordinates && right > psRight.X) || (XAxis.FlipCoordinates && right < psRight.X)) {
       rightExtension = new Point2D(right, psRight.Y);
     }
 
