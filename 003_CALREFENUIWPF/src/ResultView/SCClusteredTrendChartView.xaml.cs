@@ -90,6 +90,8 @@ public partial class SCClusteredTrendChartView
       this._yAxis = this._chartView.YAxis;
       if( this._model is not null ) {
         this._model.Suspendable = this._chartView;
+        this._model.PropertyChanged -= this.ModelOnPropertyChanged;
+        this._model.PropertyChanged += this.ModelOnPropertyChanged;
       }
     }
 
