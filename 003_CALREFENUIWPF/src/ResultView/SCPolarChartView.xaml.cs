@@ -105,6 +105,8 @@ public class SCPolarChartView : Control, IIgnoreHomeBoundsChangeSupport
             if (_model != null)
             {
                 _model.Suspendable = _chartView;
+                _model.PropertyChanged -= ModelOnPropertyChanged;
+                _model.PropertyChanged += ModelOnPropertyChanged;
             }
 
             _evalDescDisplay = new ComplexEvaluationDescriptionDisplay(this);
