@@ -348,10 +348,13 @@ namespace CALREFEN.UI.WPF.ResultView
                 _chartView2.MouseLeftButtonDown += ChartView2OnMouseLeftButtonDown;
             }
 
-            // The bound properties may have changed before the parts existed, so the range and the
-            // region are synced once here.
+            // The bound properties may have changed before the parts existed, so the range, the
+            // region and the annotations are synced once here.
             UpdateVisibleRange(TimeSpan.Zero);
-            UpdateRegionOfInterestAnnotation();
+            if (_chartView != null)
+                UpdateAnnotations();
+            else
+                UpdateRegionOfInterestAnnotation();
 
             _rubberBandXyZoomModifier = Template.FindName("PART_RubberBandXyZoomModifier", this) as RubberBandXyZoomModifier;
             _rubberBandXyZoomModifier2 = Template.FindName("PART_RubberBandXyZoomModifier2", this) as RubberBandXyZoomModifier;
