@@ -540,8 +540,8 @@ namespace CALREFEN.UI.WPF.ThemeEditor.ViewModel
 
         private bool CanEdit()
         {
-            // Note: enabled only when the selected theme is not editable.
-            return Themes.SelectedItem != null && !Themes.SelectedItem.IsEditable;
+            // Note: enabled only when the selected theme is editable.
+            return Themes.SelectedItem != null && Themes.SelectedItem.IsEditable;
         }
 
         private ThemeEditorViewModel()
