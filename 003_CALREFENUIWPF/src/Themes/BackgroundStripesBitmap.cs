@@ -97,9 +97,9 @@ namespace CALREFEN.UI.WPF.Themes
 
         protected override Freezable CreateInstanceCore()
         {
-            // Calls the wrapped bitmap's protected CreateInstanceCore by name through reflection,
-            // since it is not publicly accessible.
-            return ReflectionHelper.InvokeMethod<Freezable>(ImageSource, "CreateInstanceCore");
+            // Creates a new instance of this class; the colour properties are copied by the
+            // base clone step, which redraws the new instance's own bitmap.
+            return new BackgroundStripesBitmap();
         }
     }
 }
