@@ -82,7 +82,7 @@ public class CultureSelectorViewModel : PopupViewModelBase
 		// Assigned through the property, so startup also saves the setting, applies the culture
 		// and calls the change action.
 		CurrentCulture = _applicationSettings != null 
-			? CultureInfo.CreateSpecificCulture(_applicationSettings["Culture"].ToString())
+			? CultureInfo.CreateSpecificCulture(_applicationSettings["Culture"]?.ToString() ?? "en-US")
 			: CultureInfo.CreateSpecificCulture("en-US");
 
 		List<CultureInfo> cultures;
