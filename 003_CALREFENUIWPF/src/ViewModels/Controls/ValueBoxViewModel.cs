@@ -388,7 +388,7 @@ public class ValueBoxViewModel : ViewModelBase
 
 		if (!double.IsNaN(ErrorMinValue) && Value < ErrorMinValue)
 		{
-			ValuePercent = 5;
+			ValuePercent = 0;
 			return;
 		}
 
