@@ -28,6 +28,8 @@ namespace CALREFEN.UI.WPF.ViewModels.Measurement
         private bool _isOnTargetPosition;
         private bool _isReady = true;
         private bool _isInitialized;
+        private readonly EventHandler _moveStartedHandler;
+        private readonly EventHandler _moveFinishedHandler;
         #endregion Fields
 
         #region Constructors
@@ -47,14 +49,14 @@ namespace CALREFEN.UI.WPF.ViewModels.Measurement
             MoveToTargetPosition = new AsyncCommandSimple(MoveToTargetPositionProc, CanMove);
             // The handlers skip events raised by this instance; only moves of other axes mark this
             // one as moving, locking out concurrent moves.
-            Movestarted += ((sender, args) =>
+            Movestarted += (_moveStartedHandler = (sender, args) =>
             {
                 if (sender != this)
                 {
                     IsMoving = true;
                 }
             });
-            Movefinished += ((sender, args) =>
+            Movefinished += (_moveFinishedHandler = (sender, args) =>
             {
                 if (sender != this)
                 {
@@ -126,8 +128,8 @@ namespace CALREFEN.UI.WPF.ViewModels.Measurement
 
         #region Events
 
-        private event EventHandler? Movestarted;
-        private event EventHandler? Movefinished;
+        private static event EventHandler? Movestarted;
+        private static event EventHandler? Movefinished;
 
         #endregion Events
 
@@ -244,6 +246,8 @@ namespace CALREFEN.UI.WPF.ViewModels.Measurement
         /// </summary>
         public void Dispose()
         {
+            Movestarted -= _moveStartedHandler;
+            Movefinished -= _moveFinishedHandler;
             _pollingTimer!.Stop();
             _pollingTimer = null;
         }
