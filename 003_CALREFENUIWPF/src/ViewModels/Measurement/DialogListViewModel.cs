@@ -182,6 +182,8 @@ namespace CALREFEN.UI.WPF.ViewModels.Measurement
                 else
                 {
                     oldItem.Update(request);
+                    // The shown item stays disabled so ShowNextDialog does not pick it again.
+                    oldItem.IsEnabled = false;
                     items.Remove(oldItem);
                     return;
                 }
