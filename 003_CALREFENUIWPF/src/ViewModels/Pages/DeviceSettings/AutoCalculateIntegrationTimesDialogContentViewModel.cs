@@ -132,7 +132,7 @@ public class AutoCalculateIntegrationTimesDialogContentViewModel : ViewModelBase
                     // kept, e.g. old 12 ms and new 15 ms stays 12 ms; probing again can only lower
                     // a channel's time.
                     double? currentIntTime = _oldResults?.Items.FirstOrDefault(x => x.Range == result.Range && x.ChannelType == result.ChannelType)?.IntegrationTime;
-                    if (currentIntTime is null || result.IntegrationTimeMs < currentIntTime.Value)
+                    if (currentIntTime is null || currentIntTime.Value <= 0 || result.IntegrationTimeMs < currentIntTime.Value)
                         item.IntegrationTime = result.IntegrationTimeMs;
                     else
                         item.IntegrationTime = currentIntTime.Value;
