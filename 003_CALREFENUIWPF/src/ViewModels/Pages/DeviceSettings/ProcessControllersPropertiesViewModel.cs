@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -128,6 +129,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings
 					// Blocks this worker until the group's referencing ends or the device action
 					// is cancelled, keeping the groups strictly sequential.
 					var wait = new ManualResetEvent(false);
+					Exception referenceError = null;
 
 					void ExecuteReferenceAction()
 					{
@@ -161,8 +163,8 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings
 										break;
 
 									default:
-										// Thrown inside the task and not caught, so the finally
-										// block still releases the wait and the loop carries on.
+										// Thrown inside the task; the finally block still releases
+										// the wait and the worker rethrows it.
 										throw new NotSupportedException($"Unsupported reference condition type: {referenceConditionType}.");
 								}
 							}
@@ -171,6 +173,10 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings
 								// A cancelled operation on the controller also stops the remaining
 								// groups.
 								_referencingCancelled = true;
+							}
+							catch (Exception ex)
+							{
+								referenceError = ex;
 							}
 							finally
 							{
@@ -193,6 +199,11 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings
 					group.First().DeviceProperties.ExecuteDeviceAction(ExecuteReferenceAction, CancelReferenceAction, true);
 
 					wait.WaitOne();
+
+					if (referenceError != null)
+					{
+						ExceptionDispatchInfo.Capture(referenceError).Throw();
+					}
 				}
 
 				return _referencingCancelled;
