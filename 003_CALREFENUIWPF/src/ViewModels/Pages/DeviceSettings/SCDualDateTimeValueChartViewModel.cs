@@ -206,9 +206,17 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings
                     }
 
                     // The path is shifted so the earliest time and the minimum value land at the
-                    // origin. The time origin is xMin as far as it is known when this trend is
-                    // processed.
-                    Vector offset = new Vector(-xMin.ToOADate(), -min);
+                    // origin. The time origin is the earliest time of both trends.
+                    DateTime origin = xMin;
+                    if (trend2Points != null)
+                    {
+                        foreach (EnergyTrendPoint point in trend2Points.Where(p => !double.IsNaN(p.Y)))
+                        {
+                            if (origin > point.X)
+                                origin = point.X;
+                        }
+                    }
+                    Vector offset = new Vector(-origin.ToOADate(), -min);
                     PathGeometry geometry = new PathGeometry();
                     if (points.Any())
                     {
@@ -262,8 +270,8 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.DeviceSettings
                             xMax = point.X;
                     }
 
-                    // The time origin includes the points of the first trend, so trend 2 lines up
-                    // with trend 1 only when its earliest time is not earlier.
+                    // The time origin includes the points of both trends, so trend 2 lines up
+                    // with trend 1.
                     Vector offset = new Vector(-xMin.ToOADate(), -min);
                     PathGeometry geometry = new PathGeometry();
                     if (points.Any())
