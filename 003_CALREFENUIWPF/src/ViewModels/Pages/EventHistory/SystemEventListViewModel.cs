@@ -54,6 +54,12 @@ public class SystemEventListViewModel : ListViewModelBase<SystemEventListViewMod
 
     public void Update()
     {
+        // The rebuild runs on the UI thread, so a tick never holds the lock while waiting for it.
+        ThreadingOperations.ExecuteOrInvokeInAppThread(() => UpdateInAppThread());
+    }
+
+    private void UpdateInAppThread()
+    {
         // Timer ticks and acknowledge calls share this lock so Items is not rebuilt while an
         // acknowledgement removes from it.
         lock (this)
@@ -99,7 +105,7 @@ public class SystemEventListViewModel : ListViewModelBase<SystemEventListViewMod
                     var @event = systemEvent;
 
                     // New rows and their dialogs are created on the UI thread, since Items is
-                    // bound to the view and this loop may run on the timer thread.
+                    // bound to the view.
                     ThreadingOperations.ExecuteOrInvokeInAppThread(() =>
                     {
                         void Insert(SystemEvent model)
