@@ -231,9 +231,10 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup
             // change the live outputs.
             var clonedResults = AvailableOutputs.Select(x => x.Output).ToList();
             clonedResults = clonedResults.Select(x => x.Clone()).ToList();
-            // Maps each local ResultID to its global id. ToDictionary throws if two outputs share
-            // a ResultID.
-            var idToGlobal = AllOutputs.Where(x => x.Output != null).ToDictionary(x => x.Output.ResultID, x => x.Output.GlobalResultId);
+            // Maps each local ResultID to its global id. When two outputs share a ResultID, the
+            // first one is kept.
+            var idToGlobal = AllOutputs.Where(x => x.Output != null).ToLookup(x => x.Output.ResultID)
+                .ToDictionary(kl => kl.Key, kl => kl.First().Output.GlobalResultId);
             
             foreach (var result in clonedResults)
             {
