@@ -76,9 +76,9 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.Common
                 if (value == _hasError) return;
                 _hasError = value;
                 OnPropertyChanged(nameof(HasError));
-                // List must be set before HasError can change, because the constructor's Value
-                // assignment reaches this line.
-                List.OnItemHasErrorChanged();
+                // List is not yet set while the constructor assigns Value, so the call is skipped
+                // then.
+                List?.OnItemHasErrorChanged();
             }
         }
 
