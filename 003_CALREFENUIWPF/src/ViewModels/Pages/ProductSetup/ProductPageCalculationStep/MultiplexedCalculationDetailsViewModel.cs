@@ -127,7 +127,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductPageCalculationSt
 		private void OnSelectedOutputResultsChanged(List<ResultDescription> oldSelectedResults, List<ResultDescription> newSelectedResults)
 		{
 			var selected = OutputColumns.Select(x => x.Model).ToList();
-			foreach (var result in newSelectedResults.Except(selected))
+			foreach (var result in newSelectedResults.Where(r => !selected.Any(x => Matching(x, r))).ToList())
 			{
 				// Column position is the count of earlier outputs, in Model[0].Outputs order, that
 				// already have a column, so columns always follow the calculation's own output
@@ -141,7 +141,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.ProductPageCalculationSt
 				}
 			}
 
-			foreach (var result in selected.Except(newSelectedResults))
+			foreach (var result in selected.Where(r => !newSelectedResults.Any(x => Matching(x, r))).ToList())
 			{
 				var outputColumn = OutputColumns.First(x => Matching(x.Model, result));
 				OutputColumns.Remove(outputColumn);
