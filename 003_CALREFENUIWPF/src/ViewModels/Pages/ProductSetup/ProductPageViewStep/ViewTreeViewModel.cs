@@ -381,12 +381,13 @@ public class ViewTreeViewModel : EditableTreeViewModelBase<ViewTreeViewModel, Vi
             case NotifyCollectionChangedAction.Add:
             {
                 var view = (ViewSetting)e.NewItems![0]!;
-                // Position of the view within its window item: views of this window, live before
+                if (view.IsHistorical ? !WithHistorical : !WithLive) break;
+                // Position of the view within its window item: shown views of this window, live before
                 // historical (OrderBy on a bool is stable and false sorts first). A historical
                 // view is shifted by one past the live add-view placeholder when live views are
                 // shown. Example: two live and one historical view, with live shown, puts the
                 // historical view at index 2 + 1 = 3.
-                var targetIndex = Views.Where(x => x.Window == view.Window).OrderBy(x => x.IsHistorical).ToList().IndexOf(view) + (!view.IsHistorical || !WithLive ? 0 : 1);
+                var targetIndex = Views.Where(x => x.Window == view.Window && (x.IsHistorical ? WithHistorical : WithLive)).OrderBy(x => x.IsHistorical).ToList().IndexOf(view) + (!view.IsHistorical || !WithLive ? 0 : 1);
                 var windowItem = WindowItems.First(x => x.Window.Name == view.Window);
                 var viewItem = new ViewTreeViewItemViewModel(view, this);
                 // ReSharper disable once InconsistentlySynchronizedField
@@ -396,12 +397,13 @@ public class ViewTreeViewModel : EditableTreeViewModelBase<ViewTreeViewModel, Vi
             case NotifyCollectionChangedAction.Move:
             {
                 var view = (ViewSetting)e.NewItems![0]!;
+                if (view.IsHistorical ? !WithHistorical : !WithLive) break;
                 // Rebuild the order from before the move by undoing it on a copy, so the old tree
                 // index can be computed the same way as the new one.
                 var oldViews = new ObservableCollection<ViewSetting>(Views);
                 oldViews.Move(e.NewStartingIndex, e.OldStartingIndex);
-                var oldIndex = oldViews.Where(x => x.Window == view.Window).OrderBy(x => x.IsHistorical).ToList().IndexOf(view) + (!view.IsHistorical || !WithLive ? 0 : 1);
-                var newIndex = Views.Where(x => x.Window == view.Window).OrderBy(x => x.IsHistorical).ToList().IndexOf(view) + (!view.IsHistorical || !WithLive ? 0 : 1);
+                var oldIndex = oldViews.Where(x => x.Window == view.Window && (x.IsHistorical ? WithHistorical : WithLive)).OrderBy(x => x.IsHistorical).ToList().IndexOf(view) + (!view.IsHistorical || !WithLive ? 0 : 1);
+                var newIndex = Views.Where(x => x.Window == view.Window && (x.IsHistorical ? WithHistorical : WithLive)).OrderBy(x => x.IsHistorical).ToList().IndexOf(view) + (!view.IsHistorical || !WithLive ? 0 : 1);
                 var windowItem = WindowItems.First(x => x.Window.Name == view.Window);
                 // ReSharper disable once InconsistentlySynchronizedField
                 lock (_modificationLock) { windowItem.SubItems.Move(oldIndex, newIndex); }
@@ -410,11 +412,12 @@ public class ViewTreeViewModel : EditableTreeViewModelBase<ViewTreeViewModel, Vi
             case NotifyCollectionChangedAction.Remove:
             {
                 var view = (ViewSetting)e.OldItems![0]!;
+                if (view.IsHistorical ? !WithHistorical : !WithLive) break;
                 var oldViews = Views.ToList();
                 // The removed view is no longer in Views, so put it back at its old index to
                 // compute the tree index it had.
                 oldViews.Insert(e.OldStartingIndex, view);
-                var targetIndex = oldViews.Where(x => x.Window == view.Window).OrderBy(x => x.IsHistorical).ToList().IndexOf(view) + (!view.IsHistorical || !WithLive ? 0 : 1);
+                var targetIndex = oldViews.Where(x => x.Window == view.Window && (x.IsHistorical ? WithHistorical : WithLive)).OrderBy(x => x.IsHistorical).ToList().IndexOf(view) + (!view.IsHistorical || !WithLive ? 0 : 1);
                 var windowItem = WindowItems.FirstOrDefault(x => x.Window.Name == view.Window);
                 // ReSharper disable once InconsistentlySynchronizedField
                 lock (_modificationLock)
