@@ -109,7 +109,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup
         {
             foreach (ViewListItemViewModel item in Views.Items)
             {
-                foreach (ResultViewItemViewModel editorItem in item.Editor.View.NonEmptyItems)
+                foreach (ResultViewItemViewModel editorItem in item.Editor?.View?.NonEmptyItems ?? Enumerable.Empty<ResultViewItemViewModel>())
                 {
                     if (editorItem.EditorModelCheckResult != null && ReferenceEquals(editorItem.EditorModelCheckResult.Model, checkResult))
                     {
