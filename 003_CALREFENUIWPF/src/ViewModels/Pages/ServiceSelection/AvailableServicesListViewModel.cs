@@ -39,7 +39,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ServiceSelection
             // Copy so the caller's list is never altered while it is compared below.
             var all = new List<IServiceDescription>(services);
 
-            var selectedService = SelectedItem?.Description;
+            var selectedService = SelectedItem?.Model;
             // Starts with every item; whatever is still here after matching is removed.
             var remove = Items.ToList();
             foreach (var service in all)
@@ -102,9 +102,9 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ServiceSelection
 
             // Sorting without a reset keeps the selection binding intact before it is restored.
             Items.SortWithoutReset(x => x.Header);
-            // Matches on the stored description text, so with no earlier selection or no match,
+            // Matches on the stored service, so with no earlier selection or no match,
             // nothing is selected.
-            SelectedItem = Items.FirstOrDefault(x => Equals(x.Description, selectedService));
+            SelectedItem = selectedService == null ? null : Items.FirstOrDefault(x => Equals(x.Model, selectedService));
         }
 
         protected override void AddItem()
