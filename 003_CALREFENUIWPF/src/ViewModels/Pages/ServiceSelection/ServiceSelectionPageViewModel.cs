@@ -118,8 +118,8 @@ public class ServiceSelectionPageViewModel : HeaderedPageViewModelBase
 
     /// <summary>
     /// Runs on a background thread. The list update, the auto-connect and onCompleted are
-    /// marshalled to the UI thread. A failed scan is swallowed, so onCompleted never runs and the
-    /// page stays on the busy form.
+    /// marshalled to the UI thread. A failed scan is swallowed, but onCompleted still runs on the
+    /// UI thread so the page can leave the busy form.
     /// </summary>
     private void ScanAvailableServices(Action onCompleted = null)
     {
@@ -152,6 +152,7 @@ public class ServiceSelectionPageViewModel : HeaderedPageViewModelBase
         }
         catch
         {
+            ThreadingOperations.BeginInvokeInAppThread(delegate { onCompleted?.Invoke(); });
 		}
 		finally
         {
