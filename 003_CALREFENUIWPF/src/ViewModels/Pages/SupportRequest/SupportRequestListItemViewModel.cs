@@ -353,7 +353,7 @@ public class SupportRequestListItemViewModel : ListItemViewModelBase<SupportRequ
         {
             foreach (var uri in _manager.GetWindowSnapshots(Model.Id))
             {
-                var data = CalrefenFile.ReadAllBytes(uri.AbsolutePath);
+                var data = CalrefenFile.ReadAllBytes(uri.LocalPath);
                 var stream = new MemoryStream(data);
                 snapshots.Add(BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.None));
             }
