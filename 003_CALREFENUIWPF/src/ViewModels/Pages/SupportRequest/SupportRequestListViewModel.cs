@@ -31,9 +31,17 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.SupportRequest
             // Commands
             SelectNextCommand = new RelayCommand(SelectNext);
             SelectPreviousCommand = new RelayCommand(SelectPrevious);
-            // The command reloads binaries on a worker thread, while the constructor call below
-            // runs synchronously.
-            RefreshAvailableBinariesCommand = new RelayCommand(async () => await Task.Run(RefreshAvailableBinaries));
+            // The command fetches binaries on a worker thread and applies them on the UI thread,
+            // while the constructor call below runs synchronously.
+            RefreshAvailableBinariesCommand = new RelayCommand(async () =>
+            {
+                var binaries = await Task.Run(() => _manager.GetAvailableBinaries());
+                _availableBinaries = binaries;
+                foreach (var item in Items)
+                {
+                    item.UpdateBinaries(binaries);
+                }
+            });
 
             Items = new UIObservableCollection<SupportRequestListItemViewModel>();
 
