@@ -841,32 +841,35 @@ public class AdtTrendChartScene : AdtChartSceneBase
             // if none fits.
             while (d1 <= 1e6)
             {
-                if (dataGraphsWidth / range * d2 < axisTickMinXDistance)
+                if (dataGraphsWidth / range * d2 >= axisTickMinXDistance)
                 {
-                    tickDistance = TimeSpan.FromDays(d1);
-                    fromTime     = DateTime.MinValue.AddDays((dr.Min.Date - DateTime.MinValue).Days % d1 * d1);
+                    tickDistance = TimeSpan.FromDays(d2);
+                    fromTime     = DateTime.MinValue.AddDays((dr.Min.Date - DateTime.MinValue).Days / d2 * d2);
                     return true;
                 }
 
                 d1 *= 2;
                 d2 /= 2;
                 d2 *= 5;
-                if (dataGraphsWidth / range * d2 < axisTickMinXDistance)
+                if (dataGraphsWidth / range * d2 >= axisTickMinXDistance)
                 {
-                    tickDistance = TimeSpan.FromDays(d1);
-                    fromTime     = DateTime.MinValue.AddDays((dr.Min.Date - DateTime.MinValue).Days % d1 * d1);
+                    tickDistance = TimeSpan.FromDays(d2);
+                    fromTime     = DateTime.MinValue.AddDays((dr.Min.Date - DateTime.MinValue).Days / d2 * d2);
                     return true;
                 }
 
                 d1 /= 2;
                 d1 *= 5;
                 d2 *= 2;
-                if (dataGraphsWidth / range * d2 < axisTickMinXDistance)
+                if (dataGraphsWidth / range * d2 >= axisTickMinXDistance)
                 {
-                    tickDistance = TimeSpan.FromDays(d1);
-                    fromTime     = DateTime.MinValue.AddDays((dr.Min.Date - DateTime.MinValue).Days % d1 * d1);
+                    tickDistance = TimeSpan.FromDays(d2);
+                    fromTime     = DateTime.MinValue.AddDays((dr.Min.Date - DateTime.MinValue).Days / d2 * d2);
                     return true;
                 }
+
+                d1 *= 2;
+                d2 *= 2;
             }
 
             return false;
