@@ -187,6 +187,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Result
                     return;
                 _duration = value ?? throw new NullReferenceException(nameof(value));
                 OnPropertyChanged();
+                UpdateEffectiveXAxisLabelMode();
 
                 // A new duration changes the x extent, so any zoom is dropped and the view goes
                 // back to the full data range.
@@ -232,8 +233,8 @@ namespace CALREFEN.UI.WPF.ViewModels.Result
             switch (XAxisLabelMode)
             {
                 case TrendXAxisLabelMode.Default:
-                    // Only runs when XAxisLabelMode changes, so changing Duration alone does not
-                    // re-resolve Default.
+                    // Runs when XAxisLabelMode or Duration changes, so Default follows the
+                    // duration mode.
                     if (Duration.TrendDurationMode == TrendDurationMode.LoadCountPerGraph)
                     {
                         EffectiveXAxisLabelMode = TrendXAxisLabelMode.LoadNumber;
