@@ -120,6 +120,7 @@ internal class AdtTrendData
             if (double.IsNaN(element.Value) || element.ResultFlags.HasFlag(ResultFlags.Invalid))
             {
                 InvalidOrUnsafeLevel = ResampledElementInvalidOrUnsafeLevel.Invalid;
+                return;
             }
 
             if (InvalidOrUnsafeLevel == ResampledElementInvalidOrUnsafeLevel.Unsafe)
