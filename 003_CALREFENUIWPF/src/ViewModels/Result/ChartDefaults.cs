@@ -19,7 +19,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Result
         public static readonly Color UndeterminedColor = Colors.White;
 
         public static readonly Color TitleColor = (Color)ColorConverter.ConvertFromString("#818181");
-        public static readonly Color GridColor = Colors.Red;
+        public static readonly Color GridColor = Colors.DimGray;
 
         /// <summary>
         /// Data lines are drawn thicker than limit lines, which are also dashed, so the two stay
