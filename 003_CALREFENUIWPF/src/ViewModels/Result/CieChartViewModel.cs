@@ -278,6 +278,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Result
             if (!ReferenceEquals(oldPointGraph, _pointGraph) || oldLineGraphs != _lineGraphs)
             {
                 RebuildGraphs();
+                UpdateTitle();
             }
         }
 
