@@ -192,6 +192,7 @@ namespace CALREFEN.UI.WPF.ViewModels.Result
             }
 
             var oldDisplayedGraph = _displayedGraph;
+            var oldEffectiveAxis = _effectiveAxis;
 
             if (x)
             {
@@ -209,6 +210,29 @@ namespace CALREFEN.UI.WPF.ViewModels.Result
                 // conveyor label and the Y limit set.
                 _displayedGraph = null;
                 _effectiveAxis = CrossSectionCoordinateAxis.YAxis;
+            }
+
+            // Only the limit lines of the effective axis are visible, so visibility follows an
+            // axis change.
+            if (oldEffectiveAxis != _effectiveAxis)
+            {
+                if (LimitsX.Graphs != null)
+                {
+                    foreach (var g in LimitsX.Graphs)
+                    {
+                        g.IsVisible = _effectiveAxis == CrossSectionCoordinateAxis.XAxis;
+                    }
+                }
+
+                if (LimitsY.Graphs != null)
+                {
+                    foreach (var g in LimitsY.Graphs)
+                    {
+                        g.IsVisible = _effectiveAxis == CrossSectionCoordinateAxis.YAxis;
+                    }
+                }
+
+                RebuildGraphs();
             }
 
             // Labels and title depend on the effective axis and the displayed graph, so they are
