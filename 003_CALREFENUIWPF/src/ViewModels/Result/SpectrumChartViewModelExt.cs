@@ -649,12 +649,11 @@ public class SpectrumChartViewModelExt : SpectrumChartViewModel {
         if (Graphs != null && Graphs.Count > 0) {
             // The accumulators start at the opposite infinities so the first graph sets them. A
             // side marked not-auto starts at its fixed value, which the graphs can then only
-            // widen. Min seeds from the Max flag and vice versa, and the two flags are always set
-            // together above.
-            var xMinResult = xMaxAuto ? double.PositiveInfinity : xMin;
-            var xMaxResult = xMinAuto ? double.NegativeInfinity : xMax;
-            var yMinResult = yMaxAuto ? double.PositiveInfinity : yMin;
-            var yMaxResult = yMinAuto ? double.NegativeInfinity : yMax;
+            // widen. Each side seeds from its own flag.
+            var xMinResult = xMinAuto ? double.PositiveInfinity : xMin;
+            var xMaxResult = xMaxAuto ? double.NegativeInfinity : xMax;
+            var yMinResult = yMinAuto ? double.PositiveInfinity : yMin;
+            var yMaxResult = yMaxAuto ? double.NegativeInfinity : yMax;
 
             // The X extent is gathered first, clipped to any fixed X limits. The Y results from
             // this pass are discarded.
@@ -735,7 +734,7 @@ public class SpectrumChartViewModelExt : SpectrumChartViewModel {
             }
             var deltaYMin = deltaYMinAuto ? 0 : deltaYMinResult;
             var deltaYMax = deltaYMaxAuto ? 0 : deltaYMaxResult;
-            foreach (var deltaGraph in DeltaGraphs.Where(x => x.IsVisible && x.IncludeInYAutoRangeComputations)) {
+            foreach (var deltaGraph in DeltaGraphs.Where(x => x.IsVisible && deltaYMinAuto)) {
                 var deltaXMin = xMinResult;
                 var deltaXMax = xMaxResult;
                 deltaGraph.ComputeMinMax(ref deltaXMin, ref deltaXMax, ref deltaYMin, ref deltaYMax);
