@@ -741,8 +741,8 @@ namespace CALREFEN.UI.WPF.ViewModels.Result
                 RebuildGraphs();
             };
 
-            // Labels show hours and minutes only; "hh" is the 12-hour clock format.
-            XLabelFormat = "hh:mm";
+            // Labels show hours and minutes only; "HH" is the 24-hour clock format.
+            XLabelFormat = "HH:mm";
             IsXDateTime = true;
 
             // Called here so the axis labels and title exist before any source is set.
