@@ -227,8 +227,8 @@ public class TrendChartViewModelExt : TrendChartViewModel
         {
             var xMin = double.PositiveInfinity;
             var xMax = double.NegativeInfinity;
-            var y1 = yMaxAuto ? double.PositiveInfinity : yMax;
-            var y2 = yMinAuto ? double.NegativeInfinity : yMin;
+            var y1 = yMinAuto ? double.PositiveInfinity : yMin;
+            var y2 = yMaxAuto ? double.NegativeInfinity : yMax;
             // First pass fixes the X range only; the Y results of this pass are thrown away.
             foreach (var g in Graphs.Where(x => x.IsVisible && x.IncludeInXAutoRangeComputations))
             {
@@ -256,7 +256,7 @@ public class TrendChartViewModelExt : TrendChartViewModel
             }
             else
                 X1 = X2 = 0;
-            if (!double.IsInfinity(y1))
+            if (!double.IsInfinity(y1) && !double.IsInfinity(y2))
             {
                 // Same outward rounding for Y, with the step never below 10^MinYLog (0.01 by
                 // default).
