@@ -304,6 +304,8 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView.EditViewItem
 
             _blockUpdateWithSelection = false;
 
+            _selection = null;
+
             // Forces a rebuild for the new model. The current selection may still compare as
             // unchanged, but the type and steps differ.
             UpdateWithSelection(_view.CellsSelectionDetails);
