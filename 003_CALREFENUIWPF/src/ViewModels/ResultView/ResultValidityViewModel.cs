@@ -216,10 +216,10 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             {
                 // Invalid spectra are preferred over unsafe ones so the stronger cause is
                 // reported.
-                if (arrayResult.Value.FirstOrDefault(x => x?.ExtendedInfo.IsInvalid ?? false) is { } invalidSpectrum)
+                if (arrayResult.Value.FirstOrDefault(x => x?.ExtendedInfo?.IsInvalid ?? false) is { } invalidSpectrum)
                     return GetReasonsFromSpectrumFlags(invalidSpectrum);
 
-                if (arrayResult.Value.FirstOrDefault(x => x?.ExtendedInfo.IsUnsafe ?? false) is { } unsafeSpectrum)
+                if (arrayResult.Value.FirstOrDefault(x => x?.ExtendedInfo?.IsUnsafe ?? false) is { } unsafeSpectrum)
                     return GetReasonsFromSpectrumFlags(unsafeSpectrum);
             }
 
