@@ -185,7 +185,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                 case "ClusteredTrend.TitleColor":
                 case "ClusteredTrend.TitleBackgroundColor":
                     // A null Title hides these title options as well.
-                    option.IsVisible = s.Title is { ChartTitleMode: not ChartTitleMode.Custom };
+                    option.IsVisible = s.Title is { ChartTitleMode: not ChartTitleMode.None };
                     break;
             }
 
