@@ -543,6 +543,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             else
             {
                 _processedResultList = oldResultList;
+                oldResultList.ShowDetails = showDetails;
 
                 // Even when the listed results are unchanged, their graph nodes may differ in
                 // enabled state. Nodes are compared in index order by result ID and IsEnabled;
