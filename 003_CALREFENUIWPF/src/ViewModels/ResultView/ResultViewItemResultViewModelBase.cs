@@ -176,11 +176,10 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
         private void UpdateEffectiveResultDescriptions()
         {
             ViewItemSetting itemSetting = Model;
-            // With dynamic selection on, the model's static descriptions are ignored entirely: the
-            // override list wins, then the single override wrapped in a one-item list, else the
-            // shared empty list. Without dynamic selection the overrides are ignored and the model
-            // decides.
-            EffectiveResultDescriptions = IsDynamicResultSelectionEnabled ? OverrideResultDescriptions ?? (OverrideResultDescription == null ? EmptyResultDescriptions : new List<ResultDescription>() { OverrideResultDescription }) : itemSetting != null ? itemSetting.GetResultOrResults() : EmptyResultDescriptions;
+            // With dynamic selection on, the override list wins, then the single override wrapped
+            // in a one-item list, else the model's own descriptions. Without dynamic selection the
+            // overrides are ignored and the model decides.
+            EffectiveResultDescriptions = IsDynamicResultSelectionEnabled ? OverrideResultDescriptions ?? (OverrideResultDescription == null ? itemSetting.GetResultOrResults() : new List<ResultDescription>() { OverrideResultDescription }) : itemSetting != null ? itemSetting.GetResultOrResults() : EmptyResultDescriptions;
         }
 
         /// <summary>
@@ -684,9 +683,9 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
         protected virtual void OnOptionChanged(ViewItemSettingBase settings, ViewItemOptionOnChange onChange,
                                                string propertyName = null)
         {
-            // This overwrites rather than ORs, so a later change reported as None clears a pending
+            // This ORs rather than overwrites, so a later change reported as None keeps a pending
             // re-register.
-            NeedsRegister = onChange != ViewItemOptionOnChange.None;
+            NeedsRegister = NeedsRegister || onChange != ViewItemOptionOnChange.None;
         }
 
         /// <summary>
