@@ -420,7 +420,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                 return;
             }
             
-            var database = new ResultSpectraDatabaseListItemViewModel(SpectraResult.OfType<ISpectrumResult>());
+            var database = new ResultSpectraDatabaseListItemViewModel((SpectraResult?.Cast<object>() ?? new[] { _result }).OfType<ISpectrumResult>());
             if (Spectrum.SnapshotSpectraSource is Snapshot snapshot && snapshot.Data is ISpectrumResult spectrumResult)
             {
                 var itemViewModel = database.AddResult(spectrumResult, new LazyLocalizationString(snapshot.DisplayName));
