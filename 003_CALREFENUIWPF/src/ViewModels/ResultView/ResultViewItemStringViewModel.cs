@@ -161,13 +161,14 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
         protected override void OnOptionChanged(ViewItemSettingBase settings, ViewItemOptionOnChange onChange, string propertyName = null)
         {
             // The title is computed before the theme overrides are loaded; the text is then
-            // refreshed from the stored result and the base handler runs last.
+            // refreshed from the fetched data, or the stored result when nothing was fetched, and
+            // the base handler runs last.
             UpdateTitle();
 
             StringViewItemSettings stringViewItemSettings = (StringViewItemSettings)settings;
 
             Theme.LoadLocalValuesFromSerializedDictionary(stringViewItemSettings.ThemeOverrides, true);
-            UpdateText(_stringResult);
+            UpdateText(_data != null ? _data.Result : _stringResult);
             base.OnOptionChanged(settings, onChange, propertyName);
         }
     }
