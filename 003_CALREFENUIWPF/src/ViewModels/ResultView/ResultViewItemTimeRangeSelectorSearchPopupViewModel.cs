@@ -117,6 +117,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
 				}
 				else
 				{
+					IsUpdatingResults = true;
 					Task.Factory.StartNew(DoUpdate);
 				}
 			}
