@@ -101,9 +101,9 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             TimeRangeSelectorViewItemUnitData bestUnit = null;
             // Walks units in list order and stops at the first one farther away than the previous
             // one, so the list must be sorted by EndTime. With a sorted list the distance falls
-            // and then rises, and the first rise marks the nearest unit. If _pdUnits is null, this
-            // loop throws before the null-conditional below is reached.
-            foreach (var unit in _pdUnits)
+            // and then rises, and the first rise marks the nearest unit. If _pdUnits is null, the
+            // loop runs over nothing and the result is null.
+            foreach (var unit in _pdUnits ?? Enumerable.Empty<TimeRangeSelectorViewItemUnitData>())
             {
                 var timeDiff = System.Math.Abs((unit.EndTime - dateTime).Ticks);
                 // Ties do not stop the walk, so of two units equally near the later one in list
