@@ -100,9 +100,9 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
         case ResultViewsEventType.CurrentMeasurementPointChanged:
           return CurrentMeasurementPoint != null;
           case ResultViewsEventType.SelectedMeasurementPointsChanged:
-          // Unlike the other cases this one does not test for null, so MeasurementPoints must not
-          // be null when this type is queried.
-          return MeasurementPoints.Any();
+          // Unlike the other cases this one also requires at least one measurement point, so an
+          // empty array reports no selection.
+          return MeasurementPoints != null && MeasurementPoints.Any();
         case ResultViewsEventType.SelectedRunChanged:
           return SelectedRun != null;
         case ResultViewsEventType.ResultGraphChanged:
