@@ -43,9 +43,9 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
         }
 
         /// <summary>
-        /// The hash uses the list's own reference hash, while Equals compares the contents.
+        /// The hash combines the hashes of the list's elements, matching Equals, which compares the contents.
         /// </summary>
-        public override int GetHashCode() => ((Results != null ? Results.GetHashCode() : 0) * 397) ^ (ResultGraph != null ? ResultGraph.GetHashCode() : 0);
+        public override int GetHashCode() => unchecked(((Results != null ? Results.Aggregate(17, (h, r) => unchecked(h * 31 + (r != null ? r.GetHashCode() : 0))) : 0) * 397) ^ (ResultGraph != null ? ResultGraph.GetHashCode() : 0));
 
         public static bool operator ==(ResultsSelection left, ResultsSelection right) => object.Equals(left, right);
 
