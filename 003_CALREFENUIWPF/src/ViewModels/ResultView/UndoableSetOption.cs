@@ -80,6 +80,8 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             foreach (var viewEditor in UndoManager.EditorsProvider.GetResultViewEditorsByModel(Model))
             {
                 var item = viewEditor.View.GetItemForModel(_itemSetting);
+                if (item == null)
+                    continue;
                 var result = (ResultViewItemResultViewModelBase)item.Content;
                 // History editors and other editors ask for different option sets. First throws if
                 // no option in the set has this name.
