@@ -99,7 +99,7 @@ namespace CALREFEN.UI.WPF.Views
             var duration = TimeSpan.FromMilliseconds(250);
             // Delay is zero when the dialog asks for zero or less, or when there is no active
             // dialog.
-            var delay = activeDialog is { ShowDelayMs: <= 0 } ? TimeSpan.Zero : TimeSpan.FromMilliseconds(activeDialog.ShowDelayMs);
+            var delay = activeDialog == null || activeDialog.ShowDelayMs <= 0 ? TimeSpan.Zero : TimeSpan.FromMilliseconds(activeDialog.ShowDelayMs);
             var mixColor = MixColor;
 
             if (BlockedContent != null)
@@ -138,11 +138,12 @@ namespace CALREFEN.UI.WPF.Views
                         BlockedContent.Effect = new GrayscaleClippedEffect
                         {
                             DesaturationFactor = 1,
-                            LeftClip = boundElementBounds.Left * dpi.DpiScaleX,
-                            RightClip = boundElementBounds.Right * dpi.DpiScaleX,
-                            TopClip = boundElementBounds.Top * dpi.DpiScaleY,
-                            BottomClip = boundElementBounds.Bottom * dpi.DpiScaleY,
                         };
+                    var clippedEffect = (GrayscaleClippedEffect)BlockedContent.Effect;
+                    clippedEffect.LeftClip = boundElementBounds.Left * dpi.DpiScaleX;
+                    clippedEffect.RightClip = boundElementBounds.Right * dpi.DpiScaleX;
+                    clippedEffect.TopClip = boundElementBounds.Top * dpi.DpiScaleY;
+                    clippedEffect.BottomClip = boundElementBounds.Bottom * dpi.DpiScaleY;
 
                     BlockedContent.Effect.BeginAnimation(GrayscaleClippedEffect.DesaturationFactorProperty, new DoubleAnimation(0.0, duration) { EasingFunction = quadraticEase, BeginTime = delay });
                     BlockedContent.Effect.BeginAnimation(GrayscaleClippedEffect.MixColorProperty, new ColorAnimation(mixColor, duration) { EasingFunction = quadraticEase, BeginTime = delay });
@@ -238,6 +239,9 @@ namespace CALREFEN.UI.WPF.Views
         {
             ((FrameworkElement)sender).Loaded -= WaitForLoadedForShowDialog;
 
+            if (GetValue(ActiveDialogProperty) == null)
+                return;
+
             ShowDialog();
         }
 
@@ -245,10 +249,17 @@ namespace CALREFEN.UI.WPF.Views
         {
             var blockedContent = BlockedContent;
 
-            // Remote desktop mode hides at once without animations, matching the show, which
-            // applied no effects.
+            // Remote desktop mode hides at once without animations; any effect, cache and size
+            // handler left by the show are removed.
             if (UserInterface.RemoteDesktopMode)
             {
+                if (blockedContent != null)
+                {
+                    blockedContent.Effect = null;
+                    blockedContent.CacheMode = null;
+                    blockedContent.SizeChanged -= OnBlockedContentSizeChanged;
+                }
+
                 Background = null;
                 _dialogDisplay.Opacity = 0;
                 Visibility = Visibility.Collapsed;
