@@ -21,11 +21,17 @@ namespace CALREFEN.UI.WPF.Views.Pages.SupportRequest {
 		private bool _windowOldAllowDrop;
 
 		/// <summary>
+		/// The window whose drag and drop handlers this page attached on load.
+		/// </summary>
+		private Window? _window;
+
+		/// <summary>
 		/// Drag and drop goes through the host window, so a file dropped anywhere on the window
 		/// reaches this page.
 		/// </summary>
 		private void OnLoaded(object? sender, RoutedEventArgs e) {
 			var window = this.FirstAncestor<Window>();
+			_window = window;
 
 			_windowOldAllowDrop = window.AllowDrop;
 			window.AllowDrop = true;
@@ -38,7 +44,11 @@ namespace CALREFEN.UI.WPF.Views.Pages.SupportRequest {
 		}
 
 		private void OnUnloaded(object? sender, RoutedEventArgs e) {
-			var window = this.FirstAncestor<Window>();
+			var window = _window;
+			if(window is null) {
+				return;
+			}
+			_window = null;
 			window.AllowDrop = _windowOldAllowDrop;
 
 			window.PreviewDragEnter -= OnWindowPreviewDragEnter;
