@@ -64,6 +64,8 @@ namespace CALREFEN.UI.WPF.Views.Result {
             // are applied in batches.
             _updateTimer = new DispatcherTimer(new TimeSpan(0, 0, 0, 0, 100), DispatcherPriority.Render,
                 OnUpdateChart, Dispatcher);
+            Loaded += (s, a) => _updateTimer?.Start();
+            Unloaded += (s, a) => _updateTimer?.Stop();
         }
 
         private static void OnUpdateDelayMsChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
@@ -111,10 +113,18 @@ namespace CALREFEN.UI.WPF.Views.Result {
                 chart.SeriesMappings.Clear();
                 chart.GraphToSeriesMapping.Clear();
 
-                if (e.NewValue == null) return;
                 if (e.OldValue != null)
                     ((ObservableCollection<GraphViewModel>)e.OldValue).CollectionChanged -=
                         chart.OnGraphCollectionChanged;
+                if (e.NewValue == null) {
+                    if (chart._graphViewModelCache != null) {
+                        foreach (GraphViewModel graph in chart._graphViewModelCache) {
+                            graph.PropertyChanged -= chart.OnGraphPropertyChanged;
+                        }
+                    }
+                    chart._graphViewModelCache = null;
+                    return;
+                }
                 ((ObservableCollection<GraphViewModel>)e.NewValue).CollectionChanged += chart.OnGraphCollectionChanged;
 
                 chart.RebuildSeriesMappings();
