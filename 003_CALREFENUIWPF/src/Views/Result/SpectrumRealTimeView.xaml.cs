@@ -118,6 +118,7 @@ namespace CALREFEN.UI.WPF.Views.Result
             if (_spectrumChartViewModel != null)
             {
                 AttachToSpectrumViewModel(_spectrumChartViewModel);
+                Rebuild();
             }
         }
 
