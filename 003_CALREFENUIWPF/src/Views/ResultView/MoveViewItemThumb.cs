@@ -62,8 +62,8 @@ namespace CALREFEN.UI.WPF.Views.ResultView
 
          _translation.X += e.HorizontalChange;
          _translation.Y += e.VerticalChange;
-         // Both absolute values are at least 0, so any delta marks the drag as real.
-         if (Math.Abs(_translation.X) >= 0 || Math.Abs(_translation.Y) >= 0)
+         // Movement of at least the system drag distance marks the drag as real.
+         if (Math.Abs(_translation.X) >= SystemParameters.MinimumHorizontalDragDistance || Math.Abs(_translation.Y) >= SystemParameters.MinimumVerticalDragDistance)
          {
             IsActuallyDragging = _resultView.ShowCutAndDeleteDropAreas = true;
          }
