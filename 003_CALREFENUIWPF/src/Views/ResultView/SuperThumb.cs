@@ -50,9 +50,9 @@ public class SuperThumb : ContentControl
         if (newDragMousePos == _lastDragMousePos)
             return;
 
-        // Both vectors point from the new position back toward the earlier one, so dragging 10
-        // right from start gives a total delta of -10.
-        OnDragDelta(_lastDragMousePos - newDragMousePos, _lastDragMousePos - _dragStartMousePos);
+        // The step points from the new position back to the last one; the total runs from the
+        // start to the new position, so dragging 10 right from start gives a total delta of 10.
+        OnDragDelta(_lastDragMousePos - newDragMousePos, newDragMousePos - _dragStartMousePos);
         _lastDragMousePos = newDragMousePos;
 
         e.Handled = true;
@@ -110,7 +110,7 @@ public class SuperThumb : ContentControl
         if (newDragMousePos == _lastDragMousePos)
             return;
 
-        OnDragDelta(_lastDragMousePos - newDragMousePos, _lastDragMousePos - _dragStartMousePos);
+        OnDragDelta(_lastDragMousePos - newDragMousePos, newDragMousePos - _dragStartMousePos);
         _lastDragMousePos = newDragMousePos;
 
         e.Handled = true;
