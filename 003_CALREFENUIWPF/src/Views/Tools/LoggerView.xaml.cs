@@ -60,10 +60,9 @@ namespace CALREFEN.UI.WPF.Views.Tools
             scrollView.Content = myPanel;
             myPanel.Children.Add(loggerControl);
             loggerWindow.Content = scrollView;
-            // Index 1 assumes a second monitor; with only one, AllScreens[1] throws
-            // IndexOutOfRangeException.
-            loggerWindow.Left = System.Windows.Forms.Screen.AllScreens[1].WorkingArea.Left;
-            loggerWindow.Top = System.Windows.Forms.Screen.AllScreens[1].WorkingArea.Top;
+            // Index 1 targets a second monitor; with only one, the primary screen is used.
+            loggerWindow.Left = System.Windows.Forms.Screen.AllScreens[Math.Min(1, System.Windows.Forms.Screen.AllScreens.Length - 1)].WorkingArea.Left;
+            loggerWindow.Top = System.Windows.Forms.Screen.AllScreens[Math.Min(1, System.Windows.Forms.Screen.AllScreens.Length - 1)].WorkingArea.Top;
             loggerWindow.Show();
 
             return loggerWindow;
@@ -71,12 +70,12 @@ namespace CALREFEN.UI.WPF.Views.Tools
 
         /// <summary>
         /// Moves the window to the second screen before maximizing, so it maximizes on that
-        /// monitor; the same single-monitor exception applies.
+        /// monitor; with a single monitor the primary screen is used.
         /// </summary>
         public static void PutToSecondScreen(System.Windows.Window window)
         {
-            window.Left = System.Windows.Forms.Screen.AllScreens[1].WorkingArea.Left;
-            window.Top = System.Windows.Forms.Screen.AllScreens[1].WorkingArea.Top;
+            window.Left = System.Windows.Forms.Screen.AllScreens[Math.Min(1, System.Windows.Forms.Screen.AllScreens.Length - 1)].WorkingArea.Left;
+            window.Top = System.Windows.Forms.Screen.AllScreens[Math.Min(1, System.Windows.Forms.Screen.AllScreens.Length - 1)].WorkingArea.Top;
             window.WindowState = WindowState.Maximized;
         }
 
