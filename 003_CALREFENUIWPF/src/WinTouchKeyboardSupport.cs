@@ -222,11 +222,11 @@ namespace CALREFEN.UI.WPF
 							double delta = Math.Round((_screen.Bounds.Height - GetTabTipHeight()) * 0.5 - WindowsTypeConversions.CreateCalrefenRect(elementRect).Center().Y);
 							double adjustedBottom = _screen.Bounds.Bottom - GetTabTipHeight();
 
-							// Delta is capped so the top edge stays on screen, then floored so the
-							// bottom edge stays at or below the keyboard top. The floor wins when
-							// both conflict: a window bottom of 1000 and a keyboard top of 680
-							// force at least -320.
-							var animation = new DoubleAnimation(Math.Max(Math.Min(delta, _screen.Bounds.Top - currentWindowRect.top), adjustedBottom - currentWindowRect.bottom), new Duration(TimeSpan.FromMilliseconds(200)))
+							// Delta is held above two floors: the top edge stays on screen, and
+							// the bottom edge stays at or below the keyboard top. The higher floor
+							// wins: a window bottom of 1000 and a keyboard top of 680 force at
+							// least -320.
+							var animation = new DoubleAnimation(Math.Max(Math.Max(delta, _screen.Bounds.Top - currentWindowRect.top), adjustedBottom - currentWindowRect.bottom), new Duration(TimeSpan.FromMilliseconds(200)))
 							{
 								EasingFunction = new QuadraticEase()
 							};
