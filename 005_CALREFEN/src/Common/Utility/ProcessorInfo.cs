@@ -129,23 +129,23 @@ namespace CALREFEN.Common.Utility
         /// <returns>True if object is equal</returns>
         public override bool Equals(object obj)
         {
-            // Comparison is field by field. The string fields are compared by calling Equals on
-            // this instance, so they must not be null on it.
+            // Comparison is field by field. AdditionalInfo is compared by calling Equals on
+            // this instance, so it must not be null on it.
             var item = obj as ProcessorInfo;
 
             if (item == null)
                 return false;
 
-            if (!ID.Equals(item.ID))
+            if (!string.Equals(ID, item.ID))
                 return false;
 
-            if (!Socket.Equals(item.Socket))
+            if (!string.Equals(Socket, item.Socket))
                 return false;
 
-            if (!Name.Equals(item.Name))
+            if (!string.Equals(Name, item.Name))
                 return false;
 
-            if (!Description.Equals(item.Description))
+            if (!string.Equals(Description, item.Description))
                 return false;
 
             if (!AddressWidth.Equals(item.AddressWidth))
