@@ -381,12 +381,17 @@ namespace CALREFEN.Platform.Windows.Io.Wifi
                             WifiConnectionState.Connecting);
                         CurrentWifiConnectionState = WifiConnectionState.Connecting;
                         break;
-                    // Does not update CurrentWifiConnectionState; Connect sets it after the wait.
+                    // Only a failed completion updates CurrentWifiConnectionState (to Error);
+                    // otherwise Connect sets it after the wait.
                     // This releases the Connect wait for any completion, successful or not.
                     case Wlan.WlanNotificationCodeAcm.ConnectionComplete:
-
+                        bool connectSucceeded = connNotifyData.wlanReasonCode == Wlan.WlanReasonCode.Success;
                         wifiConnectionState = new WifiConnectionStateEventArgs(
-                            WifiConnectionState.Connected);
+                            connectSucceeded ? WifiConnectionState.Connected : WifiConnectionState.Error);
+                        if (!connectSucceeded)
+                        {
+                            CurrentWifiConnectionState = WifiConnectionState.Error;
+                        }
                         _connectFinishedEvent.Set();
                         break;
                     case Wlan.WlanNotificationCodeAcm.Disconnecting:
@@ -552,8 +557,8 @@ namespace CALREFEN.Platform.Windows.Io.Wifi
         }
 
         /// <summary>
-        /// Waits up to the timeout for a ConnectionComplete notification. Completion counts as
-        /// Connected even when the attempt failed.
+        /// Waits up to the timeout for a ConnectionComplete notification. A failed completion
+        /// counts as Error.
         /// </summary>
         public WifiConnectionState Connect(WlanInfo wlanInfo, Func<string> password)
         {
@@ -561,12 +566,12 @@ namespace CALREFEN.Platform.Windows.Io.Wifi
             {
                 CheckOperationMode(WifiOperationMode.Connect);
                 RegisterWlanListener(true);
-                TryConnect(wlanInfo, password);
-                // Reset is done after TryConnect, so a completion that arrives before the reset is
-                // lost and the wait runs to the timeout.
+                // Reset is done before TryConnect, so an early completion is not lost.
                 _connectFinishedEvent.Reset();
+                CurrentWifiConnectionState = WifiConnectionState.Unknown;
+                TryConnect(wlanInfo, password);
                 bool finished = _connectFinishedEvent.WaitOne(TimeSpan.FromSeconds(_connectTimeoutInSeconds));
-                CurrentWifiConnectionState = finished
+                CurrentWifiConnectionState = finished && CurrentWifiConnectionState != WifiConnectionState.Error
                     ? WifiConnectionState.Connected
                     : WifiConnectionState.Error;
                 RegisterWlanListener(false);
