@@ -76,6 +76,11 @@ namespace CALREFEN.Platform.Windows.Network
                 var addressRegex = new Regex("<XAddrs>(.*)</XAddrs>");
                 var addressMatch = addressRegex.Match(receivedMessage);
 
+                if (!addressMatch.Success)
+                {
+                    return;
+                }
+
                 for (int index = 1; index < addressMatch.Groups.Count; index++)
                 {
                     var xAddress = addressMatch.Groups[index].Value;
