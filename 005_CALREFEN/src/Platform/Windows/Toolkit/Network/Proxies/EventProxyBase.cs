@@ -96,7 +96,7 @@ namespace CALREFEN.Platform.Windows.Toolkit.Network.Proxies
             {
                 if (_eventHandlers.ContainsKey(e.EventTopic))
                 {
-                    foreach (var handler in _eventHandlers[e.EventTopic])
+                    foreach (var handler in new List<Delegate>(_eventHandlers[e.EventTopic]))
                     {
                         handler.DynamicInvoke(this, e.EventArgument);
                     }
