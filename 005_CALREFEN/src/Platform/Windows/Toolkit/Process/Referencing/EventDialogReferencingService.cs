@@ -207,7 +207,7 @@ public class EventDialogReferencingService : ToolkitReferencingService
                     var possibility = new List<SpectralOperationBehavior>();
                     // If determination did not finish, success means normalization is already
                     // possible with the current settings.
-                    final = !referenceUnit.CheckNormalizationCanBeDone(possibility,
+                    final = referenceUnit.CheckNormalizationCanBeDone(possibility,
                         referenceUnit.RequestedCompensations, unitParameter);
                 }
             }
