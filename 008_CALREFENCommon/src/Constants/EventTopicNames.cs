@@ -51,7 +51,7 @@ namespace CALREFEN.Common.Constants
         public const string CalibrationStarted = "topic://ApplicationController/CalibrationStarted";
 
         // Fired when calibration finished
-        public const string CalibrationFinished = "topic://ApplicationController/CalibrationStarted";
+        public const string CalibrationFinished = "topic://ApplicationController/CalibrationFinished";
 
         //Fired when the start button in GUI is clicked.
         public const string GuiStartTrigger = "topic://ApplicationController/GuiStartTrigger";
