@@ -13,7 +13,7 @@ namespace CALREFEN.Common
         None = 0,
 
         /// <summary>Centimeter.</summary>
-        Centimeter = 4405297,
+        Centimeter = 4410708,
 
         /// <summary>Meter.</summary>
         Meter = 5067858,
