@@ -55,6 +55,7 @@ namespace CALREFEN.UI.WPF.Behaviors
             // Loaded.
             if (uie is FrameworkElement { IsLoaded: false } fe)
             {
+                fe.Loaded -= fe_Loaded;
                 fe.Loaded += fe_Loaded;
                 return;
             }

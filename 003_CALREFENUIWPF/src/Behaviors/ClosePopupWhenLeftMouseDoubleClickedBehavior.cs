@@ -35,6 +35,7 @@ namespace CALREFEN.UI.WPF.Behaviors
             var uie = (UIElement)d;
             if (uie is FrameworkElement { IsLoaded: false } fe)
             {
+                fe.Loaded -= fe_Loaded;
                 fe.Loaded += fe_Loaded;
                 return;
             }

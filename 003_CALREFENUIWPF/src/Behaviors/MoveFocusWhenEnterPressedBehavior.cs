@@ -25,6 +25,7 @@ namespace CALREFEN.UI.WPF.Behaviors
 			// Attaching waits for Loaded so the TextBox inside a templated control can be found.
 			if (uiElement is FrameworkElement frameworkElement && !frameworkElement.IsLoaded)
 			{
+				frameworkElement.Loaded -= OnFrameworkElementLoaded;
 				frameworkElement.Loaded += OnFrameworkElementLoaded;
 				return;
 			}
