@@ -45,7 +45,7 @@ public static class HotFadeBehavior
             return;
         }
 
-        BindingOperations.ClearBinding(element, FadeBehavior.FalseIsHitTestVisibleProperty);
+        element.ClearValue(FadeBehavior.FalseIsHitTestVisibleProperty);
 
         if (element is Control)
         {
