@@ -62,24 +62,23 @@ namespace CALREFEN.Common.Utility
                 return false;
             }
 
-            // ID, Socket, Name, Description and AdditionalInfo must be non-null on this instance.
-            // Strings compare ordinally.
-            if (!ID.Equals(infoObj.ID))
+            // AdditionalInfo must be non-null on this instance. Strings compare ordinally.
+            if (!string.Equals(ID, infoObj.ID))
             {
                 return false;
             }
 
-            if (!Socket.Equals(infoObj.Socket))
+            if (!string.Equals(Socket, infoObj.Socket))
             {
                 return false;
             }
 
-            if (!Name.Equals(infoObj.Name))
+            if (!string.Equals(Name, infoObj.Name))
             {
                 return false;
             }
 
-            if (!Description.Equals(infoObj.Description))
+            if (!string.Equals(Description, infoObj.Description))
             {
                 return false;
             }
