@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using CALREFEN.UI.Base;
+using CALREFEN.UI.WPF.Base;
 using CALREFEN.UI.WPF.Dialogs;
 using CALREFEN.UI.WPF.ViewModels;
 using Xunit;
@@ -86,6 +89,27 @@ namespace Robotics.Tests
             host.ShowDialog(fatal, DialogPriority.Highest);
             Assert.Same(fatal, host.ActiveDialog);
             Assert.Equal(2, changes);
+        }
+
+        [Flags]
+        private enum Channels { A = 1, B = 2, AB = A | B, C = 4 }
+
+        [Fact]
+        public void FlagsEnumListSelectsACombinedMemberOnlyWhenAllItsBitsAreSet()
+        {
+            var list = new EnumViewModel<Channels> { SelectedValue = Channels.A };
+
+            Assert.False(list.Items.Single(x => x.Value == Channels.AB).IsSelected);
+            list.Items.Single(x => x.Value == Channels.C).IsSelected = true;
+            Assert.Equal(Channels.A | Channels.C, list.SelectedValue);
+        }
+
+        [Fact]
+        public void TextFragmentsWithAnAmpersandGiveWellFormedXaml()
+        {
+            var xaml = new[] { new TextFragment { Text = "R&D <" }, new TextFragment { Text = "1", IsSubscript = true } }.ToXaml();
+
+            Assert.Equal("R&D <1", System.Xml.Linq.XElement.Parse("<Span>" + xaml + "</Span>").Value);
         }
     }
 }
