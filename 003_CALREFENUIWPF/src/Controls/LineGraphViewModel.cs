@@ -139,7 +139,7 @@ namespace CALREFEN.UI.WPF.Controls
                 var y = data[i, 1];
                 points.Add(new Point(x, y));
             }
-            Dispatcher.CurrentDispatcher.Invoke(() =>
+            (Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher).Invoke(() =>
             {
                 PathData = BuildLine(points);
                 OnPropertyChanged(nameof(PathData));
@@ -161,7 +161,7 @@ namespace CALREFEN.UI.WPF.Controls
                 var y = yValues[i];
                 points.Add(new Point(x, y));
             }
-            Dispatcher.CurrentDispatcher.Invoke(() =>
+            (Application.Current?.Dispatcher ?? Dispatcher.CurrentDispatcher).Invoke(() =>
             {
                 PathData = BuildLine(points);
                 OnPropertyChanged(nameof(PathData));
