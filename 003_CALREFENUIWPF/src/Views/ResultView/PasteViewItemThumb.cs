@@ -111,10 +111,9 @@ public class PasteViewItemThumb : SuperThumb
         _translation.X = totalDelta.X;
         _translation.Y = totalDelta.Y;
 
-        // Any absolute value is at least zero, so this is true on the first delta and the drag
-        // counts as real from the first move.
-        if (Math.Abs(_translation.X) >= 0d
-            || Math.Abs(_translation.Y) >= 0d)
+        // Movement of at least the system drag distance marks the drag as real.
+        if (Math.Abs(_translation.X) >= SystemParameters.MinimumHorizontalDragDistance
+            || Math.Abs(_translation.Y) >= SystemParameters.MinimumVerticalDragDistance)
             IsActuallyDragging = true;
 
         _thumbTranslationTransform.X = _translation.X;
