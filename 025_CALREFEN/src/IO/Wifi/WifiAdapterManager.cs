@@ -320,8 +320,8 @@ namespace CALREFEN.IO.Wifi
         }
 
         /// <summary>
-        /// Only ACM notifications are handled. ConnectionComplete does not update
-        /// CurrentWifiConnectionState; Connect sets it after the wait ends.
+        /// Only ACM notifications are handled. Only a failed ConnectionComplete updates
+        /// CurrentWifiConnectionState (to Error); otherwise Connect sets it after the wait ends.
         /// </summary>
         public void ConnectionChangeHandler(Wlan.WlanNotificationData notifyData, Wlan.WlanConnectionNotificationData connNotifyData)
         {
@@ -337,7 +337,10 @@ namespace CALREFEN.IO.Wifi
                         CurrentWifiConnectionState = WifiConnectionState.Connecting;
                         break;
                     case Wlan.WlanNotificationCodeAcm.ConnectionComplete:
-                        args = new WifiConnectionStateEventArgs(WifiConnectionState.Connected);
+                        bool connectSucceeded = connNotifyData.wlanReasonCode == Wlan.WlanReasonCode.Success;
+                        args = new WifiConnectionStateEventArgs(connectSucceeded ? WifiConnectionState.Connected : WifiConnectionState.Error);
+                        if (!connectSucceeded)
+                            CurrentWifiConnectionState = WifiConnectionState.Error;
                         // Releases the wait in Connect. This runs on the native notification
                         // thread, outside _lockConnect.
                         _connectFinishedEvent.Set();
@@ -498,15 +501,15 @@ namespace CALREFEN.IO.Wifi
             {
                 CheckOperationMode(WifiOperationMode.Connect);
                 RegisterWlanListener();
-                TryConnect(wlanInfo, password);
-                // Reset runs after TryConnect, so a ConnectionComplete that arrives before this
-                // point is lost and the wait times out.
+                // Reset runs before TryConnect, so an early ConnectionComplete is not lost.
                 _connectFinishedEvent.Reset();
+                CurrentWifiConnectionState = WifiConnectionState.Unknown;
+                TryConnect(wlanInfo, password);
 
                 bool result = _connectFinishedEvent.WaitOne(TimeSpan.FromSeconds(_connectTimeoutInSeconds));
 
-                // Any completion signal counts as Connected, whatever the outcome of the attempt.
-                CurrentWifiConnectionState = result ? WifiConnectionState.Connected : WifiConnectionState.ConnectTimeout;
+                // A failed completion counts as Error.
+                CurrentWifiConnectionState = !result ? WifiConnectionState.ConnectTimeout : CurrentWifiConnectionState == WifiConnectionState.Error ? WifiConnectionState.Error : WifiConnectionState.Connected;
                 RegisterWlanListener(false);
                 return CurrentWifiConnectionState;
             }

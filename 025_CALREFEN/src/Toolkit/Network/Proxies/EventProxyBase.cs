@@ -87,7 +87,7 @@ namespace CALREFEN.Toolkit.Network.Proxies
             lock (_eventSynchronizer)
             {
                 if (_eventHandlers.ContainsKey(e.EventTopic))
-                    foreach (var evtHandler in _eventHandlers[e.EventTopic])
+                    foreach (var evtHandler in new List<Delegate>(_eventHandlers[e.EventTopic]))
                         evtHandler.DynamicInvoke(this, e.EventArgument);
             }
         }
