@@ -1172,8 +1172,9 @@ namespace CALREFEN.Math.Film.FFT
                     throw new CalculationException("Product_Calculation_CalrefenFFT_MAT_RiParsing_Error");
                 }
 
-                // A repeated wavelength makes Dictionary.Add throw.
-                dict.Add(double.Parse(data[0], System.Globalization.CultureInfo.InvariantCulture), double.Parse(data[1], System.Globalization.CultureInfo.InvariantCulture));
+                // A repeated wavelength makes Dictionary.Add throw. Wavelengths in µm are stored
+                // in nm, as in the yml readers.
+                dict.Add(1000.0 * double.Parse(data[0], System.Globalization.CultureInfo.InvariantCulture), double.Parse(data[1], System.Globalization.CultureInfo.InvariantCulture));
 
                 do
                 {
@@ -1422,7 +1423,7 @@ namespace CALREFEN.Math.Film.FFT
                     case 6:
                         n2 = coefficients[0] + 1;
 
-                        n1 = System.Math.Sqrt(n);
+                        n1 = 1.0 / (n * n);
 
                         for (int i = 0; i < 5; ++i)
                         {
@@ -1460,7 +1461,7 @@ namespace CALREFEN.Math.Film.FFT
                         nsq = n * n;
                         n1 = n - coefficients[4];
 
-                        n2 += coefficients[1] * (nsq - coefficients[2]);
+                        n2 += coefficients[1] / (nsq - coefficients[2]);
                         n2 += (coefficients[3] * n1) / (n1 * n1 + coefficients[5]);
 
                         n2 = System.Math.Sqrt(n2);
