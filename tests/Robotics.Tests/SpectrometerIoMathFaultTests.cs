@@ -8,6 +8,11 @@ using CALREFEN.IO;
 using CALREFEN.IO.Csv;
 using CALREFEN.Math.Calculation;
 using CALREFEN.Math.Calculation.BasicMath;
+using CALREFEN.Math.Calculation.Formula;
+using CALREFEN.Math.Calculation.Spectral;
+using CALREFEN.Math.Color.Algorithms;
+using CALREFEN.Math.Film.FFT;
+using CALREFEN.Math.Interpolation;
 using Xunit;
 
 namespace Robotics.Tests
@@ -115,6 +120,134 @@ namespace Robotics.Tests
 			{
 				File.Delete(file);
 			}
+		}
+
+		/// <summary>
+		/// Absorptance from a fraction transmittance and a percent reflectance: the fraction is
+		/// scaled to percent and the percent value is used as is, 100 - 30 - 8 = 62 %.
+		/// </summary>
+		[Fact]
+		public void Absorptance_FractionTAndPercentR_GivesPercent()
+		{
+			var wavelengths = new[] { 400.0, 410, 420, 430, 440 };
+			var idR = Guid.NewGuid();
+			var idT = Guid.NewGuid();
+			var calculation = new AbsorptanceCalculation();
+			calculation.Init();
+			var description = calculation.GetDescription();
+			description.Inputs["Spectrum Reflectance"].Output = new ResultDescription(idR, "R", null, "Measurement");
+			description.Inputs["Spectrum Transmittance"].Output = new ResultDescription(idT, "T", null, "Measurement");
+			calculation.SetDescription(description);
+
+			var r = new Spectrum(wavelengths.Select(x => 8.0).ToArray(), wavelengths) { Type = SpectrumType.RPercent };
+			var t = new Spectrum(wavelengths.Select(x => 0.3).ToArray(), wavelengths) { Type = SpectrumType.T };
+			var inputs = new ResultCollection(new SpectrumResult(r, new ResultDescription { ResultID = idR }), new SpectrumResult(t, new ResultDescription { ResultID = idT }));
+			var result = (ISpectrumResult)calculation.Calculate(inputs, CancellationToken.None).Single();
+
+			Assert.All(result.Value.Data[0], a => Assert.Equal(62, a, 6));
+		}
+
+		/// <summary>
+		/// CMC colour difference between a standard and a sample of the same hue and twice its
+		/// chroma is a number, not NaN.
+		/// </summary>
+		[Fact]
+		public void CmcDeltaE_SameHueDoubleChroma_IsANumber()
+		{
+			var result = ColorDifferenceAlgorithm.Calculate_CMC_DeltaE(50, 10, 10, 50, 20, 20, 2, 1);
+
+			Assert.False(double.IsNaN(result.dE));
+			Assert.True(result.dE > 0);
+		}
+
+		/// <summary>
+		/// Refractive index files: a material file in µm gives wavelengths in nm, and the yml
+		/// formulas 6 (gas) and 9 give the documented index at 0.5 µm.
+		/// </summary>
+		[Fact]
+		public void RefractiveIndexFiles_MaterialInMicrometresAndYmlFormulas6And9_AreRead()
+		{
+			CalrefenFft.ReadRefractiveIndexFile(Text("glass.mat", "2\n0.4 1.47 0\n0.8 1.45 0\n"), out var matX, out var matN);
+			Assert.Equal(new[] { 400.0, 800.0 }, matX);
+			Assert.Equal(new[] { 1.47, 1.45 }, matN);
+
+			CalrefenFft.ReadRefractiveIndexFile(Text("gas.yml", "DATA:\n  - type: formula 6\n    wavelength_range: 0.5 0.5\n    coefficients: 0 1 5\n"), out var x6, out var n6);
+			Assert.Equal(500, Assert.Single(x6));
+			Assert.Equal(2, Assert.Single(n6), 9); // n = 1 + 1 / (5 - 0.5^-2)
+
+			CalrefenFft.ReadRefractiveIndexFile(Text("f9.yml", "DATA:\n  - type: formula 9\n    wavelength_range: 0.5 0.5\n    coefficients: 2 1 0 0 0 1\n"), out _, out var n9);
+			Assert.Equal(System.Math.Sqrt(6), Assert.Single(n9), 9); // n² = 2 + 1 / 0.5²
+		}
+
+		private static NamedByteData Text(string name, string text) => new NamedByteData { Name = name, Data = System.Text.Encoding.UTF8.GetBytes(text) };
+
+		/// <summary>
+		/// Resampling with the range-only constructor and Akima: a corner between two straight runs
+		/// (|x - 404|) gets slope 0 at the corner, so the curve stays symmetric.
+		/// </summary>
+		[Fact]
+		public void PrepareSpectrum_RangeOnlyAkima_CornerStaysSymmetric()
+		{
+			var x = new[] { 401.0, 402, 403, 404, 405, 406, 407 };
+			var algorithm = new PrepareSpectrumAlgorithm(403, 405, 0.5, InterpolationType.Akima)
+			{
+				InputSpectrum = new Spectrum(x.Select(v => System.Math.Abs(v - 404)).ToArray(), x)
+			};
+			algorithm.Calculate();
+
+			var y = algorithm.OutputSpectrum.Data[0];
+			Assert.Equal(0.375, y[1], 9);
+			Assert.Equal(y[1], y[3], 9);
+		}
+
+		/// <summary>
+		/// Nagy distance correction below the first data column and row extrapolates from the
+		/// first two data columns and rows, not from the axes.
+		/// </summary>
+		[Fact]
+		public void NagyCorrection_BelowFirstDataColumnAndRow_UsesData()
+		{
+			var table = new[]
+			{
+				new[] { 0.0, 1, 2 },
+				new[] { 10.0, 10, 20 },
+				new[] { 20.0, 20, 40 },
+			};
+
+			Assert.Equal(7.5, NagyCorrectionInterpolation.GetCorrectedResult(table, 0.5, 15), 9);
+			Assert.Equal(5, NagyCorrectionInterpolation.GetCorrectedResult(table, 1, 5), 9);
+		}
+
+		/// <summary>
+		/// A formula with a number in exponent notation names no variable for the exponent.
+		/// </summary>
+		[Fact]
+		public void FormulaInfo_ExponentLiteral_IsNoVariable()
+		{
+			var info = FormulaInfo.GetFormulaInfo("Value*1e3+2.5E-2");
+
+			Assert.Equal(new[] { "Value" }, info.Variables);
+			Assert.Equal("Value*1e3+2.5E-2", info.Formula);
+		}
+
+		/// <summary>
+		/// An output definition without an Output description (as deserialized) is skipped by label
+		/// lookups and copied by Clone.
+		/// </summary>
+		[Fact]
+		public void OutputDefinitions_WithoutOutput_AreSkippedAndCloned()
+		{
+			var outputs = new OutputResultDefinitionCollection
+			{
+				new OutputResultDefinition { OldType = ResultType.Double },
+				new OutputResultDefinition(ResultType.Spectrum, true, new ResultDescription { ResultLabel = "A" }),
+			};
+
+			Assert.True(outputs.Contains("A"));
+			Assert.False(outputs.Contains("B"));
+			var copy = outputs.Clone();
+			Assert.Equal(ResultType.Double, copy[0].OutputType);
+			Assert.Equal("A", copy[1].Output.ResultLabel);
 		}
 	}
 }
