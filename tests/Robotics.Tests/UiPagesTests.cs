@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using CALREFEN.Common.Data;
 using CALREFEN.UI.WPF.Base;
+using CALREFEN.UI.WPF.ViewModels.Measurement;
+using CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.Common;
 using Xunit;
 
 namespace Robotics.Tests
@@ -45,6 +48,40 @@ namespace Robotics.Tests
 
             list.SelectedValue = null;
             Assert.Null(list.SelectedItem);
+        }
+
+        [Fact]
+        public void InputListBuildsAnItemWhoseDefaultIsNoNumberAndFlagsIt()
+        {
+            var inputs = new InputResultDescriptionCollection
+            {
+                new InputResultDescription("Thickness", InputResultType.Number, Guid.NewGuid()) { DefaultValue = "abc" }
+            };
+            var list = new InputResultListViewModel();
+
+            list.Update(inputs);
+
+            Assert.True(list.Items.Single().HasError);
+        }
+
+        [Fact]
+        public void AnAxisThatStartsMovingLocksTheOtherAxesUntilItStops()
+        {
+            var first = new AxisControlViewModel("X", null, 0, null);
+            var second = new AxisControlViewModel("Y", null, 1, null);
+            try
+            {
+                first.IsMoving = true;
+                Assert.True(second.IsMoving);
+
+                first.IsMoving = false;
+                Assert.False(second.IsMoving);
+            }
+            finally
+            {
+                first.Dispose();
+                second.Dispose();
+            }
         }
     }
 }
