@@ -203,7 +203,7 @@ namespace CALREFEN.Referencing
             // Spectral units use their profile name; other units fall back to the unit name.
             // GetBaseDirectory must use the same rule so the migration target matches.
             var profileName = (measurementUnit as ISpectralMeasurementUnit)?.ProfileName ?? measurementUnit.Name;
-            var ds = measurementUnit.GetUnitParameter().ToSpectralUnitParameter().DeviceSerial;
+            var ds = measurementUnit.GetUnitParameter().ToSpectralUnitParameter()?.DeviceSerial ?? "";
 
 
             ReferencesDirectory = Path.Combine(baseDirectory, "References");
@@ -310,7 +310,7 @@ namespace CALREFEN.Referencing
         public static string GetBaseDirectory(string referencesDirectory, IMeasurementUnit measurementUnit)
         {
             var profileName = (measurementUnit as ISpectralMeasurementUnit)?.ProfileName ?? measurementUnit.Name;
-            var ds = measurementUnit.GetUnitParameter().ToSpectralUnitParameter().DeviceSerial;
+            var ds = measurementUnit.GetUnitParameter().ToSpectralUnitParameter()?.DeviceSerial;
             // The folder name hashes "UniqueID serial profile" to a GUID and takes its Base64
             // form. Invalid path characters become "_" and the trailing "=" is trimmed, so the 16
             // GUID bytes give 24 Base64 characters and a 22-character name. Changing any of the
