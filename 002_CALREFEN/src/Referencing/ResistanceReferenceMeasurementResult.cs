@@ -42,9 +42,9 @@ namespace CALREFEN.Referencing
 
         public override ReferenceMeasurementResultBase Clone()
         {
-            // The clone does not copy ResistanceValues, ExceptionMessage or Cancelled; it gets a
-            // fresh empty collection.
-            return new ResistanceReferenceMeasurementResult(ProcessControllerName, MeasurementUnitName, ReferenceMeasurementType, Timestamp, ToleranceLevel);
+            // The clone does not copy ResistanceValues; it gets a fresh empty collection.
+            return new ResistanceReferenceMeasurementResult(ProcessControllerName, MeasurementUnitName, ReferenceMeasurementType, Timestamp, ToleranceLevel,
+                Cancelled, ExceptionMessage);
         }
     }
 }

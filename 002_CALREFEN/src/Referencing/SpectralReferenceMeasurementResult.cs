@@ -471,6 +471,8 @@ namespace CALREFEN.Referencing
                 this.InvalidFlags, this.NormalizationPossible)
             {
                 Used = this.Used,
+                Cancelled = this.Cancelled,
+                ExceptionMessage = this.ExceptionMessage,
                 MinimumCertificate = this.MinimumCertificate,
                 MaximumCertificate = this.MaximumCertificate,
                 RfbCertificate = this.RfbCertificate,
