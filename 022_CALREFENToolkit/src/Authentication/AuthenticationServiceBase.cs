@@ -160,10 +160,9 @@ namespace CALREFEN.Toolkit.Authentication
         {
             lock (Users)
             {
-                // The incoming name is excluded from the taken list, so a name already held by
-                // another user is accepted unchanged by this call.
+                // Every existing name is in the taken list, so a name already held by another
+                // user gets a numbered suffix.
                 username = NamingUtility.EnsureUniqueName(username, Users
-                    .Where(x => x.Name != username)
                     .Select(x => x.Name)
                     .ToList());
 
