@@ -74,7 +74,7 @@ namespace CALREFEN.Toolkit.Authentication
         {
             byte[] serializerData;
             using (var memoryStream = Serializer.Serialize(settings))
-                serializerData = memoryStream.GetBuffer();
+                serializerData = memoryStream.ToArray();
             var encryptedData = Crypto.EncryptData(serializerData);
             _repository.WriteBytes(_filename, encryptedData);
         }
