@@ -103,7 +103,6 @@ namespace CALREFEN.Toolkit
 		}
 
 
-		[DataMember]
 		public override string SectionName
 		{
 			get { return _sectionName; }
