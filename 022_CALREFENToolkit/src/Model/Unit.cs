@@ -228,7 +228,7 @@ namespace CALREFEN.Toolkit.Model
 
         public override int GetHashCode()
         {
-            return (Type.GetHashCode() * 397) ^ (Id?.GetHashCode() ?? 0);
+            return (Type.GetHashCode() * 397) ^ (string.IsNullOrWhiteSpace(Id) ? 0 : Id.GetHashCode());
         }
     }
 }
