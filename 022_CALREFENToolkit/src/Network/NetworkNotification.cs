@@ -76,6 +76,10 @@ namespace CALREFEN.Toolkit.Network
                     _networkStates[networkInterface.Id] = true;
                     changed = true;
                 }
+                else
+                {
+                    _networkStates[networkInterface.Id] = networkInterface.OperationalStatus == OperationalStatus.Up;
+                }
             }
 
             if (changed)
