@@ -48,18 +48,16 @@ namespace CALREFEN.Toolkit.Process.Trigger
             _bitMask = bitMask;
             _pattern = pattern;
             _bitMode = bitMode;
+            Reset();
             if (timeout >= 0)
             {
-                // Local time is used here, while WaitUntilTriggered compares against UtcNow. The
-                // constructor's call to Reset sets the deadline to MaxValue anyway.
-                _timeoutTime = CalrefenDateTime.Now + new TimeSpan(0, 0, 0, 0, timeout);
+                // UTC, as WaitUntilTriggered compares against UtcNow.
+                _timeoutTime = CalrefenDateTime.UtcNow + new TimeSpan(0, 0, 0, 0, timeout);
             }
             else
             {
                 _timeoutTime = DateTime.MaxValue;
             }
-
-            Reset();
         }
 
         /// <summary>
@@ -137,19 +135,22 @@ namespace CALREFEN.Toolkit.Process.Trigger
         /// <summary>
         /// Waits until IsTriggered returns true
         /// </summary>
-        /// <returns>always true</returns>
+        /// <returns>true when triggered, false when the timeout elapsed first</returns>
         public bool WaitUntilTriggered()
         {
             uint currDigiValue;
 
-            // Keeps polling until the deadline or a match. It returns true in both cases, so the
-            // caller cannot tell a timeout from a trigger.
-            while (CalrefenDateTime.UtcNow < _timeoutTime && IsTriggered(out currDigiValue) == false)
+            // Keeps polling until the deadline or a match.
+            while (CalrefenDateTime.UtcNow < _timeoutTime)
             {
+                if (IsTriggered(out currDigiValue))
+                {
+                    return true;
+                }
                 Thread.Sleep((int)PollingDelayMs);
             }
 
-            return true;
+            return false;
         }
 
         private bool IsTriggerConditionFulfilled(uint currentDigiValue)
