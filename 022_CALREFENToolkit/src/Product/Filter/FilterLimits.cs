@@ -30,6 +30,12 @@ namespace CALREFEN.Toolkit.Product.Filter
     public FilterGateElementCollection Points { get; private set; }
 
     public double[] XValues { get; private set; }
+
+    [OnDeserialized]
+    private void OnDeserialized(StreamingContext context)
+    {
+      XValues = Points.Select(x => x.X).ToArray();
+    }
   }
 
 }
