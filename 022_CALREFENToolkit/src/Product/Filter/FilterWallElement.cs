@@ -85,8 +85,8 @@ namespace CALREFEN.Toolkit.Product.Filter
             break;
           }
         }
-        // A lambda equal to the last point's X has no point to its right and is dropped, so the
-        // upper end of the wall is excluded.
+        // A lambda equal to the last point's X has no point to its right and takes the last
+        // point's limits.
         if (prevOuter != null && nextOuter != null)
         {
           // Each bound is interpolated between its two neighbouring wall points only.
@@ -103,6 +103,10 @@ namespace CALREFEN.Toolkit.Product.Filter
             true);
 
           limitSegment.Add(new FilterGateElement(lambda, upperLimit[0], lowerLimit[0]));
+        }
+        else
+        {
+          limitSegment.Add(new FilterGateElement(lambda, maxPoint.YMax, maxPoint.YMin));
         }
       }
 
