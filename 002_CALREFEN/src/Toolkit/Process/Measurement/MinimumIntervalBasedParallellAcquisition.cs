@@ -196,7 +196,7 @@ namespace CALREFEN.Toolkit.Process.Measurement
                     var unitsList = units.ToList();
                     // If the device already has an acquisitor, the new units are merged into it
                     // and no second thread is started.
-                    var acquisitor = this._measurementUnitAcquisitors.FirstOrDefault(x => unitsList.Any(y => x.Units.Contains(y)));
+                    var acquisitor = this._measurementUnitAcquisitors.FirstOrDefault(x => x.Units.Any(y => GetParentDevice(y) == units.Key));
                     if (acquisitor is null)
                     {
                         this._measurementUnitAcquisitors.Add(new MeasurementUnitAcquisitor(unitsList, this._threadsPrefix));
@@ -206,8 +206,11 @@ namespace CALREFEN.Toolkit.Process.Measurement
                         // The merged list is free of duplicates and follows the order of the
                         // device's own MeasurementUnits list.
                         var orderedUnits = acquisitor.Units.Concat(unitsList).Distinct().OrderBy(x => units.Key.MeasurementUnits.IndexOf(x)).ToList();
-                        acquisitor.Units.Clear();
-                        acquisitor.Units.AddRange(orderedUnits);
+                        lock (acquisitor.Units)
+                        {
+                            acquisitor.Units.Clear();
+                            acquisitor.Units.AddRange(orderedUnits);
+                        }
                     }
                 }
             }
@@ -235,7 +238,10 @@ namespace CALREFEN.Toolkit.Process.Measurement
                     var acquisitor = this._measurementUnitAcquisitors.FirstOrDefault(x => x.Units.Contains(unit));
                     if (acquisitor != null)
                     {
-                        acquisitor.Units.Remove(unit);
+                        lock (acquisitor.Units)
+                        {
+                            acquisitor.Units.Remove(unit);
+                        }
 
                         // An acquisitor left with no units has its thread aborted and is dropped.
                         if (!acquisitor.Units.Any())
@@ -308,7 +314,12 @@ namespace CALREFEN.Toolkit.Process.Measurement
                     try
                     {
                         var scans = new List<ChannelScan>();
-                        foreach (var unit in this.Units)
+                        List<IMeasurementUnit> units;
+                        lock (this.Units)
+                        {
+                            units = this.Units.ToList();
+                        }
+                        foreach (var unit in units)
                         {
                             if (this.IsAborted)
                             {
