@@ -1,0 +1,156 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Threading;
+using System.Threading.Tasks;
+using CALREFEN.Common.Constants;
+using CALREFEN.Common.Extensions;
+using CALREFEN.Driver;
+using CALREFEN.Driver.Data;
+using CALREFEN.Driver.Spectrometer;
+using CALREFEN.Driver.Spectrometer.Simulation;
+using CALREFEN.Driver.Spectrometer.Simulation.Devices;
+using CALREFEN.Referencing;
+using CALREFEN.Toolkit.Authentication;
+using CALREFEN.Toolkit.Product.Filter;
+using Xunit;
+
+namespace Robotics.Tests
+{
+	/// <summary>
+	/// Issue 51: mends of the referencing service, the reference results and repository, and the
+	/// Toolkit's accounts and filter walls.
+	/// </summary>
+	public class ToolkitReferencingFaultTests
+	{
+		/// <summary>A referencing service that reports failures by throwing, and exposes its operation bracket.</summary>
+		private class ThrowingReferencingService : CalrefenReferencingService
+		{
+			public ThrowingReferencingService(IMeasurementUnit[] units) : base("Referencing", units) { }
+			protected override bool ShouldThrowOnException() => true;
+			public void Start() => StartOperation();
+			public void End() => EndOperation();
+		}
+
+		/// <summary>A unit whose parameters are not spectral (as a resistance unit's).</summary>
+		public class PlainUnit : DispatchProxy
+		{
+			protected override object Invoke(MethodInfo targetMethod, object[] args) => targetMethod.Name switch
+			{
+				"get_Name" => "R1",
+				"get_UniqueID" => Guid.Empty,
+				"GetUnitParameter" => new UnitParameter(),
+				_ => null,
+			};
+		}
+
+		private class Accounts : AuthenticationServiceBase { }
+
+		private static T RoundTrip<T>(T value)
+		{
+			var serializer = new DataContractSerializer(typeof(T));
+			using var stream = new MemoryStream();
+			serializer.WriteObject(stream, value);
+			stream.Position = 0;
+			return (T)serializer.ReadObject(stream);
+		}
+
+		/// <summary>
+		/// A null unit list, which the documentation lets mean all units, measures the unit; a
+		/// service that throws on failures does not throw after a measurement without one.
+		/// </summary>
+		[Fact]
+		public void ExternalReference_ForAllUnitsSucceedsWithoutAnError()
+		{
+			var device = SimCoronaVisNirSingleBeamDevice.CreateInstance();
+			Assert.True(device.Init());
+			foreach (var module in device.GetAllChildComponents().OfType<SimSpectrometerModule>())
+			{
+				module.SimulatedSampleLevel = 100;
+				module.SimulatedMaxLevel = 100;
+			}
+			var unit = (SpectralMeasurementUnitBase)device.MeasurementUnits.First();
+			unit.SpectrumSources.ForEach(ss => { ss.ReferenceMeasurementAverage = 1; ss.SampleMeasurementAverage = 1; });
+			var service = new ThrowingReferencingService(new IMeasurementUnit[] { unit });
+			Assert.True(service.Init());
+
+			var results = service.ExternalReference((string[])null, ReferencingServiceExecutionContextFlags.Normal);
+
+			Assert.Equal(unit.Name, Assert.Single(results).MeasurementUnitName);
+		}
+
+		/// <summary>A caller waiting for the running operation is released when it ends.</summary>
+		[Fact]
+		public void WaitUntilOperationCompleted_ReturnsWhenTheOperationEnds()
+		{
+			var service = new ThrowingReferencingService(new IMeasurementUnit[0]);
+			service.Start();
+			var waiter = Task.Run(() => service.WaitUntilOperationCompleted(20000));
+			Thread.Sleep(500);
+
+			service.End();
+
+			Assert.True(waiter.Result);
+		}
+
+		/// <summary>
+		/// Resistance values come back from the data contract; a clone keeps a cancel and an
+		/// exception message; a repository is made for a unit without spectral parameters.
+		/// </summary>
+		[Fact]
+		public void ReferenceResultsAndRepository_KeepTheirData()
+		{
+			var resistance = new ResistanceReferenceMeasurementResult("PC1", "R1", ReferenceMeasurementType.ExternalMin, DateTime.UtcNow, ToleranceLevel.OK, true, "broken");
+			Assert.NotNull(RoundTrip(resistance).ResistanceValues);
+
+			var spectral = new SpectralReferenceMeasurementResult { Cancelled = true, ExceptionMessage = "broken" };
+			foreach (var clone in new[] { spectral.Clone(), resistance.Clone() })
+			{
+				Assert.True(clone.Cancelled);
+				Assert.Equal("broken", clone.ExceptionMessage);
+			}
+
+			var directory = Path.Combine(Path.GetTempPath(), "ToolkitReferencingFaultTests" + Guid.NewGuid().ToString("N"));
+			try
+			{
+				var repository = new ReferenceMeasurementRepository(directory, DispatchProxy.Create<IMeasurementUnit, PlainUnit>());
+				Assert.Empty(repository.GetQuickInfos());
+			}
+			finally
+			{
+				if (Directory.Exists(directory))
+				{
+					Directory.Delete(directory, true);
+				}
+			}
+		}
+
+		/// <summary>A new account with a name already taken gets a name of its own.</summary>
+		[Fact]
+		public void CreateUser_WithATakenName_GetsAnotherName()
+		{
+			var accounts = new Accounts();
+			accounts.CreateUser("Operator", null);
+
+			Assert.Equal("Operator (2)", accounts.CreateUser("Operator", null).Name);
+		}
+
+		/// <summary>
+		/// A wall's limits cover its last point, and limits read back from the data contract give
+		/// their X values.
+		/// </summary>
+		[Fact]
+		public void FilterWall_LimitsCoverTheLastPointAndSurviveSerialization()
+		{
+			var wall = new FilterWallElement(new FilterGateElementCollection(new[] { new FilterGateElement(400, 2, 0), new FilterGateElement(500, 4, 1) }));
+
+			var limits = wall.CreateLimits(new double[] { 450, 500 });
+
+			Assert.Equal(new double[] { 450, 500 }, limits.XValues);
+			Assert.Equal(4, limits.Points.Last().YMax);
+			Assert.Equal(new double[] { 450, 500 }, RoundTrip(limits).XValues);
+		}
+	}
+}
