@@ -151,7 +151,11 @@ namespace CALREFEN.Common.Repository
             EnsureIsNotNullOrEmpty(nameof(destinationFile), destinationFile);
             var sourceFilePath = GetPath(sourceFile);
             var destinationFilePath = GetFileSystemPath(destinationFile);
-            if (CalrefenFile.Exists(destinationFilePath))
+            if (string.Equals(sourceFilePath, destinationFilePath, StringComparison.Ordinal))
+            {
+                return;
+            }
+            if (CalrefenFile.Exists(destinationFilePath) && !IsSameEntry(sourceFilePath, destinationFilePath))
             {
                 CalrefenFile.Delete(destinationFilePath);
             }
@@ -167,7 +171,11 @@ namespace CALREFEN.Common.Repository
             EnsureIsNotNullOrEmpty(nameof(destinationDirectory), destinationDirectory);
             var sourceDirPath = GetPath(sourceDirectory);
             var destinationDirPath = GetFileSystemPath(destinationDirectory);
-            if (Directory.Exists(destinationDirPath))
+            if (string.Equals(sourceDirPath, destinationDirPath, StringComparison.Ordinal))
+            {
+                return;
+            }
+            if (Directory.Exists(destinationDirPath) && !IsSameEntry(sourceDirPath, destinationDirPath))
             {
                 Directory.Delete(destinationDirPath, true);
             }
@@ -193,6 +201,26 @@ namespace CALREFEN.Common.Repository
         private string GetFileSystemPath(string path)
         {
             return Path.Combine(_directoryPath, path);
+        }
+
+        /// <summary>
+        /// Checks whether two paths refer to the same file system entry.
+        /// </summary>
+        private static bool IsSameEntry(string sourcePath, string destinationPath)
+        {
+            string source = Path.GetFullPath(sourcePath);
+            string destination = Path.GetFullPath(destinationPath);
+            if (string.Equals(source, destination, StringComparison.Ordinal))
+            {
+                return true;
+            }
+            if (!string.Equals(source, destination, StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+            // Names differing only in case are one entry unless the parent lists both separately.
+            string[] entries = Directory.GetFileSystemEntries(Path.GetDirectoryName(destination));
+            return !(entries.Contains(source, StringComparer.Ordinal) && entries.Contains(destination, StringComparer.Ordinal));
         }
 
         /// <summary>

@@ -91,10 +91,17 @@ namespace CALREFEN.Common.Repository
         }
 
         /// <summary>
-        /// Creates an empty file, or truncates an existing one to zero length.
+        /// Creates an empty file, or rewrites an existing one with its own content, so only its
+        /// timestamp changes.
         /// </summary>
         public static void TouchFile(this IDirectoryRepository repository, string file)
         {
+            if (repository.ExistsFile(file))
+            {
+                repository.WriteBytes(file, repository.ReadBytes(file));
+                return;
+            }
+
             using (repository.Write(file))
             {
             }
