@@ -206,9 +206,9 @@ namespace CALREFEN.Acquisition
                     }
 
                     var unitsList = units.ToList();
-                    // New units join an existing acquisitor only if it already holds one of them.
-                    // Otherwise a new worker is created for the group.
-                    var acquisitor = _measurementUnitAcquisitors.FirstOrDefault(x => unitsList.Any(y => x.Units.Contains(y)));
+                    // New units join the acquisitor that already reads their device. Otherwise a
+                    // new worker is created for the group.
+                    var acquisitor = _measurementUnitAcquisitors.FirstOrDefault(x => x.Units.Any(y => GetParentDevice(y) == units.Key));
 
                     if (acquisitor == null)
                     {
@@ -220,8 +220,11 @@ namespace CALREFEN.Acquisition
                         // duplicates dropped. The last-scan parameter step depends on that order.
                         var newAcquisitorUnits = acquisitor.Units.Concat(unitsList).Distinct().OrderBy(x => units.Key.MeasurementUnits.IndexOf(x)).ToList();
 
-                        acquisitor.Units.Clear();
-                        acquisitor.Units.AddRange(newAcquisitorUnits);
+                        lock (acquisitor.Units)
+                        {
+                            acquisitor.Units.Clear();
+                            acquisitor.Units.AddRange(newAcquisitorUnits);
+                        }
                     }
                 }
 
@@ -249,7 +252,10 @@ namespace CALREFEN.Acquisition
                     var acquisitor = _measurementUnitAcquisitors.FirstOrDefault(x => x.Units.Contains(unit));
                     if (acquisitor != null)
                     {
-                        acquisitor.Units.Remove(unit);
+                        lock (acquisitor.Units)
+                        {
+                            acquisitor.Units.Remove(unit);
+                        }
 
                         if (!acquisitor.Units.Any())
                         {
@@ -505,8 +511,13 @@ namespace CALREFEN.Acquisition
                         try
                         {
                             var scans = new List<ChannelScan>();
+                            List<IMeasurementUnit> units;
+                            lock (Units)
+                            {
+                                units = Units.ToList();
+                            }
 
-                            foreach (var unit in Units)
+                            foreach (var unit in units)
                             {
                                 if (IsStopped) return;
                                 
@@ -514,7 +525,7 @@ namespace CALREFEN.Acquisition
                                 {
                                     scans.Add(unit.Read());
 
-                                    if(ReferenceEquals(unit, Units.Last()))
+                                    if(ReferenceEquals(unit, units.Last()))
                                     {
                                         CheckApplyParametersAfterLastScan();
                                     }
