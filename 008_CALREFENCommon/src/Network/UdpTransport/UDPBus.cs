@@ -94,7 +94,7 @@ namespace CALREFEN.Common.Network.UdpTransport
 
     public void Send(byte[] message, EndPoint endPoint)
     {
-      lock (_threadLock)
+      lock (_sendQueue)
       {
         _sendQueue.Enqueue(new Tuple<byte[], EndPoint>(message, endPoint));
       }
