@@ -41,15 +41,20 @@ namespace CALREFEN.Common.Repository
         }
 
         /// <summary>
-        /// A single Read call is made for the whole length, so the buffer is filled only as far as
-        /// that call returns.
+        /// Read is called repeatedly until the buffer for the whole length is filled or the stream
+        /// ends.
         /// </summary>
         public static byte[] ReadBytes(this IDirectoryRepository repository, string file)
         {
             using (var fileStream = repository.Read(file))
             {
                 var bytes = new byte[fileStream.Length];
-                fileStream.Read(bytes, 0, bytes.Length);
+                var offset = 0;
+                int read;
+                while (offset < bytes.Length && (read = fileStream.Read(bytes, offset, bytes.Length - offset)) > 0)
+                {
+                    offset += read;
+                }
                 return bytes;
             }
         }
