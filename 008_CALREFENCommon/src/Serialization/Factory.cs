@@ -128,13 +128,12 @@ namespace CALREFEN.Common.Serialization
             {
                 var assemblies = AppDomain.CurrentDomain.GetAssemblies();
 
-                // One assembly whose GetTypes throws drops the whole result, because the catch
-                // below returns the list as it stood before AddRange, which is empty.
+                // An assembly whose GetTypes throws contributes only the types it could load.
                 interfaceTypes.AddRange
                 (
                     assemblies.SelectMany
                     (
-                        assembly => assembly.GetTypes(),
+                        assembly => GetLoadableTypes(assembly),
                         (assembly, type) => new { assembly, type }
                     ).Select
                     (
@@ -178,9 +177,8 @@ namespace CALREFEN.Common.Serialization
                 }
                 catch
                 {
-                    // One unreadable assembly makes the whole call return null rather than a
-                    // partial list.
-                    return null;
+                    // An unreadable assembly is skipped and the scan goes on with the rest.
+                    continue;
                 }
             }
 
@@ -208,7 +206,7 @@ namespace CALREFEN.Common.Serialization
                     .Select(b => new { b, propertyInfo = b.atts[0].GetType().GetProperty(propertyName) })
                     .Where(b => b.propertyInfo != null)
                     .Select(b => new { b, currentValue = b.propertyInfo.GetValue(b.b.atts[0], null) })
-                    .Where(b => b.currentValue.Equals(propertyValue))
+                    .Where(b => object.Equals(b.currentValue, propertyValue))
                     .Select(b => b.b.b.type))
                 {
                     retVal = t;
@@ -241,7 +239,7 @@ namespace CALREFEN.Common.Serialization
                     .Select(b => new { b, propertyInfo = b.atts[0].GetType().GetProperty(propertyName) })
                     .Where(b => b.propertyInfo != null)
                     .Select(b => new { b, currentValue = b.propertyInfo.GetValue(b.b.atts[0], null) })
-                    .Where(b => b.currentValue.Equals(propertyValue))
+                    .Where(b => object.Equals(b.currentValue, propertyValue))
                     .Select(b => b.b.b.type))
                 {
                     types.Add(t);
@@ -269,7 +267,7 @@ namespace CALREFEN.Common.Serialization
                     .Select(atts => new { atts, propertyInfo = atts[0].GetType().GetProperty(propertyName) })
                     .Where(b => b.propertyInfo != null)
                     .Select(b => new { b, currentValue = b.propertyInfo.GetValue(b.atts[0], null) })
-                    .Where(b => b.currentValue.Equals(propertyValue))
+                    .Where(b => object.Equals(b.currentValue, propertyValue))
                     .Select(b => b.b.atts))
                 {
                     retVal = atts[0];
@@ -350,6 +348,22 @@ namespace CALREFEN.Common.Serialization
                 AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(assembly => assembly.FullName == args.Name);
 
             return result;
+        }
+
+        private static IEnumerable<Type> GetLoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null);
+            }
+            catch
+            {
+                return Enumerable.Empty<Type>();
+            }
         }
     }
 }
