@@ -129,7 +129,7 @@ namespace CALREFEN.Common.Utility
                 foreach (string idxArg in Args)
                 {
                     // Look for new parameters (-,/ or --) and a possible enclosed value (=,:)
-                    var parts = splitter.Split(idxArg, 3);
+                    var parts = (idxArg.StartsWith("-") || idxArg.StartsWith("/")) ? splitter.Split(idxArg, 3) : new[] { idxArg };
 
                     switch (parts.Length)
                     {
