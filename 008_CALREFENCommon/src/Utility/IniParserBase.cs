@@ -248,7 +248,7 @@ namespace CALREFEN.Common.Utility
             if (!sectionDictionary.TryGetValue(entry.ToLower(), out string entryValue))
                 return defaultValue;
 
-            return entryValue.ToInteger();
+            return int.TryParse(entryValue, out int intValue) ? intValue : defaultValue;
         }
 
         /// <summary>
