@@ -84,7 +84,7 @@ namespace CALREFEN.Common.Utility
             var len = Marshal.SizeOf(obj);
             var arr = new byte[len];
             var ptr = Marshal.AllocHGlobal(len);
-            Marshal.StructureToPtr(obj, ptr, true);
+            Marshal.StructureToPtr(obj, ptr, false);
 
             Marshal.Copy(ptr, arr, 0, len);
 
