@@ -77,7 +77,10 @@ namespace CALREFEN.Common.Utility
                     process.BeginErrorReadLine();
                     
                     //Wait until Process.ExitCode ready
-                    process?.WaitForExit(timeout);
+                    if (timeout == int.MaxValue)
+                        process?.WaitForExit();
+                    else
+                        process?.WaitForExit(timeout);
 
                     //Read ExitCode
                     exitCode = process.ExitCode;
