@@ -138,26 +138,33 @@ namespace RalsaRo.CAN
             Logger.Information("CAN", "Receive-Thread started", false);
 
             // The loop only ends through _stopReceiving, which OnDeinit sets; exceptions from
-            // TryReceiveMessage or OnMessageReceived are not caught here and end the thread.
-            while (!_stopReceiving)
+            // TryReceiveMessage or OnMessageReceived are logged here and end the thread.
+            try
             {
-                var messageReceived = false;
-
-                if (CanConnection.TryReceiveMessage(out var message))
+                while (!_stopReceiving)
                 {
-                    messageReceived = true;
-                    ReceiveCANMessage(message);
-                }
+                    var messageReceived = false;
 
-                if (!messageReceived)
-                {
-                    // Rechecks the flag so a stop request during a failed poll does not add a 50
-                    // ms sleep before the thread exits.
-                    if (!_stopReceiving)
+                    if (CanConnection.TryReceiveMessage(out var message))
                     {
-                        Thread.Sleep(PollingIdleTime);
+                        messageReceived = true;
+                        ReceiveCANMessage(message);
+                    }
+
+                    if (!messageReceived)
+                    {
+                        // Rechecks the flag so a stop request during a failed poll does not add a 50
+                        // ms sleep before the thread exits.
+                        if (!_stopReceiving)
+                        {
+                            Thread.Sleep(PollingIdleTime);
+                        }
                     }
                 }
+            }
+            catch (Exception e)
+            {
+                Logger.Error("CAN", $"Receive-Thread failed with exception: {e.Message}");
             }
 
             Logger.Information("CAN", "Receive-Thread stopped", false);
