@@ -8,6 +8,10 @@ namespace RalsaRo.CAN.Data
     /// </summary>
     public class J1939CANControllerConfiguration
     {
+        public J1939CANControllerConfiguration() : this(false)
+        {
+        }
+
         public J1939CANControllerConfiguration(bool initialize = false)
         {
             // 250 kbit/s, the usual J1939 bus rate.
