@@ -7,12 +7,12 @@ namespace RalsaRo.CAN
     {
         public static bool IsTemperatureTooHigh(this ShutdownState state)
         {
-            return state == ShutdownState.DeviceTemperatureTooHigh || state == ShutdownState.ModuleTemperatureTooHigh;
+            return (state & (ShutdownState.DeviceTemperatureTooHigh | ShutdownState.ModuleTemperatureTooHigh)) != 0;
         }
 
         public static bool IsTemperatureTooLow(this ShutdownState state)
         {
-            return state == ShutdownState.DeviceTemperatureTooLow || state == ShutdownState.ModuleTemperatureTooLow;
+            return (state & (ShutdownState.DeviceTemperatureTooLow | ShutdownState.ModuleTemperatureTooLow)) != 0;
         }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace RalsaRo.CAN
                 case ShutdownState.ModuleTemperatureTooLow:
                     return true;
                 default:
-                    return false;
+                    return state.IsTemperatureTooHigh() || state.IsTemperatureTooLow();
             }
         }
     }
