@@ -249,6 +249,7 @@ namespace CALREFEN.Driver.MCS600
                     if (bOpen)
                     {
                         Ethspec.eoCloseDevice(_hDev, ref _result);
+                        _hDev = Ethspec.INVALID_HANDLE_VALUE;
                     }
                     //Initialize
                     try
