@@ -7,7 +7,7 @@ namespace CALREFEN.Driver.MCS600
     /// MCS600 spectrometer digital out simulation converter.
     /// </summary>
     [ComposableToSimulationConverter(ComposableKind.DigitalOutputChannel, "MCS600|CORONA PLUS Digital Out")]
-    public class Mcs600SpectrometerDigOutToSimulationConverter : CentaurusDigitalInputChannelToSimulationConverter
+    public class Mcs600SpectrometerDigOutToSimulationConverter : CentaurusDigitalOutputChannelToSimulationConverter
     {
     }
 }
