@@ -488,8 +488,8 @@ namespace CALREFEN.Babel
 			var res = new Dictionary<int, string>();
 			foreach (Match match in Regex.Matches(str, @"\{\d+[^\{\}]*\}"))
 			{
-				var i = int.Parse(match.Value[1].ToString(), CultureInfo.InvariantCulture);
-				res.Add(i, match.Value);
+				var i = int.Parse(new string(match.Value.Skip(1).TakeWhile(char.IsDigit).ToArray()), CultureInfo.InvariantCulture);
+				res[i] = match.Value;
 			}
 
 			return res;
