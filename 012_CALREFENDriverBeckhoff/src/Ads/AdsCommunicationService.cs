@@ -169,9 +169,9 @@ namespace CALREFEN.Driver.Beckhoff.Ads
                 int size;
                 try
                 {
-                    // A single Receive call can return a partial frame or more than one frame; the
-                    // byte count read is used as the frame size as-is.
-                    size = _socket.Receive(_responseFrame);
+                    // A single Receive call can return a partial frame or more than one frame, so
+                    // the frame is read exactly to the length given in its AMS/TCP header.
+                    size = ReceiveFrame();
                 }
                 catch (SocketException)
                 {
@@ -179,11 +179,36 @@ namespace CALREFEN.Driver.Beckhoff.Ads
                     Open();
                     // After a reconnect the reply to the earlier request may never arrive, so this
                     // receive can time out after the 1000 ms limit.
-                    size = _socket.Receive(_responseFrame);
+                    size = ReceiveFrame();
                 }
 
                 return AdsProtocolBase.CreateFromFrame(_responseFrame, size);
             }
+        }
+
+        /// <summary>
+        /// Reads exactly one frame into the receive buffer; the 6-byte AMS/TCP header holds the
+        /// length of the rest of the frame in bytes 2 to 5.
+        /// </summary>
+        /// <returns>The size of the frame.</returns>
+        private int ReceiveFrame()
+        {
+            var size = 0;
+            var length = 6;
+            var headerRead = false;
+            while (size < length)
+            {
+                var read = _socket.Receive(_responseFrame, size, length - size, SocketFlags.None);
+                if (read == 0)
+                    throw new SocketException((int)SocketError.ConnectionReset);
+                size += read;
+                if (!headerRead && size == 6)
+                {
+                    headerRead = true;
+                    length = 6 + (int)BitConverter.ToUInt32(_responseFrame, 2);
+                }
+            }
+            return size;
         }
 
         /// <summary>
