@@ -98,7 +98,7 @@ namespace CALREFEN.Driver.Beckhoff.Ads
             var length = responseFrame.Length < OffsetAdsReadResponseData ? 0 : BitConverter.ToUInt32(responseFrame, OffsetAdsReadResponseLength);
             // ResponseData is replaced even when empty, so ResponseLength never reports data from
             // an earlier response.
-            ResponseData = new byte[length];
+            ResponseData = new byte[0];
             if (length == 0)
             {
                 return;
@@ -110,6 +110,7 @@ namespace CALREFEN.Driver.Beckhoff.Ads
             {
                 throw new ArgumentException("ADS-Frame too short (response data)");
             }
+            ResponseData = new byte[length];
             Array.Copy(responseFrame, OffsetAdsReadResponseData, ResponseData, 0, length);
         }
 
