@@ -72,6 +72,10 @@ namespace CALREFEN.Driver.Beckhoff
             else
             {
                 _bitState = DigitalArgument.ConvertUIntToBoolArray(data[0], Length);
+                if (Polarity != DigitalInOutPolarity.ActiveHigh)
+                {
+                    _bitState = _bitState.Select(b => !b).ToArray();
+                }
             }
             SetDigitalOutputChannelsDefaultStates();
             return true;
