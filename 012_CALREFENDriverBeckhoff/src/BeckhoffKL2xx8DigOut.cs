@@ -148,6 +148,8 @@ namespace CALREFEN.Driver.Beckhoff
         // Seed the cached state from the hardware so the first masked write keeps the bits already
         // set.
         _bitState = DigitalArgument.ConvertUIntToBoolArray(data[0], (int)BitArrayLength);
+        if (Polarity != DigitalInOutPolarity.Normal)
+          _bitState = _bitState.Select(b => !b).ToArray();
       }
       else
       {
