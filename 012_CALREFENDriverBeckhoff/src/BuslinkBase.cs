@@ -362,9 +362,9 @@ namespace CALREFEN.Driver.Beckhoff
                 }
 
 
-                // Reads _availableChannels directly, so it must already have been filled by
-                // GetAvailableChannels.
-                IBuslinkObjectAttributes relevantObject = _availableChannels.FirstOrDefault(clamp => clamp.ObjectType == BusChannelType && clamp.Direction == (forReading ? BusDirection.In : BusDirection.Out));
+                // Goes through GetAvailableChannels, which fills the list first if it is not yet
+                // filled.
+                IBuslinkObjectAttributes relevantObject = GetAvailableChannels().FirstOrDefault(clamp => clamp.ObjectType == BusChannelType && clamp.Direction == (forReading ? BusDirection.In : BusDirection.Out));
 
                 if (relevantObject == null)
                 {
