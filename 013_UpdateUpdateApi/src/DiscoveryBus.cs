@@ -129,7 +129,10 @@ namespace Update.UpdateApi
             {
                 foreach (Socket socket in _sockets)
                 {
-                    _sendQueue.Enqueue(new Tuple<Socket, byte[], EndPoint>(socket, message, _broadCastEndpoint));
+                    lock (_sendQueue)
+                    {
+                        _sendQueue.Enqueue(new Tuple<Socket, byte[], EndPoint>(socket, message, _broadCastEndpoint));
+                    }
                 }
             }
         }
@@ -138,7 +141,10 @@ namespace Update.UpdateApi
         {
             lock (_threadLock)
             {
-                _sendQueue.Enqueue(new Tuple<Socket, byte[], EndPoint>(socket, message, endPoint));
+                lock (_sendQueue)
+                {
+                    _sendQueue.Enqueue(new Tuple<Socket, byte[], EndPoint>(socket, message, endPoint));
+                }
             }
         }
 
@@ -234,8 +240,8 @@ namespace Update.UpdateApi
                 byte[] message;
                 EndPoint endPoint;
 
-                // The queue is filled under _threadLock but drained under _sendQueue, so the two
-                // paths do not exclude each other.
+                // The queue is filled and drained under _sendQueue, so the two paths exclude
+                // each other.
                 lock (_sendQueue)
                 {
                     Tuple<Socket, byte[], EndPoint> tuple = _sendQueue.Dequeue();
@@ -246,7 +252,14 @@ namespace Update.UpdateApi
 
                 if (socket != null && message != null && endPoint != null)
                 {
-                    socket.SendTo(message, endPoint);
+                    try
+                    {
+                        socket.SendTo(message, endPoint);
+                    }
+                        // ReSharper disable once EmptyGeneralCatchClause
+                    catch
+                    {
+                    }
                 }
             }
         }
