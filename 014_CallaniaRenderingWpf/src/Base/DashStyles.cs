@@ -67,8 +67,8 @@ public class DashStyle
     public void ToGdi(GdiPen gdiPen)
     {
         // The checks compare references, so only the shared DashStyles instances map to the
-        // predefined GDI+ styles. A new DashStyle with the same dash values takes the Custom
-        // branch.
+        // predefined GDI+ styles. A new DashStyle with no dashes draws solid, and one with the
+        // same non-empty dash values takes the Custom branch.
         if (this == DashStyles.Solid)
         {
             gdiPen.DashStyle = DrawingDashStyle.Solid;
@@ -89,11 +89,15 @@ public class DashStyle
         {
             gdiPen.DashStyle = DrawingDashStyle.Dot;
         }
+        else if (Dashes == null || Dashes.Length == 0)
+        {
+            gdiPen.DashStyle = DrawingDashStyle.Solid;
+        }
         else
         {
             gdiPen.DashStyle = DrawingDashStyle.Custom;
             gdiPen.DashOffset = (float)Offset;
-            // If Dashes is null, an empty pattern is used.
+            // Dashes holds at least one value here.
             gdiPen.DashPattern = Dashes?.Select(x => (float)x).ToArray() ?? new float[0];
         }
     }
