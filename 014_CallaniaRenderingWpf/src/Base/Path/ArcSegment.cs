@@ -58,8 +58,8 @@ namespace Callania.Rendering.Wpf.Base.Path
             var mid = new Point((startPoint.X + EndPoint.X) / 2.0d, (startPoint.Y + EndPoint.Y) / 2.0d);
 
             double halfChordLength = unnormalizedChord.Length / 2.0d;
-            // Size is the full diameter, so the radius is half the width.
-            double radius = Size.Width / 2.0d;
+            // Size holds the radii, so the radius is the width.
+            double radius = Size.Width;
             // Assuming we draw a perfect circle the distance from the circle center to the mid of the chord can be calculated like this:
             // s * s + halfChordLength * halfChordLength = radius * radius
             double s = Math.Sqrt(radius * radius - halfChordLength * halfChordLength);
@@ -80,14 +80,20 @@ namespace Callania.Rendering.Wpf.Base.Path
             var ogMaxAngle = Math.Max(startAngle, endAngle);
 
             // GDI arcs are given by a bounding box and angles in degrees.
-            var rect = new Rect(new Point(center.X - radius, center.Y - radius), Size);
+            var rect = new Rect(center.X - radius, center.Y - radius, 2.0d * radius, 2.0d * radius);
 
             // A sweep on the wrong side of 180 degrees for IsLargeArc is drawn the other way
             // round. Example: angles 30 and 90 with a large arc give a sweep of -300 from 30.
+            float sweep;
             if (IsLargeArc && ogMaxAngle - ogMinAngle < 180 || !IsLargeArc && ogMaxAngle - ogMinAngle > 180)
-                gdiPath.AddArc(rect.ToGdi(), (float)ogMinAngle, -(float)(360 - (ogMaxAngle - ogMinAngle)));
+                sweep = -(float)(360 - (ogMaxAngle - ogMinAngle));
             else
-                gdiPath.AddArc(rect.ToGdi(), (float)ogMinAngle, (float)(ogMaxAngle - ogMinAngle));
+                sweep = (float)(ogMaxAngle - ogMinAngle);
+
+            if (startAngle == ogMinAngle)
+                gdiPath.AddArc(rect.ToGdi(), (float)ogMinAngle, sweep);
+            else
+                gdiPath.AddArc(rect.ToGdi(), (float)ogMaxAngle, -sweep);
 
             // Returns the end point so the next segment starts from there.
             return EndPoint;
