@@ -44,7 +44,11 @@ namespace Callania.Rendering.Wpf.Base.Path
             var curPt = StartPoint;
 
             foreach (var segment in Segments)
+            {
                 curPt = segment.ToGdi(gdiPath, curPt, skipUnstroked);
+                if (skipUnstroked && !segment.IsStroked)
+                    gdiPath.StartFigure();
+            }
                 
             if (!IsClosed)
                 return;
