@@ -221,6 +221,7 @@ namespace Callania.Rendering.Wpf.Base
             }
             catch (Exception e)
             {
+                Trace.TraceError($"{nameof(RenderSurface2DBase)}: frame failed: {e}");
             }
 
             // Cleanup runs on the render thread after the loop ends by cancel or by exception.
