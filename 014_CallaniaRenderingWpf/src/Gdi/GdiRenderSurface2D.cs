@@ -4,6 +4,7 @@ using System;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Runtime.InteropServices;
 using Callania.Rendering.Wpf.Base;
 using Base.Extensions;
 using Gdi.Internal;
@@ -104,6 +105,7 @@ public class GdiRenderSurface2D : RenderSurface2DBase
             _fileHandle = Interop.CreateFileMapping(new IntPtr(-1), IntPtr.Zero,
                 FileMapProtection.PageReadWrite, 0, (uint)_bufferSize, null);
             _dibHandle = Interop.CreateDIBSection(hdc, ref bitmapInfo, 0, out _ptr, _fileHandle, 0);
+            ReleaseDC(IntPtr.Zero, hdc);
 
             // The GDI+ bitmap wraps the DIB memory without copying it. Premultiplied ARGB in GDI+
             // has the same byte layout as WPF's Pbgra32, so PushBuffer can copy the bytes
@@ -138,11 +140,18 @@ public class GdiRenderSurface2D : RenderSurface2DBase
         renderer.Dispose();
         bitmap!.Dispose();
         Interop.DeleteObject(dibHandle);
-        Interop.DeleteObject(fileHandle);
+        CloseHandle(fileHandle);
     }
 
     protected virtual IRenderer2D CreateRenderer(Bitmap bitmap, Size viewportSize, bool alwaysFlattenPaths) => 
         new GdiRenderer2D(bitmap, viewportSize, alwaysFlattenPaths);
+
+    [DllImport("user32.dll")]
+    private static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool CloseHandle(IntPtr hObject);
 
     /// <summary>
     /// Implement to release back buffer and front buffer resources.
@@ -153,7 +162,7 @@ public class GdiRenderSurface2D : RenderSurface2DBase
         _bitmap = null;
         _imageSource = null;
         Interop.DeleteObject(_dibHandle);
-        Interop.DeleteObject(_fileHandle);
+        CloseHandle(_fileHandle);
     }
 
     #endregion
