@@ -88,13 +88,13 @@ namespace Callania.Rendering.Wpf.Util
             if (IsForward)
             {
                 return other.IsForward && (FromIndex <= other.FromIndex && ToIndex >= other.ToIndex)
-                       || other.IsBackward && (FromIndex > other.ToIndex && ToIndex > other.FromIndex);
+                       || other.IsBackward && (FromIndex <= other.ToIndex + 1 && ToIndex > other.FromIndex);
             }
 
             if (IsBackward)
             {
                 return other.IsBackward && (other.FromIndex <= FromIndex && other.ToIndex >= ToIndex)
-                       || other.IsForward && (other.FromIndex > ToIndex && other.ToIndex > FromIndex);
+                       || other.IsForward && (other.FromIndex > ToIndex && other.ToIndex <= FromIndex + 1);
             }
 
             return false;
@@ -112,13 +112,13 @@ namespace Callania.Rendering.Wpf.Util
             if (IsForward)
             {
                 return other.IsForward && (FromIndex < other.ToIndex && ToIndex > other.FromIndex)
-                       || other.IsBackward && ToIndex - other.ToIndex >= 1 && FromIndex <= other.FromIndex;
+                       || other.IsBackward && ToIndex - other.ToIndex > 1 && FromIndex <= other.FromIndex;
             }
 
             if (IsBackward)
             {
-                return other.IsBackward && (other.FromIndex < ToIndex && other.ToIndex > FromIndex)
-                       || other.IsForward && other.ToIndex - ToIndex >= 1 && other.FromIndex <= FromIndex;
+                return other.IsBackward && (other.FromIndex > ToIndex && other.ToIndex < FromIndex)
+                       || other.IsForward && other.ToIndex - ToIndex > 1 && other.FromIndex <= FromIndex;
             }
 
             return false;
@@ -188,18 +188,18 @@ namespace Callania.Rendering.Wpf.Util
         {
             if (IsForward)
             {
-                // An index past the exclusive end becomes the new ToIndex, which leaves that index
-                // itself outside the range. Any other index replaces FromIndex.
-                if (i > ToIndex) //extend
-                    ToIndex = i;
-                else
+                // An index at or past the exclusive end moves ToIndex just past it. An index before
+                // FromIndex replaces FromIndex.
+                if (i >= ToIndex) //extend
+                    ToIndex = i + 1;
+                else if (i < FromIndex)
                     FromIndex = i;
             }
             else if (IsBackward)
             {
-                if (i < ToIndex) //extend
-                    ToIndex = i;
-                else
+                if (i <= ToIndex) //extend
+                    ToIndex = i - 1;
+                else if (i > FromIndex)
                     FromIndex = i;
             }
             else
