@@ -1090,7 +1090,7 @@ namespace CALREFEN.Driver.Callalia
                    EntryPoint = "SDACQMP_I2C_Write_1"), PreserveSig]
         protected static extern int SDACQMP_I2C_Write_1(
             int l_device_address,
-            [In, Out, MarshalAs(UnmanagedType.U1)] byte[] puc_wbuf,
+            [In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] puc_wbuf,
             int l_bytes,
             int l_ID);
 
@@ -1101,7 +1101,7 @@ namespace CALREFEN.Driver.Callalia
                    EntryPoint = "SDACQMP_I2C_Read_1"), PreserveSig]
         protected static extern int SDACQMP_I2C_Read_1(
             int l_device_address,
-            [In, Out, MarshalAs(UnmanagedType.U1)] byte[] puc_rbuf,
+            [In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] puc_rbuf,
             int l_bytes,
             int l_ID);
 
@@ -1113,7 +1113,7 @@ namespace CALREFEN.Driver.Callalia
                    EntryPoint = "SDACQMP_I2C_Write_N"), PreserveSig]
         protected static extern int SDACQMP_I2C_Write_N(
             int l_device_address,
-            [In, Out, MarshalAs(UnmanagedType.U1)] byte[] puc_wbuf,
+            [In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] puc_wbuf,
             int l_index,
             int l_bytes,
             int l_ID);
@@ -1122,7 +1122,7 @@ namespace CALREFEN.Driver.Callalia
                    EntryPoint = "SDACQMP_I2C_Read_N"), PreserveSig]
         protected static extern int SDACQMP_I2C_Read_N(
             int l_device_address,
-            [In, Out, MarshalAs(UnmanagedType.U1)] byte[] puc_rbuf,
+            [In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] puc_rbuf,
             int l_index,
             int l_bytes,
             int l_ID);
@@ -1131,7 +1131,7 @@ namespace CALREFEN.Driver.Callalia
                    EntryPoint = "SDACQMP_I2C_Programming"), PreserveSig]
         protected static extern int SDACQMP_I2C_Programming(
             int l_device_address,
-            [In, Out, MarshalAs(UnmanagedType.U1)] byte[] puc_wbuf,
+            [In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] puc_wbuf,
             int l_index,
             int l_bytes,
             int l_ID);
