@@ -832,21 +832,26 @@ namespace CALREFEN.Driver.Callalia
         protected void InitLibraryForType(LegacyCSDACQ32MP lib, int deviceType, ref bool libraryLoaded)
         {
             _lock.EnterUpgradeableReadLock();
-            if (!libraryLoaded)
+            try
             {
-                try
+                if (!libraryLoaded)
                 {
-                    _lock.EnterWriteLock();
-                    lib.InitLibrary(0, deviceType, 0);
-                    libraryLoaded = true;
-                }
-                finally
-                {
-                    _lock.ExitWriteLock();
+                    try
+                    {
+                        _lock.EnterWriteLock();
+                        lib.InitLibrary(0, deviceType, 0);
+                        libraryLoaded = true;
+                    }
+                    finally
+                    {
+                        _lock.ExitWriteLock();
+                    }
                 }
             }
-
-            _lock.ExitUpgradeableReadLock();
+            finally
+            {
+                _lock.ExitUpgradeableReadLock();
+            }
 
             LibToUse = lib;
             _deviceType = deviceType;
