@@ -487,6 +487,7 @@ namespace CALREFEN.Driver.Callalia
                 _burstCount = 0;
                 _maxBurstCount = 0;
                 _isBurstMode = false;
+                _lastAverage = 0;
                 // Without a trigger, work mode 3 is used for device types 13 and 14 and mode 1 for
                 // all others.
                 int sensorWorkMode = _deviceType == 13 /*Processing only*/ || _deviceType == 14 /*Reserved*/ ? 3 : 1;
@@ -886,8 +887,8 @@ namespace CALREFEN.Driver.Callalia
                             UInt64 channelIndex = 0;
                             // If the device timestamp is available, it replaces the host time. It
                             // is treated as UTC and converted to local time if requested.
-                            result = LibToUse.GetStoredTimeStamp(ref _channelId, _burstCount, ref physChannel, ref timedate, ref channelIndex);
-                            if (result == 0)
+                            int timeStampResult = LibToUse.GetStoredTimeStamp(ref _channelId, _burstCount, ref physChannel, ref timedate, ref channelIndex);
+                            if (timeStampResult == 0)
                             {
                                 // Milliseconds come from the device; a value out of range makes
                                 // the constructor throw, and that is rewrapped as
@@ -969,7 +970,7 @@ namespace CALREFEN.Driver.Callalia
                 {
                     nAverageOrBurst *= _flashNumb;
                     // Skips the device call when the scaled count did not change; the cache is
-                    // updated even if the call failed.
+                    // updated only when the call succeeded.
                     if (_lastAverage != nAverageOrBurst)
                     {
                         if (_isBurstMode)
@@ -981,7 +982,10 @@ namespace CALREFEN.Driver.Callalia
                             result = LibToUse.ParaSetAverageNumber(ref nAverageOrBurst, _deviceIndex);
                         }
 
-                        _lastAverage = nAverageOrBurst;
+                        if (0 == result)
+                        {
+                            _lastAverage = nAverageOrBurst;
+                        }
                     }
                     // In burst mode the scaled count also caps the number of GetResult reads.
                     _maxBurstCount = _isBurstMode ? nAverageOrBurst : 0;
@@ -992,7 +996,10 @@ namespace CALREFEN.Driver.Callalia
                     if (0 == result && System.Math.Abs(_lastIntegTimeMs - fIntegTimeMs) > 0.001)
                     {
                         result = LibToUse.ParaSetIntegrationTime(ref fIntegTimeMs, _deviceIndex);
-                        _lastIntegTimeMs = fIntegTimeMs;
+                        if (0 == result)
+                        {
+                            _lastIntegTimeMs = fIntegTimeMs;
+                        }
                     }
                 }
                 catch (Exception e)
@@ -1137,20 +1144,26 @@ namespace CALREFEN.Driver.Callalia
         protected void InitLibraryForType(CSDACQ32MP lib, int deviceType, ref bool libraryLoaded)
         {
             _lock.EnterUpgradeableReadLock();
-            if (!libraryLoaded)
+            try
             {
-                try
+                if (!libraryLoaded)
                 {
-                    _lock.EnterWriteLock();
-                    lib.InitLibrary(0, deviceType, 0);
-                    libraryLoaded = true;
-                }
-                finally
-                {
-                    _lock.ExitWriteLock();
+                    try
+                    {
+                        _lock.EnterWriteLock();
+                        lib.InitLibrary(0, deviceType, 0);
+                        libraryLoaded = true;
+                    }
+                    finally
+                    {
+                        _lock.ExitWriteLock();
+                    }
                 }
             }
-            _lock.ExitUpgradeableReadLock();
+            finally
+            {
+                _lock.ExitUpgradeableReadLock();
+            }
 
             LibToUse = lib;
             _deviceType = deviceType;
