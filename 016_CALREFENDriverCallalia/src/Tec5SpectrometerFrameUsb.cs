@@ -97,7 +97,7 @@ namespace CALREFEN.Driver.Callalia
 		{
 			base.WriteHardwareInfoToIni(ini, section);
 			// Stored so the same USB device can be found again by index.
-			ini.WriteIniValue("Device", "DeviceIndex", DeviceIndex.ToString());
+			ini.WriteIniValue(section, "DeviceIndex", DeviceIndex.ToString());
 		}
 	}
 
