@@ -160,7 +160,7 @@ namespace CALREFEN.Driver.Callalia
 			_runtimeState = SpectralModuleRuntimeState.Initialized;
 			// Matches the frame's initial sensor mode so the first prepare reprograms it only if
 			// needed.
-			_lastWasHardwareTrigger = IsHardwareTrigger;
+			_lastWasHardwareTrigger = false;
 			return true;
 		}
 
