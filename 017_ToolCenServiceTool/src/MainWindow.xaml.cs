@@ -34,10 +34,11 @@ public partial class MainWindow
         }
         catch (Exception e)
         {
-            // For now, I'm just going to swallow this for now until we get to a stable version.
+            // Setup failures are passed on to the caller with their original cause.
+            throw;
         }
 
-        // Runs even when setup above threw, so the title still gets the version.
+        // Runs only once setup above has completed.
         AppendVersionToTitle();
     }
 
