@@ -56,10 +56,21 @@ namespace Tool.CenServiceTool.ViewModels
                 }
             }
 
-            // Only the IP address is checked; the other descriptors are indexed directly and are
-            // expected to be present.
-            if (!cmd.Descriptors.Contains(CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Constants.DescriptorDefinitions.DescriptorPropertyNames.EthernetIPAddress))
-                return false;
+            // Every descriptor read below must be present before any of them is indexed.
+            foreach (var name in new[]
+                     {
+                         CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Constants.DescriptorDefinitions.DescriptorPropertyNames.EthernetIPAddress,
+                         CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Constants.DescriptorDefinitions.DescriptorPropertyNames.EthernetSubnetMask,
+                         CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Constants.DescriptorDefinitions.DescriptorPropertyNames.EthernetMACAddressHighBytes,
+                         CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Constants.DescriptorDefinitions.DescriptorPropertyNames.EthernetMACAddressLowBytes,
+                         CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Constants.DescriptorDefinitions.DescriptorPropertyNames.EthernetGateway,
+                         CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Constants.DescriptorDefinitions.DescriptorPropertyNames.USBActive,
+                         CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Constants.DescriptorDefinitions.DescriptorPropertyNames.EthernetActive
+                     })
+            {
+                if (!cmd.Descriptors.Contains(name))
+                    return false;
+            }
             MainWindowViewModel.Current.Configuration.IpAddress = Utilities.ConvertIpNumberToIpString((uint)cmd.Descriptors[CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Constants.DescriptorDefinitions.DescriptorPropertyNames.EthernetIPAddress].Value);
             // Each descriptor is added so that SaveCommonProperties can write it back. Calling
             // this method again adds them again.
@@ -84,7 +95,7 @@ namespace Tool.CenServiceTool.ViewModels
         /// <summary>
         /// Writes the edited configuration into the loaded descriptors and saves them. It expects
         /// LoadCommonProperties to have succeeded first. Any failure, such as a malformed address
-        /// string, is swallowed, and then nothing is saved.
+        /// string, is reported as a message, and then nothing is saved.
         /// </summary>
         public void SaveCommonProperties()
         {
@@ -104,9 +115,9 @@ namespace Tool.CenServiceTool.ViewModels
 
                 MainWindowViewModel.SaveSpecificProperties(CommonProperties);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // ignored
+                MainWindowViewModel.Current.Messages.AddMessage($"Error: Can not save settings: {ex.Message}");
             }
         }
 
