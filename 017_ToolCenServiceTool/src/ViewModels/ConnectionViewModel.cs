@@ -395,6 +395,8 @@ namespace Tool.CenServiceTool.ViewModels
                 catch (Exception ex)
                 {
                     message = "Unable to connect to '" + Hostname + "'\nError: " + ex.Message;
+                    CentaurusServer?.Close();
+                    CentaurusServer = null;
                     ConnectionState = false;
 
                     connectionStateChanged = true;
