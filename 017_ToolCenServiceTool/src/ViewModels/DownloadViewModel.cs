@@ -238,8 +238,9 @@ namespace Tool.CenServiceTool.ViewModels
                         _hexData = HexFile.GetIntelHexDataSet();
                     } catch (Exception ex)
                     {
-                        // On a parse error, HexFile keeps its previous value, so a later download
-                        // may send an earlier file.
+                        // On a parse error, HexFile is cleared, so a later download does not send
+                        // an earlier file.
+                        HexFile = null;
                         MainWindowViewModel.Current.Messages.AddMessage(ex.Message, false);
                     }
                 }
