@@ -105,9 +105,8 @@ namespace Tool.CenServiceTool.ViewModels
                 return;
             }
 
-            // This goes through the LampOn setter, so the value read from the device is sent back
-            // as a set command before _lampState is updated.
-            LampOn = cmdGetLampState.State != 0;
+            // The value read from the device is stored directly, without sending a set command.
+            _lampState = cmdGetLampState.State != 0;
             OnPropertyChanged("LampOn");
 
             // Get current and nominal lamp power
