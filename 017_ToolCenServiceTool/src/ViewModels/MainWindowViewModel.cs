@@ -349,8 +349,7 @@ namespace Tool.CenServiceTool.ViewModels
                 }
 
                 // One command object is reused for all entries. If assigning the entry throws, the
-                // message is logged but the command is still sent, with the earlier entry's
-                // contents.
+                // message is logged and the entry counts as not saved, without being sent.
                 try
                 {
                     cmd.DescriptorId = descriptorId;
@@ -360,6 +359,9 @@ namespace Tool.CenServiceTool.ViewModels
                 catch (Exception e)
                 {
                     Current.Messages.AddMessage(CALREFEN.Common.Utility.CalrefenDateTime.Now, e.Message);
+                    ++notSaved;
+
+                    continue;
                 }
 
                 if (Current.Connection.CentaurusServer.ExecuteCmd(cmd) && Utilities.ValidateCommandStatus(cmd))
