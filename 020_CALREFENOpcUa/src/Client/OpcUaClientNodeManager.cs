@@ -147,9 +147,9 @@ namespace CALREFEN.Opc.Ua.Client
                 {
                     return result.NodeId;
                 }
-                // BadNodeIdRejected counts as success. The requested id is returned so creation
+                // BadNodeIdExists counts as success. The requested id is returned so creation
                 // continues beneath it.
-                if (result.Code == OpcStatusCode.BadNodeIdRejected)
+                if (result.Code == OpcStatusCode.BadNodeIdExists)
                 {
                     return node.NodeId;
                 }
