@@ -53,9 +53,9 @@ namespace CALREFEN.Opc.UA.Client
             // their own subscription, item 100 joins slot 0, item 101 joins slot 1, and so on.
             var subscriptionOrder = _monitoredItemsList.Count % MaxSubscriptionsNumber;
 
-            // A slot equal to the number of subscriptions means no subscription exists there yet,
+            // A slot at or beyond the number of subscriptions means no subscription exists there yet,
             // so a new one is opened.
-            if (subscriptionOrder == _subscriptionsDictionary.Keys.Count)
+            if (subscriptionOrder >= _subscriptionsDictionary.Keys.Count)
             {
                 var subscription = _client.SubscribeDataChange(
                     nodeId,
