@@ -30,13 +30,13 @@ namespace EvraFen.Database {
         /// </summary>
         /// <returns></returns>
         public virtual T ToDatabaseEntry(string currentUserPersonnelNumber) {
-            // Created is set to the current time on every call, so the loaded Created value is not
-            // written back.
+            // Created and CreatedBy are kept from the loaded record; a new record takes the
+            // current time and user.
             var result = new T
             {
                 Id        = Id,
-                Created   = DateTime.Now,
-                CreatedBy = currentUserPersonnelNumber
+                Created   = Created == default(DateTime) ? DateTime.Now : Created,
+                CreatedBy = _createdBy ?? currentUserPersonnelNumber
             };
             return result;
         }
