@@ -17,11 +17,10 @@ namespace EvraFen.Pdf
             SizeF pageSize;
             // The original is opened only to read the size of its first page. Every output page
             // uses that size, whatever the image dimensions.
-            using (PdfDocument document = new())
+            using (Image first = Image.FromStream(original))
             {
-                document.LoadFromStream(original);
-                // size of first page
-                pageSize = document.Pages[0].ActualSize;
+                // size of first page, at the same scale used to draw the images
+                pageSize = new SizeF(first.Width * 0.75f, first.Height * 0.75f);
             }
 
             // create new document
