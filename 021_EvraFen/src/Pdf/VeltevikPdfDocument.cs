@@ -149,9 +149,11 @@ namespace EvraFen.Pdf
                 },
                 DataSource = data.ToArray(),
             };
-            // Tables skip GetPositionY, so no page-break check happens here. The cursor simply
-            // advances by the height of the drawn table.
-            _currentPositionY += pdfTable.Draw(_currentPage, 0, _currentPositionY).Bounds.Height;
+            // Tables skip GetPositionY and let the table layout break pages. The cursor moves to
+            // the page where the drawn table ends, just below it.
+            var result = pdfTable.Draw(_currentPage, 0, _currentPositionY);
+            _currentPage = result.Page;
+            _currentPositionY = result.Bounds.Bottom;
         }
 
         /// <summary>
