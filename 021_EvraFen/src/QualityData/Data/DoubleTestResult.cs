@@ -243,11 +243,11 @@ namespace EvraFen.QualityData.Data
                         {
                             // Error bounds are inclusive, e.g. limits 1..9 with warning 2..8: 0.5
                             // fails, 1.5 warns, 5 passes, 9 warns.
-                            if (Value.Value < TruncatedNominalErrorMin.Value || Value.Value > TruncatedNominalErrorMax.Value)
+                            if (TruncatedValue.Value < TruncatedNominalErrorMin.Value || TruncatedValue.Value > TruncatedNominalErrorMax.Value)
                             {
                                 return TestStatus.Failed;
                             }
-                            else if (Value.Value >= TruncatedNominalWarningMin.Value && Value.Value <= TruncatedNominalWarningMax.Value)
+                            else if (TruncatedValue.Value >= TruncatedNominalWarningMin.Value && TruncatedValue.Value <= TruncatedNominalWarningMax.Value)
                             {
                                 return TestStatus.Passed;
                             }
