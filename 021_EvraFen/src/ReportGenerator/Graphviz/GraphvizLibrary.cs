@@ -145,12 +145,11 @@ namespace EvraFen.ReportGenerator.Graphviz
     }
 
     /// <summary>
-    /// Always uses the same file names in one shared temp folder, so calls made at the same time
-    /// overwrite each other's files.
+    /// Uses a new temp folder for each call, so calls made at the same time keep their files apart.
     /// </summary>
     public SvgImage CreateGraph(GraphData graphData)
     {
-      string tempGraphDirectory = Path.Combine(Path.GetTempPath(), DefaultGraphvizDirectoryName);
+      string tempGraphDirectory = Path.Combine(Path.Combine(Path.GetTempPath(), DefaultGraphvizDirectoryName), Guid.NewGuid().ToString("N"));
       if (!Directory.Exists(tempGraphDirectory))
       {
         Directory.CreateDirectory(tempGraphDirectory);
@@ -194,8 +193,8 @@ namespace EvraFen.ReportGenerator.Graphviz
         File.Delete(file);
       }
 
-      // Written as ASCII, so any non-ASCII label characters are turned into '?'.
-      File.WriteAllText(file, graphContent, Encoding.ASCII);
+      // Written as UTF-8 without a byte order mark, which is the charset DOT expects by default.
+      File.WriteAllText(file, graphContent, new UTF8Encoding(false));
     }
 
     private void CreatePngFile(string dotFile, string svgFile)
@@ -306,9 +305,8 @@ namespace EvraFen.ReportGenerator.Graphviz
 
     public string Base64Content
     {
-      // Encoded as ASCII, which matches the ASCII input; any non-ASCII text in Content would turn
-      // into '?'.
-      get { return Convert.ToBase64String(Encoding.ASCII.GetBytes(Content)); }
+      // Encoded as UTF-8, which matches the encoding of the SVG written by Graphviz.
+      get { return Convert.ToBase64String(new UTF8Encoding(false).GetBytes(Content)); }
     }
 
     public string FileName { get; set; }
