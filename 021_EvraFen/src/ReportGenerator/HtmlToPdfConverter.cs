@@ -235,12 +235,16 @@ namespace EvraFen.ReportGenerator
             {
                 File.Delete(pdfProcessLogBatchFile);
             }
-            if (File.Exists(localHtmlFile))
+            bool isSameFile = string.Equals(Path.GetFullPath(htmlFile), Path.GetFullPath(localHtmlFile), StringComparison.OrdinalIgnoreCase);
+            if (!isSameFile && File.Exists(localHtmlFile))
             {
                 File.Delete(localHtmlFile);
             }
 
-            File.Copy(htmlFile, localHtmlFile);
+            if (!isSameFile)
+            {
+                File.Copy(htmlFile, localHtmlFile);
+            }
 
             File.WriteAllText(pdfProcessLogBatchFile, "\"" + processStartInfo.FileName + "\" " + processStartInfo.Arguments.Replace("\r\n", "\\r\\n").Replace(htmlFile.Replace(".html", string.Empty), localHtmlFile.Replace(".html", string.Empty)) + Environment.NewLine + "pause");
 
