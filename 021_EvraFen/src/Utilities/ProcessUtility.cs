@@ -42,11 +42,20 @@ namespace EvraFen.Utilities
                     p.StartInfo.CreateNoWindow = true;
                     p.StartInfo.RedirectStandardOutput = true;
                     p.Start();
-                    // Output is only read after the wait, so a child that writes more than the
-                    // pipe buffer blocks until the timeout runs out. On timeout the process is not
-                    // stopped and ReadToEnd still waits until its output closes.
-                    p.WaitForExit(timeout);
-                    return p.StandardOutput.ReadToEnd();
+                    // Output is read while waiting, so a child that writes much does not block.
+                    // On timeout the process is stopped so that its output closes.
+                    var output = p.StandardOutput.ReadToEndAsync();
+                    if (!p.WaitForExit(timeout))
+                    {
+                        try
+                        {
+                            p.Kill();
+                        }
+                        catch (System.InvalidOperationException)
+                        {
+                        }
+                    }
+                    return output.Result;
                 }
             }
             catch (System.Exception)
@@ -79,6 +88,8 @@ namespace EvraFen.Utilities
                     p.StartInfo.RedirectStandardOutput = true;
                     // Disposing the Process object after Start does not end the child process.
                     p.Start();
+                    // The output is read and discarded in the background so the child can keep writing.
+                    p.StandardOutput.ReadToEndAsync();
                 }
             }
             catch (System.Exception)
