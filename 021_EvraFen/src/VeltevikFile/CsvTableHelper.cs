@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 
 
 namespace EvraFen.VeltevikFile
@@ -35,8 +36,8 @@ namespace EvraFen.VeltevikFile
 
         /// <summary>
         /// Parses numbers written with '.' as thousands separator and ',' as decimal mark. For
-        /// example, "1.234,5" becomes "1234.5", which gives 1234.5 when the current culture uses
-        /// '.' as its decimal mark. Null gives 0.
+        /// example, "1.234,5" becomes "1234.5", which is read with the invariant culture as
+        /// 1234.5. Null gives 0.
         /// </summary>
         public static double ConvertToDouble(object o)
         {
@@ -44,7 +45,7 @@ namespace EvraFen.VeltevikFile
             {
                 return 0;
             }
-            return Convert.ToDouble(o.ToString().Trim().Replace(".", "").Replace(",", "."));
+            return Convert.ToDouble(o.ToString().Trim().Replace(".", "").Replace(",", "."), CultureInfo.InvariantCulture);
         }
 
         public static UInt32 ConvertToUInt32(object o)
@@ -52,13 +53,13 @@ namespace EvraFen.VeltevikFile
             if (o == null) { return 0; }
             // Parses as a double first so that a decimal value converts; Convert rounds, so "2,5"
             // gives 2 under banker's rounding. Negative values throw.
-            return Convert.ToUInt32(Convert.ToDouble(o.ToString().Trim().Replace(".", "").Replace(",", ".")));
+            return Convert.ToUInt32(Convert.ToDouble(o.ToString().Trim().Replace(".", "").Replace(",", "."), CultureInfo.InvariantCulture));
         }
 
         public static Int32 ConvertToInt32(object o)
         {
             if (o == null) { return 0; }
-            return Convert.ToInt32(Convert.ToDouble(o.ToString().Trim().Replace(".", "").Replace(",", ".")));
+            return Convert.ToInt32(Convert.ToDouble(o.ToString().Trim().Replace(".", "").Replace(",", "."), CultureInfo.InvariantCulture));
         }
 
         #endregion
