@@ -35,8 +35,8 @@ namespace EvraFen.VeltevikFile
 
         public static MemoryStream CreateStream(Table table)
         {
-            // Encodes as ASCII, so non-ASCII characters are replaced by '?'.
-            return new MemoryStream(Encoding.ASCII.GetBytes(CreateJsonString(table)));
+            // Encodes as UTF-8 so that non-ASCII characters are preserved.
+            return new MemoryStream(Encoding.UTF8.GetBytes(CreateJsonString(table)));
         }
 
         public static void CreateFile(string fileName, Table table)
