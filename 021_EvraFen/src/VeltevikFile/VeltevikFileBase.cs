@@ -254,10 +254,10 @@ namespace EvraFen.VeltevikFile
 						{
 							if (obj == null)
 								obj = new TType();
-						    // The cast throws if a non-mapped cell holds a non-string value; a
+						    // Non-string cells are stored as their text form; a
 						    // duplicated title cannot collide here because titles were made
 						    // unique.
-						    notMappedPropertyDictionary.Add(veltevikFileProperty.PropertyTitle, (string)row[veltevikFileProperty.Index].Value);
+						    notMappedPropertyDictionary.Add(veltevikFileProperty.PropertyTitle, row[veltevikFileProperty.Index].Value?.ToString());
 						}
 					}
 					if (obj != null)
@@ -349,11 +349,12 @@ namespace EvraFen.VeltevikFile
 
                 if (property.PropertyType == typeof(double) || property.PropertyType == typeof(double?))
                 {
-                    // Numbers are read in German style: "1.234,5" becomes "1234.5", so a dot is
+                    // Text numbers are read in German style: "1.234,5" becomes "1234.5", so a dot is
                     // always treated as a thousands separator.
-                    property.SetValue(obj,
-                        Convert.ToDouble(content.Replace(".", string.Empty).Replace(",", "."),
-                            CultureInfo.InvariantCulture));
+                    property.SetValue(obj, value is string
+                        ? Convert.ToDouble(content.Replace(".", string.Empty).Replace(",", "."),
+                            CultureInfo.InvariantCulture)
+                        : Convert.ToDouble(value, CultureInfo.InvariantCulture));
                     return;
                 }
 				
@@ -362,32 +363,32 @@ namespace EvraFen.VeltevikFile
                     // Integer types go through double first, so "12,0" parses and fractions are
                     // rounded by Convert.
                     property.SetValue(obj,
-                        Convert.ToUInt32(Convert.ToDouble(content.Replace(".", string.Empty).Replace(",", "."),
-                            CultureInfo.InvariantCulture), CultureInfo.InvariantCulture));
+                        Convert.ToUInt32(value is string ? Convert.ToDouble(content.Replace(".", string.Empty).Replace(",", "."),
+                            CultureInfo.InvariantCulture) : value, CultureInfo.InvariantCulture));
                     return;
                 }
                 
                 if (property.PropertyType == typeof(int) || property.PropertyType == typeof(int?))
                 {
                     property.SetValue(obj,
-                        Convert.ToInt32(Convert.ToDouble(content.Replace(".", string.Empty).Replace(",", "."),
-                            CultureInfo.InvariantCulture), CultureInfo.InvariantCulture));
+                        Convert.ToInt32(value is string ? Convert.ToDouble(content.Replace(".", string.Empty).Replace(",", "."),
+                            CultureInfo.InvariantCulture) : value, CultureInfo.InvariantCulture));
                     return;
                 }
 				
                 if (property.PropertyType == typeof(ulong) || property.PropertyType == typeof(ulong?))
                 {
                     property.SetValue(obj,
-                        Convert.ToUInt64(Convert.ToDouble(content.Replace(".", string.Empty).Replace(",", "."),
-                            CultureInfo.InvariantCulture), CultureInfo.InvariantCulture));
+                        Convert.ToUInt64(value is string ? Convert.ToDouble(content.Replace(".", string.Empty).Replace(",", "."),
+                            CultureInfo.InvariantCulture) : value, CultureInfo.InvariantCulture));
                     return;
                 }
 
 				if (property.PropertyType == typeof(long) || property.PropertyType == typeof(long?))
                 {
                     property.SetValue(obj,
-                        Convert.ToInt64(Convert.ToDouble(content.Replace(".", string.Empty).Replace(",", "."),
-                            CultureInfo.InvariantCulture), CultureInfo.InvariantCulture));
+                        Convert.ToInt64(value is string ? Convert.ToDouble(content.Replace(".", string.Empty).Replace(",", "."),
+                            CultureInfo.InvariantCulture) : value, CultureInfo.InvariantCulture));
                     return;
                 }
 
