@@ -35,6 +35,10 @@ namespace CALREFEN.Toolkit.Application
 
         public void Close()
         {
+            if (_process != null && !_process.HasExited)
+            {
+                _process.Kill();
+            }
             _process?.Close();
         }
     }
