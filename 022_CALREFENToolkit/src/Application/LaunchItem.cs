@@ -32,7 +32,7 @@ namespace CALREFEN.Toolkit.Application
                 Arguments = Parameters == null ? string.Empty: string.Join(" ", Parameters),
             };
             info.EnvironmentVariables.Add("%AppData%", appDataRepository.GetPath());
-            info.EnvironmentVariables.Add("%CWD%", Assembly.GetEntryAssembly()?.Location);
+            info.EnvironmentVariables.Add("%CWD%", System.IO.Path.GetDirectoryName(Assembly.GetEntryAssembly()?.Location));
 
             info.WorkingDirectory = string.IsNullOrEmpty(WorkingDirectory) ? System.IO.Path.GetDirectoryName(Path) ?? string.Empty : WorkingDirectory;
 
