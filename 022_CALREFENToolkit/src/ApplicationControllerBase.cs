@@ -234,7 +234,7 @@ namespace CALREFEN.Toolkit
             Logger.Information(Name, "Initializing groups...");
 
             // The sequential path initializes only enabled controllers. The parallel path below
-            // initializes every controller, in no fixed order, and may raise failure events from
+            // does the same, in no fixed order, and may raise failure events from
             // several threads at once.
             if (!ParallelInitialization)
             {
@@ -254,7 +254,7 @@ namespace CALREFEN.Toolkit
             }
             else
             {
-                Parallel.ForEach(ProcessControllers, processController =>
+                Parallel.ForEach(ProcessControllers.Where(pc => pc.IsEnabled), processController =>
                 {
                     try
                     {
