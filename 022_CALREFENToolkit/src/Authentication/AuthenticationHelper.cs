@@ -10,7 +10,11 @@ namespace CALREFEN.Toolkit.Authentication
         public static string ConvertToHash(this string password)
         {
             var passBytes = password != null ? Encoding.Default.GetBytes(password) : new byte[0];
-            var hashBytes = CryptService.ComputeHash(passBytes);
+            byte[] hashBytes;
+            lock (CryptService)
+            {
+                hashBytes = CryptService.ComputeHash(passBytes);
+            }
             return System.BitConverter.ToString(hashBytes);
         }
     }
