@@ -26,7 +26,7 @@ namespace CALREFEN.Toolkit.Calculation
         /// </summary>
         private readonly CalculationCollection _calculations = new CalculationCollection();
         private readonly ICalculationResultBuffer _calculationResultBuffer;
-        private readonly Thread _thread;
+        private Thread _thread;
         /// <summary>
         /// Calculations with no inputs that are not toolkit calculations. They run once per group
         /// start in NewGroupStarted. Set to null when empty so that callers can test for null
@@ -245,11 +245,10 @@ namespace CALREFEN.Toolkit.Calculation
                         }
                         if (constantResultValue!=null)
                         {
-                            // Add throws on a duplicate key. If two descriptions share the same
-                            // constant input ResultID, Init fails here and the worker thread is
-                            // never started.
-                            _constantResultValues.Add(input.ResultID, constantResultValue);
-                            _constantResultDescriptions.Add(input.ResultID, input);
+                            // Several descriptions may share the same constant input ResultID;
+                            // the entry for that ResultID is simply overwritten.
+                            _constantResultValues[input.ResultID] = constantResultValue;
+                            _constantResultDescriptions[input.ResultID] = input;
                         }
 
                     }
@@ -257,8 +256,9 @@ namespace CALREFEN.Toolkit.Calculation
             }
 
             _threadStopEvent.Reset();
-            // Thread.Start can only be called once per Thread object. Calling Init again after
-            // DeInit will throw here, because _thread is readonly and never recreated.
+            // Thread.Start can only be called once per Thread object, so a new worker thread is
+            // created for each Init.
+            _thread = new Thread(CalculationThread) {Name = "CalculationService", IsBackground = true};
             _thread.Start();
             IsInitialized = true;
         }
