@@ -181,7 +181,7 @@ namespace CALREFEN.Toolkit.Calculation
 				// A result is kept only when every aggregated input is enabled and has a
 				// calculating controller assigned.
 				var calculatedResults = productResults.Where(x => 
-					x.AggregateInputs().All(y => y.IsEnabled && y.Data != null && productData.IsCalculationAvailable(x.CalculationIndex))).ToList();
+					x.AggregateInputs().All(y => y.IsEnabled && y.Data != null && productData.IsCalculationAvailable(y.CalculationIndex))).ToList();
 
 				foreach (var calculatedResult in calculatedResults)
 				{
