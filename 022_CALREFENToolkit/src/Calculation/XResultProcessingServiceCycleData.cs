@@ -216,6 +216,9 @@ namespace CALREFEN.Toolkit.Calculation
 				}
 
 				RootResults.Where(x => ResultData[x].Result == null).ForEach(HandleObsoleteResult);
+				// Later cycles' imported results that waited on this cycle are published now, as it
+				// never will.
+				PublishPendingEvaluatedResults();
 				FireCycleCalculated();
 				Aborted = true;
 				Logger.Information("RPS", $"Aborted cycle {CycleIdentifier}");
@@ -366,7 +369,15 @@ namespace CALREFEN.Toolkit.Calculation
 				}
 				else
 				{
-					PublishPendingEvaluatedResults();
+					var previousCycle = ProcessControllerData.GetPreviousCycle(this);
+					while(previousCycle != null && previousCycle.ImportedResultsPublished)
+					{
+						previousCycle = ProcessControllerData.GetPreviousCycle(previousCycle);
+					}
+					if(previousCycle == null)
+					{
+						PublishPendingEvaluatedResults();
+					}
 				}
 
 				foreach(var calculation in PendingCalculations.Values.ToList().Where(x => (x.RequiredHistoricInputs.Any() || x.RequiredDatabaseImportInputs.Any())
@@ -658,7 +669,10 @@ namespace CALREFEN.Toolkit.Calculation
 			{
 				if(!nextCyle.ImportedResultsPublished)
 				{
-					PublishEvaluatedResults(nextCyle.ImportedResults);
+					if(nextCyle.ImportedResults != null && nextCyle.ImportedResults.Any())
+					{
+						PublishEvaluatedResults(nextCyle.ImportedResults);
+					}
 					nextCyle.ImportedResultsPublished = true;
 				}
 				nextCyle = ProcessControllerData.GetNextCycle(nextCyle);
