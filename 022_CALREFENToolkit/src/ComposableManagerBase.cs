@@ -441,6 +441,7 @@ namespace CALREFEN.Toolkit
             catch(Exception ex)
             {
                 Logger.Error(ex);
+                throw;
             }
             finally
             {
