@@ -189,8 +189,9 @@ namespace CALREFEN.Toolkit.Configuration
 
         public void ResetLampHours(string processControllerName, string measurementUnitName, Guid lampId)
         {
-            // Resetting lamp hours leaves the cached equipment parameter untouched.
+            // Resetting lamp hours changes the equipment parameters, so the cache is cleared.
             _configurationProvider.ResetLampHours(processControllerName, measurementUnitName, lampId);
+            _cachedSystemEquipmentParameter = null;
         }
 
         #endregion IEquipmentParameterProvider implementation
