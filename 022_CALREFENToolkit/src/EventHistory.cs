@@ -296,8 +296,10 @@ namespace CALREFEN.Toolkit
 
             // Only events that need acknowledge and are still unacknowledged count toward a
             // signal; plain events never set an output.
-            var has = logLevels.ToDictionary(x => x, level => 
-                _systemEventCollection.Any(x => x.Type == level && x.NeedsAcknowledge && !x.IsAcknowledged));
+            Dictionary<LogLevel, bool> has;
+            lock (_systemEventCollection)
+                has = logLevels.ToDictionary(x => x, level =>
+                    _systemEventCollection.Any(x => x.Type == level && x.NeedsAcknowledge && !x.IsAcknowledged));
                 
             // Outputs of levels without pending events are switched off first, so a level that was
             // acknowledged clears its bit before the pending levels set theirs in the same write.
