@@ -188,14 +188,16 @@ namespace CALREFEN.Toolkit
 
                 // Returns on response, cancellation or timeout; in the last two cases Item2 is
                 // still null, so the caller gets null.
-                WaitHandle.WaitAny(new[] {PendingRequests[inputRequest].Item1, cancellationToken.WaitHandle}, timeSpan);
+                AutoResetEvent waitHandle;
+                lock (PendingRequests) waitHandle = PendingRequests[inputRequest].Item1;
+                WaitHandle.WaitAny(new[] {waitHandle, cancellationToken.WaitHandle}, timeSpan);
 
                 if (inputRequestAsPropertyChanged != null)
                 {
                     inputRequestAsPropertyChanged.PropertyChanged -= OnRequestPropertyChanged;
                 }
 
-                return PendingRequests[inputRequest].Item2;
+                lock (PendingRequests) return PendingRequests[inputRequest].Item2;
             }
             finally
             {
