@@ -170,7 +170,7 @@ namespace CALREFEN.Toolkit.Model
                 return true;
             };
 
-            if (clipLineTest(-ab.X, a.X - rect.MinX()) && clipLineTest(ab.X, rect.MaxX() - a.X) && clipLineTest(-ab.Y, a.Y - rect.MinY()) && clipLineTest(ab.Y, rect.MaxY() - a.Y))
+            if (clipLineTest(-ab.X, a.X - rect.MinX()) && clipLineTest(ab.X, rect.MaxX() - a.X) && clipLineTest(-ab.Y, a.Y - rect.MinY()) && clipLineTest(ab.Y, rect.MaxY() - a.Y) && tMin <= tMax)
             {
                 b.X = a.X + tMax * ab.X;
                 b.Y = a.Y + tMax * ab.Y;
