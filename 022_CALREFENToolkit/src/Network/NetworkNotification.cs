@@ -11,6 +11,7 @@ namespace CALREFEN.Toolkit.Network
     /// </summary>
     public static class NetworkNotification
     {
+        private static readonly object _syncRoot = new object();
         private static int _usageCount;
         private static Dictionary<string, bool> _networkStates;
         private static event EventHandler _newNetworkAvailableHandler;
@@ -25,29 +26,35 @@ namespace CALREFEN.Toolkit.Network
 
         private static void RemoveEventHandler(EventHandler value)
         {
-            _newNetworkAvailableHandler -= value;
-            if (--_usageCount != 0)
+            lock (_syncRoot)
             {
-                return;
-            }
+                _newNetworkAvailableHandler -= value;
+                if (--_usageCount != 0)
+                {
+                    return;
+                }
 
-            NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailablilityChanged;
-            NetworkChange.NetworkAddressChanged -= OnNetworkAddressChanged;
-            _networkStates.Clear();
-            _networkStates = null;
+                NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailablilityChanged;
+                NetworkChange.NetworkAddressChanged -= OnNetworkAddressChanged;
+                _networkStates.Clear();
+                _networkStates = null;
+            }
         }
 
         private static void AddEventHandler(EventHandler value)
         {
-            _newNetworkAvailableHandler += value;
-            if (_usageCount++ != 0)
+            lock (_syncRoot)
             {
-                return;
-            }
+                _newNetworkAvailableHandler += value;
+                if (_usageCount++ != 0)
+                {
+                    return;
+                }
 
-            _networkStates = new Dictionary<string, bool>();
-            NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailablilityChanged;
-            NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
+                _networkStates = new Dictionary<string, bool>();
+                NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailablilityChanged;
+                NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
+            }
         }
 
         private static void OnNetworkAddressChanged(object sender, EventArgs e)
@@ -63,22 +70,30 @@ namespace CALREFEN.Toolkit.Network
         private static void UpdateNetworkStates()
         {
             var changed = false;
-            foreach (var networkInterface in NetworkInterface.GetAllNetworkInterfaces())
+            lock (_syncRoot)
             {
-                if (!_networkStates.ContainsKey(networkInterface.Id))
+                if (_networkStates == null)
                 {
-                    _networkStates.Add(networkInterface.Id, false);
+                    return;
                 }
 
-                if (_networkStates.TryGetValue(networkInterface.Id, out var old) &&
-                    networkInterface.OperationalStatus == OperationalStatus.Up && old == false)
+                foreach (var networkInterface in NetworkInterface.GetAllNetworkInterfaces())
                 {
-                    _networkStates[networkInterface.Id] = true;
-                    changed = true;
-                }
-                else
-                {
-                    _networkStates[networkInterface.Id] = networkInterface.OperationalStatus == OperationalStatus.Up;
+                    if (!_networkStates.ContainsKey(networkInterface.Id))
+                    {
+                        _networkStates.Add(networkInterface.Id, false);
+                    }
+
+                    if (_networkStates.TryGetValue(networkInterface.Id, out var old) &&
+                        networkInterface.OperationalStatus == OperationalStatus.Up && old == false)
+                    {
+                        _networkStates[networkInterface.Id] = true;
+                        changed = true;
+                    }
+                    else
+                    {
+                        _networkStates[networkInterface.Id] = networkInterface.OperationalStatus == OperationalStatus.Up;
+                    }
                 }
             }
 
