@@ -69,9 +69,15 @@ namespace CALREFEN.Toolkit.Network
                     return;
                 }
 
-                var context = _listener.EndGetContext(result);
-
-                _listener.BeginGetContext(OnRequest, null);
+                HttpListenerContext context;
+                try
+                {
+                    context = _listener.EndGetContext(result);
+                }
+                finally
+                {
+                    _listener.BeginGetContext(OnRequest, null);
+                }
 
                 var request = context.Request;
                 response = context.Response;
@@ -87,7 +93,8 @@ namespace CALREFEN.Toolkit.Network
                         true);
                 }
 
-                if (!filePath.StartsWith(Path.GetFullPath(_directory)))
+                var rootPath = Path.GetFullPath(_directory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                if (filePath != rootPath && !filePath.StartsWith(rootPath + Path.DirectorySeparatorChar))
                 {
                     response.StatusCode = (int)HttpStatusCode.Forbidden;
                     return;
