@@ -296,7 +296,7 @@ namespace CALREFEN.Toolkit.Process.Referencing
                     GetType().Name,
                     new LocalizableText("TITLE_REFERENCE_BLACK_MANUAL"),
                     GetReflectionReferenceRequest(measurementUnits, false),
-                    InputRequestScope.Local), UserInteractionTimeout, CancellationToken.None);
+                    InputRequestScope.Local), UserInteractionTimeout, cancellationToken);
             if(inputResponse == null)
                 throw new ApplicationException(StringExtensions.ToLocalizableText("REFERENCE_CANCELED_USERINPUT_TIMEOUT"));
             if(inputResponse.IsCancelled)
