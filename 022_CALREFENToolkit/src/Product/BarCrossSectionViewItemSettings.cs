@@ -186,6 +186,7 @@ namespace CALREFEN.Toolkit.Product {
 				Title = Title?.Clone(),
 				Chaining = Chaining,
 				ValueKind = ValueKind,
+				Filter = Filter?.Clone(),
 				ResultMappingMode = ResultMappingMode,
 				XAxis = XAxis,
 				FlipX = FlipX,
