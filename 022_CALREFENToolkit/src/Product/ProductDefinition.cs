@@ -335,14 +335,14 @@ namespace CALREFEN.Toolkit.Product
 			}
 
 			var index = 0;
-			foreach (var p in product.Current.ProductParts.OfType<ProductCalculationSetting>().SelectMany(x => x.CalculationDescriptions))
+			foreach (var p in product.History.SelectMany(x => x.ProductParts).OfType<ProductCalculationSetting>().SelectMany(x => x.CalculationDescriptions))
 			{
 				if (p.Options?.FirstOrDefault(x => x.Name == "ModelFile")?.Value is NamedByteDataCollection collection)
 				{
 					foreach (var data in collection)
 					{
 						// Buffers are reassigned in the same traversal order as Save, which covers
-						// only the current product's calculation settings.
+						// the calculation settings of every product in the history.
 						data.Data = modelFileBuffers[index++];
 					}
 				}
@@ -594,7 +594,7 @@ namespace CALREFEN.Toolkit.Product
 			var encryptionInfo = product.Description.EncryptionInfo;
 
 			var modelFileBuffers = new List<byte[]>();
-			var modelFiles = product.Current.ProductParts.OfType<ProductCalculationSetting>()
+			var modelFiles = product.History.SelectMany(x => x.ProductParts).OfType<ProductCalculationSetting>()
 				.SelectMany(x => x.CalculationDescriptions).Where(x => x.Options?.FirstOrDefault(y => y.Name == "ModelFile")?.Value is NamedByteDataCollection).ToList();
 			foreach (var p in modelFiles)
 			{
