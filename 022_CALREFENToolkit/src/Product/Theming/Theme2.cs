@@ -192,9 +192,12 @@ namespace CALREFEN.Toolkit.Product.Theming
 		public void LoadFromDictionary(Uri location)
 		{
 			var dictionary = Framework.Singleton<ITheme2Persistor>().LoadResourceDictionary(location);
-			// Only the dictionary is cleared; the entry list and the overriders keep their old
-			// contents.
+			// The dictionary, the entry list and the overriders are all cleared before reloading.
 			_entries.Clear();
+			_entriesList.Clear();
+			foreach (var overrider in _overriders.Values)
+				RemoveChild(overrider);
+			_overriders.Clear();
 			foreach (var keyValuePair in dictionary)
 				AddEntry(new ThemeEntry(keyValuePair.Key.ToString(), keyValuePair.Value));
 			Location = location.ToString();
@@ -243,13 +246,18 @@ namespace CALREFEN.Toolkit.Product.Theming
 				XmlResolver = null
 			})
 				themeFileData = (ThemeFileData) serializer.Deserialize(xmlTextReader);
-			Theme3Base themeBase;
+			Theme3Base themeBase = null;
 			// When BasedOn is not among the known themes the parent becomes null. A missing
-			// BasedOn is a null key, which makes TryGetValue throw.
-			knownThemes.TryGetValue(themeFileData.BasedOn, out themeBase);
+			// BasedOn also leaves the parent null.
+			if (themeFileData.BasedOn != null)
+				knownThemes.TryGetValue(themeFileData.BasedOn, out themeBase);
 			Parent = themeBase;
 			var dictionary = Framework.Singleton<ITheme2Persistor>().LoadResourceDictionary(themeFileData.LocalValuesDictionary);
 			_entries.Clear();
+			_entriesList.Clear();
+			foreach (var overrider in _overriders.Values)
+				RemoveChild(overrider);
+			_overriders.Clear();
 			foreach (var keyValuePair in dictionary)
 				AddEntry(new ThemeEntry(keyValuePair.Key.ToString(), keyValuePair.Value));
 		}
