@@ -125,7 +125,7 @@ namespace CALREFEN.Toolkit.Product
 		}
 
 		/// <summary>
-		/// The array hashes come from GetHashCode on the arrays themselves, and only non-null
+		/// The array hashes come from the array contents, and only non-null
 		/// arrays are mixed in.
 		/// </summary>
 		public override int GetHashCode()
@@ -134,10 +134,10 @@ namespace CALREFEN.Toolkit.Product
 			{
 				var hashCode = (int)this.TrendFilterMode;
 				if (this.PointIndices != null)
-					hashCode = (hashCode * 397) ^ this.PointIndices.GetHashCode();
+					hashCode = (hashCode * 397) ^ this.PointIndices.Aggregate(17, (h, i) => unchecked(h * 31 + i));
 
 				if (this.PointTags != null)
-					hashCode = (hashCode * 397) ^ this.PointTags.GetHashCode();
+					hashCode = (hashCode * 397) ^ this.PointTags.Aggregate(17, (h, s) => unchecked(h * 31 + (s?.GetHashCode() ?? 0)));
 
 				return hashCode;
 			}
