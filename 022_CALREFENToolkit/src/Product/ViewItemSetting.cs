@@ -269,7 +269,7 @@ namespace CALREFEN.Toolkit.Product
         }
 
         /// <summary>
-        /// Title is not copied, so the clone gets the default title; nested results and settings
+        /// Title is copied as is; nested results and settings
         /// are cloned, while Id is kept.
         /// </summary>
         public ViewItemSetting Clone()
@@ -286,6 +286,7 @@ namespace CALREFEN.Toolkit.Product
                        RowSpan = this.RowSpan,
                        ResultType = this.ResultType,
                        ShowTrend = this.ShowTrend,
+                       Title = this.Title,
                        Settings = this.Settings?.Clone(),
                    };
         }
