@@ -461,7 +461,7 @@ namespace CALREFEN.Toolkit
         }
 
         /// <summary>
-        /// Performs an internal reference measurement.
+        /// Performs an external blank or black reference on multiple measurement units.
         /// </summary>
         /// <param name="processControllerName">Process controller name.</param>
         /// <param name="measurementUnits">Measurement unit names. showing lamp specific feedback. Lamp Id's should be formated like this ("MU1Name", "MU2Name").</param>
@@ -470,7 +470,7 @@ namespace CALREFEN.Toolkit
         {
             lock (ReferenceControlProviderSync)
             {
-                BlankOrBlackReferenceMultiple(processControllerName, measurementUnits);
+                ReferenceForConditionMultiple(ReferenceConditionType.ExternalBlankOrBlack, processControllerName, measurementUnits, ReferencingServiceExecutionContextFlags.IsUserAction);
             }
         }
 
