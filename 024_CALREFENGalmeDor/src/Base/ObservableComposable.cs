@@ -354,8 +354,8 @@ namespace CALREFEN.GalmeDor.Base
         #endregion Typed Composable Properties
 
         /// <summary>
-        /// Removes the map entry only once its wrapper has been collected; a live wrapper keeps its
-        /// entry.
+        /// Removes the map entry when it refers to this wrapper or to a collected one; another live
+        /// wrapper keeps its entry.
         /// </summary>
         public void Dispose()
         {
@@ -364,7 +364,7 @@ namespace CALREFEN.GalmeDor.Base
                 WeakReference wr;
                 if (ComposableToObservableComposable.TryGetValue(Composable, out wr))
                 {
-                    if (wr.Target == null)
+                    if (wr.Target == null || ReferenceEquals(wr.Target, this))
                         ComposableToObservableComposable.Remove(Composable);
                 }
             }
