@@ -59,13 +59,13 @@ namespace CALREFEN.GalmeDor.Base
 				MeasurementUnitFullCollection.Insert(i, ObservableComposable.GetOrCreate(items[i]));
 			}
 			// After the insert pass both lists hold the same items, so every index here is in
-			// range. Example: mirror [B, A] with items [A, B]: at i = 0, B is moved to index 1,
+			// range. Example: mirror [B, A] with items [A, B]: at i = 0, A is moved to index 0,
 			// giving [A, B].
 			for (int i = 0; i < items.Count; i++)
 			{
 				if (ReferenceEquals(MeasurementUnitFullCollection[i].Composable, items[i]) == false)
 				{
-					MeasurementUnitFullCollection.Move(i, items.IndexOf(MeasurementUnitFullCollection[i].Composable));
+					MeasurementUnitFullCollection.Move(MeasurementUnitFullCollection.Select(c => c.Composable).ToList().IndexOf(items[i]), i);
 				}
 			}
 
@@ -90,7 +90,7 @@ namespace CALREFEN.GalmeDor.Base
 				{
 					if (ReferenceEquals(DigitalInputChannelFullCollection[i].Composable, items2[i]) == false)
 					{
-						DigitalInputChannelFullCollection.Move(i, items2.IndexOf(DigitalInputChannelFullCollection[i].Composable));
+						DigitalInputChannelFullCollection.Move(DigitalInputChannelFullCollection.Select(c => c.Composable).ToList().IndexOf(items2[i]), i);
 					}
 				}
 			}
@@ -115,7 +115,7 @@ namespace CALREFEN.GalmeDor.Base
 				{
 					if (ReferenceEquals(DigitalOutputChannelFullCollection[i].Composable, items2[i]) == false)
 					{
-						DigitalOutputChannelFullCollection.Move(i, items2.IndexOf(DigitalOutputChannelFullCollection[i].Composable));
+						DigitalOutputChannelFullCollection.Move(DigitalOutputChannelFullCollection.Select(c => c.Composable).ToList().IndexOf(items2[i]), i);
 					}
 				}
 			}
@@ -137,7 +137,7 @@ namespace CALREFEN.GalmeDor.Base
 				{
 					if (ReferenceEquals(DigitalChannelFullCollection[i], items2[i]) == false)
 					{
-						DigitalChannelFullCollection.Move(i, items2.IndexOf(DigitalChannelFullCollection[i]));
+						DigitalChannelFullCollection.Move(DigitalChannelFullCollection.IndexOf(items2[i]), i);
 					}
 				}
 			}
@@ -162,7 +162,7 @@ namespace CALREFEN.GalmeDor.Base
 				{
 					if (ReferenceEquals(NumericalInputChannelFullCollection[i].Composable, items2[i]) == false)
 					{
-						NumericalInputChannelFullCollection.Move(i, items2.IndexOf(NumericalInputChannelFullCollection[i].Composable));
+						NumericalInputChannelFullCollection.Move(NumericalInputChannelFullCollection.Select(c => c.Composable).ToList().IndexOf(items2[i]), i);
 					}
 				}
 			}
@@ -187,7 +187,7 @@ namespace CALREFEN.GalmeDor.Base
 				{
 					if (ReferenceEquals(NumericalOutputChannelFullCollection[i].Composable, items2[i]) == false)
 					{
-						NumericalOutputChannelFullCollection.Move(i, items2.IndexOf(NumericalOutputChannelFullCollection[i].Composable));
+						NumericalOutputChannelFullCollection.Move(NumericalOutputChannelFullCollection.Select(c => c.Composable).ToList().IndexOf(items2[i]), i);
 					}
 				}
 			}
@@ -208,7 +208,7 @@ namespace CALREFEN.GalmeDor.Base
 				{
 					if (ReferenceEquals(NumericalChannelFullCollection[i], items2[i]) == false)
 					{
-						NumericalChannelFullCollection.Move(i, items2.IndexOf(NumericalChannelFullCollection[i]));
+						NumericalChannelFullCollection.Move(NumericalChannelFullCollection.IndexOf(items2[i]), i);
 					}
 				}
 			}
@@ -233,7 +233,7 @@ namespace CALREFEN.GalmeDor.Base
 				{
 					if (ReferenceEquals(SystemStatusChannelFullCollection[i].Composable, items2[i]) == false)
 					{
-						SystemStatusChannelFullCollection.Move(i, items2.IndexOf(SystemStatusChannelFullCollection[i].Composable));
+						SystemStatusChannelFullCollection.Move(SystemStatusChannelFullCollection.Select(c => c.Composable).ToList().IndexOf(items2[i]), i);
 					}
 				}
 			}
