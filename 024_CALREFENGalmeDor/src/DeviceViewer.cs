@@ -108,7 +108,8 @@ namespace CALREFEN.GalmeDor
                 {
                     // An existing application is reused on its own dispatcher thread; resources
                     // are reset so this dialog gets only the shared dictionaries.
-                    _wpfApp.Dispatcher.BeginInvoke((Action) delegate
+                    bool onDispatcherThread = _wpfApp.Dispatcher.CheckAccess();
+                    Action showMain = delegate
                     {
                         _wpfApp.Resources.MergedDictionaries.Clear();
                         foreach (ResourceDictionary sharedDictionary in SharedResourceManager.SharedDictionaries)
@@ -120,8 +121,23 @@ namespace CALREFEN.GalmeDor
 
                         CreateMainWindow(applicationManager, configurationInfo, ownerNonWpfWindowHandle);
 
-                        _main.Show();
-                    });
+                        if (onDispatcherThread)
+                        {
+                            _main.ShowDialog();
+                        }
+                        else
+                        {
+                            _main.Show();
+                        }
+                    };
+                    if (onDispatcherThread)
+                    {
+                        showMain();
+                    }
+                    else
+                    {
+                        _wpfApp.Dispatcher.BeginInvoke(showMain);
+                    }
                 }
 
                 DialogSync.WaitOne();
