@@ -139,6 +139,10 @@ namespace CALREFEN.GalmeDor
 
         protected override void OnPreviewDrop(DragEventArgs e)
         {
+            if (!e.Data.GetDataPresent(DataFormats.FileDrop))
+            {
+                return;
+            }
             var files = (string[])e.Data.GetData(DataFormats.FileDrop);
             var viewModel = (MainViewModel)DataContext;
             try
