@@ -109,7 +109,8 @@ namespace CALREFEN.GalmeDor.ViewModels
         void CategoriesSelectedItemChanged(object sender, EventArgs e)
         {
             // A null selection clears the device list instead of throwing on the lookup.
-            Devices = (Categories.SelectedItem != null) ? _categoryToDevices[Categories.SelectedItem].OrderBy(x => x.Header).ToArray() : null;
+            AddDevicePopupDeviceListItemViewModel[] categoryDevices;
+            Devices = (Categories.SelectedItem != null && _categoryToDevices.TryGetValue(Categories.SelectedItem, out categoryDevices)) ? categoryDevices.OrderBy(x => x.Header).ToArray() : null;
         }
 
         public bool ReceiveWeakEvent(Type managerType, object sender, EventArgs e)
