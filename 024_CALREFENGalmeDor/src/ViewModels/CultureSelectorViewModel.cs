@@ -61,7 +61,7 @@ namespace CALREFEN.GalmeDor.ViewModels
             }
             else
             {
-                CurrentCulture = CultureInfo.CreateSpecificCulture(Settings.Default.Culture);
+                CurrentCulture = CultureInfo.CreateSpecificCulture(Settings.Default.Culture ?? "en-US");
             }
             SelectCommand = new RelayCommand(Select);
             CultureUpdateHelper.RegisterBabelRefreshHotkey();
