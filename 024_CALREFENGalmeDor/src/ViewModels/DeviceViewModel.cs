@@ -32,7 +32,7 @@ namespace CALREFEN.GalmeDor.ViewModels
             _propertyProvider = ObservableComposable.ConfigurationPropertiesProvider;
             if (_propertyProvider != null)
             {
-                _propertyProvider.PropertyChanged += OnPropertyProviderPropertyChanged;
+                PropertyChangedEventManager.AddListener(_propertyProvider, this, string.Empty);
             }
 
             NameValidation = new StringValidator(true);
@@ -189,14 +189,18 @@ namespace CALREFEN.GalmeDor.ViewModels
                 // never handled twice.
                 if (_propertyProvider != null)
                 {
-                    _propertyProvider.PropertyChanged -= OnPropertyProviderPropertyChanged;
+                    PropertyChangedEventManager.RemoveListener(_propertyProvider, this, string.Empty);
                 }
 
                 _propertyProvider = ObservableComposable.ConfigurationPropertiesProvider;
                 if (_propertyProvider != null)
                 {
-                    _propertyProvider.PropertyChanged += OnPropertyProviderPropertyChanged;
+                    PropertyChangedEventManager.AddListener(_propertyProvider, this, string.Empty);
                 }
+            }
+            else if (sender != null && sender == _propertyProvider)
+            {
+                OnPropertyProviderPropertyChanged(sender, propertyChangedArgs);
             }
             return true;
         }
