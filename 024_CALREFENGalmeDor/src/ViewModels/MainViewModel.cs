@@ -1343,6 +1343,8 @@ namespace CALREFEN.GalmeDor.ViewModels
                             // Not sure yet why this happens, seems to be some kind of timing issue,
                             // so just hack around this by retrying a few times...
                             // Firmware upload restarts device, and it can take a second or two
+                            if (!retry)
+                                throw;
                         }
                     } while (retry);
                 }
@@ -1822,9 +1824,6 @@ namespace CALREFEN.GalmeDor.ViewModels
                                                                 be?.UpdateSource();
                                                             });
 
-            IsModified = false;
-            IsReadOnlyMode = false;
-
             if (LastConfigurationType == ConfigurationType.Application)
             {
 
@@ -1856,6 +1855,9 @@ namespace CALREFEN.GalmeDor.ViewModels
                     ConfigurationInfo.HasChanges = true;
                 }
             }
+
+            IsModified = false;
+            IsReadOnlyMode = false;
         }
 
         public void SaveConfiguration(ApplicationInfo applicationInfo)
@@ -2551,7 +2553,10 @@ namespace CALREFEN.GalmeDor.ViewModels
                 {
                     var findFilterConfigurationPath = String.IsNullOrEmpty(startupConfigPath) ? this.LastConfigurationPath : startupConfigPath;
                     var appInfo = GetApplicationInfos().FirstOrDefault(x => x.Information == findFilterConfigurationPath);
-                    OpenConfiguration(appInfo);
+                    if (appInfo != null)
+                        OpenConfiguration(appInfo);
+                    else
+                        OpenCommonConfigurationCommand.Execute(null);
                 }
                 else if (!String.IsNullOrEmpty(lastFileToLoad))
                 {
