@@ -176,6 +176,10 @@ namespace CALREFEN.GalmeDor.ViewModels
                     var exts = ff[i + 1].Split(';');
                     var exts2 = string.Join("; ", exts.Select(ae => "*." + ae));
 
+                    if (sb.Length > 0)
+                    {
+                        sb.Append("|");
+                    }
                     sb.AppendFormat("{0} ({1})", ff[i], exts2);
                     sb.Append("|");
                     sb.Append(exts2);
