@@ -266,9 +266,8 @@ namespace CALREFEN.GalmeDor.ViewModels
 
             public PropertyDescriptorCollection GetProperties(Attribute[] attributes)
             {
-                // The filtered overload goes through TypeDescriptor rather than returning
-                // _properties directly, so attribute filtering applies.
-                return TypeDescriptor.GetProperties(this, attributes, true);
+                // The filtered overload returns the same behaviour rows as the unfiltered one.
+                return _properties;
             }
 
             public object GetPropertyOwner(PropertyDescriptor pd)
