@@ -99,6 +99,10 @@ namespace CALREFEN.GalmeDor.ViewModels
             {
                 for (var i = 0; i < ff.Length; i += 2)
                 {
+                    if (sb.Length > 0)
+                    {
+                        sb.Append("|");
+                    }
 
                     var exts = ff[i + 1].Split(';');
                     var exts2 = string.Join("; ", exts.Select(ae => "*." + ae));
