@@ -232,9 +232,8 @@ public partial class PropertyGridOperationBehaviorMappingEditorViewModel : Prope
 
         public PropertyDescriptorCollection GetProperties(Attribute[] attributes)
         {
-            // The filtered overload goes through the type descriptor and does not necessarily
-            // return the same list as the parameterless one.
-            return TypeDescriptor.GetProperties(this, attributes, true);
+            // The filtered overload returns the same list as the parameterless one.
+            return _properties;
         }
 
         public object GetPropertyOwner(PropertyDescriptor pd)
