@@ -468,6 +468,8 @@ namespace CALREFEN.GalmeDor.ViewModels
                     }
                 }
 
+                maskedConfigurationBase.Invert = Invert;
+
                 // The value is set to null first so that the descriptor sees a change even when
                 // the same, edited instance is assigned back.
                 Descriptor.Value = null;
