@@ -278,6 +278,8 @@ namespace CALREFEN.GalmeDor.ViewModels
 
 		private readonly System.Threading.Timer _availabilityTimer;
 
+		private bool _availabilityActive;
+
 		#endregion
 
 		private ComposableUtilities _utilities;
@@ -447,7 +449,8 @@ namespace CALREFEN.GalmeDor.ViewModels
 				finally
 				{
 					// Restart the timer
-					this._availabilityTimer.Change(5000, -1);
+					if (this._availabilityActive)
+						this._availabilityTimer.Change(5000, -1);
 				}
 			}
 		}
@@ -537,6 +540,7 @@ namespace CALREFEN.GalmeDor.ViewModels
 			{
 				// One-shot period (-1): the callback re-arms itself, giving 5 s between the end of
 				// one pass and the start of the next.
+				_availabilityActive = true;
 				_availabilityTimer.Change(5000, -1);
 			}
 		}
@@ -545,8 +549,9 @@ namespace CALREFEN.GalmeDor.ViewModels
 		{
 			lock (_availabilityTimer)
 			{
-				// Both values -1 stop the timer. A pass already running still finishes, and its
-				// finally block calls Change(5000, -1), which restarts the timer.
+				// Both values -1 stop the timer. A pass already running still finishes, but its
+				// finally block no longer restarts the timer.
+				_availabilityActive = false;
 				_availabilityTimer.Change(-1, -1);
 			}
 		}
