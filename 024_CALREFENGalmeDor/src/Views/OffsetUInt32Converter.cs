@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Windows;
 using System.Windows.Data;
 
 namespace CALREFEN.GalmeDor.Views
@@ -31,9 +32,17 @@ namespace CALREFEN.GalmeDor.Views
                 return null;
             }
             uint parsedValue;
-            // When parsing fails, parsedValue is 0 and 0 - Offset is returned.
-            uint.TryParse(stringValue, NumberStyles.Any, culture, out parsedValue);
-            return (uint)(parsedValue - this.Offset);
+            // When parsing fails, the input is rejected.
+            if (!uint.TryParse(stringValue, NumberStyles.Any, culture, out parsedValue))
+            {
+                return DependencyProperty.UnsetValue;
+            }
+            long difference = (long)parsedValue - this.Offset;
+            if (difference < 0)
+            {
+                return DependencyProperty.UnsetValue;
+            }
+            return (uint)difference;
         }
     }
 }
