@@ -77,7 +77,7 @@ namespace CALREFEN.GalmeDor.Views
 			}
 
 			// check if it should be ignored or not.
-			if (IgnoredProperties != null && IgnoredProperties.Contains(descriptor.Name))
+			if (IgnoredProperties != null && IgnoredProperties.Split(',').Select(x => x.Trim()).Contains(descriptor.Name))
 			{
 				e.Cancel = true;
 				return;
