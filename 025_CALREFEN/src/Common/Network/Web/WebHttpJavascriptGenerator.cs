@@ -237,6 +237,7 @@ namespace CALREFEN.Common.Network.Web
                         // Add the publically visible
                         // method to the interface.
 
+                        var namesLength = names.Length;
                         names.Append(string.Format(names.Length == 0 ? "{0}: {0}" : ", {0}: {0}", functionName));
 
                         // Generate an empty method for ignored operations.
@@ -267,8 +268,9 @@ namespace CALREFEN.Common.Network.Web
                             case HTTPMethod.POST:
                                 methods.Append(GenerateMethod(PostTemplate, uriBase, invoke.UriTemplate, functionName));
                                 break;
-                            // Other verbs add no function body.
+                            // Other verbs add no function body, so their name is not exported.
                             default:
+                                names.Length = namesLength;
                                 continue;
                         }
                     }
