@@ -41,7 +41,12 @@ namespace CALREFEN.Common.Utility
 			// SetSystemTime expects UTC. ToUniversalTime treats a value with Unspecified Kind as
 			// local time.
 			var converterD = new SystemTime(time.ToUniversalTime());
-			SetSystemTimeInternal(ref converterD);
+			if (SetSystemTimeInternal(ref converterD) == 0)
+			{
+				var lasterror = Marshal.GetLastWin32Error();
+				throw new ExternalException(
+					string.Format("Error {0:X8} occured when calling '{1}'!", lasterror, SetSystemTimeEntryPoint), lasterror);
+			}
 		}
 
 		/// <summary>
