@@ -140,9 +140,9 @@ namespace CALREFEN.Driver.Beckhoff.Ads
 
 				try
 				{
-					// A single Receive call; the reply is assumed to arrive whole in one read of
-					// at most MaxAdsFrameLength bytes.
-					numBytes = _socket.Receive(_responseFrame);
+					// The reply is read until the whole frame given by its AMS/TCP header length
+					// has arrived, at most MaxAdsFrameLength bytes.
+					numBytes = ReceiveFrame();
 				}
 				catch (SocketException)
 				{
@@ -150,11 +150,37 @@ namespace CALREFEN.Driver.Beckhoff.Ads
 					//and receive again
 					Close();
 					Open();
-					numBytes = _socket.Receive(_responseFrame);
+					numBytes = ReceiveFrame();
 				}
 
 				return AdsProtocolBase.CreateFromFrame(_responseFrame, numBytes);
 			}
+		}
+
+		private int ReceiveFrame()
+		{
+			// AMS/TCP header: 2 reserved bytes, then a 4-byte little endian length of the rest.
+			var received = 0;
+			var expected = 6;
+
+			while (received < expected)
+			{
+				var n = _socket.Receive(_responseFrame, received, expected - received, SocketFlags.None);
+
+				if (n == 0)
+				{
+					throw new SocketException((int)SocketError.ConnectionReset);
+				}
+
+				received += n;
+
+				if (received == 6 && expected == 6)
+				{
+					expected = 6 + (int)BitConverter.ToUInt32(_responseFrame, 2);
+				}
+			}
+
+			return received;
 		}
 
 		public void AdsWrite(AdsIdxGroup indexGroup, uint indexOffset, byte[] data)
@@ -168,6 +194,7 @@ namespace CALREFEN.Driver.Beckhoff.Ads
 			{
 				// The shared write frame is filled in under the lock; its fields keep their values
 				// for the next call.
+				_writeProcessDataAdsProtocol.AmsTargetPort = AmsPort.ProcessData;
 				_writeProcessDataAdsProtocol.RequestIndexGroup = indexGroup;
 				_writeProcessDataAdsProtocol.RequestIndexOffset = indexOffset;
 				_writeProcessDataAdsProtocol.RequestData = data;
@@ -203,8 +230,8 @@ namespace CALREFEN.Driver.Beckhoff.Ads
 
 			lock (_socketAccessLock)
 			{
-				// This sets the shared write frame's target port to Register and never sets it
-				// back, so later AdsWrite calls also go to that port.
+				// This sets the shared write frame's target port to Register; AdsWrite sets it
+				// back to ProcessData.
 				_writeProcessDataAdsProtocol.AmsTargetPort = AmsPort.Register;
 				_writeProcessDataAdsProtocol.RequestIndexGroup = AdsIdxGroup.Register;
 				_writeProcessDataAdsProtocol.RequestIndexOffset = (uint)register;
