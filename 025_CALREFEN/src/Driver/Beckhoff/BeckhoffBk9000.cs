@@ -350,7 +350,7 @@ namespace CALREFEN.Driver.Beckhoff
                     throw new ArgumentException("Wrong number of data to write");
 
                 }
-                uint addressIn = addressOffset + clampConfig.InputOffset;
+                uint addressIn = addressOffset + clampConfig.OutputOffset;
                 lock (_adsCommunicationServiceAccessLock)
                 {
                     _adsCommunicationService.AdsWrite(AdsIdxGroup.Write, addressIn, data); // Set controlling byte.
