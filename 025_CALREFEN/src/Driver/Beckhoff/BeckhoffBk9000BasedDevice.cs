@@ -401,6 +401,7 @@ namespace CALREFEN.Driver.Beckhoff
             var bus = new BeckhoffBk9000() { IPAddress = IPAddress };
             bus.ChangeDeviceAddress(newIpAddress);
             IPAddress = newIpAddress;
+            DeviceAddress = newIpAddress;
         }
 
         public override void CreateChildComponents()
