@@ -90,7 +90,7 @@ namespace CALREFEN.Driver.Beckhoff
             byte[] data = BusCouplers[0].ReadProcessData(_buslinkObject);
             if (data != null && data.Length > 0)
             {
-                _bitState = DigitalArgument.ConvertUIntToBoolArray(data[0], Length);
+                _bitState = DigitalArgument.ConvertUIntToBoolArray(data[0], Length).Select(b => Polarity == DigitalInOutPolarity.ActiveHigh ? b : !b).ToArray();
             }
             else
             {
