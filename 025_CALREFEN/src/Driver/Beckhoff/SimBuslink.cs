@@ -223,6 +223,11 @@ namespace CALREFEN.Driver.Beckhoff
 
 		private void PrepareOutputFile()
 		{
+			if (string.IsNullOrEmpty(OutputFolder))
+			{
+				return;
+			}
+
 			if (!Directory.Exists(OutputFolder))
 			{
 				Directory.CreateDirectory(OutputFolder);
