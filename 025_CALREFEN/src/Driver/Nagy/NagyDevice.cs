@@ -110,9 +110,8 @@ namespace CALREFEN.Driver.Nagy
                     throw new ComposableException(UniqueID,
                         string.Format("All found devices do not match configured old IP address {0}".Localize(),
                             DeviceAddress), Name);
-                // Two matching devices with different MACs still pass; the last match found is the
-                // one readdressed.
-                if (fCount > 2)
+                // Two or more matching devices with different MACs are rejected as ambiguous.
+                if (fCount > 1)
                     throw new ComposableException(UniqueID,
                         string.Format("Too much devices with old IP address {0}".Localize(), DeviceAddress), Name);
             }
