@@ -233,7 +233,12 @@ namespace CALREFEN.Driver.Nagy
                 // CR has been read.
                 while (!dump.ToString().EndsWith(echo + "\r"))
                 {
-                    dump.Append((char)_inputStream.Read());
+                    var c = _inputStream.Read();
+                    if (c < 0)
+                    {
+                        throw new DataServiceException(UniqueID, string.Format("Connection closed while waiting for echo '{0}'!", echo), this.Name, null);
+                    }
+                    dump.Append((char)c);
                 }
                 return this;
             }
