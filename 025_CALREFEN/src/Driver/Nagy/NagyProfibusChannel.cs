@@ -228,7 +228,7 @@ namespace CALREFEN.Driver.Nagy
         public override NumericalMeasurementType MeasurementType
         {
             // The reported type is fixed; the setter ignores any value.
-            get { return NumericalMeasurementType.LastValue; }
+            get { return NumericalMeasurementType.Resistance; }
             set { }
         }
     }
