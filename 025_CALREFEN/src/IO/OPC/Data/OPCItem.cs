@@ -55,10 +55,10 @@ namespace CALREFEN.IO.OPC.Data
             IntPtr ptr;
             IntPtr ptrInt;
             int success = _itemInterface.AddItems(1, pposint, out ptr, out ptrInt);
-            // The handle and error code are read from the returned buffers before they are freed;
-            // both buffers are read before the HRESULT is checked.
-            ItemHandle = Marshal.ReadInt32(ptr);
-            int errorCode = Marshal.ReadInt32(ptrInt);
+            // The handle and error code are read from the returned buffers, when present, before
+            // they are freed; the handle is only applied once the HRESULT shows success.
+            int handle = ptr == IntPtr.Zero ? 0 : Marshal.ReadInt32(ptr);
+            int errorCode = ptrInt == IntPtr.Zero ? success : Marshal.ReadInt32(ptrInt);
             Marshal.FreeCoTaskMem(pposint);
             Marshal.FreeCoTaskMem(ptr);
             Marshal.FreeCoTaskMem(ptrInt);
@@ -66,6 +66,7 @@ namespace CALREFEN.IO.OPC.Data
             {
                 throw new COMException($"Adding item {ItemID} to group failed with error code 0x{errorCode:X}.", success);
             }
+            ItemHandle = handle;
             // The initial read from the cache fills Value and TimeStamp before the constructor
             // returns.
             Read();
