@@ -253,17 +253,16 @@ namespace CALREFEN.IO.OPC.Data
                 return VarEnum.VT_ARRAY | VarEnum.VT_DECIMAL;
             }
 
-            // DateTime arrays are requested as VT_FILETIME elements, while a single DateTime uses
-            // VT_DATE. ConvertToSystemType has no VT_FILETIME case, so these array types map back
-            // to void.
+            // DateTime arrays are requested as VT_DATE elements, the same as a single DateTime.
+            // ConvertToSystemType maps this array type back to DateTime[].
             if (type == typeof(DateTime[]))
             {
-                return VarEnum.VT_ARRAY | VarEnum.VT_FILETIME;
+                return VarEnum.VT_ARRAY | VarEnum.VT_DATE;
             }
 
             if (type == typeof(TimeSpan[]))
             {
-                return VarEnum.VT_ARRAY | VarEnum.VT_FILETIME;
+                return VarEnum.VT_ARRAY | VarEnum.VT_DATE;
             }
 
             // Any CLR type without a mapping throws, so OPCItem construction fails before the item
