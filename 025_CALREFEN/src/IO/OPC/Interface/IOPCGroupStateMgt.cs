@@ -6,6 +6,7 @@ namespace CALREFEN.IO.OPC.Interface
     /// <summary>
     /// Declaration order sets the vtable layout and must follow the OPC DA interface exactly.
     /// </summary>
+    [ComImport]
     [ComVisible(true)]
     [Guid("39C13A50-011E-11D0-9675-0020AFD8ADB3")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
