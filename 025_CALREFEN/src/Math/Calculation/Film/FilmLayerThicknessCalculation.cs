@@ -88,6 +88,7 @@ namespace CALREFEN.Math.Calculation.Film
             Options[PropAlpha].IsVisible = true;
 
             var errors = new List<ModelCheckResult>();
+            _refractiveIndexList.Clear();
 
             // The output names are 1-based: layer index 0 gives "Thickness Layer 1" and "FFT
             // Spectrum Layer 1".
@@ -106,8 +107,7 @@ namespace CALREFEN.Math.Calculation.Film
                     ResultType.Algorithm, string.Format(ResultNameFormatString, i + 1), true);
 
                 // Refractive index data is loaded here and read by layer index in the calculation.
-                // The list is never cleared, so repeated refreshes append behind the entries
-                // already there.
+                // The list is cleared at the start of each refresh, so index i matches layer i.
                 var refractiveIndex = new RefractiveIndex();
                 CalrefenFft.ReadRefractiveIndexFile(Layers[i].InputMaterialFile, out var xVal, out var yVal);
 
