@@ -231,6 +231,7 @@ namespace CALREFEN.Themeing
         }
       }
       _entries.Clear();
+      _entriesList.Clear();
       foreach (KeyValuePair<object, object> dictionaryEntry in dictionaryEntries)
       {
         AddEntry(new ThemeEntry(dictionaryEntry.Key.ToString(), dictionaryEntry.Value));
@@ -359,8 +360,11 @@ namespace CALREFEN.Themeing
         themeFileData = (ThemeFileData)deserializer.Deserialize(reader);
       }
 
-      Theme3Base basedOn;
-      knownThemes.TryGetValue(themeFileData.BasedOn, out basedOn);
+      Theme3Base basedOn = null;
+      if (themeFileData.BasedOn != null)
+      {
+        knownThemes.TryGetValue(themeFileData.BasedOn, out basedOn);
+      }
       Parent = basedOn;
       ResourceDictionary dictionary = (ResourceDictionary)System.Windows.Markup.XamlReader.Parse(themeFileData.LocalValuesDictionary);
       LoadFromDictionary(dictionary);
