@@ -222,9 +222,9 @@ namespace CALREFEN.Toolkit
             }
             else
             {
-                // Parallel mode initializes every controller, enabled or not, in no set order.
+                // Parallel mode initializes only enabled controllers, in no set order.
                 // InvokeSystemEvent may then be called from several threads at once.
-                Parallel.ForEach(ProcessControllers, (processController) =>
+                Parallel.ForEach(ProcessControllers.Where(pc => pc.IsEnabled), (processController) =>
                 {
                     try
                     {
