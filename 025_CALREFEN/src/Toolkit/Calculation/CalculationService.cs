@@ -28,7 +28,7 @@ namespace CALREFEN.Toolkit.Calculation
         private readonly ICalculationResultBuffer _calculationResultBuffer;
         private readonly IResultFactory _resultFactory;
         private readonly CalculationDescriptionCollection _calculationDescriptions;
-        private readonly Thread _thread;
+        private Thread _thread;
         private readonly CalculationCollection _calculations = new CalculationCollection();
         /// <summary>
         /// Stays null until Init finds at least one decodable constant input; it is keyed by
@@ -147,7 +147,7 @@ namespace CALREFEN.Toolkit.Calculation
                 _constantCalculations = null;
 
             // The thread is created here but only started in Init. A Thread cannot be started a
-            // second time, so Init after DeInit would throw.
+            // second time, so Init creates a new one after DeInit.
             _thread = new Thread(CalculationThread)
             {
                 Name = "CalculationService",
@@ -204,17 +204,24 @@ namespace CALREFEN.Toolkit.Calculation
 
                         if (value != null)
                         {
-                            // Dictionary.Add throws on a ResultID that is already present. The
-                            // same constant used as an input by two calculations would therefore
-                            // make Init fail.
-                            _constantResultValues.Add(constantResultDescription.ResultID, value);
-                            _constantResultDescriptions.Add(constantResultDescription.ResultID, constantResultDescription);
+                            // The indexer is used so that the same constant used as an input by
+                            // two calculations is stored once instead of making Init fail.
+                            _constantResultValues[constantResultDescription.ResultID] = value;
+                            _constantResultDescriptions[constantResultDescription.ResultID] = constantResultDescription;
                         }
                     }
                 }
             }
 
             _threadStopEvent.Reset();
+            if ((_thread.ThreadState & ThreadState.Unstarted) == 0)
+            {
+                _thread = new Thread(CalculationThread)
+                {
+                    Name = "CalculationService",
+                    IsBackground = true
+                };
+            }
             _thread.Start();
             IsInitialized = true;
         }
