@@ -147,8 +147,8 @@ namespace CALREFEN.Toolkit.Calculation
         }
 
         /// <summary>
-        /// Adding and removing products are serialized, but the lookups used while processing
-        /// results do not take this lock.
+        /// Adding and removing products are serialized, and the lookups used while processing
+        /// results take the same lock.
         /// </summary>
         protected object AddRemoveProductLock = new object();
         protected readonly Dictionary<string, ResultProcessingServiceBag> Services = new Dictionary<string, ResultProcessingServiceBag>();
@@ -307,8 +307,11 @@ namespace CALREFEN.Toolkit.Calculation
             if (string.IsNullOrWhiteSpace(product))
                 return null;
 
-            if(Services.ContainsKey(product))
-                return Services[product].EvaluationService;
+            lock (AddRemoveProductLock)
+            {
+                if(Services.ContainsKey(product))
+                    return Services[product].EvaluationService;
+            }
 
             return null;
         }
@@ -318,7 +321,8 @@ namespace CALREFEN.Toolkit.Calculation
             if (string.IsNullOrWhiteSpace(product))
                 return null;
 
-            return Services.ContainsKey(product) ? Services[product].CalculationService : null;
+            lock (AddRemoveProductLock)
+                return Services.ContainsKey(product) ? Services[product].CalculationService : null;
         }
 
         /// <summary>
@@ -336,8 +340,10 @@ namespace CALREFEN.Toolkit.Calculation
 
             // The controller is found by matching the sending service. An unmatched sender gives a
             // null name, so evaluation accepts everything and no calculation runs.
-            var processControllerName = Services.Where(x => x.Value.CalculationService == service).Select(x => x.Key)
-                .FirstOrDefault();
+            string processControllerName;
+            lock (AddRemoveProductLock)
+                processControllerName = Services.Where(x => x.Value.CalculationService == service).Select(x => x.Key)
+                    .FirstOrDefault();
 
             var finalResults = Evaluate(results, processControllerName);
             Calculate(finalResults.Results, processControllerName);
