@@ -228,6 +228,7 @@ namespace CALREFEN.Toolkit.Calculation
                                 // The step start goes on; the failure is logged and the index
                                 // blocks further attempts.
                                 failedCalculations.Add(directOutput.CalculationIndex);
+                                continue;
                             }
                         }
 
