@@ -191,6 +191,9 @@ namespace CALREFEN.Toolkit.Calculation
           {
             var clientData = calculationServiceData.ClientDataByRunId[runId];
             calculationServiceData.Service.RemoveClient(clientData.ClientId);
+            foreach (var request in clientData.Requests.Values)
+              calculationServiceData.QueuedCost -= calculationServiceData.RequestCost +
+                clientData.ProductData.GetEstimatedCost(request.Calculation.CalculationIndex);
             calculationServiceData.ClientDataByRunId.Remove(runId);
             calculationServiceData.ClientDataByClientId.Remove(clientData.ClientId);
           }
