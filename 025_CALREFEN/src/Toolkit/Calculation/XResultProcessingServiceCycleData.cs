@@ -411,7 +411,8 @@ namespace CALREFEN.Toolkit.Calculation
                 // their dependent calculations obsolete.
                 if (!this.ProcessControllerData.EvaluationService.Evaluate(result))
                 {
-                    this.HandleObsoleteResult(result.Info.ResultID);
+                    // history outputs have no slot in this cycle's result data
+                    if (this.ResultData.ContainsKey(result.Info.ResultID)) this.HandleObsoleteResult(result.Info.ResultID);
                     continue;
                 }
 
