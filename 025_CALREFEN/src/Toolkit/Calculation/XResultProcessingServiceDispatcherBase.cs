@@ -14,6 +14,7 @@ namespace CALREFEN.Toolkit.Calculation
 	{
 		private readonly string _name;
 		private readonly BlockingCollection<IXResultProcessingServiceDispatcherItem> _queue;
+		private readonly Thread _thread;
 		#region Fields
 
 		private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
@@ -27,8 +28,8 @@ namespace CALREFEN.Toolkit.Calculation
 
 			// The worker thread starts inside the constructor, so items may run before a derived
 			// constructor has set its own properties.
-			var thread = new Thread(Process) { Name = "ResultProcessingService " + _name };
-			thread.Start();
+			_thread = new Thread(Process) { Name = "ResultProcessingService " + _name };
+			_thread.Start();
 		}
 
 		public int CurrentItemCount => _queue.Count;
@@ -49,9 +50,12 @@ namespace CALREFEN.Toolkit.Calculation
 		{
 			try
 			{
-				// TryAdd without a timeout returns false at once when the queue is full, and that
-				// result is ignored.
-				_queue.TryAdd(item);
+				// Add blocks the producer while the queue is full, until Deinit. The dispatcher's own
+				// thread, which alone empties the queue, must not block on it.
+				if (Thread.CurrentThread == _thread)
+					_queue.TryAdd(item);
+				else
+					_queue.Add(item, _cancellationTokenSource.Token);
 			}
 
 			catch (Exception ex)
