@@ -40,6 +40,7 @@ namespace CALREFEN.Toolkit.Calculation
 				return;
 
 			ulong maxCycleId = 0;
+			List<IResult> acceptedResults = new List<IResult>();
 
 			foreach (IResult result in Results)
 			{
@@ -56,6 +57,7 @@ namespace CALREFEN.Toolkit.Calculation
 				else
 				{
 					processControllerData.LatestEvaluatedResultAvailableCycleIdentifierPerResult[resultId] = cycleId;
+					acceptedResults.Add(result);
 					// Only accepted results raise maxCycleId. If every result was rejected it
 					// stays 0, and any calculated cycle then suppresses publishing.
 					maxCycleId = System.Math.Max(maxCycleId, cycleId);
@@ -71,11 +73,10 @@ namespace CALREFEN.Toolkit.Calculation
 
 			else
 			{
-				// On this path the whole list is published, including results that were rejected
-				// above for being out of order.
-				Queue.InvokeEvaluatedResultsAvailable(ProcessControllerName, RunId, Results);
+				// On this path only the results accepted above in cycle order are published.
+				Queue.InvokeEvaluatedResultsAvailable(ProcessControllerName, RunId, acceptedResults);
 				// This static counter is shared across instances and updated without Interlocked.
-				XResultProcessingServiceOutputQueue.NumEvaluatedResultsPublished += Results.Count;
+				XResultProcessingServiceOutputQueue.NumEvaluatedResultsPublished += acceptedResults.Count;
 			}
 		}
 	}
