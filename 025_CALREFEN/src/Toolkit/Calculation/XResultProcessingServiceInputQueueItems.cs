@@ -309,6 +309,14 @@ namespace CALREFEN.Toolkit.Calculation
     /// </summary>
     internal class XResultProcessingSignalResultsAvailableInputQueueItem : XResultProcessingServiceInputQueueItemBase
     {
+        public XResultProcessingSignalResultsAvailableInputQueueItem(
+            XResultProcessingServiceInputQueue queue,
+            IList<IResult> results)
+            : base(queue, results?.FirstOrDefault()?.ProcessControllerName, ++_cycleId)
+        {
+            Results = results;
+        }
+
         public IList<IResult> Results { get; }
 
         public override string Name => $"SignalResultsAvailable: For cycle '{CycleIdentifier}', count: {Results?.Count}";
