@@ -345,7 +345,7 @@ namespace CALREFEN.Toolkit.Calculation
             // Cost and count are raised before scheduling and lowered in the finally block of
             // CalculateInternal.
             Interlocked.Add(ref client.QueuedCost, calculationData.EstimatedCost);
-            client.QueuedCount += 1;
+            Interlocked.Increment(ref client.QueuedCount);
             _taskFactory.StartNew(() => CalculateInternal(client, calculationData, requestId, inputs, calculateWithReset, callback, client.CancellationTokenSource.Token),
                                   client.CancellationTokenSource.Token);
         }
@@ -393,7 +393,7 @@ namespace CALREFEN.Toolkit.Calculation
             }
             finally
             {
-                clientData.QueuedCount -= 1;
+                Interlocked.Decrement(ref clientData.QueuedCount);
                 if (calculation is not null)
                 {
                     // The instance goes back into the pool even after a failed calculation.
