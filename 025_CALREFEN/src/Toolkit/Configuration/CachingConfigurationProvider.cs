@@ -161,6 +161,7 @@ namespace CALREFEN.Toolkit.Configuration
             // throws.
             _cachedProductDescriptions = null;
             ((IProductProvider)_configurationProvider).Delete(description);
+            ProductsChanged?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>
@@ -173,6 +174,7 @@ namespace CALREFEN.Toolkit.Configuration
             // throws.
             _cachedProductDescriptions = null;
             ((IProductProvider)_configurationProvider).Add(product);
+            ProductsChanged?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>
@@ -185,6 +187,7 @@ namespace CALREFEN.Toolkit.Configuration
             // throws.
             _cachedProductDescriptions = null;
             ((IProductProvider)_configurationProvider).Update(product);
+            ProductsChanged?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>
