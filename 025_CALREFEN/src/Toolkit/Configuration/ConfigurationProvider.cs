@@ -392,6 +392,8 @@ namespace CALREFEN.Toolkit.Configuration
                     toRemove.Remove(option.Name);
                 }
             }
+            foreach (var name in toRemove)
+                calculation.Options.Remove(calculation.Options[name]);
         }
 
         /// <summary>
