@@ -152,6 +152,7 @@ namespace CALREFEN.Toolkit.Control
                 if (this.IsRunningChangedImpl == null)
                 {
                     _controlProvider.IsRunningChanged += OnIsRunningChanged;
+                    _cachedIsRunning = null;
                 }
                 this.IsRunningChangedImpl += value;
             }
@@ -223,6 +224,7 @@ namespace CALREFEN.Toolkit.Control
                 if (this.ProductChangedImpl == null)
                 {
                     _controlProvider.ProductChanged += OnProductChanged;
+                    _cachedProduct = null;
                 }
                 this.ProductChangedImpl += value;
             }
@@ -266,8 +268,12 @@ namespace CALREFEN.Toolkit.Control
 
         public InputRequestCollection GetRequests()
         {
-            // The whole request collection is cached until RequestsChanged clears it. That only
-            // happens while a handler is attached, and the per-group overload is never cached.
+            // The whole request collection is cached only while a handler is attached, until
+            // RequestsChanged clears it. The per-group overload is never cached.
+            if (this.RequestsChangedImpl == null)
+            {
+                return ((IInputRequestProvider)_controlProvider).GetRequests();
+            }
             return _cachedInputRequests ?? (_cachedInputRequests = ((IInputRequestProvider)_controlProvider).GetRequests());
         }
 
@@ -288,6 +294,7 @@ namespace CALREFEN.Toolkit.Control
                 if (this.RequestsChangedImpl == null)
                 {
                     _controlProvider.RequestsChanged += OnRequestsChanged;
+                    _cachedInputRequests = null;
                 }
                 this.RequestsChangedImpl += value;
             }
