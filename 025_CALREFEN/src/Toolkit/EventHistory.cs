@@ -185,7 +185,11 @@ namespace CALREFEN.Toolkit
             // with all-false values.
             if (config.All(x => x.Value?.DigitalOutputChannelId != channel.UniqueID)) return;
 
-            var has = logLevels.ToDictionary(level => level, level => _systemEventCollection.Any(x => x.Type == level && x.NeedsAcknowledge && !x.IsAcknowledged));
+            Dictionary<LogLevel, bool> has;
+            lock (_systemEventCollection)
+            {
+                has = logLevels.ToDictionary(level => level, level => _systemEventCollection.Any(x => x.Type == level && x.NeedsAcknowledge && !x.IsAcknowledged));
+            }
 
             // Clears the outputs of levels with nothing pending first. Levels that are pending are
             // set afterwards, so where configurations share bits a pending level's set wins over
