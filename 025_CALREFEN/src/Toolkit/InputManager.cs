@@ -148,8 +148,12 @@ namespace CALREFEN.Toolkit
 
                 // This returns on a response, on cancellation or on timeout. In the last two cases
                 // Item2 is still null, so the method returns null.
-                System.Threading.WaitHandle.WaitAny(new System.Threading.WaitHandle[] { PendingRequests[inputRequest].Item1, cancellationToken.WaitHandle }, timeSpan);
-                return PendingRequests[inputRequest].Item2;
+                System.Threading.AutoResetEvent signal;
+                lock (PendingRequests)
+                    signal = PendingRequests[inputRequest].Item1;
+                System.Threading.WaitHandle.WaitAny(new System.Threading.WaitHandle[] { signal, cancellationToken.WaitHandle }, timeSpan);
+                lock (PendingRequests)
+                    return PendingRequests[inputRequest].Item2;
             }
             finally
             {
