@@ -81,6 +81,7 @@ namespace CALREFEN.Toolkit.Network.Forwarding
             _cancellationTokenSource.Cancel();
             _acceptTask.Wait(TaskFinishTimeout);
             _acceptTask = null;
+            _listener.Stop();
         }
 
         private void AcceptTask()
@@ -102,7 +103,12 @@ namespace CALREFEN.Toolkit.Network.Forwarding
                         remotePortClient = new TcpPortClient(_settings.RemoteEndPoint);
                     else
                         remotePortClient = new UsbPortClient();
-                    remotePortClient.Open();
+                    try { remotePortClient.Open(); }
+                    catch
+                    {
+                        _listener.AcceptTcpClient().Close();
+                        throw;
+                    }
 
                     var localClient = _listener.AcceptTcpClient();
                     var localPortClient = new TcpPortClient(localClient);
@@ -112,7 +118,7 @@ namespace CALREFEN.Toolkit.Network.Forwarding
                     var remote2LocalTask = Task.Factory.StartNew(() => ForwardTask(connectionTokenSource, localPortClient, remotePortClient), connectionTokenSource.Token);
                     var local2RemoteTask = Task.Factory.StartNew(() => ForwardTask(connectionTokenSource, remotePortClient, localPortClient), connectionTokenSource.Token);
 
-                    while(!_cancellationTokenSource.IsCancellationRequested && IsActive(localClient))
+                    while(!_cancellationTokenSource.IsCancellationRequested && !connectionTokenSource.IsCancellationRequested && IsActive(localClient))
                         Thread.Sleep(1);
 
                     connectionTokenSource.Cancel();
@@ -144,7 +150,7 @@ namespace CALREFEN.Toolkit.Network.Forwarding
                     var receiveBuffer = receivePort.Receive();
                     sendPort.Send(receiveBuffer);
                 }
-                catch { }
+                catch { cancellationTokenSource.Cancel(); }
             }
         }
 
