@@ -81,7 +81,8 @@ namespace CALREFEN.Toolkit.Network
                 var relativePath = request.Url.AbsolutePath.TrimStart('/');
                 relativePath = HttpUtility.UrlDecode(relativePath, Encoding.UTF8);
                 var absolutePath = Path.GetFullPath(Path.Combine(_directory, relativePath));
-                if (!absolutePath.StartsWith(Path.GetFullPath(_directory)))
+                var rootPath = Path.GetFullPath(_directory).TrimEnd(Path.DirectorySeparatorChar);
+                if (absolutePath != rootPath && !absolutePath.StartsWith(rootPath + Path.DirectorySeparatorChar))
                 {
                     response.StatusCode = (int)HttpStatusCode.Forbidden;
                     return;
@@ -110,7 +111,13 @@ namespace CALREFEN.Toolkit.Network
             catch (Exception e)
             {
                 Logger.Error(e);
-                response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                try
+                {
+                    response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                }
+                catch (InvalidOperationException)
+                {
+                }
                 return;
             }
             finally
