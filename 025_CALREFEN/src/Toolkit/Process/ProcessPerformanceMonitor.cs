@@ -340,9 +340,10 @@ namespace CALREFEN.Toolkit.Process {
         connection.Open();
         using (var command = new SQLiteCommand(connection)) {
           command.CommandText = "SELECT COUNT(*) FROM PerfData";
-          var reader = command.ExecuteReader();
-          reader.Read();
-          return reader.GetInt32(0);
+          using (var reader = command.ExecuteReader()) {
+            reader.Read();
+            return reader.GetInt32(0);
+          }
         }
       }
     }
