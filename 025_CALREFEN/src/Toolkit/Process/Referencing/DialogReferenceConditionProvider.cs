@@ -160,7 +160,7 @@ namespace CALREFEN.Toolkit.Process.Referencing
             var response = _inputRequestManager.RequestAndWaitForResponse(new DialogRequest(GetType().Name,
                 new LocalizableText("TITLE_REFERENCE_BLACK_MANUAL"),
                 GetReflectionReferenceRequest(measurementUnits, white: false),
-                InputRequestScope.Application), UserInteractionTimeout, CancellationToken.None);
+                InputRequestScope.Application), UserInteractionTimeout, cancellationToken);
 
             if (response == null)
                 throw new ApplicationException("REFERENCE_CANCELED_USERINPUT_TIMEOUT".ToLocalizableText());
@@ -304,8 +304,8 @@ namespace CALREFEN.Toolkit.Process.Referencing
 
         protected override void WaitForDarkMultiple(IEnumerable<ISpectralMeasurementUnit> measurementUnits, CancellationToken cancellationToken, bool dark, ReferencingServiceExecutionContextFlags contextFlags)
         {
-            // This method does not check the suppression flag, so it always shows a dialog, and it
-            // also ignores the caller's cancellation token. The "dark" message lists only units
+            // This method does not check the suppression flag, so it always shows a dialog. The
+            // caller's cancellation token ends the wait. The "dark" message lists only units
             // that need a dark prompt, while the "finished" message lists every unit. The filtered
             // sequence is lazy and is enumerated only when the message is built.
             var mus = measurementUnits.Where(mu => !mu.IsSingleBeamReflectionWithNonSwitchableMeasuringBeam());
@@ -314,7 +314,7 @@ namespace CALREFEN.Toolkit.Process.Referencing
                 dark ?
                     new LocalizableText("MESSAGE_REFERENCE_DARK_MULTIPLE {0}", string.Join(Environment.NewLine, mus.Select(rmu => rmu.Name))) :
                     new LocalizableText("MESSAGE_REFERENCE_DARK_FINISHED_MULTIPLE {0}", string.Join(Environment.NewLine, measurementUnits.Select(rmu => rmu.Name))),
-                InputRequestScope.Application), UserInteractionTimeout, CancellationToken.None);
+                InputRequestScope.Application), UserInteractionTimeout, cancellationToken);
 
             if (response == null)
                 throw new ApplicationException("REFERENCE_CANCELED_USERINPUT_TIMEOUT".ToLocalizableText());
