@@ -277,7 +277,7 @@ namespace CALREFEN.Toolkit.Process.Referencing
             }
             // Any bit from InvalidBitmask is enough to make it Error. All other non-empty flag
             // sets yield Warning.
-            if (referenceStatus.HasFlag(ReferenceStatusFlags.InvalidBitmask))
+            if ((referenceStatus & ReferenceStatusFlags.InvalidBitmask) != 0)
             {
                 return ToleranceLevel.Error;
             }
