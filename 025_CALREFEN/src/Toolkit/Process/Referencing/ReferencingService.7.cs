@@ -256,7 +256,7 @@ namespace CALREFEN.Toolkit.Process.Referencing {
         {
             // A request with a blank controller name goes to every service; a named request is
             // handled only by the service with that name.
-            if (!args.ProcessControllerName.Equals(this.Name) && !string.IsNullOrWhiteSpace(args.ProcessControllerName))
+            if (!string.IsNullOrWhiteSpace(args.ProcessControllerName) && !args.ProcessControllerName.Equals(this.Name))
                 return;
             // Only external requests are handled here; any other type is ignored.
             if (args.ReferenceMeasurementType == ReferenceMeasurementType.External)
