@@ -159,6 +159,8 @@ namespace CALREFEN.Toolkit.Process.Referencing
         /// </summary>
         protected object BusyLock = new object();
 
+        private bool _referenceMeasurementRequestedSubscribed;
+
         #endregion
 
         #region Contructor
@@ -241,11 +243,12 @@ namespace CALREFEN.Toolkit.Process.Referencing
         {
             Stopwatch stopwatch = Stopwatch.StartNew();
 
-            if (this.EventManager != null)
+            if (this.EventManager != null && !this._referenceMeasurementRequestedSubscribed)
             {
-                // The handler is an anonymous lambda, so it cannot be unsubscribed later; calling
-                // OnInit twice would register it twice.
+                // The handler is an anonymous lambda, so it cannot be unsubscribed later; it is
+                // therefore registered only on the first initialization.
                 this.EventManager.ReferenceMeasurementRequested += (s, a) => this.OnReferenceMeasurementRequested(a);
+                this._referenceMeasurementRequestedSubscribed = true;
             }
 
             // A missing reference is reported at most every 5 minutes.
