@@ -397,7 +397,7 @@ namespace CALREFEN.Toolkit.Process.Referencing
 
                         // Dependent modules follow the tuned ones. The resulting times become the
                         // new reference times, so later reference steps reuse them.
-                        spectralUnitParameters.AdjustIntegrationTimesOfDependentModules();
+                        spectralUnitParameters = spectralUnitParameters.AdjustIntegrationTimesOfDependentModules();
                         spectralUnitParameters.ReferenceMeasurementModuleIntegrationTimesMs = spectralUnitParameters.GetIntegrationTimes();
 
                         SpectralMeasurementUnit.SetUnitParameter(spectralUnitParameters);
