@@ -193,7 +193,8 @@ namespace CALREFEN.Toolkit.Product
         /// <summary>
         /// Creates a new settings object. Title, PointsExpected and YAxisScale are copied with
         /// their own Clone, and a null one stays null in the copy. Enums, flags and Decimals are
-        /// copied as values. ThemeOverrides is a string and can be shared. A property not listed
+        /// copied as values. ThemeOverrides is a string and can be shared. Filter is copied with
+        /// its own Clone. A property not listed
         /// here keeps its initializer default in the copy.
         /// </summary>
         public override ViewItemSettingBase Clone()
@@ -202,6 +203,7 @@ namespace CALREFEN.Toolkit.Product
             {
                 Title = Title?.Clone() ?? null,
                 ResultMappingMode = ResultMappingMode,
+                Filter = Filter?.Clone(),
                 XAxis = XAxis,
                 FlipX = FlipX,
                 PointsExpected = PointsExpected?.Clone(),
