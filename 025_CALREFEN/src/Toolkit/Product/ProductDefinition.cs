@@ -213,7 +213,7 @@ namespace CALREFEN.Toolkit.Product
 			int modelFileIndex = 0;
 			// Model bytes are handed back in document order, so this walk has to visit the
 			// ModelFile options in the same order they appear in the XML.
-			foreach (var calculationSetting in productDefinition.Current.ProductParts.OfType<ProductCalculationSetting>().SelectMany(x => x.CalculationDescriptions))
+			foreach (var calculationSetting in productDefinition.History.SelectMany(p => p.ProductParts.OfType<ProductCalculationSetting>()).SelectMany(x => x.CalculationDescriptions))
 			{
 				var modelFile = calculationSetting.Options?.FirstOrDefault(x => x.Name == "ModelFile")?.Value;
 				if (modelFile is NamedByteDataCollection namedModelFiles)
@@ -350,7 +350,7 @@ namespace CALREFEN.Toolkit.Product
 		public static void Save(IProductDefinition product, Stream stream)
 		{
 			var names = new List<byte[]>();
-			foreach (var calcSetting in product.Current.ProductParts.OfType<ProductCalculationSetting>().SelectMany(x => x.CalculationDescriptions))
+			foreach (var calcSetting in product.History.SelectMany(p => p.ProductParts.OfType<ProductCalculationSetting>()).SelectMany(x => x.CalculationDescriptions))
 			{
 				var modelFile = calcSetting.Options?.FirstOrDefault(x => x.Name == "ModelFile")?.Value;
 				if (modelFile is NamedByteDataCollection namedModelFiles)
@@ -463,7 +463,7 @@ namespace CALREFEN.Toolkit.Product
 				// The model bytes are always restored, even when the size check or serialization
 				// throws, so the caller's product is left as it was.
 				var nameIndex = 0;
-				foreach (var calcSetting in product.Current.ProductParts.OfType<ProductCalculationSetting>().SelectMany(x => x.CalculationDescriptions))
+				foreach (var calcSetting in product.History.SelectMany(p => p.ProductParts.OfType<ProductCalculationSetting>()).SelectMany(x => x.CalculationDescriptions))
 				{
 					var modelFile = calcSetting.Options?.FirstOrDefault(x => x.Name == "ModelFile")?.Value;
 					if (modelFile is NamedByteDataCollection namedModelFiles)
