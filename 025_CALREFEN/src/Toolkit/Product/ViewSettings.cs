@@ -263,8 +263,8 @@ namespace CALREFEN.Toolkit.Product
 		}
 
 		/// <summary>
-		/// Id is kept, so a clone has the same identity as its source. Title is not copied, so the
-		/// clone gets the default title.
+		/// Id is kept, so a clone has the same identity as its source. Title is copied as well, so
+		/// the clone keeps the source's title.
 		/// </summary>
 		public ViewItemSetting Clone()
 		{
@@ -284,6 +284,7 @@ namespace CALREFEN.Toolkit.Product
 				RowSpan = RowSpan,
 				ResultType = ResultType,
 				ShowTrend = ShowTrend,
+				Title = Title,
 				Settings = Settings != null
 					? Settings.Clone()
 					: null,
