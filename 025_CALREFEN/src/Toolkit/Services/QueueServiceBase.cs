@@ -49,10 +49,11 @@ namespace CALREFEN.Toolkit.Services
             {
                 // Each pass takes one item; cancelling the token ends the loop, either here or
                 // inside Take.
-                while (!CurrentCancellationTokenSource.IsCancellationRequested)
+                var cancellationTokenSource = CurrentCancellationTokenSource;
+                while (!cancellationTokenSource.IsCancellationRequested)
                 {
                     // wait for another item or the cancelation signal
-                    if (!CanTakeNextItem(CurrentCancellationTokenSource.Token))
+                    if (!CanTakeNextItem(cancellationTokenSource.Token))
                         continue;
                     var item = TakeItem();
                     // Take returns null only after cancellation, so the worker ends instead of
@@ -70,7 +71,7 @@ namespace CALREFEN.Toolkit.Services
                     {
                         // A failure during shutdown is treated as cancellation and ends the
                         // worker, so it does not count as an item error or raise a stop event.
-                        if (CurrentCancellationTokenSource.IsCancellationRequested)
+                        if (cancellationTokenSource.IsCancellationRequested)
                             throw new TaskCanceledException();
 
                         item.ErrorCount++;
