@@ -304,7 +304,7 @@ namespace CALREFEN.Toolkit.Services
                 if ((DateTime.UtcNow - _lastWriteError).TotalMinutes > 1)
                 {
                     _lastWriteError = DateTime.UtcNow;
-                    InvokeSystemEvent(LogLevel.Error, new LocalizableText("ERR_WRITING_DATA_TO_INTERFACE {0}", e.GetLocalizableMessage()));
+                    InvokeSystemEvent(LogLevel.Error, "ERR_WRITING_DATA_TO_INTERFACE {0}", e.GetLocalizableMessage());
                 }
             }
         }
