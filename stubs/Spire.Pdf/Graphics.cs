@@ -96,10 +96,14 @@ namespace Spire.Pdf.Graphics
 
     public class PdfLayoutResult
     {
-        public PdfLayoutResult(RectangleF bounds)
+        public PdfLayoutResult(PdfPageBase page, RectangleF bounds)
         {
+            Page = page;
             Bounds = bounds;
         }
+
+        /// <summary>The page on which the layout ended.</summary>
+        public PdfPageBase Page { get; }
 
         public RectangleF Bounds { get; }
     }

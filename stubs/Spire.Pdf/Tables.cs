@@ -47,7 +47,7 @@ namespace Spire.Pdf.Tables
         /// <summary>The rows, e.g. an array of string arrays.</summary>
         public object DataSource { get; set; }
 
-        /// <summary>Lays the rows out from (x, y) across the page's client width.</summary>
+        /// <summary>Lays the rows out from (x, y) across the page's client width, on that page alone.</summary>
         public PdfLayoutResult Draw(PdfPageBase page, float x, float y)
         {
             float height = 0;
@@ -60,7 +60,7 @@ namespace Spire.Pdf.Tables
                 row++;
             }
 
-            return new PdfLayoutResult(new RectangleF(x, y, page.Canvas.ClientSize.Width - x, height));
+            return new PdfLayoutResult(page, new RectangleF(x, y, page.Canvas.ClientSize.Width - x, height));
         }
     }
 }
