@@ -56,10 +56,15 @@ namespace CALREFEN.Toolkit.Storage
         {
             using (Stream stream = repository.Read(file))
             {
-                // Stream length decides the buffer size. A single Read call fills it for files on
-                // disk.
+                // Stream length decides the buffer size; Read is called until it is filled or the
+                // stream ends.
                 byte[] data = new byte[stream.Length];
-                stream.Read(data, 0, data.Length);
+                int offset = 0;
+                int read;
+                while (offset < data.Length && (read = stream.Read(data, offset, data.Length - offset)) > 0)
+                {
+                    offset += read;
+                }
                 return data;
             }
         }
