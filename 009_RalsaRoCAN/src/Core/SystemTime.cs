@@ -28,9 +28,12 @@ namespace RalsaRo.CAN.Core
             // The input is converted to UTC because SetSystemTime expects UTC; an Unspecified
             // value is treated as local time.
             var st = new SYSTEMTIME(time.ToUniversalTime());
-            // The return value is ignored, so a failed set, for example one made without the
-            // needed privilege, goes unnoticed.
-            SetSystemTimeInternal(ref st);
+            // A failed set, for example one made without the needed privilege, throws.
+            if (SetSystemTimeInternal(ref st) == 0)
+            {
+                var lastError = Marshal.GetLastWin32Error();
+                throw new ExternalException(string.Format("Error {0:X8} occured when calling 'SetSystemTime'!", lastError), lastError);
+            }
         }
 
         /// <summary>
