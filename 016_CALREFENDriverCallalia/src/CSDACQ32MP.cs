@@ -866,52 +866,52 @@ namespace CALREFEN.Driver.Callalia {
 		/// </summary>
 		[DllImport(_dll, CallingConvention = CallingConvention.StdCall)]
 		protected static extern int SDACQMP_I2C_Write_1(int l_device_address,
-				[In, Out, MarshalAs(UnmanagedType.U1)] byte[] puc_wbuf,
+				[In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] puc_wbuf,
 				int l_bytes, int l_ID);
 
 		[DllImport(_dll64, EntryPoint = "SDACQMP_I2C_Write_1", CallingConvention = CallingConvention.StdCall)]
 		protected static extern int SDACQMP_I2C_Write_1_64(int l_device_address,
-				[In, Out, MarshalAs(UnmanagedType.U1)] byte[] puc_wbuf,
+				[In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] puc_wbuf,
 				int l_bytes, int l_ID);
 
 		[DllImport(_dll, CallingConvention = CallingConvention.StdCall)]
 		protected static extern int SDACQMP_I2C_Read_1(int l_device_address,
-				[In, Out, MarshalAs(UnmanagedType.U1)] byte[] puc_rbuf,
+				[In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] puc_rbuf,
 				int l_bytes, int l_ID);
 
 		[DllImport(_dll64, EntryPoint = "SDACQMP_I2C_Read_1", CallingConvention = CallingConvention.StdCall)]
 		protected static extern int SDACQMP_I2C_Read_1_64(int l_device_address,
-				[In, Out, MarshalAs(UnmanagedType.U1)] byte[] puc_rbuf,
+				[In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] puc_rbuf,
 				int l_bytes, int l_ID);
 
 		[DllImport(_dll, CallingConvention = CallingConvention.StdCall)]
 		protected static extern int SDACQMP_I2C_Write_N(int l_device_address,
-				[In, Out, MarshalAs(UnmanagedType.U1)] byte[] puc_wbuf,
+				[In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] puc_wbuf,
 				int l_index, int l_bytes, int l_ID);
 
 		[DllImport(_dll64, EntryPoint = "SDACQMP_I2C_Write_N", CallingConvention = CallingConvention.StdCall)]
 		protected static extern int SDACQMP_I2C_Write_N_64(int l_device_address,
-				[In, Out, MarshalAs(UnmanagedType.U1)] byte[] puc_wbuf,
+				[In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] puc_wbuf,
 				int l_index, int l_bytes, int l_ID);
 
 		[DllImport(_dll, CallingConvention = CallingConvention.StdCall)]
 		protected static extern int SDACQMP_I2C_Read_N(int l_device_address,
-				[In, Out, MarshalAs(UnmanagedType.U1)] byte[] puc_rbuf,
+				[In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] puc_rbuf,
 				int l_index, int l_bytes, int l_ID);
 
 		[DllImport(_dll64, EntryPoint = "SDACQMP_I2C_Read_N", CallingConvention = CallingConvention.StdCall)]
 		protected static extern int SDACQMP_I2C_Read_N_64(int l_device_address,
-				[In, Out, MarshalAs(UnmanagedType.U1)] byte[] puc_rbuf,
+				[In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] puc_rbuf,
 				int l_index, int l_bytes, int l_ID);
 
 		[DllImport(_dll, CallingConvention = CallingConvention.StdCall)]
 		protected static extern int SDACQMP_I2C_Programming(int l_device_address,
-				[In, Out, MarshalAs(UnmanagedType.U1)] byte[] puc_wbuf,
+				[In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] puc_wbuf,
 				int l_index, int l_bytes, int l_ID);
 
 		[DllImport(_dll64, EntryPoint = "SDACQMP_I2C_Programming", CallingConvention = CallingConvention.StdCall)]
 		protected static extern int SDACQMP_I2C_Programming_64(int l_device_address,
-				[In, Out, MarshalAs(UnmanagedType.U1)] byte[] puc_wbuf,
+				[In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] puc_wbuf,
 				int l_index, int l_bytes, int l_ID);
 
 		[DllImport(_dll, CallingConvention = CallingConvention.StdCall)]
