@@ -696,7 +696,10 @@ namespace CALREFEN.Driver.Callalia
                 if (_lastAverage != nAverage)
                 {
                     retVal = LibToUse.ParaSetAverageNumber(ref nAverage, DeviceIndex);
-                    _lastAverage = nAverage;
+                    if (0 == retVal)
+                    {
+                        _lastAverage = nAverage;
+                    }
                 }
 
                 fIntegTimeMs /= _flashNumb;
@@ -705,7 +708,10 @@ namespace CALREFEN.Driver.Callalia
                 if (0 == retVal && System.Math.Abs(_lastIntegTimeMs - fIntegTimeMs) > 0.001)
                 {
                     retVal = LibToUse.ParaSetIntegrationTime(ref fIntegTimeMs, DeviceIndex);
-                    _lastIntegTimeMs = fIntegTimeMs;
+                    if (0 == retVal)
+                    {
+                        _lastIntegTimeMs = fIntegTimeMs;
+                    }
                 }
             }
             catch (Exception e)
