@@ -317,7 +317,7 @@ namespace CALREFEN.Driver.Beckhoff
                     throw new ArgumentException("Wrong number of data to write");
                 }
 
-                var address = start + c.InputOffset;
+                var address = start + c.OutputOffset;
 
                 // Write and read-back share one lock so no other access can come between them. A
                 // mismatch throws CommunicationException.
