@@ -325,8 +325,10 @@ namespace CALREFEN.Driver.Beckhoff
         /// </summary>
         private void PrepareOutputFile()
         {
-            // An empty or null OutputFolder makes these calls throw, so a configured input file
-            // also requires an output folder.
+            // Without an output folder no output file is written.
+            if (string.IsNullOrEmpty(OutputFolder))
+                return;
+
             if (!Directory.Exists(OutputFolder))
                 Directory.CreateDirectory(OutputFolder);
 
