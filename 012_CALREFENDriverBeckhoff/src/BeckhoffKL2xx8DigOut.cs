@@ -182,8 +182,11 @@ namespace CALREFEN.Driver.Beckhoff
       base.PreSubcomponentsDeInit();
 
       // Stopping the timer keeps Refresh from writing after the buslink has been torn down.
-      _timer?.Dispose();
-      _timer = null;
+      lock (_accessLock)
+      {
+        _timer?.Dispose();
+        _timer = null;
+      }
     }
 
     #endregion

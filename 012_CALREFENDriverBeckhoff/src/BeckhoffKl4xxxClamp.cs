@@ -137,8 +137,11 @@ namespace CALREFEN.Driver.Beckhoff
         {
             // Stops periodic resends before the coupler is torn down; a callback already running
             // may still finish.
-            _timer?.Dispose();
-            _timer = null;
+            lock (_accessLock)
+            {
+                _timer?.Dispose();
+                _timer = null;
+            }
         }
 
         /// <summary>

@@ -119,8 +119,11 @@ namespace CALREFEN.Driver.Beckhoff
 
 		public override void PreSubcomponentsDeInit()
 		{
-			_timer?.Dispose();
-			_timer = null;
+			lock (_accessLock)
+			{
+				_timer?.Dispose();
+				_timer = null;
+			}
 		}
 
 		/// <summary>
