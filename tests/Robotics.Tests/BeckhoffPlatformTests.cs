@@ -11,6 +11,7 @@ using CALREFEN.Referencing;
 using CALREFEN.Referencing.Export;
 using CALREFEN.Driver.Beckhoff;
 using CALREFEN.Driver.Beckhoff.Ads;
+using CALREFEN.Driver.Constants;
 using CALREFEN.Driver.Spectrometer;
 using OfficeOpenXml;
 using Xunit;
@@ -139,6 +140,66 @@ namespace Robotics.Tests
 				output.DeInit();
 				input.DeInit();
 				Directory.Delete(folder, true);
+			}
+		}
+
+		/// <summary>
+		/// An active-low output on the simulated bus link whose wire byte reads 00 at init, i.e. all
+		/// outputs on: a write of output 0 alone leaves the other seven on.
+		/// </summary>
+		[Fact]
+		public void SimBuslink_ActiveLowOutput_MaskedWriteKeepsTheOtherOutputs()
+		{
+			var folder = Path.Combine(Path.GetTempPath(), "SimBuslink_" + Guid.NewGuid().ToString("N"));
+			var bus = new SimBuslink
+			{
+				OutputFolder = folder,
+				InputFile = new NamedByteData("input.txt", "header\n00 00 00 00"),
+				InputSpeed = 60 * 1000
+			};
+			var output = new BeckhoffBuslinkDigOutChannel { ByteOffset = 3, Polarity = DigitalInOutPolarity.LowActive };
+			output.AddLink(bus);
+			try
+			{
+				Assert.True(output.Init());
+
+				var mask = new bool[8];
+				mask[0] = true;
+				output.Write(new DigitalArgument(new bool[8], mask));
+
+				var lastLine = File.ReadAllLines(Directory.GetFiles(folder).Single()).Last();
+				Assert.Equal("01", lastLine.Split(' ')[3]);
+				Assert.Equal(new[] { false, true, true, true, true, true, true, true }, output.Read().Data.Value);
+			}
+			finally
+			{
+				output.DeInit();
+				Directory.Delete(folder, true);
+			}
+		}
+
+		/// <summary>
+		/// The simulated bus link with an input file and the default empty output folder still
+		/// starts, and its inputs are read.
+		/// </summary>
+		[Fact]
+		public void SimBuslink_InputFileWithoutOutputFolder_Initializes()
+		{
+			var bus = new SimBuslink
+			{
+				InputFile = new NamedByteData("input.txt", "header\n00 12 00 00"),
+				InputSpeed = 60 * 1000
+			};
+			var input = new BeckhoffBuslinkDigInChannel { ByteOffset = 1 };
+			input.AddLink(bus);
+			try
+			{
+				Assert.True(input.Init());
+				Assert.Equal(new[] { false, true, false, false, true, false, false, false }, input.Read().Data.Value);
+			}
+			finally
+			{
+				input.DeInit();
 			}
 		}
 

@@ -168,6 +168,50 @@ namespace Robotics.Tests
 		}
 
 		/// <summary>
+		/// An ADS read whose reply reaches the socket in two segments: the whole frame is read
+		/// before it is parsed. It shares the ADS port with the test above, so it stays in this class.
+		/// </summary>
+		[Fact]
+		public async Task AdsRead_ReplySplitOverTwoSegments_IsReadWhole()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, AdsCommunicationService.TcpIpPortNumber);
+			listener.Start();
+			var ads = new AdsCommunicationService("127.0.0.1");
+			try
+			{
+				var coupler = Task.Factory.StartNew(() =>
+				{
+					using var client = listener.AcceptTcpClient();
+					client.NoDelay = true;
+					var stream = client.GetStream();
+					var request = new byte[AdsProtocolBase.MaxAdsFrameLength];
+					stream.Read(request, 0, request.Length);
+					var reply = new byte[38 + 10];
+					Array.Copy(request, reply, 38);
+					BitConverter.GetBytes((ushort)(StateFlagsEnum.AdsCommand | StateFlagsEnum.Response)).CopyTo(reply, 24);
+					BitConverter.GetBytes(10u).CopyTo(reply, 26);
+					BitConverter.GetBytes(2u).CopyTo(reply, 42);
+					BitConverter.GetBytes((ushort)0x1234).CopyTo(reply, 46);
+					BitConverter.GetBytes((uint)(reply.Length - 6)).CopyTo(reply, 2);
+					stream.Write(reply, 0, 20);
+					System.Threading.Thread.Sleep(200);
+					stream.Write(reply, 20, reply.Length - 20);
+				}, TaskCreationOptions.LongRunning);
+
+				ads.Open();
+				var data = ads.AdsRead(AdsIdxGroup.Read, 0, 2);
+				await coupler;
+
+				Assert.Equal(new byte[] { 0x34, 0x12 }, data);
+			}
+			finally
+			{
+				ads.Close();
+				listener.Stop();
+			}
+		}
+
+		/// <summary>
 		/// Stands in for a BK9000 with one KL3102 (register 9:1): echoes register writes on reads,
 		/// answers the process image from <paramref name="processImage"/> and the device info with
 		/// firmware BD.
