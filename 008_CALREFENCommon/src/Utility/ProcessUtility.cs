@@ -46,10 +46,20 @@ namespace CALREFEN.Common.Utility
                     process.StartInfo.CreateNoWindow = true;
                     process.StartInfo.RedirectStandardOutput = true;
                     process.Start();
-                    // The result of the wait is ignored, so a timeout is not reported. ReadToEnd
-                    // returns only once the child closes its standard output.
-                    process.WaitForExit(timeout);
-                    return process.StandardOutput.ReadToEnd();
+                    // Output is read while waiting, so a child that writes much does not block.
+                    // On timeout the process is stopped so that its output closes.
+                    var output = process.StandardOutput.ReadToEndAsync();
+                    if (!process.WaitForExit(timeout))
+                    {
+                        try
+                        {
+                            process.Kill();
+                        }
+                        catch (InvalidOperationException)
+                        {
+                        }
+                    }
+                    return output.Result;
                 }
             }
             catch (Exception x)

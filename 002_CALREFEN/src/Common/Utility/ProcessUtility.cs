@@ -34,9 +34,21 @@ namespace CALREFEN.Common.Utility
                p.StartInfo.CreateNoWindow = true;
                p.StartInfo.RedirectStandardOutput = true;
                p.Start();
-               p.WaitForExit(timeout);
+               // Output is read while waiting, so a child that writes much does not block. On
+               // timeout the process is stopped so that its output closes.
+               var output = p.StandardOutput.ReadToEndAsync();
+               if (!p.WaitForExit(timeout))
+               {
+                  try
+                  {
+                     p.Kill();
+                  }
+                  catch (InvalidOperationException)
+                  {
+                  }
+               }
 
-               return p.StandardOutput.ReadToEnd();
+               return output.Result;
             }
          }
          catch (Exception e)
