@@ -94,6 +94,8 @@ namespace CALREFEN.Common.Utility
                     // Disposing the Process object releases only the local handle. The started
                     // child keeps running.
                     process.Start();
+                    // The output is read and discarded in the background so the child can keep writing.
+                    process.StandardOutput.ReadToEndAsync();
                 }
             }
             catch (Exception x)

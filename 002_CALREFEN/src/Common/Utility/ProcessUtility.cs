@@ -60,7 +60,7 @@ namespace CALREFEN.Common.Utility
 
       /// <summary>
       /// Returns without waiting. Disposing the Process only releases the handle and doesn't stop
-      /// the child. Output is redirected but never read.
+      /// the child. Output is read and discarded in the background.
       /// </summary>
       public static void ExecuteProcessAsync(string command, string arguments, System.Text.Encoding outputEncoding = null)
       {
@@ -79,6 +79,7 @@ namespace CALREFEN.Common.Utility
                p.StartInfo.CreateNoWindow = true;
                p.StartInfo.RedirectStandardOutput = true;
                p.Start();
+               p.StandardOutput.ReadToEndAsync();
             }
          }
          catch (Exception e)
