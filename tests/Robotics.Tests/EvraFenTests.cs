@@ -162,6 +162,29 @@ namespace Robotics.Tests
             Assert.Equal("4712", rows[1].MaterialNumber);
         }
 
+        [Fact]
+        public void RangeResultIsJudgedOnTheRoundedValue()
+        {
+            var result = new DoubleTestResult("r", "r")
+            {
+                ComparisonOperator = ComparisonOperator.Range, DecimalPlaces = 1, Nominal = 1,
+                NominalWarningMin = 0.9, NominalWarningMax = 1.1, NominalErrorMin = 0.5, NominalErrorMax = 1.5, Value = 1.52
+            };
+
+            // 1.52 rounds onto the error limit 1.5, which only warns.
+            Assert.Equal(TestStatus.Warning, result.Status);
+        }
+
+        [Fact]
+        public void ExecuteProcessStopsAChildThatRunsPastTheTimeout()
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+
+            EvraFen.Utilities.ProcessUtility.ExecuteProcess("sleep", "20", 200);
+
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), $"returned after {watch.Elapsed}");
+        }
+
         public class DeviceRow
         {
             public string SerialNumber { get; set; }

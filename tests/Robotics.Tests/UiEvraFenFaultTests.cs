@@ -1,4 +1,5 @@
 using System;
+using Callania.Rendering.Wpf.Util;
 using EvraFen.Services;
 using Xunit;
 
@@ -20,6 +21,24 @@ namespace Robotics.Tests
             // 2024 was already right: Easter Sunday 31 March.
             Assert.Equal("Ostersonntag", service.GetPublicHoliday(new DateTime(2024, 3, 31)));
             Assert.Equal("Christi Himmelfahrt", service.GetPublicHoliday(new DateTime(2024, 5, 9)));
+        }
+
+        [Fact]
+        public void IndexRangeUnionIntersectAndContainKeepTheRangeBounds()
+        {
+            // Forward [2,5): 6 extends it to [2,7), the inside index 3 leaves it; backward (1,5]: 0 extends it to (-1,5].
+            Assert.Equal(new IndexRange(2, 7), IndexRange.Union(new IndexRange(2, 5), 6));
+            Assert.Equal(new IndexRange(2, 5), IndexRange.Union(new IndexRange(2, 5), 3));
+            Assert.Equal(new IndexRange(5, -1), IndexRange.Union(new IndexRange(5, 1), 0));
+
+            // Nested backward ranges overlap; the forward [3,6) ends where the backward (5,10] starts.
+            Assert.Equal(new IndexRange(6, 3), IndexRange.Intersect(new IndexRange(9, 1), new IndexRange(6, 3)));
+            Assert.False(new IndexRange(3, 6).Intersects(new IndexRange(10, 5)));
+            Assert.False(new IndexRange(10, 5).Intersects(new IndexRange(3, 6)));
+
+            // [2,8) holds the backward (3,6], and (1,9] holds the forward [4,7).
+            Assert.True(new IndexRange(2, 8).Contains(new IndexRange(6, 3)));
+            Assert.True(new IndexRange(9, 1).Contains(new IndexRange(4, 7)));
         }
     }
 }
