@@ -72,12 +72,11 @@ namespace EvraFen.VeltevikFile
         }
 
         /// <summary>
-        /// Encodes as ASCII, so any non-ASCII character becomes '?'. CreateFile writes UTF-8
-        /// instead, so the stream and the file can differ.
+        /// Encodes as UTF-8, as CreateFile does, so non-ASCII characters are preserved.
         /// </summary>
         public static MemoryStream CreateStream(Table table, char delimiter = DefaultDelimiter)
         {
-            return new MemoryStream(Encoding.ASCII.GetBytes(CreateCsvString(table, delimiter)));
+            return new MemoryStream(Encoding.UTF8.GetBytes(CreateCsvString(table, delimiter)));
         }
 
         public static void CreateFile(string fileName, Table table, char delimiter = DefaultDelimiter)
