@@ -582,8 +582,8 @@ namespace CALREFEN.Toolkit
 		/// <param name="configPath">The path to template configurations.</param>
 		protected void HandleApplicationRegistration(ApplicationInfo oldApplicationInfo, ApplicationInfo newApplicationInfo, string configPath)
 		{
-			// Exceptions from the subclass hook are logged and not rethrown, so registration
-			// itself never fails because of a handler.
+			// Exceptions from the subclass hook are logged and rethrown, so the caller learns that
+			// the registration handling failed.
 			try
 			{
 				// uninstall operation
@@ -630,6 +630,7 @@ namespace CALREFEN.Toolkit
 			catch (Exception e)
 			{
 				Logger.Error(e);
+				throw;
 			}
 			finally
 			{
