@@ -306,6 +306,7 @@ namespace CALREFEN.Toolkit.Configuration
         public void ResetLampHours(string processControllerName, string measurementUnitName, Guid lampId)
         {
             ((IEquipmentParameterProvider)this._configurationProvider).ResetLampHours(processControllerName, measurementUnitName, lampId);
+            _cachedSystemEquipmentParameter = null;
         }
 
         /// <summary>
