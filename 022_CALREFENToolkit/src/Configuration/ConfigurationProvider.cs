@@ -227,7 +227,7 @@ namespace CALREFEN.Toolkit.Configuration
             calculation.Importance = baseCalculation.Importance;
 
             // Stored options are tracked by name, and each option matched to an installed one is
-            // removed from the list below. The list is not used after the loop.
+            // removed from the list below. The options left in it are removed after the loop.
             var optionsLeftToIntegrate = calculation.Options.Select(x => x.Name).ToList();
 
             foreach (var baseCalculationOption in baseCalculation.Options)
@@ -250,6 +250,8 @@ namespace CALREFEN.Toolkit.Configuration
                     optionsLeftToIntegrate.Remove(baseCalculationOption.Name);
                 }
             }
+            foreach (var name in optionsLeftToIntegrate)
+                calculation.Options.Remove(name);
         }
 
         #region IViewTemplateProvider members
