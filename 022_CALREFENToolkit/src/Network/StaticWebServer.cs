@@ -126,7 +126,13 @@ namespace CALREFEN.Toolkit.Network
 
                 if (response != null)
                 {
-                    response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                    try
+                    {
+                        response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
                 }
             }
             finally
