@@ -71,8 +71,20 @@ namespace CALREFEN.Toolkit.Network
             if (!_listener.IsListening)
                 return;
 
-            var context = _listener.EndGetContext(result);
-            _listener.BeginGetContext(OnRequest, null);
+            HttpListenerContext context;
+            try
+            {
+                context = _listener.EndGetContext(result);
+            }
+            catch (Exception e)
+            {
+                Logger.Error(e);
+                return;
+            }
+            finally
+            {
+                _listener.BeginGetContext(OnRequest, null);
+            }
             var request = context.Request;
             var response = context.Response;
 
