@@ -502,9 +502,11 @@ namespace CALREFEN.Diagnostics
                 using (SQLiteCommand command = new SQLiteCommand(dbConnection))
                 {
                     command.CommandText = "SELECT COUNT(*) FROM PerfData";
-                    var reader = command.ExecuteReader();
-                    reader.Read();
-                    return reader.GetInt32(0);
+                    using (var reader = command.ExecuteReader())
+                    {
+                        reader.Read();
+                        return reader.GetInt32(0);
+                    }
                 }
             }
         }
