@@ -55,12 +55,13 @@ namespace CALREFEN.Toolkit.Services
 		{
 			try
 			{
-				while (!CurrentCancellationTokenSource.IsCancellationRequested)
+				var cancellationTokenSource = CurrentCancellationTokenSource;
+				while (!cancellationTokenSource.IsCancellationRequested)
 				{
 					// A false result skips only this pass; the loop then checks for cancellation
 					// again, so an override should block or wait on the token rather than return
 					// false right away.
-					if (!CanTakeNextItem(CurrentCancellationTokenSource.Token))
+					if (!CanTakeNextItem(cancellationTokenSource.Token))
 						continue;
 
 					QueueItem queueItem = TakeItem();
@@ -80,7 +81,7 @@ namespace CALREFEN.Toolkit.Services
 					{
 						// An error thrown while stopping is reported as a cancellation and is not
 						// counted against the item.
-						if (CurrentCancellationTokenSource.IsCancellationRequested)
+						if (cancellationTokenSource.IsCancellationRequested)
 							throw new TaskCanceledException();
 						queueItem.ErrorCount++;
 						queueItem.LastException = ex;
