@@ -6,6 +6,7 @@ namespace CALREFEN.Toolkit.Network
 {
     public static class NetworkNotification
     {
+        private static readonly object _syncRoot = new object();
         private static int _usageCount;
         private static Dictionary<string, bool> _networkStates;
 
@@ -19,21 +20,27 @@ namespace CALREFEN.Toolkit.Network
 
         private static void RemoveEventHandler(EventHandler value)
         {
-            _newNetworkAvailableHandler -= value;
-            if (--_usageCount != 0) return;
-            NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailablilityChanged;
-            NetworkChange.NetworkAddressChanged -= OnNetworkAddressChanged;
-            _networkStates.Clear();
-            _networkStates = null;
+            lock (_syncRoot)
+            {
+                _newNetworkAvailableHandler -= value;
+                if (--_usageCount != 0) return;
+                NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailablilityChanged;
+                NetworkChange.NetworkAddressChanged -= OnNetworkAddressChanged;
+                _networkStates.Clear();
+                _networkStates = null;
+            }
         }
 
         private static void AddEventHandler(EventHandler value)
         {
-            _newNetworkAvailableHandler += value;
-            if (_usageCount++ != 0) return;
-            _networkStates = new Dictionary<string, bool>();
-            NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailablilityChanged;
-            NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
+            lock (_syncRoot)
+            {
+                _newNetworkAvailableHandler += value;
+                if (_usageCount++ != 0) return;
+                _networkStates = new Dictionary<string, bool>();
+                NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailablilityChanged;
+                NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
+            }
         }
 
         private static void OnNetworkAddressChanged(object sender, EventArgs e)
@@ -50,19 +57,24 @@ namespace CALREFEN.Toolkit.Network
         {
             bool changed = false;
 
-            foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
+            lock (_syncRoot)
             {
-                if (!_networkStates.ContainsKey(nic.Id))
-                    _networkStates.Add(nic.Id, false);
+                if (_networkStates == null) return;
 
-                bool wasUp;
-                if (!_networkStates.TryGetValue(nic.Id, out wasUp))
-                    continue;
-                var isUp = nic.OperationalStatus == OperationalStatus.Up;
-                _networkStates[nic.Id] = isUp;
-                if (!isUp || wasUp) continue;
+                foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
+                {
+                    if (!_networkStates.ContainsKey(nic.Id))
+                        _networkStates.Add(nic.Id, false);
 
-                changed = true;
+                    bool wasUp;
+                    if (!_networkStates.TryGetValue(nic.Id, out wasUp))
+                        continue;
+                    var isUp = nic.OperationalStatus == OperationalStatus.Up;
+                    _networkStates[nic.Id] = isUp;
+                    if (!isUp || wasUp) continue;
+
+                    changed = true;
+                }
             }
 
             if (changed)
