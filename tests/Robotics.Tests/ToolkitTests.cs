@@ -197,5 +197,60 @@ namespace Robotics.Tests
 				service.Deinit();
 			}
 		}
+
+		/// <summary>The provider a caching decorator wraps: each call is answered by Answer.</summary>
+		public class InnerProvider : DispatchProxy
+		{
+			public Func<MethodInfo, object> Answer = method => null;
+
+			protected override object Invoke(MethodInfo targetMethod, object[] args) => Answer(targetMethod);
+		}
+
+		/// <summary>
+		/// Run state cached while a handler was attached is read again once a handler attaches
+		/// after a gap; without handlers the input requests are not cached at all.
+		/// </summary>
+		[Fact]
+		public void CachingControlProvider_AsksTheInnerProviderAgainAfterAGapWithoutHandlers()
+		{
+			var running = true;
+			var inner = DispatchProxy.Create<CALREFEN.Toolkit.Control.IControlProvider, InnerProvider>();
+			((InnerProvider)(object)inner).Answer = method => method.Name == "GetIsRunning" ? (object)running : method.Name == "GetRequests" ? new CALREFEN.Common.InputRequestCollection() : null;
+			var provider = new CALREFEN.Toolkit.Control.CachingControlProvider(inner);
+			ProcessControllerStartStopEventHandler handler = (sender, args) => { };
+
+			provider.IsRunningChanged += handler;
+			Assert.True(provider.GetIsRunning("PC1"));
+			provider.IsRunningChanged -= handler;
+			running = false;
+			provider.IsRunningChanged += handler;
+			Assert.False(provider.GetIsRunning("PC1"));
+
+			Assert.NotSame(provider.GetRequests(), provider.GetRequests());
+		}
+
+		/// <summary>Resetting the lamp hours changes the equipment parameter, so it is read anew.</summary>
+		[Fact]
+		public void CachingConfigurationProvider_ReadsTheEquipmentParameterAgainAfterALampHourReset()
+		{
+			var inner = DispatchProxy.Create<CALREFEN.Toolkit.Configuration.IConfigurationProvider, InnerProvider>();
+			((InnerProvider)(object)inner).Answer = method => method.Name == "GetSystemEquipmentParameter" ? new SystemEquipmentParameter() : null;
+			var provider = new CALREFEN.Toolkit.Configuration.CachingConfigurationProvider(inner);
+			var before = provider.GetSystemEquipmentParameter();
+
+			provider.ResetLampHours("PC1", "Unit1", Guid.NewGuid());
+
+			Assert.NotSame(before, provider.GetSystemEquipmentParameter());
+		}
+
+		/// <summary>An infinite line passing beside the rectangle has nothing inside it to clip.</summary>
+		[Fact]
+		public void Compute_InfiniteLineBesideTheRectangleIsNotClipped()
+		{
+			var a = new CALREFEN.FrameworkTypes.Point(3, 0);
+			var b = new CALREFEN.FrameworkTypes.Point(4, 1);
+
+			Assert.False(CALREFEN.Toolkit.Model.Compute.ClipInfiniteLineAgainstRect(new CALREFEN.FrameworkTypes.Rect(0, 0, 1, 1), ref a, ref b));
+		}
 	}
 }
