@@ -257,9 +257,12 @@ namespace CALREFEN.Toolkit.Calculation
             return null;
          }
 
-         if (Services.ContainsKey( product ))
+         lock (AddRemoveProductLock)
          {
-            return Services[product].EvaluationService;
+            if (Services.ContainsKey( product ))
+            {
+               return Services[product].EvaluationService;
+            }
          }
 
          return null;
@@ -272,9 +275,12 @@ namespace CALREFEN.Toolkit.Calculation
             return null;
          }
 
-         if (Services.ContainsKey( product ))
+         lock (AddRemoveProductLock)
          {
-            return Services[product].CalculationService;
+            if (Services.ContainsKey( product ))
+            {
+               return Services[product].CalculationService;
+            }
          }
 
          return null;
@@ -297,7 +303,11 @@ namespace CALREFEN.Toolkit.Calculation
 
          // The controller is found by reverse lookup. If the service was already removed, the name
          // is null and no evaluation or calculation service is found.
-         var processControllerName = Services.Where( x => x.Value.CalculationService == service ).Select( x => x.Key ).FirstOrDefault();
+         string processControllerName;
+         lock (AddRemoveProductLock)
+         {
+            processControllerName = Services.Where( x => x.Value.CalculationService == service ).Select( x => x.Key ).FirstOrDefault();
+         }
 
          var evaluatedResult = Evaluate( results, processControllerName );
          Calculate( evaluatedResult.Results, processControllerName );
