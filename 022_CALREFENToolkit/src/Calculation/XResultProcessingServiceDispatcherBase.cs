@@ -14,6 +14,7 @@ namespace CALREFEN.Toolkit.Calculation
     {
         private readonly string _name;
         private readonly BlockingCollection<IXResultProcessingServiceDispatcherItem> _queue;
+        private readonly Thread _thread;
         private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
 
         protected XResultProcessingServiceDispatcherBase(int numPriorities, int maxQueueLength, string name)
@@ -23,11 +24,11 @@ namespace CALREFEN.Toolkit.Calculation
             // The bounded capacity limits how many items wait; the priority queue decides take
             // order.
             _queue = new BlockingCollection<IXResultProcessingServiceDispatcherItem>(new XResultProcessingServiceDispatcherPriorityQueue(numPriorities), maxQueueLength);
-            var thread = new Thread(Process)
+            _thread = new Thread(Process)
             {
                 Name = "ResultProcessingService " + _name
             };
-            thread.Start();
+            _thread.Start();
         }
 
         public int CurrentItemCount => _queue.Count;
@@ -39,14 +40,22 @@ namespace CALREFEN.Toolkit.Calculation
         }
 
         /// <summary>
-        /// TryAdd without a timeout returns false when the queue is full, so such an item is
-        /// dropped without a log; only exceptions, such as adding after completion, are reported.
+        /// Add blocks the producer while the queue is full, until Deinit. The dispatcher's own
+        /// thread, which alone empties the queue, must not block on it; exceptions, such as adding
+        /// after completion, are reported.
         /// </summary>
         protected void Dispatch(IXResultProcessingServiceDispatcherItem item)
         {
             try
             {
-                _queue.TryAdd(item);
+                if (Thread.CurrentThread == _thread)
+                {
+                    _queue.TryAdd(item);
+                }
+                else
+                {
+                    _queue.Add(item, _cancellationTokenSource.Token);
+                }
             }
             catch (Exception ex)
             {
