@@ -153,6 +153,12 @@ namespace CALREFEN.Toolkit.Calculation
                     {
                         CalculationServiceClientData clientData = service.ClientDataByRunId[runId];
                         service.Service.RemoveClient(clientData.ClientId);
+                        // Requests still outstanding release their cost here, as their callbacks
+                        // no longer find the client.
+                        foreach (var request in clientData.Requests.Values)
+                        {
+                            service.QueuedCost -= service.RequestCost + clientData.ProductData.GetEstimatedCost(request.Calculation.CalculationIndex);
+                        }
                         service.ClientDataByRunId.Remove(runId);
                         service.ClientDataByClientId.Remove(clientData.ClientId);
                     }
