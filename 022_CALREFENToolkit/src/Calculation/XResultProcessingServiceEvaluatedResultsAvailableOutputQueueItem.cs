@@ -42,12 +42,14 @@ namespace CALREFEN.Toolkit.Calculation
             }
 
             ulong? maxCycleId = null;
+            var acceptedResults = new List<IResult>();
             foreach (var result in Results)
             {
                 var resultId = result.Info.ResultID;
                 var cycleId = result.Identifier;
                 // A result whose cycle is not newer than the last one published for the same
-                // result ID is skipped with a warning; the rest of the batch is still handled.
+                // result ID is skipped with a warning and not published; the rest of the batch is
+                // still handled.
                 if (processControllerData.LatestEvaluatedResultAvailableCycleIdentifierPerResult.TryGetValue(resultId, out var previousCycleIdentifier)
                     && previousCycleIdentifier >= cycleId)
                 {
@@ -56,10 +58,11 @@ namespace CALREFEN.Toolkit.Calculation
                     continue;
                 }
                 processControllerData.LatestEvaluatedResultAvailableCycleIdentifierPerResult[resultId] = cycleId;
+                acceptedResults.Add(result);
                 maxCycleId = System.Math.Max(maxCycleId ?? 0, cycleId);
             }
 
-            // If every result was skipped, maxCycleId stays null and the batch is still published.
+            // If every result was skipped, maxCycleId stays null and the empty batch is still published.
             if (processControllerData.LastCalculatedCycleIdentifier != null &&
                 maxCycleId != null && processControllerData.LastCalculatedCycleIdentifier >= maxCycleId)
             {
@@ -68,8 +71,8 @@ namespace CALREFEN.Toolkit.Calculation
                 return;
             }
 
-            Queue.InvokeEvaluatedResultsAvailable(ProcessControllerName, RunId, Results);
-            XResultProcessingServiceOutputQueue.NumEvaluatedResultsPublished += Results.Count;
+            Queue.InvokeEvaluatedResultsAvailable(ProcessControllerName, RunId, acceptedResults);
+            XResultProcessingServiceOutputQueue.NumEvaluatedResultsPublished += acceptedResults.Count;
         }
     }
 }
