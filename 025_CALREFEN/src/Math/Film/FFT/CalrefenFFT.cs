@@ -1503,10 +1503,11 @@ namespace CALREFEN.Math.Film.FFT
                 }
                 if (line != null)
                 {
+                    bool topLevel = !char.IsWhiteSpace(line[0]);
                     line = line.Trim();
                     // A line starting with a dash begins the next YAML list entry and ends the
-                    // table.
-                    if (line.StartsWith("-"))
+                    // table; an unindented line begins the next top-level section and ends it too.
+                    if (line.StartsWith("-") || topLevel)
                     {
                         line = null;
                         break;
