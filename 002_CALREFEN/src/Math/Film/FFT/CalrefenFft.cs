@@ -1743,12 +1743,13 @@ namespace CALREFEN.Math.Film.FFT // since 2.1.0
 
                 if (line != null)
                 {
+                    var topLevel = !char.IsWhiteSpace(line[0]);
                     line = line.Trim();
-                    // A line starting with "-" ends the table. After SPECS:, lines are skipped up
-                    // to the next "-".
+                    // A line starting with "-" ends the table. After SPECS: or any other
+                    // unindented top-level section, lines are skipped up to the next "-".
                     if (line.StartsWith("-"))
                         line = null;
-                    else if (line == "SPECS:")
+                    else if (line == "SPECS:" || topLevel)
                     {
                         while(line != null)
                         {
