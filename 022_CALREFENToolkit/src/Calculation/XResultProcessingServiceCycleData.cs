@@ -493,7 +493,11 @@ namespace CALREFEN.Toolkit.Calculation
 				var successful = ProcessControllerData.EvaluationService.Evaluate(result);
 				if(!successful)
 				{
-					HandleObsoleteResult(result.Info.ResultID);
+					// A result this cycle does not calculate has no slot in its result data.
+					if(ResultData.ContainsKey(result.Info.ResultID))
+					{
+						HandleObsoleteResult(result.Info.ResultID);
+					}
 				}
 				else
 				{
