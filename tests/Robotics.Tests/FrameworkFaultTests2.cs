@@ -1,10 +1,17 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using System.Threading;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Math.Calculation;
 using CALREFEN.Math.Calculation.Spectral;
+using CALREFEN.Toolkit;
+using CALREFEN.Toolkit.Calculation;
+using CALREFEN.Toolkit.Process;
 using CALREFEN.Toolkit.Product;
 using RalsaRo.CAN;
 using RalsaRo.CAN.Data;
@@ -101,6 +108,121 @@ namespace Robotics.Tests
 			var copy = view.Clone();
 
 			Assert.False(Assert.IsType<DoubleViewItemSettings>(copy.ViewItemSettings.Single().Settings).Value_ShowInvalidOrUnsafeMarkers);
+		}
+	
+
+		/// <summary>
+		/// Two calculations that read the same constant spectrum: the service initializes, and after
+		/// DeInit it initializes again with a new worker thread.
+		/// </summary>
+		[Fact]
+		public void CalculationService_ConstantSharedByTwoCalculations_InitsAndInitsAgainAfterDeInit()
+		{
+			var constant = new ConstantResultDescription { ResultType = ResultType.Spectrum, Data = new NamedByteData { Name = "reference.csv", Data = Encoding.UTF8.GetBytes("400;0.5\n410;0.6\n") } };
+			var descriptions = new CalculationDescriptionCollection();
+			for (var i = 0; i < 2; i++)
+			{
+				var description = new CalculationProviderStandIn().CreateCalculation(null).GetDescription();
+				description.Inputs["Spectrum"].Output = constant;
+				descriptions.Add(description);
+			}
+			var service = new CalculationService(new CalculationProviderStandIn(), new SimpleCalculationResultBuffer(), descriptions, new NoGroupResultFactory(), false);
+
+			service.Init();
+			Assert.True(service.IsInitialized);
+			service.DeInit();
+			service.Init();
+			Assert.True(service.IsInitialized);
+			service.DeInit();
+		}
+
+		/// <summary>Creates the EN 410 calculation for any calculation type.</summary>
+		private class CalculationProviderStandIn : ICalculationProvider
+		{
+			public void AddCalculationFactory(ICalculationFactory factory) { }
+			public ICalculation CreateCalculation(string calculationType)
+			{
+				var calculation = new ISO9050EN410Calculation();
+				calculation.Init();
+				return calculation;
+			}
+			public CalculationDescriptionCollection GetAvailableCalculations() => new CalculationDescriptionCollection();
+			public CalculationDescriptionRefreshResult RefreshDescription(CalculationDescription calculationDescription, string idCacheId) => null;
+		}
+
+		private class NoGroupResultFactory : ResultFactoryBase
+		{
+			public override GroupInfoBase CreateGroupInfoFromResult(IResult result) => DefaultGroupInfo;
+		}
+
+		private class ProcessControllerStandIn : DispatchProxy
+		{
+			protected override object Invoke(MethodInfo targetMethod, object[] args) => targetMethod.Name == "get_Name" ? "PC1" : null;
+		}
+
+		/// <summary>
+		/// Runs a product without calculations whose evaluation filters "Width" outside 0..10 and
+		/// returns the values published as evaluated results.
+		/// </summary>
+		private static List<double> Publish(Action<XResultProcessingService, Guid> feed)
+		{
+			var product = new ProductDefinition();
+			product.AddProduct(new ProductContainer());
+			product.Current.EvaluationSetting.EvaluationDescriptions.Add(new NumericalEvaluationDescription { Result = Width, EvaluationRangeMin = 0, EvaluationRangeMax = 10, FilterOutsideEvaluationRange = true });
+			var service = new XResultProcessingService(null, descriptions => new EvaluationService(descriptions), new[] { DispatchProxy.Create<IProcessController, ProcessControllerStandIn>() }, false, 1, new NoGroupResultFactory(), null, null);
+			var published = new ConcurrentQueue<double>();
+			service.OutputQueue.EvaluatedResultsAvailable += (sender, args) => args.Results.ToList().ForEach(x => published.Enqueue(((DoubleResult)x).Value));
+			try
+			{
+				var runId = Guid.NewGuid();
+				Assert.True(service.InputQueue.OnRunStarted("PC1", runId, product).Wait(5000));
+				feed(service, runId);
+				return published.ToList();
+			}
+			finally
+			{
+				service.Deinit();
+			}
+		}
+
+		private static readonly ResultDescription Width = new ResultDescription(Guid.NewGuid(), "Width", "Unit1", "PC1") { ResultType = ResultType.Double };
+		private static readonly ResultDescription Thickness = new ResultDescription(Guid.NewGuid(), "Thickness", "Unit1", "PC1") { ResultType = ResultType.Double };
+
+		private static IResult Value(ResultDescription description, ulong cycle, double value) => new DoubleResult(value, description) { Identifier = cycle, ProcessControllerName = "PC1" };
+
+		/// <summary>
+		/// A measured value that its evaluation filters out, in a batch with another value, where the
+		/// product calculates neither: the other value is still published.
+		/// </summary>
+		[Fact]
+		public void ResultProcessing_FilteredRawValueWithoutCalculation_RestOfBatchIsPublished()
+		{
+			var published = Publish((service, runId) =>
+			{
+				var cycles = new BlockingCollection<XCycleCalculatedEventArgs>();
+				service.OutputQueue.CycleCalculated += (sender, args) => cycles.Add(args);
+				service.InputQueue.OnRawResultsAvailable("PC1", 1, new List<IResult> { Value(Width, 1, 20), Value(Thickness, 1, 4.2) });
+				service.InputQueue.OnCycleFinished("PC1", 1, XCycleLevel.Cycle);
+				Assert.True(cycles.TryTake(out _, 5000));
+			});
+
+			Assert.Equal(new[] { 4.2 }, published);
+		}
+
+		/// <summary>
+		/// An evaluated value of cycle 1 that comes after the same result of cycle 2 is not published;
+		/// the rest of its batch is.
+		/// </summary>
+		[Fact]
+		public void ResultProcessing_EvaluatedValueOlderThanThePublishedOne_IsNotPublished()
+		{
+			var published = Publish((service, runId) =>
+			{
+				Assert.True(service.OutputQueue.OnEvaluatedResultsAvailable("PC1", runId, new List<IResult> { Value(Thickness, 2, 2.0) }).Wait(5000));
+				Assert.True(service.OutputQueue.OnEvaluatedResultsAvailable("PC1", runId, new List<IResult> { Value(Thickness, 1, 1.0), Value(Width, 1, 3.0) }).Wait(5000));
+			});
+
+			Assert.Equal(new[] { 2.0, 3.0 }, published);
 		}
 	}
 }

@@ -179,6 +179,19 @@ namespace Robotics.Tests
 			Assert.Equal(System.Math.Sqrt(6), Assert.Single(n9), 9); // n² = 2 + 1 / 0.5²
 		}
 
+		/// <summary>
+		/// A tabulated yml file whose data table is followed by another top-level section: the table
+		/// ends there.
+		/// </summary>
+		[Fact]
+		public void RefractiveIndexFiles_TabulatedYmlFollowedByAnotherSection_IsRead()
+		{
+			CalrefenFft.ReadRefractiveIndexFile(Text("table.yml", "DATA:\n  - type: tabulated n\n    data: |\n        0.4 1.47\n        0.8 1.45\nCONDITIONS:\n    temperature: 293.15\n"), out var x, out var n);
+
+			Assert.Equal(new[] { 400.0, 800.0 }, x);
+			Assert.Equal(new[] { 1.47, 1.45 }, n);
+		}
+
 		private static NamedByteData Text(string name, string text) => new NamedByteData { Name = name, Data = System.Text.Encoding.UTF8.GetBytes(text) };
 
 		/// <summary>
