@@ -807,8 +807,8 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             {
                 if (!ReferenceEquals(Items[i], newCollection[i]))
                 {
-                    var oldIndex = newCollection.IndexOf(Items[i]);
-                    Items.Move(i, oldIndex);
+                    var oldIndex = Items.IndexOf(newCollection[i]);
+                    Items.Move(oldIndex, i);
                 }
             }
         }
