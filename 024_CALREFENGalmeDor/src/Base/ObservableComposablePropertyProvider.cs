@@ -11,7 +11,7 @@ namespace CALREFEN.GalmeDor.Base
 {
     /// <summary>
     /// Custom type descriptor exposing composable or entity properties as grid rows; GetProperties
-    /// without attributes returns the synced set.
+    /// returns the synced set, with or without attributes.
     /// </summary>
     public class ObservableComposablePropertyProvider: NotifyPropertyChangedImpl,
         ICustomTypeDescriptor, System.Windows.IWeakEventListener
@@ -92,9 +92,8 @@ namespace CALREFEN.GalmeDor.Base
 
         public PropertyDescriptorCollection GetProperties(Attribute[] attributes)
         {
-            // Filtered lookups fall back to the type's reflected properties, not the synced
-            // descriptor set.
-            return TypeDescriptor.GetProperties(this, attributes, true);
+            // The filtered overload returns the same synced set as the parameterless one.
+            return Properties;
         }
 
         public object GetPropertyOwner(PropertyDescriptor pd)
