@@ -157,8 +157,8 @@ namespace CALREFEN.GalmeDor.ViewModels
                     {
                         try
                         {
-                            // Stops the pass promptly once cleanup has begun; finally still
-                            // re-arms the timer.
+                            // Stops the pass promptly once cleanup has begun; finally then
+                            // leaves the timer stopped.
                             if (_isInCleanup) return;
                             var device = (IDevice)deviceItem.Composable.Composable;
                             if (availabilityDictionary.TryGetValue(device, out var availableState))
@@ -183,7 +183,8 @@ namespace CALREFEN.GalmeDor.ViewModels
                 }
                 finally
                 {
-                    _availabilityTimer.Change(5 * 1000, Timeout.Infinite);
+                    if (!_isInCleanup)
+                        _availabilityTimer.Change(5 * 1000, Timeout.Infinite);
                 }
             }
         }
@@ -192,6 +193,7 @@ namespace CALREFEN.GalmeDor.ViewModels
         {
             lock (_availabilityTimer)
             {
+                _isInCleanup = false;
                 _availabilityTimer.Change(5 * 1000, Timeout.Infinite);
             }
         }
