@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Windows;
 using System.Windows.Data;
 
 namespace CALREFEN.UI.WPF.Converters
@@ -29,9 +30,11 @@ namespace CALREFEN.UI.WPF.Converters
             {
                 return null;
             }
-            // A failed parse leaves valueInt at 0, so bad text writes back -Offset rather than
-            // leaving the source unchanged.
-            int.TryParse(str, NumberStyles.Any, culture, out int valueInt);
+            // Text that does not parse is rejected, leaving the source unchanged.
+            if (!int.TryParse(str, NumberStyles.Any, culture, out int valueInt))
+            {
+                return DependencyProperty.UnsetValue;
+            }
             return valueInt - Offset;
         }
     }
