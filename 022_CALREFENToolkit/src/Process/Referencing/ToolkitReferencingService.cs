@@ -89,9 +89,9 @@ namespace CALREFEN.Toolkit.Process.Referencing
         /// <param name="args">Event args of the event</param>
         private void OnReferenceMeasurementRequested(object sender, ReferenceMeasurementRequestEventArgs args)
         {
-            // An empty or whitespace controller name addresses every service; otherwise only the
-            // matching name proceeds. A null name throws here because Equals is called on it.
-            if(!args.ProcessControllerName.Equals(Name) && !string.IsNullOrWhiteSpace(args.ProcessControllerName))
+            // A null, empty or whitespace controller name addresses every service; otherwise only
+            // the matching name proceeds.
+            if(!string.IsNullOrWhiteSpace(args.ProcessControllerName) && !args.ProcessControllerName.Equals(Name))
                 return;
 
             if(args.ReferenceMeasurementType == ReferenceMeasurementType.ExternalRequest)
