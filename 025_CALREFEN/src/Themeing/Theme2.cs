@@ -232,6 +232,11 @@ namespace CALREFEN.Themeing
       }
       _entries.Clear();
       _entriesList.Clear();
+      foreach (Theme3Base overrider in _overriders.Values)
+      {
+        RemoveChild(overrider);
+      }
+      _overriders.Clear();
       foreach (KeyValuePair<object, object> dictionaryEntry in dictionaryEntries)
       {
         AddEntry(new ThemeEntry(dictionaryEntry.Key.ToString(), dictionaryEntry.Value));
