@@ -13,7 +13,9 @@ using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Driver.Spectrometer.Simulation;
 using CALREFEN.Driver.Spectrometer.Simulation.Devices;
 using CALREFEN.Referencing;
+using CALREFEN.Toolkit;
 using CALREFEN.Toolkit.Authentication;
+using CALREFEN.Toolkit.Process.Referencing;
 using CALREFEN.Toolkit.Product.Filter;
 using Xunit;
 
@@ -47,6 +49,13 @@ namespace Robotics.Tests
 		}
 
 		private class Accounts : AuthenticationServiceBase { }
+
+		/// <summary>The dialog condition provider, with its black dialog for several units opened directly.</summary>
+		private class Dialogs : DialogReferenceConditionProvider
+		{
+			public Dialogs() : base(new InputManager()) { }
+			public void WaitForBlack(CancellationToken cancellationToken) => WaitForBlackMultiple(new ISpectralMeasurementUnit[0], cancellationToken, ReferencingServiceExecutionContextFlags.Normal);
+		}
 
 		private static T RoundTrip<T>(T value)
 		{
@@ -151,6 +160,21 @@ namespace Robotics.Tests
 			Assert.Equal(new double[] { 450, 500 }, limits.XValues);
 			Assert.Equal(4, limits.Points.Last().YMax);
 			Assert.Equal(new double[] { 450, 500 }, RoundTrip(limits).XValues);
+		}
+
+		/// <summary>
+		/// Issue 53: the black reference dialog for several units stops waiting when the caller
+		/// cancels, although nobody answers it.
+		/// </summary>
+		[Fact]
+		public void BlackDialogForSeveralUnits_EndsWhenTheCallerCancels()
+		{
+			using var cancellation = new CancellationTokenSource();
+			var wait = Task.Run(() => new Dialogs().WaitForBlack(cancellation.Token));
+
+			cancellation.CancelAfter(100);
+
+			Assert.Same(wait, Task.WhenAny(wait, Task.Delay(10000)).Result);
 		}
 	}
 }
