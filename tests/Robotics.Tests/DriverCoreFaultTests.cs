@@ -18,7 +18,7 @@ using Xunit;
 namespace Robotics.Tests
 {
 	/// <summary>
-	/// Faults of the driver core, positioning and resistance units (issue 49).
+	/// Faults of the driver core, positioning and resistance units.
 	/// </summary>
 	public class DriverCoreFaultTests
 	{

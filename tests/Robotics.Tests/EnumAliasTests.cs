@@ -16,7 +16,7 @@ namespace Robotics.Tests
 {
 	/// <summary>
 	/// Enum members added for the build whose values sent the referencing, compensation, file and
-	/// trend code down the wrong branch (issue 33).
+	/// trend code down the wrong branch.
 	/// </summary>
 	public class EnumAliasTests
 	{
@@ -154,7 +154,7 @@ namespace Robotics.Tests
 		}
 
 		/// <summary>
-		/// Issue 34 item 5: a spectrum's information is written with each value's own name, the
+		/// A spectrum's information is written with each value's own name, the
 		/// dark behaviour as "DarkMeasurementBehaviour" and the dark compensation step as "NettoSignal".
 		/// </summary>
 		[Fact]

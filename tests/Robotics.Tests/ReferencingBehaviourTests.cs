@@ -13,7 +13,7 @@ using Xunit;
 namespace Robotics.Tests
 {
 	/// <summary>
-	/// Issue 40: the external maximum's signal checks and the references of the sequential units,
+	/// The external maximum's signal checks and the references of the sequential units,
 	/// through the simulated devices and the referencing service with the exposure search on.
 	/// </summary>
 	public class ReferencingBehaviourTests

@@ -15,7 +15,7 @@ using Xunit;
 namespace Robotics.Tests
 {
 	/// <summary>
-	/// Channel types the build gave values of their own, which no spectrum source has (issue 39):
+	/// Channel types the build gave values of their own, which no spectrum source has:
 	/// the simulated spectrometers referenced through CalrefenReferencingService. Runs alone, since
 	/// one test sets TestCenter's ini.
 	/// </summary>

@@ -58,7 +58,7 @@ namespace Robotics.Tests
 		}
 
 		/// <summary>
-		/// Issue 53: the model files of every history entry are written and read back, each to its
+		/// The model files of every history entry are written and read back, each to its
 		/// own entry.
 		/// </summary>
 		[Fact]
@@ -93,7 +93,7 @@ namespace Robotics.Tests
 		}
 
 		/// <summary>
-		/// Issue 53: a cloned view item keeps the title and the trend filter the user set.
+		/// A cloned view item keeps the title and the trend filter the user set.
 		/// </summary>
 		[Fact]
 		public void ViewItemClone_KeepsTheTitleAndTheFilter()
@@ -111,7 +111,7 @@ namespace Robotics.Tests
 		}
 
 		/// <summary>
-		/// Issue 53: equal trend filters with arrays of their own are found in a hash set.
+		/// Equal trend filters with arrays of their own are found in a hash set.
 		/// </summary>
 		[Fact]
 		public void TrendFilter_EqualFiltersAreFoundInAHashSet()

@@ -22,7 +22,7 @@ using Xunit;
 namespace Robotics.Tests
 {
 	/// <summary>
-	/// Issue 51: mends of the referencing service, the reference results and repository, and the
+	/// Faults of the referencing service, the reference results and repository, and the
 	/// Toolkit's accounts and filter walls.
 	/// </summary>
 	public class ToolkitReferencingFaultTests
@@ -163,7 +163,7 @@ namespace Robotics.Tests
 		}
 
 		/// <summary>
-		/// Issue 53: the black reference dialog for several units stops waiting when the caller
+		/// The black reference dialog for several units stops waiting when the caller
 		/// cancels, although nobody answers it.
 		/// </summary>
 		[Fact]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Robotics.Tests
 {
-	public class FrameworkFaultTests3
+	public class MeasurementUnitFaultTests
 	{
 		/// <summary>
 		/// As the unit's hardware reset lists frames: a frame sharing its connection with a frame

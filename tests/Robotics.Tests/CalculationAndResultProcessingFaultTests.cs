@@ -19,7 +19,7 @@ using Xunit;
 
 namespace Robotics.Tests
 {
-	public class FrameworkFaultTests2
+	public class CalculationAndResultProcessingFaultTests
 	{
 		/// <summary>
 		/// The EN 410 solar direct output of the ISO9050EN410 calculation, on a spectrum that starts
