@@ -75,9 +75,9 @@ namespace CALREFEN.Toolkit.Buffer
             if (count != 0)
                 try
                 {
-                    var num = _array.Length - _head < count ? _array.Length - _head : count;
-                    Array.Copy(_array, _head, array, index, num);
-                    count -= num;
+                    var headPartLength = _array.Length - _head < count ? _array.Length - _head : count;
+                    Array.Copy(_array, _head, array, index, headPartLength);
+                    count -= headPartLength;
                     if (count > 0)
                         Array.Copy(_array, 0, array, index + _array.Length - _head, count);
                 }
@@ -114,21 +114,21 @@ namespace CALREFEN.Toolkit.Buffer
 
         public bool Contains(TQueue item)
         {
-            var num1 = _head;
+            var index = _head;
             var size = _size;
             var equalityComparer = EqualityComparer<TQueue>.Default;
             while (size-- > 0)
             {
                 if (item == null)
                 {
-                    if (_array[num1] == null)
+                    if (_array[index] == null)
                         return true;
                 }
-                else if (_array[num1] != null && equalityComparer.Equals(_array[num1], item))
+                else if (_array[index] != null && equalityComparer.Equals(_array[index], item))
                 {
                     return true;
                 }
-                num1 = (num1 + 1)%_array.Length;
+                index = (index + 1)%_array.Length;
             }
             return false;
         }
@@ -145,9 +145,9 @@ namespace CALREFEN.Toolkit.Buffer
             var count = length - arrayIndex < _size ? length - arrayIndex : _size;
             if (count == 0)
                 return;
-            var num = _array.Length - _head < count ? _array.Length - _head : count;
-            Array.Copy(_array, _head, array, arrayIndex, num);
-            count -= num;
+            var headPartLength = _array.Length - _head < count ? _array.Length - _head : count;
+            Array.Copy(_array, _head, array, arrayIndex, headPartLength);
+            count -= headPartLength;
             if (count <= 0)
                 return;
             Array.Copy(_array, 0, array, arrayIndex + _array.Length - _head, count);
@@ -169,10 +169,10 @@ namespace CALREFEN.Toolkit.Buffer
         {
             if (_size == _array.Length)
             {
-                var num = (int) (_array.Length*200L/100L);
-                if (num < _array.Length + 4)
-                    num = _array.Length + 4;
-                SetCapacity(num);
+                var increasedSize = (int) (_array.Length*200L/100L);
+                if (increasedSize < _array.Length + 4)
+                    increasedSize = _array.Length + 4;
+                SetCapacity(increasedSize);
             }
             _array[_tail] = item;
             _tail = (_tail + 1)%_array.Length;
@@ -263,8 +263,8 @@ namespace CALREFEN.Toolkit.Buffer
 
         public void TrimExcess()
         {
-            var num = (int) (_array.Length*0.9);
-            if (_size >= num)
+            var trimThreshold = (int) (_array.Length*0.9);
+            if (_size >= trimThreshold)
                 return;
             SetCapacity(_size);
         }
