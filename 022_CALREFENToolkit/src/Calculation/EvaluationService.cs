@@ -139,14 +139,14 @@ namespace CALREFEN.Toolkit.Calculation
 
                 // The description is first adapted to this spectrum. The spectrum is evaluated
                 // even when it is already invalid, but then the invalid level is kept.
-                var d2 = spd.CreateDescriptionAdaptedToSpectrum(sr.Value);
-                var rt = d2.Evaluate(sr.Value, ToleranceLevel.FullTolerance);
+                var adaptedDescription = spd.CreateDescriptionAdaptedToSpectrum(sr.Value);
+                var rt = adaptedDescription.Evaluate(sr.Value, ToleranceLevel.FullTolerance);
                 if (sr.Error != ToleranceLevel.Invalid)
                 {
                     sr.Error = rt;
                 }
 
-                sr.EvaluationData = d2;
+                sr.EvaluationData = adaptedDescription;
             }
 
             return true;
