@@ -500,15 +500,15 @@ namespace CALREFEN.Toolkit
         public IComposable CreateNewComposable(ComposableKind composableKind, string composableType)
         {
             var driverConfig = this.TypeProvider ?? new ComposableTypeProvider();
-            var composableType1 = driverConfig.GetType(composableKind, composableType);
+            var composableTypeEntry = driverConfig.GetType(composableKind, composableType);
 
-            if (composableType1 == null)
+            if (composableTypeEntry == null)
             {
                 Logger.Warning($"Composable {composableKind}, {composableType} not found.");
                 return null;
             }
 
-            var composable = composableType1.Create();
+            var composable = composableTypeEntry.Create();
             // The new composable's own store becomes the loaded store, so GetRootComposableKind
             // and later merges refer to this composable and no longer to a previously loaded
             // equipment.
