@@ -32,9 +32,9 @@ namespace CALREFEN.Toolkit.Product.Theming
 			var theme3Base = component as Theme3Base;
 			while (theme3Base != null)
 			{
-				var overrider1 = theme3Base.GetOverrider(Name);
-				if (overrider1 != null)
-					return overrider1;
+				var overrider = theme3Base.GetOverrider(Name);
+				if (overrider != null)
+					return overrider;
 				theme3Base = theme3Base.Parent;
 			}
 			return null;
@@ -367,25 +367,25 @@ namespace CALREFEN.Toolkit.Product.Theming
 				}
 				else
 				{
-					var dictionary2 = new Dictionary<string, Theme3Base>(_overriders);
+					var allOverriders = new Dictionary<string, Theme3Base>(_overriders);
 					for (var parent = Parent; parent != null; parent = parent.Parent)
 					{
 						foreach (var keyValuePair in parent._overriders)
 						{
-							if (!dictionary2.ContainsKey(keyValuePair.Key))
+							if (!allOverriders.ContainsKey(keyValuePair.Key))
 							{
 								// Overriders inherited from ancestors are mirrored locally, so
 								// this theme offers a property for each of them and its own values
 								// can be layered on top.
 								var theme2 = new Theme2(ThemeType.Override, keyValuePair.Key, this);
 								_overriders.Add(keyValuePair.Key, theme2);
-								dictionary2.Add(keyValuePair.Key, theme2);
+								allOverriders.Add(keyValuePair.Key, theme2);
 							}
 						}
 					}
 					// Each overrider appears as a read-only property whose value resolves through
 					// the parent chain.
-					_properties = new PropertyDescriptorCollection(_themeEntryPropertyDescriptorsByName.Values.Concat(dictionary2.Values.Select(x => new OverrideThemePropertyDescriptor(x.Name))).ToArray());
+					_properties = new PropertyDescriptorCollection(_themeEntryPropertyDescriptorsByName.Values.Concat(allOverriders.Values.Select(x => new OverrideThemePropertyDescriptor(x.Name))).ToArray());
 				}
 			}
 			return _properties;
