@@ -175,9 +175,7 @@ namespace CALREFEN.Toolkit
             // check for configuration, which cannot be loaded without the correct plugin
             ListNotSupportedComposables = configurationStore.GetUnknownComposableConfigurations();
 
-            var resultStore = CreateCompositeFromStore(configurationStore, ignoreMissingPlugins);
-
-            return resultStore;
+            return CreateCompositeFromStore(configurationStore, ignoreMissingPlugins);
         }
         /// <summary>
         /// Missing plugins are never ignored here, and the loaded source is left untouched.
@@ -188,8 +186,7 @@ namespace CALREFEN.Toolkit
             if(configurationStore == null)
                 return null;
 
-            var resultStore = CreateCompositeFromStore(configurationStore, false);
-            return resultStore;
+            return CreateCompositeFromStore(configurationStore, false);
         }
 
         protected virtual IComposable CreateCompositeFromStore(ComposableConfigurationStore configurationStore, bool ignoreMissingPlugins)

@@ -259,8 +259,7 @@ namespace CALREFEN.Toolkit.Model
         {
             int index;
             double t;
-            var point = NearestPointOnPolylineExtResult(p, points, out index, out t);
-            return point;
+            return NearestPointOnPolylineExtResult(p, points, out index, out t);
         }
 
         public static Point NearestPointOnPolylineExtResult(Point p, Point[] points, out int segmentIndex, out double t)
