@@ -156,10 +156,10 @@ namespace CALREFEN.Toolkit.Services
 
         private void CloseWriters(ISpectralMeasurementUnit unit)
         {
-            Dictionary<Guid, ISpectralFilePersistence> dict2;
-            if (this._writers.TryGetValue(unit, out dict2))
+            Dictionary<Guid, ISpectralFilePersistence> unitWriters;
+            if (this._writers.TryGetValue(unit, out unitWriters))
             {
-                foreach (var spectralFilePersistence in dict2.Values)
+                foreach (var spectralFilePersistence in unitWriters.Values)
                 {
                     spectralFilePersistence.Dispose();
                 }
