@@ -526,7 +526,7 @@ namespace CALREFEN.Toolkit
                 return null;
             }
 
-            protected override void RunInternal(CancellationToken obj)
+            protected override void RunInternal(CancellationToken cancellationToken)
             {
                 lock (DiagnosticCase)
                 {

@@ -660,21 +660,21 @@ namespace CALREFEN.Toolkit.Product
 				{
 					foreach (var output in calc.Outputs.Where(x => x.Output != null).ToList())
 					{
-						var str = output.Output.ResultLabel;
+						var label = output.Output.ResultLabel;
 						// ResultLabel is assumed to be non-null here; an output with a null label
 						// would throw.
-						if (str.EndsWith(" Optical"))
+						if (label.EndsWith(" Optical"))
 						{
 							calc.Outputs.Remove(output);
 						}
-						else if (str.EndsWith(" Geometrical"))
+						else if (label.EndsWith(" Geometrical"))
 						{
-							output.Output.ResultLabel = "Thickness " + str.Substring(0, str.Length - " Geometrical".Length);
+							output.Output.ResultLabel = "Thickness " + label.Substring(0, label.Length - " Geometrical".Length);
 							output.Output.UnitLabel = "µm";
 						}
-						else if (str.EndsWith(" FFT Spectrum"))
+						else if (label.EndsWith(" FFT Spectrum"))
 						{
-							output.Output.ResultLabel = "FFT Spectrum " + str.Substring(0, str.Length - " FFT Spectrum".Length);
+							output.Output.ResultLabel = "FFT Spectrum " + label.Substring(0, label.Length - " FFT Spectrum".Length);
 						}
 					}
 				}
