@@ -126,11 +126,11 @@ namespace CALREFEN.Toolkit.Services
 
         protected override void ProcessQueueItem(QueueItem queueItem)
         {
-            SpectrumAutoSaveQueueObject obj = (SpectrumAutoSaveQueueObject)queueItem.QueueObject;
-            if (obj.SpectralChannelData != null)
-                CallActionInternal(obj);
-            if (obj.CloseAfterSave)
-                CloseWriters(obj.Unit);
+            SpectrumAutoSaveQueueObject autoSaveItem = (SpectrumAutoSaveQueueObject)queueItem.QueueObject;
+            if (autoSaveItem.SpectralChannelData != null)
+                CallActionInternal(autoSaveItem);
+            if (autoSaveItem.CloseAfterSave)
+                CloseWriters(autoSaveItem.Unit);
 
             // The item has already been taken off the queue, so this value is one lower than the
             // count of items still waiting.
