@@ -157,12 +157,12 @@ namespace CALREFEN.Toolkit.Buffer
         {
             if (_size == 0)
                 throw new InvalidOperationException("Queue empty.");
-            var obj = _array[_head];
+            var item = _array[_head];
             _array[_head] = default(TQueue);
             _head = (_head + 1)%_array.Length;
             --_size;
             ++_version;
-            return obj;
+            return item;
         }
 
         public void Enqueue(TQueue item)
