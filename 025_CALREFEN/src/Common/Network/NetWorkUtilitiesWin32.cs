@@ -73,19 +73,19 @@ namespace CALREFEN.Common.Network
 
 			// Only the first IP-enabled adapter with a matching Caption is used. WMI property
 			// names are case-insensitive, so "ipEnabled" matches.
-			var array = mgmt.GetInstances()
+			var adapterAddresses = mgmt.GetInstances()
 				.Cast<ManagementObject>()
 				.Where(mo => (bool) mo["ipEnabled"])
 				.Where(mo => mo["Caption"].Equals(ifName))
 				.Select(mo => (string[]) mo["IPAddress"])
 				.FirstOrDefault();
 
-			if (array != null)
+			if (adapterAddresses != null)
 			{
 				if (ip4Only)
 				{
 					addresses.AddRange(
-						from address in array
+						from address in adapterAddresses
 							select new
 							{
 								// Parse throws FormatException on a malformed entry. IPv6 entries
@@ -97,7 +97,7 @@ namespace CALREFEN.Common.Network
 				}
 				else
 				{
-					addresses.AddRange(array);
+					addresses.AddRange(adapterAddresses);
 				}
 			}
 
