@@ -17,8 +17,10 @@ namespace Robotics.Tests
 	/// <summary>
 	/// The TestCenter start steps that run without a window: the silent test spec import (-i) and
 	/// encryption (-c), TestCenter.ini merged with TestCenter_all.ini, the station's test spec and
-	/// the production data services that PrepareConfiguration loads.
+	/// the production data services that PrepareConfiguration loads. Runs alone, since each test
+	/// resets TestCenter's ini, which other tests read.
 	/// </summary>
+	[Collection(nameof(TestCenterFaultTests))]
 	public class TestCenterStartTests : IDisposable
 	{
 		private readonly string _folder = Path.Combine(Path.GetTempPath(), "TestCenterStartTests_" + Guid.NewGuid().ToString("N"));
