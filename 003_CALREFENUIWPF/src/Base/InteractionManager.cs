@@ -173,15 +173,15 @@ namespace CALREFEN.UI.WPF.Base
     internal void OnPreviewMouseMove(object sender, MouseEventArgs e)
     {
       Point? downPos;
-      int num;
+      int mayStartDrag;
       if (e.LeftButton == MouseButtonState.Pressed && InteractionManagerBehavior.GetIsInternalDragAndDropEnabled(this._root))
       {
         downPos = this._downPos;
-        num = downPos.HasValue ? 1 : 0;
+        mayStartDrag = downPos.HasValue ? 1 : 0;
       }
       else
-        num = 0;
-      if (num == 0)
+        mayStartDrag = 0;
+      if (mayStartDrag == 0)
         return;
       Point position = e.GetPosition((IInputElement) this._root);
       downPos = this._downPos;
@@ -339,20 +339,20 @@ namespace CALREFEN.UI.WPF.Base
       });
       if (source != null && source.ComputedVerticalScrollBarVisibility == Visibility.Visible)
       {
-        double num1 = this._root.TranslatePoint(this._timeoutPos.Value, (UIElement) source).Y;
+        double pointerY = this._root.TranslatePoint(this._timeoutPos.Value, (UIElement) source).Y;
         double verticalOffset = source.VerticalOffset;
         // Edge band height is a tenth of the root's height, at most 40. A 300-high root gives 30,
         // a 600-high root gives 40.
         double height = Math.Min(this._root.ActualHeight / 10.0, 40.0);
         // -1 means no scroll. Scroll to the top only if not already there and the pointer is in
         // the top band; to the bottom likewise.
-        double num2 = verticalOffset > 0.0 && num1 < height ? 0.0 : (verticalOffset < source.ScrollableHeight && num1 > source.ActualHeight - height ? source.ScrollableHeight : -1.0);
-        if (num2 != -1.0)
+        double targetOffset = verticalOffset > 0.0 && pointerY < height ? 0.0 : (verticalOffset < source.ScrollableHeight && pointerY > source.ActualHeight - height ? source.ScrollableHeight : -1.0);
+        if (targetOffset != -1.0)
         {
           // Feedback is hidden while scrolling because the outlined item moves.
           this.ClearDragFeedback();
           this._scrollAnimator = new ScrollAnimator(source);
-          this._scrollAnimator.AnimateVerticalOffsetTo(num2, 250.0);
+          this._scrollAnimator.AnimateVerticalOffsetTo(targetOffset, 250.0);
           return;
         }
       }
