@@ -73,8 +73,8 @@ namespace CALREFEN.UI.WPF.Extensions
             // yields nothing.
             if (d is Visual or Visual3D)
             {
-                int num = VisualTreeHelper.GetChildrenCount(d);
-                for (int i = 0; i != num; i++)
+                int childCount = VisualTreeHelper.GetChildrenCount(d);
+                for (int i = 0; i != childCount; i++)
                     yield return VisualTreeHelper.GetChild(d, i);
             }
             else if (d is not null)

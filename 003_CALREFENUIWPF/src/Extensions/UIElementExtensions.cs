@@ -22,8 +22,8 @@ namespace CALREFEN.UI.WPF.Extensions
         /// <returns>enumeration over all visual UI children of <paramref name="head"/></returns>
         public static IEnumerable<UIElement> EnumerateVisualChildren(this UIElement head)
         {
-            int num = VisualTreeHelper.GetChildrenCount(head);
-            for (int i = 0; i != num; i++)
+            int childCount = VisualTreeHelper.GetChildrenCount(head);
+            for (int i = 0; i != childCount; i++)
             {
                 if (VisualTreeHelper.GetChild(head, i) is UIElement child)
                     yield return child;
