@@ -12,16 +12,16 @@ namespace CALREFEN.UI.WPF.ResultView
     /// </summary>
     public static void Swap(ref int value1, ref int value2)
     {
-      int num = value2;
+      int temp = value2;
       value2 = value1;
-      value1 = num;
+      value1 = temp;
     }
 
     public static void Swap(ref double value1, ref double value2)
     {
-      double num = value2;
+      double temp = value2;
       value2 = value1;
-      value1 = num;
+      value1 = temp;
     }
   }
 }
