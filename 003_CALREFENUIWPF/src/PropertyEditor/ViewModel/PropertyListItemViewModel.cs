@@ -73,11 +73,11 @@ public class PropertyListItemViewModel : ListItemViewModelBase<PropertyListViewM
 			{
 				return;
 			}
-			object obj = _value;
+			object oldValue = _value;
 			Model.Value = value;
 			// If the model rejected or coerced the value back to the old one, the parent is not
 			// told of a modification.
-			if ((Model.Value == obj) || ((Model.Value != null) && (obj != null) && Model.Value.Equals(obj)))
+			if ((Model.Value == oldValue) || ((Model.Value != null) && (oldValue != null) && Model.Value.Equals(oldValue)))
 			{
 				return;
 			}
@@ -362,7 +362,7 @@ public class PropertyListItemViewModel : ListItemViewModelBase<PropertyListViewM
 		IsReadOnly = model.IsReadOnly;
 		IsVisible = model.IsVisible;
 		SortOrder = model.SortOrder;
-		bool flag = false;
+		bool valueChanged = false;
 		// Only a real change raises Value, so bindings do not loop back into the setter.
 		// ValueAsShortText is raised after OnUpdate so subclasses can refresh first.
 		if (!object.Equals(Model.Value, _value))
@@ -375,13 +375,13 @@ public class PropertyListItemViewModel : ListItemViewModelBase<PropertyListViewM
 			_value = model.Value;
 			OnPropertyChanged("Value");
 			OnValueChanged();
-			flag = true;
+			valueChanged = true;
 		}
 		if (callOnUpdate)
 		{
 			OnUpdate();
 		}
-		if (flag)
+		if (valueChanged)
 		{
 			OnPropertyChanged("ValueAsShortText");
 		}
@@ -405,13 +405,13 @@ public class PropertyListItemViewModel : ListItemViewModelBase<PropertyListViewM
             {
                 return;
             }
-            string text = base.List.Parent.LocalizationKeyPrefix ?? string.Empty;
+            string keyPrefix = base.List.Parent.LocalizationKeyPrefix ?? string.Empty;
             // Empty or already encoded text is localized directly; other text becomes a key,
             // prefix + text + postfix, e.g. "P_" + "Length" + "_Name".
-            Category = string.IsNullOrEmpty(Model.Category) || Model.Category.IsEncodedLocalizableText() ? Model.Category.Localize() : (text + Model.Category + (base.List.Parent.CategoryLocalizationKeyPostfix ?? string.Empty)).Localize();
-            string text2 = (!string.IsNullOrEmpty(Model.DisplayName)) ? Model.DisplayName : Model.Name;
-            Name = string.IsNullOrEmpty(text2) || text2.IsEncodedLocalizableText() ? text2.Localize() : (text + text2 + (base.List.Parent.NameLocalizationKeyPostfix ?? string.Empty)).Localize();
-            Description = string.IsNullOrEmpty(Model.Description) || Model.Description.IsEncodedLocalizableText() ? Model.Description.Localize() : (text + Model.Description + (base.List.Parent.DescriptionLocalizationKeyPostfix ?? string.Empty)).Localize();
+            Category = string.IsNullOrEmpty(Model.Category) || Model.Category.IsEncodedLocalizableText() ? Model.Category.Localize() : (keyPrefix + Model.Category + (base.List.Parent.CategoryLocalizationKeyPostfix ?? string.Empty)).Localize();
+            string displayName = (!string.IsNullOrEmpty(Model.DisplayName)) ? Model.DisplayName : Model.Name;
+            Name = string.IsNullOrEmpty(displayName) || displayName.IsEncodedLocalizableText() ? displayName.Localize() : (keyPrefix + displayName + (base.List.Parent.NameLocalizationKeyPostfix ?? string.Empty)).Localize();
+            Description = string.IsNullOrEmpty(Model.Description) || Model.Description.IsEncodedLocalizableText() ? Model.Description.Localize() : (keyPrefix + Model.Description + (base.List.Parent.DescriptionLocalizationKeyPostfix ?? string.Empty)).Localize();
             base.List.Parent.InvokeItemLocalized(this);
         }
     }
