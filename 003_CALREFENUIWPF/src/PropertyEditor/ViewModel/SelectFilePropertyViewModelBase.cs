@@ -41,20 +41,20 @@ public abstract class SelectFilePropertyViewModelBase : PropertyListItemViewMode
 	private string GetFilterString()
 	{
 		StringBuilder stringBuilder = new StringBuilder();
-		string[] obj = Model.EditorHint as string[];
+		string[] hintPairs = Model.EditorHint as string[];
 		// Uses FileExtensions or an EditorHint string array of name/extension pairs; an odd last
 		// entry is dropped.
-		string[] obj2 = Model.FileExtensions ?? ((obj != null) ? obj.Take(obj.Length / 2 * 2).ToArray() : null);
+		string[] filterPairs = Model.FileExtensions ?? ((hintPairs != null) ? hintPairs.Take(hintPairs.Length / 2 * 2).ToArray() : null);
 		// Each pair gives "Name (*.a; *.b)|*.a; *.b". Example: {"Text", "txt;csv"} becomes "Text
 		// (*.txt; *.csv)|*.txt; *.csv|All Files|*.*".
-		if ((obj2 != null) && (obj2.Length % 2) == 0)
+		if ((filterPairs != null) && (filterPairs.Length % 2) == 0)
 		{
-			for (int i = 0; i < obj2.Length; i += 2)
+			for (int i = 0; i < filterPairs.Length; i += 2)
 			{
 				if (i > 0) { stringBuilder.Append("|"); }
-				string[] strings = obj2[i + 1].Split(';');
+				string[] strings = filterPairs[i + 1].Split(';');
 				string extStr = string.Join("; ", strings.Select((string ae) => { return $"*.{ae}"; }));
-				stringBuilder.AppendFormat("{0} ({1})", obj2[i], extStr);
+				stringBuilder.AppendFormat("{0} ({1})", filterPairs[i], extStr);
 				stringBuilder.Append("|");
 				stringBuilder.Append(extStr);
 			}
@@ -176,9 +176,9 @@ public abstract class SelectFilePropertyViewModelBase : PropertyListItemViewMode
 		ClearCommand = new RelayCommand(Clear, CanClear);
 		FileNewCommand = new RelayCommand(FileNew, CanFileNew);
 		EditFileCommand = new RelayCommand(EditFile, CanEditFile);
-		string[] obj = Model.EditorHint as string[];
+		string[] hintPairs = Model.EditorHint as string[];
 		// File type is the first pair's display name, or null when no extensions are given.
-		_fileType = (Model.FileExtensions ?? ((obj != null) ? obj.Take(obj.Length / 2 * 2).ToArray() : null))?.FirstOrDefault();
+		_fileType = (Model.FileExtensions ?? ((hintPairs != null) ? hintPairs.Take(hintPairs.Length / 2 * 2).ToArray() : null))?.FirstOrDefault();
 	}
 
 	/// <summary>
