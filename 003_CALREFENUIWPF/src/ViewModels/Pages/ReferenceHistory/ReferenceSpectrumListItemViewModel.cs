@@ -23,14 +23,14 @@ namespace CALREFEN.UI.WPF.ViewModels.Pages.ReferenceHistory
 
             if (Spectrum != null)
             {
-                LocalizableText text = spectrum.Info.ResultLabel.ToLocalizableText();
+                LocalizableText label = spectrum.Info.ResultLabel.ToLocalizableText();
                 // Removes a "{0} -" placeholder prefix from the label, so the header shows no
                 // empty parameter slot.
-                var text2 = new LocalizableText(false,
-                    text.Message.Replace("{0} -", "")
+                var headerText = new LocalizableText(false,
+                    label.Message.Replace("{0} -", "")
                         .Trim()
-                    , text.Parameters);
-                Header = new LazyLocalizationString(text2);
+                    , label.Parameters);
+                Header = new LazyLocalizationString(headerText);
                 Info = new(spectrum.Value.ExtendedInfo);
             }
 
