@@ -300,7 +300,7 @@ namespace CALREFEN.UI.WPF.Theming
         private void SyncThemeProperties()
         {
             var keyToTheme = _theme.Entries.ToDictionary(x => x.Key);
-            var num = keyToTheme.Count;
+            var originalEntryCount = keyToTheme.Count;
             foreach (var entryTheme in ThemeManager2.Instance.UserDefinableEntries)
             {
                 if (keyToTheme.TryGetValue(entryTheme.Key, out var entry))
@@ -334,7 +334,7 @@ namespace CALREFEN.UI.WPF.Theming
                     }
             }
 
-            if (_theme.Entries.Count() != num)
+            if (_theme.Entries.Count() != originalEntryCount)
             {
                 // Switching away and back makes the current theme reload with the added entries.
                 ThemeManager2.Instance.CurrentTheme = _theme.Parent;
