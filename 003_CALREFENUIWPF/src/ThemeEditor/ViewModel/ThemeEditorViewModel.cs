@@ -231,16 +231,16 @@ namespace CALREFEN.UI.WPF.ThemeEditor.ViewModel
                 // depth weight. For example, with 3 entries, index 0 gets 3 and index 2 gets 1.
                 for (var i = ancestorsAndSelf.Length; i > 0; i--)
                 {
-                    var dependencyObject2 = ancestorsAndSelf[ancestorsAndSelf.Length - i];
+                    var element = ancestorsAndSelf[ancestorsAndSelf.Length - i];
 
                     // An object reached twice is scanned only once, keeping the first weight it
                     // was given.
-                    if (!checkedDependencyObjects.Add(dependencyObject2))
+                    if (!checkedDependencyObjects.Add(element))
                     {
                         continue;
                     }
 
-                    CheckForResources(dependencyObject2, i, dynamicResourceKeys, staticResourceKeys);
+                    CheckForResources(element, i, dynamicResourceKeys, staticResourceKeys);
                 }
             }
 
