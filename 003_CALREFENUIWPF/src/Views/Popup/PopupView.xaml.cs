@@ -284,10 +284,10 @@ namespace CALREFEN.UI.WPF.Views.Popup
 		internal void UpdateAnchor()
 		{
 			PopupViewModel vm = (PopupViewModel)base.DataContext!;
-			FrameworkElement frameworkElement1 = ViewLocator.FindView(vm.Anchor, ViewLocator.FindView(vm.Parent, null));
-			FrameworkElement frameworkElement2 = frameworkElement1?.EnumerateDescendantsDepthFirst().OfType<FrameworkElement>()
-				                .FirstOrDefault(GetIsAnchor) ?? frameworkElement1;
-			this.Anchor = frameworkElement2;
+			FrameworkElement anchorView = ViewLocator.FindView(vm.Anchor, ViewLocator.FindView(vm.Parent, null));
+			FrameworkElement anchor = anchorView?.EnumerateDescendantsDepthFirst().OfType<FrameworkElement>()
+				                .FirstOrDefault(GetIsAnchor) ?? anchorView;
+			this.Anchor = anchor;
 		}
 
 		private void OnAnchorLayoutUpdated(object? sender, EventArgs e)
