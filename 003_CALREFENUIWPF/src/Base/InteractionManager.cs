@@ -51,7 +51,7 @@ namespace CALREFEN.UI.WPF.Base
       FrameworkElement frameworkElement = this._root.EnumerateVisualDescendantsBreadthFirst().OfType<FrameworkElement>().FirstOrDefault(x => x.DataContext == item);
       if (frameworkElement == null)
         return Rect.Empty;
-      return frameworkElement.TransformToVisual((Visual) this._root).TransformBounds(new Rect(0.0, 0.0, frameworkElement.ActualWidth, frameworkElement.ActualHeight));
+      return frameworkElement.TransformToVisual(this._root).TransformBounds(new Rect(0.0, 0.0, frameworkElement.ActualWidth, frameworkElement.ActualHeight));
     }
 
     public void SetDragFeedback(Rect? rect)
@@ -71,8 +71,8 @@ namespace CALREFEN.UI.WPF.Base
           // Bounds are given in root coordinates and mapped into the rectangle's parent, whose
           // Canvas offsets position it.
           Rect bounds = this._root.TransformToVisual((Visual) this._feedbackRect.Parent).TransformBounds(rect.Value);
-          Canvas.SetLeft((UIElement) this._feedbackRect, bounds.X);
-          Canvas.SetTop((UIElement) this._feedbackRect, bounds.Y);
+          Canvas.SetLeft(this._feedbackRect, bounds.X);
+          Canvas.SetTop(this._feedbackRect, bounds.Y);
           this._feedbackRect.Width = bounds.Width;
           this._feedbackRect.Height = bounds.Height;
           this._feedbackRect.Visibility = Visibility.Visible;
@@ -107,7 +107,7 @@ namespace CALREFEN.UI.WPF.Base
           Duration = new Duration(TimeSpan.FromSeconds(Math.Abs(this.VerticalOffset - offset) / pixelPerSecond)),
           FillBehavior = FillBehavior.HoldEnd
         };
-        animation.Completed += (EventHandler) ((s, e) => this.Completed = true);
+        animation.Completed += (s, e) => this.Completed = true;
         this.BeginAnimation(ScrollAnimator.VerticalOffsetProperty, animation);
       }
 
@@ -124,7 +124,7 @@ namespace CALREFEN.UI.WPF.Base
       private double VerticalOffset
       {
         get => (double) this.GetValue(ScrollAnimator.VerticalOffsetProperty);
-        set => this.SetValue(ScrollAnimator.VerticalOffsetProperty, (object) value);
+        set => this.SetValue(ScrollAnimator.VerticalOffsetProperty, value);
       }
 
       private static void OnVerticalOffsetChanged(
@@ -156,7 +156,7 @@ namespace CALREFEN.UI.WPF.Base
           this.ClearDownData();
           return;
         }
-        this._downPos = new Point?(e.GetPosition((IInputElement) this._root));
+        this._downPos = new Point?(e.GetPosition(this._root));
         this._downItem.OnLeftButtonDown(this, this._downHitItems.ToArray(), this._downPos.Value);
       }
     }
@@ -183,7 +183,7 @@ namespace CALREFEN.UI.WPF.Base
         mayStartDrag = 0;
       if (mayStartDrag == 0)
         return;
-      Point position = e.GetPosition((IInputElement) this._root);
+      Point position = e.GetPosition(this._root);
       downPos = this._downPos;
       Point valueOrDefault = downPos.GetValueOrDefault();
       // Drag starts only once movement reaches the system drag distance on either axis.
@@ -193,7 +193,7 @@ namespace CALREFEN.UI.WPF.Base
       {
         DragDropEffects allowedEffects;
         object data;
-        if (this._downItem == null || !this._downItem.CanStartDrag((IInteractionManager) this, out allowedEffects, out data))
+        if (this._downItem == null || !this._downItem.CanStartDrag(this, out allowedEffects, out data))
           return;
         this._lastDragPos = this._downPos;
         this._dragAccepted = false;
@@ -201,7 +201,7 @@ namespace CALREFEN.UI.WPF.Base
         ILeftButtonInteractionItem dragItem = this._downItem;
         // DoDragDrop blocks until the drop ends; drag-over events arrive meanwhile, and the
         // finally block resets all drag state however it ended.
-        DragDropEffects effect = DragDrop.DoDragDrop((DependencyObject) this._root, data, allowedEffects);
+        DragDropEffects effect = DragDrop.DoDragDrop(this._root, data, allowedEffects);
         dragItem.OnDrop(this, effect, data);
       }
       finally
@@ -210,10 +210,10 @@ namespace CALREFEN.UI.WPF.Base
         this._lastDragPos = new Point?();
         this._timeoutTimer.Stop();
         this._timeoutPos = new Point?();
-        this._timeoutItem = (ILeftButtonInteractionItem) null;
+        this._timeoutItem = null;
         this.ClearDownData();
         this._scrollAnimator?.StopAnimation();
-        this._scrollAnimator = (ScrollAnimator) null;
+        this._scrollAnimator = null;
         this.ClearDragFeedback();
       }
     }
@@ -225,7 +225,7 @@ namespace CALREFEN.UI.WPF.Base
       List<IInteractionItem> hitItems;
       if (!this._dragging)
         return;
-      Point pos = e.GetPosition((IInputElement) this._root);
+      Point pos = e.GetPosition(this._root);
       if (this._scrollAnimator != null)
       {
         // While an auto-scroll runs and the pointer has not moved, dropping is refused so nothing
@@ -237,7 +237,7 @@ namespace CALREFEN.UI.WPF.Base
           return;
         }
         this._scrollAnimator.StopAnimation();
-        this._scrollAnimator = (ScrollAnimator) null;
+        this._scrollAnimator = null;
         // NaN never compares equal, so the next drag-over always differs from _lastDragPos and
         // calls OnDragMove again, even at an unchanged position.
         this._lastDragPos = new Point?(new Point(double.NaN, double.NaN));
@@ -247,24 +247,24 @@ namespace CALREFEN.UI.WPF.Base
         return;
       List<DependencyObject> surroundingHits = new List<DependencyObject>();
       Rect hitTestRect = new Rect(new Point(pos.X - 20.0, pos.Y - 20.0), new Point(pos.X + 20.0, pos.Y + 20.0));
-      VisualTreeHelper.HitTest((Visual) this._root, x =>
+      VisualTreeHelper.HitTest(this._root, x =>
       {
         UIElement uiElement = x as UIElement;
         if (uiElement != null && (!uiElement.IsHitTestVisible || !uiElement.IsVisible))
           return HitTestFilterBehavior.ContinueSkipSelfAndChildren;
         surroundingHits.Add(x);
         return HitTestFilterBehavior.Continue;
-      }, x => HitTestResultBehavior.Continue, (HitTestParameters) new GeometryHitTestParameters((Geometry) new RectangleGeometry(hitTestRect)));
+      }, x => HitTestResultBehavior.Continue, new GeometryHitTestParameters(new RectangleGeometry(hitTestRect)));
       HashSet<IInteractionItem> interactionItems = new HashSet<IInteractionItem>();
       // HashSet.Add runs first in the condition, so an item seen once is never listed again. Items
       // already under the pointer, scroll bars and adorners are left out.
-      List<FrameworkElement> candidates = surroundingHits.OfType<FrameworkElement>().Where(x => !(x is AdornerLayer) && !(x is Adorner) && !x.EnumerateAncestorsAndSelf().OfType<ScrollBar>().Any()).Where(x => x.DataContext is IInteractionItem).Where(x => interactionItems.Add((IInteractionItem) x.DataContext) && !hitItems.Contains((IInteractionItem) x.DataContext) && x.TransformToVisual((Visual) this._root).TransformBounds(new Rect(0.0, 0.0, x.ActualWidth, x.ActualHeight)).IntersectsWith(hitTestRect)).ToList();
+      List<FrameworkElement> candidates = surroundingHits.OfType<FrameworkElement>().Where(x => !(x is AdornerLayer) && !(x is Adorner) && !x.EnumerateAncestorsAndSelf().OfType<ScrollBar>().Any()).Where(x => x.DataContext is IInteractionItem).Where(x => interactionItems.Add((IInteractionItem) x.DataContext) && !hitItems.Contains((IInteractionItem) x.DataContext) && x.TransformToVisual(this._root).TransformBounds(new Rect(0.0, 0.0, x.ActualWidth, x.ActualHeight)).IntersectsWith(hitTestRect)).ToList();
       // Reversed before the stable OrderBy, so among equal distances the later visited element
       // comes first.
       candidates.Reverse();
       List<IInteractionItem> list = candidates.Select(x =>
       {
-        Rect bounds = x.TransformToVisual((Visual) this._root).TransformBounds(new Rect(0.0, 0.0, x.ActualWidth, x.ActualHeight));
+        Rect bounds = x.TransformToVisual(this._root).TransformBounds(new Rect(0.0, 0.0, x.ActualWidth, x.ActualHeight));
         return new
         {
           X = x,
@@ -274,7 +274,7 @@ namespace CALREFEN.UI.WPF.Base
       if (this._lastDragPos != pos)
       {
         ILeftButtonInteractionItem buttonInteractionItem = hitItems.OfType<ILeftButtonInteractionItem>().FirstOrDefault() ?? InteractionManagerBehavior.GetDefaultInteractionItem(this._root) as ILeftButtonInteractionItem;
-        this._dragAccepted = buttonInteractionItem != null && buttonInteractionItem.OnDragMove((IInteractionManager) this, hitItems.ToArray(), list.ToArray(), pos, e.Data, e.Effects);
+        this._dragAccepted = buttonInteractionItem != null && buttonInteractionItem.OnDragMove(this, hitItems.ToArray(), list.ToArray(), pos, e.Data, e.Effects);
         // Restarting the timer measures the dwell timeout from the last pointer move.
         this._timeoutTimer.Stop();
         this._timeoutTimer.Start();
@@ -334,12 +334,12 @@ namespace CALREFEN.UI.WPF.Base
       // auto-scrolled.
       ScrollViewer source = this._root.EnumerateVisualDescendantsDepthFirst().OfType<ScrollViewer>().FirstOrDefault(x =>
       {
-        Point point = this._root.TranslatePoint(this._timeoutPos.Value, (UIElement) x);
+        Point point = this._root.TranslatePoint(this._timeoutPos.Value, x);
         return point.X >= 0.0 && point.X <= x.ActualWidth;
       });
       if (source != null && source.ComputedVerticalScrollBarVisibility == Visibility.Visible)
       {
-        double pointerY = this._root.TranslatePoint(this._timeoutPos.Value, (UIElement) source).Y;
+        double pointerY = this._root.TranslatePoint(this._timeoutPos.Value, source).Y;
         double verticalOffset = source.VerticalOffset;
         // Edge band height is a tenth of the root's height, at most 40. A 300-high root gives 30,
         // a 600-high root gives 40.
@@ -358,7 +358,7 @@ namespace CALREFEN.UI.WPF.Base
       }
       ILeftButtonInteractionItem timeoutItem = this._timeoutItem;
       if (timeoutItem != null)
-        timeoutItem.OnDragTimeout((IInteractionManager) this, ++this._timeoutCount);
+        timeoutItem.OnDragTimeout(this, ++this._timeoutCount);
       // Forces the next drag-over to re-run OnDragMove after a timeout, since NaN coordinates
       // never equal a real position.
       this._lastDragPos = new Point?(new Point(double.NaN, double.NaN));
@@ -367,8 +367,8 @@ namespace CALREFEN.UI.WPF.Base
     private void ClearDownData()
     {
       this._downPos = new Point?();
-      this._downItem = (ILeftButtonInteractionItem) null;
-      this._downHitItems = (List<IInteractionItem>) null;
+      this._downItem = null;
+      this._downHitItems = null;
     }
   }
 }
