@@ -20,7 +20,7 @@ namespace CALREFEN.UI.WPF
         /// </summary>
         public object Data
         {
-            get { return (object) GetValue(DataProperty); }
+            get { return GetValue(DataProperty); }
             set { SetValue(DataProperty, value); }
         }
 
