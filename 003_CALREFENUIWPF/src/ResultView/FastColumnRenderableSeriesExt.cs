@@ -92,8 +92,7 @@ namespace CALREFEN.UI.WPF.ResultView
       double dataPointCoord = CurrentRenderPassData.IsVerticalChart 
         ? nearestHitPoint.HitTestPoint.Y 
         : nearestHitPoint.HitTestPoint.X;
-      var columnWidth = GetColumnWidth(nearestHitPoint.DataSeriesIndex, dataPointCoord);
-      return columnWidth;
+      return GetColumnWidth(nearestHitPoint.DataSeriesIndex, dataPointCoord);
     }
 
     /// <summary>

@@ -73,8 +73,7 @@ namespace CALREFEN.UI.WPF.ResultView
             
             // The base type relies on this order, so swapping entries would swap axes or bounds.
             // Example: X1=0, X2=10, Y1=-1, Y2=1 gives {0, 10, -1, 1}.
-            double[] windows = new double[] { viewModel.X1, viewModel.X2, viewModel.Y1, viewModel.Y2 };
-            return windows;
+            return new double[] { viewModel.X1, viewModel.X2, viewModel.Y1, viewModel.Y2 };
         }
     }
 }

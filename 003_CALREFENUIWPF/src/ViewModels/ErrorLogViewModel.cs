@@ -245,8 +245,7 @@ public sealed class ErrorLogViewModel : PopupViewModelBase // Singleton!!!
 
     private static bool ErrorFiltered(Exception exception)
     {
-        bool filter = false;
-        return filter;
+        return false;
     }
 
     private void CurrentDomainUnhandledException(object sender, UnhandledExceptionEventArgs e)

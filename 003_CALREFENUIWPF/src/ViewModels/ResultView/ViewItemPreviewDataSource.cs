@@ -461,8 +461,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
                 }
             }
 
-            var spectrumVm = new SpectrumViewItemData(results, bitmaskResults, null);
-            return spectrumVm;
+            return new SpectrumViewItemData(results, bitmaskResults, null);
         }
 
         private void InitPreviewSpectra()
@@ -537,8 +536,7 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
         {
             // Only the first flag set in the channel is reported. A channel with no flags makes
             // First() throw.
-            var vm = new StatusViewItemData((StatusChannel)channel.GetFlags().First(), new DateTime(CalrefenDateTime.Now.Year, 1, 1), "OK".ToLocalizableText());
-            return vm;
+            return new StatusViewItemData((StatusChannel)channel.GetFlags().First(), new DateTime(CalrefenDateTime.Now.Year, 1, 1), "OK".ToLocalizableText());
         }
 
         public StringViewItemData GetStringViewItemData(Guid resultId, Guid runId, string unitId, DateTime unitCreateTime, int pointIndex)
