@@ -78,9 +78,9 @@ namespace CALREFEN.UI.WPF.Converters
             }
             valueSpan = valueSpan.Trim();
             // Text that does not parse as a number, including an empty string, returns null.
-            if (valueSpan.ToDoubleAdvanced(parseNumberStyles: NumberStyles.Any) is double num)
+            if (valueSpan.ToDoubleAdvanced(parseNumberStyles: NumberStyles.Any) is double amount)
             {
-                return new Length(num, unit);
+                return new Length(amount, unit);
             }
             else
             {
