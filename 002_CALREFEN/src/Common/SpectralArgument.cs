@@ -252,11 +252,11 @@ namespace CALREFEN.Common.Data
             if (compSpec.Data.Length <= indexLine)
                 throw new ArgumentOutOfRangeException("Comperation Data Index outside of data array");
 
-            var num = Data[indexLine].Length;
-            var num2 = compSpec.Data[indexLine].Length;
-            if (num == num2)
+            var lineLength = Data[indexLine].Length;
+            var compLineLength = compSpec.Data[indexLine].Length;
+            if (lineLength == compLineLength)
             {
-                for (var i = 0; i < num; i++)
+                for (var i = 0; i < lineLength; i++)
                 {
                     if (System.Math.Abs(compSpec.Data[indexLine][i] - Data[indexLine][i]) > tolerance)
                     {
