@@ -835,8 +835,8 @@ namespace CALREFEN.Common.Data
         private static List<MetaInfoModule> ReadModuleInfos(BinaryReader reader)
         {
             List<MetaInfoModule> data = new List<MetaInfoModule>();
-            int num = reader.ReadInt32();
-            for (int i = 0; i < num; i++)
+            int count = reader.ReadInt32();
+            for (int i = 0; i < count; i++)
             {
                 var info = new MetaInfoModule
                 {
@@ -866,8 +866,8 @@ namespace CALREFEN.Common.Data
         private static List<MetaInfoLamp> ReadLampInfos(BinaryReader reader)
         {
             List<MetaInfoLamp> data = new List<MetaInfoLamp>();
-            int num = reader.ReadInt32();
-            for (int i = 0; i < num; i++)
+            int count = reader.ReadInt32();
+            for (int i = 0; i < count; i++)
             {
                 var info = new MetaInfoLamp
                 {
