@@ -113,7 +113,7 @@ namespace CALREFEN.IO.Grams
             var subHeaderList = WriteGramsElements.SetSubHeader(spectra);
             int counter = 0; //counter of current scan
             // Only the first data channel of each spectrum is written, and it must be a double[].
-            var dataArray = (double[])spectra[0].Spectrum.Data.First();
+            var dataArray = spectra[0].Spectrum.Data.First();
             switch (ReadGramsElements.GetSpcType(flags))
             {
                 case SpcType.SingleFileEvenlyX:
@@ -124,14 +124,14 @@ namespace CALREFEN.IO.Grams
                     dataArray = (double[])spectra[0].Spectrum.WavelengthArray; //special array in Grams, if x-Array is uneven
                     elements.SetArrayToByteList(DoubleArrayToFloat(dataArray));
                     elements.WriteSubHeader(subHeaderList, counter);
-                    dataArray = (double[])spectra[0].Spectrum.Data.First();
+                    dataArray = spectra[0].Spectrum.Data.First();
                     elements.SetArrayToByteList(DoubleArrayToFloat(dataArray));
                     break;
                 case SpcType.MultiFileEvenlyX:
                     foreach (var spectrum in spectra)
                     {
                         elements.WriteSubHeader(subHeaderList, counter);
-                        dataArray = (double[])spectrum.Spectrum.Data.First();
+                        dataArray = spectrum.Spectrum.Data.First();
                         elements.SetArrayToByteList(DoubleArrayToFloat(dataArray));
                         counter++;
                     }
@@ -146,7 +146,7 @@ namespace CALREFEN.IO.Grams
                             elements.SetArrayToByteList(DoubleArrayToFloat(dataArray));
                         }
                         elements.WriteSubHeader(subHeaderList, counter);
-                        dataArray = (double[])spectrum.Spectrum.Data.First();
+                        dataArray = spectrum.Spectrum.Data.First();
                         elements.SetArrayToByteList(DoubleArrayToFloat(dataArray));
                         counter++;
                     }
