@@ -243,8 +243,8 @@ namespace CALREFEN.IO.Grams
             {
                 // Every spectrum's first wavelength array must match the first spectrum's bit for
                 // bit, otherwise writing throws.
-                var array0 = metaSpectrumFirst.Spectrum.WavelengthArray.Data[0];
-                if (spectra.Select(x => x.Spectrum.WavelengthArray.Data[0]).Any(array => !UnsafeCompare(array, array0)))
+                var firstWavelengths = metaSpectrumFirst.Spectrum.WavelengthArray.Data[0];
+                if (spectra.Select(x => x.Spectrum.WavelengthArray.Data[0]).Any(array => !UnsafeCompare(array, firstWavelengths)))
                 {
                     throw new NotImplementedException("different x values are not supported until now");
                 }
@@ -255,7 +255,7 @@ namespace CALREFEN.IO.Grams
                 groupInfo.Zequi = true;
                 groupInfo.Zordered = true;
                 //set x aspect values
-                if (ReadGramsElements.IsArrayEquidistant(array0)) //same X-Values for all Spectra
+                if (ReadGramsElements.IsArrayEquidistant(firstWavelengths)) //same X-Values for all Spectra
                 {
                     // Even x values are not written, which gives the MultiFileEvenlyX layout.
                     groupInfo.Xused = false;
