@@ -127,7 +127,7 @@ namespace CALREFEN.Referencing
 					this.OldDefaultMeasuringBeamState = this.SpectralMeasurementUnit.DefaultMeasuringBeamState;
 				}
 
-				if (!((IIsInitialized) this.MeasurementUnit).IsInitialized)
+				if (!this.MeasurementUnit.IsInitialized)
 				{
 					throw new NotInitializedException($"The device {this.MeasurementUnit.Name} is not initizialized!");
 				}
@@ -258,7 +258,7 @@ namespace CALREFEN.Referencing
 			try
 			{
 				Logger.Information(this.GetLoggingCatecory(), $"Accepting reference measurement for {this.SpectralMeasurementUnit.Name}", this.ForceLogging);
-				if (!((IIsInitialized) MeasurementUnit).IsInitialized)
+				if (!MeasurementUnit.IsInitialized)
 				{
 					throw new NotInitializedException($"The device {MeasurementUnit.Name} is not initizialized!");
 				}
@@ -320,7 +320,7 @@ namespace CALREFEN.Referencing
 			try
 			{
 				Logger.Information(this.GetLoggingCatecory(), $"Rejecting reference measurement for {this.SpectralMeasurementUnit.Name}", this.ForceLogging);
-				if (!((IIsInitialized) this.MeasurementUnit).IsInitialized)
+				if (!this.MeasurementUnit.IsInitialized)
 				{
 					throw new NotInitializedException($"The device {this.MeasurementUnit.Name} is not initizialized!");
 				}
@@ -389,7 +389,7 @@ namespace CALREFEN.Referencing
 		{
 			try
 			{
-				if (!((IIsInitialized) this.MeasurementUnit).IsInitialized)
+				if (!this.MeasurementUnit.IsInitialized)
 				{
 					throw new NotInitializedException(
 						$"The device {this.MeasurementUnit.Name} is not initialized!");
@@ -986,7 +986,7 @@ namespace CALREFEN.Referencing
 					}
 					// The parameters are re-read because determining the integration times changed
 					// them on the unit.
-					unitParameter = ((IMeasurementUnit) this.SpectralMeasurementUnit).GetUnitParameter().ToSpectralUnitParameter();
+					unitParameter = this.SpectralMeasurementUnit.GetUnitParameter().ToSpectralUnitParameter();
 					// The new bypass times drop the stored dark, so one is taken at them before the
 					// shot, as on the external maximum.
 					if (bypassTimesChanged)
@@ -1029,11 +1029,11 @@ namespace CALREFEN.Referencing
 					}
 				}
 
-				((IMeasurementUnit) this.SpectralMeasurementUnit).SetUnitParameter(unitParameter);
+				this.SpectralMeasurementUnit.SetUnitParameter(unitParameter);
 				ActionBeforeSpectralMeasurement(this.SpectralMeasurementUnit, referenceMeasurementType,
 					operationBehaviour.Key, contextFlags, cancellationToken);
 				var cmdUnitParameters =
-					((IMeasurementUnit) this.SpectralMeasurementUnit).GetUnitParameter().ToSpectralUnitParameter();
+					this.SpectralMeasurementUnit.GetUnitParameter().ToSpectralUnitParameter();
 				Logger.Information(
 					GetLoggingCatecory(),
 					$"Measuring {operationBehaviour.Key} with {string.Join("/", cmdUnitParameters.GetIntegrationTimes())}", ForceLogging);
@@ -1098,7 +1098,7 @@ namespace CALREFEN.Referencing
 				var unitparameter = this.MeasurementUnit.GetUnitParameter();
 				this.MeasurementUnit.Reset();
 				this.MeasurementUnit.SetUnitParameter(unitparameter);
-				((IParameterizable) this.MeasurementUnit).ApplyParameter();
+				this.MeasurementUnit.ApplyParameter();
 				this.MeasurementUnit.SetUnitParameter(unitparameter);
 			}
 			catch (Exception ex)
