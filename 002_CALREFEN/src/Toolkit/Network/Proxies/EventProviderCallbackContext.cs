@@ -9,7 +9,7 @@ namespace CALREFEN.Toolkit.Network.Proxies
         public void InvokeEvent(string eventTopic, EventArgs args)
         {
             if (this.RemoteEventReceived != null)
-                this.RemoteEventReceived((object)this, new RemoteEventArgs(eventTopic, args));
+                this.RemoteEventReceived(this, new RemoteEventArgs(eventTopic, args));
         }
 
         public event EventHandler<RemoteEventArgs> RemoteEventReceived;
