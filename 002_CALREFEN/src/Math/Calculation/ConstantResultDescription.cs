@@ -53,7 +53,7 @@ namespace CALREFEN.Math.Calculation
 				UnitLabel = UnitLabel,
 				GlobalResultId = GlobalResultId,
 				Inputs = Inputs == null ? new List<Guid>() : new List<Guid>(Inputs),
-				ResultTypeExtendedInfo = ResultTypeExtendedInfo != null ? (ResultTypeExtendedInfoBase)ResultTypeExtendedInfo.Clone() : null
+				ResultTypeExtendedInfo = ResultTypeExtendedInfo != null ? ResultTypeExtendedInfo.Clone() : null
 			};
 		}
 	}
