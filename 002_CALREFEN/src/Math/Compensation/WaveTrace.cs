@@ -417,7 +417,7 @@ namespace CALREFEN.Math.Compensation
             }
             // Processing runs unless detection is explicitly switched off, and it still runs when
             // ApplyWaveTrace is set.
-            if (!((bool?)smub.DetectWaveTrace == false) || smub.ApplyWaveTrace)
+            if (!(smub.DetectWaveTrace == false) || smub.ApplyWaveTrace)
             {
                 var sSrcs = smub.SpectrumSources;
                 var sSrcA = sSrcs.FirstOrDefault(x => x.SpectralType == SpectralMeasurementChannelType.Sample
