@@ -530,7 +530,7 @@ namespace CALREFEN.Referencing
             // Distinct removes lamp controls reached more than once during the recursive search,
             // so each lamp adds one delay value. The order follows the search order of the
             // component tree.
-            ContinuousLampsLampSwitchExtendedDelay = source.FindChildComponentsOfTypeRecursive<ISpectralContinuousLampControl>().Distinct().Select(x => (uint)x.LampSwitchExtendedDelay).ToArray();
+            ContinuousLampsLampSwitchExtendedDelay = source.FindChildComponentsOfTypeRecursive<ISpectralContinuousLampControl>().Distinct().Select(x => x.LampSwitchExtendedDelay).ToArray();
             // The fixed-distance and distance-compensation values exist only on
             // SpectralMeasurementUnitBase; for other units they keep their previous values.
             if(source is SpectralMeasurementUnitBase measurementUnitBase)
