@@ -314,7 +314,7 @@ namespace CALREFEN.IO.Aspect
                             return (int)ErrorCodes.Mixed;
 
                         measures.Add(first.Data[0]);
-                        double cycle = metaFirst.ZData?.Length == 1 ? (double)metaFirst.ZData[0] : 0;
+                        double cycle = metaFirst.ZData?.Length == 1 ? metaFirst.ZData[0] : 0;
                         cycles.Add( cycle );
                     }
                     else
@@ -332,7 +332,7 @@ namespace CALREFEN.IO.Aspect
                             // start gives 1.5.
                             double cycle = (metaFirst.TimeStamp.ToUniversalTime() - initialTime).TotalMilliseconds;
                             cycle /= 1000;
-                            double remebered = metaFirst.ZData?.Length == 1 && metaFirst.ZData[0] != 0 ? (double)metaFirst.ZData[0] : cycle;
+                            double remebered = metaFirst.ZData?.Length == 1 && metaFirst.ZData[0] != 0 ? metaFirst.ZData[0] : cycle;
                             // If the cycle values ever decrease, they are dropped entirely and no
                             // z values are written.
                             if (remebered < cycles.Last()) // should be increasing
