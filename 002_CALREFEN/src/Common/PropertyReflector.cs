@@ -157,7 +157,7 @@ namespace CALREFEN.Common
 
             foreach (var attribute in attributes)
             {
-                var property = ((IEnumerable<Property>)properties).FirstOrDefault((x) => x.Name == attribute.Name);
+                var property = properties.FirstOrDefault((x) => x.Name == attribute.Name);
                 if (property != null)
                 {
                     attribute.SetValue(property.Value);
