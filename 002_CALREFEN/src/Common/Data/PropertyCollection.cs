@@ -76,8 +76,7 @@ namespace CALREFEN.Common.Data
         /// <returns></returns>
         public virtual PropertyCollection Clone()
         {
-            var c = new PropertyCollection(this.Select(p => p.Clone()));
-            return c;
+            return new PropertyCollection(this.Select(p => p.Clone()));
         }
 
         /// <summary>

@@ -20,8 +20,7 @@ namespace CALREFEN.Common.Extensions
             {
                 try
                 {
-                    var resultItem = channel.Read();
-                    return resultItem;
+                    return channel.Read();
                 }
                 catch (Exception ex)
                 {
@@ -70,8 +69,7 @@ namespace CALREFEN.Common.Extensions
             {
                 try
                 {
-                    var resultItem = channel.Read();
-                    return resultItem;
+                    return channel.Read();
                 }
                 catch (Exception ex)
                 {

@@ -191,8 +191,7 @@ namespace CALREFEN.Common.Utility
         public static ProcessorInfo CreateProcessorInfo()
         {
             var provider = new ProcessorInfoProvider();
-            var info = provider.CreateProcessorInfo();
-            return info;
+            return provider.CreateProcessorInfo();
         }
 
         public override string ToString()

@@ -132,8 +132,7 @@ namespace CALREFEN.IO.Extensions
         using (SHA512 sha = SHA512.Create())
         {
           var algoHash = sha.ComputeHash(memStream);
-          var dataBase64 = Convert.ToBase64String(algoHash);
-          return dataBase64;
+          return Convert.ToBase64String(algoHash);
         }
       }
     }
