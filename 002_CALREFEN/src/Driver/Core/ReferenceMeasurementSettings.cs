@@ -61,8 +61,8 @@ namespace CALREFEN.Driver.Core
                 CriticalNettoSignalInInterpolRangeLevelPercent = spectralMeasurementUnitBase.CriticalNettoSignalInInterpolRangeLevelPercent,
                 VerifyBlackLevel = spectralMeasurementUnitBase.VerifyBlackLevel,
                 CriticalBlackLevelPercent = spectralMeasurementUnitBase.CriticalBlackLevelPercent,
-                MaxRefreshTimeInSecondsForInternalReference = (int)(spectralMeasurementUnitBase.MaxRefreshTimeInSecondsForInternalReferenceOverride ?? spectralMeasurementUnitBase.MaxRefreshTimeInSecondsForInternalReference),
-                MaxRefreshTimeInSecondsForExternalReference = (int)(spectralMeasurementUnitBase.MaxRefreshTimeInSecondsForExternalReferenceOverride ?? spectralMeasurementUnitBase.MaxRefreshTimeInSecondsForExternalReference),
+                MaxRefreshTimeInSecondsForInternalReference = spectralMeasurementUnitBase.MaxRefreshTimeInSecondsForInternalReferenceOverride ?? spectralMeasurementUnitBase.MaxRefreshTimeInSecondsForInternalReference,
+                MaxRefreshTimeInSecondsForExternalReference = spectralMeasurementUnitBase.MaxRefreshTimeInSecondsForExternalReferenceOverride ?? spectralMeasurementUnitBase.MaxRefreshTimeInSecondsForExternalReference,
 
                 DefermentPeriodForInternalReference = spectralMeasurementUnitBase.DefermentPeriodForInternalReference,
                 DefermentPeriodForExternalReference = spectralMeasurementUnitBase.DefermentPeriodForExternalReference,

@@ -68,12 +68,12 @@ namespace CALREFEN.Driver.MeasurementUnits
                         }
                         else
                         {
-                            SetMuxChannel(ss, behaviour, (uint)(ssIsReflectionOrUV ? 2 : (isA10cParallel ? 3u : 4u)));
+                            SetMuxChannel(ss, behaviour, ssIsReflectionOrUV ? 2 : (isA10cParallel ? 3u : 4u));
                         }
                     }
                     else if (behaviour == SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour)
                     {
-                        SetMuxChannel(ss, behaviour, (uint)((isA10cParallel && !ssIsTransmissionOrUV && !ssIsReflectionOrUV) ? 2u : 1u));
+                        SetMuxChannel(ss, behaviour, (isA10cParallel && !ssIsTransmissionOrUV && !ssIsReflectionOrUV) ? 2u : 1u);
                     }
                 }
             }

@@ -211,7 +211,7 @@ namespace CALREFEN.Driver.Spectrometer
             var timestamp = s1.TimeStamp;
             // Cloning keeps the first source's own info unchanged while flags from the other
             // sources are added.
-            var si = s1.ExtendedInfo != null ? (SpectrumInformation)s1.ExtendedInfo.Clone() : new SpectrumInformation(timestamp);
+            var si = s1.ExtendedInfo != null ? s1.ExtendedInfo.Clone() : new SpectrumInformation(timestamp);
             si.CheckCorrectness();
 
             var executionSteps = ModuleCompensationFlags.None;

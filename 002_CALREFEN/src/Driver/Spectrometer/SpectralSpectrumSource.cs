@@ -1126,9 +1126,9 @@ namespace CALREFEN.Driver.Spectrometer
             }
             if (((IIsInitialized)Module)?.IsInitialized ?? false)
             {
-                ReferenceMeasurementAverage = (uint)System.Math.Max(Module.AverageWithRange.Min,
+                ReferenceMeasurementAverage = System.Math.Max(Module.AverageWithRange.Min,
                     System.Math.Min(ReferenceMeasurementAverage.Value, Module.AverageWithRange.Max));
-                SampleMeasurementAverage = (uint)System.Math.Max(Module.AverageWithRange.Min,
+                SampleMeasurementAverage = System.Math.Max(Module.AverageWithRange.Min,
                     System.Math.Min(SampleMeasurementAverage.Value, Module.AverageWithRange.Max));
 
                 var timeWithRange = IntegrationTimeMsWithRange;

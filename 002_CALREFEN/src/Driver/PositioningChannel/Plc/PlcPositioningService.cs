@@ -878,7 +878,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
                 Logger.Error("CALREFEN.Driver.Positioning", $"Error {statusTel.Status.LastErrorCode}: {statusTel.Status.LastErrorString} ");
                 // Raised on the thread pool so a slow handler does not stall reading the event
                 // socket.
-                Task.Run(() => Error((this), new ErrorEventArgs((int)statusTel.Status.LastErrorCode,
+                Task.Run(() => Error((this), new ErrorEventArgs(statusTel.Status.LastErrorCode,
                   statusTel.Status.LastErrorString, new AxisPosition())));
               }
             }

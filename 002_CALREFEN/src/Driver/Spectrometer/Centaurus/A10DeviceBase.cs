@@ -1646,7 +1646,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                     peakX = sectX[peakIndex];
                     peakY = sectY[peakIndex];
 
-                    var peakIndex1 = (int) peakIndex - 1;
+                    var peakIndex1 = peakIndex - 1;
                     // This is the curvature 2*y1 - y0 - y2; zero means three collinear points and
                     // the coarse peak is kept.
                     var smoothDeviationV2_75_7001 = 2 * sectY[peakIndex1 + 1];
@@ -1701,12 +1701,12 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                     {
                         if (iRange > 3)
                         {
-                            pxLeft = (int)peakIndex - 1;
-                            pxRight = (int)peakIndex + 1;
+                            pxLeft = peakIndex - 1;
+                            pxRight = peakIndex + 1;
                         }
                         else
                         {
-                            pxLeft = pxRight = (int)peakIndex;
+                            pxLeft = pxRight = peakIndex;
                         }
                     }
                 }

@@ -27,7 +27,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         [ComposableAction("MirrorAdjustmentR", "://L/SAdjustMirrorPositionsR", "://L/S")]
         public override ComposableActionResult MirrorAdjustmentR(ServiceModeActionParameter parameter)
         {
-            bool doSave = (bool)parameter.Value;
+            bool doSave = parameter.Value;
             string std = "AdjustedMirrorPositionsR";
             string title = "AdjustMirrorPositionsR".Localize();
 
@@ -344,7 +344,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         [ComposableAction("LedAdjustment", "://L/SAdjust LEDs", "://L/SCorrect mirror positions are presumed !")]
         public override ComposableActionResult LedAdjustment(ServiceModeActionParameter parameter)
         {
-            bool doSave = (bool)parameter.Value;
+            bool doSave = parameter.Value;
 
             // The answer is the button index: 0 means no lamp changed, 1 left, 2 right, 3 both. It
             // is used only at the end, to reset the lamp hour counters.

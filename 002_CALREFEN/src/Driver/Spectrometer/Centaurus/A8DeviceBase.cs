@@ -475,14 +475,14 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                             if (!ifpFwIndicesAvailable)
                             {
                                 // dirty hack (that's possibly the only safe way to make it work)
-                                dc.SaveIncrementsForPosition(defaultIndexMuxMirror, elem, newIncrements[(uint)elem],
+                                dc.SaveIncrementsForPosition(defaultIndexMuxMirror, elem, newIncrements[elem],
                                     false, true);
                             }
 
-                            dc.SaveIncrementsForPosition(defaultIndexMuxMirror, elem, newIncrements[(uint)elem], false, false);
+                            dc.SaveIncrementsForPosition(defaultIndexMuxMirror, elem, newIncrements[elem], false, false);
                         }
 
-                        dc.SaveIncrementsForPosition(defaultIndexMuxMirror, indexIfrPosFw, newIncrements[(uint)indexIfrPosFw],
+                        dc.SaveIncrementsForPosition(defaultIndexMuxMirror, indexIfrPosFw, newIncrements[indexIfrPosFw],
                             true, false); // save ZS finally, so all params are okay if power fails during this action
                     }
                     catch (Exception e)

@@ -32,7 +32,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
         /// </summary>
         public byte CANAddress => Frame?.DestinationAddress ?? 0;
 
-        [Property("index", "Index", "Hardware Reference", "Index of lamp", (uint)1U,
+        [Property("index", "Index", "Hardware Reference", "Index of lamp", 1U,
             AvailableValues=new object[]{ 1U, 2U },
             EditorType=EditorType.ListSelect)]
         public virtual uint Index

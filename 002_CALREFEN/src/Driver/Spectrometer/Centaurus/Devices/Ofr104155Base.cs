@@ -432,10 +432,10 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                     bool checkMaximum = (i == 0);
                     string leds = "Halogen";
                     string currents = "";
-                    MeasureLed(ctrlBase, indexModule, lampLed, loopInteractive, 1, ledInfos, false, lowerAdcLimitPercent, lowerAdcLimitPercent, maximumHighAdc, resultFilesToZip, indexLampSwitchWarmUpMs, checkMaximum, ref leds, ref currents, waves, average, integMsHalogen, lampSerial, moduleSerial, now, oldCurrents[1], increments, (ushort)maxWave, IsOfr104);
-                    MeasureLed(ctrlBase, indexModule, lampLed, loopInteractive, 2, ledInfos, false, lowerAdcLimitPercent, lowerAdcLimitPercent, maximumHighAdc, resultFilesToZip, indexLampSwitchWarmUpMs, checkMaximum, ref leds, ref currents, waves, average, integMsHalogen, lampSerial, moduleSerial, now, oldCurrents[2], increments, (ushort)maxWave, IsOfr104);
-                    MeasureLed(ctrlBase, indexModule, lampLed, loopInteractive, 3, ledInfos, false, lowerAdcLimitPercent, lowerAdcLimitPercent, maximumHighAdc, resultFilesToZip, indexLampSwitchWarmUpMs, checkMaximum, ref leds, ref currents, waves, average, integMsHalogen, lampSerial, moduleSerial, now, oldCurrents[3], increments, (ushort)maxWave, IsOfr104);
-                    MeasureLed(ctrlBase, indexModule, lampLed, loopInteractive, 4, ledInfos, false, lowerAdcLimitPercent, lowerAdcLimitPercent, maximumHighAdc, resultFilesToZip, indexLampSwitchWarmUpMs, checkMaximum, ref leds, ref currents, waves, average, integMsHalogen, lampSerial, moduleSerial, now, oldCurrents[4], increments, (ushort)maxWave, IsOfr104);
+                    MeasureLed(ctrlBase, indexModule, lampLed, loopInteractive, 1, ledInfos, false, lowerAdcLimitPercent, lowerAdcLimitPercent, maximumHighAdc, resultFilesToZip, indexLampSwitchWarmUpMs, checkMaximum, ref leds, ref currents, waves, average, integMsHalogen, lampSerial, moduleSerial, now, oldCurrents[1], increments, maxWave, IsOfr104);
+                    MeasureLed(ctrlBase, indexModule, lampLed, loopInteractive, 2, ledInfos, false, lowerAdcLimitPercent, lowerAdcLimitPercent, maximumHighAdc, resultFilesToZip, indexLampSwitchWarmUpMs, checkMaximum, ref leds, ref currents, waves, average, integMsHalogen, lampSerial, moduleSerial, now, oldCurrents[2], increments, maxWave, IsOfr104);
+                    MeasureLed(ctrlBase, indexModule, lampLed, loopInteractive, 3, ledInfos, false, lowerAdcLimitPercent, lowerAdcLimitPercent, maximumHighAdc, resultFilesToZip, indexLampSwitchWarmUpMs, checkMaximum, ref leds, ref currents, waves, average, integMsHalogen, lampSerial, moduleSerial, now, oldCurrents[3], increments, maxWave, IsOfr104);
+                    MeasureLed(ctrlBase, indexModule, lampLed, loopInteractive, 4, ledInfos, false, lowerAdcLimitPercent, lowerAdcLimitPercent, maximumHighAdc, resultFilesToZip, indexLampSwitchWarmUpMs, checkMaximum, ref leds, ref currents, waves, average, integMsHalogen, lampSerial, moduleSerial, now, oldCurrents[4], increments, maxWave, IsOfr104);
 
                     if (i == 0)
                     {
@@ -610,7 +610,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                 }
 
                 lampStatus.Refresh(LampStatusRefreshMode.VoltageMv);
-                uint currentMv = (uint)lampStatus.VoltageMv;
+                uint currentMv = lampStatus.VoltageMv;
 
                 // Lamps that are not CenSpectrometerContinuousLampBase count as index 1; the
                 // 1-based lamp index becomes a 0-based control index. An Index of 0 would give -1.
@@ -681,7 +681,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                     System.Threading.Thread.Sleep(2000);
                     unit.Init();
                     lampStatus.Refresh(LampStatusRefreshMode.VoltageMv);
-                    currentMv = (uint)lampStatus.VoltageMv;
+                    currentMv = lampStatus.VoltageMv;
                     summary += string.Format("FinalOutputVoltage{0}".Localize(), (double)currentMv/1000);
                     summary += Environment.NewLine;
 
@@ -805,7 +805,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                 }
                 // -----------------------------------------------------------------------------------
 
-                newCurrents[led] = (ushort)System.Math.Min(maxCurrent, minCurrent);
+                newCurrents[led] = System.Math.Min(maxCurrent, minCurrent);
             }
 
             // The chosen current is applied before the final spectrum, which reflects the LED

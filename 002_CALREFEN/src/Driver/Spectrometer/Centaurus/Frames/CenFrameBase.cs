@@ -144,7 +144,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Frames
         {
             // Fails early when the interface has not seen the computed address; the interface's
             // address list is reset before throwing.
-            if (!Interface.IsCanAddressAvailable((byte)(DestinationAddress)))
+            if (!Interface.IsCanAddressAvailable(DestinationAddress))
             {
                 Interface.ResetAvailableCanAddresses();
                 throw new NotInitializedException(UniqueID,
