@@ -404,7 +404,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 // The mirror is placed at position 2 for all LED measurements.
                 dmc.DriveToPosition(0, 2);
                 const int modeNumber = 2;
-                bool[] results2 = new bool[modeNumber];
+                bool[] savedPerMode = new bool[modeNumber];
                 int res;
                 // Mode 0 uses lamp index 1 with LED device IDs 1–4. Mode 1 uses the spare lamp,
                 // index 2, with device IDs 5–8.
@@ -412,11 +412,11 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 {
                     bool useSpare = mode != 0;
                     string lampName = useSpare ? "(Spare)" : "(Default)";
-                    string b0 = "";
-                    string b1 = "";
-                    b1 += Environment.NewLine;
-                    b1 += (useSpare ? "-> Spare lamp" : "-> Default lamp");
-                    b1 += Environment.NewLine;
+                    string errorText = "";
+                    string modeText = "";
+                    modeText += Environment.NewLine;
+                    modeText += (useSpare ? "-> Spare lamp" : "-> Default lamp");
+                    modeText += Environment.NewLine;
 
                     // Both halogen lamps and all LEDs are turned off, and after the wait the dark
                     // spectrum is taken.
@@ -469,9 +469,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                     double minHalogen = scanBytes.Max();
                     if (minHalogen < 1000)
                     {
-                        b1 += "Raw signal of halogen lamp < 1000 counts";
-                        b1 += noChanged;
-                        msg += b1;
+                        modeText += "Raw signal of halogen lamp < 1000 counts";
+                        modeText += noChanged;
+                        msg += modeText;
                         continue;
                     }
 
@@ -553,18 +553,18 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                             // The low-signal limit is the lower target fraction mapped onto the
                             // ADC span. It is used only to word the error.
                             double minThreshold = minPercent * (module.AdcMax - module.AdcMin) + module.AdcMin;
-                            b0 += string.Format("Error determining current for {0} ({1:F2} ms, {2} mA, {3})",
+                            errorText += string.Format("Error determining current for {0} ({1:F2} ms, {2} mA, {3})",
                                         lamps, integTime, currents, res);
                             if (lastExtremum >= module.AdcMax - 5)
                             {
-                                b0 += string.Format("Raw signal saturated (maximum {0:F1}).".Localize(), lastExtremum);
+                                errorText += string.Format("Raw signal saturated (maximum {0:F1}).".Localize(), lastExtremum);
                             }
                             else if (lastExtremum < minThreshold)
                             {
-                                b0 += string.Format("Raw signal too low (maximum {0:F1} < {1:F1}).".Localize(), lastExtremum, minThreshold);
+                                errorText += string.Format("Raw signal too low (maximum {0:F1} < {1:F1}).".Localize(), lastExtremum, minThreshold);
                             }
-                            b0 += Environment.NewLine;
-                            b1 += b0;
+                            errorText += Environment.NewLine;
+                            modeText += errorText;
                         }
                         else
                         {
@@ -582,9 +582,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                             for (int j = 0; j < ledList.Count; j++)
                             {
                                 index = ledList[j];
-                                b1 += string.Format("LED{0} ({1} nm): {2} -> {3} mA", ledInfos[index].DeviceId, ledInfos[index].Wave, oldCurrents[index], newCurrents[index]);
-                                b1 += string.Format(" (allowed range {0} - {1} mA)", minCurrent, maxCurrent);
-                                b1 += Environment.NewLine;
+                                modeText += string.Format("LED{0} ({1} nm): {2} -> {3} mA", ledInfos[index].DeviceId, ledInfos[index].Wave, oldCurrents[index], newCurrents[index]);
+                                modeText += string.Format(" (allowed range {0} - {1} mA)", minCurrent, maxCurrent);
+                                modeText += Environment.NewLine;
                             }
                         }
                     }
@@ -600,7 +600,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                     }
                     Thread.Sleep(waittime); // 1seconds
                     // The combined spectrum is checked against the reference-verification warning
-                    // levels. Any failure text is added to b0.
+                    // levels. Any failure text is added to errorText.
                     minPercent = unit.ReferenceVerification.WarningMinSignalLevelPercent / 100.0; ;
                     maxPercent = unit.ReferenceVerification.WarningMaxSignalLevelPercent / 100.0;
                     maxPercentMax = unit.ReferenceVerification.VerifyIntegrationTime ? unit.ReferenceVerification.CriticalIntegrationTime : 100;
@@ -613,20 +613,20 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                         double adc = minPercent * (module.AdcMax - module.AdcMin) + module.AdcMin;
                         if (lastExtremum >= module.AdcMax - 5)
                         {
-                            b0 += string.Format("Raw signal saturated (maximum {0:F1} for integration time {1:F1} ms).".Localize(), lastExtremum, integTime);
+                            errorText += string.Format("Raw signal saturated (maximum {0:F1} for integration time {1:F1} ms).".Localize(), lastExtremum, integTime);
                         }
                         else if (lastExtremum < adc)
                         {
-                            b0 += string.Format("Raw signal too low (maximum {0:F1} < {1:F1} for integration time {2:F1} ms).".Localize(), lastExtremum, adc, integTime);
+                            errorText += string.Format("Raw signal too low (maximum {0:F1} < {1:F1} for integration time {2:F1} ms).".Localize(), lastExtremum, adc, integTime);
                         }
                         else
                         {
-                            b0 += string.Format("Maximum level of raw signal ({3:F1}) was outside of range {0:F1} - {1:F1} for integration times <= {2:F1} ms.".Localize(), adc, avg, maxPercentMax, lastExtremum);
+                            errorText += string.Format("Maximum level of raw signal ({3:F1}) was outside of range {0:F1} - {1:F1} for integration times <= {2:F1} ms.".Localize(), adc, avg, maxPercentMax, lastExtremum);
                         }
-                        b0 += Environment.NewLine;
-                        b0 += "Please check lamp and mirror positions.".Localize();
-                        b0 += Environment.NewLine;
-                        b1 += b0;
+                        errorText += Environment.NewLine;
+                        errorText += "Please check lamp and mirror positions.".Localize();
+                        errorText += Environment.NewLine;
+                        modeText += errorText;
                     }
                     scanBytes = CentaurusDeviceBaseEthernet.MeasureModule(dmc, indexModule)[0];
                     var allNewCurrents = string.Join("/", newCurrents.Select(x => string.Format("{0}", x)));
@@ -646,22 +646,22 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                     {
                         if (dwavelength[i] >= halogenMax && dwavelength[i] <= halogenMin && scanBytes[i] < threshold3) // only in the range of 364-750 nm
                         {
-                            b0 += string.Format("MinimumCheckLED{0}{1}{2}{3}".Localize(), threshold3, halogenMax, halogenMin, integTime);
-                            b0 += Environment.NewLine;
-                            b1 += b0;
+                            errorText += string.Format("MinimumCheckLED{0}{1}{2}{3}".Localize(), threshold3, halogenMax, halogenMin, integTime);
+                            errorText += Environment.NewLine;
+                            modeText += errorText;
                             break;
                         }
                     }
-                    // b0 collects every error from this mode. The save prompt's style and the
+                    // errorText collects every error from this mode. The save prompt's style and the
                     // unattended acceptance both depend on it staying empty.
-                    bool photoResult = string.IsNullOrEmpty(b0);
+                    bool photoResult = string.IsNullOrEmpty(errorText);
                     // Without doSave, a clean result is accepted without a prompt. Otherwise the
                     // user must choose the first button to write.
-                    results2[mode] = (!doSave && photoResult) || 0 == SpectrometerDeviceBase.MsgBox("Save new currents on hardware ?".Localize(),
-                                                                    b1, photoResult ? MessageDialogStyle.NoAbort : MessageDialogStyle.AffirmativeAndNegative, 1,
+                    savedPerMode[mode] = (!doSave && photoResult) || 0 == SpectrometerDeviceBase.MsgBox("Save new currents on hardware ?".Localize(),
+                                                                    modeText, photoResult ? MessageDialogStyle.NoAbort : MessageDialogStyle.AffirmativeAndNegative, 1,
                                                                      new[] { "Button_Yes".Localize(), "Button_No".Localize() });
 
-                    if (results2[mode])
+                    if (savedPerMode[mode])
                     {
                         // The currents are paired with device IDs in wavelength order, matching
                         // the sorted ledInfos and newCurrents.
@@ -671,14 +671,14 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                             buf.Add(new KeyValuePair<uint, ushort>(ledInfos[i].DeviceId, newCurrents[i]));
                         }
                         lamp.SaveLedCurrentAsDeviceProperty(buf);
-                        b1 += "Changes are saved on hardware.".Localize();
+                        modeText += "Changes are saved on hardware.".Localize();
                     }
                     else
                     {
-                        b1 += noChanged;
+                        modeText += noChanged;
                     }
 
-                    msg += b1;
+                    msg += modeText;
                 }
 
                 // Only the lamps the user named at the start have their on-time reset to 0.
@@ -714,7 +714,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 msg += Environment.NewLine;
                 msg += string.Format("Results are saved under '{0}'".Localize(), filenameResult);
                 // The action reports success only if both the default and spare modes saved.
-                return new ComposableActionResult(results2[0] && results2[1], "Adjusted LEDs".Localize(), msg, true, md);
+                return new ComposableActionResult(savedPerMode[0] && savedPerMode[1], "Adjusted LEDs".Localize(), msg, true, md);
             }
             catch (Exception)
             {
