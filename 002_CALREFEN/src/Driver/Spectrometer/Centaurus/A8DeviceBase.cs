@@ -455,11 +455,11 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 msg1 += Environment.NewLine;
                 // Saving needs a successful evaluation. When a value is flagged unsafe the user
                 // may choose Yes or No; otherwise only Yes is offered.
-                var flag = ok && (!parameter.Value || SpectrometerDeviceBase.MsgBox(StringExtensions.Localize("Save new increments on hardware ?"),
+                var saved = ok && (!parameter.Value || SpectrometerDeviceBase.MsgBox(StringExtensions.Localize("Save new increments on hardware ?"),
                                   msg1, (utilized.Any(x => x) ? MessageDialogStyle.AffirmativeAndNegative : MessageDialogStyle.Affirmative),
                                   1, new[] { StringExtensions.Localize("Button_Yes"), StringExtensions.Localize("Button_No") }) ==
                           MessageDialogResult.Affirmative);
-                if (flag)
+                if (saved)
                 {
                     try
                     {
@@ -487,17 +487,17 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                     }
                     catch (Exception e)
                     {
-                        flag = false;
+                        saved = false;
                         msg1 = e.Message;
                     }
                 }
 
-                var extension = flag ? "Changes are saved on hardware." : msgAborted;
+                var extension = saved ? "Changes are saved on hardware." : msgAborted;
                 var resultFolder = SaveResult(sn, msg1 + StringExtensions.Localize(extension), dataResultName, measTime, resultFiles, true,
                     false, out var zipData1);
                 msg1 += Environment.NewLine;
                 msg1 += string.Format(StringExtensions.Localize("Results are saved under '{0}'"), resultFolder);
-                return new ComposableActionResult(flag, StringExtensions.Localize(extension), msg1, true, zipData1);
+                return new ComposableActionResult(saved, StringExtensions.Localize(extension), msg1, true, zipData1);
             }
             catch (Exception ex)
             {
