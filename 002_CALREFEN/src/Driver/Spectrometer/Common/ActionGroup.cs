@@ -151,15 +151,15 @@ namespace CALREFEN.Driver.Spectrometer.Common
         private bool CheckTimestampRange()
         {
             //calculate max difference
-            bool isSynchronized2;
+            bool isSynchronized;
             if (_synchronize)
             {
                 DateTime max = this.Max(d => d.TimeStampOfResultInput);
                 var min = this.Min(d => d.TimeStampOfResultInput);
                 // Example: timestamps 10.000 s and 10.030 s with a 50 ms limit pass, giving
                 // offsets 0 and 30 ms.
-                isSynchronized2 = max - min <= _allowedSyncStartDiff;
-                if (isSynchronized2)
+                isSynchronized = max - min <= _allowedSyncStartDiff;
+                if (isSynchronized)
                 {
                     //calculate result offset
                     foreach (ISpectrumSource d in this)
@@ -194,8 +194,8 @@ namespace CALREFEN.Driver.Spectrometer.Common
                 var endMax = this.Max(d => d.TimeStampOfResultInput - d.TimeOffset4SynchronizingResults);
                 var endMin = this.Min(d => d.TimeStampOfResultInput - d.TimeOffset4SynchronizingResults);
                 // Compared against _allowedStartDiff instead of the wider synchronization limit.
-                isSynchronized2 = endMax - endMin <= _allowedStartDiff;
-                if (!isSynchronized2)
+                isSynchronized = endMax - endMin <= _allowedStartDiff;
+                if (!isSynchronized)
                 {
                     //Drop results which are too late
                     var logText = new StringBuilder(string.Format("Result dropped because synchronized timestamps differ more than {0} ms:", _allowedStartDiff.TotalMilliseconds));
@@ -210,7 +210,7 @@ namespace CALREFEN.Driver.Spectrometer.Common
                     Logger.Warning(logText.ToString()); ;
                 }
             }
-            return isSynchronized2;
+            return isSynchronized;
         }
 
         #endregion
