@@ -497,15 +497,15 @@ namespace CALREFEN.Driver.Spectrometer
 
             {
                 const SpectralOperationBehavior opBeh = SpectralOperationBehavior.MaximumReferenceMeasurementBehaviour;
-                var listModuleCompensatedSpectra2 = CalculateModuleCompensation(opBeh, compensationsToApply, compensationsToApply, checkTimeAsUtc);
-                CalculateMergeAndInterpolate(opBeh, compensationsToApply, listModuleCompensatedSpectra2);
+                var listModuleCompensatedSpectra = CalculateModuleCompensation(opBeh, compensationsToApply, compensationsToApply, checkTimeAsUtc);
+                CalculateMergeAndInterpolate(opBeh, compensationsToApply, listModuleCompensatedSpectra);
             }
 
             if (!_ignoresMinimumReferenceForNormalization)
             {
                 const SpectralOperationBehavior opBeh = SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour;
-                var listModuleCompensatedSpectra2 = CalculateModuleCompensation(opBeh, compensationsToApply, compensationsToApply, checkTimeAsUtc);
-                CalculateMergeAndInterpolate(opBeh, compensationsToApply, listModuleCompensatedSpectra2);
+                var listModuleCompensatedSpectra = CalculateModuleCompensation(opBeh, compensationsToApply, compensationsToApply, checkTimeAsUtc);
+                CalculateMergeAndInterpolate(opBeh, compensationsToApply, listModuleCompensatedSpectra);
             }
         }
 
