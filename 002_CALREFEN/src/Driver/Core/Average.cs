@@ -78,8 +78,7 @@ namespace CALREFEN.Driver.Core
         {
             // A new Property is built from the current value and limits, so changing the copy
             // leaves this instance untouched. The DisplayName is reset to the default.
-            var clone = new Average(Value, Min, Max);
-            return clone;
+            return new Average(Value, Min, Max);
         }
 
         /// <inherit />

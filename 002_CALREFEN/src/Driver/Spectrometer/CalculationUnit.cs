@@ -1336,8 +1336,7 @@ namespace CALREFEN.Driver.Spectrometer
             if (src == null)
                 return null;
 
-            var result = AdaptSpectrumToTargetLambdas.CalculateCubic(src.Data[0], src.WavelengthArray, _destWavelengths, true);
-            return result;
+            return AdaptSpectrumToTargetLambdas.CalculateCubic(src.Data[0], src.WavelengthArray, _destWavelengths, true);
         }
 
         private bool VerifyInterpolatedNettoSignal(Spectrum srcInterpolatedNettoSignal, SpectralMeasurementChannelType spectralType)

@@ -1441,8 +1441,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
         return CalrefenDateTime.UtcNow;
 
       var diffMs = plcTimeStamp - _refPlcTimeStamp;
-      var ts = _refTimeStamp.AddMilliseconds(diffMs);
-      return ts;
+      return _refTimeStamp.AddMilliseconds(diffMs);
     }
 
     private bool InititializeService()

@@ -383,8 +383,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 }
 
                 var success = doSave;
-                var result = new ComposableActionResult(success, title, message, true);
-                return result;
+                return new ComposableActionResult(success, title, message, true);
             }
             catch (Exception)
             {

@@ -12,8 +12,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Converter
             // Reinterprets the bits unchecked so negative values swap without overflow. For
             // example, 0x1234 becomes 0x3412.
             ushort us = Swap((unchecked((ushort)input)));
-            short us1 = unchecked((short)us);
-            return us1;
+            return unchecked((short)us);
         }
         public static ushort Swap(ushort input)
         {
