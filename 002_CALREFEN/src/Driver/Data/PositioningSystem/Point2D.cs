@@ -18,9 +18,7 @@ namespace CALREFEN.Driver.Data.PositioningSystem
         public Point2D Clone()
         {
             // Length values are shared with the clone, not deep-copied.
-            Point2D clone = new Point2D {X = X, Y = Y };
-
-            return clone;
+            return new Point2D {X = X, Y = Y };
         }
 
         object ICloneable.Clone()

@@ -2486,9 +2486,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
 
             // The intercept flag is false because the constant term is already fixed at 1 by
             // subtracting 1 from y.
-            double[] res = MathNet.Numerics.LinearRegression.MultipleRegression.QR(zz, yy, false);
-
-            return res;
+            return MathNet.Numerics.LinearRegression.MultipleRegression.QR(zz, yy, false);
         }
 
         public static string WriteDistancesAsAspectFile(List<DistanceData> listData, string deviceSerial, string profile, uint average, double integTimeMs, double integTimeMsNir, DateTime date)
