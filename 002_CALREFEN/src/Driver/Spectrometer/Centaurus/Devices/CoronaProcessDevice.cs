@@ -1935,15 +1935,15 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
                 }
 
                 // Straylight compensation variants are requested and then masked out again with
-                // ~flag, so the distance spectra are taken without straylight correction.
-                ModuleCompensationFlags flag = ModuleCompensationFlags.StraylightDiffuse | ModuleCompensationFlags.Matrix;
+                // ~straylightCompensations, so the distance spectra are taken without straylight correction.
+                ModuleCompensationFlags straylightCompensations = ModuleCompensationFlags.StraylightDiffuse | ModuleCompensationFlags.Matrix;
 
                 mu.RequestedCompensations =
                     (ModuleCompensationFlags.RevisionPixelCompensated | ModuleCompensationFlags.WavelengthShift |
                      ModuleCompensationFlags.MeasurementVerification | ModuleCompensationFlags.Nonlinearity |
                      ModuleCompensationFlags.StraylightDiffuse | ModuleCompensationFlags.Matrix |
                      ModuleCompensationFlags.AdditionalCorrection |
-                     ModuleCompensationFlags.Normalized) & ~flag;
+                     ModuleCompensationFlags.Normalized) & ~straylightCompensations;
                 mu.ResultMode = ModuleResultFlags.None;
 
                 double lastZ = 0;
