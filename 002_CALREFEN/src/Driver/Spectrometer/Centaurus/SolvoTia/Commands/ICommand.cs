@@ -1117,7 +1117,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands
                 // Deducts the device ID and status bytes from the length byte so that it counts
                 // the data bytes plus 2.
                 result.Length -= 3;
-                numberOfHeaders = 10; // 7 + 1 + 2
+                numberOfHeaders = SolvoTiaProtocol.DeviceIDStatusHeaderLength; // 7 + 1 + 2
             }
             // Copy only expected number of data bytes, ignore the rest.
             result.Data = new byte[result.Length - 2];
