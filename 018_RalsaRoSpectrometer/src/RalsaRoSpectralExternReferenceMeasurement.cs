@@ -31,10 +31,10 @@ namespace RalsaRo.Spectrometer
             SpectralRange spectralRange,
             bool withSampleParameters)
         {
-            LocalizableText text = new LocalizableText(false, " {0}", SpectralReferenceMeasurementBase.GetLocalizedBehaviorString(spectralOperationBehavior, spectralMeasurementChannelType));
-            LocalizableText text2 = new LocalizableText(false, " {0}", SpectralReferenceMeasurementBase.GetLocalizedChannelTypeString(spectralMeasurementChannelType));
+            LocalizableText behaviorText = new LocalizableText(false, " {0}", SpectralReferenceMeasurementBase.GetLocalizedBehaviorString(spectralOperationBehavior, spectralMeasurementChannelType));
+            LocalizableText channelTypeText = new LocalizableText(false, " {0}", SpectralReferenceMeasurementBase.GetLocalizedChannelTypeString(spectralMeasurementChannelType));
             object referenceMeasurementTypeText = base.GetLocalizedReferenceMeasurementTypeSuffix(referenceMeasurementType, spectralOperationBehavior, spectralMeasurementChannelType, false);
-            return new LocalizableText(false, "{0} -{1}{2}{3}", base.MeasurementUnit.Name, text, text2, referenceMeasurementTypeText);
+            return new LocalizableText(false, "{0} -{1}{2}{3}", base.MeasurementUnit.Name, behaviorText, channelTypeText, referenceMeasurementTypeText);
         }
 
         protected override SpectralUnitParameter DetermineIntegrationTimesForSampleMeasurement(SpectralMeasurementChannelType[] ignoreChannelTypes = null)
