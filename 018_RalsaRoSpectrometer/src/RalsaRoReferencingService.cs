@@ -89,9 +89,9 @@ namespace RalsaRo.Spectrometer
 
             var bypassGuid = cascade.Inputs.FirstOrDefault(x => x.Type == SpectralType.Reference).ID;
 
-            var result2 = cascade.Pop().Last;
+            var lastStepResult = cascade.Pop().Last;
             var targetMeasurementType = result.ReferenceMeasurementType == ReferenceMeasurementType.ExternalNight ? MeasurementType.Dark : MeasurementType.Light;
-            var spectrum = result2.Results.Single(x => x.MeasurementType == targetMeasurementType && x.SourceID == bypassGuid && x.SignalType == SignalType.Signal);
+            var spectrum = lastStepResult.Results.Single(x => x.MeasurementType == targetMeasurementType && x.SourceID == bypassGuid && x.SignalType == SignalType.Signal);
             var h2o = DriftCheck.GetH2oPosition(spectrum.Wavelengths, spectrum.Values);
             var inThreshold = h2o.Deriv2 > this.DetectionTreshold;
 
