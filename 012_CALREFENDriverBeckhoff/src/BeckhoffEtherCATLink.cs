@@ -255,13 +255,13 @@ namespace CALREFEN.Driver.Beckhoff
                             //let twincat restart
                             Thread.Sleep(2000);
                             var slaveNo = 4u;
-                            byte[] val2 = GetSlaveSettings(ecatClient, slaveNo);
-                            if (val2 != null)
+                            byte[] slaveSettings = GetSlaveSettings(ecatClient, slaveNo);
+                            if (slaveSettings != null)
                             {
 
-                                IPAddress currentIpAddress = GetIpAddress(val2);
+                                IPAddress currentIpAddress = GetIpAddress(slaveSettings);
                                 resultText += $"IP address: {currentIpAddress}\n";
-                                IPAddress currentMask = GetSubnetMask(val2);
+                                IPAddress currentMask = GetSubnetMask(slaveSettings);
                                 resultText += $"Subnet: {currentMask}";
                                 success = true;
                             }
