@@ -83,8 +83,7 @@ namespace CALREFEN.Driver.Beckhoff
 
         protected override DigitalChannelData OnReading()
         {
-            var result = new DigitalChannelData(UniqueID, Name, CalrefenDateTime.Now, new DigitalArgument(_bitState));
-            return result;
+            return new DigitalChannelData(UniqueID, Name, CalrefenDateTime.Now, new DigitalArgument(_bitState));
         }
 
         protected override void OnWriting(DigitalArgument data)
