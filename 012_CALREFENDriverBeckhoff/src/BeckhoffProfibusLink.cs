@@ -179,9 +179,7 @@ namespace CALREFEN.Driver.Beckhoff
       // Built from the channel description, the read direction and the state subkey.
       var name = $"{BusChannelType.ProfiBus.ToDescription()}.{BusDirection.Read}." +
                  $"{BuslinkBase.StateSubkey}";
-      var handle = GetSymbolName(name);
-
-      return handle;
+      return GetSymbolName(name);
     }
 
 
