@@ -72,7 +72,7 @@ namespace CALREFEN.Driver.Beckhoff.Ads
 
             // An 8-byte head precedes the data: ADS state (2 bytes), device state (2) and data
             // length (4). Example: 3 data bytes give an 11-byte payload.
-            var requestData = new byte[8 + RequestData.Length];
+            var requestData = new byte[OffsetAdsWriteControlRequestData + RequestData.Length];
             var adsStateData = BitConverter.GetBytes((ushort)RequestAdsState);
             Array.Copy(adsStateData, 0, requestData, OffsetAdsWriteControlRequestAdsState, adsStateData.Length);
             var deviceStateData = BitConverter.GetBytes(RequestDeviceState);

@@ -71,7 +71,7 @@ namespace CALREFEN.Driver.Beckhoff.Ads
 
             // The 12-byte head is index group, index offset and length. Example: 4 data bytes give
             // a 16-byte payload.
-            var requestData = new byte[12 + RequestData.Length];
+            var requestData = new byte[OffsetAdsWriteRequestData + RequestData.Length];
             // The enum is cast to uint so it always writes four bytes, whatever the enum's values
             // are.
             var indexGroupData = BitConverter.GetBytes((uint)RequestIndexGroup);
