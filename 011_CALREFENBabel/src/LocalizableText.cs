@@ -330,32 +330,32 @@ namespace CALREFEN.Babel
 
                             try
                             {
-                                int s1;
-                                int s2;
+                                int messageStart;
+                                int messageLength;
                                 if (s[EncodingPrefix.Length + 1] != 'x')
                                 {
                                     const int l = 2;
                                     // Message starts after the flag, two length digits and the
                                     // space.
-                                    s1 = EncodingPrefix.Length + 1 + l + 1;
-                                    s2 = int.Parse(s.Substring(EncodingPrefix.Length + 1, l), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                                    messageStart = EncodingPrefix.Length + 1 + l + 1;
+                                    messageLength = int.Parse(s.Substring(EncodingPrefix.Length + 1, l), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
                                 }
                                 else
                                 {
                                     const int l = 8;
                                     // Long form skips the flag, the "x" marker, eight digits and
                                     // the space.
-                                    s1 = EncodingPrefix.Length + 2 + l + 1;
-                                    s2 = int.Parse(s.Substring(EncodingPrefix.Length + 2, l), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                                    messageStart = EncodingPrefix.Length + 2 + l + 1;
+                                    messageLength = int.Parse(s.Substring(EncodingPrefix.Length + 2, l), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
                                 }
 
-                                // Parameter XML begins right after the message, whose length s2
+                                // Parameter XML begins right after the message, whose length
                                 // was read from the header.
-                                using (var sr = new StringReader(s.Substring(s1 + s2)))
+                                using (var sr = new StringReader(s.Substring(messageStart + messageLength)))
                                 {
                                     using (var xr = XmlReader.Create(sr))
                                     {
-                                        return new LocalizableText(s[EncodingPrefix.Length] == 'M', s.Substring(s1, s2), (object[])_parametersSerializer.ReadObject(xr));
+                                        return new LocalizableText(s[EncodingPrefix.Length] == 'M', s.Substring(messageStart, messageLength), (object[])_parametersSerializer.ReadObject(xr));
                                     }
                                 }
                             }
