@@ -383,8 +383,7 @@ namespace CalraLin.Driver.Profibus.FNL
             };
             ushort uVal = BitConverter.ToUInt16(array, 0);
             // noOfDigits 0 returns the raw count; 2 turns 1234 into 12.34.
-            double result = uVal / Math.Pow(10.0, noOfDigits);
-            return result;
+            return uVal / Math.Pow(10.0, noOfDigits);
         }
 
         private double BytesToDouble(byte cHigh, byte cLow)
