@@ -624,17 +624,17 @@ namespace CALREFEN.Driver.MCS600
 		public static unsafe string GetDescription(byte* arr, int length)
 		{
 			string s;
-			byte[] arr2 = new byte[length + 1];
+			byte[] asciiBytes = new byte[length + 1];
 			
 			for (int i = 0; i < length; i++, arr++)
 			{
 				if (*arr == 0)
 					break;
 				
-				arr2[i] = *arr;
+				asciiBytes[i] = *arr;
 			}
 
-			s = new ASCIIEncoding().GetString(arr2);
+			s = new ASCIIEncoding().GetString(asciiBytes);
 			return s.TrimEnd('\0');
 		}
 
