@@ -56,7 +56,7 @@ namespace CALREFEN.Common.Logging
         public static void ApplyLoggingConfigurationFromApplicationSettingsOrSetDefaults(LogLevel defaultLogLevel, bool traceOn)
         {
             // Trace flag from settings; a missing or unparsable value falls back to traceOn.
-            var traceSetting = ApplicationSettings.GetAppSetting("Logger.Trace", true) as string;
+            var traceSetting = ApplicationSettings.GetAppSetting("Logger.Trace", true);
             if (traceSetting != null)
             {
                 if (!bool.TryParse(traceSetting, out _traceOn))
@@ -69,7 +69,7 @@ namespace CALREFEN.Common.Logging
                 _traceOn = traceOn;
             }
 
-            var loggingLevelSetting = ApplicationSettings.GetAppSetting("Logger.LogLevel", true) as string;
+            var loggingLevelSetting = ApplicationSettings.GetAppSetting("Logger.LogLevel", true);
             if (loggingLevelSetting != null)
             {
                 LogLevel logLevel;

@@ -192,7 +192,7 @@ namespace CALREFEN.Common.Repository
         /// </summary>
         private static void EnsureIsNotNullOrEmpty(string parameter, string value)
         {
-            if (string.IsNullOrEmpty(value as string))
+            if (string.IsNullOrEmpty(value))
             {
                 throw new ArgumentNullException(parameter, "Parameter '" + value + "' is not a valid file or directory name!");
             }
