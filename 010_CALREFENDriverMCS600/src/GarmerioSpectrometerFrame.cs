@@ -207,7 +207,7 @@ namespace CALREFEN.Driver.MCS600
                 // steps must stay together.
                 InitTime = bLocal ? CalrefenDateTime.Now : CalrefenDateTime.UtcNow;
 
-                int timestamp = (int)0;
+                int timestamp = 0;
                 // Container 1 holds the device clock; the value is 4 bytes and zero, so byte order
                 // does not matter here.
                 Ethspec.eoPutContainer(_hDev, 1, ref timestamp, 4, ref _result);

@@ -89,9 +89,9 @@ namespace CALREFEN.Driver.MCS600
       // Both Garmerio rack layouts need the Garmerio frame; every other layout, including
       // unsupported ones that later return null, gets an MCS600 frame.
       if (type == ModulesDescriptorType.GarmerioVis2BeamRackSlot0 || type == ModulesDescriptorType.GarmerioVis2BeamRackSlot1)
-        frame1 = (SpectralFrameBase)new GarmerioSpectrometerFrame();
+        frame1 = new GarmerioSpectrometerFrame();
       else
-        frame1 = (SpectralFrameBase)new Mcs600SpectrometerFrame();
+        frame1 = new Mcs600SpectrometerFrame();
 
       var frame = frame1;
 
@@ -274,7 +274,7 @@ namespace CALREFEN.Driver.MCS600
       catch (Exception e)
       {
         if (item != null)
-          ((IDisposable)item).Dispose();
+          item.Dispose();
         throw;
       }
     }
@@ -291,7 +291,7 @@ namespace CALREFEN.Driver.MCS600
       catch (Exception e)
       {
         if (item != null)
-          ((IDisposable)item).Dispose();
+          item.Dispose();
         throw;
       }
     }
@@ -308,7 +308,7 @@ namespace CALREFEN.Driver.MCS600
       catch (Exception e)
       {
         if (item != null)
-          ((IDisposable)item).Dispose();
+          item.Dispose();
         throw;
       }
     }
@@ -325,7 +325,7 @@ namespace CALREFEN.Driver.MCS600
       catch (Exception e)
       {
         if (item != null)
-          ((IDisposable)item).Dispose();
+          item.Dispose();
         throw;
       }
     }
@@ -346,7 +346,7 @@ namespace CALREFEN.Driver.MCS600
       catch (Exception e)
       {
         if (item != null)
-          ((IDisposable)item).Dispose();
+          item.Dispose();
         throw;
       }
     }
@@ -363,7 +363,7 @@ namespace CALREFEN.Driver.MCS600
       catch (Exception e)
       {
         if (item != null)
-          ((IDisposable)item).Dispose();
+          item.Dispose();
         throw;
       }
     }
@@ -380,7 +380,7 @@ namespace CALREFEN.Driver.MCS600
       catch (Exception e)
       {
         if (item != null)
-          ((IDisposable)item).Dispose();
+          item.Dispose();
         throw;
       }
     }

@@ -520,7 +520,7 @@ namespace CALREFEN.Driver.MCS600
       {
         // Two extra sequences are requested beyond the cycle count, for example 10 cycles become
         // 12. A cycle count of 0 means a sequence count of 0.
-        measurementSequenceCount = (uint)(this.StreamCycleCount > 0 ? this.StreamCycleCount + 2 : 0);
+        measurementSequenceCount = this.StreamCycleCount > 0 ? this.StreamCycleCount + 2 : 0;
       }
 
       // The period is given in microseconds, so a 500 ms interval becomes 500000.

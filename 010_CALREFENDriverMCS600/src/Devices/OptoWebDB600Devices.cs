@@ -58,7 +58,7 @@ namespace CALREFEN.Driver.MCS600.Devices
                 // Every line starts in the sample beam state; reference measurement is not the
                 // default.
                 measurementUnit.DefaultMeasuringBeamState = MeasuringBeamState.Sample;
-                ((IInterpolationSettings)measurementUnit).UseInterpolatedResultWavelengths = false; // Values from server settings are used to init device
+                measurementUnit.UseInterpolatedResultWavelengths = false; // Values from server settings are used to init device
 
                 // The unit is linked to the device before its children are created, and its spot
                 // in mc is what AdaptSharing later rewires.
@@ -195,7 +195,7 @@ namespace CALREFEN.Driver.MCS600.Devices
                 }
                 full.AddLink(mainLamp);
                 
-                ((SpectralSpectrumSource)full).SetDefaultBehaviours(false, false, false);
+                full.SetDefaultBehaviours(false, false, false);
 
                 // The new source is added to the unit after its module and lamp links are set.
                 mu.AddLink(full);
@@ -248,7 +248,7 @@ namespace CALREFEN.Driver.MCS600.Devices
                 }
 
                 measurementUnit.DefaultMeasuringBeamState = MeasuringBeamState.Sample;
-                ((IInterpolationSettings)measurementUnit).UseInterpolatedResultWavelengths = false; // Values from server settings are used to init device
+                measurementUnit.UseInterpolatedResultWavelengths = false; // Values from server settings are used to init device
 
                 AddLink(measurementUnit);
                 mc[i] = measurementUnit;
