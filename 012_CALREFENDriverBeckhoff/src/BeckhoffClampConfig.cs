@@ -53,8 +53,8 @@ namespace CALREFEN.Driver.Beckhoff
             // For example 2 ports with offset 1 and 2 data bytes each gives 2 * (1 + 2) = 6 bytes.
             uint numberOfDataBytes = NumberOfPorts * (DataByteOffsetInPort + NumberOfDataBytesInPort);
 
-            NumberOfInputBytes = (uint)(isInput ? numberOfDataBytes : 0);
-            NumberOfOutputBytes = (uint)(isOutput ? numberOfDataBytes : 0);
+            NumberOfInputBytes = isInput ? numberOfDataBytes : 0;
+            NumberOfOutputBytes = isOutput ? numberOfDataBytes : 0;
 
             NumberOfInBits = 0;
             NumberOfOutBits = 0;
