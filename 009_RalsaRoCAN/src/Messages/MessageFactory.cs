@@ -114,7 +114,7 @@ namespace RalsaRo.CAN.Messages
 
             // The PGN is read from bytes 1-2, high byte first, the same order BuildIdentifier
             // writes.
-            var pgn = (uint)((uint)(message[1] << 8) + message[2]);
+            var pgn = (uint)(message[1] << 8) + message[2];
             var source = message[3];
             // Payloads are always 8 bytes: short frames are padded with zeros and longer ones are
             // cut off.
