@@ -474,8 +474,8 @@ namespace CALREFEN.Driver.Callalia
                 {
                     hwInfo.Pixels = hw.scSensor[0].sSensorLength;
                     // For example, sSensorBinAreas = 0 gives BinningRows = 1.
-                    hwInfo.BinningRows = (short) System.Math.Max(hw.scSensor[0].sSensorBinAreas, (short)1);
-                    hwInfo.PhysRows = (short) System.Math.Max(hw.scSensor[0].sSensorPhysRows, (short)1);
+                    hwInfo.BinningRows = System.Math.Max(hw.scSensor[0].sSensorBinAreas, (short)1);
+                    hwInfo.PhysRows = System.Math.Max(hw.scSensor[0].sSensorPhysRows, (short)1);
 
                     var sp = new LegacyCSDACQ32MP.SENSORPARAMS_X();
                     sp.lSize = Marshal.SizeOf(sp);
