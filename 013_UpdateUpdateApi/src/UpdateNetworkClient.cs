@@ -21,7 +21,7 @@ namespace Update.UpdateApi
     {
         private readonly EndpointAddress _address;
 
-        public UpdateNetworkClient(string targetComputerName) : this(new EndpointAddress(string.Format(CultureInfo.InvariantCulture, "http://{0}:{1}", targetComputerName, 7200)))
+        public UpdateNetworkClient(string targetComputerName) : this(new EndpointAddress(string.Format(CultureInfo.InvariantCulture, UpdateNetworkConstants.NetworkAddressFormatString, targetComputerName, UpdateNetworkConstants.Port)))
         {
         }
 
