@@ -75,14 +75,14 @@ public class ComposableContextMenuViewModel : ViewModelBase
   {
     // Nothing to do when both are unchanged; otherwise raises change notices only for the property
     // that actually changed.
-    if ((object) parentComposable == (object) this._parentComposable && (object) composable == (object) this._composable)
+    if (parentComposable == this._parentComposable && composable == this._composable)
       return;
-    if ((object) composable != (object) this._composable)
+    if (composable != this._composable)
     {
       this._composable = composable;
       this.OnPropertyChanged("Composable");
     }
-    if ((object) parentComposable != (object) this._parentComposable)
+    if (parentComposable != this._parentComposable)
     {
       this._parentComposable = parentComposable;
       this.OnPropertyChanged("ParentComposable");
@@ -112,7 +112,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
         string str = new DeviceInfo(composable.Composable.ComposableType, this.Utilities.Builder).DisplayName.Localize();
         // Existing device names are passed to the dialog, which can use them to reject duplicates.
         IEnumerable<string> source = this.Utilities.Store.GetAllChildComponents().Where<IComposable>((Func<IComposable, bool>) (x => x.ComposableKind == ComposableKind.Device)).Select<IComposable, string>((Func<IComposable, string>) (x => x.Name));
-        this.DialogHost.ShowAddNewNameInputDialog((object) null, "Add Template".Localize(), "Enter base name for the composables in the template".Localize(), (Action<string>) (text =>
+        this.DialogHost.ShowAddNewNameInputDialog(null, "Add Template".Localize(), "Enter base name for the composables in the template".Localize(), (Action<string>) (text =>
         {
           // The add and rename happen only when the dialog is accepted; cancelling leaves the new
           // composable unattached.
@@ -136,7 +136,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
   private void DoAdd(ObservableComposable composable)
   {
     this.Composable.AddLink(composable);
-    if ((object) (composable.Composable as ISubComponentCreator) != null)
+    if ((composable.Composable as ISubComponentCreator) != null)
     {
       ((ISubComponentCreator) composable.Composable).CreateChildComponents();
       composable.SyncChildComponents();
@@ -159,7 +159,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
   protected virtual ObservableComposable AddExistingCommandExecutedInternal(object parameter)
   {
     ObservableComposable allScrIn = ObservableComposable.GetOrCreate((IComposable) parameter);
-    if ((object) allScrIn == (object) this.Composable)
+    if (allScrIn == this.Composable)
       return (ObservableComposable) null;
     this.Composable.AddLink(allScrIn);
     return allScrIn;
@@ -313,7 +313,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
     {
       // Excludes the renamed device itself so keeping its current name is not seen as a duplicate.
       IEnumerable<string> source = Utilities.Store.GetAllChildComponents().Where<IComposable>((Func<IComposable, bool>) (x => x.ComposableKind == ComposableKind.Device)).Where<IComposable>((Func<IComposable, bool>) (x => x != composable.Composable)).Select<IComposable, string>((Func<IComposable, string>) (x => x.Name));
-      this.DialogHost.ShowRenameNameInputDialog((object) null, "Rename Recursive".Localize(), "Enter a new base name for the hierarchy of composables".Localize(), onAcceptAction, composable.Name, source);
+      this.DialogHost.ShowRenameNameInputDialog(null, "Rename Recursive".Localize(), "Enter a new base name for the hierarchy of composables".Localize(), onAcceptAction, composable.Name, source);
     }
     else
       this.DialogHost.ShowTextInputDialog("Rename Recursive".Localize(), "Enter a new base name for the hierarchy of composables".Localize(), onAcceptAction, composable.Name, 1);
@@ -339,7 +339,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
   /// </summary>
   public void Rebuild()
   {
-    if ((object) Application.Current.Dispatcher.Thread != (object) Thread.CurrentThread)
+    if (Application.Current.Dispatcher.Thread != Thread.CurrentThread)
     {
       Application.Current.Dispatcher.BeginInvoke((Delegate) new Action(this.Rebuild));
     }
@@ -372,7 +372,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
       {
         Header = new LazyLocalizationString(composableAction.DisplayName),
         Command = this.ExecuteComposableActionCommand,
-        CommandParameter = ((object) composableAction)
+        CommandParameter = composableAction
       });
   }
 
@@ -422,7 +422,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
               ComposableKind = composableLink.Kind,
               Type = y.DeviceDescription,
               Command = this.AddNewCommand,
-              CommandParameter = (object) new ComposableContextMenuViewModel.AddNewCommandParameter()
+              CommandParameter = new ComposableContextMenuViewModel.AddNewCommandParameter()
               {
                 Kind = composableLink.Kind,
                 Type = y.DeviceDescription
@@ -453,7 +453,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
               ComposableKind = composableLink.Kind,
               Type = x,
               Command = this.AddNewCommand,
-              CommandParameter = (object) new ComposableContextMenuViewModel.AddNewCommandParameter()
+              CommandParameter = new ComposableContextMenuViewModel.AddNewCommandParameter()
               {
                 Kind = composableLink.Kind,
                 Type = x
@@ -517,7 +517,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
                 // When every name is shared with all namesakes the path trims to empty and no
                 // subheader is shown.
                 if (minimalPath.Count > 0)
-                  localizationString = (LazyLocalizationString) new LocalizableText(false, "in {0}", (object) minimalPath.JoinToLocalizableText("."));
+                  localizationString = (LazyLocalizationString) new LocalizableText(false, "in {0}", minimalPath.JoinToLocalizableText("."));
             }
             contextMenuItemViewModel.Items.Add((ComposableContextMenuItemViewModel) new ComposableContextMenuTypedItemViewModel()
             {
@@ -526,7 +526,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
               ComposableKind = existingComposable.ComposableKind,
               Type = existingComposable.ComposableType,
               Command = this.AddExistingCommand,
-              CommandParameter = ((object) existingComposable)
+              CommandParameter = existingComposable
             });
           }
           if (contextMenuItemViewModel.Items.Any<ComposableContextMenuItemViewModel>())
@@ -599,7 +599,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
               ComposableKind = this.Composable.Composable.ComposableKind,
               Type = type,
               Command = this.ChangeTypeCommand,
-              CommandParameter = ((object) type)
+              CommandParameter = type
             })).OrderBy<ComposableContextMenuTypedItemViewModel, string>((Func<ComposableContextMenuTypedItemViewModel, string>) (x => x.Header.ToString())))
               contextMenuItemViewModel.Items.Add((ComposableContextMenuItemViewModel) typeItem);
             if (contextMenuItemViewModel.Items.Any<ComposableContextMenuItemViewModel>())
@@ -653,7 +653,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
         {
           Header = "Remove".ToLocalizableText(),
           Command = this.RemoveCommand,
-          CommandParameter = ((object) this.ParentComposable)
+          CommandParameter = this.ParentComposable
         });
       // Move entries appear only when the parent reports the link can move that way.
       bool flag1 = this.MoveUpCommand != null && this.ParentComposable.Composable.CanMoveLinkUp(this.Composable.Composable);
@@ -670,7 +670,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
         {
           Header = "Move Up".ToLocalizableText(),
           Command = this.MoveUpCommand,
-          CommandParameter = ((object) this.ParentComposable)
+          CommandParameter = this.ParentComposable
         });
       if (!flag2)
         return;
@@ -678,7 +678,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
       {
         Header = "Move Down".ToLocalizableText(),
         Command = this.MoveDownCommand,
-        CommandParameter = ((object) this.ParentComposable)
+        CommandParameter = this.ParentComposable
       });
     }
   }
