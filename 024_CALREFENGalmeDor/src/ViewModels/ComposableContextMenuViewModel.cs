@@ -160,7 +160,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
   {
     ObservableComposable allScrIn = ObservableComposable.GetOrCreate((IComposable) parameter);
     if (allScrIn == this.Composable)
-      return (ObservableComposable) null;
+      return null;
     this.Composable.AddLink(allScrIn);
     return allScrIn;
   }
@@ -192,11 +192,11 @@ public class ComposableContextMenuViewModel : ViewModelBase
       {
         try
         {
-          IComposableActionParameter parameter = (IComposableActionParameter) null;
+          IComposableActionParameter parameter = null;
           // Only actions declaring this parameter type receive the current service mode flag;
           // others run without a parameter.
           if (composableAction.ParameterType == typeof (ServiceModeActionParameter))
-            parameter = (IComposableActionParameter) new ServiceModeActionParameter(App.ServiceMode);
+            parameter = new ServiceModeActionParameter(App.ServiceMode);
           IComposableActionResult composableActionResult = parameter == null ? composableAction.Execute() : composableAction.Execute(parameter);
           // A null result means nothing changed, so no sync and no dialog follow.
           if (composableActionResult == null)
@@ -298,7 +298,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
 
   protected virtual bool RecursiveRenameCommandCanExecute(object parameter) => this.Composable != null && this.DialogHost != null;
 
-  protected virtual void RecursiveRenameCommandExecuted(object parameter) => this.RecursiveRenameInternal(this.Composable, (Action) null);
+  protected virtual void RecursiveRenameCommandExecuted(object parameter) => this.RecursiveRenameInternal(this.Composable, null);
 
   protected virtual void RecursiveRenameInternal(ObservableComposable composable, Action renamedAction)
   {
@@ -367,7 +367,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
         IsSeparator = true
       });
     lastItemCount = this.Items.Count;
-    foreach (IComposableActionDescription composableAction in (IEnumerable<IComposableActionDescription>) composableActions)
+    foreach (IComposableActionDescription composableAction in composableActions)
       this.Items.Add(new ComposableContextMenuItemViewModel()
       {
         Header = new LazyLocalizationString(composableAction.DisplayName),
@@ -384,21 +384,21 @@ public class ComposableContextMenuViewModel : ViewModelBase
     // the remaining actions instead.
     if (!this.IsEditable)
     {
-      this.AddComposableActions((IReadOnlyCollection<IComposableActionDescription>) contextMenuActions.Where<IComposableAction>((Func<IComposableAction, bool>) (x => x.InInitializedStateOnly)).ToList<IComposableAction>(), ref lastItemCount);
+      this.AddComposableActions(contextMenuActions.Where<IComposableAction>((Func<IComposableAction, bool>) (x => x.InInitializedStateOnly)).ToList<IComposableAction>(), ref lastItemCount);
     }
     else
     {
       ComposableContextMenuItemViewModel contextMenuItemViewModel1 = new ComposableContextMenuItemViewModel()
       {
-        Header = (LazyLocalizationString) "Add New".ToLocalizableText()
+        Header = "Add New".ToLocalizableText()
       };
       ComposableContextMenuItemViewModel contextMenuItemViewModel2 = new ComposableContextMenuItemViewModel()
       {
-        Header = (LazyLocalizationString) "Add Existing".ToLocalizableText()
+        Header = "Add Existing".ToLocalizableText()
       };
       // Links that cannot take more children or have no kind are skipped; SortOrder decides the
       // submenu order.
-      foreach (IComposableLink composableLink in ((IEnumerable<IComposableLink>) this.Composable.Composable.ComposableLinks).Where<IComposableLink>((Func<IComposableLink, bool>) (l => l.CanAddLink() && l.Kind != ComposableKind.None)).OrderBy<IComposableLink, int>((Func<IComposableLink, int>) (l => l.SortOrder)))
+      foreach (IComposableLink composableLink in this.Composable.Composable.ComposableLinks.Where<IComposableLink>((Func<IComposableLink, bool>) (l => l.CanAddLink() && l.Kind != ComposableKind.None)).OrderBy<IComposableLink, int>((Func<IComposableLink, int>) (l => l.SortOrder)))
       {
         if (this.AddNewCommand != null)
         {
@@ -441,13 +441,13 @@ public class ComposableContextMenuViewModel : ViewModelBase
                   if (type == null || typeof (ProfiledDevice).IsAssignableFrom(type.Type))
                     continue;
                 }
-                keyValuePair.Key.Items.Add((ComposableContextMenuItemViewModel) contextMenuTypedItemViewModel);
+                keyValuePair.Key.Items.Add(contextMenuTypedItemViewModel);
               }
             }
-            collection = (IEnumerable<ComposableContextMenuItemViewModel>) dictionary.Keys.OrderBy<ComposableContextMenuTypedItemViewModel, string>((Func<ComposableContextMenuTypedItemViewModel, string>) (x => x.Header.ToString()));
+            collection = dictionary.Keys.OrderBy<ComposableContextMenuTypedItemViewModel, string>((Func<ComposableContextMenuTypedItemViewModel, string>) (x => x.Header.ToString()));
           }
           else
-            collection = (IEnumerable<ComposableContextMenuItemViewModel>) availableComposableTypes.Select<string, ComposableContextMenuTypedItemViewModel>((Func<string, ComposableContextMenuTypedItemViewModel>) (x => new ComposableContextMenuTypedItemViewModel()
+            collection = availableComposableTypes.Select<string, ComposableContextMenuTypedItemViewModel>((Func<string, ComposableContextMenuTypedItemViewModel>) (x => new ComposableContextMenuTypedItemViewModel()
             {
               Header = this._utilities.Builder.GetTypes(x)[0].DisplayName.ToLocalizableText(),
               ComposableKind = composableLink.Kind,
@@ -464,7 +464,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
           {
             foreach (ComposableContextMenuItemViewModel childItem in collection)
               contextMenuItemViewModel.Items.Add(childItem);
-            contextMenuItemViewModel1.Items.Add((ComposableContextMenuItemViewModel) contextMenuItemViewModel);
+            contextMenuItemViewModel1.Items.Add(contextMenuItemViewModel);
           }
         }
         if (this.AddExistingCommand != null)
@@ -480,7 +480,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
           List<IComposable> list = this._utilities.Store.GetAllChildComponents().Where<IComposable>((Func<IComposable, bool>) (x => x.ComposableKind == composableLink.Kind && composableLink.Kind != ComposableKind.None && (composableLink.CompatibleNames == null || ((IEnumerable<string>) composableLink.CompatibleNames).Contains<string>(x.ComposableType)))).Except<IComposable>(this.Composable.Composable.GetChildComponents()).Where<IComposable>((Func<IComposable, bool>) (c => this.Composable.Composable.CanAddExisting(c))).OrderBy<IComposable, string>((Func<IComposable, string>) (c => c.Name)).ToList<IComposable>();
           foreach (IComposable existingComposable in list)
           {
-            LazyLocalizationString localizationString = (LazyLocalizationString) null;
+            LazyLocalizationString localizationString = null;
             // Other candidates with the same name; only these need a disambiguating path.
             List<IComposable> list2 = list.Where<IComposable>((Func<IComposable, bool>) (x => x != existingComposable && x.Name == existingComposable.Name)).ToList<IComposable>();
             // Include more path items whenever a composable with the same name exists.
@@ -517,9 +517,9 @@ public class ComposableContextMenuViewModel : ViewModelBase
                 // When every name is shared with all namesakes the path trims to empty and no
                 // subheader is shown.
                 if (minimalPath.Count > 0)
-                  localizationString = (LazyLocalizationString) new LocalizableText(false, "in {0}", minimalPath.JoinToLocalizableText("."));
+                  localizationString = new LocalizableText(false, "in {0}", minimalPath.JoinToLocalizableText("."));
             }
-            contextMenuItemViewModel.Items.Add((ComposableContextMenuItemViewModel) new ComposableContextMenuTypedItemViewModel()
+            contextMenuItemViewModel.Items.Add(new ComposableContextMenuTypedItemViewModel()
             {
               Header = new LazyLocalizationString(existingComposable.Name),
               SubHeader = localizationString,
@@ -530,7 +530,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
             });
           }
           if (contextMenuItemViewModel.Items.Any<ComposableContextMenuItemViewModel>())
-            contextMenuItemViewModel2.Items.Add((ComposableContextMenuItemViewModel) contextMenuItemViewModel);
+            contextMenuItemViewModel2.Items.Add(contextMenuItemViewModel);
         }
       }
       if (contextMenuItemViewModel1.Items.Any<ComposableContextMenuItemViewModel>())
@@ -590,7 +590,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
           List<IEnumerable<string>> list = this.Composable.Composable.ParentComponents.Values.Select<IComposable, IComposableLink>((Func<IComposable, IComposableLink>) (parent => ComposableReflector.GetComposableLink(parent, this.Composable.Composable))).Select<IComposableLink, IEnumerable<string>>((Func<IComposableLink, IEnumerable<string>>) (link => this.GetAvailableComposableTypes(link).AsEnumerable<string>())).ToList<IEnumerable<string>>();
           if (list.Any<IEnumerable<string>>())
           {
-            foreach (ComposableContextMenuTypedItemViewModel typeItem in list.Skip<IEnumerable<string>>(1).Aggregate<IEnumerable<string>, IEnumerable<string>>(list.First<IEnumerable<string>>(), (Func<IEnumerable<string>, IEnumerable<string>, IEnumerable<string>>) ((current, av) => current.Intersect<string>(av))).Except<string>((IEnumerable<string>) new string[1]
+            foreach (ComposableContextMenuTypedItemViewModel typeItem in list.Skip<IEnumerable<string>>(1).Aggregate<IEnumerable<string>, IEnumerable<string>>(list.First<IEnumerable<string>>(), (Func<IEnumerable<string>, IEnumerable<string>, IEnumerable<string>>) ((current, av) => current.Intersect<string>(av))).Except<string>(new string[1]
             {
               this.Composable.Composable.ComposableType
             }).Select<string, ComposableContextMenuTypedItemViewModel>((Func<string, ComposableContextMenuTypedItemViewModel>) (type => new ComposableContextMenuTypedItemViewModel()
@@ -601,7 +601,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
               Command = this.ChangeTypeCommand,
               CommandParameter = type
             })).OrderBy<ComposableContextMenuTypedItemViewModel, string>((Func<ComposableContextMenuTypedItemViewModel, string>) (x => x.Header.ToString())))
-              contextMenuItemViewModel.Items.Add((ComposableContextMenuItemViewModel) typeItem);
+              contextMenuItemViewModel.Items.Add(typeItem);
             if (contextMenuItemViewModel.Items.Any<ComposableContextMenuItemViewModel>())
               this.Items.Add(contextMenuItemViewModel);
           }
@@ -638,7 +638,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
           Header = "DisplayDeviceInfo...".ToLocalizableText(),
           Command = this.DisplayDeviceInfoCommand
         });
-      this.AddComposableActions((IReadOnlyCollection<IComposableActionDescription>) contextMenuActions.Where<IComposableAction>((Func<IComposableAction, bool>) (x => !x.InInitializedStateOnly)).ToList<IComposableAction>(), ref lastItemCount);
+      this.AddComposableActions(contextMenuActions.Where<IComposableAction>((Func<IComposableAction, bool>) (x => !x.InInitializedStateOnly)).ToList<IComposableAction>(), ref lastItemCount);
       // Remove and move entries need a parent, so the root menu ends here.
       if (this.ParentComposable == null)
         return;
@@ -724,29 +724,29 @@ public class ComposableContextMenuViewModel : ViewModelBase
   public ComposableContextMenuViewModel()
   {
     this.Items = new ObservableCollection<ComposableContextMenuItemViewModel>();
-    this.AddNewCommand = (ICommand) new RelayCommand(new Action<object>(this.AddNewCommandExecuted), new Func<object, bool>(this.AddNewCommandCanExecute));
-    this.AddExistingCommand = (ICommand) new RelayCommand(new Action<object>(this.AddExistingCommandExecuted), new Func<object, bool>(this.AddExistingCommandCanExecute));
-    this.ChangeTypeCommand = (ICommand) new RelayCommand(new Action<object>(this.ChangeTypeCommandExecuted), new Func<object, bool>(this.ChangeTypeCommandCanExecute));
-    this.RecursiveRenameCommand = (ICommand) new RelayCommand(new Action<object>(this.RecursiveRenameCommandExecuted), new Func<object, bool>(this.RecursiveRenameCommandCanExecute));
-    this.RemoveCommand = (ICommand) new RelayCommand(new Action<object>(this.RemoveCommandExecuted), new Func<object, bool>(this.RemoveCommandCanExecute));
-    this.MoveUpCommand = (ICommand) new RelayCommand(new Action<object>(this.MoveUpCommandExecuted), new Func<object, bool>(this.MoveUpCommandCanExecute));
-    this.MoveDownCommand = (ICommand) new RelayCommand(new Action<object>(this.MoveDownCommandExecuted), new Func<object, bool>(this.MoveDownCommandCanExecute));
+    this.AddNewCommand = new RelayCommand(new Action<object>(this.AddNewCommandExecuted), new Func<object, bool>(this.AddNewCommandCanExecute));
+    this.AddExistingCommand = new RelayCommand(new Action<object>(this.AddExistingCommandExecuted), new Func<object, bool>(this.AddExistingCommandCanExecute));
+    this.ChangeTypeCommand = new RelayCommand(new Action<object>(this.ChangeTypeCommandExecuted), new Func<object, bool>(this.ChangeTypeCommandCanExecute));
+    this.RecursiveRenameCommand = new RelayCommand(new Action<object>(this.RecursiveRenameCommandExecuted), new Func<object, bool>(this.RecursiveRenameCommandCanExecute));
+    this.RemoveCommand = new RelayCommand(new Action<object>(this.RemoveCommandExecuted), new Func<object, bool>(this.RemoveCommandCanExecute));
+    this.MoveUpCommand = new RelayCommand(new Action<object>(this.MoveUpCommandExecuted), new Func<object, bool>(this.MoveUpCommandCanExecute));
+    this.MoveDownCommand = new RelayCommand(new Action<object>(this.MoveDownCommandExecuted), new Func<object, bool>(this.MoveDownCommandCanExecute));
     // These commands forward to the main view model's commands, which are looked up at every call.
-    this.ImportDeviceCommand = (ICommand) new RelayCommand((Action<object>) (p => MainViewModel.Instance.ImportDeviceCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.ImportDeviceCommand.CanExecute(p)));
-    this.ExtendDeviceFromFileCommand = (ICommand) new RelayCommand((Action<object>) (p => MainViewModel.Instance.ExtendDeviceFromFileCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.ExtendDeviceFromFileCommand.CanExecute(p)));
-    this.ExtendDeviceFromSpectrometerCommand = (ICommand) new RelayCommand((Action<object>) (p => MainViewModel.Instance.ExtendDeviceFromSpectrometerCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.ExtendDeviceFromSpectrometerCommand.CanExecute(p)));
-    this.DisplayDeviceInfoCommand = (ICommand) new RelayCommand((Action<object>) (p => MainViewModel.Instance.DisplayDeviceInfoCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.DisplayDeviceInfoCommand.CanExecute(p)));
+    this.ImportDeviceCommand = new RelayCommand((Action<object>) (p => MainViewModel.Instance.ImportDeviceCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.ImportDeviceCommand.CanExecute(p)));
+    this.ExtendDeviceFromFileCommand = new RelayCommand((Action<object>) (p => MainViewModel.Instance.ExtendDeviceFromFileCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.ExtendDeviceFromFileCommand.CanExecute(p)));
+    this.ExtendDeviceFromSpectrometerCommand = new RelayCommand((Action<object>) (p => MainViewModel.Instance.ExtendDeviceFromSpectrometerCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.ExtendDeviceFromSpectrometerCommand.CanExecute(p)));
+    this.DisplayDeviceInfoCommand = new RelayCommand((Action<object>) (p => MainViewModel.Instance.DisplayDeviceInfoCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.DisplayDeviceInfoCommand.CanExecute(p)));
 
-    this.ChangeDeviceIPAddressCommand = (ICommand)new RelayCommand((Action<object>) (p => MainViewModel.Instance.ChangeDeviceIPAddressCommand.Execute(p)),
+    this.ChangeDeviceIPAddressCommand = new RelayCommand((Action<object>) (p => MainViewModel.Instance.ChangeDeviceIPAddressCommand.Execute(p)),
          (Func<object, bool>)(p => MainViewModel.Instance.ChangeDeviceIPAddressCommand.CanExecute(p)));
 
-    this.ScanForDevicesCommand = (ICommand)new RelayCommand((Action<object>) (p => MainViewModel.Instance.ScanForDevicesCommand.Execute(p)),
+    this.ScanForDevicesCommand = new RelayCommand((Action<object>) (p => MainViewModel.Instance.ScanForDevicesCommand.Execute(p)),
          (Func<object, bool>) (p => MainViewModel.Instance.ScanForDevicesCommand.CanExecute(p)));
     
     
     // No can-execute check; the parameter must be an IComposableAction, as set by
     // AddComposableActions.
-    this.ExecuteComposableActionCommand = (ICommand) new RelayCommand((Action<object>) (parameter => this.ExecuteComposableAction((IComposableAction) parameter)));
+    this.ExecuteComposableActionCommand = new RelayCommand((Action<object>) (parameter => this.ExecuteComposableAction((IComposableAction) parameter)));
   }
 
   protected virtual void SetIsModified()
