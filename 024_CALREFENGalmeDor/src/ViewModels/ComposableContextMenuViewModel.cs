@@ -111,14 +111,14 @@ public class ComposableContextMenuViewModel : ViewModelBase
       {
         string str = new DeviceInfo(composable.Composable.ComposableType, this.Utilities.Builder).DisplayName.Localize();
         // Existing device names are passed to the dialog, which can use them to reject duplicates.
-        IEnumerable<string> source = this.Utilities.Store.GetAllChildComponents().Where<IComposable>((Func<IComposable, bool>) (x => x.ComposableKind == ComposableKind.Device)).Select<IComposable, string>((Func<IComposable, string>) (x => x.Name));
-        this.DialogHost.ShowAddNewNameInputDialog(null, "Add Template".Localize(), "Enter base name for the composables in the template".Localize(), (Action<string>) (text =>
+        IEnumerable<string> source = this.Utilities.Store.GetAllChildComponents().Where<IComposable>(x => x.ComposableKind == ComposableKind.Device).Select<IComposable, string>(x => x.Name);
+        this.DialogHost.ShowAddNewNameInputDialog(null, "Add Template".Localize(), "Enter base name for the composables in the template".Localize(), text =>
         {
           // The add and rename happen only when the dialog is accepted; cancelling leaves the new
           // composable unattached.
           this.DoAdd(composable);
           composable.RenameComposite(text);
-        }), str, source);
+        }, str, source);
       }
     }
     else
@@ -188,7 +188,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
     // Fails here with a null reference if no composable is set, before the busy dialog opens.
     _ = this.Composable.Composable;
     Action action =
-      (Action) (() =>
+      () =>
       {
         try
         {
@@ -234,9 +234,9 @@ public class ComposableContextMenuViewModel : ViewModelBase
             new MessageDialogButtonViewModel("OK".Localize(), true, true)
           };
           if (!string.IsNullOrEmpty(localizedMessage))
-            buttonViewModelList.Add(new MessageDialogButtonViewModel("Copy to Clipboard".Localize(), (Action) (() => Clipboard.SetText(localizedMessage))));
+            buttonViewModelList.Add(new MessageDialogButtonViewModel("Copy to Clipboard".Localize(), () => Clipboard.SetText(localizedMessage)));
           if (acionFileResult?.File != null)
-            buttonViewModelList.Add(new MessageDialogButtonViewModel("Save attached data".Localize(), (Action) (() => acionFileResult.File.Save(dialogHost))));
+            buttonViewModelList.Add(new MessageDialogButtonViewModel("Save attached data".Localize(), () => acionFileResult.File.Save(dialogHost)));
           // An unsuccessful result shows the style with both affirmative and negative buttons.
           dialogHost.ShowDialog(composableActionResult.IsSuccessful ? MessageDialogStyle.Affirmative : MessageDialogStyle.AffirmativeAndNegative, actionMessageResult.Caption.IsEncodedLocalizableText() ? actionMessageResult.Caption.Localize() : actionMessageResult.Caption, localizedMessage, buttonViewModelList.ToArray());
         }
@@ -249,7 +249,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
           ErrorLogViewModel.Instance.AddError("ExecuteComposableActionFailed".Localize(), ex);
           dialogHost.ShowDialog(MessageDialogStyle.AffirmativeAndNegativeAndSingleAuxiliary, "ExecuteComposableActionFailed".Localize(), ex.GetLocalizableMessage().ToString(), new MessageDialogButtonViewModel("OK".Localize(), true, true));
         }
-      });
+      };
     dialogHost.ShowBusyDialog(composableAction.DisplayName.IsEncodedLocalizableText() ? composableAction.DisplayName.Localize() : composableAction.DisplayName, composableAction.Description.IsEncodedLocalizableText() ? composableAction.Description.Localize() : composableAction.Description, action);
   }
 
@@ -265,7 +265,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
   protected static void RemoveCommandInternal(ObservableComposable current, ObservableComposable parent)
   {
     // Read before RemoveLink, since removing the link may change the parent set this checks.
-    bool hasProfiled = current.Composable.ParentComponents.Values.Any((Func<IComposable, bool>) (p => p is ProfiledDevice));
+    bool hasProfiled = current.Composable.ParentComponents.Values.Any(p => p is ProfiledDevice);
     bool currentProfiled = current.Composable is ProfiledDevice;
     parent.RemoveLink(current);
     // The cascade below runs only when a device leaves equipment and neither it nor any of its
@@ -277,14 +277,14 @@ public class ComposableContextMenuViewModel : ViewModelBase
     {
       // Detaches each child from all of its non-device parents, so a device's children do not stay
       // linked elsewhere in the equipment; links to devices are kept.
-      foreach (ObservableComposable parentComposable in child.Composable.ParentComponents.Values.Select<IComposable, ObservableComposable>((Func<IComposable, ObservableComposable>) ObservableComposable.GetOrCreate).ToArray<ObservableComposable>())
+      foreach (ObservableComposable parentComposable in child.Composable.ParentComponents.Values.Select<IComposable, ObservableComposable>(ObservableComposable.GetOrCreate).ToArray<ObservableComposable>())
       {
         if (!(parentComposable.Composable is IDevice))
           parentComposable.RemoveLink(child);
       }
     }
     // Then unlinks the device from every remaining parent, not only the one chosen in the tree.
-    foreach (ObservableComposable parentComposable in current.Composable.ParentComponents.Values.Select<IComposable, ObservableComposable>((Func<IComposable, ObservableComposable>) ObservableComposable.GetOrCreate).ToArray<ObservableComposable>())
+    foreach (ObservableComposable parentComposable in current.Composable.ParentComponents.Values.Select<IComposable, ObservableComposable>(ObservableComposable.GetOrCreate).ToArray<ObservableComposable>())
       parentComposable.RemoveLink(current);
   }
 
@@ -302,17 +302,17 @@ public class ComposableContextMenuViewModel : ViewModelBase
 
   protected virtual void RecursiveRenameInternal(ObservableComposable composable, Action renamedAction)
   {
-    Action<string> onAcceptAction = (Action<string>) (text =>
+    Action<string> onAcceptAction = text =>
     {
       composable.RenameComposite(text);
       if (renamedAction == null)
         return;
       renamedAction();
-    });
+    };
     if (composable.Composable is IDevice)
     {
       // Excludes the renamed device itself so keeping its current name is not seen as a duplicate.
-      IEnumerable<string> source = Utilities.Store.GetAllChildComponents().Where<IComposable>((Func<IComposable, bool>) (x => x.ComposableKind == ComposableKind.Device)).Where<IComposable>((Func<IComposable, bool>) (x => x != composable.Composable)).Select<IComposable, string>((Func<IComposable, string>) (x => x.Name));
+      IEnumerable<string> source = Utilities.Store.GetAllChildComponents().Where<IComposable>(x => x.ComposableKind == ComposableKind.Device).Where<IComposable>(x => x != composable.Composable).Select<IComposable, string>(x => x.Name);
       this.DialogHost.ShowRenameNameInputDialog(null, "Rename Recursive".Localize(), "Enter a new base name for the hierarchy of composables".Localize(), onAcceptAction, composable.Name, source);
     }
     else
@@ -379,12 +379,12 @@ public class ComposableContextMenuViewModel : ViewModelBase
   protected virtual void AddItems()
   {
     int lastItemCount = 0;
-    List<IComposableAction> contextMenuActions = this.Composable.Composable.GetComposableActions().Where<IComposableAction>((Func<IComposableAction, bool>) (x => x.IsVisible && (!x.IsServiceModeOnly || App.ServiceMode))).ToList<IComposableAction>();
+    List<IComposableAction> contextMenuActions = this.Composable.Composable.GetComposableActions().Where<IComposableAction>(x => x.IsVisible && (!x.IsServiceModeOnly || App.ServiceMode)).ToList<IComposableAction>();
     // A non-editable menu shows only actions marked for the initialized state; editable menus show
     // the remaining actions instead.
     if (!this.IsEditable)
     {
-      this.AddComposableActions(contextMenuActions.Where<IComposableAction>((Func<IComposableAction, bool>) (x => x.InInitializedStateOnly)).ToList<IComposableAction>(), ref lastItemCount);
+      this.AddComposableActions(contextMenuActions.Where<IComposableAction>(x => x.InInitializedStateOnly).ToList<IComposableAction>(), ref lastItemCount);
     }
     else
     {
@@ -398,7 +398,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
       };
       // Links that cannot take more children or have no kind are skipped; SortOrder decides the
       // submenu order.
-      foreach (IComposableLink composableLink in this.Composable.Composable.ComposableLinks.Where<IComposableLink>((Func<IComposableLink, bool>) (l => l.CanAddLink() && l.Kind != ComposableKind.None)).OrderBy<IComposableLink, int>((Func<IComposableLink, int>) (l => l.SortOrder)))
+      foreach (IComposableLink composableLink in this.Composable.Composable.ComposableLinks.Where<IComposableLink>(l => l.CanAddLink() && l.Kind != ComposableKind.None).OrderBy<IComposableLink, int>(l => l.SortOrder))
       {
         if (this.AddNewCommand != null)
         {
@@ -412,11 +412,11 @@ public class ComposableContextMenuViewModel : ViewModelBase
           // Device types are grouped into category submenus; other kinds list their types flat.
           if (composableLink.Kind == ComposableKind.Device)
           {
-            Dictionary<ComposableContextMenuTypedItemViewModel, ComposableContextMenuTypedItemViewModel[]> dictionary = availableComposableTypes.Select<string, DeviceInfo>((Func<string, DeviceInfo>) (x => new DeviceInfo(x, this.Utilities.Builder))).GroupBy<DeviceInfo, string>((Func<DeviceInfo, string>) (x => x.DisplayCategory)).ToDictionary<IGrouping<string, DeviceInfo>, ComposableContextMenuTypedItemViewModel, ComposableContextMenuTypedItemViewModel[]>((Func<IGrouping<string, DeviceInfo>, ComposableContextMenuTypedItemViewModel>) (x => new ComposableContextMenuTypedItemViewModel()
+            Dictionary<ComposableContextMenuTypedItemViewModel, ComposableContextMenuTypedItemViewModel[]> dictionary = availableComposableTypes.Select<string, DeviceInfo>(x => new DeviceInfo(x, this.Utilities.Builder)).GroupBy<DeviceInfo, string>(x => x.DisplayCategory).ToDictionary<IGrouping<string, DeviceInfo>, ComposableContextMenuTypedItemViewModel, ComposableContextMenuTypedItemViewModel[]>(x => new ComposableContextMenuTypedItemViewModel()
             {
               Header = x.Key.ToLocalizableText(),
               ComposableKind = composableLink.Kind
-            }), (Func<IGrouping<string, DeviceInfo>, ComposableContextMenuTypedItemViewModel[]>) (x => x.Select<DeviceInfo, ComposableContextMenuTypedItemViewModel>((Func<DeviceInfo, ComposableContextMenuTypedItemViewModel>) (y => new ComposableContextMenuTypedItemViewModel()
+            }, x => x.Select<DeviceInfo, ComposableContextMenuTypedItemViewModel>(y => new ComposableContextMenuTypedItemViewModel()
             {
               Header = y.DisplayName.ToLocalizableText(),
               ComposableKind = composableLink.Kind,
@@ -427,7 +427,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
                 Kind = composableLink.Kind,
                 Type = y.DeviceDescription
               }
-            })).OrderBy<ComposableContextMenuTypedItemViewModel, string>((Func<ComposableContextMenuTypedItemViewModel, string>) (y => y.Header.ToString())).ToArray<ComposableContextMenuTypedItemViewModel>()));
+            }).OrderBy<ComposableContextMenuTypedItemViewModel, string>(y => y.Header.ToString()).ToArray<ComposableContextMenuTypedItemViewModel>());
             bool isProfiled = composableLink.Composable is ProfiledDevice;
             foreach (KeyValuePair<ComposableContextMenuTypedItemViewModel, ComposableContextMenuTypedItemViewModel[]> keyValuePair in dictionary)
             {
@@ -444,10 +444,10 @@ public class ComposableContextMenuViewModel : ViewModelBase
                 keyValuePair.Key.Items.Add(contextMenuTypedItemViewModel);
               }
             }
-            collection = dictionary.Keys.OrderBy<ComposableContextMenuTypedItemViewModel, string>((Func<ComposableContextMenuTypedItemViewModel, string>) (x => x.Header.ToString()));
+            collection = dictionary.Keys.OrderBy<ComposableContextMenuTypedItemViewModel, string>(x => x.Header.ToString());
           }
           else
-            collection = availableComposableTypes.Select<string, ComposableContextMenuTypedItemViewModel>((Func<string, ComposableContextMenuTypedItemViewModel>) (x => new ComposableContextMenuTypedItemViewModel()
+            collection = availableComposableTypes.Select<string, ComposableContextMenuTypedItemViewModel>(x => new ComposableContextMenuTypedItemViewModel()
             {
               Header = this._utilities.Builder.GetTypes(x)[0].DisplayName.ToLocalizableText(),
               ComposableKind = composableLink.Kind,
@@ -458,7 +458,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
                 Kind = composableLink.Kind,
                 Type = x
               }
-            })).OrderBy<ComposableContextMenuTypedItemViewModel, string>((Func<ComposableContextMenuTypedItemViewModel, string>) (x => x.Header.ToString()));
+            }).OrderBy<ComposableContextMenuTypedItemViewModel, string>(x => x.Header.ToString());
           // Kinds with no addable types get no submenu.
           if (collection.Any<ComposableContextMenuItemViewModel>())
           {
@@ -477,12 +477,12 @@ public class ComposableContextMenuViewModel : ViewModelBase
           // Candidates are components of the link's kind, limited to its compatible names when
           // those are set, minus this node's own children and anything the node refuses in
           // CanAddExisting; sorted by name so duplicates sit together.
-          List<IComposable> list = this._utilities.Store.GetAllChildComponents().Where<IComposable>((Func<IComposable, bool>) (x => x.ComposableKind == composableLink.Kind && composableLink.Kind != ComposableKind.None && (composableLink.CompatibleNames == null || ((IEnumerable<string>) composableLink.CompatibleNames).Contains<string>(x.ComposableType)))).Except<IComposable>(this.Composable.Composable.GetChildComponents()).Where<IComposable>((Func<IComposable, bool>) (c => this.Composable.Composable.CanAddExisting(c))).OrderBy<IComposable, string>((Func<IComposable, string>) (c => c.Name)).ToList<IComposable>();
+          List<IComposable> list = this._utilities.Store.GetAllChildComponents().Where<IComposable>(x => x.ComposableKind == composableLink.Kind && composableLink.Kind != ComposableKind.None && (composableLink.CompatibleNames == null || ((IEnumerable<string>) composableLink.CompatibleNames).Contains<string>(x.ComposableType))).Except<IComposable>(this.Composable.Composable.GetChildComponents()).Where<IComposable>(c => this.Composable.Composable.CanAddExisting(c)).OrderBy<IComposable, string>(c => c.Name).ToList<IComposable>();
           foreach (IComposable existingComposable in list)
           {
             LazyLocalizationString localizationString = null;
             // Other candidates with the same name; only these need a disambiguating path.
-            List<IComposable> list2 = list.Where<IComposable>((Func<IComposable, bool>) (x => x != existingComposable && x.Name == existingComposable.Name)).ToList<IComposable>();
+            List<IComposable> list2 = list.Where<IComposable>(x => x != existingComposable && x.Name == existingComposable.Name).ToList<IComposable>();
             // Include more path items whenever a composable with the same name exists.
             if (list2.Count > 0)
             {
@@ -587,20 +587,20 @@ public class ComposableContextMenuViewModel : ViewModelBase
           };
           // Collects the allowed types from each parent's link; intersecting them keeps only types
           // every parent accepts, and the current type is removed.
-          List<IEnumerable<string>> list = this.Composable.Composable.ParentComponents.Values.Select<IComposable, IComposableLink>((Func<IComposable, IComposableLink>) (parent => ComposableReflector.GetComposableLink(parent, this.Composable.Composable))).Select<IComposableLink, IEnumerable<string>>((Func<IComposableLink, IEnumerable<string>>) (link => this.GetAvailableComposableTypes(link).AsEnumerable<string>())).ToList<IEnumerable<string>>();
+          List<IEnumerable<string>> list = this.Composable.Composable.ParentComponents.Values.Select<IComposable, IComposableLink>(parent => ComposableReflector.GetComposableLink(parent, this.Composable.Composable)).Select<IComposableLink, IEnumerable<string>>(link => this.GetAvailableComposableTypes(link).AsEnumerable<string>()).ToList<IEnumerable<string>>();
           if (list.Any<IEnumerable<string>>())
           {
-            foreach (ComposableContextMenuTypedItemViewModel typeItem in list.Skip<IEnumerable<string>>(1).Aggregate<IEnumerable<string>, IEnumerable<string>>(list.First<IEnumerable<string>>(), (Func<IEnumerable<string>, IEnumerable<string>, IEnumerable<string>>) ((current, av) => current.Intersect<string>(av))).Except<string>(new string[1]
+            foreach (ComposableContextMenuTypedItemViewModel typeItem in list.Skip<IEnumerable<string>>(1).Aggregate<IEnumerable<string>, IEnumerable<string>>(list.First<IEnumerable<string>>(), (current, av) => current.Intersect<string>(av)).Except<string>(new string[1]
             {
               this.Composable.Composable.ComposableType
-            }).Select<string, ComposableContextMenuTypedItemViewModel>((Func<string, ComposableContextMenuTypedItemViewModel>) (type => new ComposableContextMenuTypedItemViewModel()
+            }).Select<string, ComposableContextMenuTypedItemViewModel>(type => new ComposableContextMenuTypedItemViewModel()
             {
               Header = this._utilities.Builder.GetTypes(type)[0].DisplayName.ToLocalizableText(),
               ComposableKind = this.Composable.Composable.ComposableKind,
               Type = type,
               Command = this.ChangeTypeCommand,
               CommandParameter = type
-            })).OrderBy<ComposableContextMenuTypedItemViewModel, string>((Func<ComposableContextMenuTypedItemViewModel, string>) (x => x.Header.ToString())))
+            }).OrderBy<ComposableContextMenuTypedItemViewModel, string>(x => x.Header.ToString()))
               contextMenuItemViewModel.Items.Add(typeItem);
             if (contextMenuItemViewModel.Items.Any<ComposableContextMenuItemViewModel>())
               this.Items.Add(contextMenuItemViewModel);
@@ -638,7 +638,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
           Header = "DisplayDeviceInfo...".ToLocalizableText(),
           Command = this.DisplayDeviceInfoCommand
         });
-      this.AddComposableActions(contextMenuActions.Where<IComposableAction>((Func<IComposableAction, bool>) (x => !x.InInitializedStateOnly)).ToList<IComposableAction>(), ref lastItemCount);
+      this.AddComposableActions(contextMenuActions.Where<IComposableAction>(x => !x.InInitializedStateOnly).ToList<IComposableAction>(), ref lastItemCount);
       // Remove and move entries need a parent, so the root menu ends here.
       if (this.ParentComposable == null)
         return;
@@ -695,9 +695,9 @@ public class ComposableContextMenuViewModel : ViewModelBase
     var supportedDevices = link.Kind.GetTypes(_utilities.Builder, MainViewModel.Instance.OmcSmcBrandingInfo.ComposableTypeIncludeFilter?.ToArray(),
       MainViewModel.Instance.OmcSmcBrandingInfo.ComposableTypeExcludeFilter?.ToArray());
     if (!App.ServiceMode)
-      supportedDevices = supportedDevices.Where<IComposableType>((Func<IComposableType, bool>) (x => !x.ServiceModeOnly)).ToArray<IComposableType>();
+      supportedDevices = supportedDevices.Where<IComposableType>(x => !x.ServiceModeOnly).ToArray<IComposableType>();
 
-    return link.CompatibleNames == null || link.CompatibleNames.Length == 0 ? supportedDevices.Select<IComposableType, string>((Func<IComposableType, string>) (x => x.Name)).ToList<string>() : supportedDevices.Select<IComposableType, string>((Func<IComposableType, string>) (x => x.Name)).Where<string>((Func<string, bool>) (type => link.CompatibleNames.Contains<string>(type))).ToList<string>();
+    return link.CompatibleNames == null || link.CompatibleNames.Length == 0 ? supportedDevices.Select<IComposableType, string>(x => x.Name).ToList<string>() : supportedDevices.Select<IComposableType, string>(x => x.Name).Where<string>(type => link.CompatibleNames.Contains<string>(type)).ToList<string>();
   }
 
   public bool IsEditable
@@ -732,21 +732,21 @@ public class ComposableContextMenuViewModel : ViewModelBase
     this.MoveUpCommand = new RelayCommand(new Action<object>(this.MoveUpCommandExecuted), new Func<object, bool>(this.MoveUpCommandCanExecute));
     this.MoveDownCommand = new RelayCommand(new Action<object>(this.MoveDownCommandExecuted), new Func<object, bool>(this.MoveDownCommandCanExecute));
     // These commands forward to the main view model's commands, which are looked up at every call.
-    this.ImportDeviceCommand = new RelayCommand((Action<object>) (p => MainViewModel.Instance.ImportDeviceCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.ImportDeviceCommand.CanExecute(p)));
-    this.ExtendDeviceFromFileCommand = new RelayCommand((Action<object>) (p => MainViewModel.Instance.ExtendDeviceFromFileCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.ExtendDeviceFromFileCommand.CanExecute(p)));
-    this.ExtendDeviceFromSpectrometerCommand = new RelayCommand((Action<object>) (p => MainViewModel.Instance.ExtendDeviceFromSpectrometerCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.ExtendDeviceFromSpectrometerCommand.CanExecute(p)));
-    this.DisplayDeviceInfoCommand = new RelayCommand((Action<object>) (p => MainViewModel.Instance.DisplayDeviceInfoCommand.Execute(p)), (Func<object, bool>) (p => MainViewModel.Instance.DisplayDeviceInfoCommand.CanExecute(p)));
+    this.ImportDeviceCommand = new RelayCommand(p => MainViewModel.Instance.ImportDeviceCommand.Execute(p), p => MainViewModel.Instance.ImportDeviceCommand.CanExecute(p));
+    this.ExtendDeviceFromFileCommand = new RelayCommand(p => MainViewModel.Instance.ExtendDeviceFromFileCommand.Execute(p), p => MainViewModel.Instance.ExtendDeviceFromFileCommand.CanExecute(p));
+    this.ExtendDeviceFromSpectrometerCommand = new RelayCommand(p => MainViewModel.Instance.ExtendDeviceFromSpectrometerCommand.Execute(p), p => MainViewModel.Instance.ExtendDeviceFromSpectrometerCommand.CanExecute(p));
+    this.DisplayDeviceInfoCommand = new RelayCommand(p => MainViewModel.Instance.DisplayDeviceInfoCommand.Execute(p), p => MainViewModel.Instance.DisplayDeviceInfoCommand.CanExecute(p));
 
-    this.ChangeDeviceIPAddressCommand = new RelayCommand((Action<object>) (p => MainViewModel.Instance.ChangeDeviceIPAddressCommand.Execute(p)),
-         (Func<object, bool>)(p => MainViewModel.Instance.ChangeDeviceIPAddressCommand.CanExecute(p)));
+    this.ChangeDeviceIPAddressCommand = new RelayCommand(p => MainViewModel.Instance.ChangeDeviceIPAddressCommand.Execute(p),
+         p => MainViewModel.Instance.ChangeDeviceIPAddressCommand.CanExecute(p));
 
-    this.ScanForDevicesCommand = new RelayCommand((Action<object>) (p => MainViewModel.Instance.ScanForDevicesCommand.Execute(p)),
-         (Func<object, bool>) (p => MainViewModel.Instance.ScanForDevicesCommand.CanExecute(p)));
+    this.ScanForDevicesCommand = new RelayCommand(p => MainViewModel.Instance.ScanForDevicesCommand.Execute(p),
+         p => MainViewModel.Instance.ScanForDevicesCommand.CanExecute(p));
     
     
     // No can-execute check; the parameter must be an IComposableAction, as set by
     // AddComposableActions.
-    this.ExecuteComposableActionCommand = new RelayCommand((Action<object>) (parameter => this.ExecuteComposableAction((IComposableAction) parameter)));
+    this.ExecuteComposableActionCommand = new RelayCommand(parameter => this.ExecuteComposableAction((IComposableAction) parameter));
   }
 
   protected virtual void SetIsModified()
