@@ -109,7 +109,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
       }
       else
       {
-        string str = new DeviceInfo(composable.Composable.ComposableType, this.Utilities.Builder).DisplayName.Localize();
+        string suggestedName = new DeviceInfo(composable.Composable.ComposableType, this.Utilities.Builder).DisplayName.Localize();
         // Existing device names are passed to the dialog, which can use them to reject duplicates.
         IEnumerable<string> source = this.Utilities.Store.GetAllChildComponents().Where<IComposable>(x => x.ComposableKind == ComposableKind.Device).Select<IComposable, string>(x => x.Name);
         this.DialogHost.ShowAddNewNameInputDialog(null, "Add Template".Localize(), "Enter base name for the composables in the template".Localize(), text =>
@@ -118,7 +118,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
           // composable unattached.
           this.DoAdd(composable);
           composable.RenameComposite(text);
-        }, str, source);
+        }, suggestedName, source);
       }
     }
     else
@@ -388,11 +388,11 @@ public class ComposableContextMenuViewModel : ViewModelBase
     }
     else
     {
-      ComposableContextMenuItemViewModel contextMenuItemViewModel1 = new ComposableContextMenuItemViewModel()
+      ComposableContextMenuItemViewModel addNewMenuItem = new ComposableContextMenuItemViewModel()
       {
         Header = "Add New".ToLocalizableText()
       };
-      ComposableContextMenuItemViewModel contextMenuItemViewModel2 = new ComposableContextMenuItemViewModel()
+      ComposableContextMenuItemViewModel addExistingMenuItem = new ComposableContextMenuItemViewModel()
       {
         Header = "Add Existing".ToLocalizableText()
       };
@@ -464,7 +464,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
           {
             foreach (ComposableContextMenuItemViewModel childItem in collection)
               contextMenuItemViewModel.Items.Add(childItem);
-            contextMenuItemViewModel1.Items.Add(contextMenuItemViewModel);
+            addNewMenuItem.Items.Add(contextMenuItemViewModel);
           }
         }
         if (this.AddExistingCommand != null)
@@ -482,13 +482,13 @@ public class ComposableContextMenuViewModel : ViewModelBase
           {
             LazyLocalizationString localizationString = null;
             // Other candidates with the same name; only these need a disambiguating path.
-            List<IComposable> list2 = list.Where<IComposable>(x => x != existingComposable && x.Name == existingComposable.Name).ToList<IComposable>();
+            List<IComposable> namesakes = list.Where<IComposable>(x => x != existingComposable && x.Name == existingComposable.Name).ToList<IComposable>();
             // Include more path items whenever a composable with the same name exists.
-            if (list2.Count > 0)
+            if (namesakes.Count > 0)
             {
                 // For each other existing composable sharing this name, takes its first root path
                 // as names ordered root first, or an empty array when it has no path.
-                var existingPaths = list2.Select(x => x.GetPathsToRoots().FirstOrDefault()?.Select(c => c.Name).Reverse().ToArray() ?? Array.Empty<string>()).ToArray();
+                var existingPaths = namesakes.Select(x => x.GetPathsToRoots().FirstOrDefault()?.Select(c => c.Name).Reverse().ToArray() ?? Array.Empty<string>()).ToArray();
                 // The same root-first name path for this composable; it is trimmed below to the
                 // part that tells it apart from the namesakes.
                 List<string> minimalPath = (existingComposable.GetPathsToRoots().FirstOrDefault()?.Select(x => x.Name).Reverse().ToArray() ?? Array.Empty<string>()).ToList();
@@ -530,32 +530,32 @@ public class ComposableContextMenuViewModel : ViewModelBase
             });
           }
           if (contextMenuItemViewModel.Items.Any<ComposableContextMenuItemViewModel>())
-            contextMenuItemViewModel2.Items.Add(contextMenuItemViewModel);
+            addExistingMenuItem.Items.Add(contextMenuItemViewModel);
         }
       }
-      if (contextMenuItemViewModel1.Items.Any<ComposableContextMenuItemViewModel>())
+      if (addNewMenuItem.Items.Any<ComposableContextMenuItemViewModel>())
       {
         // When only one kind submenu exists and it has entries, its entries are lifted one level
         // up to skip a needless nesting step.
-        if (contextMenuItemViewModel1.Items.Count == 1 && contextMenuItemViewModel1.Items[0].Items.Any<ComposableContextMenuItemViewModel>())
+        if (addNewMenuItem.Items.Count == 1 && addNewMenuItem.Items[0].Items.Any<ComposableContextMenuItemViewModel>())
         {
-          ComposableContextMenuItemViewModel menuItemViewModel = contextMenuItemViewModel1.Items[0];
-          contextMenuItemViewModel1.Items.Remove(menuItemViewModel);
-          foreach (ComposableContextMenuItemViewModel menuItemViewModel2 in menuItemViewModel.Items)
-            contextMenuItemViewModel1.Items.Add(menuItemViewModel2);
+          ComposableContextMenuItemViewModel menuItemViewModel = addNewMenuItem.Items[0];
+          addNewMenuItem.Items.Remove(menuItemViewModel);
+          foreach (ComposableContextMenuItemViewModel entry in menuItemViewModel.Items)
+            addNewMenuItem.Items.Add(entry);
         }
-        this.Items.Add(contextMenuItemViewModel1);
+        this.Items.Add(addNewMenuItem);
       }
-      if (contextMenuItemViewModel2.Items.Any<ComposableContextMenuItemViewModel>())
+      if (addExistingMenuItem.Items.Any<ComposableContextMenuItemViewModel>())
       {
-        if (contextMenuItemViewModel2.Items.Count == 1 && contextMenuItemViewModel2.Items[0].Items.Any<ComposableContextMenuItemViewModel>())
+        if (addExistingMenuItem.Items.Count == 1 && addExistingMenuItem.Items[0].Items.Any<ComposableContextMenuItemViewModel>())
         {
-          ComposableContextMenuItemViewModel menuItemViewModel = contextMenuItemViewModel2.Items[0];
-          contextMenuItemViewModel2.Items.Remove(menuItemViewModel);
-          foreach (ComposableContextMenuItemViewModel menuItemViewModel3 in menuItemViewModel.Items)
-            contextMenuItemViewModel2.Items.Add(menuItemViewModel3);
+          ComposableContextMenuItemViewModel menuItemViewModel = addExistingMenuItem.Items[0];
+          addExistingMenuItem.Items.Remove(menuItemViewModel);
+          foreach (ComposableContextMenuItemViewModel entry in menuItemViewModel.Items)
+            addExistingMenuItem.Items.Add(entry);
         }
-        this.Items.Add(contextMenuItemViewModel2);
+        this.Items.Add(addExistingMenuItem);
       }
       if (this.ImportDeviceCommand != null && this.Composable.Composable is IEquipment)
         this.Items.Add(new ComposableContextMenuItemViewModel()
@@ -656,23 +656,23 @@ public class ComposableContextMenuViewModel : ViewModelBase
           CommandParameter = this.ParentComposable
         });
       // Move entries appear only when the parent reports the link can move that way.
-      bool flag1 = this.MoveUpCommand != null && this.ParentComposable.Composable.CanMoveLinkUp(this.Composable.Composable);
-      bool flag2 = this.MoveDownCommand != null && this.ParentComposable.Composable.CanMoveLinkDown(this.Composable.Composable);
-      if (!flag1 && !flag2)
+      bool canMoveUp = this.MoveUpCommand != null && this.ParentComposable.Composable.CanMoveLinkUp(this.Composable.Composable);
+      bool canMoveDown = this.MoveDownCommand != null && this.ParentComposable.Composable.CanMoveLinkDown(this.Composable.Composable);
+      if (!canMoveUp && !canMoveDown)
         return;
       if (lastItemCount != this.Items.Count)
         this.Items.Add(new ComposableContextMenuItemViewModel()
         {
           IsSeparator = true
         });
-      if (flag1)
+      if (canMoveUp)
         this.Items.Add(new ComposableContextMenuItemViewModel()
         {
           Header = "Move Up".ToLocalizableText(),
           Command = this.MoveUpCommand,
           CommandParameter = this.ParentComposable
         });
-      if (!flag2)
+      if (!canMoveDown)
         return;
       this.Items.Add(new ComposableContextMenuItemViewModel()
       {
