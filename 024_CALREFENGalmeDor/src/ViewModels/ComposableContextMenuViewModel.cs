@@ -34,7 +34,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
         get => this._utilities;
         set
         {
-            if ((object)value == (object)this._utilities)
+            if (value == this._utilities)
         return;
             this._utilities = value;
             this.OnPropertyChanged(nameof (Utilities));
@@ -50,7 +50,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
         get => this._composable;
         set
         {
-            if ((object)value == (object)this._composable)
+            if (value == this._composable)
         return;
             this._composable = value;
             this.OnPropertyChanged(nameof (Composable));
@@ -64,7 +64,7 @@ public class ComposableContextMenuViewModel : ViewModelBase
         get => this._parentComposable;
         set
         {
-            if ((object)value == (object)this._parentComposable)
+            if (value == this._parentComposable)
         return;
             this._parentComposable = value;
             this.OnPropertyChanged(nameof (ParentComposable));
