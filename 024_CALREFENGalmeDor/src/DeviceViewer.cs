@@ -22,8 +22,7 @@ namespace CALREFEN.GalmeDor
         private static MainWindow _main;
 
         /// <summary>
-        /// Win32 message and system-command codes used by HandleMessages, which compares against
-        /// the literal values.
+        /// Win32 message and system-command codes used by HandleMessages.
         /// </summary>
         private const int WM_SYSCOMMAND = 274;
 
@@ -185,26 +184,26 @@ namespace CALREFEN.GalmeDor
         /// </summary>
         private static IntPtr HandleMessages(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            if (msg == 274)
+            if (msg == WM_SYSCOMMAND)
             {
                 IntPtr owner = new System.Windows.Interop.WindowInteropHelper(_main).Owner;
                 // The low four bits of a system-command wParam are used by the system, so they are
                 // masked off before comparing.
-                int num = (int)(long)wParam & 0xFFF0;
-                switch (num)
+                int command = (int)(long)wParam & 0xFFF0;
+                switch (command)
                 {
-                    case 61728:
+                    case SC_RESTORE:
                         // On restore the owner is restored too, brought forward and disabled so it
                         // behaves as the owner of a modal dialog.
-                        NativeFunctions.SendMessage(owner, 274, 61728u, 0u);
+                        NativeFunctions.SendMessage(owner, WM_SYSCOMMAND, SC_RESTORE, 0u);
                         NativeFunctions.SetForegroundWindow(owner);
-                        NativeFunctions.PostMessage(owner, 0, 0, 0u);
+                        NativeFunctions.PostMessage(owner, WM_NULL, 0, 0u);
                         NativeFunctions.EnableWindow(owner, false);
                         break;
-                    case 61472:
+                    case SC_MINIMIZE:
                         // The owner is re-enabled before it is minimized along with this window.
                         NativeFunctions.EnableWindow(owner, true);
-                        NativeFunctions.SendMessage(owner, 274, 61472u, 0u);
+                        NativeFunctions.SendMessage(owner, WM_SYSCOMMAND, SC_MINIMIZE, 0u);
                         break;
                 }
             }
