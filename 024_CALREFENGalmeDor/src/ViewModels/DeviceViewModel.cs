@@ -182,7 +182,7 @@ namespace CALREFEN.GalmeDor.ViewModels
         {
             // Only PropertyChanged events are registered in this class, so the cast holds for its
             // own subscription.
-            var propertyChangedArgs = (PropertyChangedEventArgs) (object) e;
+            var propertyChangedArgs = (PropertyChangedEventArgs) e;
             if (sender == ObservableComposable && propertyChangedArgs.PropertyName == "ConfigurationPropertiesProvider")
             {
                 // Detaches from the old provider before attaching to the new one, so events are

@@ -88,7 +88,7 @@ namespace CALREFEN.GalmeDor.ViewModels
     public bool ReceiveWeakEvent(Type managerType, object sender, EventArgs e)
     {
       // Only property-change notifications are registered, so the cast holds.
-      var ee = (PropertyChangedEventArgs)(object)e;
+      var ee = (PropertyChangedEventArgs)e;
 
       if (sender == Descriptor)
       {
