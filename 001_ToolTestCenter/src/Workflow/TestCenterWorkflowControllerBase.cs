@@ -1260,8 +1260,7 @@ namespace Tool.TestCenter.Workflow
             if (CurrentTask.NavigateForwardWithDelay == false)
                 return 0;
 
-            var delayNextStep = 1000;
-            return delayNextStep;
+            return Constants.BasicViewModelForwardNavigationDelay;
         }
 
         public bool ValidateScannedMaterialNumber(string materialNumberId)
