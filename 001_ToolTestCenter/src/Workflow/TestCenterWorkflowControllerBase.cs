@@ -163,13 +163,11 @@ namespace Tool.TestCenter.Workflow
             { 
                 if (tbis.Count != 1) return null;
 
-                var tbi = tbis[0];
-                return tbi;
+                return tbis[0];
             }
             else
             {
-                var tbi = tbis.FirstOrDefault(info => info.TestBlockIdFull.Equals(DataContext.TestSpecProfile.TestBlockIdFull));
-                return tbi;
+                return tbis.FirstOrDefault(info => info.TestBlockIdFull.Equals(DataContext.TestSpecProfile.TestBlockIdFull));
             }
         }
 
@@ -1217,8 +1215,7 @@ namespace Tool.TestCenter.Workflow
 
         public TestBlockInfo GetTestBlockByTestRunName(string testRunName)
         {
-            var result = this.DataContext.TestBlockInfos?.FirstOrDefault(info => info.TestBlockIdFull.Equals(testRunName));
-            return result;
+            return this.DataContext.TestBlockInfos?.FirstOrDefault(info => info.TestBlockIdFull.Equals(testRunName));
         }
 
         /// <summary>

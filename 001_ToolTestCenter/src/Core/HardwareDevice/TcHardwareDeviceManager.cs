@@ -1627,8 +1627,7 @@ public partial class TcHardwareDeviceManager
     private static NamedByteData SpectrumFileToAspectNamedByteData(string path)
     {
         var specBtw = SpectralFileReadWriteExtensions.LoadFirstSpectrumFromFile(path);
-        var nbd = SpectrumExtensions.SaveAsAspectNamedByteData(specBtw, Path.GetFileNameWithoutExtension(path) + ".dat");
-        return nbd;
+        return SpectrumExtensions.SaveAsAspectNamedByteData(specBtw, Path.GetFileNameWithoutExtension(path) + ".dat");
     }
 
     private static void SaveDeviceAsAspectConfig(ISpectrometerDevice dev)

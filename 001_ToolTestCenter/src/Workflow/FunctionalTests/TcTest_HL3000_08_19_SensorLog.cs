@@ -71,8 +71,7 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
             stringTestResult.Parameter = null;
             stringTestResult.Value = null;
             stringTestResult.Unit = null;
-            EvraFen.QualityData.Data.StringTestResult result1 = stringTestResult;
-            testData.TestResultsList.Add(result1);
+            testData.TestResultsList.Add(stringTestResult);
             return testData;
         }
 

@@ -552,8 +552,7 @@ namespace Tool.TestCenter.Workflow.SpectralTests
             var testData = _testData.FirstOrDefault();
             var qds = TcQualityDataStore;
             var result = FillResults(qds, testData);
-            var taskResult = ShowAndSaveResult(qds, testData, result, UILink, false, true, errorLocString, errorDisplayType);
-            return taskResult;
+            return ShowAndSaveResult(qds, testData, result, UILink, false, true, errorLocString, errorDisplayType);
         }
 
         private ITestData InitProtocolTestData(string key)
