@@ -608,7 +608,7 @@ internal class TcTest_LampSelection : TcTaskRegistrar
 			if (result is not null)
 			{
 				// Spectra are numbered from 1 in the files, so Lage1 is 1 and Lage6 is 6.
-				var num = (uint)result.Pos + 1;
+				var spectrumNumber = (uint)result.Pos + 1;
 				var infoSample = result.NettoSignalRateSample.ExtendedInfo.ListMetaInfoModule.First();
 				// infoBypass is set only when a bypass spectrum exists. The double-beam block
 				// relies on NormalizedDb being non-null only in that case.
@@ -621,7 +621,7 @@ internal class TcTest_LampSelection : TcTaskRegistrar
 					XType = "nm",
 					Normalization = SpectrumType.Netto
 				};
-				nettoSignalRateSampleCollection.Add(new MetaDataSpectrum(result.NettoSignalRateSample, smd, num));
+				nettoSignalRateSampleCollection.Add(new MetaDataSpectrum(result.NettoSignalRateSample, smd, spectrumNumber));
 
 				if (result.NettoSignalRateBypass != null)
 				{
@@ -634,7 +634,7 @@ internal class TcTest_LampSelection : TcTaskRegistrar
 						XType = "nm",
 						Normalization = SpectrumType.Netto
 					};
-					nettoSignalRateBypassCollection.Add(new MetaDataSpectrum(result.NettoSignalRateBypass, smd, num));
+					nettoSignalRateBypassCollection.Add(new MetaDataSpectrum(result.NettoSignalRateBypass, smd, spectrumNumber));
 				}
 
 				var devSb = new Spectrum(result.NormalizedSb, result.Wavelengths);
@@ -646,7 +646,7 @@ internal class TcTest_LampSelection : TcTaskRegistrar
 					XType = "nm",
 					Normalization = SpectrumType.Deviation
 				};
-				deviationSbCollection.Add(new MetaDataSpectrum(devSb, smd, num));
+				deviationSbCollection.Add(new MetaDataSpectrum(devSb, smd, spectrumNumber));
 
 				if (result.NormalizedDb is not null)
 				{
@@ -661,7 +661,7 @@ internal class TcTest_LampSelection : TcTaskRegistrar
 						XType = "nm",
 						Normalization = SpectrumType.Deviation
 					};
-					deviationDbCollection.Add(new MetaDataSpectrum(devSb, smd, num));
+					deviationDbCollection.Add(new MetaDataSpectrum(devSb, smd, spectrumNumber));
 				}
 			}
 		}

@@ -1612,14 +1612,14 @@ namespace Tool.TestCenter.Workflow.SpectralTests
         /// Append values into files.
         /// </summary>
         /// <param name="cycle">The processed cycle.</param>
-        /// <param name="num">The numerical data.</param>
+        /// <param name="numericalData">The numerical data.</param>
         /// <param name="cycleTime">The time of measurement.</param>
-        private void AppendNumericalResultsToFiles(int cycle, NumericalChannelData[] num, DateTime cycleTime)
+        private void AppendNumericalResultsToFiles(int cycle, NumericalChannelData[] numericalData, DateTime cycleTime)
         {
-            if (num == null || num.Length == 0)
+            if (numericalData == null || numericalData.Length == 0)
                 return;
 
-            foreach (NumericalChannelData numData in num)
+            foreach (NumericalChannelData numData in numericalData)
             {
                 var numDataName = numData.SourceName.IsEncodedLocalizableText() ? numData.SourceName.Localize() : numData.SourceName;
                 string key = FileSystemUtility.RemoveInvalidFilePathCharacters(numDataName);
