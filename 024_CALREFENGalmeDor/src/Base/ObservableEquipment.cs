@@ -251,8 +251,7 @@ namespace CALREFEN.GalmeDor.Base
 			{
 				var sw = new Stopwatch();
 				sw.Start();
-				var result = Equipment.Init();
-				return result;
+				return Equipment.Init();
 			}
 			catch (Exception)
 			{
