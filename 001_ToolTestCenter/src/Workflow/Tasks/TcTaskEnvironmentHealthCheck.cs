@@ -406,7 +406,7 @@ namespace Tool.TestCenter.Workflow.Tasks
                 // Only bit 0 of the TestConfig column enables a row. Non-numeric text counts as 0,
                 // meaning off. The columns are assumed to be parallel lists of equal length.
                 var columnOK = uint.TryParse(listOnOff[i], out uint u) ? unchecked ((int)u) : 0;
-                if ((columnOK & (int)1) != 0)
+                if ((columnOK & 1) != 0)
                 {
                     var fileName = oscxFileNames[i];
                     if (!string.IsNullOrEmpty(fileName))
