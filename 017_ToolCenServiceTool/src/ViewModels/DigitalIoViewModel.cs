@@ -134,7 +134,7 @@ namespace Tool.CenServiceTool.ViewModels
                 _siOut0Checked = value;
                 // The spectrometer is device id 1, channel 0. Setting this property writes to the
                 // device when connected and the value differs from the cache.
-                WriteDigitalOutputByChannel(1, 0, value);
+                WriteDigitalOutputByChannel((byte)DIODeviceIds.Spectrometer, 0, value);
                 OnPropertyChanged(nameof(SIOut0Checked));
             }
         }
@@ -146,7 +146,7 @@ namespace Tool.CenServiceTool.ViewModels
             set
             {
                 _siOut1Checked = value;
-                WriteDigitalOutputByChannel(1, 1, value);
+                WriteDigitalOutputByChannel((byte)DIODeviceIds.Spectrometer, 1, value);
                 OnPropertyChanged(nameof(SIOut1Checked));
             }
         }
@@ -159,7 +159,7 @@ namespace Tool.CenServiceTool.ViewModels
             {
                 _diob1Out0Checked = value;
                 // The board is device id 2; the channel matches the property number.
-                WriteDigitalOutputByChannel(2, 0, value);
+                WriteDigitalOutputByChannel((byte)DIODeviceIds.DIOBoard, 0, value);
                 OnPropertyChanged(nameof(DIOB1Out0Checked));
             }
         }
@@ -171,7 +171,7 @@ namespace Tool.CenServiceTool.ViewModels
             set
             {
                 _diob1Out1Checked = value;
-                WriteDigitalOutputByChannel(2, 1, value);
+                WriteDigitalOutputByChannel((byte)DIODeviceIds.DIOBoard, 1, value);
                 OnPropertyChanged(nameof(DIOB1Out1Checked));
             }
         }
@@ -183,7 +183,7 @@ namespace Tool.CenServiceTool.ViewModels
             set
             {
                 _diob1Out2Checked = value;
-                WriteDigitalOutputByChannel(2, 2, value);
+                WriteDigitalOutputByChannel((byte)DIODeviceIds.DIOBoard, 2, value);
                 OnPropertyChanged(nameof(DIOB1Out2Checked));
             }
         }
@@ -195,7 +195,7 @@ namespace Tool.CenServiceTool.ViewModels
             set
             {
                 _diob1Out3Checked = value;
-                WriteDigitalOutputByChannel(2, 3, value);
+                WriteDigitalOutputByChannel((byte)DIODeviceIds.DIOBoard, 3, value);
                 OnPropertyChanged(nameof(DIOB1Out3Checked));
             }
         }
@@ -207,7 +207,7 @@ namespace Tool.CenServiceTool.ViewModels
             set
             {
                 _diob1Out4Checked = value;
-                WriteDigitalOutputByChannel(2, 4, value);
+                WriteDigitalOutputByChannel((byte)DIODeviceIds.DIOBoard, 4, value);
                 OnPropertyChanged(nameof(DIOB1Out4Checked));
             }
         }
@@ -219,7 +219,7 @@ namespace Tool.CenServiceTool.ViewModels
             set
             {
                 _diob1Out5Checked = value;
-                WriteDigitalOutputByChannel(2, 5, value);
+                WriteDigitalOutputByChannel((byte)DIODeviceIds.DIOBoard, 5, value);
                 OnPropertyChanged(nameof(DIOB1Out5Checked));
             }
         }
@@ -231,7 +231,7 @@ namespace Tool.CenServiceTool.ViewModels
             set
             {
                 _diob1Out6Checked = value;
-                WriteDigitalOutputByChannel(2, 6, value);
+                WriteDigitalOutputByChannel((byte)DIODeviceIds.DIOBoard, 6, value);
                 OnPropertyChanged(nameof(DIOB1Out6Checked));
             }
         }
@@ -243,7 +243,7 @@ namespace Tool.CenServiceTool.ViewModels
             set
             {
                 _diob1Out7Checked = value;
-                WriteDigitalOutputByChannel(2, 7, value);
+                WriteDigitalOutputByChannel((byte)DIODeviceIds.DIOBoard, 7, value);
                 OnPropertyChanged(nameof(DIOB1Out7Checked));
             }
         }
@@ -514,8 +514,8 @@ namespace Tool.CenServiceTool.ViewModels
             DIOB1In5Checked = false;
             DIOB1In6Checked = false;
             DIOB1In7Checked = false;
-            // The In properties raise no notification themselves. 8 is the board channel count.
-            for (var i = 0; i < 8; i++)
+            // The In properties raise no notification themselves.
+            for (var i = 0; i < DioBoardChannelCount; i++)
             {
                 OnPropertyChanged($"DIOB1In{i}Checked");
             }
@@ -534,7 +534,7 @@ namespace Tool.CenServiceTool.ViewModels
 
             SIIn0Checked = false;
             SIIn1Checked = false;
-            for (var i = 0; i < 2; i++)
+            for (var i = 0; i < SpectrometerChannelCount; i++)
             {
                 OnPropertyChanged($"SIIn{i}Checked");
             }
