@@ -158,11 +158,11 @@ public class ComposableContextMenuViewModel : ViewModelBase
   /// </summary>
   protected virtual ObservableComposable AddExistingCommandExecutedInternal(object parameter)
   {
-    ObservableComposable allScrIn = ObservableComposable.GetOrCreate((IComposable) parameter);
-    if (allScrIn == this.Composable)
+    ObservableComposable existingComposable = ObservableComposable.GetOrCreate((IComposable) parameter);
+    if (existingComposable == this.Composable)
       return null;
-    this.Composable.AddLink(allScrIn);
-    return allScrIn;
+    this.Composable.AddLink(existingComposable);
+    return existingComposable;
   }
 
   public ICommand ImportDeviceCommand { get; set; }
