@@ -855,7 +855,7 @@ public partial class TcHardwareDeviceManager
         var doch = FindDO(dev);
         if (doch == null) return false;
 
-        var he = ReadDo(doch, bit);
+        var oldValue = ReadDo(doch, bit);
         WriteDo(doch, bit, set);
         if (remember)
         {
@@ -864,12 +864,12 @@ public partial class TcHardwareDeviceManager
                 _dictDevToDigOut.Add(dev, new Dictionary<int, bool>());
 
             if (!_dictDevToDigOut[dev].ContainsKey(bit))
-                _dictDevToDigOut[dev].Add(bit, he);
+                _dictDevToDigOut[dev].Add(bit, oldValue);
             else
-                _dictDevToDigOut[dev][bit] = he;
+                _dictDevToDigOut[dev][bit] = oldValue;
         }
 
-        return he;
+        return oldValue;
     }
 
     /// <summary>

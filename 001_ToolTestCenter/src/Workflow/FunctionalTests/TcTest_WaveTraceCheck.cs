@@ -467,11 +467,11 @@ namespace Tool.TestCenter.Workflow.FunctionalTests
                     dResult.NominalErrorMax = MaxDriftError;
                     dResult.NominalErrorMin = -MaxDriftError;
 
-                    var nale = dResult.NominalErrorMin;
-                    var naw = dResult.NominalErrorMax;
+                    var errorMin = dResult.NominalErrorMin;
+                    var errorMax = dResult.NominalErrorMax;
                     var format = $"F{dResult.DecimalPlaces}";
                     dResult.Parameter =
-                        $"[{nale?.ToString(format, CultureInfo.InvariantCulture)} - {naw?.ToString(format, CultureInfo.InvariantCulture)}]";
+                        $"[{errorMin?.ToString(format, CultureInfo.InvariantCulture)} - {errorMax?.ToString(format, CultureInfo.InvariantCulture)}]";
                     dResult.Value = _waveTraceDrift;
                 }
             }
