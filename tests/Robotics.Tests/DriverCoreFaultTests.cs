@@ -23,6 +23,24 @@ namespace Robotics.Tests
 	public class DriverCoreFaultTests
 	{
 		/// <summary>
+		/// Stored spectral unit properties hold the offsets under their old keys ParallelOffset and
+		/// OrthogonalOffset; reading them fills LateralOffset and LongitudinalOffset.
+		/// </summary>
+		[Fact]
+		public void GarmerioSpectralUnitProperties_OffsetsStoredUnderTheOldKeys_AreRead()
+		{
+			const string stored = "<GarmerioSpectralUnitProperties xmlns=\"http://schemas.datacontract.org/2004/07/CALREFEN.Driver.Data\">" +
+				"<OrthogonalOffset>2.5</OrthogonalOffset><ParallelOffset>1.5</ParallelOffset></GarmerioSpectralUnitProperties>";
+			var serializer = new System.Runtime.Serialization.DataContractSerializer(typeof(GarmerioSpectralUnitProperties));
+
+			using var reader = System.Xml.XmlReader.Create(new System.IO.StringReader(stored));
+			var properties = (GarmerioSpectralUnitProperties)serializer.ReadObject(reader);
+
+			Assert.Equal(1.5, properties.LateralOffset);
+			Assert.Equal(2.5, properties.LongitudinalOffset);
+		}
+
+		/// <summary>
 		/// A positioning channel that stands at the given positions, is ready, and keeps each pattern
 		/// it is told to run.
 		/// </summary>

@@ -14,9 +14,9 @@ namespace CALREFEN.Driver.Data
     {
         [DataMember] public string Name { get; set; }
 
-        [DataMember] public double LateralOffset { get; set; }
+        [DataMember(Name = "ParallelOffset")] public double LateralOffset { get; set; }
 
-        [DataMember] public double LongitudinalOffset { get; set; }
+        [DataMember(Name = "OrthogonalOffset")] public double LongitudinalOffset { get; set; }
 
         [DataMember] public bool HasGlassDetector { get; set; }
 
