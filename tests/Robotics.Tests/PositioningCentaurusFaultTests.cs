@@ -121,6 +121,23 @@ namespace Robotics.Tests
         }
 
         /// <summary>
+        /// A positioning channel switches its service to synchronised time and then reports
+        /// synchronised time as well, not local time.
+        /// </summary>
+        [Fact]
+        public void PositioningChannel_AfterSynchronizeTime_ReportsSynchronisedTime()
+        {
+            var service = new SimulationPositioningService();
+            var channel = new CALREFEN.Driver.PositioningChannel.PositioningChannel();
+            ((IComposable)channel).AddLink(service, false);
+
+            Assert.True(channel.SynchronizeTime());
+
+            Assert.False(service.UseLocalTime);
+            Assert.False(channel.UseLocalTime);
+        }
+
+        /// <summary>
         /// A Centaurus device on loopback answers a command with status 1 (command not
         /// implemented): the server reports the command as failed.
         /// </summary>

@@ -556,7 +556,7 @@ namespace CALREFEN.Driver.PositioningChannel
         /// Only synchronised time is supported; setting true throws, and setting false is accepted
         /// and changes nothing.
         /// </summary>
-        public bool UseLocalTime { get => true; set { if (value) throw new NotImplementedException("Sync to local time not implemented.".Localize()); } }
+        public bool UseLocalTime { get => false; set { if (value) throw new NotImplementedException("Sync to local time not implemented.".Localize()); } }
 
         public bool SynchronizeTime()
         {
