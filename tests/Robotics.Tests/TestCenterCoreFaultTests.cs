@@ -78,6 +78,12 @@ namespace Robotics.Tests
 		}
 
 		[Fact]
+		public void UserActions_TheirIdentifiersAreRead()
+		{
+			Assert.Equal(Guid.Parse("21e3f64e-035c-43ba-ad20-0e42c7956801"), Tool.TestCenter.Authentication.TestCenterUserActions.OpenUserManagementID);
+		}
+
+		[Fact]
 		public void CheckComponents_AnUpperCaseMaskStillGivesTheSerialSavedForTheComponent()
 		{
 			var scanned = new MatrixCodeModel("1234567890123-000042", "CCCCCCCCCCCCC-SSSSSS");

@@ -26,7 +26,7 @@ namespace Tool.TestCenter.Authentication
         /// <summary>
         /// Acknowledge event unique identifier.
         /// </summary>
-        internal static readonly Guid AcknowledgeEventID = Guid.Parse(input: "1FB4F43F-8799-4FD9-B0D5-6775E860A16");
+        internal static readonly Guid AcknowledgeEventID = Guid.Parse(input: "1FB4F43F-8799-4FD9-B0D5-06775E860A16");
 
         /// <summary>
         /// Unique identifier to open the user management.
