@@ -451,8 +451,8 @@ namespace CALREFEN.Driver.Spectrometer
                     }
 
                 }
-                // A manual continuous lamp always rules out automatic dark, whatever the
-                // multiplexers said above.
+                // Without a dark-capable multiplexer that decided above, a manual continuous
+                // lamp rules out automatic dark.
                 if (ContinuousLamps.ToList().OfType<ManualContinuousLamp>().Any())
                 {
                     return false;
