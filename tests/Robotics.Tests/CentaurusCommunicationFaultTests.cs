@@ -4,7 +4,11 @@ using System.Net;
 using System.Net.Sockets;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Utility;
+using CALREFEN.Composables;
+using CALREFEN.Driver.Exceptions;
 using CALREFEN.Driver.Spectrometer;
+using CALREFEN.Driver.Spectrometer.Centaurus;
+using CALREFEN.Driver.Spectrometer.Centaurus.Frames;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Descriptor;
@@ -89,6 +93,25 @@ namespace Robotics.Tests
             {
                 service.Close();
             }
+        }
+
+        /// <summary>
+        /// A module taken as initialised, so a start reaches its frame without a device init.
+        /// </summary>
+        private sealed class InitializedModule : CenSpectrometerModule
+        {
+            public override bool IsInitialized => true;
+        }
+
+        [Fact]
+        public void StartMeasurement_StreamStartCommandFails_NextStartTriesTheDeviceAgain()
+        {
+            // An interface with no connection fails every command.
+            var frame = new CenSpectrometerFrame { Interfaces = new ComposableCollection<ICenInterface>(new CenSpectrometerInterfaceEthernet()) };
+            var module = new InitializedModule { Frames = new ComposableCollection<ICenFrame>(frame) };
+
+            Assert.Throws<DataServiceException>(() => module.StartMeasurement(Guid.Empty));
+            Assert.Throws<DataServiceException>(() => module.StartMeasurement(Guid.Empty));
         }
 
         [Fact]

@@ -688,8 +688,8 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
             }
 
             _wasStoppedExplicitely = false;
-            // The stream flag is set before the start command. If the command fails the flag stays
-            // set, and the next StartMeasurement goes through the stream branch.
+            // The stream flag is set before the start command and cleared again if the command
+            // fails, so the next StartMeasurement retries the device.
             _isStreamMode = !IsSingleMeasurement;
             _startMeasCmd.MaxRetryCount = 3;
             // Mode 1 makes the device wait for the hardware trigger; 0 starts at once.
@@ -709,6 +709,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 {
                     strException = string.Format("Error starting measurement (timeout: {0} ms)", _startMeasCmd.TimeoutMs);
                 }
+                _isStreamMode = false;
                 throw new DataServiceException(UniqueID, strException, Name);
             }
 
