@@ -13,6 +13,7 @@ using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Descriptor;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Download;
+using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.LampControl;
 using Xunit;
 
 namespace Robotics.Tests
@@ -74,6 +75,18 @@ namespace Robotics.Tests
             Assert.True(device.ExecuteCmd(cmd));
             Assert.Equal(1, (int)cmd.Status);
             Assert.Equal(0x00010000u, cmd.SectorAddress);
+        }
+
+        [Fact]
+        public void LampGetInactivityTime_DeviceReportsMinutes_TimeInSecondsHoldsSeconds()
+        {
+            var device = new DeviceStandIn();
+            // Reply: an inactivity time of 5 minutes.
+            device.Replies.Add(Tuple.Create(DeviceComProtocol.CommandAnswerLookupTable[0x18], new byte[] { 0x05, 0x00, 0x00, 0x00 }));
+            var cmd = new LampGetInactivityTimeCmd();
+
+            Assert.True(device.ExecuteCmd(cmd));
+            Assert.Equal(300u, cmd.TimeInSeconds);
         }
 
         [Fact]

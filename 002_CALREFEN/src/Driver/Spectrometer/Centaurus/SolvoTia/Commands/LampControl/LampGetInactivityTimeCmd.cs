@@ -34,7 +34,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.LampControl
     #region Public properties
 
     /// <summary>
-    /// Value is stored unscaled, as it arrives from the device.
+    /// The device reports minutes; the value is stored converted to seconds.
     /// </summary>
     [Property("TimeInSeconds", "TimeInSeconds", "Parameter", IsReadonly = true)]
     public uint TimeInSeconds { get; set; }
@@ -51,7 +51,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.LampControl
       if (dcp.Data.Length < 4)
         throw new ArgumentException("Too few bytes in data block".Localize());
 
-      TimeInSeconds = BitConverter.ToUInt32(dcp.Data, 0);
+      TimeInSeconds = BitConverter.ToUInt32(dcp.Data, 0) * 60;
 
       _dataReceivingFinished.Set();
     }
