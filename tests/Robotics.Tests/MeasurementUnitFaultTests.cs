@@ -1,8 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
+using CALREFEN.Common.Constants;
 using CALREFEN.Composables;
 using CALREFEN.Driver;
 using CALREFEN.Driver.Core;
+using CALREFEN.Driver.Spectrometer;
+using CALREFEN.Driver.Spectrometer.Simulation;
 using CALREFEN.Driver.Spectrometer.Simulation.Devices;
 using CALREFEN.Referencing;
 using Xunit;
@@ -45,6 +48,28 @@ namespace Robotics.Tests
 
 			Assert.True(units.All(x => x.DeInit()));
 			Assert.All(units, unit => Assert.False(unit.IsInitialized));
+		}
+
+		/// <summary>
+		/// A unit taken out of its device has no parent device; after a sample reading its
+		/// anti-solarization still sets the default beam state (here dark, so the lamp closes).
+		/// </summary>
+		[Fact]
+		public void Read_OnAUnitWithoutParentDevice_SetsTheDefaultBeamStateAfterwards()
+		{
+			var device = SimCoronaVisNirSingleBeamDevice.CreateInstance();
+			var unit = (SpectralMeasurementUnitBase)device.MeasurementUnits.First();
+			device.RemoveLink(unit, false);
+			Assert.True(unit.Init());
+			unit.DefaultMeasuringBeamState = MeasuringBeamState.DARK;
+			unit.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
+			unit.Read();
+			unit.OperationBehaviour = SpectralOperationBehavior.SampleMeasurementBehaviour;
+
+			unit.Read();
+
+			Assert.Null(unit.ParentDevice);
+			Assert.All(unit.GetAllChildComponents().OfType<SimSpectrometerContinuousLamp>(), lamp => Assert.False(lamp.MeasuringBeamOpen));
 		}
 
 		[Fact]

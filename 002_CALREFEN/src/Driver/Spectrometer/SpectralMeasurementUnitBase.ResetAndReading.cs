@@ -419,7 +419,7 @@ namespace CALREFEN.Driver.Spectrometer
                             _readingRunning.Reset();
                         }
 
-                        if (!ParentDevice?.ConnectionResetStarted == true)
+                        if (ParentDevice?.ConnectionResetStarted != true)
                         {
                             AntiSolarization();
                         }
