@@ -35,6 +35,7 @@ namespace CALREFEN.Driver.Spectrometer
     private bool ExecuteReadingCore()
     {
       ActionCommandState scanState = ActionCommandState.Undefined;
+      bool anyGroupAborted = false;
       try
       {
         foreach (var actionGroup in _actionGroups)
@@ -48,6 +49,7 @@ namespace CALREFEN.Driver.Spectrometer
             actionGroup.DestinationSpectrumSourceResultActionCommandState++;
             scanState = actionGroup.Do();
           } while (scanState != ActionCommandState.Finished && scanState != ActionCommandState.Aborted);
+          anyGroupAborted |= scanState == ActionCommandState.Aborted;
         }
       }
       catch (Exception)
@@ -62,9 +64,8 @@ namespace CALREFEN.Driver.Spectrometer
         throw;
       }
 
-      // Only the state of the last group is checked here. The earlier groups finish their loops
-      // before it runs.
-      if (scanState == ActionCommandState.Aborted)
+      // Every group runs its loop to the end; the reading fails if any of them ended Aborted.
+      if (anyGroupAborted)
       {
         return false;
       }
