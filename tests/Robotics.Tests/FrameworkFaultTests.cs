@@ -8,6 +8,8 @@ using System.Reflection;
 using System.Threading.Tasks;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
+using CALREFEN.Composables;
+using CALREFEN.Composables.Data;
 using CALREFEN.Data;
 using CALREFEN.Driver.Beckhoff;
 using CALREFEN.Driver.Beckhoff.Ads;
@@ -135,6 +137,23 @@ namespace Robotics.Tests
 
 			Assert.Equal(ToleranceLevel.Invalid, result.Error);
 			Assert.True(double.IsNaN(result.Value));
+		}
+
+		/// <summary>
+		/// A child whose reference list points back to its parent: the build returns, and the back
+		/// reference links the same parent instance.
+		/// </summary>
+		[Fact]
+		public void ComposableBuilder_ChildReferencingItsParent_BuildsOneParent()
+		{
+			Guid parentId = Guid.NewGuid(), childId = Guid.NewGuid();
+			ComposableConfiguration Part(Guid id, Guid reference) => new ComposableConfiguration(id, ComposableKind.Unknown, "Part", "Part",
+				new List<ComposableConfigurationProperty> { new ComposableConfigurationProperty("Unknown", new ComposableConfigurationReferences(ComposableKind.Unknown, new List<Guid> { reference })) });
+			var store = new ComposableConfigurationStore(new List<ComposableConfiguration> { Part(parentId, childId), Part(childId, parentId) }, 1, 1);
+
+			var parent = (ComposableBase)new ComposableBuilder(store, true).Build(parentId);
+
+			Assert.Same(parent, ((ComposableBase)parent.Unknown.Single()).Unknown.Single());
 		}
 
 		/// <summary>

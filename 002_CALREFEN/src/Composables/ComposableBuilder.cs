@@ -99,6 +99,7 @@ namespace CALREFEN.Composables
             // The new instance takes the configured id so the cache and parent links match the
             // stored references.
             composable.UniqueID = uniqueID;
+            composableCache.Add(composable.UniqueID, composable);
 
             // A placeholder keeps the loaded kind, type and full configuration so they are not
             // lost when it is saved or inspected.
@@ -110,8 +111,8 @@ namespace CALREFEN.Composables
                 unknownComposable.Configuration = conf;
             }
 
-            // Children are built before the parent is cached, so a reference back to an ancestor
-            // builds a second instance rather than reusing the first.
+            // The part is cached before its children are built, so a reference back to it or to an
+            // ancestor links the same instance.
             foreach (IComposable child in GetChildren(conf, composableCache))
             {
                 // Placeholders accept every child so the configured tree survives an unknown type.
@@ -136,8 +137,6 @@ namespace CALREFEN.Composables
             }
 
             composable.Built();
-            // Added after Built so the cache only ever holds finished parts.
-            composableCache.Add(composable.UniqueID, composable);
 
             return composable;
         }
