@@ -8,6 +8,7 @@ using System.Threading;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Data;
 using CALREFEN.Math.Calculation;
+using CALREFEN.Math.Calculation.Formula;
 using CALREFEN.Math.Calculation.Spectral;
 using CALREFEN.Toolkit;
 using CALREFEN.Toolkit.Calculation;
@@ -51,6 +52,25 @@ namespace Robotics.Tests
 			}
 
 			Assert.Equal(SolarDirectEn410(380), SolarDirectEn410(379.5), 9);
+		}
+
+		/// <summary>
+		/// A formula of two statements instead of one expression, with its input and output typed:
+		/// the factory reports an error and gives no calculator.
+		/// </summary>
+		[Fact]
+		public void FormulaCalculatorFactory_FormulaOfTwoStatements_GivesErrorAndNoCalculator()
+		{
+			var description = new CalculationDescription();
+			description.Options.Add(new Property("Formula", "x; x = 0"));
+			description.Inputs.Add(new InputResultDefinition("x", new[] { ResultType.Double }, new ResultDescription { ResultLabel = "x", ResultType = ResultType.Double }));
+			description.Outputs.Add(new OutputResultDefinition(ResultType.Double, true, new ResultDescription { ResultLabel = "result" }));
+			var factory = new FormulaCalculatorFactory();
+
+			var info = factory.CreateFormulaCalculator(description);
+
+			Assert.NotNull(factory.Errors);
+			Assert.Null(info.Calculator);
 		}
 
 		/// <summary>

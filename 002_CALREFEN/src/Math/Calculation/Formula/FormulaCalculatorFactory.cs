@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Reflection;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Logging;
@@ -9,6 +10,8 @@ using CALREFEN.Composables;
 using CALREFEN.Math.Base;
 using CALREFEN.Math.Calculation;
 using CALREFEN.Math.Interpolation;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
 
 namespace CALREFEN.Math.Calculation.Formula
 {
@@ -76,6 +79,15 @@ namespace CALREFEN.Math.Calculation.Formula
                 }
 
                 input.ResultType = def.Output.ResultType;
+            }
+
+            // The formula is compiled as the value assigned to the output, so it must be one
+            // expression: statements and anonymous functions are rejected.
+            ExpressionSyntax expression = SyntaxFactory.ParseExpression(formulaInfo.Formula);
+            if (expression.GetDiagnostics().Any() || expression.DescendantNodesAndSelf().Any(x => x is StatementSyntax || x is AnonymousFunctionExpressionSyntax))
+            {
+                Errors = new string[] { "Formula is not a single expression." };
+                return result;
             }
 
             // Initialize the code string with the content from the calculation description inputs
