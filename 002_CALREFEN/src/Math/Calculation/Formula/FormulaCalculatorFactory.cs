@@ -82,8 +82,8 @@ namespace CALREFEN.Math.Calculation.Formula
             }
 
             // The formula is compiled as the value assigned to the output, so it must be one
-            // expression: statements and anonymous functions are rejected.
-            ExpressionSyntax expression = SyntaxFactory.ParseExpression(formulaInfo.Formula);
+            // expression (a closing semicolon aside): statements and anonymous functions are rejected.
+            ExpressionSyntax expression = SyntaxFactory.ParseExpression(formulaInfo.Formula.TrimEnd().TrimEnd(';'));
             if (expression.GetDiagnostics().Any() || expression.DescendantNodesAndSelf().Any(x => x is StatementSyntax || x is AnonymousFunctionExpressionSyntax))
             {
                 Errors = new string[] { "Formula is not a single expression." };
