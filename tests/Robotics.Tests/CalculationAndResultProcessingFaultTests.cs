@@ -55,22 +55,24 @@ namespace Robotics.Tests
 		}
 
 		/// <summary>
-		/// A formula of two statements instead of one expression, with its input and output typed:
-		/// the factory reports an error and gives no calculator.
+		/// With its input and output typed, a formula of one expression gives a calculator; one of
+		/// two statements gives an error and no calculator.
 		/// </summary>
-		[Fact]
-		public void FormulaCalculatorFactory_FormulaOfTwoStatements_GivesErrorAndNoCalculator()
+		[Theory]
+		[InlineData("x * 2 + 1", true)]
+		[InlineData("x; x = 0", false)]
+		public void FormulaCalculatorFactory_OnlyASingleExpressionGivesACalculator(string formula, bool compiles)
 		{
 			var description = new CalculationDescription();
-			description.Options.Add(new Property("Formula", "x; x = 0"));
+			description.Options.Add(new Property("Formula", formula));
 			description.Inputs.Add(new InputResultDefinition("x", new[] { ResultType.Double }, new ResultDescription { ResultLabel = "x", ResultType = ResultType.Double }));
 			description.Outputs.Add(new OutputResultDefinition(ResultType.Double, true, new ResultDescription { ResultLabel = "result" }));
 			var factory = new FormulaCalculatorFactory();
 
 			var info = factory.CreateFormulaCalculator(description);
 
-			Assert.NotNull(factory.Errors);
-			Assert.Null(info.Calculator);
+			Assert.Equal(compiles, factory.Errors == null);
+			Assert.Equal(compiles, info.Calculator != null);
 		}
 
 		/// <summary>

@@ -33,7 +33,7 @@ namespace CALREFEN.Common.Utility
                 MetadataReference.CreateFromFile(Assembly.Load("System.Core").Location),
                 MetadataReference.CreateFromFile(Assembly.Load("System.ObjectModel").Location),
                 MetadataReference.CreateFromFile(Assembly.Load("CALREFEN").Location),
-                MetadataReference.CreateFromFile(Assembly.Load("CALREFEN.Common").Location),
+                MetadataReference.CreateFromFile(typeof(DynamicAssemblyCreator).Assembly.Location),
 
             };
 
