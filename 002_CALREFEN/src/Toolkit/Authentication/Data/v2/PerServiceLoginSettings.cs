@@ -28,7 +28,7 @@ namespace CALREFEN.Toolkit.Authentication.Data.v2
         public string LastUserLoggedIn { get; set; } = string.Empty;
 
         /// <summary>
-        ///     Fixed list of tuple of username and clear text passwords of enrolled users.
+        ///     Fixed list of tuple of username and the password hash that the login sends for enrolled users.
         /// </summary>        
         [DataMember]
         public List<(string, string)> RememberedPasswords { get; set; } = new List<(string, string)>();
