@@ -140,5 +140,35 @@ namespace Robotics.Tests
 			Assert.True(info.IsAvailable);
 			Assert.Equal(0.5, info.Eps0);
 		}
+
+		/// <summary>
+		/// A stored reference whose cycle is marked invalid but carries no invalid flag bits (as in a
+		/// file without the flags lines) loads as invalid.
+		/// </summary>
+		[Fact]
+		public void SpectrumSourceCompensation_CycleMarkedInvalidWithoutFlagBits_LoadsInvalid()
+		{
+			var device = CALREFEN.Driver.Spectrometer.Simulation.Devices.SimCoronaVisNirDoubleBeamDevice.CreateInstance();
+			device.Init();
+			var unit = (CALREFEN.Driver.Spectrometer.SpectralMeasurementUnitBase)device.MeasurementUnits.First();
+			unit.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
+			unit.Read();
+			var compensation = unit.SpectrumSources.First().SourceCompensation;
+			var text = System.Text.Encoding.Latin1.GetString(compensation.SaveReferences().Data);
+			Assert.Contains("Invalid=False;", text);
+			Assert.Contains("InvalidFlags=0000000000000000;", text);
+
+			var stored = System.Text.Encoding.Latin1.GetBytes(text.Replace("Invalid=False;", "Invalid=True;"));
+			Assert.True(compensation.LoadReferences(new NamedByteData("reference.dat", stored)));
+
+			Assert.True(compensation.BufferDarkTimeLast.RawSpectrum.ExtendedInfo.IsInvalid);
+
+			// A calculation source reads the same file.
+			var source = compensation.SpectrumSource;
+			var calculationSource = new CALREFEN.Driver.Spectrometer.CalculationSource(Guid.NewGuid(), compensation.Wavelengths, false, source.ResultRows, compensation.ModuleSerial, "source", 0,
+				source.AdcMax, 0, source.SpectralType, source.SpectralRange, false, false, null, null, null, null);
+			Assert.True(calculationSource.LoadReferences(new NamedByteData("reference.dat", stored), out _));
+			Assert.True(calculationSource.GetReferences()[0].ExtendedInfo.IsInvalid);
+		}
 	}
 }

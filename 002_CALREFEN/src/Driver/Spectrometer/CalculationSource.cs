@@ -736,17 +736,17 @@ namespace CALREFEN.Driver.Spectrometer
                     var invalidFlagsAffecting = invalidFlags[i] & (uint)bits;
                     flagsOfRefSpec |= (SpectralStatusFlags)unsafeFlagsAffecting;
                     flagsOfRefSpec |= (SpectralStatusFlags)invalidFlagsAffecting;
-                    // If the file marks a cycle invalid but some of its flag bits fall outside the
-                    // known mask, the generic raw-input invalid flag is added so the state is not
-                    // lost when the unknown bits are dropped.
-                    if (isInvalid[i] && invalidFlagsAffecting != invalidFlags[i])
+                    // If the file marks a cycle invalid but its flag word is zero (e.g. no flags
+                    // lines) or some of its flag bits fall outside the known mask, the generic
+                    // raw-input invalid flag is added so the state is not lost.
+                    if (isInvalid[i] && (invalidFlagsAffecting == 0 || invalidFlagsAffecting != invalidFlags[i]))
                     {
                         flagsOfRefSpec |= SpectralStatusFlags.Invalid_General;
                     }
 
-                    // Same rule for unsafe: unknown bits are replaced by the generic raw-input
-                    // unsafe flag.
-                    if (isUnsafe[i] && unsafeFlagsAffecting != unsafeFlags[i])
+                    // Same rule for unsafe: a zero word or unknown bits give the generic
+                    // raw-input unsafe flag.
+                    if (isUnsafe[i] && (unsafeFlagsAffecting == 0 || unsafeFlagsAffecting != unsafeFlags[i]))
                     {
                         flagsOfRefSpec |= SpectralStatusFlags.Unsafe_General;
                     }

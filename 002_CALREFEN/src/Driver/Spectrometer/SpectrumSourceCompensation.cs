@@ -993,14 +993,15 @@ namespace CALREFEN.Driver.Spectrometer
                     flags |= (SpectralStatusFlags)uFlags;
                     flags |= (SpectralStatusFlags)iFlags;
 
-                    // If a cycle is marked invalid in the file but its flag word had bits that
-                    // were masked off, Invalid_General records that the state came from the file.
-                    // The unsafe branch below does the same with Unsafe_General.
-                    if (isInvalid[cycle] && iFlags != invalidFlags[cycle])
+                    // If a cycle is marked invalid in the file but its flag word is zero (e.g. no
+                    // flags lines) or had bits that were masked off, Invalid_General records that
+                    // the state came from the file. The unsafe branch below does the same with
+                    // Unsafe_General.
+                    if (isInvalid[cycle] && (iFlags == 0 || iFlags != invalidFlags[cycle]))
                     {
                         flags |= SpectralStatusFlags.Invalid_General;
                     }
-                    if (isUnsafe[cycle] && uFlags != unsafeFlags[cycle])
+                    if (isUnsafe[cycle] && (uFlags == 0 || uFlags != unsafeFlags[cycle]))
                     {
                         flags |= SpectralStatusFlags.Unsafe_General;
                     }
