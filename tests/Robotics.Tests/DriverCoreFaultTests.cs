@@ -170,5 +170,25 @@ namespace Robotics.Tests
 			Assert.True(calculationSource.LoadReferences(new NamedByteData("reference.dat", stored), out _));
 			Assert.True(calculationSource.GetReferences()[0].ExtendedInfo.IsInvalid);
 		}
+
+		/// <summary>
+		/// A signal rule that requires all its conditions is active only while every one of them is
+		/// in the status.
+		/// </summary>
+		[Theory]
+		[InlineData(SystemStatusEnum.WarningLimit, false)]
+		[InlineData(SystemStatusEnum.WarningLimit | SystemStatusEnum.ErrorLimit, true)]
+		[InlineData(SystemStatusEnum.WarningLimit | SystemStatusEnum.ErrorLimit | SystemStatusEnum.NormalRunning, true)]
+		public void DynamicSignalTowerSignalConfiguration_AllConditionsRequired_NeedsEveryCondition(SystemStatusEnum status, bool active)
+		{
+			var configuration = new CALREFEN.Driver.SystemStatus.DynamicSignalTowerSignalConfiguration
+			{
+				IsEnabled = true,
+				AllConditionsRequired = true,
+				Conditions = SystemStatusEnum.WarningLimit | SystemStatusEnum.ErrorLimit
+			};
+
+			Assert.Equal(active, configuration.IsActive(status));
+		}
 	}
 }

@@ -87,9 +87,9 @@ namespace CALREFEN.Driver.SystemStatus {
 
         public bool IsActive(SystemStatusEnum status) {
             // Active only when enabled and at least one condition bit is present in status. When
-            // AllConditionsRequired is set, every bit of status must also be in Conditions.
-            // Example: Conditions A|B, status A gives true; status A|C gives false.
-            return IsEnabled && (uint)(Conditions & status) > 0 && (!AllConditionsRequired || ((Conditions & status) == status && AllConditionsRequired));
+            // AllConditionsRequired is set, every bit of Conditions must also be in status.
+            // Example: Conditions A|B, status A gives false; status A|B|C gives true.
+            return IsEnabled && (uint)(Conditions & status) > 0 && (!AllConditionsRequired || ((Conditions & status) == Conditions && AllConditionsRequired));
         }
 
         [ComposableAction("TestDynamicSignalTowerSignalConfiguration", "://L/STest", InInitializedStateOnly = true)]
