@@ -262,5 +262,23 @@ namespace Robotics.Tests
 			Assert.Equal(ResultType.Double, copy[0].OutputType);
 			Assert.Equal("A", copy[1].Output.ResultLabel);
 		}
+
+		/// <summary>
+		/// A phase inside the error phase band (10 to 20 degrees, or 350 to 10 across zero) passes
+		/// the phase check; a phase outside it is an error.
+		/// </summary>
+		[Theory]
+		[InlineData(10, 20, 15, false)]
+		[InlineData(10, 20, 90, true)]
+		[InlineData(350, 10, 5, false)]
+		[InlineData(350, 10, 180, true)]
+		public void ComplexEvaluation_PhaseLimits_ErrorOnlyOutsideTheBand(double min, double max, double phase, bool error)
+		{
+			var description = new ComplexEvaluationDescription { MinErrorPhaseValue = min, MaxErrorPhaseValue = max };
+
+			var level = description.EvaluatePolar(System.Numerics.Complex.FromPolarCoordinates(1, phase * System.Math.PI / 180), CALREFEN.Common.Constants.ToleranceLevel.Undetermined);
+
+			Assert.Equal(error, level == CALREFEN.Common.Constants.ToleranceLevel.Error);
+		}
 	}
 }

@@ -258,9 +258,9 @@ namespace CALREFEN.Math.Calculation
         public static double NormalizePhase(double phase) => ((phase % 360) + 360) % 360;
 
         /// <summary>
-        /// Returns false when the phase lies strictly between the normalized min and max (min &lt;
-        /// max). When min &gt; max (wrapping past 0), it returns false when the phase is below min
-        /// or above max. Equal bounds or any NaN bound always return true.
+        /// Returns false when the phase lies outside the normalized min and max (min &lt; max).
+        /// When min &gt; max (wrapping past 0), it returns false when the phase is below min and
+        /// above max. Equal bounds or any NaN bound always return true.
         /// </summary>
         private static bool IsPhaseInRange(double phase, double minPhase, double maxPhase)
         {
@@ -270,14 +270,14 @@ namespace CALREFEN.Math.Calculation
                 double max = NormalizePhase(maxPhase);
                 if (min < max)
                 {
-                    if (phase > min && phase < max)
+                    if (phase < min || phase > max)
                     {
                         return false;
                     }
                 }
                 else if (min > max)
                 {
-                    if (phase < min || phase > max)
+                    if (phase < min && phase > max)
                     {
                         return false;
                     }
