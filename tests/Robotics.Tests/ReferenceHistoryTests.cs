@@ -88,6 +88,31 @@ namespace Robotics.Tests
 		}
 
 		/// <summary>
+		/// The reference history (002 ReferenceHistoryService) keeps one repository per unit name: Update replacing a unit
+		/// by a new, initialized one of the same name keeps a repository for that name.
+		/// </summary>
+		[Fact]
+		public void Update_ReplacingAUnitByANewOneOfTheSameName_KeepsItsRepository()
+		{
+			var oldDevice = SimCoronaVisNirSingleBeamDevice.CreateInstance();
+			var newDevice = SimCoronaVisNirSingleBeamDevice.CreateInstance();
+			Assert.True(oldDevice.Init());
+			Assert.True(newDevice.Init());
+			var oldUnit = oldDevice.MeasurementUnits.First();
+			var newUnit = newDevice.MeasurementUnits.First();
+			newUnit.Name = oldUnit.Name;
+			Assert.True(oldUnit.Init());
+			Assert.True(newUnit.Init());
+			var type = typeof(IReferenceHistoryService).Assembly.GetType("CALREFEN.Referencing.ReferenceHistoryService");
+			var history = (IReferenceHistoryService)Activator.CreateInstance(type, Path.Combine(Path.GetTempPath(), "History_" + Guid.NewGuid().ToString("N")), "History", new IMeasurementUnit[] { oldUnit });
+			Assert.NotNull(history.GetHistory(oldUnit.Name));
+
+			history.Update(new IMeasurementUnit[] { newUnit });
+
+			Assert.NotNull(history.GetHistory(newUnit.Name));
+		}
+
+		/// <summary>
 		/// The unit type that GalmeDor shows and the energy trends of the reference repository follow: a unit with a
 		/// transmission beam is a transmission unit, one with transmission and reflection beams both.
 		/// </summary>

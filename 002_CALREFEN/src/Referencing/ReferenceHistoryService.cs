@@ -255,6 +255,20 @@ namespace CALREFEN.Referencing
                 return;
             }
 
+            foreach (var removedMeasurementUnit in this.MeasurementUnits.Where(x => !measurementUnits.Contains(x)))
+            {
+                if (removedMeasurementUnit is SpectralMeasurementUnitBase spectralMeasurementUnit)
+                {
+                    spectralMeasurementUnit.InitializationStateChangedEvent -= OnMeasurementUnitInitializationStateChanged;
+                }
+
+                // Removal goes by name, so a removed unit that shares its name with a unit still
+                // present also unloads that unit's repository.
+                // Removals run before the new units load, so a new unit carrying a removed unit's
+                // name loads its own repository.
+                UnloadReferenceMeasurementsForUnit(removedMeasurementUnit);
+            }
+
             // Contains uses the unit's equality, so a unit that is replaced by an equal one is
             // treated as unchanged.
             foreach(var newMeasurementUnit in measurementUnits.Where(x => !MeasurementUnits.Contains(x)))
@@ -270,18 +284,6 @@ namespace CALREFEN.Referencing
                 {
                     LoadReferenceMeasurementsForUnit(newMeasurementUnit);
                 }
-            }
-
-            foreach (var removedMeasurementUnit in this.MeasurementUnits.Where(x => !measurementUnits.Contains(x)))
-            {
-                if (removedMeasurementUnit is SpectralMeasurementUnitBase spectralMeasurementUnit)
-                {
-                    spectralMeasurementUnit.InitializationStateChangedEvent -= OnMeasurementUnitInitializationStateChanged;
-                }
-
-                // Removal goes by name, so a removed unit that shares its name with a unit still
-                // present also unloads that unit's repository.
-                UnloadReferenceMeasurementsForUnit(removedMeasurementUnit);
             }
 
             this.MeasurementUnits = measurementUnits;
