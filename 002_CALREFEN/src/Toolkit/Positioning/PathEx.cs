@@ -33,8 +33,12 @@ namespace CALREFEN.Toolkit.Positioning
                     Logger.Warning($"PathEx: Unable to load meta data from {metaDataFilePath}: {ex.Message}");
                     return path;
                 }
-                // Legacy loading returns null when the file cannot be parsed, and this call is
-                // then made on a null reference.
+                // Legacy loading returns null when the file cannot be parsed; the path is then
+                // returned as loaded, as when loading throws.
+                if (pathMetaData == null)
+                {
+                    return path;
+                }
                 pathMetaData.CopyPropertiesByReflectionTo(path, false);
                 path.ImportedLegacyMetaData = true;
                 // The path is saved before the rename. If the rename fails, the saved flag still
