@@ -23,21 +23,21 @@ namespace CALREFEN.Common
         public static bool Add(string key, object service, bool replaceIfExist = true)
         {
             //Checks/Locks
-            if (ContainsService(key))
-            {
-                if (replaceIfExist)
-                {
-                    Remove(key);
-                }
-                else
-                {
-                    return false;
-                }
-            }
-
-            //Add now
             lock (ServiceLock)
             {
+                if (ContainsService(key))
+                {
+                    if (replaceIfExist)
+                    {
+                        Remove(key);
+                    }
+                    else
+                    {
+                        return false;
+                    }
+                }
+
+                //Add now
                 Services.Add(key, service);
             }
             return true;
