@@ -86,6 +86,7 @@ namespace CALREFEN.Toolkit
                 if (this.Equipment != null)
                 {
                     this.SystemConfigurationSourceType = SystemConfigurationSource.ApplicationSpecific;
+                    this.currentApplicationInfo = this.CalrefenConfigRepo.CurrentRegisteredApplication;
                 }
                 this.ListNotSupportedComposables = configurationStore.GetUnknownComposableConfigurations();
                 return this.Equipment;

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Extensions;
+using CALREFEN.Composables.Data;
 using CALREFEN.Driver;
 using CALREFEN.Driver.Data;
 using CALREFEN.Driver.Spectrometer;
@@ -17,6 +18,7 @@ using CALREFEN.Toolkit;
 using CALREFEN.Toolkit.Authentication;
 using CALREFEN.Toolkit.Process.Referencing;
 using CALREFEN.Toolkit.Product.Filter;
+using CALREFEN.Toolkit.Storage;
 using Xunit;
 
 namespace Robotics.Tests
@@ -144,6 +146,36 @@ namespace Robotics.Tests
 			accounts.CreateUser("Operator", null);
 
 			Assert.Equal("Operator (2)", accounts.CreateUser("Operator", null).Name);
+		}
+
+		/// <summary>
+		/// DriverApplicationManager: the parameterless LoadEquipment loads the registered application's equipment, and
+		/// UpdateSystemConfiguration saves it back there, not to an application loaded before.
+		/// </summary>
+		[Fact]
+		public void UpdateSystemConfiguration_AfterLoadEquipment_SavesToTheRegisteredApplication()
+		{
+			CALREFEN.Framework.Initialize();
+			var root = Path.Combine(Path.GetTempPath(), "Toolkit" + Guid.NewGuid().ToString("N"));
+			var manager = new DriverApplicationManager(null, root);
+			try
+			{
+				var first = manager.RegisterSpecificApplication(new ApplicationInfo("First", "Tests", 1, 0, 0));
+				manager.CalrefenConfigRepo.SaveAppSpecificSystemConfiguration(new Equipment { Name = "First line" }.CreateStore(), first);
+				var second = manager.RegisterSpecificApplication(new ApplicationInfo("Second", "Tests", 1, 0, 0));
+				manager.CalrefenConfigRepo.SaveAppSpecificSystemConfiguration(new Equipment { Name = "Second line" }.CreateStore(), second);
+				manager.LoadAppSpecificEquipment(first);
+
+				manager.LoadEquipment().Name = "Second line renamed";
+				manager.UpdateSystemConfiguration();
+
+				Assert.Equal("Second line renamed", manager.LoadAppSpecificEquipment(second).Name);
+				Assert.Equal("First line", manager.LoadAppSpecificEquipment(first).Name);
+			}
+			finally
+			{
+				Directory.Delete(root, true);
+			}
 		}
 
 		/// <summary>
