@@ -113,9 +113,9 @@ namespace CALREFEN.Driver.Callalia
                 {
                     bool value = data.Value[i];
 
-                    // The value is inverted when IsHighActive is set, so false ends up as a high
-                    // level only in that mode.
-                    if (IsHighActive == true)
+                    // The value is inverted unless IsHighActive is set, so in the default
+                    // low-active mode true ends up as a low level.
+                    if (IsHighActive == false)
                     {
                         value = !value;
                     }
@@ -144,8 +144,8 @@ namespace CALREFEN.Driver.Callalia
                         throw new DataServiceException(UniqueID, "error writing digital output", Name);
                     }
                     // The cache is updated only after a successful write, and it stores the
-                    // already-inverted level, not the caller's value.
-                    _bitState[i] = value;
+                    // caller's value, not the inverted level.
+                    _bitState[i] = data.Value[i];
                 }
             }
         }
