@@ -1,5 +1,6 @@
 using System;
 using Callania.Rendering.Wpf.Util;
+using EvraFen.Gemini;
 using EvraFen.Services;
 using Xunit;
 
@@ -39,6 +40,20 @@ namespace Robotics.Tests
             // [2,8) holds the backward (3,6], and (1,9] holds the forward [4,7).
             Assert.True(new IndexRange(2, 8).Contains(new IndexRange(6, 3)));
             Assert.True(new IndexRange(9, 1).Contains(new IndexRange(4, 7)));
+        }
+
+        [Fact]
+        public void GeminiService_LoadsIssueWithoutDescription()
+        {
+            var service = new GeminiService("https://tracker.test");
+            var issueDto = service.ServiceManager.Item.Create(new Countersoft.Gemini.Commons.Entity.Issue { Id = 7, Title = "No description" });
+            issueDto.CustomFields.Add(new Countersoft.Gemini.Commons.Dto.CustomFieldDataDto { Name = "Remark" });
+
+            var issue = service.GetIssue(7);
+
+            Assert.Equal("No description", issue.Title);
+            Assert.Null(issue.Description);
+            Assert.Single(issue.CustomFields);
         }
     }
 }

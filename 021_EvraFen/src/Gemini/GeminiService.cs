@@ -309,7 +309,12 @@ namespace EvraFen.Gemini
         private static string ReduceIssueLink(string value)
         {
             // Only absolute-path item links are matched; ids are limited to 1 to 10 digits.
-            // Regex.Replace throws on a null value, unlike PopulateIssueLink, which checks first.
+            // An empty or missing value is returned unchanged, as in PopulateIssueLink.
+            if (string.IsNullOrWhiteSpace(value))
+            {
+                return value;
+            }
+
             return Regex.Replace(value, "<a href=\"\\/workspace\\/[0-9]{1,10}\\/item\\/[0-9]{1,10}\">", ReduceIssueLinkFromMatchEvaluator);
         }
 
