@@ -6,6 +6,7 @@ using CALREFEN.Licensing;
 using CALREFEN.Licensing.Thales;
 using CALREFEN.Opc.Ua;
 using CALREFEN.Opc.Ua.Server;
+using Opc.UaFx;
 using Update.SystemControlApi;
 using Update.UpdateApi;
 using Xunit;
@@ -76,6 +77,18 @@ namespace Robotics.Tests
 			// The interface creates its OPC UA server service on init; the framework licence check stays in force.
 			var ioInterface = new OpcUaServerTagMappedIOInterface { IpAddress = "127.0.0.1", Port = 48401, ServerName = "Test" };
 			Assert.Throws<LocalizableException>(() => ioInterface.Init());
+		}
+
+		[Fact]
+		public void OpcUaServerNodeManager_RecreatedNodeReadsItsNewInitialValue()
+		{
+			var manager = new OpcUaServerNodeManager("http://test/opc/", null);
+			var context = new OpcContext();
+			manager.CreateVariableNode(context, "Line.Count", 5);
+			manager.RemoveNode(context, "Line.Count");
+			manager.CreateVariableNode(context, "Line.Count", 9);
+
+			Assert.Equal(9, manager.ReadNodeValue("Line.Count"));
 		}
 	}
 }

@@ -187,6 +187,7 @@ namespace CALREFEN.Opc.Ua.Server
 				{
 					_createdNodes.Remove(nodeId);
 					_opcToExternalNodeId.Remove(nodeToRemove);
+					_currentNodeValues.Remove(nodeId);
 				}
 				if (parent != null && _createdNodes.ContainsKey(GetExternalNodeId(parent)) && !parent.Children().Any())
 					RemoveNode(context, GetExternalNodeId(parent));
