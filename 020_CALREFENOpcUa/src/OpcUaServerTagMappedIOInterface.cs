@@ -50,7 +50,7 @@ namespace CALREFEN.Opc.Ua
         {
             // The application name falls back to the same default as the server name when the root
             // composable is not an application controller or has no name.
-            return new OpcUaServerTagMappedProcessCommunicationService(this.Protocol, this.IpAddress,
+            return OpcUaServerTagMappedProcessCommunicationService.GetOrCreateService(this.Protocol, this.IpAddress,
                 this.Port, this.ServerName,
                 (this.GetRootComposable() as IApplicationController)?.ApplicationInfo?.Name ?? "ZENLELIO",
                 "http://www.zenlelio.com/spectral/");
