@@ -1,4 +1,6 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceModel;
 using CALREFEN.Babel;
 using System.Text;
@@ -6,6 +8,7 @@ using CALREFEN.Licensing;
 using CALREFEN.Licensing.Thales;
 using CALREFEN.Opc.Ua;
 using CALREFEN.Opc.Ua.Server;
+using CALREFEN.Toolkit.Composables;
 using Opc.UaFx;
 using Update.SystemControlApi;
 using Update.UpdateApi;
@@ -89,6 +92,34 @@ namespace Robotics.Tests
 			manager.CreateVariableNode(context, "Line.Count", 9);
 
 			Assert.Equal(9, manager.ReadNodeValue("Line.Count"));
+		}
+
+		[Fact]
+		public void ZenlelioTcpServerTagMappedIOInterfaces_OnOneEndpointShareItsServer()
+		{
+			int FreePort()
+			{
+				var listener = new TcpListener(IPAddress.Loopback, 0);
+				listener.Start();
+				var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+				listener.Stop();
+				return port;
+			}
+
+			int controlPort = FreePort(), statusPort = FreePort();
+			var first = new ZenlelioTcpServerTagMappedIOInterface { IPAddress = "127.0.0.1", ControlPortNumber = controlPort, StatusPortNumber = statusPort };
+			var second = new ZenlelioTcpServerTagMappedIOInterface { IPAddress = "127.0.0.1", ControlPortNumber = controlPort, StatusPortNumber = statusPort };
+			Assert.True(first.Init());
+			try
+			{
+				Assert.True(second.Init());
+				second.DeInit();
+				using var control = new TcpClient("127.0.0.1", controlPort);
+			}
+			finally
+			{
+				first.DeInit();
+			}
 		}
 	}
 }

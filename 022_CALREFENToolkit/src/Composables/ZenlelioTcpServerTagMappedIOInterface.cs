@@ -32,12 +32,12 @@ namespace CALREFEN.Toolkit.Composables
         #endregion
 
         /// <summary>
-        /// The service is created with the configured bind address and separate control and status
-        /// ports; the defaults are 3000 and 3001, each limited to 1..65535.
+        /// The service for the configured bind address and separate control and status ports is
+        /// shared by all interfaces on them; the defaults are 3000 and 3001, each limited to 1..65535.
         /// </summary>
         protected override ITagMappedCommunicationService CreateCommunicationService()
         {
-            return new TcpTagMappedCommunicationService(IPAddress, ControlPortNumber, StatusPortNumber);
+            return TcpTagMappedCommunicationService.GetOrCreateService(IPAddress, ControlPortNumber, StatusPortNumber);
         }
     }
 }
