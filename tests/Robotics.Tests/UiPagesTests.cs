@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Threading;
 using CALREFEN.Common.Data;
+using CALREFEN.UI.Base;
 using CALREFEN.UI.WPF.Base;
 using CALREFEN.UI.WPF.ViewModels.Measurement;
 using CALREFEN.UI.WPF.ViewModels.Pages.ProductSetup.Common;
@@ -82,6 +84,25 @@ namespace Robotics.Tests
                 first.Dispose();
                 second.Dispose();
             }
+        }
+
+        private class Page : PageViewModelBase { }
+
+        [Fact]
+        public void FrameStillNavigatesAfterASecondBackWithNoPageLeft()
+        {
+            var frame = new FrameViewModel();
+            var first = new Page();
+            var second = new Page();
+
+            frame.RequestNavigate(first);
+            Assert.True(SpinWait.SpinUntil(() => !frame.IsNavigating, 5000));
+            frame.RequestGoBack();
+            frame.RequestGoBack();
+            SpinWait.SpinUntil(() => !frame.IsNavigating, 5000);
+            frame.RequestNavigate(second);
+
+            Assert.True(SpinWait.SpinUntil(() => frame.Content == second, 5000));
         }
     }
 }

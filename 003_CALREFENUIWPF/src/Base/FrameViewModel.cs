@@ -187,8 +187,9 @@ public class FrameViewModel : ViewModelBase
         if (request is GoBackRequestBase goBackRequest)
         {
             // Waiting here keeps _processingRequest set until the move has finished, so the next
-            // queued request sees the stack this one left behind.
-            this.GoBackAsync(goBackRequest.NumSteps, goBackRequest.CanCancel, goBackRequest.OnSuccess).Wait();
+            // queued request sees the stack this one left behind. WaitAny does not rethrow, so a
+            // go-back with more steps than pages left still frees the queue.
+            Task.WaitAny(this.GoBackAsync(goBackRequest.NumSteps, goBackRequest.CanCancel, goBackRequest.OnSuccess));
         }
         else
         {
@@ -281,8 +282,8 @@ public class FrameViewModel : ViewModelBase
     {
         return Task.Factory.StartNew(() =>
         {
-            // This exception is raised inside the task and surfaces through Wait in
-            // ProcessRequests.
+            // This exception is raised inside the task and ends it faulted; ProcessRequests does
+            // not rethrow it.
             if (numSteps < 0 || numSteps > this.PageStack.Count)
                 throw new ArgumentOutOfRangeException(nameof(numSteps), numSteps, $"Only {PageStack.Count} page(s) on stack.");
 
