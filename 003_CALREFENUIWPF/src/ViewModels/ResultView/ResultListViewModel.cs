@@ -264,14 +264,14 @@ namespace CALREFEN.UI.WPF.ViewModels.ResultView
             foreach (var category in CategoriesList.Items)
             {
                 var simpleListBoxViewModel = ((SimpleListBoxViewModel) category.Value);
-                // SelectedItemChanged is detached while IsSelected is written back and reattached
+                // SelectedItemsChanged is detached while IsSelected is written back and reattached
                 // afterwards.
-                simpleListBoxViewModel.SelectedItemChanged -= OnResultsInCategorySelectedItemsChanged;
+                simpleListBoxViewModel.SelectedItemsChanged -= OnResultsInCategorySelectedItemsChanged;
                 foreach (var result in simpleListBoxViewModel.Items)
                 {
                     result.IsSelected = ((ResultListResultItemViewModel) result.Value).IsSelected;
                 }
-                simpleListBoxViewModel.SelectedItemChanged += OnResultsInCategorySelectedItemsChanged;
+                simpleListBoxViewModel.SelectedItemsChanged += OnResultsInCategorySelectedItemsChanged;
             }
         }
 
