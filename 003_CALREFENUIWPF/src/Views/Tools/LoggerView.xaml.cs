@@ -24,9 +24,10 @@ namespace CALREFEN.UI.WPF.Views.Tools
             InitializeComponent();
             // Setup for collecting messages.
             Logger.TraceOn = true;
-            // This list is local and is not handed to any LoggerViewLogger here, so it stays empty
-            // unless items are added elsewhere.
+            // The list is handed to a LoggerViewLogger, which adds each logged entry on this view's
+            // dispatcher.
             ObservableCollection<SimpleLogEntry> messageList = new ObservableCollection<SimpleLogEntry>();
+            Logger.AddLogger(new LoggerViewLogger(messageList, this.Dispatcher));
             StatusListview.ItemsSource = messageList;
             messageList.CollectionChanged += this.LogEntriesCollectionChanged;
         }
