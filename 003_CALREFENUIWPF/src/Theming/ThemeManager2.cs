@@ -57,10 +57,9 @@ namespace CALREFEN.UI.WPF.Theming
 
       foreach (var theme in themes)
       {
-        // Strips the "theme.baml" suffix and the folder path, so "themes/dark/theme.baml" becomes
-        // "dark/" ... the name is everything after the last '/' of the full resource name, taken
-        // from the already-trimmed string.
-        var _themename = theme.Substring(0, theme.Length - ("theme.baml").Length).Substring(theme.LastIndexOf('/') + 1);
+        // Strips the "theme.baml" suffix, a trailing '/' and the folder path, so both
+        // "themes/dark/theme.baml" and "themes/darktheme.baml" give "dark".
+        var _themename = Path.GetFileName(theme.Substring(0, theme.Length - ("theme.baml").Length).TrimEnd('/'));
         var _theme = new Theme2(ThemeType.Global, _themename);
         // The pack URI points at the .xaml form of the compiled resource; the component prefix is
         // needed when the themes come from an assembly other than the running application's main
