@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
@@ -12,12 +13,18 @@ namespace CALREFEN.UI.WPF.Converters
     public bool ReturnEmptyArrayInsteadNull { get; set; }
 
     /// <summary>
-    /// Text is the element strings joined by the culture's list separator; a null value or any
-    /// other runtime type gives null, so a List&lt;T&gt; or a T[] subclass is not shown.
+    /// The bound collection type, e.g. List&lt;T&gt;; ConvertBack builds one from the parsed
+    /// elements when a T[] is not one. Null gives a T[].
+    /// </summary>
+    public Type CollectionType { get; set; }
+
+    /// <summary>
+    /// Text is the element strings joined by the culture's list separator, for a T[] or any other
+    /// collection of T such as a List&lt;T&gt;; a null value or any other runtime type gives null.
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-      if (value == null || value.GetType() != typeof(T[]))
+      if (!(value is IEnumerable<T> items))
       {
         return null;
       }
@@ -31,13 +38,13 @@ namespace CALREFEN.UI.WPF.Converters
       try
       {
         CultureInfo cultureToUse = culture ?? CultureInfo.CurrentCulture;
-        if (value.GetType() == typeof(double[]))
+        if (typeof(T) == typeof(double))
         {
           // Doubles bypass the TypeConverter and format with the culture directly, so 1.5 in a
           // German culture shows as "1,5".
-          return string.Join(cultureToUse.TextInfo.ListSeparator, ((T[])value).Cast<double>().Select(x => x.ToString(cultureToUse)).ToArray());
+          return string.Join(cultureToUse.TextInfo.ListSeparator, items.Cast<double>().Select(x => x.ToString(cultureToUse)).ToArray());
         }
-        return string.Join(cultureToUse.TextInfo.ListSeparator, ((T[])value).Cast<object>().Select(x => elementConverter.ConvertToString(null, cultureToUse, x)).ToArray());
+        return string.Join(cultureToUse.TextInfo.ListSeparator, items.Cast<object>().Select(x => elementConverter.ConvertToString(null, cultureToUse, x)).ToArray());
       }
       catch (Exception)
       {
@@ -74,7 +81,8 @@ namespace CALREFEN.UI.WPF.Converters
 
       try
       {
-        return strings.Select(x => elementConverter.ConvertFromString(null, cultureToUse, x)).Cast<T>().ToArray();
+        var array = strings.Select(x => elementConverter.ConvertFromString(null, cultureToUse, x)).Cast<T>().ToArray();
+        return CollectionType == null || CollectionType.IsInstanceOfType(array) ? array : Activator.CreateInstance(CollectionType, new object[] { array });
       }
       catch (Exception)
       {

@@ -29,9 +29,10 @@ namespace CALREFEN.UI.WPF.Converters
 
       Type converterType = typeof(SimpleArrayValueConverter<>).MakeGenericType(elementType);
       // Reflection is needed because the element type is only known at run time; the converter
-      // must keep a public parameterless constructor and this property name.
+      // must keep a public parameterless constructor and these property names.
       IValueConverter instance = (IValueConverter)converterType.GetConstructor(Type.EmptyTypes).Invoke(null);
       converterType.GetProperty("ReturnEmptyArrayInsteadNull").SetValue(instance, returnEmptyArrayInsteadNull);
+      converterType.GetProperty("CollectionType").SetValue(instance, arrayType);
       return instance;
     }
   }
