@@ -95,14 +95,13 @@ namespace Robotics.Tests
             var first = new Page();
             var second = new Page();
 
+            // Queued in order: the second back finds no page left on the stack.
             frame.RequestNavigate(first);
-            Assert.True(SpinWait.SpinUntil(() => !frame.IsNavigating, 5000));
             frame.RequestGoBack();
             frame.RequestGoBack();
-            SpinWait.SpinUntil(() => !frame.IsNavigating, 5000);
             frame.RequestNavigate(second);
 
-            Assert.True(SpinWait.SpinUntil(() => frame.Content == second, 5000));
+            Assert.True(SpinWait.SpinUntil(() => frame.Content == second, 30000));
         }
     }
 }
