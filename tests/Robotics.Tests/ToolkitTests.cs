@@ -252,5 +252,22 @@ namespace Robotics.Tests
 
 			Assert.False(CALREFEN.Toolkit.Model.Compute.ClipInfiniteLineAgainstRect(new CALREFEN.FrameworkTypes.Rect(0, 0, 1, 1), ref a, ref b));
 		}
+
+		/// <summary>
+		/// A result calculated from a given result and a measured root that is not among the given
+		/// results can still be calculated, since the root is always there.
+		/// </summary>
+		[Fact]
+		public void GetCalculateableResultNodes_TakesAResultWhoseOtherInputIsAMeasuredRoot()
+		{
+			var given = new ResultDescription(Guid.NewGuid(), "Thickness", "Unit1", "PC1");
+			var measured = new ResultDescription(Guid.NewGuid(), "Temperature", "Unit1", "PC1");
+			var corrected = new ResultDescription(Guid.NewGuid(), "Corrected", "Unit1", "Correction") { Inputs = { given.ResultID, measured.ResultID } };
+			var graph = new CALREFEN.Toolkit.Model.ResultGraph(new[] { given, measured, corrected }, "Line");
+
+			var nodes = graph.GetCalculateableResultNodes(new List<ResultDescription> { given }, false);
+
+			Assert.Equal(new[] { "Corrected" }, nodes.Select(x => x.Result.ResultLabel));
+		}
 	}
 }

@@ -149,7 +149,7 @@ namespace CALREFEN.Toolkit.Model
                 changedSomething = false;
                 // A node with no direct inputs but not a root also passes All, so it is treated as
                 // calculable on the first pass.
-                foreach (var node in IdToNode.Values.Where(x => x.Mark == 0 && x.DirectInputs.All(outputs.Contains)))
+                foreach (var node in IdToNode.Values.Where(x => x.Mark == 0 && x.DirectInputs.All(y => y.Mark != 0)))
                 {
                     outputs.Add(node);
                     node.Mark = 1;
