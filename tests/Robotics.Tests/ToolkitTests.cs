@@ -269,5 +269,35 @@ namespace Robotics.Tests
 
 			Assert.Equal(new[] { "Corrected" }, nodes.Select(x => x.Result.ResultLabel));
 		}
+
+		/// <summary>The account service as a program builds it, on its accounts folder.</summary>
+		private class LocalAccounts : CALREFEN.Toolkit.Authentication.AuthenticationServiceBase
+		{
+			public LocalAccounts(IDirectoryRepository repository) => Init(repository);
+		}
+
+		/// <summary>The user chosen for automatic login is still the default after a restart.</summary>
+		[Fact]
+		public void AuthenticationService_KeepsTheDefaultUserForAutomaticLoginAfterARestart()
+		{
+			var directory = Path.Combine(Path.GetTempPath(), "ToolkitTests_" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(directory);
+			try
+			{
+				var accounts = new LocalAccounts(new FileSystemDirectoryRepository(directory));
+				accounts.CreateUser("Operator", null);
+				accounts.SetDefaultIsAutomaticLoginEnabled(true);
+				accounts.SetDefaultUserForAutomaticLogin("Operator");
+
+				var restarted = new LocalAccounts(new FileSystemDirectoryRepository(directory));
+
+				Assert.True(restarted.GetDefaultIsAutomaticLoginEnabled());
+				Assert.Equal("Operator", restarted.GetDefaultUserForAutomaticLogin());
+			}
+			finally
+			{
+				Directory.Delete(directory, true);
+			}
+		}
 	}
 }

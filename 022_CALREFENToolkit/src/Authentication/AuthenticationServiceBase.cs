@@ -355,9 +355,8 @@ namespace CALREFEN.Toolkit.Authentication
                         UniqueID = x.UniqueID
                     }));
 
-                    // DefaultUserForAutomaticLogin is not part of the stored settings and is not
-                    // restored here.
                     DefaultIsAutomaticLoginEnabled = store.DefaultIsAutomaticLoginEnabled;
+                    DefaultUserForAutomaticLogin = store.DefaultUserForAutomaticLogin;
                 }
                 catch (Exception e)
                 {
@@ -456,7 +455,8 @@ namespace CALREFEN.Toolkit.Authentication
                 {
                     UserAccounts = userAccounts,
                     UserActions = userActions,
-                    DefaultIsAutomaticLoginEnabled = DefaultIsAutomaticLoginEnabled
+                    DefaultIsAutomaticLoginEnabled = DefaultIsAutomaticLoginEnabled,
+                    DefaultUserForAutomaticLogin = DefaultUserForAutomaticLogin
                 };
 
                 AuthenticationStore.Save(settings);

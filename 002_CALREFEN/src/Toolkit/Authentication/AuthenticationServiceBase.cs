@@ -347,6 +347,7 @@ namespace CALREFEN.Toolkit.Authentication
                     }));
 
                     this.DefaultIsAutomaticLoginEnabled = store.DefaultIsAutomaticLoginEnabled;
+                    this.DefaultUserForAutomaticLogin = store.DefaultUserForAutomaticLogin;
                 }
                 catch (Exception ex)
                 {
@@ -436,6 +437,7 @@ namespace CALREFEN.Toolkit.Authentication
                 {
                     UserAccounts = users,
                     DefaultIsAutomaticLoginEnabled = this.DefaultIsAutomaticLoginEnabled,
+                    DefaultUserForAutomaticLogin = this.DefaultUserForAutomaticLogin,
                 };
 
                 this.AuthenticationStore.Save(store);

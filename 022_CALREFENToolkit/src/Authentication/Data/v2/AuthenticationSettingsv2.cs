@@ -22,6 +22,12 @@ namespace CALREFEN.Toolkit.Authentication.Data.v2
         [XmlAttribute("DefaultIsAutomaticLoginEnabled")]
         public bool DefaultIsAutomaticLoginEnabled { get; set; }
 
+        /// <summary>
+        /// Gets or sets the name of the user used for automatic login by default.
+        /// </summary>
+        [XmlAttribute("DefaultUserForAutomaticLogin")]
+        public string DefaultUserForAutomaticLogin { get; set; }
+
 
         /// <summary>
         /// Gets or sets a collection of all users and their credentials.

@@ -16,6 +16,12 @@ namespace CALREFEN.Toolkit.Authentication.Data.v2
         public bool DefaultIsAutomaticLoginEnabled { get; set; }
 
         /// <summary>
+        ///     The default user for automatic login for the whole CALREFEN.
+        /// </summary>
+        [XmlAttribute("DefaultUserForAutomaticLogin")]
+        public string DefaultUserForAutomaticLogin { get; set; }
+
+        /// <summary>
         ///     Gets or sets the user accounts.
         /// </summary>
         /// <value>
