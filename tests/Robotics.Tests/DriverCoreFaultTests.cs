@@ -172,6 +172,34 @@ namespace Robotics.Tests
 		}
 
 		/// <summary>
+		/// A reference buffer holding a dark takes raw data measured with another integration time
+		/// and no dark: the dark no longer matches and is dropped, as when a spectrum is set.
+		/// </summary>
+		[Fact]
+		public void ModuleCompensationBuffer_CloneRawDataWithAnotherIntegrationTime_DropsTheDark()
+		{
+			var device = CALREFEN.Driver.Spectrometer.Simulation.Devices.SimCoronaVisNirDoubleBeamDevice.CreateInstance();
+			device.Init();
+			var unit = (CALREFEN.Driver.Spectrometer.SpectralMeasurementUnitBase)device.MeasurementUnits.First();
+			unit.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
+			unit.Read();
+			var compensation = unit.SpectrumSources.First().SourceCompensation;
+			var reference = compensation.GetCompensationBuffer(SpectralOperationBehavior.MinimumReferenceMeasurementBehaviour);
+			reference.Dark = compensation.BufferDarkTimeLast.RawSpectrum;
+			Assert.NotNull(reference.Dark);
+			var longer = compensation.BufferDarkTimeLast.RawSpectrum;
+			longer.ExtendedInfo.ListMetaInfoModule.First().IntegTimeMs *= 2;
+			var source = compensation.GetCompensationBuffer(SpectralOperationBehavior.SampleMeasurementBehaviour);
+			source.SetSpectrum(longer);
+			Assert.Null(source.Dark);
+
+			reference.CloneRawData(source);
+
+			Assert.Equal(longer.ExtendedInfo.ListMetaInfoModule.First().IntegTimeMs, reference.LastIntegrationTimeMs);
+			Assert.Null(reference.Dark);
+		}
+
+		/// <summary>
 		/// A signal rule that requires all its conditions is active only while every one of them is
 		/// in the status.
 		/// </summary>

@@ -207,6 +207,7 @@ namespace CALREFEN.Driver.Core
                     return;
                 Raw.Buffer = src.Raw.Buffer.Clone();
                 StampOfRaw = src.StampOfRaw;
+                var oldIntegrationTimeMs = LastIntegrationTimeMs;
                 LastIntegrationTimeMs = src.LastIntegrationTimeMs;
                 LastAverage = src.LastAverage;
                 // ADC limits are taken from the source only while still at their initial infinite
@@ -222,7 +223,7 @@ namespace CALREFEN.Driver.Core
                     _darkIsInvalid = src._darkIsInvalid;
                     _darkIsUnsafe = src._darkIsUnsafe;
                 }
-                else if (System.Math.Abs(LastIntegrationTimeMs - src.LastIntegrationTimeMs) > 0.001)
+                else if (System.Math.Abs(oldIntegrationTimeMs - src.LastIntegrationTimeMs) > 0.001)
                 {
                     Dark = null;
                 }
