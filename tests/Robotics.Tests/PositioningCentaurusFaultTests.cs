@@ -63,6 +63,40 @@ namespace Robotics.Tests
         }
 
         /// <summary>
+        /// A pattern of two moves: Execute returns only once the axes have finished the second move
+        /// too, not after the first.
+        /// </summary>
+        [Fact]
+        public void PositioningSystem_ExecuteWaitsForEveryMoveOfThePattern()
+        {
+            var channel = new PositioningSystemChannel();
+            var first = new SimulatedLinearAxis();
+            var second = new SimulatedLinearAxis();
+            ((IComposable)channel).AddLink(first, false);
+            ((IComposable)channel).AddLink(second, false);
+            Assert.True(channel.Init());
+            try
+            {
+                var pattern = OneMove(50, 80);
+                var move = new Move { Index = 1 };
+                move.PositioningTasks.Add(new PositioningTask(250, 500, 1000));
+                move.PositioningTasks.Add(new PositioningTask(280, 500, 1000));
+                pattern.Moves.Add(move);
+                Assert.True(channel.SetPattern(pattern));
+
+                Assert.True(Task.Factory.StartNew(channel.Execute, TaskCreationOptions.LongRunning).Wait(10000));
+
+                Assert.InRange(first.CurrentPosition, 250 - first.PositionReachedWindow, 250 + first.PositionReachedWindow);
+                Assert.InRange(second.CurrentPosition, 280 - second.PositionReachedWindow, 280 + second.PositionReachedWindow);
+            }
+            finally
+            {
+                Thread.Sleep(100);
+                channel.DeInit();
+            }
+        }
+
+        /// <summary>
         /// Stopping an axis during a move ends the move at once: the move returns with the axis
         /// ready, not after the positioning timeout.
         /// </summary>

@@ -14,7 +14,7 @@ namespace CALREFEN.Driver.Positioning
 {
   /// <summary>
   /// Runs every axis of one positioning system together, hands each the same pattern and blocks
-  /// Execute until every axis has reported a finished task or pattern.
+  /// Execute until every axis has reported a finished task for each move, or its pattern finished.
   /// </summary>
   public class PositioningSystemChannel : InitializableComposableBase, IPositioningSystemChannel
   {
@@ -117,16 +117,17 @@ namespace CALREFEN.Driver.Positioning
     #region PatternFinished
     public event PositioningSystemChannelPatternFinishedEventHandler PatternFinished;
     /// <summary>
-    /// A task finish and a pattern finish both count as one finished axis. An axis raising both, or
-    /// one raising several task finishes, can reach Axes.Count before the others are done. The
-    /// counter is incremented without a lock, while axes may raise this from several threads.
+    /// Each axis reports one finished task per move, so the pattern is done once every axis has
+    /// finished every move. A pattern finish counts as one finished axis on the same counter, so an
+    /// axis raising both miscounts it. The counter is incremented without a lock, while axes may
+    /// raise this from several threads.
     /// </summary>
     private void OnPositioningTaskFinished(IAxis axis, PositioningTaskFinishedEventArgs args)
     {
       _axesFinishedCount++;
-      // With three axes, the third report sets the event and resets the count to 0 for the next
-      // run.
-      if (_axesFinishedCount == Axes.Count)
+      // With three axes and two moves, the sixth report sets the event and resets the count to 0
+      // for the next run; with no pattern set, one task per axis is counted.
+      if (_axesFinishedCount == Axes.Count * (Pattern?.Moves.Count ?? 1))
       {
         _axesFinishedCount = 0;
         _allAxesFinished.Set();
