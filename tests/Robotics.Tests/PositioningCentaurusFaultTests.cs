@@ -97,6 +97,23 @@ namespace Robotics.Tests
         }
 
         /// <summary>
+        /// Referencing an axis that is not initialised fails: the axis reports the failure and stays
+        /// unreferenced, so it takes no moves.
+        /// </summary>
+        [Fact]
+        public void SimulatedAxis_FailedReferencingLeavesTheAxisUnreferenced()
+        {
+            var axis = new SimulatedLinearAxis();
+            bool? succeeded = null;
+            axis.ReferencingFinished += (a, e) => succeeded = e.Succeeded;
+
+            axis.Reference();
+
+            Assert.False(succeeded);
+            Assert.False(axis.IsReferenced);
+        }
+
+        /// <summary>
         /// Stopping an axis during a move ends the move at once: the move returns with the axis
         /// ready, not after the positioning timeout.
         /// </summary>

@@ -298,9 +298,12 @@ namespace CALREFEN.Driver.Positioning
 
                 bool result = this.ReferenceInternal();
 
-                // Ready is set even when ReferenceInternal returns false; failure only shows in
-                // the event result. From NotInitialized this throws, as there is no direct link.
-                this.SetState(AxisState.Ready);
+                // Ready is set only when ReferenceInternal succeeds; a failed referencing leaves the
+                // axis unreferenced and shows in the event result.
+                if (result)
+                {
+                    this.SetState(AxisState.Ready);
+                }
 
                 stopwatch.Stop();
 
