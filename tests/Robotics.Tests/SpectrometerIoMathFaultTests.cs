@@ -280,5 +280,18 @@ namespace Robotics.Tests
 
 			Assert.Equal(error, level == CALREFEN.Common.Constants.ToleranceLevel.Error);
 		}
+
+		/// <summary>
+		/// A linear resampling onto targets that lie wholly above the source range holds the
+		/// source's last value, as the cubic resampling does.
+		/// </summary>
+		[Fact]
+		public void AdaptSpectrumLinear_TargetsBeyondSource_TakeEdgeValue()
+		{
+			var linear = CALREFEN.Math.Compensation.AdaptSpectrumToTargetLambdas.CalculateLinear(new[] { 1.0, 2.0, 3.0 }, new[] { 400.0, 500.0, 600.0 }, new[] { 700.0, 750.0 });
+
+			Assert.Equal(new[] { 3.0, 3.0 }, linear);
+		}
+
 	}
 }

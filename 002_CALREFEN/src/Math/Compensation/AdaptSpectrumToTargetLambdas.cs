@@ -456,10 +456,6 @@ namespace CALREFEN.Math.Compensation
                         nLastIndex = iDest;
                 }
             }
-
-            // Check if error occured
-            if (nFirstIndex == -1 || nLastIndex == -1)
-                throw new ArgumentOutOfRangeException("EvalCurv: Invalid destination wavelengths.");
         }
 
         /// <summary>
