@@ -293,5 +293,21 @@ namespace Robotics.Tests
 			Assert.Equal(new[] { 3.0, 3.0 }, linear);
 		}
 
+		/// <summary>
+		/// A rear edge below the lower target and still falling is bent onto the lower target at the
+		/// last wavelength, not onto the upper one.
+		/// </summary>
+		[Fact]
+		public void TsrExtrapolation_RearEdgeFallingBelowLowerTarget_EndsOnLowerTarget()
+		{
+			var x = Enumerable.Range(0, 425).Select(i => 380.0 + i * 5).ToArray();
+			var y = x.Select(w => 40 - 0.01 * (w - 1500)).ToArray();
+			int endOfOrig = Array.IndexOf(x, 2150.0);
+
+			var result = CALREFEN.Math.Solar.Algorithms.TsrExtrapolation.Extrapolate(x, y, 0, endOfOrig, new[] { 100.0, 0.0, 15.0 }, new[] { 100.0, 50.0, 20.0 });
+
+			Assert.Equal(2500.0, x[x.Length - 1]);
+			Assert.Equal(50.0, result[result.Length - 1], 6);
+		}
 	}
 }

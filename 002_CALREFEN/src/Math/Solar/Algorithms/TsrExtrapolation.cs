@@ -581,8 +581,7 @@ namespace CALREFEN.Math.Solar.Algorithms
         pY[1] = (linearParameters[1] * pX[1]) + linearParameters[0];
         pX[2] = pX[1];
 
-        // This branch tests the edge x (index 2), not the slope.
-        if (linearParameters[2] > 0)
+        if (linearParameters[1] > 0)
         {
           pY[2] = _upperTargetRear;
           pY[3] = _upperTargetRear;
