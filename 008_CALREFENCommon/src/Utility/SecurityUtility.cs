@@ -64,13 +64,13 @@ namespace CALREFEN.Common.Utility
         /// </summary>
         public static void StartElevated(string executablePath, string withCommandLineArguments)
         {
-            // Starts the entry assembly's file elevated with the given arguments and returns
-            // without waiting.
+            // Starts the given executable (the entry assembly's file when none is given) elevated
+            // with the given arguments and returns without waiting.
             Process.Start(new ProcessStartInfo
             {
                 UseShellExecute = true,
                 WorkingDirectory = System.Environment.CurrentDirectory,
-                FileName = Assembly.GetEntryAssembly().Location,
+                FileName = string.IsNullOrEmpty(executablePath) ? Assembly.GetEntryAssembly().Location : executablePath,
                 Verb = "runas", // start as administrator
                 Arguments = withCommandLineArguments
             });
@@ -81,13 +81,13 @@ namespace CALREFEN.Common.Utility
         /// </summary>
         public static void StartElevatedAndWaitForTermination(string executablePath, string withCommandLineArguments, int waitMs)
         {
-            // Starts the entry assembly path with ".dll" replaced by ".exe", then blocks for up to
-            // waitMs milliseconds. A timeout is not reported.
+            // Starts the given executable (when none is given, the entry assembly path with ".dll"
+            // replaced by ".exe"), then blocks for up to waitMs milliseconds. A timeout is not reported.
             Process.Start(new ProcessStartInfo
             {
                 UseShellExecute = true,
                 WorkingDirectory = System.Environment.CurrentDirectory,
-                FileName = Assembly.GetEntryAssembly().Location.Replace(".dll", ".exe"),
+                FileName = string.IsNullOrEmpty(executablePath) ? Assembly.GetEntryAssembly().Location.Replace(".dll", ".exe") : executablePath,
                 Verb = "runas", // start as administrator
                 Arguments = withCommandLineArguments
             }).WaitForExit(waitMs);
