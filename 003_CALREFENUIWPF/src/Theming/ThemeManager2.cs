@@ -48,9 +48,9 @@ namespace CALREFEN.UI.WPF.Theming
       var componentName = _themesAssembly?.GetName().Name;
       var useComponentName = !string.IsNullOrEmpty(componentName) && string.Compare(componentName, "GalmeDor", StringComparison.CurrentCultureIgnoreCase) == 0;
 
-      // With no entry assembly the default pack URI cannot resolve to the themes assembly, so the
-      // component-qualified form is forced.
-      if (!useComponentName && !string.IsNullOrEmpty(componentName) && Assembly.GetEntryAssembly() == null)
+      // The default pack URI resolves against the entry assembly only, so with no entry assembly
+      // or a themes assembly other than it the component-qualified form is forced.
+      if (!useComponentName && !string.IsNullOrEmpty(componentName) && _themesAssembly != Assembly.GetEntryAssembly())
       {
         useComponentName = true;
       }
