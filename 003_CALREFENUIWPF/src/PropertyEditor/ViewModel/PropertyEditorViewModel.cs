@@ -140,6 +140,7 @@ namespace CALREFEN.UI.WPF.PropertyEditor.ViewModel
                 if (value == _properties) return;
                 _properties = value;
                 OnPropertyChanged();
+                OnPropertyChanged(nameof(HasProperties));
             }
         }
 
