@@ -15,7 +15,8 @@ namespace CALREFEN.UI.WPF.Behaviors
                 new FrameworkPropertyMetadata(
                     default(string),
                     FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
-                    SelectedTextChanged
+                    SelectedTextChanged,
+                    CoerceSelectedText
                 )
             );
 
@@ -34,13 +35,20 @@ namespace CALREFEN.UI.WPF.Behaviors
             if (obj is not TextBox tb)
                 return;
 
-            if (e.OldValue == null && e.NewValue != null)
-                tb.SelectionChanged += TbSelectionChanged;
-            else if (e.OldValue != null && e.NewValue == null)
-                tb.SelectionChanged -= TbSelectionChanged;
-
             if (e.NewValue is string newValue && newValue != tb.SelectedText)
                 tb.SelectedText = newValue;
+        }
+
+        // Coercion runs for every value the binding brings, a null one included, which raises no
+        // change; so the selection handler is attached, once, however the source starts.
+        private static object CoerceSelectedText(DependencyObject obj, object value)
+        {
+            if (obj is TextBox tb)
+            {
+                tb.SelectionChanged -= TbSelectionChanged;
+                tb.SelectionChanged += TbSelectionChanged;
+            }
+            return value;
         }
 
         private static void TbSelectionChanged(object sender, RoutedEventArgs e)
