@@ -140,7 +140,10 @@ namespace CALREFEN.UI.WPF.ResultView
                         {
                             continue;
                         }
-                        Point?[] points2 = (Math.Min(MaxNumberOfSamples, ActualWidth) >= points.Length ? points : points).ToArray();
+                        // Over the limit (samples or pixels), every n-th point is drawn so no more
+                        // than the limit remain, e.g. 1000 points at a limit of 200 draw every 5th;
+                        // gaps are all kept.
+                        Point?[] points2 = (Math.Min(MaxNumberOfSamples, ActualWidth) >= points.Length ? points : points.Where((p, i) => !IsValidPoint(p) || i % (int) Math.Ceiling(points.Length / Math.Min(MaxNumberOfSamples, ActualWidth)) == 0)).ToArray();
                         var thisPolyPoints = new List<Point>();
                         Point? firstPoint = null;
                         Point lastPoint = new Point();
