@@ -59,6 +59,35 @@ namespace Robotics.Tests
 			public void WaitForBlack(CancellationToken cancellationToken) => WaitForBlackMultiple(new ISpectralMeasurementUnit[0], cancellationToken, ReferencingServiceExecutionContextFlags.Normal);
 		}
 
+		/// <summary>
+		/// A process controller that counts its ProcessMain calls. While <see cref="Hold"/> is set,
+		/// its thread is held for a moment before it begins running (as it takes over the starter's context).
+		/// </summary>
+		private class CountingController : CALREFEN.Toolkit.Process.ProcessControllerBase
+		{
+			private static readonly AsyncLocal<bool> Context = new AsyncLocal<bool>(args =>
+			{
+				if (args.ThreadContextChanged && Thread.CurrentThread.Name == "Held" && Hold)
+				{
+					Thread.Sleep(500);
+				}
+			});
+			public static volatile bool Hold;
+			public int Calls;
+			public volatile bool Fail;
+			public CountingController() { Name = "Held"; Context.Value = true; }
+			public override string State => "";
+			protected override void ProcessMain(object parameter)
+			{
+				Interlocked.Increment(ref Calls);
+				if (Fail)
+				{
+					throw new InvalidOperationException("end");
+				}
+			}
+			protected override void OnProductChangeRequest(object sender, ProductChangeEventArgs args) { }
+		}
+
 		private static T RoundTrip<T>(T value)
 		{
 			var serializer = new DataContractSerializer(typeof(T));
@@ -207,6 +236,31 @@ namespace Robotics.Tests
 			cancellation.CancelAfter(100);
 
 			Assert.Same(wait, Task.WhenAny(wait, Task.Delay(10000)).Result);
+		}
+
+		/// <summary>
+		/// A Stop that comes right after Start, before the new process thread has begun running,
+		/// ends the process loop.
+		/// </summary>
+		[Fact]
+		public void ProcessController_StopRightAfterStart_EndsTheLoop()
+		{
+			var controller = new CountingController();
+			Assert.True(controller.Init());
+			CountingController.Hold = true;
+			try
+			{
+				controller.Start();
+				controller.Stop(1500);
+				Thread.Sleep(500);
+
+				Assert.Equal(0, Volatile.Read(ref controller.Calls));
+			}
+			finally
+			{
+				CountingController.Hold = false;
+				controller.Fail = true;
+			}
 		}
 	}
 }

@@ -488,10 +488,8 @@ namespace CALREFEN.Toolkit.Process
 			Exception error = null;
 			try
 			{
-				// This is set on the worker thread itself, so a Stop that clears RunProcess before
-				// this line runs would be overwritten. Stop only proceeds once the thread is
-				// alive, but the race window remains.
-				RunProcess = true;
+				// RunProcess is set by Start before the thread starts, so a Stop that clears it
+				// before this line runs is not overwritten.
 				OnProcessControllerStarted();
 				InvokeEvent("topic://ApplicationController/ProcessControllerStartStop", new ProcessControllerStartStopEventArgs(true, null, Name));
 				while (RunProcess)
@@ -699,6 +697,7 @@ namespace CALREFEN.Toolkit.Process
 						InvokeEvent("topic://ApplicationController/ProcessControllerStartStop", new ProcessControllerStartStopEventArgs(false, null, Name));
 						return;
 					}
+					RunProcess = true;
 					ProcessThread = CreateProcessThread();
 					ProcessThread.Start(parameter);
 				}

@@ -401,10 +401,8 @@ namespace CALREFEN.Toolkit.Process
             Exception threadAbortException = null;
             try
             {
-                // Set on the process thread itself, so a Stop that clears the flag before the
-                // thread runs is overwritten and the loop keeps going. Stop also joins on the
-                // thread, which would then hit its timeout and abort it.
-                RunProcess = true;
+                // RunProcess is set by Start before the thread starts, so a Stop that clears the
+                // flag before the thread runs is not overwritten.
                 OnProcessControllerStarted();
                 InvokeEvent("topic://ApplicationController/ProcessControllerStartStop",
                     new ProcessControllerStartStopEventArgs(true, null, Name));
@@ -642,6 +640,7 @@ namespace CALREFEN.Toolkit.Process
                         return;
                     }
 
+                    RunProcess = true;
                     ProcessThread = CreateProcessThread();
                     ProcessThread.Start(parameter);
                 }
