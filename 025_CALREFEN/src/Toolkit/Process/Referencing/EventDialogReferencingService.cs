@@ -29,11 +29,13 @@ namespace CALREFEN.Toolkit.Process.Referencing
         }
 
         /// <summary>
-        /// Each call returns a new provider instance.
+        /// Each call returns a new provider instance, whose dialogs are raised as ReferencingServiceMessageBox events.
         /// </summary>
         protected override IReferenceConditionProvider GetReferenceConditionProvider()
         {
-            return new EventReferenceConditionProvider();
+            var provider = new EventReferenceConditionProvider();
+            provider.ShowMessageBox += (sender, e) => ReferencingServiceMessageBox?.Invoke(this, e);
+            return provider;
         }
 
         /// <summary>

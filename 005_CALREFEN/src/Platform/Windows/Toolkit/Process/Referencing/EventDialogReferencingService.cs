@@ -54,7 +54,9 @@ public class EventDialogReferencingService : ToolkitReferencingService
 
     protected override IReferenceConditionProvider GetReferenceConditionProvider()
     {
-        return new EventReferenceConditionProvider();
+        var provider = new EventReferenceConditionProvider();
+        provider.ShowMessageBox += (sender, e) => ReferencingServiceMessageBox?.Invoke(this, e);
+        return provider;
     }
 
     /// <summary>
