@@ -5,8 +5,10 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
+using CALREFEN.Common;
 using CALREFEN.Common.Constants;
 using CALREFEN.Common.Extensions;
+using CALREFEN.Common.Logging;
 using CALREFEN.Composables.Data;
 using CALREFEN.Driver;
 using CALREFEN.Driver.Data;
@@ -86,6 +88,26 @@ namespace Robotics.Tests
 				}
 			}
 			protected override void OnProductChangeRequest(object sender, ProductChangeEventArgs args) { }
+		}
+
+		/// <summary>A referencing service that keeps the system events it raises, and is handed its lamp readings.</summary>
+		private class LampWatchingService : CalrefenReferencingService
+		{
+			public readonly System.Collections.Generic.List<string> Events = new System.Collections.Generic.List<string>();
+			public LampWatchingService(IMeasurementUnit unit) : base("Referencing", new[] { unit }) { }
+			protected override void InvokeSystemEvent(string message, LogLevel logLevel, string category, bool needsAcknowledge, string suppressableId = null) => Events.Add(message);
+
+			/// <summary>Three readings of one lamp of <paramref name="unit"/> with the given current state, then the lamp check's evaluation.</summary>
+			public void Read(ISpectralMeasurementUnit unit, LampElectricCurrentState state)
+			{
+				var lamp = new System.Collections.Generic.Queue<CALREFEN.Referencing.LampInformation>();
+				for (var i = 0; i < 3; i++)
+				{
+					lamp.Enqueue(new CALREFEN.Referencing.LampInformation(Guid.Empty, DateTime.UtcNow, unit.Name, unit.ProfileName, "Lamp", LampLifetimeState.LampOk, state, LampOutputVoltageState.LampOutputVoltageIsOK, LampTemperatureState.LampTemperatureIsOK, 0, 0, 0, 0));
+				}
+				CurrentLampStatus[unit.Name] = new System.Collections.Generic.Dictionary<Guid, System.Collections.Generic.Queue<CALREFEN.Referencing.LampInformation>> { { Guid.Empty, lamp } };
+				OnCyclicLampCheckFinished();
+			}
 		}
 
 		private static T RoundTrip<T>(T value)
@@ -261,6 +283,23 @@ namespace Robotics.Tests
 				CountingController.Hold = false;
 				controller.Fail = true;
 			}
+		}
+		/// <summary>
+		/// A lamp whose current is too high and later too low gets the low lamp current warning.
+		/// </summary>
+		[Fact]
+		public void LampCurrent_TooLowAfterTooHigh_IsWarned()
+		{
+			var device = SimCoronaVisNirSingleBeamDevice.CreateInstance();
+			Assert.True(device.Init());
+			var unit = (ISpectralMeasurementUnit)device.MeasurementUnits.First();
+			var service = new LampWatchingService(unit);
+
+			service.Read(unit, LampElectricCurrentState.LampCurrentIsTooHigh);
+			Assert.Empty(service.Events);
+			service.Read(unit, LampElectricCurrentState.LampCurrentIsTooLow);
+
+			Assert.Single(service.Events);
 		}
 	}
 }

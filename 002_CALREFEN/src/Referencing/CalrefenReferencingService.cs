@@ -3196,10 +3196,10 @@ namespace CALREFEN.Referencing
             // when the current recovers.
             if (!_lampCurrentSuppressError.Contains(suppressionId))
             {
-                _lampCurrentSuppressError.Add(suppressionId);
-
                 if (lastLampStatus.LampElectricCurrentState == LampElectricCurrentState.LampCurrentIsTooLow)
                 {
+                    _lampCurrentSuppressError.Add(suppressionId);
+
                     if (!string.IsNullOrEmpty((measurementUnit as SpectralMeasurementUnitBase)?.GetCurrentDeviceProfile()))
                     {
                         InvokeSystemEvent(new LocalizableText("WRN_LAMP_CURRENT_DRAIN_TOO_LOW {0}", measurementUnitName), LogLevel.Warning, measurementUnitName, true);

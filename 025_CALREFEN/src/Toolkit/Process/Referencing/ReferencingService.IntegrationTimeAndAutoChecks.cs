@@ -312,17 +312,16 @@ namespace CALREFEN.Toolkit.Process.Referencing
             var ret = false;
             string supressId = GetLampWarnSupressionId(measurementUnit.Name, lastLampStatus.ProfileName);
             string muName = measurementUnit.Name;
-            // The suppression ID is recorded before the state is checked, so each unit and lamp
-            // profile gets at most one lamp current evaluation per service lifetime, even while
-            // the current is in range.
+            // The suppression ID is recorded with the warning, so each unit and lamp profile gets
+            // at most one lamp current warning per service lifetime.
             if (
                 !_lampCurrentSuppressError.Contains(supressId)
                 )
             {
-                _lampCurrentSuppressError.Add(supressId);
                 switch (lastLampStatus.LampElectricCurrentState)
                 {
                     case LampElectricCurrentState.OutOfWarningRange:
+                        _lampCurrentSuppressError.Add(supressId);
                         // The message variant depends on whether the unit reports a current device
                         // profile; units that are not SpectralMeasurementUnitBase always get the
                         // no-spare text.
