@@ -182,10 +182,9 @@ namespace CALREFEN.Toolkit.Process.Referencing
             {
                 if (CyclicReferenceCheckTask != null)
                 {
-                    // This cancels the lamp-check token, not a reference-check one, so changing
-                    // this interval also stops a running lamp-check task. No new reference-check
-                    // task is started here; only the stored interval changes.
-                    this.CyclicLampCheckTaskCancellationTokenSource.Cancel();
+                    // No new reference-check task is started here; only the stored interval
+                    // changes.
+                    this.CyclicReferenceCheckTaskCancellationTokenSource.Cancel();
                 }
 
                 this._cyclicReferenceCheckIntervalMs = value;
