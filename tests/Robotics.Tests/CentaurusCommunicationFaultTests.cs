@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Utility;
 using CALREFEN.Composables;
@@ -138,6 +139,35 @@ namespace Robotics.Tests
             var flags = part.StatusFlags;
 
             Assert.Equal(part.Sample.ExtendedInfo.StatusFlags, flags);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void CreateAndDropServices(int count)
+        {
+            for (var i = 0; i < count; i++)
+            {
+                new DeviceStandIn();
+            }
+        }
+
+        /// <summary>
+        /// Services dropped without Close give their process IDs back once collected, so more than
+        /// the 240 IDs can be made in turn.
+        /// </summary>
+        [Fact]
+        public void DeviceComService_CreatedAndDroppedMoreThan240Times_StillGetsAProcessId()
+        {
+            for (var round = 0; round < 3; round++)
+            {
+                CreateAndDropServices(100);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+
+            var device = new DeviceStandIn();
+            device.Replies.Add(Tuple.Create(DeviceComProtocol.CommandAnswerLookupTable[0x18], new byte[] { 0x05, 0x00, 0x00, 0x00 }));
+
+            Assert.True(device.ExecuteCmd(new LampGetInactivityTimeCmd()));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands.Descriptor;
@@ -44,9 +45,10 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
         protected readonly object CommunicationLockObject = new object();
 
         /// <summary>
-        /// Static and shared by all instances, so every access must hold a lock on this dictionary.
+        /// Static and shared by all instances, so every access must hold a lock on this table. It
+        /// holds its instances weakly, so a dropped instance is collected and its ID is free again.
         /// </summary>
-        protected static readonly Dictionary<DeviceComServiceBase, byte> ProcessIDPool = new Dictionary<DeviceComServiceBase, byte>();
+        protected static readonly ConditionalWeakTable<DeviceComServiceBase, object> ProcessIDPool = new ConditionalWeakTable<DeviceComServiceBase, object>();
         private byte _processID = 0x00;
 
         protected readonly Dictionary<DeviceComEventHandler, byte> _onFrameReceivedEventMap = new Dictionary<DeviceComEventHandler, byte>();
@@ -111,7 +113,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
 
             lock (ProcessIDPool)
             {
-                if(ProcessIDPool.ContainsKey(this))
+                if(ProcessIDPool.TryGetValue(this, out _))
                 {
                     return;
                 }
@@ -119,7 +121,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
                 bool[] processIdIsUsed = new bool[256];
                 foreach (var entry in ProcessIDPool)
                 {
-                    processIdIsUsed[entry.Value] = true;
+                    processIdIsUsed[(byte)entry.Value] = true;
                 }
 
                 for (int processId = 16; processId < processIdIsUsed.Length; processId++) // first 16 addresses are reserved addresses range
@@ -151,7 +153,7 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia
             {
                 lock (ProcessIDPool)
                 {
-                    if (ProcessIDPool.ContainsKey(this))
+                    if (ProcessIDPool.TryGetValue(this, out _))
                     {
                         ProcessIDPool.Remove(this);
                         _processID = 0; // 0 is reserved address for any process
