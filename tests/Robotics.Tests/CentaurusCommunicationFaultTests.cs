@@ -6,9 +6,11 @@ using System.Runtime.CompilerServices;
 using CALREFEN.Common.Data;
 using CALREFEN.Common.Utility;
 using CALREFEN.Composables;
+using CALREFEN.Driver;
 using CALREFEN.Driver.Exceptions;
 using CALREFEN.Driver.Spectrometer;
 using CALREFEN.Driver.Spectrometer.Centaurus;
+using CALREFEN.Driver.Spectrometer.Centaurus.Devices;
 using CALREFEN.Driver.Spectrometer.Centaurus.Frames;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia;
 using CALREFEN.Driver.Spectrometer.Centaurus.SolvoTia.Commands;
@@ -168,6 +170,22 @@ namespace Robotics.Tests
             device.Replies.Add(Tuple.Create(DeviceComProtocol.CommandAnswerLookupTable[0x18], new byte[] { 0x05, 0x00, 0x00, 0x00 }));
 
             Assert.True(device.ExecuteCmd(new LampGetInactivityTimeCmd()));
+        }
+
+        /// <summary>
+        /// A stored handheld NIR device is created by its kind and name; only the handheld device
+        /// class answers to them.
+        /// </summary>
+        [Fact]
+        public void AuraHandheldNir_CreatedByItsKindAndName_IsTheOneHandheldDevice()
+        {
+            CALREFEN.Framework.Initialize();
+            var provider = new ComposableTypeProvider();
+
+            var type = Assert.Single(provider.GetTypes(DriverComposableFactory.AuraHandheldNirType));
+
+            Assert.IsType<AuraHandheldNirDevice>(provider.GetType(ComposableKind.Device, DriverComposableFactory.AuraHandheldNirType).Create());
+            Assert.Equal(typeof(AuraHandheldNirDevice), type.Type);
         }
     }
 }

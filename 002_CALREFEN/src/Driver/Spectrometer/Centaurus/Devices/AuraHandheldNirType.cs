@@ -10,10 +10,9 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Devices
     using CALREFEN.Driver.MeasurementUnits;
 
     /// <summary>
-    /// Registered as a device composable, so it is created by its kind and name rather than
-    /// directly.
+    /// Not registered as a device composable: the handheld's kind and name belong to
+    /// AuraHandheldNirDevice, which the device factory creates.
     /// </summary>
-    [ComposableType(ComposableKind.Device, "Spectrometer.Centaurus.Aura Handheld NIR", "Spectrometer.Aura.Handheld NIR")]
     public class AuraHandheldNirType : CentaurusDeviceBaseUsb
     {
         public override string GenericRootName { get { return "AURA handheld NIR"; } }
