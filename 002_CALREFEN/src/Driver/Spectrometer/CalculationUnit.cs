@@ -247,12 +247,12 @@ namespace CALREFEN.Driver.Spectrometer
             // maximum certificate.
             MinMaxEmission = CalculateMinMaxCertificateCompensation(false, calcMaxCert, NormalizationEmission, true);
 
-            RfbReflection = CalculateRfbReflection(calcRfb, calcDistanceCompensation, MinMaxReflection);
+            RfbReflection = calcRfb ? CalculateRfbReflection(calcMinCert, calcDistanceCompensation, MinMaxReflection) : null;
             // Transmission rfb needs the reflection rfb result, so the order of these two calls
             // matters.
             RfbTransmission = CalculateRfbTransmission(calcRfb4Transmission, calcMaxCert, NormalizationTransmission, RfbReflection);
 
-            AdditionalCorrectedReflection = CalculateAdditionalCorrection(true, calcAdditionalCorrectionR, RfbReflection);
+            AdditionalCorrectedReflection = CalculateAdditionalCorrection(true, calcAdditionalCorrectionR, RfbReflection ?? MinMaxReflection);
             AdditionalCorrectedTransmission = CalculateAdditionalCorrection(false, calcAdditionalCorrectionT, RfbTransmission);
         }
 
