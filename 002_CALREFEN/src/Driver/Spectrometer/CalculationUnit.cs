@@ -253,7 +253,7 @@ namespace CALREFEN.Driver.Spectrometer
             RfbTransmission = CalculateRfbTransmission(calcRfb4Transmission, calcMaxCert, NormalizationTransmission, RfbReflection);
 
             AdditionalCorrectedReflection = CalculateAdditionalCorrection(true, calcAdditionalCorrectionR, RfbReflection ?? MinMaxReflection);
-            AdditionalCorrectedTransmission = CalculateAdditionalCorrection(false, calcAdditionalCorrectionT, RfbTransmission);
+            AdditionalCorrectedTransmission = CalculateAdditionalCorrection(false, calcAdditionalCorrectionT, RfbTransmission ?? NormalizationTransmission);
         }
 
         public void ApplyCompensations(List<Spectrum> listRawSpectra, SpectralOperationBehavior opBeh,
