@@ -1721,13 +1721,13 @@ namespace CALREFEN.Driver.Callalia
         /// <summary>
         /// Builds the input bit mask from the three single-input calls, for libraries that lack
         /// SDACQMP_IOGetDigInputs. Input 1 adds 1, input 2 adds 2 and input 3 adds 4. For example,
-        /// with inputs 1 and 3 high and pl_inputs passed in as 0, the result is 1 + 4 = 5. The bits
-        /// are added to pl_inputs, not written over it, so the caller must pass in 0 or any earlier
-        /// value is carried into the result. The mask is not applied here, and the return is always
-        /// 0.
+        /// with inputs 1 and 3 high, the result is 1 + 4 = 5. pl_inputs is cleared first, so a value
+        /// passed in is written over, as the masked call does. The mask is not applied here, and the
+        /// return is always 0.
         /// </summary>
         public static int IOGetDigInputsLegacy(ref int pl_inputs, int l_ID)
         {
+            pl_inputs = 0;
             try
             { // IN_PIN_1
                 int tempInValue = 0;
