@@ -85,12 +85,14 @@ namespace CalraLin.Driver.Profibus.FNL
             {
                 throw new ApplicationException("FNL I/O failed.");
             }
-            // Copies the slave's whole receive length, reading from index 0 of the receive image.
+            // Copies the slave's whole receive length, reading from the slave's input offset in the
+            // receive image.
             uint no_of_bytes_to_read = this._fnlBase->getNoOfBytesRecv((int)this._slaveAddress);
+            int dataOffset = this._fnlBase->getDataOffset((int)this._slaveAddress);
             byte[] returlArray = new byte[no_of_bytes_to_read];
             for (uint i = 0U; i < no_of_bytes_to_read; i++)
             {
-                returlArray[i] = this._fnlBase->getRecvData((int)i);
+                returlArray[i] = this._fnlBase->getRecvData(dataOffset + (int)i);
             }
             return returlArray;
         }
