@@ -206,6 +206,11 @@ namespace CALREFEN.Driver.PositioningChannel.CECX
                             _controlSocket.ReceiveTimeout = int.MaxValue;
                             _controlSocket.SendTimeout = int.MaxValue;
                         }
+                        else
+                        {
+                            _controlSocket.ReceiveTimeout = 2000;
+                            _controlSocket.SendTimeout = 1000;
+                        }
 
 
                         //
@@ -336,7 +341,7 @@ namespace CALREFEN.Driver.PositioningChannel.CECX
                         var ack = this.SendAndReceive<PLCConfigurationTelegram>(_controlSocket, _configTelegram.SwapByteOrder(), true).SwapByteOrder();
                         // The 1 s receive timeout on the control socket is set only after the
                         // configuration handshake, so that handshake itself runs under the
-                        // socket's default or debug timeout.
+                        // socket's 2 s or debug timeout.
                         _controlSocket.ReceiveTimeout = 1000;
 
                         //

@@ -224,6 +224,11 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
               _controlSocket.ReceiveTimeout = int.MaxValue;
               _controlSocket.SendTimeout = int.MaxValue;
             }
+            else
+            {
+              _controlSocket.ReceiveTimeout = 2000;
+              _controlSocket.SendTimeout = 1000;
+            }
 
             _eventSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             var eventAddress = new IPEndPoint(ipAddress, 30816);
@@ -349,7 +354,7 @@ namespace CALREFEN.Driver.PositioningChannel.Plc
                 SendAndReceive<PLCConfigurationTelegram>(_controlSocket, _configTelegram.SwapByteOrder()).SwapByteOrder();
 
               // Only after configuration is the control receive timeout shortened to 1 s; before
-              // that the socket keeps its default or debug timeouts.
+              // that the socket keeps its 2 s or debug timeouts.
               _controlSocket.ReceiveTimeout = 1000;
               retError = null;
             }
