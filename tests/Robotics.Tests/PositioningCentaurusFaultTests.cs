@@ -114,6 +114,32 @@ namespace Robotics.Tests
         }
 
         /// <summary>
+        /// A move with an acceleration below the axis minimum is refused, and the axis reports the
+        /// refusal as an error.
+        /// </summary>
+        [Fact]
+        public void SimulatedAxis_MoveOutsideTheAxisLimitsRaisesAnError()
+        {
+            var axis = new SimulatedLinearAxis();
+            Assert.True(axis.Init());
+            try
+            {
+                axis.Reference();
+                PositioningSystemError? error = null;
+                axis.Error += (a, e) => error = e.ErrorCode;
+
+                axis.MoveToPosition(100, 10, 1000, 500);
+
+                Assert.Equal(PositioningSystemError.SoftwareLimitError, error);
+                Assert.Equal(0, axis.CurrentPosition);
+            }
+            finally
+            {
+                axis.DeInit();
+            }
+        }
+
+        /// <summary>
         /// Stopping an axis during a move ends the move at once: the move returns with the axis
         /// ready, not after the positioning timeout.
         /// </summary>

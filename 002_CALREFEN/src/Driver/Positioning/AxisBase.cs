@@ -221,7 +221,7 @@ namespace CALREFEN.Driver.Positioning
         public void MoveToPosition(double position)
         {
             // Uses the Default values; they must lie within the Minimum and Maximum limits, which
-            // default to 0, or the move is silently dropped.
+            // default to 0, or the move is refused with an Error event.
             this.MoveToPosition(position, this.DefaultAcceleration, this.DefaultDeceleration, this.DefaultVelocity);
         }
 
@@ -527,6 +527,7 @@ namespace CALREFEN.Driver.Positioning
 
             if (!this.CheckAxisCapabilities(acceleration, decceleration, velocity))
             {
+                this.OnError(new AxisErrorEventArgs(PositioningSystemError.SoftwareLimitError, "The acceleration, deceleration or velocity is outside the limits of the axis.", null));
                 return false;
             }
 
@@ -569,8 +570,8 @@ namespace CALREFEN.Driver.Positioning
         }
 
         /// <summary>
-        /// Unlike the other checks this raises no Error event, so an out-of-range move is rejected
-        /// without notice.
+        /// Unlike the other checks this raises no Error event itself; its caller raises it, so an
+        /// out-of-range move is not rejected without notice.
         /// </summary>
         private bool CheckAxisCapabilities(double acceleration, double deceleration, double velocity)
         {
