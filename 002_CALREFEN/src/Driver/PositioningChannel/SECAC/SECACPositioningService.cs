@@ -277,7 +277,7 @@ namespace CALREFEN.Driver.PositioningChannel.SECAC
         }
 
         /// <summary>
-        /// Worker loop: it blocks on _runPath, runs the whole path, resets the event and waits
+        /// Worker loop: it blocks on _runPath, resets the event, runs the whole path and waits
         /// again. It runs until the thread is aborted.
         /// </summary>
         private void RunProc()
@@ -287,6 +287,10 @@ namespace CALREFEN.Driver.PositioningChannel.SECAC
                 while (true)
                 {
                     _runPath.WaitOne();
+                    // The event is reset as soon as the run starts, so a Run that comes while this
+                    // run is still finishing (after an Abort, or from a finish or abort handler)
+                    // starts a fresh run.
+                    _runPath.Reset();
                     // The abort flag is cleared on every start, so an Abort before Run has no
                     // effect on the next run.
                     _currentMoveIdx = 0;
@@ -310,9 +314,6 @@ namespace CALREFEN.Driver.PositioningChannel.SECAC
                         }
                     }
                     _serviceStatus = ServiceStatus.Stopped;
-                    // The event is reset before the finish and abort events are raised, so a
-                    // handler that calls Run starts a fresh run.
-                    _runPath.Reset();
 
                     Logger.Information("CalraLin.Positioning.SECAC.Trace", ((_abort) ? "Aborted" : "Finished") + " positioning run...");
 
