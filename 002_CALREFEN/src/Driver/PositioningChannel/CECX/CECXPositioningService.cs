@@ -1279,7 +1279,7 @@ namespace CALREFEN.Driver.PositioningChannel.CECX
             }
             lock (_setPathLock)
             {
-                PLCCommandTelegram pl = new PLCCommandTelegram(PLCCommandId.GetConveyorOffset, int.MaxValue);
+                PLCCommandTelegram pl = new PLCCommandTelegram(PLCCommandId.GetLineSpeed, int.MaxValue);
                 PLCCommandTelegram ct = SendAndReceive<PLCCommandTelegram>(_controlSocket, pl.SwapByteOrder(), true).SwapByteOrder();
                 var data = ct.CommandParameter;
                 return new NumericalChannelData(UniqueID, Name, NumericalMeasurementType.Linespeed, GetTimeStamp(_plcStatus.TimeStamp), data / 100.0);
