@@ -273,7 +273,11 @@ namespace Robotics.Tests
 		/// <summary>The account service as a program builds it, on its accounts folder.</summary>
 		private class LocalAccounts : CALREFEN.Toolkit.Authentication.AuthenticationServiceBase
 		{
-			public LocalAccounts(IDirectoryRepository repository) => Init(repository);
+			public LocalAccounts(IDirectoryRepository repository, params CALREFEN.Toolkit.Authentication.Model.UserAction[] actions)
+			{
+				Actions.AddRange(actions);
+				Init(repository);
+			}
 		}
 
 		/// <summary>The user chosen for automatic login is still the default after a restart.</summary>
@@ -293,6 +297,33 @@ namespace Robotics.Tests
 
 				Assert.True(restarted.GetDefaultIsAutomaticLoginEnabled());
 				Assert.Equal("Operator", restarted.GetDefaultUserForAutomaticLogin());
+			}
+			finally
+			{
+				Directory.Delete(directory, true);
+			}
+		}
+
+		/// <summary>
+		/// An action granted to a user is still granted after a restart, when the program has not
+		/// registered its actions before the stored ones are loaded.
+		/// </summary>
+		[Fact]
+		public void AuthenticationService_KeepsAUsersStoredActionsAfterARestart()
+		{
+			var directory = Path.Combine(Path.GetTempPath(), "ToolkitTests_" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(directory);
+			try
+			{
+				var calibrate = new CALREFEN.Toolkit.Authentication.Model.UserAction(Guid.NewGuid(), "Calibrate");
+				var accounts = new LocalAccounts(new FileSystemDirectoryRepository(directory), calibrate);
+				var user = accounts.CreateUser("Operator", null);
+				user.Actions = accounts.GetActions();
+				accounts.UpdateUser(user);
+
+				var restarted = new LocalAccounts(new FileSystemDirectoryRepository(directory));
+
+				Assert.True(restarted.GetUsers().Single(x => x.Name == "Operator").CanExecute(calibrate.UniqueID));
 			}
 			finally
 			{

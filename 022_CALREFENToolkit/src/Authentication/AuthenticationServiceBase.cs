@@ -322,12 +322,18 @@ namespace CALREFEN.Toolkit.Authentication
                     if (store == null)
                         return false;
 
+                    Actions.Clear();
+                    store.UserActions.ForEach(x => Actions.Add(new UserAction
+                    {
+                        Name = x.Name,
+                        UniqueID = x.UniqueID
+                    }));
+
                     Users.Clear();
                     store.UserAccounts.ForEach(x =>
                     {
-                        // Actions are resolved against the current Actions list, before it is
-                        // replaced from the store below; identifiers unknown at that moment are
-                        // dropped.
+                        // Actions are resolved against the stored actions loaded above;
+                        // identifiers not among them are dropped.
                         Users.Add(new UserAccount
                         {
                             Name = x.Name,
@@ -347,13 +353,6 @@ namespace CALREFEN.Toolkit.Authentication
                             ChangeActionsAllowed = x.ChangeActionsAllowed
                         });
                     });
-
-                    Actions.Clear();
-                    store.UserActions.ForEach(x => Actions.Add(new UserAction
-                    {
-                        Name = x.Name,
-                        UniqueID = x.UniqueID
-                    }));
 
                     DefaultIsAutomaticLoginEnabled = store.DefaultIsAutomaticLoginEnabled;
                     DefaultUserForAutomaticLogin = store.DefaultUserForAutomaticLogin;
