@@ -70,26 +70,12 @@ public class MirrorAdjustCp : TcTaskRegistrar
             UILink.ShowUserMessage("MirrorAlignmentFailed", result.Message);
             LogError(result.Message);
          }
-
-         // Reached only without an exception; a thrown error leaves the protocol value unchanged.
-         if (TcQualityDataStore is { } protocolDb)
-         {
-            UILink.ShowStatusMessage("ActionSaving", true);
-
-            var protocolTestData = protocolDb.GetTestDataByIdentifier(DatabaseIdentifier);
-
-            if (protocolDb.GetTestResultByIdentifier(DatabaseIdentifier, protocolTestData) is StringTestResult protocolStringTestResult)
-            {
-               protocolStringTestResult.Value = _result;
-            }
-
-            SaveQualityDataStore(protocolDb);
-         }
       }
       catch (Exception exception)
       {
          LogError(exception);
          UILink.ShowUserMessage(exception.Message, string.Empty);
+         _result = FailedResult;
       }
       finally
       {
@@ -98,6 +84,21 @@ public class MirrorAdjustCp : TcTaskRegistrar
             UILink.ShowStatusMessage("ActionInit", true);
             InitHardware(device);
          }
+      }
+
+      // Runs after finally, so the protocol is written even when the adjustment threw.
+      if (TcQualityDataStore is { } protocolDb)
+      {
+         UILink.ShowStatusMessage("ActionSaving", true);
+
+         var protocolTestData = protocolDb.GetTestDataByIdentifier(DatabaseIdentifier);
+
+         if (protocolDb.GetTestResultByIdentifier(DatabaseIdentifier, protocolTestData) is StringTestResult protocolStringTestResult)
+         {
+            protocolStringTestResult.Value = _result;
+         }
+
+         SaveQualityDataStore(protocolDb);
       }
 
       return TcTaskResult.Continue;
