@@ -10,6 +10,7 @@ using CALREFEN.Opc.Ua;
 using CALREFEN.Opc.Ua.Server;
 using CALREFEN.Toolkit.Composables;
 using Opc.UaFx;
+using Opc.UaFx.Server;
 using Update.SystemControlApi;
 using Update.UpdateApi;
 using Xunit;
@@ -92,6 +93,22 @@ namespace Robotics.Tests
 			manager.CreateVariableNode(context, "Line.Count", 9);
 
 			Assert.Equal(9, manager.ReadNodeValue("Line.Count"));
+		}
+
+		[Fact]
+		public void OpcUaServerNodeManager_RemovesVariableUnderRootNode()
+		{
+			var root = new OpcUaTagInformation(new OpcDataVariableNode<int>(null, "Root", "Root", 0));
+			var manager = new OpcUaServerNodeManager("http://test/opc/", new[] { root });
+			using var server = new OpcServer(new Uri("opc.tcp://127.0.0.1:48402/"), manager);
+			server.Start();
+			var context = new OpcContext();
+			manager.CreateVariableNode(context, "ns=0;s=Root.Count", 5);
+
+			manager.RemoveNode(context, "ns=0;s=Root.Count");
+
+			Assert.False(manager.ExistsNode("ns=0;s=Root.Count"));
+			Assert.True(manager.ExistsNode("ns=0;s=Root"));
 		}
 
 		[Fact]

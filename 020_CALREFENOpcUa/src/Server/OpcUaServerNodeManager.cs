@@ -189,7 +189,7 @@ namespace CALREFEN.Opc.Ua.Server
 					_opcToExternalNodeId.Remove(nodeToRemove);
 					_currentNodeValues.Remove(nodeId);
 				}
-				if (parent != null && _createdNodes.ContainsKey(GetExternalNodeId(parent)) && !parent.Children().Any())
+				if (parent != null && _opcToExternalNodeId.ContainsKey(parent) && !parent.Children().Any())
 					RemoveNode(context, GetExternalNodeId(parent));
 			}
 		}
