@@ -112,6 +112,21 @@ namespace Robotics.Tests
 		}
 
 		[Fact]
+		public void OpcUaServerNodeManager_BrowsesOnlyVariablesUnderTheRootNode()
+		{
+			var root = new OpcUaTagInformation(new OpcDataVariableNode<int>(null, "Root", "Root", 0));
+			var manager = new OpcUaServerNodeManager("http://test/opc/", new[] { root });
+			using var server = new OpcServer(new Uri("opc.tcp://127.0.0.1:48403/"), manager);
+			server.Start();
+			var context = new OpcContext();
+			manager.CreateVariableNode(context, "ns=0;s=Root.Count", 5);
+			manager.CreateVariableNode(context, "Line.Count", 7);
+
+			var tag = Assert.Single(manager.GetAllNodeInformation(root));
+			Assert.Equal("Root.Count", tag.Name);
+		}
+
+		[Fact]
 		public void ZenlelioTcpServerTagMappedIOInterfaces_OnOneEndpointShareItsServer()
 		{
 			int FreePort()

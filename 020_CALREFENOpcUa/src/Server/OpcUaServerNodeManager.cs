@@ -195,7 +195,7 @@ namespace CALREFEN.Opc.Ua.Server
 		}
 		public List<OpcUaTagInformation> GetAllNodeInformation(ITagInformation rootTag = null)
 		{
-			return _createdNodes.Values.OfType<OpcDataVariableNode>().Select(x => new OpcUaTagInformation(x)).ToList();
+			return _createdNodes.Values.OfType<OpcDataVariableNode>().Select(x => new OpcUaTagInformation(x)).Where(x => rootTag == null || x.Name.StartsWith(rootTag.Name + ".", StringComparison.Ordinal)).ToList();
 		}
 		/// <summary>
 		/// Returns the value the node holds after the change is applied, or null when the id is not
