@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
@@ -124,6 +125,17 @@ namespace Robotics.Tests
 
 			var tag = Assert.Single(manager.GetAllNodeInformation(root));
 			Assert.Equal("Root.Count", tag.Name);
+		}
+
+		[Fact]
+		public void OpcUaServerNodeManager_SharesNestedFolderWithNamespacePrefix()
+		{
+			var manager = new OpcUaServerNodeManager("http://test/opc/", null);
+			var context = new OpcContext();
+			manager.CreateVariableNode(context, "Plant.2:Line.Speed", 5);
+			manager.CreateVariableNode(context, "Plant.2:Line.Count", 7);
+
+			Assert.Equal(2, manager.GetNodeForExternalOrOpcId("Plant.2:Line").Children().Count());
 		}
 
 		[Fact]

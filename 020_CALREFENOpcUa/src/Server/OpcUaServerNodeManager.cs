@@ -82,9 +82,16 @@ namespace CALREFEN.Opc.Ua.Server
 		{
 			var splittedNodeId = nodeId.Split(NodeNameSeparators, level + 1);
 			var parentNodeId = (splittedNodeId.Length == level) ? nodeId : nodeId.Substring(0, nodeId.Length - (splittedNodeId[level].Length + 1));
-			// At level 1 the segment is looked up by id; deeper levels match by name among the
-			// parent's children.
-			var newNode = (parentNode == null) ? GetNodeForExternalOrOpcId(parentNodeId) : parentNode.Children(context).SingleOrDefault(x => x.Name.Value == splittedNodeId[level - 1]);
+			// A segment like "2:Name" is shown as "Name"; a segment ending in ':' keeps its full
+			// text.
+			var name = new OpcName(
+                (splittedNodeId[level - 1].Contains(":") && !splittedNodeId[level - 1].EndsWith(":")) ? 
+                    splittedNodeId[level - 1].Split(':')[1] : 
+                    splittedNodeId[level - 1], 
+                DefaultNamespace);
+			// At level 1 the segment is looked up by id; deeper levels match by shown name among
+			// the parent's children.
+			var newNode = (parentNode == null) ? GetNodeForExternalOrOpcId(parentNodeId) : parentNode.Children(context).SingleOrDefault(x => x.Name.Value == name.Value);
 			// Existing folders are descended into; an existing final segment ends the walk with no
 			// change.
 			if (newNode != null)
@@ -93,13 +100,6 @@ namespace CALREFEN.Opc.Ua.Server
 			        CreateVariableNode(context, nodeId, value, level + 1, newNode);
 			    return;
 			}
-			// A segment like "2:Name" is shown as "Name"; a segment ending in ':' keeps its full
-			// text.
-			var name = new OpcName(
-                (splittedNodeId[level - 1].Contains(":") && !splittedNodeId[level - 1].EndsWith(":")) ? 
-                    splittedNodeId[level - 1].Split(':')[1] : 
-                    splittedNodeId[level - 1], 
-                DefaultNamespace);
 			if (splittedNodeId.Length == level + 1)
 			{
 				// The node id is the dotted prefix, so ids stay unique across folders that share a
