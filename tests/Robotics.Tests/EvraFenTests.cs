@@ -10,6 +10,7 @@ using EvraFen.QualityData.Data;
 using EvraFen.QualityData.IniFileData;
 using EvraFen.QualityData.Services;
 using EvraFen.ReportGenerator;
+using EvraFen.Services;
 using EvraFen.VeltevikFile;
 using EvraFen.ZplLabelPrint;
 using EvraFen.ZplLabelPrint.ZplLabels;
@@ -30,6 +31,15 @@ namespace Robotics.Tests
         public void Dispose()
         {
             Directory.Delete(_directory, true);
+        }
+
+        [Fact]
+        public void PublicHolidaysOfAYearWithAscensionOnMayFirstAreListed()
+        {
+            var service = new PublicHolidayService();
+
+            Assert.True(service.IsPublicHoliday(new DateTime(2008, 5, 1)));
+            Assert.True(service.IsDayOff(new DateTime(2008, 5, 2)));
         }
 
         [Fact]

@@ -67,22 +67,22 @@ namespace EvraFen.Services
                 {
                     var easter = CalculateEasterDay(year);
                     // Easter offsets: Good Friday -2, Ascension +39, Whit Sunday +49, Whit Monday
-                    // +50. A fixed date coinciding with a movable one would make Add throw.
+                    // +50. A date listed twice, such as Ascension on May 1, keeps the later name.
                     var holidays = new Dictionary<DateTime, string>
                     {
-                        { new DateTime(year, 1, 1), "Neujahr" },
-                        { easter.AddDays(-2), "Karfreitag" },
-                        { easter, "Ostersonntag" },
-                        { easter.AddDays(1), "Ostermontag" },
-                        { new DateTime(year, 5, 1), "Tag der Arbeit" },
-                        { easter.AddDays(39), "Christi Himmelfahrt" },
-                        { easter.AddDays(49), "Pfingstsonntag" },
-                        { easter.AddDays(50), "Pfingstmontag" },
-                        { new DateTime(year, 9, 20), "Weltkindertag" },
-                        { new DateTime(year, 10, 3), "Tag der Deutschen Einheit" },
-                        { new DateTime(year, 10, 31), "Reformationstag" },
-                        { new DateTime(year, 12, 25), "1. Weihnachtsfeiertag" },
-                        { new DateTime(year, 12, 26), "2. Weihnachtsfeiertag" }
+                        [new DateTime(year, 1, 1)] = "Neujahr",
+                        [easter.AddDays(-2)] = "Karfreitag",
+                        [easter] = "Ostersonntag",
+                        [easter.AddDays(1)] = "Ostermontag",
+                        [new DateTime(year, 5, 1)] = "Tag der Arbeit",
+                        [easter.AddDays(39)] = "Christi Himmelfahrt",
+                        [easter.AddDays(49)] = "Pfingstsonntag",
+                        [easter.AddDays(50)] = "Pfingstmontag",
+                        [new DateTime(year, 9, 20)] = "Weltkindertag",
+                        [new DateTime(year, 10, 3)] = "Tag der Deutschen Einheit",
+                        [new DateTime(year, 10, 31)] = "Reformationstag",
+                        [new DateTime(year, 12, 25)] = "1. Weihnachtsfeiertag",
+                        [new DateTime(year, 12, 26)] = "2. Weihnachtsfeiertag"
                     }.OrderBy(x => x.Key);
                     // Cached per year; callers receive the same dictionary instance on every call.
                     _publicHolidays.Add(year, holidays.ToDictionary(x => x.Key, x => x.Value));
