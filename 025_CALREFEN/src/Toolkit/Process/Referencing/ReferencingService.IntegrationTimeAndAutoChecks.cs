@@ -412,8 +412,8 @@ namespace CALREFEN.Toolkit.Process.Referencing
         /// <param name="lastLampStatus">Current (and last read) lamp status.</param>
         protected virtual void InvokeLampLifeTimeWarningEvent(ISpectralMeasurementUnit measurementUnit, LampInformation lastLampStatus)
         {
-            // Keyed by the lamp's unique ID rather than unit and profile; the ID is added even for
-            // Ok, so a later lifetime change of the same lamp raises no warning.
+            // Keyed by the lamp's unique ID rather than unit and profile; the ID is added only once
+            // a warning is raised, so a lamp seen Ok first is still warned later.
             if (this.LampLifeTimeWarningsInvoked.Contains(lastLampStatus.ComposableUniqueId))
             {
                 return;
@@ -439,9 +439,8 @@ namespace CALREFEN.Toolkit.Process.Referencing
             {
                 InvokeSystemEvent(new SystemEvent(message, LogLevel.Warning, this.Name)
                 { NeedsAcknowledge = true });
+                this.LampLifeTimeWarningsInvoked.Add(lastLampStatus.ComposableUniqueId);
             }
-
-            this.LampLifeTimeWarningsInvoked.Add(lastLampStatus.ComposableUniqueId);
         }
         #endregion
 
