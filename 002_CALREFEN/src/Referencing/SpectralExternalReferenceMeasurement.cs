@@ -240,7 +240,7 @@ namespace CALREFEN.Referencing
                 return new[] {SpectralMeasurementChannelType.Transmission};
             }
 
-            if ((SpectralMeasurementUnit.IsSequentialDoubleBeamReflection() || SpectralMeasurementUnit.IsSequentialDoubleBeamReflection()))
+            if ((SpectralMeasurementUnit.IsSequentialDoubleBeamReflection() || SpectralMeasurementUnit.IsSequentialDoubleBeamTransmission()))
             {
                 return new[] { SpectralMeasurementChannelType.Decay };
             }

@@ -220,7 +220,7 @@ namespace CALREFEN.Toolkit.Process.Referencing
             }
 
             if (SpectralMeasurementUnit.IsSequentialDoubleBeamReflection()
-                || SpectralMeasurementUnit.IsSequentialDoubleBeamReflection())
+                || SpectralMeasurementUnit.IsSequentialDoubleBeamTransmission())
             {
                 return new SpectralMeasurementChannelType[] { SpectralMeasurementChannelType.Reference };
             }
