@@ -395,9 +395,17 @@ namespace CALREFEN.IO.Wifi
                     string profileXml = wlanInfo.GetProfileXml(password);
 
                     Wlan.WlanReasonCode reasonCode;
-                    // The result of SetProfile is converted to text and then discarded, so a
-                    // rejected profile still goes on to Connect.
+                    // The result of SetProfile is converted to text and then discarded. A rejected
+                    // profile ends the attempt as a failed connect does: state Error, the event
+                    // raised and the wait in Connect released.
                     API.WlanClient.GetStringForReasonCode(wlanIface.SetProfile(Wlan.WlanProfileFlags.AllUser, profileXml, true, out reasonCode));
+                    if (reasonCode != Wlan.WlanReasonCode.Success)
+                    {
+                        CurrentWifiConnectionState = WifiConnectionState.Error;
+                        OnConnectionStateEvent(new WifiConnectionStateEventArgs(WifiConnectionState.Error));
+                        _connectFinishedEvent.Set();
+                        return;
+                    }
 
                     // A profile created from the network is named after its SSID, so the connect
                     // call passes the SSID.

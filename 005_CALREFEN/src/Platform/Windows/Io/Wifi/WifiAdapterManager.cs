@@ -445,9 +445,17 @@ namespace CALREFEN.Platform.Windows.Io.Wifi
                 {
                     string password = getPassword();
                     string profileXml = wlanInfo.GetProfileXml(password);
-                    // The reason string and code are discarded, so a failed profile write only
-                    // shows up when Connect fails.
+                    // The reason string is discarded. A rejected profile ends the attempt as a
+                    // failed connect does: state Error, the event raised and the wait in Connect
+                    // released.
                     WlanClient.GetStringForReasonCode(wlanInterface.SetProfile(Wlan.WlanProfileFlags.AllUser, profileXml, true, out var reasonCode));
+                    if (reasonCode != Wlan.WlanReasonCode.Success)
+                    {
+                        CurrentWifiConnectionState = WifiConnectionState.Error;
+                        OnConnectionStateEvent(new WifiConnectionStateEventArgs(WifiConnectionState.Error));
+                        _connectFinishedEvent.Set();
+                        return;
+                    }
                     wlanInterface.Connect(Wlan.WlanConnectionMode.Profile, Wlan.Dot11BssType.Any, wlanInfo.Ssid);
                 }
             }
