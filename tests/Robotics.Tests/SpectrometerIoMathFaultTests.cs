@@ -309,5 +309,22 @@ namespace Robotics.Tests
 			Assert.Equal(2500.0, x[x.Length - 1]);
 			Assert.Equal(50.0, result[result.Length - 1], 6);
 		}
+
+		/// <summary>
+		/// A cubic resampling of a spectrum whose last value is infinite treats that value as a gap,
+		/// as a NaN there: the segments before it keep their values.
+		/// </summary>
+		[Fact]
+		public void AdaptSpectrumCubic_LastValueInfinite_IsAGapAtTheEnd()
+		{
+			var x = new[] { 400.0, 500.0, 600.0, 700.0, 800.0 };
+			var targets = new[] { 450.0, 550.0, 650.0, 750.0 };
+
+			var infinite = CALREFEN.Math.Compensation.AdaptSpectrumToTargetLambdas.CalculateCubic(new[] { 1.0, 2.0, 4.0, 3.0, double.PositiveInfinity }, x, targets);
+			var gap = CALREFEN.Math.Compensation.AdaptSpectrumToTargetLambdas.CalculateCubic(new[] { 1.0, 2.0, 4.0, 3.0, double.NaN }, x, targets);
+
+			Assert.True(double.IsFinite(infinite[0]));
+			Assert.Equal(gap, infinite);
+		}
 	}
 }

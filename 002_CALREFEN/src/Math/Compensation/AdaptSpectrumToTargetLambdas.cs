@@ -651,6 +651,8 @@ namespace CALREFEN.Math.Compensation
                 if (Double.IsInfinity(pSrcY[i]))
                     pSrcY[i] = Double.NaN;
             }
+            if (Double.IsInfinity(pSrcY[iLenSrc - 1]))
+                pSrcY[iLenSrc - 1] = Double.NaN;
 
             // Natural-spline boundary: the second-derivative term is zero at both ends.
             pCoef3[iLenSrc - 1] = pCoef2[iLenSrc - 1] = pCoef1[iLenSrc - 1] = 0.0;
