@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using CALREFEN.Common.Data;
 using CALREFEN.Interface;
@@ -325,6 +327,24 @@ namespace Robotics.Tests
 
 			Assert.True(double.IsFinite(infinite[0]));
 			Assert.Equal(gap, infinite);
+		}
+
+		/// <summary>
+		/// Closing a UDP socket that was never connected, its normal state, frees its port.
+		/// </summary>
+		[Fact]
+		public void AsciiUdpSocket_ClosedWithoutConnection_FreesItsPort()
+		{
+			var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+			var port = (ushort)((IPEndPoint)probe.Client.LocalEndPoint).Port;
+			probe.Close();
+			var socket = new CALREFEN.Driver.Spectrometer.HardwareScan.AsciiUdpSocket();
+			Assert.Equal(0L, socket.Open(port, "127.0.0.1"));
+
+			socket.Close();
+
+			using var again = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+			again.Bind(new IPEndPoint(IPAddress.Loopback, port));
 		}
 	}
 }

@@ -70,8 +70,8 @@ namespace CALREFEN.Driver.Spectrometer.HardwareScan
         }
 
         /// <summary>
-        /// Shutdown errors are swallowed and the field is always cleared, so Close can be called
-        /// repeatedly.
+        /// Shutdown errors, such as on a socket that was never connected, are swallowed; the socket
+        /// is always closed and the field cleared, so Close can be called repeatedly.
         /// </summary>
         public long Close()
         {
@@ -80,13 +80,13 @@ namespace CALREFEN.Driver.Spectrometer.HardwareScan
                 try
                 {
                     this._socket.Shutdown(SocketShutdown.Both);
-                    this._socket.Close();
                 }
                 catch (Exception)
                 {
                 }
                 finally
                 {
+                    this._socket.Close();
                     this._socket = null;
                 }
             }
