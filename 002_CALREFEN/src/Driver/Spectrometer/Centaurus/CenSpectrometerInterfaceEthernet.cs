@@ -74,9 +74,15 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
                 CenServer.TimeoutMs = (int)CommandExecutionTimeoutMs;
                 CenServer.VerifyMacAddress = VerifyMacAddress;
                 CenServer.Open();
-                // The broadcast scan waits only 100 ms. An empty result is then handed to the
-                // reset fallback.
-                AvailableCanAddresses.AddRange(GetAvailableCanAddresses(0xFF, 100));
+                // The broadcast scan waits only 100 ms. Finding no component is then handed to
+                // the reset fallback, whose own scan reports it if it persists.
+                try
+                {
+                    AvailableCanAddresses.AddRange(GetAvailableCanAddresses(0xFF, 100));
+                }
+                catch (Exception ex) when (!(ex is System.ServiceModel.CommunicationException))
+                {
+                }
                 FallbackForMissingAddresses();
             }
             catch (AlreadyInUseException ex)
