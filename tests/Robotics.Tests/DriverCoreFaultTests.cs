@@ -218,5 +218,32 @@ namespace Robotics.Tests
 
 			Assert.Equal(active, configuration.IsActive(status));
 		}
+
+		/// <summary>
+		/// Clearing the wavelength trace flags while the dark carries only an invalid flag leaves the
+		/// dark not unsafe, so the channel keeps its own warning that the dark is too old.
+		/// </summary>
+		[Fact]
+		public void ModuleCompensationBuffer_WaveTraceClearedWithInvalidDark_KeepsDarkTooOldWarning()
+		{
+			var device = CALREFEN.Driver.Spectrometer.Simulation.Devices.SimCoronaVisNirDoubleBeamDevice.CreateInstance();
+			device.Init();
+			var unit = (CALREFEN.Driver.Spectrometer.SpectralMeasurementUnitBase)device.MeasurementUnits.First();
+			unit.OperationBehaviour = SpectralOperationBehavior.DarkMeasurementBehaviour;
+			unit.Read();
+			var compensation = unit.SpectrumSources.First().SourceCompensation;
+			var dark = compensation.BufferDarkTimeLast.RawSpectrum;
+			dark.ExtendedInfo.SetInvalidFlag(SpectralOperationBehavior.DarkMeasurementBehaviour, SpectralStatusFlags.Invalid_SignalLevel);
+			var sample = compensation.GetCompensationBuffer(SpectralOperationBehavior.SampleMeasurementBehaviour);
+			sample.Dark = dark;
+			sample.Apply(compensation.BufferDarkTimeLast.RawSpectrum, ModuleCompensationFlags.NettoSignal);
+			sample.CheckMaxRefreshTime(DateTime.UtcNow, DateTime.UtcNow.AddHours(-1), 60, 0, SpectralStatusFlags.Unsafe_DarkMeasurementTooOld);
+
+			sample.SetWaveTraceFlag(null);
+
+			var info = sample.CompensationStepExtendedInfo(ModuleCompensationFlags.NettoSignal);
+			Assert.True(info.IsInvalid);
+			Assert.True(info.StatusFlags.HasFlag(SpectralStatusFlags.Unsafe_DarkMeasurementTooOld));
+		}
 	}
 }

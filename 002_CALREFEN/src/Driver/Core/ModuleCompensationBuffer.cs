@@ -1859,7 +1859,7 @@ namespace CALREFEN.Driver.Core
                 _darkStatusFlags &= ~flag;
                 _dark?.ExtendedInfo?.ClearUnsafeFlag(behaviour, flag);
             }
-            _darkIsUnsafe = (_darkStatusFlags != SpectralStatusFlags.None);
+            _darkIsUnsafe = ((_darkStatusFlags & ~(FlagsExtension.AllPossibleInvalidFlags | FlagsExtension.NotUnsafeOrInvalidFlags)) != SpectralStatusFlags.None);
         }
 
         private void UpdateInvalidDarkFlag(SpectralStatusFlags flag, bool set)
@@ -1880,7 +1880,7 @@ namespace CALREFEN.Driver.Core
                 _darkStatusFlags &= ~flag;
                 _dark?.ExtendedInfo?.ClearInvalidFlag(behaviour, flag);
             }
-            _darkIsInvalid = (_darkStatusFlags != SpectralStatusFlags.None);
+            _darkIsInvalid = ((_darkStatusFlags & FlagsExtension.AllPossibleInvalidFlags) != SpectralStatusFlags.None);
         }
 
         /// <summary>
