@@ -220,6 +220,19 @@ namespace Robotics.Tests
 		}
 
 		/// <summary>
+		/// Settings made without integration time and average, as the parameterless constructor
+		/// leaves them, are still written out, with those two lines empty.
+		/// </summary>
+		[Fact]
+		public void SpectrumSourceParameter_WithoutIntegrationTimeAndAverage_IsWritten()
+		{
+			var text = new SpectrumSourceParameter().ToString();
+
+			Assert.Contains("Integration Time [ms]: \r\n", text);
+			Assert.EndsWith("Average              : \r\n", text);
+		}
+
+		/// <summary>
 		/// Clearing the wavelength trace flags while the dark carries only an invalid flag leaves the
 		/// dark not unsafe, so the channel keeps its own warning that the dark is too old.
 		/// </summary>

@@ -141,8 +141,8 @@ namespace CALREFEN.Driver.Data
         }
 
         /// <summary>
-        /// Reads IntegrationTime.Value and Average.Value, so both must be set first. The
-        /// parameterless constructor leaves them null.
+        /// Reads IntegrationTime.Value and Average.Value; where the parameterless constructor left
+        /// them null, their lines stay empty.
         /// </summary>
         public override string ToString()
         {
@@ -153,8 +153,8 @@ namespace CALREFEN.Driver.Data
                 + "    " + "Module Type          : " + ModuleType.ToString() + "\r\n"
                 + "    " + "Serial Number        : " + ModuleSerial + "\r\n"
                 + "    " + "Spectral Range       : " + EnumDescriptionReflector.GetDescription(SpectralRange) + "\r\n"
-                + "    " + "Integration Time [ms]: " + IntegrationTime.Value + "\r\n"
-                + "    " + "Average              : " + Average.Value + "\r\n";
+                + "    " + "Integration Time [ms]: " + IntegrationTime?.Value + "\r\n"
+                + "    " + "Average              : " + Average?.Value + "\r\n";
         }
     }
 
