@@ -68,7 +68,14 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus
 
                     CenServer = new CenServer(type, ConnectionString, true, 0);
                     CenServer.TimeoutMs = (int)CommandExecutionTimeoutMs;
-                    AvailableCanAddresses.AddRange(GetAvailableCanAddresses(0xFF, 100));
+                    // Finding no component is handed to the reset fallback, whose own scan reports it if it persists.
+                    try
+                    {
+                        AvailableCanAddresses.AddRange(GetAvailableCanAddresses(0xFF, 100));
+                    }
+                    catch (Exception ex) when (!(ex is System.ServiceModel.CommunicationException))
+                    {
+                    }
                     FallbackForMissingAddresses();
                 }
                 catch (AlreadyInUseException ex)

@@ -86,7 +86,14 @@ namespace CALREFEN.Driver.Spectrometer.Centaurus.Interfaces
 
 					CenServer.Open();
 
-					AvailableCanAddresses.AddRange(GetAvailableCanAddresses(0xff, 100));
+					// Finding no component is handed to the reset fallback, whose own scan reports it if it persists.
+					try
+					{
+						AvailableCanAddresses.AddRange(GetAvailableCanAddresses(0xff, 100));
+					}
+					catch (Exception ex) when (!(ex is System.ServiceModel.CommunicationException))
+					{
+					}
 
 					FallbackForMissingAddresses();
 				}
