@@ -85,26 +85,13 @@ namespace Tool.TestCenter.Tests.ComposableActions {
                     UILink.ShowUserMessage("LEDAdjustmentFailed", result.Caption, UserMessageType.Ok);
                     LogError(result.Caption);
                 }
-
-                var qds = TcQualityDataStore;
-                if (qds != null) {
-                    UILink.ShowStatusMessage("ActionSaving");
-                    var testData = qds.GetTestDataByIdentifier(DatabaseIdentifier);
-                    var testResult = qds.GetTestResultByIdentifier(DatabaseIdentifier, testData) as StringTestResult;
-                    if (testResult != null) {
-                        testResult.Value = _result;
-                    }
-                    SaveQualityDataStore(qds);
-                }
-
-                return TcTaskResult.Continue;
             }
             catch (Exception ex) {
-                // An exception is reported to the operator but returns Continue, and in that case
-                // no result is written to the store.
+                // An exception is reported to the operator, stored as a failed result and returns
+                // Continue.
                 LogError(ex);
                 UILink.ShowUserMessage(ex.Message, string.Empty, UserMessageType.Ok);
-                return TcTaskResult.Continue;
+                _result = FailedResult;
             }
             finally {
                 if (isInitialized) {
@@ -112,6 +99,20 @@ namespace Tool.TestCenter.Tests.ComposableActions {
                     InitHardware(device);
                 }
             }
+
+            // Runs after finally, so the protocol is written even when the adjustment threw.
+            var qds = TcQualityDataStore;
+            if (qds != null) {
+                UILink.ShowStatusMessage("ActionSaving");
+                var testData = qds.GetTestDataByIdentifier(DatabaseIdentifier);
+                var testResult = qds.GetTestResultByIdentifier(DatabaseIdentifier, testData) as StringTestResult;
+                if (testResult != null) {
+                    testResult.Value = _result;
+                }
+                SaveQualityDataStore(qds);
+            }
+
+            return TcTaskResult.Continue;
         }
 
         public override ITestData TryGetProtocolInitialTestData(TestBlockInfo testBlock) {

@@ -72,29 +72,12 @@ public class AdjustLEDsOFR104 : TcTaskRegistrar
             UILink.ShowUserMessage("LEDAdjustmentFailed", result.Caption);
             LogError(result.Caption);
          }
-
-         // The protocol is written only when the adjustment ran without an exception; an exception
-         // leaves the stored value untouched.
-         if (TcQualityDataStore is { } protocolDb)
-         {
-            UILink.ShowStatusMessage("ActionSaving", true);
-
-            var protocolTestData = protocolDb.GetTestDataByIdentifier(DatabaseIdentifier);
-
-            // If the entry is missing or is not a string result, nothing is stored, but the store
-            // is still saved.
-            if (protocolDb.GetTestResultByIdentifier(DatabaseIdentifier, protocolTestData) is StringTestResult protocolStringTestResult)
-            {
-               protocolStringTestResult.Value = _result;
-            }
-
-            SaveQualityDataStore(protocolDb);
-         }
       }
       catch (Exception exception)
       {
          LogError(exception);
          UILink.ShowUserMessage(exception.Message, string.Empty);
+         _result = FailedResult;
       }
       finally
       {
@@ -103,6 +86,23 @@ public class AdjustLEDsOFR104 : TcTaskRegistrar
             UILink.ShowStatusMessage("ActionInit", true);
             InitHardware(device);
          }
+      }
+
+      // Runs after finally, so the protocol is written even when the adjustment threw.
+      if (TcQualityDataStore is { } protocolDb)
+      {
+         UILink.ShowStatusMessage("ActionSaving", true);
+
+         var protocolTestData = protocolDb.GetTestDataByIdentifier(DatabaseIdentifier);
+
+         // If the entry is missing or is not a string result, nothing is stored, but the store
+         // is still saved.
+         if (protocolDb.GetTestResultByIdentifier(DatabaseIdentifier, protocolTestData) is StringTestResult protocolStringTestResult)
+         {
+            protocolStringTestResult.Value = _result;
+         }
+
+         SaveQualityDataStore(protocolDb);
       }
 
       // Every path that reaches the adjustment returns Continue, even when it failed or threw, so

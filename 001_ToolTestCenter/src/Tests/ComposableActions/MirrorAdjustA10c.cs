@@ -83,27 +83,12 @@ public class MirrorAdjustA10c : TcTaskRegistrar
             UILink.ShowUserMessage("MirrorAlignmentFailed", result.Caption);
             LogError(result.Caption);
          }
-
-         // The result is stored only when no exception was thrown; after an exception the protocol
-         // keeps its previous value.
-         if (TcQualityDataStore is { } protocolDb)
-         {
-            UILink.ShowStatusMessage("ActionSaving", true);
-
-            var protocolTestData = protocolDb.GetTestDataByIdentifier(DatabaseIdentifier);
-
-            if (protocolDb.GetTestResultByIdentifier(DatabaseIdentifier, protocolTestData) is StringTestResult protocolStringTestResult)
-            {
-               protocolStringTestResult.Value = _result;
-            }
-
-            SaveQualityDataStore(protocolDb);
-         }
       }
       catch (Exception exception)
       {
          LogError(exception);
          UILink.ShowUserMessage(exception.Message, string.Empty);
+         _result = FailedResult;
       }
       finally
       {
@@ -112,6 +97,21 @@ public class MirrorAdjustA10c : TcTaskRegistrar
             UILink.ShowStatusMessage("ActionInit", true);
             InitHardware(device);
          }
+      }
+
+      // Runs after finally, so the protocol is written even when the adjustment threw.
+      if (TcQualityDataStore is { } protocolDb)
+      {
+         UILink.ShowStatusMessage("ActionSaving", true);
+
+         var protocolTestData = protocolDb.GetTestDataByIdentifier(DatabaseIdentifier);
+
+         if (protocolDb.GetTestResultByIdentifier(DatabaseIdentifier, protocolTestData) is StringTestResult protocolStringTestResult)
+         {
+            protocolStringTestResult.Value = _result;
+         }
+
+         SaveQualityDataStore(protocolDb);
       }
 
       return TcTaskResult.Continue;
