@@ -17,9 +17,15 @@ namespace Robotics.Tests
 		/// <summary>
 		/// The product serializer takes the product part types from the framework's reflection cache
 		/// once, at its first use in any test, so the framework starts before the tests run.
+		/// Many tests block a pool thread while they wait, so enough pool threads are kept ready
+		/// that the continuations they wait for are not starved on a small, busy machine.
 		/// </summary>
 		[ModuleInitializer]
-		internal static void StartFramework() => Framework.Initialize();
+		internal static void StartFramework()
+		{
+			System.Threading.ThreadPool.SetMinThreads(64, 64);
+			Framework.Initialize();
+		}
 
 		/// <summary>
 		/// The product file job of the XML product repository (internal; its public provider needs
